@@ -1,0 +1,12 @@
+namespace Drabeno.Drivers.Fiscal.InposM530;
+
+/// <summary>
+/// Immutable settings record; value equality compares all six fields, TimeoutSeconds in seconds.
+/// </summary>
+public sealed record InposM530ConnectionOptions(
+    string SidecarBaseUrl,
+    string EcrSerialNo,
+    uint ApplicationNo,
+    string ListenIp,
+    int ListenPort,
+    int TimeoutSeconds);

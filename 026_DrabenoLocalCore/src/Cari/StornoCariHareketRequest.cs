@@ -1,0 +1,6 @@
+namespace Drabeno.LocalCore.Cari;
+
+/// <summary>
+/// The only field is optional, so a reversal needs no description.
+/// </summary>
+public sealed record StornoCariHareketRequest(string? Aciklama = null);

@@ -1,0 +1,1 @@
+namespace Drabeno.Drivers.PriceLabelScale.RongtaRls1000;

@@ -1,0 +1,42 @@
+namespace Drabeno.LocalCore.Features.Reports.Models;
+
+/// <summary>
+/// GÜN SONU rapor okuma modeli. Para minör birim.
+/// </summary>
+public sealed record EndOfDayReadModel(
+    long GrossSalesMinor,
+    long ReturnTotalMinor,
+    long DiscountTotalMinor,
+    long NetSalesMinor,
+    long ReceiptCount,
+    long ReturnedReceiptCount,
+    long CancelledSaleCount,
+    long CancelledTotalMinor,
+    long PaymentFailedAttemptCount,
+    long PaymentFailedAttemptTotalMinor,
+    long IkramPaymentTotalMinor,
+    long IkramPaymentCount,
+    long IkramLineTotalMinor,
+    long IkramLineCount,
+    IReadOnlyList<IkramReasonItem> IkramByReason,
+    long AverageBasketMinor,
+    IReadOnlyList<VatBreakdownItem> VatBreakdown,
+    IReadOnlyList<PaymentBreakdownItem> PaymentBreakdown,
+    IReadOnlyList<ChannelPaymentBreakdownItem> ChannelPaymentBreakdown,
+    long ShiftCount,
+    long OpenShiftCount,
+    long OpeningCashTotalMinor,
+    long ExpectedCashTotalMinor,
+    long? CountedCashTotalMinor,
+    long? DifferenceTotalMinor,
+    long PendingCardRefundTotalMinor,
+    long PendingCardRefundCount,
+    long UnfiscalizedSalesTotalMinor,
+    long UnfiscalizedSalesCount,
+    long ExternalCardAsCashTotalMinor = 0,
+    long ExternalCardAsCashCount = 0,
+    long OkcDisiNotRequiredTotalMinor = 0,
+    long OkcDisiNotRequiredCount = 0,
+    long OkcDisiIkramTotalMinor = 0,
+    long OkcDisiIkramCount = 0,
+    CourierCashSummary? CourierCash = null);

@@ -1,0 +1,9 @@
+namespace Drabeno.LocalCore.Loyalty;
+
+/// <summary>Outcome of one command pull→apply→ack cycle (SPA0-10.10).</summary>
+public sealed record LoyaltyCommandCycleResult(
+    int Pulled,
+    int Acked,
+    int Nacked,
+    int EventsSent,
+    int ReservationEventsSent = 0);

@@ -1,0 +1,36 @@
+using Drabeno.Primitives;
+
+namespace Drabeno.LocalCore.Sales;
+
+/// <summary>
+/// Fatura-öncesi fiyatı (KDV hariç matrah) GÖSTERİME çevirir: KDV-Hariç üründe KDV
+/// eklenir ve brüt fiyat döner. KDV-Hariç olmayan ürünlerde ya da fiyat sıfır/negatifse
+/// dönüşüm yapılmaz: saklanan fiyat olduğu gibi döner.
+///
+/// Dönüşüm aynen <see cref="PricingEngine"/> çekirdeğinden geçer (fiyat × (1 + KDV)) —
+/// yuvarlama satıştaki KDV hesabıyla tek yerden türer.
+/// </summary>
+public static class CustomerFacingPrice
+{
+    public static long ForOneUnit(long storedPrice, long vatRateBp, string taxMode)
+    {
+        // The comparison is ordinal and case-sensitive, so "Exclusive", null, zero and negative
+        // prices all come back unchanged.
+        if (!string.Equals(taxMode, "exclusive", StringComparison.Ordinal) || storedPrice <= 0)
+            return storedPrice;
+        var product = new ProductRow(
+            Id: "customer-facing", Barcode: "customer-facing", Name: string.Empty,
+            StoredPrice: storedPrice, VatRateBp: vatRateBp, VatMode: "exclusive", CostPrice: 1,
+            StockQty: storedPrice, ExpiryDate: null, AllowedSaleUnitsJson: null);
+        var line = new CreateSaleLine(
+            ProductId: "customer-facing", Quantity: new QuantityScaled(1000),
+            UnitPrice: null, ManualDiscount: MoneyMinor.Zero, IdempotencyKey: null);
+        var computed = PricingEngine.Calculate(
+            new[] { line },
+            new Dictionary<string, ProductRow>(StringComparer.Ordinal) { ["customer-facing"] = product },
+            MoneyMinor.Zero);
+        // With one line and no cart discount, the grand total is the VAT-inclusive unit price,
+        // rounded the same way as in sales.
+        return computed.GrandTotal.Minor;
+    }
+}
