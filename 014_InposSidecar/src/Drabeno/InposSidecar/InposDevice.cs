@@ -85,8 +85,8 @@ public sealed class InposDevice
             serial = serial.Trim();
 
             return new DeviceInfoResult(overall, ((InposNative.Error)overall).ToString(),
-                Serial: serial, RemainingSize: remainingSize, CurrentZ: zNo,
-                DllVersion: InposNative.Version());
+                SerialNo: serial, EcrDateTimeUnix: remainingSize, CurrentZ: zNo,
+                InposextVersion: InposNative.Version());
         });
     }
 
