@@ -1,5 +1,3 @@
-using Drabeno.Domain;
-
 namespace Drabeno.Reporting.Export;
 
 /// <summary>

@@ -170,7 +170,7 @@ public sealed class ClosedXmlReportExcelRenderer : IReportExcelRenderer
         Subtitle(ws, row++, "Ödeme Türü Kırılımı");
         // Alt kırılım satırları küçük yazı tipiyle gösterilir.
         row = Table(ws, row, new[] { "Ödeme türü", "Tutar", "İşlem sayısı" },
-            Drabeno.Reporting.PaymentMethodSubRows.Flatten(eod.PaymentBreakdown), (w, r, item) =>
+            PaymentMethodSubRows.Flatten(eod.PaymentBreakdown), (w, r, item) =>
             {
                 Text(w.Cell(r, 1), item.Name);
                 Money(w.Cell(r, 2), item.AmountMinor);
@@ -183,7 +183,7 @@ public sealed class ClosedXmlReportExcelRenderer : IReportExcelRenderer
 
         Subtitle(ws, row++, "Kanal / Ödeme Kırılımı");
         row = Table(ws, row, new[] { "Kanal", "Ödeme türü", "Tutar", "İşlem sayısı", "Mali fişsiz" },
-            Drabeno.Reporting.PaymentMethodSubRows.Flatten(eod.ChannelPaymentBreakdown), (w, r, item) =>
+            PaymentMethodSubRows.Flatten(eod.ChannelPaymentBreakdown), (w, r, item) =>
             {
                 Text(w.Cell(r, 1), item.ChannelName ?? "");
                 Text(w.Cell(r, 2), item.Name);

@@ -1,5 +1,4 @@
 using System.Globalization;
-using Drabeno.Reporting.Labels;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;

@@ -116,7 +116,7 @@ public sealed class QuestPdfTableExportRenderer : IReportTablePdfRenderer
 		var columnCount = Math.Max(1, section.Columns.Count);
 		// Widths are estimated from at most 200 rows, so a long cell further down may wrap instead
 		// of widening its column.
-		var weights = TableColumnWidths.Weights(section, columnCount, sampleLimit: 200);
+		var weights = TableColumnWidths.Weights(section, columnCount, sampleRows: 200);
 
 		container.Column(column =>
 		{

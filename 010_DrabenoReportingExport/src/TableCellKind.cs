@@ -12,4 +12,6 @@ public enum TableCellKind
     Integer = 4,
     Date = 5,
     DateTime = 6,
+    Status = 7,
+    Empty = 8,
 }

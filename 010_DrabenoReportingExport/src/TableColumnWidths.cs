@@ -1,5 +1,3 @@
-using Drabeno.Reporting.Data;
-
 namespace Drabeno.Reporting.Export;
 
 /// <summary>Shared auto-fit sizing for tabular reports.
