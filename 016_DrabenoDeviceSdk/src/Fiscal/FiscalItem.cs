@@ -18,7 +18,7 @@ public sealed record FiscalItem
         string Unit,
         MoneyMinor UnitPrice,
         VatRateBp VatRate,
-        int? DepartmentNo)
+        int? DepartmentNo = null)
     {
         this.LineNo = LineNo;
         this.Name = Name;

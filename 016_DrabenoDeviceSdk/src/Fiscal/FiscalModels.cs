@@ -9,7 +9,7 @@ public sealed record FiscalReceipt(
     MoneyMinor Total,
     IReadOnlyList<VatBucket> VatBreakdown,
     DateTimeOffset IssuedAtUtc,
-    string ZReportNo,
+    string? ZReportNo = null,
     IReadOnlyList<CardPaymentRef>? CardPayments = null);
 
 /// <summary>

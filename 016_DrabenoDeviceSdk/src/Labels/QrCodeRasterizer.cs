@@ -1,3 +1,4 @@
+using Drabeno.DeviceSdk.Printing;
 using QRCoder;
 
 namespace Drabeno.DeviceSdk.Labels;

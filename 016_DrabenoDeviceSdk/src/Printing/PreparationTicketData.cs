@@ -51,4 +51,9 @@ public sealed record PreparationTicketData(
     /// other OrderType.
     /// </summary>
     public bool IsPickupOrder => string.Equals(OrderType, "Takeaway", StringComparison.Ordinal);
+
+    /// <summary>
+    /// Courier (package) ticket: a delivery or a pickup order.
+    /// </summary>
+    public bool IsCourier => OrderType is "Delivery" or "Takeaway";
 }

@@ -45,7 +45,7 @@ public static class PreparationTicketRenderer
             // The clamp keeps a bad profile value from feeding a negative or excessive amount of
             // paper, e.g. 50 becomes 20 and -3 becomes 0.
             rendered.Add(new ReceiptElement.Feed(Math.Clamp(profile.FeedLinesBeforeCut, 0, 20)));
-            if (profile.CutType != ReceiptCutType.None)
+            if (profile.CutType != CutType.None)
             {
                 rendered.Add(new ReceiptElement.CutMark(profile.CutType));
             }
@@ -82,7 +82,7 @@ public static class PreparationTicketRenderer
 
         if (data.IsReprint)
         {
-            elements.Add(new ReceiptElement.TextLine(s.ReprintStamp, TextAlign.Center, bold: true, doubleWidth: false, doubleHeight: 1, headerStyle: 1));
+            elements.Add(new ReceiptElement.TextLine(s.ReprintStamp, TextAlign.Center, Bold: true, WidthMultiplier: 1, HeightMultiplier: 1));
             elements.Add(new ReceiptElement.Rule('='));
         }
         if (!string.IsNullOrWhiteSpace(data.Banner))
@@ -136,7 +136,7 @@ public static class PreparationTicketRenderer
             : data.Items)
         {
             foreach (var wrapped in ReceiptRenderer.WrapText($"{Quantity(line)} x {s.Upper(Sanitize(line.ProductName))}", itemWidth))
-                elements.Add(new ReceiptElement.TextLine(wrapped, TextAlign.Left, true, doubleWidth: false, doubleHeight: qty, headerStyle: item));
+                elements.Add(new ReceiptElement.TextLine(wrapped, TextAlign.Left, true, WidthMultiplier: qty, HeightMultiplier: item));
             // Variant, note and modifier lines are wrapped at full width because they print at
             // normal size under the item.
             AddIndented(elements, line.VariantName, width);
@@ -181,9 +181,9 @@ public static class PreparationTicketRenderer
             // The info-only stamp is wrapped at half width with no floor, because it prints
             // double-sized.
             foreach (var line in ReceiptRenderer.WrapText(s.InfoOnly, width / 2))
-                elements.Add(new ReceiptElement.TextLine(line, TextAlign.Center, true, doubleWidth: false, doubleHeight: 2, headerStyle: 2));
+                elements.Add(new ReceiptElement.TextLine(line, TextAlign.Center, true, WidthMultiplier: 2, HeightMultiplier: 2));
             foreach (var line in ReceiptRenderer.WrapText(s.CheckNotClosed, width / 2))
-                elements.Add(new ReceiptElement.TextLine(line, TextAlign.Center, true, doubleWidth: false, doubleHeight: 2, headerStyle: 2));
+                elements.Add(new ReceiptElement.TextLine(line, TextAlign.Center, true, WidthMultiplier: 2, HeightMultiplier: 2));
             elements.Add(new ReceiptElement.Rule('='));
         }
 
@@ -212,7 +212,7 @@ public static class PreparationTicketRenderer
 
         ReceiptBranding.Append(elements, width);
         elements.Add(new ReceiptElement.Feed(Math.Clamp(profile.FeedLinesBeforeCut, 0, 20)));
-        if (profile.CutType != ReceiptCutType.None)
+        if (profile.CutType != CutType.None)
             elements.Add(new ReceiptElement.CutMark(profile.CutType));
         // Emboldening is applied last so that every element added above, including the footers and
         // barcode hints, is affected.
@@ -225,7 +225,7 @@ public static class PreparationTicketRenderer
     {
         if (data.IsCourier || string.IsNullOrWhiteSpace(data.RoundNote)) return;
         foreach (var line in ReceiptRenderer.WrapText(s.RoundNoteUpper + ": " + Sanitize(data.RoundNote!), width))
-            elements.Add(new ReceiptElement.TextLine(line, TextAlign.Left, true, headerStyle: 2));
+            elements.Add(new ReceiptElement.TextLine(line, TextAlign.Left, true, HeightMultiplier: 2));
         elements.Add(new ReceiptElement.Rule('-'));
     }
     /// <summary>
@@ -359,7 +359,7 @@ public static class PreparationTicketRenderer
         foreach (var line in ReceiptRenderer.WrapText(config.ShowFisNo
                      ? $"{kind}  No: {Sanitize(data.ReceiptNumber)}"
                      : kind, width))
-            elements.Add(new ReceiptElement.TextLine(line, TextAlign.Left, true, doubleWidth: false, doubleHeight: 1, headerStyle: 2));
+            elements.Add(new ReceiptElement.TextLine(line, TextAlign.Left, true, WidthMultiplier: 1, HeightMultiplier: 2));
 
         var timeText = config.ShowTarihSaat ? ReceiptTime.DateTime(data.CreatedAt) : null;
         var terminalText = config.ShowKasa && !string.IsNullOrWhiteSpace(data.TerminalName) ? $"{s.Terminal}: {Sanitize(data.TerminalName!)}" : null;

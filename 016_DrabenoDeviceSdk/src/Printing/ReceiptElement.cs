@@ -32,7 +32,7 @@ public abstract record ReceiptElement
         int? ModuleWidth = null) : ReceiptElement;
 
     /// <summary>QR code.</summary>
-    public sealed record QrMark(string Content, int ModuleSize, QrErrorCorrectionLevel Level) : ReceiptElement;
+    public sealed record QrMark(string Content, int ModuleSize = 6, QrErrorCorrectionLevel Level = QrErrorCorrectionLevel.M) : ReceiptElement;
 
     /// <summary>Logo/bitmap given as PNG bytes.</summary>
     public sealed record LogoMark(byte[] PngBytes, int TargetWidthDots) : ReceiptElement;

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text;
-using Drabeno.Abstractions;
 using Drabeno.DeviceSdk.Printing.Blocks;
 using Drabeno.Primitives;
 
@@ -70,7 +69,7 @@ public static class ReceiptRenderer
         {
             elements.Add(new ReceiptElement.Rule('='));
             foreach (var wrapped in WrapText(title, width))
-                elements.Add(new ReceiptElement.TextLine(wrapped, TextAlign.Center, Bold: true, Widen: 1, Heighten: 2));
+                elements.Add(new ReceiptElement.TextLine(wrapped, TextAlign.Center, Bold: true, WidthMultiplier: 1, HeightMultiplier: 2));
         }
 
         if (!string.IsNullOrEmpty(data.HeaderText))
@@ -235,8 +234,8 @@ public static class ReceiptRenderer
 
         // Feed lines are clamped to 0..20, so a bad profile value can neither pass a negative
         // count nor waste a long stretch of paper before the cut.
-        elements.Add(new ReceiptElement.Feed(Math.Clamp(profile.FeedLinesBeforeCut, minimum: 0, maximum: 20)));
-        if (profile.CutType != PrinterCutType.None)
+        elements.Add(new ReceiptElement.Feed(Math.Clamp(profile.FeedLinesBeforeCut, 0, 20)));
+        if (profile.CutType != CutType.None)
             elements.Add(new ReceiptElement.CutMark(profile.CutType));
     }
 
@@ -263,7 +262,7 @@ public static class ReceiptRenderer
             // Name is printed at double width, so it wraps at half the columns, with a floor of
             // 10; e.g. width 32 gives 16 characters per line.
             foreach (var nameLine in WrapText(company.Name, Math.Max(10, width / 2)))
-                elements.Add(new ReceiptElement.TextLine(nameLine, TextAlign.Center, Bold: true, Widen: 2, Heighten: 2));
+                elements.Add(new ReceiptElement.TextLine(nameLine, TextAlign.Center, Bold: true, WidthMultiplier: 2, HeightMultiplier: 2));
 
             if (!string.IsNullOrEmpty(company.LegalTitle))
                 AppendWrapped(elements, company.LegalTitle!, width, TextAlign.Center);
@@ -397,21 +396,21 @@ public static class ReceiptRenderer
         {
             foreach (var line in WrapText(s.Upper(data.CustomerName!), nameWidth))
                 elements.Add(new ReceiptElement.TextLine(line, TextAlign.Left, Bold: true,
-                    Widen: nameScale, Heighten: nameScale));
+                    WidthMultiplier: nameScale, HeightMultiplier: nameScale));
         }
 
         if (!string.IsNullOrEmpty(data.CustomerPhone))
         {
             foreach (var line in WrapText(data.CustomerPhone!, nameWidth))
                 elements.Add(new ReceiptElement.TextLine(line, TextAlign.Left, Bold: true,
-                    Widen: phoneScale, Heighten: phoneScale));
+                    WidthMultiplier: phoneScale, HeightMultiplier: phoneScale));
         }
 
         if (!string.IsNullOrEmpty(data.CustomerAddress))
         {
             foreach (var line in WrapText(data.CustomerAddress!, width))
                 elements.Add(new ReceiptElement.TextLine(line, TextAlign.Left, Bold: false,
-                    Widen: 1, Heighten: addrScale));
+                    WidthMultiplier: 1, HeightMultiplier: addrScale));
         }
 
         if (!string.IsNullOrEmpty(data.Note))
@@ -544,13 +543,13 @@ public static class ReceiptRenderer
         elements.Add(new ReceiptElement.Rule('='));
         elements.Add(new ReceiptElement.TextLine(s.OrderTotal, TextAlign.Center, Bold: true));
         foreach (var line in WrapText(FormatMoney(data.GrandTotal) + " TL", Math.Max(10, width / 2)))
-            elements.Add(new ReceiptElement.TextLine(line, TextAlign.Center, Bold: true, Widen: 2, Heighten: 2));
+            elements.Add(new ReceiptElement.TextLine(line, TextAlign.Center, Bold: true, WidthMultiplier: 2, HeightMultiplier: 2));
         if (data.Payments.Count > 0)
         {
             // Distinct removes repeated methods, so two cash payments print the method once.
             var methods = string.Join(" + ", data.Payments.Select(p => s.Upper(s.PaymentMethod(p))).Distinct());
             foreach (var line in WrapText(s.PaymentUpper + ": " + methods, width))
-                elements.Add(new ReceiptElement.TextLine(line, TextAlign.Center, Bold: true, Widen: 1, Heighten: 2));
+                elements.Add(new ReceiptElement.TextLine(line, TextAlign.Center, Bold: true, WidthMultiplier: 1, HeightMultiplier: 2));
         }
         elements.Add(new ReceiptElement.Rule('='));
     }
@@ -599,8 +598,8 @@ public static class ReceiptRenderer
             label,
             TextAlign.Center,
             Bold: true,
-            Widen: labelScale,
-            Heighten: labelScale));
+            WidthMultiplier: labelScale,
+            HeightMultiplier: labelScale));
 
         var value = queueNo.ToString(CultureInfo.InvariantCulture);
         // Digit scale is 2..4, chosen so the number fills the line; e.g. width 32 with "7" uses
@@ -608,7 +607,7 @@ public static class ReceiptRenderer
         var scale = Math.Clamp(width / Math.Max(value.Length, 3), 2, 4);
         var columns = Math.Max(3, width / scale);
         foreach (var line in WrapText(value, columns))
-            elements.Add(new ReceiptElement.TextLine(line, TextAlign.Center, Bold: true, Widen: scale, Heighten: scale));
+            elements.Add(new ReceiptElement.TextLine(line, TextAlign.Center, Bold: true, WidthMultiplier: scale, HeightMultiplier: scale));
 
         elements.Add(new ReceiptElement.Rule('='));
     }
@@ -749,8 +748,8 @@ public static class ReceiptRenderer
                 PadColumns(left, right, columns),
                 TextAlign.Left,
                 bold,
-                Widen: widthMultiplier,
-                Heighten: heightMultiplier));
+                WidthMultiplier: widthMultiplier,
+                HeightMultiplier: heightMultiplier));
             return;
         }
 
@@ -760,15 +759,15 @@ public static class ReceiptRenderer
                 line,
                 TextAlign.Left,
                 bold,
-                Widen: widthMultiplier,
-                Heighten: heightMultiplier));
+                WidthMultiplier: widthMultiplier,
+                HeightMultiplier: heightMultiplier));
         foreach (var line in WrapText(right, columns))
             elements.Add(new ReceiptElement.TextLine(
                 line,
                 TextAlign.Right,
                 bold,
-                Widen: widthMultiplier,
-                Heighten: heightMultiplier));
+                WidthMultiplier: widthMultiplier,
+                HeightMultiplier: heightMultiplier));
     }
 
     private static void AppendWrapped(List<ReceiptElement> elements, string text, int width, TextAlign align)

@@ -67,7 +67,7 @@ public static class ReportTicketRenderer
             var businessWrapWidth = Math.Max(10, width / 2);
             foreach (var line in ReceiptRenderer.WrapText(Sanitize(header.BusinessName), businessWrapWidth))
             {
-                elements.Add(new ReceiptElement.TextLine(line, TextAlign.Center, Bold: true, Underline: false, Width: 2, Height: 2));
+                elements.Add(new ReceiptElement.TextLine(line, TextAlign.Center, Bold: true, Underline: false, WidthMultiplier: 2, HeightMultiplier: 2));
             }
         }
 
@@ -78,14 +78,14 @@ public static class ReportTicketRenderer
         {
             foreach (var line in ReceiptRenderer.WrapText(string.Join(" · ", subtitleParts), width))
             {
-                elements.Add(new ReceiptElement.TextLine(line, TextAlign.Center, Bold: false, Underline: false, Width: 1, Height: 1));
+                elements.Add(new ReceiptElement.TextLine(line, TextAlign.Center, Bold: false, Underline: false, WidthMultiplier: 1, HeightMultiplier: 1));
             }
         }
 
         elements.Add(new ReceiptElement.Rule('='));
         foreach (var line in ReceiptRenderer.WrapText(Sanitize(data.Title), width))
         {
-            elements.Add(new ReceiptElement.TextLine(line, TextAlign.Center, Bold: true, Underline: false, Width: 1, Height: 1));
+            elements.Add(new ReceiptElement.TextLine(line, TextAlign.Center, Bold: true, Underline: false, WidthMultiplier: 1, HeightMultiplier: 1));
         }
 
         if (data.Meta.Count > 0)
@@ -111,7 +111,7 @@ public static class ReportTicketRenderer
             {
                 foreach (var line in ReceiptRenderer.WrapText(Sanitize(section.Heading), width))
                 {
-                    elements.Add(new ReceiptElement.TextLine(line, TextAlign.Left, Bold: true, Underline: false, Width: 1, Height: 1));
+                    elements.Add(new ReceiptElement.TextLine(line, TextAlign.Left, Bold: true, Underline: false, WidthMultiplier: 1, HeightMultiplier: 1));
                 }
             }
 
@@ -131,7 +131,7 @@ public static class ReportTicketRenderer
                 {
                     foreach (var line in ReceiptRenderer.WrapText(Sanitize(row[0]), width))
                     {
-                        elements.Add(new ReceiptElement.TextLine(line, TextAlign.Left, Bold: true, Underline: false, Width: 1, Height: 1));
+                        elements.Add(new ReceiptElement.TextLine(line, TextAlign.Left, Bold: true, Underline: false, WidthMultiplier: 1, HeightMultiplier: 1));
                     }
                 }
 
@@ -153,8 +153,8 @@ public static class ReportTicketRenderer
                     TextAlign.Center,
                     Bold: false,
                     Underline: false,
-                    Width: 1,
-                    Height: 1));
+                    WidthMultiplier: 1,
+                    HeightMultiplier: 1));
             }
         }
 
@@ -163,7 +163,7 @@ public static class ReportTicketRenderer
         var printedAtLine = Sanitize(labels.PrintedAt) + ": " + ReceiptTime.DateTime(data.GeneratedAtLocal);
         foreach (var line in ReceiptRenderer.WrapText(printedAtLine, width))
         {
-            elements.Add(new ReceiptElement.TextLine(line, TextAlign.Center, Bold: false, Underline: false, Width: 1, Height: 1));
+            elements.Add(new ReceiptElement.TextLine(line, TextAlign.Center, Bold: false, Underline: false, WidthMultiplier: 1, HeightMultiplier: 1));
         }
 
         ReceiptBranding.Append(elements, width);
@@ -188,7 +188,7 @@ public static class ReportTicketRenderer
 
         foreach (var line in ReceiptRenderer.WrapText(Sanitize(label) + ": " + Sanitize(value), width))
         {
-            elements.Add(new ReceiptElement.TextLine(line, TextAlign.Left, Bold: false, Underline: false, Width: 1, Height: 1));
+            elements.Add(new ReceiptElement.TextLine(line, TextAlign.Left, Bold: false, Underline: false, WidthMultiplier: 1, HeightMultiplier: 1));
         }
     }
 
@@ -207,15 +207,15 @@ public static class ReportTicketRenderer
                 TextAlign.Left,
                 Bold: false,
                 Underline: false,
-                Width: 1,
-                Height: 1));
+                WidthMultiplier: 1,
+                HeightMultiplier: 1));
             return;
         }
 
-        elements.Add(new ReceiptElement.TextLine(left, TextAlign.Left, Bold: false, Underline: false, Width: 1, Height: 1));
+        elements.Add(new ReceiptElement.TextLine(left, TextAlign.Left, Bold: false, Underline: false, WidthMultiplier: 1, HeightMultiplier: 1));
         foreach (var line in ReceiptRenderer.WrapText(right, width))
         {
-            elements.Add(new ReceiptElement.TextLine(line, TextAlign.Right, Bold: false, Underline: false, Width: 1, Height: 1));
+            elements.Add(new ReceiptElement.TextLine(line, TextAlign.Right, Bold: false, Underline: false, WidthMultiplier: 1, HeightMultiplier: 1));
         }
     }
 

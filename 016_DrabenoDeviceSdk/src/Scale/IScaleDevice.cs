@@ -52,3 +52,48 @@ public sealed record ScaleResult<T>
 }
 
 public sealed record ScaleReading(decimal WeightKg, bool Stable, DateTimeOffset ReadAtUtc);
+
+/// <summary>
+/// A weighing scale driver. Calls return a ScaleResult instead of throwing for device errors.
+/// </summary>
+public interface IScaleDevice
+{
+    string DriverKey { get; }
+    Task<ScaleResult<ScaleConnectionInfo>> TestConnectionAsync(CancellationToken ct);
+    Task<ScaleResult<ScaleReading>> ReadWeightAsync(CancellationToken ct);
+}
+
+public enum ScaleErrorKind
+{
+    NotConfigured,
+    NotConnected,
+    Timeout,
+    NoData,
+    Unstable,
+    Overload,
+    Protocol,
+    ReadFailed,
+    /// <summary>
+    /// The port is held by the host's own background reader.
+    /// </summary>
+    ManagedPortInUse,
+    Offline = NotConnected,
+    NoWeightData = NoData,
+    UnstableReading = Unstable,
+    BadFrame = Protocol
+}
+
+public enum ScaleProtocol
+{
+    GenericPolled,
+    GenericContinuous,
+    CasPolled,
+    CasContinuous,
+    SelesEnqAckDc1,
+    SelesRegexContinuous,
+    AclasContinuous,
+    ModbusRtu,
+    ModbusAscii,
+    Generic = GenericPolled,
+    Regex = SelesRegexContinuous
+}

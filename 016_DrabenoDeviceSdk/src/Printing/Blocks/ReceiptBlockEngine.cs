@@ -179,7 +179,7 @@ public static class ReceiptBlockEngine
     /// </summary>
     public static void AppendStyled(
         List<ReceiptElement> output, string text, ReceiptBlockStyle style, int width,
-        TextAlign defaultAlign, bool bold, int defaultWidthMultiplier, int defaultHeightMultiplier,
+        TextAlign defaultAlign, bool bold, int defaultWidthMultiplier = 1, int defaultHeightMultiplier = 1,
         bool keepBlankLines = false)
     {
         // Size multipliers are clamped to 1..2, whatever the style carries.

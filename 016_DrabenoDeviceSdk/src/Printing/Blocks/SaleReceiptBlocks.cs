@@ -1,5 +1,3 @@
-using Drabeno.Core.Localization;
-using Drabeno.DeviceSdk.Printing.Templates;
 using System.Globalization;
 using Drabeno.Primitives;
 
@@ -92,7 +90,7 @@ public static class SaleReceiptBlocks
                     : data.Kind == ReceiptKind.Return ? s.ReturnTitle : null;
                 if (title is not null)
                 {
-                    ReceiptBlockEngine.AppendStyled(output, title, block.Style, width, TextAlign.Center, bold: true, heightMultiplier: 1, widthMultiplier: 2);
+                    ReceiptBlockEngine.AppendStyled(output, title, block.Style, width, TextAlign.Center, bold: true, defaultHeightMultiplier: 1, defaultWidthMultiplier: 2);
                 }
 
                 return true;
@@ -101,9 +99,9 @@ public static class SaleReceiptBlocks
             case "reprintStamp":
                 if (data.IsReprint)
                 {
-                    output.Add(new ReceiptElement.TextLine(s.CopyStamp, TextAlign.Center, Bold: true, Emphasized: false, HeightMultiplier: 1, WidthMultiplier: 1));
+                    output.Add(new ReceiptElement.TextLine(s.CopyStamp, TextAlign.Center, Bold: true, HeightMultiplier: 1, WidthMultiplier: 1));
                     if (data.ReprintedAtLocal is { } reprinted)
-                        output.Add(new ReceiptElement.TextLine($"{s.ReprintedAt}: {ReceiptTime.DateTime(reprinted)}", TextAlign.Center, Bold: false, Emphasized: false, HeightMultiplier: 1, WidthMultiplier: 1));
+                        output.Add(new ReceiptElement.TextLine($"{s.ReprintedAt}: {ReceiptTime.DateTime(reprinted)}", TextAlign.Center, Bold: false, HeightMultiplier: 1, WidthMultiplier: 1));
                     output.Add(new ReceiptElement.Rule('-'));
                 }
 
@@ -144,7 +142,7 @@ public static class SaleReceiptBlocks
                 if (showsMoney)
                 {
                     ReceiptBlockEngine.AppendStyled(output, s.InWords + ": " + s.MoneyInWords(data.GrandTotal),
-                        block.Style, width, TextAlign.Left, bold: false, heightMultiplier: 1, widthMultiplier: 1);
+                        block.Style, width, TextAlign.Left, bold: false, defaultHeightMultiplier: 1, defaultWidthMultiplier: 1);
                 }
 
                 return true;
@@ -168,7 +166,7 @@ public static class SaleReceiptBlocks
                 if (showsMoney && data.FiscalReceiptNo is { Length: > 0 } fiscalNo)
                 {
                     ReceiptBlockEngine.AppendStyled(output, s.FiscalReceiptNo + ": " + fiscalNo,
-                        block.Style, width, TextAlign.Left, bold: false, heightMultiplier: 1, widthMultiplier: 1);
+                        block.Style, width, TextAlign.Left, bold: false, defaultHeightMultiplier: 1, defaultWidthMultiplier: 1);
                 }
 
                 return true;
@@ -181,7 +179,7 @@ public static class SaleReceiptBlocks
                 {
                     ReceiptBlockEngine.AppendStyled(output,
                         $"{s.ProCariPrefix} • {proCari.RuleName} · {s.ProCariNextPurchase} {nextLevel}",
-                        block.Style, width, TextAlign.Center, bold: false, heightMultiplier: 1, widthMultiplier: 1);
+                        block.Style, width, TextAlign.Center, bold: false, defaultHeightMultiplier: 1, defaultWidthMultiplier: 1);
                 }
 
                 return true;
@@ -305,7 +303,7 @@ public static class SaleReceiptBlocks
         {
             foreach (var line in ReceiptRenderer.WrapText(s.Upper(data.CustomerName), availableWidth))
             {
-                output.Add(new ReceiptElement.TextLine(line, TextAlign.Left, Bold: true, Emphasized: false, HeightMultiplier: 2, WidthMultiplier: 2));
+                output.Add(new ReceiptElement.TextLine(line, TextAlign.Left, Bold: true, HeightMultiplier: 2, WidthMultiplier: 2));
             }
         }
 
@@ -313,7 +311,7 @@ public static class SaleReceiptBlocks
         {
             foreach (var line in ReceiptRenderer.WrapText(phone, availableWidth))
             {
-                output.Add(new ReceiptElement.TextLine(line, TextAlign.Left, Bold: true, Emphasized: false, HeightMultiplier: 2, WidthMultiplier: 2));
+                output.Add(new ReceiptElement.TextLine(line, TextAlign.Left, Bold: true, HeightMultiplier: 2, WidthMultiplier: 2));
             }
         }
 
@@ -323,7 +321,7 @@ public static class SaleReceiptBlocks
             // address row can take up to twice the paper's columns.
             foreach (var line in ReceiptRenderer.WrapText(address, width))
             {
-                output.Add(new ReceiptElement.TextLine(line, TextAlign.Left, Bold: false, Emphasized: false, HeightMultiplier: 1, WidthMultiplier: 2));
+                output.Add(new ReceiptElement.TextLine(line, TextAlign.Left, Bold: false, HeightMultiplier: 1, WidthMultiplier: 2));
             }
         }
 
@@ -334,7 +332,7 @@ public static class SaleReceiptBlocks
         {
             foreach (var line in ReceiptRenderer.WrapText(s.NoteUpper + ": " + note, width))
             {
-                output.Add(new ReceiptElement.TextLine(line, TextAlign.Left, Bold: true, Emphasized: false, HeightMultiplier: 1, WidthMultiplier: 1));
+                output.Add(new ReceiptElement.TextLine(line, TextAlign.Left, Bold: true, HeightMultiplier: 1, WidthMultiplier: 1));
             }
         }
 
@@ -372,7 +370,7 @@ public static class SaleReceiptBlocks
             }
             else
             {
-                output.Add(new ReceiptElement.TextLine(s.ColumnItem, TextAlign.Left, Bold: true, Emphasized: false, HeightMultiplier: 1, WidthMultiplier: 1));
+                output.Add(new ReceiptElement.TextLine(s.ColumnItem, TextAlign.Left, Bold: true, HeightMultiplier: 1, WidthMultiplier: 1));
             }
 
             output.Add(new ReceiptElement.Rule('-'));
@@ -400,7 +398,7 @@ public static class SaleReceiptBlocks
                 {
                     foreach (var row in ReceiptRenderer.WrapText(left, width))
                     {
-                        output.Add(new ReceiptElement.TextLine(row, TextAlign.Left, Bold: boldName, Emphasized: false, HeightMultiplier: 1, WidthMultiplier: 1));
+                        output.Add(new ReceiptElement.TextLine(row, TextAlign.Left, Bold: boldName, HeightMultiplier: 1, WidthMultiplier: 1));
                     }
                 }
             }
@@ -408,13 +406,13 @@ public static class SaleReceiptBlocks
             {
                 foreach (var nameLine in ReceiptRenderer.WrapText(prefix, width))
                 {
-                    output.Add(new ReceiptElement.TextLine(nameLine, TextAlign.Left, Bold: boldName, Emphasized: false, HeightMultiplier: 1, WidthMultiplier: 1));
+                    output.Add(new ReceiptElement.TextLine(nameLine, TextAlign.Left, Bold: boldName, HeightMultiplier: 1, WidthMultiplier: 1));
                 }
             }
 
             if (showBarcode && !string.IsNullOrWhiteSpace(line.Barcode))
             {
-                output.Add(new ReceiptElement.TextLine("   " + line.Barcode, TextAlign.Left, Bold: false, Emphasized: false, HeightMultiplier: 1, WidthMultiplier: 1));
+                output.Add(new ReceiptElement.TextLine("   " + line.Barcode, TextAlign.Left, Bold: false, HeightMultiplier: 1, WidthMultiplier: 1));
             }
 
             if (!oneLine)
@@ -434,7 +432,7 @@ public static class SaleReceiptBlocks
                 }
                 else
                 {
-                    output.Add(new ReceiptElement.TextLine(detail, TextAlign.Left, Bold: false, Emphasized: false, HeightMultiplier: 1, WidthMultiplier: 1));
+                    output.Add(new ReceiptElement.TextLine(detail, TextAlign.Left, Bold: false, HeightMultiplier: 1, WidthMultiplier: 1));
                 }
             }
 
@@ -450,7 +448,7 @@ public static class SaleReceiptBlocks
                 // row, with a floor of 10.
                 foreach (var noteLine in ReceiptRenderer.WrapText("- " + line.Note, Math.Max(10, width - 3)))
                 {
-                    output.Add(new ReceiptElement.TextLine("   " + noteLine, TextAlign.Left, Bold: false, Emphasized: false, HeightMultiplier: 1, WidthMultiplier: 1));
+                    output.Add(new ReceiptElement.TextLine("   " + noteLine, TextAlign.Left, Bold: false, HeightMultiplier: 1, WidthMultiplier: 1));
                 }
             }
         }
@@ -521,14 +519,14 @@ public static class SaleReceiptBlocks
             && props.Bool("deliveryStyle", true)
             && data.CustomerBlock is { ShowOrderTotal: true })
         {
-            output.Add(new ReceiptElement.TextLine(s.OrderTotal, TextAlign.Center, Bold: true, Emphasized: false, HeightMultiplier: 1, WidthMultiplier: 1));
+            output.Add(new ReceiptElement.TextLine(s.OrderTotal, TextAlign.Center, Bold: true, HeightMultiplier: 1, WidthMultiplier: 1));
             // The wrap width is divided by the height multiplier, not the width multiplier. With
             // width 48 and size "1x2" the text wraps at 48 columns even though each glyph is drawn
             // double wide. With the default "2x2" it wraps at 24. The floor of 10 keeps narrow
             // paper from producing near-empty rows.
             foreach (var line in ReceiptRenderer.WrapText(ReceiptRenderer.FormatMoney(data.GrandTotal) + " TL", Math.Max(10, width / heightMultiplier)))
             {
-                output.Add(new ReceiptElement.TextLine(line, TextAlign.Center, Bold: true, Emphasized: false, HeightMultiplier: heightMultiplier, WidthMultiplier: widthMultiplier));
+                output.Add(new ReceiptElement.TextLine(line, TextAlign.Center, Bold: true, HeightMultiplier: heightMultiplier, WidthMultiplier: widthMultiplier));
             }
 
             // Payment method names are upper-cased before Distinct, so names that differ only in
@@ -539,7 +537,7 @@ public static class SaleReceiptBlocks
                 var paymentMethods = string.Join(" + ", data.Payments.Select(p => s.Upper(s.PaymentMethod(p))).Distinct());
                 foreach (var line in ReceiptRenderer.WrapText(s.PaymentUpper + ": " + paymentMethods, width))
                 {
-                    output.Add(new ReceiptElement.TextLine(line, TextAlign.Center, Bold: true, Emphasized: false, HeightMultiplier: 1, WidthMultiplier: 2));
+                    output.Add(new ReceiptElement.TextLine(line, TextAlign.Center, Bold: true, HeightMultiplier: 1, WidthMultiplier: 2));
                 }
             }
         }

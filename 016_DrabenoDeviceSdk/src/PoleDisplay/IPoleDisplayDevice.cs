@@ -1,0 +1,72 @@
+namespace Drabeno.DeviceSdk.PoleDisplay;
+
+/// <summary>
+/// Musteri gostergesi surucusu: once OpenAsync, sonra kareler; Close portu birakir.
+/// </summary>
+public interface IPoleDisplayDevice
+{
+	string DriverKey { get; }
+	bool IsOpen { get; }
+	Task OpenAsync(CancellationToken ct);
+	Task ShowAsync(PoleDisplayFrame frame, CancellationToken ct);
+	Task ClearAsync(CancellationToken ct);
+	Task SendRawAsync(byte[] data, CancellationToken ct);
+	void Close();
+}
+
+/// <summary>
+/// Drivers and presets name some protocols differently; those names are aliases.
+/// </summary>
+public enum PoleDisplayProtocol
+{
+	EscPos,
+	Cd5220,
+	Aedex,
+	LogicControls,
+	/// <summary>
+	/// Numeric LED display: one line of digits with indicator lamps.
+	/// </summary>
+	Led8,
+	Custom,
+	Epson = EscPos,
+	Partner = Cd5220,
+	VfdClear = Led8
+}
+
+public enum PoleDisplayCharset
+{
+	Ascii,
+	Cp857,
+	Cp437,
+	Cp1254,
+	Utf8TrFallback
+}
+
+public enum PoleDisplayParity
+{
+	None,
+	Odd,
+	Even
+}
+
+public enum PoleDisplayContentKind
+{
+	Idle,
+	Sale,
+	Weighing,
+	Paid,
+	Message,
+	Paying = Message
+}
+
+/// <summary>
+/// Lamp lit under the numeric display.
+/// </summary>
+public enum PoleDisplayIndicator
+{
+	None,
+	Price,
+	Total,
+	Collect,
+	Change
+}
