@@ -4,24 +4,42 @@ public enum RongtaTextEncoding
 {
     Utf8 = 0,
     /// <summary>
-    /// Except Utf8, each member's value equals its code page number, so it can be passed as a code
-    /// page where one is expected.
+    /// Except Utf8 and Auto, each member's value equals its code page number, so it can be passed
+    /// as a code page where one is expected.
     /// </summary>
     Cp874 = 874,
     Tis620 = 620,
-    Cp437 = 437
+    Cp437 = 437,
+    Windows1254 = 1254,
+    /// <summary>
+    /// US-ASCII after Turkish letters are transliterated.
+    /// </summary>
+    AsciiTransliterated = 20127,
+    /// <summary>
+    /// The driver picks its default encoding.
+    /// </summary>
+    Auto = -1
 }
 
 public enum ScaleProductKind
 {
     Weighed = 0,
-    PrePackaged = 1
+    PrePackaged = 1,
+    Weighted = Weighed,
+    ByWeight = Weighed
 }
 
 public enum ScaleSyncOperation
 {
     Upsert = 0,
-    Delete = 1
+    Delete = 1,
+    Add = 2,
+    Update = 3,
+    /// <summary>
+    /// Device-level job: empties the scale's catalog; carries no product.
+    /// </summary>
+    ClearAll = 4,
+    EnableState = 5
 }
 
 public enum ScaleSyncState
@@ -33,7 +51,12 @@ public enum ScaleSyncState
     Triggered = 1,
     Reloaded = 2,
     AcknowledgementExpired = 3,
-    Failed = 4
+    Failed = 4,
+    /// <summary>
+    /// The file reached the scale program, without a confirmation that the scale took it.
+    /// </summary>
+    Uploaded = 5,
+    Confirmed = 6
 }
 
 /// <summary>One product sent to a RONGTA PC50 price-label scale. Prices are in minor currency units (for example, satang).</summary>

@@ -30,7 +30,10 @@ public enum ScaleStabilizationMode
     /// Treat repeated readings inside <see cref="ScaleSettings.StableToleranceKg"/> for <see cref="ScaleSettings.MinimumStableDurationMs"/> as stable.
     /// Useful for plain scales that never report a stability flag.
     /// </summary>
-    Software
+    Software,
+
+    /// <summary>Another name for <see cref="Software"/>.</summary>
+    SoftwareStable = Software
 }
 
 /// <summary>Line ending emitted by a generic scale.</summary>
