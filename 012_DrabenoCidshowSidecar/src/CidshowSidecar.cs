@@ -24,22 +24,3 @@ public record DeviceEventBody(
     string? OccurredAt,
     string? Line,
     string? AndroidDeviceName = null);
-
-public record DeviceHeartbeatBody(
-    string DeviceId,
-    string? Token,
-    string? AppVersion,
-    bool? HardwareConnected,
-    string? HardwareModel,
-    string? HardwareSerial,
-    int[]? LineSignals,
-    string? DllVersion);
-
-public sealed class LocalCoreClient
-{
-    /// <summary>
-    /// Both fields are nullable, so a reply missing either property still deserializes instead of
-    /// failing.
-    /// </summary>
-    public record HeartbeatResponse(bool? Ok, bool? MasterEnabled);
-}
