@@ -47,13 +47,13 @@ public sealed class MockScaleDevice : IScaleDevice
             return ScaleResult<ScaleReading>.Fail(new ScaleError(
                 ScaleErrorKind.Unstable, "E_UNSTABLE",
                 "Terazi kararlı bir okuma vermedi. Ürünü teraziye düzgün yerleştirip tekrar deneyin.",
-                "Simüle edilmiş kararsız okuma", CanRetry: true));
+                "Simüle edilmiş kararsız okuma", IsRetryable: true));
 
         // NextDouble is in [0, 1), so 0.1 + x*1.9 spans 0.1 to just under 2.0 before rounding to
         // grams; rounding can yield exactly 2.000. A fixed weight bypasses both range and
         // rounding.
         var weight = _options.FixedWeightKg ?? Math.Round((decimal)(_random.NextDouble() * 1.9 + 0.1), 3);
-        return ScaleResult<ScaleReading>.Ok(new ScaleReading(weight, IsStable: true, DateTimeOffset.UtcNow));
+        return ScaleResult<ScaleReading>.Ok(new ScaleReading(weight, Stable: true, DateTimeOffset.UtcNow));
     }
 
     private async Task SimulateLatencyAsync(CancellationToken ct)
@@ -65,5 +65,5 @@ public sealed class MockScaleDevice : IScaleDevice
     private static ScaleError NotConnected() => new(
         ScaleErrorKind.NotConnected, "E_CONN",
         "Teraziye ulaşılamıyor. Bağlantıyı ve terazi ayarlarını kontrol edin.",
-        "Simüle edilmiş bağlantı kesintisi", CanRetry: true);
+        "Simüle edilmiş bağlantı kesintisi", IsRetryable: true);
 }
