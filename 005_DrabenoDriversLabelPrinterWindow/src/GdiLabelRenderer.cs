@@ -501,7 +501,7 @@ public sealed class GdiLabelRenderer
         {
             Alignment = align == "center" ? StringAlignment.Center : align == "right" ? StringAlignment.Far : StringAlignment.Near,
             LineAlignment = verticalAlign == "middle" ? StringAlignment.Center : verticalAlign == "bottom" ? StringAlignment.Far : StringAlignment.Near,
-            Trimming = overflow == "ellipsis" ? StringTrimming.Ellipsis : StringTrimming.Character
+            Trimming = overflow == "ellipsis" ? StringTrimming.EllipsisCharacter : StringTrimming.Character
         };
 
         if (GetBool(el, "noWrap"))

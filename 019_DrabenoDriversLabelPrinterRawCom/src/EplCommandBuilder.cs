@@ -14,11 +14,11 @@ public sealed class EplCommandBuilder : ILabelCommandBuilder
     public byte[] Build(ResolvedLabelDocument document, RawCommandPrinterOptions options)
     {
         var sb = new StringBuilder();
-        var widthDots = LabelMeasurements.MmToDots(document.WidthMm, options.Dpi);
-        var heightDots = LabelMeasurements.MmToDots(document.HeightMm, options.Dpi);
+        var widthDots = LabelMeasurements.MmToDots((double)document.WidthMm, options.Dpi);
+        var heightDots = LabelMeasurements.MmToDots((double)document.HeightMm, options.Dpi);
         // Continuous media has no gap between labels, so the gap is sent as 0 instead of GapMm
         // converted to dots.
-        var gapDots = options.SensorType == "CONTINUOUS" ? 0 : LabelMeasurements.MmToDots(options.GapMm, options.Dpi);
+        var gapDots = options.SensorType == "CONTINUOUS" ? 0 : LabelMeasurements.MmToDots((double)options.GapMm, options.Dpi);
 
         // N must come first so commands left over from an earlier job are not merged into this
         // label.

@@ -17,10 +17,10 @@ public sealed class PplaCommandBuilder : ILabelCommandBuilder
     public byte[] Build(ResolvedLabelDocument document, RawCommandPrinterOptions options)
     {
         var sb = new StringBuilder();
-        var widthDots = LabelMeasurements.MmToDots(document.WidthMm, options.Dpi);
-        var heightDots = LabelMeasurements.MmToDots(document.HeightMm, options.Dpi);
+        var widthDots = LabelMeasurements.MmToDots((double)document.WidthMm, options.Dpi);
+        var heightDots = LabelMeasurements.MmToDots((double)document.HeightMm, options.Dpi);
         // Continuous media has no gap between labels, so the gap is sent as 0.
-        var gapDots = options.SensorType == "CONTINUOUS" ? 0 : LabelMeasurements.MmToDots(options.GapMm, options.Dpi);
+        var gapDots = options.SensorType == "CONTINUOUS" ? 0 : LabelMeasurements.MmToDots((double)options.GapMm, options.Dpi);
 
         AppendLine(sb, $"q{widthDots}");
         AppendLine(sb, $"Q{heightDots},{gapDots}");

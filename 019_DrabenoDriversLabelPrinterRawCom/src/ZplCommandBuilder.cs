@@ -20,8 +20,8 @@ public sealed class ZplCommandBuilder : ILabelCommandBuilder
         // intended characters.
         sb.Append("^XA\n");
         sb.Append("^CI28\n");
-        sb.Append($"^PW{LabelMeasurements.MmToDots(document.WidthMm, options.Dpi)}\n");
-        sb.Append($"^LL{LabelMeasurements.MmToDots(document.HeightMm, options.Dpi)}\n");
+        sb.Append($"^PW{LabelMeasurements.MmToDots((double)document.WidthMm, options.Dpi)}\n");
+        sb.Append($"^LL{LabelMeasurements.MmToDots((double)document.HeightMm, options.Dpi)}\n");
         sb.Append($"^MN{MapSensor(options.SensorType)}\n");
         sb.Append("^LH0,0\n");
         // Density is clamped to 0..30 and written as two digits, so 5 becomes ~SD05.

@@ -62,8 +62,8 @@ public static class LabelPrinterCapabilityResolver
         LabelCommandLanguage.Tspl => new TsplCommandBuilder(),
         LabelCommandLanguage.Zpl  => new ZplCommandBuilder(),
         LabelCommandLanguage.Epl  => new EplCommandBuilder(),
-        LabelCommandLanguage.Ppla => new PplaCommandBuilder(),
-        LabelCommandLanguage.Pplb => new PplbCommandBuilder(),
+        LabelCommandLanguage.PplA => new PplaCommandBuilder(),
+        LabelCommandLanguage.PplB => new PplbCommandBuilder(),
         _                         => null,
     };
 }
