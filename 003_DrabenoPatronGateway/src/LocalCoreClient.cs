@@ -25,7 +25,7 @@ public sealed class LocalCoreClient
 
     /// <summary>İmzalı çağrı. Body varsa JSON gönderilir; gövde imzaya dahil edilmez.</summary>
     public async Task<LocalCoreResult> SendAsync(
-        HttpMethod method, string path, string? patronUserId, object? body, CancellationToken ct)
+        HttpMethod method, string path, string? patronUserId = null, object? body = null, CancellationToken ct = default)
     {
         // The secret is read on every call, so a secret stored or rotated while running is used
         // without restarting.

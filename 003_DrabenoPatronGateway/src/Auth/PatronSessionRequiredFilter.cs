@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using System.Text.Json;
-using Drabeno.Patron.Shared.Dto;
 
 namespace Drabeno.PatronGateway.Auth;
 

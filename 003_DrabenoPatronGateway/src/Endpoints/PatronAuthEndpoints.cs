@@ -63,7 +63,7 @@ public static class PatronAuthEndpoints
                 deviceId,
                 deviceLabel = request.DeviceLabel,
             },
-            cancellationToken: ct);
+            ct: ct);
 
         if (!result.Reachable)
         {
@@ -116,7 +116,7 @@ public static class PatronAuthEndpoints
             HttpMethod.Post,
             "/internal/patron/auth/refresh",
             body: new { refreshToken = session.RefreshToken },
-            cancellationToken: ct);
+            ct: ct);
 
         // When the store is unreachable the cookie is kept, so the refresh can be retried once the
         // store is back.
@@ -154,9 +154,9 @@ public static class PatronAuthEndpoints
             await client.SendAsync(
                 HttpMethod.Post,
                 "/internal/patron/auth/logout",
-                sessionId: session.PatronUserId,
+                patronUserId: session.PatronUserId,
                 body: new { sessionId = session.SessionId },
-                cancellationToken: ct);
+                ct: ct);
         }
 
         cookies.ClearSession(http.Response);
@@ -172,9 +172,9 @@ public static class PatronAuthEndpoints
         await client.SendAsync(
             HttpMethod.Post,
             "/internal/patron/auth/logout-all",
-            sessionId: patronUserId,
+            patronUserId: patronUserId,
             body: new { patronUserId },
-            cancellationToken: ct);
+            ct: ct);
 
         cookies.ClearSession(http.Response);
         return Results.Ok(new { ok = true });
@@ -187,14 +187,14 @@ public static class PatronAuthEndpoints
         var result = await client.SendAsync(
             HttpMethod.Post,
             "/internal/patron/auth/change-password",
-            sessionId: patronUserId,
+            patronUserId: patronUserId,
             body: new
             {
                 patronUserId,
                 currentPassword = request.CurrentPassword,
                 newPassword = request.NewPassword,
             },
-            cancellationToken: ct);
+            ct: ct);
 
         if (!result.Reachable)
         {
@@ -213,8 +213,8 @@ public static class PatronAuthEndpoints
         var result = await client.SendAsync(
             HttpMethod.Get,
             $"/internal/patron/users/{patronUserId}/devices",
-            sessionId: patronUserId,
-            cancellationToken: ct);
+            patronUserId: patronUserId,
+            ct: ct);
 
         // Always answers 200; if the store returns no body, devices is null.
         return Results.Ok(new { patronUserId, devices = result.Body?.RootElement });
