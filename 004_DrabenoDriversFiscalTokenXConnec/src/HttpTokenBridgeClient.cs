@@ -125,7 +125,8 @@ public sealed class HttpTokenBridgeClient : ITokenBridgeClient
             // The per-call linked token below enforces the timeout, so the client's own timeout is
             // switched off.
             client.Timeout = Timeout.InfiniteTimeSpan;
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _options.Key);
+            client.BaseAddress ??= new Uri(_options.BridgeBaseUrl);
+            client.DefaultRequestHeaders.Add("X-Bridge-Key", _options.BridgeKey);
 
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             cts.CancelAfter(timeout);
@@ -151,14 +152,14 @@ public sealed class HttpTokenBridgeClient : ITokenBridgeClient
         if (response.StatusCode == HttpStatusCode.NotFound && allowNotFound)
             return BridgeCall<T>.Fail(BridgeFailure.NotConfigured, "kayıt bulunamadı", (int)HttpStatusCode.NotFound);
 
-        var parsed = TryParse<BridgeErrorBody>(text);
+        var parsed = TryParse<ErrorBody>(text);
 
         // 408 skips this branch so a readable body can still be parsed; otherwise it is classified
         // below.
         if (!response.IsSuccessStatusCode && response.StatusCode != HttpStatusCode.RequestTimeout)
         {
             var failure = FailureKind.Classify((int)response.StatusCode);
-            return BridgeCall<T>.Fail(failure, parsed?.Error ?? $"{(int)response.StatusCode}: {Truncate(text)}", (int)response.StatusCode);
+            return BridgeCall<T>.Fail(failure, parsed?.Message ?? $"{(int)response.StatusCode}: {Truncate(text)}", (int)response.StatusCode) with { ErrorCode = parsed?.Code };
         }
 
         // An empty or non-JSON body gives null here rather than an exception.

@@ -28,6 +28,9 @@ public enum TokenQuantityMode
 
     /// <summary>Real unit price for whole countable quantities where it multiplies exactly to the line total, else a line-total "Adet" item.</summary>
     UnitPriceWhenExact,
+
+    /// <summary>Device receives the unit price per kilogram and the weight in thousandths (grams).</summary>
+    WeightKilograms = UnitPriceWithQuantity,
 }
 
 /// <summary>How a bridge call failed.</summary>
@@ -44,6 +47,18 @@ public enum BridgeFailure
 
     /// <summary>The bridge rejected the key.</summary>
     Unauthorized,
+
+    /// <summary>Same as <see cref="Unauthorized"/>.</summary>
+    Auth = Unauthorized,
+
+    /// <summary>The bridge was reached but did not answer in time.</summary>
+    Unreachable,
+
+    /// <summary>The bridge has no such record or endpoint (404).</summary>
+    NotConfigured,
+
+    /// <summary>A success status came with a body that is not the expected model.</summary>
+    BadResponse,
 
     /// <summary>Anything else the bridge refused.</summary>
     BridgeError,

@@ -174,7 +174,7 @@ public sealed class TokenFiscalAdapter : IFiscalDevice
         if (previous.Value is null) return FiscalResult<FiscalSaleHandle>.Fail(UnknownOutcome("TOKEN_RESULT_UNREADABLE", "Devam ettirilecek sepet köprü kaydında bulunamadı.", $"basket={request.ResumeDeviceDocumentId}"));
         var record = previous.Value;
         // Yarım kalmış sepet yerinde devam ettirilir; yalnız odacığı tutan ya da fişi kesilmiş sepet kabul edilir.
-        if (!record.State.HoldsSlot() && record.State != BasketState.ReceiptIssued)
+        if (!record.State.HoldsSlot() && record.State != BasketState.Completed)
         {
             return FiscalResult<FiscalSaleHandle>.Fail(UnknownOutcome("TOKEN_RESULT_UNKNOWN", "Önceki sepet artık devam ettirilemez; durumu kurtarma ile belirlenecek.", $"state={record.State}"));
         }
@@ -292,7 +292,7 @@ public sealed class TokenFiscalAdapter : IFiscalDevice
                     $"method={payment.Method} amount={payment.Amount.Minor}", false, false, false,
                     FiscalCondition.SaleUnsupported)));
             }
-            sale.Payments.Add(new BasketPayment { Type = mapped.Value.Type, Description = mapped.Value.Description, AmountMinor = (int)payment.Amount.Minor });
+            sale.Payments.Add(new BasketPayment { Type = mapped.Value.Code, Description = mapped.Value.Name, AmountMinor = (int)payment.Amount.Minor });
             return Task.FromResult(FiscalResult<Unit>.Ok(Unit.Value));
         }
     }
@@ -373,7 +373,7 @@ public sealed class TokenFiscalAdapter : IFiscalDevice
     {
         // This is checked before any polling. The send result is ambiguous, so waiting on a basket
         // that may never have been queued would only delay the same answer.
-        if (record.State == BasketState.SendUncertain)
+        if (record.State == BasketState.SendRejected)
         {
             return FiscalResult<FiscalReceipt>.Fail(UnknownOutcome("TOKEN_SEND_UNCERTAIN", "Sepet Token cihazına iletilemedi, ancak cihaz sepeti kuyruğa almış olabilir. Cihaz ekranını kontrol edin: fiş kesildiyse satış tamamlanır; kesilmediyse işlem elle bırakılabilir.", $"reason={record.Reason} {record.Detail}"));
         }
@@ -416,9 +416,9 @@ public sealed class TokenFiscalAdapter : IFiscalDevice
     {
         switch (record.State)
         {
-            case BasketState.ReceiptIssued:
+            case BasketState.Completed:
                 return FiscalResult<FiscalReceipt>.Ok(BuildReceipt(sale, record));
-            case BasketState.Cancelled:
+            case BasketState.Failed:
                 // Müşteri ekranda İptal etti: vazgeçiş, arıza değil — el ile işlem bırakılabilir.
                 if (IsCancelledOnDevice(record))
                 {
@@ -434,15 +434,15 @@ public sealed class TokenFiscalAdapter : IFiscalDevice
                     "TOKEN_SALE_FAILED", "Token cihazı işlemi tamamlayamadı (başarısız). Mali fiş kesilmedi.",
                     $"callback_status={record.CallbackStatus}", false, false,
                     HasDeviceCollectedLeg(record.PaymentTypes), TokenCodeMap.Classify("TOKEN_SALE_FAILED")));
-            case BasketState.ReceiptVoided:
+            case BasketState.Voided:
                 return FiscalResult<FiscalReceipt>.Fail(new FiscalError(FiscalErrorKind.Cancelled,
                     "TOKEN_RECEIPT_VOIDED", "Fiş Token cihazında iptal edildi.", $"callback_status={record.CallbackStatus}",
                     false, false, false, FiscalCondition.DeviceCancelled));
-            case BasketState.WrongDevice:
+            case BasketState.ScreenClosed:
                 return FiscalResult<FiscalReceipt>.Fail(new FiscalError(FiscalErrorKind.RetryableDeviceBusy,
                     "TOKEN_SCREEN_CLOSED", "Token cihazında satış ekranı açık değil; sepet işlenmedi. Cihazda Token satış uygulamasını açıp tekrar deneyin.",
                     "callback tip 9", true, false, false, FiscalCondition.DeviceNotReady));
-            case BasketState.Refused:
+            case BasketState.NotSent:
                 return FiscalResult<FiscalReceipt>.Fail(MapRefusal(record.Reason ?? "UNKNOWN", record.Detail));
             case BasketState.Abandoned:
                 // A basket marked as abandoned that still carries receipt evidence is reported as
@@ -560,10 +560,10 @@ public sealed class TokenFiscalAdapter : IFiscalDevice
         }
         switch (record.State)
         {
-            case BasketState.ReceiptIssued:
+            case BasketState.Completed:
                 return FiscalResult<RecoveryOutcome>.Ok(new RecoveryOutcome(FiscalSaleState.Completed, BuildRecoveredReceipt(record),
                     $"Token cihazı fişi kesmiş (fiş {record.ReceiptNo}, Z {record.ZNo})."));
-            case BasketState.ReceiptVoided:
+            case BasketState.Voided:
                 return FiscalResult<RecoveryOutcome>.Ok(new RecoveryOutcome(FiscalSaleState.Cancelled, null, "Fiş Token cihazında iptal edilmiş."));
             // This guarded case must stay above the plain Abandoned case, or the receipt evidence
             // would be reported as a cancellation.
@@ -573,10 +573,10 @@ public sealed class TokenFiscalAdapter : IFiscalDevice
                 return FiscalResult<RecoveryOutcome>.Ok(new RecoveryOutcome(FiscalSaleState.RequiresManualAction, null,
                     $"Token sepeti bırakılmış görünüyor ama fiş kanıtı var (fiş {record.ReceiptNo?.ToString(CultureInfo.InvariantCulture) ?? "-"}, neden {record.Reason}); fiş kesilmiş olabilir. Cihaz ekranından/fişten doğrulayın."));
             case BasketState.Abandoned:
-            case BasketState.Refused:
-            case BasketState.WrongDevice:
+            case BasketState.NotSent:
+            case BasketState.ScreenClosed:
                 return FiscalResult<RecoveryOutcome>.Ok(new RecoveryOutcome(FiscalSaleState.Cancelled, null, "Sepet cihazda işlenmedi (" + record.Reason + ")."));
-            case BasketState.Cancelled:
+            case BasketState.Failed:
                 if (IsCancelledOnDevice(record))
                 {
                     return FiscalResult<RecoveryOutcome>.Ok(new RecoveryOutcome(FiscalSaleState.Cancelled, null,
