@@ -133,7 +133,7 @@ public sealed class HttpTokenBridgeClient : ITokenBridgeClient
 
             using var request = new HttpRequestMessage(method, path);
             if (body is not null)
-                request.Content = JsonContent.Create(body);
+                request.Content = new StringContent(JsonConvert.SerializeObject(body), System.Text.Encoding.UTF8, "application/json");
 
             response = await client.SendAsync(request, cts.Token);
             text = await response.Content.ReadAsStringAsync(cts.Token);

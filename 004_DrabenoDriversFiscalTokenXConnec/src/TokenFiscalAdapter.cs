@@ -517,7 +517,7 @@ public sealed class TokenFiscalAdapter : IFiscalDevice
 
     private static ActiveFiscalDocument ToActiveDocument(BasketRecord r)
         => new ActiveFiscalDocument(r.BasketId, true, (r.SdkCalledUtc ?? r.CreatedUtc).ToString("o", CultureInfo.InvariantCulture), Array.Empty<MoneyMinor>(),
-            deviceTransactionId: r.DeviceTransactionId);
+            DeviceTransactionId: r.DeviceTransactionId);
 
     public async Task<FiscalResult<FiscalCancelInfo?>> CancelActiveDocumentAsync(CancellationToken ct)
     {
