@@ -147,7 +147,7 @@ public sealed class HttpOdealApi : IOdealApi
         return new OdealTransactionRow(
             BasketReferenceCode: OdealJson.FindString(e, "basketReferenceCode", "basketRefCode", "referenceCode"),
             PaymentId: OdealJson.FindString(e, "paymentId", "paymentRefCode"),
-            PaymentStatus: OdealJson.FindString(e, "currentStatus", "status"),
+            CurrentStatus: OdealJson.FindString(e, "currentStatus", "status"),
             AmountMinor: OdealJson.ParseAmountMinor(amount),
             AmountRaw: amount is { ValueKind: JsonValueKind.String } sElem ? sElem.GetString() : amount?.GetRawText(),
             InvoiceNumber: OdealJson.FindString(e, "invoiceNumber"),

@@ -56,9 +56,9 @@ public sealed class OdealBasketRecord
 
     /// <summary>Sepetin henüz sonuçlanmadığını gösterir.</summary>
     [JsonIgnore]
-    public bool IsUnresolved => State is OdealBasketState.WaitingForPayment
-        or OdealBasketState.UnknownCollected
-        or OdealBasketState.UnspecifiedBasket;
+    public bool IsUnresolved => State is OdealBasketState.Posting
+        or OdealBasketState.Posted
+        or OdealBasketState.PostUncertain;
 
     /// <summary>Sepetin gönderildiği an.</summary>
     [JsonPropertyName("posted")]

@@ -36,6 +36,8 @@ public sealed record OdealConnectionOptions(
     public OdealStatusVocabulary Statuses { get; init; } = OdealStatusVocabulary.Default;
     /// <summary>create-order isteğindeki il/ilçe bilgisini sağlar; atanmamışsa adres gönderilmez.</summary>
     public Func<CancellationToken, Task<OdealCustomerAddress?>>? CustomerAddress { get; init; }
+    /// <summary>Fişin sipariş bilgisi alanına yazılan not; atanmamışsa gönderilmez.</summary>
+    public string? InvoiceNote { get; init; }
 
     /// <summary>Eksikse nedeni döndürür; değilse null.</summary>
     public string? MissingConfiguration()

@@ -310,12 +310,16 @@ public sealed class OdealFiscalDevice : IFiscalDevice
             // Ödeme hiç girilmediyse tüm tutar tek nakit ödeme sayılır.
             if (current.Payments.Count == 0)
             {
-                current.Payments.Add((OdealJson.CashType, OdealSaleMapper.TotalMinor(current.Items, current.DiscountMinor)));
+                current.Payments.Add((OdealPaymentType.Cash, OdealSaleMapper.TotalMinor(current.Items, current.DiscountMinor)));
             }
             sale = current;
             // Items and payments are copied under the lock. The rest of the method works on these
             // values without holding it.
-            items = OdealSaleMapper.ToItems(current.Items).ToList();
+            var (mapped, itemError) = OdealSaleMapper.BuildItems(current.Items, current.DiscountMinor);
+            if (mapped is null)
+                return FiscalResult<FiscalReceipt>.Fail(new FiscalError(FiscalErrorKind.Rejected, "ODEAL_REQUEST_INVALID",
+                    itemError!, "kalemler eşlenemedi", condition: FiscalCondition.RequestInvalid));
+            items = mapped;
             record = current.Resume;
         }
 
@@ -328,7 +332,6 @@ public sealed class OdealFiscalDevice : IFiscalDevice
             externalDeviceKey: _options.ExternalDeviceKey,
             cashierName: sale.CashierName,
             items: items,
-            discountMinor: sale.DiscountMinor,
             payments: sale.Payments,
             customer: sale.Address!,
             invoiceNote: _options.InvoiceNote);
@@ -402,12 +405,12 @@ public sealed class OdealFiscalDevice : IFiscalDevice
                 case OdealCallOutcome.Rejected when last.ErrorCode == 60016:
                     return (PostVerdict.Created, last);   // kesin red değil: aynı sepet zaten oluşmuş
                 case OdealCallOutcome.Rejected:
-                case OdealCallOutcome.Unauthorized:
+                case OdealCallOutcome.CredentialProblem:
                     // A firm rejection still yields Uncertain if an earlier attempt's outcome was
                     // unknown, because that earlier attempt may have created the basket. Example:
                     // Timeout, then Rejected gives Uncertain, not NotCreated.
                     return (anyUncertain ? PostVerdict.Uncertain : PostVerdict.NotCreated, last);   // kesin red
-                case OdealCallOutcome.NotReached:
+                case OdealCallOutcome.NetworkError:
                     // NotReached does not set anyUncertain, so a run made only of NotReached
                     // attempts ends as NotCreated and the journal record becomes NotSent.
                     break;   // istek sunucuya ulaşmadı: yeniden denemek güvenli
@@ -987,7 +990,6 @@ public sealed class OdealFiscalDevice : IFiscalDevice
                     condition: FiscalCondition.RequestInvalid);
                 break;
 
-            case OdealCallOutcome.Timeout:
             case OdealCallOutcome.Unknown:
                 error = UnknownOutcome(
                     "ODEAL_RESULT_UNKNOWN",
@@ -1111,7 +1113,7 @@ public sealed class OdealFiscalDevice : IFiscalDevice
     {
         switch (call.Outcome)
         {
-            case OdealCallOutcome.Unauthorized:
+            case OdealCallOutcome.CredentialProblem:
                 return new FiscalError(
                     FiscalErrorKind.UnsupportedOperation,
                     "ODEAL_AUTH",
@@ -1153,11 +1155,11 @@ public sealed class OdealFiscalDevice : IFiscalDevice
     /// </summary>
     private static FiscalError MapRejection(OdealCall<long?> call)
     {
-        if (call.Outcome == OdealCallOutcome.NotReached)
+        if (call.Outcome == OdealCallOutcome.NetworkError)
         {
             return ReadFailure(call, "sepet");
         }
-        if (call.Outcome == OdealCallOutcome.Unauthorized)
+        if (call.Outcome == OdealCallOutcome.CredentialProblem)
         {
             return ReadFailure(call, "sepet");
         }

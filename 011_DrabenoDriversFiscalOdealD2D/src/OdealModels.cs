@@ -36,6 +36,10 @@ public sealed class OdealBasketRequest
 
     [JsonPropertyName("paymentOptions")]
     public List<OdealPaymentOption> PaymentOptions { get; set; } = new();
+
+    /// <summary>Internal-only: not serialised; the payments' total in minor units.</summary>
+    [JsonIgnore]
+    public long PaymentAmount { get; set; }
 }
 
 /// <summary>

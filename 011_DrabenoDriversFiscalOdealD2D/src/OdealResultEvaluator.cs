@@ -107,7 +107,7 @@ public static class OdealResultEvaluator
 public static class OdealSaleMapper
 {
     /// <summary>Prefix every referenceCode this driver creates carries.</summary>
-    public const string ReferencePrefix = "PRIRIVO-";
+    public const string ReferencePrefix = "MDY-";
 
     /// <summary>Longest referenceCode this driver produces.</summary>
     public const int MaxReferenceLength = 50;
@@ -133,13 +133,13 @@ public static class OdealSaleMapper
 
         // An over-long id is hashed instead: the prefix survives and the rest stays unique.
         string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(deviceTransactionId)));
-        // 50 − 8 = 42 hex characters of the SHA-256 are kept, so the result is exactly
+        // 50 − 4 = 46 hex characters of the SHA-256 are kept, so the result is exactly
         // MaxReferenceLength long.
         return ReferencePrefix + hash[..(MaxReferenceLength - ReferencePrefix.Length)];
     }
 
     /// <summary>
-    /// Inverse of <see cref="ReferenceFor"/> for an id that fit unhashed: "PRIRIVO-FTX0123456789-000042"
+    /// Inverse of <see cref="ReferenceFor"/> for an id that fit unhashed: "MDY-FTX0123456789-000042"
     /// becomes "FTX0123456789#000042". A hashed reference is not reversible.
     /// </summary>
     public static string? TransactionIdFromReference(string? referenceCode)
@@ -187,6 +187,36 @@ public static class OdealSaleMapper
     /// <summary>One line's total in minor units: unit price × quantity, rounded.</summary>
     public static long LineTotal(FiscalItem item) =>
         MoneyMath.MultiplyByQuantity(item.UnitPrice, item.Quantity, RoundingMode.HalfAwayFromZero).Minor;
+
+    /// <summary>Basket total after the overall discount, in minor units.</summary>
+    public static long TotalMinor(IEnumerable<FiscalItem> items, long discountMinor) =>
+        items.Sum(LineTotal) - discountMinor;
+
+    /// <summary>
+    /// The basket request for items already mapped by <see cref="BuildItems"/>: the gross price is the
+    /// items' sum, each payment becomes one payment option, and <see cref="OdealBasketRequest.PaymentAmount"/>
+    /// keeps the payments' total in minor units.
+    /// </summary>
+    public static OdealBasketRequest BuildBasketRequest(
+        string referenceCode,
+        string externalDeviceKey,
+        string? cashierName,
+        IReadOnlyList<OdealItem> items,
+        IReadOnlyList<(string Type, long Minor)> payments,
+        OdealCustomerAddress customer,
+        string? invoiceNote) => new()
+    {
+        ReceiptInfo = cashierName is null && invoiceNote is null
+            ? null
+            : new OdealReceiptInfo { SiparisNo = invoiceNote, Garson = cashierName },
+        ReferenceCode = referenceCode,
+        ExternalDeviceKey = externalDeviceKey,
+        Customer = new OdealCustomer { City = customer.City, Town = customer.Town },
+        Price = new OdealPrice { GrossPrice = OdealJson.ToLira(items.Sum(i => i.LineTotalMinor)) },
+        Items = items.ToList(),
+        PaymentOptions = payments.Select(p => new OdealPaymentOption { Amount = OdealJson.ToLira(p.Minor), Type = p.Type }).ToList(),
+        PaymentAmount = payments.Sum(p => p.Minor),
+    };
 
     // -- items & VAT -------------------------------------------------------
 

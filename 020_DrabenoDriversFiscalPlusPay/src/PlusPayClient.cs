@@ -141,14 +141,14 @@ internal static class PlusPayJson
         return new PlusPayPaymentResult(
             TransactionId:   FindString(e, "id"),
             Status:          StatusText(Find(e, "status")),
-            Approved:        FindBool(e, "action_status"),
-            PaidMinor:       ParseAmountMinor(Find(e, "total_paid")),
-            DueMinor:        ParseAmountMinor(Find(e, "amount_due")),
-            FiscalReceiptNo: invoice.ValueKind == JsonValueKind.Object ? FindString(invoice, "number") : null,
-            Ettn:            invoice.ValueKind == JsonValueKind.Object ? FindString(invoice, "ettn") : null,
+            ActionStatus:    FindBool(e, "action_status"),
+            TotalPaidMinor:  ParseAmountMinor(Find(e, "total_paid")),
+            AmountDueMinor:  ParseAmountMinor(Find(e, "amount_due")),
+            InvoiceNumber:   invoice.ValueKind == JsonValueKind.Object ? FindString(invoice, "number") : null,
+            InvoiceEttn:     invoice.ValueKind == JsonValueKind.Object ? FindString(invoice, "ettn") : null,
             InvoiceType:     invoice.ValueKind == JsonValueKind.Object ? FindString(invoice, "type") : null,
-            DocumentUrl:     invoice.ValueKind == JsonValueKind.Object ? FindString(invoice, "url") : null,
-            CardRrn:         payment.ValueKind == JsonValueKind.Object ? FindString(payment, "rrn") : null,
+            InvoiceUrl:      invoice.ValueKind == JsonValueKind.Object ? FindString(invoice, "url") : null,
+            Rrn:             payment.ValueKind == JsonValueKind.Object ? FindString(payment, "rrn") : null,
             CardMasked:      payment.ValueKind == JsonValueKind.Object ? FindString(payment, "card_number_masked") : null);
     }
 

@@ -68,7 +68,7 @@ public sealed class PlusPayOrderRecord
     /// still has to be resolved.
     /// </summary>
     [JsonIgnore]
-    public bool IsUnresolved => State is PlusPayRecordState.SerialPersisted or PlusPayRecordState.Started or PlusPayRecordState.Ambiguous;
+    public bool IsUnresolved => State is PlusPayRecordState.Sending or PlusPayRecordState.OrderCreated or PlusPayRecordState.Collecting;
 
     /// <summary>
     /// True once any leg has left Pending, i.e. a start request may have reached the terminal.
