@@ -315,12 +315,13 @@ public sealed class OdealFiscalDevice : IFiscalDevice
             sale = current;
             // Items and payments are copied under the lock. The rest of the method works on these
             // values without holding it.
-            var (mapped, itemError) = OdealSaleMapper.BuildItems(current.Items, current.DiscountMinor);
+            record = current.Resume;
+            // Devam ettirilen sepetin kalemleri yeniden gönderilmez.
+            var (mapped, itemError) = record is null ? OdealSaleMapper.BuildItems(current.Items, current.DiscountMinor) : ([], null);
             if (mapped is null)
                 return FiscalResult<FiscalReceipt>.Fail(new FiscalError(FiscalErrorKind.Rejected, "ODEAL_REQUEST_INVALID",
                     itemError!, "kalemler eşlenemedi", condition: FiscalCondition.RequestInvalid));
             items = mapped;
-            record = current.Resume;
         }
 
         // Devam ettirilen sepet zaten gönderilmiştir: yalnız sonucu beklenir.
