@@ -82,7 +82,7 @@ public sealed class OdealFiscalDevice : IFiscalDevice
                 $"Ödeal terminal entegrasyon profili Device2Device değil ({profile.Value.ProfileType}). " +
                 "Ödeal panelinden ya da Ödeal destekten profili EXTERNAL_DEVICE_TO_DEVICE yaptırın.",
                 $"profileType={profile.Value.ProfileType}",
-                condition: FiscalCondition.UnsupportedOperation));
+                Condition: FiscalCondition.UnsupportedOperation));
         }
 
         // Doğrulama aynı zamanda kimlik/yetki testidir.
@@ -94,8 +94,8 @@ public sealed class OdealFiscalDevice : IFiscalDevice
             where,
             _options.ExternalDeviceKey,
             $"Ödeal D2D API · terminal {profile.Value.TerminalId?.ToString(CultureInfo.InvariantCulture) ?? "?"}",
-            IsLegalDocument: !_options.IsSandbox,
-            RetrievedAt: _clock.GetUtcNow()));
+            IsFiscalized: !_options.IsSandbox,
+            DeviceTimeUtc: _clock.GetUtcNow()));
     }
 
     public async Task<FiscalResult<PairingInfo>> PairAsync(PairingRequest request, CancellationToken ct)
@@ -124,10 +124,10 @@ public sealed class OdealFiscalDevice : IFiscalDevice
         // the device are ignored.
         var ours = baskets.Value.Count(b => b.ReferenceCode?.StartsWith("MDY-", StringComparison.Ordinal) ?? false);
         return FiscalResult<HealthStatus>.Ok(new HealthStatus(
-            Available: true,
-            Condition: ours > 0 ? "BUSY" : "READY",
-            Message: $"Ödeal D2D · cihaz {_options.ExternalDeviceKey}{(ours > 0 ? $" · ödeme bekleyen sepet {ours}" : string.Empty)}{(_options.IsSandbox ? " · SANDBOX" : string.Empty)}",
-            CheckedAt: _clock.GetUtcNow()));
+            IsHealthy: true,
+            State: ours > 0 ? "BUSY" : "READY",
+            Detail: $"Ödeal D2D · cihaz {_options.ExternalDeviceKey}{(ours > 0 ? $" · ödeme bekleyen sepet {ours}" : string.Empty)}{(_options.IsSandbox ? " · SANDBOX" : string.Empty)}",
+            CheckedAtUtc: _clock.GetUtcNow()));
     }
 
     // --- Satış -----------------------------------------------------------------------------
@@ -181,7 +181,7 @@ public sealed class OdealFiscalDevice : IFiscalDevice
                 "ODEAL_ADDRESS_MISSING",
                 "Ödeal belgesi için işletmenin il/ilçe bilgisi gerekli. Ayarlar ▸ Firma Bilgileri'nde il ve ilçeyi doldurun.",
                 addressDetail ?? "il/ilçe boş",
-                condition: FiscalCondition.RequestInvalid));
+                Condition: FiscalCondition.RequestInvalid));
         }
 
         var reference = OdealSaleMapper.ReferenceFor(request.DeviceTransactionId);
@@ -216,8 +216,8 @@ public sealed class OdealFiscalDevice : IFiscalDevice
             "ODEAL_BASKET_IN_FLIGHT",
             "Ödeal cihazında ödemesi beklenen başka bir sepet var. Önce o ödemeyi cihazda tamamlayın ya da iptal edin.",
             $"açık sepet={other.ReferenceCode}",
-            retryable: true,
-            condition: FiscalCondition.DeviceBusy);
+            IsRetryable: true,
+            Condition: FiscalCondition.DeviceBusy);
     }
 
     public Task<FiscalResult<Unit>> AddItemAsync(FiscalSaleHandle handle, FiscalItem item, CancellationToken ct)
@@ -238,7 +238,7 @@ public sealed class OdealFiscalDevice : IFiscalDevice
             LineNo: 0,
             Name: $"KISIM {item.DepartmentNo}",
             Quantity: new QuantityScaled(1000),
-            UnitName: "Adet",
+            Unit: "Adet",
             UnitPrice: item.Amount,
             VatRate: item.VatRate,
             DepartmentNo: item.DepartmentNo);
@@ -320,7 +320,7 @@ public sealed class OdealFiscalDevice : IFiscalDevice
             var (mapped, itemError) = record is null ? OdealSaleMapper.BuildItems(current.Items, current.DiscountMinor) : ([], null);
             if (mapped is null)
                 return FiscalResult<FiscalReceipt>.Fail(new FiscalError(FiscalErrorKind.Rejected, "ODEAL_REQUEST_INVALID",
-                    itemError!, "kalemler eşlenemedi", condition: FiscalCondition.RequestInvalid));
+                    itemError!, "kalemler eşlenemedi", Condition: FiscalCondition.RequestInvalid));
             items = mapped;
         }
 
@@ -473,7 +473,7 @@ public sealed class OdealFiscalDevice : IFiscalDevice
                     "ODEAL_CANCELLED_BY_CASHIER",
                     "Ödeal ödemesi kasadan iptal edildi; mali belge kesilmedi.",
                     $"ref={current.ReferenceCode}",
-                    condition: FiscalCondition.SaleCancelledBeforeFiscalDocument));
+                    Condition: FiscalCondition.SaleCancelledBeforeFiscalDocument));
             }
             if (current.State == OdealBasketState.Conflict)
             {
@@ -539,7 +539,7 @@ public sealed class OdealFiscalDevice : IFiscalDevice
                             "ODEAL_CANCELLED_ON_DEVICE",
                             "Ödeme Ödeal cihazında iptal edildi; mali belge kesilmedi.",
                             probe.Verdict.Detail,
-                            condition: FiscalCondition.SaleCancelledBeforeFiscalDocument));
+                            Condition: FiscalCondition.SaleCancelledBeforeFiscalDocument));
 
                     default:
                         // Sepet listede kaldıkça ödeme bekliyordur (cihaz ekranında).
@@ -623,11 +623,11 @@ public sealed class OdealFiscalDevice : IFiscalDevice
         // Belge numarası: fatura numarası, yoksa ödeme kimliği, o da yoksa sepet referansı.
         var documentNumber = FirstNonEmpty(record.InvoiceNumber, record.PaymentId, record.ReferenceCode);
         return new FiscalReceipt(
-            DocumentNumber: documentNumber,
-            DeviceDocumentId: record.ReferenceCode,
-            AmountTotal: new MoneyMinor(record.TotalMinor),
+            FiscalReceiptNo: documentNumber,
+            FiscalReference: record.ReferenceCode,
+            Total: new MoneyMinor(record.TotalMinor),
             VatBreakdown: items is null ? Array.Empty<VatBucket>() : OdealSaleMapper.VatBreakdown(items),
-            DeviceDateTime: record.ResolvedUtc ?? _clock.GetUtcNow());
+            IssuedAtUtc: record.ResolvedUtc ?? _clock.GetUtcNow());
     }
 
     // --- İptal / satış durumu --------------------------------------------------------------
@@ -714,8 +714,8 @@ public sealed class OdealFiscalDevice : IFiscalDevice
                     "ODEAL_BASKET_IN_FLIGHT",
                     "Ödeal sepeti gönderiliyor; birkaç saniye sonra tekrar deneyin.",
                     $"ref={record.ReferenceCode}",
-                    retryable: true,
-                    condition: FiscalCondition.DeviceBusy));
+                    IsRetryable: true,
+                    Condition: FiscalCondition.DeviceBusy));
         }
 
         var reference = active.Value.DocumentId;
@@ -740,7 +740,7 @@ public sealed class OdealFiscalDevice : IFiscalDevice
                 "ODEAL_ALREADY_PAID",
                 "Bu sepetin ödemesi Ödeal'de alınmış; iptal edilemez. Satış tamamlanacak.",
                 paid.Detail,
-                condition: FiscalCondition.SaleAlreadyPaid));
+                Condition: FiscalCondition.SaleAlreadyPaid));
         }
 
         var delete = await _api.DeleteBasketAsync(reference, ct);
@@ -755,8 +755,8 @@ public sealed class OdealFiscalDevice : IFiscalDevice
                     "ODEAL_PAYMENT_IN_PROGRESS",
                     "Ödeme Ödeal cihazında sürüyor; kasadan iptal edilemez. Gerekirse cihaz ekranından iptal edin.",
                     delete.Describe(),
-                    retryable: true,
-                    condition: FiscalCondition.DeviceBusy));
+                    IsRetryable: true,
+                    Condition: FiscalCondition.DeviceBusy));
             }
             return FiscalResult<FiscalCancelInfo?>.Fail(ReadFailure(delete, "sepet silme"));
         }
@@ -988,7 +988,7 @@ public sealed class OdealFiscalDevice : IFiscalDevice
                     "Ödeal ödeme iptalini kabul etmedi" + (string.IsNullOrWhiteSpace(cancel.Message) ? "." : $": {cancel.Message}") +
                     " Gün sonu alınmışsa iptal yerine iade gerekir (Ödeal cihazından).",
                     cancel.Describe(),
-                    condition: FiscalCondition.RequestInvalid);
+                    Condition: FiscalCondition.RequestInvalid);
                 break;
 
             case OdealCallOutcome.Unknown:
@@ -1043,7 +1043,7 @@ public sealed class OdealFiscalDevice : IFiscalDevice
                 "ODEAL_REQUEST_INVALID",
                 "Açık Ödeal satışı yok.",
                 "BeginFiscalSale çağrılmadan kalem/ödeme/tamamlama istendi",
-                condition: FiscalCondition.RequestInvalid);
+                Condition: FiscalCondition.RequestInvalid);
             return null;
         }
         error = null;
@@ -1091,7 +1091,7 @@ public sealed class OdealFiscalDevice : IFiscalDevice
                 "ODEAL_NOT_CONFIGURED",
                 $"{missing} Ayarlar ▸ Mali Cihaz'dan Ödeal bilgilerini tamamlayın.",
                 missing,
-                condition: FiscalCondition.RequestInvalid);
+                Condition: FiscalCondition.RequestInvalid);
         }
 
         // Sandbox requires an explicit allow flag, because documents issued there are not legal
@@ -1104,7 +1104,7 @@ public sealed class OdealFiscalDevice : IFiscalDevice
                 "ODEAL_SANDBOX",
                 "Ödeal SANDBOX (test) ortamına bağlısınız; burada kesilen belgeler gerçek mali belge DEĞİLDİR. Canlı kullanım için üretim ortamını ve canlı anahtarları girin.",
                 "Fiscal:Odeal:Environment=sandbox ve AllowSandbox kapalı",
-                condition: FiscalCondition.RequestInvalid);
+                Condition: FiscalCondition.RequestInvalid);
         }
 
         return null;
@@ -1121,7 +1121,7 @@ public sealed class OdealFiscalDevice : IFiscalDevice
                     "Ödeal anahtarları reddedildi" + (string.IsNullOrWhiteSpace(call.Message) ? "." : $" ({call.Message}).") +
                     " Ayarlar ▸ Mali Cihaz'da Ödeal iş yeri anahtarını ve gizli anahtarı kontrol edin.",
                     call.Describe(),
-                    condition: FiscalCondition.UnsupportedOperation);
+                    Condition: FiscalCondition.UnsupportedOperation);
 
             case OdealCallOutcome.Rejected:
                 if (OdealCodeMap.IsAccountProblem(call.ErrorCode))
@@ -1131,14 +1131,14 @@ public sealed class OdealFiscalDevice : IFiscalDevice
                         "ODEAL_ACCOUNT",
                         $"Ödeal hesabı/cihazı satış almaya uygun değil: {call.Message ?? call.ErrorCode?.ToString(CultureInfo.InvariantCulture)}. Ödeal çağrı merkezine başvurun.",
                         call.Describe(),
-                        condition: FiscalCondition.RequestInvalid);
+                        Condition: FiscalCondition.RequestInvalid);
                 }
                 return new FiscalError(
                     FiscalErrorKind.RequestInvalid,
                     "ODEAL_REQUEST_INVALID",
                     $"Ödeal {what} isteğini kabul etmedi" + (string.IsNullOrWhiteSpace(call.Message) ? "." : $": {call.Message}"),
                     call.Describe(),
-                    condition: FiscalCondition.RequestInvalid);
+                    Condition: FiscalCondition.RequestInvalid);
 
             default:
                 return new FiscalError(
@@ -1146,8 +1146,8 @@ public sealed class OdealFiscalDevice : IFiscalDevice
                     "ODEAL_UNREACHABLE",
                     "Ödeal sunucusuna ulaşılamıyor. İnternet bağlantısını kontrol edin; sürerse teknik servise başvurun.",
                     call.Describe(),
-                    retryable: true,
-                    condition: FiscalCondition.DeviceUnavailable);
+                    IsRetryable: true,
+                    Condition: FiscalCondition.DeviceUnavailable);
         }
     }
 
@@ -1176,7 +1176,7 @@ public sealed class OdealFiscalDevice : IFiscalDevice
                 "Ödeal sepet tutarını/ödemeleri kabul etmedi; mali belge kesilmedi." +
                 (call.Message is null ? string.Empty : $" ({call.Message})"),
                 call.Describe(),
-                condition: FiscalCondition.SaleTotalMismatch);
+                Condition: FiscalCondition.SaleTotalMismatch);
         }
         return new FiscalError(
             FiscalErrorKind.Rejected,
@@ -1184,7 +1184,7 @@ public sealed class OdealFiscalDevice : IFiscalDevice
             "Ödeal sepeti kabul etmedi; mali belge kesilmedi." +
             (call.Message is null ? string.Empty : $" ({call.Message})"),
             call.Describe(),
-            condition: FiscalCondition.RequestInvalid);
+            Condition: FiscalCondition.RequestInvalid);
     }
 
     /// <summary>
@@ -1195,13 +1195,13 @@ public sealed class OdealFiscalDevice : IFiscalDevice
         => new(FiscalErrorKind.UnknownOutcome, code, userMessage, detail ?? code, false, true, false, FiscalCondition.SaleOutcomeUnknown);
 
     private static FiscalError TotalMismatch(string message, string detail)
-        => new(FiscalErrorKind.Rejected, "ODEAL_TOTAL_MISMATCH", message, detail, condition: FiscalCondition.SaleTotalMismatch);
+        => new(FiscalErrorKind.Rejected, "ODEAL_TOTAL_MISMATCH", message, detail, Condition: FiscalCondition.SaleTotalMismatch);
 
     private static FiscalError PaymentUnsupported(string message, string detail)
-        => new(FiscalErrorKind.Rejected, "ODEAL_PAYMENT_UNSUPPORTED", message, detail, condition: FiscalCondition.RequestInvalid);
+        => new(FiscalErrorKind.Rejected, "ODEAL_PAYMENT_UNSUPPORTED", message, detail, Condition: FiscalCondition.RequestInvalid);
 
     private static FiscalError Unsupported(string message)
-        => new(FiscalErrorKind.Rejected, "ODEAL_UNSUPPORTED", message, "desteklenmeyen işlem", condition: FiscalCondition.RequestInvalid);
+        => new(FiscalErrorKind.Rejected, "ODEAL_UNSUPPORTED", message, "desteklenmeyen işlem", Condition: FiscalCondition.RequestInvalid);
 
     /// <summary>
     /// Throws if every value is blank. BuildReceipt avoids that by passing the reference code last.

@@ -105,7 +105,6 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
                 "'" + _options.SerialNo + "' seri numaralı cihaz bu PlusPay şubesinde görünmüyor. " +
                 "Cihazda POS+ uygulamasında oturum açıldığını, seri numarasını ve API anahtarının doğru şubeye ait olduğunu kontrol edin." + known,
                 "pos_count=" + devices.Value.Count,
-                NeedsAttention: false, DraftCanBeReset: false, ClosingBlocked: false,
                 Condition: FiscalCondition.AuthFailure));
         }
 
@@ -150,10 +149,10 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
                              + battery + state + pending + sandbox;
 
         return FiscalResult<HealthStatus>.Ok(new HealthStatus(
-            IsOnline: online,
-            HealthState: !online ? "OFFLINE" : unresolved > 0 ? "BUSY" : "READY",
-            Description: description,
-            CheckedUtc: _clock.GetUtcNow()));
+            IsHealthy: online,
+            State: !online ? "OFFLINE" : unresolved > 0 ? "BUSY" : "READY",
+            Detail: description,
+            CheckedAtUtc: _clock.GetUtcNow()));
     }
 
     public Task<FiscalResult<IReadOnlyList<int>>> GetSupportedVatRatesAsync(CancellationToken ct)
@@ -238,9 +237,6 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
                     "PLUSPAY_ORDER_IN_FLIGHT",
                     "PlusPay cihazında tahsilatı süren başka bir satış var. Önce o ödemeyi cihazda tamamlayın ya da iptal edin.",
                     "açık sipariş=" + other.OrderCode,
-                    NeedsAttention: true,
-                    DraftCanBeReset: false,
-                    ClosingBlocked: false,
                     Condition: FiscalCondition.OperationInProgress);
             }
         }
@@ -267,9 +263,9 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
         return AddItemAsync(handle,
             new FiscalItem(
                 LineNo: 0,
-                Description: "KISIM " + item.DepartmentNo,
+                Name: "KISIM " + item.DepartmentNo,
                 Quantity: new QuantityScaled(1000),
-                UnitCode: "Adet",
+                Unit: "Adet",
                 UnitPrice: item.Amount,
                 VatRate: item.VatRate,
                 DepartmentNo: item.DepartmentNo),
@@ -470,7 +466,7 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
                 ? ReadFailure(last, "sipariş")
                 : new FiscalError(FiscalErrorKind.ProviderUnavailable, "PLUSPAY_UNREACHABLE",
                     "PlusPay siparişi açılamadı (sunucu yanıt vermedi). Tahsilat başlatılmadı; internet bağlantısını kontrol edip yeniden deneyin.",
-                    last.Describe(), NeedsAttention: true, DraftCanBeReset: false, ClosingBlocked: false,
+                    last.Describe(),
                     Condition: FiscalCondition.ConnectionFailed);
             return await ReobdaRixtSentAsync(record, failure, cancelOrder: true).ConfigureAwait(false);
         }
@@ -528,7 +524,6 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
                 return FiscalResult<FiscalReceipt>.Fail(await ReobdaRixtSentAsync(record,
                     new FiscalError(FiscalErrorKind.ProviderUnavailable, "PLUSPAY_UNREACHABLE",
                         "PlusPay siparişi oluşmamış; tahsilat başlatılmadı.", "sipariş yok",
-                        NeedsAttention: true, DraftCanBeReset: false, ClosingBlocked: false,
                         Condition: FiscalCondition.ConnectionFailed), cancelOrder: false).ConfigureAwait(false));
             }
 
@@ -683,7 +678,7 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
                 ? new FiscalError(FiscalErrorKind.ProviderUnavailable, "PLUSPAY_DEVICE_OFFLINE",
                     $"PlusPay cihazına ({_options.SerialNo}) tahsilat gönderilemedi: {response.Message ?? "cihaz bulunamadı"}. "
                     + "Cihazı açın, POS+ uygulamasında oturum açın ve internet bağlantısını kontrol edin. Tahsilat başlatılmadı.",
-                    response.Describe(), NeedsAttention: true, DraftCanBeReset: false, ClosingBlocked: false,
+                    response.Describe(),
                     Condition: FiscalCondition.ConnectionFailed)
                 : (response.Outcome is PlusPayCallOutcome.NotReached or PlusPayCallOutcome.ServerError or PlusPayCallOutcome.RateLimited
                         ? ReadFailure(response, "tahsilat")
@@ -831,7 +826,6 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
                 "PLUSPAY_CARD_DECLINED",
                 "PlusPay cihazında ödeme başarısız oldu (kart reddedildi / işlem tamamlanamadı); para çekilmedi, mali belge kesilmedi.",
                 p.Describe(),
-                NeedsAttention: true, DraftCanBeReset: false, ClosingBlocked: false,
                 Condition: FiscalCondition.NoFunds), p.Describe());
         }
 
@@ -844,7 +838,6 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
                 "PLUSPAY_CANCELLED_ON_DEVICE",
                 "Ödeme PlusPay cihazında iptal edildi; mali belge kesilmedi.",
                 p.Describe(),
-                NeedsAttention: false, DraftCanBeReset: false, ClosingBlocked: false,
                 Condition: FiscalCondition.Cancelled), p.Describe());
         }
 
@@ -998,11 +991,11 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
         // breakdown.
         var breakdown = products != null ? PlusPayOrderMapper.VatBreakdown(products) : Array.Empty<VatBucket>();
         return new FiscalReceipt(
-            DocumentId: documentId,
-            DeviceDocumentId: record.OrderCode,
+            FiscalReceiptNo: documentId,
+            FiscalReference: record.OrderCode,
             Total: new MoneyMinor(record.TotalMinor),
-            Breakdown: breakdown,
-            ClosedUtc: record.ResolvedUtc ?? _clock.GetUtcNow());
+            VatBreakdown: breakdown,
+            IssuedAtUtc: record.ResolvedUtc ?? _clock.GetUtcNow());
     }
 
     // ------------------------------------------------------------------ iptal
@@ -1085,9 +1078,9 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
     /// </summary>
     private static ActiveFiscalDocument ToActiveDocument(PlusPayOrderRecord record) => new(
         record.OrderCode,
-        Started: false,
-        LockReason: null,
-        Payments: Array.Empty<MoneyMinor>(),
+        PrintStarted: false,
+        DocumentTime: null,
+        CollectedEft: Array.Empty<MoneyMinor>(),
         DeviceTransactionId: string.IsNullOrEmpty(record.DeviceTransactionId)
             ? PlusPayOrderMapper.TransactionIdFromCode(record.OrderCode)
             : record.DeviceTransactionId);
@@ -1112,7 +1105,6 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
                 return FiscalResult<FiscalCancelInfo>.Fail(new FiscalError(
                     FiscalErrorKind.Blocked, "PLUSPAY_ORDER_IN_FLIGHT",
                     "PlusPay siparişi gönderiliyor; birkaç saniye sonra tekrar deneyin.", "code=" + pendingSend.OrderCode,
-                    NeedsAttention: true, DraftCanBeReset: false, ClosingBlocked: false,
                     Condition: FiscalCondition.OperationInProgress));
 
             return FiscalResult<FiscalCancelInfo>.Ok(null);
@@ -1139,7 +1131,6 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
             return FiscalResult<FiscalCancelInfo>.Fail(new FiscalError(
                 FiscalErrorKind.Declined, "PLUSPAY_ALREADY_PAID",
                 "Bu siparişin ödemesi PlusPay'de alınmış; iptal edilemez. Satış tamamlanacak.", before.Value.Describe(),
-                NeedsAttention: false, DraftCanBeReset: false, ClosingBlocked: false,
                 Condition: FiscalCondition.AlreadyCompleted));
 
         // Bekleyen tahsilatları tek tek iptal et
@@ -1163,7 +1154,6 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
                 ? new FiscalError(FiscalErrorKind.Blocked, "PLUSPAY_PAYMENT_IN_PROGRESS",
                     "PlusPay siparişi iptal edilemedi" + (cancel.Message == null ? "" : " (" + cancel.Message + ")")
                     + ". Ödeme cihazda sürüyor olabilir; cihaz ekranından iptal edin.", cancel.Describe(),
-                    NeedsAttention: true, DraftCanBeReset: false, ClosingBlocked: false,
                     Condition: FiscalCondition.OperationInProgress)
                 : ReadFailure(cancel, "sipariş iptali"));
 
@@ -1396,7 +1386,6 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
                         FiscalErrorKind.Declined, "PLUSPAY_CANCEL_REJECTED",
                         "PlusPay tahsilat iptalini kabul etmedi" + (string.IsNullOrWhiteSpace(result.Message) ? "." : ": " + result.Message)
                         + " Gün sonu alınmışsa iade PlusPay panelinden / cihazdan yapılır.", result.Describe(),
-                        NeedsAttention: false, DraftCanBeReset: false, ClosingBlocked: false,
                         Condition: FiscalCondition.InvalidRequest),
                     PlusPayCallOutcome.ServerError or PlusPayCallOutcome.Indeterminate =>
                         UnknownOutcome("PLUSPAY_RESULT_UNKNOWN",
@@ -1447,7 +1436,6 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
         if (!result.Value) return FiscalResult<ReportResult>.Fail(new FiscalError(
             FiscalErrorKind.Declined, "PLUSPAY_REQUEST_INVALID",
             "PlusPay gün sonu işlemi tamamlanmadı; cihaz ekranını kontrol edin.", result.Describe(),
-            NeedsAttention: true, DraftCanBeReset: false, ClosingBlocked: false,
             Condition: FiscalCondition.InvalidRequest));
 
         var now = _clock.GetUtcNow();
@@ -1455,8 +1443,8 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
         // always zero, because end of day returns only a flag.
         return FiscalResult<ReportResult>.Ok(new ReportResult(
             ReportNo: "EOD-" + now.ToOffset(TimeSpan.FromHours(3)).ToString("yyyyMMdd-HHmm", CultureInfo.InvariantCulture),
-            ClosedUtc: now,
-            GrandTotal: MoneyMinor.Zero));
+            PrintedAtUtc: now,
+            Total: MoneyMinor.Zero));
     }
 
     public Task<FiscalResult<FiscalReceipt>> RefundSaleAsync(RefundRequest request, CancellationToken ct)
@@ -1485,7 +1473,6 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
             error = new FiscalError(
                 FiscalErrorKind.InvalidRequest, "PLUSPAY_REQUEST_INVALID",
                 "Açık PlusPay satışı yok.", "BeginFiscalSale çağrılmadan kalem/ödeme/tamamlama istendi",
-                NeedsAttention: false, DraftCanBeReset: false, ClosingBlocked: false,
                 Condition: FiscalCondition.InvalidRequest);
             return null;
         }
@@ -1510,7 +1497,6 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
         {
             return new FiscalError(FiscalErrorKind.ProviderUnavailable, "PLUSPAY_NOT_CONFIGURED",
                 missing + " Ayarlar ▸ Mali Cihaz'dan PlusPay bilgilerini tamamlayın.", missing,
-                NeedsAttention: false, DraftCanBeReset: false, ClosingBlocked: false,
                 Condition: FiscalCondition.InvalidRequest);
         }
 
@@ -1521,7 +1507,6 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
             return new FiscalError(FiscalErrorKind.InvariantViolation, "PLUSPAY_SANDBOX",
                 "PlusPay TEST ortamına bağlısınız; burada kesilen belgeler gerçek mali belge DEĞİLDİR. Canlı kullanım için üretim ortamını ve canlı anahtarları girin.",
                 "Fiscal:PlusPay:Environment test ve AllowSandbox kapalı",
-                NeedsAttention: false, DraftCanBeReset: false, ClosingBlocked: false,
                 Condition: FiscalCondition.InvalidRequest);
         }
 
@@ -1531,7 +1516,6 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
     private static FiscalError JournalError(Exception ex) =>
         new(FiscalErrorKind.ProviderUnavailable, "PLUSPAY_JOURNAL",
             "PlusPay işlem kaydı diske yazılamadı; tahsilat başlatılmadı. Teknik servise başvurun.", ex.GetType().Name + ": " + ex.Message,
-            NeedsAttention: true, DraftCanBeReset: false, ClosingBlocked: false,
             Condition: FiscalCondition.InvalidRequest);
 
     private static FiscalError ReadFailure<T>(PlusPayCall<T> call, string what) => call.Outcome switch
@@ -1539,20 +1523,16 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
         PlusPayCallOutcome.Unauthorized => new FiscalError(FiscalErrorKind.NotConfigured, "PLUSPAY_AUTH",
             "PlusPay anahtarları reddedildi" + (string.IsNullOrWhiteSpace(call.Message) ? "." : " (" + call.Message + ").")
             + " Ayarlar ▸ Mali Cihaz'da PlusPay API anahtarını ve gizli anahtarı kontrol edin.", call.Describe(),
-            NeedsAttention: false, DraftCanBeReset: false, ClosingBlocked: false,
             Condition: FiscalCondition.AuthFailure),
         PlusPayCallOutcome.RateLimited => new FiscalError(FiscalErrorKind.Blocked, "PLUSPAY_RATE_LIMITED",
             "PlusPay istek sınırı aşıldı; birkaç saniye sonra yeniden deneyin.", call.Describe(),
-            NeedsAttention: true, DraftCanBeReset: false, ClosingBlocked: false,
             Condition: FiscalCondition.OperationInProgress),
         PlusPayCallOutcome.NotFound or PlusPayCallOutcome.Conflict or PlusPayCallOutcome.Rejected =>
             new FiscalError(FiscalErrorKind.InvalidRequest, "PLUSPAY_REQUEST_INVALID",
                 "PlusPay " + what + " isteğini kabul etmedi" + (string.IsNullOrWhiteSpace(call.Message) ? "." : ": " + call.Message), call.Describe(),
-                NeedsAttention: false, DraftCanBeReset: false, ClosingBlocked: false,
                 Condition: FiscalCondition.InvalidRequest),
         _ => new FiscalError(FiscalErrorKind.ProviderUnavailable, "PLUSPAY_UNREACHABLE",
             "PlusPay sunucusuna ulaşılamıyor. İnternet bağlantısını kontrol edin; sürerse teknik servise başvurun.", call.Describe(),
-            NeedsAttention: true, DraftCanBeReset: false, ClosingBlocked: false,
             Condition: FiscalCondition.ConnectionFailed),
     };
 
@@ -1572,19 +1552,16 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
             vat ? "PLUSPAY_VAT_UNSUPPORTED" : amount ? "PLUSPAY_TOTAL_MISMATCH" : "PLUSPAY_REQUEST_INVALID",
             "PlusPay " + what + " isteğini kabul etmedi; mali belge kesilmedi." + (call.Message == null ? string.Empty : " (" + call.Message + ")"),
             call.Describe(),
-            NeedsAttention: false, DraftCanBeReset: false, ClosingBlocked: false,
             Condition: vat ? FiscalCondition.VatRateDisabled : amount ? FiscalCondition.TotalMismatch : FiscalCondition.InvalidRequest);
     }
 
     private static FiscalError CashierCancelled(PlusPayOrderRecord record) => new(
         FiscalErrorKind.Cancelled, "PLUSPAY_CANCELLED_BY_CASHIER",
         "PlusPay tahsilatı kasadan iptal edildi; mali belge kesilmedi.", "code=" + record.OrderCode,
-        NeedsAttention: false, DraftCanBeReset: false, ClosingBlocked: false,
         Condition: FiscalCondition.Cancelled);
 
     private static FiscalError UnknownOutcome(string code, string userMessage, string? detail) => new(
         FiscalErrorKind.Unknown, code, userMessage, detail ?? code,
-        NeedsAttention: false, DraftCanBeReset: true, ClosingBlocked: false,
         Condition: FiscalCondition.Unknown);
 
     private static FiscalError Unreadable(string detail) => UnknownOutcome("PLUSPAY_RESULT_UNREADABLE",
@@ -1592,17 +1569,14 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
 
     private static FiscalError TotalMismatch(string message, string detail) => new(
         FiscalErrorKind.Declined, "PLUSPAY_TOTAL_MISMATCH", message, detail,
-        NeedsAttention: false, DraftCanBeReset: false, ClosingBlocked: false,
         Condition: FiscalCondition.TotalMismatch);
 
     private static FiscalError PaymentUnsupported(string message, string detail) => new(
         FiscalErrorKind.Declined, "PLUSPAY_PAYMENT_UNSUPPORTED", message, detail,
-        NeedsAttention: false, DraftCanBeReset: false, ClosingBlocked: false,
         Condition: FiscalCondition.InvalidRequest);
 
     private static FiscalError Unsupported(string message) => new(
         FiscalErrorKind.Declined, "PLUSPAY_UNSUPPORTED", message, "desteklenmeyen işlem",
-        NeedsAttention: false, DraftCanBeReset: false, ClosingBlocked: false,
         Condition: FiscalCondition.InvalidRequest);
 
     private static string FirstNonEmpty(params string?[] values) => values.First(v => !string.IsNullOrWhiteSpace(v))!;
