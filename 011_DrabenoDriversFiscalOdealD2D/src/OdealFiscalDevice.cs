@@ -412,7 +412,7 @@ public sealed class OdealFiscalDevice : IFiscalDevice
                     // Timeout, then Rejected gives Uncertain, not NotCreated.
                     return (anyUncertain ? PostVerdict.Uncertain : PostVerdict.NotCreated, last);   // kesin red
                 case OdealCallOutcome.NetworkError:
-                    // NotReached does not set anyUncertain, so a run made only of NotReached
+                    // NetworkError does not set anyUncertain, so a run made only of NetworkError
                     // attempts ends as NotCreated and the journal record becomes NotSent.
                     break;   // istek sunucuya ulaşmadı: yeniden denemek güvenli
                 default:
@@ -430,7 +430,7 @@ public sealed class OdealFiscalDevice : IFiscalDevice
                 catch (OperationCanceledException) { break; }
             }
         }
-        // Reached only when every attempt ended as NotReached or uncertain. The last call is never
+        // Reached only when every attempt ended as NetworkError or uncertain. The last call is never
         // null here because PostAttempts is at least 1.
         return (anyUncertain ? PostVerdict.Uncertain : PostVerdict.NotCreated, last!);
     }
@@ -973,7 +973,7 @@ public sealed class OdealFiscalDevice : IFiscalDevice
             ? deviceDocumentId
             : OdealSaleMapper.ReferenceFor(deviceTransactionId);
 
-        // Timeout and Unknown become an unknown outcome because the cancel may have taken effect.
+        // Unknown (a timeout included) becomes an unknown outcome because the cancel may have taken effect.
         // Other non-rejected outcomes go through ReadFailure.
         var cancel = await _api.CancelPaymentAsync(reference, ct);
         if (cancel.Ok) return FiscalResult<FiscalCancelInfo>.Ok(new FiscalCancelInfo("CANCELLED", null));
