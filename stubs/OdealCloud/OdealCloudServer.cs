@@ -211,6 +211,9 @@ public sealed class OdealCloudServer : IAsyncDisposable
     private static IResult Error(int code, string message, int status = 400) =>
         Results.Json(new { errorCode = code, message }, statusCode: status);
 
+    /// <summary>Waits for Ctrl+C or SIGTERM.</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+
     public async ValueTask DisposeAsync()
     {
         await _app.StopAsync();

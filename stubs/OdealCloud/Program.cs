@@ -15,6 +15,4 @@ var options = new OdealCloudOptions
 };
 await using var server = await OdealCloudServer.StartAsync(options, config["Urls"] ?? "http://127.0.0.1:5391");
 Console.WriteLine($"Ödeal stand-in listening on {server.BaseUrl} (device {options.DeviceKey})");
-var stop = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-await stop.Task;
+await server.WaitForShutdownAsync();

@@ -311,6 +311,9 @@ public sealed class PlusPayCloudServer : IAsyncDisposable
     private static IResult Error(string code, string message, int status = 400) =>
         Results.Json(new { error_code = code, message, status }, statusCode: status);
 
+    /// <summary>Waits for Ctrl+C or SIGTERM.</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+
     public async ValueTask DisposeAsync()
     {
         await _app.StopAsync();

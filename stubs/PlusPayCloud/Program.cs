@@ -15,6 +15,4 @@ var options = new PlusPayCloudOptions
 };
 await using var server = await PlusPayCloudServer.StartAsync(options, config["Urls"] ?? "http://127.0.0.1:5392");
 Console.WriteLine($"PlusPay stand-in listening on {server.BaseUrl} (device {options.SerialNo})");
-var stop = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-await stop.Task;
+await server.WaitForShutdownAsync();
