@@ -110,6 +110,8 @@ namespace Drabeno.DeviceSdk.Fiscal
         Vendor,
         ZReportPending,
         ZReportRequired,
+        DocClosedOperationStale,
+        PrinterBufferedUncertain,
         /// <summary>
         /// Other names for "no classified condition"; same value as Unclassified.
         /// </summary>
