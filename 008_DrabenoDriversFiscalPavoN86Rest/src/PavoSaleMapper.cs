@@ -90,7 +90,7 @@ public static class PavoSaleMapper
             CompanyName: individual ? null : customer.CompanyName,
             TaxOfficeName: individual ? null : customer.TaxOfficeName,
             Address: customer.Address,
-            Email: customer.Email,
+            EMail: customer.Email,
             Phone: customer.Phone);
     }
 
