@@ -39,7 +39,7 @@ public static class PavoErrorMap
                 case 138: return Busy("PAVO_138_TECHPOS_BUSY", "Banka terminali meşgul. Birkaç saniye sonra tekrar deneyin.", detail);
 
                 // ---- device printer ----
-                case 14: return new FiscalError(FiscalErrorKind.DevicePrinterIssue, "PAVO_14_OUT_OF_PAPER", "Mali cihazda kağıt bitti. Kağıt takıp işlemi tamamlayın.", detail, Retryable: true);
+                case 14: return new FiscalError(FiscalErrorKind.DevicePrinterIssue, "PAVO_14_OUT_OF_PAPER", "Mali cihazda kağıt bitti. Kağıt takıp işlemi tamamlayın.", detail, IsRetryable: true);
                 // Binding and PairingRequired carry no Retryable flag; the operator has to fix the
                 // device settings first.
                 case 12: return Busy("PAVO_12_PRINTER_BUSY", "Yazıcı meşgul. Birkaç saniye sonra tekrar deneyin.", detail);
@@ -59,7 +59,7 @@ public static class PavoErrorMap
                 case 79 or 80 or 81 or 131 or 132 or 133 or 134: return Rejected($"PAVO_LOGIN_{code}", "Mali cihaz girişi başarısız (kullanıcı adı/şifre/PIN).", detail);
 
                 // ---- fresh intent / clock ----
-                case 73: return new FiscalError(FiscalErrorKind.AuthBackOff, "PAVO_73_SEQUENCE", "İşlem sıra numarası cihaz tarafından reddedildi. İşlem tekrar denenecek.", detail, Retryable: true);
+                case 73: return new FiscalError(FiscalErrorKind.AuthBackOff, "PAVO_73_SEQUENCE", "İşlem sıra numarası cihaz tarafından reddedildi. İşlem tekrar denenecek.", detail, IsRetryable: true);
                 // Unlike 73, a clock skew is not retryable. The same request keeps failing until
                 // the clock is corrected, even though both share the AuthBackOff kind.
                 case 72 or 202: return new FiscalError(FiscalErrorKind.AuthBackOff, $"PAVO_CLOCK_{code}", "Bilgisayar saati ile mali cihazın saati arasında 5 dakikadan fazla fark var. Saat ayarını düzeltin.", detail);
@@ -68,11 +68,11 @@ public static class PavoErrorMap
                 case 9 or 11 or 175 or 196: return Rejected($"PAVO_REQUEST_{code}", "Mali cihaz isteği anlamadı (veri biçimi).", detail);
 
                 // ---- advisory: outcome unknown, idempotent replay semantics ----
-                case 130: return new FiscalError(FiscalErrorKind.AmbiguousSettlement, "PAVO_130_ONGOING_SALE", "Mali cihazda devam eden bir satış var. Cihaz ekranındaki işlemi tamamlayın veya iptal edin; sonuç sonra otomatik kontrol edilecek.", detail, Retryable: true, Ambiguous: true);
+                case 130: return new FiscalError(FiscalErrorKind.AmbiguousSettlement, "PAVO_130_ONGOING_SALE", "Mali cihazda devam eden bir satış var. Cihaz ekranındaki işlemi tamamlayın veya iptal edin; sonuç sonra otomatik kontrol edilecek.", detail, IsRetryable: true, RequiresRecovery: true);
                 // Repeated order number means the device already has this sale. It is ambiguous
                 // but not retryable, because resending would only repeat the rejection; the
                 // outcome has to be looked up instead.
-                case 129: return new FiscalError(FiscalErrorKind.AmbiguousSettlement, "PAVO_129_REPEATED_ORDER_NO", "Bu satış cihaza daha önce gönderilmiş. Sonucu kontrol ediliyor.", detail, Ambiguous: true);
+                case 129: return new FiscalError(FiscalErrorKind.AmbiguousSettlement, "PAVO_129_REPEATED_ORDER_NO", "Bu satış cihaza daha önce gönderilmiş. Sonucu kontrol ediliyor.", detail, RequiresRecovery: true);
 
                 // ---- input rejections ----
                 case 21 or 22 or 23 or 24 or 25 or 26 or 27 or 28
@@ -123,7 +123,7 @@ public static class PavoErrorMap
         // Any code without a case, and a missing code, falls through to here. The device's own
         // message is used, or a generic Turkish one when it is blank or whitespace, and operator
         // attention is requested.
-        return new FiscalError(FiscalErrorKind.DefiniteRejection, code is null ? "PAVO_UNKNOWN" : $"PAVO_{code}", baseMessage, detail, NeedsOperatorAttention: true);
+        return new FiscalError(FiscalErrorKind.DefiniteRejection, code is null ? "PAVO_UNKNOWN" : $"PAVO_{code}", baseMessage, detail, Unmapped: true);
     }
 
     /// <summary>
@@ -132,7 +132,7 @@ public static class PavoErrorMap
     /// outcome is unknown.
     /// </summary>
     private static FiscalError Busy(string code, string userMessage, string detail)
-        => new(FiscalErrorKind.AmbiguousSettlement, code, userMessage, detail, Retryable: true);
+        => new(FiscalErrorKind.AmbiguousSettlement, code, userMessage, detail, IsRetryable: true);
 
     private static FiscalError Rejected(string code, string userMessage, string detail)
         => new(FiscalErrorKind.DefiniteRejection, code, userMessage, detail);

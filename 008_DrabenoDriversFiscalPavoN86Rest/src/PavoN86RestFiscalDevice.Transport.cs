@@ -52,10 +52,10 @@ public sealed partial class PavoN86RestFiscalDevice
             return timeoutMeansPairing
                 ? Fail<T>(FiscalErrorKind.PairingRequired, "PAVO_PAIRING_PENDING",
                     "Mali cihaz yanıt vermedi; cihaz ekranında eşleştirme onayı bekliyor olabilir. Cihazdan onaylayıp tekrar deneyin.",
-                    $"{method} {timeoutSeconds} sn içinde yanıtlanmadı", recoverable: true, requiresRecovery: false, notDelivered: false)
+                    $"{method} {timeoutSeconds} sn içinde yanıtlanmadı", recoverable: true, requiresRecovery: false)
                 : Fail<T>(FiscalErrorKind.OutcomeUncertain, "PAVO_TIMEOUT",
                     "Mali cihaz zamanında yanıt vermedi; işlemin sonucu kontrol edilmeli.",
-                    $"{method} {timeoutSeconds} sn içinde yanıtlanmadı", recoverable: true, requiresRecovery: unknownOutcomeRequiresRecovery, notDelivered: false);
+                    $"{method} {timeoutSeconds} sn içinde yanıtlanmadı", recoverable: true, requiresRecovery: unknownOutcomeRequiresRecovery);
         }
         catch (HttpRequestException ex)
         {
@@ -64,19 +64,19 @@ public sealed partial class PavoN86RestFiscalDevice
             {
                 return Fail<T>(FiscalErrorKind.ConfigurationError, "PAVO_CERT_MISMATCH",
                     "Mali cihazın sertifikası kayıtlı parmak iziyle uyuşmuyor; bağlantı reddedildi. Cihaz değiştiyse yeniden eşleştirin.",
-                    $"{method} beklenen={Mask(pin)} görülen={Mask(observed)}", recoverable: false, requiresRecovery: false, notDelivered: true);
+                    $"{method} beklenen={Mask(pin)} görülen={Mask(observed)}", recoverable: false, requiresRecovery: false);
             }
 
             if (RequestCertainlyNotDelivered(ex))
             {
-                return Fail<T>(FiscalErrorKind.DeviceError, "PAVO_CONN",
+                return Fail<T>(FiscalErrorKind.NotSent, "PAVO_CONN",
                     "Mali cihaza ulaşılamıyor. Cihazın açık ve aynı ağda olduğunu kontrol edin.",
-                    $"{method} {ex.HttpRequestError}: {Truncate(ex.Message)}", recoverable: true, requiresRecovery: false, notDelivered: true);
+                    $"{method} {ex.HttpRequestError}: {Truncate(ex.Message)}", recoverable: true, requiresRecovery: false);
             }
 
             return Fail<T>(FiscalErrorKind.OutcomeUncertain, "PAVO_CONN_LOST",
                 "Mali cihazla bağlantı işlem sırasında koptu; işlemin sonucu kontrol edilmeli.",
-                $"{method} {ex.HttpRequestError}: {Truncate(ex.Message)}", recoverable: true, requiresRecovery: unknownOutcomeRequiresRecovery, notDelivered: false);
+                $"{method} {ex.HttpRequestError}: {Truncate(ex.Message)}", recoverable: true, requiresRecovery: unknownOutcomeRequiresRecovery);
         }
 
         request.Options.TryGetValue(PavoCertificateValidator.ObservedFingerprintKey, out var observedFingerprint);
@@ -87,14 +87,14 @@ public sealed partial class PavoN86RestFiscalDevice
             CaptureReject(method, code, responseBody, requestJson);
             return Fail<T>(FiscalErrorKind.ProtocolError, code,
                 "Mali cihaz isteği beklenmedik bir durum koduyla yanıtladı.",
-                $"{method} http={status} body={Truncate(responseBody)}", recoverable: true, requiresRecovery: unknownOutcomeRequiresRecovery, notDelivered: false);
+                $"{method} http={status} body={Truncate(responseBody)}", recoverable: true, requiresRecovery: unknownOutcomeRequiresRecovery);
         }
 
         if (string.IsNullOrWhiteSpace(responseBody))
         {
             return Fail<T>(FiscalErrorKind.ProtocolError, "PAVO_EMPTY_RESPONSE",
                 "Mali cihaz boş yanıt döndürdü; işlemin sonucu kontrol edilmeli.",
-                $"{method} http={status} gövde boş", recoverable: true, requiresRecovery: unknownOutcomeRequiresRecovery, notDelivered: false);
+                $"{method} http={status} gövde boş", recoverable: true, requiresRecovery: unknownOutcomeRequiresRecovery);
         }
 
         PavoEnvelope<T>? envelope;
@@ -107,14 +107,14 @@ public sealed partial class PavoN86RestFiscalDevice
             CaptureReject(method, "PAVO_BAD_JSON", responseBody, requestJson);
             return Fail<T>(FiscalErrorKind.ProtocolError, "PAVO_BAD_JSON",
                 "Mali cihazın yanıtı okunamadı; işlemin sonucu kontrol edilmeli.",
-                $"{method} {ex.Message} body={Truncate(responseBody)}", recoverable: true, requiresRecovery: unknownOutcomeRequiresRecovery, notDelivered: false);
+                $"{method} {ex.Message} body={Truncate(responseBody)}", recoverable: true, requiresRecovery: unknownOutcomeRequiresRecovery);
         }
 
         if (envelope is null)
         {
             return Fail<T>(FiscalErrorKind.ProtocolError, "PAVO_EMPTY_RESPONSE",
                 "Mali cihaz boş yanıt döndürdü; işlemin sonucu kontrol edilmeli.",
-                $"{method} gövde null", recoverable: true, requiresRecovery: unknownOutcomeRequiresRecovery, notDelivered: false);
+                $"{method} gövde null", recoverable: true, requiresRecovery: unknownOutcomeRequiresRecovery);
         }
 
         if (envelope.HasError)
@@ -133,15 +133,13 @@ public sealed partial class PavoN86RestFiscalDevice
         string userMessage,
         string detail,
         bool recoverable,
-        bool requiresRecovery,
-        bool notDelivered)
+        bool requiresRecovery)
         => FiscalResult<PavoCall<T>>.Fail(new FiscalError(
             kind,
             code,
             userMessage,
             detail,
-            Recoverable: recoverable,
+            IsRetryable: recoverable,
             RequiresRecovery: requiresRecovery,
-            NotDeliveredDeviceClosed: notDelivered,
-            PavoCodeMap.Classify(code)));
+            Condition: PavoCodeMap.Classify(code)));
 }

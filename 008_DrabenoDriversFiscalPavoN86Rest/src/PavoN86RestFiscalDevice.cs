@@ -104,9 +104,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 "PAVO_SERIAL_REQUIRED",
                 "Eşleştirme için cihaz seri numarası zorunludur. Ayarlar > Mali Cihaz ekranından girin.",
                 "TransactionHandle.SerialNumber boş — cihaz 71 (serialNumberMisMatch) ile reddeder",
-                Recoverable: false,
-                RequiresRecovery: false,
-                NotDeliveredDeviceClosed: false));
+                IsRetryable: false,
+                RequiresRecovery: false));
         }
 
         var result = await PostAsync<PavoErrorData>(
@@ -131,9 +130,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 "PAVO_NO_SERIAL",
                 "Cihaz seri numarası döndürmedi. Eşleşme tamamlanamadı.",
                 "POST /Pairing yanıtında TransactionHandle.SerialNumber boş",
-                Recoverable: true,
-                RequiresRecovery: false,
-                NotDeliveredDeviceClosed: false));
+                IsRetryable: true,
+                RequiresRecovery: false));
         }
 
         // The optional expected serial is compared case-insensitively. The error detail shows only
@@ -147,9 +145,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 "PAVO_SERIAL_MISMATCH",
                 "Cihazın döndürdüğü seri numarası, girdiğiniz seri numarasıyla uyuşmuyor. Eşleşme başarısız sayıldı.",
                 "expected=" + Mask(expectedSerial) + " actual=" + Mask(reportedSerial),
-                Recoverable: false,
-                RequiresRecovery: false,
-                NotDeliveredDeviceClosed: false));
+                IsRetryable: false,
+                RequiresRecovery: false));
         }
 
         // The serial is stored only after every check has passed.
@@ -271,9 +268,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 "PAVO_UNATTENDED_MODE_UNKNOWN",
                 "Mali cihaz kiosk modu bilgisini bildirmedi.",
                 "GetDeviceInfo.terminalSettings.isUnattendedMode yok",
-                Recoverable: true,
-                RequiresRecovery: false,
-                NotDeliveredDeviceClosed: false));
+                IsRetryable: true,
+                RequiresRecovery: false));
         }
 
         return FiscalResult<UnattendedModeState>.Ok(new UnattendedModeState(unattended.Value, "device_info"));
@@ -330,9 +326,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 "PAVO_KIOSK_MODE_NO_STATE",
                 "Mali cihaz kiosk modu değişikliğini teyit etmedi.",
                 $"{method}: Data.isAttended yok",
-                Recoverable: true,
-                RequiresRecovery: false,
-                NotDeliveredDeviceClosed: false));
+                IsRetryable: true,
+                RequiresRecovery: false));
         }
 
         // The device reports isAttended, so unattended is its negation.
@@ -344,9 +339,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 "PAVO_KIOSK_MODE_MISMATCH",
                 "Mali cihaz kiosk modu beklenen duruma geçmedi.",
                 $"{method}: Data.isAttended={isAttended} beklenen={!wantUnattended}",
-                Recoverable: true,
-                RequiresRecovery: false,
-                NotDeliveredDeviceClosed: false));
+                IsRetryable: true,
+                RequiresRecovery: false));
         }
 
         return FiscalResult<UnattendedModeState>.Ok(new UnattendedModeState(actualUnattended, "mode_call"));
@@ -368,9 +362,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 "PAVO_NOT_PAIRED",
                 "Mali cihaz eslestirilmemis. Ayarlar > Mali Cihaz ekranindan eslestirin.",
                 "serialNumber bos",
-                Recoverable: false,
-                RequiresRecovery: false,
-                NotDeliveredDeviceClosed: false)));
+                IsRetryable: false,
+                RequiresRecovery: false)));
         }
 
         lock (_lock)
@@ -410,9 +403,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 "PAVO_VAT_RATE_NOT_SUPPORTED",
                 $"\"{item.Name}\" urununun KDV orani ({item.VatRate}) Pavo cihazina gonderilemiyor. Desteklenen oranlar: %1, %10, %20.",
                 $"vatBp={item.VatRate.BasisPoints} — %0 icin istisna kodu (KDV0-351/335/805/808) gerekir, urun kartinda tutulmuyor",
-                Recoverable: false,
-                RequiresRecovery: false,
-                NotDeliveredDeviceClosed: false)));
+                IsRetryable: false,
+                RequiresRecovery: false)));
         }
 
         lock (_lock)
@@ -429,9 +421,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
             "PAVO_NO_DEPARTMENT_SALE",
             "Pavo N86 kisim (daire) satisini desteklemiyor.",
             "AddDepartmentItemAsync — Pavo sozlesmesinde karsiligi yok",
-            Recoverable: false,
-            RequiresRecovery: false,
-            NotDeliveredDeviceClosed: false)));
+            IsRetryable: false,
+            RequiresRecovery: false)));
 
     public Task<FiscalResult<Unit>> ApplyLineDiscountAsync(
         FiscalSaleHandle handle,
@@ -478,9 +469,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 "PAVO_PAYMENT_METHOD_NOT_ENABLED",
                 "Bu odeme turu (" + payment.Method + ") Pavo cihazinda tanimli degil; mali belge olusturulamaz.",
                 "method=" + payment.Method + " — terminalde tanimli araclar PaymentMediators ile gorulur",
-                Recoverable: false,
-                RequiresRecovery: false,
-                NotDeliveredDeviceClosed: false)));
+                IsRetryable: false,
+                RequiresRecovery: false)));
         }
 
         // A card taken outside the device cannot be written to the document, so only card payments
@@ -492,9 +482,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 "PAVO_EXTERNAL_PAYMENT_NOT_DEFINED",
                 "Cihaz disinda cekilen kart, bu Pavo terminaline harici odeme araci tanimli olmadigi icin mali belgeye yazilamiyor. Pavo yetkilinizden terminale harici odeme araci tanimlamasini isteyin.",
                 "CollectOnDevice=false — PaymentMediators yanitinda IsExternal=true arac yok",
-                Recoverable: false,
-                RequiresRecovery: false,
-                NotDeliveredDeviceClosed: false)));
+                IsRetryable: false,
+                RequiresRecovery: false)));
         }
 
         lock (_lock)
@@ -543,9 +532,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 "PAVO_NO_ITEMS",
                 "Satista urun yok; mali belge olusturulamaz.",
                 "AddedSaleItems bos (cihaz 28 doner)",
-                Recoverable: false,
-                RequiresRecovery: false,
-                NotDeliveredDeviceClosed: false));
+                IsRetryable: false,
+                RequiresRecovery: false));
         }
 
         var saleItems = new List<PavoSaleItem>(items.Count);
@@ -593,9 +581,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 "PAVO_PAYMENT_TOTAL_MISMATCH",
                 "Odeme toplami satis toplamiyla eslesmiyor; mali belge olusturulamaz.",
                 $"total={total} paymentTotal={paymentTotal} discount={discount}",
-                Recoverable: false,
-                RequiresRecovery: false,
-                NotDeliveredDeviceClosed: false));
+                IsRetryable: false,
+                RequiresRecovery: false));
         }
 
         var saleRequest = new PavoSaleRequest(
@@ -673,10 +660,9 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 "PAVO_RESUME_SALE_GONE",
                 "Devam ettirilecek satış cihazda bulunamadı; sonucu kontrol ediliyor.",
                 $"resume saleNumber={saleNumber} orderNo={handle.DeviceTransactionId} askıdaki satışlar arasında yok",
-                Recoverable: false,
+                IsRetryable: false,
                 RequiresRecovery: true,
-                NotDeliveredDeviceClosed: false,
-                FiscalCondition.ResumeSaleGone));
+                Condition: FiscalCondition.ResumeSaleGone));
         }
 
         // If the suspended sale already holds taken payments, nothing is resent, so the customer
@@ -688,10 +674,9 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 "PAVO_RESUME_PARTIALLY_PAID",
                 "Bu satışın ödemesinin bir kısmı yazarkasada zaten alınmış. Çift tahsilat olmaması için ödeme yeniden gönderilmedi. Satışı yazarkasa ekranından tamamlayın, ardından mali işlemi kontrol edin.",
                 $"resume saleNumber={saleNumber} orderNo={handle.DeviceTransactionId} askıdaki satışta alınmış ödeme var",
-                Recoverable: false,
+                IsRetryable: false,
                 RequiresRecovery: false,
-                NotDeliveredDeviceClosed: false,
-                FiscalCondition.DeviceActionRequired));
+                Condition: FiscalCondition.DeviceActionRequired));
         }
 
         // With no payments given, the device is asked to complete the suspended sale itself.
@@ -753,9 +738,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                     "PAVO_PAYMENT_METHOD_NOT_ENABLED",
                     $"Bu ödeme türü ({payment.Method}) Pavo cihazında tanımlı değil.",
                     $"resume method={payment.Method}",
-                    Recoverable: false,
-                    RequiresRecovery: false,
-                    NotDeliveredDeviceClosed: false));
+                    IsRetryable: false,
+                    RequiresRecovery: false));
             }
 
             // Only the last payment goes to AddPaymentAndFinalizeSale with receipt information.
@@ -866,9 +850,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                     "PAVO_RESUME_SALE_GONE",
                     "Devam ettirilecek satış cihazda bulunamadı; sonucu kontrol ediliyor.",
                     $"CompleteUncompletedSale saleNumber={saleNumber} orderNo={handle.DeviceTransactionId} → cihaz kod 1",
-                    Recoverable: false,
-                    RequiresRecovery: true,
-                    NotDeliveredDeviceClosed: false));
+                    IsRetryable: false,
+                    RequiresRecovery: true));
             }
 
             return FiscalResult<FiscalReceipt>.Fail(result.Error);
@@ -967,9 +950,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
             "PAVO_CANCEL_UNCERTAIN",
             "Mali cihazdaki iptal işlemi sürüyor; sonucu henüz kesin değil. Cihazı kontrol edin, satışı geri almadan önce iptalin tamamlandığını doğrulayın.",
             $"GetCancellationResult {CancellationPollAttempts} denemede sonuçlanmadı orderNo={deviceTransactionId}",
-            Recoverable: true,
-            RequiresRecovery: true,
-            NotDeliveredDeviceClosed: false));
+            IsRetryable: true,
+            RequiresRecovery: true));
     }
 
     private static FiscalResult<FiscalCancelInfo> BuildCancelInfo(PavoSaleData? data, string endpoint)
@@ -981,9 +963,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 "PAVO_CANCEL_EMPTY",
                 "Mali cihaz iptal sonucunu döndürmedi; sonuç belirsiz.",
                 endpoint + " Data=null",
-                Recoverable: true,
-                RequiresRecovery: true,
-                NotDeliveredDeviceClosed: false));
+                IsRetryable: true,
+                RequiresRecovery: true));
         }
 
         // Only statuses 11 and 13 count as a finished cancellation. Anything else is uncertain and
@@ -995,9 +976,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 $"PAVO_CANCEL_STATUS_{data.StatusId}",
                 "Mali cihaz iptali tamamlamadı; sonucu kesin değil. Satışı geri almadan önce cihazı kontrol edin.",
                 endpoint + " " + PavoSaleMapper.DescribeUncertainty(data),
-                Recoverable: false,
-                RequiresRecovery: true,
-                NotDeliveredDeviceClosed: false));
+                IsRetryable: false,
+                RequiresRecovery: true));
         }
 
         var status = PavoSaleMapper.StatusName(data.StatusId);
@@ -1135,10 +1115,9 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 "PAVO_SALE_IN_PROGRESS",
                 "Yazarkasa önceki satışı hâlâ işliyor (fiş yazdırılıyor ya da belge hazırlanıyor); iptal edilecek askıda satış yok. Cihazın işi bitirmesini bekleyin.",
                 $"saleNumber={pending.Value.DocumentId} orderNo={pending.Value.DeviceTransactionId ?? "-"} askıda değil, cihaz işliyor",
-                Recoverable: true,
+                IsRetryable: true,
                 RequiresRecovery: false,
-                NotDeliveredDeviceClosed: false,
-                FiscalCondition.DeviceActionRequired));
+                Condition: FiscalCondition.DeviceActionRequired));
         }
 
         var abandonRequest = new PavoResumeRequest(
@@ -1203,10 +1182,9 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 "Yazarkasadaki satış iptal edilemedi; cihaz bu satışı hâlâ işliyor olabilir. Yazarkasa ekranını kontrol edin: satış tamamlandıysa \"Mali Fiş Bekliyor\" listesinden fişi yeniden kesin, aksi halde satışı yazarkasa ekranından iptal edin.",
                 $"AbandonSuspendedSale {outcome}; satış listede kaldı saleNumber={stillListed.SaleNumber} "
                     + $"orderNo={stillListed.OrderNo ?? "-"} statusId={stillListed.StatusId}",
-                Recoverable: false,
+                IsRetryable: false,
                 RequiresRecovery: false,
-                NotDeliveredDeviceClosed: false,
-                FiscalCondition.DeviceActionRequired));
+                Condition: FiscalCondition.DeviceActionRequired));
         }
 
         // Local sale state is cleared only after the device no longer lists the sale or has
@@ -1296,9 +1274,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 "PAVO_RECOVERY_EMPTY",
                 "Cihazin satis sorgusu bos dondu; sonuc belirsiz.",
                 "GetSaleResult Data=null",
-                Recoverable: true,
-                RequiresRecovery: true,
-                NotDeliveredDeviceClosed: false));
+                IsRetryable: true,
+                RequiresRecovery: true));
         }
 
         var outcome = PavoSaleMapper.Classify(data);
@@ -1363,9 +1340,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 "PAVO_EMPTY_SALE_DATA",
                 "Mali cihaz satis sonucunu dondurmedi; sonuc belirsiz.",
                 endpoint + " Data=null",
-                Recoverable: false,
-                RequiresRecovery: true,
-                NotDeliveredDeviceClosed: false));
+                IsRetryable: false,
+                RequiresRecovery: true));
         }
 
         var outcome = PavoSaleMapper.Classify(data);
@@ -1388,9 +1364,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 $"PAVO_SALE_STATUS_{data.StatusId}",
                 "Mali cihaz satışı tamamlamadı (" + statusText + ").",
                 endpoint + " " + PavoSaleMapper.DescribeUncertainty(data),
-                Recoverable: false,
-                RequiresRecovery: false,
-                NotDeliveredDeviceClosed: false));
+                IsRetryable: false,
+                RequiresRecovery: false));
         }
 
         if (outcome == PavoSaleMapper.SaleOutcome.Uncertain)
@@ -1400,9 +1375,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 $"PAVO_SALE_UNCERTAIN_{data.StatusId}",
                 "Mali cihazdaki satışın sonucu kesin değil: belge tamamlanmamış olabilir ama tahsilat yapılmış olabilir. Satışı GERİ ALMADAN önce cihazı kontrol edin.",
                 endpoint + " " + PavoSaleMapper.DescribeUncertainty(data),
-                Recoverable: false,
-                RequiresRecovery: true,
-                NotDeliveredDeviceClosed: false));
+                IsRetryable: false,
+                RequiresRecovery: true));
         }
 
         var receiptNo = data.FinancialDocuments?
@@ -1417,9 +1391,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 "PAVO_NO_RECEIPT_NO",
                 "Mali cihaz belge numarasi dondurmedi; satis mali olarak tamamlandi SAYILMAZ.",
                 $"{endpoint} statusId={data.StatusId} invoiceNo/saleNumber bos",
-                Recoverable: false,
-                RequiresRecovery: true,
-                NotDeliveredDeviceClosed: false));
+                IsRetryable: false,
+                RequiresRecovery: true));
         }
 
         var cardRefs = data.AddedPayments?
@@ -1454,10 +1427,9 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
             $"Banka kartı onaylamadı: {decline.Item2} (yanıt kodu {decline.Item1}). Para çekilmedi, mali fiş kesilmedi."
                 + (stillSuspended ? " Satış yazarkasada askıda duruyor; başka kartla ya da nakitle tekrar deneyin." : ""),
             $"{endpoint} {PavoSaleMapper.DescribeUncertainty(data)} bankaYanıtKodu={decline.Item1}",
-            Recoverable: false,
+            IsRetryable: false,
             RequiresRecovery: false,
-            NotDeliveredDeviceClosed: false,
-            FiscalCondition.CardDeclined);
+            Condition: FiscalCondition.CardDeclined);
     }
 
     private async Task<FiscalError> ExplainAddPaymentErrorAsync(FiscalError original, string orderNo, CancellationToken ct)
@@ -1511,9 +1483,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                     "PAVO_NO_ACTIVE_SALE",
                     "Mali cihazda acik bir satis yok.",
                     "BeginFiscalSaleAsync cagrilmadan kalem/odeme/sonlandirma istendi",
-                    Recoverable: false,
-                    RequiresRecovery: false,
-                    NotDeliveredDeviceClosed: false);
+                    IsRetryable: false,
+                    RequiresRecovery: false);
             }
 
             if (!string.Equals(_activeDeviceTransactionId, handle.DeviceTransactionId, StringComparison.Ordinal))
@@ -1523,9 +1494,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                     "PAVO_HANDLE_MISMATCH",
                     "Mali cihazdaki islem, gonderilen satisla eslesmiyor.",
                     "active=" + _activeDeviceTransactionId + " handle=" + handle.DeviceTransactionId,
-                    Recoverable: false,
-                    RequiresRecovery: false,
-                    NotDeliveredDeviceClosed: false);
+                    IsRetryable: false,
+                    RequiresRecovery: false);
             }
         }
 
@@ -1564,9 +1534,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 "PAVO_REFUND_NO_ORIGINAL_REF",
                 "İade için orijinal satışın cihaz kaydı (sipariş no ya da mali belge no) gerekiyor; kayıtta yok.",
                 "RefundRequest.OriginalDeviceTransactionId ve OriginalFiscalReceiptNo boş",
-                Recoverable: false,
-                RequiresRecovery: false,
-                NotDeliveredDeviceClosed: false));
+                IsRetryable: false,
+                RequiresRecovery: false));
         }
 
         var query = new PavoSaleQuery(orderNo, null, invoiceNo);
@@ -1590,9 +1559,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 "PAVO_REFUND_SALE_NOT_RETURNABLE",
                 "Cihaz bu satış için iade edilebilir kalem bildirmedi.",
                 $"GetReturnableSale orderNo={orderNo} invoiceNo={invoiceNo} boş döndü",
-                Recoverable: false,
-                RequiresRecovery: false,
-                NotDeliveredDeviceClosed: false));
+                IsRetryable: false,
+                RequiresRecovery: false));
         }
 
         var returnItems = BuildReturnItems(request.Items, sale.AddedSaleItems);
@@ -1647,9 +1615,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 "PAVO_REFUND_ITEMS_REQUIRED",
                 "İade edilen ürünler bildirilmediği için mali iade belgesi kesilemedi; kart parasını elle iade edin.",
                 "RefundRequest.Items boş — Pavo PartialReturn kalem bazlıdır (RelatedSaleItemId), tam iade varsayımı yapılmaz",
-                Recoverable: false,
-                RequiresRecovery: false,
-                NotDeliveredDeviceClosed: false));
+                IsRetryable: false,
+                RequiresRecovery: false));
         }
 
         foreach (var line in requested)
@@ -1670,9 +1637,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                     "PAVO_REFUND_ITEM_NOT_MATCHED",
                     "\"" + line.Name + "\" kalemi cihazdaki satışın iade edilebilir kalemleriyle eşleşmedi; iade cihaz üzerinden yapılmalı.",
                     $"ad={line.Name} birimFiyat={unitPrice} miktar={quantity} eşleşme yok/miktar yetersiz",
-                    Recoverable: false,
-                    RequiresRecovery: false,
-                    NotDeliveredDeviceClosed: false));
+                    IsRetryable: false,
+                    RequiresRecovery: false));
             }
 
             used.Add(match.Id);
@@ -1791,9 +1757,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
                 "PAVO_REPORT_NOT_CREATED",
                 (listType == "Z" ? "Z" : "X") + " raporu cihazda oluşturulamadı ya da numarası okunamadı. Cihaz ekranından/çıktısından kontrol edin; körlemesine tekrar denemeyin.",
                 $"CreateReport {createType} yanıtı başarılıydı ancak {requestedAt:HH:mm:ss} sonrasında {listType} raporu listelenmedi",
-                Recoverable: false,
-                RequiresRecovery: false,
-                NotDeliveredDeviceClosed: false));
+                IsRetryable: false,
+                RequiresRecovery: false));
         }
 
         return FiscalResult<ReportResult>.Ok(new ReportResult(
@@ -1921,9 +1886,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
             "PAVO_HOST_NOT_PRIVATE",
             "Bu IP adresi yerel ağ dışında görünüyor. Pavo N86 yalnızca aynı yerel ağdaki (Wi-Fi/Ethernet) bir IP ile kullanılabilir.",
             "host=" + _options.Host + " özel LAN aralığında değil",
-            Recoverable: false,
-            RequiresRecovery: false,
-            NotDeliveredDeviceClosed: false);
+            IsRetryable: false,
+            RequiresRecovery: false);
     }
 
     private static FiscalError NotEnabledYet(string operation)
@@ -1933,9 +1897,8 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
             "PAVO_PHASE_NOT_ENABLED",
             "Pavo N86 satış/iade akışı bu sürümde henüz etkin değil. Mali cihaz olarak Hugin S1 kullanın.",
             operation + " çağrıldı — sürücü F1 (taşıma katmanı) fazında; satış yolları F2+ ile gelir.",
-            Recoverable: false,
-            RequiresRecovery: false,
-            NotDeliveredDeviceClosed: false);
+            IsRetryable: false,
+            RequiresRecovery: false);
     }
 
     private static string Mask(string value)
