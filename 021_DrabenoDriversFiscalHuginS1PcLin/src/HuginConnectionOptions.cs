@@ -8,9 +8,10 @@ public sealed record HuginConnectionOptions(
     int Port,
     string SoftwareId,
     string HardwareId,
-    string SerialNumber,
-    string CertificateFingerprint,
+    string? SerialNumber,
+    string? CertificateFingerprint,
     int TimeoutSeconds,
     bool CustomerCopyEnabled,
     bool SingleCardPreAdd = false,
-    bool ExternalCardAsCash = false);
+    bool ExternalCardAsCash = false,
+    bool CustomerCopyDuplicate = false);

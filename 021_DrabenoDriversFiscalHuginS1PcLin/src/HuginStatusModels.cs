@@ -9,7 +9,7 @@ namespace Drabeno.Drivers.Fiscal.HuginS1PcLink;
 /// </summary>
 internal sealed record HuginStatusData(
     [property: JsonPropertyName("state")] string State,
-    [property: JsonPropertyName("activeDocument")] HuginStatusDocument ActiveDocument,
+    [property: JsonPropertyName("activeDocument")] HuginStatusDocument? ActiveDocument,
     [property: JsonPropertyName("lastDocuments")] IReadOnlyList<HuginStatusDocument> LastDocuments);
 
 /// <summary>
@@ -20,7 +20,8 @@ internal sealed record HuginStatusDocument(
     [property: JsonPropertyName("documentStatus")] string DocumentStatus,
     [property: JsonPropertyName("amount")] string Amount,
     [property: JsonPropertyName("documentTime")] string? DocumentTime = null,
-    [property: JsonPropertyName("eftPayments")] IReadOnlyList<HuginStatusEftPayment>? EftPayments = null);
+    [property: JsonPropertyName("eftPayments")] IReadOnlyList<HuginStatusEftPayment>? EftPayments = null,
+    [property: JsonPropertyName("receiptNo")] string? ReceiptNo = null);
 
 /// <summary>
 /// One EFT payment within a status document; PaymentId is nullable, so a missing or null paymentId
