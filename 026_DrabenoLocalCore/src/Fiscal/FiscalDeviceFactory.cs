@@ -163,7 +163,7 @@ public sealed class FiscalDeviceFactory : IFiscalDeviceFactory
                 Host: profile.Host ?? throw new InvalidOperationException("Hugin cihazı için IP adresi zorunludur."),
                 Port: profile.Port ?? 4443,
                 SoftwareId: profile.SoftwareId ?? string.Empty,
-                ApiKey: profile.HardwareId ?? string.Empty,
+                HardwareId: profile.HardwareId ?? string.Empty,
                 SerialNumber: profile.SerialNumber,
                 CertificateFingerprint: profile.CertificateFingerprint,
                 TimeoutSeconds: profile.TimeoutSeconds,
