@@ -174,7 +174,7 @@ public sealed class FiscalDeviceFactory : IFiscalDeviceFactory
                 Host: profile.Host ?? throw new InvalidOperationException("Pavo N86 cihazı için IP adresi zorunludur."),
                 Port: profile.Port ?? 4567,
                 SerialNumber: profile.SerialNumber,
-                ApiKey: string.IsNullOrWhiteSpace(profile.HardwareId) ? "MAYDAYPOS" : profile.HardwareId,
+                Fingerprint: string.IsNullOrWhiteSpace(profile.HardwareId) ? "MAYDAYPOS" : profile.HardwareId,
                 CertificateFingerprint: profile.CertificateFingerprint,
                 TimeoutSeconds: profile.TimeoutSeconds,
                 CustomerCopyEnabled: profile.CustomerCopyEnabled), _rejectSink),

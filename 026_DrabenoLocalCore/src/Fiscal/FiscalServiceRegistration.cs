@@ -7,6 +7,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Drabeno.Drivers.Fiscal.HuginS1PcLink;
 using Drabeno.Drivers.Fiscal.Mock;
+using Drabeno.Drivers.Fiscal.PavoN86Rest;
 using Drabeno.LocalCore.Infrastructure;
 
 namespace Drabeno.LocalCore.Fiscal;
@@ -75,6 +76,11 @@ public static class FiscalServiceRegistration
         builder.Services.AddSingleton(sp => TokenCloudSettings.From(builder.Configuration,
             sp.GetService<IAppDataPaths>()?.DataDirectory));
         builder.Services.AddSingleton<IFiscalDeviceFactory, FiscalDeviceFactory>();
+        // LAN cihazları kendinden imzalı sertifika kullanır; parmak izi sabitlemesi bu istemcilerde yapılır.
+        builder.Services.AddHttpClient(PavoN86RestFiscalDevice.HttpClientName).ConfigurePrimaryHttpMessageHandler(() =>
+            new HttpClientHandler { ServerCertificateCustomValidationCallback = PavoCertificateValidator.Validate });
+        builder.Services.AddHttpClient(HuginS1PcLinkFiscalDevice.HttpClientName).ConfigurePrimaryHttpMessageHandler(() =>
+            new HttpClientHandler { ServerCertificateCustomValidationCallback = HuginCertificateValidator.Validate });
         builder.Services.AddSingleton<FiscalDeviceActivityGate>();
         builder.Services.AddSingleton(sp => new FiscalCardFailureStreak(
             sp.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>(),
