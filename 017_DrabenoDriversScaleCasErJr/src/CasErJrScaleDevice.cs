@@ -202,7 +202,7 @@ public sealed class CasErJrScaleDevice : IScaleDevice
             case CasFrameStatus.Overload:
                 return ScaleResult<ScaleReading>.Fail(new ScaleError(
                     ScaleErrorKind.Overload, "E_OVERLOAD",
-                    "Terazi kapasitesi asildi.", "CAS frame status=OL", CanRetry: true));
+                    "Terazi kapasitesi asildi.", "CAS frame status=OL", IsRetryable: true));
             case CasFrameStatus.Unknown:
                 return null;
             default:
@@ -269,17 +269,17 @@ public sealed class CasErJrScaleDevice : IScaleDevice
     private static ScaleError UnstableError(int attempts) => new(
         ScaleErrorKind.UnstableReading, "E_UNSTABLE",
         "Teraziden gecerli bir agirlik cercevesi alinamadi. Baglantiyi ve protokol ayarini kontrol edin.",
-        $"{attempts} deneme icinde ayristirilabilir cerceve alinamadi", CanRetry: true);
+        $"{attempts} deneme icinde ayristirilabilir cerceve alinamadi", IsRetryable: true);
 
     private static ScaleError NotConfigured() => new(
         ScaleErrorKind.NotConfigured, "E_NOT_CONFIGURED",
         "Terazi portu yapilandirilmamis. Ayarlar > Terazi Ayarlari bolumunden port secin.",
-        "ScaleSettings.PortName bos", CanRetry: false);
+        "ScaleSettings.PortName bos", IsRetryable: false);
 
     private static ScaleError Timeout() => new(
         ScaleErrorKind.Timeout, "E_TIMEOUT",
         "Teraziden cevap alinamadi. Kabloyu, baud rate ve protokol ayarini kontrol edin.",
-        "SerialPort ReadLine timeout", CanRetry: true);
+        "SerialPort ReadLine timeout", IsRetryable: true);
 
     /// <summary>
     /// The error kind is Timeout and the code is E_TIMEOUT, matching Timeout(), even though the
@@ -288,13 +288,13 @@ public sealed class CasErJrScaleDevice : IScaleDevice
     public static ScaleError NoData() => new(
         ScaleErrorKind.Timeout, "E_TIMEOUT",
         "Teraziden veri gelmiyor. Terazinin acik oldugunu, Terazi Ayarlari'nda dogru COM portunun secildigini ve kabloyu kontrol edin.",
-        "CAS surekli: oturum basindan beri gecerli satir yok", CanRetry: true);
+        "CAS surekli: oturum basindan beri gecerli satir yok", IsRetryable: true);
 
     public static ScaleError BadLines(int rejected) => new(
         ScaleErrorKind.BadFrame, "E_PROTOCOL",
         "Teraziden veri geliyor ama cozulemiyor. Baud rate ve protokol ayarini kontrol edin.",
-        $"CAS surekli: {rejected} satir cerceve olarak cozulemedi", CanRetry: true);
+        $"CAS surekli: {rejected} satir cerceve olarak cozulemedi", IsRetryable: true);
 
     public static ScaleError NotConnected(Exception ex) => new(
-        ScaleErrorKind.Offline, "E_CONN", ScaleConnectionMessages.For(ex), ex.GetType().Name, CanRetry: true);
+        ScaleErrorKind.Offline, "E_CONN", ScaleConnectionMessages.For(ex), ex.GetType().Name, IsRetryable: true);
 }

@@ -67,8 +67,8 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
                 DriverKey,
                 _config.PortName,
                 _config.BaudRate,
-                Detail: "Seles WTP-30 (RS232 - ENQ/ACK/DC1, deneysel/dogrulanmamis)",
-                DetectedAt: DateTimeOffset.UtcNow));
+                Model: "Seles WTP-30 (RS232 - ENQ/ACK/DC1, deneysel/dogrulanmamis)",
+                CheckedAtUtc: DateTimeOffset.UtcNow));
         }
         catch (TimeoutException)
         {
@@ -210,8 +210,8 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
             case SelesFrameStatus.Stable:
                 return ScaleResult<ScaleReading>.Ok(new ScaleReading(
                     parsed.WeightKg,
-                    IsStable: true,
-                    ReadAt: DateTimeOffset.UtcNow));
+                    Stable: true,
+                    ReadAtUtc: DateTimeOffset.UtcNow));
 
             case SelesFrameStatus.Overload:
                 return ScaleResult<ScaleReading>.Fail(new ScaleError(
@@ -219,7 +219,7 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
                     "E_OVERLOAD",
                     "Terazi kapasitesi asildi.",
                     "Seles frame status=OL",
-                    Recoverable: true));
+                    IsRetryable: true));
 
             case SelesFrameStatus.Unstable:
                 // Bayraklı dengesiz okuma beklemeye devam eder; bayraksız okuma
@@ -240,8 +240,8 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
                 {
                     return ScaleResult<ScaleReading>.Ok(new ScaleReading(
                         parsed.WeightKg,
-                        IsStable: true,
-                        ReadAt: DateTimeOffset.UtcNow));
+                        Stable: true,
+                        ReadAtUtc: DateTimeOffset.UtcNow));
                 }
 
                 previousUnmarked = parsed.WeightKg;
@@ -449,8 +449,8 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
                 DriverKey,
                 _config.PortName,
                 _config.BaudRate,
-                Detail: "Seles WTP (RS232 - surekli cikti, regex)",
-                DetectedAt: DateTimeOffset.UtcNow));
+                Model: "Seles WTP (RS232 - surekli cikti, regex)",
+                CheckedAtUtc: DateTimeOffset.UtcNow));
         }
         catch (TimeoutException)
         {
@@ -531,7 +531,7 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
                         capacity.ErrorCode!,
                         capacity.ErrorMessage!,
                         $"raw='{rawLine}'",
-                        Recoverable: true));
+                        IsRetryable: true));
                 }
 
                 DateTimeOffset observedAt = DateTimeOffset.UtcNow;
@@ -540,7 +540,7 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
                 // requireStable false means TestConnectionRegexAsync - any accepted frame is enough
                 if (!requireStable)
                 {
-                    return ScaleResult<ScaleReading>.Ok(new ScaleReading(sampleWeight, IsStable: true, ReadAt: observedAt));
+                    return ScaleResult<ScaleReading>.Ok(new ScaleReading(sampleWeight, Stable: true, ReadAtUtc: observedAt));
                 }
 
                 // Samples are added only after the capacity check, so the software stability
@@ -556,7 +556,7 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
                         continue;
                     }
 
-                    return ScaleResult<ScaleReading>.Ok(new ScaleReading(sampleWeight, IsStable: true, ReadAt: observedAt));
+                    return ScaleResult<ScaleReading>.Ok(new ScaleReading(sampleWeight, Stable: true, ReadAtUtc: observedAt));
                 }
 
                 if (_config.StabilizationMode == ScaleStabilizationMode.SoftwareStable)
@@ -570,13 +570,13 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
                         continue;
                     }
 
-                    return ScaleResult<ScaleReading>.Ok(new ScaleReading(sampleWeight, IsStable: true, ReadAt: observedAt));
+                    return ScaleResult<ScaleReading>.Ok(new ScaleReading(sampleWeight, Stable: true, ReadAtUtc: observedAt));
                 }
 
                 // Auto
                 if (SelesWeightPolicy.IsConsistentWithPrevious(sampleWeight, previousUnmarked, _config.StableToleranceKg))
                 {
-                    return ScaleResult<ScaleReading>.Ok(new ScaleReading(sampleWeight, IsStable: true, ReadAt: observedAt));
+                    return ScaleResult<ScaleReading>.Ok(new ScaleReading(sampleWeight, Stable: true, ReadAtUtc: observedAt));
                 }
 
                 previousUnmarked = sampleWeight;
@@ -584,10 +584,10 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
         }
 
         // When no stable reading was found but at least one weight was accepted, the last weight
-        // is returned with IsStable set to false. A failure is returned only when no weight was
+        // is returned with Stable set to false. A failure is returned only when no weight was
         // accepted at all.
         return samples.Count > 0
-            ? ScaleResult<ScaleReading>.Ok(new ScaleReading(samples[^1].WeightKg, IsStable: false, ReadAt: DateTimeOffset.UtcNow))
+            ? ScaleResult<ScaleReading>.Ok(new ScaleReading(samples[^1].WeightKg, Stable: false, ReadAtUtc: DateTimeOffset.UtcNow))
             : ScaleResult<ScaleReading>.Fail(UnstableError(MaxFramesPerReadRegex));
     }
 
@@ -684,28 +684,28 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
         "E_UNSTABLE",
         "Terazi kararli bir agirlik vermedi. Urunu teraziye duzgun yerlestirip tekrar deneyin.",
         $"{attempts} deneme icinde kararli okuma alinamadi",
-        Recoverable: true);
+        IsRetryable: true);
 
     private static ScaleError NotConfigured() => new(
         ScaleErrorKind.NotConfigured,
         "E_NOT_CONFIGURED",
         "Terazi portu yapilandirilmamis. Ayarlar > Terazi Ayarlari bolumunden port secin.",
         "ScaleSettings.PortName bos",
-        Recoverable: false);
+        IsRetryable: false);
 
     private static ScaleError Timeout() => new(
         ScaleErrorKind.Timeout,
         "E_TIMEOUT",
         "Teraziden veri alinamadi. Kabloyu, baud rate ve protokol ayarlarini kontrol edin.",
         "SerialPort ReadTimeout",
-        Recoverable: true);
+        IsRetryable: true);
 
     private static ScaleError HandshakeFailed(string detail) => new(
         ScaleErrorKind.ReadFailed,
         "E_HANDSHAKE",
         "Terazi ile el sikismasi basarisiz. ACK/DC1 ayarlarini kontrol edin.",
         detail,
-        Recoverable: true);
+        IsRetryable: true);
 
     /// <summary>
     /// The user-facing text comes from the exception type, and the exception type name is kept as
@@ -716,12 +716,12 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
         "E_CONN",
         ScaleConnectionMessages.For(ex),
         ex.GetType().Name,
-        Recoverable: true);
+        IsRetryable: true);
 
     private static ScaleError BufferOverflow() => new(
         ScaleErrorKind.ReadFailed,
         "SELES_BUFFER_OVERFLOW",
         "Terazi verisi beklenen satir sonunu bulamadan tamponu doldurdu. Satir sonu ayarini kontrol edin.",
         "SelesLineBuffer.MaxLineBufferBytes asildi, tampon temizlendi",
-        Recoverable: true);
+        IsRetryable: true);
 }
