@@ -315,8 +315,7 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
                 int readCount;
                 try
                 {
-                    readCount = await port.BaseStream.ReadAsync(buffer.AsMemory(0, buffer.Length), ct)
-                        .ConfigureAwait(false);
+                    readCount = await ReadOrTimeoutAsync(port, buffer, ct).ConfigureAwait(false);
                 }
                 catch (TimeoutException)
                 {
@@ -493,7 +492,7 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
         for (int attempt = 0; attempt < MaxFramesPerReadRegex; attempt++)
         {
             ct.ThrowIfCancellationRequested();
-            int count = await port.BaseStream.ReadAsync(readBuffer.AsMemory(0, readBuffer.Length), ct).ConfigureAwait(false);
+            int count = await ReadOrTimeoutAsync(port, readBuffer, ct).ConfigureAwait(false);
             if (count <= 0)
             {
                 continue;
@@ -589,6 +588,16 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
         return samples.Count > 0
             ? ScaleResult<ScaleReading>.Ok(new ScaleReading(samples[^1].WeightKg, Stable: false, ReadAtUtc: DateTimeOffset.UtcNow))
             : ScaleResult<ScaleReading>.Fail(UnstableError(MaxFramesPerReadRegex));
+    }
+
+    /// <summary>
+    /// System.IO.Ports'un Unix uygulaması BaseStream.ReadAsync'te ReadTimeout'u uygulamaz; süre
+    /// dolunca burada TimeoutException fırlatılır, Windows'taki gibi.
+    /// </summary>
+    private static async Task<int> ReadOrTimeoutAsync(SerialPort port, byte[] buffer, CancellationToken ct)
+    {
+        int read = await SerialPortTransport.ReadAsync(port, buffer, port.ReadTimeout, ct).ConfigureAwait(false);
+        return read > 0 ? read : throw new TimeoutException();
     }
 
     private Task<SerialPort> OpenPortWithRetryAsync(CancellationToken ct)
@@ -693,7 +702,7 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
         "ScaleSettings.PortName bos",
         IsRetryable: false);
 
-    private static ScaleError Timeout() => new(
+    internal static ScaleError Timeout() => new(
         ScaleErrorKind.Timeout,
         "E_TIMEOUT",
         "Teraziden veri alinamadi. Kabloyu, baud rate ve protokol ayarlarini kontrol edin.",
@@ -718,7 +727,7 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
         ex.GetType().Name,
         IsRetryable: true);
 
-    private static ScaleError BufferOverflow() => new(
+    internal static ScaleError BufferOverflow() => new(
         ScaleErrorKind.ReadFailed,
         "SELES_BUFFER_OVERFLOW",
         "Terazi verisi beklenen satir sonunu bulamadan tamponu doldurdu. Satir sonu ayarini kontrol edin.",
