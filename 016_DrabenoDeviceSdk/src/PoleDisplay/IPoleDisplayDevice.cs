@@ -22,7 +22,6 @@ public enum PoleDisplayProtocol
 	EscPos,
 	Cd5220,
 	Aedex,
-	LogicControls,
 	/// <summary>
 	/// Numeric LED display: one line of digits with indicator lamps.
 	/// </summary>
@@ -30,7 +29,11 @@ public enum PoleDisplayProtocol
 	Custom,
 	Epson = EscPos,
 	Partner = Cd5220,
-	VfdClear = Led8
+	VfdClear = Led8,
+	/// <summary>
+	/// 015's name for the same numeric LED commands (ESC s lamp, ESC Q A digits, CR).
+	/// </summary>
+	LogicControls = Led8
 }
 
 public enum PoleDisplayCharset
