@@ -206,7 +206,9 @@ public sealed class CasErJrScaleDevice : IScaleDevice
             case CasFrameStatus.Unknown:
                 return null;
             default:
-                return ScaleResult<ScaleReading>.Ok(new ScaleReading(frame.WeightKg, Stable: true, DateTimeOffset.UtcNow));
+                // "US" isaretli satir dengesiz doner; durum tokeni olmayan satir kararli sayilir.
+                return ScaleResult<ScaleReading>.Ok(new ScaleReading(frame.WeightKg,
+                    Stable: frame.Status == CasFrameStatus.Stable || !frame.HasStatusToken, DateTimeOffset.UtcNow));
         }
     }
 
