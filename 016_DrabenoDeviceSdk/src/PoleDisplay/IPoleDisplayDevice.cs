@@ -42,7 +42,10 @@ public enum PoleDisplayCharset
 	Cp857,
 	Cp437,
 	Cp1254,
-	Utf8TrFallback
+	/// <summary>
+	/// 015's name for Cp1254 (it encodes with Windows-1254).
+	/// </summary>
+	Utf8TrFallback = Cp1254
 }
 
 public enum PoleDisplayParity
