@@ -31,6 +31,16 @@ public class SelesWtpScaleDeviceTests
     }
 
     [Fact]
+    public async Task Handshake_overload_frame_is_an_error_not_a_weight()
+    {
+        using var scale = new SelesWtpDevice(continuous: false) { WeightKg = 12m, Overload = true };
+
+        var read = await Driver(scale, ScaleProtocol.SelesEnqAckDc1).ReadWeightAsync(CancellationToken.None);
+
+        Assert.Equal("E_OVERLOAD", read.Error?.Code);
+    }
+
+    [Fact]
     public async Task Continuous_read_of_a_moving_weight_returns_it_as_unstable()
     {
         using var scale = new SelesWtpDevice(continuous: true, intervalMs: 20) { WeightKg = 3.5m, Stable = false };
