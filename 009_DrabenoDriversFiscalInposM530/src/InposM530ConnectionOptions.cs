@@ -5,8 +5,8 @@ namespace Drabeno.Drivers.Fiscal.InposM530;
 /// </summary>
 public sealed record InposM530ConnectionOptions(
     string SidecarBaseUrl,
-    string EcrSerialNo,
-    uint ApplicationNo,
-    string ListenIp,
-    int ListenPort,
+    string SerialNumber,
+    uint DeviceNumber,
+    string UdpLocalAddress,
+    int UdpListenPort,
     int TimeoutSeconds);

@@ -95,14 +95,14 @@ public sealed class InposM530FiscalDevice : IFiscalDevice
 
             // The serial check runs only when a serial is configured. The comparison ignores case,
             // and both values are masked in the error detail.
-            if (!string.IsNullOrWhiteSpace(_options.EcrSerialNo)
-                && !string.Equals(info.SerialNo, _options.EcrSerialNo, StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrWhiteSpace(_options.SerialNumber)
+                && !string.Equals(info.SerialNo, _options.SerialNumber, StringComparison.OrdinalIgnoreCase))
             {
                 return FiscalResult<DeviceInfo>.Fail(new FiscalError(
                     FiscalErrorKind.DeviceBusyOrMismatch,
                     "INPOS_SERIAL_MISMATCH",
                     "Bağlanan yazarkasanın sicil numarası, ayarlarda kayıtlı numarayla uyuşmuyor.",
-                    $"beklenen={Mask(_options.EcrSerialNo)} cihaz={Mask(info.SerialNo)}"));
+                    $"beklenen={Mask(_options.SerialNumber)} cihaz={Mask(info.SerialNo)}"));
             }
 
             return FiscalResult<DeviceInfo>.Ok(new DeviceInfo(
@@ -201,7 +201,7 @@ public sealed class InposM530FiscalDevice : IFiscalDevice
         return Task.FromResult(FiscalResult<PairingInfo>.Ok(new PairingInfo(
             PairingCode: "inpos-external-gmp3",
             PairedAt: DateTimeOffset.UtcNow,
-            SerialNumber: _options.EcrSerialNo,
+            SerialNumber: _options.SerialNumber,
             ExpirationDate: null)));
     }
 
@@ -354,19 +354,19 @@ public sealed class InposM530FiscalDevice : IFiscalDevice
         {
             items = items.Select(i => new
             {
-                description = i.Name,
-                vatBp = i.VatRate.BasisPoints,
-                department = i.DepartmentNo ?? 0,
+                name = i.Name,
+                vatBasisPoints = i.VatRate.BasisPoints,
+                section = i.DepartmentNo ?? 0,
                 unitPriceMinor = i.UnitPrice.Minor,
                 quantityScaled = i.Quantity.Scaled,
                 unit = MapUnit(i.Unit),
-                discountType = 0,
-                discountValueMinor = 0L
+                discountRate = 0,
+                discountAmountMinor = 0L
             }).ToList(),
-            totalDiscountAmountMinor = totalDiscount.Minor,
+            totalDiscountMinor = totalDiscount.Minor,
             payments = payments.Select(ToSalePayment).ToList(),
-            approvalTimeoutMs = CardSaleTimeoutMs,
-            timeoutMs = DeviceTimeoutMs
+            saleTimeoutMs = CardSaleTimeoutMs,
+            stepTimeoutMs = DeviceTimeoutMs
         };
 
         SidecarSaleResult? result;
@@ -498,19 +498,19 @@ public sealed class InposM530FiscalDevice : IFiscalDevice
         {
             items = request.Items.Select(i => new
             {
-                description = i.Name,
-                vatBp = i.VatRate.BasisPoints,
-                department = i.DepartmentNo ?? 0,
+                name = i.Name,
+                vatBasisPoints = i.VatRate.BasisPoints,
+                section = i.DepartmentNo ?? 0,
                 unitPriceMinor = i.UnitPrice.Minor,
                 quantityScaled = i.Quantity.Scaled,
                 unit = MapUnit(i.Unit),
-                discountType = 0,
-                discountValueMinor = 0L
+                discountRate = 0,
+                discountAmountMinor = 0L
             }).ToList(),
             paymentType = MapPaymentType(refundPaymentType),
-            collectOnDevice = anyCardRefund,
-            approvalTimeoutMs = CardSaleTimeoutMs,
-            timeoutMs = DeviceTimeoutMs
+            openEftposForCard = anyCardRefund,
+            saleTimeoutMs = CardSaleTimeoutMs,
+            stepTimeoutMs = DeviceTimeoutMs
         };
 
         SidecarSaleResult? result;
@@ -824,10 +824,10 @@ public sealed class InposM530FiscalDevice : IFiscalDevice
     {
         using var response = await client.PostAsJsonAsync("/connect", new
         {
-            ecrSerialNo = _options.EcrSerialNo,
-            applicationNo = _options.ApplicationNo,
-            listenIp = _options.ListenIp,
-            listenPort = _options.ListenPort,
+            ecrSerialNo = _options.SerialNumber,
+            applicationNo = _options.DeviceNumber,
+            listenIp = _options.UdpLocalAddress,
+            port = _options.UdpListenPort,
             timeoutMs = ConnectTimeoutMs
         }, ct);
 
