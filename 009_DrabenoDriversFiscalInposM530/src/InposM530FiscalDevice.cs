@@ -109,8 +109,8 @@ public sealed class InposM530FiscalDevice : IFiscalDevice
                 Model: "Inpos M530",
                 SerialNumber: info.SerialNo,
                 FirmwareVersion: $"inposext {info.InposextVersion}",
-                IsPaired: !string.IsNullOrWhiteSpace(info.SerialNo),
-                DeviceDateTime: info.EcrDateTimeUnix > 0
+                IsFiscalized: !string.IsNullOrWhiteSpace(info.SerialNo),
+                DeviceTimeUtc: info.EcrDateTimeUnix > 0
                     ? DateTimeOffset.FromUnixTimeSeconds(info.EcrDateTimeUnix)
                     : DateTimeOffset.UtcNow));
         }
@@ -152,8 +152,8 @@ public sealed class InposM530FiscalDevice : IFiscalDevice
             return FiscalResult<HealthStatus>.Ok(new HealthStatus(
                 IsHealthy: true,
                 State: state,
-                Message: connect.AlreadyConnected ? "Zaten bağlı." : "Bağlantı kuruldu.",
-                InspectedAt: DateTimeOffset.UtcNow));
+                Detail: connect.AlreadyConnected ? "Zaten bağlı." : "Bağlantı kuruldu.",
+                CheckedAtUtc: DateTimeOffset.UtcNow));
         }
         catch (Exception ex)
         {
@@ -180,8 +180,8 @@ public sealed class InposM530FiscalDevice : IFiscalDevice
                 Model: "Inpos M530",
                 SerialNumber: info.SerialNo,
                 FirmwareVersion: $"inposext {info.InposextVersion}",
-                IsPaired: !string.IsNullOrWhiteSpace(info.SerialNo),
-                DeviceDateTime: info.EcrDateTimeUnix > 0
+                IsFiscalized: !string.IsNullOrWhiteSpace(info.SerialNo),
+                DeviceTimeUtc: info.EcrDateTimeUnix > 0
                     ? DateTimeOffset.FromUnixTimeSeconds(info.EcrDateTimeUnix)
                     : DateTimeOffset.UtcNow));
         }
@@ -199,10 +199,9 @@ public sealed class InposM530FiscalDevice : IFiscalDevice
     {
         // Eşleme cihaz tarafında harici olarak yapılır; bridge'den eşleme yok.
         return Task.FromResult(FiscalResult<PairingInfo>.Ok(new PairingInfo(
-            PairingCode: "inpos-external-gmp3",
-            PairedAt: DateTimeOffset.UtcNow,
-            SerialNumber: _options.SerialNumber,
-            ExpirationDate: null)));
+            PairingToken: "inpos-external-gmp3",
+            PairedAtUtc: DateTimeOffset.UtcNow,
+            ObservedSerialNumber: _options.SerialNumber)));
     }
 
     public Task<FiscalResult<Unit>> UnpairAsync(CancellationToken ct) =>
@@ -426,14 +425,14 @@ public sealed class InposM530FiscalDevice : IFiscalDevice
                 new MoneyMinor(v.GrossMinor))).ToList();
 
         var receipt = new FiscalReceipt(
-            ReceiptNumber: result.ReceiptNo.ToString(),
-            ReportNumber: $"{result.ZNo}-{result.ReceiptNo}",
-            GrandTotal: grandTotal,
-            VatBuckets: vatBuckets,
-            ReceiptDateTime: result.EcrDateTimeUnix > 0
+            FiscalReceiptNo: result.ReceiptNo.ToString(),
+            FiscalReference: $"{result.ZNo}-{result.ReceiptNo}",
+            Total: grandTotal,
+            VatBreakdown: vatBuckets,
+            IssuedAtUtc: result.EcrDateTimeUnix > 0
                 ? DateTimeOffset.FromUnixTimeSeconds(result.EcrDateTimeUnix)
                 : DateTimeOffset.UtcNow,
-            ZReportNumber: result.ZNo.ToString());
+            ZReportNo: result.ZNo.ToString());
 
         // Cleared only after the receipt is built, so the handle stays active for the whole
         // completion attempt.
@@ -560,14 +559,14 @@ public sealed class InposM530FiscalDevice : IFiscalDevice
                 new MoneyMinor(v.GrossMinor))).ToList();
 
         var receipt = new FiscalReceipt(
-            ReceiptNumber: result.ReceiptNo.ToString(),
-            ReportNumber: $"{result.ZNo}-{result.ReceiptNo}",
-            GrandTotal: grandTotal,
-            VatBuckets: vatBuckets,
-            ReceiptDateTime: result.EcrDateTimeUnix > 0
+            FiscalReceiptNo: result.ReceiptNo.ToString(),
+            FiscalReference: $"{result.ZNo}-{result.ReceiptNo}",
+            Total: grandTotal,
+            VatBreakdown: vatBuckets,
+            IssuedAtUtc: result.EcrDateTimeUnix > 0
                 ? DateTimeOffset.FromUnixTimeSeconds(result.EcrDateTimeUnix)
                 : DateTimeOffset.UtcNow,
-            ZReportNumber: result.ZNo.ToString());
+            ZReportNo: result.ZNo.ToString());
 
         return FiscalResult<FiscalReceipt>.Ok(receipt);
     }
@@ -725,11 +724,11 @@ public sealed class InposM530FiscalDevice : IFiscalDevice
                 return FiscalResult<ReportResult>.Fail(MapInposError(result.Error, result.ErrorName));
 
             return FiscalResult<ReportResult>.Ok(new ReportResult(
-                ReportNumber: result.ReportNo.ToString(),
-                GeneratedAt: result.EcrDateTimeUnix > 0
+                ReportNo: result.ReportNo.ToString(),
+                PrintedAtUtc: result.EcrDateTimeUnix > 0
                     ? DateTimeOffset.FromUnixTimeSeconds(result.EcrDateTimeUnix)
                     : DateTimeOffset.UtcNow,
-                GrandTotal: MoneyMinor.Zero));
+                Total: MoneyMinor.Zero));
         }
         catch (Exception ex)
         {

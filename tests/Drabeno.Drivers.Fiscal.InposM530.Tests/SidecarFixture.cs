@@ -10,7 +10,7 @@ public sealed class SidecarFixture : IDisposable
 {
     public const string DeviceSerial = "IN5300000001";
 
-    public WebApplicationFactory<Program> Sidecar { get; } = new();
+    internal WebApplicationFactory<Program> Sidecar { get; } = new();
 
     public InposM530FiscalDevice Driver(string serial = DeviceSerial) =>
         new(new SidecarClients(Sidecar), Options("http://127.0.0.1:8730", serial));
