@@ -95,22 +95,22 @@ public sealed class InposM530FiscalDevice : IFiscalDevice
 
             // The serial check runs only when a serial is configured. The comparison ignores case,
             // and both values are masked in the error detail.
-            if (!string.IsNullOrWhiteSpace(_options.EcrSerialNo)
-                && !string.Equals(info.SerialNo, _options.EcrSerialNo, StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrWhiteSpace(_options.SerialNumber)
+                && !string.Equals(info.SerialNo, _options.SerialNumber, StringComparison.OrdinalIgnoreCase))
             {
                 return FiscalResult<DeviceInfo>.Fail(new FiscalError(
                     FiscalErrorKind.DeviceBusyOrMismatch,
                     "INPOS_SERIAL_MISMATCH",
                     "Bağlanan yazarkasanın sicil numarası, ayarlarda kayıtlı numarayla uyuşmuyor.",
-                    $"beklenen={Mask(_options.EcrSerialNo)} cihaz={Mask(info.SerialNo)}"));
+                    $"beklenen={Mask(_options.SerialNumber)} cihaz={Mask(info.SerialNo)}"));
             }
 
             return FiscalResult<DeviceInfo>.Ok(new DeviceInfo(
                 Model: "Inpos M530",
                 SerialNumber: info.SerialNo,
                 FirmwareVersion: $"inposext {info.InposextVersion}",
-                IsPaired: !string.IsNullOrWhiteSpace(info.SerialNo),
-                DeviceDateTime: info.EcrDateTimeUnix > 0
+                IsFiscalized: !string.IsNullOrWhiteSpace(info.SerialNo),
+                DeviceTimeUtc: info.EcrDateTimeUnix > 0
                     ? DateTimeOffset.FromUnixTimeSeconds(info.EcrDateTimeUnix)
                     : DateTimeOffset.UtcNow));
         }
@@ -152,8 +152,8 @@ public sealed class InposM530FiscalDevice : IFiscalDevice
             return FiscalResult<HealthStatus>.Ok(new HealthStatus(
                 IsHealthy: true,
                 State: state,
-                Message: connect.AlreadyConnected ? "Zaten bağlı." : "Bağlantı kuruldu.",
-                InspectedAt: DateTimeOffset.UtcNow));
+                Detail: connect.AlreadyConnected ? "Zaten bağlı." : "Bağlantı kuruldu.",
+                CheckedAtUtc: DateTimeOffset.UtcNow));
         }
         catch (Exception ex)
         {
@@ -180,8 +180,8 @@ public sealed class InposM530FiscalDevice : IFiscalDevice
                 Model: "Inpos M530",
                 SerialNumber: info.SerialNo,
                 FirmwareVersion: $"inposext {info.InposextVersion}",
-                IsPaired: !string.IsNullOrWhiteSpace(info.SerialNo),
-                DeviceDateTime: info.EcrDateTimeUnix > 0
+                IsFiscalized: !string.IsNullOrWhiteSpace(info.SerialNo),
+                DeviceTimeUtc: info.EcrDateTimeUnix > 0
                     ? DateTimeOffset.FromUnixTimeSeconds(info.EcrDateTimeUnix)
                     : DateTimeOffset.UtcNow));
         }
@@ -199,10 +199,9 @@ public sealed class InposM530FiscalDevice : IFiscalDevice
     {
         // Eşleme cihaz tarafında harici olarak yapılır; bridge'den eşleme yok.
         return Task.FromResult(FiscalResult<PairingInfo>.Ok(new PairingInfo(
-            PairingCode: "inpos-external-gmp3",
-            PairedAt: DateTimeOffset.UtcNow,
-            SerialNumber: _options.EcrSerialNo,
-            ExpirationDate: null)));
+            PairingToken: "inpos-external-gmp3",
+            PairedAtUtc: DateTimeOffset.UtcNow,
+            ObservedSerialNumber: _options.SerialNumber)));
     }
 
     public Task<FiscalResult<Unit>> UnpairAsync(CancellationToken ct) =>
@@ -354,19 +353,19 @@ public sealed class InposM530FiscalDevice : IFiscalDevice
         {
             items = items.Select(i => new
             {
-                description = i.Name,
-                vatBp = i.VatRate.BasisPoints,
-                department = i.DepartmentNo ?? 0,
+                name = i.Name,
+                vatBasisPoints = i.VatRate.BasisPoints,
+                section = i.DepartmentNo ?? 0,
                 unitPriceMinor = i.UnitPrice.Minor,
                 quantityScaled = i.Quantity.Scaled,
                 unit = MapUnit(i.Unit),
-                discountType = 0,
-                discountValueMinor = 0L
+                discountRate = 0,
+                discountAmountMinor = 0L
             }).ToList(),
-            totalDiscountAmountMinor = totalDiscount.Minor,
+            totalDiscountMinor = totalDiscount.Minor,
             payments = payments.Select(ToSalePayment).ToList(),
-            approvalTimeoutMs = CardSaleTimeoutMs,
-            timeoutMs = DeviceTimeoutMs
+            saleTimeoutMs = CardSaleTimeoutMs,
+            stepTimeoutMs = DeviceTimeoutMs
         };
 
         SidecarSaleResult? result;
@@ -426,14 +425,14 @@ public sealed class InposM530FiscalDevice : IFiscalDevice
                 new MoneyMinor(v.GrossMinor))).ToList();
 
         var receipt = new FiscalReceipt(
-            ReceiptNumber: result.ReceiptNo.ToString(),
-            ReportNumber: $"{result.ZNo}-{result.ReceiptNo}",
-            GrandTotal: grandTotal,
-            VatBuckets: vatBuckets,
-            ReceiptDateTime: result.EcrDateTimeUnix > 0
+            FiscalReceiptNo: result.ReceiptNo.ToString(),
+            FiscalReference: $"{result.ZNo}-{result.ReceiptNo}",
+            Total: grandTotal,
+            VatBreakdown: vatBuckets,
+            IssuedAtUtc: result.EcrDateTimeUnix > 0
                 ? DateTimeOffset.FromUnixTimeSeconds(result.EcrDateTimeUnix)
                 : DateTimeOffset.UtcNow,
-            ZReportNumber: result.ZNo.ToString());
+            ZReportNo: result.ZNo.ToString());
 
         // Cleared only after the receipt is built, so the handle stays active for the whole
         // completion attempt.
@@ -498,19 +497,19 @@ public sealed class InposM530FiscalDevice : IFiscalDevice
         {
             items = request.Items.Select(i => new
             {
-                description = i.Name,
-                vatBp = i.VatRate.BasisPoints,
-                department = i.DepartmentNo ?? 0,
+                name = i.Name,
+                vatBasisPoints = i.VatRate.BasisPoints,
+                section = i.DepartmentNo ?? 0,
                 unitPriceMinor = i.UnitPrice.Minor,
                 quantityScaled = i.Quantity.Scaled,
                 unit = MapUnit(i.Unit),
-                discountType = 0,
-                discountValueMinor = 0L
+                discountRate = 0,
+                discountAmountMinor = 0L
             }).ToList(),
             paymentType = MapPaymentType(refundPaymentType),
-            collectOnDevice = anyCardRefund,
-            approvalTimeoutMs = CardSaleTimeoutMs,
-            timeoutMs = DeviceTimeoutMs
+            openEftposForCard = anyCardRefund,
+            saleTimeoutMs = CardSaleTimeoutMs,
+            stepTimeoutMs = DeviceTimeoutMs
         };
 
         SidecarSaleResult? result;
@@ -560,14 +559,14 @@ public sealed class InposM530FiscalDevice : IFiscalDevice
                 new MoneyMinor(v.GrossMinor))).ToList();
 
         var receipt = new FiscalReceipt(
-            ReceiptNumber: result.ReceiptNo.ToString(),
-            ReportNumber: $"{result.ZNo}-{result.ReceiptNo}",
-            GrandTotal: grandTotal,
-            VatBuckets: vatBuckets,
-            ReceiptDateTime: result.EcrDateTimeUnix > 0
+            FiscalReceiptNo: result.ReceiptNo.ToString(),
+            FiscalReference: $"{result.ZNo}-{result.ReceiptNo}",
+            Total: grandTotal,
+            VatBreakdown: vatBuckets,
+            IssuedAtUtc: result.EcrDateTimeUnix > 0
                 ? DateTimeOffset.FromUnixTimeSeconds(result.EcrDateTimeUnix)
                 : DateTimeOffset.UtcNow,
-            ZReportNumber: result.ZNo.ToString());
+            ZReportNo: result.ZNo.ToString());
 
         return FiscalResult<FiscalReceipt>.Ok(receipt);
     }
@@ -725,11 +724,11 @@ public sealed class InposM530FiscalDevice : IFiscalDevice
                 return FiscalResult<ReportResult>.Fail(MapInposError(result.Error, result.ErrorName));
 
             return FiscalResult<ReportResult>.Ok(new ReportResult(
-                ReportNumber: result.ReportNo.ToString(),
-                GeneratedAt: result.EcrDateTimeUnix > 0
+                ReportNo: result.ReportNo.ToString(),
+                PrintedAtUtc: result.EcrDateTimeUnix > 0
                     ? DateTimeOffset.FromUnixTimeSeconds(result.EcrDateTimeUnix)
                     : DateTimeOffset.UtcNow,
-                GrandTotal: MoneyMinor.Zero));
+                Total: MoneyMinor.Zero));
         }
         catch (Exception ex)
         {
@@ -824,10 +823,10 @@ public sealed class InposM530FiscalDevice : IFiscalDevice
     {
         using var response = await client.PostAsJsonAsync("/connect", new
         {
-            ecrSerialNo = _options.EcrSerialNo,
-            applicationNo = _options.ApplicationNo,
-            listenIp = _options.ListenIp,
-            listenPort = _options.ListenPort,
+            ecrSerialNo = _options.SerialNumber,
+            applicationNo = _options.DeviceNumber,
+            listenIp = _options.UdpLocalAddress,
+            port = _options.UdpListenPort,
             timeoutMs = ConnectTimeoutMs
         }, ct);
 
