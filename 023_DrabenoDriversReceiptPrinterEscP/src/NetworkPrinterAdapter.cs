@@ -178,16 +178,16 @@ public sealed class NetworkPrinterAdapter : IPosPrinter, IDisposable
             bool paperEnd    = (b & 0x20) != 0;   // b5 : end detection (0 : kagit var, 1 : bitti)
             bool diag        = (b & 0x40) != 0;   // b6 : diagnostic
 
-            // Only the bits for cover, paper end and diagnostic are read, so errorOccurred always
+            // Only the bits for cover, paper end and diagnostic are read, so HasCutterError always
             // stays false here.
             return new PrinterStatus(
-                online:        PrinterOnlineState.Online,
-                paper:         paperEnd ? PaperState.Out : PaperState.Ok,
-                cover:         isCoverOpen ? CoverState.Open : CoverState.Closed,
-                errorOccurred: false,
-                diagnostic:    diag,
-                generatedAt:   now,
-                cachedStale:   false);
+                Online:            PrinterOnlineState.Online,
+                Paper:             paperEnd ? PaperState.Out : PaperState.Ok,
+                Cover:             isCoverOpen ? CoverState.Open : CoverState.Closed,
+                HasCutterError:    false,
+                HasGenericError:   diag,
+                CheckedAtUtc:      now,
+                StatusUnsupported: false);
         }
         catch (Exception ex) when (ex is OperationCanceledException or IOException or SocketException)
         {

@@ -150,13 +150,13 @@ public sealed class UsbDirectPrinterAdapter : IPosPrinter, IDisposable
     /// </summary>
     public Task<PrinterStatus> GetStatusAsync(CancellationToken ct)
         => Task.FromResult(new PrinterStatus(
-            online: PrinterOnlineState.Unsupported,
-            paper: PaperState.Unknown,
-            cover: CoverState.Unknown,
-            errorOccurred: false,
-            diagnostic: false,
-            generatedAt: DateTimeOffset.UtcNow,
-            cachedStale: true));
+            Online: PrinterOnlineState.Unsupported,
+            Paper: PaperState.Unknown,
+            Cover: CoverState.Unknown,
+            HasCutterError: false,
+            HasGenericError: false,
+            CheckedAtUtc: DateTimeOffset.UtcNow,
+            StatusUnsupported: true));
 
     /// <summary>
     /// These are the exception types thrown when the native USB library is missing or cannot load

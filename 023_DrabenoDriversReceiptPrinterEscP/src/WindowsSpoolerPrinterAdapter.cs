@@ -95,10 +95,10 @@ public sealed class WindowsSpoolerPrinterAdapter : IPosPrinter
         if (!OperatingSystem.IsWindows())
         {
             return Task.FromResult(new PrintResult(
-                Success: false,
-                MaybeCauseJob: false,
+                Sent: false,
+                PhysicallyConfirmed: false,
                 BytesSent: 0,
-                Elapsed: TimeSpan.Zero,
+                Duration: TimeSpan.Zero,
                 Error: new PrinterError(
                     PrinterErrorKind.PlatformUnsupported,
                     "E_WINDOWS_ONLY",
@@ -110,10 +110,10 @@ public sealed class WindowsSpoolerPrinterAdapter : IPosPrinter
         if (_handle == IntPtr.Zero)
         {
             return Task.FromResult(new PrintResult(
-                Success: false,
-                MaybeCauseJob: false,
+                Sent: false,
+                PhysicallyConfirmed: false,
                 BytesSent: 0,
-                Elapsed: TimeSpan.Zero,
+                Duration: TimeSpan.Zero,
                 Error: new PrinterError(
                     PrinterErrorKind.NotReachable,
                     "E_NOT_CONNECTED",
@@ -128,10 +128,10 @@ public sealed class WindowsSpoolerPrinterAdapter : IPosPrinter
         if (!started.Success)
         {
             return Task.FromResult(new PrintResult(
-                Success: false,
-                MaybeCauseJob: false,
+                Sent: false,
+                PhysicallyConfirmed: false,
                 BytesSent: 0,
-                Elapsed: sw.Elapsed,
+                Duration: sw.Elapsed,
                 Error: new PrinterError(
                     PrinterErrorKind.WriteFailed,
                     "E_START_DOC_FAILED",
@@ -147,10 +147,10 @@ public sealed class WindowsSpoolerPrinterAdapter : IPosPrinter
             if (!WindowsSpoolerInterop.StartPage(_handle))
             {
                 return Task.FromResult(new PrintResult(
-                    Success: false,
-                    MaybeCauseJob: false,
+                    Sent: false,
+                    PhysicallyConfirmed: false,
                     BytesSent: 0,
-                    Elapsed: sw.Elapsed,
+                    Duration: sw.Elapsed,
                     Error: new PrinterError(
                         PrinterErrorKind.WriteFailed,
                         "E_START_PAGE_FAILED",
@@ -177,10 +177,10 @@ public sealed class WindowsSpoolerPrinterAdapter : IPosPrinter
                     _printerName, payload.Length, write.Written, write.Win32Error);
 
                 return Task.FromResult(new PrintResult(
-                    Success: false,
-                    MaybeCauseJob: false,
+                    Sent: false,
+                    PhysicallyConfirmed: false,
                     BytesSent: write.Written,
-                    Elapsed: sw.Elapsed,
+                    Duration: sw.Elapsed,
                     Error: new PrinterError(
                         PrinterErrorKind.WriteFailed,
                         "E_WRITE_INCOMPLETE",
@@ -191,10 +191,10 @@ public sealed class WindowsSpoolerPrinterAdapter : IPosPrinter
 
             sw.Stop();
             return Task.FromResult(new PrintResult(
-                Success: true,
-                MaybeCauseJob: false,
+                Sent: true,
+                PhysicallyConfirmed: false,
                 BytesSent: write.Written,
-                Elapsed: sw.Elapsed));
+                Duration: sw.Elapsed, Error: null));
         }
         finally
         {
@@ -216,10 +216,10 @@ public sealed class WindowsSpoolerPrinterAdapter : IPosPrinter
                 Online: PrinterOnlineState.Unknown,
                 Paper: PaperState.NotAvailable,
                 Cover: CoverState.Unknown,
-                DrawerBusy: false,
-                ErrorState: false,
-                ReportedAt: now,
-                IsEstimated: true));
+                HasCutterError: false,
+                HasGenericError: false,
+                CheckedAtUtc: now,
+                StatusUnsupported: true));
         }
 
         // Status uses the printer name, not the held handle, so it works whether or not
@@ -232,10 +232,10 @@ public sealed class WindowsSpoolerPrinterAdapter : IPosPrinter
                 Online: PrinterOnlineState.Offline,
                 Paper: PaperState.NotAvailable,
                 Cover: CoverState.Unknown,
-                DrawerBusy: false,
-                ErrorState: false,
-                ReportedAt: now,
-                IsEstimated: false));
+                HasCutterError: false,
+                HasGenericError: false,
+                CheckedAtUtc: now,
+                StatusUnsupported: false));
         }
 
         // Offline and not-available both map to offline; any other state is reported online.
@@ -245,17 +245,17 @@ public sealed class WindowsSpoolerPrinterAdapter : IPosPrinter
         var isDoorOpen = (raw & WindowsSpoolerInterop.PRINTER_STATUS_DOOR_OPEN) != 0;
         var hasError = (raw & WindowsSpoolerInterop.PRINTER_STATUS_ERROR) != 0
                        || (raw & WindowsSpoolerInterop.PRINTER_STATUS_PAPER_PROBLEM) != 0;
-        // Paper jam is reported through DrawerBusy, since the status record has no jam field.
+        // Paper jam is reported through HasCutterError, since the status record has no jam field.
         var hasJam = (raw & WindowsSpoolerInterop.PRINTER_STATUS_PAPER_JAM) != 0;
 
         return Task.FromResult(new PrinterStatus(
             Online: isOffline ? PrinterOnlineState.Offline : PrinterOnlineState.Online,
             Paper: isNoPaper ? PaperState.OutOfPaper : PaperState.Ok,
             Cover: isDoorOpen ? CoverState.Open : CoverState.Closed,
-            DrawerBusy: hasJam,
-            ErrorState: hasError,
-            ReportedAt: now,
-            IsEstimated: false));
+            HasCutterError: hasJam,
+            HasGenericError: hasError,
+            CheckedAtUtc: now,
+            StatusUnsupported: false));
     }
 
     private static PrinterResult<PrinterUnit> Fail(
