@@ -100,10 +100,10 @@ public sealed class ZplCommandBuilder : ILabelCommandBuilder
                 if (element.QrMatrix is null || element.BindingValue is null) break;
                 var ecl = LabelContentFormatter.GetString(e, "errorCorrection") ?? "M";
                 var size = element.QrMatrix.GetLength(0);
-                // Module size is the element width divided by the matrix size, then by dots per
-                // 0.1 mm. At 203 dpi, 40 mm wide and 25 modules: 320 / 25 / 0.8 gives 16, clamped
-                // to 10.
-                var dotSize = Math.Clamp((int)Math.Round(w / (double)size / (dpi / 25.4 / 10)), 1, 10);
+                // ^BQ's magnification is dots per module, so the module size is the element width
+                // in dots divided by the matrix size: at 203 dpi, 40 mm wide and 25 modules,
+                // 320 / 25 gives 13, clamped to 10.
+                var dotSize = Math.Clamp((int)Math.Round(w / (double)size), 1, 10);
                 sb.Append($"^FO{x},{y}\n^BQN,2,{Math.Max(1, dotSize)}\n^FD{ecl}A,{EscapeFieldData(element.BindingValue)}^FS\n");
                 break;
             case "shape":
