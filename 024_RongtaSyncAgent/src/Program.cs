@@ -1,6 +1,8 @@
 using System.Linq;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Drabeno.RongtaSyncAgent;
+using AgentConfigureRequest = Drabeno.Drivers.PriceLabelScale.RongtaRls1000.AgentConfigureRequest;
+using AgentConfigureResponse = Drabeno.Drivers.PriceLabelScale.RongtaRls1000.AgentConfigureResponse;
 
 // Registers the legacy code-page encodings, which .NET 8 does not provide by default, so that
 // Encoding.GetEncoding can resolve them.
@@ -30,6 +32,13 @@ builder.Services.AddSingleton<AgentJobStore>();
 builder.Services.AddSingleton<IBilkurStatusSource, Win32BilkurStatusSource>();
 builder.Services.AddSingleton<BilkurController>();
 builder.Services.AddSingleton<RongtaSyncExecutor>();
+// Masaüstü programların yerine stubs/RongtaDesktop (Windows dışında geliştirme/test): Agent:Desktop=StandIn.
+if (string.Equals(builder.Configuration["Agent:Desktop"], "StandIn", StringComparison.OrdinalIgnoreCase))
+{
+    builder.Services.AddSingleton<Drabeno.Stubs.RongtaDesktop.RongtaDesktopStandIn>();
+    builder.Services.AddSingleton<IRongtaWindowAutomation>(sp => sp.GetRequiredService<Drabeno.Stubs.RongtaDesktop.RongtaDesktopStandIn>());
+    builder.Services.AddSingleton<IBilkurStatusSource>(sp => sp.GetRequiredService<Drabeno.Stubs.RongtaDesktop.RongtaDesktopStandIn>());
+}
 
 var app = builder.Build();
 var logger = app.Services.GetRequiredService<ILogger<Program>>();
