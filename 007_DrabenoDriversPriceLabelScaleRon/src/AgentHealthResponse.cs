@@ -8,8 +8,8 @@ namespace Drabeno.Drivers.PriceLabelScale.RongtaRls1000;
 /// </summary>
 public sealed record AgentHealthResponse(
 	[property: JsonPropertyName("status")] string Status,
-	[property: JsonPropertyName("rongtaProcessRunning")] bool RongtaProcessRunning,
+	[property: JsonPropertyName("rongtaRunning")] bool RongtaProcessRunning,
 	[property: JsonPropertyName("agentVersion")] string AgentVersion,
-	[property: JsonPropertyName("bilkurProcessRunning")] bool? BilkurProcessRunning = null,
-	[property: JsonPropertyName("lastBilkurReloadAtUtc")] string? LastBilkurReloadAtUtc = null
+	[property: JsonPropertyName("bilkurRunning")] bool? BilkurProcessRunning = null,
+	[property: JsonPropertyName("bilkurLastReloadAt")] string? LastBilkurReloadAtUtc = null
 );

@@ -7,8 +7,8 @@ namespace Drabeno.Drivers.PriceLabelScale.RongtaRls1000;
 /// omits it.
 /// </summary>
 public sealed record AgentInfoResponse(
-	[property: JsonPropertyName("version")] string Version,
-	[property: JsonPropertyName("protocolVersion")] int ProtocolVersion,
-	[property: JsonPropertyName("rongtaProcessRunning")] bool RongtaProcessRunning,
-	[property: JsonPropertyName("bilkurProcessRunning")] bool? BilkurProcessRunning = null
+	[property: JsonPropertyName("agentVersion")] string Version,
+	[property: JsonPropertyName("contractVersion")] int ProtocolVersion,
+	[property: JsonPropertyName("rongtaRunning")] bool RongtaProcessRunning,
+	[property: JsonPropertyName("bilkurRunning")] bool? BilkurProcessRunning = null
 );

@@ -66,7 +66,7 @@ app.Use(async (context, next) =>
             if (!string.Equals(provided, config.Token, StringComparison.Ordinal))
             {
                 context.Response.StatusCode = StatusCodes.Status401Unauthorized;
-                await context.Response.WriteAsJsonAsync(new { ok = false, error = "RONGTA_UNAUTHORIZED" });
+                await context.Response.WriteAsJsonAsync(new { success = false, errorCode = "RONGTA_UNAUTHORIZED" });
                 return;
             }
         }
