@@ -16,10 +16,15 @@ public sealed class AgentProcess : IAsyncLifetime
     public string RecordFile => Path.Combine(Root, "desktop.jsonl");
     public string BilkurDir => Path.Combine(Root, "bilkur");
 
+    /// <summary>A runnable BilkurTerazi for the agent's own process handling (kill, start, wait).</summary>
+    public string BilkurScript => Path.Combine(BilkurDir, "BilkurTerazi");
+
     public async Task InitializeAsync()
     {
         Directory.CreateDirectory(BilkurDir);
         File.WriteAllBytes(Path.Combine(BilkurDir, "BilkurTerazi.exe"), []);
+        File.WriteAllText(BilkurScript, "#!/bin/sh\nwhile :; do sleep 1; done\n");
+        File.SetUnixFileMode(BilkurScript, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         _process = Start(BaseUrl);
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
@@ -42,7 +47,7 @@ public sealed class AgentProcess : IAsyncLifetime
 
     public Process Start(string url)
     {
-        var psi = new ProcessStartInfo("dotnet")
+        var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
@@ -51,6 +56,7 @@ public sealed class AgentProcess : IAsyncLifetime
         foreach (var arg in new[]
         {
             typeof(RongtaSyncExecutor).Assembly.Location, "--urls", url, "--Agent:Desktop=StandIn", "--Agent:Token=" + Token,
+            "--Agent:BilkurExePath=" + BilkurScript, "--Agent:BilkurConfirmSeconds=10",
             "--RongtaDesktop:RecordFile=" + RecordFile, "--Logging:LogLevel:Default=Warning",
         })
         {
@@ -70,6 +76,11 @@ public sealed class AgentProcess : IAsyncLifetime
         {
             _process.Kill(entireProcessTree: true);
             _process.WaitForExit(10_000);
+        }
+
+        foreach (var bilkur in Process.GetProcessesByName("BilkurTerazi"))
+        {
+            bilkur.Kill();
         }
 
         Directory.Delete(Root, recursive: true);

@@ -129,6 +129,20 @@ public sealed class RongtaSyncAgentTests : IClassFixture<AgentProcess>
     }
 
     [Fact]
+    public async Task Bilkur_reload_restarts_the_program_and_confirms_from_its_status_text()
+    {
+        var target = Target(_agent.DataDir("reload"), RongtaTextEncoding.Windows1254) with { RongtaInstallationPath = _agent.BilkurScript };
+        var provider = Provider(ScaleFileFormat.BilkurExternalData);
+        Assert.True((await provider.PushSetupAsync(target, CancellationToken.None)).IsSuccess);
+
+        var outcome = await provider.PushFullAsync(target, Products, CancellationToken.None);
+
+        Assert.True(outcome.Success, outcome.Error?.Code);
+        Assert.Equal(ScaleSyncState.Confirmed, outcome.State);
+        Assert.Contains(_agent.Records(), r => r.Contains("Teraziye 3 Adet"));
+    }
+
+    [Fact]
     public async Task A_sync_job_is_polled_to_its_end()
     {
         var dir = _agent.DataDir("poll");
