@@ -26,8 +26,8 @@ public sealed class Win32RongtaWindowAutomation : IRongtaWindowAutomation
 
         // lParam: tekrar sayısı 1, tarama kodu 16-23. bitlerde; KEYUP'ta 30. ve 31. bitler de set.
         var scan = MapVirtualKeyW((uint)virtualKey, 0) << 16;
-        var down = (IntPtr)(long)(1u | scan);
-        var up = (IntPtr)(long)(1u | scan | 0xC0000000u);
+        var down = (IntPtr)unchecked((int)(1u | scan));
+        var up = (IntPtr)unchecked((int)(1u | scan | 0xC0000000u));
         return PostMessageW(window, WM_KEYDOWN, (IntPtr)virtualKey, down)
             && PostMessageW(window, WM_KEYUP, (IntPtr)virtualKey, up);
     }
