@@ -7,5 +7,9 @@ public enum ScaleFileFormat
     BilkurExternalData = 0,
 
     /// <summary>Rongta RLS1000 TXT içe aktarma formatı — bkz. <see cref="RongtaTxLayout"/>.</summary>
-    RongtaTxu = 1
+    RongtaTxu = 1,
+
+    /// <summary>026'nın adları: "rongta-txu" dışındaki her ayar Bilkur dış veri metnidir.</summary>
+    Txt = BilkurExternalData,
+    Txu = RongtaTxu
 }
