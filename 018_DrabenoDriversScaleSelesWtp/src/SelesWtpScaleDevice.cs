@@ -67,8 +67,8 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
                 DriverKey,
                 _config.PortName,
                 _config.BaudRate,
-                Detail: "Seles WTP-30 (RS232 - ENQ/ACK/DC1, deneysel/dogrulanmamis)",
-                DetectedAt: DateTimeOffset.UtcNow));
+                Model: "Seles WTP-30 (RS232 - ENQ/ACK/DC1, deneysel/dogrulanmamis)",
+                CheckedAtUtc: DateTimeOffset.UtcNow));
         }
         catch (TimeoutException)
         {
@@ -210,8 +210,8 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
             case SelesFrameStatus.Stable:
                 return ScaleResult<ScaleReading>.Ok(new ScaleReading(
                     parsed.WeightKg,
-                    IsStable: true,
-                    ReadAt: DateTimeOffset.UtcNow));
+                    Stable: true,
+                    ReadAtUtc: DateTimeOffset.UtcNow));
 
             case SelesFrameStatus.Overload:
                 return ScaleResult<ScaleReading>.Fail(new ScaleError(
@@ -219,7 +219,7 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
                     "E_OVERLOAD",
                     "Terazi kapasitesi asildi.",
                     "Seles frame status=OL",
-                    Recoverable: true));
+                    IsRetryable: true));
 
             case SelesFrameStatus.Unstable:
                 // Bayraklı dengesiz okuma beklemeye devam eder; bayraksız okuma
@@ -240,8 +240,8 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
                 {
                     return ScaleResult<ScaleReading>.Ok(new ScaleReading(
                         parsed.WeightKg,
-                        IsStable: true,
-                        ReadAt: DateTimeOffset.UtcNow));
+                        Stable: true,
+                        ReadAtUtc: DateTimeOffset.UtcNow));
                 }
 
                 previousUnmarked = parsed.WeightKg;
@@ -315,8 +315,7 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
                 int readCount;
                 try
                 {
-                    readCount = await port.BaseStream.ReadAsync(buffer.AsMemory(0, buffer.Length), ct)
-                        .ConfigureAwait(false);
+                    readCount = await ReadOrTimeoutAsync(port, buffer, ct).ConfigureAwait(false);
                 }
                 catch (TimeoutException)
                 {
@@ -449,8 +448,8 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
                 DriverKey,
                 _config.PortName,
                 _config.BaudRate,
-                Detail: "Seles WTP (RS232 - surekli cikti, regex)",
-                DetectedAt: DateTimeOffset.UtcNow));
+                Model: "Seles WTP (RS232 - surekli cikti, regex)",
+                CheckedAtUtc: DateTimeOffset.UtcNow));
         }
         catch (TimeoutException)
         {
@@ -493,7 +492,7 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
         for (int attempt = 0; attempt < MaxFramesPerReadRegex; attempt++)
         {
             ct.ThrowIfCancellationRequested();
-            int count = await port.BaseStream.ReadAsync(readBuffer.AsMemory(0, readBuffer.Length), ct).ConfigureAwait(false);
+            int count = await ReadOrTimeoutAsync(port, readBuffer, ct).ConfigureAwait(false);
             if (count <= 0)
             {
                 continue;
@@ -531,7 +530,7 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
                         capacity.ErrorCode!,
                         capacity.ErrorMessage!,
                         $"raw='{rawLine}'",
-                        Recoverable: true));
+                        IsRetryable: true));
                 }
 
                 DateTimeOffset observedAt = DateTimeOffset.UtcNow;
@@ -540,7 +539,7 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
                 // requireStable false means TestConnectionRegexAsync - any accepted frame is enough
                 if (!requireStable)
                 {
-                    return ScaleResult<ScaleReading>.Ok(new ScaleReading(sampleWeight, IsStable: true, ReadAt: observedAt));
+                    return ScaleResult<ScaleReading>.Ok(new ScaleReading(sampleWeight, Stable: true, ReadAtUtc: observedAt));
                 }
 
                 // Samples are added only after the capacity check, so the software stability
@@ -556,7 +555,7 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
                         continue;
                     }
 
-                    return ScaleResult<ScaleReading>.Ok(new ScaleReading(sampleWeight, IsStable: true, ReadAt: observedAt));
+                    return ScaleResult<ScaleReading>.Ok(new ScaleReading(sampleWeight, Stable: true, ReadAtUtc: observedAt));
                 }
 
                 if (_config.StabilizationMode == ScaleStabilizationMode.SoftwareStable)
@@ -570,13 +569,13 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
                         continue;
                     }
 
-                    return ScaleResult<ScaleReading>.Ok(new ScaleReading(sampleWeight, IsStable: true, ReadAt: observedAt));
+                    return ScaleResult<ScaleReading>.Ok(new ScaleReading(sampleWeight, Stable: true, ReadAtUtc: observedAt));
                 }
 
                 // Auto
                 if (SelesWeightPolicy.IsConsistentWithPrevious(sampleWeight, previousUnmarked, _config.StableToleranceKg))
                 {
-                    return ScaleResult<ScaleReading>.Ok(new ScaleReading(sampleWeight, IsStable: true, ReadAt: observedAt));
+                    return ScaleResult<ScaleReading>.Ok(new ScaleReading(sampleWeight, Stable: true, ReadAtUtc: observedAt));
                 }
 
                 previousUnmarked = sampleWeight;
@@ -584,11 +583,21 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
         }
 
         // When no stable reading was found but at least one weight was accepted, the last weight
-        // is returned with IsStable set to false. A failure is returned only when no weight was
+        // is returned with Stable set to false. A failure is returned only when no weight was
         // accepted at all.
         return samples.Count > 0
-            ? ScaleResult<ScaleReading>.Ok(new ScaleReading(samples[^1].WeightKg, IsStable: false, ReadAt: DateTimeOffset.UtcNow))
+            ? ScaleResult<ScaleReading>.Ok(new ScaleReading(samples[^1].WeightKg, Stable: false, ReadAtUtc: DateTimeOffset.UtcNow))
             : ScaleResult<ScaleReading>.Fail(UnstableError(MaxFramesPerReadRegex));
+    }
+
+    /// <summary>
+    /// System.IO.Ports'un Unix uygulaması BaseStream.ReadAsync'te ReadTimeout'u uygulamaz; süre
+    /// dolunca burada TimeoutException fırlatılır, Windows'taki gibi.
+    /// </summary>
+    private static async Task<int> ReadOrTimeoutAsync(SerialPort port, byte[] buffer, CancellationToken ct)
+    {
+        int read = await SerialPortTransport.ReadAsync(port, buffer, port.ReadTimeout, ct).ConfigureAwait(false);
+        return read > 0 ? read : throw new TimeoutException();
     }
 
     private Task<SerialPort> OpenPortWithRetryAsync(CancellationToken ct)
@@ -684,28 +693,28 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
         "E_UNSTABLE",
         "Terazi kararli bir agirlik vermedi. Urunu teraziye duzgun yerlestirip tekrar deneyin.",
         $"{attempts} deneme icinde kararli okuma alinamadi",
-        Recoverable: true);
+        IsRetryable: true);
 
     private static ScaleError NotConfigured() => new(
         ScaleErrorKind.NotConfigured,
         "E_NOT_CONFIGURED",
         "Terazi portu yapilandirilmamis. Ayarlar > Terazi Ayarlari bolumunden port secin.",
         "ScaleSettings.PortName bos",
-        Recoverable: false);
+        IsRetryable: false);
 
-    private static ScaleError Timeout() => new(
+    internal static ScaleError Timeout() => new(
         ScaleErrorKind.Timeout,
         "E_TIMEOUT",
         "Teraziden veri alinamadi. Kabloyu, baud rate ve protokol ayarlarini kontrol edin.",
         "SerialPort ReadTimeout",
-        Recoverable: true);
+        IsRetryable: true);
 
     private static ScaleError HandshakeFailed(string detail) => new(
         ScaleErrorKind.ReadFailed,
         "E_HANDSHAKE",
         "Terazi ile el sikismasi basarisiz. ACK/DC1 ayarlarini kontrol edin.",
         detail,
-        Recoverable: true);
+        IsRetryable: true);
 
     /// <summary>
     /// The user-facing text comes from the exception type, and the exception type name is kept as
@@ -716,12 +725,12 @@ public sealed class SelesWtpScaleDevice : IScaleDevice
         "E_CONN",
         ScaleConnectionMessages.For(ex),
         ex.GetType().Name,
-        Recoverable: true);
+        IsRetryable: true);
 
-    private static ScaleError BufferOverflow() => new(
+    internal static ScaleError BufferOverflow() => new(
         ScaleErrorKind.ReadFailed,
         "SELES_BUFFER_OVERFLOW",
         "Terazi verisi beklenen satir sonunu bulamadan tamponu doldurdu. Satir sonu ayarini kontrol edin.",
         "SelesLineBuffer.MaxLineBufferBytes asildi, tampon temizlendi",
-        Recoverable: true);
+        IsRetryable: true);
 }
