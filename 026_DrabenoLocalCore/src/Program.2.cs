@@ -57,81 +57,14 @@ using Drabeno.LocalCore.Sales.Documents;
 using Drabeno.LocalCore.Sales.Execution;
 using Drabeno.LocalCore.Reports.Definitions;
 
-// The prefix "--dataDir=" is 10 characters, so [10..] keeps only the value. Its match ignores
-// case, and surrounding quotes are trimmed; for example, --dataDir="D:\pos" sets D:\pos.
-var dataDirArg = args.FirstOrDefault(a => a.StartsWith("--dataDir=", StringComparison.OrdinalIgnoreCase));
-
-if (dataDirArg is not null)
-{
-    var path = dataDirArg[10..].Trim('"');
-    // Set before the builder and path setup below, so everything started later in this process
-    // sees the override.
-    Environment.SetEnvironmentVariable("DRABENO_DATA_DIR", path);
-}
-
-// A substring match on the whole command line, not on args alone.
-var runningAsWindowsService = Environment.CommandLine.Contains("--service", StringComparison.OrdinalIgnoreCase);
-
 // Only the exact value "1" counts as a remote install.
 var isRemoteInstall = Environment.GetEnvironmentVariable("DRABENO_REMOTE_INSTALL") == "1";
 
-var builder = WebApplication.CreateBuilder(args);
-if (runningAsWindowsService)
-    builder.Host.UseWindowsService();
 
 var pathResolver = new WindowsProgramDataAppPathResolver();
 IAppDataPaths appDataPaths = new LocalAppDataPaths(pathResolver);
 appDataPaths.EnsureCreated();
 
-var provider = global::Drabeno.LocalCore.Data.DatabaseProviderSelector.Resolve(builder.Configuration);
-var dialect  = global::Drabeno.LocalCore.Data.DatabaseProviderSelector.DialectFor(provider);
-var connectionString = global::Drabeno.LocalCore.Data.DatabaseProviderSelector.ConnectionString(builder.Configuration, provider);
-
-var expectedProvider = ProviderLockPolicy.NormalizeConfigured(
-    builder.Configuration[$"{DatabaseProviderSelector.SectionATenants}:Provider"]);
-
-string? providerLockError = null;
-// When the configured marker expects PostgreSQL but resolution returned something else, startup
-// keeps going in maintenance mode instead of silently using SQLite. The error text is later passed
-// to DegradedModeState and shown in the critical log.
-if (ProviderLockPolicy.MustFailClosed(expectedProvider, provider))
-{
-    providerLockError =
-        $"PostgreSQL bekleniyordu ancak Resolve() '{provider}' döndürdü (marker='{expectedProvider}'). "
-      + "Bu durum kural-4 (SQLite sessiz fallback) kapsamındadır — PostgreSQL'e BAĞLANILMADI. Çözüm: yapılandırma + secret + 'LocalDb:Provider' marker zincirini tamamlayın veya installer.db'nin DOĞRU olduğunu doğrulayın.";
-}
-
-// Under a provider-lock error, the real factory is never built. Every singleton that takes
-// dbFactory, including the health service and the startup probe, gets a factory whose Create
-// always throws.
-IDbConnectionFactory dbFactory =
-    string.IsNullOrWhiteSpace(providerLockError)
-    ? DatabaseProviderFactory.Create(provider, connectionString)
-    : new LockGuardedSqliteFactory(connectionString, providerLockError);
-var waiterLanEnabled = builder.Configuration.GetValue<bool>("Waiter:EnableLanListener");
-var waiterLanPort = builder.Configuration.GetValue<int>("Waiter:Port", 7791);
-var callerIdLanPort = builder.Configuration.GetValue<int>("CallerId:ListenPort", 7792);
-// With no FieldSales:Port setting this is 0. No listener is opened and, since no connection has
-// local port 0, the field-sales LAN middleware passes every request through.
-var fieldSalesLanPort = builder.Configuration.GetValue<int>("FieldSales:Port");
-// Because endpoints are declared here in code, Kestrel listens on these and ignores URLs from
-// configuration or environment. Port 7793 is always bound, and so is the caller-id port. The
-// waiter port is bound only when its listener is enabled, and the field-sales port only when it is
-// above zero.
-builder.WebHost.ConfigureKestrel(options =>
-{
-    if (waiterLanEnabled)
-        options.ListenAnyIP(waiterLanPort);
-
-    // Ayrı caller-id listener. LAN middleware (aşağıda) bu porttan yalnızca
-    // /caller-id/device + /health/live'ı açar.
-    options.ListenAnyIP(callerIdLanPort);
-
-    if (fieldSalesLanPort > 0)
-        options.ListenAnyIP(fieldSalesLanPort);
-
-    options.ListenAnyIP(7793);
-});
 
 // Employee authentication (cookie for /staff, bearer token for API/SignalR).
 builder.Services.AddStaffAuthentication(builder.Configuration);
@@ -272,8 +205,6 @@ builder.Services.AddSingleton<StartupPerformanceRuntime>();
 builder.Services.AddSingleton<IStartupPerformanceRuntime>(sp => sp.GetRequiredService<StartupPerformanceRuntime>());
 
 builder.Services.AddSingleton(appDataPaths);
-builder.Services.AddSingleton<SqlDialect>(dialect);
-builder.Services.AddSingleton<IDbConnectionFactory>(dbFactory);
 // This factory is built at first resolve from configuration and the dialect. It does not go
 // through the provider-lock choice made above. When the raw factory lacks the runtime-aware
 // interface, it is wrapped.
@@ -438,7 +369,6 @@ builder.Services.AddSingleton<CloudSyncService>();
             sp.GetRequiredService<ILogger<global::Drabeno.LocalCore.CloudSync.Commands.SetSyncBaseUrlHandler>>(),
             baseUrlType));
 }
-builder.Services.AddSingleton<TimeProvider>(TimeProvider.System);
 builder.Services.AddSingleton<TerminalLicenseRetryErrorClassifier>();
 builder.Services.AddSingleton<TerminalLicenseRetryPolicy>();
 builder.Services.AddSingleton<TerminalLicenseActivationRetryClient>();
@@ -984,188 +914,6 @@ using (var scope = app.Services.CreateScope())
     }
 }
 
-// Caller-id port: only /caller-id/device and /health/live are served.
-app.Use(async (context, next) =>
-{
-    if (context.Connection.LocalPort == callerIdLanPort)
-    {
-        var path = context.Request.Path.Value ?? string.Empty;
-        var allowed = path.StartsWith("/caller-id/device", StringComparison.OrdinalIgnoreCase)
-            || path.Equals("/health/live", StringComparison.OrdinalIgnoreCase);
-        if (!allowed)
-        {
-            context.Response.StatusCode = 404;
-            return;
-        }
-    }
-    await next();
-});
-
-// The waiter LAN port serves only the allowed API paths plus read-only SPA files. Whether
-// wwwroot/waiter exists is checked once at startup, so a folder added later is seen only after a
-// restart. Without it, every non-API request gets 404.
-if (waiterLanEnabled)
-{
-    var waiterRoot = Path.Combine(AppContext.BaseDirectory, "wwwroot", "waiter");
-    IFileProvider? waiterFiles = Directory.Exists(waiterRoot) ? new PhysicalFileProvider(waiterRoot) : null;
-    var waiterContentTypes = new FileExtensionContentTypeProvider();
-    app.Use(async (context, next) =>
-    {
-        if (context.Connection.LocalPort != waiterLanPort)
-        {
-            await next();
-            return;
-        }
-        var path = context.Request.Path.Value ?? "/";
-        var isApiPath = WaiterSurface.IsAllowedApiPath(path)
-            || HandheldSurface.IsPublicApiPath(path)
-            || HandheldSurface.IsSessionOnlyApiPath(path)
-            || QrMenuStatic.IsQrMenuPath(path)
-            || path.StartsWith("/public/restaurant/", StringComparison.OrdinalIgnoreCase);
-        if (isApiPath)
-        {
-            await next();
-            return;
-        }
-        var isRead = HttpMethods.IsGet(context.Request.Method) || HttpMethods.IsHead(context.Request.Method);
-        if (waiterFiles == null || !isRead)
-        {
-            context.Response.StatusCode = 404;
-            return;
-        }
-        await WaiterSurface.ServeSpaAsync(context, waiterFiles, waiterContentTypes, path.TrimStart('/'));
-    });
-}
-
-{
-    var waiterRemoteRoot = Path.Combine(AppContext.BaseDirectory, "wwwroot", "waiter");
-    IFileProvider? waiterRemoteFiles = Directory.Exists(waiterRemoteRoot) ? new PhysicalFileProvider(waiterRemoteRoot) : null;
-    var waiterRemoteContentTypes = new FileExtensionContentTypeProvider();
-    app.Use(async (context, next) =>
-    {
-        var path = context.Request.Path.Value ?? "/";
-        var isSpaPath = WaiterSurface.TryGetRemoteRelativePath(path, out var relativePath);
-        var isRemoteApi = context.Request.Headers.ContainsKey("X-Drabeno-Waiter-Remote");
-        if (!isSpaPath && !isRemoteApi)
-        {
-            await next();
-            return;
-        }
-        if (!WaiterSurface.IsRemoteEnabled(app.Configuration))
-        {
-            context.Response.StatusCode = 404;
-            return;
-        }
-        var viaBridge = context.Request.Headers.ContainsKey("X-Drabeno-Bridge-Remote");
-        // A closed remote path gets a JSON REMOTE_DISABLED body only for API calls. SPA requests
-        // get a bare 404.
-        if (!WaiterSurface.IsRemotePathOpen(app.Configuration, viaBridge))
-        {
-            context.Response.StatusCode = 404;
-            if (!isSpaPath)
-            {
-                await context.Response.WriteAsJsonAsync(new { code = "REMOTE_DISABLED", message = "Garson bu adresten kapalı." });
-            }
-            return;
-        }
-        if (isSpaPath)
-        {
-            var isRead = HttpMethods.IsGet(context.Request.Method) || HttpMethods.IsHead(context.Request.Method);
-            // A reserved API path is never served as a SPA file, so the remote prefix cannot
-            // shadow an API route. Only GET and HEAD are served.
-            if (waiterRemoteFiles == null || !isRead || WaiterSurface.IsReservedApiPath("/" + relativePath))
-            {
-                context.Response.StatusCode = 404;
-                return;
-            }
-            await WaiterSurface.ServeSpaAsync(context, waiterRemoteFiles, waiterRemoteContentTypes, relativePath);
-            return;
-        }
-        if (!WaiterSurface.IsAllowedApiPath(path))
-        {
-            context.Response.StatusCode = 404;
-            return;
-        }
-        // Marks allowed remote API calls like LAN calls so the waiter capability gate below
-        // applies to them too.
-        context.Items["WaiterLanOrigin"] = true;
-        await next();
-    });
-}
-
-{
-    var fieldSalesRoot = Path.Combine(AppContext.BaseDirectory, "wwwroot", "field-sales");
-    IFileProvider? fieldSalesFiles = Directory.Exists(fieldSalesRoot) ? new PhysicalFileProvider(fieldSalesRoot) : null;
-    var fieldSalesContentTypes = new FileExtensionContentTypeProvider();
-    app.Use(async (context, next) =>
-    {
-        // When fieldSalesLanPort is 0, this is true for every request, so the middleware never
-        // acts.
-        if (context.Connection.LocalPort != fieldSalesLanPort)
-        {
-            await next();
-            return;
-        }
-        var path = context.Request.Path.Value ?? "/";
-        if (FieldSalesSurface.IsAllowedApiPath(path))
-        {
-            await next();
-            return;
-        }
-        var isRead = HttpMethods.IsGet(context.Request.Method) || HttpMethods.IsHead(context.Request.Method);
-        // Reserved API paths are refused as SPA files even on the field-sales port, so the SPA
-        // fallback cannot answer for an API route.
-        if (fieldSalesFiles == null || !isRead || WaiterSurface.IsReservedApiPath(path))
-        {
-            context.Response.StatusCode = 404;
-            return;
-        }
-        await WaiterSurface.ServeSpaAsync(context, fieldSalesFiles, fieldSalesContentTypes, path.TrimStart('/'));
-    });
-}
-
-{
-    var fieldSalesRemoteRoot = Path.Combine(AppContext.BaseDirectory, "wwwroot", "field-sales");
-    IFileProvider? fieldSalesRemoteFiles = Directory.Exists(fieldSalesRemoteRoot) ? new PhysicalFileProvider(fieldSalesRemoteRoot) : null;
-    var fieldSalesRemoteContentTypes = new FileExtensionContentTypeProvider();
-    app.Use(async (context, next) =>
-    {
-        var path = context.Request.Path.Value ?? "/";
-        var isSpaPath = FieldSalesSurface.TryGetRemoteRelativePath(path, out var relativePath);
-        var isRemoteApi = context.Request.Headers.ContainsKey("X-Drabeno-FieldSales-Remote");
-        if (!isSpaPath && !isRemoteApi)
-        {
-            await next();
-            return;
-        }
-        if (!FieldSalesSurface.IsRemoteEnabled(app.Configuration))
-        {
-            context.Response.StatusCode = 404;
-            return;
-        }
-        if (isSpaPath)
-        {
-            var isRead = HttpMethods.IsGet(context.Request.Method) || HttpMethods.IsHead(context.Request.Method);
-            if (fieldSalesRemoteFiles == null || !isRead || WaiterSurface.IsReservedApiPath("/" + relativePath))
-            {
-                context.Response.StatusCode = 404;
-                return;
-            }
-            await WaiterSurface.ServeSpaAsync(context, fieldSalesRemoteFiles, fieldSalesRemoteContentTypes, relativePath);
-            return;
-        }
-        if (!FieldSalesSurface.IsAllowedApiPath(path))
-        {
-            context.Response.StatusCode = 404;
-            return;
-        }
-        await next();
-    });
-}
-
-app.UseAuthentication();
-app.UseAuthorization();
-app.UseRateLimiter();
 
 // Waiter LAN: session-only handheld paths and per-branch waiter write capabilities.
 app.Use(async (context, next) =>
@@ -1246,128 +994,6 @@ app.Use(async (context, next) =>
 
 app.MapControllers();
 
-// Runs in its own scope so scoped services resolved for startup are disposed when it ends.
-Func<IServiceProvider, CancellationToken, Task> runStartupSequenceAsync = async (startupServices, startupCt) =>
-{
-    using (var startupScope = startupServices.CreateScope())
-    {
-        var migrationRunner = startupScope.ServiceProvider.GetRequiredService<IMigrationRunner>();
-        var degraded = startupScope.ServiceProvider.GetRequiredService<DegradedModeState>();
-        var startupState = startupScope.ServiceProvider.GetRequiredService<StartupState>();
-        var startupLogger = startupScope.ServiceProvider.GetRequiredService<ILogger<Program>>();
-        var startupSw = System.Diagnostics.Stopwatch.StartNew();
-        startupLogger.LogInformation("LC_START_001: baslangic dizisi basladi (provider={Provider}).", provider);
-        startupState.Transition(StartupPhase.DatabaseCheck, null);
-        var linkMonitor = startupScope.ServiceProvider.GetRequiredService<DatabaseLinkMonitor>();
-
-        // Under the provider lock there is no database wait and no migration. The service is
-        // marked degraded at once and ends the sequence in the Fatal phase.
-        if (providerLockError != null)
-        {
-            degraded.MarkDegraded(providerLockError);
-            startupLogger.LogCritical(
-                "PROVIDER-LOCK: PostgreSQL bekleniyordu ancak '{Resolved}' çözümlendi (marker={Expected}). Servis BAKIM MODUNDA başlıyor; SQLite'a DÜŞÜLMEDİ, veriye dokunulmadı. hataKodu={Code}",
-                provider,
-                expectedProvider,
-                "DB-PROVIDER-LOCK-01");
-        }
-        else
-        {
-            while (true)
-            {
-                try
-                {
-                    // Only PostgreSQL waits for the server to become reachable; SQLite goes
-                    // straight to migration.
-                    if (dialect == SqlDialect.Postgres)
-                    {
-                        var reachable = await DatabaseAvailabilityGate.WaitUntilReachableAsync(
-                            _ =>
-                            {
-                                // Each probe opens a fresh connection and runs SELECT 1
-                                // synchronously; any exception is left to the availability gate to
-                                // handle.
-                                using var probe = dbFactory.Create();
-                                probe.Open();
-                                using var command = probe.CreateCommand();
-                                command.CommandText = "SELECT 1";
-                                command.ExecuteScalar();
-                                return Task.CompletedTask;
-                            },
-                            startupState,
-                            linkMonitor,
-                            startupLogger,
-                            startupCt);
-                        // When the gate reports false, the whole startup sequence returns here.
-                        // Seeding, the licence bootstrap, the Ready/Fatal transition and the
-                        // banner all stay skipped, so the startup phase stays at DatabaseCheck or
-                        // whatever the gate last set.
-                        if (!reachable)
-                            return;
-                    }
-
-                    startupState.Transition(StartupPhase.Migrating, null);
-                    // Migrations get CancellationToken.None, so a shutdown arriving mid-migration
-                    // does not interrupt a half-applied step.
-                    var outcome = await migrationRunner.ApplyPendingMigrationsAsync(CancellationToken.None);
-                    // Losing the connection again on PostgreSQL is not treated as a failed
-                    // migration. After RetryDelay the loop restarts and passes through the
-                    // reachability gate again.
-                    if (!outcome.Success && outcome.DatabaseUnreachable && dialect == SqlDialect.Postgres)
-                    {
-                        startupLogger.LogWarning(
-                            "LC_DB_UNREACHABLE: migration öncesi veritabanı bağlantısı yeniden koptu; bekleniyor. {Error}",
-                            outcome.ErrorMessage);
-                        await Task.Delay(DatabaseAvailabilityGate.RetryDelay, startupCt);
-                        continue;
-                    }
-                    // Checked before the generic failure branch so that a database newer than this
-                    // build gets the schema-ahead marker instead of a plain degraded reason. Both
-                    // paths break out without retrying.
-                    if (!outcome.Success && outcome.SchemaAhead is { } schemaAhead)
-                    {
-                        degraded.MarkSchemaAhead("Migration başarısız: " + outcome.FailedVersion + " — " + outcome.ErrorMessage, schemaAhead);
-                        startupLogger.LogCritical(
-                            "LC_SCHEMA_AHEAD: veritabanı şeması bu sürümden ileri (db={DbMax} paket={Bundled} ileri={Count}); servis BAKIM MODUNDA başlıyor, otomatik yükseltme denenecek.",
-                            schemaAhead.DatabaseMaxVersion,
-                            schemaAhead.BundledMaxVersion,
-                            schemaAhead.AheadCount);
-                        break;
-                    }
-                    // Any other migration failure is not retried. The service stays up in
-                    // maintenance mode instead of exiting and restarting in a loop.
-                    if (!outcome.Success)
-                    {
-                        degraded.MarkDegraded("Migration başarısız: " + outcome.FailedVersion + " — " + outcome.ErrorMessage);
-                        startupLogger.LogCritical(
-                            "Bekleyen migration uygulanamadı; servis BAKIM MODUNDA başlıyor (crash-loop'a girilmiyor). version={Version} hata={Error} yedek={Backup}",
-                            outcome.FailedVersion,
-                            outcome.ErrorMessage,
-                            outcome.BackupPath ?? "(yok)");
-                        break;
-                    }
-                    if (outcome.AppliedVersions.Count > 0)
-                    {
-                        startupLogger.LogInformation("Migration'lar uygulandı: {Versions}", string.Join(", ", outcome.AppliedVersions));
-                    }
-                    break;
-                }
-                catch (Exception ex) when (dialect == SqlDialect.Postgres
-                                           && !startupCt.IsCancellationRequested
-                                           && DatabaseConnectivityErrors.IsTransient(ex))
-                {
-                    startupLogger.LogWarning(ex, "LC_DB_UNREACHABLE: migration sırasında veritabanı bağlantısı koptu; bakım moduna girilmiyor, yeniden bekleniyor.");
-                    await Task.Delay(DatabaseAvailabilityGate.RetryDelay, startupCt);
-                }
-                catch (Exception ex)
-                {
-                    degraded.MarkDegraded("Migration çalıştırılırken beklenmeyen hata: " + ex.Message);
-                    startupLogger.LogCritical(ex, "Migration çalıştırılırken beklenmeyen hata; servis BAKIM MODUNDA başlıyor.");
-                    break;
-                }
-            }
-        }
-
         // Provisioning is started without being awaited and with no cancellation. Startup does not
         // wait for it, and its result only reaches the log. It runs even when migration left the
         // service degraded; only the provider lock excludes it.
@@ -1443,72 +1069,6 @@ Func<IServiceProvider, CancellationToken, Task> runStartupSequenceAsync = async 
             }
         }
 
-        // ResolveSynchronousMode reads only configuration, so it runs even under the provider
-        // lock. The runtime-configuration logs take dbFactory, which would throw under the lock,
-        // so they are skipped there.
-        SqliteDiagnostics.ResolveSynchronousMode(builder.Configuration["Sqlite:SynchronousMode"], startupLogger);
-        if (providerLockError == null)
-        {
-            SqliteDiagnostics.LogRuntimeConfiguration(dbFactory, dialect, startupLogger);
-            if (provider.Equals("Postgres", StringComparison.OrdinalIgnoreCase))
-            {
-                PgRuntimeDiagnostics.LogConnectionConfiguration(connectionString, startupLogger);
-            }
-        }
-
-        // The licence bootstrap runs after migrations so its tables exist. A trial is created only
-        // when no state row exists for this installation, so later starts leave an existing
-        // licence alone. With the defaults this is 30 trial days and 7 grace days. A failure here
-        // is logged as an error but does not mark the service degraded.
-        if (!degraded.IsDegraded)
-        {
-            try
-            {
-                var identityService = startupScope.ServiceProvider.GetRequiredService<IInstallationIdentityService>();
-                var repo = startupScope.ServiceProvider.GetRequiredService<global::Drabeno.LocalCore.Licensing.ILicenseRepository>();
-                var clock = startupScope.ServiceProvider.GetRequiredService<TimeProvider>();
-                var opts = startupScope.ServiceProvider.GetRequiredService<LicensingOptions>();
-                var installation = await identityService.EnsureInstallationAsync(CancellationToken.None);
-                var now = clock.GetUtcNow();
-                var state = await repo.GetStateAsync(installation.InstallationId, CancellationToken.None);
-                if (state == null)
-                {
-                    await repo.CreateTrialAsync(installation.InstallationId, now, opts.DefaultTrialDays, opts.DefaultGraceDays, CancellationToken.None);
-                    await repo.InsertEventAsync(
-                        installation.InstallationId,
-                        "TrialStarted",
-                        null,
-                        "Trial",
-                        "LICENSE_TRIAL_ACTIVE",
-                        "İlk açılışta otomatik deneme lisansı başlatıldı.",
-                        null,
-                        "system",
-                        now,
-                        CancellationToken.None);
-                    startupLogger.LogInformation(
-                        "Yerel deneme lisansı başlatıldı: installation_id={InstallationId}, trialDays={TrialDays}",
-                        installation.InstallationId,
-                        opts.DefaultTrialDays);
-                }
-            }
-            catch (Exception ex)
-            {
-                startupLogger.LogError(ex, "Yerel lisans bootstrap'i başarısız oldu; uygulama normal şekilde başlatılmaya devam ediyor.");
-            }
-        }
-
-        // Any degraded marker set above, whether from the lock, a migration failure or
-        // schema-ahead, ends startup in the Fatal phase. Otherwise the phase becomes Ready.
-        if (degraded.IsDegraded)
-        {
-            startupState.Transition(StartupPhase.Fatal, degraded.Reason);
-            startupLogger.LogCritical("LC_FATAL: baslangic FATAL fazinda bitti — sebep={Reason} sure={Ms}ms", degraded.Reason, startupSw.ElapsedMilliseconds);
-        }
-        else
-        {
-            startupState.Transition(StartupPhase.Ready, null);
-            startupLogger.LogInformation("LC_READY: servis satisa hazir — sure={Ms}ms", startupSw.ElapsedMilliseconds);
-        }
 
         // A client role is labelled as an extra till, a server role as the main till, and every
         // other role as a single till on SQLite. The label is used only by the banner.
@@ -1520,38 +1080,13 @@ Func<IServiceProvider, CancellationToken, Task> runStartupSequenceAsync = async 
             _ => "tek-kasa(sqlite)"
         };
         await StartupBanner.WriteAsync(startupScope.ServiceProvider, startupLogger, provider, topology, startupCt);
-    }
-};
 
-// The startup sequence runs in the background, so Kestrel starts listening while the database wait
-// and migrations are still in progress. It uses the root provider and stops waiting when the
-// application begins stopping.
-_ = Task.Run(() => runStartupSequenceAsync(app.Services, app.Lifetime.ApplicationStopping));
 
-await app.RunAsync().ConfigureAwait(false);
 
 // Production call sites target the visible root facade; keep extracted slices in
 // child files without adding host boundaries.
 public partial class Program
 {
-    sealed class LockGuardedSqliteFactory : IDbConnectionFactory
-    {
-        private readonly string _connectionString;
-        private readonly string _reason;
-
-        public LockGuardedSqliteFactory(string connectionString, string reason)
-        {
-            _connectionString = connectionString;
-            _reason = reason;
-        }
-
-        public IDbConnection Create()
-            => throw new InvalidOperationException(
-                "PROVIDER-LOCK: dbFactory tipi mahkemesi (SqliteConnectionFactory) değil"
-              + $" — bu fabrika DİSPOZİTİF bilgilendirme ve PROBE için var. Asıl durum: {_reason}");
-
-        public string? ConnectionString => _connectionString;
-    }
 
     private static LocalProducerCompatibility CreateDesktopCompatibility()
     {

@@ -1,73 +1,106 @@
-using System.Net;
-using System.Security.Cryptography.X509Certificates;
+using System.Data;
 using System.Threading.RateLimiting;
-using Drabeno.LocalCore.Hardware;
+using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Data;
-using Drabeno.LocalCore.Fiscal.CloudLink;
+using Drabeno.LocalCore.Diagnostics;
+using Drabeno.LocalCore.FieldSales;
+using Drabeno.LocalCore.Handheld;
 using Drabeno.LocalCore.Infrastructure;
 using Drabeno.LocalCore.Licensing;
-using Drabeno.LocalCore.Loyalty;
-using Drabeno.LocalCore.Inventory;
-using Drabeno.LocalCore.Stock;
-using Drabeno.LocalCore.Pos;
+using Drabeno.LocalCore.Licensing.Modules;
 using Drabeno.LocalCore.Restaurant;
-using Drabeno.LocalCore.Ticketing;
-using Drabeno.LocalCore.Footer;
-using Drabeno.LocalCore.Promotions;
-using Drabeno.LocalCore.Receipts;
-using Drabeno.LocalCore.Sync;
-using Microsoft.AspNetCore.Builder;
+using Drabeno.LocalCore.Security.Update;
+using Microsoft.AspNetCore.Authentication.BearerToken;
 using Microsoft.AspNetCore.RateLimiting;
-using Microsoft.AspNetCore.Cors.Infrastructure;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.Server.Kestrel.Core;
-using Microsoft.Extensions.Options;
-using Serilog;
+using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Extensions.FileProviders;
+using Serilog;
+
+// The prefix "--dataDir=" is 10 characters, so [10..] keeps only the value. Its match ignores
+// case, and surrounding quotes are trimmed; for example, --dataDir="D:\pos" sets D:\pos.
+var dataDirArg = args.FirstOrDefault(a => a.StartsWith("--dataDir=", StringComparison.OrdinalIgnoreCase));
+
+if (dataDirArg is not null)
+{
+    var path = dataDirArg[10..].Trim('"');
+    // Set before the builder and path setup below, so everything started later in this process
+    // sees the override.
+    Environment.SetEnvironmentVariable("DRABENO_DATA_DIR", path);
+}
+
+// A substring match on the whole command line, not on args alone.
+var runningAsWindowsService = Environment.CommandLine.Contains("--service", StringComparison.OrdinalIgnoreCase);
 
 var builder = WebApplication.CreateBuilder(args);
-builder.AddDrabenoServiceHost();
+if (runningAsWindowsService)
+    builder.Host.UseWindowsService();
 var appDataPaths = AppDataPaths.CreateDefault();
 DrabenoLogging.AddDrabenoLogging(builder, appDataPaths);
-builder.Services.AddWindowsService(options => options.ServiceName = DrabenoServiceHost.ServiceName);
-// The Windows service host is wired only on Windows, so other platforms run as a plain console
-// host.
-if (OperatingSystem.IsWindows())
+// Kurulum ve yönetim uçlarının yazdığı ayar dosyaları (Config/*.override.json) açılışta ve
+// değiştikçe okunur; ör. ilk kurulum terminal.override.json'a Terminal:Id yazar.
+foreach (var overrideName in new[] { "terminal", "fiscal", "waiter", "fieldsales", "clientmode" })
 {
-    builder.Host.UseWindowsService(options => options.ServiceName = DrabenoServiceHost.ServiceName);
+    builder.Configuration.AddJsonFile(
+        Path.Combine(appDataPaths.ConfigDirectory, overrideName + ".override.json"), optional: true, reloadOnChange: true);
 }
 
 builder.Services.AddSingleton(appDataPaths);
-builder.Services.Configure<Drabeno.LocalCore.Operations.FiscalComplianceOptions>(builder.Configuration.GetSection("FiscalCompliance"));
-builder.Services.Configure<NetworkFailoverOptions>(builder.Configuration.GetSection("NetworkFailover"));
-builder.Services.Configure<WaitingListWaiterSourcingOptions>(builder.Configuration.GetSection(WaitingListWaiterSourcingOptions.SectionName));
-builder.Services.AddSingleton<ILicenseCacheStore, DatabaseLicenseCacheStore>();
-builder.Services.AddSingleton<ICashierSessionGuard, RestaurantCashierSessionGuard>();
-builder.Services.AddSingleton<IInventoryService, InventoryService>();
-builder.Services.AddSingleton<IStockTransferService, StockTransferService>();
-builder.Services.AddSingleton<ITicketingService, TicketingService>();
-builder.Services.AddSingleton<IStubNumberFootprintProvider, TicketingStubNumberFootprintProvider>();
-builder.Services.AddSingleton<IRestaurantCommandBus, RestaurantCommandBus>();
-builder.Services.AddSingleton<IFiscalPrintQueueService, FiscalPrintQueueService>();
-builder.Services.AddSingleton<IPromotionService, PromotionService>();
-builder.Services.AddSingleton<IFooterService, FooterService>();
-builder.Services.AddSingleton<ICallerIdService, CallerIdService>();
+var provider = global::Drabeno.LocalCore.Data.DatabaseProviderSelector.Resolve(builder.Configuration);
+var dialect  = global::Drabeno.LocalCore.Data.DatabaseProviderSelector.DialectFor(provider);
+var connectionString = global::Drabeno.LocalCore.Data.DatabaseProviderSelector.ConnectionString(builder.Configuration, provider);
+
+var expectedProvider = ProviderLockPolicy.NormalizeConfigured(
+    builder.Configuration[$"{DatabaseProviderSelector.SectionATenants}:Provider"]);
+
+string? providerLockError = null;
+// When the configured marker expects PostgreSQL but resolution returned something else, startup
+// keeps going in maintenance mode instead of silently using SQLite. The error text is later passed
+// to DegradedModeState and shown in the critical log.
+if (ProviderLockPolicy.MustFailClosed(expectedProvider, provider))
+{
+    providerLockError =
+        $"PostgreSQL bekleniyordu ancak Resolve() '{provider}' döndürdü (marker='{expectedProvider}'). "
+      + "Bu durum kural-4 (SQLite sessiz fallback) kapsamındadır — PostgreSQL'e BAĞLANILMADI. Çözüm: yapılandırma + secret + 'LocalDb:Provider' marker zincirini tamamlayın veya installer.db'nin DOĞRU olduğunu doğrulayın.";
+}
+
+// Under a provider-lock error, the real factory is never built. Every singleton that takes
+// dbFactory, including the health service and the startup probe, gets a factory whose Create
+// always throws.
+IDbConnectionFactory dbFactory =
+    string.IsNullOrWhiteSpace(providerLockError)
+    ? DatabaseProviderFactory.Create(provider, connectionString)
+    : new LockGuardedSqliteFactory(connectionString, providerLockError);
+var waiterLanEnabled = builder.Configuration.GetValue<bool>("Waiter:EnableLanListener");
+var waiterLanPort = builder.Configuration.GetValue<int>("Waiter:Port", 7791);
+var callerIdLanPort = builder.Configuration.GetValue<int>("CallerId:ListenPort", 7792);
+// With no FieldSales:Port setting this is 0. No listener is opened and, since no connection has
+// local port 0, the field-sales LAN middleware passes every request through.
+var fieldSalesLanPort = builder.Configuration.GetValue<int>("FieldSales:Port");
+// Because endpoints are declared here in code, Kestrel listens on these and ignores URLs from
+// configuration or environment. Port 7793 is always bound, and so is the caller-id port. The
+// waiter port is bound only when its listener is enabled, and the field-sales port only when it is
+// above zero.
+builder.WebHost.ConfigureKestrel(options =>
+{
+    if (waiterLanEnabled)
+        options.ListenAnyIP(waiterLanPort);
+
+    // Ayrı caller-id listener. LAN middleware (aşağıda) bu porttan yalnızca
+    // /caller-id/device + /health/live'ı açar.
+    options.ListenAnyIP(callerIdLanPort);
+
+    if (fieldSalesLanPort > 0)
+        options.ListenAnyIP(fieldSalesLanPort);
+
+    options.ListenAnyIP(7793);
+});
+
 // A present but empty key is not null, so the defaults below are skipped and no origin is allowed.
 // Entries are trimmed, blanks dropped and case-insensitive duplicates removed.
 var posOrigins = (builder.Configuration["Cors:AllowedPosOrigins"] ?? "http://localhost:3000,http://127.0.0.1:3000,http://localhost:3001,http://127.0.0.1:3001,http://localhost:3002,http://127.0.0.1:3002,http://localhost:5274,http://127.0.0.1:5274,http://127.0.0.1:5272,http://localhost:5272,http://127.0.0.1:5187,http://localhost:5187,http://127.0.0.1:5169,http://localhost:5169,http://127.0.0.1:5381,http://localhost:5381")
     .Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
     .Distinct(StringComparer.OrdinalIgnoreCase)
     .ToArray();
-// Each certificate decides whether its listener exists. Ports fall back to their defaults when
-// unset.
-var waiterTlsCert = WaiterTlsCertificate.LoadOrNull(builder.Configuration, appDataPaths);
-var waiterLanPort = builder.Configuration.GetValue<int?>("LocalCore:WaitersApiPort") ?? WaiterSurface.DefaultWaiterApiPort;
-var fieldSalesTlsCert = WaiterTlsCertificate.LoadFieldSalesOrNull(builder.Configuration, appDataPaths);
-var fieldSalesLanPort = builder.Configuration.GetValue<int?>("LocalCore:FieldSalesApiPort") ?? WaiterSurface.DefaultFieldSalesApiPort;
-var clientTlsCert = ClientTlsCertificate.LoadOrNull(builder.Configuration, appDataPaths);
-var clientListenerPort = builder.Configuration.GetValue<int?>("ClientMode:Port") ?? ClientModeService.DefaultClientListenerPort;
 
 builder.Services.AddRateLimiter(options =>
 {
@@ -266,29 +299,12 @@ builder.WebHost.ConfigureKestrel(options =>
     // This body-size cap is 64 × 1024 × 1024 = 67,108,864 bytes and applies to every listener
     // below.
     options.Limits.MaxRequestBodySize = 64L * 1024 * 1024;
-    // Each LAN listener binds all interfaces over HTTPS. A port is opened only when its
-    // certificate loaded, and a null certificate leaves the port closed.
-    if (waiterTlsCert is not null)
-    {
-        options.Listen(IPAddress.Any, waiterLanPort, listen => listen.UseHttps(waiterTlsCert));
-    }
-
-    if (fieldSalesTlsCert is not null)
-    {
-        options.Listen(IPAddress.Any, fieldSalesLanPort, listen => listen.UseHttps(fieldSalesTlsCert));
-    }
-
-    if (clientTlsCert is not null)
-    {
-        options.Listen(IPAddress.Any, clientListenerPort, listen => listen.UseHttps(clientTlsCert));
-    }
-
-    // The cloud link listens on loopback only, so it is never reachable from the LAN.
-    if (cloudLinkOptions.Enabled)
-    {
-        options.ListenLocalhost(cloudLinkOptions.Port);
-    }
 });
+
+builder.Services.AddSingleton<SqlDialect>(dialect);
+builder.Services.AddSingleton<IDbConnectionFactory>(dbFactory);
+builder.Services.AddSingleton<TimeProvider>(TimeProvider.System);
+var migrationsRoot = Path.Combine(AppContext.BaseDirectory, "Migrations");
 builder.Services.AddSingleton<Drabeno.LocalCore.Infrastructure.IBackupService>(sp => new PostgresBackupService(
     connectionString,
     appDataPaths,
@@ -301,29 +317,29 @@ builder.Services.AddSingleton<IMigrationRunner>(sp => new MigrationRunner(
     sp.GetRequiredService<IBackupService>(),
     migrationsRoot,
     sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<MigrationRunner>>()));
-// A missing assembly version becomes 0.0. Server provisioning defaults to enabled when the setting
-// is absent.
-builder.Services.AddSingleton<PgServerProvisioningService>(sp => new PgServerProvisioningService(
-    provider,
-    connectionString,
-    appDataPaths.RootDirectory,
-    Path.Combine(AppContext.BaseDirectory, "Migrations", "PostgresProvisioning"),
-    sp.GetRequiredService<IDbConnectionFactory>(),
-    typeof(Program).Assembly.GetName().Version ?? new Version(0, 0),
-    builder.Configuration.GetValue<bool>("Postgres:ServerProvisioning:Enabled", true),
-    sp.GetRequiredService<TimeProvider>(),
-    sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<PgServerProvisioningService>>()));
+builder.Services.AddSingleton(sp => new NetworkOutageLog(
+        appDataPaths.DiagnosticsDirectory,
+        sp.GetRequiredService<TimeProvider>()));
+builder.Services.AddSingleton<INetworkProbe, SystemNetworkProbe>();
 builder.Services.AddSingleton(sp => new DatabaseLinkMonitor(
     DatabaseEndpoint.FromConnectionString(provider, connectionString),
     sp.GetRequiredService<INetworkProbe>(),
     sp.GetRequiredService<TimeProvider>(),
     sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<DatabaseLinkMonitor>>()));
-builder.Services.AddSingleton(sp => new NetworkOutageLog(
-        appDataPaths.DiagnosticsDirectory,
-        sp.GetRequiredService<TimeProvider>()));
-builder.Services.AddSingleton(sp => new Drabeno.LocalCore.Infrastructure.Logging.LifecycleMarker(
-    Path.Combine(appDataPaths.DataDirectory, "lifecycle.json"),
-    sp.GetRequiredService<TimeProvider>()));
+builder.Services.AddSingleton<StartupState>();
+builder.Services.AddSingleton<DegradedModeState>();
+builder.Services.AddSingleton<SchemaAheadRecoveryState>();
+builder.Services.AddHttpContextAccessor();
+builder.Services.AddSingleton(sp => new TerminalIdentity(
+    sp.GetRequiredService<IConfiguration>(),
+    sp.GetRequiredService<IHttpContextAccessor>()));
+
+// Licensing
+builder.Services.AddSingleton(sp => LicensingOptions.FromConfiguration(sp.GetRequiredService<IConfiguration>()));
+// LicenseOperationalGateMiddleware'in kararı; Enforce yalnız yapılandırmayla açılır.
+builder.Services.AddSingleton(builder.Configuration.GetSection("Licensing:Operational").Get<LicenseOperationalOptions>()
+    ?? new LicenseOperationalOptions());
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Licensing.ILicenseRepository, LicenseRepository>();
 builder.Services.AddSingleton<IInstallationIdentityService>(sp => new InstallationIdentityService(
     dbFactory,
     dialect,
@@ -331,7 +347,7 @@ builder.Services.AddSingleton<IInstallationIdentityService>(sp => new Installati
     sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<InstallationIdentityService>>(),
     provider,
     sp.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>()));
-builder.Services.AddHttpClient<HttpLicenseProvider>(client =>
+builder.Services.AddHttpClient<HttpLicenseProvider>(HttpLicenseProvider.HttpClientName, client =>
 {
     var options = HttpLicenseProviderOptions.FromConfiguration(builder.Configuration);
     // The timeout is read from configuration when the typed client is created.
@@ -350,257 +366,472 @@ builder.Services.AddSingleton<ILicenseProvider>(sp =>
 
     return sp.GetRequiredService<LocalMockLicenseProvider>();
 });
+builder.Services.AddSingleton<LocalMockLicenseProvider>();
+builder.Services.AddSingleton<IMonotonicClock, MonotonicClock>();
+builder.Services.AddSingleton<ILicenseEvaluationService, LicenseEvaluationService>();
+builder.Services.AddSingleton<ILicenseDocumentVerifier, LicenseDocumentVerifier>();
+builder.Services.AddSingleton<ILicensePolicyService, LicensePolicyService>();
+builder.Services.AddSingleton<ILicenseRefreshService, LicenseRefreshService>();
+builder.Services.AddHostedService<LicenseRefreshBackgroundService>();
+builder.Services.AddSingleton<IModuleEntitlementService, ModuleEntitlementService>();
+builder.Services.AddSingleton<IDeviceCredentialStore, DeviceCredentialStore>();
+builder.Services.AddSingleton<LicenseHeartbeatTrigger>();
+builder.Services.AddSingleton<ILicenseRegistrationResync, LicenseRegistrationResync>();
+builder.Services.AddSingleton<IServiceAccessTokenVerifier, ServiceAccessTokenVerifier>();
 
-// This keeps the same rule as the license provider above, so updates are reported to the same
-// HttpLicenseProvider singleton. Otherwise the null reporter discards them.
-builder.Services.AddSingleton<IUpdateOutcomeReporter>(sp =>
+// Auth: "BearerToken" oturumu; her izin kodu aynı adlı bir yetki politikasıdır. AllowAnonymous
+// işaretli olmayan uçlar oturum ister.
+builder.Services.AddAuthentication(BearerTokenDefaults.AuthenticationScheme).AddBearerToken();
+builder.Services.AddAuthorization(options =>
 {
-    var licensingOptions = sp.GetRequiredService<LicensingOptions>();
-    if (licensingOptions.Provider.Equals("Http", StringComparison.OrdinalIgnoreCase)
-        && !builder.Environment.IsDevelopment())
+    foreach (var permission in Permissions.All)
     {
-        return sp.GetRequiredService<HttpLicenseProvider>();
+        options.AddPolicy(permission, policy => policy.RequireAssertion(ctx => Permissions.Has(ctx.User, permission)));
     }
-
-    return new NullUpdateOutcomeReporter();
+    options.FallbackPolicy = new Microsoft.AspNetCore.Authorization.AuthorizationPolicyBuilder().RequireAuthenticatedUser().Build();
 });
-builder.Services.AddHttpClient<ILoyaltyAuthorityClient, LoyaltyAuthorityClient>(client =>
-{
-    var loyaltyOptions = LoyaltyOptions.FromConfiguration(builder.Configuration);
-    // HttpClient.Timeout rejects zero and negative spans, so the configured value is clamped to at
-    // least one second; 0 or -5 becomes 1 s.
-    client.Timeout = TimeSpan.FromSeconds(Math.Max(1, loyaltyOptions.TimeoutSeconds));
-});
-    builder.Services.AddSingleton<IReceiptSettingsService, ReceiptSettingsService>();
-builder.Services.AddSingleton<ISyncAgentService, SyncAgentService>();
-builder.Services.AddSingleton<ISyncAuthorityClient, SyncAuthorityClient>();
-builder.Services.AddSingleton<ISyncOutboxNotifier, SyncOutboxNotifier>();
-builder.Services.AddHostedService<SyncBackgroundWorker>();
-builder.Services.AddSingleton<Drabeno.Drivers.ReceiptPrinter.EscPos.IReceiptPrinterManager, Drabeno.LocalCore.Hardware.ReceiptPrinterService>();
-builder.Services.AddSingleton<IReceiptTemplateRenderer, EscPosReceiptBuilder>();
-// Printing services are registered only here. Consumers that use GetService receive null when the
-// drivers are absent.
-if (usbPrintDriversAvailable)
-{
-    builder.Services.AddSingleton<IPrintJobDispatcher, DrabenoLocalCore.Printing.WindowsRawPrintService>();
-    builder.Services.AddSingleton<Drabeno.LocalCore.Receipts.IReceiptPrintDispatcher>(sp =>
-        new LocalReceiptPrintDispatcher(
-            sp.GetRequiredService<Drabeno.Drivers.ReceiptPrinter.EscPos.IReceiptPrinterManager>(),
-            sp.GetRequiredService<IPrintJobDispatcher>(),
-            sp.GetRequiredService<Drabeno.LocalCore.Data.IDbConnectionFactory>(),
-            sp.GetRequiredService<IAppDataPaths>()));
-    builder.Services.AddSingleton<Drabeno.LocalCore.Receipts.ICashTillDrawerService>(sp =>
-        new CashTillDrawerService(
-            sp.GetRequiredService<Drabeno.Drivers.ReceiptPrinter.EscPos.IReceiptPrinterManager>()));
-    builder.Services.AddSingleton<Drabeno.LocalCore.Inventory.IDailyStockReportPrintService>(sp =>
-        new DailyStockReportPrintService(
-            sp.GetRequiredService<Drabeno.Drivers.ReceiptPrinter.EscPos.IReceiptPrinterManager>(),
-            sp.GetRequiredService<Drabeno.LocalCore.Data.IDbConnectionFactory>(),
-            sp.GetRequiredService<IAppDataPaths>(),
-            sp.GetRequiredService<IPrintJobDispatcher>()));
-}
-// Hosted services start in registration order and stop in reverse order. Dependencies resolved
-// with GetService may be null and must stay optional in the constructor.
-builder.Services.AddHostedService(sp => new StartupReadinessHostedService(
-    sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<StartupReadinessHostedService>>(),
-    sp.GetRequiredService<IAppDataPaths>(),
-    sp.GetRequiredService<ClientModeService>(),
-    sp.GetRequiredService<IInstallationIdentityService>(),
-    sp.GetService<Drabeno.LocalCore.Licensing.ILicenseProvider>(),
-    sp.GetService<Drabeno.LocalCore.Licensing.IUpdateOutcomeReporter>(),
-    sp.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>(),
-    sp.GetRequiredService<Drabeno.Drivers.ReceiptPrinter.EscPos.IReceiptPrinterManager>(),
-    sp.GetService<IOptions<WaitingListWaiterSourcingOptions>>(),
-    sp.GetService<Drabeno.LocalCore.Infrastructure.DatabaseLinkMonitor>()));
-builder.Services.AddHostedService(sp =>
-    new StartupBackupHostedService(
-        sp.GetRequiredService<IBackupService>(),
-        sp.GetRequiredService<IRestaurantCommandBus>(),
-        sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<StartupBackupHostedService>>()));
-builder.Services.AddHostedService(sp =>
-    new StartupEntrypointCleanupHostedService(
-        sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<StartupEntrypointCleanupHostedService>>(),
-        sp.GetRequiredService<IAppDataPaths>()));
-// This is registered as a singleton first so the hosted service below is that same instance, and
-// other code can inject the object the host runs.
-builder.Services.AddSingleton<Drabeno.LocalCore.Infrastructure.Logging.LifecycleMarkerHostedService>();
-builder.Services.AddHostedService(sp => sp.GetRequiredService<Drabeno.LocalCore.Infrastructure.Logging.LifecycleMarkerHostedService>());
-builder.Services.AddHostedService(sp => new ClientModeService(
-    sp.GetRequiredService<IAppDataPaths>(),
+builder.Services.AddMemoryCache();
+builder.Services.AddSingleton<SessionValidationCache>();
+builder.Services.AddSingleton(sp => new AuthService(
     sp.GetRequiredService<IDbConnectionFactory>(),
-    sp.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>(),
-    sp.GetRequiredService<IHostApplicationLifetime>(),
-    sp.GetRequiredService<Microsoft.Extensions.Hosting.IHostEnvironment>(),
-    sp.GetRequiredService<ICashierSessionGuard>(),
-    sp.GetRequiredService<SyncAgentService>(),
-    sp.GetRequiredService<IReceiptSettingsService>(),
-    sp.GetService<IUsbPrinterAutoConnectService>(),
-    sp.GetRequiredService<Microsoft.Extensions.Diagnostics.HealthChecks.HealthCheckService>(),
-    sp.GetRequiredService<ILogger<ClientModeService>>()));
-builder.Services.AddHostedService(sp => new NetworkOutageMonitorHostedService(
-    sp.GetRequiredService<DatabaseLinkMonitor>(),
-    sp.GetRequiredService<NetworkOutageLog>(),
-    sp.GetRequiredService<ILogger<NetworkOutageMonitorHostedService>>()));
-builder.Services.AddHostedService(sp => new FocusManagerHostedService(
-    sp.GetRequiredService<FiscalPrintQueueService>(),
-    sp.GetRequiredService<ClientModeService>(),
-    sp.GetRequiredService<ILogger<FocusManagerHostedService>>()));
-builder.Services.AddHostedService<CloudLinkHostedService>();
-builder.Services.AddHostedService<ShiftAutoCloseHostedService>();
-builder.Services.AddHostedService<KitchenPrintAutoRetryHostedService>();
-builder.Services.AddHostedService<TimelineAlertHostedService>();
-builder.Services.AddHostedService<SupplierImportHostedService>();
-builder.Services.AddHostedService<PosCatalogAlertsHostedService>();
+    sp.GetRequiredService<IConfiguration>(),
+    sp.GetRequiredService<TimeProvider>(),
+    sp.GetRequiredService<SqlDialect>(),
+    sp.GetRequiredService<SessionValidationCache>(),
+    sp.GetService<IModuleEntitlementService>(),
+    sp.GetRequiredService<TerminalIdentity>()));
 
-// No service registrations can be added after Build.
 var app = builder.Build();
 
-// Operator: ENABLE_SWAGGER=true for /swagger. Never enable on untrusted networks.
-var enableSwagger = app.Environment.IsDevelopment()
-    || string.Equals(app.Configuration["ENABLE_SWAGGER"], "true", StringComparison.OrdinalIgnoreCase);
-if (enableSwagger)
+// Caller-id port: only /caller-id/device and /health/live are served.
+app.Use(async (context, next) =>
 {
-    app.MapOpenApi("/openapi/v1.json");
-    app.UseSwaggerUI(options =>
+    if (context.Connection.LocalPort == callerIdLanPort)
     {
-        options.SwaggerEndpoint("/openapi/v1.json", "Drabeno_Patron LocalCore API");
+        var path = context.Request.Path.Value ?? string.Empty;
+        var allowed = path.StartsWith("/caller-id/device", StringComparison.OrdinalIgnoreCase)
+            || path.Equals("/health/live", StringComparison.OrdinalIgnoreCase);
+        if (!allowed)
+        {
+            context.Response.StatusCode = 404;
+            return;
+        }
+    }
+    await next();
+});
+
+// The waiter LAN port serves only the allowed API paths plus read-only SPA files. Whether
+// wwwroot/waiter exists is checked once at startup, so a folder added later is seen only after a
+// restart. Without it, every non-API request gets 404.
+if (waiterLanEnabled)
+{
+    var waiterRoot = Path.Combine(AppContext.BaseDirectory, "wwwroot", "waiter");
+    IFileProvider? waiterFiles = Directory.Exists(waiterRoot) ? new PhysicalFileProvider(waiterRoot) : null;
+    var waiterContentTypes = new FileExtensionContentTypeProvider();
+    app.Use(async (context, next) =>
+    {
+        if (context.Connection.LocalPort != waiterLanPort)
+        {
+            await next();
+            return;
+        }
+        var path = context.Request.Path.Value ?? "/";
+        var isApiPath = WaiterSurface.IsAllowedApiPath(path)
+            || HandheldSurface.IsPublicApiPath(path)
+            || HandheldSurface.IsSessionOnlyApiPath(path)
+            || QrMenuStatic.IsQrMenuPath(path)
+            || path.StartsWith("/public/restaurant/", StringComparison.OrdinalIgnoreCase);
+        if (isApiPath)
+        {
+            await next();
+            return;
+        }
+        var isRead = HttpMethods.IsGet(context.Request.Method) || HttpMethods.IsHead(context.Request.Method);
+        if (waiterFiles == null || !isRead)
+        {
+            context.Response.StatusCode = 404;
+            return;
+        }
+        await WaiterSurface.ServeSpaAsync(context, waiterFiles, waiterContentTypes, path.TrimStart('/'));
     });
 }
 
-// Boot invariant — the field-sales phone surface is a SEPARATE tablet at its
-// own LAN origin:port, NOT a surface of this host. Rehydrate the deployment's
-// OWN declared Client Origin Policy (persisted binding + CORS allow-list —
-// never code memory, never another install's origin) and state it loudly so
-// the deployment is auditable from the log alone.
-await FieldSalesSurface.BootInitializeOriginPolicyAsync(
-    app.Services,
-    app.Configuration,
-    waiterLanPort,
-    app.Services.GetRequiredService<ILoggerFactory>());
+{
+    var waiterRemoteRoot = Path.Combine(AppContext.BaseDirectory, "wwwroot", "waiter");
+    IFileProvider? waiterRemoteFiles = Directory.Exists(waiterRemoteRoot) ? new PhysicalFileProvider(waiterRemoteRoot) : null;
+    var waiterRemoteContentTypes = new FileExtensionContentTypeProvider();
+    app.Use(async (context, next) =>
+    {
+        var path = context.Request.Path.Value ?? "/";
+        var isSpaPath = WaiterSurface.TryGetRemoteRelativePath(path, out var relativePath);
+        var isRemoteApi = context.Request.Headers.ContainsKey("X-Drabeno-Waiter-Remote");
+        if (!isSpaPath && !isRemoteApi)
+        {
+            await next();
+            return;
+        }
+        if (!WaiterSurface.IsRemoteEnabled(app.Configuration))
+        {
+            context.Response.StatusCode = 404;
+            return;
+        }
+        var viaBridge = context.Request.Headers.ContainsKey("X-Drabeno-Bridge-Remote");
+        // A closed remote path gets a JSON REMOTE_DISABLED body only for API calls. SPA requests
+        // get a bare 404.
+        if (!WaiterSurface.IsRemotePathOpen(app.Configuration, viaBridge))
+        {
+            context.Response.StatusCode = 404;
+            if (!isSpaPath)
+            {
+                await context.Response.WriteAsJsonAsync(new { code = "REMOTE_DISABLED", message = "Garson bu adresten kapalı." });
+            }
+            return;
+        }
+        if (isSpaPath)
+        {
+            var isRead = HttpMethods.IsGet(context.Request.Method) || HttpMethods.IsHead(context.Request.Method);
+            // A reserved API path is never served as a SPA file, so the remote prefix cannot
+            // shadow an API route. Only GET and HEAD are served.
+            if (waiterRemoteFiles == null || !isRead || WaiterSurface.IsReservedApiPath("/" + relativePath))
+            {
+                context.Response.StatusCode = 404;
+                return;
+            }
+            await WaiterSurface.ServeSpaAsync(context, waiterRemoteFiles, waiterRemoteContentTypes, relativePath);
+            return;
+        }
+        if (!WaiterSurface.IsAllowedApiPath(path))
+        {
+            context.Response.StatusCode = 404;
+            return;
+        }
+        // Marks allowed remote API calls like LAN calls so the waiter capability gate below
+        // applies to them too.
+        context.Items["WaiterLanOrigin"] = true;
+        await next();
+    });
+}
+
+{
+    var fieldSalesRoot = Path.Combine(AppContext.BaseDirectory, "wwwroot", "field-sales");
+    IFileProvider? fieldSalesFiles = Directory.Exists(fieldSalesRoot) ? new PhysicalFileProvider(fieldSalesRoot) : null;
+    var fieldSalesContentTypes = new FileExtensionContentTypeProvider();
+    app.Use(async (context, next) =>
+    {
+        // When fieldSalesLanPort is 0, this is true for every request, so the middleware never
+        // acts.
+        if (context.Connection.LocalPort != fieldSalesLanPort)
+        {
+            await next();
+            return;
+        }
+        var path = context.Request.Path.Value ?? "/";
+        if (FieldSalesSurface.IsAllowedApiPath(path))
+        {
+            await next();
+            return;
+        }
+        var isRead = HttpMethods.IsGet(context.Request.Method) || HttpMethods.IsHead(context.Request.Method);
+        // Reserved API paths are refused as SPA files even on the field-sales port, so the SPA
+        // fallback cannot answer for an API route.
+        if (fieldSalesFiles == null || !isRead || WaiterSurface.IsReservedApiPath(path))
+        {
+            context.Response.StatusCode = 404;
+            return;
+        }
+        await WaiterSurface.ServeSpaAsync(context, fieldSalesFiles, fieldSalesContentTypes, path.TrimStart('/'));
+    });
+}
+
+{
+    var fieldSalesRemoteRoot = Path.Combine(AppContext.BaseDirectory, "wwwroot", "field-sales");
+    IFileProvider? fieldSalesRemoteFiles = Directory.Exists(fieldSalesRemoteRoot) ? new PhysicalFileProvider(fieldSalesRemoteRoot) : null;
+    var fieldSalesRemoteContentTypes = new FileExtensionContentTypeProvider();
+    app.Use(async (context, next) =>
+    {
+        var path = context.Request.Path.Value ?? "/";
+        var isSpaPath = FieldSalesSurface.TryGetRemoteRelativePath(path, out var relativePath);
+        var isRemoteApi = context.Request.Headers.ContainsKey("X-Drabeno-FieldSales-Remote");
+        if (!isSpaPath && !isRemoteApi)
+        {
+            await next();
+            return;
+        }
+        if (!FieldSalesSurface.IsRemoteEnabled(app.Configuration))
+        {
+            context.Response.StatusCode = 404;
+            return;
+        }
+        if (isSpaPath)
+        {
+            var isRead = HttpMethods.IsGet(context.Request.Method) || HttpMethods.IsHead(context.Request.Method);
+            if (fieldSalesRemoteFiles == null || !isRead || WaiterSurface.IsReservedApiPath("/" + relativePath))
+            {
+                context.Response.StatusCode = 404;
+                return;
+            }
+            await WaiterSurface.ServeSpaAsync(context, fieldSalesRemoteFiles, fieldSalesRemoteContentTypes, relativePath);
+            return;
+        }
+        if (!FieldSalesSurface.IsAllowedApiPath(path))
+        {
+            context.Response.StatusCode = 404;
+            return;
+        }
+        await next();
+    });
+}
+
+// In Development, HTML and SPA shell routes are served with no caching. An empty path is the
+// site root.
+if (app.Environment.IsDevelopment())
+{
+    app.UseStaticFiles(new StaticFileOptions
+    {
+        RequestPath = string.Empty,
+        OnPrepareResponse = ctx =>
+        {
+            var rel = (ctx.Context.Request.Path.Value ?? string.Empty).TrimStart('/');
+            if (rel.EndsWith(".html", StringComparison.OrdinalIgnoreCase)
+                || string.IsNullOrEmpty(rel)
+                || rel.Equals("owner", StringComparison.OrdinalIgnoreCase)
+                || rel.Equals("cashier", StringComparison.OrdinalIgnoreCase)
+                || rel.Equals("waiter", StringComparison.OrdinalIgnoreCase)
+                || rel.Equals("cameriere", StringComparison.OrdinalIgnoreCase)
+                || rel.Equals("printer-pairing", StringComparison.OrdinalIgnoreCase)
+                || rel.Equals("waiting-list", StringComparison.OrdinalIgnoreCase))
+            {
+                ctx.Context.Response.Headers.CacheControl = "no-cache, no-store, must-revalidate";
+                ctx.Context.Response.Headers.Pragma = "no-cache";
+                ctx.Context.Response.Headers.Expires = "0";
+            }
+        }
+    });
+}
+else
+{
+    app.UseStaticFiles();
+}
+
+// CORS runs ahead of routing and authentication, so the pos policy covers every request,
+// including preflights.
+app.UseCors("pos");
+
+app.UseAuthentication();
+app.UseAuthorization();
+app.UseRateLimiter();
+// Lisans kapısı: deneme/lisans kilidinde izinli yollar dışındaki istekler 423 alır.
+app.UseMiddleware<LicenseOperationalGateMiddleware>();
+
+var startupLog = app.Services.GetRequiredService<Microsoft.Extensions.Logging.ILogger<Program>>();
+startupLog.LogInformation("LocalCore static content root: {Root}", Path.Combine(AppContext.BaseDirectory, "wwwroot"));
+// The fallback URL is used only for this log line.
+startupLog.LogInformation("LAN base URL (other devices): {Url}", app.Configuration["LocalCore:LanBaseUrl"] ?? "http://0.0.0.0:5181");
+
+app.MapLicensePurchaseEndpoints();
+app.MapLicenseReferralEndpoints();
+app.MapServiceAccessEndpoints();
+
+// Runs in its own scope so scoped services resolved for startup are disposed when it ends.
+Func<IServiceProvider, CancellationToken, Task> runStartupSequenceAsync = async (startupServices, startupCt) =>
+{
+    using (var startupScope = startupServices.CreateScope())
+    {
+        var migrationRunner = startupScope.ServiceProvider.GetRequiredService<IMigrationRunner>();
+        var degraded = startupScope.ServiceProvider.GetRequiredService<DegradedModeState>();
+        var startupState = startupScope.ServiceProvider.GetRequiredService<StartupState>();
+        var startupLogger = startupScope.ServiceProvider.GetRequiredService<ILogger<Program>>();
+        var startupSw = System.Diagnostics.Stopwatch.StartNew();
+        startupLogger.LogInformation("LC_START_001: baslangic dizisi basladi (provider={Provider}).", provider);
+        startupState.Transition(StartupPhase.DatabaseCheck, null);
+        var linkMonitor = startupScope.ServiceProvider.GetRequiredService<DatabaseLinkMonitor>();
+
+        // Under the provider lock there is no database wait and no migration. The service is
+        // marked degraded at once and ends the sequence in the Fatal phase.
+        if (providerLockError != null)
+        {
+            degraded.MarkDegraded(providerLockError);
+            startupLogger.LogCritical(
+                "PROVIDER-LOCK: PostgreSQL bekleniyordu ancak '{Resolved}' çözümlendi (marker={Expected}). Servis BAKIM MODUNDA başlıyor; SQLite'a DÜŞÜLMEDİ, veriye dokunulmadı. hataKodu={Code}",
+                provider,
+                expectedProvider,
+                "DB-PROVIDER-LOCK-01");
+        }
+        else
+        {
+            while (true)
+            {
+                try
+                {
+                    // Only PostgreSQL waits for the server to become reachable; SQLite goes
+                    // straight to migration.
+                    if (dialect == SqlDialect.Postgres)
+                    {
+                        var reachable = await DatabaseAvailabilityGate.WaitUntilReachableAsync(
+                            _ =>
+                            {
+                                // Each probe opens a fresh connection and runs SELECT 1
+                                // synchronously; any exception is left to the availability gate to
+                                // handle.
+                                using var probe = dbFactory.Create();
+                                probe.Open();
+                                using var command = probe.CreateCommand();
+                                command.CommandText = "SELECT 1";
+                                command.ExecuteScalar();
+                                return Task.CompletedTask;
+                            },
+                            startupState,
+                            linkMonitor,
+                            startupLogger,
+                            startupCt);
+                        // When the gate reports false, the whole startup sequence returns here.
+                        // Seeding, the licence bootstrap, the Ready/Fatal transition and the
+                        // banner all stay skipped, so the startup phase stays at DatabaseCheck or
+                        // whatever the gate last set.
+                        if (!reachable)
+                            return;
+                    }
+
+                    startupState.Transition(StartupPhase.Migrating, null);
+                    // Migrations get CancellationToken.None, so a shutdown arriving mid-migration
+                    // does not interrupt a half-applied step.
+                    var outcome = await migrationRunner.ApplyPendingMigrationsAsync(CancellationToken.None);
+                    // Losing the connection again on PostgreSQL is not treated as a failed
+                    // migration. After RetryDelay the loop restarts and passes through the
+                    // reachability gate again.
+                    if (!outcome.Success && outcome.DatabaseUnreachable && dialect == SqlDialect.Postgres)
+                    {
+                        startupLogger.LogWarning(
+                            "LC_DB_UNREACHABLE: migration öncesi veritabanı bağlantısı yeniden koptu; bekleniyor. {Error}",
+                            outcome.ErrorMessage);
+                        await Task.Delay(DatabaseAvailabilityGate.RetryDelay, startupCt);
+                        continue;
+                    }
+                    // Checked before the generic failure branch so that a database newer than this
+                    // build gets the schema-ahead marker instead of a plain degraded reason. Both
+                    // paths break out without retrying.
+                    if (!outcome.Success && outcome.SchemaAhead is { } schemaAhead)
+                    {
+                        degraded.MarkSchemaAhead("Migration başarısız: " + outcome.FailedVersion + " — " + outcome.ErrorMessage, schemaAhead);
+                        startupLogger.LogCritical(
+                            "LC_SCHEMA_AHEAD: veritabanı şeması bu sürümden ileri (db={DbMax} paket={Bundled} ileri={Count}); servis BAKIM MODUNDA başlıyor, otomatik yükseltme denenecek.",
+                            schemaAhead.DatabaseMaxVersion,
+                            schemaAhead.BundledMaxVersion,
+                            schemaAhead.AheadCount);
+                        break;
+                    }
+                    // Any other migration failure is not retried. The service stays up in
+                    // maintenance mode instead of exiting and restarting in a loop.
+                    if (!outcome.Success)
+                    {
+                        degraded.MarkDegraded("Migration başarısız: " + outcome.FailedVersion + " — " + outcome.ErrorMessage);
+                        startupLogger.LogCritical(
+                            "Bekleyen migration uygulanamadı; servis BAKIM MODUNDA başlıyor (crash-loop'a girilmiyor). version={Version} hata={Error} yedek={Backup}",
+                            outcome.FailedVersion,
+                            outcome.ErrorMessage,
+                            outcome.BackupPath ?? "(yok)");
+                        break;
+                    }
+                    if (outcome.AppliedVersions.Count > 0)
+                    {
+                        startupLogger.LogInformation("Migration'lar uygulandı: {Versions}", string.Join(", ", outcome.AppliedVersions));
+                    }
+                    break;
+                }
+                catch (Exception ex) when (dialect == SqlDialect.Postgres
+                                           && !startupCt.IsCancellationRequested
+                                           && DatabaseConnectivityErrors.IsTransient(ex))
+                {
+                    startupLogger.LogWarning(ex, "LC_DB_UNREACHABLE: migration sırasında veritabanı bağlantısı koptu; bakım moduna girilmiyor, yeniden bekleniyor.");
+                    await Task.Delay(DatabaseAvailabilityGate.RetryDelay, startupCt);
+                }
+                catch (Exception ex)
+                {
+                    degraded.MarkDegraded("Migration çalıştırılırken beklenmeyen hata: " + ex.Message);
+                    startupLogger.LogCritical(ex, "Migration çalıştırılırken beklenmeyen hata; servis BAKIM MODUNDA başlıyor.");
+                    break;
+                }
+            }
+        }
+
+        // ResolveSynchronousMode reads only configuration, so it runs even under the provider
+        // lock. The runtime-configuration logs take dbFactory, which would throw under the lock,
+        // so they are skipped there.
+        SqliteDiagnostics.ResolveSynchronousMode(builder.Configuration["Sqlite:SynchronousMode"], startupLogger);
+        if (providerLockError == null)
+        {
+            SqliteDiagnostics.LogRuntimeConfiguration(dbFactory, dialect, startupLogger);
+            if (provider.Equals("Postgres", StringComparison.OrdinalIgnoreCase))
+            {
+                PgRuntimeDiagnostics.LogConnectionConfiguration(connectionString, startupLogger);
+            }
+        }
+
+        // The licence bootstrap runs after migrations so its tables exist. A trial is created only
+        // when no state row exists for this installation, so later starts leave an existing
+        // licence alone. With the defaults this is 30 trial days and 7 grace days. A failure here
+        // is logged as an error but does not mark the service degraded.
+        if (!degraded.IsDegraded)
+        {
+            try
+            {
+                var identityService = startupScope.ServiceProvider.GetRequiredService<IInstallationIdentityService>();
+                var repo = startupScope.ServiceProvider.GetRequiredService<global::Drabeno.LocalCore.Licensing.ILicenseRepository>();
+                var clock = startupScope.ServiceProvider.GetRequiredService<TimeProvider>();
+                var opts = startupScope.ServiceProvider.GetRequiredService<LicensingOptions>();
+                var installation = await identityService.EnsureInstallationAsync(CancellationToken.None);
+                var now = clock.GetUtcNow();
+                var state = await repo.GetStateAsync(installation.InstallationId, CancellationToken.None);
+                if (state == null)
+                {
+                    await repo.CreateTrialAsync(installation.InstallationId, now, opts.DefaultTrialDays, opts.DefaultGraceDays, CancellationToken.None);
+                    await repo.InsertEventAsync(
+                        installation.InstallationId,
+                        "TrialStarted",
+                        null,
+                        "Trial",
+                        "LICENSE_TRIAL_ACTIVE",
+                        "İlk açılışta otomatik deneme lisansı başlatıldı.",
+                        null,
+                        "system",
+                        now,
+                        CancellationToken.None);
+                    startupLogger.LogInformation(
+                        "Yerel deneme lisansı başlatıldı: installation_id={InstallationId}, trialDays={TrialDays}",
+                        installation.InstallationId,
+                        opts.DefaultTrialDays);
+                }
+            }
+            catch (Exception ex)
+            {
+                startupLogger.LogError(ex, "Yerel lisans bootstrap'i başarısız oldu; uygulama normal şekilde başlatılmaya devam ediyor.");
+            }
+        }
+
+        // Any degraded marker set above, whether from the lock, a migration failure or
+        // schema-ahead, ends startup in the Fatal phase. Otherwise the phase becomes Ready.
+        if (degraded.IsDegraded)
+        {
+            startupState.Transition(StartupPhase.Fatal, degraded.Reason);
+            startupLogger.LogCritical("LC_FATAL: baslangic FATAL fazinda bitti — sebep={Reason} sure={Ms}ms", degraded.Reason, startupSw.ElapsedMilliseconds);
+        }
+        else
+        {
+            startupState.Transition(StartupPhase.Ready, null);
+            startupLogger.LogInformation("LC_READY: servis satisa hazir — sure={Ms}ms", startupSw.ElapsedMilliseconds);
+        }
+    }
+};
+
+// The startup sequence runs in the background, so Kestrel starts listening while the database wait
+// and migrations are still in progress. It uses the root provider and stops waiting when the
+// application begins stopping.
+_ = Task.Run(() => runStartupSequenceAsync(app.Services, app.Lifetime.ApplicationStopping));
 
 // This block covers pipeline setup, migrations and start.
 try
 {
-    // In Development, HTML and SPA shell routes are served with no caching. An empty path is the
-    // site root.
-    if (app.Environment.IsDevelopment())
-    {
-        app.UseStaticFiles(new StaticFileOptions
-        {
-            RequestPath = string.Empty,
-            OnPrepareResponse = ctx =>
-            {
-                var rel = (ctx.Context.Request.Path.Value ?? string.Empty).TrimStart('/');
-                if (rel.EndsWith(".html", StringComparison.OrdinalIgnoreCase)
-                    || string.IsNullOrEmpty(rel)
-                    || rel.Equals("owner", StringComparison.OrdinalIgnoreCase)
-                    || rel.Equals("cashier", StringComparison.OrdinalIgnoreCase)
-                    || rel.Equals("waiter", StringComparison.OrdinalIgnoreCase)
-                    || rel.Equals("cameriere", StringComparison.OrdinalIgnoreCase)
-                    || rel.Equals("printer-pairing", StringComparison.OrdinalIgnoreCase)
-                    || rel.Equals("waiting-list", StringComparison.OrdinalIgnoreCase))
-                {
-                    ctx.Context.Response.Headers.CacheControl = "no-cache, no-store, must-revalidate";
-                    ctx.Context.Response.Headers.Pragma = "no-cache";
-                    ctx.Context.Response.Headers.Expires = "0";
-                }
-            }
-        });
-    }
-    else
-    {
-        app.UseStaticFiles();
-    }
-
-    // CORS runs ahead of routing and authentication, so the pos policy covers every request,
-    // including preflights.
-    app.UseCors("pos");
-
-    // Correlation: echo / mint X-Request-Id so an app→LocalCore fault can be
-    // traced across the LAN. Guest-facing assets (SSR-rendered storefront,
-    // menu artwork, assets.version.json) must stay cache-neutral so iPhone
-    // pull-to-refresh always loads the current bundle and no guest HTML gets
-    // pinned by a stale image cache. SPA shells (owner cashier waiter
-    // printer-pairing)
-    // also opt out of HTML caching so a rebuilt WinForms WebView2 reopen never
-    // keeps an old bundle URL cached after an update.
-    app.Use(async (ctx, next) =>
-    {
-        // A missing header is passed on as an empty string.
-        var caller = ctx.Request.Headers.TryGetValue("X-Request-Id", out var v) ? v.ToString() : "";
-        var id = Drabeno.LocalCore.Infrastructure.RequestId.Resolve(caller);
-        // The header is set before next() because response headers cannot change once the body has
-        // started.
-        ctx.Response.Headers["X-Request-Id"] = id;
-        var rel = (ctx.Request.Path.Value ?? string.Empty).TrimStart('/');
-        // SPA shells and the web contract are never stored, so a reopened view after an update
-        // fetches the current bundle.
-        if (rel.Equals(Drabeno.LocalCore.Hardware.ClientModeService.WebContractPath, StringComparison.OrdinalIgnoreCase)
-            || rel.Equals("owner", StringComparison.OrdinalIgnoreCase)
-            || rel.Equals("cashier", StringComparison.OrdinalIgnoreCase)
-            || rel.Equals("cameriere", StringComparison.OrdinalIgnoreCase)
-            || rel.Equals("cameriere-tailscale", StringComparison.OrdinalIgnoreCase)
-            || rel.Equals("waiter", StringComparison.OrdinalIgnoreCase)
-        || rel.Equals("promoter", StringComparison.OrdinalIgnoreCase)
-        || rel.Equals("fiscal-help", StringComparison.OrdinalIgnoreCase)
-        || rel.Equals("status", StringComparison.OrdinalIgnoreCase)
-            || rel.Equals("printer-pairing", StringComparison.OrdinalIgnoreCase)
-            || rel.Equals("callerid-setup", StringComparison.OrdinalIgnoreCase)
-            || rel.Equals("waiting-list", StringComparison.OrdinalIgnoreCase))
-        {
-            ctx.Response.Headers.CacheControl = "no-cache, no-store, must-revalidate";
-            ctx.Response.Headers.Pragma = "no-cache";
-            ctx.Response.Headers.Expires = "0";
-        }
-        else if (HttpMethods.IsGet(ctx.Request.Method)
-            || HttpMethods.IsHead(ctx.Request.Method))
-        {
-            var isGuestAsset = rel.StartsWith("Eat/", StringComparison.OrdinalIgnoreCase)
-                || rel.StartsWith("Assets/", StringComparison.OrdinalIgnoreCase)
-                || rel.Equals("assets.version.json", StringComparison.OrdinalIgnoreCase);
-            if (isGuestAsset)
-            {
-                // "no-cache" still allows storing but forces revalidation, unlike the no-store
-                // used for shells.
-                ctx.Response.Headers.CacheControl = "no-cache";
-            }
-        }
-        await next();
-    });
-    app.MapControllers();
-    app.UseRouting();
-    // Authentication runs before the access middleware so it sees the resolved user, and
-    // authorization runs after it.
-    app.UseAuthentication();
-    // Access control is configured once from settings before its middleware joins the pipeline.
-    Drabeno.LocalCore.Authorization.ApiAccessControl.Configure(app.Configuration);
-    app.UseMiddleware<Drabeno.LocalCore.Authorization.ApiAccessMiddleware>();
-    app.UseAuthorization();
-
-    var startupLog = app.Services.GetRequiredService<Microsoft.Extensions.Logging.ILogger<Program>>();
-    startupLog.LogInformation("LocalCore static content root: {Root}", Path.Combine(AppContext.BaseDirectory, "wwwroot"));
-    // The fallback URL is used only for this log line.
-    startupLog.LogInformation("LAN base URL (other devices): {Url}", app.Configuration["LocalCore:LanBaseUrl"] ?? "http://0.0.0.0:5181");
-
-    // ------------------------------------------------------------------
-    // Migration pipeline.
-    // ------------------------------------------------------------------
-    var migrations = Path.Combine(AppContext.BaseDirectory, "Migrations");
-    // The provisioning policy is checked before any migration runs.
-    Drabeno.MigrationProvisioningPolicy.EnsureCanApply(builder.Configuration, startupLog);
-    var runner = app.Services.GetRequiredService<Drabeno.LocalCore.Infrastructure.IMigrationRunner>();
-    // Migrations run after the pipeline is built but before Start, so no request is served against
-    // an unmigrated schema.
-    foreach (var migration in await runner.ApplyPendingAsync())
-    {
-        // A failing backfill check is logged and skipped. It never stops the remaining migrations
-        // or startup.
-        try { MemberNumberService.TryBackfillFromNote(migration.Note); }
-        catch (Exception ex) { startupLog.LogWarning(ex, "MemberNumberService backfill check failed"); }
-    }
-
-    // ------------------------------------------------------------------
-    app.Start();
+    await app.RunAsync().ConfigureAwait(false);
 }
 catch (Exception ex)
 {
@@ -613,4 +844,25 @@ finally
     // Buffered Serilog events are flushed on both success and failure.
     await Log.CloseAndFlushAsync();
 }
-return;
+
+public partial class Program
+{
+    sealed class LockGuardedSqliteFactory : IDbConnectionFactory
+    {
+        private readonly string _connectionString;
+        private readonly string _reason;
+
+        public LockGuardedSqliteFactory(string connectionString, string reason)
+        {
+            _connectionString = connectionString;
+            _reason = reason;
+        }
+
+        public IDbConnection Create()
+            => throw new InvalidOperationException(
+                "PROVIDER-LOCK: dbFactory tipi mahkemesi (SqliteConnectionFactory) değil"
+              + $" — bu fabrika DİSPOZİTİF bilgilendirme ve PROBE için var. Asıl durum: {_reason}");
+
+        public string? ConnectionString => _connectionString;
+    }
+}

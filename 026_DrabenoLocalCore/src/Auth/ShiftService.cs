@@ -181,10 +181,9 @@ public static class ShiftService
         await Drabeno.LocalCore.CloudSync.Outbox.OutboxWriter.WriteAsync(conn, tx, dialect, new Drabeno.LocalCore.CloudSync.Outbox.OutboxEnvelope(
             EventId: EventIdFor(row.Status, row.RowVersion, row.Id),
             TenantId: row.TenantId, BranchId: row.BranchId, TerminalId: row.TerminalId,
-            EntityType: "Shift", EntityId: row.Id,
-            Operation: "ShiftUpserted", SchemaVersion: 1, SourceVersion: null,
-            PayloadJson: PayloadJson(row, false), OccurredAt: now,
-            HardwareFingerprint: null, PosIdentity: null, PosIdentityTenantChecked: false), ct);
+            AggregateType: "Shift", AggregateId: row.Id,
+            EventType: "ShiftUpserted", SchemaVersion: 1, AggregateVersion: null,
+            PayloadJson: PayloadJson(row, false), OccurredAt: now), ct);
     }
 
     /// <summary>Event id of a shift snapshot — distinct by status AND row_version.</summary>

@@ -145,7 +145,7 @@ public sealed class ClientDeviceService
                 Now = now,
             }, cancellationToken: ct));
 
-        return new ClientPairingCodeResult(code, expires);
+        return new ClientPairingCodeResult(code, expires, null, null);
     }
 
     // ----- Cihaz listesi (ana kasa) -----

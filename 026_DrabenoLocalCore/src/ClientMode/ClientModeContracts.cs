@@ -6,7 +6,7 @@ namespace Drabeno.LocalCore.ClientMode;
 /// The property target puts these checks on the generated properties, so missing, empty or
 /// over-80-character values fail validation.
 /// </summary>
-public sealed record ClientPairRequest(
+public sealed record ClientPairSecretRequest(
     [property: Required, StringLength(80)] string PairingSecret,
     [property: Required, StringLength(80)] string TerminalName);
 

@@ -11,7 +11,10 @@ namespace Drabeno.LocalCore.Data;
 /// </summary>
 public interface IDbConnectionFactory
 {
-    /// <summary>A new, as-yet-unopened connection of the provider's type.</summary>
+    /// <summary>
+    /// A new, as-yet-unopened connection of the provider's type. The stores in this service take a
+    /// connection rather than creating one, so the caller that calls Create also disposes the result.
+    /// </summary>
     IDbConnection Create();
 }
 

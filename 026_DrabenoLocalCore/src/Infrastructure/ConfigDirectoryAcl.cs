@@ -198,3 +198,6 @@ public static class ConfigDirectoryAcl
         }
     }
 }
+
+/// <summary>Sıkılaştırma sonucu: ACL değişti mi, dikkat gerektiren adlar ve varsa hata.</summary>
+public sealed record ConfigDirectoryAclResult(bool Changed, IReadOnlyList<string> Attention, string? Error);

@@ -136,6 +136,26 @@ public sealed class DatabaseLinkMonitor
     }
 
     /// <summary>
+    /// Tek seferlik teşhis: son ölçüm <paramref name="minAge"/>'den gençse (ve <paramref name="force"/>
+    /// değilse) o döner; değilse en fazla <paramref name="budget"/> süren canlı bir ölçüm yapılır.
+    /// </summary>
+    public async Task<DatabaseLinkReport> ClassifyOnceAsync(TimeSpan budget, TimeSpan minAge, bool force, CancellationToken ct)
+    {
+        var cached = _last;
+        if (!force && cached is not null && IsYoungerThan(cached, minAge, inclusive: false))
+        {
+            return cached.Report;
+        }
+
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        cts.CancelAfter(budget);
+        var report = await DiagnoseAsync(_endpoint, _probe, _clock, cts.Token);
+        _last = new Entry(report, _clock.GetTimestamp());
+        RaiseDiagnosed(report);
+        return report;
+    }
+
+    /// <summary>
     /// Bir abone patlasa da teşhis sonucu döndürülür (istek akışı bunun arkasında durmaz).
     /// </summary>
     private void RaiseDiagnosed(DatabaseLinkReport report)

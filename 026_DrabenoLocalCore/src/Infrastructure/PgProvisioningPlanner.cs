@@ -28,3 +28,6 @@ public static class PgProvisioningPlanner
 
 /// <summary>Kalıcı durum deposundaki provizyon satırı.</summary>
 public sealed record PgProvisioningStateRow(string Script, string Sha256, string AppVersion, string AppliedBy, string AppliedAt);
+
+/// <summary>Bundle'daki bir provizyon betiği: adı (ledger anahtarı) ve içeriğinin SHA-256 özeti.</summary>
+public sealed record PgProvisioningScript(string Script, string Sha256);

@@ -28,6 +28,23 @@ public sealed class StartupState
         }
     }
 
+    /// <summary>
+    /// Başlangıç bir dış koşulu (ör. veritabanı) beklerken çağrılır; "database_unreachable"
+    /// kodu <see cref="StartupPhase.WaitingForDatabase"/> fazına karşılık gelir.
+    /// </summary>
+    public void SetPending(string phaseCode, string? detail)
+        => Transition(phaseCode == "database_unreachable" ? StartupPhase.WaitingForDatabase : StartupPhase.DatabaseCheck, detail);
+
+    /// <summary>Bağlantı teşhisini (sebep kodu ve uç nokta) beklemenin ayrıntısına ekler.</summary>
+    public void SetBackendDegradation(DatabaseLinkReport report)
+    {
+        lock (_gate)
+        {
+            if (_phase == StartupPhase.Fatal) return;
+            _detail = $"{_detail} [{report.Verdict.ToCode()} {report.Host}:{report.Port}]".Trim();
+        }
+    }
+
     public bool IsReady { get { lock (_gate) return _phase == StartupPhase.Ready; } }
     /// <summary>
     /// WaitingForDatabase reports as "database_unreachable"; any unmapped value reports "unknown".

@@ -710,16 +710,18 @@ public sealed class HttpLicenseProvider : ILicenseProvider, IUpdateOutcomeReport
                 "Lisans belgesi zarfı çözülemedi (Base64Url biçimi geçersiz).");
         }
 
-        // Success with IsConfigured false marks a result that carries a document. PublicKeyVersion
-        // is always null here, and KeyId is passed on as sent, possibly null.
+        // A successful result that carries a document. DocumentVersion is always null here, and
+        // KeyId is passed on as sent, possibly null.
         return new LicenseProviderResult(
             Success: true,
-            IsConfigured: false,
-            SignedPayloadJson: signedPayloadJson,
-            SignatureBase64: signatureBase64,
+            NotConfigured: false,
+            SignedDocumentJson: signedPayloadJson,
+            SignedDocumentSignature: signatureBase64,
             KeyId: envelope.KeyId,
-            PublicKeyVersion: null,
-            ReasonCode: reasonCode);
+            DocumentVersion: null,
+            ReasonCode: reasonCode,
+            ErrorMessage: null,
+            ServerTimeUtc: null);
     }
 
     /// <remarks>
@@ -906,10 +908,10 @@ public sealed class HttpLicenseProvider : ILicenseProvider, IUpdateOutcomeReport
         [property: JsonPropertyName("industryType")] string? IndustryType,
         [property: JsonPropertyName("dbProvisioning")] string? DbProvisioning,
         [property: JsonPropertyName("networkOutages")] NetworkOutagesBody? NetworkOutages,
-        [property: JsonPropertyName("capabilities")] Drabeno.DeviceSdk.DeviceCapabilitiesHeartbeat? Capabilities = null,
+        [property: JsonPropertyName("capabilities")] DeviceCapabilitiesHeartbeat? Capabilities = null,
         [property: JsonPropertyName("remoteSupportNodeId")] string? RemoteSupportNodeId = null,
-        [property: JsonPropertyName("cloudSync")] Drabeno.LocalCore.Sync.CloudSyncHeartbeat? CloudSync = null,
-        [property: JsonPropertyName("tunnel")] Drabeno.LocalCore.Support.TunnelHeartbeat? Tunnel = null,
+        [property: JsonPropertyName("cloudSync")] CloudSyncHeartbeat? CloudSync = null,
+        [property: JsonPropertyName("tunnel")] TunnelHeartbeat? Tunnel = null,
         [property: JsonPropertyName("components")] ComponentReportBody[]? Components = null);
 
     private sealed record ComponentReportBody(

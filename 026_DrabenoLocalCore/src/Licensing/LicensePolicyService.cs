@@ -351,8 +351,8 @@ VALUES
 
         // Invariant culture keeps the day count free of locale-specific digits or separators.
         var days = operational.OfflineDays?.ToString(System.Globalization.CultureInfo.InvariantCulture);
-        // Selling and returns stay open and management features close. CanCloseCash keeps the
-        // evaluation's value, and a Warning status becomes Restricted.
+        // Selling and returns stay open and management features close, and a Warning status
+        // becomes Restricted.
         if (operational.OfflineRestricted)
         {
             var reason = days is null
@@ -413,7 +413,6 @@ VALUES
             Status: LicenseStatus.Trial,
             IsOperational: true,
             CanStartSale: true,
-            CanCloseCash: true,
             CanCreateReturn: true,
             CanViewReports: true,
             CanModifyProducts: true,
@@ -422,11 +421,11 @@ VALUES
             CanCreateUserBackup: true,
             CanUsePatronApp: true,
             TrialEndsAt: null,
-            CurrentPeriodEnd: null,
+            LicenseEndsAt: null,
             GraceEndsAt: null,
-            DaysLeft: null,
+            RemainingDays: null,
             ReasonCode: "LICENSE_TRIAL_ACTIVE",
             UserMessage: "Lisans durumu henüz başlatılıyor.",
-            EvaluatedAt: now);
+            EvaluatedAtUtc: now);
     }
 }

@@ -16,11 +16,11 @@ namespace Drabeno.LocalCore.Licensing;
 public static class LicensePurchaseEndpoints
 {
     private static readonly LicenseProxyProfile Proxy = new(
-        LogPrefix: "LicensePurchase",
-        OperationLabel: "Satın alma",
-        UnavailableErrorCode: "PURCHASE_UNAVAILABLE",
-        BadResponseErrorCode: "PURCHASE_BAD_RESPONSE",
-        ConfigMissingMessage: null);
+        LoggerCategory: "LicensePurchase",
+        LogLabel: "Satın alma",
+        UnavailableCode: "PURCHASE_UNAVAILABLE",
+        BadResponseCode: "PURCHASE_BAD_RESPONSE",
+        NotFoundMessage: null);
 
     // Bound on lease refreshes a fulfilled status poll may trigger per
     // paymentId over this process's lifetime.

@@ -12,11 +12,11 @@ namespace Drabeno.LocalCore.Licensing;
 public static class LicenseReferralEndpoints
 {
     private static readonly LicenseProxyProfile Proxy = new(
-        LogPrefix: "LicenseReferral",
-        OperationLabel: "Referans",
-        UnavailableErrorCode: "REFERRAL_UNAVAILABLE",
-        BadResponseErrorCode: "REFERRAL_BAD_RESPONSE",
-        ConfigMissingMessage: "Referans programı lisans sunucusunda henüz yok.");
+        LoggerCategory: "LicenseReferral",
+        LogLabel: "Referans",
+        UnavailableCode: "REFERRAL_UNAVAILABLE",
+        BadResponseCode: "REFERRAL_BAD_RESPONSE",
+        NotFoundMessage: "Referans programı lisans sunucusunda henüz yok.");
 
     private sealed record ReferralClaimBody(string Code);
 

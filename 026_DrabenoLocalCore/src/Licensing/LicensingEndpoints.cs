@@ -189,6 +189,29 @@ public static partial class LicensingEndpointRouteBuilderExtensions
     }
 
     /// <summary>
+    /// Deneme anahtarları kalan güne göre tek bir dilime düşer (ör. 5 gün → trial-7); ek süre,
+    /// kısıt ve çevrimdışı anahtarları değerlendirmenin durumundan okunur.
+    /// </summary>
+    internal static bool NotificationApplies(string key, int? threshold, LicenseEvaluation evaluation)
+    {
+        if (threshold is { } upper)
+        {
+            if (evaluation.Status != LicenseStatus.Trial || evaluation.RemainingDays is not { } days) return false;
+            var lower = NotificationSchedule.Where(s => s.Threshold < upper).Max(s => s.Threshold);
+            return days <= upper && (lower is null || days > lower);
+        }
+
+        return key switch
+        {
+            "grace-started" => evaluation.Status == LicenseStatus.Grace,
+            "restricted-started" => evaluation.Status == LicenseStatus.Restricted && evaluation.ReasonCode != "LICENSE_OFFLINE_RESTRICTED",
+            "offline-warning" => evaluation.OfflineWarningDaysLeft is not null,
+            "offline-restricted" => evaluation.ReasonCode == "LICENSE_OFFLINE_RESTRICTED",
+            _ => false,
+        };
+    }
+
+    /// <summary>
     /// Offline keys prefer OfflineNotice and fall back to UserMessage when it is null. Only
     /// offline-warning reports OfflineWarningDaysLeft; every other key reports RemainingDays, which
     /// may be null.

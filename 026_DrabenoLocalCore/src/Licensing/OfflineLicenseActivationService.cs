@@ -450,7 +450,7 @@ public sealed class OfflineLicenseActivationService : ILicenseActivationService
                 tx.Commit();
                 committed = true;
                 WriteTerminalConfigOverride(tenantId, existing.id);
-                return new JoinTerminalResult(tenantId, existing.branch_id, existing.id, existing.code, AlreadyRegistered: true);
+                return new JoinTerminalResult(tenantId, existing.branch_id, existing.id, existing.code, AlreadyJoined: true);
             }
 
             // A null BranchId selects the oldest live branch. A BranchId that is given but not
@@ -513,7 +513,7 @@ public sealed class OfflineLicenseActivationService : ILicenseActivationService
             WriteTerminalConfigOverride(tenantId, terminalId);
             if (_registrationResync is not null)
                 await _registrationResync.RequestAsync("kasa katılımı tamamlandı", ct);
-            return new JoinTerminalResult(tenantId, branchId, terminalId, code);
+            return new JoinTerminalResult(tenantId, branchId, terminalId, code, AlreadyJoined: false);
         }
         catch
         {

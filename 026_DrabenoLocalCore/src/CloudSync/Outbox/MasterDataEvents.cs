@@ -11,7 +11,7 @@ namespace Drabeno.LocalCore.CloudSync.Outbox;
 /// `AggregateVersion` mutatif tablonun `row_version` değeridir. Olay kimliği olay tipi,
 /// sürüm ve aggregate kimliğinden türetilir.
 ///
-/// Entity-event olayları IsCatchup:true olarak yazılır.
+/// Entity-event olayları IgnoreDuplicate:true ile yazılır; aynı olay ikinci kez sessizce atlanır.
 /// </summary>
 public static class MasterDataEvents
 {
@@ -25,14 +25,14 @@ public static class MasterDataEvents
         => OutboxWriter.WriteAsync(
             conn, tx, dialect,
             new OutboxEnvelope(
-                Id: Ulid.Derive($"{eventType}:{aggregateVersion}", aggregateId),
+                EventId: Ulid.Derive($"{eventType}:{aggregateVersion}", aggregateId),
                 TenantId: tenantId, BranchId: branchId, TerminalId: terminalId,
                 AggregateType: aggregateType, AggregateId: aggregateId,
                 EventType: eventType, SchemaVersion: schemaVersion,
                 AggregateVersion: aggregateVersion,
                 PayloadJson: OutboxWriter.Serialize(payload),
-                OccurredAt: occurredAt, IdempotencyKey: null, CorrelationId: null,
-                IsCatchup: true),
+                OccurredAt: occurredAt, CorrelationId: null,
+                IgnoreDuplicate: true),
             ct);
 
     /// <summary>Branch güncellemesini yeniden-yayımla — GeneralSettingsService.SaveBranchGroupingAsync.</summary>
@@ -56,7 +56,7 @@ public static class MasterDataEvents
         await EmitAsync(
             conn, tx, dialect, tenantId, branchId, terminalId,
             "Branch", branchId, "BranchUpserted",
-            aggregateVersion: data.Value.AggregateVersion, payload: data.Value.Payload,
+            aggregateVersion: data.Value.Version, payload: data.Value.Payload,
             occurredAt: now, ct: ct);
         return true;
     }

@@ -135,8 +135,3 @@ public sealed class DeviceLogUploadService : BackgroundService
         return result;
     }
 }
-
-/// <summary>
-/// Sunucudan gelen tarih aralıklı log gönderim isteği; tarihler yereldir.
-/// </summary>
-public sealed record LogUploadRequest(Guid RequestId, DateOnly FromDate, DateOnly ToDate, IReadOnlyList<string> Sources);

@@ -33,4 +33,9 @@ namespace Drabeno.LocalCore.Diagnostics.LogUpload
                 .ToList(),
         };
     }
+
+    /// <summary>
+    /// Sunucudan gelen tarih aralıklı log gönderim isteği; tarihler yereldir.
+    /// </summary>
+    public sealed record LogUploadRequest(Guid RequestId, DateOnly FromDate, DateOnly ToDate, IReadOnlyList<string> Sources);
 }

@@ -1,0 +1,111 @@
+namespace Drabeno.LocalCore.Licensing;
+
+/// <summary>
+/// Saklanan lisans durumunu o anki tarihe göre değerlendirir: deneme/lisans süresi bitince ek
+/// süre (Grace), ek süre bitince yalnız satış (Restricted); askıya alınmış ya da iptal edilmiş
+/// lisans operasyonel değildir.
+/// </summary>
+public sealed class LicenseEvaluationService : ILicenseEvaluationService
+{
+    /// <summary>Süreli lisansın bitişine bu kadar gün kala durum Warning olur.</summary>
+    private const int WarningDays = 14;
+
+    public LicenseEvaluation Evaluate(LocalLicenseStateRecord state, DateTimeOffset now)
+    {
+        switch (state.Status)
+        {
+            case LicenseStatus.Suspended:
+                return Blocked(state, LicenseStatus.Suspended, "LICENSE_SUSPENDED",
+                    "Lisansınız askıya alındı. Satış temsilcinizle iletişime geçin.", now);
+            case LicenseStatus.Revoked:
+                return Blocked(state, LicenseStatus.Revoked, "LICENSE_REVOKED",
+                    "Lisansınız iptal edildi. Satış temsilcinizle iletişime geçin.", now);
+            case LicenseStatus.Restricted:
+                return Restricted(state, now);
+        }
+
+        // Deneme ya da süreli lisansın bitişi; kalıcı lisansın bitişi yoktur.
+        var periodEnd = state.Status == LicenseStatus.Trial
+            ? state.TrialEndsAtUtc
+            : state.IsPerpetual ? null : state.LicenseEndsAtUtc;
+
+        if (state.Status != LicenseStatus.Grace && (periodEnd is null || now <= periodEnd))
+        {
+            var daysLeft = DaysUntil(periodEnd, now);
+            if (state.Status == LicenseStatus.Trial)
+            {
+                return Full(state, LicenseStatus.Trial, daysLeft, "LICENSE_TRIAL_ACTIVE",
+                    daysLeft is { } d ? $"Deneme sürenizin bitmesine {d} gün kaldı." : "Deneme sürümü.", now);
+            }
+
+            return daysLeft is { } left && left <= WarningDays
+                ? Full(state, LicenseStatus.Warning, left, "LICENSE_EXPIRING_SOON",
+                    $"Lisansınızın bitmesine {left} gün kaldı.", now)
+                : Full(state, LicenseStatus.Active, daysLeft, "LICENSE_ACTIVE", string.Empty, now);
+        }
+
+        if (state.GraceEndsAtUtc is { } graceEnd && now <= graceEnd)
+        {
+            var graceLeft = DaysUntil(graceEnd, now);
+            return Full(state, LicenseStatus.Grace, graceLeft, "LICENSE_GRACE_PERIOD",
+                $"Lisans süreniz doldu; ek sürenin bitmesine {graceLeft} gün kaldı. Lisansınızı yenileyin.", now);
+        }
+
+        return Restricted(state, now);
+    }
+
+    /// <summary>Yerel saat son bilinen değerin toleranstan fazla gerisindeyse true.</summary>
+    public bool IsClockRollback(DateTimeOffset lastKnownLocalTimeUtc, DateTimeOffset now, TimeSpan tolerance)
+        => now < lastKnownLocalTimeUtc - tolerance;
+
+    private static int? DaysUntil(DateTimeOffset? end, DateTimeOffset now)
+        => end is { } e ? Math.Max(0, (int)Math.Ceiling((e - now).TotalDays)) : null;
+
+    private static LicenseEvaluation Full(LocalLicenseStateRecord state, LicenseStatus status, int? remainingDays,
+        string reasonCode, string message, DateTimeOffset now) => new(
+        Status: status,
+        IsOperational: true,
+        CanStartSale: true,
+        CanCreateReturn: true,
+        CanModifyProducts: true,
+        CanModifyStock: true,
+        CanViewReports: true,
+        CanExportData: true,
+        CanCreateUserBackup: true,
+        CanUsePatronApp: true,
+        TrialEndsAt: state.TrialEndsAtUtc,
+        LicenseEndsAt: state.LicenseEndsAtUtc,
+        GraceEndsAt: state.GraceEndsAtUtc,
+        RemainingDays: remainingDays,
+        ReasonCode: reasonCode,
+        UserMessage: message,
+        EvaluatedAtUtc: now);
+
+    /// <summary>Satış ve iade açık kalır; yönetim, rapor ve dışa aktarma kapanır.</summary>
+    private static LicenseEvaluation Restricted(LocalLicenseStateRecord state, DateTimeOffset now)
+        => Full(state, LicenseStatus.Restricted, 0, "LICENSE_RESTRICTED",
+            "Lisans ve ek süre doldu. Satış yapabilirsiniz; yönetim ekranları lisansınızı yenileyene kadar kapalıdır.", now) with
+        {
+            CanModifyProducts = false,
+            CanModifyStock = false,
+            CanViewReports = false,
+            CanExportData = false,
+            CanCreateUserBackup = false,
+            CanUsePatronApp = false,
+        };
+
+    private static LicenseEvaluation Blocked(LocalLicenseStateRecord state, LicenseStatus status, string reasonCode,
+        string message, DateTimeOffset now)
+        => Full(state, status, null, reasonCode, message, now) with
+        {
+            IsOperational = false,
+            CanStartSale = false,
+            CanCreateReturn = false,
+            CanModifyProducts = false,
+            CanModifyStock = false,
+            CanViewReports = false,
+            CanExportData = false,
+            CanCreateUserBackup = false,
+            CanUsePatronApp = false,
+        };
+}
