@@ -1,0 +1,64 @@
+using System.Data;
+using Drabeno.LocalCore.Data;
+using Drabeno.LocalCore.Infrastructure;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Drabeno.LocalCore.Tests;
+
+/// <summary>
+/// LocalCore's own Program on a temporary data folder. Settings reach Program as environment
+/// variables because Program reads its configuration before the host is built.
+/// </summary>
+public sealed class LocalCoreHost : WebApplicationFactory<Program>
+{
+    private readonly Dictionary<string, string?> _previous = new();
+
+    public LocalCoreHost(string? dataDir = null, IDictionary<string, string>? settings = null)
+    {
+        DataDir = dataDir ?? Path.Combine(Path.GetTempPath(), "drabeno-lc-" + Guid.NewGuid().ToString("N"));
+        Set("DRABENO_DATA_DIR", DataDir);
+        // The test server's connections have local port 0, which the field-sales LAN filter takes
+        // for its own port when FieldSales:Port is unset; a real listener never has port 0.
+        Set("FieldSales__Port", "7794");
+        foreach (var (key, value) in settings ?? new Dictionary<string, string>())
+            Set(key.Replace(":", "__"), value);
+    }
+
+    public string DataDir { get; }
+
+    private void Set(string name, string value)
+    {
+        _previous.TryAdd(name, Environment.GetEnvironmentVariable(name));
+        Environment.SetEnvironmentVariable(name, value);
+    }
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseEnvironment("Testing");
+
+    /// <summary>Waits until the background start sequence has finished (Ready or Fatal).</summary>
+    public async Task<StartupState> StartedAsync()
+    {
+        _ = Server;
+        var state = Services.GetRequiredService<StartupState>();
+        for (var i = 0; i < 300 && state.Phase is not (StartupPhase.Ready or StartupPhase.Fatal); i++)
+            await Task.Delay(100);
+        return state;
+    }
+
+    public IDbConnection OpenDb()
+    {
+        var conn = Services.GetRequiredService<IDbConnectionFactory>().Create();
+        conn.Open();
+        return conn;
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        foreach (var (name, value) in _previous)
+            Environment.SetEnvironmentVariable(name, value);
+    }
+}
