@@ -3,6 +3,8 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Dapper;
 using Drabeno.LocalCore.Infrastructure;
+using Drabeno.LocalCore.Licensing;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Drabeno.LocalCore.Tests;
 
@@ -31,5 +33,35 @@ public sealed class LicensingTests
         var body = await blocked.Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal("LICENSE_TRIAL_EXPIRED_ACTIVATION_REQUIRED", body.GetProperty("reasonCode").GetString());
         Assert.NotEqual(HttpStatusCode.Locked, allowlisted.StatusCode);
+    }
+
+    [Fact]
+    public async Task An_ended_trial_goes_to_grace_then_to_sales_only_restriction()
+    {
+        using var host = new LocalCoreHost();
+        Assert.Equal(StartupPhase.Ready, (await host.StartedAsync()).Phase);
+        var policy = host.Services.GetRequiredService<ILicensePolicyService>();
+        var now = DateTimeOffset.UtcNow;
+
+        await SetTrialAsync(host, trialEnds: now.AddDays(-1), graceEnds: now.AddDays(6));
+        policy.InvalidateCache();
+        var grace = await policy.GetEvaluationAsync(CancellationToken.None);
+        Assert.Equal(LicenseStatus.Grace, grace.Status);
+        Assert.True(grace.Has(LicensePermission.ModifyProducts));
+
+        await SetTrialAsync(host, trialEnds: now.AddDays(-8), graceEnds: now.AddDays(-1));
+        policy.InvalidateCache();
+        var restricted = await policy.GetEvaluationAsync(CancellationToken.None);
+        Assert.Equal(LicenseStatus.Restricted, restricted.Status);
+        Assert.True(restricted.Has(LicensePermission.StartSale));
+        Assert.False(restricted.Has(LicensePermission.ModifyProducts));
+        Assert.False((await policy.CheckAsync(LicensePermission.ExportData, CancellationToken.None)).IsAllowed);
+    }
+
+    private static async Task SetTrialAsync(LocalCoreHost host, DateTimeOffset trialEnds, DateTimeOffset graceEnds)
+    {
+        using var conn = host.OpenDb();
+        await conn.ExecuteAsync("UPDATE local_license_state SET trial_ends_at_utc=@TrialEnds, grace_ends_at_utc=@GraceEnds",
+            new { TrialEnds = trialEnds, GraceEnds = graceEnds });
     }
 }

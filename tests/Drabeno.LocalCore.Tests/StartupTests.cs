@@ -68,6 +68,20 @@ public sealed class StartupTests
         Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
     }
 
+    [Fact]
+    public async Task A_postgres_marker_with_sqlite_resolved_starts_in_maintenance_mode_without_touching_sqlite()
+    {
+        using var host = new LocalCoreHost(settings: new Dictionary<string, string>
+        {
+            ["LocalDb:Provider"] = "Postgres",
+        });
+        var state = await host.StartedAsync();
+
+        Assert.Equal(StartupPhase.Fatal, state.Phase);
+        Assert.Contains("PostgreSQL", host.Services.GetRequiredService<DegradedModeState>().Reason);
+        Assert.False(File.Exists(Path.Combine(host.DataDir, "Data", "drabeno.db")));
+    }
+
     private static async Task AssertMigratedWithTrialAsync(LocalCoreHost host)
     {
         using var conn = host.OpenDb();
