@@ -21,7 +21,7 @@ public sealed class LicensingTests
         using (var conn = host.OpenDb())
         {
             var past = DateTimeOffset.UtcNow.AddDays(-1);
-            await conn.ExecuteAsync("UPDATE local_license_state SET trial_ends_at_utc=@Past, grace_ends_at_utc=@Past", new { Past = past });
+            await conn.ExecuteAsync("UPDATE local_license_state SET trial_ends_at_utc=@Past, grace_ends_at_utc=@Past, row_version=row_version+1", new { Past = past });
         }
         var client = host.CreateClient();
 
@@ -58,10 +58,11 @@ public sealed class LicensingTests
         Assert.False((await policy.CheckAsync(LicensePermission.ExportData, CancellationToken.None)).IsAllowed);
     }
 
+    // row_version moves too, so a refresh that read the row before this update cannot save it back.
     private static async Task SetTrialAsync(LocalCoreHost host, DateTimeOffset trialEnds, DateTimeOffset graceEnds)
     {
         using var conn = host.OpenDb();
-        await conn.ExecuteAsync("UPDATE local_license_state SET trial_ends_at_utc=@TrialEnds, grace_ends_at_utc=@GraceEnds",
+        await conn.ExecuteAsync("UPDATE local_license_state SET trial_ends_at_utc=@TrialEnds, grace_ends_at_utc=@GraceEnds, row_version=row_version+1",
             new { TrialEnds = trialEnds, GraceEnds = graceEnds });
     }
 }
