@@ -566,48 +566,11 @@ builder.Services.AddScoped<Drabeno.LocalCore.Service.WaiterTableInstanceCascadeS
 builder.Services.AddScoped<IIncomingInvoiceApplicationService, IncomingInvoiceApplicationService>();
 builder.Services.AddScoped<IIncomingInvoicePresentationService, IncomingInvoicePresentationService>();
 builder.Services.AddScoped<IIncomingDocumentOperationCounter, DapperIncomingDocumentOperationCounter>();
-builder.Services.AddScoped<global::Drabeno.LocalCore.Licensing.ILicenseRepository, LicenseRepository>();
 builder.Services.AddScoped<IIdentityRepository, DapperIdentityRepository>();
 builder.Services.AddScoped<IOperatorIdentityReader, DapperIdentityRepository>();
 builder.Services.AddScoped<IOperatorAccessService, OperatorAccessService>();
 builder.Services.AddSingleton<IInstallationIdentityService, InstallationIdentityService>();
 builder.Services.AddSingleton<ILicensingPublicApiClient, LicensingPublicApiClient>();
-builder.Services.AddSingleton(sp =>
-{
-    var configuration = sp.GetRequiredService<IConfiguration>();
-    return new LicensingOptions
-    {
-        PublicApiBaseUrl = configuration["Licensing:PublicApiBaseUrl"] ?? "https://licensing.example",
-        FallbackPublicApiBaseUrl = NormalizeOptionalApiUrl(
-            configuration["Licensing:FallbackPublicApiBaseUrl"]),
-        EnableFallbackPublicApi = configuration.GetValue("Licensing:EnableFallbackPublicApi", true),
-        SupportEmail = configuration["Licensing:SupportEmail"] ?? "support@vendor.example",
-        DefaultTrialDays = configuration.GetValue("Licensing:DefaultTrialDays", 30),
-        DefaultGraceDays = configuration.GetValue("Licensing:DefaultGraceDays", 7),
-        ActivationRetryMinDelaySeconds = configuration.GetValue(
-            "Licensing:ActivationRetryMinDelaySeconds",
-            LicensingOptions.DefaultActivationRetryMinDelaySeconds),
-        ActivationRetryMaxDelaySeconds = configuration.GetValue(
-            "Licensing:ActivationRetryMaxDelaySeconds",
-            LicensingOptions.DefaultActivationRetryMaxDelaySeconds),
-        ActivationRetryMultiplier = configuration.GetValue(
-            "Licensing:ActivationRetryMultiplier",
-            LicensingOptions.DefaultActivationRetryMultiplier),
-        ActivationRetryJitterRatio = configuration.GetValue(
-            "Licensing:ActivationRetryJitterRatio",
-            LicensingOptions.DefaultActivationRetryJitterRatio),
-        ActivationRetryMaxTotalWaitSeconds = configuration.GetValue(
-            "Licensing:ActivationRetryMaxTotalWaitSeconds",
-            LicensingOptions.DefaultActivationRetryMaxTotalWaitSeconds),
-        TrustAzureRootFallbackOnlyIfChainValid = configuration.GetValue(
-            "Licensing:TrustAzureRootFallbackOnlyIfChainValid",
-            false),
-        AllowMissingActivationSignatureInDevelopment = configuration.GetValue(
-            "Licensing:AllowMissingActivationSignatureInDevelopment",
-            false),
-        MockUnlockCode = configuration["Licensing:MockUnlockCode"] ?? "<mock-unlock-code>"
-    };
-});
 builder.Services.AddSingleton<IInstallationHardwareFingerprintProvider, EphemeralHardwareFingerprintProvider>();
 // Updates stay off unless Update:Enabled is set, and the base URL defaults to empty.
 builder.Services.AddSingleton(sp =>

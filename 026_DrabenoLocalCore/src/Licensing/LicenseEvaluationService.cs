@@ -96,16 +96,14 @@ public sealed class LicenseEvaluationService : ILicenseEvaluationService
 
     private static LicenseEvaluation Blocked(LocalLicenseStateRecord state, LicenseStatus status, string reasonCode,
         string message, DateTimeOffset now)
-        => Full(state, status, null, reasonCode, message, now) with
+        => Restricted(state, now) with
         {
+            Status = status,
             IsOperational = false,
             CanStartSale = false,
             CanCreateReturn = false,
-            CanModifyProducts = false,
-            CanModifyStock = false,
-            CanViewReports = false,
-            CanExportData = false,
-            CanCreateUserBackup = false,
-            CanUsePatronApp = false,
+            RemainingDays = null,
+            ReasonCode = reasonCode,
+            UserMessage = message,
         };
 }
