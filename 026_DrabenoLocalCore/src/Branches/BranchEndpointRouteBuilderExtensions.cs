@@ -328,7 +328,7 @@ public static class BranchEndpointRouteBuilderExtensions
         // scope.BranchId and scope.TerminalId identify where the caller works, not the branch
         // being changed; that one is passed as the entity id.
         await MasterDataEvents.EmitAsync(conn, tx, dialect, scope.TenantId, scope.BranchId, scope.TerminalId, "Branch",
-            branchId, "BranchUpserted", upsert.Value.EntityVersion, upsert.Value.Payload, now, ct);
+            branchId, "BranchUpserted", upsert.Value.Version, upsert.Value.Payload, now, ct);
     }
 
     private static BranchResponse ToResponse(BranchRow row) => new(row.Id, row.Code, row.Name, row.Address,

@@ -67,7 +67,7 @@ public static class LogUploadEndpointRouteBuilderExtensions
             s.LocalEnabled,
             s.LocalChangedAtUtc,
             s.LocalChangedBy,
-            PathEnabled: directiveSnapshot?.Directive?.Enabled ?? false,
+            ServerEnabled: directiveSnapshot?.Directive?.Enabled ?? false,
             directiveSnapshot?.ReceivedAtUtc,
             directiveSnapshot?.Directive?.UploadIntervalSeconds,
             directiveSnapshot?.Directive?.BackfillDays,
