@@ -401,6 +401,72 @@ builder.Services.AddSingleton(sp => new AuthService(
     sp.GetService<IModuleEntitlementService>(),
     sp.GetRequiredService<TerminalIdentity>()));
 
+// Kiracı, şube, teknik ekranlar, tanılama, güncelleme ve cihaz güvenliği.
+builder.Services.AddSingleton<Drabeno.LocalCore.Diagnostics.ClientLogThrottle>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Diagnostics.LogUpload.LogUploadDirectiveHolder>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Diagnostics.LogUpload.LogUploadStateStore>();
+builder.Services.AddSingleton(Drabeno.LocalCore.Diagnostics.LogUpload.LogUploadErrorSignal.Instance);
+builder.Services.AddHttpClient(Drabeno.LocalCore.Diagnostics.LogUpload.DeviceLogUploader.HttpClientName);
+builder.Services.AddSingleton<Drabeno.LocalCore.Diagnostics.LogUpload.DeviceLogUploader>();
+builder.Services.AddHostedService<Drabeno.LocalCore.Diagnostics.LogUpload.DeviceLogUploadService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Components.ComponentDirectiveHolder>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Components.ComponentStore>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Sites.SiteAddressStore>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Technical.NetworkOutageRecorder>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<Drabeno.LocalCore.Technical.NetworkOutageRecorder>());
+builder.Services.AddHostedService<Drabeno.LocalCore.Technical.BackupSchedulerBackgroundService>();
+// A missing assembly version becomes 0.0. Server provisioning defaults to enabled when the setting
+// is absent.
+builder.Services.AddSingleton<PgServerProvisioningService>(sp => new PgServerProvisioningService(
+    provider,
+    connectionString,
+    appDataPaths.RootDirectory,
+    Path.Combine(AppContext.BaseDirectory, "Migrations", "PostgresProvisioning"),
+    sp.GetRequiredService<IDbConnectionFactory>(),
+    typeof(Program).Assembly.GetName().Version ?? new Version(0, 0),
+    builder.Configuration.GetValue<bool>("Postgres:ServerProvisioning:Enabled", true),
+    sp.GetRequiredService<TimeProvider>(),
+    sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<PgServerProvisioningService>>()));
+builder.Services.AddSingleton<Drabeno.LocalCore.Security.IDeviceKeyService>(sp => OperatingSystem.IsWindows()
+    ? new Drabeno.LocalCore.Security.WindowsCngDeviceKeyService(
+        sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<Drabeno.LocalCore.Security.WindowsCngDeviceKeyService>>())
+    : new Drabeno.LocalCore.Security.NullDeviceKeyService());
+builder.Services.AddSingleton<Drabeno.LocalCore.Security.ILeaseStore, Drabeno.LocalCore.Security.LeaseStore>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Security.ILicenseLeaseVerifier, Drabeno.LocalCore.Security.LicenseLeaseVerifier>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Security.ILeaseEntitlementService, Drabeno.LocalCore.Security.LeaseEntitlementService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Security.ITrustedTimeStore, Drabeno.LocalCore.Security.TrustedTimeStore>();
+builder.Services.AddHostedService<Drabeno.LocalCore.Security.TrustedTimeBackgroundService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Security.Integrity.IIntegrityVerifier, Drabeno.LocalCore.Security.Integrity.IntegrityVerifier>();
+// This keeps the same rule as the license provider above, so updates are reported to the same
+// HttpLicenseProvider singleton. Otherwise the null reporter discards them.
+builder.Services.AddSingleton<IUpdateOutcomeReporter>(sp =>
+{
+    var licensingOptions = sp.GetRequiredService<LicensingOptions>();
+    if (licensingOptions.Provider.Equals("Http", StringComparison.OrdinalIgnoreCase)
+        && !builder.Environment.IsDevelopment())
+    {
+        return sp.GetRequiredService<HttpLicenseProvider>();
+    }
+
+    return new NullUpdateOutcomeReporter();
+});
+builder.Services.AddHttpClient(HttpUpdateFeedClient.HttpClientName);
+builder.Services.AddSingleton<IUpdateFeedClient, HttpUpdateFeedClient>();
+builder.Services.AddSingleton<IUpdateManifestVerifier, UpdateManifestVerifier>();
+builder.Services.AddSingleton<UpdateMarkerStore>();
+// The silent installer is a Windows .exe; elsewhere no launcher is registered and an apply stops
+// before the install step.
+if (OperatingSystem.IsWindows())
+    builder.Services.AddSingleton<IInstallerLauncher, SilentInstallerLauncher>();
+builder.Services.AddSingleton<IUpdateService, UpdateService>();
+builder.Services.AddSingleton<IUpdateDirectiveHandler, UpdateDirectiveHandler>();
+builder.Services.AddSingleton<IUserSessionProcessLauncher, UserSessionProcessLauncher>();
+builder.Services.AddSingleton<IPosRelauncher, PosRelauncher>();
+builder.Services.AddSingleton<ISchemaAheadAttemptStore, FileSchemaAheadAttemptStore>();
+builder.Services.AddHostedService<UpdateOutcomeCheckService>();
+builder.Services.AddHostedService<UpdateCheckBackgroundService>();
+builder.Services.AddHostedService<SchemaAheadRecoveryService>();
+
 var app = builder.Build();
 
 // Caller-id port: only /caller-id/device and /health/live are served.
@@ -631,6 +697,22 @@ startupLog.LogInformation("LAN base URL (other devices): {Url}", app.Configurati
 app.MapLicensePurchaseEndpoints();
 app.MapLicenseReferralEndpoints();
 app.MapServiceAccessEndpoints();
+
+// Kiracı, şube, teknik ekranlar, tanılama, güncelleme ve cihaz güvenliği.
+Drabeno.LocalCore.Branches.BranchEndpointRouteBuilderExtensions.MapBranchEndpoints(app);
+Drabeno.LocalCore.Tenancy.BusinessDayCutoffEndpoints.MapBusinessDayCutoffEndpoints(app);
+app.MapRestaurantChargeSettingsEndpoints();
+app.MapUiLocalePreferenceEndpoints();
+Drabeno.LocalCore.Technical.BarcodeProfileEndpointRouteBuilderExtensions.MapBarcodeProfileEndpoints(app);
+Drabeno.LocalCore.Technical.BackupScheduleEndpointRouteBuilderExtensions.MapBackupScheduleEndpoints(app);
+Drabeno.LocalCore.Technical.NetworkOutageEndpointRouteBuilderExtensions.MapNetworkOutageEndpoints(app);
+Drabeno.LocalCore.Technical.LogUploadEndpointRouteBuilderExtensions.MapLogUploadEndpoints(app);
+Drabeno.LocalCore.Technical.OrderCallerDisplayEndpointRouteBuilderExtensions.MapOrderCallerDisplayEndpoints(app);
+Drabeno.LocalCore.Technical.PgProvisioningEndpointRouteBuilderExtensions.MapPgProvisioningEndpoints(app);
+app.MapClientLogEndpoints();
+Drabeno.LocalCore.Security.SecurityEndpointRouteBuilderExtensions.MapSecurityEndpoints(app);
+app.MapUpdateEndpoints();
+app.MapSchemaAheadRecoveryEndpoints();
 
 // Runs in its own scope so scoped services resolved for startup are disposed when it ends.
 Func<IServiceProvider, CancellationToken, Task> runStartupSequenceAsync = async (startupServices, startupCt) =>
