@@ -214,7 +214,8 @@ public static class LabelCalibrationEndpointRouteBuilderExtensions
         var id = $"cal_{index++}";
         using var reader = JsonDocument.Parse(propsJson);
         var merged = MergeIdAndType(reader.RootElement, id, type);
-        return new ResolvedLabelElement(merged, id, type, Visible: true, TextValue: textValue);
+        return new ResolvedLabelElement(merged, id, type, Visible: true, BindingValue: textValue,
+            BarcodeModules: null, BarcodeError: null, QrMatrix: null);
     }
 
     /// <summary>

@@ -126,7 +126,7 @@ public static class LabelPreviewEndpointRouteBuilderExtensions
             if (template.Purpose == "PARKED_SALE")
             {
                 // Park etiketi ürün verisine bağlı değil; sabit örnek içerikle çözülür.
-                parkedFields ??= ParkedSaleLabelTemplate.Fields(ParkedSaleLabelTemplate.Sample(ReceiptDisplayTime.ToLocal(now)), sampleCodesPrinted: false);
+                parkedFields ??= ParkedSaleLabelTemplate.Fields(ParkedSaleLabelTemplate.Sample(ReceiptDisplayTime.ToLocal(now)), rawCommandMode: false);
                 var result = LabelDocumentResolver.Resolve(config, template.WidthMm, template.HeightMm, template.Dpi, parkedFields);
                 items.Add(ToBatchItem(template.Id, "SAMPLE", false, result));
                 continue;
@@ -279,7 +279,7 @@ public static class LabelPreviewEndpointRouteBuilderExtensions
                 parkedTemplate.WidthMm,
                 parkedTemplate.HeightMm,
                 203,
-                ParkedSaleLabelTemplate.Fields(sample, sampleCodesPrinted: false));
+                ParkedSaleLabelTemplate.Fields(sample, rawCommandMode: false));
         }
         else if (request.TemplateType == "PARKED_SALE_LABEL"
                  && request.Config is { ValueKind: JsonValueKind.Object } parkedConfig)
@@ -289,7 +289,7 @@ public static class LabelPreviewEndpointRouteBuilderExtensions
                 0,
                 0,
                 203,
-                ParkedSaleLabelTemplate.Fields(sample, sampleCodesPrinted: false));
+                ParkedSaleLabelTemplate.Fields(sample, rawCommandMode: false));
         }
         else if (request.TemplateId is { Length: > 0 })
         {

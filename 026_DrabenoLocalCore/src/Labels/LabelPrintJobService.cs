@@ -788,7 +788,7 @@ public sealed class LabelPrintJobService
         {
             var send = await adapter.SendAsync(bytes, ct);
             return send.Sent
-                ? new GdiLabelPrintResult(true)
+                ? new GdiLabelPrintResult(true, null)
                 : new GdiLabelPrintResult(false, "Etiket yazıcıya gönderilemedi.");
         }
         finally
@@ -929,7 +929,7 @@ public sealed class LabelPrintJobService
                 }
             }
 
-            return new GdiLabelPrintResult(true);
+            return new GdiLabelPrintResult(true, null);
         }
         finally
         {

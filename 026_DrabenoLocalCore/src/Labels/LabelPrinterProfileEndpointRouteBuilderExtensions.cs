@@ -12,49 +12,6 @@ using Drabeno.LocalCore.Domain;
 namespace Drabeno.LocalCore.Labels;
 
 /// <summary>
-/// Read-model row for <c>label_printer_profiles</c> columns. Optional scalars are nullable
-/// properties. <see cref="IsDefault"/>/<see cref="IsActive"/> and the other INTEGER 0/1 flags
-/// map onto <c>bool</c> with no converter.
-/// </summary>
-public sealed class LabelPrinterProfileRow
-{
-    public string Id { get; init; } = string.Empty;
-    public string? BranchId { get; init; }
-    public string Name { get; init; } = string.Empty;
-    public string ConnectionType { get; init; } = string.Empty;
-    public string? WindowsPrinterName { get; init; }
-    public string? DriverName { get; init; }
-    public string? NetworkHost { get; init; }
-    public int? NetworkPort { get; init; }
-    public int? UsbVendorId { get; init; }
-    public int? UsbProductId { get; init; }
-    public string CommandLanguage { get; init; } = string.Empty;
-    public int Dpi { get; init; }
-    public decimal DefaultWidthMm { get; init; }
-    public decimal DefaultHeightMm { get; init; }
-    public string SensorType { get; init; } = string.Empty;
-    public decimal GapMm { get; init; }
-    public decimal GapOffsetMm { get; init; }
-    public decimal OffsetXMm { get; init; }
-    public decimal OffsetYMm { get; init; }
-    public decimal ScaleX { get; init; }
-    public decimal ScaleY { get; init; }
-    public int? PrintDensity { get; init; }
-    public int? PrintSpeed { get; init; }
-    public decimal FeedAfterPrintMm { get; init; }
-    public bool Mirror { get; init; }
-    public bool Rotate180 { get; init; }
-    public int CopiesDefault { get; init; }
-    public string? DefaultTemplateId { get; init; }
-    public bool IsDefault { get; init; }
-    public bool IsActive { get; init; }
-    public string? LastUsedAt { get; init; }
-    public string CreatedAt { get; init; } = string.Empty;
-    public string UpdatedAt { get; init; } = string.Empty;
-    public long RowVersion { get; init; }
-}
-
-/// <summary>
 /// Backoffice CRUD for per-branch <c>label_printer_profiles</c> — the thermal label printers
 /// used for labelling. Reads and deletes use a branch-NULL fallback guard
 /// (<c>branch_id IS NULL OR branch_id=@RequesterBranchId</c>): a tenant-wide profile

@@ -18,7 +18,7 @@ public static class LabelTemplatePurpose
 
     /// <summary>Api'den gelen sanal tipi DB değerlerine çevirir: 'PARKED_SALE_LABEL' dışındaki
     /// değerler olduğu gibi geçer.</summary>
-    public static (string ApiType, string? dboPurpose) ToDb(string apiType) =>
+    public static (string TemplateType, string? Purpose) ToDb(string apiType) =>
         apiType == ParkedSaleLabelType ? ("PRODUCT_LABEL", ParkedSale) : (apiType, null);
 
     /// <summary>DB'den dönen (api_type, purpose) çiftini Api'ye çevirir.</summary>

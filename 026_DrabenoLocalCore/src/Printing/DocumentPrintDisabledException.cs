@@ -12,5 +12,8 @@ public sealed class DocumentPrintDisabledException : InvalidOperationException
     /// </summary>
     public const string ErrorCode = "DOCUMENT_PRINT_DISABLED";
 
+    public DocumentPrintDisabledException(string documentCode)
+        : base(DocumentPrintCatalog.DisabledMessage(documentCode)) => DocumentCode = documentCode;
+
     public string DocumentCode { get; }
 }

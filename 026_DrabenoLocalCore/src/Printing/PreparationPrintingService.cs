@@ -116,13 +116,12 @@ public sealed class PreparationPrintingService
                     group.Select(x => new PreparationTicketItem(
                         x.x.SaleLineId, x.x.ProductId, x.x.ProductName, null, new QuantityScaled(x.x.Quantity),
                         x.x.UnitName, x.x.LineNote, modifiersByLine.TryGetValue(x.x.SaleLineId, out var namesPs) ? namesPs : [])).ToList(),
-                    Reprint: false,
+                    IsReprint: false,
                     QueueNo: (int?)first.QueueNo,
-                    InfoLines: infoByPrinter.TryGetValue(group.Key.PrinterId, out var infoRows)
+                    InfoItems: infoByPrinter.TryGetValue(group.Key.PrinterId, out var infoRows)
                         ? infoRows.Select(r => new PreparationTicketInfoItem(
                             r.ProductName, new QuantityScaled(r.Quantity), r.UnitName,
-                            PrimaryPrinterOf(r) is null ? null : r.PrinterName,
-                            InvolvesProductionUnit: false)).ToList()
+                            PrimaryPrinterOf(r) is null ? null : r.PrinterName)).ToList()
                         : null),
                 scope.UserId, ct);
             results.Add(summary);
@@ -235,7 +234,7 @@ public sealed class PreparationPrintingService
                 // completion time rather than the insert time.
                 var createdAt = DateTimeOffset.Parse(first.CreatedAt, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
                 var ticketId = Ulid.NewUlid(createdAt);
-                await conn.ExecuteAsync(
+                await conn.ExecuteAsync(new CommandDefinition(
                     """
                     INSERT INTO kitchen_tickets
                      (id, tenant_id, branch_id, check_id, batch_id, sale_id, printer_id, order_type, table_name,
@@ -252,10 +251,10 @@ public sealed class PreparationPrintingService
                         scope.UserId, Now = createdAt,
                         Source = string.Equals(first.SaleChannel, "kiosk", StringComparison.Ordinal) ? "KIOSK" : null, first.ServiceMode,
                         first.OrderNote,
-                    }, tx, cancellationToken: ct);
+                    }, tx, cancellationToken: ct));
 
                 foreach (var x in group)
-                    await conn.ExecuteAsync(
+                    await conn.ExecuteAsync(new CommandDefinition(
                         """
                         INSERT INTO kitchen_ticket_lines
                          (id, kitchen_ticket_id, check_line_id, sale_line_id, quantity_snapshot,
@@ -270,12 +269,12 @@ public sealed class PreparationPrintingService
                             ProductNameSnapshot = x.x.ProductName, UnitSnapshot = x.x.UnitName, NoteSnapshot = x.x.LineNote,
                             ModifierSnapshot = modifiersByLine.TryGetValue(x.x.SaleLineId, out var names) && names.Count > 0
                                 ? string.Join(", ", names) : null, Now = createdAt,
-                        }, tx, cancellationToken: ct);
+                        }, tx, cancellationToken: ct));
 
                 // Bilgi satırları: başka yazıcıya giden ürünler bu bilette 'INFO' olarak listelenir.
                 if (infoByPrinter.TryGetValue(group.Key, out var infoRows))
                     foreach (var r in infoRows)
-                        await conn.ExecuteAsync(
+                        await conn.ExecuteAsync(new CommandDefinition(
                             """
                             INSERT INTO kitchen_ticket_lines
                              (id, kitchen_ticket_id, check_line_id, sale_line_id, action, quantity_snapshot,
@@ -289,7 +288,7 @@ public sealed class PreparationPrintingService
                                 Id = Ulid.NewUlid(createdAt), KitchenTicketId = ticketId, r.SaleLineId, QuantitySnapshot = r.Quantity,
                                 ProductNameSnapshot = r.ProductName, UnitSnapshot = r.UnitName, NoteSnapshot = r.LineNote,
                                 Now = createdAt,
-                            }, tx, cancellationToken: ct);
+                            }, tx, cancellationToken: ct));
                 created++;
             }
             tx.Commit();

@@ -1276,7 +1276,8 @@ LIMIT 1
         // A parked ticket carries no sale number; the park code identifies it, and
         // the caller's parkedCode wins over the park id.
         var ticket = new PreparationTicketData(
-            OrderNo: parkId,
+            SaleId: parkId,
+            ReceiptNumber: parkId,
             ParkedCode: parkedCode ?? parkId,
             PrinterProfileId: printer.Id,
             PrinterName: printer.Name,
@@ -1286,15 +1287,11 @@ LIMIT 1
             OrderType: "Parked",
             TableName: null,
             CustomerName: customerName,
-            OrderNote: orderNote,
+            SaleNote: orderNote,
             Items: items,
             IsReprint: false,
-            PaperWidthOverride: null,
-            Title: null,
-            ShowGrandTotal: false,
             GrandTotalMinor: grandTotalMinor,
-            Locale: CurrentLocale(),
-            ParkedBarcode: parkedCode);
+            Locale: CurrentLocale());
 
         var receiptProfile = PrinterProfileMapper.ToReceiptProfile(printer);
         var encoding = PrinterProfileMapper.ParseEncoding(printer.Encoding);
@@ -1406,7 +1403,7 @@ WHERE h.id = @Id AND h.cari_id = @CariId AND h.tenant_id = @TenantId AND h.kayna
         var template = await ReceiptDataBuilder.ResolveTemplateSettingsAsync(
             conn, null, tenantId, branchId, terminalId, "TAHSILAT_MAKBUZU", ct);
         var company = await ReceiptDataBuilder.LoadCompanyInfoAsync(conn, tenantId, branchId, ct)
-            ?? new ReceiptCompanyInfo(string.Empty);
+            ?? new ReceiptCompanyInfo(string.Empty, null, null, null, null, null, null, null);
         // The account balance is read only when both the account and its balance are switched on
         // in the template.
         MoneyMinor? balance = template.ShowCari && template.ShowCariBakiye
@@ -1422,25 +1419,27 @@ WHERE h.id = @Id AND h.cari_id = @CariId AND h.tenant_id = @TenantId AND h.kayna
             BranchName: row.BranchName,
             TerminalName: row.TerminalName,
             CashierName: row.CashierName,
-            InvoiceNo: row.Id,
-            DocumentNo: null,
-            Timestamp: ReceiptDisplayTime.ToLocal(DateTimeOffset.Parse(row.Tarih)),
+            DocumentNo: row.Id,
+            SaleId: null,
+            IssuedAtLocal: ReceiptDisplayTime.ToLocal(DateTimeOffset.Parse(row.Tarih)),
             CustomerName: template.ShowCari ? row.Unvan : null,
-            CreditCustomer: balance,
+            CustomerPhone: null,
+            CustomerBalance: balance,
             Lines: Array.Empty<ReceiptLine>(),
-            Subtotal: tutar,
+            SubtotalNet: tutar,
             TotalDiscount: MoneyMinor.Zero,
             VatBreakdown: Array.Empty<ReceiptVatBucket>(),
             TotalVat: MoneyMinor.Zero,
             GrandTotal: tutar,
             Payments: new[] { new ReceiptPayment(method, tutar, MoneyMinor.Zero) },
-            SaleId: null,
-            HeaderText: template.HeaderText,
-            ContentQrData: template.EffectiveQrContent,
-            ShowContentQr: wasPrinted,
+            FiscalReceiptNo: null,
+            HeaderText: null,
+            FooterText: null,
+            QrContent: wasPrinted ? template.EffectiveQrContent : null,
+            IsReprint: wasPrinted,
             ReprintedAtLocal: wasPrinted ? ReceiptDisplayTime.ToLocal(_clock.GetUtcNow()) : null,
             CompanyVisibility: template.CompanyVisibility,
-            SaleOrderNote: row.Aciklama,
+            Note: row.Aciklama,
             Title: template.Title,
             FooterText2: template.FooterText2,
             CustomSections: template.CustomSections,
@@ -1539,7 +1538,8 @@ WHERE h.id = @Id AND h.cari_id = @CariId AND h.tenant_id = @TenantId AND h.kayna
         // second share it.
         var tempId = now.ToString("yyyyMMddHHmmss");
         var ticket = new PreparationTicketData(
-            OrderNo: tempId,
+            SaleId: tempId,
+            ReceiptNumber: tempId,
             ParkedCode: tempId,
             PrinterProfileId: printer.Id,
             PrinterName: printer.Name,
@@ -1549,12 +1549,9 @@ WHERE h.id = @Id AND h.cari_id = @CariId AND h.tenant_id = @TenantId AND h.kayna
             OrderType: "Info",
             TableName: null,
             CustomerName: customerName,
-            OrderNote: orderNote,
+            SaleNote: orderNote,
             Items: items,
             IsReprint: false,
-            PaperWidthOverride: null,
-            Title: null,
-            ShowGrandTotal: true,
             GrandTotalMinor: grandTotalMinor,
             Locale: CurrentLocale(),
             ProCari: proCari,
@@ -1643,7 +1640,8 @@ WHERE h.id = @Id AND h.cari_id = @CariId AND h.tenant_id = @TenantId AND h.kayna
         // sequence.
         var tempId = now.ToString("yyyyMMddHHmmss");
         var ticket = new PreparationTicketData(
-            OrderNo: tempId,
+            SaleId: tempId,
+            ReceiptNumber: tempId,
             ParkedCode: tempId,
             PrinterProfileId: printer.Id,
             PrinterName: printer.Name,
@@ -1653,12 +1651,9 @@ WHERE h.id = @Id AND h.cari_id = @CariId AND h.tenant_id = @TenantId AND h.kayna
             OrderType: "Account",
             TableName: tableName,
             CustomerName: customerName,
-            OrderNote: orderNote,
+            SaleNote: orderNote,
             Items: items,
             IsReprint: false,
-            PaperWidthOverride: null,
-            Title: null,
-            ShowGrandTotal: true,
             GrandTotalMinor: grandTotalMinor,
             Locale: CurrentLocale(),
             ProCari: proCari,

@@ -104,7 +104,7 @@ public static class PrinterEndpointRouteBuilderExtensions
         return Results.Ok(new { items = rows.Select(r => (object)PrinterProfileMapper.ToDto(
             r,
             rolesByProfile.TryGetValue(r.Id, out var extra) ? extra : [],
-            isOwnedByCurrentTerminal: r.TerminalId == scope.TerminalId)) });
+            ownedByThisTerminal: r.TerminalId == scope.TerminalId)) });
     }
 
     private static async Task<IResult> CreatePrinterAsync(
@@ -149,7 +149,7 @@ public static class PrinterEndpointRouteBuilderExtensions
             var row = await conn.QuerySingleAsync<PrinterProfileRow>(
                 PrintQueueService.BuildSelectPrinterSql(dialect) + " WHERE p.id=@Id", new { Id = id });
             var additionalRoles = await GetAdditionalRolesAsync(conn, id, ct);
-            return Results.Ok(PrinterProfileMapper.ToDto(row, additionalRoles, isOwnedByCurrentTerminal: true));
+            return Results.Ok(PrinterProfileMapper.ToDto(row, additionalRoles, ownedByThisTerminal: true));
         }
         finally
         {
@@ -214,7 +214,7 @@ public static class PrinterEndpointRouteBuilderExtensions
             var row = await conn.QuerySingleAsync<PrinterProfileRow>(
                 PrintQueueService.BuildSelectPrinterSql(dialect) + " WHERE p.id=@Id", new { Id = id });
             var additionalRoles = await GetAdditionalRolesAsync(conn, id, ct);
-            return Results.Ok(PrinterProfileMapper.ToDto(row, additionalRoles, isOwnedByCurrentTerminal: true));
+            return Results.Ok(PrinterProfileMapper.ToDto(row, additionalRoles, ownedByThisTerminal: true));
         }
         catch
         {
@@ -392,7 +392,7 @@ public static class PrinterEndpointRouteBuilderExtensions
             profile.PaperWidth, encoding, (int)printer.CodePageNumber, connectionLabel,
             printer.Host, printer.Host is not null ? (int?)printer.Port : null, printer.WindowsPrinterName,
             issuedAt, locale);
-        var doc = ReceiptRenderer.Render(data, profile);
+        var doc = ReceiptRenderer.Render(data, profile, false, DrawerPin.Pin2, 60, 120);
         // Renders to text only; nothing is sent to a printer.
         var text = PlainTextReceiptWriter.Write(doc, profile);
         return Results.Text(text, "text/plain");

@@ -114,15 +114,15 @@ public static class PrinterProfileMapper
     /// <summary>Yazıcı satırını SDK ReceiptPrinterProfile'a çevirir.</summary>
     public static ReceiptPrinterProfile ToReceiptProfile(PrinterProfileRow row) =>
         new(
-            paperWidthMm: row.PaperWidthMm == 58 ? PaperWidth.Mm58 : PaperWidth.Mm80,
-            charactersPerLine: (int)row.CharactersPerLine,
-            cutType: ParseCutType(row.CutType),
-            feedLinesBeforeCut: (int)row.FeedLinesBeforeCut,
-            copies: (int)row.Copies,
-            logoBase64: string.IsNullOrEmpty(row.LogoBase64) ? null : SafeDecodeBase64(row.LogoBase64),
-            logoWidthPx: (int)row.LogoWidthPx,
-            rasterFontScale: (int)row.RasterFontScale,
-            rasterFontPt: (int)row.RasterFontPt);
+            PaperWidth: row.PaperWidthMm == 58 ? PaperWidth.Mm58 : PaperWidth.Mm80,
+            CharactersPerLine: (int)row.CharactersPerLine,
+            CutType: ParseCutType(row.CutType),
+            FeedLinesBeforeCut: (int)row.FeedLinesBeforeCut,
+            Copies: (int)row.Copies,
+            LogoPng: string.IsNullOrEmpty(row.LogoBase64) ? null : SafeDecodeBase64(row.LogoBase64),
+            LogoWidthDots: (int)row.LogoWidthPx,
+            RasterFontScale: (int)row.RasterFontScale,
+            RasterFontPt: (int)row.RasterFontPt);
 
     /// <summary>
     /// Only the exact uppercase names shown are accepted. Any other value throws.

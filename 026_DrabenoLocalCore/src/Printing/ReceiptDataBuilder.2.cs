@@ -17,8 +17,8 @@ public static partial class ReceiptDataBuilder
     /// This is a display-only header shared by every sample receipt.
     /// </summary>
     public static readonly ReceiptCompanyInfo SampleCompany = new(
-        TenantName: "DRABENO MERKEZ", TenantLogoUrl: null, BranchAddress: "Örnek Mah. Örnek Cad. No:1 Kadıköy/İstanbul",
-        BranchPhone: "0212 555 00 00", BranchTaxOffice: "Kadıköy V.D.", BranchTaxNumber: "1234567890");
+        Name: "DRABENO MERKEZ", LegalTitle: null, Address: "Örnek Mah. Örnek Cad. No:1 Kadıköy/İstanbul",
+        Phone: "0212 555 00 00", TaxOffice: "Kadıköy V.D.", TaxNumber: "1234567890", Website: null, SocialMedia: null);
 
     public static ReceiptData BuildSampleReceipt(ReceiptTemplateSettings settings, string documentType, DateTimeOffset issuedAtLocal)
     {
@@ -26,12 +26,12 @@ public static partial class ReceiptDataBuilder
         // 1200.
         var lines = new List<ReceiptLine>
         {
-            new(ProductName: "Domates", Barcode: "8690000000005", Qty: new QuantityScaled(1500), Unit: "KG",
-                UnitPrice: new MoneyMinor(2500), Discount: MoneyMinor.Zero, VatRate: new VatRateBp(100),
-                Total: new MoneyMinor(3750)),
-            new(ProductName: "Su 0.5 L", Barcode: null, Qty: new QuantityScaled(2000), Unit: "ADET",
-                UnitPrice: new MoneyMinor(600), Discount: MoneyMinor.Zero, VatRate: new VatRateBp(2000),
-                Total: new MoneyMinor(1200), Note: "Soğuk olsun"),
+            new(ProductName: "Domates", Barcode: "8690000000005", Quantity: new QuantityScaled(1500), Unit: "KG",
+                UnitPrice: new MoneyMinor(2500), DiscountAmount: MoneyMinor.Zero, VatRate: new VatRateBp(100),
+                LineTotal: new MoneyMinor(3750)),
+            new(ProductName: "Su 0.5 L", Barcode: null, Quantity: new QuantityScaled(2000), Unit: "ADET",
+                UnitPrice: new MoneyMinor(600), DiscountAmount: MoneyMinor.Zero, VatRate: new VatRateBp(2000),
+                LineTotal: new MoneyMinor(1200), Note: "Soğuk olsun"),
         };
         // VAT is inside the line totals. 3750 at 100 bp splits into 3713 net and 37 VAT, and 1200
         // at 2000 bp into 1000 and 200.
@@ -76,12 +76,12 @@ public static partial class ReceiptDataBuilder
                 // zero VAT.
                 lines = new List<ReceiptLine>
                 {
-                    new(ProductName: "Domates", Barcode: null, Qty: new QuantityScaled(20000), Unit: "KG",
-                        UnitPrice: new MoneyMinor(1800), Discount: MoneyMinor.Zero, VatRate: new VatRateBp(0),
-                        Total: new MoneyMinor(36000)),
-                    new(ProductName: "Su 0.5 L", Barcode: null, Qty: new QuantityScaled(24000), Unit: "ADET",
-                        UnitPrice: new MoneyMinor(350), Discount: MoneyMinor.Zero, VatRate: new VatRateBp(0),
-                        Total: new MoneyMinor(8400)),
+                    new(ProductName: "Domates", Barcode: null, Quantity: new QuantityScaled(20000), Unit: "KG",
+                        UnitPrice: new MoneyMinor(1800), DiscountAmount: MoneyMinor.Zero, VatRate: new VatRateBp(0),
+                        LineTotal: new MoneyMinor(36000)),
+                    new(ProductName: "Su 0.5 L", Barcode: null, Quantity: new QuantityScaled(24000), Unit: "ADET",
+                        UnitPrice: new MoneyMinor(350), DiscountAmount: MoneyMinor.Zero, VatRate: new VatRateBp(0),
+                        LineTotal: new MoneyMinor(8400)),
                 };
                 vatBuckets = new List<ReceiptVatBucket>();
                 grandTotal = new MoneyMinor(44400);
@@ -104,40 +104,42 @@ public static partial class ReceiptDataBuilder
         // Bakiye satırı yalnız önizleme için örnek bir değer (1.250 TL).
         MoneyMinor? customerBalance = settings.ShowCari && settings.ShowCariBakiye && kind != ReceiptKind.Purchase
             ? new MoneyMinor(125_000) : null;
-        // The caller's local time goes straight into IssuedAtUtc, with no conversion here.
+        // The caller's local time goes straight into IssuedAtLocal, with no conversion here.
         return new ReceiptData(
             Kind: kind,
             Company: SampleCompany,
             BranchName: "Merkez Şube",
             TerminalName: "Kasa 1",
             CashierName: "Ayşe Yılmaz",
-            ReceiptNo: "ÖRNEK-000123",
+            DocumentNo: "ÖRNEK-000123",
             SaleId: null,
-            IssuedAtUtc: issuedAtLocal,
+            IssuedAtLocal: issuedAtLocal,
             CustomerName: customerLabel,
             // Paket servisi fişinde örnek müşteri telefonu ve adresi.
             CustomerPhone: isPackageSale ? "0532 111 22 33" : null,
-            CustomerBalanceAfter: customerBalance,
+            CustomerBalance: customerBalance,
             Lines: lines,
-            SubTotal: subTotal,
-            DiscountTotal: MoneyMinor.Zero,
-            VatBuckets: vatBuckets,
-            VatTotal: vatTotal,
+            SubtotalNet: subTotal,
+            TotalDiscount: MoneyMinor.Zero,
+            VatBreakdown: vatBuckets,
+            TotalVat: vatTotal,
             GrandTotal: grandTotal,
             Payments: payments,
+            FiscalReceiptNo: null,
+            HeaderText: null,
             IsReprint: false,
-            ReprintedAtUtc: null,
+            ReprintedAtLocal: null,
             CompanyVisibility: settings.CompanyVisibility,
-            OrderNote: orderNote,
-            DeliveryAddress: isPackageSale ? "Yeni Mah. Gül Sk. No:27 Kat:3 Daire:9 Selçuklu/Konya" : null,
-            FooterOverride: settings.FooterText,
+            Note: orderNote,
+            CustomerAddress: isPackageSale ? "Yeni Mah. Gül Sk. No:27 Kat:3 Daire:9 Selçuklu/Konya" : null,
+            FooterText: settings.FooterText,
             QrContent: settings.EffectiveQrContent,
             Title: settings.Title,
             FooterText2: settings.FooterText2,
             CustomSections: settings.CustomSections,
             Layout: settings.Layout,
-            CustomerBlock: isPackageSale ? new ReceiptCustomerBlock(ReceiptCustomerBlockPosition.AboveLines, ShowAddress: true, ShowPhone: true) : null,
+            CustomerBlock: isPackageSale ? new ReceiptCustomerBlock(ReceiptCustomerBlockPosition.AboveLines) : null,
             ProCari: null,
-            WhiteSpaceBlocks: settings.Blocks);
+            Blocks: settings.Blocks);
     }
 }

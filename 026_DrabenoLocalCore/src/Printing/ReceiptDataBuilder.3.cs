@@ -23,8 +23,8 @@ public static partial class ReceiptDataBuilder
         // The result's Locale is the code that ReceiptStrings resolved, not the raw argument.
         var rs = ReceiptStrings.For(locale);
         var company = new ReceiptCompanyInfo(
-            TenantName: tenantName, TenantLogoUrl: null,
-            BranchAddress: null, BranchPhone: null, BranchTaxOffice: null, BranchTaxNumber: null);
+            Name: tenantName, LegalTitle: null,
+            Address: null, Phone: null, TaxOffice: null, TaxNumber: null, Website: null, SocialMedia: null);
 
         // Printer, IP and port lines appear only when given. The Turkish sample text shows whether
         // the chosen code page prints those characters.
@@ -41,14 +41,14 @@ public static partial class ReceiptDataBuilder
         // 2000 × 12500 / 1000 = 25000, and 1250 × 4990 / 1000 = 6237.5, stored as 6238.
         var lines = new List<ReceiptLine>
         {
-            new(ProductName: rs.TestProductA, Barcode: "8690000000005", Qty: new QuantityScaled(2000), Unit: "ADET",
+            new(ProductName: rs.TestProductA, Barcode: "8690000000005", Quantity: new QuantityScaled(2000), Unit: "ADET",
                 UnitPrice: new MoneyMinor(12500),
-                Discount: MoneyMinor.Zero, VatRate: new VatRateBp(2000),
-                Total: new MoneyMinor(25000)),
-            new(ProductName: rs.TestProductB, Barcode: null, Qty: new QuantityScaled(1250), Unit: "KG",
+                DiscountAmount: MoneyMinor.Zero, VatRate: new VatRateBp(2000),
+                LineTotal: new MoneyMinor(25000)),
+            new(ProductName: rs.TestProductB, Barcode: null, Quantity: new QuantityScaled(1250), Unit: "KG",
                 UnitPrice: new MoneyMinor(4990),
-                Discount: MoneyMinor.Zero, VatRate: new VatRateBp(100),
-                Total: new MoneyMinor(6238)),
+                DiscountAmount: MoneyMinor.Zero, VatRate: new VatRateBp(100),
+                LineTotal: new MoneyMinor(6238)),
         };
 
         // 25000 / 1.20 gives about 20833 net and 4167 VAT. 6238 / 1.01 gives about 6176 net and 62
@@ -65,7 +65,7 @@ public static partial class ReceiptDataBuilder
         const long vat = 4229;
         const long grand = 31238;
 
-        // The connection summary travels in OriginalReceiptNo. The single cash payment equals the
+        // The connection summary travels in HeaderText. The single cash payment equals the
         // grand total, so there is no change.
         return new ReceiptData(
             Kind: ReceiptKind.Test,
@@ -73,23 +73,25 @@ public static partial class ReceiptDataBuilder
             BranchName: branchName,
             TerminalName: terminalName,
             CashierName: cashierName,
-            ReceiptNo: "TEST-00000001",
+            DocumentNo: "TEST-00000001",
             SaleId: null,
-            IssuedAtUtc: issuedAtLocal,
+            IssuedAtLocal: issuedAtLocal,
             CustomerName: null,
-            CustomerBalanceAfter: null,
+            CustomerPhone: null,
+            CustomerBalance: null,
             Lines: lines,
-            SubTotal: new MoneyMinor(subTotal),
-            DiscountTotal: new MoneyMinor(discount),
-            VatBuckets: vatBuckets,
-            VatTotal: new MoneyMinor(vat),
+            SubtotalNet: new MoneyMinor(subTotal),
+            TotalDiscount: new MoneyMinor(discount),
+            VatBreakdown: vatBuckets,
+            TotalVat: new MoneyMinor(vat),
             GrandTotal: new MoneyMinor(grand),
             Payments: new List<ReceiptPayment> { new("CASH", new MoneyMinor(grand), MoneyMinor.Zero) },
             FiscalReceiptNo: null,
-            OriginalReceiptNo: testInfo,
-            FooterOverride: rs.TestPassed,
+            HeaderText: testInfo,
+            FooterText: rs.TestPassed,
+            QrContent: null,
             IsReprint: false,
-            ReprintedAtUtc: null,
+            ReprintedAtLocal: null,
             Locale: rs.Locale);
     }
 }

@@ -13,6 +13,7 @@ using Drabeno.LocalCore.Fiscal;
 using Drabeno.LocalCore.ProCari;
 using Drabeno.LocalCore.Receipts;
 using Drabeno.LocalCore.Sales;
+using ReceiptPayment = Drabeno.DeviceSdk.Printing.ReceiptPayment;
 using Drabeno.Primitives;
 
 namespace Drabeno.LocalCore.Printing;
@@ -102,12 +103,12 @@ public static partial class ReceiptDataBuilder
         var receiptLines = lines.Select(l => new ReceiptLine(
             ProductName: l.product_name,
             Barcode: l.source_barcode,
-            Qty: new QuantityScaled(l.quantity),
+            Quantity: new QuantityScaled(l.quantity),
             Unit: l.unit,
             UnitPrice: new MoneyMinor(l.unit_price),
-            Discount: new MoneyMinor(l.discount_amount),
+            DiscountAmount: new MoneyMinor(l.discount_amount),
             VatRate: new VatRateBp((int)l.vat_rate_bp),
-            Total: new MoneyMinor(l.line_total),
+            LineTotal: new MoneyMinor(l.line_total),
             VariantName: showVariant ? VariantLineNaming.Normalize(l.variant_name) : null,
             Note: l.note)).ToList();
         // line_total includes VAT, so net is total minus VAT. Example: a 1200 line at 2000 bp with
@@ -130,11 +131,11 @@ public static partial class ReceiptDataBuilder
         // text it cannot read.
         var completedAt = s.completed_at is null ? DateTimeOffset.UtcNow
             : DateTimeOffset.Parse(s.completed_at);
-        // IssuedAtUtc receives this ToLocal result, not the raw stored instant.
+        // IssuedAtLocal receives this ToLocal result, not the raw stored instant.
         var completedAtUtc = ReceiptDisplayTime.ToLocal(completedAt);
         var company = new ReceiptCompanyInfo(
-            TenantName: s.tenant_name, TenantLogoUrl: null, BranchAddress: s.address,
-            BranchPhone: s.phone, BranchTaxOffice: s.tax_office, BranchTaxNumber: s.tax_number);
+            Name: s.tenant_name, LegalTitle: null, Address: s.address,
+            Phone: s.phone, TaxOffice: s.tax_office, TaxNumber: s.tax_number, Website: null, SocialMedia: null);
         // The reprint time is set only for reprints and defaults to now. A value passed with
         // isReprint false is ignored.
         var effectiveReprintedAtUtc = isReprint ? ReceiptDisplayTime.ToLocal(reprintedAtUtc ?? DateTimeOffset.UtcNow) : (DateTimeOffset?)null;
@@ -203,9 +204,7 @@ public static partial class ReceiptDataBuilder
             deliveryCustomerPhone = packageCustomerPhone;
             deliveryAddress = packageAddress;
             customerBlock = new ReceiptCustomerBlock(
-                Position: ReceiptCustomerBlockPosition.AboveLines,
-                ShowAddress: true,
-                ShowPhone: true);
+                Position: ReceiptCustomerBlockPosition.AboveLines);
         }
 
         // Only plain sales print a queue number.
@@ -220,40 +219,40 @@ public static partial class ReceiptDataBuilder
             BranchName: s.branch_name,
             TerminalName: s.terminal_name,
             CashierName: s.cashier_name,
-            ReceiptNo: s.document_no,
+            DocumentNo: s.document_no,
             SaleId: s.id,
-            IssuedAtUtc: completedAtUtc,
+            IssuedAtLocal: completedAtUtc,
             CustomerName: customerLabel,
             CustomerPhone: deliveryCustomerPhone,
-            CustomerBalanceAfter: customerBalance,
+            CustomerBalance: customerBalance,
             Lines: receiptLines,
-            SubTotal: new MoneyMinor(s.subtotal_net),
-            DiscountTotal: new MoneyMinor(s.total_discount),
-            VatBuckets: vatBuckets,
-            VatTotal: new MoneyMinor(s.total_vat),
+            SubtotalNet: new MoneyMinor(s.subtotal_net),
+            TotalDiscount: new MoneyMinor(s.total_discount),
+            VatBreakdown: vatBuckets,
+            TotalVat: new MoneyMinor(s.total_vat),
             GrandTotal: new MoneyMinor(s.grand_total),
             Payments: payments,
             FiscalReceiptNo: fiscalReceiptNo,
-            OriginalReceiptNo: null,
-            FooterOverride: settings.PrintFooterText,
+            HeaderText: null,
+            FooterText: settings.PrintFooterText,
             QrContent: settings.EffectiveQrContent,
             IsReprint: isReprint,
-            ReprintedAtUtc: effectiveReprintedAtUtc,
+            ReprintedAtLocal: effectiveReprintedAtUtc,
             CompanyVisibility: settings.CompanyVisibility,
-            OrderNote: orderNote,
-            DeliveryAddress: deliveryAddress,
+            Note: orderNote,
+            CustomerAddress: deliveryAddress,
             Title: settings.Title,
             FooterText2: settings.FooterText2,
             CustomSections: settings.CustomSections,
             Layout: settings.Layout,
             CustomerBlock: customerBlock,
-            CustomQueueNo: customQueueNo,
+            QueueNo: customQueueNo,
             Locale: null,
             ProCari: proCari,
-            WhiteSpaceBlocks: settings.Blocks,
+            Blocks: settings.Blocks,
             // e-Belge kutusu (0525): ÖKC fişi varken GÖSTERİLMEZ (ÖKC'nin kendi QR'ı/dipnotu var).
-            ShowFaturaButonu: !fiscalSigned,
-            EDocumentKind: eDocumentKind);
+            IsNonFiscal: !fiscalSigned,
+            NonFiscalEDocument: eDocumentKind);
     }
 
     /// <summary>
@@ -327,8 +326,8 @@ public static partial class ReceiptDataBuilder
         return row is null
             ? null
             : new ReceiptCompanyInfo(
-                TenantName: row.TenantName ?? string.Empty, TenantLogoUrl: null, BranchAddress: row.Address,
-                BranchPhone: row.Phone, BranchTaxOffice: row.TaxOffice, BranchTaxNumber: row.TaxNumber);
+                Name: row.TenantName ?? string.Empty, LegalTitle: null, Address: row.Address,
+                Phone: row.Phone, TaxOffice: row.TaxOffice, TaxNumber: row.TaxNumber, Website: null, SocialMedia: null);
     }
 
     private sealed class CompanyRow
@@ -421,12 +420,12 @@ public static partial class ReceiptDataBuilder
         Drabeno.DeviceSdk.Printing.ReceiptLine MapLine(DocumentLineRow l) => new(
             ProductName: l.product_name,
             Barcode: null,
-            Qty: new QuantityScaled(l.quantity),
+            Quantity: new QuantityScaled(l.quantity),
             Unit: l.unit,
             UnitPrice: new MoneyMinor(0L),
-            Discount: new MoneyMinor(0L),
+            DiscountAmount: new MoneyMinor(0L),
             VatRate: new VatRateBp(0),
-            Total: new MoneyMinor(0L));
+            LineTotal: new MoneyMinor(0L));
 
         var occurredAtRaw = h.occurred_at;
         // A missing occurred_at becomes the current time in round-trip format, so one Parse call
@@ -435,8 +434,8 @@ public static partial class ReceiptDataBuilder
         var occurredAt = DateTimeOffset.Parse(occurredAtRaw);
         var occurredAtUtc = ReceiptDisplayTime.ToLocal(occurredAt);
         var company = new ReceiptCompanyInfo(
-            TenantName: h.tenant_name, TenantLogoUrl: null, BranchAddress: h.address,
-            BranchPhone: h.phone, BranchTaxOffice: h.tax_office, BranchTaxNumber: h.tax_number);
+            Name: h.tenant_name, LegalTitle: null, Address: h.address,
+            Phone: h.phone, TaxOffice: h.tax_office, TaxNumber: h.tax_number, Website: null, SocialMedia: null);
 
         var effectiveReprintedAtUtc = isReprint
             ? ReceiptDisplayTime.ToLocal(reprintedAtUtc ?? DateTimeOffset.UtcNow)
@@ -446,7 +445,7 @@ public static partial class ReceiptDataBuilder
         var settings = await ResolveTemplateSettingsAsync(conn, tx, h.tenant_id, h.branch_id, h.terminal_id,
             ReceiptTemplateSettings.DocumentTypeFor(kind, false), ct).ConfigureAwait(false);
 
-        // ReceiptNo and SaleId both carry the document id. All totals are zero and no payments are
+        // DocumentNo and SaleId both carry the document id. All totals are zero and no payments are
         // listed.
         return new ReceiptData(
             Kind: kind,
@@ -454,28 +453,31 @@ public static partial class ReceiptDataBuilder
             BranchName: h.branch_name,
             TerminalName: h.terminal_name,
             CashierName: h.cashier_name,
-            ReceiptNo: documentId,
+            DocumentNo: documentId,
             SaleId: documentId,
-            IssuedAtUtc: occurredAtUtc,
+            IssuedAtLocal: occurredAtUtc,
             CustomerName: null,
+            CustomerPhone: null,
+            CustomerBalance: null,
             Lines: lines.Select(MapLine).ToList(),
-            SubTotal: MoneyMinor.Zero,
-            DiscountTotal: MoneyMinor.Zero,
-            VatBuckets: new List<ReceiptVatBucket>(),
-            VatTotal: MoneyMinor.Zero,
+            SubtotalNet: MoneyMinor.Zero,
+            TotalDiscount: MoneyMinor.Zero,
+            VatBreakdown: new List<ReceiptVatBucket>(),
+            TotalVat: MoneyMinor.Zero,
             GrandTotal: MoneyMinor.Zero,
             Payments: new List<ReceiptPayment>(),
             FiscalReceiptNo: null,
-            OriginalReceiptNo: null,
-            FooterOverride: settings.PrintFooterText,
+            HeaderText: null,
+            FooterText: settings.PrintFooterText,
+            QrContent: null,
             IsReprint: isReprint,
-            ReprintedAtUtc: effectiveReprintedAtUtc,
+            ReprintedAtLocal: effectiveReprintedAtUtc,
             CompanyVisibility: settings.CompanyVisibility,
             Title: settings.Title,
             FooterText2: settings.FooterText2,
             CustomSections: settings.CustomSections,
             Layout: settings.Layout,
             ProCari: null,
-            WhiteSpaceBlocks: settings.Blocks);
+            Blocks: settings.Blocks);
     }
 }

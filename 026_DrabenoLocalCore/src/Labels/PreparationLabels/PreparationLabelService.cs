@@ -245,7 +245,7 @@ public sealed class PreparationLabelService
                     settings.SaleLabelShowCustomer || !string.IsNullOrWhiteSpace(tableName),
                     false, true, settings.SaleLabelOffsetXMm, settings.SaleLabelOffsetYMm);
                 var payload = new SaleLabelPayload(
-                    checkId, checkNo, info, options, composed.Items, composed.UsedModifierFallback,
+                    checkId, checkNo, info, options, composed.Items, composed.LabelCountExceeded,
                     now, header, checkNo);
                 var inserted = await PreparationLabelStore.InsertAsync(
                     conn, tx, new PreparationLabelJobInsert(

@@ -1,9 +1,11 @@
 using System.Text.Json;
 using Dapper;
 using Drabeno.DeviceSdk.Labels;
+using Drabeno.DeviceSdk.Printing;
 using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Catalog;
 using Drabeno.LocalCore.Infrastructure;
+using Drabeno.LocalCore.Products;
 using System.Data;
 
 namespace Drabeno.LocalCore.Labels.Rendering;
@@ -144,13 +146,13 @@ public static class LabelDocumentResolver
 
         if (type is not ("barcode" or "qr"))
         {
-            return new ResolvedLabelElement(element, id, type, visible, text, BarcodeBits: null, BarcodeError: null, QrModules: null);
+            return new ResolvedLabelElement(element, id, type, visible, text, BarcodeModules: null, BarcodeError: null, QrMatrix: null);
         }
 
         // Empty text gives neither bits nor an error, so nothing is encoded for it.
         if (text is null or { Length: 0 })
         {
-            return new ResolvedLabelElement(element, id, type, visible, text, BarcodeBits: null, BarcodeError: null, QrModules: null);
+            return new ResolvedLabelElement(element, id, type, visible, text, BarcodeModules: null, BarcodeError: null, QrMatrix: null);
         }
 
         if (type == "barcode")
@@ -160,7 +162,7 @@ public static class LabelDocumentResolver
             var symbologyName = element.TryGetProperty("symbology", out var sg) ? sg.GetString() : "EAN13";
             if (!TryParseSymbology(symbologyName, out var symbology))
             {
-                return new ResolvedLabelElement(element, id, type, visible, text, BarcodeBits: null, BarcodeError: $"Geçersiz barkod türü.", QrModules: null);
+                return new ResolvedLabelElement(element, id, type, visible, text, BarcodeModules: null, BarcodeError: $"Geçersiz barkod türü.", QrMatrix: null);
             }
 
             // Weighted-product barcodes bound to an EAN element are encoded as CODE128.
@@ -175,11 +177,11 @@ public static class LabelDocumentResolver
             try
             {
                 var bits = BarcodeRasterizer.Encode(symbology, text);
-                return new ResolvedLabelElement(element, id, type, visible, text, BarcodeBits: bits.ToArray(), BarcodeError: null, QrModules: null);
+                return new ResolvedLabelElement(element, id, type, visible, text, BarcodeModules: bits.ToArray(), BarcodeError: null, QrMatrix: null);
             }
             catch (ArgumentException ex)
             {
-                return new ResolvedLabelElement(element, id, type, visible, text, BarcodeBits: null, BarcodeError: ex.Message, QrModules: null);
+                return new ResolvedLabelElement(element, id, type, visible, text, BarcodeModules: null, BarcodeError: ex.Message, QrMatrix: null);
             }
         }
 
@@ -195,7 +197,7 @@ public static class LabelDocumentResolver
         };
         // Unlike barcodes, QR encoding failures are not caught here.
         var modules = QrCodeRasterizer.Encode(text, level);
-        return new ResolvedLabelElement(element, id, type, visible, text, BarcodeBits: null, BarcodeError: null, QrModules: modules);
+        return new ResolvedLabelElement(element, id, type, visible, text, BarcodeModules: null, BarcodeError: null, QrMatrix: modules);
     }
 
     private static string? ResolveBindingValue(JsonElement element, IReadOnlyDictionary<string, object?> fields)

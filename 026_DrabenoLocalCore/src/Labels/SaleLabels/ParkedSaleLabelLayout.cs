@@ -113,6 +113,6 @@ public static class ParkedSaleLabelLayout
             ["showHumanReadable"] = true
         });
 
-        return new ResolvedLabelElement(element, "barcode", "barcode", true, code, modules);
+        return new ResolvedLabelElement(element, "barcode", "barcode", true, code, modules, null, null);
     }
 }

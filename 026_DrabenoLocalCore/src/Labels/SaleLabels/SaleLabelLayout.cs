@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.Json;
 using Drabeno.DeviceSdk.Labels;
+using Drabeno.DeviceSdk.Printing;
 
 namespace Drabeno.LocalCore.Labels.SaleLabels;
 

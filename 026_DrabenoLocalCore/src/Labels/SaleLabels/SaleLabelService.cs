@@ -46,7 +46,7 @@ public sealed class SaleLabelService(
             using var conn = factory.Create();
             conn.Open();
 
-            var settings = await conn.LoadAsync(scope, ct);
+            var settings = await PosTerminalSettingsEndpointRouteBuilderExtensions.LoadAsync(conn, scope, ct);
             if (!settings.SaleLabelEnabled) return SaleLabelEnqueueOutcome.Disabled;
             if (!await DocumentPrintSettings.IsEnabledAsync(conn, null, scope.TenantId, scope.BranchId, "SATIS_ETIKETI", ct))
                 return SaleLabelEnqueueOutcome.Disabled;
@@ -145,7 +145,7 @@ public sealed class SaleLabelService(
             return new SaleLabelReprintResult(false, null, 0, "DOCUMENT_PRINT_DISABLED",
                 DocumentPrintCatalog.DisabledMessage("SATIS_ETIKETI"));
 
-        var settings = await conn.LoadAsync(scope, ct);
+        var settings = await PosTerminalSettingsEndpointRouteBuilderExtensions.LoadAsync(conn, scope, ct);
         var printer = await SaleLabelPrinterResolver.ResolveAsync(
             conn, scope.TenantId, scope.BranchId, settings.SaleLabelPrinterId, settings.SaleLabelPrinterKind, ct);
         if (printer is null)
@@ -212,7 +212,7 @@ public sealed class SaleLabelService(
     {
         using var conn = factory.Create();
         conn.Open();
-        var settings = await conn.LoadAsync(scope, ct);
+        var settings = await PosTerminalSettingsEndpointRouteBuilderExtensions.LoadAsync(conn, scope, ct);
         // A null PrinterId uses the terminal's printer and kind. A blank one passes a null
         // reference with the request's kind to the resolver. Any other value is used as given.
         var printerId = request.PrinterId?.Trim();
@@ -234,7 +234,7 @@ public sealed class SaleLabelService(
         if (!OperatingSystem.IsWindows()) return null;
         using var conn = factory.Create();
         conn.Open();
-        var settings = await conn.LoadAsync(scope, ct);
+        var settings = await PosTerminalSettingsEndpointRouteBuilderExtensions.LoadAsync(conn, scope, ct);
         var printerId = request.PrinterId?.Trim();
         var kind = printerId is null ? settings.SaleLabelPrinterKind : request.PrinterKind?.Trim().ToUpperInvariant();
         var printerRef = printerId is null ? settings.SaleLabelPrinterId : (printerId.Length == 0 ? null : printerId);
