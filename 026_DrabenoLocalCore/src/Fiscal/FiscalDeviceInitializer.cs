@@ -33,7 +33,7 @@ public sealed class FiscalDeviceInitializer : IHostedService
         // to 2 when the settings are absent.
         var cfg = new FiscalDeviceConfig(
             DriverKey: _device.DriverKey,
-            ConnectionKind: ConnectionKind.EthernetTcp,
+            Connection: ConnectionKind.EthernetTcp,
             PortName: _config["Fiscal:PortName"],
             BaudRate: _config.GetValue<int?>("Fiscal:BaudRate"),
             IpAddress: _config["Fiscal:IpAddress"],
