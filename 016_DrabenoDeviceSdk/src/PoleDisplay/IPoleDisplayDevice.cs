@@ -3,7 +3,7 @@ namespace Drabeno.DeviceSdk.PoleDisplay;
 /// <summary>
 /// Musteri gostergesi surucusu: once OpenAsync, sonra kareler; Close portu birakir.
 /// </summary>
-public interface IPoleDisplayDevice
+public interface IPoleDisplayDevice : IDisposable
 {
 	string DriverKey { get; }
 	bool IsOpen { get; }

@@ -1,3 +1,5 @@
+using Drabeno.LocalCore.Devices.PoleDisplay;
+
 namespace Drabeno.LocalCore.Contracts;
 
 /// <summary>Raw text test.</summary>

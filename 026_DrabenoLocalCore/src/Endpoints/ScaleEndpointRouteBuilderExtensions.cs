@@ -687,7 +687,7 @@ public static class ScaleEndpointRouteBuilderExtensions
                 ?? "^(ST|US),GS:\\s*([-+]?\\s*\\d+\\.\\d+)kg",
             entries = capture.Value.Select(r => new SelesRawCaptureEntry(
                     RawText: r.RawText,
-                    Visible: VisibleWhitespace(r.RawText),
+                    RawVisible: VisibleWhitespace(r.RawText),
                     Matched: r.Matched,
                     Capture: r.Capture,
                     WeightKg: r.WeightKg,
@@ -723,7 +723,7 @@ public static class ScaleEndpointRouteBuilderExtensions
         // "1.25". Status is always "Accepted" or "Rejected".
         return Results.Ok(new SelesRawCaptureEntry(
             RawText: request.RawLine,
-            Visible: VisibleWhitespace(request.RawLine),
+            RawVisible: VisibleWhitespace(request.RawLine),
             Matched: result.Success,
             Capture: result.RawValue == null
                 ? null

@@ -1,5 +1,7 @@
 using Drabeno.DeviceSdk.PoleDisplay;
 using Drabeno.DeviceSdk.Scale;
+using Drabeno.LocalCore.Contracts;
+using Drabeno.LocalCore.Devices.PoleDisplay;
 using Drabeno.LocalCore.PoleDisplay;
 
 namespace Drabeno.LocalCore.PoleDisplay;

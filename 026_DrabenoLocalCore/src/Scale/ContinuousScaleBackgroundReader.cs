@@ -78,7 +78,7 @@ public sealed class ContinuousScaleBackgroundReader(
 
     private async Task RunCasSessionAsync(ScaleSettings settings, ScaleSettingsFingerprint fingerprint, CancellationToken ct)
     {
-        var config = settings.ToDeviceConfig();
+        var config = settings.ToConfig();
         var port = await Task.Run(() => SerialPortTransport.OpenPort(settings), ct).ConfigureAwait(false);
         try
         {
@@ -156,7 +156,7 @@ public sealed class ContinuousScaleBackgroundReader(
 
     private async Task RunSelesSessionAsync(ScaleSettings settings, ScaleSettingsFingerprint fingerprint, CancellationToken ct)
     {
-        var config = settings.ToDeviceConfig();
+        var config = settings.ToConfig();
         var port = await Task.Run(() => SerialPortTransport.OpenPort(settings), ct).ConfigureAwait(false);
         try
         {
@@ -191,7 +191,7 @@ public sealed class ContinuousScaleBackgroundReader(
 
     private async Task RunAclasSessionAsync(ScaleSettings settings, ScaleSettingsFingerprint fingerprint, CancellationToken ct)
     {
-        var config = settings.ToDeviceConfig();
+        var config = settings.ToConfig();
         var port = await Task.Run(() => SerialPortTransport.OpenPort(settings), ct).ConfigureAwait(false);
         try
         {
