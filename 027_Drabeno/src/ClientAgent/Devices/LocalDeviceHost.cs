@@ -11,6 +11,7 @@ using Drabeno.Drivers.Scale.SelesWtp;
 using Drabeno.DeviceSdk.PoleDisplay;
 using Drabeno.DeviceSdk.Printing;
 using Drabeno.DeviceSdk.Scale;
+using Drabeno.LocalCore.Endpoints;
 using Drabeno.LocalCore.PoleDisplay;
 using Drabeno.LocalCore.Scale;
 
