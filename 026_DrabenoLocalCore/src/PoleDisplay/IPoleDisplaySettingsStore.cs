@@ -1,6 +1,6 @@
 namespace Drabeno.DeviceSdk.PoleDisplay;
 
-/// <summary>Kayitli musteri gostergesi ayarlari (bkz. Drabeno.LocalCore.PoleDisplay.PoleDisplaySettingsStore).</summary>
+/// <summary>Müşteri ekranı ayarlarının kalıcı deposu (<c>Drabeno.LocalCore.PoleDisplay.PoleDisplaySettingsStore</c>).</summary>
 public interface IPoleDisplaySettingsStore
 {
     Task<PoleDisplaySettings> GetAsync(CancellationToken ct);

@@ -1,15 +1,9 @@
 namespace Drabeno.DeviceSdk.Scale;
 
-/// <summary>Kayitli terazi ayarlari (bkz. Drabeno.LocalCore.Scale.ScaleSettingsStore).</summary>
+/// <summary>Terazi ayarlarının kalıcı deposu (<c>Drabeno.LocalCore.Scale.ScaleSettingsStore</c>).</summary>
 public interface IScaleSettingsStore
 {
     Task<ScaleSettings> GetAsync(CancellationToken ct);
 
     Task<ScaleSettings> SaveAsync(ScaleSettings settings, CancellationToken ct);
-}
-
-/// <summary>Bilgisayardaki seri portlarin adlari.</summary>
-public interface ISerialPortLister
-{
-    IReadOnlyList<string> ListPorts();
 }
