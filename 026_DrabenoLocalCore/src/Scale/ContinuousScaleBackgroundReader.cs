@@ -80,6 +80,7 @@ public sealed class ContinuousScaleBackgroundReader(
     {
         var config = settings.ToConfig();
         var port = await Task.Run(() => SerialPortTransport.OpenPort(settings), ct).ConfigureAwait(false);
+        cache.MarkPortOpen(fingerprint);
         try
         {
             // Blocking reads run on a pool thread. The token is checked only between reads, so a
@@ -90,6 +91,7 @@ public sealed class ContinuousScaleBackgroundReader(
         }
         finally
         {
+            cache.MarkPortClosed();
             if (port.IsOpen) port.Close();
             port.Dispose();
         }
@@ -158,6 +160,7 @@ public sealed class ContinuousScaleBackgroundReader(
     {
         var config = settings.ToConfig();
         var port = await Task.Run(() => SerialPortTransport.OpenPort(settings), ct).ConfigureAwait(false);
+        cache.MarkPortOpen(fingerprint);
         try
         {
             using var session = new SelesContinuousReadSession();
@@ -184,6 +187,7 @@ public sealed class ContinuousScaleBackgroundReader(
         }
         finally
         {
+            cache.MarkPortClosed();
             if (port.IsOpen) port.Close();
             port.Dispose();
         }
@@ -193,6 +197,7 @@ public sealed class ContinuousScaleBackgroundReader(
     {
         var config = settings.ToConfig();
         var port = await Task.Run(() => SerialPortTransport.OpenPort(settings), ct).ConfigureAwait(false);
+        cache.MarkPortOpen(fingerprint);
         try
         {
             await Task.Run(
@@ -201,6 +206,7 @@ public sealed class ContinuousScaleBackgroundReader(
         }
         finally
         {
+            cache.MarkPortClosed();
             if (port.IsOpen) port.Close();
             port.Dispose();
         }
