@@ -401,6 +401,20 @@ builder.Services.AddSingleton(sp => new AuthService(
     sp.GetService<IModuleEntitlementService>(),
     sp.GetRequiredService<TerminalIdentity>()));
 
+// Terazi ve musteri gostergesi (seri port cihazlari): ayar depolari, surucu fabrikalari, surekli
+// terazi okuyucusu ve gosterge yazicisi; uclari asagida MapScaleEndpoints/MapPoleDisplayEndpoints.
+builder.Services.AddSingleton(_ => new Drabeno.Drivers.Scale.Mock.MockScaleOptions { LatencyMs = builder.Configuration.GetValue("Scale:LatencyMs", 150) });
+builder.Services.AddSingleton<Drabeno.DeviceSdk.Scale.IScaleSettingsStore, Drabeno.LocalCore.Scale.ScaleSettingsStore>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Scale.IScaleDeviceFactory, Drabeno.LocalCore.Scale.ScaleDeviceFactory>();
+builder.Services.AddSingleton<Drabeno.DeviceSdk.Scale.ISerialPortLister, Drabeno.LocalCore.Scale.SerialPortLister>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Scale.ScaleStatusEventBus>();
+builder.Services.AddSingleton(sp => new Drabeno.LocalCore.Scale.ContinuousScaleCache(sp.GetRequiredService<Drabeno.LocalCore.Scale.ScaleStatusEventBus>()));
+builder.Services.AddHostedService<Drabeno.LocalCore.Scale.ContinuousScaleBackgroundReader>();
+builder.Services.AddSingleton<Drabeno.DeviceSdk.PoleDisplay.IPoleDisplaySettingsStore, Drabeno.LocalCore.PoleDisplay.PoleDisplaySettingsStore>();
+builder.Services.AddSingleton<Drabeno.LocalCore.PoleDisplay.IPoleDisplayDeviceFactory, Drabeno.LocalCore.PoleDisplay.PoleDisplayDeviceFactory>();
+builder.Services.AddSingleton<Drabeno.LocalCore.PoleDisplay.PoleDisplayWriter>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<Drabeno.LocalCore.PoleDisplay.PoleDisplayWriter>());
+
 var app = builder.Build();
 
 // Caller-id port: only /caller-id/device and /health/live are served.
@@ -631,6 +645,9 @@ startupLog.LogInformation("LAN base URL (other devices): {Url}", app.Configurati
 app.MapLicensePurchaseEndpoints();
 app.MapLicenseReferralEndpoints();
 app.MapServiceAccessEndpoints();
+// Terazi ve musteri gostergesi uclari.
+Drabeno.LocalCore.Endpoints.ScaleEndpointRouteBuilderExtensions.MapScaleEndpoints(app);
+Drabeno.LocalCore.PoleDisplay.PoleDisplayEndpointRouteBuilderExtensions.MapPoleDisplayEndpoints(app);
 
 // Runs in its own scope so scoped services resolved for startup are disposed when it ends.
 Func<IServiceProvider, CancellationToken, Task> runStartupSequenceAsync = async (startupServices, startupCt) =>
