@@ -258,4 +258,130 @@ CREATE TABLE outbox_seq_floor (
     seq_floor  BIGINT NOT NULL
 );
 
+-- İlk kurulumun (OfflineLicenseActivationService) kiracıya yazdığı başlangıç kayıtları: ödeme
+-- yöntemleri, iptal/ikram sebepleri, ödenmez kişiler, fire sebepleri; muhtelif ürünün barkod ve
+-- varyant okumaları; girişte bakılan istemci cihaz eşleşmeleri.
+CREATE TABLE odeme_yontemleri (
+    id               TEXT PRIMARY KEY,
+    tenant_id        TEXT NOT NULL REFERENCES tenants (id),
+    kod              TEXT NOT NULL,
+    ad               TEXT NOT NULL,
+    sistem_tanimli   INTEGER NOT NULL DEFAULT 0,
+    davranis_sinifi  TEXT NOT NULL,
+    aktif            INTEGER NOT NULL DEFAULT 1,
+    sira             INTEGER NOT NULL DEFAULT 0,
+    pos_visible      INTEGER NOT NULL DEFAULT 1,
+    iade_visible     INTEGER NOT NULL DEFAULT 1,
+    gider_visible    INTEGER NOT NULL DEFAULT 0,
+    cari_visible     INTEGER NOT NULL DEFAULT 0,
+    row_version      BIGINT NOT NULL DEFAULT 1,
+    created_at       TIMESTAMPTZ NOT NULL,
+    updated_at       TIMESTAMPTZ NOT NULL
+);
+
+CREATE TABLE restaurant_cancel_reasons (
+    id          TEXT PRIMARY KEY,
+    tenant_id   TEXT NOT NULL REFERENCES tenants (id),
+    label       TEXT NOT NULL,
+    sort_order  INTEGER NOT NULL DEFAULT 0,
+    is_active   INTEGER NOT NULL DEFAULT 1,
+    created_at  TIMESTAMPTZ NOT NULL,
+    updated_at  TIMESTAMPTZ NOT NULL
+);
+
+CREATE TABLE restaurant_ikram_reasons (
+    id          TEXT PRIMARY KEY,
+    tenant_id   TEXT NOT NULL REFERENCES tenants (id),
+    label       TEXT NOT NULL,
+    sort_order  INTEGER NOT NULL DEFAULT 0,
+    is_active   INTEGER NOT NULL DEFAULT 1,
+    created_at  TIMESTAMPTZ NOT NULL,
+    updated_at  TIMESTAMPTZ NOT NULL
+);
+
+CREATE TABLE odenmez_kisiler (
+    id          TEXT PRIMARY KEY,
+    tenant_id   TEXT NOT NULL REFERENCES tenants (id),
+    ad          TEXT NOT NULL,
+    tur         TEXT NOT NULL,
+    aktif       INTEGER NOT NULL DEFAULT 1,
+    sira        INTEGER NOT NULL DEFAULT 0,
+    created_at  TIMESTAMPTZ NOT NULL,
+    updated_at  TIMESTAMPTZ NOT NULL
+);
+
+CREATE TABLE stock_waste_reasons (
+    id           TEXT PRIMARY KEY,
+    tenant_id    TEXT NOT NULL REFERENCES tenants (id),
+    code         TEXT NOT NULL,
+    label        TEXT NOT NULL,
+    sort_order   INTEGER NOT NULL DEFAULT 0,
+    is_active    INTEGER NOT NULL DEFAULT 1,
+    is_system    INTEGER NOT NULL DEFAULT 0,
+    row_version  BIGINT NOT NULL DEFAULT 1,
+    created_at   TIMESTAMPTZ NOT NULL,
+    updated_at   TIMESTAMPTZ NOT NULL,
+    deleted_at   TIMESTAMPTZ,
+    UNIQUE (tenant_id, code)
+);
+
+CREATE TABLE product_barcodes (
+    id          TEXT PRIMARY KEY,
+    tenant_id   TEXT NOT NULL,
+    product_id  TEXT NOT NULL,
+    variant_id  TEXT,
+    barcode     TEXT NOT NULL,
+    is_primary  INTEGER NOT NULL DEFAULT 0,
+    pack_size   INTEGER NOT NULL DEFAULT 1,
+    created_at  TIMESTAMPTZ NOT NULL,
+    deleted_at  TIMESTAMPTZ
+);
+CREATE INDEX ix_product_barcodes_product ON product_barcodes (tenant_id, product_id);
+
+CREATE TABLE product_variants (
+    id              TEXT PRIMARY KEY,
+    tenant_id       TEXT NOT NULL,
+    product_id      TEXT NOT NULL,
+    color           TEXT NOT NULL,
+    size            TEXT NOT NULL,
+    variant_sku     TEXT,
+    sale_price      BIGINT,
+    purchase_price  BIGINT,
+    is_active       INTEGER NOT NULL DEFAULT 1,
+    deleted_at      TIMESTAMPTZ
+);
+CREATE INDEX ix_product_variants_product ON product_variants (tenant_id, product_id);
+
+CREATE TABLE client_devices (
+    id                 TEXT PRIMARY KEY,
+    tenant_id          TEXT NOT NULL,
+    branch_id          TEXT NOT NULL,
+    terminal_id        TEXT NOT NULL REFERENCES terminals (id),
+    name               TEXT NOT NULL,
+    secret_hash        TEXT NOT NULL,
+    status             TEXT NOT NULL,
+    machine_name       TEXT,
+    agent_version      TEXT,
+    last_ip            TEXT,
+    last_seen_at       TIMESTAMPTZ,
+    paired_by_user_id  TEXT,
+    revoked_at         TIMESTAMPTZ,
+    row_version        BIGINT NOT NULL DEFAULT 1,
+    created_at         TIMESTAMPTZ NOT NULL,
+    updated_at         TIMESTAMPTZ NOT NULL
+);
+CREATE INDEX ix_client_devices_terminal ON client_devices (terminal_id, status);
+
+-- Kasa ayarları: girişte vardiya açılıp açılmayacağı (shift_enabled; satır yoksa açılır).
+CREATE TABLE pos_terminal_settings (
+    id             TEXT PRIMARY KEY,
+    tenant_id      TEXT NOT NULL,
+    branch_id      TEXT NOT NULL,
+    terminal_id    TEXT NOT NULL,
+    shift_enabled  INTEGER NOT NULL DEFAULT 1,
+    created_at     TIMESTAMPTZ NOT NULL,
+    updated_at     TIMESTAMPTZ NOT NULL,
+    UNIQUE (tenant_id, branch_id, terminal_id)
+);
+
 INSERT INTO schema_migrations (version, applied_at) VALUES ('0001_initial', CURRENT_TIMESTAMP);

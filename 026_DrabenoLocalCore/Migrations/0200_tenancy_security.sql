@@ -117,7 +117,30 @@ CREATE TABLE products (
     is_active         INTEGER NOT NULL DEFAULT 1,
     is_misc_product   INTEGER NOT NULL DEFAULT 0,
     is_semi_finished  INTEGER NOT NULL DEFAULT 0,
-    deleted_at        TIMESTAMPTZ
+    deleted_at        TIMESTAMPTZ,
+    short_name             TEXT,
+    brand                  TEXT,
+    unit                   TEXT NOT NULL DEFAULT 'ADET',
+    unit_divisor           INTEGER NOT NULL DEFAULT 1,
+    is_weighted            INTEGER NOT NULL DEFAULT 0,
+    purchase_price         BIGINT NOT NULL DEFAULT 0,
+    sale_price             BIGINT NOT NULL DEFAULT 0,
+    second_sale_price      BIGINT,
+    vat_rate_bp            INTEGER NOT NULL DEFAULT 0,
+    tax_mode               TEXT NOT NULL DEFAULT 'inclusive',
+    min_stock              BIGINT NOT NULL DEFAULT 0,
+    max_stock              BIGINT NOT NULL DEFAULT 0,
+    critical_stock         BIGINT NOT NULL DEFAULT 0,
+    track_lot              INTEGER NOT NULL DEFAULT 0,
+    track_serial           INTEGER NOT NULL DEFAULT 0,
+    track_expiry           INTEGER NOT NULL DEFAULT 0,
+    track_stock            INTEGER NOT NULL DEFAULT 1,
+    is_online_placeholder  INTEGER NOT NULL DEFAULT 0,
+    product_source         TEXT,
+    central_product_id     TEXT,
+    row_version            BIGINT NOT NULL DEFAULT 1,
+    created_at             TIMESTAMPTZ,
+    updated_at             TIMESTAMPTZ
 );
 
 CREATE TABLE restaurant_menus (

@@ -378,6 +378,14 @@ builder.Services.AddSingleton<IDeviceCredentialStore, DeviceCredentialStore>();
 builder.Services.AddSingleton<LicenseHeartbeatTrigger>();
 builder.Services.AddSingleton<ILicenseRegistrationResync, LicenseRegistrationResync>();
 builder.Services.AddSingleton<IServiceAccessTokenVerifier, ServiceAccessTokenVerifier>();
+// İlk kurulum (kiracı, şube, terminal, yönetici) ve kasa katılımı; /setup/* uçları kullanır.
+builder.Services.AddSingleton<ILicenseActivationService>(sp => new OfflineLicenseActivationService(
+    dbFactory,
+    dialect,
+    appDataPaths,
+    sp.GetRequiredService<TimeProvider>(),
+    sp.GetRequiredService<IConfiguration>(),
+    sp.GetRequiredService<ILicenseRegistrationResync>()));
 
 // Auth: "BearerToken" oturumu; her izin kodu aynı adlı bir yetki politikasıdır. AllowAnonymous
 // işaretli olmayan uçlar oturum ister.
@@ -707,6 +715,8 @@ startupLog.LogInformation("LocalCore static content root: {Root}", Path.Combine(
 // The fallback URL is used only for this log line.
 startupLog.LogInformation("LAN base URL (other devices): {Url}", app.Configuration["LocalCore:LanBaseUrl"] ?? "http://0.0.0.0:5181");
 
+app.MapSetupEndpoints();
+app.MapAuthEndpoints();
 app.MapLicensePurchaseEndpoints();
 app.MapLicenseReferralEndpoints();
 app.MapServiceAccessEndpoints();

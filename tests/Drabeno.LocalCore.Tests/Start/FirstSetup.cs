@@ -1,0 +1,37 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using Drabeno.LocalCore.Infrastructure;
+
+namespace Drabeno.LocalCore.Tests.Start;
+
+/// <summary>The first setup as the installer does it (/setup/activate), and sign-in as the admin it creates.</summary>
+internal static class FirstSetup
+{
+    public const string AdminUsername = "patron";
+    public const string AdminPassword = "Kasa-2024!";
+
+    public static async Task<JsonElement> ActivateAsync(LocalCoreHost host)
+    {
+        Assert.Equal(StartupPhase.Ready, (await host.StartedAsync()).Phase);
+        var response = await host.CreateClient().PostAsJsonAsync("/setup/activate", Activation);
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        return await response.Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    public static readonly object Activation = new
+    {
+        companyName = "Deniz Market",
+        branchName = "Merkez",
+        terminalName = "Kasa 1",
+        adminUsername = AdminUsername,
+        adminFullName = "Deniz Yılmaz",
+        adminPassword = AdminPassword,
+        licenseType = "Standart",
+        industryType = "grocery",
+        phone = "0532 123 45 67",
+        taxNumber = "1234567890",
+    };
+
+    public static Task<HttpResponseMessage> LoginAsync(HttpClient client, string password = AdminPassword) =>
+        client.PostAsJsonAsync("/auth/login", new { username = AdminUsername, password });
+}
