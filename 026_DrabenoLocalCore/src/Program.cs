@@ -717,6 +717,8 @@ startupLog.LogInformation("LAN base URL (other devices): {Url}", app.Configurati
 
 app.MapSetupEndpoints();
 app.MapAuthEndpoints();
+// Depo kataloğu; değişiklik uçları LicenseGuardFilter(ModifyProducts) taşır.
+Drabeno.LocalCore.Warehouses.WarehouseEndpointRouteBuilderExtensions.MapWarehouseEndpoints(app);
 app.MapLicensePurchaseEndpoints();
 app.MapLicenseReferralEndpoints();
 app.MapServiceAccessEndpoints();
