@@ -347,12 +347,15 @@ builder.Services.AddSingleton<IInstallationIdentityService>(sp => new Installati
     sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<InstallationIdentityService>>(),
     provider,
     sp.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>()));
-builder.Services.AddHttpClient<HttpLicenseProvider>(HttpLicenseProvider.HttpClientName, client =>
+builder.Services.AddHttpClient(HttpLicenseProvider.HttpClientName, client =>
 {
     var options = HttpLicenseProviderOptions.FromConfiguration(builder.Configuration);
     // The timeout is read from configuration when the typed client is created.
     client.Timeout = TimeSpan.FromSeconds(options.TimeoutSeconds);
 });
+// HttpLicenseProvider adlandırılmış istemciyi IHttpClientFactory'den alır; tek örnek hem lisans
+// sağlayıcısı hem güncelleme sonucu bildiricisidir.
+builder.Services.AddSingleton<HttpLicenseProvider>();
 // The Http provider is used only outside Development. In Development the mock is always returned,
 // even when Provider is "Http".
 builder.Services.AddSingleton<ILicenseProvider>(sp =>
