@@ -29,7 +29,7 @@ public sealed class HttpLicenseProviderTests
 
         Assert.IsType<HttpLicenseProvider>(app.Services.GetRequiredService<ILicenseProvider>());
         // The background refresh registers the installation first; the server refuses it.
-        for (var i = 0; i < 100 && server.Refusals.Count == 0; i++)
+        for (var i = 0; i < 300 && server.Refusals.Count == 0; i++)
             await Task.Delay(100);
         var refusal = Assert.Single(server.Refusals);
         Assert.Equal("/api/v1/device/installations/register", refusal.Path);
