@@ -66,9 +66,8 @@ public static class CariLedger
             EventId: Ulid.Derive("CARIHAREKET", hareketId),
             TenantId: scope.TenantId, BranchId: scope.BranchId, TerminalId: scope.TerminalId,
             AggregateType: "Customer", AggregateId: cariId,
-            EventType: "CariHareketCreated", SchemaVersion: 1, LocalSequence: null,
-            PayloadJson: payload, CreatedAt: now, PublishedAt: null, CloudServerSequence: null,
-            Delivered: false), ct);
+            EventType: "CariHareketCreated", SchemaVersion: 1, AggregateVersion: null,
+            PayloadJson: payload, OccurredAt: now), ct);
 
         // The old value is null because movements are only ever inserted, never edited. When tx is
         // passed, the movement row, the outbox event and the audit entry commit or roll back
@@ -129,9 +128,8 @@ public static class CariLedger
             EventId: Ulid.Derive("CARIHAREKET", stornoId),
             TenantId: scope.TenantId, BranchId: scope.BranchId, TerminalId: scope.TerminalId,
             AggregateType: "Customer", AggregateId: cariId,
-            EventType: "CariHareketCreated", SchemaVersion: 1, LocalSequence: null,
-            PayloadJson: payload, CreatedAt: now, PublishedAt: null, CloudServerSequence: null,
-            Delivered: false), ct);
+            EventType: "CariHareketCreated", SchemaVersion: 1, AggregateVersion: null,
+            PayloadJson: payload, OccurredAt: now), ct);
 
         await InsertAuditAsync(conn, tx, dialect, scope, "cari.hareket.storno", "CariHareket",
             stornoId, null, new { cariId, yon, tutarKurus, tersKayitHedefId, aciklama }, now, ct);

@@ -204,8 +204,8 @@ public static class ProCariDiscountEngine
             : Array.Empty<ProCariLineAllocation>();
 
         return new ProCariCalculation(
-            IsApplied: applied_,
-            DecisionCode: decision,
+            Eligible: applied_,
+            ReasonCode: decision,
             Reason: reason ?? breakdown[0].Text,
             RuleId: rule.Id,
             RuleName: rule.Name,
@@ -213,17 +213,17 @@ public static class ProCariDiscountEngine
             DiscountType: level.DiscountType,
             AppliedValue: level.Value,
             EffectiveRateBp: ProCariMoney.EffectiveRateBp(final, eligibleGross),
-            FinalDiscount: final,
-            FullRuleDiscount: candidate,
+            DiscountAmount: final,
+            CalculatedAmount: candidate,
             Subtotal: subtotal,
-            OtherDiscounts: other,
+            OtherDiscount: other,
             EligibleBase: basis,
-            PayableBefore: payableBefore,
-            PayableAfter: payableBefore - final,
+            PayableBeforePro: payableBefore,
+            DiscountedTotal: payableBefore - final,
             OrderNumber: orderNumber,
             StackingPolicy: rule.StackingPolicy,
-            IsExclusion: isExclusion,
-            LineAllocations: allocations,
+            BlocksOtherDiscounts: isExclusion,
+            Allocations: allocations,
             Breakdown: breakdown);
     }
 
