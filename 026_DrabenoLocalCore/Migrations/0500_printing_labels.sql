@@ -339,3 +339,5 @@ CREATE TABLE shelf_label_status (
     updated_at         TIMESTAMPTZ NOT NULL,
     UNIQUE (tenant_id, branch_id, product_id)
 );
+
+INSERT INTO schema_migrations (version, applied_at) VALUES ('0500_printing_labels', CURRENT_TIMESTAMP);

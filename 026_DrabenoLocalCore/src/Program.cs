@@ -401,6 +401,23 @@ builder.Services.AddSingleton(sp => new AuthService(
     sp.GetService<IModuleEntitlementService>(),
     sp.GetRequiredService<TerminalIdentity>()));
 
+// Yazdırma ve etiketler (Printing, Labels): fiş yazıcıları 023'ün bağdaştırıcılarıyla, etiket
+// yazıcıları 019'un komut üreticileriyle basar.
+builder.Services.AddSingleton<Drabeno.LocalCore.Printing.PrinterAdapterFactory>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Printing.IPrinterAdapterFactory>(sp => sp.GetRequiredService<Drabeno.LocalCore.Printing.PrinterAdapterFactory>());
+builder.Services.AddSingleton<Drabeno.LocalCore.Printing.IPrinterResolver, Drabeno.LocalCore.Printing.PrinterResolver>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Printing.PrintJobQueueSignal>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Printing.PrintQueueService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Printing.PreparationPrintingService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Printing.ILocalPrinterProbe, Drabeno.LocalCore.Printing.WindowsLocalPrinterProbe>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Printing.PrinterAvailabilityService>();
+builder.Services.AddHostedService<Drabeno.LocalCore.Printing.PrintJobProcessor>();
+builder.Services.AddHostedService<Drabeno.LocalCore.Printing.PrinterAvailabilityStartupCheck>();
+builder.Services.AddHostedService<Drabeno.LocalCore.Printing.PreparationAssignmentStartupCheck>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Labels.LabelPrintJobQueueSignal>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Labels.LabelPrintJobService>();
+builder.Services.AddHostedService<Drabeno.LocalCore.Labels.LabelPrintJobProcessor>();
+
 var app = builder.Build();
 
 // Caller-id port: only /caller-id/device and /health/live are served.
@@ -631,6 +648,21 @@ startupLog.LogInformation("LAN base URL (other devices): {Url}", app.Configurati
 app.MapLicensePurchaseEndpoints();
 app.MapLicenseReferralEndpoints();
 app.MapServiceAccessEndpoints();
+
+// Yazdırma ve etiketler (Printing, Labels)
+Drabeno.LocalCore.Printing.PrinterEndpointRouteBuilderExtensions.MapPrinterEndpoints(app);
+Drabeno.LocalCore.Printing.DocumentPrintSettingsEndpointRouteBuilderExtensions.MapDocumentPrintSettingsEndpoints(app);
+Drabeno.LocalCore.Printing.PreparationPrintingEndpointExtensions.MapPreparationPrintingEndpoints(app);
+Drabeno.LocalCore.Printing.PreparationPrintingQueryEndpointExtensions.MapPreparationPrintingQueryEndpoints(app);
+Drabeno.LocalCore.Printing.PreparationInfoPointEndpointExtensions.MapPreparationInfoPointEndpoints(app);
+Drabeno.LocalCore.Labels.LabelPrinterProfileEndpointRouteBuilderExtensions.MapLabelPrinterProfileEndpoints(app);
+Drabeno.LocalCore.Labels.LabelCalibrationEndpointRouteBuilderExtensions.MapLabelCalibrationEndpoints(app);
+Drabeno.LocalCore.Labels.LabelTemplateEndpointRouteBuilderExtensions.MapLabelTemplateEndpoints(app);
+Drabeno.LocalCore.Labels.LabelPreviewEndpointRouteBuilderExtensions.MapLabelPreviewEndpoints(app);
+Drabeno.LocalCore.Labels.LabelPrintJobEndpointRouteBuilderExtensions.MapLabelPrintJobEndpoints(app);
+Drabeno.LocalCore.Labels.LabelAssetEndpointRouteBuilderExtensions.MapLabelAssetEndpoints(app);
+Drabeno.LocalCore.Labels.A4LayoutEndpointRouteBuilderExtensions.MapA4LayoutEndpoints(app);
+Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelfLabelStatusEndpoints(app);
 
 // Runs in its own scope so scoped services resolved for startup are disposed when it ends.
 Func<IServiceProvider, CancellationToken, Task> runStartupSequenceAsync = async (startupServices, startupCt) =>
