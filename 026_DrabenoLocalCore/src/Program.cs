@@ -836,6 +836,24 @@ Func<IServiceProvider, CancellationToken, Task> runStartupSequenceAsync = async 
             }
         }
 
+        // Provisioning is started without being awaited and with no cancellation. Startup does not
+        // wait for it, and its result only reaches the log. It runs even when migration left the
+        // service degraded; only the provider lock excludes it.
+        if (providerLockError == null && provider.Equals("Postgres", StringComparison.OrdinalIgnoreCase))
+        {
+            var pgProvisioning = startupScope.ServiceProvider.GetRequiredService<PgServerProvisioningService>();
+            _ = Task.Run(async () =>
+            {
+                var status = await pgProvisioning.RunAsync(CancellationToken.None);
+                startupLogger.LogInformation(
+                    "LC_PGPROV_STATUS: rol={Role} durum={State} bekleyen={Pending} {Detail}",
+                    status.Role,
+                    status.State,
+                    status.PendingCount,
+                    status.Error ?? status.Detail ?? "");
+            });
+        }
+
         // ResolveSynchronousMode reads only configuration, so it runs even under the provider
         // lock. The runtime-configuration logs take dbFactory, which would throw under the lock,
         // so they are skipped there.

@@ -119,7 +119,7 @@ public sealed class SchemaAheadRecoveryService : BackgroundService
         var ready = await WaitForStartupVerdictAsync(stoppingToken);
         if (!ready) return;
         // The service exits for good when the verdict is not SchemaAhead. A startup verdict of
-        // Failed also reaches this check.
+        // Failed or Fatal also reaches this check.
         if (!_degraded.IsDegraded || _degraded.Kind != DegradedKind.SchemaAhead) return;
 
         var info = _degraded.SchemaAhead;
@@ -330,7 +330,7 @@ public sealed class SchemaAheadRecoveryService : BackgroundService
         {
             switch (_startup.Phase)
             {
-                case StartupPhase.Ready or StartupPhase.Failed:
+                case StartupPhase.Ready or StartupPhase.Failed or StartupPhase.Fatal:
                     return true;
                 case StartupPhase.Stopping:
                     return false;
