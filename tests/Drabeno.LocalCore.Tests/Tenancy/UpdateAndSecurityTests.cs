@@ -31,20 +31,21 @@ public sealed class UpdateAndSecurityTests
             ["Security:Update:PublicKeys:release-2026"] = Convert.ToBase64String(publisher.ExportSubjectPublicKeyInfo()),
         });
         await host.StartedAsync();
-        var updates = host.Services.GetRequiredService<IUpdateService>();
+        var client = (await TestSupport.SignInAsync(host)).Client;
         var manifest = new UpdatePackageManifest(1, "ECDSA_P256_SHA256", "release-2026", "99.1.0", "0.0.0",
             new string('a', 64), 4096, DateTimeOffset.UtcNow);
 
         await PublishAsync(feed, UpdateManifestSigner.Sign(manifest, publisher));
-        var offered = await updates.CheckAsync(CancellationToken.None);
+        var offered = await (await client.PostAsync("/technical/update/check", null)).Content.ReadFromJsonAsync<JsonElement>();
         await PublishAsync(feed, UpdateManifestSigner.Sign(manifest with { PackageVersion = "99.2.0" }, impostor));
-        var forged = await updates.CheckAsync(CancellationToken.None);
+        var forged = await (await client.PostAsync("/technical/update/check", null)).Content.ReadFromJsonAsync<JsonElement>();
+        var status = await client.GetFromJsonAsync<JsonElement>("/technical/update/status");
 
-        Assert.True(offered.Available);
-        Assert.Equal("99.1.0", offered.AvailableVersion);
-        Assert.False(forged.Available);
-        Assert.Equal(UpdateReasonCodes.SignatureInvalid, forged.Note);
-        Assert.Null(updates.Current.AvailableVersion);
+        Assert.True(offered.GetProperty("available").GetBoolean());
+        Assert.Equal("99.1.0", offered.GetProperty("availableVersion").GetString());
+        Assert.False(forged.GetProperty("available").GetBoolean());
+        Assert.Equal(UpdateReasonCodes.SignatureInvalid, forged.GetProperty("note").GetString());
+        Assert.Equal(JsonValueKind.Null, status.GetProperty("availableVersion").ValueKind);
     }
 
     [Fact]
@@ -87,6 +88,7 @@ public sealed class UpdateAndSecurityTests
         });
         await host.StartedAsync();
         var services = host.Services;
+        var identity = await (await TestSupport.SignInAsync(host)).Client.GetFromJsonAsync<JsonElement>("/technical/security/device-identity");
 
         var floor = await TestSupport.EventuallyAsync(
             () => services.GetRequiredService<ITrustedTimeStore>().LoadAsync(CancellationToken.None), f => f is not null);
@@ -100,6 +102,7 @@ public sealed class UpdateAndSecurityTests
             RefreshDue: false));
 
         Assert.InRange(floor.FloorUtc, before.AddSeconds(-5), DateTimeOffset.UtcNow.AddSeconds(5));
+        Assert.False(identity.GetProperty("present").GetBoolean());
         Assert.Equal(SecurityState.Unprovisioned, state);
         Assert.False(SecurityStateEvaluator.IsOperational(state));
     }
