@@ -1,6 +1,8 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Drabeno.LocalCore.Infrastructure;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Drabeno.LocalCore.Tests.Start;
 
@@ -15,6 +17,10 @@ internal static class FirstSetup
         Assert.Equal(StartupPhase.Ready, (await host.StartedAsync()).Phase);
         var response = await host.CreateClient().PostAsJsonAsync("/setup/activate", Activation);
         Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        // Setup writes Terminal:Id to Config/terminal.override.json; sign-in waits until the program has read it back.
+        var config = host.Services.GetRequiredService<IConfiguration>();
+        for (var i = 0; i < 100 && string.IsNullOrEmpty(config["Terminal:Id"]); i++)
+            await Task.Delay(100);
         return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
