@@ -401,6 +401,13 @@ builder.Services.AddSingleton(sp => new AuthService(
     sp.GetService<IModuleEntitlementService>(),
     sp.GetRequiredService<TerminalIdentity>()));
 
+// Mali cihazlar: profilin sağlayıcı anahtarıyla sürücü fabrikası, sağlayıcı ayarları, sır koruma, red
+// kaydı; başlangıçta yapılandırılmış (Fiscal:Driver) cihaz hazırlanır. Profil değişiklikleri uyum
+// olay zincirine yazılır.
+global::Drabeno.LocalCore.Fiscal.FiscalServiceRegistration.AddFiscalDevices(builder);
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceEventWriter>();
+builder.Services.AddHostedService<global::Drabeno.LocalCore.Fiscal.FiscalDeviceInitializer>();
+
 var app = builder.Build();
 
 // Caller-id port: only /caller-id/device and /health/live are served.
@@ -631,6 +638,10 @@ startupLog.LogInformation("LAN base URL (other devices): {Url}", app.Configurati
 app.MapLicensePurchaseEndpoints();
 app.MapLicenseReferralEndpoints();
 app.MapServiceAccessEndpoints();
+
+// Mali cihaz profilleri ve Token uçları.
+global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
+global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
 
 // Runs in its own scope so scoped services resolved for startup are disposed when it ends.
 Func<IServiceProvider, CancellationToken, Task> runStartupSequenceAsync = async (startupServices, startupCt) =>
