@@ -1278,8 +1278,8 @@ public static partial class FiscalDeviceProfileEndpointRouteBuilderExtensions
     /// </summary>
     private static string? ValidateConnectionFields(string provider, string? host, int? port, string? softwareId)
     {
-        // Ödeal, PlusPay and Token providers have no LAN endpoint to validate.
-        if (provider is OdealProviderCode or PlusPayProviderCode or TokenProviderCode or TokenWirelessProviderCode) return null;
+        // The mock, Ödeal, PlusPay and Token providers have no LAN endpoint to validate.
+        if (provider is "mock-fiscal" or OdealProviderCode or PlusPayProviderCode or TokenProviderCode or TokenWirelessProviderCode) return null;
         if (string.IsNullOrWhiteSpace(host)) return "IP adresi zorunludur.";
         // The host is trimmed before parsing. Only IP literals pass, IPv4 or IPv6, so a DNS name
         // is rejected.
