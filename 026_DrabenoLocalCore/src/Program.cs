@@ -507,6 +507,13 @@ builder.Services.AddSingleton<Drabeno.LocalCore.Labels.LabelPrintJobQueueSignal>
 builder.Services.AddSingleton<Drabeno.LocalCore.Labels.LabelPrintJobService>();
 builder.Services.AddHostedService<Drabeno.LocalCore.Labels.LabelPrintJobProcessor>();
 
+// Mali cihazlar: profilin sağlayıcı anahtarıyla sürücü fabrikası, sağlayıcı ayarları, sır koruma, red
+// kaydı; başlangıçta yapılandırılmış (Fiscal:Driver) cihaz hazırlanır. Profil değişiklikleri uyum
+// olay zincirine yazılır.
+global::Drabeno.LocalCore.Fiscal.FiscalServiceRegistration.AddFiscalDevices(builder);
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceEventWriter>();
+builder.Services.AddHostedService<global::Drabeno.LocalCore.Fiscal.FiscalDeviceInitializer>();
+
 var app = builder.Build();
 
 // Caller-id port: only /caller-id/device and /health/live are served.
@@ -775,6 +782,9 @@ Drabeno.LocalCore.Labels.LabelPrintJobEndpointRouteBuilderExtensions.MapLabelPri
 Drabeno.LocalCore.Labels.LabelAssetEndpointRouteBuilderExtensions.MapLabelAssetEndpoints(app);
 Drabeno.LocalCore.Labels.A4LayoutEndpointRouteBuilderExtensions.MapA4LayoutEndpoints(app);
 Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelfLabelStatusEndpoints(app);
+// Mali cihaz profilleri ve Token uçları.
+global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
+global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
 
 // Runs in its own scope so scoped services resolved for startup are disposed when it ends.
 Func<IServiceProvider, CancellationToken, Task> runStartupSequenceAsync = async (startupServices, startupCt) =>
