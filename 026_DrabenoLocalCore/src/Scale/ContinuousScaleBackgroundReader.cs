@@ -78,8 +78,9 @@ public sealed class ContinuousScaleBackgroundReader(
 
     private async Task RunCasSessionAsync(ScaleSettings settings, ScaleSettingsFingerprint fingerprint, CancellationToken ct)
     {
-        var config = settings.ToDeviceConfig();
+        var config = settings.ToConfig();
         var port = await Task.Run(() => SerialPortTransport.OpenPort(settings), ct).ConfigureAwait(false);
+        cache.MarkPortOpen(fingerprint);
         try
         {
             // Blocking reads run on a pool thread. The token is checked only between reads, so a
@@ -90,6 +91,7 @@ public sealed class ContinuousScaleBackgroundReader(
         }
         finally
         {
+            cache.MarkPortClosed();
             if (port.IsOpen) port.Close();
             port.Dispose();
         }
@@ -156,8 +158,9 @@ public sealed class ContinuousScaleBackgroundReader(
 
     private async Task RunSelesSessionAsync(ScaleSettings settings, ScaleSettingsFingerprint fingerprint, CancellationToken ct)
     {
-        var config = settings.ToDeviceConfig();
+        var config = settings.ToConfig();
         var port = await Task.Run(() => SerialPortTransport.OpenPort(settings), ct).ConfigureAwait(false);
+        cache.MarkPortOpen(fingerprint);
         try
         {
             using var session = new SelesContinuousReadSession();
@@ -184,6 +187,7 @@ public sealed class ContinuousScaleBackgroundReader(
         }
         finally
         {
+            cache.MarkPortClosed();
             if (port.IsOpen) port.Close();
             port.Dispose();
         }
@@ -191,8 +195,9 @@ public sealed class ContinuousScaleBackgroundReader(
 
     private async Task RunAclasSessionAsync(ScaleSettings settings, ScaleSettingsFingerprint fingerprint, CancellationToken ct)
     {
-        var config = settings.ToDeviceConfig();
+        var config = settings.ToConfig();
         var port = await Task.Run(() => SerialPortTransport.OpenPort(settings), ct).ConfigureAwait(false);
+        cache.MarkPortOpen(fingerprint);
         try
         {
             await Task.Run(
@@ -201,6 +206,7 @@ public sealed class ContinuousScaleBackgroundReader(
         }
         finally
         {
+            cache.MarkPortClosed();
             if (port.IsOpen) port.Close();
             port.Dispose();
         }
