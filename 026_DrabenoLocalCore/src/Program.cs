@@ -490,6 +490,22 @@ builder.Services.AddSingleton<Drabeno.DeviceSdk.PoleDisplay.IPoleDisplaySettings
 builder.Services.AddSingleton<Drabeno.LocalCore.PoleDisplay.IPoleDisplayDeviceFactory, Drabeno.LocalCore.PoleDisplay.PoleDisplayDeviceFactory>();
 builder.Services.AddSingleton<Drabeno.LocalCore.PoleDisplay.PoleDisplayWriter>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<Drabeno.LocalCore.PoleDisplay.PoleDisplayWriter>());
+// Yazdırma ve etiketler (Printing, Labels): fiş yazıcıları 023'ün bağdaştırıcılarıyla, etiket
+// yazıcıları 019'un komut üreticileriyle basar.
+builder.Services.AddSingleton<Drabeno.LocalCore.Printing.PrinterAdapterFactory>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Printing.IPrinterAdapterFactory>(sp => sp.GetRequiredService<Drabeno.LocalCore.Printing.PrinterAdapterFactory>());
+builder.Services.AddSingleton<Drabeno.LocalCore.Printing.IPrinterResolver, Drabeno.LocalCore.Printing.PrinterResolver>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Printing.PrintJobQueueSignal>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Printing.PrintQueueService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Printing.PreparationPrintingService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Printing.ILocalPrinterProbe, Drabeno.LocalCore.Printing.WindowsLocalPrinterProbe>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Printing.PrinterAvailabilityService>();
+builder.Services.AddHostedService<Drabeno.LocalCore.Printing.PrintJobProcessor>();
+builder.Services.AddHostedService<Drabeno.LocalCore.Printing.PrinterAvailabilityStartupCheck>();
+builder.Services.AddHostedService<Drabeno.LocalCore.Printing.PreparationAssignmentStartupCheck>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Labels.LabelPrintJobQueueSignal>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Labels.LabelPrintJobService>();
+builder.Services.AddHostedService<Drabeno.LocalCore.Labels.LabelPrintJobProcessor>();
 
 // Mali cihazlar: profilin sağlayıcı anahtarıyla sürücü fabrikası, sağlayıcı ayarları, sır koruma, red
 // kaydı; başlangıçta yapılandırılmış (Fiscal:Driver) cihaz hazırlanır. Profil değişiklikleri uyum
@@ -752,6 +768,20 @@ Drabeno.LocalCore.Security.SecurityEndpointRouteBuilderExtensions.MapSecurityEnd
 app.MapUpdateEndpoints();
 app.MapSchemaAheadRecoveryEndpoints();
 
+// Yazdırma ve etiketler (Printing, Labels)
+Drabeno.LocalCore.Printing.PrinterEndpointRouteBuilderExtensions.MapPrinterEndpoints(app);
+Drabeno.LocalCore.Printing.DocumentPrintSettingsEndpointRouteBuilderExtensions.MapDocumentPrintSettingsEndpoints(app);
+Drabeno.LocalCore.Printing.PreparationPrintingEndpointExtensions.MapPreparationPrintingEndpoints(app);
+Drabeno.LocalCore.Printing.PreparationPrintingQueryEndpointExtensions.MapPreparationPrintingQueryEndpoints(app);
+Drabeno.LocalCore.Printing.PreparationInfoPointEndpointExtensions.MapPreparationInfoPointEndpoints(app);
+Drabeno.LocalCore.Labels.LabelPrinterProfileEndpointRouteBuilderExtensions.MapLabelPrinterProfileEndpoints(app);
+Drabeno.LocalCore.Labels.LabelCalibrationEndpointRouteBuilderExtensions.MapLabelCalibrationEndpoints(app);
+Drabeno.LocalCore.Labels.LabelTemplateEndpointRouteBuilderExtensions.MapLabelTemplateEndpoints(app);
+Drabeno.LocalCore.Labels.LabelPreviewEndpointRouteBuilderExtensions.MapLabelPreviewEndpoints(app);
+Drabeno.LocalCore.Labels.LabelPrintJobEndpointRouteBuilderExtensions.MapLabelPrintJobEndpoints(app);
+Drabeno.LocalCore.Labels.LabelAssetEndpointRouteBuilderExtensions.MapLabelAssetEndpoints(app);
+Drabeno.LocalCore.Labels.A4LayoutEndpointRouteBuilderExtensions.MapA4LayoutEndpoints(app);
+Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelfLabelStatusEndpoints(app);
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
@@ -876,6 +906,24 @@ Func<IServiceProvider, CancellationToken, Task> runStartupSequenceAsync = async 
                     break;
                 }
             }
+        }
+
+        // Provisioning is started without being awaited and with no cancellation. Startup does not
+        // wait for it, and its result only reaches the log. It runs even when migration left the
+        // service degraded; only the provider lock excludes it.
+        if (providerLockError == null && provider.Equals("Postgres", StringComparison.OrdinalIgnoreCase))
+        {
+            var pgProvisioning = startupScope.ServiceProvider.GetRequiredService<PgServerProvisioningService>();
+            _ = Task.Run(async () =>
+            {
+                var status = await pgProvisioning.RunAsync(CancellationToken.None);
+                startupLogger.LogInformation(
+                    "LC_PGPROV_STATUS: rol={Role} durum={State} bekleyen={Pending} {Detail}",
+                    status.Role,
+                    status.State,
+                    status.PendingCount,
+                    status.Error ?? status.Detail ?? "");
+            });
         }
 
         // ResolveSynchronousMode reads only configuration, so it runs even under the provider
