@@ -6,8 +6,6 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Drabeno.LocalCore.Tests.Start;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
 using pavo::PavoN86Device;
 using tokencloud::Drabeno.Stubs.TokenCloud;
 
@@ -100,9 +98,6 @@ public sealed class FiscalDeviceProfileTests
     private static async Task<HttpClient> SignedInAsync(LocalCoreHost host)
     {
         await FirstSetup.ActivateAsync(host);
-        // Setup writes the terminal's identity to an override file that configuration reloads on change.
-        var config = host.Services.GetRequiredService<IConfiguration>();
-        for (var i = 0; i < 100 && config["Terminal:Id"] is null; i++) await Task.Delay(50);
         var client = host.CreateClient();
         var login = await FirstSetup.LoginAsync(client);
         login.EnsureSuccessStatusCode();
