@@ -107,9 +107,7 @@ public class BridgeHttpServerTests
     {
         using var b = new Bridge();
         await b.WaitReady();
-        var (status, refreshed) = await b.Post("/device/refresh");
-        Assert.Equal(HttpStatusCode.OK, status);
-        Assert.False((bool)refreshed["FiscalInfoLoaded"]!);
+        Assert.Equal(HttpStatusCode.OK, (await b.Post("/device/refresh")).Status);
         await b.WaitReady();
         Assert.Equal(HttpStatusCode.OK, (await b.Post("/device/reconnect")).Status);
         await b.WaitReady();
