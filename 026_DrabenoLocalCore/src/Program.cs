@@ -816,6 +816,26 @@ Func<IServiceProvider, CancellationToken, Task> runStartupSequenceAsync = async 
             }
         }
 
+        // Yazdırma ve etiketler: eksik sistem etiket şablonları sağlıklı, migrate edilmiş veritabanında
+        // tamamlanır; hata açılışı durdurmaz.
+        if (!degraded.IsDegraded && providerLockError == null)
+        {
+            try
+            {
+                using var seedConn = dbFactory.Create();
+                seedConn.Open();
+                var templateCount = await Drabeno.LocalCore.Labels.SystemLabelTemplateCatalog.EnsureForAllTenantsAsync(seedConn, DateTimeOffset.UtcNow, CancellationToken.None);
+                if (templateCount > 0)
+                {
+                    startupLogger.LogInformation("Eksik sistem etiket şablonları tamamlandı: {Count} satır.", templateCount);
+                }
+            }
+            catch (Exception ex)
+            {
+                startupLogger.LogWarning(ex, "Sistem etiket şablonu tamamlaması başarısız; açılış sürüyor.");
+            }
+        }
+
         // The licence bootstrap runs after migrations so its tables exist. A trial is created only
         // when no state row exists for this installation, so later starts leave an existing
         // licence alone. With the defaults this is 30 trial days and 7 grace days. A failure here
