@@ -347,12 +347,15 @@ builder.Services.AddSingleton<IInstallationIdentityService>(sp => new Installati
     sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<InstallationIdentityService>>(),
     provider,
     sp.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>()));
-builder.Services.AddHttpClient<HttpLicenseProvider>(HttpLicenseProvider.HttpClientName, client =>
+builder.Services.AddHttpClient(HttpLicenseProvider.HttpClientName, client =>
 {
     var options = HttpLicenseProviderOptions.FromConfiguration(builder.Configuration);
     // The timeout is read from configuration when the typed client is created.
     client.Timeout = TimeSpan.FromSeconds(options.TimeoutSeconds);
 });
+// HttpLicenseProvider adlandırılmış istemciyi IHttpClientFactory'den alır; tek örnek hem lisans
+// sağlayıcısı hem güncelleme sonucu bildiricisidir.
+builder.Services.AddSingleton<HttpLicenseProvider>();
 // The Http provider is used only outside Development. In Development the mock is always returned,
 // even when Provider is "Http".
 builder.Services.AddSingleton<ILicenseProvider>(sp =>
@@ -378,6 +381,14 @@ builder.Services.AddSingleton<IDeviceCredentialStore, DeviceCredentialStore>();
 builder.Services.AddSingleton<LicenseHeartbeatTrigger>();
 builder.Services.AddSingleton<ILicenseRegistrationResync, LicenseRegistrationResync>();
 builder.Services.AddSingleton<IServiceAccessTokenVerifier, ServiceAccessTokenVerifier>();
+// İlk kurulum (kiracı, şube, terminal, yönetici) ve kasa katılımı; /setup/* uçları kullanır.
+builder.Services.AddSingleton<ILicenseActivationService>(sp => new OfflineLicenseActivationService(
+    dbFactory,
+    dialect,
+    appDataPaths,
+    sp.GetRequiredService<TimeProvider>(),
+    sp.GetRequiredService<IConfiguration>(),
+    sp.GetRequiredService<ILicenseRegistrationResync>()));
 
 // Auth: "BearerToken" oturumu; her izin kodu aynı adlı bir yetki politikasıdır. AllowAnonymous
 // işaretli olmayan uçlar oturum ister.
@@ -401,6 +412,84 @@ builder.Services.AddSingleton(sp => new AuthService(
     sp.GetService<IModuleEntitlementService>(),
     sp.GetRequiredService<TerminalIdentity>()));
 
+// Kiracı, şube, teknik ekranlar, tanılama, güncelleme ve cihaz güvenliği.
+builder.Services.AddSingleton<Drabeno.LocalCore.Diagnostics.ClientLogThrottle>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Diagnostics.LogUpload.LogUploadDirectiveHolder>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Diagnostics.LogUpload.LogUploadStateStore>();
+builder.Services.AddSingleton(Drabeno.LocalCore.Diagnostics.LogUpload.LogUploadErrorSignal.Instance);
+builder.Services.AddHttpClient(Drabeno.LocalCore.Diagnostics.LogUpload.DeviceLogUploader.HttpClientName);
+builder.Services.AddSingleton<Drabeno.LocalCore.Diagnostics.LogUpload.DeviceLogUploader>();
+builder.Services.AddHostedService<Drabeno.LocalCore.Diagnostics.LogUpload.DeviceLogUploadService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Components.ComponentDirectiveHolder>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Components.ComponentStore>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Sites.SiteAddressStore>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Technical.NetworkOutageRecorder>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<Drabeno.LocalCore.Technical.NetworkOutageRecorder>());
+builder.Services.AddHostedService<Drabeno.LocalCore.Technical.BackupSchedulerBackgroundService>();
+// A missing assembly version becomes 0.0. Server provisioning defaults to enabled when the setting
+// is absent.
+builder.Services.AddSingleton<PgServerProvisioningService>(sp => new PgServerProvisioningService(
+    provider,
+    connectionString,
+    appDataPaths.RootDirectory,
+    Path.Combine(AppContext.BaseDirectory, "Migrations", "PostgresProvisioning"),
+    sp.GetRequiredService<IDbConnectionFactory>(),
+    typeof(Program).Assembly.GetName().Version ?? new Version(0, 0),
+    builder.Configuration.GetValue<bool>("Postgres:ServerProvisioning:Enabled", true),
+    sp.GetRequiredService<TimeProvider>(),
+    sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<PgServerProvisioningService>>()));
+builder.Services.AddSingleton<Drabeno.LocalCore.Security.IDeviceKeyService>(sp => OperatingSystem.IsWindows()
+    ? new Drabeno.LocalCore.Security.WindowsCngDeviceKeyService(
+        sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<Drabeno.LocalCore.Security.WindowsCngDeviceKeyService>>())
+    : new Drabeno.LocalCore.Security.NullDeviceKeyService());
+builder.Services.AddSingleton<Drabeno.LocalCore.Security.ILeaseStore, Drabeno.LocalCore.Security.LeaseStore>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Security.ILicenseLeaseVerifier, Drabeno.LocalCore.Security.LicenseLeaseVerifier>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Security.ILeaseEntitlementService, Drabeno.LocalCore.Security.LeaseEntitlementService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Security.ITrustedTimeStore, Drabeno.LocalCore.Security.TrustedTimeStore>();
+builder.Services.AddHostedService<Drabeno.LocalCore.Security.TrustedTimeBackgroundService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Security.Integrity.IIntegrityVerifier, Drabeno.LocalCore.Security.Integrity.IntegrityVerifier>();
+// This keeps the same rule as the license provider above, so updates are reported to the same
+// HttpLicenseProvider singleton. Otherwise the null reporter discards them.
+builder.Services.AddSingleton<IUpdateOutcomeReporter>(sp =>
+{
+    var licensingOptions = sp.GetRequiredService<LicensingOptions>();
+    if (licensingOptions.Provider.Equals("Http", StringComparison.OrdinalIgnoreCase)
+        && !builder.Environment.IsDevelopment())
+    {
+        return sp.GetRequiredService<HttpLicenseProvider>();
+    }
+
+    return new NullUpdateOutcomeReporter();
+});
+builder.Services.AddHttpClient(HttpUpdateFeedClient.HttpClientName);
+builder.Services.AddSingleton<IUpdateFeedClient, HttpUpdateFeedClient>();
+builder.Services.AddSingleton<IUpdateManifestVerifier, UpdateManifestVerifier>();
+builder.Services.AddSingleton<UpdateMarkerStore>();
+// The silent installer is a Windows .exe; elsewhere no launcher is registered and an apply stops
+// before the install step.
+if (OperatingSystem.IsWindows())
+    builder.Services.AddSingleton<IInstallerLauncher, SilentInstallerLauncher>();
+builder.Services.AddSingleton<IUpdateService, UpdateService>();
+builder.Services.AddSingleton<IUpdateDirectiveHandler, UpdateDirectiveHandler>();
+builder.Services.AddSingleton<IUserSessionProcessLauncher, UserSessionProcessLauncher>();
+builder.Services.AddSingleton<IPosRelauncher, PosRelauncher>();
+builder.Services.AddSingleton<ISchemaAheadAttemptStore, FileSchemaAheadAttemptStore>();
+builder.Services.AddHostedService<UpdateOutcomeCheckService>();
+builder.Services.AddHostedService<UpdateCheckBackgroundService>();
+builder.Services.AddHostedService<SchemaAheadRecoveryService>();
+// Terazi ve musteri gostergesi (seri port cihazlari): ayar depolari, surucu fabrikalari, surekli
+// terazi okuyucusu ve gosterge yazicisi; uclari asagida MapScaleEndpoints/MapPoleDisplayEndpoints.
+builder.Services.AddSingleton(_ => new Drabeno.Drivers.Scale.Mock.MockScaleOptions { LatencyMs = builder.Configuration.GetValue("Scale:LatencyMs", 150) });
+builder.Services.AddSingleton<Drabeno.DeviceSdk.Scale.IScaleSettingsStore, Drabeno.LocalCore.Scale.ScaleSettingsStore>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Scale.IScaleDeviceFactory, Drabeno.LocalCore.Scale.ScaleDeviceFactory>();
+builder.Services.AddSingleton<Drabeno.DeviceSdk.Scale.ISerialPortLister, Drabeno.LocalCore.Scale.SerialPortLister>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Scale.ScaleStatusEventBus>();
+builder.Services.AddSingleton(sp => new Drabeno.LocalCore.Scale.ContinuousScaleCache(sp.GetRequiredService<Drabeno.LocalCore.Scale.ScaleStatusEventBus>()));
+builder.Services.AddHostedService<Drabeno.LocalCore.Scale.ContinuousScaleBackgroundReader>();
+builder.Services.AddSingleton<Drabeno.DeviceSdk.PoleDisplay.IPoleDisplaySettingsStore, Drabeno.LocalCore.PoleDisplay.PoleDisplaySettingsStore>();
+builder.Services.AddSingleton<Drabeno.LocalCore.PoleDisplay.IPoleDisplayDeviceFactory, Drabeno.LocalCore.PoleDisplay.PoleDisplayDeviceFactory>();
+builder.Services.AddSingleton<Drabeno.LocalCore.PoleDisplay.PoleDisplayWriter>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<Drabeno.LocalCore.PoleDisplay.PoleDisplayWriter>());
 // Yazdırma ve etiketler (Printing, Labels): fiş yazıcıları 023'ün bağdaştırıcılarıyla, etiket
 // yazıcıları 019'un komut üreticileriyle basar.
 builder.Services.AddSingleton<Drabeno.LocalCore.Printing.PrinterAdapterFactory>();
@@ -418,19 +507,12 @@ builder.Services.AddSingleton<Drabeno.LocalCore.Labels.LabelPrintJobQueueSignal>
 builder.Services.AddSingleton<Drabeno.LocalCore.Labels.LabelPrintJobService>();
 builder.Services.AddHostedService<Drabeno.LocalCore.Labels.LabelPrintJobProcessor>();
 
-// Terazi ve musteri gostergesi (seri port cihazlari): ayar depolari, surucu fabrikalari, surekli
-// terazi okuyucusu ve gosterge yazicisi; uclari asagida MapScaleEndpoints/MapPoleDisplayEndpoints.
-builder.Services.AddSingleton(_ => new Drabeno.Drivers.Scale.Mock.MockScaleOptions { LatencyMs = builder.Configuration.GetValue("Scale:LatencyMs", 150) });
-builder.Services.AddSingleton<Drabeno.DeviceSdk.Scale.IScaleSettingsStore, Drabeno.LocalCore.Scale.ScaleSettingsStore>();
-builder.Services.AddSingleton<Drabeno.LocalCore.Scale.IScaleDeviceFactory, Drabeno.LocalCore.Scale.ScaleDeviceFactory>();
-builder.Services.AddSingleton<Drabeno.DeviceSdk.Scale.ISerialPortLister, Drabeno.LocalCore.Scale.SerialPortLister>();
-builder.Services.AddSingleton<Drabeno.LocalCore.Scale.ScaleStatusEventBus>();
-builder.Services.AddSingleton(sp => new Drabeno.LocalCore.Scale.ContinuousScaleCache(sp.GetRequiredService<Drabeno.LocalCore.Scale.ScaleStatusEventBus>()));
-builder.Services.AddHostedService<Drabeno.LocalCore.Scale.ContinuousScaleBackgroundReader>();
-builder.Services.AddSingleton<Drabeno.DeviceSdk.PoleDisplay.IPoleDisplaySettingsStore, Drabeno.LocalCore.PoleDisplay.PoleDisplaySettingsStore>();
-builder.Services.AddSingleton<Drabeno.LocalCore.PoleDisplay.IPoleDisplayDeviceFactory, Drabeno.LocalCore.PoleDisplay.PoleDisplayDeviceFactory>();
-builder.Services.AddSingleton<Drabeno.LocalCore.PoleDisplay.PoleDisplayWriter>();
-builder.Services.AddHostedService(sp => sp.GetRequiredService<Drabeno.LocalCore.PoleDisplay.PoleDisplayWriter>());
+// Mali cihazlar: profilin sağlayıcı anahtarıyla sürücü fabrikası, sağlayıcı ayarları, sır koruma, red
+// kaydı; başlangıçta yapılandırılmış (Fiscal:Driver) cihaz hazırlanır. Profil değişiklikleri uyum
+// olay zincirine yazılır.
+global::Drabeno.LocalCore.Fiscal.FiscalServiceRegistration.AddFiscalDevices(builder);
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceEventWriter>();
+builder.Services.AddHostedService<global::Drabeno.LocalCore.Fiscal.FiscalDeviceInitializer>();
 
 var app = builder.Build();
 
@@ -659,12 +741,32 @@ startupLog.LogInformation("LocalCore static content root: {Root}", Path.Combine(
 // The fallback URL is used only for this log line.
 startupLog.LogInformation("LAN base URL (other devices): {Url}", app.Configuration["LocalCore:LanBaseUrl"] ?? "http://0.0.0.0:5181");
 
+app.MapSetupEndpoints();
+app.MapAuthEndpoints();
+// Depo kataloğu; değişiklik uçları LicenseGuardFilter(ModifyProducts) taşır.
+Drabeno.LocalCore.Warehouses.WarehouseEndpointRouteBuilderExtensions.MapWarehouseEndpoints(app);
 app.MapLicensePurchaseEndpoints();
 app.MapLicenseReferralEndpoints();
 app.MapServiceAccessEndpoints();
 // Terazi ve musteri gostergesi uclari.
 Drabeno.LocalCore.Endpoints.ScaleEndpointRouteBuilderExtensions.MapScaleEndpoints(app);
 Drabeno.LocalCore.PoleDisplay.PoleDisplayEndpointRouteBuilderExtensions.MapPoleDisplayEndpoints(app);
+
+// Kiracı, şube, teknik ekranlar, tanılama, güncelleme ve cihaz güvenliği.
+Drabeno.LocalCore.Branches.BranchEndpointRouteBuilderExtensions.MapBranchEndpoints(app);
+Drabeno.LocalCore.Tenancy.BusinessDayCutoffEndpoints.MapBusinessDayCutoffEndpoints(app);
+app.MapRestaurantChargeSettingsEndpoints();
+app.MapUiLocalePreferenceEndpoints();
+Drabeno.LocalCore.Technical.BarcodeProfileEndpointRouteBuilderExtensions.MapBarcodeProfileEndpoints(app);
+Drabeno.LocalCore.Technical.BackupScheduleEndpointRouteBuilderExtensions.MapBackupScheduleEndpoints(app);
+Drabeno.LocalCore.Technical.NetworkOutageEndpointRouteBuilderExtensions.MapNetworkOutageEndpoints(app);
+Drabeno.LocalCore.Technical.LogUploadEndpointRouteBuilderExtensions.MapLogUploadEndpoints(app);
+Drabeno.LocalCore.Technical.OrderCallerDisplayEndpointRouteBuilderExtensions.MapOrderCallerDisplayEndpoints(app);
+Drabeno.LocalCore.Technical.PgProvisioningEndpointRouteBuilderExtensions.MapPgProvisioningEndpoints(app);
+app.MapClientLogEndpoints();
+Drabeno.LocalCore.Security.SecurityEndpointRouteBuilderExtensions.MapSecurityEndpoints(app);
+app.MapUpdateEndpoints();
+app.MapSchemaAheadRecoveryEndpoints();
 
 // Yazdırma ve etiketler (Printing, Labels)
 Drabeno.LocalCore.Printing.PrinterEndpointRouteBuilderExtensions.MapPrinterEndpoints(app);
@@ -680,6 +782,9 @@ Drabeno.LocalCore.Labels.LabelPrintJobEndpointRouteBuilderExtensions.MapLabelPri
 Drabeno.LocalCore.Labels.LabelAssetEndpointRouteBuilderExtensions.MapLabelAssetEndpoints(app);
 Drabeno.LocalCore.Labels.A4LayoutEndpointRouteBuilderExtensions.MapA4LayoutEndpoints(app);
 Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelfLabelStatusEndpoints(app);
+// Mali cihaz profilleri ve Token uçları.
+global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
+global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
 
 // Runs in its own scope so scoped services resolved for startup are disposed when it ends.
 Func<IServiceProvider, CancellationToken, Task> runStartupSequenceAsync = async (startupServices, startupCt) =>
@@ -801,6 +906,24 @@ Func<IServiceProvider, CancellationToken, Task> runStartupSequenceAsync = async 
                     break;
                 }
             }
+        }
+
+        // Provisioning is started without being awaited and with no cancellation. Startup does not
+        // wait for it, and its result only reaches the log. It runs even when migration left the
+        // service degraded; only the provider lock excludes it.
+        if (providerLockError == null && provider.Equals("Postgres", StringComparison.OrdinalIgnoreCase))
+        {
+            var pgProvisioning = startupScope.ServiceProvider.GetRequiredService<PgServerProvisioningService>();
+            _ = Task.Run(async () =>
+            {
+                var status = await pgProvisioning.RunAsync(CancellationToken.None);
+                startupLogger.LogInformation(
+                    "LC_PGPROV_STATUS: rol={Role} durum={State} bekleyen={Pending} {Detail}",
+                    status.Role,
+                    status.State,
+                    status.PendingCount,
+                    status.Error ?? status.Detail ?? "");
+            });
         }
 
         // ResolveSynchronousMode reads only configuration, so it runs even under the provider
