@@ -4,15 +4,9 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
-using Dapper;
-using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Domain;
-using Drabeno.LocalCore.Infrastructure;
+using Drabeno.LocalCore.Tests.Start;
 using Drabeno.Stubs.NetworkReceiptPrinter;
-using Microsoft.AspNetCore.Authentication;
-using Microsoft.AspNetCore.Authentication.BearerToken;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Options;
 
 namespace Drabeno.LocalCore.Tests.Printing;
 
@@ -144,27 +138,14 @@ public sealed class PrintingTests
         return status;
     }
 
-    /// <summary>
-    /// A shop with one terminal and its administrator, signed in with a bearer token the program's
-    /// own token handler accepts (the Program maps no sign-in route yet).
-    /// </summary>
+    /// <summary>The shop's first setup and sign-in as its administrator, through the program's own routes.</summary>
     private static async Task<HttpClient> SignedInAsync(LocalCoreHost host)
     {
-        Assert.Equal(StartupPhase.Ready, (await host.StartedAsync()).Phase);
-        var (tenantId, branchId, terminalId, userId) = (Ulid.NewUlid(), Ulid.NewUlid(), Ulid.NewUlid(), Ulid.NewUlid());
-        using (var conn = host.OpenDb())
-        {
-            var now = DateTimeOffset.UtcNow;
-            await conn.ExecuteAsync("INSERT INTO tenants (id, name, created_at, updated_at) VALUES (@tenantId, 'Çiçek Market', @now, @now)", new { tenantId, now });
-            await conn.ExecuteAsync("INSERT INTO branches (id, tenant_id, code, name, created_at, updated_at) VALUES (@branchId, @tenantId, 'MRK', 'Merkez', @now, @now)", new { branchId, tenantId, now });
-            await conn.ExecuteAsync("INSERT INTO terminals (id, tenant_id, branch_id, code, name, created_at, updated_at) VALUES (@terminalId, @tenantId, @branchId, 'K1', 'Kasa 1', @now, @now)", new { terminalId, tenantId, branchId, now });
-        }
-        var user = new AuthenticatedUser(userId, "admin", "Ayşe Yılmaz", tenantId, "Çiçek Market", branchId, "Merkez",
-            terminalId, "Kasa 1", Ulid.NewUlid(), 1, "pwd", ["admin"], Permissions.All);
-        var options = host.Services.GetRequiredService<IOptionsMonitor<BearerTokenOptions>>().Get(BearerTokenDefaults.AuthenticationScheme);
-        var token = options.BearerTokenProtector.Protect(new AuthenticationTicket(user.CreatePrincipal(),
-            new AuthenticationProperties { ExpiresUtc = DateTimeOffset.UtcNow.AddMinutes(30) }, BearerTokenDefaults.AuthenticationScheme));
+        await FirstSetup.ActivateAsync(host);
         var client = host.CreateClient();
+        var login = await FirstSetup.LoginAsync(client);
+        login.EnsureSuccessStatusCode();
+        var token = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("accessToken").GetString();
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
         return client;
     }
