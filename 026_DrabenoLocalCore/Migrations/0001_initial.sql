@@ -107,7 +107,12 @@ CREATE TABLE tenants (
     row_version                 BIGINT NOT NULL DEFAULT 1,
     created_at                  TIMESTAMPTZ NOT NULL,
     updated_at                  TIMESTAMPTZ NOT NULL,
-    deleted_at                  TIMESTAMPTZ
+    deleted_at                  TIMESTAMPTZ,
+    vergi_kimlik_turu           TEXT NOT NULL DEFAULT 'VKN',
+    vergi_dairesi               TEXT,
+    adres                       TEXT,
+    ilce                        TEXT,
+    logo_path                   TEXT
 );
 
 CREATE TABLE branches (
@@ -121,7 +126,9 @@ CREATE TABLE branches (
     row_version         BIGINT NOT NULL DEFAULT 1,
     created_at          TIMESTAMPTZ NOT NULL,
     updated_at          TIMESTAMPTZ NOT NULL,
-    deleted_at          TIMESTAMPTZ
+    deleted_at          TIMESTAMPTZ,
+    address             TEXT,
+    phone               TEXT
 );
 
 CREATE TABLE warehouses (

@@ -2,15 +2,6 @@
 -- Localization, Technical). 0001_initial ile aynı kurallar: bayraklar 0/1 INTEGER, sayaçlar
 -- BIGINT, zamanlar TIMESTAMPTZ, kimlikler ULID metni. Yalnız kodun okuyup yazdığı kolonlar.
 
--- Firma profili (TenantEndpointRouteBuilderExtensions) ve şube iletişim alanları.
-ALTER TABLE tenants ADD COLUMN vergi_kimlik_turu TEXT NOT NULL DEFAULT 'VKN';
-ALTER TABLE tenants ADD COLUMN vergi_dairesi TEXT;
-ALTER TABLE tenants ADD COLUMN adres TEXT;
-ALTER TABLE tenants ADD COLUMN ilce TEXT;
-ALTER TABLE tenants ADD COLUMN logo_path TEXT;
-ALTER TABLE branches ADD COLUMN address TEXT;
-ALTER TABLE branches ADD COLUMN phone TEXT;
-
 -- Şube restoran ayarları. Varsayılanlar, satır yokken kodun kullandığı değerlerle aynıdır.
 CREATE TABLE branch_restaurant_settings (
     branch_id                            TEXT PRIMARY KEY REFERENCES branches (id),
