@@ -215,15 +215,16 @@ public sealed partial class HuginS1PcLinkFiscalDevice : IFiscalDevice
         }
 
         var amount = MoneyMath.MultiplyByQuantity(item.UnitPrice, item.Quantity, RoundingMode.HalfUp);
-        return AddLine(handle, new HuginFinalizeItem(
+        return AddToActive(handle, _activeItems, new HuginFinalizeItem(
             item.Name, Tl(amount), item.VatRate.BasisPoints / 100, Quantity(item.Quantity), Tl(item.UnitPrice)));
     }
 
     public Task<FiscalResult<Unit>> AddDepartmentItemAsync(FiscalSaleHandle handle, FiscalDepartmentItem item, CancellationToken ct)
-        => AddLine(handle, new HuginFinalizeItem(
+        => AddToActive(handle, _activeItems, new HuginFinalizeItem(
             $"KISIM {item.DepartmentNo}", Tl(item.Amount), item.VatRate.BasisPoints / 100, "1", Tl(item.Amount)));
 
-    private Task<FiscalResult<Unit>> AddLine(FiscalSaleHandle handle, HuginFinalizeItem line)
+    /// <summary>Adds a line or a discount to the open document's lists, once the handle is the active one.</summary>
+    private Task<FiscalResult<Unit>> AddToActive<T>(FiscalSaleHandle handle, List<T> list, T value)
     {
         lock (_lock)
         {
@@ -233,7 +234,7 @@ public sealed partial class HuginS1PcLinkFiscalDevice : IFiscalDevice
                 return Task.FromResult(FiscalResult<Unit>.Fail(guard));
             }
 
-            _activeItems.Add(line);
+            list.Add(value);
         }
 
         return Task.FromResult(FiscalResult<Unit>.Ok(Unit.Value));
@@ -244,26 +245,10 @@ public sealed partial class HuginS1PcLinkFiscalDevice : IFiscalDevice
     /// them, noted with its line number.
     /// </summary>
     public Task<FiscalResult<Unit>> ApplyLineDiscountAsync(FiscalSaleHandle handle, int lineNo, MoneyMinor amount, CancellationToken ct)
-        => AddDiscount(handle, new HuginFinalizeDiscount(Tl(amount), $"Satır {lineNo} indirimi"));
+        => AddToActive(handle, _activeDiscounts, new HuginFinalizeDiscount(Tl(amount), $"Satır {lineNo} indirimi"));
 
     public Task<FiscalResult<Unit>> ApplyTotalDiscountAsync(FiscalSaleHandle handle, MoneyMinor amount, CancellationToken ct)
-        => AddDiscount(handle, new HuginFinalizeDiscount(Tl(amount), "İndirim"));
-
-    private Task<FiscalResult<Unit>> AddDiscount(FiscalSaleHandle handle, HuginFinalizeDiscount discount)
-    {
-        lock (_lock)
-        {
-            var guard = GuardActive(handle);
-            if (guard is not null)
-            {
-                return Task.FromResult(FiscalResult<Unit>.Fail(guard));
-            }
-
-            _activeDiscounts.Add(discount);
-        }
-
-        return Task.FromResult(FiscalResult<Unit>.Ok(Unit.Value));
-    }
+        => AddToActive(handle, _activeDiscounts, new HuginFinalizeDiscount(Tl(amount), "İndirim"));
 
     public Task<FiscalResult<Unit>> AddPaymentAsync(FiscalSaleHandle handle, FiscalPayment payment, CancellationToken ct)
     {
