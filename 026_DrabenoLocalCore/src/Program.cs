@@ -514,6 +514,9 @@ global::Drabeno.LocalCore.Fiscal.FiscalServiceRegistration.AddFiscalDevices(buil
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceEventWriter>();
 builder.Services.AddHostedService<global::Drabeno.LocalCore.Fiscal.FiscalDeviceInitializer>();
 
+// Mali koordinatör (satış tarafı): cihaz çözümü, satış/iade/rapor, kurtarma; önbellekleri tek örnekte.
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.FiscalCoordinator>();
+
 var app = builder.Build();
 
 // Caller-id port: only /caller-id/device and /health/live are served.

@@ -3,10 +3,6 @@ using Dapper;
 using Drabeno.DeviceSdk;
 using Drabeno.DeviceSdk.Fiscal;
 using Drabeno.LocalCore.Domain;
-using Drabeno.LocalCore.Fiscal.Drivers;
-using Drabeno.LocalCore.Persistence.Dapper;
-using Drabeno.LocalCore.Settings;
-using Drabeno.LocalCore.Tax;
 using Microsoft.Extensions.Logging;
 
 namespace Drabeno.LocalCore.Fiscal;

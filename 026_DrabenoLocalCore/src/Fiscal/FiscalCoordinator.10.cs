@@ -230,7 +230,7 @@ public sealed partial class FiscalCoordinator
 
     private sealed record AltKasaTransfer(string CardKasaId, string CashKasaId, long AmountMinor, string ShiftId);
 
-    private sealed partial record AlternativePaymentSnapshot(
+    private sealed record AlternativePaymentSnapshot(
         string SaleId,
         string TenantId,
         string? BranchId,

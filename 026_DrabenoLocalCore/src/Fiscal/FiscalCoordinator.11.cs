@@ -1,11 +1,9 @@
 using System.IO.Ports;
 using System.Text.Json;
 using Dapper;
-using Drabeno.LocalCore.Data.Local;
 using Drabeno.DeviceSdk;
 using Drabeno.DeviceSdk.Fiscal;
 using Drabeno.LocalCore.Sales;
-using Drabeno.LocalCore.Sync;
 
 namespace Drabeno.LocalCore.Fiscal;
 
@@ -14,23 +12,6 @@ namespace Drabeno.LocalCore.Fiscal;
 /// </summary>
 public sealed partial class FiscalCoordinator
 {
-    private sealed record AlternativePaymentSnapshot(
-        string SaleId,
-        string TenantId,
-        string BranchId,
-        string TerminalId,
-        string CorrectionId,
-        string Method,
-        string? DeviceDocumentId,
-        long AmountMinor,
-        IReadOnlyList<AltLegRow> Legs,
-        string? RestaurantCheckId,
-        IReadOnlyList<AltCheckPaymentRow> CheckPayments,
-        string? PendingPayloadBefore,
-        AltKasaTransfer? KasaTransfer,
-        bool EventEmitted,
-        string? ShiftId);
-
     private sealed record AltRevertResult(
         bool Reverted,
         bool ShiftClosed,
@@ -121,25 +102,6 @@ public sealed partial class FiscalCoordinator
         string? ProfileId,
         DeviceResolveKind Kind,
         bool SingleCardPreAdd = false);
-
-    /// <summary>
-    /// Requested, Bound and UnboundDefault are nullable because any of these candidate profiles may
-    /// be absent.
-    /// </summary>
-    internal sealed record ResolutionInputs(
-        string TenantId,
-        string BranchId,
-        string TerminalId,
-        string? RequestedProfileId,
-        bool? EnabledOverride,
-        SharingSettings Sharing,
-        FiscalDeviceBehavior Behavior,
-        bool TerminalPrefersShared,
-        long ActiveTerminalCount,
-        bool AnyPushDevice,
-        FiscalDeviceProfileRow? Requested,
-        FiscalDeviceProfileRow? Bound,
-        FiscalDeviceProfileRow? UnboundDefault);
 
         private sealed record CompletedSaleRow(
             string? DeviceTxId,

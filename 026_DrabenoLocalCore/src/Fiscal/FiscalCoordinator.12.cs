@@ -1,14 +1,9 @@
 using System.Text.Json;
 using Dapper;
-using Drabeno.Core.Print;
 using Drabeno.DeviceSdk;
-using Drabeno.DeviceSdk.Context;
-using Drabeno.DeviceSdk.Errors;
-using Drabeno.DeviceSdk.Models;
 using Drabeno.Drivers.Fiscal;
 using Drabeno.LocalCore.Data;
 using Microsoft.Data.Sqlite;
-using ModelsFiscalReceiptRequest = Drabeno.DeviceSdk.Models.FiscalReceiptRequest;
 
 namespace Drabeno.LocalCore.Fiscal;
 
@@ -132,7 +127,7 @@ public sealed partial class FiscalCoordinator
     /// <summary>
     /// Same rule as the sale row: parameter names must stay equal to the selected column names.
     /// </summary>
-    private sealed record LineRow(
+    private sealed record PullLineRow(
         long quantity,
         string name,
         long unit_price,

@@ -9,11 +9,7 @@ using Npgsql;
 using Drabeno.DeviceSdk;
 using Drabeno.DeviceSdk.Fiscal;
 using Drabeno.LocalCore.Domain;
-using Drabeno.LocalCore.Persistence.Dapper;
-using Drabeno.LocalCore.Tax;
-using Drabeno.LocalCore.Settings;
 using Drabeno.LocalCore.CloudSync.Outbox;
-using Drabeno.LocalCore.Adapters;
 using Drabeno.LocalCore.Branches;
 using Microsoft.Extensions.Logging;
 
@@ -61,10 +57,10 @@ public sealed partial class FiscalCoordinator
 
         // Failure path only. The receipt row may be null; each payload field then falls back to
         // the error or to null.
-        var evRow = await LoadFiscalEventTxRowAsync(conn, tx, _dialect, saleId, forUpdate: false, ct);
+        var evRow = await LoadFiscalEventTxRowAsync(conn, tx, _dialect, saleId, completedOnly: false, ct);
         var evNow = _clock.GetUtcNow();
         await OutboxWriter.WriteAsync(conn, tx, _dialect, new OutboxEnvelope(
-            Id: Ulid.Derive("FISCAL:" + status, saleId),
+            EventId: Ulid.Derive("FISCAL:" + status, saleId),
             TenantId: saleRow.TenantId,
             BranchId: saleRow.BranchId,
             TerminalId: saleRow.TerminalId,
@@ -73,7 +69,7 @@ public sealed partial class FiscalCoordinator
             EventType: evType,
             SchemaVersion: 1,
             AggregateVersion: null,
-            Payload: OutboxWriter.Serialize<object>(new
+            PayloadJson: OutboxWriter.Serialize<object>(new
             {
                 saleId,
                 fiscalStatus = status,
@@ -86,7 +82,7 @@ public sealed partial class FiscalCoordinator
                 terminalId = saleRow.TerminalId,
                 occurredAt = evNow
             }),
-            CreatedAt: evNow
+            OccurredAt: evNow
         ), ct);
     }
 
@@ -151,6 +147,8 @@ public sealed partial class FiscalCoordinator
         LegacyMock = 1,
         NoDeviceForTerminal = 2,
         RequestedProfileNotFound = 3,
-        NoFiscalDevice = 4
+        NoFiscalDevice = 4,
+        SelectedTerminalNotFound = 5,
+        Ambiguous = 6
     }
 }

@@ -5,7 +5,6 @@ using Dapper;
 using Drabeno.DeviceSdk.Fiscal;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
-using Drabeno.Patron.Shared.Sync.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
@@ -72,14 +71,14 @@ public sealed partial class FiscalCoordinator
         var isIntegrationEnabled = await IsIntegrationEnabledAsync(conn, sale.tenant_id, ct);
         if (!isIntegrationEnabled)
         {
-            await SetSaleFiscalStatusAsync(conn, saleId, "NotRequired", ct, requestedReasonCode: "INTEGRATION_DISABLED");
+            await SetSaleFiscalStatusAsync(conn, saleId, "NotRequired", ct, notRequiredReason: "INTEGRATION_DISABLED");
             return new FiscalOutcome("NotRequired", null, null, false, false);
         }
 
         // Zero and negative totals never reach the device.
         if (sale.grand_total <= 0)
         {
-            await SetSaleFiscalStatusAsync(conn, saleId, "NotRequired", ct, requestedReasonCode: "ZERO_TOTAL");
+            await SetSaleFiscalStatusAsync(conn, saleId, "NotRequired", ct, notRequiredReason: "ZERO_TOTAL");
             return new FiscalOutcome("NotRequired", null, null, false, false);
         }
 
@@ -90,7 +89,7 @@ public sealed partial class FiscalCoordinator
         if (creditTotal > 0 && sale.grand_total - creditTotal <= 0)
         {
             _log.LogInformation("Veresiye satış: mali fiş tahsilat anında kesilecek, satış anında cihaza gönderilmedi. saleId={SaleId}", saleId);
-            await SetSaleFiscalStatusAsync(conn, saleId, "NotRequired", ct, requestedReasonCode: "CREDIT_DEFERRED");
+            await SetSaleFiscalStatusAsync(conn, saleId, "NotRequired", ct, notRequiredReason: "CREDIT_DEFERRED");
             return new FiscalOutcome("NotRequired", null, null, false, false);
         }
 
@@ -104,7 +103,7 @@ public sealed partial class FiscalCoordinator
         {
             _log.LogInformation("ÖKC dışı tahsilat: satışın cihaza gidecek tutarı yok, mali fiş kesilmedi. saleId={SaleId} okcDisi={OkcDisi}",
                 saleId, okcDisiTutar);
-            await SetSaleFiscalStatusAsync(conn, saleId, "NotRequired", ct, requestedReasonCode: "OKC_DISI");
+            await SetSaleFiscalStatusAsync(conn, saleId, "NotRequired", ct, notRequiredReason: "OKC_DISI");
             return new FiscalOutcome("NotRequired", null, null, false, false);
         }
 
@@ -128,12 +127,12 @@ public sealed partial class FiscalCoordinator
             return new FiscalOutcome("FiscalFailed", null,
                 "Seçilen mali cihaz profili bulunamadı ya da pasif. Ayarlar ▸ Mali Cihaz'dan profili kontrol edin.",
                 RequiresManualRetry: true, IsDuplicate: false, ErrorCode: "FISCAL_PROFILE_NOT_FOUND",
-                Delivery: "DefinitelyNotSent");
+                OutcomeCertainty: "DefinitelyNotSent");
         }
         if (resolution.Kind == DeviceResolveKind.NoFiscalDevice)
         {
             await _mockFallbackLog.WriteNoDeviceAsync(conn, _log, sale.tenant_id, sale.branch_id, sale.terminal_id, saleId, ct);
-            await SetSaleFiscalStatusAsync(conn, saleId, "NotRequired", ct, requestedReasonCode: "NO_FISCAL_DEVICE");
+            await SetSaleFiscalStatusAsync(conn, saleId, "NotRequired", ct, notRequiredReason: "NO_FISCAL_DEVICE");
             return new FiscalOutcome("NotRequired", null, null, false, false);
         }
 
@@ -153,7 +152,7 @@ public sealed partial class FiscalCoordinator
             _log.LogWarning("Faturalı satış mali cihaza gönderilmedi: cihaz alıcılı belge kesemiyor. saleId={SaleId} driver={Driver}", saleId, device.DriverKey);
             await SetSaleFiscalStatusAsync(conn, saleId, "FiscalFailed", ct, null!);
             return new FiscalOutcome("FiscalFailed", null, CustomerInvoiceUnsupportedMessage, RequiresManualRetry: true, IsDuplicate: false,
-                ErrorCode: "FISCAL_INVOICE_NOT_SUPPORTED", Delivery: "DefinitelyNotSent");
+                ErrorCode: "FISCAL_INVOICE_NOT_SUPPORTED", OutcomeCertainty: "DefinitelyNotSent");
         }
 
         // Aynı mali profile giden işlemler cihaz etkinlik kapısından geçer; özel cihaz kilidi deneme sahiplenildikten sonra alınır.
@@ -174,7 +173,7 @@ public sealed partial class FiscalCoordinator
         {
             _log.LogInformation("Satışın tamamı İkram/Ödenmez ve cihazda ödemesiz araç yok: mali fiş kesilmedi. saleId={SaleId} driver={Driver}",
                 saleId, device.DriverKey);
-            await SetSaleFiscalStatusAsync(conn, saleId, "NotRequired", ct, requestedReasonCode: "NO_CHARGE_ONLY");
+            await SetSaleFiscalStatusAsync(conn, saleId, "NotRequired", ct, notRequiredReason: "NO_CHARGE_ONLY");
             return new FiscalOutcome("NotRequired", null, null, false, false);
         }
 
@@ -300,7 +299,7 @@ public sealed partial class FiscalCoordinator
         // be tracked after the outcome is known.
         var trace = new CardTourTrace();
         var outcome = await RunDeviceSaleCoreAsync(conn, sale, lines, payments, device, handle, requestId, saleId, deviceTxId, trace, ct);
-        return await TrackCardAttemptAsync(conn, requestId, saleId, payments, device, outcome, trace.Error);
+        return await TrackCardStreakAsync(conn, requestId, saleId, device, payments, outcome, trace.Error);
     }
 
     /// <summary>

@@ -352,7 +352,7 @@ ORDER BY started_at DESC, id DESC LIMIT 1", new { Id = saleId });
         }
 
         // A brand-new sale is sent only after every earlier attempt has been ruled out.
-        return await ProcessSaleAsync(saleId, null, ct, explicitTimeout: TimeSpan.Zero);
+        return await ProcessSaleAsync(saleId, null, ct, busyWait: TimeSpan.Zero);
     }
 
     /// <summary>
@@ -385,7 +385,7 @@ ORDER BY started_at DESC, id DESC LIMIT 1", new { Id = saleId });
         }
 
         var settlement = await device.RecoverInterruptedTransactionAsync(
-            last.DeviceTransactionId!, documentId: null, ct);
+            last.DeviceTransactionId!, deviceDocumentId: null, ct);
         // If the device cannot say what happened, the attempt is reported as unreadable rather
         // than resent.
         if (!settlement.IsSuccess || settlement.Value is null)

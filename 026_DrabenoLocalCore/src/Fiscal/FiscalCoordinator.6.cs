@@ -1,7 +1,6 @@
 using Dapper;
 using Drabeno.LocalCore.Data;
 using Drabeno.DeviceSdk.Fiscal;
-using Drabeno.DeviceSdk.LabelPrinter;
 using Microsoft.Extensions.Logging;
 
 namespace Drabeno.LocalCore.Fiscal;
@@ -186,7 +185,8 @@ public sealed partial class FiscalCoordinator
         return await RecoverAsync(saleId, latest ?? $"FTX{saleId}", ct);
     }
 
-    public async Task<FiscalOutcome> RecoverAsync(string saleId, string deviceTxId, CancellationToken ct, bool quietUncertain = false)
+    public async Task<FiscalOutcome> RecoverAsync(string saleId, string deviceTxId, CancellationToken ct, bool quietUncertain = false,
+        bool trackCardOutcome = true)
     {
         using var lookupConn = _factory.Create();
         lookupConn.Open();
@@ -213,7 +213,7 @@ public sealed partial class FiscalCoordinator
         // The lock is held until the method returns, which covers recovery, the open-document
         // check and the status updates.
         using var _deviceBusy = deviceBusy.Hold();
-        var outcome = await RecoverAsync(saleId, deviceTxId, device, ct, quietUncertain: quietUncertain);
+        var outcome = await RecoverAsync(saleId, deviceTxId, device, ct, quietUncertain: quietUncertain, trackCardOutcome: trackCardOutcome);
 
         // Kurtarma kod döndürmediyse cihazın saklanan yanıt kodu sonuca eklenir.
         if (outcome.ErrorCode is null)
@@ -263,7 +263,7 @@ public sealed partial class FiscalCoordinator
             ProfileNotFound: false,
             DeviceBusy: false,
             ErrorCode: "FISCAL_OPEN_DOCUMENT_UNPRINTED",
-            Delivery: null,
+            OutcomeCertainty: null,
             DeviceNotReady: false);
     }
 
@@ -365,7 +365,7 @@ public sealed partial class FiscalCoordinator
             ProfileNotFound: false,
             DeviceBusy: false,
             ErrorCode: null,
-            Delivery: null,
+            OutcomeCertainty: null,
             DeviceNotReady: true);
     }
 
@@ -421,7 +421,7 @@ public sealed partial class FiscalCoordinator
             ProfileNotFound: false,
             DeviceBusy: false,
             ErrorCode: error.Code,
-            Delivery: "DefiniteRejection",
+            OutcomeCertainty: "DefiniteRejection",
             DeviceNotReady: true,
             Condition: condition);
     }
@@ -437,7 +437,7 @@ public sealed partial class FiscalCoordinator
             ProfileNotFound: false,
             DeviceBusy: true,
             ErrorCode: "FISCAL_DEVICE_BUSY",
-            Delivery: "DefinitelyNotSent",
+            OutcomeCertainty: "DefinitelyNotSent",
             DeviceNotReady: false);
 
     private static async Task<FiscalOutcome> BusyOutcomeAsync(System.Data.IDbConnection conn, string saleId)
@@ -452,9 +452,7 @@ public sealed partial class FiscalCoordinator
             "FISCAL_DEVICE_BUSY",
             "Yazarkasa şu an başka bir işlemde (kart bekleniyor olabilir). İşlemin bitmesini bekleyin ya da kart ekranından iptal edin.",
             "özel cihaz kilidi başka bir ana işlemde",
-            RequiresSupport: true,
-            RequiresRecovery: false,
-            UncertainOutcome: false);
+            true, false, false);
 
     private static FiscalOutcome ProfileNotFoundOutcome(string fiscalStatus) =>
         new(
@@ -464,7 +462,7 @@ public sealed partial class FiscalCoordinator
             ProfileNotFound: true,
             DeviceBusy: false,
             ErrorCode: "FISCAL_PROFILE_NOT_FOUND",
-            Delivery: "DefinitelyNotSent",
+            OutcomeCertainty: "DefinitelyNotSent",
             DeviceNotReady: false);
 
     // === Raporlar (Z / X) ===

@@ -56,7 +56,7 @@ public sealed partial class FiscalCoordinator
     /// belge yoksa son yerel mali işlem kaydına bakılır.
     /// </summary>
     public async Task<DeviceOptimizeResult> OptimizeDeviceAsync(
-        string tenantId, string branchId, string terminalId, string? deviceProfileId, CancellationToken ct)
+        string tenantId, string branchId, string terminalId, string? deviceProfileId = null, CancellationToken ct = default)
     {
         using var conn = _factory.Create();
         conn.Open();

@@ -3,8 +3,6 @@ using System.Data;
 using Dapper;
 using Drabeno.DeviceSdk.Fiscal;
 using Drabeno.LocalCore.Data;
-using Drabeno.LocalCore.Management;
-using Drabeno.LocalCore.Models;
 using Drabeno.Primitives;
 using Microsoft.Extensions.Logging;
 
@@ -109,7 +107,7 @@ public sealed partial class FiscalCoordinator
         // The document key is built only from saleId, so every return attempt for the same sale
         // carries the same "FRT" value.
         var request = new RefundRequest(
-            saleId, tx.FiscalReceiptNo, "FRT" + saleId, lines, payments, DeviceTransactionId: tx.DeviceTxId);
+            saleId, tx.FiscalReceiptNo, "FRT" + saleId, lines, payments, OriginalDeviceTransactionId: tx.DeviceTxId);
 
         // TimeSpan.Zero means no waiting. If another operation holds the device, for example one
         // waiting for a card, the caller gets Blocked at once.
@@ -177,7 +175,7 @@ public sealed partial class FiscalCoordinator
         // profile stored on the sale's transaction.
         var resolution = await ResolveDeviceAsync(conn, tenantId, branchId, terminalId,
             null, ct, null);
-        if (resolution.Kind != DeviceResolutionKind.Ok || resolution.ProfileId is null)
+        if (resolution.Kind != DeviceResolveKind.Resolved || resolution.ProfileId is null)
         {
             _log.LogWarning(
                 "Kart iadesi cihazsız kaydedilecek: fişi kesen kasada cihaz profili çözülemedi. saleId={SaleId} terminalId={TerminalId} kind={Kind}",
@@ -277,7 +275,7 @@ public sealed partial class FiscalCoordinator
     /// </summary>
     private async Task<FiscalOutcome> RecoverAsync(
         string saleId, string deviceTxId, IFiscalDevice device, CancellationToken ct,
-        FiscalError? trigger = null, bool quietUncertain = false)
+        FiscalError? trigger = null, bool quietUncertain = false, bool trackCardOutcome = true)
     {
         using var conn = _factory.Create();
         conn.Open();
@@ -335,7 +333,7 @@ public sealed partial class FiscalCoordinator
             {
                 _log.LogInformation("Kurtarma başarılı: cihazda fiş zaten kesilmiş, tekrar kesilmedi. saleId={SaleId}", saleId);
                 var recovered = await CompleteAfterReceiptAsync(conn, requestId, saleId, outcome.Receipt, null, null, device);
-                await NoteRecoveredCardSuccessAsync(conn, requestId, saleId, device);
+                if (trackCardOutcome) await NoteRecoveredCardSuccessAsync(conn, requestId, saleId, device);
                 return recovered;
             }
 
@@ -360,7 +358,7 @@ public sealed partial class FiscalCoordinator
                 }
             });
             await MarkExternalCardRecordedAsCashAfterReceiptAsync(conn, saleId, device);
-            await NoteRecoveredCardSuccessAsync(conn, requestId, saleId, device);
+            if (trackCardOutcome) await NoteRecoveredCardSuccessAsync(conn, requestId, saleId, device);
             return new FiscalOutcome("FiscalCompleted", null, null, false, false, null, null, false, default);
         }
 

@@ -46,7 +46,7 @@ public sealed partial class FiscalCoordinator
         if (updated == null) return false;
         // The pending-count cache is cleared only when the status actually changed.
         FiscalPendingCountCache.InvalidateAll();
-        await EmitFiscalStatusEventAsync(conn, tx, saleId, "FiscalProcessing", null, null, ct);
+        await FinalizeSaleFiscalEventAsync(conn, tx, "FiscalProcessing", saleId, null, null, ct);
         return true;
     }
 
@@ -236,14 +236,14 @@ public sealed partial class FiscalCoordinator
                 case "FiscalRecoveryRequired":
                     _log.LogInformation("Mali sahibin sonucu olumsuz ({Status}); follower telafi TETİKLEMEZ (sahip zaten işledi). saleId={SaleId}",
                         status, saleId);
-                    return new FiscalOutcome(status, Message: "Mali işlem bu istekte tamamlanmadı.");
+                    return new FiscalOutcome(status, UserMessage: "Mali işlem bu istekte tamamlanmadı.");
             }
             await Task.Delay(FollowerPollDelay, ct);
         }
 
         _log.LogWarning("Mali sahibin sonucu beklenen sürede gelmedi; istek 'FiscalProcessing' ile dönüyor (cihaza gidilmedi). saleId={SaleId}",
             saleId);
-        return new FiscalOutcome("FiscalProcessing", Message: "Mali cihaz işlemi sürüyor.");
+        return new FiscalOutcome("FiscalProcessing", UserMessage: "Mali cihaz işlemi sürüyor.");
     }
 
     /// <summary>
@@ -276,7 +276,7 @@ public sealed partial class FiscalCoordinator
             "UPDATE sales SET fiscal_status=@Status WHERE id=@Id",
             new { Id = saleId, Status = status }, tx, cancellationToken: ct));
         FiscalPendingCountCache.InvalidateAll();
-        await EmitFiscalStatusEventAsync(conn, tx, saleId, status, error, notRequiredReason, ct);
+        await FinalizeSaleFiscalEventAsync(conn, tx!, status, saleId, error, notRequiredReason, ct);
     }
 
     internal static Task WriteSaleFiscalNotRequiredEventAsync(System.Data.IDbConnection conn,
@@ -284,10 +284,10 @@ public sealed partial class FiscalCoordinator
         string terminalId, string saleId, string notRequiredReason, DateTimeOffset at,
         CancellationToken ct) =>
         OutboxWriter.WriteAsync(conn, tx, dialect, new OutboxEnvelope(
-            Id: Ulid.Derive("FISCAL:NotRequired", saleId),
+            EventId: Ulid.Derive("FISCAL:NotRequired", saleId),
             TenantId: tenantId, BranchId: branchId, TerminalId: terminalId,
-            EntityType: "Sale", EntityId: saleId,
-            EventType: "SaleFiscalized", Version: 1, AggregateVersion: null,
+            AggregateType: "Sale", AggregateId: saleId,
+            EventType: "SaleFiscalized", SchemaVersion: 1, AggregateVersion: null,
             PayloadJson: OutboxWriter.Serialize(new
             {
                 saleId,
@@ -303,8 +303,7 @@ public sealed partial class FiscalCoordinator
                 terminalId,
                 fiscalStatusAt = at,
             }),
-            CreatedAt: at,
-            PartitionKey: null, CorrelationId: null, IsCloudVisible: true), ct);
+            OccurredAt: at), ct);
 
     /// <summary>
     /// When the sale still has a pending completion outbox row, the reason is written into that
@@ -344,10 +343,10 @@ public sealed partial class FiscalCoordinator
         // is null.
         var row = await LoadFiscalEventTxRowAsync(conn, tx, dialect, saleId, completedOnly: true, ct);
         await OutboxWriter.WriteAsync(conn, tx, dialect, new OutboxEnvelope(
-            Id: Ulid.Derive("FISCAL:FiscalCompleted", saleId),
+            EventId: Ulid.Derive("FISCAL:FiscalCompleted", saleId),
             TenantId: tenantId, BranchId: branchId, TerminalId: terminalId,
-            EntityType: "Sale", EntityId: saleId,
-            EventType: "SaleFiscalized", Version: 1, AggregateVersion: null,
+            AggregateType: "Sale", AggregateId: saleId,
+            EventType: "SaleFiscalized", SchemaVersion: 1, AggregateVersion: null,
             PayloadJson: OutboxWriter.Serialize(new
             {
                 saleId,
@@ -362,8 +361,7 @@ public sealed partial class FiscalCoordinator
                 terminalId,
                 fiscalStatusAt = at,
             }),
-            CreatedAt: at,
-            PartitionKey: null, CorrelationId: null, IsCloudVisible: true), ct);
+            OccurredAt: at), ct);
     }
 
     private static async Task<FiscalEventTxRow?> LoadFiscalEventTxRowAsync(System.Data.IDbConnection conn,

@@ -352,7 +352,7 @@ public sealed partial class FiscalCoordinator
         }
 
         var pay = await device.AddPaymentAsync(handle, new FiscalPayment(
-            FiscalPaymentMethod.Cash, new MoneyMinor(cashAmount), null, IsAllowanceCoupon: true), deviceCt);
+            FiscalPaymentMethod.Cash, new MoneyMinor(cashAmount), null, CollectOnDevice: true), deviceCt);
         if (!pay.IsSuccess)
         {
             await device.CancelSaleAsync(handle, deviceCt);

@@ -35,7 +35,7 @@ public static partial class FiscalDeviceProfileEndpointRouteBuilderExtensions
         }
 
         var scope = AuthenticatedScope.From(user);
-        var result = await fiscal.PrintReportAsync(scope.TenantId, scope.BranchId, scope.TerminalId, normalized, physicalTerminalId: null, ct);
+        var result = await fiscal.PrintReportAsync(scope.TenantId, scope.BranchId, scope.TerminalId, normalized, deviceProfileId: null, ct);
         if (!result.IsSuccess)
         {
             return Results.Ok(new { ok = false, kind = normalized, error = result.Error.UserMessage, code = result.Error.Code });
@@ -61,7 +61,7 @@ public static partial class FiscalDeviceProfileEndpointRouteBuilderExtensions
         CancellationToken ct)
     {
         var scope = AuthenticatedScope.From(user);
-        var result = await fiscal.CancelActiveDocumentAsync(scope.TenantId, scope.BranchId, scope.TerminalId, physicalTerminalId: null, ct);
+        var result = await fiscal.CancelActiveDocumentAsync(scope.TenantId, scope.BranchId, scope.TerminalId, deviceProfileId: null, ct);
         return result.IsSuccess
             ? Results.Ok(new { ok = true })
             : Results.Ok(new { ok = false, error = result.Error.UserMessage, code = result.Error.Code });
@@ -137,7 +137,7 @@ public static partial class FiscalDeviceProfileEndpointRouteBuilderExtensions
         CancellationToken ct)
     {
         var scope = AuthenticatedScope.From(user);
-        var result = await fiscal.OptimizeDeviceAsync(scope.TenantId, scope.BranchId, scope.TerminalId, physicalTerminalId: null, ct);
+        var result = await fiscal.OptimizeDeviceAsync(scope.TenantId, scope.BranchId, scope.TerminalId, deviceProfileId: null, ct);
 
         var saleWasCancelled = result.SaleWasCancelled;
         var reconciled = false;

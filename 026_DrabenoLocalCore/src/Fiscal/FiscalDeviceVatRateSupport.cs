@@ -1,6 +1,5 @@
 using Drabeno.DeviceSdk.Fiscal;
 using Drabeno.LocalCore.Data;
-using Drabeno.LocalCore.Hub;
 using Microsoft.Extensions.Logging;
 
 namespace Drabeno.LocalCore.Fiscal;

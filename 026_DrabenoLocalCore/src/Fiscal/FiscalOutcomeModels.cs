@@ -19,14 +19,14 @@ public sealed record FiscalCancelOutcome(
     string? Code);
 
 /// <summary>
-/// Only FiscalStatus, ReceiptNo and UserMessage are required. Every other field defaults to false,
-/// null or the default FiscalCondition, so callers set only what applies. Nullable IsMockReceipt
-/// and CardFailureStreak keep "not reported" apart from false or zero.
+/// Only FiscalStatus is required. Every other field defaults to false, null or the default
+/// FiscalCondition, so callers set only what applies. Nullable IsMockReceipt and CardFailureStreak
+/// keep "not reported" apart from false or zero.
 /// </summary>
 public sealed record FiscalOutcome(
     string FiscalStatus,
-    string? ReceiptNo,
-    string? UserMessage,
+    string? ReceiptNo = null,
+    string? UserMessage = null,
     bool DeviceUnreachable = false,
     bool DeviceNotReady = false,
     string? ErrorCode = null,
@@ -34,7 +34,14 @@ public sealed record FiscalOutcome(
     bool DeviceConfirmedCancelled = false,
     Drabeno.DeviceSdk.Fiscal.FiscalCondition Condition = default,
     bool? IsMockReceipt = null,
-    int? CardFailureStreak = null);
+    int? CardFailureStreak = null,
+    bool RequiresManualRetry = false,
+    bool IsDuplicate = false,
+    string? HqStatus = null,
+    bool ProfileNotFound = false,
+    bool DeviceBusy = false,
+    bool CancellationRequested = false,
+    bool DevicePreSaleConfirmed = false);
 
 /// <summary>
 /// Cihaz optimize işleminin (iptal/sonlandırma) dönüş modelidir

@@ -10,7 +10,7 @@ namespace Drabeno.LocalCore.Fiscal;
 /// Mali fiş akışının satış tarafındaki karar ve yan etki yardımcıları
 /// (satışı tamamlama, otomatik geri alma, kuyruğa bırakma).
 /// </summary>
-public static class FiscalSaleFlow
+public static partial class FiscalSaleFlow
 {
     /// <summary>
     /// Yazarkasa dışında çekilmiş kart ödemesi bulunduğu için satışın geri alınmadığı durumda
@@ -63,12 +63,6 @@ public static class FiscalSaleFlow
         outcome.FiscalStatus == "FiscalCancelledByUser"
         || outcome.OutcomeCertainty is "DefinitelyNotSent"
             or "DefiniteRejection";
-
-    /// <summary>
-    /// Hata kodu yazıcının düşük pil/güç kodu mu?
-    /// </summary>
-    public static bool IsBatteryCode(string? errorCode) =>
-        string.Equals(errorCode, "ERR_PRINTER_BATTERY_LOW_POWER", StringComparison.Ordinal);
 
     /// <summary>
     /// Mali fiş kesildiyse (FiscalCompleted / NotRequired) satışı tamamlar; finalize hatası

@@ -96,11 +96,11 @@ VALUES
         // The envelope id is derived from hareketId rather than newly generated, so each ledger
         // row maps to one envelope id.
         await OutboxWriter.WriteAsync(conn, tx, dialect, new OutboxEnvelope(
-            id: Ulid.Derive("KASAHAREKET", hareketId), tenantId: scope.TenantId,
-            branchId: scope.BranchId, terminalId: scope.TerminalId,
-            entityType: "KasaHesap", entityId: kasaHesapId, eventType: "KasaHareketCreated",
-            schemaVersion: 1, entityVersion: null, payloadJson: payload,
-            occurredAt: now, correlationId: null, causationId: null, false), ct);
+            EventId: Ulid.Derive("KASAHAREKET", hareketId), TenantId: scope.TenantId,
+            BranchId: scope.BranchId, TerminalId: scope.TerminalId,
+            AggregateType: "KasaHesap", AggregateId: kasaHesapId, EventType: "KasaHareketCreated",
+            SchemaVersion: 1, AggregateVersion: null, PayloadJson: payload,
+            OccurredAt: now, CorrelationId: null, CausationId: null, false), ct);
 
         // The audit record is written in the same transaction, so a rolled-back movement leaves no
         // audit trace.
