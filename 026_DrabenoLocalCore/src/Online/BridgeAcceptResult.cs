@@ -2,7 +2,6 @@ using Dapper;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Restaurant;
 using Drabeno.LocalCore.Restaurant.Recipes;
-using Drabeno.LocalCore.Restaurant.Rooms;
 using Drabeno.Primitives;
 
 namespace Drabeno.LocalCore.Online;

@@ -36,7 +36,7 @@ public static class OnlineHubGatewayResolver
                 TenantId: stored.TenantId,
                 BranchId: stored.BranchId,
                 PollSeconds: pollSeconds,
-                Brands: tenantBrands.Select(b => new OnlineHubBrandKey(b.Id, b.Name, b.StoreKey)).ToList());
+                ExtraBrands: tenantBrands.Select(b => new OnlineHubBrandKey(b.Id, b.Name, b.StoreKey)).ToList());
             return (opts, new OnlineHubBootState(OnlineHubBootState.SourceTechnical,
                 OnlineHubConnectionStore.Fingerprint(stored.StoreKey),
                 OnlineHubBrandStore.Fingerprint(tenantBrands)));
@@ -49,7 +49,7 @@ public static class OnlineHubGatewayResolver
             TenantId: config["OnlineMarketplace:Gateway:TenantId"] ?? "",
             BranchId: config["OnlineMarketplace:Gateway:BranchId"] ?? "",
             PollSeconds: pollSeconds,
-            Brands: null);
+            ExtraBrands: null);
         // The key is not matched against the store key pattern here; any non-blank key with
         // Enabled set counts as CONFIG.
         var active = env.Enabled && !string.IsNullOrWhiteSpace(env.StoreKey);

@@ -220,7 +220,7 @@ public sealed class OnlineMarketplaceService
         }
 
         var order = await _repo.GetOrderAsync(scope.TenantId, orderId, ct);
-        var outcome = wasNew ? IngestOutcome.Received : IngestOutcome.Duplicate;
+        var outcome = wasNew ? IngestOutcome.Created : IngestOutcome.Duplicate;
 
         // Otomatik kabul + adisyona çevirme; sipariş okunamadıysa adisyon açılmaz.
         BridgeAcceptResult? accept = order is null

@@ -2,7 +2,6 @@ using System.Data;
 using Dapper;
 using Drabeno.LocalCore.CloudSync.Outbox;
 using Drabeno.LocalCore.Data;
-using Drabeno.Patron.Shared.Online;
 using Drabeno.Sync.Contracts.Payloads;
 
 namespace Drabeno.LocalCore.Online;

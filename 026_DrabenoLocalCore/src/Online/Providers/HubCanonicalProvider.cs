@@ -56,14 +56,14 @@ public sealed class HubCanonicalProvider : IOnlineMarketplaceProvider, IHubEvent
     public string ProviderCode { get; }
 
     public ProviderCapabilities GetCapabilities() => new(
-        SupportsMenuSync: true,
-        SupportsOrderAccept: true,
-        SupportsOrderReject: true,
-        SupportsReadyForPickup: true,
-        SupportsDelivered: false,        // Hub ready→end courier lifecycle'a eşler
-        SupportsCallbackStatus: true,
-        SupportsItemMapping: true,
-        SupportsOptionMapping: true,
+        true,
+        true,
+        true,
+        true,
+        false,        // Hub ready→end courier lifecycle'a eşler
+        true,
+        true,
+        true,
         false, false, false, true,
         false, false, false, false, false, false);
 
@@ -84,8 +84,8 @@ public sealed class HubCanonicalProvider : IOnlineMarketplaceProvider, IHubEvent
             var order = root.GetProperty("order");
             ev = new HubOrderEvent(
                 EventType: Str(root, "eventType") ?? "",
-                OrderId: Str(order, "id") ?? "",
-                OrderStatus: Str(order, "status"),
+                HubOrderId: Str(order, "id") ?? "",
+                CanonicalStatus: Str(order, "status"),
                 ReasonCode: Str(root, "reasonCode"));
             return true;
         }
@@ -154,14 +154,14 @@ public sealed class HubCanonicalProvider : IOnlineMarketplaceProvider, IHubEvent
         // is disposed.
         var items = Arr(order, "items").Select(i => new NormalizedOnlineItem(
             ProviderItemId: Str(i, "canonicalProductId") ?? Str(i, "externalCode") ?? Str(i, "providerItemId"),
-            ExternalCode: Str(i, "externalCode"),
-            Name: Str(i, "name") ?? "",
-            QuantityMilli: Long(i, "quantityMilli"),
+            ProviderSku: Str(i, "externalCode"),
+            ProviderName: Str(i, "name") ?? "",
+            Quantity: Long(i, "quantityMilli"),
             UnitPriceMinor: Minor(i, "unitPrice"),
             TotalPriceMinor: Minor(i, "totalPrice"),
-            Note: Str(i, "note"),
+            CustomerNote: Str(i, "note"),
             Modifiers: Flatten(Arr(i, "modifiers"), "").ToList(),
-            LineId: Str(i, "lineId"))).ToList();
+            ProviderLineId: Str(i, "lineId"))).ToList();
 
         // Only the first payment is read. With no payments this is a default JsonElement of kind
         // Undefined, which is why every read of it checks for Object first.
@@ -196,8 +196,8 @@ public sealed class HubCanonicalProvider : IOnlineMarketplaceProvider, IHubEvent
             ProviderCode: ProviderCode,
             ProviderOrderId: Str(order, "id") ?? throw new InvalidOperationException("Hub sipariş kimliği yok."),
             ProviderStoreId: Str(order, "providerStoreId"),
-            DisplayId: Str(order, "displayId"),
-            Fulfillment: Str(order, "fulfillmentType") switch
+            ProviderDisplayOrderId: Str(order, "displayId"),
+            OrderType: Str(order, "fulfillmentType") switch
             {
                 "PICKUP" => "PICKUP",
                 "DINE_IN" => "DINE_IN",
@@ -207,37 +207,37 @@ public sealed class HubCanonicalProvider : IOnlineMarketplaceProvider, IHubEvent
             CustomerPhoneMasked: MaskPhone(customer is { } c2 ? Str(c2, "phone") : null),
             CustomerNote: Str(order, "customerNote"),
             RestaurantNote: Str(order, "restaurantNote"),
-            AddressText: address is { } a
+            DeliveryAddress: address is { } a
                 ? string.Join(", ", new[] { Str(a, "line1"), Str(a, "line2"), Str(a, "district"), Str(a, "city") }
                     .Where(s => !string.IsNullOrWhiteSpace(s)))
                 : null,
-            Latitude: address is { } l1 && l1.TryGetProperty("latitudeE6", out var la) && la.ValueKind == JsonValueKind.Number
+            DeliveryLat: address is { } l1 && l1.TryGetProperty("latitudeE6", out var la) && la.ValueKind == JsonValueKind.Number
                 ? la.GetInt64() / 1_000_000.0 : null,
-            Longitude: address is { } l2 && l2.TryGetProperty("longitudeE6", out var lo) && lo.ValueKind == JsonValueKind.Number
+            DeliveryLng: address is { } l2 && l2.TryGetProperty("longitudeE6", out var lo) && lo.ValueKind == JsonValueKind.Number
                 ? lo.GetInt64() / 1_000_000.0 : null,
-            Courier: address is { } l3 ? Str(l3, "district") : null,
+            DeliveryRegion: address is { } l3 ? Str(l3, "district") : null,
             SubtotalMinor: Minor(totals, "subtotal"),
-            OnlineDiscountMinor: Minor(totals, "discountTotal"),
+            DiscountMinor: Minor(totals, "discountTotal"),
             DeliveryFeeMinor: Minor(totals, "deliveryFee"),
             ServiceFeeMinor: Minor(totals, "serviceFee"),
             TipMinor: Minor(totals, "tip"),
-            GrandTotalMinor: Minor(totals, "grandTotal"),
+            TotalMinor: Minor(totals, "grandTotal"),
             Currency: currency,
-            PaymentKind: paymentKind,
-            MethodRaw: payment.ValueKind == JsonValueKind.Object ? Str(payment, "methodRaw") : null,
-            SettlementEntity: paymentKind == "PLATFORM_PREPAID" ? "PLATFORM" : "CUSTOMER",
+            PaymentStatus: paymentKind,
+            PaymentMethodRaw: payment.ValueKind == JsonValueKind.Object ? Str(payment, "methodRaw") : null,
+            PaymentOwner: paymentKind == "PLATFORM_PREPAID" ? "PLATFORM" : "CUSTOMER",
             DeliveryOwner: ownerKind,
-            ProviderStatus: Str(order, "providerStatus"),
-            EstimatedDeliveryAt: delivery is { } d2 ? Time(d2, "estimatedDeliveryAt") : null,
+            ProviderStatusRaw: Str(order, "providerStatus"),
+            RequestedDeliveryAt: delivery is { } d2 ? Time(d2, "estimatedDeliveryAt") : null,
             ScheduledAt: Time(order, "scheduledAt"),
-            OccurredAt: Time(root, "occurredAt"),
+            ProviderEventTs: Time(root, "occurredAt"),
             Items: items,
             InitialStatus: InitialStatusOf(Str(order, "status")),
-            IsTestOrder: order.TryGetProperty("isTestOrder", out var tst) && tst.ValueKind == JsonValueKind.True,
-            CourierDispatchKind: metadata is { } m3 ? Str(m3, "code") : null,
-            PartnerDeliveryInstructions: address is { } a2 && Str(a2, "instructions") is { } ins
+            IsTest: order.TryGetProperty("isTestOrder", out var tst) && tst.ValueKind == JsonValueKind.True,
+            ProviderOrderCode: metadata is { } m3 ? Str(m3, "code") : null,
+            DeliveryInstructions: address is { } a2 && Str(a2, "instructions") is { } ins
                                          && !string.IsNullOrWhiteSpace(ins) ? ins.Trim() : null,
-            HandoverCode: metadata is { } m4 && Str(m4, "shortCode") is { } sc
+            ProviderShortCode: metadata is { } m4 && Str(m4, "shortCode") is { } sc
                           && !string.IsNullOrWhiteSpace(sc) ? sc.Trim() : null,
             Discounts: Arr(order, "discounts")
                 .Select(d => new NormalizedOnlineDiscount(
@@ -248,7 +248,7 @@ public sealed class HubCanonicalProvider : IOnlineMarketplaceProvider, IHubEvent
                 .Where(d => d.AmountMinor != 0)
                 .ToList(),
             PreparationMinutes: PreparationMinutesOf(metadata),
-            PromisedReadyAt: metadata is { } m5 ? Time(m5, "promisedAt") : null);
+            PromisedAt: metadata is { } m5 ? Time(m5, "promisedAt") : null);
     }
 
     public static int? ReadPreparationMinutes(string rawJson)
@@ -305,8 +305,8 @@ public sealed class HubCanonicalProvider : IOnlineMarketplaceProvider, IHubEvent
             var name = prefix + Str(m, "name");
             yield return new NormalizedOnlineModifier(
                 ProviderModifierId: Str(m, "canonicalOptionId") ?? Str(m, "externalCode") ?? Str(m, "providerModifierId"),
-                Name: name,
-                QuantityMilli: Long(m, "quantityMilli"),
+                ProviderName: name,
+                Quantity: Long(m, "quantityMilli"),
                 UnitPriceMinor: Minor(m, "unitPrice"));
             // Children come right after their parent, with the full path as the name, so a child
             // "Ice" under "Cola" becomes "Cola › Ice". A missing name contributes nothing to the
