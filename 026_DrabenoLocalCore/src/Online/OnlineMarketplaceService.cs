@@ -1,7 +1,6 @@
 using System.Data;
 using System.Text.Json;
 using Dapper;
-using Drabeno.Contracts.Restaurant;
 using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.CloudSync.Commands;
 using Drabeno.LocalCore.Data;
