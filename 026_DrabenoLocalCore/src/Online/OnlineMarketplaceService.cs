@@ -1,7 +1,6 @@
 using System.Data;
 using System.Text.Json;
 using Dapper;
-using Drabeno.Contracts.Restaurant;
 using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.CloudSync.Commands;
 using Drabeno.LocalCore.Data;
@@ -220,7 +219,7 @@ public sealed class OnlineMarketplaceService
         }
 
         var order = await _repo.GetOrderAsync(scope.TenantId, orderId, ct);
-        var outcome = wasNew ? IngestOutcome.Received : IngestOutcome.Duplicate;
+        var outcome = wasNew ? IngestOutcome.Created : IngestOutcome.Duplicate;
 
         // Otomatik kabul + adisyona çevirme; sipariş okunamadıysa adisyon açılmaz.
         BridgeAcceptResult? accept = order is null
