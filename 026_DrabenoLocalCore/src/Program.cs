@@ -514,6 +514,23 @@ global::Drabeno.LocalCore.Fiscal.FiscalServiceRegistration.AddFiscalDevices(buil
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceEventWriter>();
 builder.Services.AddHostedService<global::Drabeno.LocalCore.Fiscal.FiscalDeviceInitializer>();
 
+// İçerik çevirileri, firma adresi (uzak erişim yolu: Patron tüneli / bulut köprüsü) ve kiracı ayarları.
+builder.Services.AddAuthorization(options => options.AddPolicy(
+    Drabeno.LocalCore.Localization.ContentTranslationEndpoints.ManagePolicy,
+    policy => policy.RequireAssertion(ctx => Permissions.Has(ctx.User, Permissions.ProductManage)
+        || Permissions.Has(ctx.User, Permissions.RestaurantMenuManage))));
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.ICloudSyncRuntime>(new Drabeno.LocalCore.CloudSync.StaticCloudSyncRuntime(
+    builder.Configuration.GetValue<bool>("CloudSync:Enabled"),
+    builder.Configuration["CloudSync:BaseUrl"] ?? string.Empty,
+    builder.Configuration["CloudSync:DeviceSecret"] ?? string.Empty));
+builder.Services.AddSingleton<Drabeno.Patron.Shared.IPatronSharedSecretProtector, Drabeno.Patron.Shared.PatronSharedSecretProtector>();
+builder.Services.AddSingleton<Drabeno.Patron.Shared.IPatronSharedSecretStore, Drabeno.Patron.Shared.PatronSharedSecretStore>();
+builder.Services.AddSingleton<Drabeno.Patron.Shared.IPatronTunnelTokenStore, Drabeno.Patron.Shared.PatronTunnelTokenStore>();
+builder.Services.AddSingleton<Drabeno.Patron.Shared.IPatronInstallationMetadataStore, Drabeno.Patron.Shared.PatronInstallationMetadataStore>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.IPatronSecretProtector, Drabeno.LocalCore.Patron.PatronSecretProtector>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.IPatronInstallationService, Drabeno.LocalCore.Patron.PatronInstallationService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Bridge.BridgeRemoteResolver>();
+
 var app = builder.Build();
 
 // Caller-id port: only /caller-id/device and /health/live are served.
@@ -785,6 +802,9 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
+// İçerik çevirileri ve firma adresi.
+Drabeno.LocalCore.Localization.ContentTranslationEndpoints.MapContentTranslationEndpoints(app);
+Drabeno.LocalCore.Sites.FirmAddressEndpoints.MapFirmAddressEndpoints(app);
 
 // Runs in its own scope so scoped services resolved for startup are disposed when it ends.
 Func<IServiceProvider, CancellationToken, Task> runStartupSequenceAsync = async (startupServices, startupCt) =>

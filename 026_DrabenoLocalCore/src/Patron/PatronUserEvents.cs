@@ -85,12 +85,11 @@ public static class PatronUserEvents
         // The message id derives from the version, email and password hash, keyed on the user id,
         // so every credential change yields a distinct event.
         await OutboxWriter.WriteAsync(conn, tx, dialect, new OutboxEnvelope(
-            MessageId: Drabeno.LocalCore.Domain.Ulid.Derive(
+            EventId: Drabeno.LocalCore.Domain.Ulid.Derive(
                 $"PatronUserUpserted:{version}:{row.Email}:{row.PasswordHash}", row.Id),
-            TenantId: row.TenantId, BranchId: localBranchId, DeviceId: null, EntityType: "PatronUser", EntityId: row.Id,
-            EventType: "PatronUserUpserted", SchemaVersion: 1, SyncVersion: version,
-            PayloadJson: OutboxWriter.Serialize(payload), updatedAt, null, null,
-            HasCanonicalBranchProjection: true), ct);
+            TenantId: row.TenantId, BranchId: localBranchId, TerminalId: null, AggregateType: "PatronUser", AggregateId: row.Id,
+            EventType: "PatronUserUpserted", SchemaVersion: 1, AggregateVersion: version,
+            PayloadJson: OutboxWriter.Serialize(payload), updatedAt, null, null), ct);
         return true;
     }
 

@@ -40,7 +40,7 @@ public sealed class QrMenuPublishTriggerFilter : IEndpointFilter
                         conn.Open();
                         var timeProvider = http.RequestServices.GetService<TimeProvider>() ?? TimeProvider.System;
                         await QrMenuPublishRequests.MarkDirtyAsync(
-                            conn, transaction: null, tenant, branch, timeProvider.GetUtcNow());
+                            conn, null, tenant, branch, timeProvider.GetUtcNow(), http.RequestAborted);
                     }
                     catch (OperationCanceledException)
                     {
