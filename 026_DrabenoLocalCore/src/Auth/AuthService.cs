@@ -206,7 +206,7 @@ public sealed class AuthService
 
         await conn.ExecuteAsync(new CommandDefinition(
             "UPDATE users SET failed_login_count=0, locked_until=NULL, updated_at=@Now WHERE id=@Id",
-            new { user.id, Now = now }, cancellationToken: ct));
+            new { Id = user.id, Now = now }, cancellationToken: ct));
 
         var authenticated = await CreateAuthenticatedUserAsync(
             conn, terminal, user, "daily_admin", handheld, ct);
@@ -514,7 +514,7 @@ public sealed class AuthService
             {
                 await conn.ExecuteAsync(new CommandDefinition(
                     "UPDATE users SET failed_login_count=0, updated_at=@Now WHERE id=@Id",
-                    new { user.id, Now = _clock.GetUtcNow() }, cancellationToken: ct));
+                    new { Id = user.id, Now = _clock.GetUtcNow() }, cancellationToken: ct));
             }
             return true;
         }
