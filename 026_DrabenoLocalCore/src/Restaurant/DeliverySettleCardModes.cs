@@ -8,7 +8,6 @@ using Drabeno.LocalCore.Cari;
 using Drabeno.LocalCore.CloudSync.Outbox;
 using Drabeno.LocalCore.Customers;
 using Drabeno.LocalCore.Data;
-using Drabeno.LocalCore.Money;
 using Drabeno.Sync.Contracts.Payloads;
 
 // Delivery settle payment-method modes.
