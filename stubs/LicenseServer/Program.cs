@@ -9,7 +9,7 @@ using Microsoft.Extensions.Configuration;
 
 var config = new ConfigurationBuilder().AddEnvironmentVariables().AddCommandLine(args).Build();
 await using var server = await LicenseServerStandIn.StartAsync(int.Parse(config["Port"] ?? "5392"));
-Console.WriteLine($"Licence server stand-in (refuses every device) on {server.BaseUrl}");
+Console.WriteLine($"Licence server stand-in (refuses every registration) on {server.BaseUrl}");
 Console.WriteLine($"Certificate SHA-256: {server.CertificateFingerprint}");
 if (config["AdmitInstallation"] is { Length: > 0 } admitted)
     Console.WriteLine($"Device token for {admitted}: {server.AdmitDevice(admitted)}");
