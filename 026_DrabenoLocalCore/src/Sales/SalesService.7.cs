@@ -2,7 +2,6 @@ using System.Text.Json;
 using Dapper;
 using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Customers;
-using Drabeno.LocalCore.Sync;
 using Microsoft.Extensions.Logging;
 using Npgsql;
 

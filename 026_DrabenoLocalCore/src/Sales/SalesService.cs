@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Drabeno.LocalCore.Data;
-using Drabeno.LocalCore.Offline;
 using Dapper;
 using Microsoft.Data.Sqlite;
 

@@ -2,7 +2,6 @@ using Dapper;
 using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Infrastructure;
 using Drabeno.LocalCore.ProCari;
-using Drabeno.LocalCore.Promotions;
 using Drabeno.Primitives;
 using Microsoft.Data.Sqlite;
 
