@@ -532,6 +532,8 @@ builder.Services.AddSingleton<Drabeno.Patron.Shared.IPatronInstallationMetadataS
 builder.Services.AddSingleton<Drabeno.LocalCore.Patron.IPatronSecretProtector, Drabeno.LocalCore.Patron.PatronSecretProtector>();
 builder.Services.AddSingleton<Drabeno.LocalCore.Patron.IPatronInstallationService, Drabeno.LocalCore.Patron.PatronInstallationService>();
 builder.Services.AddSingleton<Drabeno.LocalCore.Bridge.BridgeRemoteResolver>();
+// Satış ve mali akış: saklanan mali kodun profil adaptörüyle sınıflandırılması.
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.IFiscalConditionResolver, global::Drabeno.LocalCore.Fiscal.FiscalConditionResolver>();
 
 var app = builder.Build();
 
