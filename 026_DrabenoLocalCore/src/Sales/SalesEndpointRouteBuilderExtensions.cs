@@ -214,7 +214,7 @@ public static class SalesEndpointRouteBuilderExtensions
                     try
                     {
                         var flow = await sales.FinalizeSaleAfterFiscalSuccessAsync(result.SaleId, none);
-                        if (flow is not (SaleFinalizeOutcome.AlreadyFinalized or SaleFinalizeOutcome.FinalizedCompleted))
+                        if (flow is not (SaleFinalizeOutcome.AlreadyFinalized or SaleFinalizeOutcome.Finalized))
                             log.LogCritical("MALİ FİŞ KESİLDİ ama satış tamamlanamadı ({Outcome}). saleId={SaleId}", flow, result.SaleId);
                     }
                     catch (Exception ex)

@@ -133,7 +133,7 @@ public sealed partial class SalesService : ISaleFinalizer
     /// </summary>
     public Task<SaleResult> CreateSaleWithinTransactionAsync(
         CreateSaleCommand cmd, IDbConnection conn, IDbTransaction tx, DateTimeOffset now, CancellationToken ct)
-        => CreateSaleCoreAsync(cmd, conn, tx, now, ct);
+        => FinalizeSaleAsync(cmd, conn, tx, now, ct);
 
     internal async Task<long> UpsertSnapshotAsync(
         IDbConnection conn, IDbTransaction tx, string tenantId, string branchId, string warehouseId,

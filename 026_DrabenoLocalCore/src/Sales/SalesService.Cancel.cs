@@ -54,7 +54,7 @@ public sealed partial class SalesService
         {
             var status = await conn.ExecuteScalarAsync<string?>(new CommandDefinition(
                 "SELECT status FROM sales WHERE id=@SaleId AND tenant_id=@TenantId AND branch_id=@BranchId",
-                new { SaleId = saleId, TenantId = tenantId, BranchId = branchId }, tx, ct));
+                new { SaleId = saleId, TenantId = tenantId, BranchId = branchId }, tx, cancellationToken: ct));
             if (status == null) throw new SaleValidationException("Satış bulunamadı.", "SALE_NOT_FOUND");
             // A sale that is not Cancelled is left untouched and the call succeeds, so repeating
             // it is harmless.
@@ -71,7 +71,7 @@ public sealed partial class SalesService
                 """
                 SELECT id, warehouse_id, product_id, variant_id, quantity, unit
                 FROM stock_movements WHERE document_id=@SaleId AND movement_type='SALE'
-                """, new { SaleId = saleId }, tx, ct));
+                """, new { SaleId = saleId }, tx, cancellationToken: ct));
             var reinstateStock = new List<StockComponentV2Wire>();
             foreach (var o in originals)
             {
@@ -79,11 +79,11 @@ public sealed partial class SalesService
                 // reinstated, so it is skipped rather than inserted twice.
                 var uncancelEventId = UncancelKey(gen, o.id);
                 var existing = await conn.ExecuteScalarAsync<string?>(new CommandDefinition(
-                    "SELECT id FROM stock_movements WHERE source_event_id=@Sid", new { Sid = uncancelEventId }, tx, ct));
+                    "SELECT id FROM stock_movements WHERE source_event_id=@Sid", new { Sid = uncancelEventId }, tx, cancellationToken: ct));
                 if (existing != null) continue;
                 var cancelEventId = CancelKey(gen, o.id);
                 var cancelReinsert = await conn.ExecuteScalarAsync<string?>(new CommandDefinition(
-                    "SELECT id FROM stock_movements WHERE source_event_id=@Sid", new { Sid = cancelEventId }, tx, ct));
+                    "SELECT id FROM stock_movements WHERE source_event_id=@Sid", new { Sid = cancelEventId }, tx, cancellationToken: ct));
                 // Without a cancel movement for this generation there is nothing to undo for this
                 // original.
                 if (cancelReinsert == null) continue;
@@ -107,7 +107,7 @@ public sealed partial class SalesService
                         ProductId = o.product_id, VariantId = o.variant_id, Quantity = o.quantity, Unit = o.unit,
                         SaleId = saleId, UserId = userId, TerminalId = terminalId, SourceEventId = uncancelEventId,
                         ReversalOfMovementId = cancelReinsert, SourceSaleId = saleId, Now = now
-                    }, tx, ct));
+                    }, tx, cancellationToken: ct));
                 await UpsertSnapshotAsync(conn, tx, tenantId, branchId, o.warehouse_id, o.product_id, o.quantity, movementId, now, ct, o.variant_id);
                 // Only outgoing lines (negative quantity) go to the server, negated to a positive
                 // amount. For example, a -3 movement is sent as 3.
@@ -123,7 +123,7 @@ public sealed partial class SalesService
                 FROM kasa_hareket
                 WHERE reference_type IN ('Sale', @AltRef) AND reference_id=@SaleId
                   AND hareket_rolu NOT LIKE '%-IPTAL%' AND hareket_rolu NOT LIKE '%-GERIAL%'
-                """, new { SaleId = saleId, AltRef = "SaleAlternativeCompletion" }, tx, ct));
+                """, new { SaleId = saleId, AltRef = "SaleAlternativeCompletion" }, tx, cancellationToken: ct));
             foreach (var kasa in kasaRows)
             {
                 var reapplyId = CancelKey(gen, kasa.id);
@@ -140,13 +140,13 @@ public sealed partial class SalesService
 
             var cariRows = await conn.QueryAsync<CariHareketForCancelRow>(new CommandDefinition(
                 "SELECT id, cari_id, yon, tutar_kurus FROM cari_hareket WHERE kaynak='satis' AND kaynak_id=@SaleId",
-                new { SaleId = saleId }, tx, ct));
+                new { SaleId = saleId }, tx, cancellationToken: ct));
             foreach (var cari in cariRows)
             {
                 // The customer-account entry is re-posted only when its cancellation entry exists
                 // under CancelKey.
                 var cancelExists = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
-                    "SELECT COUNT(*) FROM cari_hareket WHERE id=@Id", new { Id = CancelKey(gen, cari.id) }, tx, ct));
+                    "SELECT COUNT(*) FROM cari_hareket WHERE id=@Id", new { Id = CancelKey(gen, cari.id) }, tx, cancellationToken: ct));
                 if (cancelExists == 0) continue;
                 var scope = new AuthenticatedScope(tenantId, branchId, terminalId, string.Empty, userId);
                 await CariLedger.TryInsertHareketAsync(conn, tx, _dialect, scope, UncancelKey(gen, cari.id),
@@ -155,15 +155,15 @@ public sealed partial class SalesService
 
             await conn.ExecuteAsync(new CommandDefinition(
                 "UPDATE sales SET status='Completed', cancel_kind=NULL, updated_at=@Now WHERE id=@SaleId",
-                new { SaleId = saleId, Now = now }, tx, ct));
+                new { SaleId = saleId, Now = now }, tx, cancellationToken: ct));
             // Invalidated again after commit. A read between this call and the commit could
             // otherwise re-cache the pre-commit count.
             FiscalPendingCountCache.Invalidate(tenantId);
 
             var saleLinesJson = await conn.QueryAsync<UncancelLineRow>(new CommandDefinition(
-                "SELECT product_id, quantity, unit_price, line_total FROM sale_lines WHERE sale_id=@Id ORDER BY line_no", new { Id = saleId }, tx, ct));
+                "SELECT product_id, quantity, unit_price, line_total FROM sale_lines WHERE sale_id=@Id ORDER BY line_no", new { Id = saleId }, tx, cancellationToken: ct));
             var salePaymentsJson = await conn.QueryAsync<UncancelPaymentRow>(new CommandDefinition(
-                "SELECT method, amount, change_given FROM sale_payments WHERE sale_id=@Id", new { Id = saleId }, tx, ct));
+                "SELECT method, amount, change_given FROM sale_payments WHERE sale_id=@Id", new { Id = saleId }, tx, cancellationToken: ct));
             var payload = JsonSerializer.Serialize(new
             {
                 saleId,
@@ -185,7 +185,7 @@ public sealed partial class SalesService
                 VALUES
                  (@Id, @TenantId, @BranchId, @TerminalId, @UserId, 'sale.uncancel', 'Sale', @SaleId, @NewValue, @Now)
                 """,
-                new { Id = Ulid.NewUlid(now), TenantId = tenantId, BranchId = branchId, TerminalId = terminalId, UserId = userId, SaleId = saleId, NewValue = payload, Now = now }, tx, ct));
+                new { Id = Ulid.NewUlid(now), TenantId = tenantId, BranchId = branchId, TerminalId = terminalId, UserId = userId, SaleId = saleId, NewValue = payload, Now = now }, tx, cancellationToken: ct));
             tx.Commit();
             FiscalPendingCountCache.Invalidate(tenantId);
             // Runs after commit and outside the transaction, so the stored reinstatement does not
@@ -203,13 +203,13 @@ public sealed partial class SalesService
     {
         var committedCancellations = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
             "SELECT COUNT(*) FROM audit_logs WHERE entity_type='Sale' AND entity_id=@SaleId AND action='sale.cancel'",
-            new { SaleId = saleId }, tx, ct));
+            new { SaleId = saleId }, tx, cancellationToken: ct));
         return 1 + (int)committedCancellations;
     }
 
     private static async Task<bool> KasaHareketExistsAsync(System.Data.IDbConnection conn, System.Data.IDbTransaction tx, string id, CancellationToken ct)
     {
-        var n = await conn.ExecuteScalarAsync<long>(new CommandDefinition("SELECT COUNT(*) FROM kasa_hareket WHERE id=@Id", new { Id = id }, tx, ct));
+        var n = await conn.ExecuteScalarAsync<long>(new CommandDefinition("SELECT COUNT(*) FROM kasa_hareket WHERE id=@Id", new { Id = id }, tx, cancellationToken: ct));
         return n > 0;
     }
 }
