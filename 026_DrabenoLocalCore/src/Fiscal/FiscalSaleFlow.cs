@@ -105,11 +105,10 @@ public static partial class FiscalSaleFlow
 
         try
         {
-            // Ownership is not enforced here, and the fixed PaymentFailed reason marks the cancel
-            // as automatic.
+            // The fixed PaymentFailed kind marks the cancel as automatic.
             await sales.CancelSaleAsync(saleId, scope.TenantId, scope.BranchId,
-                scope.TerminalId, scope.UserId, ct, explicitTerminalOwnership: false,
-                cancelReason: "PaymentFailed");
+                scope.TerminalId, scope.UserId, ct, fiscalCancellationConfirmed: false,
+                cancelKind: "PaymentFailed");
             log.LogWarning("Mali fiş kesilmedi ({Reason}): satış otomatik geri alındı (stok/kasa/cari reversal). saleId={SaleId}",
                 reason, saleId);
             return "AutoVoided";
@@ -134,7 +133,7 @@ public static partial class FiscalSaleFlow
                 try
                 {
                     await sales.CancelSaleAsync(saleId, scope.TenantId, scope.BranchId,
-                        scope.TerminalId, scope.UserId, ct, explicitTerminalOwnership: false, cancelReason: "PaymentFailed");
+                        scope.TerminalId, scope.UserId, ct, fiscalCancellationConfirmed: false, cancelKind: "PaymentFailed");
                     log.LogWarning("Cihaz belgesi çözüldükten sonra satış otomatik geri alındı ({Reason}). saleId={SaleId}",
                         reason, saleId);
                     return "AutoVoided";

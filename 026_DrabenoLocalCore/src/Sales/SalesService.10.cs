@@ -78,7 +78,7 @@ public sealed partial class SalesService : ISaleFinalizer
                 new Drabeno.Primitives.MoneyMinor(existing.total_vat),
                 new Drabeno.Primitives.MoneyMinor(existing.total_discount),
                 existing.fiscal_status,
-                FromIdempotencyCache: true,
+                WasAlreadyCreated: true,
                 NegativeStockWarning: false,
                 QueueNo: (int?)existing.queue_no,
                 0L);
@@ -746,7 +746,7 @@ public sealed partial class SalesService : ISaleFinalizer
 
         return new SaleResult(saleId, documentNo,
             grandComputed.GrandTotal, grandComputed.SubtotalNet, grandComputed.TotalVat, grandComputed.TotalDiscount,
-            fiscalStatus, FromIdempotencyCache: false,
+            fiscalStatus, WasAlreadyCreated: false,
             NegativeStockWarning: negativeStockWarning, QueueNo: queueNo,
             proCariOutcome.AppliedAmount);
     }

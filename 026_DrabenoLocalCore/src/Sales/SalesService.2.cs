@@ -220,11 +220,11 @@ public sealed partial class SalesService : ISaleFinalizer
             ?? throw new SaleValidationException("Satış bulunamadı.", "SALE_NOT_FOUND");
 
         // A repeat cancel is a no-op. The transaction is still committed to end it, and the result
-        // carries AlreadyCancelled so callers can tell the two cases apart.
+        // carries WasAlreadyCancelled so callers can tell the two cases apart.
         if (sale.status == "Cancelled")
         {
             tx.Commit();
-            return new SaleCancellationResult(saleId, sale.status, AlreadyCancelled: true);
+            return new SaleCancellationResult(saleId, sale.status, WasAlreadyCancelled: true);
         }
 
         // The pattern binds as fiscal_status is ("FiscalFailed" or "FiscalRecoveryRequired"), and
@@ -282,7 +282,7 @@ public sealed partial class SalesService : ISaleFinalizer
         {
             await AbandonDraftWithinTxAsync(conn, tx, saleId, now, ct, resolvedCancelKind);
             tx.Commit();
-            return new SaleCancellationResult(saleId, "Cancelled", AlreadyCancelled: false);
+            return new SaleCancellationResult(saleId, "Cancelled", WasAlreadyCancelled: false);
         }
 
         // Each cancel/uncancel cycle gets its own generation number, and every key written below
@@ -486,7 +486,7 @@ public sealed partial class SalesService : ISaleFinalizer
         // This runs after commit using the factory rather than this connection, so its work is not
         // part of the cancel transaction.
         await Online.OnlineOrderEvents.TryOnSaleStatusChangedAsync(_factory, _dialect, tenantId, terminalId, saleId, now, ct);
-        return new SaleCancellationResult(saleId, "Cancelled", AlreadyCancelled: false);
+        return new SaleCancellationResult(saleId, "Cancelled", WasAlreadyCancelled: false);
         }
         catch
         {

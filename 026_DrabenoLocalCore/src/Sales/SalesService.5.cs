@@ -261,8 +261,4 @@ WHERE p.tenant_id=@TenantId AND p.id IN @Ids AND p.deleted_at IS NULL",
     }
 
     private sealed record CounterCodeRow(long document_counter, string code);
-
-    private sealed partial record ExistingSaleRow(string id, string tenant_id, string branch_id, string terminal_id,
-        string document_no, long grand_total, long subtotal_net, long total_vat, long total_discount,
-        string fiscal_status, long? queue_no);
 }
