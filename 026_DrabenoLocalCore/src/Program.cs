@@ -516,6 +516,24 @@ builder.Services.AddHostedService<global::Drabeno.LocalCore.Fiscal.FiscalDeviceI
 
 // Mali koordinatör (satış tarafı): cihaz çözümü, satış/iade/rapor, kurtarma; önbellekleri tek örnekte.
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.FiscalCoordinator>();
+// İçerik çevirileri, firma adresi (uzak erişim yolu: Patron tüneli / bulut köprüsü) ve kiracı ayarları.
+builder.Services.AddAuthorization(options => options.AddPolicy(
+    Drabeno.LocalCore.Localization.ContentTranslationEndpoints.ManagePolicy,
+    policy => policy.RequireAssertion(ctx => Permissions.Has(ctx.User, Permissions.ProductManage)
+        || Permissions.Has(ctx.User, Permissions.RestaurantMenuManage))));
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.ICloudSyncRuntime>(new Drabeno.LocalCore.CloudSync.StaticCloudSyncRuntime(
+    builder.Configuration.GetValue<bool>("CloudSync:Enabled"),
+    builder.Configuration["CloudSync:BaseUrl"] ?? string.Empty,
+    builder.Configuration["CloudSync:DeviceSecret"] ?? string.Empty));
+builder.Services.AddSingleton<Drabeno.Patron.Shared.IPatronSharedSecretProtector, Drabeno.Patron.Shared.PatronSharedSecretProtector>();
+builder.Services.AddSingleton<Drabeno.Patron.Shared.IPatronSharedSecretStore, Drabeno.Patron.Shared.PatronSharedSecretStore>();
+builder.Services.AddSingleton<Drabeno.Patron.Shared.IPatronTunnelTokenStore, Drabeno.Patron.Shared.PatronTunnelTokenStore>();
+builder.Services.AddSingleton<Drabeno.Patron.Shared.IPatronInstallationMetadataStore, Drabeno.Patron.Shared.PatronInstallationMetadataStore>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.IPatronSecretProtector, Drabeno.LocalCore.Patron.PatronSecretProtector>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.IPatronInstallationService, Drabeno.LocalCore.Patron.PatronInstallationService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Bridge.BridgeRemoteResolver>();
+// Satış ve mali akış: saklanan mali kodun profil adaptörüyle sınıflandırılması.
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.IFiscalConditionResolver, global::Drabeno.LocalCore.Fiscal.FiscalConditionResolver>();
 
 var app = builder.Build();
 
@@ -788,8 +806,13 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
+// Satış ve mali akış: teknik ayar uçları.
+global::Drabeno.LocalCore.Technical.TechnicalEndpointRouteBuilderExtensions.MapTechnicalEndpoints(app);
 // Mali çekirdek: sağlık uçları (/health/live, /health/ready, /health/version).
 global::Drabeno.LocalCore.Diagnostics.HealthEndpointRouteBuilderExtensions.MapHealthEndpoints(app, provider.ToString());
+// İçerik çevirileri ve firma adresi.
+Drabeno.LocalCore.Localization.ContentTranslationEndpoints.MapContentTranslationEndpoints(app);
+Drabeno.LocalCore.Sites.FirmAddressEndpoints.MapFirmAddressEndpoints(app);
 
 // Runs in its own scope so scoped services resolved for startup are disposed when it ends.
 Func<IServiceProvider, CancellationToken, Task> runStartupSequenceAsync = async (startupServices, startupCt) =>
