@@ -26,4 +26,21 @@ public sealed class SetupTests
         var again = await host.CreateClient().PostAsJsonAsync("/setup/activate", FirstSetup.Activation);
         Assert.Equal(System.Net.HttpStatusCode.Conflict, again.StatusCode);
     }
+
+    [Fact]
+    public async Task Restaurant_setup_creates_the_hall_and_the_planned_tables()
+    {
+        using var host = new LocalCoreHost();
+        Assert.Equal(Infrastructure.StartupPhase.Ready, (await host.StartedAsync()).Phase);
+        var request = JsonSerializer.SerializeToNode(FirstSetup.Activation)!.AsObject();
+        request["industryType"] = "restaurant";
+        request["restaurantTableCount"] = 3;
+        var response = await host.CreateClient().PostAsJsonAsync("/setup/activate", request);
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+
+        using var conn = host.OpenDb();
+        var names = (await conn.QueryAsync<string>(
+            "SELECT t.name FROM restaurant_tables t JOIN restaurant_halls h ON h.id=t.hall_id WHERE h.name='Salon' ORDER BY t.sort_order")).ToList();
+        Assert.Equal(new[] { "Masa 1", "Masa 2", "Masa 3" }, names);
+    }
 }
