@@ -288,6 +288,7 @@ SELECT {_dialect.TimestampAsText("MAX(finished_at)")} FROM fiscal_transactions
             CanDeclare: canDeclare,
             CanDeclareReason: canDeclareReason,
             CanRevoke: owner && view == "NotIntegrated",
+            CanRequestExemption: view == "NotIntegrated",
             NoticeEnabled: IsNoticeEnabled(),
             Device: device,
             Terminal: new ComplianceTerminalSummary(scope.TerminalId, terminal?.Name, terminalKind),

@@ -175,7 +175,7 @@ public sealed class FiscalComplianceSyncService
         if (stopped || _clock.GetUtcNow() < _state.GlobalNotBefore)
             return new ComplianceSyncPassResult(ComplianceSyncPassOutcome.Paused, acked, declarationsAcked);
         // Bekleyen kayıt kaldıysa geri kalanı sonraki tur alır.
-        return new ComplianceSyncPassResult(more ? ComplianceSyncPassOutcome.More : ComplianceSyncPassOutcome.Synced,
+        return new ComplianceSyncPassResult(more ? ComplianceSyncPassOutcome.MoreRemaining : ComplianceSyncPassOutcome.Synced,
             acked, declarationsAcked);
     }
 
@@ -293,7 +293,7 @@ public sealed class FiscalComplianceSyncService
                 // Merkeze ulaşılamadı: hata sayılmaz, tur burada biter.
                 case CentralCallOutcome.Unreachable or CentralCallOutcome.Timeout or CentralCallOutcome.Cancelled:
                 {
-                    var retry = _state.RecordTransientFailure(now, call.Code ?? "CENTRAL_UNREACHABLE", countsAsFailure: false);
+                    var retry = _state.RecordTransientFailure(now, call.Code ?? "CENTRAL_UNREACHABLE", reachable: false);
                     _log.LogDebug("LC_FCC_SYNC_DEFERRED: {Code}; {Delay} sonra yeniden denenecek.", call.Code, retry);
                     // A network-level failure ends the whole pass, and SkipOthers also stops the
                     // policy and exemption calls, which would fail the same way.
@@ -409,7 +409,7 @@ public sealed class FiscalComplianceSyncService
                             // Status codes 502, 503 and 504 are backed off without counting as
                             // failures. Any other unhandled status, 500 for example, counts as
                             // one.
-                            var delay = _state.RecordTransientFailure(now, code, countsAsFailure: call.Status is not (>= 502 and <= 504));
+                            var delay = _state.RecordTransientFailure(now, code, reachable: call.Status is not (>= 502 and <= 504));
                             _log.LogDebug("LC_FCC_SYNC_DEFERRED: HTTP {Status} {Code}; {Delay} sonra yeniden denenecek.",
                                 call.Status, code, delay);
                             return new ChainResult(acked, declarationsAcked, More: true, Stop: true);
@@ -921,18 +921,15 @@ public sealed class FiscalComplianceSyncService
             var policy = check.Policy!;
             await _events.TryAppendAsync(new ComplianceEventDraft(
                 identity.TenantId, identity.BranchId, identity.TerminalId, "PolicyUpdated",
-                BusinessDayId: null, TicketId: null,
-                EventKey: $"policy-updated:{policy.PolicyVersion}:{check.ContentHash}:{previousVersion}",
-                OccurredAtUtc: null, LocalOccurredAt: null, TimeZoneId: null, TimeSource: null,
+                DedupeKey: $"policy-updated:{policy.PolicyVersion}:{check.ContentHash}:{previousVersion}",
                 PolicyVersion: policy.PolicyVersion,
-                Body: null!,
                 Payload: new
                 {
                     policy.Id, policy.PolicyVersion, policy.NoticeVersion,
                     PolicyContentHash = check.ContentHash,
                     check.KeyId,
                     PreviousPolicyVersion = previousVersion
-                }, CorrelationId: null), ct);
+                }), ct);
         }
         else
         {
@@ -940,13 +937,9 @@ public sealed class FiscalComplianceSyncService
                 call.Body.PolicyVersion, check.Error, previousVersion);
             await _events.TryAppendAsync(new ComplianceEventDraft(
                 identity.TenantId, identity.BranchId, identity.TerminalId, "PolicyVerificationFailed",
-                BusinessDayId: null, TicketId: null,
-                EventKey: $"policy-failed:{call.Body.PolicyVersion}:{hint.ContentHash}:{check.Error}",
-                OccurredAtUtc: null, LocalOccurredAt: null, TimeZoneId: null, TimeSource: null,
+                DedupeKey: $"policy-failed:{call.Body.PolicyVersion}:{hint.ContentHash}:{check.Error}",
                 PolicyVersion: previousVersion,
-                Body: null!,
-                Payload: new { PolicyVersion = call.Body.PolicyVersion, Error = check.Error, KeyId = check.KeyId ?? call.Body.KeyId },
-                CorrelationId: null), ct);
+                Payload: new { PolicyVersion = call.Body.PolicyVersion, Error = check.Error, KeyId = check.KeyId ?? call.Body.KeyId }), ct);
         }
     }
 
@@ -1213,13 +1206,9 @@ public sealed class FiscalComplianceSyncService
         // same key.
         await _events.TryAppendAsync(new ComplianceEventDraft(
             identity.TenantId, identity.BranchId, identity.TerminalId, "ExemptionReviewed",
-            BusinessDayId: null, TicketId: null,
-            EventKey: $"exemption-review:{item.CenterId}:{decision}",
-            OccurredAtUtc: null, LocalOccurredAt: null, TimeZoneId: null, TimeSource: null,
+            DedupeKey: $"exemption-review:{item.CenterId}:{decision}",
             PolicyVersion: _policies.GetActive().Policy.PolicyVersion,
-            Body: null!,
-            Payload: new { ExemptionId = rowId, item.CenterId, item.ExemptionType, item.Status, item.ValidFromUtc, item.ValidUntilUtc },
-            CorrelationId: null), ct);
+            Payload: new { ExemptionId = rowId, item.CenterId, item.ExemptionType, item.Status, item.ValidFromUtc, item.ValidUntilUtc }), ct);
     }
 
     private static (string? Decision, DateTimeOffset? ReviewedAt) DecisionOf(string? snapshot)

@@ -1,7 +1,7 @@
 namespace Drabeno.LocalCore.Fiscal.Compliance;
 
 /// <summary>
-/// Evaluated compliance state for one device and terminal. CentralSync is last with a null default,
+/// Evaluated compliance state for one device and terminal. SyncState is last with a null default,
 /// so callers may omit it.
 /// </summary>
 public sealed record FiscalComplianceStatusResponse(
@@ -10,23 +10,24 @@ public sealed record FiscalComplianceStatusResponse(
     string DocumentRegime,
     string ObligationState,
     string DeclarationState,
-    string NoticeVariant,
-    bool ShowNotice,
+    string? NoticeVariant,
+    bool NoticeEligible,
     bool DeclarationAvailable,
     bool CanDeclare,
     string? CanDeclareReason,
+    bool CanRevoke,
     bool CanRequestExemption,
     bool NoticeEnabled,
     ComplianceDeviceSummary Device,
     ComplianceTerminalSummary Terminal,
-    string Sector,
-    string IntegrationIntent,
-    ComplianceDeclarationSummary Declaration,
+    string? Sector,
+    string? IntegrationIntent,
+    ComplianceDeclarationSummary? Declaration,
     CompliancePolicySummary Policy,
-    string? CoreRunId,
+    string? RunId,
     DateTimeOffset EvaluatedAtUtc,
-    string CheckedEventId,
-    ComplianceCentralSyncSummary? CentralSync = null);
+    string? RecordedEventId,
+    ComplianceCentralSyncSummary? SyncState = null);
 
 /// <summary>
 /// Declaration challenge. Notice is always required, while Declaration and TargetDeclarationId may
