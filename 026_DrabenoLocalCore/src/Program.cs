@@ -514,6 +514,21 @@ global::Drabeno.LocalCore.Fiscal.FiscalServiceRegistration.AddFiscalDevices(buil
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceEventWriter>();
 builder.Services.AddHostedService<global::Drabeno.LocalCore.Fiscal.FiscalDeviceInitializer>();
 
+// Mali uyum (Fiscal/Compliance) ve lisans uçları: etkin politika, imza doğrulayıcı, merkez istemcisi
+// ve gönderim işçisi; uyum durumu değerlendirmesi ve heartbeat cihaz özeti.
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceSyncSignal>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalCompliancePolicyProvider>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceSignatureVerifier>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalCompliancePolicyStore>();
+builder.Services.AddSingleton(sp => new global::Drabeno.LocalCore.Fiscal.Compliance.FiscalCompliancePolicyHintHolder(
+    appDataPaths, sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalCompliancePolicyHintHolder>>()));
+builder.Services.AddHttpClient(global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceCentralClient.HttpClientName,
+    client => client.Timeout = TimeSpan.FromSeconds(HttpLicenseProviderOptions.FromConfiguration(builder.Configuration).TimeoutSeconds));
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceCentralClient>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceSyncState>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceSyncService>();
+builder.Services.AddHostedService<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceSyncWorker>();
+
 var app = builder.Build();
 
 // Caller-id port: only /caller-id/device and /health/live are served.
