@@ -514,6 +514,9 @@ global::Drabeno.LocalCore.Fiscal.FiscalServiceRegistration.AddFiscalDevices(buil
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceEventWriter>();
 builder.Services.AddHostedService<global::Drabeno.LocalCore.Fiscal.FiscalDeviceInitializer>();
 
+// Mali koordinatör (satış tarafı): cihaz çözümü, satış/iade/rapor, kurtarma; önbellekleri tek örnekte.
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.FiscalCoordinator>();
+
 // Mali uyum (Fiscal/Compliance) ve lisans uçları: etkin politika, imza doğrulayıcı, merkez istemcisi
 // ve gönderim işçisi; uyum durumu değerlendirmesi ve heartbeat cihaz özeti.
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceSyncSignal>();
@@ -528,6 +531,8 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.Fiscal
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceSyncState>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceSyncService>();
 builder.Services.AddHostedService<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceSyncWorker>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceService>();
+builder.Services.AddSingleton<DeviceCapabilitiesCollector>();
 
 var app = builder.Build();
 
@@ -800,6 +805,9 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
+// Lisans yaşam çevrimi uçları (/license/*, /branding) ve mali uyum uçları (/fiscal-compliance/*).
+app.MapLicensingEndpoints();
+global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceEndpointRouteBuilderExtensions.MapFiscalComplianceEndpoints(app);
 
 // Runs in its own scope so scoped services resolved for startup are disposed when it ends.
 Func<IServiceProvider, CancellationToken, Task> runStartupSequenceAsync = async (startupServices, startupCt) =>
