@@ -1,6 +1,6 @@
 -- Mali uyum: merkezden alınmış imzalı politikalar (ülke + sürüm başına bir satır), işletme
 -- sahibinin entegrasyon yaptırmama beyanları ve geri almaları, ÖKC muafiyeti / alternatif mali
--- sistem talepleri ve merkez kararları. Zamanlar TIMESTAMPTZ, kimlikler ULID metni.
+-- sistem talepleri ve merkez kararları; mali cihaz denemeleri. Zamanlar TIMESTAMPTZ, kimlikler ULID metni.
 
 CREATE TABLE fiscal_compliance_policies (
     id              TEXT PRIMARY KEY,
@@ -68,5 +68,33 @@ CREATE TABLE fiscal_compliance_exemptions (
     updated_at            TIMESTAMPTZ NOT NULL
 );
 CREATE INDEX ix_fiscal_compliance_exemptions_tenant ON fiscal_compliance_exemptions (tenant_id, verification_status);
+
+-- Mali cihaz denemeleri (satış başına bir ya da daha çok satır). Uyum durumu buradan son gerçek fiş
+-- zamanını okur; sütunlar FiscalCoordinator ve satış/kurtarma uçlarının yazdığı ve okuduğu alanlardır.
+CREATE TABLE IF NOT EXISTS fiscal_transactions (
+    id                     TEXT PRIMARY KEY,
+    tenant_id              TEXT NOT NULL,
+    branch_id              TEXT NOT NULL,
+    terminal_id            TEXT NOT NULL,
+    sale_id                TEXT NOT NULL,
+    device_profile_id      TEXT,
+    device_serial          TEXT,
+    device_model           TEXT,
+    device_transaction_id  TEXT,
+    device_document_id     TEXT,
+    amount_sent            BIGINT NOT NULL DEFAULT 0,
+    vat_breakdown_json     TEXT,
+    started_at             TIMESTAMPTZ NOT NULL,
+    dispatched_at          TIMESTAMPTZ,
+    finished_at            TIMESTAMPTZ,
+    status                 TEXT NOT NULL,
+    device_response_code   TEXT,
+    error_message_masked   TEXT,
+    fiscal_receipt_no      TEXT,
+    fiscal_reference       TEXT,
+    is_retryable           INTEGER NOT NULL DEFAULT 0
+);
+CREATE INDEX IF NOT EXISTS ix_fiscal_transactions_sale ON fiscal_transactions (sale_id, started_at);
+CREATE INDEX IF NOT EXISTS ix_fiscal_transactions_terminal ON fiscal_transactions (tenant_id, terminal_id, status);
 
 INSERT INTO schema_migrations (version, applied_at) VALUES ('0420_fiscal_compliance', CURRENT_TIMESTAMP);
