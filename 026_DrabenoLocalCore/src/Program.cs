@@ -805,9 +805,11 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
-// Lisans yaşam çevrimi uçları (/license/*, /branding) ve mali uyum uçları (/fiscal-compliance/*).
+// Lisans yaşam çevrimi uçları (/license/*, /branding), mali uyum uçları (/fiscal-compliance/*) ve mali
+// entegrasyon niyeti (/fiscal-devices/integration-intent).
 app.MapLicensingEndpoints();
 global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceEndpointRouteBuilderExtensions.MapFiscalComplianceEndpoints(app);
+global::Drabeno.LocalCore.Fiscal.FiscalIntegrationIntentEndpointRouteBuilderExtensions.MapFiscalIntegrationIntentEndpoints(app);
 
 // Runs in its own scope so scoped services resolved for startup are disposed when it ends.
 Func<IServiceProvider, CancellationToken, Task> runStartupSequenceAsync = async (startupServices, startupCt) =>

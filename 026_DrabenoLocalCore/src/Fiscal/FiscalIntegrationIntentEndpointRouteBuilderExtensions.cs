@@ -127,8 +127,8 @@ public static class FiscalIntegrationIntentEndpointRouteBuilderExtensions
                 BranchId: scope.BranchId,
                 TerminalId: scope.TerminalId,
                 EventType: "IntegrationIntentChanged",
-                ActorId: scope.UserId,
-                Details: new { previous, intent }), ct);
+                UserId: scope.UserId,
+                Payload: new { previous, intent }), ct);
         }
 
         // The profile is checked again so PUT answers in the same shape as GET.
