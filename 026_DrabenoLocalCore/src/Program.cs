@@ -535,6 +535,23 @@ builder.Services.AddSingleton<Drabeno.LocalCore.Bridge.BridgeRemoteResolver>();
 // Satış ve mali akış: saklanan mali kodun profil adaptörüyle sınıflandırılması.
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.IFiscalConditionResolver, global::Drabeno.LocalCore.Fiscal.FiscalConditionResolver>();
 
+// Mali uyum (Fiscal/Compliance) ve lisans uçları: etkin politika, imza doğrulayıcı, merkez istemcisi
+// ve gönderim işçisi; uyum durumu değerlendirmesi ve heartbeat cihaz özeti.
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceSyncSignal>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalCompliancePolicyProvider>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceSignatureVerifier>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalCompliancePolicyStore>();
+builder.Services.AddSingleton(sp => new global::Drabeno.LocalCore.Fiscal.Compliance.FiscalCompliancePolicyHintHolder(
+    appDataPaths, sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalCompliancePolicyHintHolder>>()));
+builder.Services.AddHttpClient(global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceCentralClient.HttpClientName,
+    client => client.Timeout = TimeSpan.FromSeconds(HttpLicenseProviderOptions.FromConfiguration(builder.Configuration).TimeoutSeconds));
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceCentralClient>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceSyncState>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceSyncService>();
+builder.Services.AddHostedService<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceSyncWorker>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceService>();
+builder.Services.AddSingleton<DeviceCapabilitiesCollector>();
+
 var app = builder.Build();
 
 // Caller-id port: only /caller-id/device and /health/live are served.
@@ -813,6 +830,11 @@ global::Drabeno.LocalCore.Diagnostics.HealthEndpointRouteBuilderExtensions.MapHe
 // İçerik çevirileri ve firma adresi.
 Drabeno.LocalCore.Localization.ContentTranslationEndpoints.MapContentTranslationEndpoints(app);
 Drabeno.LocalCore.Sites.FirmAddressEndpoints.MapFirmAddressEndpoints(app);
+// Lisans yaşam çevrimi uçları (/license/*, /branding), mali uyum uçları (/fiscal-compliance/*) ve mali
+// entegrasyon niyeti (/fiscal-devices/integration-intent).
+app.MapLicensingEndpoints();
+global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceEndpointRouteBuilderExtensions.MapFiscalComplianceEndpoints(app);
+global::Drabeno.LocalCore.Fiscal.FiscalIntegrationIntentEndpointRouteBuilderExtensions.MapFiscalIntegrationIntentEndpoints(app);
 
 // Runs in its own scope so scoped services resolved for startup are disposed when it ends.
 Func<IServiceProvider, CancellationToken, Task> runStartupSequenceAsync = async (startupServices, startupCt) =>
