@@ -36,7 +36,7 @@ public sealed partial class SalesService : ISaleFinalizer
             throw new SaleValidationException("Satışta en az bir ürün olmalıdır.", "EMPTY_SALE");
 
         if (cmd.TotalDiscount.Minor < 0
-            || cmd.Lines.Any(a => a.UnitPrice.Minor < 0 || a.DiscountAmount.Minor < 0 || a.Quantity.Scaled <= 0)
+            || cmd.Lines.Any(a => a.UnitPriceOverride is { Minor: < 0 } || a.DiscountAmount.Minor < 0 || a.Quantity.Scaled <= 0)
             || cmd.Payments.Any(p => p.Amount.Minor <= 0))
             throw new SaleValidationException("Satış tutarları veya miktarları geçersiz.", "INVALID_SALE_REQUEST");
 
@@ -104,7 +104,7 @@ public sealed partial class SalesService : ISaleFinalizer
         if (cmd.EnforceRequiredModifiers)
             await EnforceRequiredModifiersAsync(cmd, conn, tx, products, ct);
 
-        if (cmd.Lines.Any(HasRetailModifiers))
+        if (cmd.Lines.Any(l => l.ModifierOptionIds is { Count: > 0 }))
             cmd = cmd with { Lines = await FoldRetailModifiersAsync(cmd, conn, tx, products, ct) };
 
         var recipeEnabled = await RestaurantGuard.IsRecipeModuleEnabledAsync(
@@ -176,8 +176,6 @@ public sealed partial class SalesService : ISaleFinalizer
             "SELECT negative_stock_mode FROM branches WHERE id=@BranchId AND tenant_id=@TenantId AND deleted_at IS NULL",
             new { cmd.BranchId, cmd.TenantId }, tx, cancellationToken: ct));
         var negativeStockMode = branchNeg ?? "BLOCK";
-        var negativeStockWarning = false;
-        var negativeStockApprovalUsed = false;
 
         var creditCustomerIds = cmd.Payments
             .Where(p => p.Method == "CREDIT")
@@ -274,7 +272,7 @@ public sealed partial class SalesService : ISaleFinalizer
             ? await NextQueueNoAsync(conn, tx, cmd.TenantId, cmd.BranchId, now, ct)
             : null;
 
-        var lineIkramMinor = grandComputed.Lines.Select((line, i) => cmd.Lines[i].IkramAmount).ToArray();
+        var lineIkramMinor = ComputeLineIkramMinor(cmd, grandComputed.Lines);
         var ikramTotal = lineIkramMinor.Sum();
         SalePhaseProbe.Record("prepare", prepareStart);
 
@@ -329,6 +327,15 @@ public sealed partial class SalesService : ISaleFinalizer
         var lineIds = new List<string>(grandComputed.Lines.Count);
         var lineStockComponents = new List<StockComponentV2Wire>?[grandComputed.Lines.Count];
         List<StockComponentV2Wire>? lineStockSink = null;
+        var ctx = new SaleWriteContext
+        {
+            Cmd = cmd, Conn = conn, Tx = tx, Now = now, Ct = ct, Service = this,
+            PlaceholderIds = placeholderIds, SaleId = saleId,
+            PlannedInThisSale = new Dictionary<string, long>(StringComparer.Ordinal),
+            NegativeStockMode = negativeStockMode, RecipeContext = recipeContext,
+            CostByProductVariant = costByProductVariant, LineIds = lineIds, LineCosts = lineCosts,
+            LineIkramMinor = lineIkramMinor, LineStockComponents = lineStockComponents!,
+        };
 
         var variantIds = cmd.Lines.Select(l => l.VariantId).Where(id => !string.IsNullOrEmpty(id)).Distinct().ToList();
         var variantNames = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -418,7 +425,7 @@ public sealed partial class SalesService : ISaleFinalizer
             }
             SalePhaseProbe.Record("sale_lines", lineStart);
 
-            var (unitCost, costSource) = ResolveLineCost(line, variantId, cmdLine.Modifiers);
+            var (unitCost, costSource) = ctx.ResolveLineCost(line, variantId, cmdLine.Modifiers);
             lineCosts.Add((unitCost, costSource));
             await conn.ExecuteAsync(new CommandDefinition(
                 """
@@ -439,14 +446,14 @@ public sealed partial class SalesService : ISaleFinalizer
             if (cmd.SkipStockMovements)
                 continue;
 
-            lineStockSink = new List<StockComponentV2Wire>();
+            lineStockSink = ctx.LineStockSink = new List<StockComponentV2Wire>();
             lineStockComponents[lineNo - 1] = lineStockSink;
             var lineModifiers = cmdLine.Modifiers ?? Array.Empty<SelectedModifierLine>();
 
             if (recipeContext.HasRecipe(line.ProductId))
             {
                 var resolution = recipeContext.Resolve(line.ProductId, line.Unit, line.Quantity.Scaled, lineModifiers);
-                await ApplyRecipeComponentsAsync(resolution.Components);
+                await ctx.ApplyRecipeComponentsAsync(resolution.Components);
                 continue;
             }
 
@@ -458,12 +465,12 @@ public sealed partial class SalesService : ISaleFinalizer
 
                 if (cmd.DeferUntilFiscal)
                 {
-                    var plannedQuantity = await PlanDeferredStockAsync(
+                    var plannedQuantity = await ctx.ReserveDeferredAsync(
                         line.ProductId, variantId, line.Quantity.Scaled, line.Unit, 0L, 0L,
                         DeterministicMovementEventId(saleId, lineNo));
                     SalePhaseProbe.Record("stock", stockStart);
-                    var projected = await ApplyPlannedStockAsync(plannedQuantity, line.ProductId, variantId);
-                    CheckNegativeStock(projected, line.ProductName);
+                    var projected = await ctx.AvailableAfterReservationsAsync(plannedQuantity, line.ProductId, variantId);
+                    ctx.CheckNegativeStock(projected, line.ProductName);
                 }
                 else
                 {
@@ -498,19 +505,19 @@ public sealed partial class SalesService : ISaleFinalizer
                         conn, tx, cmd.TenantId, cmd.BranchId, cmd.WarehouseId, line.ProductId,
                         -line.Quantity.Scaled, movementId, now, ct, variantId);
                     SalePhaseProbe.Record("stock", stockStart);
-                    var projected = await ApplyPlannedStockAsync(snapshotQuantity, line.ProductId, variantId);
-                    CheckNegativeStock(projected, line.ProductName);
+                    var projected = await ctx.AvailableAfterReservationsAsync(snapshotQuantity, line.ProductId, variantId);
+                    ctx.CheckNegativeStock(projected, line.ProductName);
                 }
             }
 
             if (lineModifiers.Count > 0)
             {
                 var modifierResolution = recipeContext.Resolve(line.ProductId, line.Unit, line.Quantity.Scaled, lineModifiers);
-                await ApplyRecipeComponentsAsync(modifierResolution.Components);
+                await ctx.ApplyRecipeComponentsAsync(modifierResolution.Components);
             }
         }
 
-        if (negativeStockApprovalUsed)
+        if (ctx.NegativeStockApprovalUsed)
         {
             await conn.ExecuteAsync(new CommandDefinition(
                 "INSERT INTO audit_logs\r\n (id, tenant_id, branch_id, terminal_id, user_id, action, entity_type, entity_id, new_value, created_at)\r\nVALUES\r\n (@Id, @TenantId, @BranchId, @TerminalId, @UserId, 'stock.negative.exceed_approve', 'Sale', @SaleId, @NewValue, @Now)",
@@ -672,6 +679,8 @@ public sealed partial class SalesService : ISaleFinalizer
                 tx, cancellationToken: ct));
         }
 
+        ctx.OdenmezByPayment = odenmezByPayment;
+        ctx.OkcDisiByPayment = okcDisiByPayment;
         var outboxStart = SalePhaseProbe.Start();
         // Payment summaries: one per tender method, amount net of change.
         var payload = SyncPayloadJson.SerializeExact(new SaleCompletedV2Wire(
@@ -681,21 +690,11 @@ public sealed partial class SalesService : ISaleFinalizer
             grandComputed.TotalDiscount.Minor, "TRY", cmd.UserId,
             cashierName, cmd.CustomerId, cmd.SaleChannel,
             cmd.ExternalOrderRef, "FiscalPending", terminalCode,
-            grandComputed.Lines.Select((line, i) => new SaleLineV2Wire(
-                LineNo: line.LineNo, ProductId: line.ProductId, VariantId: cmd.Lines[i].VariantId,
-                ProductName: line.ProductName, Quantity: line.Quantity.Scaled, Unit: line.Unit,
-                UnitPrice: line.UnitPrice.Minor, VatRateBp: line.VatRate.BasisPoints, TaxMode: "Exclusive",
-                DiscountAmount: line.DiscountAmount.Minor, LineNet: line.LineNet.Minor, VatAmount: line.VatAmount.Minor,
-                LineTotal: line.LineTotal.Minor, SourceBarcode: line.SourceBarcode,
-                ExternalItemRef: cmd.Lines[i].NameOverride == null ? null : cmd.Lines[i].ExternalItemRef)).ToList(),
+            grandComputed.Lines.Select(ctx.ToLineWire).ToList(),
             cmd.Payments.GroupBy(p => p.Method, StringComparer.Ordinal)
                 .Select(g => new PaymentSummaryV2Wire(g.Key,
                     g.Sum(p => p.Amount.Minor) - g.Sum(p => p.ChangeGiven.Minor))).ToList(),
-            cmd.Payments.Select((p, pi) => new PaymentDetailV2Wire(p.Method,
-                p.Amount.Minor - p.ChangeGiven.Minor, p.ChangeGiven.Minor, p.Reference, p.CustomerId, p.DueDate,
-                p.Note, EffectiveOdenmezKisiId: odenmezByPayment[pi]?.Id,
-                EffectiveOdenmezKisiAdi: odenmezByPayment[pi]?.Adi, PaymentMethodKod: p.PaymentMethodKod,
-                OkcDisi: okcDisiByPayment[pi])).ToList(),
+            cmd.Payments.Select(ctx.ToPaymentDetailWire).ToList(),
             cmd.ShiftId, now, queueNo, null,
             cmd.SkipStockMovements ? "NONE" : "COMPONENTS",
             ikramTotal > 0 ? ikramTotal : null));
@@ -710,7 +709,7 @@ public sealed partial class SalesService : ISaleFinalizer
             await OutboxWriter.WriteAsync(conn, tx, _dialect, new OutboxEnvelope(
                 EventId: saleId, TenantId: cmd.TenantId, BranchId: cmd.BranchId, TerminalId: cmd.TerminalId,
                 AggregateType: "Sale", AggregateId: saleId, EventType: "SaleCompleted",
-                SchemaVersion: 2, Sequence: null, PayloadJson: payload, OccurredAt: now), ct);
+                SchemaVersion: 2, AggregateVersion: null, PayloadJson: payload, OccurredAt: now), ct);
         }
         SalePhaseProbe.Record("outbox", outboxStart);
 
@@ -747,7 +746,7 @@ public sealed partial class SalesService : ISaleFinalizer
         return new SaleResult(saleId, documentNo,
             grandComputed.GrandTotal, grandComputed.SubtotalNet, grandComputed.TotalVat, grandComputed.TotalDiscount,
             fiscalStatus, WasAlreadyCreated: false,
-            NegativeStockWarning: negativeStockWarning, QueueNo: queueNo,
+            NegativeStockWarning: ctx.NegativeStockWarning, QueueNo: queueNo,
             proCariOutcome.AppliedAmount);
     }
 }

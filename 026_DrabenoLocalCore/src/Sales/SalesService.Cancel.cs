@@ -135,7 +135,7 @@ public sealed partial class SalesService
                     UncancelKey(gen, kasa.id), kasa.kasa_hesap_id, kasa.yon, kasa.tutar_kurus, "DUZELTME",
                     kasa.hareket_rolu + "-GERIAL" + GenerationSuffix(gen), kasa.reference_type, saleId, null,
                     "Satış iptali geri alındı (mali fiş kesildi): " + saleId, await BusinessDay.ForBranchAsync(conn, tx, branchId, now, ct), now, ct,
-                    sourceEventIdOverride: reapplyId);
+                    tersKayitHedefId: reapplyId);
             }
 
             var cariRows = await conn.QueryAsync<CariHareketForCancelRow>(new CommandDefinition(

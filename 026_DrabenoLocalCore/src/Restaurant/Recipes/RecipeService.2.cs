@@ -570,7 +570,7 @@ public sealed class RecipeService
             {
                 if (!effectsByOption.TryGetValue(r.option_id, out var list))
                     effectsByOption[r.option_id] = list = new List<ModifierRecipeEffect>();
-                list.Add(new ModifierRecipeEffect(r.component_product_id, r.quantity, r.unit));
+                list.Add(new ModifierRecipeEffect(r.component_product_id, r.quantity, r.unit, 1));
                 effectComponentIds.Add(r.component_product_id);
             }
         }
