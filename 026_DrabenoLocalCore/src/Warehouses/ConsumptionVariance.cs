@@ -45,7 +45,7 @@ public static class ConsumptionVariance
        {Collect("'WASTE','LOSS'")} AS ""Wasted"",
        {Collect("'COUNT_ADJUST','MANUAL'")} AS ""Adjusted""
 {baseFrom}
- GROUP BY sm.product_id", p, ct: ct);
+ GROUP BY sm.product_id", p, new Features.Reports.ReportsOptions().QueryTimeoutSeconds, ct);
 
         // Products with an opening or closing balance but no movement inside the window are left
         // out.
@@ -66,7 +66,7 @@ public static class ConsumptionVariance
                     $@"SELECT sm.product_id AS ProductId, {l("MAX(sm.avg_unit_cost)")} AS AvgCost
   FROM stock_snapshots sm
  WHERE sm.tenant_id={u("@TenantId")} AND sm.branch_id={u("@BranchId")} AND sm.avg_unit_cost > 0{warehouseFilter}
- GROUP BY sm.product_id", p, ct: ct)).ToDictionary(x => x.ProductId, x => x.AvgCost, StringComparer.Ordinal);
+ GROUP BY sm.product_id", p, new Features.Reports.ReportsOptions().QueryTimeoutSeconds, ct)).ToDictionary(x => x.ProductId, x => x.AvgCost, StringComparer.Ordinal);
 
         var items = new List<ConsumptionVarianceItem>(active.Count);
         var missingCost = 0;

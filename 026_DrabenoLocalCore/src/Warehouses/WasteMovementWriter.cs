@@ -92,8 +92,7 @@ VALUES
                 movementId, m.WarehouseId, m.ProductId, m.VariantId, m.ProductName,
                 "WASTE", m.SignedQuantity, m.Unit,
                 m.UnitCostMinor, m.TotalCostMinor,
-                m.DocumentId, m.DocumentType, ForeignCurrency: null, ExchangeRate: null, TenderType: null,
-                ProviderIntentId: null, m.SourceEventId, UnitsPerCaseAtTransaction: null,
+                m.DocumentId, m.DocumentType, SourceEventId: m.SourceEventId,
                 ReasonCode: m.ReasonCode, Note: m.Note, UserId: scope.UserId),
             nowOffset, ct);
 

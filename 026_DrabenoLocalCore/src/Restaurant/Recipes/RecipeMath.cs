@@ -25,10 +25,10 @@ public static class RecipeCostCalculator
         // 350 and price 1000 give margin 650, food cost 3500 bp and gross margin 6500 bp.
         var margin = salePriceMinor - recipeCostMinor;
         var foodCostBp = salePriceMinor > 0
-            ? (int)MoneyMath.DivideRounded(recipeCostMinor * 10000, salePriceMinor)
+            ? (int)MoneyMath.DivideRounded(recipeCostMinor * 10000, salePriceMinor, RoundingMode.HalfAwayFromZero)
             : 0;
         var grossMarginBp = salePriceMinor > 0
-            ? (int)MoneyMath.DivideRounded(margin * 10000, salePriceMinor)
+            ? (int)MoneyMath.DivideRounded(margin * 10000, salePriceMinor, RoundingMode.HalfAwayFromZero)
             : 0;
         return new RecipeCostSummary(recipeCostMinor, salePriceMinor, margin, foodCostBp, grossMarginBp);
     }
@@ -44,6 +44,6 @@ public static class RecipeCostCalculator
         // suggested.
         if (targetFoodCostBp <= 0) return 0;
         // Example: cost 300 at a 2500 bp target gives 3000000 / 2500 = 1200.
-        return MoneyMath.DivideRounded(recipeCostMinor * 10000, targetFoodCostBp);
+        return MoneyMath.DivideRounded(recipeCostMinor * 10000, targetFoodCostBp, RoundingMode.HalfAwayFromZero);
     }
 }

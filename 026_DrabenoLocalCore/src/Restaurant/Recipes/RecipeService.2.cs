@@ -167,7 +167,7 @@ public sealed class RecipeService
     {
         using var conn = _factory.Create();
         conn.Open();
-        await RestaurantGuard.EnsureAsync(conn, scope.TenantId, dialect: null, ct, _capabilities);
+        await RestaurantGuard.EnsureAsync(conn, scope.TenantId, tx: null, ct, _capabilities);
 
         var product = (await LoadStockInfoAsync(conn, null, scope.TenantId,
             [productId], ct)).GetValueOrDefault(productId);
@@ -186,7 +186,7 @@ public sealed class RecipeService
         {
             return new RecipeView(null, productId, product.Name, product.Name, 1, false,
                 1000, product.Unit, 1, 0, 0, null,
-                SalePriceMinor: salePrice, CostMinor: 0, 0, MarginMinor: salePrice,
+                SalePriceMinor: salePrice, RecipeCostMinor: 0, 0, MarginMinor: salePrice,
                 GrossMarginBp: 0, TargetFoodCostBp: targetBp, SuggestedPriceMinor: 0,
                 [], []);
         }
@@ -242,7 +242,7 @@ public sealed class RecipeService
         return new RecipeView(header.Id, productId, product.Name, header.Name, header.Version,
             header.IsActive, header.YieldQty, header.YieldUnit, header.PortionCount,
             header.PrepLossBp, header.CookLossBp, null,
-            SalePriceMinor: salePrice, CostMinor: totalCost,
+            SalePriceMinor: salePrice, RecipeCostMinor: totalCost,
             FoodCostBp: summary.FoodCostBp, MarginMinor: summary.MarginMinor,
             GrossMarginBp: summary.GrossMarginBp, TargetFoodCostBp: targetBp,
             SuggestedPriceMinor: suggested, views, warnings);
@@ -266,7 +266,7 @@ public sealed class RecipeService
     {
         using var conn = _factory.Create();
         conn.Open();
-        await RestaurantGuard.EnsureAsync(conn, scope.TenantId, dialect: null, ct, _capabilities);
+        await RestaurantGuard.EnsureAsync(conn, scope.TenantId, tx: null, ct, _capabilities);
         var now = _clock.GetUtcNow();
 
         using var tx = conn.BeginTransaction();
@@ -300,7 +300,7 @@ public sealed class RecipeService
     {
         using var conn = _factory.Create();
         conn.Open();
-        await RestaurantGuard.EnsureAsync(conn, scope.TenantId, dialect: null, ct, _capabilities);
+        await RestaurantGuard.EnsureAsync(conn, scope.TenantId, tx: null, ct, _capabilities);
         var (header, items) = await LoadRecipeAsync(conn, null, scope.TenantId, sourceProductId, ct);
         if (header is null || items.Count == 0)
             throw new RecipeValidationException("Kaynak üründe kopyalanacak reçete yok.",
@@ -320,7 +320,7 @@ public sealed class RecipeService
     {
         using var conn = _factory.Create();
         conn.Open();
-        await RestaurantGuard.EnsureAsync(conn, scope.TenantId, dialect: null, ct, _capabilities);
+        await RestaurantGuard.EnsureAsync(conn, scope.TenantId, tx: null, ct, _capabilities);
         var now = _clock.GetUtcNow();
 
         using var tx = conn.BeginTransaction();
@@ -354,7 +354,7 @@ public sealed class RecipeService
     {
         using var conn = _factory.Create();
         conn.Open();
-        await RestaurantGuard.EnsureAsync(conn, scope.TenantId, dialect: null, ct, _capabilities);
+        await RestaurantGuard.EnsureAsync(conn, scope.TenantId, tx: null, ct, _capabilities);
         var targetBp = await TargetFoodCostBpAsync(conn, null, scope.BranchId, ct);
 
         // Yarı mamul ve malzeme ürünleri listede yer almaz.
@@ -448,7 +448,7 @@ public sealed class RecipeService
                     var item = new RecipeItem(row.id, row.recipe_id, row.component_product_id,
                         row.quantity, row.unit, (int)row.waste_bp, (int)row.sort_order);
                     totalCost += RecipeConsumptionEngine.ComputeItem(item, comp, yieldInRecipeBase,
-                        h.yield_qty, (int)h.prep_loss_bp, (int)h.cook_loss_bp).CostMinor;
+                        h.yield_qty, (int)h.prep_loss_bp, (int)h.cook_loss_bp).CompCost;
                 }
             }
 
@@ -667,7 +667,7 @@ public sealed class RecipeService
             throw new RecipeValidationException("Sebep zorunludur.", "WASTE_REASON_REQUIRED");
         using var conn = _factory.Create();
         conn.Open();
-        await RestaurantGuard.EnsureAsync(conn, scope.TenantId, dialect: null, ct, _capabilities);
+        await RestaurantGuard.EnsureAsync(conn, scope.TenantId, tx: null, ct, _capabilities);
 
         var product = (await LoadStockInfoAsync(conn, null, scope.TenantId, [req.ProductId], ct))
             .GetValueOrDefault(req.ProductId)
@@ -850,7 +850,7 @@ public sealed class RecipeService
                                                  "PRODUCTION_QTY_INVALID");
         using var conn = _factory.Create();
         conn.Open();
-        await RestaurantGuard.EnsureAsync(conn, scope.TenantId, dialect: null, ct, _capabilities);
+        await RestaurantGuard.EnsureAsync(conn, scope.TenantId, tx: null, ct, _capabilities);
 
         // A production needs an active recipe with at least one item.
         var (header, items) = await LoadRecipeAsync(conn, null, scope.TenantId, req.OutputProductId, ct);

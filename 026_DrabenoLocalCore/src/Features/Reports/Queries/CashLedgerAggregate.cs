@@ -2,7 +2,6 @@ using System.Data;
 using Dapper;
 using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Data;
-using Drabeno.LocalCore.Features.Accounting;
 using Drabeno.LocalCore.Features.Reports.Models;
 
 namespace Drabeno.LocalCore.Features.Reports.Queries;
@@ -62,7 +61,7 @@ internal static class CashLedgerAggregate
         var cashRefunds = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
             $"""
             SELECT COALESCE({dialect.AsLong("SUM(x.amount)")}, 0)
-              FROM {RefundLedger.CteSource} x
+              FROM {RefundLedger.PaymentLegs} x
              WHERE {RefundLedger.InWindow("x", filter)}
                AND x.method = 'CASH'
             """, saleScopeParams, tx, options.QueryTimeoutSeconds, flags: CommandFlags.Buffered, cancellationToken: ct));
