@@ -68,7 +68,7 @@ public sealed class SaleEInvoiceDocumentStore
                 plan.DestinationAlias, plan.SendType, Payload = JsonSerializer.Serialize(payload, EConnectJson.Options),
                 Fingerprint = plan.CredentialFingerprint, Now = now
             },
-            tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct)).ConfigureAwait(false);
+            tx, flags: CommandFlags.Buffered, cancellationToken: ct)).ConfigureAwait(false);
         // The ISSUE job is written on the same connection and transaction as the document row, so
         // both commit or roll back together with the sale.
         await EInvoiceJobStore.UpsertAsync(conn, tx, tenantId, saleId, "ISSUE", now, now, ct)
@@ -83,7 +83,7 @@ public sealed class SaleEInvoiceDocumentStore
             "SELECT document_no AS DocumentNo, COALESCE(terminal_name_snapshot, terminal_code_snapshot) AS TerminalLabel,\n" +
             "       grand_total AS GrandTotal\n" +
             "  FROM sales WHERE id=" + dialect.UlidParam("@SaleId"),
-            new { SaleId = saleId }, tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct)).ConfigureAwait(false);
+            new { SaleId = saleId }, tx, flags: CommandFlags.Buffered, cancellationToken: ct)).ConfigureAwait(false);
         if (header is null) return null;
 
         var customer = await LoadCustomerAsync(conn, tx, saleId, ct).ConfigureAwait(false);
@@ -96,11 +96,11 @@ public sealed class SaleEInvoiceDocumentStore
             "       unit_price AS UnitPrice, vat_rate_bp AS VatRateBp, tax_mode AS TaxMode, discount_amount AS DiscountAmount,\n" +
             "       line_net AS LineNet, vat_amount AS VatAmount, line_total AS LineTotal\n" +
             "  FROM sale_lines WHERE sale_id=" + dialect.UlidParam("@SaleId") + " ORDER BY line_no",
-            new { SaleId = saleId }, tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct)).ConfigureAwait(false)).ToList();
+            new { SaleId = saleId }, tx, flags: CommandFlags.Buffered, cancellationToken: ct)).ConfigureAwait(false)).ToList();
         var payments = (await conn.QueryAsync<SnapshotPaymentRow>(new CommandDefinition(
             $"SELECT method AS Method, {dialect.AsLong("amount - change_given")} AS NetAmount\n" +
             "  FROM sale_payments WHERE sale_id=" + dialect.UlidParam("@SaleId") + " ORDER BY created_at, id",
-            new { SaleId = saleId }, tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct)).ConfigureAwait(false)).ToList();
+            new { SaleId = saleId }, tx, flags: CommandFlags.Buffered, cancellationToken: ct)).ConfigureAwait(false)).ToList();
 
         // The line number is narrowed from long to int for the snapshot.
         return new SaleSnapshot(
@@ -128,7 +128,7 @@ public sealed class SaleEInvoiceDocumentStore
             "       company_name AS CompanyName, tax_office_name AS TaxOfficeName, country AS Country, city AS City,\n" +
             "       district AS District, address AS Address, email AS Email, phone AS Phone\n" +
             "  FROM sale_invoice_customers WHERE sale_id=@SaleId",
-            new { SaleId = saleId }, tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct)).ConfigureAwait(false);
+            new { SaleId = saleId }, tx, flags: CommandFlags.Buffered, cancellationToken: ct)).ConfigureAwait(false);
         return row is null ? null : new FiscalInvoiceCustomer(
             row.CustomerKind == "COMPANY" ? FiscalInvoiceCustomerKind.Company : FiscalInvoiceCustomerKind.Individual,
             row.TaxNumber, row.FirstName, row.FamilyName, row.CompanyName, row.TaxOfficeName,
@@ -216,10 +216,10 @@ public sealed class SaleEInvoiceDocumentStore
             // check and both allocate a number.
             await conn.ExecuteAsync(new CommandDefinition(
                 "UPDATE sale_einvoice_documents SET updated_at=updated_at WHERE sale_id=@SaleId",
-                new { SaleId = saleId }, tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct)).ConfigureAwait(false);
+                new { SaleId = saleId }, tx, flags: CommandFlags.Buffered, cancellationToken: ct)).ConfigureAwait(false);
             var current = await conn.QuerySingleOrDefaultAsync<SaleEInvoiceDocumentRow>(new CommandDefinition(
                 SelectColumns(_dialect) + " WHERE sale_id=@SaleId", new { SaleId = saleId }, tx,
-                commandFlags: CommandFlags.Buffered, cancellationToken: ct)).ConfigureAwait(false);
+                flags: CommandFlags.Buffered, cancellationToken: ct)).ConfigureAwait(false);
             // A missing record or a status outside fromStatuses changes nothing. Committing only
             // ends the transaction, and (null, false) is returned.
             if (current is null || !fromStatuses.Contains(current.Status))
@@ -255,7 +255,7 @@ public sealed class SaleEInvoiceDocumentStore
                     "   SET invoice_id=@InvoiceId, issue_date=@IssueDate, issue_time=@IssueTime, payload_json=@Payload, updated_at=@Now\n" +
                     " WHERE sale_id=@SaleId AND invoice_id IS NULL",
                     new { current.SaleId, InvoiceId = invoiceId, IssueDate = issueDate, IssueTime = issueTime, Payload = payloadJson, Now = now },
-                    tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct)).ConfigureAwait(false);
+                    tx, flags: CommandFlags.Buffered, cancellationToken: ct)).ConfigureAwait(false);
                 // The in-memory row is updated to match what was written, so the returned row
                 // needs no second read.
                 current.InvoiceId = invoiceId;
@@ -266,7 +266,7 @@ public sealed class SaleEInvoiceDocumentStore
 
             await conn.ExecuteAsync(new CommandDefinition(
                 "UPDATE sale_einvoice_documents SET status=@Sending, updated_at=@Now WHERE sale_id=@SaleId",
-                new { current.SaleId, Sending = "Sending", Now = now }, tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct)).ConfigureAwait(false);
+                new { current.SaleId, Sending = "Sending", Now = now }, tx, flags: CommandFlags.Buffered, cancellationToken: ct)).ConfigureAwait(false);
             tx.Commit();
             // The status is changed in memory only after the commit succeeds. On failure the catch
             // rolls back and rethrows.
@@ -283,13 +283,13 @@ public sealed class SaleEInvoiceDocumentStore
     /// <summary>Kendi bağlantısını açıp durum geçişini yapan sarmalayıcı.</summary>
     public async Task<bool> TransitionAsync(
         string saleId, IReadOnlyCollection<string> fromStatuses, string toStatus, string? lastMessage,
-        DateTimeOffset now, CancellationToken ct, DateTimeOffset? sentAt = null, DateTimeOffset? cancelledAt = null,
+        DateTimeOffset now, CancellationToken ct, DateTimeOffset? sentAtUtc = null, DateTimeOffset? cancelledAtUtc = null,
         string? cancelReason = null, bool keepMessage = false)
     {
         using var conn = _factory.Create();
         conn.Open();
         return await TransitionAsync(conn, null, saleId, fromStatuses, toStatus, lastMessage, now, ct,
-            sentAt, cancelledAt, cancelReason, keepMessage).ConfigureAwait(false);
+            sentAtUtc, cancelledAtUtc, cancelReason, keepMessage).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -316,7 +316,7 @@ public sealed class SaleEInvoiceDocumentStore
             " WHERE sale_id=@SaleId AND status IN @From",
             new { SaleId = saleId, ToStatus = toStatus, LastMessage = Truncate(lastMessage), SentAt = sentAt, CancelledAt = cancelledAt,
                 CancelReason = Truncate(cancelReason), Now = now, From = fromStatuses.ToArray() },
-            tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct)).ConfigureAwait(false);
+            tx, flags: CommandFlags.Buffered, cancellationToken: ct)).ConfigureAwait(false);
         // This is true only when a row actually moved. It is false when there is no row or its
         // status is not in fromStatuses.
         return echanged > 0;

@@ -131,7 +131,7 @@ public sealed class SaleEInvoiceService
 
         DateTimeOffset now = _clock.GetUtcNow();
         // Yalnız koşullu geçiş — okuma ile geçiş arasında durum değişmişse iş yayınlanmaz.
-        bool moved = await _docs.TransitionAsync(saleId, ["Error", "ManualAction"], "Pending", errorMessage: null, now, ct);
+        bool moved = await _docs.TransitionAsync(saleId, ["Error", "ManualAction"], "Pending", lastMessage: null, now, ct);
         // CanResend alone is not enough. The transition only moves from Error or ManualAction, so
         // a status changed after the read gives NotAllowed and no ISSUE job is written.
         if (!moved)
@@ -169,7 +169,7 @@ public sealed class SaleEInvoiceService
             // This guarded case must precede the plain Pending case below.
             case "Pending" when !doc.IsNumbered:
                 // Geçiş koşullu — durum bu arada değiştiyse iptal yapılmaz.
-                if (!await _docs.TransitionAsync(saleId, ["Pending"], "Cancelled", errorMessage: "Belge satıcıya gönderilmeden iptal edildi.", now, ct,
+                if (!await _docs.TransitionAsync(saleId, ["Pending"], "Cancelled", lastMessage: "Belge satıcıya gönderilmeden iptal edildi.", now, ct,
                         cancelledAtUtc: now, cancelReason: trimmed))
                     return (SaleEInvoiceActionOutcome.NotAllowed, null);
                 // The ISSUE job is rejected only after the document has reached Cancelled.
@@ -233,7 +233,7 @@ public sealed class SaleEInvoiceService
                 case "Error" when !doc.IsNumbered:
                     // Numaralanmamış belge satıcıya gitmemiştir: doğrudan iptal edilir.
                     if (!await _docs.TransitionAsync(saleId, ["Pending", "Error"], "Cancelled",
-                            errorMessage: "Satış iptal edildi; belge gönderilmedi.", now, ct,
+                            lastMessage: "Satış iptal edildi; belge gönderilmedi.", now, ct,
                             cancelledAtUtc: now, cancelReason: "Satış iptali"))
                         break;
                     await _jobs.RejectPendingAsync(saleId, "ISSUE", "Satış iptal edildi.", now, ct);
