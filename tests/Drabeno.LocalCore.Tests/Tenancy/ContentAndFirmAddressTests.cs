@@ -118,7 +118,7 @@ public sealed class ContentAndFirmAddressTests
     }
 
     /// <summary>First setup (as FirstSetup does it) and a sign-in; the tenant id is the one setup created.</summary>
-    private static async Task<(HttpClient Client, string TenantId)> SignedInAsync(
+    internal static async Task<(HttpClient Client, string TenantId)> SignedInAsync(
         WebApplicationFactory<Program> app, string username = FirstSetup.AdminUsername, string password = FirstSetup.AdminPassword)
     {
         Assert.Equal(StartupPhase.Ready, (await TestSupport.StartedAsync(app.Services)).Phase);
