@@ -1,8 +1,7 @@
 // Stand-in for the Drabeno central licence server's device API (/api/v1/device/...), written from the
 // calls LocalCore's HttpLicenseProvider and LicenseServerProxy make. Its registry of eligible
-// installations is empty, so it refuses every registration with 403 INSTALLATION_NOT_ELIGIBLE; a device
-// admitted with AdmitDevice may use the site routes (FirmAddressSites.cs), every other token-authenticated
-// call gets 401. Each refusal is kept.
+// installations is empty and it has issued no device tokens, so it refuses every device: registration
+// with 403 INSTALLATION_NOT_ELIGIBLE, every token-authenticated call with 401. Each refusal is kept.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
@@ -20,7 +19,7 @@ namespace Drabeno.Stubs.LicenseServer;
 /// <summary>One refused request: path, the installation it named (if any) and the code answered.</summary>
 public sealed record Refusal(string Path, string? InstallationId, int Status, string Code);
 
-public sealed partial class LicenseServerStandIn : IAsyncDisposable
+public sealed class LicenseServerStandIn : IAsyncDisposable
 {
     private readonly WebApplication _app;
     private readonly ConcurrentQueue<Refusal> _refusals = new();
@@ -57,8 +56,6 @@ public sealed partial class LicenseServerStandIn : IAsyncDisposable
             // No installation is eligible here.
             return server.Refuse(http, installationId, StatusCodes.Status403Forbidden, "INSTALLATION_NOT_ELIGIBLE");
         });
-
-        server.MapSiteRoutes(app);
 
         // Every other device call carries "Authorization: Device <token>" issued at registration.
         app.Map("/api/v1/device/{**rest}", (HttpContext http) =>

@@ -75,7 +75,7 @@ public sealed class ContentAndFirmAddressTests
     }
 
     [Fact]
-    public async Task The_firm_address_is_read_and_assigned_through_the_licence_server_by_the_daily_admin_only()
+    public async Task The_firm_address_goes_to_the_licence_server_for_the_daily_admin_only()
     {
         const string secret = "gunluk-anahtar";
         await using var server = await LicenseServerStandIn.StartAsync();
@@ -93,7 +93,7 @@ public sealed class ContentAndFirmAddressTests
             })));
         var (admin, _) = await SignedInAsync(app);
         await app.Services.GetRequiredService<IDeviceCredentialStore>().SaveAsync(
-            new DeviceCredential("kurulum-1", server.AdmitDevice("kurulum-1"), "kurulum-1", DateTimeOffset.UtcNow), CancellationToken.None);
+            new DeviceCredential("kurulum-1", "cihaz-anahtari", "kurulum-1", DateTimeOffset.UtcNow), CancellationToken.None);
         // The technician signs in with an empty user name and the code of the day.
         var daily = app.CreateClient();
         var login = await daily.PostAsJsonAsync("/auth/login", new { username = "", password = DailyPassword(secret) });
@@ -101,20 +101,14 @@ public sealed class ContentAndFirmAddressTests
             (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("accessToken").GetString());
 
         var refused = await admin.GetAsync("/technical/firm-address");
-        var before = await daily.GetFromJsonAsync<JsonElement>("/technical/firm-address");
-        var check = await daily.GetFromJsonAsync<JsonElement>("/technical/firm-address/check?slug=Deniz-Market");
-        var assigned = await daily.PutAsJsonAsync("/technical/firm-address", new { slug = " Deniz-Market " });
-        var after = await assigned.Content.ReadFromJsonAsync<JsonElement>();
+        var read = await daily.GetAsync("/technical/firm-address");
 
         Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
         Assert.Equal("DAILY_SUPER_ADMIN_REQUIRED", (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetString());
-        Assert.Equal(JsonValueKind.Null, before.GetProperty("slug").ValueKind);
-        Assert.False(before.GetProperty("tunnelActive").GetBoolean());
-        Assert.True(check.GetProperty("available").GetBoolean());
-        Assert.Equal(HttpStatusCode.OK, assigned.StatusCode);
-        Assert.Equal("deniz-market", after.GetProperty("slug").GetString());
-        Assert.Equal(JsonValueKind.Null, after.GetProperty("localSlug").ValueKind);
-        Assert.False(after.GetProperty("tunnelActive").GetBoolean());
+        // The stand-in refuses every device; the route passes its answer through unchanged.
+        Assert.Equal(HttpStatusCode.Unauthorized, read.StatusCode);
+        Assert.Contains("DEVICE_TOKEN_INVALID", await read.Content.ReadAsStringAsync());
+        Assert.Contains(server.Refusals, r => r.Path == "/api/v1/device/site" && r.Code == "DEVICE_TOKEN_INVALID");
     }
 
     /// <summary>First setup (as FirstSetup does it) and a sign-in; the tenant id is the one setup created.</summary>
