@@ -532,6 +532,7 @@ builder.Services.AddSingleton<Drabeno.Patron.Shared.IPatronInstallationMetadataS
 builder.Services.AddSingleton<Drabeno.LocalCore.Patron.IPatronSecretProtector, Drabeno.LocalCore.Patron.PatronSecretProtector>();
 builder.Services.AddSingleton<Drabeno.LocalCore.Patron.IPatronInstallationService, Drabeno.LocalCore.Patron.PatronInstallationService>();
 builder.Services.AddSingleton<Drabeno.LocalCore.Bridge.BridgeRemoteResolver>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Industry.TenantCapabilityCache>();
 // Satış ve mali akış: saklanan mali kodun profil adaptörüyle sınıflandırılması.
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.IFiscalConditionResolver, global::Drabeno.LocalCore.Fiscal.FiscalConditionResolver>();
 
@@ -827,9 +828,10 @@ global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFi
 global::Drabeno.LocalCore.Technical.TechnicalEndpointRouteBuilderExtensions.MapTechnicalEndpoints(app);
 // Mali çekirdek: sağlık uçları (/health/live, /health/ready, /health/version).
 global::Drabeno.LocalCore.Diagnostics.HealthEndpointRouteBuilderExtensions.MapHealthEndpoints(app, provider.ToString());
-// İçerik çevirileri ve firma adresi.
+// İçerik çevirileri, firma adresi ve kiracı ayarları.
 Drabeno.LocalCore.Localization.ContentTranslationEndpoints.MapContentTranslationEndpoints(app);
 Drabeno.LocalCore.Sites.FirmAddressEndpoints.MapFirmAddressEndpoints(app);
+Drabeno.LocalCore.Tenancy.TenantEndpointRouteBuilderExtensions.MapTenantEndpoints(app);
 // Lisans yaşam çevrimi uçları (/license/*, /branding), mali uyum uçları (/fiscal-compliance/*) ve mali
 // entegrasyon niyeti (/fiscal-devices/integration-intent).
 app.MapLicensingEndpoints();
