@@ -513,6 +513,7 @@ builder.Services.AddHostedService<Drabeno.LocalCore.Labels.LabelPrintJobProcesso
 global::Drabeno.LocalCore.Fiscal.FiscalServiceRegistration.AddFiscalDevices(builder);
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceEventWriter>();
 builder.Services.AddHostedService<global::Drabeno.LocalCore.Fiscal.FiscalDeviceInitializer>();
+builder.Services.AddHostedService<global::Drabeno.LocalCore.Fiscal.FiscalHealthCheckHostedService>();
 
 // Mali koordinatör (satış tarafı): cihaz çözümü, satış/iade/rapor, kurtarma; önbellekleri tek örnekte.
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.FiscalCoordinator>();

@@ -51,6 +51,34 @@ public sealed class FiscalDeviceProfileTests
     }
 
     [Fact]
+    public async Task The_health_check_probes_the_default_device_and_readiness_reports_it()
+    {
+        await using var device = await PavoDeviceServer.StartAsync(0, "PAV0000000043");
+        var dataDir = Path.Combine(Path.GetTempPath(), "drabeno-lc-" + Guid.NewGuid().ToString("N"));
+        using (var first = new LocalCoreHost(dataDir))
+        {
+            var client = await SignedInAsync(first);
+            var profile = await CreateAsync(client, new { name = "Pavo kasa", provider = "pavo-n86-rest", connectionType = "WirelessLan", host = "127.0.0.1", port = device.Port, serialNumber = "PAV0000000043", enabled = true, isDefault = true, timeoutSeconds = 10 });
+            await client.PostAsync($"/fiscal-devices/{profile.GetProperty("id").GetString()}/pair", null);
+        }
+
+        // From the next start on the terminal's tenant is configured, so the check probes the default profile.
+        using var host = new LocalCoreHost(dataDir);
+        await host.StartedAsync();
+        string? status = null;
+        for (var i = 0; i < 100 && status is null; i++)
+        {
+            using var conn = host.OpenDb();
+            status = await Dapper.SqlMapper.ExecuteScalarAsync<string?>(conn, "SELECT last_health_status FROM fiscal_device_profiles");
+            if (status is null) await Task.Delay(100);
+        }
+        var ready = await (await host.CreateClient().GetAsync("/health/ready")).Content.ReadFromJsonAsync<JsonElement>();
+
+        Assert.Equal("Healthy", status);
+        Assert.Equal("ok", ready.GetProperty("fiscal").GetString());
+    }
+
+    [Fact]
     public async Task A_wireless_Token_profile_takes_its_terminal_from_the_device_QR_and_the_cloud_answers_for_it()
     {
         await using var cloud = TokenCloudStub.Create(new TokenCloudStubOptions { TerminalId = "AV12345678" }, "http://127.0.0.1:0");
