@@ -18,7 +18,7 @@ public sealed class FiscalDeviceProfileTests
     public async Task A_mock_fiscal_profile_is_created_and_its_connection_tested()
     {
         using var host = new LocalCoreHost();
-        var client = await SignedInAsync(host);
+        var client = await FirstSetup.SignedInAsync(host);
 
         var profile = await CreateAsync(client, new { name = "Deneme yazarkasa", provider = "mock-fiscal", connectionType = "Mock", enabled = true, isDefault = true, timeoutSeconds = 15 });
         var test = await TestAsync(client, profile);
@@ -35,7 +35,7 @@ public sealed class FiscalDeviceProfileTests
     {
         await using var device = await PavoDeviceServer.StartAsync(0, "PAV0000000042");
         using var host = new LocalCoreHost();
-        var client = await SignedInAsync(host);
+        var client = await FirstSetup.SignedInAsync(host);
 
         var profile = await CreateAsync(client, new { name = "Pavo kasa", provider = "pavo-n86-rest", connectionType = "WirelessLan", host = "127.0.0.1", port = device.Port, serialNumber = "PAV0000000042", enabled = true, timeoutSeconds = 10 });
         var id = profile.GetProperty("id").GetString();
@@ -57,7 +57,7 @@ public sealed class FiscalDeviceProfileTests
         var dataDir = Path.Combine(Path.GetTempPath(), "drabeno-lc-" + Guid.NewGuid().ToString("N"));
         using (var first = new LocalCoreHost(dataDir))
         {
-            var client = await SignedInAsync(first);
+            var client = await FirstSetup.SignedInAsync(first);
             var profile = await CreateAsync(client, new { name = "Pavo kasa", provider = "pavo-n86-rest", connectionType = "WirelessLan", host = "127.0.0.1", port = device.Port, serialNumber = "PAV0000000043", enabled = true, isDefault = true, timeoutSeconds = 10 });
             await client.PostAsync($"/fiscal-devices/{profile.GetProperty("id").GetString()}/pair", null);
         }
@@ -90,7 +90,7 @@ public sealed class FiscalDeviceProfileTests
             ["Fiscal:Token:Cloud:ClientId"] = "drabeno-client",
             ["Fiscal:Token:Cloud:ClientSecret"] = "drabeno-secret",
         });
-        var client = await SignedInAsync(host);
+        var client = await FirstSetup.SignedInAsync(host);
 
         var profile = await CreateAsync(client, new { name = "Token kablosuz", provider = "token-x30-tr-wireless", connectionType = "WirelessCloud", hardwareId = " drabeno-client_drabeno-secret_AV12345678 ", enabled = true, timeoutSeconds = 10 });
         var badQr = await client.PostAsJsonAsync("/fiscal-devices", new { name = "Token 2", provider = "token-x30-tr-wireless", connectionType = "WirelessCloud", hardwareId = "drabeno-client_AV-1", enabled = true, timeoutSeconds = 10 });
@@ -107,7 +107,7 @@ public sealed class FiscalDeviceProfileTests
     public async Task A_LAN_profile_on_a_public_address_and_an_edit_from_a_stale_version_are_refused()
     {
         using var host = new LocalCoreHost();
-        var client = await SignedInAsync(host);
+        var client = await FirstSetup.SignedInAsync(host);
 
         var publicHost = await client.PostAsJsonAsync("/fiscal-devices", new { name = "Pavo", provider = "pavo-n86-rest", connectionType = "WirelessLan", host = "8.8.8.8", port = 4567, enabled = true, timeoutSeconds = 10 });
         var profile = await CreateAsync(client, new { name = "Deneme", provider = "mock-fiscal", connectionType = "Mock", enabled = true, timeoutSeconds = 15 });
@@ -123,16 +123,6 @@ public sealed class FiscalDeviceProfileTests
         Assert.Equal(HttpStatusCode.Conflict, stale.StatusCode);
     }
 
-    private static async Task<HttpClient> SignedInAsync(LocalCoreHost host)
-    {
-        await FirstSetup.ActivateAsync(host);
-        var client = host.CreateClient();
-        var login = await FirstSetup.LoginAsync(client);
-        login.EnsureSuccessStatusCode();
-        var token = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("accessToken").GetString();
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        return client;
-    }
 
     private static async Task<JsonElement> CreateAsync(HttpClient client, object request)
     {

@@ -12,7 +12,7 @@ public sealed class FiscalRoutesTests
     public async Task Delivery_card_mode_AUTO_keeps_the_card_open_once_a_restaurant_Cloud_device_exists()
     {
         using var host = new LocalCoreHost();
-        var client = await SignedInAsync(host);
+        var client = await FirstSetup.SignedInAsync(host);
 
         var before = await client.GetFromJsonAsync<JsonElement>("/technical/delivery-settlement-settings");
         var created = await client.PostAsJsonAsync("/fiscal-devices", new { name = "Kurye", provider = "hugin-s1-cloud", connectionType = "Cloud", channel = "restaurant", softwareId = "1234567890", serialNumber = "HUG0001", enabled = true, timeoutSeconds = 15 });
@@ -29,7 +29,7 @@ public sealed class FiscalRoutesTests
     public async Task The_central_catalog_override_is_stored_per_tenant_over_the_configured_default()
     {
         using var host = new LocalCoreHost();
-        var client = await SignedInAsync(host);
+        var client = await FirstSetup.SignedInAsync(host);
 
         (await client.PutAsJsonAsync("/technical/central-catalog-settings", new { enabledOverride = true })).EnsureSuccessStatusCode();
         var settings = await client.GetFromJsonAsync<JsonElement>("/technical/central-catalog-settings");
@@ -39,14 +39,4 @@ public sealed class FiscalRoutesTests
         Assert.False(settings.GetProperty("deviceTokenConfigured").GetBoolean());
     }
 
-    private static async Task<HttpClient> SignedInAsync(LocalCoreHost host)
-    {
-        await FirstSetup.ActivateAsync(host);
-        var client = host.CreateClient();
-        var login = await FirstSetup.LoginAsync(client);
-        login.EnsureSuccessStatusCode();
-        var token = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("accessToken").GetString();
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        return client;
-    }
 }

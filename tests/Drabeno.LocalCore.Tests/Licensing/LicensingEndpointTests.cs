@@ -40,13 +40,7 @@ public sealed class LicensingEndpointTests
             ["Licensing:Provider"] = "Http",
             ["Licensing:HttpProvider:BaseUrl"] = server.BaseUrl,
         });
-        using var app = host.WithWebHostBuilder(b => b.ConfigureServices(s => s
-            .AddHttpClient(HttpLicenseProvider.HttpClientName)
-            .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler
-            {
-                ServerCertificateCustomValidationCallback = (_, cert, _, _) =>
-                    cert is not null && cert.GetCertHashString(System.Security.Cryptography.HashAlgorithmName.SHA256) == server.CertificateFingerprint,
-            })));
+        using var app = host.TrustingLicenseServer(server);
         var client = await SignedInAsync(app);
         var before = server.Refusals.Count;
 

@@ -17,7 +17,7 @@ public sealed class PrintingTests
     {
         await using var printer = NetworkReceiptPrinter.Start();
         using var host = new LocalCoreHost();
-        var client = await SignedInAsync(host);
+        var client = await FirstSetup.SignedInAsync(host);
         var printerId = await SaveReceiptPrinterAsync(client, printer.Port);
 
         var printed = await client.PostAsync($"/printers/{printerId}/test-print", null);
@@ -38,7 +38,7 @@ public sealed class PrintingTests
         var delivered = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
         labelPrinter.ConnectionClosed = count => delivered.TrySetResult(count);
         using var host = new LocalCoreHost();
-        var client = await SignedInAsync(host);
+        var client = await FirstSetup.SignedInAsync(host);
 
         var status = await PrintOneLabelAsync(client, labelPrinter.Port, copies: 2);
 
@@ -61,7 +61,7 @@ public sealed class PrintingTests
         var closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         using var host = new LocalCoreHost();
-        var client = await SignedInAsync(host);
+        var client = await FirstSetup.SignedInAsync(host);
         var printerId = await SaveReceiptPrinterAsync(client, closedPort);
 
         var printed = await client.PostAsync($"/printers/{printerId}/test-print", null);
@@ -139,14 +139,4 @@ public sealed class PrintingTests
     }
 
     /// <summary>The shop's first setup and sign-in as its administrator, through the program's own routes.</summary>
-    private static async Task<HttpClient> SignedInAsync(LocalCoreHost host)
-    {
-        await FirstSetup.ActivateAsync(host);
-        var client = host.CreateClient();
-        var login = await FirstSetup.LoginAsync(client);
-        login.EnsureSuccessStatusCode();
-        var token = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("accessToken").GetString();
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        return client;
-    }
 }

@@ -38,6 +38,18 @@ internal static class FirstSetup
         taxNumber = "1234567890",
     };
 
+    /// <summary>First setup and a sign-in as its admin; the client carries the bearer token.</summary>
+    public static async Task<HttpClient> SignedInAsync(LocalCoreHost host)
+    {
+        await ActivateAsync(host);
+        var client = host.CreateClient();
+        var login = await LoginAsync(client);
+        login.EnsureSuccessStatusCode();
+        var token = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("accessToken").GetString();
+        client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        return client;
+    }
+
     public static Task<HttpResponseMessage> LoginAsync(HttpClient client, string password = AdminPassword) =>
         client.PostAsJsonAsync("/auth/login", new { username = AdminUsername, password });
 }

@@ -18,14 +18,7 @@ public sealed class HttpLicenseProviderTests
             ["Licensing:Provider"] = "Http",
             ["Licensing:HttpProvider:BaseUrl"] = server.BaseUrl,
         });
-        // The stand-in's self-signed certificate is trusted by its fingerprint, as an installed root would be.
-        using var app = host.WithWebHostBuilder(b => b.ConfigureServices(s => s
-            .AddHttpClient(HttpLicenseProvider.HttpClientName)
-            .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler
-            {
-                ServerCertificateCustomValidationCallback = (_, cert, _, _) =>
-                    cert is not null && cert.GetCertHashString(System.Security.Cryptography.HashAlgorithmName.SHA256) == server.CertificateFingerprint,
-            })));
+        using var app = host.TrustingLicenseServer(server);
 
         Assert.IsType<HttpLicenseProvider>(app.Services.GetRequiredService<ILicenseProvider>());
         // The background refresh registers the installation first; the server refuses it.

@@ -84,13 +84,7 @@ public sealed class ContentAndFirmAddressTests
             ["Licensing:HttpProvider:BaseUrl"] = server.BaseUrl,
             ["DRABENO_DAILY_ADMIN_SECRET"] = secret,
         });
-        using var app = host.WithWebHostBuilder(b => b.ConfigureServices(s => s
-            .AddHttpClient(HttpLicenseProvider.HttpClientName)
-            .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler
-            {
-                ServerCertificateCustomValidationCallback = (_, cert, _, _) =>
-                    cert is not null && cert.GetCertHashString(HashAlgorithmName.SHA256) == server.CertificateFingerprint,
-            })));
+        using var app = host.TrustingLicenseServer(server);
         var (admin, _) = await SignedInAsync(app);
         await app.Services.GetRequiredService<IDeviceCredentialStore>().SaveAsync(
             new DeviceCredential("kurulum-1", "cihaz-anahtari", "kurulum-1", DateTimeOffset.UtcNow), CancellationToken.None);
