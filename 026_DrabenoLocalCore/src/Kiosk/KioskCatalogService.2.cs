@@ -41,3 +41,5 @@ public sealed record KioskCartModifierView(string OptionId, string Name, long Pr
 public sealed record KioskAppliedPromotionView(string Kind, string? Title, long SavedMinor);
 
 public sealed record KioskCartIssueView(string? LineId, string Code, string? ProductName);
+
+public sealed record KioskUpsellView(string RuleId, string? Title, IReadOnlyList<string> ProductIds);

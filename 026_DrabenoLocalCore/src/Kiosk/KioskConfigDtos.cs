@@ -9,23 +9,23 @@ namespace Drabeno.LocalCore.Kiosk;
 /// </summary>
 public sealed record KioskConfigUpsertRequest(
     string TerminalId,
-    bool? Enabled,
-    IReadOnlyList<string>? ServiceModes,
-    string? DefaultLanguage,
-    IReadOnlyList<string>? AllowedLanguages,
-    int? IdleTimeoutSeconds,
-    int? IdlePromptSeconds,
-    int? SuccessTimeoutSeconds,
-    bool? AllowSearch,
-    bool? AllowUpsell,
-    bool? AllowCombo,
-    bool? ShowAllergens,
-    string? SoldOutDisplay,
-    long? MaxOrderTotalMinor,
-    string? ReceiptMessage,
-    string? ThemeJson,
-    string? BusinessPreset,
-    bool? ForcedOutOfService);
+    bool? Enabled = null,
+    IReadOnlyList<string>? ServiceModes = null,
+    string? DefaultLanguage = null,
+    IReadOnlyList<string>? AllowedLanguages = null,
+    int? IdleTimeoutSeconds = null,
+    int? IdlePromptSeconds = null,
+    int? SuccessTimeoutSeconds = null,
+    bool? AllowSearch = null,
+    bool? AllowUpsell = null,
+    bool? AllowCombo = null,
+    bool? ShowAllergens = null,
+    string? SoldOutDisplay = null,
+    long? MaxOrderTotalMinor = null,
+    string? ReceiptMessage = null,
+    string? ThemeJson = null,
+    string? BusinessPreset = null,
+    bool? ForcedOutOfService = null);
 
 /// <summary>
 /// Snapshot of the live terminal session.

@@ -1,6 +1,5 @@
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Sales;
-using Drabeno.LocalCore.Storefront.Ordering;
 
 namespace Drabeno.LocalCore.Kiosk;
 
