@@ -554,7 +554,16 @@ builder.Services.AddHostedService<global::Drabeno.LocalCore.Fiscal.Compliance.Fi
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.Compliance.FiscalComplianceService>();
 builder.Services.AddSingleton<DeviceCapabilitiesCollector>();
 
+// İstek günlüğü: istek kimliği, rota başına sayaçlar ve 15 dakikalık özet satırı.
+builder.Services.AddSingleton(new global::Drabeno.LocalCore.Infrastructure.Logging.RequestLogContextOptions(waiterLanPort, fieldSalesLanPort, callerIdLanPort));
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Infrastructure.Logging.RequestStats>();
+builder.Services.AddHostedService<global::Drabeno.LocalCore.Infrastructure.Logging.RequestSummaryWorker>();
+
 var app = builder.Build();
+
+// İstek günlüğü: en başta çalışır ki port filtrelerinin yanıtları da kimlik alsın ve sayılsın.
+app.UseMiddleware<global::Drabeno.LocalCore.Infrastructure.Logging.RequestLogContextMiddleware>();
+app.UseSerilogRequestLogging(o => o.GetLevel = (ctx, ms, ex) => global::Drabeno.LocalCore.Infrastructure.Logging.RequestLogPolicy.GetLevel(ctx.Request.Method, ctx.Request.Path.Value ?? "", ctx.Response.StatusCode, ms, ex));
 
 // Caller-id port: only /caller-id/device and /health/live are served.
 app.Use(async (context, next) =>
