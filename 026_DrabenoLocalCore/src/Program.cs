@@ -780,6 +780,8 @@ else
 app.UseCors("pos");
 
 app.UseAuthentication();
+// İstek günlüğüne oturum açmış kullanıcının kimliği eklenir.
+app.UseMiddleware<global::Drabeno.LocalCore.Infrastructure.Logging.UserLogContextMiddleware>();
 app.UseAuthorization();
 app.UseRateLimiter();
 // Lisans kapısı: deneme/lisans kilidinde izinli yollar dışındaki istekler 423 alır.
