@@ -42,13 +42,10 @@ public sealed class LocalCoreHost : WebApplicationFactory<Program>
     protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseEnvironment("Testing");
 
     /// <summary>Waits until the background start sequence has finished (Ready or Fatal).</summary>
-    public async Task<StartupState> StartedAsync()
+    public Task<StartupState> StartedAsync()
     {
         _ = Server;
-        var state = Services.GetRequiredService<StartupState>();
-        for (var i = 0; i < 300 && state.Phase is not (StartupPhase.Ready or StartupPhase.Fatal); i++)
-            await Task.Delay(100);
-        return state;
+        return Tenancy.TestSupport.StartedAsync(Services);
     }
 
     public IDbConnection OpenDb()

@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using Dapper;
 using Drabeno.LocalCore.Fiscal.Compliance;
+using Drabeno.LocalCore.Tests.Start;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Drabeno.LocalCore.Tests.Licensing;
@@ -14,7 +15,7 @@ public sealed class FiscalComplianceTests
     public async Task A_till_without_a_fiscal_device_reads_as_not_integrated_under_the_embedded_policy_and_the_check_is_chained()
     {
         using var host = new LocalCoreHost();
-        var client = await LicensingEndpointTests.SignedInAsync(host);
+        var client = await FirstSetup.SignedInAsync(host);
 
         var status = await client.GetFromJsonAsync<JsonElement>("/fiscal-compliance/status");
 
@@ -38,7 +39,7 @@ public sealed class FiscalComplianceTests
         {
             ["FiscalCompliance:PolicyPublicKeys:drabeno-policy"] = Convert.ToBase64String(policyKey.ExportSubjectPublicKeyInfo()),
         });
-        var client = await LicensingEndpointTests.SignedInAsync(host);
+        var client = await FirstSetup.SignedInAsync(host);
         var store = host.Services.GetRequiredService<FiscalCompliancePolicyStore>();
         var policy = FiscalComplianceCanonicalJson.Serialize(FiscalCompliancePolicyProvider.Embedded with { Id = "tr-2", PolicyVersion = 2 });
         var payload = $$"""{"iss":"drabeno-license","policy":{{policy}},"contentHash":"{{FiscalComplianceCanonicalJson.Sha256Hex(policy)}}","approvals":[{"kind":"LEGAL"},{"kind":"FINANCE"}]}""";

@@ -1,14 +1,9 @@
 extern alias stub;
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Drabeno.LocalCore.Infrastructure;
 using Drabeno.LocalCore.Licensing;
 using Drabeno.LocalCore.Tests.Start;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using LicenseServerStandIn = stub::Drabeno.Stubs.LicenseServer.LicenseServerStandIn;
 
@@ -20,10 +15,10 @@ public sealed class LicensingEndpointTests
     public async Task After_first_setup_the_licence_status_is_the_local_trial_and_the_lock_screen_reads_it_without_sign_in()
     {
         using var host = new LocalCoreHost();
-        await FirstSetup.ActivateAsync(host);
+        var client = await FirstSetup.SignedInAsync(host);
 
         var anonymous = await host.CreateClient().GetFromJsonAsync<JsonElement>("/license/lock");
-        var status = await (await SignedInAsync(host)).GetFromJsonAsync<JsonElement>("/license/status");
+        var status = await client.GetFromJsonAsync<JsonElement>("/license/status");
 
         Assert.True(anonymous.GetProperty("isOperational").GetBoolean());
         Assert.Equal("Trial", status.GetProperty("status").GetString());
@@ -41,7 +36,7 @@ public sealed class LicensingEndpointTests
             ["Licensing:HttpProvider:BaseUrl"] = server.BaseUrl,
         });
         using var app = host.TrustingLicenseServer(server);
-        var client = await SignedInAsync(app);
+        var client = await FirstSetup.SignedInAsync(app);
         var before = server.Refusals.Count;
 
         var refresh = await client.PostAsync("/license/refresh", null);
@@ -54,24 +49,4 @@ public sealed class LicensingEndpointTests
         Assert.Null(await app.Services.GetRequiredService<IDeviceCredentialStore>().LoadAsync(CancellationToken.None));
     }
 
-    internal static async Task<HttpClient> SignedInAsync(WebApplicationFactory<Program> app)
-    {
-        var state = app.Services.GetRequiredService<StartupState>();
-        for (var i = 0; i < 300 && state.Phase is not (StartupPhase.Ready or StartupPhase.Fatal); i++)
-            await Task.Delay(100);
-        var client = app.CreateClient();
-        var config = app.Services.GetRequiredService<IConfiguration>();
-        if (string.IsNullOrEmpty(config["Terminal:Id"]))
-        {
-            var activate = await client.PostAsJsonAsync("/setup/activate", FirstSetup.Activation);
-            Assert.True(activate.IsSuccessStatusCode, await activate.Content.ReadAsStringAsync());
-            for (var i = 0; i < 100 && string.IsNullOrEmpty(config["Terminal:Id"]); i++)
-                await Task.Delay(100);
-        }
-        var login = await FirstSetup.LoginAsync(client);
-        Assert.True(login.IsSuccessStatusCode, await login.Content.ReadAsStringAsync());
-        var token = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("accessToken").GetString();
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        return client;
-    }
 }

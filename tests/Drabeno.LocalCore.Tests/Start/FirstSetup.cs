@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Drabeno.LocalCore.Infrastructure;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -12,9 +13,9 @@ internal static class FirstSetup
     public const string AdminUsername = "patron";
     public const string AdminPassword = "Kasa-2024!";
 
-    public static async Task<JsonElement> ActivateAsync(LocalCoreHost host)
+    public static async Task<JsonElement> ActivateAsync(WebApplicationFactory<Program> host)
     {
-        Assert.Equal(StartupPhase.Ready, (await host.StartedAsync()).Phase);
+        Assert.Equal(StartupPhase.Ready, (await Tenancy.TestSupport.StartedAsync(host.Services)).Phase);
         var response = await host.CreateClient().PostAsJsonAsync("/setup/activate", Activation);
         Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
         // Setup writes Terminal:Id to Config/terminal.override.json; sign-in waits until the program has read it back.
@@ -39,7 +40,7 @@ internal static class FirstSetup
     };
 
     /// <summary>First setup and a sign-in as its admin; the client carries the bearer token.</summary>
-    public static async Task<HttpClient> SignedInAsync(LocalCoreHost host)
+    public static async Task<HttpClient> SignedInAsync(WebApplicationFactory<Program> host)
     {
         await ActivateAsync(host);
         var client = host.CreateClient();

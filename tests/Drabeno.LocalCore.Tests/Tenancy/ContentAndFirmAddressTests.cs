@@ -9,8 +9,6 @@ using System.Text.Json;
 using Dapper;
 using Drabeno.LocalCore.Licensing;
 using Drabeno.LocalCore.Tests.Start;
-using Drabeno.LocalCore.Infrastructure;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using LicenseServerStandIn = stub::Drabeno.Stubs.LicenseServer.LicenseServerStandIn;
@@ -23,7 +21,8 @@ public sealed class ContentAndFirmAddressTests
     public async Task Content_translations_are_saved_and_read_in_english_and_arabic()
     {
         using var host = new LocalCoreHost();
-        var (client, tenantId) = await SignedInAsync(host);
+        var client = await FirstSetup.SignedInAsync(host);
+        var tenantId = host.Services.GetRequiredService<IConfiguration>()["Terminal:TenantId"]!;
         SeedProduct(host, tenantId);
 
         var saved = await client.PutAsJsonAsync("/content-translations", new
@@ -51,7 +50,8 @@ public sealed class ContentAndFirmAddressTests
     public async Task A_batch_with_the_source_language_or_an_unknown_record_is_refused_whole()
     {
         using var host = new LocalCoreHost();
-        var (client, tenantId) = await SignedInAsync(host);
+        var client = await FirstSetup.SignedInAsync(host);
+        var tenantId = host.Services.GetRequiredService<IConfiguration>()["Terminal:TenantId"]!;
         SeedProduct(host, tenantId);
 
         var sourceLocale = await client.PutAsJsonAsync("/content-translations", new
@@ -85,7 +85,7 @@ public sealed class ContentAndFirmAddressTests
             ["DRABENO_DAILY_ADMIN_SECRET"] = secret,
         });
         using var app = host.TrustingLicenseServer(server);
-        var (admin, _) = await SignedInAsync(app);
+        var admin = await FirstSetup.SignedInAsync(app);
         await app.Services.GetRequiredService<IDeviceCredentialStore>().SaveAsync(
             new DeviceCredential("kurulum-1", "cihaz-anahtari", "kurulum-1", DateTimeOffset.UtcNow), CancellationToken.None);
         // The technician signs in with an empty user name and the code of the day.
@@ -105,21 +105,6 @@ public sealed class ContentAndFirmAddressTests
         Assert.Contains(server.Refusals, r => r.Path == "/api/v1/device/site" && r.Code == "DEVICE_TOKEN_INVALID");
     }
 
-    /// <summary>First setup (as FirstSetup does it) and a sign-in; the tenant id is the one setup created.</summary>
-    internal static async Task<(HttpClient Client, string TenantId)> SignedInAsync(
-        WebApplicationFactory<Program> app, string username = FirstSetup.AdminUsername, string password = FirstSetup.AdminPassword)
-    {
-        Assert.Equal(StartupPhase.Ready, (await TestSupport.StartedAsync(app.Services)).Phase);
-        var setup = await app.CreateClient().PostAsJsonAsync("/setup/activate", FirstSetup.Activation);
-        var config = app.Services.GetRequiredService<IConfiguration>();
-        for (var i = 0; i < 100 && string.IsNullOrEmpty(config["Terminal:Id"]); i++)
-            await Task.Delay(100);
-        var client = app.CreateClient();
-        var login = await client.PostAsJsonAsync("/auth/login", new { username, password });
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer",
-            (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("accessToken").GetString());
-        return (client, (await setup.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("tenantId").GetString()!);
-    }
 
     private static void SeedProduct(LocalCoreHost host, string tenantId)
     {

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Drabeno.LocalCore.Tests.Start;
 
 namespace Drabeno.LocalCore.Tests.Tenancy;
 
@@ -10,7 +11,7 @@ public sealed class TenantSettingsTests
     public async Task The_firm_profile_and_the_restaurant_settings_are_read_and_changed()
     {
         using var host = new LocalCoreHost();
-        var (client, _) = await ContentAndFirmAddressTests.SignedInAsync(host);
+        var client = await FirstSetup.SignedInAsync(host);
 
         var profile = await client.GetFromJsonAsync<JsonElement>("/backoffice/tenant/profile");
         var saved = await client.PutAsJsonAsync("/backoffice/tenant/profile",
@@ -40,7 +41,7 @@ public sealed class TenantSettingsTests
     public async Task A_province_outside_the_reference_list_or_a_district_of_another_province_is_refused()
     {
         using var host = new LocalCoreHost();
-        var (client, _) = await ContentAndFirmAddressTests.SignedInAsync(host);
+        var client = await FirstSetup.SignedInAsync(host);
         var version = (await client.GetFromJsonAsync<JsonElement>("/backoffice/tenant/profile")).GetProperty("rowVersion").GetInt64();
 
         var unknown = await client.PutAsJsonAsync("/backoffice/tenant/profile", Profile("Istanbul", null, version));
