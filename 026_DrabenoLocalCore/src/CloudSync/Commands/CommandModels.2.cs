@@ -14,62 +14,6 @@ using Drabeno.Sync.Contracts;
 
 namespace Drabeno.LocalCore.CloudSync.Commands;
 
-/// <summary>Pull-only command channel. HTTP, WebSocket, SignalR veya MQTT adaptörleri bu sınırın arkasında kalır.</summary>
-public interface ICommandCloudClient
-{
-    Task<IReadOnlyList<CommandEnvelope>> PullAsync(int max, CancellationToken ct);
-
-    /// <summary>
-    /// Aynı pull denemesinde sunucunun bildirebildiği bekleme süresi (opsiyonel). Eski uygulamalar için varsayılan <see cref="PullAsync"/> ile aynı yanıtı verir.
-    /// </summary>
-    Task<CommandPullResult> PullWithHintAsync(int max, CancellationToken ct) =>
-        PullAsync(max, ct).ContinueWith(
-            task => new CommandPullResult(task.Result, null),
-            default(CancellationToken),
-            TaskContinuationOptions.OnlyOnRanToCompletion,
-            TaskScheduler.Default);
-
-    Task<CommandAckResult> AckAsync(string commandId, CommandAck ack, CancellationToken ct);
-}
-
-/// <summary>
-/// Failure is set only for non-success HTTP responses. It is null on success and on transport
-/// errors.
-/// </summary>
-public sealed record CommandPullResult(
-    IReadOnlyList<CommandEnvelope> Commands,
-    int? NextPollAfterSeconds,
-    CloudSyncFailureKind? Failure = null);
-
-/// <summary>
-/// If AppliedAt is left unset, it is sent as DateTimeOffset.MinValue.
-/// </summary>
-public sealed record CommandAck(
-    string Status,
-    bool Retryable,
-    long? AggregateVersion = null,
-    string? ResultJson = null,
-    string? ErrorCode = null,
-    string? ErrorMessage = null,
-    DateTimeOffset AppliedAt = default);
-
-/// <summary>Bulut → LocalCore komut zarfı. Alan adları güncelleme komutu özelliğiyle hizalanır.</summary>
-/// <param name="Attempt">Sunucudan itibaren bu komutun teslim denemesi (1-tabanlı).</param>
-public sealed record CommandEnvelope(
-    string CommandId,
-    string CommandType,
-    string PayloadJson,
-    string? ChangesetId,
-    string? AggregateType,
-    string? AggregateId,
-    long? ExpectedVersion,
-    DateTimeOffset? EffectiveAt,
-    DateTimeOffset? ExpiresAt,
-    DateTimeOffset? LeaseUntil,
-    int Attempt,
-    string? BranchId,
-    string? StoreId);
-
 /// <summary>
 /// Tüm komutlar aynı davranışı paylaşsın diye çekilen tek client. Geliştirme, üretim ve test ortamlarında
 /// uç noktalar <see cref="ICloudSyncRuntime"/> üzerinden ortam değiştirmeden seçilir; 401 gibi hatalar

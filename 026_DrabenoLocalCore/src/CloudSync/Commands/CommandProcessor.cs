@@ -241,7 +241,7 @@ public sealed class CommandProcessor
         CommandOutcome outcome;
         // The causation scope ends before return, so only the handler's outbox writes carry the
         // command id.
-        using (OutboxCausation.Begin("cmd:" + command.CommandId, initiatedBy: null)) // handler'ın outbox kayıtları komut kimliğiyle damgalansın
+        using (OutboxCausation.Begin("cmd:" + command.CommandId, correlationId: null)) // handler'ın outbox kayıtları komut kimliğiyle damgalansın
         {
             outcome = await handler.HandleAsync(new CommandContext(command, payload, scope, conn, Transaction: null, now), ct);
         }
@@ -263,7 +263,7 @@ public sealed class CommandProcessor
         try
         {
             CommandOutcome outcome;
-            using (OutboxCausation.Begin("cmd:" + command.CommandId, initiatedBy: null)) // handler'ın outbox kayıtları komut kimliğiyle damgalansın
+            using (OutboxCausation.Begin("cmd:" + command.CommandId, correlationId: null)) // handler'ın outbox kayıtları komut kimliğiyle damgalansın
             {
                 outcome = await handler.HandleAsync(new CommandContext(command, payload, scope, conn, tx, now), ct);
             }
