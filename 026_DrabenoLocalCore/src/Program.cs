@@ -559,6 +559,20 @@ builder.Services.AddSingleton(new global::Drabeno.LocalCore.Infrastructure.Loggi
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Infrastructure.Logging.RequestStats>();
 builder.Services.AddHostedService<global::Drabeno.LocalCore.Infrastructure.Logging.RequestSummaryWorker>();
 
+// Bulut komutları: cloud'dan komut çekme, işleyiciler, processed_commands ve ACK.
+builder.Services.AddSingleton(Drabeno.LocalCore.CloudSync.CloudSyncOptions.Disabled with
+{
+    Enabled = builder.Configuration.GetValue<bool>("CloudSync:Enabled"),
+    BaseUrl = builder.Configuration["CloudSync:BaseUrl"] ?? string.Empty,
+    DeviceSecret = builder.Configuration["CloudSync:DeviceSecret"] ?? string.Empty,
+});
+builder.Services.AddHttpClient("CloudSync");
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandCloudClient, Drabeno.LocalCore.CloudSync.Commands.HttpCommandCloudClient>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.RequestDiagnosticsHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.CommandProcessor>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.CommandWakeSignal>();
+builder.Services.AddHostedService<Drabeno.LocalCore.CloudSync.CommandPullWorker>();
+
 var app = builder.Build();
 
 // İstek günlüğü: en başta çalışır ki port filtrelerinin yanıtları da kimlik alsın ve sayılsın.
