@@ -82,6 +82,17 @@ public sealed class CommandCloudServer : IAsyncDisposable
         lock (_gate) return _commands.FirstOrDefault(c => c.CommandId == commandId);
     }
 
+    /// <summary>Hands a finished command out again, as after an ACK the cloud lost.</summary>
+    public void Redeliver(string commandId)
+    {
+        lock (_gate)
+        {
+            var c = _commands.First(x => x.CommandId == commandId);
+            c.Done = false;
+            c.LeaseUntil = null;
+        }
+    }
+
     /// <summary>The next <paramref name="count"/> ACKs are answered 503 (an outage on the cloud side).</summary>
     public void FailNextAcks(int count)
     {
