@@ -569,6 +569,7 @@ builder.Services.AddSingleton(Drabeno.LocalCore.CloudSync.CloudSyncOptions.Disab
 builder.Services.AddHttpClient("CloudSync");
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandCloudClient, Drabeno.LocalCore.CloudSync.Commands.HttpCommandCloudClient>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.RequestDiagnosticsHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.PatronTunnelDisableHandler>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.CommandProcessor>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.CommandWakeSignal>();
 builder.Services.AddHostedService<Drabeno.LocalCore.CloudSync.CommandPullWorker>();

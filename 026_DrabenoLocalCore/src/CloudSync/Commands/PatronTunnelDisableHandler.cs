@@ -35,7 +35,7 @@ public sealed class PatronTunnelDisableHandler(
         // A fallback identity cannot be compared with the target. The command is marked retriable
         // so it runs again once the real identity exists.
         if (inst.IsFallback)
-            return CommandOutcome.Failed("IDENTITY_NOT_READY", "Kasa kimliği henüz hazır değil.", isRetriable: true);
+            return CommandOutcome.Failed("IDENTITY_NOT_READY", "Kasa kimliği henüz hazır değil.", retryable: true);
         string? target = CommandPayload.Str(ctx.Payload, "installationId")?.Trim();
         if (string.IsNullOrEmpty(target))
             target = ctx.Command.AggregateId?.Trim();
@@ -44,7 +44,7 @@ public sealed class PatronTunnelDisableHandler(
         if (!string.IsNullOrEmpty(target) && !string.Equals(target, inst.InstallationId, StringComparison.Ordinal))
         {
             log.LogWarning("PatronTunnelDisable başka kuruluma ait ({Target}); bu kasada uygulanmadı.", target);
-            return CommandOutcome.Failed(WrongInstallation, "Komut bu kasaya ait değil.", isRetriable: false);
+            return CommandOutcome.Failed(WrongInstallation, "Komut bu kasaya ait değil.", retryable: false);
         }
 
         // Etkin bulut taban adresi; bulut çalışır durumda değilse null kalır
@@ -75,7 +75,7 @@ public sealed class PatronTunnelDisableHandler(
             log.LogWarning("PatronTunnelDisable (komut {Id}): merkezi tünel iptali başarısız; " +
                            "yerel durum korundu, yeniden denenecek.", ctx.Command.CommandId);
             return CommandOutcome.Failed(CentralRevokeFailed,
-                "Merkezi tünel iptali (provisioning-api) başarısız; yeniden denenecek.", isRetriable: true);
+                "Merkezi tünel iptali (provisioning-api) başarısız; yeniden denenecek.", retryable: true);
         }
 
         log.LogInformation("PatronTunnelDisable (komut {Id}, neden: {Reason}): {Status}.",
