@@ -566,7 +566,6 @@ builder.Services.AddSingleton(Drabeno.LocalCore.CloudSync.CloudSyncOptions.Disab
     BaseUrl = builder.Configuration["CloudSync:BaseUrl"] ?? string.Empty,
     DeviceSecret = builder.Configuration["CloudSync:DeviceSecret"] ?? string.Empty,
 });
-builder.Services.AddHttpClient("CloudSync");
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandCloudClient, Drabeno.LocalCore.CloudSync.Commands.HttpCommandCloudClient>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.RequestDiagnosticsHandler>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.PatronTunnelDisableHandler>();
