@@ -375,7 +375,7 @@ public sealed class CallerDisplayService
         // than sent as "".
         var json = new CallerDisplayCreatePayload(
             ExternalOrderId: externalOrderId,
-            OrderNumber: string.IsNullOrWhiteSpace(orderNumber) ? null : orderNumber,
+            OrderId: string.IsNullOrWhiteSpace(orderNumber) ? null : orderNumber,
             CustomerName: string.IsNullOrWhiteSpace(customerName) ? null : customerName.Trim(),
             Items: string.IsNullOrWhiteSpace(items) ? null : items,
             Amount: amountMinor <= 0 ? null : amountMinor / 100m, // minör → ana birim

@@ -333,6 +333,6 @@ public static partial class RestaurantOrderEndpoints
     private static Task<IResult> DeliveryRefundAsync(string id, DeliveryRefundRequest request, System.Security.Claims.ClaimsPrincipal user, HttpContext http, IDbConnectionFactory factory, SqlDialect dialect, ReturnsService returns, CourierDispatchService couriers, TimeProvider clock, CancellationToken ct)
     {
         var clearIrreversible = new IrreversibleStep();
-        return RunCheckMutationAsync(http, new { id }, () => DeliveryRefundCoreAsync(id, request, user, http, factory, dialect, returns, couriers, clock, ct, clearIrreversible), ct, false, null, 20, clearIrreversible, CheckLeaseKind.Settlement);
+        return RunCheckMutationAsync(http, [id], () => DeliveryRefundCoreAsync(id, request, user, http, factory, dialect, returns, couriers, clock, ct, clearIrreversible), ct, false, null, 20, clearIrreversible, CheckLeaseKind.Settlement);
     }
 }

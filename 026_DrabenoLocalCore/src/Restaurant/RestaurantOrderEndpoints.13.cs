@@ -8,9 +8,6 @@ namespace Drabeno.LocalCore.Restaurant;
 
 public static partial class RestaurantOrderEndpoints
 {
-    private const string DeliveryZoneFeeReasonPrefix = "Teslimat bölgesi: ";
-    private const string LinePriceOperationType = "UPDATE_LINE";
-
     /// <summary>
     /// Teslimat bölgesini, kanalın bildirdiği bölge adıyla eşleşen aktif bölgeye göre otomatik atar.
     /// Ayar kapalıysa ya da aynı isimde aktif bölge yoksa sessizce geçilir.
@@ -220,7 +217,7 @@ public static partial class RestaurantOrderEndpoints
         {
             // The mutation may run several times on retry. Each run opens its own transaction, and
             // previousPrice holds the value from the last run.
-            var result = await RunCheckMutationAsync(http, new { id }, async () =>
+            var result = await RunCheckMutationAsync(http, [id], async () =>
             {
                 var (result, prev) = await SetLinePriceOnceAsync(id, lineId, request, user, factory, dialect, clock, approvedByUserId, ct);
                 previousPrice = prev;

@@ -6,14 +6,11 @@ using Drabeno.LocalCore;
 using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
-using Drabeno.LocalCore.Documents;
 using Drabeno.Primitives;
 using Drabeno.LocalCore.Pos.ParkedSales;
 using Drabeno.LocalCore.Sales;
-using Drabeno.LocalCore.Hardware.Peripherals;
 using Drabeno.Patron.Shared;
 using Drabeno.LocalCore.Online;
-using Drabeno.LocalCore.Sync;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.HttpResults;
 
@@ -180,7 +177,7 @@ public static partial class RestaurantOrderEndpoints
         if (!Ulid.IsValid(request.ClientRequestId)) return Task.FromResult<IResult>(Invalid("Geçersiz istek kimliği."));
         if (!Permissions.Has(user, "sale.park"))
             return Task.FromResult<IResult>(Results.Json(new { error = "Bekletilen satış çağırma yetkiniz yok.", code = "FORBIDDEN" }, statusCode: StatusCodes.Status403Forbidden));
-        return RunCheckMutationAsync(http, new { id }, () => MergeParkedSaleOnceAsync(id, request, user, factory, dialect, clock, ct), ct);
+        return RunCheckMutationAsync(http, [id], () => MergeParkedSaleOnceAsync(id, request, user, factory, dialect, clock, ct), ct);
     }
 
     static async Task<IResult> MergeParkedSaleOnceAsync(

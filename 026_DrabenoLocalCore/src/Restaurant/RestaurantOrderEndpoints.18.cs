@@ -3,19 +3,12 @@ using System.Text.Json;
 using Dapper;
 using Drabeno.DeviceSdk.Fiscal;
 using Drabeno.LocalCore.Auth;
-using Drabeno.LocalCore.CancelCodes;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Diagnostics;
 using Drabeno.LocalCore.Domain;
 using Drabeno.LocalCore.Fiscal;
 using Drabeno.LocalCore.PaymentMethods;
-using Drabeno.LocalCore.Payments;
-using Drabeno.LocalCore.Restaurant.FloorPlan;
 using Drabeno.LocalCore.Sales;
-using Drabeno.LocalCore.Shifts;
-using Drabeno.LocalCore.Sync;
-using Drabeno.LocalCore.Table;
-using Drabeno.LocalCore.Tenants;
 using Microsoft.AspNetCore.Mvc;
 
 namespace Drabeno.LocalCore.Restaurant;
@@ -85,7 +78,7 @@ public static partial class RestaurantOrderEndpoints
         var irreversible = new IrreversibleStep();
         // The same IrreversibleStep goes to both the wrapper and the core. The core marks it only
         // after the sale is committed and before the fiscal device is called.
-        return await RunCheckMutationAsync(http, new { id },
+        return await RunCheckMutationAsync(http, [id],
             () => CreatePartialSaleCoreAsync(
                 id, request, user, http, factory, dialect, sales, fiscal, clock, log, ct, irreversible),
             ct, hasInnerRetry: false, operation: null, statementTimeoutSeconds: 20,

@@ -1,30 +1,21 @@
 using Dapper;
 using Microsoft.AspNetCore.Http;
 using Drabeno.LocalCore.Auth;
-using Drabeno.LocalCore.Control;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Devices;
 using Drabeno.LocalCore.Domain;
 using Drabeno.LocalCore.Fiscal;
-using Drabeno.LocalCore.IndustryProfiles.Restaurant.Services;
 using Drabeno.LocalCore.PaymentMethods;
 using Drabeno.LocalCore.ProCari;
-using Drabeno.LocalCore.ProductCatalog;
 using Drabeno.LocalCore.Restaurant;
 using Drabeno.LocalCore.Restaurant.Recipes;
 using Drabeno.LocalCore.Sales;
-using Drabeno.LocalCore.Stock;
-using Drabeno.LocalCore.Service;
 using Drabeno.Primitives;
 
 using Microsoft.Extensions.Logging;
 using Drabeno.LocalCore.EInvoice;
 
-using static Drabeno.LocalCore.Restaurant.RestaurantCheckDtos;
 using Drabeno.LocalCore.Loyalty;
-using Drabeno.LocalCore.Streaming;
-using Drabeno.LocalCore.StaffAuth;
-using Drabeno.LocalCore.Monitoring;
 
 namespace Drabeno.LocalCore.Restaurant;
 

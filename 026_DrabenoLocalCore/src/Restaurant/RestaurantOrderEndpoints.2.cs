@@ -92,7 +92,7 @@ public static partial class RestaurantOrderEndpoints
 
         // Each call of the delegate opens its own connection and transaction, so a repeated
         // attempt starts from a fresh read of the check.
-        var roundResult = await RunCheckMutationAsync(http, new { CheckId = id },
+        var roundResult = await RunCheckMutationAsync(http, [id],
             () => CancelCheckOnceAsync(id, request, user, factory, dialect, recipes, couriers, clock, online, committed, ct),
             ct);
 
@@ -306,7 +306,7 @@ public static partial class RestaurantOrderEndpoints
     private static Task<IResult> DiscardDraftAsync(
         string id, System.Security.Claims.ClaimsPrincipal user, IDbConnectionFactory factory,
         SqlDialect dialect, Microsoft.AspNetCore.Http.HttpContext http, TimeProvider clock, CancellationToken ct)
-        => RunCheckMutationAsync(http, new { CheckId = id },
+        => RunCheckMutationAsync(http, [id],
             () => DiscardDraftOnceAsync(id, user, factory, dialect, http, clock, ct), ct);
 
     private static async Task<IResult> DiscardDraftOnceAsync(
@@ -454,6 +454,6 @@ public static partial class RestaurantOrderEndpoints
     private static Task<IResult> CloseEmptyAsync(
         string id, System.Security.Claims.ClaimsPrincipal user, IDbConnectionFactory factory,
         SqlDialect dialect, Microsoft.AspNetCore.Http.HttpContext http, TimeProvider clock, CancellationToken ct)
-        => RunCheckMutationAsync(http, new { CheckId = id },
+        => RunCheckMutationAsync(http, [id],
             () => CloseEmptyOnceAsync(id, user, factory, dialect, clock, ct), ct);
 }

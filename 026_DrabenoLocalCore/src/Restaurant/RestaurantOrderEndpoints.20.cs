@@ -2,7 +2,6 @@ using System.Data;
 using System.Security.Claims;
 using System.Text.Json;
 using Dapper;
-using Drabeno.LocalCore.Audit;
 using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Cari;
 using Drabeno.LocalCore.Customers;
@@ -10,7 +9,6 @@ using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using Drabeno.LocalCore.Storefront;
 using Drabeno.LocalCore.Sales;
 using Npgsql;
 
@@ -400,7 +398,7 @@ public static partial class RestaurantOrderEndpoints
             authorizedByUserId = approverUser.UserId;
         }
 
-        return await RunCheckMutationAsync(http, new { id }, () => CancelPaymentOnceAsync(
+        return await RunCheckMutationAsync(http, [id], () => CancelPaymentOnceAsync(
             id, paymentId, request, user, factory, dialect, clock, callerIsManager, authorizedByUserId, ct), ct);
     }
 

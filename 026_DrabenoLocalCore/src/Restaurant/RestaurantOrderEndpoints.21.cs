@@ -8,22 +8,13 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using Dapper;
 using Microsoft.Extensions.Options;
-using Drabeno.Contracts.Branding;
-using Drabeno.LocalCore.Audit;
 using Drabeno.LocalCore.Auth;
-using Drabeno.LocalCore.Cache;
 using Drabeno.LocalCore.Cari;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
 using Drabeno.LocalCore.Fiscal;
-using Drabeno.LocalCore.Identity;
-using Drabeno.LocalCore.Negotiation;
-using Drabeno.LocalCore.OnlineOrders;
 using Drabeno.LocalCore.ProCari;
-using Drabeno.LocalCore.Reports;
 using Drabeno.LocalCore.Sales;
-using Drabeno.LocalCore.Stock;
-using Drabeno.LocalCore.Sync;
 using Drabeno.LocalCore.DayEnd;
 
 namespace Drabeno.LocalCore.Restaurant;
@@ -254,6 +245,6 @@ SELECT c.id, c.check_no, c.check_type, c.table_id, t.name AS table_name, c.guest
     {
         // One instance is shared by the mutation wrapper and the core call.
         var irreversible = new IrreversibleStep();
-        return RunCheckMutationAsync(http, new { id }, () => ReopenCheckCoreAsync(id, request, user, http, factory, dialect, sales, fiscal, returns, reopener, clock, log, ct, irreversible), ct, false, null, 20, irreversible, CheckLeaseKind.Settlement);
+        return RunCheckMutationAsync(http, [id], () => ReopenCheckCoreAsync(id, request, user, http, factory, dialect, sales, fiscal, returns, reopener, clock, log, ct, irreversible), ct, false, null, 20, irreversible, CheckLeaseKind.Settlement);
     }
 }

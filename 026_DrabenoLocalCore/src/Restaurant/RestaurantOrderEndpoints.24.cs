@@ -1,12 +1,7 @@
 using Dapper;
 using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Data;
-using Drabeno.LocalCore.Deployment;
 using Drabeno.LocalCore.Domain;
-using Drabeno.LocalCore.Events;
-using Drabeno.LocalCore.Hardware;
-using Drabeno.LocalCore.Hardware.Fiscal;
-using Drabeno.LocalCore.Integration;
 using Drabeno.LocalCore.Printing;
 using Microsoft.AspNetCore.Http;
 using System.Linq;

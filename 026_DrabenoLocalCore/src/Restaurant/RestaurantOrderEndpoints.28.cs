@@ -3,7 +3,6 @@ using System.Security.Claims;
 using Dapper;
 using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Devices;
-using Drabeno.LocalCore.Runtime;
 using Drabeno.Sync.Contracts;
 using Microsoft.AspNetCore.Mvc;
 
@@ -11,12 +10,6 @@ namespace Drabeno.LocalCore.Restaurant;
 
 public static partial class RestaurantOrderEndpoints
 {
-    private sealed record CancelTicketLine(
-        string LineId,
-        long SentRevision,
-        long Quantity,
-        string ProductName,
-        string Unit);
 
     private sealed record LinePrinterRow(string LineId, string PrinterId);
 

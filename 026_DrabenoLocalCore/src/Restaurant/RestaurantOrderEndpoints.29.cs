@@ -1,8 +1,5 @@
 using Dapper;
 using Microsoft.AspNetCore.Mvc;
-using Drabeno.LocalCore.Backup;
-using Drabeno.LocalCore.Config;
-using Drabeno.LocalCore.Db;
 using Drabeno.LocalCore.Restaurant;
 using Drabeno.LocalCore.Sales;
 using Drabeno.LocalCore.Security;
@@ -12,18 +9,6 @@ namespace Drabeno.LocalCore.Restaurant
 {
     public static partial class RestaurantOrderEndpoints
     {
-        /// <summary>
-        /// Dapper fills these positional records through their constructors, so each parameter name
-        /// and type must match a selected column; renaming a parameter breaks the mapping.
-        /// </summary>
-        private sealed record CheckAccountRow(
-            string check_no,
-            long grand_total,
-            string? customer_name,
-            string? table_name,
-            string note,
-            long remaining_amount,
-            string lifecycle_status);
 
         /// <summary>
         /// Dapper builds this with the parameterless constructor and then sets properties by column
@@ -83,7 +68,7 @@ namespace Drabeno.LocalCore.Restaurant
         /// is_voided and the counters are long because SQLite returns integer columns as 64-bit
         /// values, which Dapper assigns directly.
         /// </summary>
-        private sealed record LineForVoidRow(
+        private sealed partial record LineForVoidRow(
             string id,
             string check_id,
             string kitchen_status,

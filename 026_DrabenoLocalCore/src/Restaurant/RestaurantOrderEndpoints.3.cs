@@ -3,8 +3,6 @@ using System.Security.Claims;
 using Dapper;
 using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Data;
-using Drabeno.LocalCore.Http;
-using Drabeno.LocalCore.Outbox;
 using Drabeno.LocalCore.Restaurant.Recipes;
 using Microsoft.AspNetCore.Http;
 

@@ -14,17 +14,6 @@ public static partial class RestaurantOrderEndpoints
     /// <summary>Batch 851 — 주방표 라벨: kitchen_name 이 비어 있으면 제품명.</summary>
     private sealed partial record LineForVoidRow
     {
-        public string unit { get; init; }
-        public string note { get; init; }
-        public long sent_revision { get; init; }
-        // [Mode B] 취소 시 KDS 재출력에 포함할 정보
-        public long row_version { get; init; }
-        public string product_id { get; init; }
-        /// <summary>
-        /// Raw column value. Ticket text should come from kitchen_label.
-        /// </summary>
-        public string kitchen_name { get; init; }
-
         /// <summary>
         /// A kitchen_name that is null, empty or whitespace only falls back to product_name, so "
         /// " prints the product name. A non-blank value is returned as stored, padding included.

@@ -1,15 +1,8 @@
 using System.Text.Json;
 using Dapper;
-using Drabeno.LocalCore.Api;
 using Drabeno.LocalCore.Diagnostics;
-using Drabeno.LocalCore.Inventory;
-using Drabeno.LocalCore.Payments;
 using Drabeno.LocalCore.Printing;
-using Drabeno.LocalCore.Restaurant.Printing;
 using Drabeno.LocalCore.Security;
-using Drabeno.LocalCore.Shifts;
-using Drabeno.LocalCore.Sync;
-using Drabeno.LocalCore.Tax;
 using Drabeno.LocalCore.Sales;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
@@ -20,10 +13,6 @@ public static partial class RestaurantOrderEndpoints
 {
     private sealed partial record PendingLineRow
     {
-        /// <summary>
-        /// Blank or whitespace-only names become null; others are trimmed.
-        /// </summary>
-        public string? kitchen_label => string.IsNullOrWhiteSpace(kitchen_name) ? null : kitchen_name!.Trim();
         /// <summary>
         /// Routing follows mode: "printer" uses the product's printer and "inherit" the category's,
         /// each only while that level is eligible. Any other mode, or an ineligible level, gives no

@@ -68,12 +68,5 @@ namespace Drabeno.LocalCore.Restaurant
             string? new_check_id,
             string? to_table_id);
 
-        private sealed partial record ReopenEvaluation(
-            ReopenCandidateRow Check,
-            string? BlockedCode,
-            string? BlockedReason,
-            IReadOnlyList<string> Methods,
-            bool TableOccupied,
-            string? ContinueBlockedReason);
     }
 }

@@ -3,10 +3,6 @@ using System.Security.Claims;
 using Microsoft.Data.Sqlite;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using Drabeno.LocalCore.Features.Sales.Application.Contracts;
-using Drabeno.LocalCore.Restaurant.Endpoints;
-using Drabeno.LocalCore.Restaurant.Features.Orders.Service;
-using Drabeno.LocalCore.Restaurant.Features.TableDefinitions.Service;
 
 namespace Drabeno.LocalCore.Restaurant;
 
@@ -51,20 +47,5 @@ public static partial class RestaurantOrderEndpoints
         string lifecycle_status,
         string table_id,
         long row_version);
-    private sealed partial record MergeCheckRow(
-        string id,
-        string lifecycle_status,
-        string table_id,
-        long guest_count,
-        string merged_into_check_id,
-        long row_version,
-        string waiter_user_id,
-        string cari_id,
-        string customer_id,
-        string customer_name_snapshot,
-        string customer_phone_snapshot,
-        long grand_total,
-        long paid_total,
-        long remaining_amount);
 
 }

@@ -6,7 +6,6 @@ using Drabeno.LocalCore.Cari;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
 using Drabeno.LocalCore.Fiscal;
-using Drabeno.LocalCore.Restaurant.Events;
 using Drabeno.LocalCore.Restaurant.Recipes;
 using Drabeno.LocalCore.Sales;
 using Drabeno.Primitives;

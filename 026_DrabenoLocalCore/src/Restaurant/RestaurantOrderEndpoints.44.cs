@@ -1,16 +1,10 @@
 using System.Security.Claims;
 using Microsoft.AspNetCore.Authorization;
 using Drabeno.LocalCore.Auth;
-using Drabeno.LocalCore.AuditLog;
-using Drabeno.LocalCore.Exceptions;
 using Drabeno.LocalCore.Notifications;
-using Drabeno.LocalCore.PatronApp;
 using Drabeno.LocalCore.Printing;
-using Drabeno.LocalCore.Restaurant.Operations;
 using Drabeno.LocalCore.Restaurant;
 using Drabeno.LocalCore.Restaurant.Recipes;
-using Drabeno.LocalCore.Restaurant.Reports;
-using Drabeno.LocalCore.Restaurant.SelfOrdering;
 using Drabeno.Primitives;
 using ClosedXML.Excel;
 using Dapper;

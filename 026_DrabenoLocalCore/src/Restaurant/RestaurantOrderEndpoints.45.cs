@@ -64,7 +64,7 @@ public static partial class RestaurantOrderEndpoints
                         // The callback's retry count is zero-based, so the first retry makes
                         // attempts 2.
                         attempts = retryCount + 1;
-                        telemetry?.RecordTransactionRetry("mutation", ex, retryCount, elapsedMs);
+                        TransactionRetry.RecordRetryTelemetry(telemetry, ex, retryCount, elapsedMs);
                         onRetry?.Invoke(retryCount);
                     },
                     maxAttempts);

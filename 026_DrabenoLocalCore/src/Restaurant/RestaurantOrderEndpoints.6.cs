@@ -41,7 +41,7 @@ public static partial class RestaurantOrderEndpoints
         string id, UpdateFulfillmentStatusRequest request, System.Security.Claims.ClaimsPrincipal user,
         IDbConnectionFactory factory, Courier.CourierDispatchService couriers,
         HttpContext http, TimeProvider clock, CancellationToken ct) =>
-        RunCheckMutationAsync(http, new { id }, () =>
+        RunCheckMutationAsync(http, [id], () =>
             UpdateFulfillmentStatusOnceAsync(id, request, user, factory, couriers, clock, ct), ct);
 
     private static async Task<IResult> UpdateFulfillmentStatusOnceAsync(
@@ -235,7 +235,7 @@ public static partial class RestaurantOrderEndpoints
             {
                 // The skip reason travels out through the captured variable, so the lambda always
                 // returns Ok. A null reason after the call counts as updated.
-                var result = await RunCheckMutationAsync(http, new { id }, async () =>
+                var result = await RunCheckMutationAsync(http, [id], async () =>
                 {
                     reason = await MarkDeliveredOnceAsync(id, user, factory, couriers, clock, ct);
                     return Results.Ok();
@@ -396,7 +396,7 @@ public static partial class RestaurantOrderEndpoints
         // A negative tip is rejected before any connection is opened. Zero is accepted.
         if (request.Amount < 0)
             return Task.FromResult<IResult>(Invalid("Bahşiş tutarı negatif olamaz.", "INVALID_TIP"));
-        return RunCheckMutationAsync(http, new { id }, () => SetTipOnceAsync(id, request, user, factory, clock, ct), ct);
+        return RunCheckMutationAsync(http, [id], () => SetTipOnceAsync(id, request, user, factory, clock, ct), ct);
     }
 
     private static async Task<IResult> SetTipOnceAsync(string id, SetTipRequest request,
@@ -437,7 +437,7 @@ public static partial class RestaurantOrderEndpoints
         Printing.PrintJobQueueSignal signal, HttpContext http, TimeProvider clock, CancellationToken ct)
     {
         var committed = new CommittedWork();
-        var result = await RunCheckMutationAsync(http, new { id }, () => SetNoteOnceAsync(
+        var result = await RunCheckMutationAsync(http, [id], () => SetNoteOnceAsync(
             id, request, user, factory, dialect, clock, committed, ct), ct);
         // Print jobs are signalled only after RunCheckMutationAsync has returned, using the work
         // SetNoteOnceAsync recorded in committed.

@@ -5,13 +5,10 @@ using System.Text.Json;
 using Dapper;
 using Drabeno.Drivers.ReceiptPrinter.EscPos;
 using Drabeno.DeviceSdk.Printing;
-using Drabeno.LocalCore.Agent;
 using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Courier;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
-using Drabeno.LocalCore.Hardware;
-using Drabeno.LocalCore.Payments;
 using Drabeno.LocalCore.Printing;
 using Drabeno.LocalCore.Sales;
 using Microsoft.AspNetCore.Http;
@@ -174,7 +171,7 @@ public static partial class RestaurantOrderEndpoints
         if (string.IsNullOrWhiteSpace(request.CourierUserId) && string.IsNullOrWhiteSpace(request.CourierId))
             return Task.FromResult<IResult>(Invalid("Kurye seçilmelidir.", null));
 
-        return RunCheckMutationAsync(http, new { id }, () =>
+        return RunCheckMutationAsync(http, [id], () =>
             AssignCourierOnceAsync(id, request, user, factory, couriers, clock, ct), ct,
             authorizeCheck: true);
     }
@@ -249,7 +246,7 @@ public static partial class RestaurantOrderEndpoints
         if (request.Points <= 0) return Task.FromResult<IResult>(Invalid("Kullanılacak puan sıfırdan büyük olmalıdır.", "INVALID_POINTS"));
         // The request id must be a valid ULID before the replay lookup uses it.
         if (!Ulid.IsValid(request.ClientRequestId)) return Task.FromResult<IResult>(Invalid("Geçersiz istek kimliği.", null));
-        return RunCheckMutationAsync(http, new { id }, () =>
+        return RunCheckMutationAsync(http, [id], () =>
             RedeemLoyaltyOnceAsync(id, request, user, factory, dialect, clock, ct), ct,
             authorizeCheck: true);
     }

@@ -13,7 +13,6 @@ using Drabeno.LocalCore.PaymentMethods;
 using Drabeno.LocalCore.Printing;
 using Drabeno.LocalCore.Online;
 using Drabeno.LocalCore.Pos.ParkedSales;
-using Drabeno.LocalCore.Restaurant.Kds;
 using Drabeno.LocalCore.Restaurant.Recipes;
 using Drabeno.LocalCore.Sales;
 using Drabeno.LocalCore.TerminalModes;

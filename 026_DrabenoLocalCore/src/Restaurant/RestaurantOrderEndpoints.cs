@@ -5,10 +5,6 @@ using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
 using Microsoft.AspNetCore.Http.HttpResults;
-using Drabeno.LocalCore.Restaurant.Payments;
-using Drabeno.LocalCore.Restaurant.Printing;
-using Drabeno.LocalCore.Restaurant.Kitchen;
-using Drabeno.LocalCore.Inventory;
 using Drabeno.Patron.Shared;
 
 namespace Drabeno.LocalCore.Restaurant;
