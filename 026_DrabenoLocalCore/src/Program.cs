@@ -559,6 +559,9 @@ builder.Services.AddSingleton(new global::Drabeno.LocalCore.Infrastructure.Loggi
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Infrastructure.Logging.RequestStats>();
 builder.Services.AddHostedService<global::Drabeno.LocalCore.Infrastructure.Logging.RequestSummaryWorker>();
 
+// Restoran adisyonları: adisyon başına yazma kilidi (RunCheckMutationAsync bunu DI'dan alır).
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Restaurant.CheckMutationGate>();
+
 var app = builder.Build();
 
 // İstek günlüğü: en başta çalışır ki port filtrelerinin yanıtları da kimlik alsın ve sayılsın.
