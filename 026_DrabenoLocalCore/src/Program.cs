@@ -572,6 +572,8 @@ builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandl
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.CommandProcessor>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.CommandWakeSignal>();
 builder.Services.AddHostedService<Drabeno.LocalCore.CloudSync.CommandPullWorker>();
+// Restoran adisyonları: adisyon başına yazma kilidi (RunCheckMutationAsync bunu DI'dan alır).
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Restaurant.CheckMutationGate>();
 
 var app = builder.Build();
 
