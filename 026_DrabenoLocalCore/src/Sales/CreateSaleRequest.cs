@@ -76,9 +76,9 @@ public sealed record CreateSaleRequest(
             IdempotencyKey: idempotencyKey,
             TenantId: scope.TenantId,
             BranchId: scope.BranchId,
-            DeviceId: scope.TerminalId,
+            TerminalId: scope.TerminalId,
             WarehouseId: scope.WarehouseId,
-            CashierId: scope.UserId,
+            UserId: scope.UserId,
             ShiftId: ShiftId,
             CustomerId: CustomerId,
             TotalDiscount: new MoneyMinor(TotalDiscount),
@@ -92,20 +92,15 @@ public sealed record CreateSaleRequest(
                 DiscountAmount: new MoneyMinor(l.DiscountAmount),
                 SourceBarcode: l.SourceBarcode,
                 // Local POS cashier lines carry no selected modifier tree.
-                SelectedModifiers: null,
+                Modifiers: null,
                 VariantId: l.VariantId ?? "",
                 ModifierOptionIds: l.ModifierOptionIds,
                 IkramAmount: l.IkramAmount.HasValue ? new MoneyMinor(l.IkramAmount.Value) : null,
                 IkramReason: l.IkramReason,
                 Note: l.Note,
-                ProductBarcode: null,
-                // Local POS lines pass no VAT rate.
-                VatRate: null,
-                BasePriceExpected: null,
                 // A line counts as a scale label only when flagged so and it has a non-blank
                 // source barcode.
-                ScaleLabel: (l.ScaleLabel ?? false) && !string.IsNullOrWhiteSpace(l.SourceBarcode),
-                FixedPriceInclusiveVat: null)).ToList(),
+                ScaleLabel: (l.ScaleLabel ?? false) && !string.IsNullOrWhiteSpace(l.SourceBarcode))).ToList(),
             Payments: Payments.Select(p => new CreateSalePayment(
                 Method: p.Method,
                 Amount: new MoneyMinor(p.Amount),
@@ -126,11 +121,8 @@ public sealed record CreateSaleRequest(
                 // Tender KOD: trimmed; null/blank → null.
                 PaymentMethodKod: string.IsNullOrWhiteSpace(p.PaymentMethodKod)
                     ? null : p.PaymentMethodKod.Trim())).ToList(),
-            CreditLimitOverrideApprovedByUserId: creditLimitApprovedByUserId,
-            NegativeStockOverrideApprovedByUserId: negativeStockApprovedByUserId,
-            ForceSave: false,
-            FiscalDeviceProfileId: null,
-            ClientSaleUuid: null,
+            CreditLimitApprovedByUserId: creditLimitApprovedByUserId,
+            NegativeStockApprovedByUserId: negativeStockApprovedByUserId,
             DeferUntilFiscal: deferUntilFiscal,
             AllocateQueueNo: allocateQueueNo,
             ProCari: ProCari == null
@@ -147,8 +139,6 @@ public sealed record CreateSaleRequest(
                             ProCari.Override.Reason ?? "",
                             scope.UserId),
                     Precomputed: null),
-            KioskUpCode: null,
-            DeferLabour: false,
             OrderNote: OrderNote,
             // Empty/whitespace → no points redemption; otherwise the trimmed redemption id.
             LoyaltyRedemptionId: string.IsNullOrWhiteSpace(LoyaltyRedemptionId) ? null : LoyaltyRedemptionId.Trim(),

@@ -12,24 +12,14 @@ namespace Drabeno.LocalCore.Features.Reports.Queries;
 /// Sales are scoped by completion time and refunds by refund time, so figures mix the two windows
 /// on purpose.
 /// </summary>
-public static class EndOfDayQuery
+public static partial class EndOfDayQuery
 {
     // T-071: ödeme toplamı yalnız tamamlanmış receipt'ler (Cancelled/Draft hariç).
     private const string CompletedOrRefunded =
         "s.status IN ('Completed','Refunded','PartiallyRefunded')";
 
-    // v0065: yenen & içilen (ikram / ödenmez) ödeme yöntemi kodu.
-    internal const string IkramMethod = "IKRAM";
-
     // v0065: ödenmez satırının net tutarı — ödeme − para üstü − bağlı iade toplamı.
     internal const string OdenmezNetAmount = "(sp.amount - sp.change_given - COALESCE(odr.RefundedMinor, 0))";
-
-    // v0065: ödenmez — sp.id bağı olan ödenmez satırındaki iade toplamı.
-    internal static string OdenmezRefundJoin(SqlDialect dialect) =>
-        $@"LEFT JOIN (SELECT rp.sale_payment_id AS SalePaymentId, {dialect.AsLong("SUM(rp.amount)")} AS RefundedMinor
-             FROM return_payments rp
-            WHERE rp.sale_payment_id IS NOT NULL AND rp.method = '{IkramMethod}'
-            GROUP BY rp.sale_payment_id) odr ON odr.SalePaymentId = sp.id";
 
     // v0065: ödenmez — satırın tarih penceresindeki iade toplamı
     // (return_payments + quick_refunds birleşimi, refundWhere = RefundLedger.InWindow).
