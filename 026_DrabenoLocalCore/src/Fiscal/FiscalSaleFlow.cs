@@ -10,7 +10,7 @@ namespace Drabeno.LocalCore.Fiscal;
 /// Mali fiş akışının satış tarafındaki karar ve yan etki yardımcıları
 /// (satışı tamamlama, otomatik geri alma, kuyruğa bırakma).
 /// </summary>
-public static partial class FiscalSaleFlow
+public static class FiscalSaleFlow
 {
     /// <summary>
     /// Yazarkasa dışında çekilmiş kart ödemesi bulunduğu için satışın geri alınmadığı durumda
@@ -37,6 +37,25 @@ public static partial class FiscalSaleFlow
     }
 
     /// <summary>
+    /// Şube ve kanal için etkin, silinmemiş en az bir Bulut bağlantılı mali cihaz profili var mı?
+    /// </summary>
+    public static async Task<bool> HasCloudDeviceForChannelAsync(
+        IDbConnection conn, IDbTransaction? tx, string tenantId, string branchId, string channel,
+        CancellationToken ct)
+    {
+        // Profiles with a null branch_id apply to every branch of the tenant, so they match any
+        // branchId passed in.
+        var count = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
+            @"SELECT COUNT(*) FROM fiscal_device_profiles
+ WHERE tenant_id=@TenantId AND (branch_id IS NULL OR branch_id=@BranchId)
+   AND connection_type='Cloud' AND channel=@Channel
+   AND enabled=1 AND deleted_at IS NULL",
+            new { TenantId = tenantId, BranchId = branchId, Channel = channel },
+            transaction: tx, cancellationToken: ct));
+        return count > 0;
+    }
+
+    /// <summary>
     /// Fişin kesilmediği kesin mi? Operatör iptali, gönderilmediği kesin olan ya da kesin
     /// reddedilen sonuçlar true döner.
     /// </summary>
@@ -44,6 +63,12 @@ public static partial class FiscalSaleFlow
         outcome.FiscalStatus == "FiscalCancelledByUser"
         || outcome.OutcomeCertainty is "DefinitelyNotSent"
             or "DefiniteRejection";
+
+    /// <summary>
+    /// Hata kodu yazıcının düşük pil/güç kodu mu?
+    /// </summary>
+    public static bool IsBatteryCode(string? errorCode) =>
+        string.Equals(errorCode, "ERR_PRINTER_BATTERY_LOW_POWER", StringComparison.Ordinal);
 
     /// <summary>
     /// Mali fiş kesildiyse (FiscalCompleted / NotRequired) satışı tamamlar; finalize hatası
