@@ -559,6 +559,15 @@ builder.Services.AddSingleton(new global::Drabeno.LocalCore.Infrastructure.Loggi
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Infrastructure.Logging.RequestStats>();
 builder.Services.AddHostedService<global::Drabeno.LocalCore.Infrastructure.Logging.RequestSummaryWorker>();
 
+// e-Belge + satış: satış servisi ve satışın kullandığı e-Belge parçaları (gönderici/işçi derlenmediğinden kayıtlı değil).
+builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.EInvoiceSettingsStore>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.EInvoiceSaleChannel>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.SaleEInvoiceDocumentStore>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.EInvoiceJobStore>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.EInvoiceWorkerSignal>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.SaleEInvoiceService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.SalesService>();
+
 var app = builder.Build();
 
 // İstek günlüğü: en başta çalışır ki port filtrelerinin yanıtları da kimlik alsın ve sayılsın.
