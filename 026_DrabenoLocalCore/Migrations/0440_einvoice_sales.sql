@@ -207,6 +207,25 @@ CREATE TABLE IF NOT EXISTS quick_refunds (
     created_at        TIMESTAMPTZ NOT NULL
 );
 
+-- Faturalı satışın alıcısı (e-Belge anlık görüntüsü buradan okur).
+CREATE TABLE sale_invoice_customers (
+    sale_id          TEXT PRIMARY KEY REFERENCES sales (id),
+    tenant_id        TEXT NOT NULL,
+    customer_kind    TEXT NOT NULL,
+    tax_number       TEXT NOT NULL,
+    first_name       TEXT,
+    family_name      TEXT,
+    company_name     TEXT,
+    tax_office_name  TEXT,
+    country          TEXT,
+    city             TEXT,
+    district         TEXT,
+    address          TEXT,
+    email            TEXT,
+    phone            TEXT,
+    created_at       TIMESTAMPTZ NOT NULL
+);
+
 -- e-Belge (eConnect): kiracı ayarı, numara serileri, satış belgesi ve gönderim işleri.
 CREATE TABLE einvoice_settings (
     tenant_id               TEXT PRIMARY KEY,

@@ -4,6 +4,9 @@ using Dapper;
 using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
+using Drabeno.DeviceSdk.Fiscal;
+using Drabeno.LocalCore.EInvoice;
+using Drabeno.LocalCore.EInvoice.HizliEConnect;
 using Drabeno.LocalCore.Sales;
 using Drabeno.LocalCore.Tests.Start;
 using Microsoft.Extensions.DependencyInjection;
@@ -12,7 +15,7 @@ namespace Drabeno.LocalCore.Tests.Sales;
 
 public sealed class SalesTests
 {
-    /// <summary>First setup, sign-in (opens the shift; /auth/me gives the scope), and one product at 12,50 TL with 20 % VAT included.</summary>
+    /// <summary>First setup and sign-in (which opens the shift; /auth/me gives the scope), and one product at 12,50 TL with 20 % VAT included.</summary>
     private static async Task<(AuthenticatedScope Scope, string ShiftId, string ProductId)> ReadyAsync(LocalCoreHost host)
     {
         var me = await (await FirstSetup.SignedInAsync(host)).GetFromJsonAsync<JsonElement>("/auth/me");
@@ -57,6 +60,90 @@ public sealed class SalesTests
 
         var closed = await ShiftService.CloseOpenShiftAsync(conn, null, host.Services.GetRequiredService<SqlDialect>(),
             scope.TenantId, scope.TerminalId, DateTimeOffset.UtcNow, CancellationToken.None);
-        Assert.NotNull(closed);
+        Assert.Equal((2500L, 1L), (closed!.CashTotalMinor, closed.SaleCount));
+    }
+
+    [Fact]
+    public async Task Vat_is_taken_out_of_inclusive_lines_and_added_to_exclusive_ones_and_the_totals_are_the_line_sums()
+    {
+        using var host = new LocalCoreHost();
+        var (scope, shiftId, ayran) = await ReadyAsync(host);
+        var simit = Ulid.NewUlid();
+        using (var conn = host.Services.GetRequiredService<IDbConnectionFactory>().Create())
+        {
+            conn.Open();
+            await conn.ExecuteAsync("""
+                INSERT INTO products (id, tenant_id, name, unit, sale_price, vat_rate_bp, tax_mode, track_stock, created_at, updated_at)
+                VALUES (@Id, @TenantId, 'Simit', 'ADET', 1000, 1000, 'exclusive', 0, @Now, @Now)
+                """, new { Id = simit, scope.TenantId, Now = DateTimeOffset.UtcNow });
+        }
+        // 3 × 12,50 − 0,50 = 37,00 with 20 % inside (6,17); 1 × 10,00 + 10 % (1,00) = 11,00.
+        var request = new CreateSaleRequest(shiftId, null, 0, null,
+            [new CreateSaleLineRequest(ayran, 3000, null, 50, null), new CreateSaleLineRequest(simit, 1000, null, 0, null)],
+            [new CreateSalePaymentRequest("CASH", 5000, 200, "")]);
+
+        var result = await host.Services.GetRequiredService<SalesService>()
+            .CreateSaleAsync(request.ToCommand(Ulid.NewUlid(), scope, null, null), CancellationToken.None);
+
+        Assert.Equal((3083L + 1000L, 617L + 100L, 4800L, 50L),
+            (result.SubtotalNet.Minor, result.TotalVat.Minor, result.GrandTotal.Minor, result.TotalDiscount.Minor));
+    }
+
+    [Fact]
+    public async Task A_sale_whose_payments_do_not_cover_the_total_or_whose_key_is_not_a_ulid_is_refused_and_not_stored()
+    {
+        using var host = new LocalCoreHost();
+        var (scope, shiftId, productId) = await ReadyAsync(host);
+        var sales = host.Services.GetRequiredService<SalesService>();
+
+        var shortPaid = await Assert.ThrowsAsync<SaleValidationException>(() =>
+            sales.CreateSaleAsync(Cash(shiftId, productId, 2000, 2400, 0).ToCommand(Ulid.NewUlid(), scope, null, null), CancellationToken.None));
+        var badKey = await Assert.ThrowsAsync<SaleValidationException>(() =>
+            sales.CreateSaleAsync(Cash(shiftId, productId, 2000, 2500, 0).ToCommand("kasa-1-satis-7", scope, null, null), CancellationToken.None));
+
+        Assert.Equal(("PAYMENT_TOTAL_MISMATCH", "INVALID_IDEMPOTENCY_KEY"), (shortPaid.Code, badKey.Code));
+        using var conn = host.Services.GetRequiredService<IDbConnectionFactory>().Create();
+        conn.Open();
+        Assert.Equal(0L, await conn.ExecuteScalarAsync<long>("SELECT COUNT(*) FROM sales"));
+    }
+
+    [Fact]
+    public async Task A_repeated_request_with_the_same_key_returns_the_first_sale_without_a_second_one()
+    {
+        using var host = new LocalCoreHost();
+        var (scope, shiftId, productId) = await ReadyAsync(host);
+        var sales = host.Services.GetRequiredService<SalesService>();
+        var key = Ulid.NewUlid();
+
+        var first = await sales.CreateSaleAsync(Cash(shiftId, productId, 1000, 1250, 0).ToCommand(key, scope, null, null), CancellationToken.None);
+        var again = await sales.CreateSaleAsync(Cash(shiftId, productId, 1000, 1250, 0).ToCommand(key, scope, null, null), CancellationToken.None);
+
+        Assert.Equal((first.SaleId, first.DocumentNo, false, true), (again.SaleId, again.DocumentNo, first.WasAlreadyCreated, again.WasAlreadyCreated));
+        using var conn = host.Services.GetRequiredService<IDbConnectionFactory>().Create();
+        conn.Open();
+        Assert.Equal((1L, 1L), (await conn.ExecuteScalarAsync<long>("SELECT COUNT(*) FROM sales"),
+            await conn.ExecuteScalarAsync<long>("SELECT COUNT(*) FROM sale_payments")));
+    }
+
+    [Fact]
+    public async Task An_invoiced_sale_queues_an_e_archive_document_whose_model_matches_the_sale_total()
+    {
+        using var host = new LocalCoreHost();
+        var (scope, shiftId, productId) = await ReadyAsync(host);
+        var customer = new FiscalInvoiceCustomer(FiscalInvoiceCustomerKind.Individual, "11111111111", "Ayşe", "Kaya", null, null,
+            "Türkiye", "İzmir", "Konak", "Alsancak Mah.", null, null);
+        var plan = new SaleEInvoicePlan("EARSIV", 3, "EARSIVFATURA", null, "KAGIT", null, null);
+
+        var result = await host.Services.GetRequiredService<SalesService>().CreateSaleAsync(
+            Cash(shiftId, productId, 3000, 3750, 0).ToCommand(Ulid.NewUlid(), scope, null, null, invoiceCustomer: customer, eInvoice: plan),
+            CancellationToken.None);
+
+        var doc = await host.Services.GetRequiredService<SaleEInvoiceDocumentStore>().GetAsync(scope.TenantId, result.SaleId, CancellationToken.None);
+        Assert.Equal(("Pending", "EARSIV", false), (doc!.Status, doc.Kind, doc.IsNumbered));
+        var model = JsonSerializer.Deserialize<InputInvoiceModel>(doc.PayloadJson, EConnectJson.Options)!;
+        Assert.Null(EInvoiceModelValidator.Validate(model, result.GrandTotal.Minor));
+        Assert.NotNull(EInvoiceModelValidator.Validate(model, result.GrandTotal.Minor + 2));
+        var job = Assert.Single(await host.Services.GetRequiredService<EInvoiceJobStore>().ListForSaleAsync(result.SaleId, CancellationToken.None));
+        Assert.Equal(("ISSUE", "Pending"), (job.Kind, job.Status));
     }
 }
