@@ -572,8 +572,18 @@ builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandl
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.CommandProcessor>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.CommandWakeSignal>();
 builder.Services.AddHostedService<Drabeno.LocalCore.CloudSync.CommandPullWorker>();
+
 // Restoran adisyonları: adisyon başına yazma kilidi (RunCheckMutationAsync bunu DI'dan alır).
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Restaurant.CheckMutationGate>();
+
+// e-Belge + satış: satış servisi ve satışın kullandığı e-Belge parçaları (gönderici/işçi derlenmediğinden kayıtlı değil).
+builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.EInvoiceSettingsStore>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.EInvoiceSaleChannel>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.SaleEInvoiceDocumentStore>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.EInvoiceJobStore>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.EInvoiceWorkerSignal>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.SaleEInvoiceService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.SalesService>();
 
 var app = builder.Build();
 
