@@ -1,5 +1,5 @@
 using Dapper;
-using Drabeno.LocalCore.Services.Windows;
+using Drabeno.LocalCore.Admin;
 
 /// <summary>
 /// Explicit property declarations replace the generated positional ones. Each must keep its "=

@@ -4,10 +4,10 @@ using Dapper;
 using Drabeno.Drivers.Scale.AclasOs2x;
 using Drabeno.Drivers.Scale.Mock;
 using Drabeno.Drivers.Scale.SelesWtp;
-using Drabeno.LocalCore.Models.Api;
 using Drabeno.Sync.Contracts;
 using Microsoft.AspNetCore.Mvc;
-using static Drabeno.LocalCore.ValueParsers;
+
+namespace Drabeno.LocalCore;
 
 public static partial class CatalogEndpointRouteBuilderExtensions
 {

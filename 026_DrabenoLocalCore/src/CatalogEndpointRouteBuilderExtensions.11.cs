@@ -13,12 +13,6 @@ namespace Drabeno.LocalCore;
 
 public static partial class CatalogEndpointRouteBuilderExtensions
 {
-    private readonly record struct WeightedScaleFields(
-        CatalogCoreOutcome Failure,
-        string ScalePlu,
-        string Barcode,
-        bool SequenceLocked);
-
     private sealed class CatalogPriceCommandRow
     {
         /// <summary>

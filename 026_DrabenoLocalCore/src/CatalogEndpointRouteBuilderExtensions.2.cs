@@ -12,6 +12,8 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Routing;
 
+namespace Drabeno.LocalCore;
+
 public static partial class CatalogEndpointRouteBuilderExtensions
 {
     /// <summary>
@@ -59,7 +61,7 @@ public static partial class CatalogEndpointRouteBuilderExtensions
             return new CatalogCoreOutcome(
                 "ROW_VERSION_CONFLICT",
                 "Ürün başka bir kullanıcı tarafından değiştirildi.",
-                CurrentRowVersion: row.RowVersion);
+                Version: row.RowVersion);
         }
 
         var wasActive = row.IsActive != 0;
@@ -196,7 +198,7 @@ public static partial class CatalogEndpointRouteBuilderExtensions
             return new CatalogCoreOutcome(
                 "ROW_VERSION_CONFLICT",
                 "Ürün başka bir kullanıcı tarafından değiştirildi.",
-                CurrentRowVersion: current.RowVersion);
+                Version: current.RowVersion);
         }
 
         // Branch scope never touches the products row, so no version bump, no product event and no
@@ -214,7 +216,7 @@ public static partial class CatalogEndpointRouteBuilderExtensions
                 new { Price = newPrice, BranchId = scope.BranchId, PriceScope = PriceScopeBranch }, now, ct);
             await RecordPriceChangeAsync(
                 conn, tx, dialect, scope, productId, variantId: string.Empty, PriceScopeBranch, PatronBulkPriceKindSale,
-                current.EffectiveSalePrice, newPrice, newVersion: null, defaultSource, now, ct);
+                current.EffectiveSalePrice, newPrice, rowVersion: null, defaultSource, now, ct);
 
             var assignments = await ScaleSyncHooks.EnqueueFullSyncForProductsAsync(
                 conn,
@@ -351,7 +353,7 @@ public static partial class CatalogEndpointRouteBuilderExtensions
             // new price, next to the central row written above.
             await RecordPriceChangeAsync(
                 conn, tx, dialect, scope, productId, variantId: string.Empty, PriceScopeBranch, PatronBulkPriceKindSale,
-                current.EffectiveSalePrice, newPrice, newVersion: null, defaultSource, now, ct);
+                current.EffectiveSalePrice, newPrice, rowVersion: null, defaultSource, now, ct);
             assignmentIds = await ScaleSyncHooks.EnqueueFullSyncForProductsAsync(
                 conn,
                 tx,
@@ -427,7 +429,7 @@ public static partial class CatalogEndpointRouteBuilderExtensions
             new { BasePrice = row.Value.BaseSalePrice, BranchId = scope.BranchId, PriceScope = PriceScopeBranch, Removed = true }, now, ct);
         await RecordPriceChangeAsync(
             conn, tx, dialect, scope, productId, variantId: string.Empty, PriceScopeBranch, PatronBulkPriceKindSale,
-            branchPrice, row.Value.BaseSalePrice, newVersion: null, defaultSource, now, ct, true);
+            branchPrice, row.Value.BaseSalePrice, rowVersion: null, defaultSource, now, ct, true);
 
         var assignments = await ScaleSyncHooks.EnqueueFullSyncForProductsAsync(
             conn,

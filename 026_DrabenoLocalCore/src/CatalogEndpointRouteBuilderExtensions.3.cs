@@ -6,9 +6,11 @@ using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Catalog;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
-using Drabeno.LocalCore.Sync;
 using Drabeno.Patron.Shared;
 using Microsoft.AspNetCore.Http.HttpResults;
+using Drabeno.LocalCore.Services.Catalog;
+
+namespace Drabeno.LocalCore;
 
 public static partial class CatalogEndpointRouteBuilderExtensions
 {
@@ -35,7 +37,7 @@ public static partial class CatalogEndpointRouteBuilderExtensions
         // write.
         if (current.RowVersion != rowVersion)
             return new CatalogCoreOutcome("ROW_VERSION_CONFLICT", "Kategori başka bir kullanıcı tarafından değiştirildi. Listeyi yenileyip tekrar deneyin.",
-                RowVersion: current.RowVersion);
+                Version: current.RowVersion);
 
         // A category cannot be its own parent. Ordinal comparison rejects this before any query
         // runs.
@@ -314,8 +316,8 @@ public static partial class CatalogEndpointRouteBuilderExtensions
                     Now = now,
                 }, transaction: tx, flags: CommandFlags.Buffered, cancellationToken: ct));
 
-        await InsertAuditAsync(conn, tx, dialect, scope, "product.barcode.add", "Product", productId, before: null,
-            after: new { BarcodeId = barcodeId.ToString(), Barcode = barcode, IsPrimary = isPrimary, PackSizeUnits = packSizeUnits },
+        await InsertAuditAsync(conn, tx, dialect, scope, "product.barcode.add", "Product", productId, oldValue: null,
+            newValue: new { BarcodeId = barcodeId.ToString(), Barcode = barcode, IsPrimary = isPrimary, PackSizeUnits = packSizeUnits },
             now: now, ct: ct);
         // The salt combines the barcode id with the action, so adding and removing the same
         // barcode give different values.
@@ -348,7 +350,7 @@ public static partial class CatalogEndpointRouteBuilderExtensions
             await PromoteOldestProductBarcodeAsync(conn, tx, scope, productId, ct);
 
         await InsertAuditAsync(conn, tx, dialect, scope, "product.barcode.remove", "Product", productId,
-            before: null, after: new { BarcodeId = barcodeId, WasPrimary = wasPrimary != 0 }, now: now, ct: ct);
+            oldValue: null, newValue: new { BarcodeId = barcodeId, WasPrimary = wasPrimary != 0 }, now: now, ct: ct);
         await EmitProductUpdatedWithSaltAsync(conn, tx, dialect, scope, productId, "B:" + barcodeId + ":removed", now, ct);
 
         return CatalogCoreOutcome.Ok(barcodeId);

@@ -1,12 +1,15 @@
 using System.Data;
 using System.Security.Claims;
 using Dapper;
-using Drabeno.LocalCore.App;
 using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.CloudSync.Outbox;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
 using Microsoft.AspNetCore.Http;
+using Drabeno.LocalCore.Services.Catalog;
+using Drabeno.LocalCore.V.Catalog.Models;
+
+namespace Drabeno.LocalCore;
 
 /// <summary>
 /// Kategori ve ürün master verisinin yönetimi.

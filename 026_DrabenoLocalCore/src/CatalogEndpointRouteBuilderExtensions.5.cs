@@ -10,6 +10,9 @@ using System.Text;
 using Drabeno.LocalCore.CentralCatalog;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
+using Drabeno.LocalCore.Services.Catalog;
+
+namespace Drabeno.LocalCore;
 
 public static partial class CatalogEndpointRouteBuilderExtensions
 {

@@ -11,6 +11,9 @@ using Drabeno.LocalCore.Infrastructure;
 using Drabeno.LocalCore.Scale.PriceLabel;
 using Drabeno.LocalCore.Warehouses;
 using Microsoft.AspNetCore.Http;
+using Drabeno.LocalCore.V.Catalog.Models;
+
+namespace Drabeno.LocalCore;
 
 public static partial class CatalogEndpointRouteBuilderExtensions
 {

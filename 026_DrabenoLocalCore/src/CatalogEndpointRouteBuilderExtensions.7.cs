@@ -6,6 +6,9 @@ using Drabeno.LocalCore.Printing;
 using Drabeno.LocalCore.Scale.PriceLabel;
 using Dapper;
 using Microsoft.AspNetCore.Http.HttpResults;
+using Drabeno.LocalCore.Admin;
+
+namespace Drabeno.LocalCore;
 
 
 public static partial class CatalogEndpointRouteBuilderExtensions
@@ -139,21 +142,21 @@ UPDATE products
                         dialect,
                         scope,
                         action: "product.vat.bulk",
-                        entity: "Product",
+                        entityType: "Product",
                         entityId: product.Id,
-                        beforeObject: new
+                        oldValue: new
                         {
                             product.VatRateBp,
                             product.TaxMode,
                             RowVersion = product.RowVersion
                         },
-                        afterObject: new
+                        newValue: new
                         {
                             VatRateBp = vatRateBp,
                             product.TaxMode,
                             RowVersion = product.RowVersion + 1
                         },
-                        createdAt: now,
+                        now: now,
                         ct: ct);
 
                     var eventRowVersion = await EmitProductEventAsync(
@@ -178,7 +181,7 @@ UPDATE products
                         scope.BranchId,
                         product.Id,
                         scope.UserId,
-                        enqueueEvenUnchanged: true,
+                        true,
                         ct));
                 }
 
@@ -471,7 +474,7 @@ SELECT DISTINCT o.id AS "DocumentId",
             Message: $"KDV'si değişecek ürünler {documents.Count} açık belgede bulunuyor. " +
                      "Bu belgeleri kapatın ya da ürünleri belgeden çıkarın, sonra tekrar deneyin " +
                      "(açık belgedeki satır eski KDV ile kalır, mali fişte tutarsızlık olur).",
-            OpenDocuments: documents);
+            Documents: documents);
     }
 
     internal static string ProductVatOpenDocumentsMessage(IReadOnlyList<BulkProductVatDocument> documents)
@@ -513,7 +516,7 @@ SELECT DISTINCT o.id AS "DocumentId",
                     Code: BulkVatNotOnDeviceCode,
                     Message: $"{rate} KDV oranı «{device.DeviceName}» mali cihazında tanımlı değil " +
                              $"(cihazda tanımlı: {defined}). Yazarkasada ilgili daireyi tanımlatın ya da başka bir oran seçin.",
-                    OpenDocuments: Array.Empty<BulkProductVatDocument>()));
+                    Documents: Array.Empty<BulkProductVatDocument>()));
                 continue;
             }
 
@@ -537,7 +540,7 @@ SELECT DISTINCT o.id AS "DocumentId",
                 blockers.Add(new BulkProductVatBlocker(
                     Code: BulkVatDeviceBusyCode,
                     Message: $"«{device.DeviceName}» mali cihazı şu an bir işlemde; KDV oranı cihazda doğrulanamadı. Birkaç saniye sonra tekrar deneyin.",
-                    OpenDocuments: Array.Empty<BulkProductVatDocument>()));
+                    Documents: Array.Empty<BulkProductVatDocument>()));
                 continue;
             }
 

@@ -1,7 +1,6 @@
 using Dapper;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.HttpResults;
-using Drabeno.LocalCore.Accounting;
 using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Catalog;
 using Drabeno.LocalCore.CentralCatalog;
@@ -18,6 +17,9 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Data;
+using Drabeno.LocalCore.V.Catalog.Models;
+
+namespace Drabeno.LocalCore;
 
 public static partial class CatalogEndpointRouteBuilderExtensions
 {
@@ -113,6 +115,26 @@ WHERE p.tenant_id=@TenantId AND p.deleted_at IS NULL AND p.is_online_placeholder
             var warnings = new List<object>();
             var shortcutSortOrders = new Dictionary<string, long>(StringComparer.Ordinal);
             int createdShortcuts = 0;
+            // Categories named in the file but missing are created in this transaction and added to the lookup.
+            async Task<(CategoryLookup Lookup, CatalogCoreOutcome? Error)> CreateCategoryAsync(string name, CategoryLookup? parent)
+            {
+                var categoryId = Ulid.NewUlid(now);
+                var outcome = await CreateCategoryCoreAsync(conn, tx, dialect, scope, categoryId, name, parent?.Id, null, null, now, ct);
+                if (!outcome.Success) return (null!, outcome);
+                var created = new CategoryLookup { Id = categoryId, Name = name, NameNormalized = NormalizeCategoryName(name), ParentId = parent?.Id, ParentName = parent?.Name };
+                categories[created.NameNormalized] = created;
+                newCategories++;
+                return (created, null);
+            }
+            // Shortcuts go after the highest sort order of their category in the shortcut layout, 10 apart.
+            async Task<long> NextShortcutSortOrderAsync(string? categoryId)
+            {
+                var key = categoryId ?? "";
+                if (!shortcutSortOrders.TryGetValue(key, out var last))
+                    last = await conn.ExecuteScalarAsync<long?>(new CommandDefinition("SELECT MAX(sort_order) FROM pos_shortcuts\r\n WHERE tenant_id=@TenantId AND branch_id=@BranchId AND terminal_id=@TerminalId\r\n   AND is_active AND ((category_id=@CategoryId) OR (category_id IS NULL AND @CategoryId IS NULL))", new { scope.TenantId, scope.BranchId, shortcutScope.TerminalId, CategoryId = categoryId }, tx, cancellationToken: ct)) ?? 0;
+                shortcutSortOrders[key] = last + 10;
+                return last + 10;
+            }
             var pluLocked = false; string? weightedPrefix = null;
             // The PLU sequence lock and the weighted-barcode prefix are fetched only when some row
             // has a PLU. Without one, weightedPrefix stays null and no barcode is derived.

@@ -9,6 +9,8 @@ using Drabeno.Reporting;
 using Drabeno.Reporting.Export;
 using Microsoft.AspNetCore.StaticFiles;
 
+namespace Drabeno.LocalCore;
+
 public static partial class CatalogEndpointRouteBuilderExtensions
 {
     private static IReadOnlyList<ImportRow> ReadRows(byte[] bytes)

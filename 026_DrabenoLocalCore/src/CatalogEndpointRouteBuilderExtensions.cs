@@ -7,6 +7,10 @@ using Drabeno.LocalCore.Catalog.Campaigns;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Online;
 using Drabeno.LocalCore.Scale.PriceLabel;
+using Drabeno.LocalCore.Services.Catalog;
+using Drabeno.LocalCore.Application.Models;
+
+namespace Drabeno.LocalCore;
 
 public static partial class CatalogEndpointRouteBuilderExtensions
 {
@@ -84,7 +88,7 @@ public static partial class CatalogEndpointRouteBuilderExtensions
             return new CatalogCoreOutcome(
                 "ROW_VERSION_CONFLICT",
                 "Ürün başka bir kullanıcı tarafından değiştirildi. Listeyi yenileyip tekrar deneyin.",
-                RowVersion: current.RowVersion);
+                Version: current.RowVersion);
         }
 
         // Kampanyalı ürünlerde istemci mevcut satış fiyatını (= kampanya fiyatı) geri gönderir.

@@ -1,5 +1,4 @@
 using Dapper;
-using Drabeno.LocalCore.Services.Windows;
 using Npgsql;
 using NpgsqlTypes;
 

@@ -2,33 +2,24 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Security.Claims;
 using ClosedXML.Excel;
-using Drabeno.LocalCore.Audit;
 using Drabeno.LocalCore.Catalog;
 using Drabeno.LocalCore.Catalog.ImageMatching;
 using Drabeno.LocalCore.CentralCatalog;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Fiscal;
-using Drabeno.LocalCore.HardwareLink;
 using Drabeno.LocalCore.Restaurant;
-using Drabeno.LocalCore.Settings;
-using Drabeno.LocalCore.SignalR;
 using Drabeno.LocalCore.Infrastructure;
 using Drabeno.LocalCore.Purchasing;
 using Drabeno.LocalCore.Scale;
 using Drabeno.LocalCore.Scale.PriceLabel;
 using Drabeno.LocalCore.Security;
-using Drabeno.LocalCore.Security.Claims;
-using Drabeno.LocalCore.Security.Rbac;
 using Drabeno.LocalCore.Licensing;
 using Drabeno.LocalCore.Licensing.Modules;
-using Drabeno.LocalCore.Sync;
-using Drabeno.LocalCore.Sync.Enrichment;
-using Drabeno.LocalCore.AI;
-using Drabeno.LocalCore.Setup;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.Extensions.Options;
+using Drabeno.LocalCore.Admin;
 
-namespace Drabeno.LocalCore.Api;
+namespace Drabeno.LocalCore;
 
 public static partial class CatalogEndpointRouteBuilderExtensions
 {

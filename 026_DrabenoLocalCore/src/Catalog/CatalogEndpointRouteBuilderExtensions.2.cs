@@ -6,8 +6,9 @@ using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
 using Drabeno.LocalCore.Scale.PriceLabel;
 using Microsoft.AspNetCore.Http;
+using Drabeno.LocalCore.Services.Catalog;
 
-namespace Drabeno.LocalCore.Catalog;
+namespace Drabeno.LocalCore;
 
 public static partial class CatalogEndpointRouteBuilderExtensions
 {
@@ -28,11 +29,11 @@ public static partial class CatalogEndpointRouteBuilderExtensions
         if (built is not { } b) return null;
         await CloudSync.Outbox.MasterDataEvents.EmitAsync(conn, tx, dialect,
             scope.TenantId, scope.BranchId, scope.TerminalId,
-            "Product", productId, eventType, b.EventId, b.Payload, now, ct,
+            "Product", productId, eventType, b.Version, b.Payload, now, ct,
             1);
         await Restaurant.QrMenuPublishRequests.MarkDirtyAsync(
             conn, tx, scope.TenantId, null, now, ct);
-        return b.EventId;
+        return b.Version;
     }
 
     private static Task InsertAuditAsync(

@@ -3,8 +3,10 @@ using Microsoft.AspNetCore.Http.Features;
 using Drabeno.LocalCore.Domain;
 using Drabeno.LocalCore.Sales;
 using Serilog;
+using Drabeno.LocalCore.Services.Catalog;
+using Drabeno.LocalCore.Catalog;
 
-namespace Drabeno.LocalCore.Catalog;
+namespace Drabeno.LocalCore;
 
 public static partial class CatalogEndpointRouteBuilderExtensions
 {

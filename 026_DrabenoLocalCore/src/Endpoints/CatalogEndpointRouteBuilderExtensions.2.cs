@@ -5,8 +5,9 @@ using Drabeno.LocalCore.Catalog;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
 using Drabeno.LocalCore.Scale.PriceLabel;
+using Drabeno.LocalCore.Application.Models;
 
-namespace Drabeno.LocalCore.Endpoints;
+namespace Drabeno.LocalCore;
 
 public static partial class CatalogEndpointRouteBuilderExtensions
 {
@@ -299,7 +300,7 @@ VALUES (@Id, @TenantId, @ProductId, @VariantId, @Barcode, 0, 1000, @Now)
                         await InsertStockMovementAsync(conn, tx, dialect, scope, scope.WarehouseId, movementId,
                             productId, request.Name.Trim(), unit, "OPENING", variant.OpeningStock, variantPurchase,
                             openingCost, "Varyant açılış stoğu", now, ct,
-                            variantId: variantId, serialNo: null);
+                            variantId: variantId);
                         await UpsertStockSnapshotAsync(conn, tx, dialect, scope, scope.WarehouseId, productId,
                             variant.OpeningStock, movementId, now, ct, variantId: variantId);
                         totalOpeningStock += variant.OpeningStock;

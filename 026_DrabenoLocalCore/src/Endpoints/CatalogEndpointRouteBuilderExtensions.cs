@@ -6,8 +6,9 @@ using Drabeno.LocalCore.CloudSync.Outbox;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
 using Microsoft.AspNetCore.Http;
+using Drabeno.LocalCore.V.Catalog.Models;
 
-namespace Drabeno.LocalCore.Endpoints;
+namespace Drabeno.LocalCore;
 
 public static partial class CatalogEndpointRouteBuilderExtensions
 {

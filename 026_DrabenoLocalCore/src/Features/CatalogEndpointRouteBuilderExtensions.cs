@@ -9,18 +9,15 @@ using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.CloudSync.Outbox;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
-using Drabeno.LocalCore.Images;
-using Drabeno.LocalCore.Ops;
 using Drabeno.LocalCore.Restaurant;
 using Drabeno.LocalCore.Scale.PriceLabel;
 using System.Data;
 using Drabeno.LocalCore.Catalog.ImageMatching;
-using Drabeno.LocalCore.Hardware;
-using Drabeno.LocalCore.Http;
 using Drabeno.LocalCore.Printing;
 using static Microsoft.AspNetCore.Http.Results;
+using Drabeno.LocalCore.Admin;
 
-namespace Drabeno.LocalCore.Features;
+namespace Drabeno.LocalCore;
 
 public static partial class CatalogEndpointRouteBuilderExtensions
 {
@@ -168,8 +165,8 @@ public static partial class CatalogEndpointRouteBuilderExtensions
                 {
                     var result = await ChangeProductPriceCoreAsync(
                         conn, tx, dialect, scope, update.ProductId, variantId: "", priceScope: PriceScopeCentral,
-                        priceKind: priceKind, expectedPriceMinor: update.NewPrice, rowVersion: null,
-                        priceSource: PriceSourcePos, now: now, ct: ct);
+                        priceKind: priceKind, newPrice: update.NewPrice, expectedVersion: null,
+                        defaultSource: PriceSourcePos, now: now, ct: ct);
                     // A failure on any product undoes the whole batch. PRODUCT_NOT_FOUND maps to
                     // 404 and every other code maps to 409.
                     if (!result.Success)

@@ -3,7 +3,6 @@ using System.Security.Claims;
 using Dapper;
 using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Data;
-using Drabeno.LocalCore.Features;
 using Drabeno.LocalCore.Licensing;
 
 namespace Drabeno.LocalCore.Warehouses;

@@ -1,4 +1,5 @@
 using Drabeno.LocalCore.Application.Models;
+using Drabeno.LocalCore.V.Catalog.Models;
 
 namespace Drabeno.LocalCore.Application.Models;
 

@@ -1,4 +1,3 @@
-using Drabeno.Sync.Contracts.Catalog;
 
 namespace Drabeno.LocalCore.Catalog.Campaigns;
 

@@ -8,21 +8,17 @@ using Dapper;
 using Drabeno.Drivers.LabelPrinter.WindowsDriver;
 using Drabeno.Drivers.PriceLabelScale.RongtaRls1000;
 using Drabeno.LocalCore.Auth;
-using Drabeno.LocalCore.Cat;
 using Drabeno.LocalCore.CloudSync.Outbox;
-using Drabeno.LocalCore.CloudSync.Sync;
 using Drabeno.LocalCore.Data;
-using Drabeno.LocalCore.Data.ProductPricing;
 using Drabeno.LocalCore.Domain;
 using Drabeno.LocalCore.Fiscal;
-using Drabeno.LocalCore.Observability;
-using Drabeno.LocalCore.PriceLabels;
-using Drabeno.LocalCore.Scales;
 using Drabeno.LocalCore.Warehouses;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.Mvc;
+using Drabeno.LocalCore.Admin;
+using Drabeno.LocalCore.Services;
 
-namespace Drabeno.LocalCore.Features.Backoffice;
+namespace Drabeno.LocalCore;
 
 public static partial class CatalogEndpointRouteBuilderExtensions {
     /// <summary>
@@ -494,7 +490,7 @@ SELECT negative_stock_mode
         List<BulkProductVatDocument> openDocs;
         using (var conn = factory.Create()) {
             conn.Open();
-            var rows = await ReadBulkVatProductsAsync(conn, transaction: null, dialect, scope.TenantId, productIds, ct);
+            var rows = await ReadBulkVatProductsAsync(conn, tx: null, dialect, scope.TenantId, productIds, ct);
 
             // A non-null result is an early response, returned before any open-document or device
             // check.
@@ -509,7 +505,7 @@ SELECT negative_stock_mode
             }
 
             // Only products whose rate would change are matched against open documents.
-            openDocs = await FindOpenDocumentsForProductsAsync(conn, transaction: null, scope.TenantId, NamesById(changing), ct);
+            openDocs = await FindOpenDocumentsForProductsAsync(conn, tx: null, scope.TenantId, NamesById(changing), ct);
         }
 
         // Open documents are blocked first, then device-capacity issues.
@@ -521,7 +517,7 @@ SELECT negative_stock_mode
         }
 
         // Runs after the connection is closed, so device checks hold no database connection.
-        var (deviceBlockers, deviceWarnings) = await CheckBulkVatDevicesAsync(fiscal, scope, vatRateBp, checkTransient: false, ct);
+        var (deviceBlockers, deviceWarnings) = await CheckBulkVatDevicesAsync(fiscal, scope, vatRateBp, apply: false, ct);
         blockers.AddRange(deviceBlockers);
         warnings.AddRange(deviceWarnings);
 

@@ -1,4 +1,3 @@
-using Drabeno.Patron.Shared.Models;
 
 namespace Drabeno.LocalCore.Services.Catalog;
 
