@@ -559,6 +559,19 @@ builder.Services.AddSingleton(new global::Drabeno.LocalCore.Infrastructure.Loggi
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Infrastructure.Logging.RequestStats>();
 builder.Services.AddHostedService<global::Drabeno.LocalCore.Infrastructure.Logging.RequestSummaryWorker>();
 
+// Katalog: ürün/kategori/stok/fiyat uçlarının servisleri (görsel eşleştirme, merkez katalog, terazi kuyruğu).
+builder.Services.AddSingleton<global::Drabeno.LocalCore.SectorTemplates.SectorTemplateOptions>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.SectorTemplates.SectorTemplateCatalog>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Catalog.ImageMatching.ProductImageAliasCatalog>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Catalog.ImageMatching.LocalProductImageIndex>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Catalog.ImageMatching.ProductImageCatalogIndex>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Catalog.ImageMatching.ProductImageResolver>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CatalogEnrichmentTrigger>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleSyncEnqueuer>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleSyncQueueSignal>();
+builder.Services.AddHttpClient(global::Drabeno.LocalCore.CentralCatalog.HttpCentralCatalogClient.HttpClientName);
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CentralCatalog.ICentralCatalogClient, global::Drabeno.LocalCore.CentralCatalog.HttpCentralCatalogClient>();
+
 var app = builder.Build();
 
 // İstek günlüğü: en başta çalışır ki port filtrelerinin yanıtları da kimlik alsın ve sayılsın.
@@ -836,6 +849,9 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
+// Katalog: ürün, kategori, depo/stok hareketi, fiyat ve ürün barkodu uçları.
+global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapCatalogEndpoints(app);
+global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapProductBarcodeEndpoints(app);
 // Satış ve mali akış: teknik ayar uçları.
 global::Drabeno.LocalCore.Technical.TechnicalEndpointRouteBuilderExtensions.MapTechnicalEndpoints(app);
 // Mali çekirdek: sağlık uçları (/health/live, /health/ready, /health/version).

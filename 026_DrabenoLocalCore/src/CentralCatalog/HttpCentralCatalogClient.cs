@@ -10,7 +10,6 @@ using System.Text.Json.Serialization;
 using Dapper;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Licensing;
-using Drabeno.LocalCore.Settings;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
@@ -327,7 +326,7 @@ public sealed class HttpCentralCatalogClient : ICentralCatalogClient
             // A missing reason becomes "REJECTED", and the index is passed through unchanged.
             var rejected = (body.Rejected ?? new List<SubmitRejectedBody>()).Select(r => new CentralCatalogRejectedItem(r.Index, r.Reason ?? "REJECTED")).ToList();
             // A missing wantImages becomes an empty list, so callers need no null check.
-            return new CentralCatalogSubmitResult(body.Accepted, rejected, body.WantImages ?? new List<string>());
+            return CentralCatalogSubmitResult.Accepted(body.Accepted, rejected) with { WantImages = body.WantImages ?? new List<string>() };
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or SocketException or JsonException)
         {
