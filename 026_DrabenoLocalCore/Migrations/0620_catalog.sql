@@ -18,6 +18,10 @@ ALTER TABLE categories ADD COLUMN updated_at TIMESTAMPTZ;
 
 ALTER TABLE product_barcodes ADD COLUMN origin TEXT NOT NULL DEFAULT 'TYPED';
 ALTER TABLE product_barcodes ADD COLUMN row_version BIGINT NOT NULL DEFAULT 1;
+ALTER TABLE product_barcodes ADD COLUMN updated_at TIMESTAMPTZ;
+
+ALTER TABLE product_variants ADD COLUMN row_version BIGINT NOT NULL DEFAULT 1;
+ALTER TABLE product_variants ADD COLUMN updated_at TIMESTAMPTZ;
 
 CREATE TABLE branch_prices (
     id          TEXT PRIMARY KEY,

@@ -173,7 +173,7 @@ public sealed class SqlDialect
         outboxSeqValue: "(SELECT MAX((SELECT COALESCE(MAX(seq),0) FROM outbox_events), (SELECT COALESCE(MAX(seq_floor),0) FROM outbox_seq_floor))+1),",
         upsertStockSnapshot: """
 INSERT INTO stock_snapshots (tenant_id, branch_id, warehouse_id, product_id, variant_id, quantity, last_movement_id, updated_at)
-VALUES (@TenantId, @BranchId, @WarehouseId, @ProductId, @VariantId, @Delta, @LastMovementId, @Now)
+VALUES (@TenantId, @BranchId, @WarehouseId, @ProductId, @VariantId, @Delta, @MovementId, @Now)
 ON CONFLICT (tenant_id, branch_id, warehouse_id, product_id, variant_id)
 DO UPDATE SET quantity = stock_snapshots.quantity + excluded.quantity,
               last_movement_id = excluded.last_movement_id,
@@ -206,7 +206,7 @@ DO UPDATE SET quantity = stock_snapshots.quantity + excluded.quantity,
         outboxSeqValue: string.Empty,
         upsertStockSnapshot: """
 INSERT INTO stock_snapshots (tenant_id, branch_id, warehouse_id, product_id, variant_id, quantity, last_movement_id, updated_at)
-VALUES (@TenantId, @BranchId, @WarehouseId, @ProductId, @VariantId, @Delta, @LastMovementId, @Now)
+VALUES (@TenantId, @BranchId, @WarehouseId, @ProductId, @VariantId, @Delta, @MovementId, @Now)
 ON CONFLICT (tenant_id, branch_id, warehouse_id, product_id, variant_id)
 DO UPDATE SET quantity = stock_snapshots.quantity + EXCLUDED.quantity,
               last_movement_id = EXCLUDED.last_movement_id,
