@@ -109,4 +109,68 @@ CREATE TABLE IF NOT EXISTS restaurant_qr_settings (
     updated_at            TIMESTAMPTZ
 );
 
+-- Fiyat değişikliği terazi senkron kuyruğuna iş yazar (ScaleSyncEnqueuer, ScaleSyncHooks).
+CREATE TABLE IF NOT EXISTS scale_devices (
+    id                          TEXT PRIMARY KEY,
+    tenant_id                   TEXT NOT NULL,
+    branch_id                   TEXT NOT NULL,
+    name                        TEXT NOT NULL,
+    vendor                      TEXT,
+    model                       TEXT,
+    device_code                 TEXT,
+    scale_group                 TEXT,
+    ip_address                  TEXT,
+    port                        INTEGER,
+    enabled                     INTEGER NOT NULL DEFAULT 1,
+    auto_sync_enabled           INTEGER NOT NULL DEFAULT 0,
+    auto_sync_interval_minutes  INTEGER,
+    rongta_installation_path    TEXT,
+    rongta_data_path            TEXT,
+    text_encoding               TEXT,
+    agent_base_url              TEXT,
+    last_sync_status            TEXT,
+    last_successful_sync_at     TIMESTAMPTZ,
+    last_error_masked           TEXT,
+    row_version                 BIGINT NOT NULL DEFAULT 1,
+    created_at                  TIMESTAMPTZ NOT NULL,
+    updated_at                  TIMESTAMPTZ NOT NULL,
+    deleted_at                  TIMESTAMPTZ
+);
+
+CREATE TABLE IF NOT EXISTS product_scale_assignments (
+    id          TEXT PRIMARY KEY,
+    tenant_id   TEXT NOT NULL,
+    product_id  TEXT NOT NULL,
+    scale_id    TEXT NOT NULL,
+    plu         TEXT NOT NULL,
+    enabled     INTEGER NOT NULL DEFAULT 1,
+    created_at  TIMESTAMPTZ NOT NULL,
+    updated_at  TIMESTAMPTZ NOT NULL,
+    deleted_at  TIMESTAMPTZ
+);
+
+CREATE TABLE IF NOT EXISTS scale_sync_jobs (
+    id                 TEXT PRIMARY KEY,
+    tenant_id          TEXT NOT NULL,
+    branch_id          TEXT NOT NULL,
+    scale_id           TEXT NOT NULL,
+    product_id         TEXT,
+    operation          TEXT NOT NULL,
+    plu                TEXT,
+    payload_hash       TEXT,
+    status             TEXT NOT NULL,
+    attempts           INTEGER NOT NULL DEFAULT 0,
+    max_attempts       INTEGER NOT NULL DEFAULT 5,
+    next_attempt_at    TIMESTAMPTZ,
+    idempotency_key    TEXT,
+    result_state       TEXT,
+    last_error_code    TEXT,
+    last_error_masked  TEXT,
+    created_by         TEXT,
+    started_at         TIMESTAMPTZ,
+    completed_at       TIMESTAMPTZ,
+    row_version        BIGINT NOT NULL DEFAULT 1,
+    created_at         TIMESTAMPTZ NOT NULL
+);
+
 INSERT INTO schema_migrations (version, applied_at) VALUES ('0620_catalog', CURRENT_TIMESTAMP);

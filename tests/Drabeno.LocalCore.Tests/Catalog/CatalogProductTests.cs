@@ -1,17 +1,25 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Dapper;
+using Drabeno.LocalCore.Auth;
+using Drabeno.LocalCore.Data;
+using Drabeno.LocalCore.Online;
 using Drabeno.LocalCore.Tests.Start;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Drabeno.LocalCore.Tests.Catalog;
 
 public sealed class CatalogProductTests
 {
-    private static object Product(string name, string? barcode, string? categoryId = null) => new
+    private static object Product(string name, string? barcode, bool isWeighted = false, string? scalePlu = null) => new
     {
-        name, categoryId, unit = "adet", isWeighted = false, purchasePrice = 500L, salePrice = 1250L,
+        name, unit = "adet", isWeighted, scalePlu, purchasePrice = 500L, salePrice = 1250L,
         vatRateBp = 1000, taxMode = "Inclusive", barcode, criticalStock = 0L, openingStock = 0L,
     };
+
+    private static async Task<string?> CodeOf(HttpResponseMessage response) =>
+        (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetString();
 
     [Fact]
     public async Task A_product_created_in_the_back_office_reads_back_with_its_price_and_barcode()
@@ -23,11 +31,70 @@ public sealed class CatalogProductTests
         Assert.Equal(HttpStatusCode.Created, created.StatusCode);
         var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("productId").GetString();
 
-        var read = await client.GetAsync($"/backoffice/products/{id}");
-        var body = await read.Content.ReadAsStringAsync();
-        Assert.True(read.IsSuccessStatusCode, body);
-        Assert.Contains("Ayran 300 ml", body);
-        Assert.Contains("8690000000017", body);
-        Assert.Contains("1250", body);
+        var product = await client.GetFromJsonAsync<JsonElement>($"/backoffice/products/{id}");
+        Assert.Equal("Ayran 300 ml", product.GetProperty("name").GetString());
+        Assert.Equal("ADET", product.GetProperty("unit").GetString());
+        Assert.Equal("8690000000017", product.GetProperty("primaryBarcode").GetString());
+        Assert.Equal(1250, product.GetProperty("salePrice").GetInt64());
+    }
+
+    [Fact]
+    public async Task A_barcode_in_use_and_an_all_zero_scale_plu_are_refused_before_anything_is_written()
+    {
+        using var host = new LocalCoreHost();
+        var client = await FirstSetup.SignedInAsync(host);
+        (await client.PostAsJsonAsync("/backoffice/products", Product("Ayran", "8690000000017"))).EnsureSuccessStatusCode();
+
+        var duplicate = await client.PostAsJsonAsync("/backoffice/products", Product("Başka ürün", " 8690000000017 "));
+        var zeroPlu = await client.PostAsJsonAsync("/backoffice/products", Product("Domates", null, isWeighted: true, scalePlu: "000"));
+
+        Assert.Equal(HttpStatusCode.Conflict, duplicate.StatusCode);
+        Assert.Equal("BARCODE_ALREADY_EXISTS", await CodeOf(duplicate));
+        Assert.Equal(HttpStatusCode.BadRequest, zeroPlu.StatusCode);
+        Assert.Equal("INVALID_SCALE_PLU", await CodeOf(zeroPlu));
+        using var db = host.OpenDb();
+        Assert.Equal(0L, db.ExecuteScalar<long>("SELECT COUNT(*) FROM products WHERE name IN ('Başka ürün', 'Domates')"));
+    }
+
+    [Fact]
+    public async Task Categories_stay_two_levels_deep()
+    {
+        using var host = new LocalCoreHost();
+        var client = await FirstSetup.SignedInAsync(host);
+        async Task<HttpResponseMessage> Create(string name, string? parentId) =>
+            await client.PostAsJsonAsync("/backoffice/categories", new { name, parentId });
+        async Task<string> IdOf(HttpResponseMessage r) =>
+            (await r.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString()!;
+
+        var root = await IdOf(await Create("İçecek", null));
+        var child = await Create("Soğuk içecek", root);
+        Assert.Equal(HttpStatusCode.Created, child.StatusCode);
+        var grandChild = await Create("Ayranlar", await IdOf(child));
+
+        Assert.Equal(HttpStatusCode.BadRequest, grandChild.StatusCode);
+        Assert.Equal("CATEGORY_DEPTH_EXCEEDED", await CodeOf(grandChild));
+    }
+
+    [Fact]
+    public async Task The_online_placeholder_product_is_made_once_per_tenant_and_a_deleted_one_comes_back()
+    {
+        using var host = new LocalCoreHost();
+        var setup = await FirstSetup.ActivateAsync(host);
+        var scope = new AuthenticatedScope(setup.GetProperty("tenantId").GetString()!, setup.GetProperty("branchId").GetString()!,
+            setup.GetProperty("terminalId").GetString()!, "", setup.GetProperty("adminUserId").GetString()!);
+        var factory = host.Services.GetRequiredService<IDbConnectionFactory>();
+        var dialect = host.Services.GetRequiredService<SqlDialect>();
+
+        var first = await OnlinePlaceholderProduct.EnsureAsync(factory, dialect, scope, DateTimeOffset.UtcNow, CancellationToken.None);
+        var again = await OnlinePlaceholderProduct.EnsureAsync(factory, dialect, scope, DateTimeOffset.UtcNow, CancellationToken.None);
+        using var db = host.OpenDb();
+        db.Execute("UPDATE products SET deleted_at=@Now WHERE id=@Id", new { Now = DateTimeOffset.UtcNow, Id = first });
+        var restored = await OnlinePlaceholderProduct.EnsureAsync(factory, dialect, scope, DateTimeOffset.UtcNow, CancellationToken.None);
+
+        Assert.Equal(first, again);
+        Assert.Equal(first, restored);
+        Assert.Equal(0L, db.ExecuteScalar<long>("SELECT is_active FROM products WHERE id=@Id AND deleted_at IS NULL", new { Id = first }));
+        var events = db.Query<string>("SELECT event_type FROM outbox_events WHERE aggregate_id=@Id ORDER BY seq", new { Id = first }).ToList();
+        Assert.Equal(["ProductCreated", "ProductUpdated"], events);
     }
 }
