@@ -103,10 +103,11 @@ CREATE TABLE IF NOT EXISTS restaurant_qr_configs (
     deleted_at  TIMESTAMPTZ
 );
 
+-- Zamanlar metin damga olarak yazılır (QrMenuPublishRequests.Stamp).
 CREATE TABLE IF NOT EXISTS restaurant_qr_settings (
     branch_id             TEXT PRIMARY KEY,
-    publish_requested_at  TIMESTAMPTZ,
-    updated_at            TIMESTAMPTZ
+    publish_requested_at  TEXT,
+    updated_at            TEXT
 );
 
 -- Fiyat değişikliği terazi senkron kuyruğuna iş yazar (ScaleSyncEnqueuer, ScaleSyncHooks).
