@@ -80,49 +80,57 @@ CREATE TABLE sale_payments (
 );
 CREATE INDEX ix_sale_payments_sale ON sale_payments (sale_id);
 
--- Satışın okuduğu şube fiyatı ve stok; yazdığı stok hareketi, maliyet ve bekleyen olay.
-CREATE TABLE IF NOT EXISTS branch_prices (
+-- Şube fiyatı, stok hareketi ve stok durumu: satış okur/yazar, katalog (0620) da aynı tabloları kullanır;
+-- satışın yazdığı maliyet ve bekleyen olay.
+CREATE TABLE branch_prices (
     id          TEXT PRIMARY KEY,
     tenant_id   TEXT NOT NULL,
     branch_id   TEXT NOT NULL,
     product_id  TEXT NOT NULL,
     sale_price  BIGINT NOT NULL,
+    row_version BIGINT NOT NULL DEFAULT 1,
+    updated_at  TIMESTAMPTZ NOT NULL,
     deleted_at  TIMESTAMPTZ,
-    updated_at  TIMESTAMPTZ
+    UNIQUE (branch_id, product_id)
 );
-CREATE TABLE IF NOT EXISTS stock_snapshots (
-    tenant_id      TEXT NOT NULL,
-    branch_id      TEXT NOT NULL,
-    warehouse_id   TEXT NOT NULL,
-    product_id     TEXT NOT NULL,
-    variant_id     TEXT NOT NULL DEFAULT '',
-    quantity       BIGINT NOT NULL DEFAULT 0,
-    avg_unit_cost  BIGINT NOT NULL DEFAULT 0,
-    updated_at     TIMESTAMPTZ,
+CREATE TABLE stock_snapshots (
+    tenant_id         TEXT NOT NULL,
+    branch_id         TEXT NOT NULL,
+    warehouse_id      TEXT NOT NULL,
+    product_id        TEXT NOT NULL,
+    variant_id        TEXT NOT NULL DEFAULT '',
+    quantity          BIGINT NOT NULL DEFAULT 0,
+    avg_unit_cost     BIGINT NOT NULL DEFAULT 0,
+    last_movement_id  TEXT,
+    updated_at        TIMESTAMPTZ,
     PRIMARY KEY (tenant_id, branch_id, warehouse_id, product_id, variant_id)
 );
-CREATE TABLE IF NOT EXISTS stock_movements (
+CREATE TABLE stock_movements (
     id                   TEXT PRIMARY KEY,
     tenant_id            TEXT NOT NULL,
     branch_id            TEXT NOT NULL,
     warehouse_id         TEXT NOT NULL,
     product_id           TEXT NOT NULL,
-    variant_id           TEXT,
+    variant_id           TEXT DEFAULT '',
     movement_type        TEXT NOT NULL,
     quantity             BIGINT NOT NULL,
     unit                 TEXT,
-    unit_cost            BIGINT NOT NULL DEFAULT 0,
-    total_cost           BIGINT NOT NULL DEFAULT 0,
+    unit_cost            BIGINT DEFAULT 0,
+    total_cost           BIGINT DEFAULT 0,
     document_id          TEXT,
     document_type        TEXT,
     source_sale_id       TEXT,
     source_sale_line_id  TEXT,
     user_id              TEXT,
     terminal_id          TEXT,
+    note                 TEXT,
+    reason_code          TEXT,
     source_event_id      TEXT UNIQUE,
     occurred_at          TIMESTAMPTZ NOT NULL,
     created_at           TIMESTAMPTZ NOT NULL
 );
+CREATE INDEX ix_stock_movements_warehouse ON stock_movements (tenant_id, branch_id, warehouse_id, occurred_at);
+
 CREATE TABLE sale_line_costs (
     sale_line_id     TEXT PRIMARY KEY,
     tenant_id        TEXT NOT NULL,
