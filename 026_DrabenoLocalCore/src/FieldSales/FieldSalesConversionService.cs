@@ -122,8 +122,8 @@ SELECT product_id AS ProductId, quantity AS Quantity, applied_price AS AppliedPr
                 ProductId: l.ProductId,
                 Quantity: new QuantityScaled(l.Quantity),
                 UnitPriceOverride: new MoneyMinor(l.AppliedPrice),
-                ManualDiscount: new MoneyMinor(l.ManualDiscount),
-                Barcode: l.Barcode)).ToList();
+                DiscountAmount: new MoneyMinor(l.ManualDiscount),
+                SourceBarcode: l.Barcode)).ToList();
 
             long lineDiscountTotal = lineData.Sum(l => l.ManualDiscount);
             // The order's discount_total is treated as line discounts plus an order-level
@@ -136,10 +136,11 @@ SELECT product_id AS ProductId, quantity AS Quantity, applied_price AS AppliedPr
             var payment = new CreateSalePayment(
                 Method: method,
                 Amount: new MoneyMinor(order.GrandTotal),
-                TenderedAmount: MoneyMinor.Zero,
+                ChangeGiven: MoneyMinor.Zero,
+                Reference: null,
                 CustomerId: method == "CREDIT" ? order.CustomerId : null);
 
-            bool deferUntilFiscal = await FiscalSaleFlow.IsDeferUntilFiscalEnabledAsync(conn, tenantId: scope.TenantId, ct: ct);
+            bool deferUntilFiscal = await FiscalSaleFlow.IsDeferUntilFiscalEnabledAsync(conn, null, scope.TenantId, ct);
 
             long priorFailures = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
                 """
@@ -159,16 +160,15 @@ SELECT COUNT(*) FROM field_sales_order_events WHERE order_id = @OrderId AND reas
                 BranchId: scope.BranchId,
                 TerminalId: scope.TerminalId,
                 WarehouseId: scope.WarehouseId,
-                CashierUserId: scope.UserId,
-                AuthorizedByUserId: null,
+                UserId: scope.UserId,
+                ShiftId: null,
                 CustomerId: order.CustomerId,
-                DiscountTotal: new MoneyMinor(orderLevelDiscount),
+                TotalDiscount: new MoneyMinor(orderLevelDiscount),
                 Note: "Saha satış siparişi",
                 Lines: saleLines,
                 Payments: [payment],
-                IsTrainingMode: false,
-                Source: "fieldsales",
-                SourceReceiptNo: orderId,
+                SaleChannel: "fieldsales",
+                ExternalOrderRef: orderId,
                 DeferUntilFiscal: deferUntilFiscal);
 
             bool claimedFromReady = false;

@@ -140,7 +140,7 @@ public static class RetailPackageCloseFlow
                 fiscal,
                 scope,
                 closeResult.Sale.SaleId,
-                fiscalRequired: false,
+                deferUntilFiscal: false,
                 reason: "paket servis: mali fiş kesilmedi",
                 log,
                 none);

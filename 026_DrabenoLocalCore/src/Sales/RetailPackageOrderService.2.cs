@@ -344,26 +344,21 @@ public sealed class RetailPackageOrderService
                     cmd.BranchId,
                     cmd.TerminalId,
                     new StockMovementEvents.Movement(
-                        Id: movementId,
+                        MovementId: movementId,
                         WarehouseId: cmd.WarehouseId,
                         ProductId: line.ProductId,
                         VariantId: chosenLine.VariantId,
                         ProductName: line.ProductName,
                         MovementType: "SALE",
-                        Quantity: -line.Quantity.Scaled,
+                        QuantityScaled: -line.Quantity.Scaled,
                         Unit: line.Unit,
-                        UnitCost: 0,
-                        TotalCost: 0,
-                        SourceDocumentId: id,
-                        SourceDocumentType: "RETAIL_PACKAGE",
+                        UnitCostMinor: 0,
+                        TotalCostMinor: 0,
+                        DocumentId: id,
+                        DocumentType: "RETAIL_PACKAGE",
                         Note: null,
-                        Counterparty: null,
-                        RecipeId: null,
                         SourceEventId: SalesService.DeterministicMovementEventId(id, movementIndex),
-                        ProducedLotId: null,
-                        ProductionLotSequence: null,
-                        ActorName: null,
-                        ActorUserId: cmd.UserId),
+                        UserId: cmd.UserId),
                     now,
                     ct);
 
@@ -522,9 +517,9 @@ public sealed class RetailPackageOrderService
                     payments =
                     [
                         new CreateSalePayment("CASH", new MoneyMinor(cashComponent),
-                            MoneyMinor.Zero),
+                            MoneyMinor.Zero, null),
                         new CreateSalePayment("CARD", new MoneyMinor(externalCardAmount),
-                            MoneyMinor.Zero, CardCollectedExternally: true),
+                            MoneyMinor.Zero, null, ExternallyCollected: true),
                     ];
                 }
                 else if (method != "CASH")
@@ -534,7 +529,7 @@ public sealed class RetailPackageOrderService
                     payments =
                     [
                         new CreateSalePayment(method, new MoneyMinor(grandTotal),
-                            MoneyMinor.Zero, CardCollectedExternally: cardCollectedExternally && method == "CARD"),
+                            MoneyMinor.Zero, null, ExternallyCollected: cardCollectedExternally && method == "CARD"),
                     ];
                 }
                 else
@@ -544,7 +539,7 @@ public sealed class RetailPackageOrderService
                     payments =
                     [
                         new CreateSalePayment("CASH", new MoneyMinor(paidTotal),
-                            new MoneyMinor(paidTotal - grandTotal)),
+                            new MoneyMinor(paidTotal - grandTotal), null),
                     ];
                 }
 
@@ -554,30 +549,21 @@ public sealed class RetailPackageOrderService
                 var saleId = await NextSaleKeyAsync(conn, tx, packageOrderId, ct);
 
                 var createCmd = new CreateSaleCommand(
-                    SaleId: saleId,
+                    IdempotencyKey: saleId,
                     TenantId: scope.TenantId,
                     BranchId: scope.BranchId,
                     TerminalId: scope.TerminalId,
                     WarehouseId: scope.WarehouseId,
                     UserId: scope.UserId,
                     ShiftId: null,
-                    CariId: order.cari_id,
+                    CustomerId: order.cari_id,
                     TotalDiscount: MoneyMinor.Zero,
                     Note: order.note,
                     Lines: saleLines,
                     Payments: payments,
-                    SaleEventId: null,
-                    ReceiptNumber: null,
-                    EnqueueReceiptPrint: true,
-                    OrderDocumentType: "package",
-                    IdempotencyKey: null,
+                    SaleChannel: "package",
                     DeferUntilFiscal: deferUntilFiscal,
-                    RetainPackageOrder: false,
-                    ProCariRequest: null,
-                    SourceDeviceId: null,
-                    SourceIdempotencyConfirmed: false,
-                    OrderNote: order.order_note,
-                    Id: null);
+                    OrderNote: order.order_note);
 
                 // The sale is created inside this transaction. A failure there also undoes the
                 // status update below.
@@ -733,27 +719,22 @@ public sealed class RetailPackageOrderService
                     scope.BranchId,
                     scope.TerminalId,
                     new StockMovementEvents.Movement(
-                            Id: reversalId,
+                            MovementId: reversalId,
                             WarehouseId: warehouseId,
                             ProductId: line.product_id,
                             VariantId: line.VariantId,
                             ProductName: line.product_name,
                             MovementType: "SALE",
-                            Quantity: line.quantity,
+                            QuantityScaled: line.quantity,
                             Unit: line.unit,
-                            UnitCost: 0,
-                            TotalCost: 0,
-                            SourceDocumentId: packageOrderId,
-                            SourceDocumentType: "RETAIL_PACKAGE_CANCEL",
+                            UnitCostMinor: 0,
+                            TotalCostMinor: 0,
+                            DocumentId: packageOrderId,
+                            DocumentType: "RETAIL_PACKAGE_CANCEL",
                             Note: null,
-                            Counterparty: null,
-                            RecipeId: null,
-                            originalMovementId,
+                            ReversalOfMovementId: originalMovementId,
                             SourceEventId: DeterministicReversalMovementEventId(packageOrderId, line.LineNo),
-                            ProducedLotId: null,
-                            ProductionLotSequence: null,
-                            ActorName: null,
-                            ActorUserId: scope.UserId),
+                            UserId: scope.UserId),
                     now,
                     ct);
 
