@@ -585,6 +585,21 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.EInvoiceWorkerS
 builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.SaleEInvoiceService>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.SalesService>();
 
+// Satış uç noktası (/sales): mali sonuç sonrası mutfak/etiket tetikleyicileri, paket ve saha siparişi servisleri.
+builder.Services.AddSingleton<global::Drabeno.LocalCore.TerminalModes.TerminalModeService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerDisplay.CallerDisplaySignal>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerDisplay.CallerDisplayOutboxRepository>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerDisplay.CallerDisplayService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Labels.PreparationLabels.PreparationLabelQueueSignal>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Labels.PreparationLabels.PreparationLabelService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Labels.SaleLabels.SaleLabelQueueSignal>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Labels.SaleLabels.SaleLabelService>();
+builder.Services.AddHostedService<global::Drabeno.LocalCore.Labels.SaleLabels.SaleLabelProcessor>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Printing.PostPaymentKitchenTrigger>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.RetailPackageOrderService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.FieldSales.FieldSalesAuditService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.FieldSales.FieldSalesConversionService>();
+
 var app = builder.Build();
 
 // İstek günlüğü: en başta çalışır ki port filtrelerinin yanıtları da kimlik alsın ve sayılsın.
