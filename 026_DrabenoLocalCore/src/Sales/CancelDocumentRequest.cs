@@ -28,7 +28,7 @@ public sealed record CancelDocumentRequest(
         TenantId: scope.TenantId,
         BranchId: scope.BranchId,
         TerminalId: scope.TerminalId,
-        ActorUserId: scope.UserId,
+        UserId: scope.UserId,
         ShiftId: ShiftId,
         TotalDiscount: new MoneyMinor(TotalDiscount),
         Lines: Lines.Select(l => new CancelDocumentLine(
