@@ -52,8 +52,8 @@ public static class CourierCashRegister
         var businessDay = await BusinessDay.ForBranchAsync(conn, tx, scope.BranchId, now, ct);
         await TreasuryLedger.TryInsertHareketAsync(
             conn, tx, dialect, scope, hareketId, kasaHesapId, yon, amountMinor, hareketTipi,
-            tag: purpose, referenceType, referenceId, shiftId: openShiftId,
-            aciklama: aciklama, businessDay: businessDay, now: now, ct: ct);
+            hareketRolu: purpose, referenceType, referenceId, shiftId: openShiftId,
+            aciklama: aciklama, businessDate: businessDay, now: now, ct: ct);
 
         // Only inflows (GIRIS) under an open shift bind the shift to this cash account.
         if (yon == "GIRIS" && openShiftId is not null)

@@ -1407,7 +1407,7 @@ VALUES (@Id, @TenantId, @BranchId, @DispatchId, @Seq, @EventType, @CourierId, @P
         }
 
         var error = await CourierExternal.ValidateSourceAsync(conn, tx, scope, sourceType, sourceId, ct);
-        return error is null ? null : Invalid(error.Value.Message, error.Value.Code);
+        return error is null ? null : Invalid(error.Value.Message, error.Value.ErrorCode);
     }
 
     /// <summary>

@@ -101,7 +101,7 @@ ON CONFLICT (customer_id) WHERE customer_id IS NOT NULL DO NOTHING
         // When no payload is built for the account, no sync event is emitted.
         if (payload is null) return;
         await MasterDataEvents.EmitAsync(conn, tx, dialect, scope.TenantId, scope.BranchId, scope.TerminalId,
-            "Customer", cariId, "CustomerUpserted", payload.Value.Version, payload.Value.Payload, now, ct, qualityVersion: 1);
+            "Customer", cariId, "CustomerUpserted", payload.Value.Version, payload.Value.Payload, now, ct, schemaVersion: 1);
     }
 
     /// <summary>

@@ -9,7 +9,6 @@ using Drabeno.LocalCore.Cari;
 using Drabeno.LocalCore.CloudSync.Outbox;
 using Drabeno.LocalCore.Customers;
 using Drabeno.LocalCore.Data;
-using Drabeno.LocalCore.Money;
 using Drabeno.LocalCore.Sales;
 using Drabeno.Sync.Contracts.Payloads;
 

@@ -16,3 +16,11 @@ public sealed record SaleReversalReopenResult(
     string CheckNo,
     bool TableDetached,
     long KeptExternalPaidMinor);
+
+/// <summary>Kapalı adisyonu yeniden açma denemesinin sonucu.</summary>
+internal enum ReopenApplyOutcome
+{
+    AlreadyOpen,
+    Reopened,
+    TableOccupied,
+}

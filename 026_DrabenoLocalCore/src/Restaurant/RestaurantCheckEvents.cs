@@ -168,9 +168,9 @@ public static class RestaurantCheckEvents
             EventId: Ulid.Derive(ClosedEvent, saleId),
             TenantId: scope.TenantId, BranchId: scope.BranchId, TerminalId: scope.TerminalId,
             AggregateType: Aggregate, AggregateId: checkId, EventType: ClosedEvent,
-            SchemaVersion: 1, SourceRowVersion: null,
+            SchemaVersion: 1, AggregateVersion: null,
             PayloadJson: OutboxWriter.Serialize(payload),
-            CreatedAt: now), ct);
+            OccurredAt: now), ct);
     }
 
     /// <summary>
@@ -196,9 +196,9 @@ public static class RestaurantCheckEvents
             EventId: Ulid.Derive(CancelledEvent, checkId),
             TenantId: scope.TenantId, BranchId: scope.BranchId, TerminalId: scope.TerminalId,
             AggregateType: Aggregate, AggregateId: checkId, EventType: CancelledEvent,
-            SchemaVersion: 1, SourceRowVersion: null,
+            SchemaVersion: 1, AggregateVersion: null,
             PayloadJson: OutboxWriter.Serialize(payload),
-            CreatedAt: now), ct);
+            OccurredAt: now), ct);
     }
 
     private static async Task<List<LineRow>> LoadLinesAsync(IDbConnection conn, IDbTransaction tx, SqlDialect dialect, string checkId, CancellationToken ct)

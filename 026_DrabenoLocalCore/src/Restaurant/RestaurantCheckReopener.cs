@@ -87,7 +87,7 @@ public sealed class RestaurantCheckReopener
             {
                 // A guest count of zero or less is sent as 1.
                 await RestaurantTableSessions.OpenOrAttachSessionAsync(conn, tx, scope, toTableId, checkId,
-                    (int)Math.Max(1L, check.guest_count), code: null, when: now, ct: ct);
+                    (int)Math.Max(1L, check.guest_count), waiterId: null, now: now, ct: ct);
             }
             catch (Exception ex) when (IsUniqueViolation(ex))
             {

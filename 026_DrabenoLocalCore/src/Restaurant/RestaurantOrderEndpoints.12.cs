@@ -81,7 +81,7 @@ public static partial class RestaurantOrderEndpoints
             // The first role claim is recorded as supervisor, or UNKNOWN when the user has none.
             var supervisor = user.FindAll("role").Select(c => c.Value).FirstOrDefault() ?? "UNKNOWN";
             result = await returns.CreateAsync(new(request.ClientRequestId, saleId, "SALES_LIST", $"Paket iade — {reason}",
-                scope, supervisor, lines, DeliveryRefund: true), ct);
+                scope, supervisor, lines, PaymentNotCollected: true), ct);
         }
         catch (ReturnValidationException e)
         {

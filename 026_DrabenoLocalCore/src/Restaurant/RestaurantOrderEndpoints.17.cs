@@ -251,7 +251,7 @@ public static partial class RestaurantOrderEndpoints
                 return LineAmounts(l.UnitPriceMinor, p.VatRateBp, p.TaxMode, l.QuantityScaled);
             }).ToList();
             // Produces one discount amount per line, indexed like lines.
-            var discounts = SplitParkedSaleDiscounts(amounts.Select(a => a.lineTotal).ToList(), lines.Select(l => l.LineTotalMinor).ToList(), claim.TotalMinor);
+            var discounts = SplitParkedSaleDiscounts(amounts.Select(a => a.LineTotal).ToList(), lines.Select(l => l.LineTotalMinor).ToList(), claim.TotalMinor);
 
             // Line numbers continue after the current maximum; an empty check starts at 1.
             var lineNo = await conn.ExecuteScalarAsync<long>(new CommandDefinition(

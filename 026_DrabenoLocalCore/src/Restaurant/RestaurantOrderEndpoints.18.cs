@@ -244,7 +244,7 @@ public static partial class RestaurantOrderEndpoints
             var (undo, reason) = await UndoUnfiscalizedSaleAsync(sales, fiscal, log, scope, id, saleId, "Kısmi ödeme fişi", none);
             // The partial payment is reversed only when the sale was undone to cash. Any other
             // undo result leaves the payment on the check.
-            if (undo == SaleUndoOutcome.UndoneToCash)
+            if (undo == SaleUndoOutcome.Undone)
             {
                 try
                 {

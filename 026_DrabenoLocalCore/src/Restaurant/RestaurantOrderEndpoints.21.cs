@@ -179,7 +179,7 @@ SELECT c.id, c.check_no, c.check_type, c.table_id, t.name AS table_name, c.guest
  LIMIT {scanSd}",
                 new
                 {
-                    scope.TenantId, scope.BranchId, FromWide = (from.AddDays(-1)).ToIso(), ToWide = (to.AddDays(1)).ToIso()
+                    scope.TenantId, scope.BranchId, FromWide = from.AddDays(-1).ToUniversalTime().ToString("O", System.Globalization.CultureInfo.InvariantCulture), ToWide = to.AddDays(1).ToUniversalTime().ToString("O", System.Globalization.CultureInfo.InvariantCulture)
                 }, cancellationToken: ct));
             // Exact half-open filter [from, to). A closed_at that does not parse is dropped, and
             // text without an offset is read as UTC.

@@ -337,7 +337,7 @@ public static partial class RestaurantOrderEndpoints
                     "Sipariş anında beyan edilen ödeme", null,
                     method == "CREDIT" ? NormalizeOptional(request.CustomerId) : null, null,
                     method == "CREDIT" ? request.ManagerApproval : null, null), user, http, factory, dialect, auth, clock,
-                includeReceipt: method == "CARD", ct, mergeSalePrints: false);
+                cardCollectedExternally: method == "CARD", ct, gated: false);
             if (!IsSuccess(add)) return add;
         }
         // The settled-at-order stamp is set before closing so a retried request that finds the

@@ -222,8 +222,8 @@ public static partial class RestaurantOrderEndpoints
                     {
                         splitLineNo++;
                         var newLineId = Ulid.NewUlid(now).ToString();
-                        var (newNet, newVat, newTotal) = ComputeLineTotals(moveQty, line.unit_price, line.vat_rate_bp);
-                        var (remNet, remVat, remTotal) = ComputeLineTotals(remainingQty, line.unit_price, line.vat_rate_bp);
+                        var (newNet, newVat, newTotal) = LineAmounts(line.unit_price, line.vat_rate_bp, line.tax_mode, moveQty);
+                        var (remNet, remVat, remTotal) = LineAmounts(line.unit_price, line.vat_rate_bp, line.tax_mode, remainingQty);
                         // The new line starts at row_version 1. Columns not held in
                         // TransferLineRow are copied from the source line by subquery.
                         await conn.ExecuteAsync(new CommandDefinition(@"INSERT INTO restaurant_check_lines

@@ -146,7 +146,7 @@ SELECT @Id, @LineId, @LineRevision, kdb.id, @PrinterId, 'CANCEL', @Quantity, @No
                 now, checkInfo.cashier_name, checkInfo.terminal_name, checkInfo.check_type, checkInfo.table_name,
                 customerName, labels.CancelPrefix + ": " + reason, items, false,
                 Locale: labels.Locale,
-                CancelledStamp: items.Count == 0 ? labels.InfoCancelledStamp : null, InfoItems: infoItems.Count == 0 ? null : infoItems,
+                Banner: items.Count == 0 ? labels.InfoCancelledStamp : null, InfoItems: infoItems.Count == 0 ? null : infoItems,
                 PlatformCode: platform?.Code, PlatformOrderCode: platform?.OrderCode);
             newlyQueuedJobIds.Add(await InsertPreparationPrintJobAsync(
                 conn, tx, scope, printerId, checkId, null, ticket, isCancellation: true, now, ct));

@@ -211,11 +211,10 @@ public static partial class RestaurantOrderEndpoints
         internal IEnumerable<Drabeno.LocalCore.Sales.CreateSaleLine> ToSaleLines(IGrouping<(string product_id, long unit_price, string? modifier_signature, string? note), RestaurantOrderEndpoints.CloseLineRow> g)
         {
             var rows = g.ToList();
-            // Rows are merged only when there are at least two and none has a package, a discount
-            // or selected modifiers. Rows already share product, unit price, modifier signature
+            // Rows are merged only when there are at least two and none has a discount or selected
+            // modifiers. Rows already share product, unit price, modifier signature
             // and note through the grouping key.
             bool canMerge = rows.Count > 1
-                && rows.All(r => r.package_id is null)
                             && rows.All(r => lineDiscounts.GetValueOrDefault(r.id, 0) == 0)
                             && rows.All(r => !modifiersByLine.ContainsKey(r.id));
             if (canMerge)
@@ -224,34 +223,35 @@ public static partial class RestaurantOrderEndpoints
                 // Example: rows of 1000 and 2000 scaled units give one line of 3000. ApplyIkram is
                 // not called on this path.
                 var first = rows[0];
-                return [new Sales.CreateSaleLine(
+                return [first.WithCheckLine(new Sales.CreateSaleLine(
                     first.product_id,
                     new Primitives.QuantityScaled(rows.Sum(r => r.quantity)),
                     new Primitives.MoneyMinor(first.unit_price),
                     new Primitives.MoneyMinor(0),
-                    note: first.note).WithCheckLine(first.id)];
+                    null,
+                    Note: first.note))];
             }
-            return rows.Select(l => ApplyIkram(new Sales.CreateSaleLine(
+            return rows.Select(l => ApplyIkram(l.WithCheckLine(new Sales.CreateSaleLine(
                     l.product_id,
                     new Primitives.QuantityScaled(l.quantity),
                     new Primitives.MoneyMinor(l.unit_price),
                     new Primitives.MoneyMinor(lineDiscounts.GetValueOrDefault(l.id, 0)),
-                    selectedModifiers: modifiersByLine.GetValueOrDefault(l.id),
-                    note: l.note)
-                    .WithCheckLine(l.id),
+                    null,
+                    Modifiers: modifiersByLine.GetValueOrDefault(l.id),
+                    Note: l.note)),
                 l.id));
         }
 
         internal Drabeno.LocalCore.Sales.CreateSaleLine ToSaleLine(RestaurantOrderEndpoints.CloseLineRow l)
         {
-            return ApplyIkram(new Sales.CreateSaleLine(
+            return ApplyIkram(l.WithCheckLine(new Sales.CreateSaleLine(
                     l.product_id,
                     new Primitives.QuantityScaled(l.quantity),
                     new Primitives.MoneyMinor(l.unit_price),
                     new Primitives.MoneyMinor(lineDiscounts.GetValueOrDefault(l.id, 0)),
-                    selectedModifiers: modifiersByLine.GetValueOrDefault(l.id),
-                    note: l.note)
-                    .WithCheckLine(l.id),
+                    null,
+                    Modifiers: modifiersByLine.GetValueOrDefault(l.id),
+                    Note: l.note)),
                 l.id);
         }
 

@@ -20,27 +20,27 @@ namespace Drabeno.LocalCore.Restaurant;
 /// </summary>
 public static partial class RestaurantOrderEndpoints
 {
-    public static async Task<IResult> Close(
-        ClaimsPrincipal user,
+    private static async Task<IResult> CloseCheckCoreAsync(
         string id,
-        CloseRequest request,
-        IDbConnectionFactory factory,
-        IPaymentDialect dialect,
-        ISaleService sales,
-        FiscalSaleFlow fiscal,
-        IReceiptPrintQueue printQueue,
-        ISaleLabelAutoQueue saleLabels,
-        IPrepLabelAutoQueue prepLabels,
-        ILogger log,
-        IClock clock,
+        CloseRestaurantCheckRequest request,
+        ClaimsPrincipal user,
         HttpContext http,
-        IrreversibleCloseGuard? irreversible,
-        string? settleDeclaredPaymentKey,
-        CancellationToken ct)
+        IDbConnectionFactory factory,
+        SqlDialect dialect,
+        Drabeno.LocalCore.Sales.SalesService sales,
+        PrintQueueService printQueue,
+        FiscalCoordinator fiscal,
+        TimeProvider clock,
+        Drabeno.LocalCore.Labels.SaleLabels.SaleLabelService saleLabels,
+        Drabeno.LocalCore.Labels.PreparationLabels.PreparationLabelService prepLabels,
+        ILogger log,
+        CancellationToken ct,
+        IrreversibleStep? irreversible,
+        string? settleDeclaredPaymentKey = null)
     {
         var scope = AuthenticatedScope.From(user);
         DateTimeOffset now = clock.GetUtcNow();
-        bool waiterOrigin = http.Items.ContainsKey(RestaurantEndpoints.WaiterLanOriginItemKey);
+        bool waiterOrigin = http.Items.ContainsKey(WaiterLanOriginItemKey);
 
         // Elde terminalin kendi mali cihazı varsa kapanış ona göre yürür.
         bool handheldOwnDevice;
@@ -56,9 +56,9 @@ public static partial class RestaurantOrderEndpoints
         if (request.InvoiceCustomer is not null && !waiterOrigin)
             invoiceDecision = await http.RequestServices.GetRequiredService<EInvoiceSaleChannel>()
                 .ResolveAsync(scope, null, ct);
-        // With no channel decision, as for waiter calls, isEConnect is false.
+        // With no channel decision, as for waiter calls, allowFinalConsumer is false.
         var (invoiceCustomer, invalidReason) = FiscalInvoiceCustomers.Validate(
-            request.InvoiceCustomer, isEConnect: invoiceDecision?.Route == EInvoiceSaleRoute.EConnect);
+            request.InvoiceCustomer, allowFinalConsumer: invoiceDecision?.Route == EInvoiceSaleRoute.EConnect);
         // Only checked when no invoice customer is given. An invoiced sale always goes through the
         // receipt or e-Belge path.
         bool onlinePcNoFiscal = !waiterOrigin && invoiceCustomer is null &&
@@ -126,12 +126,12 @@ public static partial class RestaurantOrderEndpoints
                 }, statusCode: StatusCodes.Status409Conflict);
         }
 
-        CloseCheckCommit? commit = null;
+        CloseTxCommit? commit = null;
         // commit is captured by the closure and overwritten on every attempt, so the last
         // attempt's value is used. A null problem means the close committed.
         IResult? transitionProblem = await RetryInnerAsync<IResult>(http, async () =>
         {
-            (IResult? problem, CloseCheckCommit? committed) = await CommitCheckCloseAsync(
+            (IResult? problem, CloseTxCommit? committed) = await CommitCheckCloseAsync(
                 user, id, factory, dialect, sales, now, waiterOrigin, handheldOwnDevice,
                 invoiceCustomer, eInvoicePlan, ct);
             commit = committed;
@@ -143,7 +143,7 @@ public static partial class RestaurantOrderEndpoints
         // Everything below runs after the sale exists. Most calls therefore pass
         // CancellationToken.None or swallow errors rather than abandon a half-finished close.
         irreversible?.Begin();
-        var sale = commit!.Sale;
+        var sale = commit!.Sale!;
         bool hasCloudDevice = commit.HasCloudDevice;
         var onlineLink = commit.OnlineLink;
         string fiscalStatus;
@@ -194,7 +194,7 @@ public static partial class RestaurantOrderEndpoints
                 fiscalStatus, fiscalReceiptNo, null, false, false, null, outcomeCertainty, false, default, null, null)))
         {
             bool externalCard = await sales.HasExternallyCollectedCardAsync(sale.SaleId, CancellationToken.None);
-            CloseReversal iReversal = await ReverseCancelledCloseAsync(factory, dialect, sales, fiscal,
+            CloseReversalResult iReversal = await ReverseCancelledCloseAsync(factory, dialect, sales, fiscal,
                 http.RequestServices.GetService<CourierDispatchService>(),
                 log, scope, id, sale.SaleId, now,
                 externalCard,

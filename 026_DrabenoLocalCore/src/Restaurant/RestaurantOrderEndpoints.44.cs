@@ -1,6 +1,7 @@
 using System.Security.Claims;
 using Microsoft.AspNetCore.Authorization;
 using Drabeno.LocalCore.Auth;
+using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Notifications;
 using Drabeno.LocalCore.Printing;
 using Drabeno.LocalCore.Restaurant;
@@ -21,25 +22,25 @@ public static partial class RestaurantOrderEndpoints
     /// the message; on success Error is null. Everything is read through the same transaction.
     /// </summary>
     private static async Task<(PartialSaleContext? Ctx, string Error)> LoadPartialSaleContextAsync(
-        System.Data.IDbConnection conn, System.Data.IDbTransaction tx, ISqlDialect dialect,
-        string checkId, RestaurantSettingsRow rs, BranchTenantScope scope, long grandTotal, CancellationToken ct)
+        System.Data.IDbConnection conn, System.Data.IDbTransaction tx, SqlDialect dialect,
+        AuthenticatedScope scope, string checkId, long grandTotal, CancellationToken ct)
     {
         var activeSoldTotal = await ActivePartialSaleTotalAsync(conn, tx, dialect, checkId, ct);
 
-        var lines = (await conn.QueryAsync<CloseLineRow>(@"SELECT l.id, l.product_id, l.quantity, l.unit_price, l.note, l.tax_mode, l.product_name, l.vat_rate_bp, p.is_online_placeholder,
+        var lines = (await conn.QueryAsync<CloseLineRow>(new CommandDefinition(@"SELECT l.id, l.product_id, l.quantity, l.unit_price, l.note, l.tax_mode, l.product_name, l.vat_rate_bp, p.is_online_placeholder,
        l.external_item_ref
   FROM restaurant_check_lines l JOIN products p ON p.id = l.product_id
  WHERE l.check_id=@CheckId AND NOT l.is_voided ORDER BY l.line_no",
-            new { CheckId = checkId }, tx, cancellationToken: ct)).ToList();
+            new { CheckId = checkId }, tx, cancellationToken: ct))).ToList();
         if (lines.Count == 0) return (null, "Adisyonda ürün yok.");
 
-        var lineTotals = (await conn.QueryAsync<PartialLineTotalRow>(
+        var lineTotals = (await conn.QueryAsync<PartialLineTotalRow>(new CommandDefinition(
                 "SELECT id, line_total FROM restaurant_check_lines WHERE check_id=@CheckId AND NOT is_voided",
-                new { CheckId = checkId }, tx, cancellationToken: ct))
+                new { CheckId = checkId }, tx, cancellationToken: ct)))
             .ToDictionary(r => r.id, r => r.line_total, StringComparer.Ordinal);
-        var modifierRows = (await conn.QueryAsync<CloseLineModifierRow>(
+        var modifierRows = (await conn.QueryAsync<CloseLineModifierRow>(new CommandDefinition(
                 "SELECT check_line_id, modifier_id, quantity FROM restaurant_check_line_modifiers WHERE check_line_id IN @Ids AND modifier_id IS NOT NULL",
-                new { Ids = lines.Select(l => l.id).ToArray() }, tx, cancellationToken: ct))
+                new { Ids = lines.Select(l => l.id).ToArray() }, tx, cancellationToken: ct)))
             .ToList();
         var modifiersByLine = modifierRows
             .GroupBy(r => r.check_line_id, StringComparer.Ordinal)
@@ -50,9 +51,9 @@ public static partial class RestaurantOrderEndpoints
                     .ToList(),
                 StringComparer.Ordinal);
 
-        var adjustmentRows = (await conn.QueryAsync<PartialAdjustmentRow>(
+        var adjustmentRows = (await conn.QueryAsync<PartialAdjustmentRow>(new CommandDefinition(
                 @"SELECT id, check_line_id, amount, adjustment_type, reason FROM restaurant_check_adjustments WHERE check_id=@CheckId AND cancelled_at IS NULL ORDER BY created_at, id",
-                new { CheckId = checkId }, tx, cancellationToken: ct))
+                new { CheckId = checkId }, tx, cancellationToken: ct)))
             .ToList();
         var lineIds = lines.Select(l => l.id).ToHashSet(StringComparer.Ordinal);
         // Only Discount and Complimentary rows reduce amounts. Service, cover and delivery rows
@@ -84,12 +85,12 @@ public static partial class RestaurantOrderEndpoints
         var chargeProducts = new Dictionary<string, string>(StringComparer.Ordinal);
         if (charges.Count > 0)
         {
-            var cs = await conn.QuerySingleOrDefaultAsync<ChargeSettingsRow>(
+            var cs = await conn.QuerySingleOrDefaultAsync<ChargeSettingsRow>(new CommandDefinition(
                 @"SELECT service_charge_product_id AS ServiceProductId, cover_charge_product_id AS CoverProductId,
        default_delivery_fee_product_id AS DeliveryProductId,
        default_service_charge_percent_bp AS ServicePercentBp, default_cover_charge_amount AS CoverAmount
   FROM branch_restaurant_settings WHERE branch_id=@BranchId",
-                new { scope.BranchId }, tx, cancellationToken: ct);
+                new { scope.BranchId }, tx, cancellationToken: ct));
             foreach (var c in charges)
             {
                 // Any charge type other than service or cover uses the delivery product. A missing
@@ -130,12 +131,12 @@ public static partial class RestaurantOrderEndpoints
             return (null, "Bu adisyonun toplamı pay anında fişe bölünemiyor.");
 
         // Only posted partial sales count toward what has already been sold.
-        var soldRows = (await conn.QueryAsync<PartialSoldRow>(
+        var soldRows = (await conn.QueryAsync<PartialSoldRow>(new CommandDefinition(
                 @"SELECT pl.source_kind, pl.source_id, pl.quantity, pl.amount
   FROM restaurant_check_partial_sale_lines pl
   JOIN restaurant_check_partial_sales ps ON ps.sale_id = pl.sale_id
  WHERE ps.check_id=@CheckId AND ps.status='Posted'",
-            new { CheckId = checkId }, tx, cancellationToken: ct))
+            new { CheckId = checkId }, tx, cancellationToken: ct)))
             .ToList();
         // The key includes the kind, so a line and a charge with the same id stay apart. A key
         // with no match yields zero quantity and zero amount.
@@ -143,9 +144,7 @@ public static partial class RestaurantOrderEndpoints
             .ToDictionary(g => g.Key, g => (Quantity: g.Sum(s => s.quantity), Amount: g.Sum(s => s.amount)));
         // shares[i] lines up with pool[i] because both follow the pool's order.
         var items = pool.Select((k, i) => new CheckPartialSaleSlicer.Item(
-            k.Kind, k.Id, k.QuantityMilli, k.Amount,
-            k.Kind == "Line" && lines.First(l => l.id == k.Id).product_key == Drabeno.LocalCore.Restaurant.Recipes.RecipeMenuConstants.OnlinePlaceholderSourceKey,
-            shares[i],
+            k.Kind, k.Id, k.QuantityMilli, k.Amount - shares[i],
             soldByKey.GetValueOrDefault((k.Kind, k.Id)).Quantity,
             soldByKey.GetValueOrDefault((k.Kind, k.Id)).Amount)).ToList();
         return (new PartialSaleContext

@@ -192,7 +192,7 @@ public static partial class RestaurantOrderEndpoints
         }
         catch
         {
-            tx.SafeRollback();
+            TransactionRetry.SafeRollback(tx);
             throw;
         }
     }
@@ -338,7 +338,7 @@ public static partial class RestaurantOrderEndpoints
             {
                 // The explicit rollback before returning a reason ensures a skipped check leaves
                 // nothing applied.
-                tx.SafeRollback();
+                TransactionRetry.SafeRollback(tx);
                 return reason;
             }
 
@@ -355,11 +355,11 @@ public static partial class RestaurantOrderEndpoints
             // The dispatch is synced only for delivery checks while dispatch is enabled, including
             // checks that were already OutForDelivery. A sync failure undoes this check's update.
             if (target == FulfillmentStatus.Delivered
-                && (await couriers.ResolveCourierForCheckAsync(conn, tx, scope, null, null, now, ct)).Enabled
+                && (await couriers.ResolveCourierForCheckAsync(conn, tx, scope, null, null, now, ct)).FeatureEnabled
                 && await couriers.SyncRestaurantCheckAsync(conn, tx, scope, id,
                         FulfillmentStatus.Delivered, null, null, now, ct) is not null)
             {
-                tx.SafeRollback();
+                TransactionRetry.SafeRollback(tx);
                 return "COURIER_SYNC_FAILED";
             }
 
@@ -368,7 +368,7 @@ public static partial class RestaurantOrderEndpoints
         }
         catch
         {
-            tx.SafeRollback();
+            TransactionRetry.SafeRollback(tx);
             throw;
         }
     }
@@ -427,7 +427,7 @@ public static partial class RestaurantOrderEndpoints
         }
         catch
         {
-            tx.SafeRollback();
+            TransactionRetry.SafeRollback(tx);
             throw;
         }
     }

@@ -141,13 +141,13 @@ public static partial class RestaurantOrderEndpoints
             var printerName = await conn.ExecuteScalarAsync<string?>(new CommandDefinition(
                 "SELECT name FROM printer_profiles WHERE id=@Id", new { Id = printerId }, tx, cancellationToken: ct))
                 ?? printerId;
-            var data = new PreparationTicketData(CheckNo: checkInfo.check_no, SourceDocumentNo: checkInfo.check_no,
-                PrinterId: printerId, PrinterName: printerName, PrintedAt: now,
+            var data = new PreparationTicketData(SaleId: checkInfo.check_no, ReceiptNumber: checkInfo.check_no,
+                PrinterProfileId: printerId, PrinterName: printerName, CreatedAt: now,
                 CashierName: checkInfo.cashier_name, TerminalName: checkInfo.terminal_name,
-                CheckType: checkInfo.check_type, TableName: checkInfo.table_name,
-                CustomerName: customerName, OrderNote: newNote ?? labels.NoteRemoved,
-                Items: Array.Empty<PreparationTicketItem>(), IsDelta: false,
-                Locale: labels.Locale, NoteUpdatedStamp: labels.NoteUpdatedStamp);
+                OrderType: checkInfo.check_type, TableName: checkInfo.table_name,
+                CustomerName: customerName, SaleNote: newNote ?? labels.NoteRemoved,
+                Items: Array.Empty<PreparationTicketItem>(), IsReprint: false,
+                Locale: labels.Locale, Banner: labels.NoteUpdatedStamp);
             jobIds.Add(await InsertPreparationPrintJobAsync(conn, tx, scope, printerId, checkId, null, data, false, now, ct));
         }
         return jobIds;

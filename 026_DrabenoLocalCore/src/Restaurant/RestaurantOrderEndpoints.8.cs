@@ -85,8 +85,8 @@ public static partial class RestaurantOrderEndpoints
         }
 
         var items = lineRows.Select(l => new PreparationTicketItem(l.id, l.product_id, l.product_name, null,
-            Quantity: new QuantityScaled(l.quantity), Unit: l.unit, Note: l.note,
-            Options: Array.Empty<string>(), UnitPrice: l.unit_price, LineTotal: l.line_total)).ToList();
+            Quantity: new QuantityScaled(l.quantity), UnitName: l.unit, ItemNote: l.note,
+            Modifiers: Array.Empty<string>(), UnitPriceMinor: l.unit_price, LineTotalMinor: l.line_total)).ToList();
 
         // Bu adisyondan yapılan parçalı satışlar (tutar + yöntem + mali fiş no): fişe "ÖDEME" bölümü.
         var fiscal = (await conn.QueryAsync<AccountFiscalShareRow>(new CommandDefinition(

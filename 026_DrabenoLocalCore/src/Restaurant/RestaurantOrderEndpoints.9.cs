@@ -1,6 +1,5 @@
 using System.Security.Claims;
 using Dapper;
-using Drabeno.LocalCore.Admin;
 using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Catalog;
 using Drabeno.LocalCore.CallerDisplay;

@@ -262,9 +262,9 @@ public static partial class RestaurantOrderEndpoints
                         // the trace fallback.
                         await SetTraceMoneyAsync(factory, trace.id, null, cancelNo, ct);
                     }
-                    // skipFiscalVoid is set because the device cancel has already happened.
+                    // fiscalCancellationConfirmed is set because the device cancel has already happened.
                     // Without it, the same sale could be voided on the device twice.
-                    await sales.CancelSaleAsync(saleId, scope.TenantId, scope.BranchId, saleTerminalId, scope.UserId, ct, skipFiscalVoid: true);
+                    await sales.CancelSaleAsync(saleId, scope.TenantId, scope.BranchId, saleTerminalId, scope.UserId, ct, fiscalCancellationConfirmed: true);
                     return new MoneyStepResult(null, null, cancelNo, null);
                 case ReopenMethodRefund:
                     using (var countConn = factory.Create())
