@@ -2,9 +2,7 @@ namespace Drabeno.LocalCore.Fiscal;
 
 public sealed partial class FiscalCoordinator
 {
-    /// <summary>
-    /// Cihaza gitmeden satışı mali fişsiz (NotRequired) işaretler; nedeni SaleFiscalized olayına yazılır.
-    /// </summary>
+    /// <summary>Satışı mali fiş gerektirmez olarak işaretler (kanal/çalışma şekli gereği).</summary>
     public async Task MarkSaleFiscalNotRequiredAsync(string saleId, string reason, CancellationToken ct)
     {
         using var conn = _factory.Create();
