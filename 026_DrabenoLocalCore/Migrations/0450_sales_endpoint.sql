@@ -165,4 +165,37 @@ CREATE TABLE IF NOT EXISTS restaurant_check_partial_sale_lines (
     amount       BIGINT NOT NULL
 );
 
+-- İadeler: satış ayrıntısı (/sales/{saleId}/detail) satırların iade edilen miktarını buradan okur.
+CREATE TABLE IF NOT EXISTS returns (
+    id                     TEXT PRIMARY KEY,
+    tenant_id              TEXT NOT NULL,
+    branch_id              TEXT NOT NULL,
+    terminal_id            TEXT,
+    original_sale_id       TEXT NOT NULL,
+    performed_by           TEXT,
+    performed_by_role      TEXT,
+    source                 TEXT,
+    reason                 TEXT,
+    total_amount           BIGINT NOT NULL DEFAULT 0,
+    client_request_id      TEXT,
+    card_refund_status     TEXT,
+    card_refund_amount     BIGINT,
+    card_refund_reference  TEXT,
+    created_at             TIMESTAMPTZ NOT NULL
+);
+CREATE INDEX IF NOT EXISTS ix_returns_sale ON returns (original_sale_id);
+
+CREATE TABLE IF NOT EXISTS return_lines (
+    id                     TEXT PRIMARY KEY,
+    return_id              TEXT NOT NULL REFERENCES returns (id),
+    original_sale_line_id  TEXT NOT NULL,
+    product_id             TEXT NOT NULL,
+    variant_id             TEXT NOT NULL DEFAULT '',
+    returned_quantity      BIGINT NOT NULL,
+    unit_price             BIGINT NOT NULL,
+    total_amount           BIGINT NOT NULL,
+    disposition            TEXT,
+    created_at             TIMESTAMPTZ NOT NULL
+);
+
 INSERT INTO schema_migrations (version, applied_at) VALUES ('0450_sales_endpoint', CURRENT_TIMESTAMP);

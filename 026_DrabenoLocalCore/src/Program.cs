@@ -599,6 +599,8 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Printing.PostPaymentKitc
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.RetailPackageOrderService>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.FieldSales.FieldSalesAuditService>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.FieldSales.FieldSalesConversionService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.CardRefundGateway>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.ReturnsService>();
 
 var app = builder.Build();
 
@@ -877,6 +879,9 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
+
+// Satış uç noktası: satış listesi ve satış ayrıntısı (/sales/list, /sales/{saleId}/detail).
+global::Drabeno.LocalCore.Sales.SalesListEndpointRouteBuilderExtensions.MapSalesListEndpoints(app);
 // Satış ve mali akış: teknik ayar uçları.
 global::Drabeno.LocalCore.Technical.TechnicalEndpointRouteBuilderExtensions.MapTechnicalEndpoints(app);
 // Mali çekirdek: sağlık uçları (/health/live, /health/ready, /health/version).

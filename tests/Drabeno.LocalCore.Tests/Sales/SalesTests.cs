@@ -16,9 +16,10 @@ namespace Drabeno.LocalCore.Tests.Sales;
 public sealed class SalesTests
 {
     /// <summary>First setup and sign-in (which opens the shift; /auth/me gives the scope), and one product at 12,50 TL with 20 % VAT included.</summary>
-    private static async Task<(AuthenticatedScope Scope, string ShiftId, string ProductId)> ReadyAsync(LocalCoreHost host)
+    private static async Task<(HttpClient Client, AuthenticatedScope Scope, string ShiftId, string ProductId)> ReadyAsync(LocalCoreHost host)
     {
-        var me = await (await FirstSetup.SignedInAsync(host)).GetFromJsonAsync<JsonElement>("/auth/me");
+        var client = await FirstSetup.SignedInAsync(host);
+        var me = await client.GetFromJsonAsync<JsonElement>("/auth/me");
         string Claim(string name) => me.GetProperty(name).GetString()!;
         var scope = new AuthenticatedScope(Claim("tenantId"), Claim("branchId"), Claim("terminalId"), Claim("warehouseId"), Claim("userId"));
         using var conn = host.Services.GetRequiredService<IDbConnectionFactory>().Create();
@@ -28,7 +29,7 @@ public sealed class SalesTests
             INSERT INTO products (id, tenant_id, name, unit, sale_price, vat_rate_bp, tax_mode, track_stock, created_at, updated_at)
             VALUES (@Id, @TenantId, 'Ayran', 'ADET', 1250, 2000, 'inclusive', 0, @Now, @Now)
             """, new { Id = productId, scope.TenantId, Now = DateTimeOffset.UtcNow });
-        return (scope, Claim("shiftId"), productId);
+        return (client, scope, Claim("shiftId"), productId);
     }
 
     private static CreateSaleRequest Cash(string shiftId, string productId, long quantity, long paid, long change, long lineDiscount = 0) =>
@@ -37,26 +38,24 @@ public sealed class SalesTests
             [new CreateSalePaymentRequest("CASH", paid, change, "")]);
 
     [Fact]
-    public async Task A_cash_sale_is_stored_with_its_lines_and_payment_and_the_shift_closes_over_it()
+    public async Task A_cash_sale_is_stored_and_read_back_through_the_sale_detail_and_the_shift_closes_over_it()
     {
         using var host = new LocalCoreHost();
-        var (scope, shiftId, productId) = await ReadyAsync(host);
+        var (client, scope, shiftId, productId) = await ReadyAsync(host);
         var sales = host.Services.GetRequiredService<SalesService>();
 
         var result = await sales.CreateSaleAsync(Cash(shiftId, productId, 2000, 3000, 500).ToCommand(Ulid.NewUlid(), scope, null, null), CancellationToken.None);
 
         Assert.Equal(2500, result.GrandTotal.Minor);
+        var detail = await client.GetFromJsonAsync<JsonElement>($"/sales/{result.SaleId}/detail");
+        Assert.Equal(("Completed", 2500L, result.DocumentNo), (detail.GetProperty("status").GetString(), detail.GetProperty("grandTotal").GetInt64(), detail.GetProperty("receiptNumber").GetString()));
+        var line = Assert.Single(detail.GetProperty("lines").EnumerateArray());
+        Assert.Equal(("Ayran", 2000L, 2500L), (line.GetProperty("productName").GetString(), line.GetProperty("soldQuantity").GetInt64(), line.GetProperty("lineTotal").GetInt64()));
+        var pay = Assert.Single(detail.GetProperty("payments").EnumerateArray());
+        Assert.Equal(("CASH", 3000L, 500L), (pay.GetProperty("method").GetString(), pay.GetProperty("amount").GetInt64(), pay.GetProperty("changeGiven").GetInt64()));
         using var conn = host.Services.GetRequiredService<IDbConnectionFactory>().Create();
         conn.Open();
-        var sale = await conn.QuerySingleAsync<(string Status, long GrandTotal, string ShiftId)>(
-            "SELECT status, grand_total, shift_id FROM sales WHERE id=@Id", new { Id = result.SaleId });
-        Assert.Equal(("Completed", 2500L, shiftId), sale);
-        var line = await conn.QuerySingleAsync<(string Name, long Quantity, long LineTotal)>(
-            "SELECT product_name, quantity, line_total FROM sale_lines WHERE sale_id=@Id", new { Id = result.SaleId });
-        Assert.Equal(("Ayran", 2000L, 2500L), line);
-        var pay = await conn.QuerySingleAsync<(string Method, long Amount, long Change)>(
-            "SELECT method, amount, change_given FROM sale_payments WHERE sale_id=@Id", new { Id = result.SaleId });
-        Assert.Equal(("CASH", 3000L, 500L), pay);
+        Assert.Equal(shiftId, await conn.ExecuteScalarAsync<string>("SELECT shift_id FROM sales WHERE id=@Id", new { Id = result.SaleId }));
 
         var closed = await ShiftService.CloseOpenShiftAsync(conn, null, host.Services.GetRequiredService<SqlDialect>(),
             scope.TenantId, scope.TerminalId, DateTimeOffset.UtcNow, CancellationToken.None);
@@ -67,7 +66,7 @@ public sealed class SalesTests
     public async Task Vat_is_taken_out_of_inclusive_lines_and_added_to_exclusive_ones_and_the_totals_are_the_line_sums()
     {
         using var host = new LocalCoreHost();
-        var (scope, shiftId, ayran) = await ReadyAsync(host);
+        var (_, scope, shiftId, ayran) = await ReadyAsync(host);
         var simit = Ulid.NewUlid();
         using (var conn = host.Services.GetRequiredService<IDbConnectionFactory>().Create())
         {
@@ -93,7 +92,7 @@ public sealed class SalesTests
     public async Task A_sale_whose_payments_do_not_cover_the_total_or_whose_key_is_not_a_ulid_is_refused_and_not_stored()
     {
         using var host = new LocalCoreHost();
-        var (scope, shiftId, productId) = await ReadyAsync(host);
+        var (_, scope, shiftId, productId) = await ReadyAsync(host);
         var sales = host.Services.GetRequiredService<SalesService>();
 
         var shortPaid = await Assert.ThrowsAsync<SaleValidationException>(() =>
@@ -111,7 +110,7 @@ public sealed class SalesTests
     public async Task A_repeated_request_with_the_same_key_returns_the_first_sale_without_a_second_one()
     {
         using var host = new LocalCoreHost();
-        var (scope, shiftId, productId) = await ReadyAsync(host);
+        var (_, scope, shiftId, productId) = await ReadyAsync(host);
         var sales = host.Services.GetRequiredService<SalesService>();
         var key = Ulid.NewUlid();
 
@@ -129,7 +128,7 @@ public sealed class SalesTests
     public async Task An_invoiced_sale_queues_an_e_archive_document_whose_model_matches_the_sale_total()
     {
         using var host = new LocalCoreHost();
-        var (scope, shiftId, productId) = await ReadyAsync(host);
+        var (_, scope, shiftId, productId) = await ReadyAsync(host);
         var customer = new FiscalInvoiceCustomer(FiscalInvoiceCustomerKind.Individual, "11111111111", "Ayşe", "Kaya", null, null,
             "Türkiye", "İzmir", "Konak", "Alsancak Mah.", null, null);
         var plan = new SaleEInvoicePlan("EARSIV", 3, "EARSIVFATURA", null, "KAGIT", null, null);
