@@ -140,31 +140,6 @@ CREATE TABLE IF NOT EXISTS sale_line_modifiers (
 );
 CREATE INDEX IF NOT EXISTS ix_sale_line_modifiers_line ON sale_line_modifiers (sale_line_id);
 
--- Adisyonun parçalı satışları: satış sonrası fiş ve mutfak tetikleyicisi satışın bir adisyon
--- payı olup olmadığını buradan okur (yazan: adisyon parçalı satış akışı).
-CREATE TABLE IF NOT EXISTS restaurant_check_partial_sales (
-    sale_id             TEXT PRIMARY KEY,
-    tenant_id           TEXT NOT NULL,
-    branch_id           TEXT NOT NULL,
-    check_id            TEXT NOT NULL,
-    amount              BIGINT NOT NULL,
-    status              TEXT NOT NULL,
-    created_by_user_id  TEXT,
-    reversed_at         TIMESTAMPTZ,
-    reversal_reason     TEXT,
-    created_at          TIMESTAMPTZ NOT NULL
-);
-CREATE INDEX IF NOT EXISTS ix_restaurant_check_partial_sales_check ON restaurant_check_partial_sales (check_id);
-
-CREATE TABLE IF NOT EXISTS restaurant_check_partial_sale_lines (
-    id           TEXT PRIMARY KEY,
-    sale_id      TEXT NOT NULL,
-    source_kind  TEXT NOT NULL,
-    source_id    TEXT NOT NULL,
-    quantity     BIGINT NOT NULL,
-    amount       BIGINT NOT NULL
-);
-
 -- İadeler: satış ayrıntısı (/sales/{saleId}/detail) satırların iade edilen miktarını buradan okur.
 CREATE TABLE IF NOT EXISTS returns (
     id                     TEXT PRIMARY KEY,
