@@ -56,10 +56,15 @@ CREATE TABLE restaurant_checks (
     opened_at                     TIMESTAMPTZ NOT NULL,
     closed_at                     TIMESTAMPTZ,
     client_request_id             TEXT,
-    row_version                   BIGINT NOT NULL DEFAULT 1
+    row_version                   BIGINT NOT NULL DEFAULT 1,
+    check_requested_at            TIMESTAMPTZ,
+    check_requested_by_user_id    TEXT,
+    shift_id                      TEXT
 );
 CREATE INDEX ix_restaurant_checks_branch ON restaurant_checks (branch_id, lifecycle_status);
 CREATE INDEX ix_restaurant_checks_table ON restaurant_checks (table_id);
+-- Masa başına tek açık adisyon: ikinci açılış bu kısıtla TABLE_ALREADY_OPEN (409) olur.
+CREATE UNIQUE INDEX ux_restaurant_checks_open_table ON restaurant_checks (table_id) WHERE lifecycle_status = 'Open' AND table_id IS NOT NULL;
 
 CREATE TABLE restaurant_check_lines (
     id                                  TEXT PRIMARY KEY,
@@ -133,7 +138,9 @@ CREATE TABLE restaurant_check_adjustments (
     client_request_id      TEXT,
     pro_cari_snapshot      TEXT,
     created_at             TIMESTAMPTZ NOT NULL,
-    cancelled_at           TIMESTAMPTZ
+    cancelled_at           TIMESTAMPTZ,
+    vat_rate_bp            BIGINT,
+    tax_mode               TEXT
 );
 CREATE INDEX ix_restaurant_check_adjustments_check ON restaurant_check_adjustments (check_id);
 
@@ -154,7 +161,17 @@ CREATE TABLE restaurant_check_payments (
     received_at           TIMESTAMPTZ NOT NULL,
     client_request_id     TEXT,
     externally_collected  INTEGER NOT NULL DEFAULT 0,
-    row_version           BIGINT NOT NULL DEFAULT 1
+    row_version           BIGINT NOT NULL DEFAULT 1,
+    customer_id           TEXT,
+    credit_limit_approved_by_user_id TEXT,
+    authorized_by_user_id TEXT,
+    odenmez_kisi_id       TEXT,
+    odenmez_kisi_adi      TEXT,
+    payment_method_kod    TEXT,
+    partial_sale_id       TEXT,
+    cancelled_at          TIMESTAMPTZ,
+    cancelled_by_user_id  TEXT,
+    cancellation_reason   TEXT
 );
 CREATE INDEX ix_restaurant_check_payments_check ON restaurant_check_payments (check_id);
 
@@ -212,7 +229,12 @@ CREATE TABLE kitchen_tickets (
     service_mode        TEXT,
     order_note          TEXT,
     created_by_user_id  TEXT,
-    created_at          TIMESTAMPTZ NOT NULL
+    created_at          TIMESTAMPTZ NOT NULL,
+    status        TEXT NOT NULL DEFAULT 'New',
+    is_priority   INTEGER NOT NULL DEFAULT 0,
+    started_at    TIMESTAMPTZ,
+    ready_at      TIMESTAMPTZ,
+    completed_at  TIMESTAMPTZ
 );
 CREATE INDEX ix_kitchen_tickets_check ON kitchen_tickets (check_id, batch_id);
 CREATE INDEX ix_kitchen_tickets_sale ON kitchen_tickets (sale_id);
@@ -229,7 +251,8 @@ CREATE TABLE kitchen_ticket_lines (
     unit_snapshot          TEXT,
     note_snapshot          TEXT,
     modifier_snapshot      TEXT,
-    created_at             TIMESTAMPTZ NOT NULL
+    created_at             TIMESTAMPTZ NOT NULL,
+    ready_at      TIMESTAMPTZ
 );
 CREATE INDEX ix_kitchen_ticket_lines_ticket ON kitchen_ticket_lines (kitchen_ticket_id);
 CREATE INDEX ix_kitchen_ticket_lines_line ON kitchen_ticket_lines (check_line_id);

@@ -102,7 +102,7 @@ VALUES
        paid_total=@PaidTotal, remaining_amount=@Remaining, settlement_status=@Settlement,
        row_version=row_version+1, last_modified_by_user_id=@UserId
  WHERE id=@Id",
-            new { Id = checkId, totals.subtotal_net, totals.tax_total, DiscountTotal = discountTotal, GrandTotal = grandTotal,
+            new { Id = checkId, SubtotalNet = totals.subtotal_net, TaxTotal = totals.tax_total, DiscountTotal = discountTotal, GrandTotal = grandTotal,
                 PaidTotal = paidTotal, Remaining = remaining, Settlement = settlement, scope.UserId }, tx, cancellationToken: ct));
     }
 

@@ -37,7 +37,7 @@ public static partial class RestaurantOrderEndpoints
 
         var lines = (await conn.QueryAsync<PendingLineRow>(new CommandDefinition("""
 SELECT l.id, l.product_id, l.product_name, l.quantity, l.unit, l.note, l.sent_revision, l.unit_price, l.line_total,
-       COALESCE(p.preparation_printer_mode, 'inherit') AS mode,
+       p.preparation_printer_mode AS mode,
        p.preparation_printer_profile_id AS product_printer_id, c.preparation_printer_profile_id AS category_printer_id,
        p.preparation_label_printer_profile_id AS product_label_printer_id,
        c.preparation_label_printer_profile_id AS category_label_printer_id,
@@ -49,7 +49,10 @@ SELECT l.id, l.product_id, l.product_name, l.quantity, l.unit, l.note, l.sent_re
   LEFT JOIN printer_profiles cp ON cp.id=c.preparation_printer_profile_id AND cp.branch_id=@BranchId AND cp.deleted_at IS NULL
  WHERE l.check_id=@CheckId AND l.kitchen_status='Pending' AND NOT l.is_voided
  ORDER BY l.line_no
-""", new { CheckId = checkId, scope.BranchId }, tx, cancellationToken: ct))).ToList();
+""", new { CheckId = checkId, scope.BranchId }, tx, cancellationToken: ct)))
+            // The mode is read as the bare column (an expression has no declared type on SQLite, and an
+            // empty result then cannot be mapped); a missing mode means 'inherit'.
+            .Select(l => l.mode is null ? l with { mode = "inherit" } : l).ToList();
         if (lines.Count == 0) return KitchenDispatchCoreResult.Empty;
 
         var now = clock.GetUtcNow();
@@ -107,8 +110,8 @@ VALUES (@Id, @TenantId, @BranchId, @CheckId, @BatchId, @PrinterId, @UserId, @Now
 INSERT INTO kitchen_ticket_lines (id, kitchen_ticket_id, check_line_id, action, quantity_snapshot, product_name_snapshot,
   unit_snapshot, note_snapshot, modifier_snapshot, created_at)
 VALUES (@Id, @TicketId, @LineId, @Action, @Quantity, @Name, @Unit, @Note, @Modifiers, @Now)
-""", new { Id = Ulid.NewUlid(now), TicketId = ticketId, LineId = line.id, Action = action, line.quantity,
-                    Name = line.kitchen_label, line.unit, line.note,
+""", new { Id = Ulid.NewUlid(now), TicketId = ticketId, LineId = line.id, Action = action, Quantity = line.quantity,
+                    Name = line.kitchen_label, Unit = line.unit, Note = line.note,
                     Modifiers = ModifierNames(line) is { Count: > 0 } names ? string.Join(", ", names) : null,
                     Now = now }, tx, cancellationToken: ct));
             }

@@ -13,10 +13,10 @@ internal static class FirstSetup
     public const string AdminUsername = "patron";
     public const string AdminPassword = "Kasa-2024!";
 
-    public static async Task<JsonElement> ActivateAsync(WebApplicationFactory<Program> host)
+    public static async Task<JsonElement> ActivateAsync(WebApplicationFactory<Program> host, object? activation = null)
     {
         Assert.Equal(StartupPhase.Ready, (await Tenancy.TestSupport.StartedAsync(host.Services)).Phase);
-        var response = await host.CreateClient().PostAsJsonAsync("/setup/activate", Activation);
+        var response = await host.CreateClient().PostAsJsonAsync("/setup/activate", activation ?? Activation);
         Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
         // Setup writes Terminal:Id to Config/terminal.override.json; sign-in waits until the program has read it back.
         var config = host.Services.GetRequiredService<IConfiguration>();
@@ -40,9 +40,9 @@ internal static class FirstSetup
     };
 
     /// <summary>First setup and a sign-in as its admin; the client carries the bearer token.</summary>
-    public static async Task<HttpClient> SignedInAsync(WebApplicationFactory<Program> host)
+    public static async Task<HttpClient> SignedInAsync(WebApplicationFactory<Program> host, object? activation = null)
     {
-        await ActivateAsync(host);
+        await ActivateAsync(host, activation);
         var client = host.CreateClient();
         var login = await LoginAsync(client);
         login.EnsureSuccessStatusCode();
