@@ -598,6 +598,23 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleSy
 builder.Services.AddHttpClient(global::Drabeno.LocalCore.CentralCatalog.HttpCentralCatalogClient.HttpClientName);
 builder.Services.AddSingleton<global::Drabeno.LocalCore.CentralCatalog.ICentralCatalogClient, global::Drabeno.LocalCore.CentralCatalog.HttpCentralCatalogClient>();
 
+// Satış uç noktası (/sales): mali sonuç sonrası mutfak/etiket tetikleyicileri, paket ve saha siparişi servisleri.
+builder.Services.AddSingleton<global::Drabeno.LocalCore.TerminalModes.TerminalModeService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerDisplay.CallerDisplaySignal>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerDisplay.CallerDisplayOutboxRepository>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerDisplay.CallerDisplayService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Labels.PreparationLabels.PreparationLabelQueueSignal>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Labels.PreparationLabels.PreparationLabelService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Labels.SaleLabels.SaleLabelQueueSignal>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Labels.SaleLabels.SaleLabelService>();
+builder.Services.AddHostedService<global::Drabeno.LocalCore.Labels.SaleLabels.SaleLabelProcessor>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Printing.PostPaymentKitchenTrigger>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.RetailPackageOrderService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.FieldSales.FieldSalesAuditService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.FieldSales.FieldSalesConversionService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.CardRefundGateway>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.ReturnsService>();
+
 var app = builder.Build();
 
 // İstek günlüğü: en başta çalışır ki port filtrelerinin yanıtları da kimlik alsın ve sayılsın.
@@ -878,6 +895,8 @@ global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFi
 // Katalog: ürün, kategori, depo/stok hareketi, fiyat ve ürün barkodu uçları.
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapCatalogEndpoints(app);
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapProductBarcodeEndpoints(app);
+// Satış uç noktası: satış listesi ve satış ayrıntısı (/sales/list, /sales/{saleId}/detail).
+global::Drabeno.LocalCore.Sales.SalesListEndpointRouteBuilderExtensions.MapSalesListEndpoints(app);
 // Satış ve mali akış: teknik ayar uçları.
 global::Drabeno.LocalCore.Technical.TechnicalEndpointRouteBuilderExtensions.MapTechnicalEndpoints(app);
 // Mali çekirdek: sağlık uçları (/health/live, /health/ready, /health/version).
