@@ -585,6 +585,28 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.EInvoiceWorkerS
 builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.SaleEInvoiceService>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.SalesService>();
 
+// Restoran adisyon uçları: uçların ve kapanışın kullandığı servisler.
+builder.Services.AddSingleton<global::Drabeno.LocalCore.TerminalModes.TerminalModeService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Courier.CourierDispatchService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Courier.CourierAppService>();
+builder.Services.AddHostedService<global::Drabeno.LocalCore.Courier.CourierLocationCleanupWorker>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.CardRefundGateway>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.ReturnsService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Restaurant.RestaurantCheckReopener>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Restaurant.Recipes.RecipeService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerDisplay.CallerDisplayOutboxRepository>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerDisplay.CallerDisplaySignal>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerDisplay.CallerDisplayService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Labels.SaleLabels.SaleLabelQueueSignal>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Labels.SaleLabels.SaleLabelService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Labels.PreparationLabels.PreparationLabelQueueSignal>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Labels.PreparationLabels.PreparationLabelService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMarketplaceRepository>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.Providers.ProviderRegistry>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.RestaurantOrderBridge>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineOrderEventBus>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMarketplaceService>();
+
 var app = builder.Build();
 
 // İstek günlüğü: en başta çalışır ki port filtrelerinin yanıtları da kimlik alsın ve sayılsın.
@@ -862,6 +884,8 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
+// Restoran adisyon uçları (/restaurant/checks...).
+global::Drabeno.LocalCore.Restaurant.RestaurantOrderEndpoints.MapRestaurantOrderEndpoints(app);
 // Satış ve mali akış: teknik ayar uçları.
 global::Drabeno.LocalCore.Technical.TechnicalEndpointRouteBuilderExtensions.MapTechnicalEndpoints(app);
 // Mali çekirdek: sağlık uçları (/health/live, /health/ready, /health/version).
