@@ -615,6 +615,18 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.FieldSales.FieldSalesCon
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.CardRefundGateway>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.ReturnsService>();
 
+// Restoran adisyon uçları: uçların ve kapanışın kullandığı servisler.
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Courier.CourierDispatchService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Courier.CourierAppService>();
+builder.Services.AddHostedService<global::Drabeno.LocalCore.Courier.CourierLocationCleanupWorker>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Restaurant.RestaurantCheckReopener>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Restaurant.Recipes.RecipeService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMarketplaceRepository>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.Providers.ProviderRegistry>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.RestaurantOrderBridge>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineOrderEventBus>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMarketplaceService>();
+
 var app = builder.Build();
 
 // İstek günlüğü: en başta çalışır ki port filtrelerinin yanıtları da kimlik alsın ve sayılsın.
@@ -850,6 +862,7 @@ startupLog.LogInformation("LAN base URL (other devices): {Url}", app.Configurati
 
 app.MapSetupEndpoints();
 app.MapAuthEndpoints();
+app.MapCashierSwitchEndpoints();
 // Depo kataloğu; değişiklik uçları LicenseGuardFilter(ModifyProducts) taşır.
 Drabeno.LocalCore.Warehouses.WarehouseEndpointRouteBuilderExtensions.MapWarehouseEndpoints(app);
 app.MapLicensePurchaseEndpoints();
@@ -895,8 +908,11 @@ global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFi
 // Katalog: ürün, kategori, depo/stok hareketi, fiyat ve ürün barkodu uçları.
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapCatalogEndpoints(app);
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapProductBarcodeEndpoints(app);
-// Satış uç noktası: satış listesi ve satış ayrıntısı (/sales/list, /sales/{saleId}/detail).
+// Satış uçları: satış (/sales), satış listesi ve satış ayrıntısı (/sales/list, /sales/{saleId}/detail).
 global::Drabeno.LocalCore.Sales.SalesListEndpointRouteBuilderExtensions.MapSalesListEndpoints(app);
+global::Drabeno.LocalCore.Sales.SalesEndpointRouteBuilderExtensions.MapSalesEndpoints(app);
+// Restoran adisyon uçları (/restaurant/checks...).
+global::Drabeno.LocalCore.Restaurant.RestaurantOrderEndpoints.MapRestaurantOrderEndpoints(app);
 // Satış ve mali akış: teknik ayar uçları.
 global::Drabeno.LocalCore.Technical.TechnicalEndpointRouteBuilderExtensions.MapTechnicalEndpoints(app);
 // Mali çekirdek: sağlık uçları (/health/live, /health/ready, /health/version).

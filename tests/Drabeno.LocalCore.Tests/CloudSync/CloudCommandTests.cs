@@ -54,7 +54,8 @@ public sealed class CloudCommandTests
         Assert.True(queued.Done);
         var ack = queued.Ack!.Value;
         Assert.Equal("APPLIED", ack.GetProperty("status").GetString());
-        Assert.Equal("0630_cloud_commands", ack.GetProperty("result").GetProperty("migration").GetProperty("latestVersion").GetString());
+        var latest = Path.GetFileNameWithoutExtension(Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Migrations"), "*.sql").Max(StringComparer.Ordinal));
+        Assert.Equal(latest, ack.GetProperty("result").GetProperty("migration").GetProperty("latestVersion").GetString());
         Assert.NotNull(AckedAt(host, queued.CommandId));
     }
 

@@ -15,20 +15,19 @@ namespace Drabeno.LocalCore.Tests.Sales;
 
 public sealed class SalesTests
 {
-    /// <summary>First setup and sign-in (which opens the shift; /auth/me gives the scope), and one product at 12,50 TL with 20 % VAT included.</summary>
+    /// <summary>First setup and sign-in (which opens the shift; /auth/me gives the scope), and one product at 12,50 TL with 20 % VAT included and 10 in stock, created in the back office.</summary>
     private static async Task<(HttpClient Client, AuthenticatedScope Scope, string ShiftId, string ProductId)> ReadyAsync(LocalCoreHost host)
     {
         var client = await FirstSetup.SignedInAsync(host);
         var me = await client.GetFromJsonAsync<JsonElement>("/auth/me");
         string Claim(string name) => me.GetProperty(name).GetString()!;
         var scope = new AuthenticatedScope(Claim("tenantId"), Claim("branchId"), Claim("terminalId"), Claim("warehouseId"), Claim("userId"));
-        using var conn = host.Services.GetRequiredService<IDbConnectionFactory>().Create();
-        conn.Open();
-        var productId = Ulid.NewUlid();
-        await conn.ExecuteAsync("""
-            INSERT INTO products (id, tenant_id, name, unit, sale_price, vat_rate_bp, tax_mode, track_stock, created_at, updated_at)
-            VALUES (@Id, @TenantId, 'Ayran', 'ADET', 1250, 2000, 'inclusive', 0, @Now, @Now)
-            """, new { Id = productId, scope.TenantId, Now = DateTimeOffset.UtcNow });
+        var created = await client.PostAsJsonAsync("/backoffice/products", new
+        {
+            name = "Ayran", unit = "adet", isWeighted = false, purchasePrice = 500L, salePrice = 1250L,
+            vatRateBp = 2000, taxMode = "Inclusive", criticalStock = 0L, openingStock = 10000L,
+        });
+        var productId = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("productId").GetString()!;
         return (client, scope, Claim("shiftId"), productId);
     }
 
@@ -42,20 +41,21 @@ public sealed class SalesTests
     {
         using var host = new LocalCoreHost();
         var (client, scope, shiftId, productId) = await ReadyAsync(host);
-        var sales = host.Services.GetRequiredService<SalesService>();
+        using var post = new HttpRequestMessage(HttpMethod.Post, "/sales") { Content = JsonContent.Create(Cash(shiftId, productId, 2000, 3000, 500)) };
+        post.Headers.Add("Idempotency-Key", Ulid.NewUlid());
+        var result = await (await client.SendAsync(post)).Content.ReadFromJsonAsync<JsonElement>();
+        var saleId = result.GetProperty("saleId").GetString();
 
-        var result = await sales.CreateSaleAsync(Cash(shiftId, productId, 2000, 3000, 500).ToCommand(Ulid.NewUlid(), scope, null, null), CancellationToken.None);
-
-        Assert.Equal(2500, result.GrandTotal.Minor);
-        var detail = await client.GetFromJsonAsync<JsonElement>($"/sales/{result.SaleId}/detail");
-        Assert.Equal(("Completed", 2500L, result.DocumentNo), (detail.GetProperty("status").GetString(), detail.GetProperty("grandTotal").GetInt64(), detail.GetProperty("receiptNumber").GetString()));
+        Assert.Equal((2500L, "NotRequired"), (result.GetProperty("grandTotal").GetInt64(), result.GetProperty("fiscalStatus").GetString()));
+        var detail = await client.GetFromJsonAsync<JsonElement>($"/sales/{saleId}/detail");
+        Assert.Equal(("Completed", 2500L, result.GetProperty("documentNo").GetString()), (detail.GetProperty("status").GetString(), detail.GetProperty("grandTotal").GetInt64(), detail.GetProperty("receiptNumber").GetString()));
         var line = Assert.Single(detail.GetProperty("lines").EnumerateArray());
         Assert.Equal(("Ayran", 2000L, 2500L), (line.GetProperty("productName").GetString(), line.GetProperty("soldQuantity").GetInt64(), line.GetProperty("lineTotal").GetInt64()));
         var pay = Assert.Single(detail.GetProperty("payments").EnumerateArray());
         Assert.Equal(("CASH", 3000L, 500L), (pay.GetProperty("method").GetString(), pay.GetProperty("amount").GetInt64(), pay.GetProperty("changeGiven").GetInt64()));
         using var conn = host.Services.GetRequiredService<IDbConnectionFactory>().Create();
         conn.Open();
-        Assert.Equal(shiftId, await conn.ExecuteScalarAsync<string>("SELECT shift_id FROM sales WHERE id=@Id", new { Id = result.SaleId }));
+        Assert.Equal(shiftId, await conn.ExecuteScalarAsync<string>("SELECT shift_id FROM sales WHERE id=@Id", new { Id = saleId }));
 
         var closed = await ShiftService.CloseOpenShiftAsync(conn, null, host.Services.GetRequiredService<SqlDialect>(),
             scope.TenantId, scope.TerminalId, DateTimeOffset.UtcNow, CancellationToken.None);
