@@ -7,3 +7,11 @@ UPDATE pg_cast SET castcontext = 'a'
  WHERE castsource = 'integer'::regtype AND casttarget = 'boolean'::regtype;
 UPDATE pg_cast SET castcontext = 'a'
  WHERE castsource = 'boolean'::regtype AND casttarget = 'integer'::regtype;
+-- Denetim kayıtlarının JSONB değerleri (audit_logs.new_value vb.) metin parametresiyle yazılır; metin → jsonb
+-- dönüşümü de atamada örtük olur (yoksa eklenir; betik yeniden çalıştırılabilir).
+DO $$
+BEGIN
+    IF NOT EXISTS (SELECT 1 FROM pg_cast WHERE castsource = 'text'::regtype AND casttarget = 'jsonb'::regtype) THEN
+        CREATE CAST (text AS jsonb) WITH INOUT AS ASSIGNMENT;
+    END IF;
+END $$;
