@@ -184,17 +184,25 @@ CREATE TABLE IF NOT EXISTS kasa_hareket (
     created_at           TIMESTAMPTZ NOT NULL
 );
 
--- Vardiya kapanışı (ShiftCashMath / RefundLedger) iadeleri okur.
-CREATE TABLE IF NOT EXISTS returns (
-    id                TEXT PRIMARY KEY,
-    tenant_id         TEXT NOT NULL,
-    branch_id         TEXT NOT NULL,
-    terminal_id       TEXT,
-    performed_by      TEXT,
-    original_sale_id  TEXT,
-    total_amount      BIGINT NOT NULL DEFAULT 0,
-    created_at        TIMESTAMPTZ NOT NULL
+-- Vardiya kapanışı (ShiftCashMath / RefundLedger) ve satış ayrıntısı iadeleri okur.
+CREATE TABLE returns (
+    id                     TEXT PRIMARY KEY,
+    tenant_id              TEXT NOT NULL,
+    branch_id              TEXT NOT NULL,
+    terminal_id            TEXT,
+    original_sale_id       TEXT NOT NULL,
+    performed_by           TEXT,
+    performed_by_role      TEXT,
+    source                 TEXT,
+    reason                 TEXT,
+    total_amount           BIGINT NOT NULL DEFAULT 0,
+    client_request_id      TEXT,
+    card_refund_status     TEXT,
+    card_refund_amount     BIGINT,
+    card_refund_reference  TEXT,
+    created_at             TIMESTAMPTZ NOT NULL
 );
+CREATE INDEX ix_returns_sale ON returns (original_sale_id);
 CREATE TABLE IF NOT EXISTS return_payments (
     id               TEXT PRIMARY KEY,
     return_id        TEXT NOT NULL,

@@ -140,26 +140,8 @@ CREATE TABLE IF NOT EXISTS sale_line_modifiers (
 );
 CREATE INDEX IF NOT EXISTS ix_sale_line_modifiers_line ON sale_line_modifiers (sale_line_id);
 
--- İadeler: satış ayrıntısı (/sales/{saleId}/detail) satırların iade edilen miktarını buradan okur.
-CREATE TABLE IF NOT EXISTS returns (
-    id                     TEXT PRIMARY KEY,
-    tenant_id              TEXT NOT NULL,
-    branch_id              TEXT NOT NULL,
-    terminal_id            TEXT,
-    original_sale_id       TEXT NOT NULL,
-    performed_by           TEXT,
-    performed_by_role      TEXT,
-    source                 TEXT,
-    reason                 TEXT,
-    total_amount           BIGINT NOT NULL DEFAULT 0,
-    client_request_id      TEXT,
-    card_refund_status     TEXT,
-    card_refund_amount     BIGINT,
-    card_refund_reference  TEXT,
-    created_at             TIMESTAMPTZ NOT NULL
-);
-CREATE INDEX IF NOT EXISTS ix_returns_sale ON returns (original_sale_id);
-
+-- İade satırları: satış ayrıntısı (/sales/{saleId}/detail) satırların iade edilen miktarını buradan okur
+-- (iadeler 0440'ta).
 CREATE TABLE IF NOT EXISTS return_lines (
     id                     TEXT PRIMARY KEY,
     return_id              TEXT NOT NULL REFERENCES returns (id),
