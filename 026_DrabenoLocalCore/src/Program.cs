@@ -522,10 +522,14 @@ builder.Services.AddAuthorization(options => options.AddPolicy(
     Drabeno.LocalCore.Localization.ContentTranslationEndpoints.ManagePolicy,
     policy => policy.RequireAssertion(ctx => Permissions.Has(ctx.User, Permissions.ProductManage)
         || Permissions.Has(ctx.User, Permissions.RestaurantMenuManage))));
-builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.ICloudSyncRuntime>(new Drabeno.LocalCore.CloudSync.StaticCloudSyncRuntime(
-    builder.Configuration.GetValue<bool>("CloudSync:Enabled"),
-    builder.Configuration["CloudSync:BaseUrl"] ?? string.Empty,
-    builder.Configuration["CloudSync:DeviceSecret"] ?? string.Empty));
+var cloudSyncOptions = Drabeno.LocalCore.CloudSync.CloudSyncOptions.Disabled with
+{
+    Enabled = builder.Configuration.GetValue<bool>("CloudSync:Enabled"),
+    BaseUrl = builder.Configuration["CloudSync:BaseUrl"] ?? string.Empty,
+    DeviceSecret = builder.Configuration["CloudSync:DeviceSecret"] ?? string.Empty,
+};
+builder.Services.AddSingleton(cloudSyncOptions);
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.ICloudSyncRuntime>(new Drabeno.LocalCore.CloudSync.StaticCloudSyncRuntime(cloudSyncOptions));
 builder.Services.AddSingleton<Drabeno.Patron.Shared.IPatronSharedSecretProtector, Drabeno.Patron.Shared.PatronSharedSecretProtector>();
 builder.Services.AddSingleton<Drabeno.Patron.Shared.IPatronSharedSecretStore, Drabeno.Patron.Shared.PatronSharedSecretStore>();
 builder.Services.AddSingleton<Drabeno.Patron.Shared.IPatronTunnelTokenStore, Drabeno.Patron.Shared.PatronTunnelTokenStore>();
@@ -559,13 +563,7 @@ builder.Services.AddSingleton(new global::Drabeno.LocalCore.Infrastructure.Loggi
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Infrastructure.Logging.RequestStats>();
 builder.Services.AddHostedService<global::Drabeno.LocalCore.Infrastructure.Logging.RequestSummaryWorker>();
 
-// Bulut komutları: cloud'dan komut çekme, işleyiciler, processed_commands ve ACK.
-builder.Services.AddSingleton(Drabeno.LocalCore.CloudSync.CloudSyncOptions.Disabled with
-{
-    Enabled = builder.Configuration.GetValue<bool>("CloudSync:Enabled"),
-    BaseUrl = builder.Configuration["CloudSync:BaseUrl"] ?? string.Empty,
-    DeviceSecret = builder.Configuration["CloudSync:DeviceSecret"] ?? string.Empty,
-});
+// Bulut komutları: cloud'dan komut çekme, işleyiciler, processed_commands ve ACK (ayarlar: cloudSyncOptions).
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandCloudClient, Drabeno.LocalCore.CloudSync.Commands.HttpCommandCloudClient>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.RequestDiagnosticsHandler>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.PatronTunnelDisableHandler>();
