@@ -5,7 +5,6 @@ using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
 using Drabeno.LocalCore.Printing;
-using Drabeno.Primitives;
 
 namespace Drabeno.LocalCore.Restaurant;
 
@@ -56,17 +55,14 @@ SELECT l.id, l.product_id, l.product_name, l.quantity, l.unit, l.note, l.sent_re
         if (lines.Count == 0) return KitchenDispatchCoreResult.Empty;
 
         var now = clock.GetUtcNow();
-        var extraPreparationPrinters = await PreparationPrintingEndpointExtensions.LoadPreparationExtraRolePrinterIdsAsync(
-            conn, tx, lines.SelectMany(l => new[] { l.product_printer_id, l.category_printer_id }).OfType<string>(), ct);
-        lines = lines.Select(l => l with
+        var projections = new PendingLineProjections
         {
-            product_printer_eligible = PreparationPrintingEndpointExtensions.IsPreparationEligible(
-                l.product_printer_role, l.product_printer_id, extraPreparationPrinters),
-            category_printer_eligible = PreparationPrintingEndpointExtensions.IsPreparationEligible(
-                l.category_printer_role, l.category_printer_id, extraPreparationPrinters),
-        }).ToList();
-        var modifierNamesByLine = await LoadLineModifierNamesAsync(conn, tx, lines.Select(l => l.id), ct);
-        var stationNames = await PreparationInfoRouting.LoadPrinterNamesAsync(
+            extraPreparationPrinters = await PreparationPrintingEndpointExtensions.LoadPreparationExtraRolePrinterIdsAsync(
+                conn, tx, lines.SelectMany(l => new[] { l.product_printer_id, l.category_printer_id }).OfType<string>(), ct),
+        };
+        lines = lines.Select(projections.WithEligibility).ToList();
+        projections.modifierNamesByLine = await LoadLineModifierNamesAsync(conn, tx, lines.Select(l => l.id), ct);
+        projections.infoStationNames = await PreparationInfoRouting.LoadPrinterNamesAsync(
             conn, tx, lines.Select(l => l.printer_id).OfType<string>(), ct);
         // Info lines: a line whose product lists another printer of this batch is shown there too.
         var infoPlan = await PreparationInfoRouting.IsEnabledAsync(conn, tx, dialect, scope.BranchId, ct)
@@ -74,7 +70,6 @@ SELECT l.id, l.product_id, l.product_name, l.quantity, l.unit, l.note, l.sent_re
                 lines.Select(l => new PreparationInfoRouting.Line(l.id, l.product_id, l.printer_id)).ToList(),
                 await PreparationInfoRouting.LoadInfoPrintersAsync(conn, tx, scope.TenantId, scope.BranchId, lines.Select(l => l.product_id), ct))
             : new Dictionary<string, List<string>>(StringComparer.Ordinal);
-        List<string> ModifierNames(PendingLineRow l) => modifierNamesByLine.TryGetValue(l.id, out var names) ? names : [];
 
         var batchId = Ulid.NewUlid(now);
         var batchNo = 1 + await conn.ExecuteScalarAsync<long>(new CommandDefinition(
@@ -103,7 +98,7 @@ VALUES (@Id, @TenantId, @BranchId, @CheckId, @BatchId, @PrinterId, @UserId, @Now
 """, new { Id = ticketId, scope.TenantId, scope.BranchId, CheckId = checkId, BatchId = batchId, PrinterId = printerId,
                 scope.UserId, Now = now, OrderNote = check.note }, tx, cancellationToken: ct));
             var infoLines = printerId is not null && infoPlan.TryGetValue(printerId, out var infoIds)
-                ? lines.Where(l => infoIds.Contains(l.id, StringComparer.Ordinal)).ToList() : [];
+                ? lines.Where(new InfoLineFilter { infoLineIds = infoIds }.IsInfoLine).ToList() : [];
             foreach (var (line, action) in group.Select(l => (l, "ADD")).Concat(infoLines.Select(l => (l, "INFO"))))
             {
                 await conn.ExecuteAsync(new CommandDefinition("""
@@ -112,7 +107,7 @@ INSERT INTO kitchen_ticket_lines (id, kitchen_ticket_id, check_line_id, action, 
 VALUES (@Id, @TicketId, @LineId, @Action, @Quantity, @Name, @Unit, @Note, @Modifiers, @Now)
 """, new { Id = Ulid.NewUlid(now), TicketId = ticketId, LineId = line.id, Action = action, Quantity = line.quantity,
                     Name = line.kitchen_label, Unit = line.unit, Note = line.note,
-                    Modifiers = ModifierNames(line) is { Count: > 0 } names ? string.Join(", ", names) : null,
+                    Modifiers = projections.modifierNamesByLine.TryGetValue(line.id, out var names) && names.Count > 0 ? string.Join(", ", names) : null,
                     Now = now }, tx, cancellationToken: ct));
             }
             if (printerId is null) continue;
@@ -135,13 +130,11 @@ SELECT c.check_no, c.check_type, t.name AS table_name, u.full_name AS cashier_na
 """, new { CheckId = checkId, scope.UserId }, tx, cancellationToken: ct));
             platform ??= await OnlinePlatformForCheckAsync(conn, tx, checkId, ct, dialect);
             var ticket = new PreparationTicketData(info.check_no, info.check_no, printerId,
-                stationNames.GetValueOrDefault(printerId) ?? printerId, now, info.cashier_name,
+                projections.infoStationNames.GetValueOrDefault(printerId) ?? printerId, now, info.cashier_name,
                 info.terminal_name, info.check_type, info.table_name, check.customer_name_snapshot, check.note,
-                group.Select(l => new PreparationTicketItem(l.id, l.product_id, l.kitchen_label, null,
-                    new QuantityScaled(l.quantity), l.unit, l.note, ModifierNames(l))).ToList(), false,
+                group.Select(projections.ToTicketItem).ToList(), false,
                 Locale: labels.Locale,
-                InfoItems: infoLines.Count == 0 ? null : infoLines.Select(l => new PreparationTicketInfoItem(l.kitchen_label,
-                    new QuantityScaled(l.quantity), l.unit, l.printer_id is null ? null : stationNames.GetValueOrDefault(l.printer_id))).ToList(),
+                InfoItems: infoLines.Count == 0 ? null : infoLines.Select(projections.ToInfoItem).ToList(),
                 PlatformCode: platform?.Code, PlatformOrderCode: platform?.OrderCode, RoundNote: preMessages);
             var jobId = await InsertPreparationPrintJobAsync(conn, tx, scope, printerId, checkId, ticketId, ticket, false, now, ct);
             if (jobId is not null) jobIds.Add(jobId);
