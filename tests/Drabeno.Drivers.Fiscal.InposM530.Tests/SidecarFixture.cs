@@ -18,7 +18,14 @@ public sealed class SidecarFixture : IDisposable
     public static InposM530ConnectionOptions Options(string baseUrl, string serial) =>
         new(baseUrl, serial, DeviceNumber: 1, UdpLocalAddress: "127.0.0.1", UdpListenPort: 0, TimeoutSeconds: 10);
 
-    public void Dispose() => Sidecar.Dispose();
+    // The sidecar's own app.Run() stops and disposes its host on the entry-point thread while the factory
+    // stops it as well; when that thread disposes first, the factory's second stop meets EcrWorker's
+    // disposed queue. The host is down either way.
+    public void Dispose()
+    {
+        try { Sidecar.Dispose(); }
+        catch (ObjectDisposedException) { }
+    }
 
     private sealed class SidecarClients(WebApplicationFactory<Program> sidecar) : IHttpClientFactory
     {
