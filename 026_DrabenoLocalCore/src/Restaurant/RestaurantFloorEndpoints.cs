@@ -5,7 +5,6 @@ using Dapper;
 using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
-using Drabeno.LocalCore.JsonOut;
 using Drabeno.LocalCore.TerminalModes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;

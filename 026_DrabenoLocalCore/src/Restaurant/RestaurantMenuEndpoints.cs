@@ -35,26 +35,26 @@ public static class RestaurantMenuEndpoints
             using var conn = factory.Create();
             conn.Open();
 
-            var groups = (await conn.QueryAsync(
+            var groups = (await conn.QueryAsync(new CommandDefinition(
                     "SELECT id, name, selection_type AS \"selectionType\", min_selection AS \"minSelection\",\n" +
                     "       max_selection AS \"maxSelection\", tier AS \"tier\", is_global AS \"isGlobal\",\n" +
                     "       sort_order AS \"sortOrder\", is_active AS \"isActive\", row_version AS \"rowVersion\"\n" +
                     "  FROM restaurant_modifier_groups\n" +
                     " WHERE tenant_id=@TenantId AND deleted_at IS NULL\n" +
                     " ORDER BY tier, sort_order, name",
-                    new { scope.TenantId }, cancellationToken: ct))
+                    new { scope.TenantId }, cancellationToken: ct)))
                 .ToList();
 
             // The join limits options to this tenant's groups and drops options of deleted groups.
             // GroupBy keeps the sort_order and name order within each group.
-            var options = (await conn.QueryAsync(
+            var options = (await conn.QueryAsync(new CommandDefinition(
                     "SELECT o.id, o.group_id AS \"groupId\", o.name, o.price_delta AS \"priceDelta\",\n" +
                     "       o.is_default AS \"isDefault\", o.sort_order AS \"sortOrder\", o.is_active AS \"isActive\"\n" +
                     "  FROM restaurant_modifier_options o\n" +
                     "  JOIN restaurant_modifier_groups g ON g.id = o.group_id\n" +
                     " WHERE g.tenant_id=@TenantId AND o.deleted_at IS NULL AND g.deleted_at IS NULL\n" +
                     " ORDER BY o.sort_order, o.name",
-                    new { scope.TenantId }, cancellationToken: ct))
+                    new { scope.TenantId }, cancellationToken: ct)))
                 .ToList();
 
             // The dynamic ids are cast to string so they can be dictionary keys. A group with no
@@ -90,7 +90,7 @@ public static class RestaurantMenuEndpoints
             try
             {
                 var groupId = Ulid.NewUlid(now);
-                await conn.ExecuteAsync(
+                await conn.ExecuteAsync(new CommandDefinition(
                     "INSERT INTO restaurant_modifier_groups\n" +
                     " (id, tenant_id, name, selection_type, min_selection, max_selection, tier, is_global,\n" +
                     "  sort_order, is_active, created_at, updated_at, row_version)\n" +
@@ -102,7 +102,7 @@ public static class RestaurantMenuEndpoints
                         Id = groupId, scope.TenantId, Name = request.Name.Trim(), request.SelectionType,
                         MinSelection = minSelection, MaxSelection = maxSelection, request.Tier, IsGlobal = request.IsGlobal ? 1 : 0,
                         request.SortOrder, request.IsActive, Now = now
-                    }, tx, cancellationToken: ct);
+                    }, tx, cancellationToken: ct));
 
                 var createdOptionIds = new List<string>();
                 // A null Options list creates a group with no options. The new ids are collected
@@ -144,14 +144,14 @@ public static class RestaurantMenuEndpoints
             using var tx = conn.BeginTransaction(IsolationLevel.Serializable);
             try
             {
-                var exists = await conn.ExecuteScalarAsync<long>(
+                var exists = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
                     "SELECT COUNT(*) FROM restaurant_modifier_groups WHERE id=@Id AND tenant_id=@TenantId AND deleted_at IS NULL",
-                    new { Id = id, scope.TenantId }, tx, cancellationToken: ct);
+                    new { Id = id, scope.TenantId }, tx, cancellationToken: ct));
                 // Existence is checked inside the serializable transaction, so the update below
                 // runs against the group that was just confirmed.
                 if (exists == 0) return Rollback(tx, NotFoundGroup());
 
-                await conn.ExecuteAsync(
+                await conn.ExecuteAsync(new CommandDefinition(
                     "UPDATE restaurant_modifier_groups\n" +
                     "   SET name=@Name, selection_type=@SelectionType, min_selection=@MinSelection,\n" +
                     "       max_selection=@MaxSelection, tier=@Tier, is_global=@IsGlobal,\n" +
@@ -163,7 +163,7 @@ public static class RestaurantMenuEndpoints
                         Id = id, scope.TenantId, Name = request.Name.Trim(), request.SelectionType,
                         MinSelection = minSelection, MaxSelection = maxSelection, request.Tier,
                         IsGlobal = request.IsGlobal ? 1 : 0, request.SortOrder, request.IsActive, Now = now
-                    }, tx, cancellationToken: ct);
+                    }, tx, cancellationToken: ct));
 
                 // Sync options: keep ids present in the payload, soft-delete the rest.
                 var incomingIds = (request.Options ?? Array.Empty<UpsertModifierOptionInput>())
@@ -173,18 +173,18 @@ public static class RestaurantMenuEndpoints
 
                 // This is scoped by group id only; the group was confirmed to belong to the tenant
                 // above.
-                var existingOptionIds = (await conn.QueryAsync<string>(
+                var existingOptionIds = (await conn.QueryAsync<string>(new CommandDefinition(
                         "SELECT id FROM restaurant_modifier_options WHERE group_id=@GroupId AND deleted_at IS NULL",
-                        new { GroupId = id }, tx, cancellationToken: ct))
+                        new { GroupId = id }, tx, cancellationToken: ct)))
                     .ToList();
                 var toDelete = existingOptionIds.Where(existing => !incomingIds.Contains(existing)).ToList();
                 // The update is skipped when nothing is removed, so the IN clause never receives
                 // an empty list.
                 if (toDelete.Count > 0)
                 {
-                    await conn.ExecuteAsync(
+                    await conn.ExecuteAsync(new CommandDefinition(
                         "UPDATE restaurant_modifier_options SET deleted_at=@Now, updated_at=@Now, row_version=row_version+1 WHERE id IN @Ids",
-                        new { Now = now, Ids = toDelete }, tx, cancellationToken: ct);
+                        new { Now = now, Ids = toDelete }, tx, cancellationToken: ct));
                 }
 
                 // The list starts with the soft-deleted ids so that removed options also get their
@@ -200,7 +200,7 @@ public static class RestaurantMenuEndpoints
                     touchedOptionIds.Add(option.Id);
                     // The update matches only a live option of this group, so an Id from another
                     // group or an already-deleted option changes no row.
-                    await conn.ExecuteAsync(
+                    await conn.ExecuteAsync(new CommandDefinition(
                         "UPDATE restaurant_modifier_options\n" +
                         "   SET name=@Name, price_delta=@PriceDelta, is_default=@IsDefault, sort_order=@SortOrder,\n" +
                         "       is_active=@IsActive, updated_at=@Now, row_version=row_version+1\n" +
@@ -209,7 +209,7 @@ public static class RestaurantMenuEndpoints
                         {
                             Id = option.Id, GroupId = id, Name = option.Name.Trim(), option.PriceDelta, IsDefault = option.IsDefault,
                             option.SortOrder, option.IsActive, Now = now
-                        }, tx, cancellationToken: ct);
+                        }, tx, cancellationToken: ct));
                 }
 
                 await ModifierCommandCore.EmitGroupEventAsync(conn, tx, dialect, scope, id, now, ct);
@@ -247,21 +247,21 @@ public static class RestaurantMenuEndpoints
                 // The update checks and deletes in one statement. Affected is 0 for an unknown id,
                 // another tenant's group or a group already deleted, so deleting twice returns
                 // 404.
-                var affected = await conn.ExecuteAsync(
+                var affected = await conn.ExecuteAsync(new CommandDefinition(
                     "UPDATE restaurant_modifier_groups SET deleted_at=@Now, updated_at=@Now, row_version=row_version+1 WHERE id=@Id AND tenant_id=@TenantId AND deleted_at IS NULL",
-                    new { Id = id, scope.TenantId, Now = now }, tx, cancellationToken: ct);
+                    new { Id = id, scope.TenantId, Now = now }, tx, cancellationToken: ct));
                 if (affected == 0) return Rollback(tx, NotFoundGroup());
 
                 // The options are soft-deleted together with the group, but only the group event
                 // below is queued for this delete.
-                await conn.ExecuteAsync(
+                await conn.ExecuteAsync(new CommandDefinition(
                     "UPDATE restaurant_modifier_options SET deleted_at=@Now, updated_at=@Now, row_version=row_version+1 WHERE group_id=@Id AND deleted_at IS NULL",
-                    new { Id = id, Now = now }, tx, cancellationToken: ct);
+                    new { Id = id, Now = now }, tx, cancellationToken: ct));
                 // Product links are removed outright. Category links stay in place; the category
                 // read filters deleted groups through its join.
-                await conn.ExecuteAsync(
+                await conn.ExecuteAsync(new CommandDefinition(
                     "DELETE FROM restaurant_product_modifier_groups WHERE group_id=@Id AND tenant_id=@TenantId",
-                    new { Id = id, scope.TenantId }, tx, cancellationToken: ct);
+                    new { Id = id, scope.TenantId }, tx, cancellationToken: ct));
 
                 await ModifierCommandCore.EmitGroupEventAsync(conn, tx, dialect, scope, id, now, ct);
                 tx.Commit();
@@ -281,13 +281,13 @@ public static class RestaurantMenuEndpoints
             using var conn = factory.Create();
             conn.Open();
             // The join hides links to soft-deleted groups. Results follow the stored sort_order.
-            var ids = (await conn.QueryAsync<string>(
+            var ids = (await conn.QueryAsync<string>(new CommandDefinition(
                     "SELECT pmg.group_id\n" +
                     "  FROM restaurant_product_modifier_groups pmg\n" +
                     "  JOIN restaurant_modifier_groups g ON g.id = pmg.group_id AND g.deleted_at IS NULL\n" +
                     " WHERE pmg.product_id=@ProductId AND pmg.tenant_id=@TenantId\n" +
                     " ORDER BY pmg.sort_order",
-                    new { ProductId = productId, scope.TenantId }, cancellationToken: ct))
+                    new { ProductId = productId, scope.TenantId }, cancellationToken: ct)))
                 .ToList();
             return Results.Ok(new { data = ids });
         }).RequireAuthorization("restaurant.menu.manage");
@@ -314,9 +314,9 @@ public static class RestaurantMenuEndpoints
             {
                 // Ownership re-check: the product and every group must belong to this tenant
                 // (defence in depth).
-                var productOk = await conn.ExecuteScalarAsync<long>(
+                var productOk = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
                     "SELECT COUNT(*) FROM products WHERE id=@ProductId AND tenant_id=@TenantId AND deleted_at IS NULL",
-                    new { ProductId = productId, scope.TenantId }, tx, cancellationToken: ct);
+                    new { ProductId = productId, scope.TenantId }, tx, cancellationToken: ct));
                 // A missing product is reported as 400, not 404, like the other attachment
                 // validations.
                 if (productOk == 0) return Rollback(tx, Invalid("Ürün bulunamadı."));
@@ -325,24 +325,24 @@ public static class RestaurantMenuEndpoints
                 // rejects the whole request and leaves the current attachments as they were.
                 foreach (var groupId in groupIds)
                 {
-                    var groupOk = await conn.ExecuteScalarAsync<long>(
+                    var groupOk = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
                         "SELECT COUNT(*) FROM restaurant_modifier_groups WHERE id=@Id AND tenant_id=@TenantId AND deleted_at IS NULL",
-                        new { Id = groupId, scope.TenantId }, tx, cancellationToken: ct);
+                        new { Id = groupId, scope.TenantId }, tx, cancellationToken: ct));
                     if (groupOk == 0) return Rollback(tx, Invalid("Seçilen modifiye grubu bulunamadı.", "MODIFIER_GROUP_NOT_FOUND"));
                 }
 
                 // Replace-all: the product's links are removed and then re-inserted in the new
                 // order.
-                await conn.ExecuteAsync(
+                await conn.ExecuteAsync(new CommandDefinition(
                     "DELETE FROM restaurant_product_modifier_groups WHERE product_id=@ProductId AND tenant_id=@TenantId",
-                    new { ProductId = productId, scope.TenantId }, tx, cancellationToken: ct);
+                    new { ProductId = productId, scope.TenantId }, tx, cancellationToken: ct));
                 for (var index = 0; index < groupIds.Count; index++)
                 {
-                    await conn.ExecuteAsync(
+                    await conn.ExecuteAsync(new CommandDefinition(
                         "INSERT INTO restaurant_product_modifier_groups (id, tenant_id, product_id, group_id, sort_order, created_at)\n" +
                         "VALUES (@Id, @TenantId, @ProductId, @GroupId, @SortOrder, @Now)",
                         new { Id = Ulid.NewUlid(now), scope.TenantId, ProductId = productId, GroupId = groupIds[index], SortOrder = index, Now = now },
-                        tx, cancellationToken: ct);
+                        tx, cancellationToken: ct));
                 }
 
                 // A per-product set switches the product to custom mode.
@@ -379,9 +379,9 @@ public static class RestaurantMenuEndpoints
             using var tx = conn.BeginTransaction(IsolationLevel.Serializable);
             try
             {
-                var productOk = await conn.ExecuteScalarAsync<long>(
+                var productOk = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
                     "SELECT COUNT(*) FROM products WHERE id=@ProductId AND tenant_id=@TenantId AND deleted_at IS NULL",
-                    new { ProductId = productId, scope.TenantId }, tx, cancellationToken: ct);
+                    new { ProductId = productId, scope.TenantId }, tx, cancellationToken: ct));
                 if (productOk == 0) return Rollback(tx, Invalid("Ürün bulunamadı."));
 
                 // Only the mode changes here. Per-product links stay in place when switching to
@@ -403,13 +403,13 @@ public static class RestaurantMenuEndpoints
             var scope = AuthenticatedScope.From(user);
             using var conn = factory.Create();
             conn.Open();
-            var ids = (await conn.QueryAsync<string>(
+            var ids = (await conn.QueryAsync<string>(new CommandDefinition(
                     "SELECT cmg.group_id\n" +
                     "  FROM restaurant_category_modifier_groups cmg\n" +
                     "  JOIN restaurant_modifier_groups g ON g.id = cmg.group_id AND g.deleted_at IS NULL\n" +
                     " WHERE cmg.category_id=@CategoryId AND cmg.tenant_id=@TenantId\n" +
                     " ORDER BY cmg.sort_order",
-                    new { CategoryId = categoryId, scope.TenantId }, cancellationToken: ct))
+                    new { CategoryId = categoryId, scope.TenantId }, cancellationToken: ct)))
                 .ToList();
             return Results.Ok(new { data = ids });
         }).RequireAuthorization("restaurant.menu.manage");
@@ -432,31 +432,31 @@ public static class RestaurantMenuEndpoints
             try
             {
                 // Category existence: tenant presence only.
-                var categoryOk = await conn.ExecuteScalarAsync<long>(
+                var categoryOk = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
                     "SELECT COUNT(*) FROM categories WHERE id=@CategoryId AND tenant_id=@TenantId",
-                    new { CategoryId = categoryId, scope.TenantId }, tx, cancellationToken: ct);
+                    new { CategoryId = categoryId, scope.TenantId }, tx, cancellationToken: ct));
                 if (categoryOk == 0) return Rollback(tx, Invalid("Kategori bulunamadı.", "CATEGORY_NOT_FOUND"));
 
                 foreach (var groupId in groupIds)
                 {
-                    var groupOk = await conn.ExecuteScalarAsync<long>(
+                    var groupOk = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
                         "SELECT COUNT(*) FROM restaurant_modifier_groups WHERE id=@Id AND tenant_id=@TenantId AND deleted_at IS NULL",
-                        new { Id = groupId, scope.TenantId }, tx, cancellationToken: ct);
+                        new { Id = groupId, scope.TenantId }, tx, cancellationToken: ct));
                     if (groupOk == 0) return Rollback(tx, Invalid("Seçilen modifiye grubu bulunamadı.", "MODIFIER_GROUP_NOT_FOUND"));
                 }
 
                 // Replace-all as for products, but it does not touch any product mode and queues
                 // no event.
-                await conn.ExecuteAsync(
+                await conn.ExecuteAsync(new CommandDefinition(
                     "DELETE FROM restaurant_category_modifier_groups WHERE category_id=@CategoryId AND tenant_id=@TenantId",
-                    new { CategoryId = categoryId, scope.TenantId }, tx, cancellationToken: ct);
+                    new { CategoryId = categoryId, scope.TenantId }, tx, cancellationToken: ct));
                 for (var index = 0; index < groupIds.Count; index++)
                 {
-                    await conn.ExecuteAsync(
+                    await conn.ExecuteAsync(new CommandDefinition(
                         "INSERT INTO restaurant_category_modifier_groups (id, tenant_id, category_id, group_id, sort_order, created_at)\n" +
                         "VALUES (@Id, @TenantId, @CategoryId, @GroupId, @SortOrder, @Now)",
                         new { Id = Ulid.NewUlid(now), scope.TenantId, CategoryId = categoryId, GroupId = groupIds[index], SortOrder = index, Now = now },
-                        tx, cancellationToken: ct);
+                        tx, cancellationToken: ct));
                 }
 
                 tx.Commit();
@@ -477,17 +477,17 @@ public static class RestaurantMenuEndpoints
             conn.Open();
 
             // These reads do not join to groups, so ids are returned as stored in the link tables.
-            var catRows = (await conn.QueryAsync(
+            var catRows = (await conn.QueryAsync(new CommandDefinition(
                     "SELECT category_id AS \"categoryId\", group_id AS \"groupId\" FROM restaurant_category_modifier_groups WHERE tenant_id=@TenantId ORDER BY sort_order",
-                    new { scope.TenantId }, cancellationToken: ct))
+                    new { scope.TenantId }, cancellationToken: ct)))
                 .ToList();
-            var prodGroups = (await conn.QueryAsync(
+            var prodGroups = (await conn.QueryAsync(new CommandDefinition(
                     "SELECT product_id AS \"productId\", group_id AS \"groupId\" FROM restaurant_product_modifier_groups WHERE tenant_id=@TenantId ORDER BY sort_order",
-                    new { scope.TenantId }, cancellationToken: ct))
+                    new { scope.TenantId }, cancellationToken: ct)))
                 .ToList();
-            var modeRows = (await conn.QueryAsync(
+            var modeRows = (await conn.QueryAsync(new CommandDefinition(
                     "SELECT product_id AS \"productId\", groups_mode AS \"mode\" FROM restaurant_product_modifier_settings WHERE tenant_id=@TenantId",
-                    new { scope.TenantId }, cancellationToken: ct))
+                    new { scope.TenantId }, cancellationToken: ct)))
                 .ToList();
 
             // Rows arrive ordered by sort_order, and GroupBy keeps that order inside each
@@ -523,14 +523,14 @@ public static class RestaurantMenuEndpoints
             conn.Open();
             // The LEFT JOIN keeps an effect whose component product row is missing, with a null
             // componentName. Deleted products are not filtered here.
-            var rows = (await conn.QueryAsync(
+            var rows = (await conn.QueryAsync(new CommandDefinition(
                     "SELECT e.id, e.component_product_id AS \"componentProductId\", p.name AS \"componentName\",\n" +
                     "       e.quantity AS \"quantity\", e.unit AS \"unit\"\n" +
                     "  FROM restaurant_modifier_recipe_effects e\n" +
                     "  LEFT JOIN products p ON p.id = e.component_product_id\n" +
                     " WHERE e.option_id=@OptionId AND e.tenant_id=@TenantId AND e.deleted_at IS NULL\n" +
                     " ORDER BY p.name",
-                    new { OptionId = optionId, scope.TenantId }, cancellationToken: ct))
+                    new { OptionId = optionId, scope.TenantId }, cancellationToken: ct)))
                 .ToList();
             return Results.Ok(new { data = rows });
         }).RequireAuthorization("restaurant.menu.manage");
@@ -555,9 +555,9 @@ public static class RestaurantMenuEndpoints
             using var tx = conn.BeginTransaction(IsolationLevel.Serializable);
             try
             {
-                var optionOk = await conn.ExecuteScalarAsync<long>(
+                var optionOk = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
                     "SELECT COUNT(*) FROM restaurant_modifier_options WHERE id=@OptionId AND tenant_id=@TenantId AND deleted_at IS NULL",
-                    new { OptionId = optionId, scope.TenantId }, tx, cancellationToken: ct);
+                    new { OptionId = optionId, scope.TenantId }, tx, cancellationToken: ct));
                 if (optionOk == 0) return Rollback(tx, Invalid("Opsiyon bulunamadı.", "OPTION_NOT_FOUND"));
 
                 // All effects are validated before anything is written, and the first bad one
@@ -571,9 +571,9 @@ public static class RestaurantMenuEndpoints
                         return Rollback(tx, Invalid("Miktar 0 olamaz (işaretli: +ekle / −çıkar).", "INVALID_EFFECT_QTY"));
                     if (string.IsNullOrWhiteSpace(effect.Unit))
                         return Rollback(tx, Invalid("Birim zorunludur."));
-                    var componentOk = await conn.ExecuteScalarAsync<long>(
+                    var componentOk = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
                         "SELECT COUNT(*) FROM products WHERE id=@Cid AND tenant_id=@TenantId AND deleted_at IS NULL",
-                        new { Cid = effect.ComponentProductId, scope.TenantId }, tx, cancellationToken: ct);
+                        new { Cid = effect.ComponentProductId, scope.TenantId }, tx, cancellationToken: ct));
                     if (componentOk == 0) return Rollback(tx, Invalid("Malzeme (ürün) bulunamadı.", "COMPONENT_NOT_FOUND"));
                 }
 
@@ -586,14 +586,14 @@ public static class RestaurantMenuEndpoints
                     return Rollback(tx, Invalid(unconvertible, "UNIT_CONVERSION_UNSUPPORTED"));
 
                 // Replace-all: soft-delete the current effects, then insert the new set.
-                await conn.ExecuteAsync(
+                await conn.ExecuteAsync(new CommandDefinition(
                     "UPDATE restaurant_modifier_recipe_effects SET deleted_at=@Now, updated_at=@Now WHERE option_id=@OptionId AND tenant_id=@TenantId AND deleted_at IS NULL",
-                    new { OptionId = optionId, scope.TenantId, Now = now }, tx, cancellationToken: ct);
+                    new { OptionId = optionId, scope.TenantId, Now = now }, tx, cancellationToken: ct));
                 foreach (var effect in effects)
                 {
                     // effect_type is always written as 'delta'; the sign of the quantity carries
                     // the direction.
-                    await conn.ExecuteAsync(
+                    await conn.ExecuteAsync(new CommandDefinition(
                         "INSERT INTO restaurant_modifier_recipe_effects\n" +
                         " (id, tenant_id, option_id, component_product_id, quantity, unit, effect_type, created_at, updated_at)\n" +
                         "VALUES\n" +
@@ -602,13 +602,13 @@ public static class RestaurantMenuEndpoints
                         {
                             Id = Ulid.NewUlid(now), scope.TenantId, OptionId = optionId,
                             Cid = effect.ComponentProductId, effect.Quantity, Unit = effect.Unit.Trim(), Now = now
-                        }, tx, cancellationToken: ct);
+                        }, tx, cancellationToken: ct));
                 }
 
                 // Bump the option's row_version so the effect change replicates with it.
-                await conn.ExecuteAsync(
+                await conn.ExecuteAsync(new CommandDefinition(
                     "UPDATE restaurant_modifier_options SET row_version=row_version+1, updated_at=@Now WHERE id=@OptionId AND tenant_id=@TenantId",
-                    new { OptionId = optionId, scope.TenantId, Now = now }, tx, cancellationToken: ct);
+                    new { OptionId = optionId, scope.TenantId, Now = now }, tx, cancellationToken: ct));
                 await ModifierCommandCore.EmitOptionEventAsync(conn, tx, dialect, scope, optionId, now, ct);
                 tx.Commit();
                 // The count is the number of effects in the request, which is also the number of
@@ -638,7 +638,7 @@ public static class RestaurantMenuEndpoints
 
             // Active and deleted state is filtered again here, so an inactive or deleted group
             // among the resolved ids is left out of the response.
-            var groups = (await conn.QueryAsync(
+            var groups = (await conn.QueryAsync(new CommandDefinition(
                     "SELECT g.id, g.name, g.selection_type AS \"selectionType\", g.min_selection AS \"minSelection\",\n" +
                     "       g.max_selection AS \"maxSelection\", g.tier AS \"tier\", g.is_global AS \"isGlobal\",\n" +
                     "       g.sort_order AS \"sortOrder\"\n" +
@@ -646,19 +646,19 @@ public static class RestaurantMenuEndpoints
                     " WHERE g.id IN @GroupIds AND g.tenant_id=@TenantId\n" +
                     "   AND g.is_active=@Active AND g.deleted_at IS NULL\n" +
                     " ORDER BY g.tier, g.sort_order, g.name",
-                    new { GroupIds = groupIds, scope.TenantId, Active = true }, cancellationToken: ct))
+                    new { GroupIds = groupIds, scope.TenantId, Active = true }, cancellationToken: ct)))
                 .ToList();
 
             // Options are filtered by their own tenant_id. Options whose group was filtered out
             // above are fetched but never attached, because the result is built from groups.
-            var options = (await conn.QueryAsync(
+            var options = (await conn.QueryAsync(new CommandDefinition(
                     "SELECT o.id, o.group_id AS \"groupId\", o.name, o.price_delta AS \"priceDelta\",\n" +
                     "       o.is_default AS \"isDefault\", o.sort_order AS \"sortOrder\"\n" +
                     "  FROM restaurant_modifier_options o\n" +
                     " WHERE o.group_id IN @GroupIds AND o.tenant_id=@TenantId\n" +
                     "   AND o.is_active=@Active AND o.deleted_at IS NULL\n" +
                     " ORDER BY o.sort_order, o.name",
-                    new { GroupIds = groupIds, scope.TenantId, Active = true }, cancellationToken: ct))
+                    new { GroupIds = groupIds, scope.TenantId, Active = true }, cancellationToken: ct)))
                 .ToList();
 
             var optionsByGroup = options.GroupBy(o => (string)o.groupId).ToDictionary(g => g.Key, g => g.ToList());
@@ -684,7 +684,7 @@ public static class RestaurantMenuEndpoints
     private static async Task<string> InsertOptionAsync(IDbConnection conn, IDbTransaction tx, AuthenticatedScope scope, string groupId, UpsertModifierOptionInput option, DateTimeOffset now, CancellationToken ct)
     {
         var optionId = Ulid.NewUlid(now);
-        await conn.ExecuteAsync(
+        await conn.ExecuteAsync(new CommandDefinition(
             "INSERT INTO restaurant_modifier_options\n" +
             " (id, tenant_id, group_id, name, price_delta, is_default, sort_order, is_active, created_at, updated_at, row_version)\n" +
             "VALUES\n" +
@@ -693,7 +693,7 @@ public static class RestaurantMenuEndpoints
             {
                 Id = optionId, scope.TenantId, GroupId = groupId, Name = option.Name.Trim(), option.PriceDelta,
                 IsDefault = option.IsDefault, option.SortOrder, option.IsActive, Now = now
-            }, tx, cancellationToken: ct);
+            }, tx, cancellationToken: ct));
         return optionId;
     }
 
@@ -748,9 +748,9 @@ public static class RestaurantMenuEndpoints
 
     // Upserts the product's group resolution mode.
     private static Task UpsertProductModeAsync(IDbConnection conn, IDbTransaction tx, AuthenticatedScope scope, string productId, string mode, DateTimeOffset now, CancellationToken ct) =>
-        conn.ExecuteAsync(
+        conn.ExecuteAsync(new CommandDefinition(
             "INSERT INTO restaurant_product_modifier_settings (product_id, tenant_id, groups_mode, updated_at)\n" +
             "VALUES (@ProductId, @TenantId, @Mode, @Now)\n" +
             "ON CONFLICT(product_id) DO UPDATE SET groups_mode=@Mode, updated_at=@Now",
-            new { ProductId = productId, scope.TenantId, Mode = mode, Now = now }, tx, cancellationToken: ct);
+            new { ProductId = productId, scope.TenantId, Mode = mode, Now = now }, tx, cancellationToken: ct));
 }
