@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using Drabeno.LocalCore.Infrastructure.Logging;
-using Drabeno.LocalCore.Restaurant.Persistence;
 
 namespace Drabeno.LocalCore.Restaurant;
 

@@ -160,7 +160,7 @@ public sealed class OpenCheckSnapshotPublisher
             var payload = SinglePayload(branchId, now, seq, checks.Count, parts[0]);
             await OutboxWriter.WriteAsync(conn, null, _dialect,
                 new OutboxEnvelope(snapshotId, scope.TenantId, branchId, scope.TerminalId,
-                    Aggregate, branchId, SnapshotEvent, 1, null, payload, now, ReceivedOffline: true), ct);
+                    Aggregate, branchId, SnapshotEvent, 1, null, payload, now, IgnoreDuplicate: true), ct);
         }
         else
         {
@@ -176,7 +176,7 @@ public sealed class OpenCheckSnapshotPublisher
                 await OutboxWriter.WriteAsync(conn, null, _dialect,
                     new OutboxEnvelope(Ulid.Derive(SnapshotEvent, $"{branchId}:{seq}:{bucketN}:{i + 1}"),
                         scope.TenantId, branchId, scope.TerminalId, Aggregate, branchId, SnapshotEvent, 2,
-                        null, payload, now, ReceivedOffline: true), ct);
+                        null, payload, now, IgnoreDuplicate: true), ct);
             }
 
             _log.LogInformation("Açık adisyon anlık görüntüsü {Parts} parçaya bölündü: şube {Branch}, {Count} adisyon, seq {Seq}",

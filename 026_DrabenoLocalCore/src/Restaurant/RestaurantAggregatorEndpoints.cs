@@ -267,7 +267,7 @@ VALUES (@Id, @TenantId, @Provider, @Code, @ProductId, @Now, @Now)",
                 // the endpoint leaves it out for repeats.
                 tx.Commit();
                 return new AggregatorIngestResult(true, null, null,
-                    dup.id, dup.check_id, null, dup.status, AlreadyReceived: true);
+                    dup.id, dup.check_id, null, dup.status, AlreadyReceived: true, UnmappedCodes: null);
             }
 
             var externalCodes = request.Lines.Select(l => l.ExternalProductCode).Distinct(StringComparer.Ordinal).ToArray();
@@ -423,7 +423,7 @@ VALUES (@Id, @TenantId, @BranchId, @Code, @Ext, @CheckId, @Status, @Raw, @Now, @
                 transaction: tx, cancellationToken: ct));
             tx.Commit();
             return new AggregatorIngestResult(true, null, null,
-                aggOrderId.ToString(), checkId.ToString(), checkNo, status, AlreadyReceived: false);
+                aggOrderId.ToString(), checkId.ToString(), checkNo, status, AlreadyReceived: false, UnmappedCodes: null);
         }
         catch { tx.Rollback(); throw; }
     }

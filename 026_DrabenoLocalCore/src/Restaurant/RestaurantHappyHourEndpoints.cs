@@ -151,7 +151,7 @@ VALUES (@Id, @TenantId, @BranchId, @Name, @Bp, @Days, @Start, @End, @ScopeType, 
         var now = clock.GetUtcNow();
         using var conn = factory.Create();
         conn.Open();
-        var rules = HappyHourPricing.ActiveAt(await HappyHourPricing.LoadRulesAsync(conn, transaction: null, scope.TenantId, scope.BranchId, ct), HappyHourPricing.ToLocal(now, clock.LocalTimeZone));
+        var rules = HappyHourPricing.ActiveAt(await HappyHourPricing.LoadRulesAsync(conn, tx: null, scope.TenantId, scope.BranchId, ct), HappyHourPricing.ToLocal(now, clock.LocalTimeZone));
         var result = new List<object>(rules.Count);
         foreach (var rule in rules)
         {

@@ -118,7 +118,7 @@ public static class RestaurantQrOrderInboxEndpoints
         var committed = new RestaurantOrderEndpoints.CommittedWork();
         var result = await RestaurantOrderEndpoints.RunCheckMutationAsync(
             http,
-            new { checkId },
+            [checkId],
             () => AcceptOnceAsync(checkId, request, user, factory, resolver, dialect, clock, committed, ct),
             ct);
 
@@ -204,7 +204,7 @@ public static class RestaurantQrOrderInboxEndpoints
         SqlDialect dialect, TimeProvider clock, HttpContext http, CancellationToken ct) =>
         RestaurantOrderEndpoints.RunCheckMutationAsync(
             http,
-            new { checkId },
+            [checkId],
             () => RejectOnceAsync(checkId, request, user, factory, dialect, clock, ct),
             ct);
 

@@ -114,7 +114,7 @@ public sealed class TableHistoryCloudPublisher
             string.IsNullOrEmpty(row.terminal_id) ? null : row.terminal_id,
             "RestaurantCheckTimeline", row.id,
             "RestaurantCheckTimelinePublished", row.row_version,
-            payload, now, ct, counter: 1);
+            payload, now, ct, schemaVersion: 1);
         return true;
     }
 
