@@ -625,6 +625,16 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.RestaurantOrderBr
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineOrderEventBus>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMarketplaceService>();
 
+// Restaurant + Ordering: QR menu publishing, open-check snapshots, QR pending timeout
+builder.Services.AddSingleton<Drabeno.LocalCore.Restaurant.QrMenuPublishSignal>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Restaurant.QrMenuCloudPublisher>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Restaurant.OpenCheckSnapshotPublisher>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Ordering.CartQuoteService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Ordering.ProductAliasStore>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Restaurant.WaiterPresenceTracker>();
+builder.Services.AddHostedService<Drabeno.LocalCore.Restaurant.QrMenuPublishWorker>();
+builder.Services.AddHostedService<Drabeno.LocalCore.Restaurant.OpenCheckSnapshotWorker>();
+builder.Services.AddHostedService<Drabeno.LocalCore.Restaurant.QrPendingTimeoutWorker>();
 var app = builder.Build();
 
 // İstek günlüğü: en başta çalışır ki port filtrelerinin yanıtları da kimlik alsın ve sayılsın.
@@ -903,6 +913,24 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
+// Restaurant + Ordering
+Drabeno.LocalCore.Restaurant.RestaurantFloorEndpoints.MapRestaurantFloorEndpoints(app);
+Drabeno.LocalCore.Restaurant.RestaurantTableAdminEndpoints.MapRestaurantTableAdminEndpoints(app);
+Drabeno.LocalCore.Restaurant.RestaurantMenuEndpoints.MapRestaurantMenuEndpoints(app);
+Drabeno.LocalCore.Restaurant.RestaurantWaiterEndpoints.MapRestaurantWaiterEndpoints(app);
+Drabeno.LocalCore.Restaurant.RestaurantKdsEndpoints.MapRestaurantKdsEndpoints(app);
+Drabeno.LocalCore.Restaurant.RestaurantHappyHourEndpoints.MapRestaurantHappyHourEndpoints(app);
+Drabeno.LocalCore.Restaurant.RestaurantAggregatorEndpoints.MapRestaurantAggregatorEndpoints(app);
+Drabeno.LocalCore.Restaurant.RestaurantQrOrderInboxEndpoints.MapRestaurantQrOrderInboxEndpoints(app);
+Drabeno.LocalCore.Restaurant.QrMenuBranding.MapRestaurantQrBrandingEndpoints(app);
+Drabeno.LocalCore.Restaurant.RestaurantReservationEndpoints.MapRestaurantReservationEndpoints(app);
+Drabeno.LocalCore.Restaurant.RestaurantDeliveryZoneEndpoints.MapRestaurantDeliveryZoneEndpoints(app);
+Drabeno.LocalCore.Restaurant.RestaurantReportsEndpoints.MapRestaurantReportsEndpoints(app);
+Drabeno.LocalCore.Restaurant.RestaurantLoyaltyEndpoints.MapRestaurantLoyaltyEndpoints(app);
+Drabeno.LocalCore.Restaurant.CancelReasonEndpointRouteBuilderExtensions.MapCancelReasonEndpoints(app);
+Drabeno.LocalCore.Restaurant.IkramReasonEndpointRouteBuilderExtensions.MapIkramReasonEndpoints(app);
+Drabeno.LocalCore.Restaurant.DeliveryReceiptSettings.MapDeliveryReceiptSettingsEndpoints(app);
+Drabeno.LocalCore.Ordering.OrderingEndpoints.MapOrderingEndpoints(app);
 // Katalog: ürün, kategori, depo/stok hareketi, fiyat ve ürün barkodu uçları.
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapCatalogEndpoints(app);
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapProductBarcodeEndpoints(app);

@@ -153,9 +153,9 @@ public sealed class CartQuoteService
             quoted.Add(new QuoteLine(i, p.id, p.name, req.Quantity, p.unit,
                 CustomerFacingPrice.ForOneUnit(unitTotal.Minor,
                     p.vat_rate_bp, p.tax_mode),
-                gross.Minor,
                 net.Minor,
                 tax.Minor,
+                gross.Minor,
                 mod.Options.Select(o =>
                     new QuoteModifier(o.OptionId, o.Name, o.PriceDelta)).ToList(),
                 quoteKeyPartsJoined,
