@@ -903,6 +903,9 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
+// İadeler, perakende paket, fiş şablonu, ödeme yöntemi ve gün sonu uçları.
+global::Drabeno.LocalCore.Sales.ReturnEndpointRouteBuilderExtensions.MapReturnEndpoints(app);
+global::Drabeno.LocalCore.Sales.RetailPackageOrderEndpointRouteBuilderExtensions.MapRetailPackageOrderEndpoints(app);
 // Katalog: ürün, kategori, depo/stok hareketi, fiyat ve ürün barkodu uçları.
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapCatalogEndpoints(app);
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapProductBarcodeEndpoints(app);

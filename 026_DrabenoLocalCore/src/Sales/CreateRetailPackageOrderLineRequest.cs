@@ -2,14 +2,7 @@ using System.Text.Json;
 using JsonName = System.Text.Json.Serialization.JsonPropertyNameAttribute;
 using Dapper;
 using Drabeno.LocalCore.Auth;
-using Drabeno.LocalCore.Drawer;
 using Drabeno.LocalCore.Fiscal;
-using Drabeno.LocalCore.Reservations;
-using Drabeno.LocalCore.Inventory;
-using Drabeno.LocalCore.Tables;
-using Drabeno.LocalCore.Database;
-using Drabeno.LocalCore.Identity;
-using Drabeno.LocalCore.PosEvents;
 using Drabeno.LocalCore.Security;
 using Microsoft.Data.Sqlite;
 

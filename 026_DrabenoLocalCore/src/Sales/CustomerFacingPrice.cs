@@ -19,12 +19,12 @@ public static class CustomerFacingPrice
         if (!string.Equals(taxMode, "exclusive", StringComparison.Ordinal) || storedPrice <= 0)
             return storedPrice;
         var product = new ProductRow(
-            Id: "customer-facing", Barcode: "customer-facing", Name: string.Empty,
-            StoredPrice: storedPrice, VatRateBp: vatRateBp, VatMode: "exclusive", CostPrice: 1,
-            StockQty: storedPrice, ExpiryDate: null, AllowedSaleUnitsJson: null);
+            id: "customer-facing", name: string.Empty, unit: "ADET",
+            sale_price: storedPrice, vat_rate_bp: vatRateBp, tax_mode: "exclusive", is_active: 1,
+            effective_price: storedPrice, category_name: null);
         var line = new CreateSaleLine(
             ProductId: "customer-facing", Quantity: new QuantityScaled(1000),
-            UnitPrice: null, ManualDiscount: MoneyMinor.Zero, IdempotencyKey: null);
+            UnitPriceOverride: null, DiscountAmount: MoneyMinor.Zero, SourceBarcode: null);
         var computed = PricingEngine.Calculate(
             new[] { line },
             new Dictionary<string, ProductRow>(StringComparer.Ordinal) { ["customer-facing"] = product },

@@ -106,7 +106,7 @@ public static class RetailPackageOrderEndpointRouteBuilderExtensions
                 l.UnitPriceOverride is { } price ? new MoneyMinor(price) : (MoneyMinor?)null,
                 new MoneyMinor(l.DiscountAmount), l.SourceBarcode,
                 VariantId: l.VariantId ?? "",
-                NoteText: l.Note,
+                Note: l.Note,
                 IkramAmount: l.IkramAmount is { } ikram ? new MoneyMinor(ikram) : (MoneyMinor?)null,
                 IkramReason: l.IkramReason)).ToList(),
             request.OrderNote, request.DeclaredTendered);
@@ -255,19 +255,18 @@ SELECT id AS Id, product_id AS ProductId, product_name AS ProductName, quantity 
                         l.Note, Array.Empty<string>(), l.UnitPrice, l.LineTotal)).ToList();
 
                 ticket = new PreparationTicketData(
-                    DocumentId: packageOrderId,
-                    OrderShortNo: shortNo,
-                    PrinterConfigId: printer.Id, PrinterName: printer.Name,
-                    OrderCreatedAt: orderCreatedAt, CashierName: cashierName, TerminalName: terminalName,
-                    OrderType: orderTitleLabel, TableLabel: null, CustomerName: customerName,
-                    OrderNote: orderNote, Items: items,
-                    ItemCountMissing: false,
+                    SaleId: packageOrderId,
+                    ReceiptNumber: shortNo,
+                    PrinterProfileId: printer.Id, PrinterName: printer.Name,
+                    CreatedAt: orderCreatedAt, CashierName: cashierName, TerminalName: terminalName,
+                    OrderType: orderTitleLabel, TableName: null!, CustomerName: customerName,
+                    SaleNote: orderNote, Items: items,
+                    IsReprint: false,
                     DeliveryAddress: order.DeliveryAddress,
-                    CustomerPhone: order.CustomerPhone,
-                    GrandTotal: order.GrandTotal,
-                    CollectionMethod: RestaurantOrderEndpoints.CollectionMethodLabel(order.DeclaredMethod, order.DeclaredTendered, order.GrandTotal),
-                    ChangePossible: false,
-                    ReturnBarcodeData: returnBarcodeData);
+                    DeliveryPhone: order.CustomerPhone,
+                    GrandTotalMinor: order.GrandTotal,
+                    CollectionMethodLabel: RestaurantOrderEndpoints.CollectionMethodLabel(order.DeclaredMethod, order.DeclaredTendered, order.GrandTotal),
+                    ReturnBarcode: returnBarcodeData);
             }
 
             // The ticket is queued after the connection is disposed. Every early return above
@@ -328,28 +327,28 @@ SELECT id AS Id, product_id AS ProductId, product_name AS ProductName, quantity 
         if (current != "Open") return null;
 
         // İşaret kapanıştan önce konur; kapanış mali belgesiz yeniden açılırsa veya reddedilirse geri alınır.
-        await packages.SetSettledAtOrderAsync(packageOrderId, settled: true, scope, ct);
+        await packages.SetSettledAtOrderAsync(packageOrderId, value: true, scope, ct);
         try
         {
             var outcome = await RetailPackageCloseFlow.CloseWithFiscalAsync(
                 packageOrderId, declaredMethod, scope,
-                viaLanOrigin: false, originRejectMessage: null,
+                fiscalNotRequired: false, fiscalNotRequiredReason: null,
                 packages, fiscal, sales, printQueue, log, ct,
                 saleLabels: saleLabels,
-                doorAlreadyCollected: declaredMethod == "CARD",
-                doorCollectedTotal: 0L,
+                cardCollectedExternally: declaredMethod == "CARD",
+                externalCardAmount: 0L,
                 tendered: declaredMethod == "CASH" ? declaredTendered : null);
             // The order is left open without a fiscal receipt, so it must no longer count as
             // settled at order.
             if (outcome.ReopenedForNoFiscal)
             {
-                await packages.SetSettledAtOrderAsync(packageOrderId, settled: false, scope, ct);
+                await packages.SetSettledAtOrderAsync(packageOrderId, value: false, scope, ct);
             }
             return outcome;
         }
         catch (Exception ex) when (ex is RetailPackageOrderValidationException or SaleValidationException)
         {
-            await packages.SetSettledAtOrderAsync(packageOrderId, settled: false, scope, ct);
+            await packages.SetSettledAtOrderAsync(packageOrderId, value: false, scope, ct);
             log.LogWarning("Perakende paket sipariş anında kapatılamadı, açık kaldı: {Message} packageOrderId={Id}", ex.Message, packageOrderId);
             return null;
         }
@@ -441,9 +440,9 @@ SELECT id AS Id, product_id AS ProductId, product_name AS ProductName, quantity 
         try
         {
             var outcome = await RetailPackageCloseFlow.CloseWithFiscalAsync(
-                id, request.Method, scope, viaLanOrigin: courierOrigin && !hasCloudDevice, originRejectMessage: "paket kanalında cloud mali cihaz tanımlı değil",
+                id, request.Method, scope, fiscalNotRequired: courierOrigin && !hasCloudDevice, fiscalNotRequiredReason: "paket kanalında cloud mali cihaz tanımlı değil",
                 packages, fiscal, sales, printQueue, log, ct,
-                saleLabels: saleLabels, doorAlreadyCollected: paymentAlreadyCollected, doorCollectedTotal: 0L, tendered: request.Tendered);
+                saleLabels: saleLabels, cardCollectedExternally: paymentAlreadyCollected, externalCardAmount: 0L, tendered: request.Tendered);
             return Results.Ok(new
             {
                 outcome.PackageOrderId,

@@ -561,6 +561,8 @@ public sealed class RetailPackageOrderService
                     Note: order.note,
                     Lines: saleLines,
                     Payments: payments,
+                    // Stok sipariş anında düşüldü; kapanıştaki satış ikinci kez düşmez.
+                    SkipStockMovements: true,
                     SaleChannel: "package",
                     DeferUntilFiscal: deferUntilFiscal,
                     OrderNote: order.order_note);

@@ -130,9 +130,7 @@ public static class ReturnEndpointRouteBuilderExtensions
 
         try
         {
-            // adminDetail is passed only on this path, which is reachable only after the manager
-            // check above.
-            return Results.Ok(await returns.GetSaleAsync(saleId, AuthenticatedScope.From(http.User), ct, adminDetail: true));
+            return Results.Ok(await returns.GetSaleAsync(saleId, AuthenticatedScope.From(http.User), ct, requireReturnable: true));
         }
         catch (ReturnValidationException ex) { return Error(ex); }
     }
@@ -254,7 +252,7 @@ public static class ReturnEndpointRouteBuilderExtensions
             parameters.Add("Pattern", "%" + EscapeLike(normalizedQuery) + "%");
             // Etiket (SC) kodlari fisin barkodu: dogrudan esit eslesme.
             var filter = new StringBuilder("UPPER(s.document_no) LIKE @Pattern ESCAPE '\\'");
-            if (SaleLabels.SaleLabelCode.TryParse(normalizedQuery, out var labelSaleId))
+            if (Labels.SaleLabels.SaleLabelCode.TryParse(normalizedQuery, out var labelSaleId))
             {
                 filter.Append(" OR s.id=@LabelSaleId");
                 parameters.Add("LabelSaleId", labelSaleId);

@@ -373,7 +373,7 @@ public sealed class ReturnsService(IDbConnectionFactory factory, Data.SqlDialect
 
                             await conn.ExecuteAsync(new CommandDefinition(
                                 dialect.UpsertStockSnapshot,
-                                new { command.Scope.TenantId, command.Scope.BranchId, WarehouseId = warehouseId, ProductId = mappedId, VariantId = "", OnHand = qty, Hash = movementId, Now = now }, tx, cancellationToken: ct));
+                                new { command.Scope.TenantId, command.Scope.BranchId, WarehouseId = warehouseId, ProductId = mappedId, VariantId = "", Delta = qty, MovementId = movementId, Now = now }, tx, cancellationToken: ct));
                         }
                     }
                     continue;
@@ -409,7 +409,7 @@ public sealed class ReturnsService(IDbConnectionFactory factory, Data.SqlDialect
 
                         await conn.ExecuteAsync(new CommandDefinition(
                             dialect.UpsertStockSnapshot,
-                            new { command.Scope.TenantId, command.Scope.BranchId, line.WarehouseId, ProductId = line.ProductId, VariantId = line.VariantId, OnHand = qty, Hash = movementId, Now = now }, tx, cancellationToken: ct));
+                            new { command.Scope.TenantId, command.Scope.BranchId, line.WarehouseId, ProductId = line.ProductId, VariantId = line.VariantId, Delta = qty, MovementId = movementId, Now = now }, tx, cancellationToken: ct));
 
                         // Tracked products restock both the product and their modifier components.
                         if (modifiers.Count > 0)
@@ -531,7 +531,7 @@ public sealed class ReturnsService(IDbConnectionFactory factory, Data.SqlDialect
 
                     await conn.ExecuteAsync(new CommandDefinition(
                         dialect.UpsertStockSnapshot,
-                        new { command.Scope.TenantId, command.Scope.BranchId, WarehouseId = warehouseId, ProductId = component.ComponentProductId, VariantId = "", OnHand = component.BaseQtyScaled, Hash = componentMovementId, Now = restockNow }, tx, cancellationToken: ct));
+                        new { command.Scope.TenantId, command.Scope.BranchId, WarehouseId = warehouseId, ProductId = component.ComponentProductId, VariantId = "", Delta = component.BaseQtyScaled, MovementId = componentMovementId, Now = restockNow }, tx, cancellationToken: ct));
                 }
             }
         }
