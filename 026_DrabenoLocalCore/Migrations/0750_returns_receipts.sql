@@ -116,4 +116,44 @@ CREATE TABLE IF NOT EXISTS pro_cari_ledger (
 CREATE UNIQUE INDEX IF NOT EXISTS ux_pro_cari_ledger_event ON pro_cari_ledger (tenant_id, event_type, source_id);
 CREATE INDEX IF NOT EXISTS ix_pro_cari_ledger_sale ON pro_cari_ledger (tenant_id, sale_id);
 
+-- Gün sonu Z raporu kayıtları (DayEndEndpoints): kapanışta açılır, cihazdan alınınca TAKEN olur.
+CREATE TABLE day_end_z_reports (
+    id                  TEXT PRIMARY KEY,
+    tenant_id           TEXT NOT NULL,
+    branch_id           TEXT,
+    terminal_id         TEXT NOT NULL,
+    shift_id            TEXT,
+    closing_id          TEXT,
+    status              TEXT NOT NULL,
+    report_no           TEXT,
+    error_code          TEXT,
+    message             TEXT,
+    attempt_count       INTEGER NOT NULL DEFAULT 0,
+    created_by_user_id  TEXT,
+    updated_by_user_id  TEXT,
+    created_at          TIMESTAMPTZ NOT NULL,
+    updated_at          TIMESTAMPTZ NOT NULL,
+    completed_at        TIMESTAMPTZ,
+    row_version         BIGINT NOT NULL DEFAULT 1
+);
+CREATE INDEX ix_day_end_z_reports_terminal ON day_end_z_reports (tenant_id, terminal_id, status);
+
+-- Ödeme yönteminin ÖKC dışı işareti (PaymentMethodEndpoints, OkcDisiPolicy).
+ALTER TABLE odeme_yontemleri ADD COLUMN okc_disi INTEGER NOT NULL DEFAULT 0;
+
+-- İş günü kapanışları (DayEndEndpoints, DayEndSettingsStore) ve şubenin kör sayım ayarı.
+CREATE TABLE business_day_closings (
+    id                     TEXT PRIMARY KEY,
+    tenant_id              TEXT NOT NULL,
+    branch_id              TEXT NOT NULL,
+    started_at             TIMESTAMPTZ,
+    ended_at               TIMESTAMPTZ NOT NULL,
+    close_kind             TEXT NOT NULL,
+    closed_by_user_id      TEXT,
+    closed_by_terminal_id  TEXT,
+    created_at             TIMESTAMPTZ NOT NULL
+);
+CREATE INDEX ix_business_day_closings_branch ON business_day_closings (branch_id, ended_at);
+ALTER TABLE branch_restaurant_settings ADD COLUMN day_end_blind_count INTEGER NOT NULL DEFAULT 0;
+
 INSERT INTO schema_migrations (version, applied_at) VALUES ('0750_returns_receipts', CURRENT_TIMESTAMP);

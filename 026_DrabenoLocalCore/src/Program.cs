@@ -906,6 +906,8 @@ global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFi
 // İadeler, perakende paket, fiş şablonu, ödeme yöntemi ve gün sonu uçları.
 global::Drabeno.LocalCore.Sales.ReturnEndpointRouteBuilderExtensions.MapReturnEndpoints(app);
 global::Drabeno.LocalCore.Sales.RetailPackageOrderEndpointRouteBuilderExtensions.MapRetailPackageOrderEndpoints(app);
+global::Drabeno.LocalCore.PaymentMethods.PaymentMethodEndpointRouteBuilderExtensions.MapPaymentMethodEndpoints(app);
+global::Drabeno.LocalCore.DayEnd.DayEndEndpoints.MapDayEndEndpoints(app);
 // Katalog: ürün, kategori, depo/stok hareketi, fiyat ve ürün barkodu uçları.
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapCatalogEndpoints(app);
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapProductBarcodeEndpoints(app);

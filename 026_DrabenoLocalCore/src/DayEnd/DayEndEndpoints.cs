@@ -320,9 +320,9 @@ public static class DayEndEndpoints
 
         var response = new DayEndCloseResponse(
             closedShift,
-            ClosingMarkerCreated: closingId is not null,
+            DayClosed: closingId is not null,
             ClosingId: closingId,
-            Z: ToDto(zRow!, now),
+            ZReport: ToDto(zRow!, now),
             ClosedPlatforms: closedPlatforms);
 
         return Results.Ok(response);

@@ -501,7 +501,7 @@ public static class PaymentMethodEndpointRouteBuilderExtensions
         var loaded = await MasterDataPayloads.PaymentMethodAsync(conn, tx, dialect, scope.TenantId, methodId, ct);
         if (loaded is null) return;
         await MasterDataEvents.EmitAsync(conn, tx, dialect, scope.TenantId, scope.BranchId, scope.TerminalId,
-            "PaymentMethod", methodId, "PaymentMethodUpserted", loaded.Value.RowVersion,
+            "PaymentMethod", methodId, "PaymentMethodUpserted", loaded.Value.Version,
             loaded.Value.Payload, now, ct);
     }
 

@@ -12,7 +12,7 @@ namespace Drabeno.LocalCore.Tests.Returns;
 public sealed class ReturnRoutesTests
 {
     /// <summary>First setup, sign-in, a product at 12,50 TL with 10 in stock, and a cash sale of 2 of it through POST /sales.</summary>
-    private static async Task<(HttpClient Client, string ProductId, JsonElement Sale)> SoldAsync(LocalCoreHost host)
+    internal static async Task<(HttpClient Client, string ProductId, JsonElement Sale)> SoldAsync(LocalCoreHost host)
     {
         var client = await FirstSetup.SignedInAsync(host);
         var me = await client.GetFromJsonAsync<JsonElement>("/auth/me");
