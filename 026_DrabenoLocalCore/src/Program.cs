@@ -903,7 +903,7 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
-// İadeler, perakende paket, fiş şablonu, ödeme yöntemi ve gün sonu uçları.
+// İadeler, perakende paket siparişi, ödeme yöntemi ve gün sonu uçları.
 global::Drabeno.LocalCore.Sales.ReturnEndpointRouteBuilderExtensions.MapReturnEndpoints(app);
 global::Drabeno.LocalCore.Sales.RetailPackageOrderEndpointRouteBuilderExtensions.MapRetailPackageOrderEndpoints(app);
 global::Drabeno.LocalCore.PaymentMethods.PaymentMethodEndpointRouteBuilderExtensions.MapPaymentMethodEndpoints(app);
