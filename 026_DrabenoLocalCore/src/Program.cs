@@ -931,6 +931,11 @@ Drabeno.LocalCore.Restaurant.CancelReasonEndpointRouteBuilderExtensions.MapCance
 Drabeno.LocalCore.Restaurant.IkramReasonEndpointRouteBuilderExtensions.MapIkramReasonEndpoints(app);
 Drabeno.LocalCore.Restaurant.DeliveryReceiptSettings.MapDeliveryReceiptSettingsEndpoints(app);
 Drabeno.LocalCore.Ordering.OrderingEndpoints.MapOrderingEndpoints(app);
+// İadeler, perakende paket siparişi, ödeme yöntemi ve gün sonu uçları.
+global::Drabeno.LocalCore.Sales.ReturnEndpointRouteBuilderExtensions.MapReturnEndpoints(app);
+global::Drabeno.LocalCore.Sales.RetailPackageOrderEndpointRouteBuilderExtensions.MapRetailPackageOrderEndpoints(app);
+global::Drabeno.LocalCore.PaymentMethods.PaymentMethodEndpointRouteBuilderExtensions.MapPaymentMethodEndpoints(app);
+global::Drabeno.LocalCore.DayEnd.DayEndEndpoints.MapDayEndEndpoints(app);
 // Katalog: ürün, kategori, depo/stok hareketi, fiyat ve ürün barkodu uçları.
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapCatalogEndpoints(app);
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapProductBarcodeEndpoints(app);
