@@ -625,6 +625,17 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.RestaurantOrderBr
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineOrderEventBus>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMarketplaceService>();
 
+// Stok/kasa/eğitim (Warehouses zayi, Treasury, Training): eğitim deposu ve bu uçların izin politikaları.
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Training.ITrainingRepository, global::Drabeno.LocalCore.Training.TrainingRepository>();
+builder.Services.AddAuthorization(options =>
+{
+    foreach (var permission in new[] { "kasa.view", "kasa.manage", "kasa.hareket.create" })
+        options.AddPolicy(permission, policy => policy.RequireAssertion(ctx => Permissions.Has(ctx.User, permission)));
+    options.AddPolicy(global::Drabeno.LocalCore.Warehouses.StockWasteEndpointRouteBuilderExtensions.ReadPolicy,
+        policy => policy.RequireAssertion(ctx => Permissions.Has(ctx.User, Permissions.StockWasteView)
+            || Permissions.Has(ctx.User, Permissions.StockWasteCreate)));
+});
+
 var app = builder.Build();
 
 // İstek günlüğü: en başta çalışır ki port filtrelerinin yanıtları da kimlik alsın ve sayılsın.
@@ -903,6 +914,10 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
+// Stok/kasa/eğitim: zayi nedenleri ve zayi yazımı, kasa hesapları/transferleri, eğitim profili.
+global::Drabeno.LocalCore.Warehouses.StockWasteEndpointRouteBuilderExtensions.MapStockWasteEndpoints(app);
+global::Drabeno.LocalCore.Treasury.TreasuryEndpointRouteBuilderExtensions.MapTreasuryEndpoints(app);
+global::Drabeno.LocalCore.Training.TrainingEndpoints.MapTrainingEndpoints(app);
 // Katalog: ürün, kategori, depo/stok hareketi, fiyat ve ürün barkodu uçları.
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapCatalogEndpoints(app);
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapProductBarcodeEndpoints(app);

@@ -223,7 +223,7 @@ public sealed class AttendanceService
 
             // Every non-Ok outcome rolls back, so a refused action leaves no rows behind, the
             // terminal upsert included.
-            if (result.Kind != AttendanceKind.Ok)
+            if (result.Kind != AttendanceResultKind.Ok)
             {
                 tx.Rollback();
                 return result;

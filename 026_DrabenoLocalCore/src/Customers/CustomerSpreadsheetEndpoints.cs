@@ -315,12 +315,12 @@ public static class CustomerSpreadsheetEndpoints
                 // An unparsable phone becomes a row error like any other FormatException.
                 var normalized = PhoneNormalization.Normalize(phone)
                     ?? throw new System.FormatException("Telefon 10 haneli bir Türkiye numarası olmalıdır.");
-                var email = ContactSpreadsheet.Text(sheet.Cell(rowNumber, 3), "E-posta", 200);
-                var notes = ContactSpreadsheet.Text(sheet.Cell(rowNumber, 4), "Not", 1000);
-                var title = ContactSpreadsheet.Text(sheet.Cell(rowNumber, 5), "Adres başlığı", 100);
-                var address = ContactSpreadsheet.Text(sheet.Cell(rowNumber, 6), "Adres", 500);
-                var region = ContactSpreadsheet.Text(sheet.Cell(rowNumber, 7), "Bölge", 100);
-                var description = ContactSpreadsheet.Text(sheet.Cell(rowNumber, 8), "Adres tarifi", 500);
+                var email = ContactSpreadsheet.Text(sheet.Cell(rowNumber, 3), "E-posta", 200, required: false);
+                var notes = ContactSpreadsheet.Text(sheet.Cell(rowNumber, 4), "Not", 1000, required: false);
+                var title = ContactSpreadsheet.Text(sheet.Cell(rowNumber, 5), "Adres başlığı", 100, required: false);
+                var address = ContactSpreadsheet.Text(sheet.Cell(rowNumber, 6), "Adres", 500, required: false);
+                var region = ContactSpreadsheet.Text(sheet.Cell(rowNumber, 7), "Bölge", 100, required: false);
+                var description = ContactSpreadsheet.Text(sheet.Cell(rowNumber, 8), "Adres tarifi", 500, required: false);
                 // Address details without an address would have nowhere to be stored, so the row
                 // is rejected.
                 if (address == null && (title != null || region != null || description != null))

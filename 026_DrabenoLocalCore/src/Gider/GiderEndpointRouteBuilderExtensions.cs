@@ -564,7 +564,7 @@ public static class GiderEndpointRouteBuilderExtensions
                     DeterministicKasaHareketId(giderId), kasaHesapId,
                     "CIKIS", request.TutarKurus, "GIDER", "TEK", "Gider", giderId,
                     aciklama: belgeNo is null ? "Gider ödemesi" : $"Gider ödemesi ({belgeNo})",
-                    isDate: await ToBusinessDateAsync(conn, tx, scope, request.Tarih, now, ct),
+                    shiftId: null, businessDate: await ToBusinessDateAsync(conn, tx, scope, request.Tarih, now, ct),
                     now: now, ct: ct);
             }
 
@@ -926,7 +926,7 @@ public static class GiderEndpointRouteBuilderExtensions
                     revId, activeHareket.KasaHesapId, revYon, activeHareket.TutarKurus,
                     "DUZELTME", $"TEK-REV-{revId[..8]}", "Gider", giderId,
                     aciklama: becameInactive ? "Gider pasifleştirildi: kasa hareketi ters kaydı" : "Gider ödeme yöntemi değişti: eski kasa hareketi ters kaydı",
-                    isDate: isDate, now: now, ct: ct,
+                    shiftId: null, businessDate: isDate, now: now, ct: ct,
                     tersKayitHedefId: activeHareket.Id);
             }
         }
@@ -946,7 +946,7 @@ public static class GiderEndpointRouteBuilderExtensions
                     yeniId, yeniKasaHesapId, "CIKIS", tutarKurus,
                     "GIDER", $"TEK-{yeniId[..8]}", "Gider", giderId,
                     aciklama: belgeNo is null ? "Gider ödemesi" : $"Gider ödemesi ({belgeNo})",
-                    isDate: isDate, now: now, ct: ct);
+                    shiftId: null, businessDate: isDate, now: now, ct: ct);
             }
         }
     }

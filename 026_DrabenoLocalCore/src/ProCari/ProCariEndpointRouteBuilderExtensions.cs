@@ -87,7 +87,7 @@ public static class ProCariEndpointRouteBuilderExtensions
         CancellationToken ct)
     {
         var scope = AuthenticatedScope.From(user);
-        await using var conn = factory.Create();
+        using var conn = factory.Create();
         conn.Open();
         var enabled = await ProCariStore.IsEnabledAsync(conn, null, scope.TenantId, ct);
         return Results.Ok(new { enabled });
@@ -141,7 +141,7 @@ public static class ProCariEndpointRouteBuilderExtensions
         CancellationToken ct)
     {
         var scope = AuthenticatedScope.From(user);
-        await using var conn = factory.Create();
+        using var conn = factory.Create();
         conn.Open();
         var rules = await ProCariStore.LoadRulesAsync(conn, null, dialect, scope.TenantId, ct, false);
         // Only ACTIVE memberships are counted. Rules without members are missing from the
@@ -162,7 +162,7 @@ public static class ProCariEndpointRouteBuilderExtensions
         CancellationToken ct)
     {
         var scope = AuthenticatedScope.From(user);
-        await using var conn = factory.Create();
+        using var conn = factory.Create();
         conn.Open();
         var rule = await ProCariStore.LoadRuleAsync(conn, null, dialect, scope.TenantId, id, ct, false);
         if (rule is null) return NotFound("Kural bulunamadı.", "PRO_CARI_RULE_NOT_FOUND");
@@ -349,7 +349,7 @@ public static class ProCariEndpointRouteBuilderExtensions
         CancellationToken ct)
     {
         var scope = AuthenticatedScope.From(user);
-        await using var conn = factory.Create();
+        using var conn = factory.Create();
         conn.Open();
         var now = clock.GetUtcNow();
         var rules = (await ProCariStore.LoadRulesAsync(conn, null, dialect, scope.TenantId, ct, true))
@@ -403,7 +403,7 @@ public static class ProCariEndpointRouteBuilderExtensions
         CancellationToken ct)
     {
         var scope = AuthenticatedScope.From(user);
-        await using var conn = factory.Create();
+        using var conn = factory.Create();
         conn.Open();
         var now = clock.GetUtcNow();
         var enabled = await ProCariStore.IsEnabledAsync(conn, null, scope.TenantId, ct);
@@ -735,7 +735,7 @@ public static class ProCariEndpointRouteBuilderExtensions
         CancellationToken ct)
     {
         var scope = AuthenticatedScope.From(user);
-        await using var conn = factory.Create();
+        using var conn = factory.Create();
         conn.Open();
         var snapshot = await ProCariSaleSnapshots.LoadAsync(conn, null, scope.TenantId, saleId, ct);
         return snapshot is null
@@ -830,7 +830,7 @@ public static class ProCariEndpointRouteBuilderExtensions
         // given.
         var result = await TransactionRetry.ExecuteWithSerializationRetryAsync(async () =>
         {
-            await using var conn = factory.Create();
+            using var conn = factory.Create();
             conn.Open();
             using var tx = conn.BeginTransaction(System.Data.IsolationLevel.Serializable);
             try

@@ -8,7 +8,6 @@ using Drabeno.Sync.Contracts;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
 using Drabeno.LocalCore.Licensing.Modules;
-using Drabeno.LocalCore.Persistence;
 using Drabeno.LocalCore.Treasury;
 using Drabeno.LocalCore.Cari;
 using Drabeno.Primitives;
@@ -453,8 +452,8 @@ public static class AlisFaturasiEndpointRouteBuilderExtensions
                 await StockMovementEvents.EmitAsync(conn, tx, dialect, scope.TenantId, scope.BranchId, scope.TerminalId,
                     new StockMovementEvents.Movement(movementId, scope.WarehouseId, line.ProductId.Trim(), variantId,
                         product.Name, "PURCHASE", line.Miktar, product.Unit, line.BirimMaliyetKurus, satirMatrah,
-                        faturaId, "PURCHASE", null, null, null, null, movementId, supplierId: tedarikciId,
-                        note: belgeNo is null ? "Alış faturası" : $"Alış faturası ({belgeNo})", actingUserId: scope.UserId), now, ct);
+                        faturaId, "PURCHASE", null, null, null, null, movementId, SupplierId: tedarikciId,
+                        Note: belgeNo is null ? "Alış faturası" : $"Alış faturası ({belgeNo})", UserId: scope.UserId), now, ct);
                 // The snapshot is raised by the scaled quantity, and the movement id is recorded
                 // alongside.
                 await conn.ExecuteAsync(new CommandDefinition(dialect.UpsertStockSnapshot,
@@ -803,7 +802,7 @@ public static class AlisFaturasiEndpointRouteBuilderExtensions
                     new StockMovementEvents.Movement(revId, warehouseId, line.ProductId, variantId, line.ProductName,
                         "PURCHASE", -line.Miktar, line.Birim, line.BirimMaliyetKurus, -line.SatirMatrahKurus, faturaId,
                         "PURCHASE", null, null, null, Ulid.Derive($"AFM{line.LineNo}", faturaId), revId,
-                        supplierId: header.TedarikciCariId, note: "Alış faturası iptali", actingUserId: scope.UserId), now, ct);
+                        SupplierId: header.TedarikciCariId, Note: "Alış faturası iptali", UserId: scope.UserId), now, ct);
                 // A negative delta undoes the quantity the original line added to the snapshot.
                 await conn.ExecuteAsync(new CommandDefinition(dialect.UpsertStockSnapshot,
                     new { scope.TenantId, BranchId = branchId, WarehouseId = warehouseId, line.ProductId, VariantId = variantId, Delta = -line.Miktar, MovementId = revId, Now = now },
@@ -859,7 +858,7 @@ public static class AlisFaturasiEndpointRouteBuilderExtensions
                         "AlisFaturasi", faturaId, null,
                         "Alış faturası iptali: kasa ters kaydı",
                         kasaLeg.BusinessDate ?? await Domain.BusinessDay.ForBranchAsync(conn, tx, scope.BranchId, now, ct),
-                        now, ct, reversalOfId: kasaLeg.Id);
+                        now, ct, tersKayitHedefId: kasaLeg.Id);
                 }
             }
 
@@ -918,27 +917,3 @@ public static class AlisFaturasiEndpointRouteBuilderExtensions
 
     private sealed record KasaLegRow(string Id, string KasaHesapId, string Yon, long TutarKurus, string? BusinessDate);
 }
-
-public sealed record CreateAlisFaturasiRequest(
-    string TedarikciCariId,
-    string Tarih,
-    string OdemeYontemi,
-    List<CreateAlisFaturasiLineRequest> Lines,
-    string? BelgeNo,
-    long IskontoKurus,
-    string? Aciklama,
-    bool? StokEtkisi,
-    string? PurchaseOrderId);
-
-/// <summary>
-/// Miktar is in thousandths of a unit. KdvOraniBp is in basis points, where 10000 means 100%.
-/// </summary>
-public sealed record CreateAlisFaturasiLineRequest(
-    string ProductId,
-    string? VariantId,
-    long Miktar,
-    long BirimMaliyetKurus,
-    int KdvOraniBp,
-    long? SatirMatrahKurus,
-    long? SatirKdvKurus,
-    string? PurchaseOrderLineId = null);

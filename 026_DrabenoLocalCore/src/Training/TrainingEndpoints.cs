@@ -71,7 +71,7 @@ public static class TrainingEndpoints
                 return Results.Ok(new TrainingMeResponse(
                     new TrainingOnboardingDto("NOT_OFFERED", false, 0),
                     System.Array.Empty<TrainingProgressDto>(),
-                    Authenticated: false));
+                    Persisted: false));
         }
 
         var scope = AuthenticatedScope.From(user);   // Staff only, by construction
@@ -87,7 +87,7 @@ public static class TrainingEndpoints
         return Results.Ok(new TrainingMeResponse(
             me,
             progress.Select(ToDto).ToList(),
-            Authenticated: true));
+            Persisted: true));
     }
 
     private static async Task<IResult> SetOnboardingAsync(

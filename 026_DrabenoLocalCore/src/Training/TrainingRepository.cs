@@ -61,8 +61,8 @@ public sealed class TrainingRepository : ITrainingRepository
         return rows.Select(r => r.ToRow()).ToList();
     }
 
-    public async Task<(bool Applied, TrainingOnboardingDto Current)> SetOnboardingAsync(
-        string tenantId, string userId, string terminalId, string status, string nowUtc, CancellationToken ct)
+    public async Task<(bool applied, TrainingOnboardingDto row)> SetOnboardingAsync(
+        string tenantId, string userId, string? terminalId, string status, string nowUtc, CancellationToken ct)
     {
         using var conn = _factory.Create();
         conn.Open();

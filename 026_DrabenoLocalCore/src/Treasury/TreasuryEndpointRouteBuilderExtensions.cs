@@ -402,7 +402,7 @@ public static class TreasuryEndpointRouteBuilderExtensions
         // The event is written through the same transaction, so it is committed only together with
         // the account change and its audit row.
         await MasterDataEvents.EmitAsync(conn, tx, dialect, scope.TenantId, scope.BranchId, scope.TerminalId,
-            "KasaHesap", kasaId, "KasaHesapUpserted", payload.Value.IntegrationVersion, payload.Value.PayloadJson, now, ct);
+            "KasaHesap", kasaId, "KasaHesapUpserted", payload.Value.Version, payload.Value.Payload, now, ct);
     }
 
     // -------------------------------------------------------------------------

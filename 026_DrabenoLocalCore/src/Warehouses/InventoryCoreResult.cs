@@ -17,4 +17,14 @@ public static class InventoryCoreHttp
         expectedVersion is { } expected && expected != currentVersion
             ? InventoryCoreFailure.VersionConflict(entityLabel, currentVersion)
             : null;
+
+    /// <summary>Çekirdek hatayı HTTP sonucuna çevirir; sürüm çakışması güncel sürümü de taşır.</summary>
+    public static IResult Map(this InventoryCoreFailure failure) => failure.Kind switch
+    {
+        InventoryCoreFailureKind.NotFound => Results.NotFound(new { message = failure.Message, code = failure.Code }),
+        InventoryCoreFailureKind.Forbidden => Results.Json(new { message = failure.Message, code = failure.Code }, statusCode: StatusCodes.Status403Forbidden),
+        InventoryCoreFailureKind.Conflict => Results.Conflict(new { message = failure.Message, code = failure.Code }),
+        InventoryCoreFailureKind.VersionConflict => Results.Conflict(new { message = failure.Message, code = failure.Code, currentVersion = failure.CurrentVersion }),
+        _ => Results.BadRequest(new { message = failure.Message, code = failure.Code }),
+    };
 }

@@ -1,5 +1,3 @@
-using Drabeno.LocalCore.Database;
-
 namespace Drabeno.LocalCore.Warehouses;
 
 /// <summary>

@@ -679,10 +679,10 @@ public static class StockWasteEndpointRouteBuilderExtensions
                     var recipeMovements = written.Skip(movementsBefore).ToList();
                     lineResults.Add(new StockWasteLineResult(
                         i, productId, null, info.Name, line.Quantity, info.Unit,
-                        UpdatedStock: true,
+                        ExpandedFromRecipe: true,
                         StockMovementWritten: recipeMovements.Count > 0,
                         SkipReason: recipeMovements.Count > 0 ? null : "RECIPE_NO_COMPONENTS",
-                        TotalCost: recipeMovements.Sum(m => m.TotalCostMinor),
+                        TotalCostMinor: recipeMovements.Sum(m => m.TotalCostMinor),
                         Warnings: resolution.Warnings));
                 }
                 else if (!info.TrackStock)
@@ -690,8 +690,8 @@ public static class StockWasteEndpointRouteBuilderExtensions
                     // Stok takibi kapalı: atlanır — nedeni satır sonucuna yansır.
                     lineResults.Add(new StockWasteLineResult(
                         i, productId, NullIfEmpty(variantId), info.Name, line.Quantity, info.Unit,
-                        UpdatedStock: false, StockMovementWritten: false, SkipReason: "STOCK_TRACKING_DISABLED",
-                        TotalCost: 0, Warnings: Array.Empty<string>()));
+                        ExpandedFromRecipe: false, StockMovementWritten: false, SkipReason: "STOCK_TRACKING_DISABLED",
+                        TotalCostMinor: 0, Warnings: Array.Empty<string>()));
                 }
                 else
                 {
@@ -707,10 +707,10 @@ public static class StockWasteEndpointRouteBuilderExtensions
                         info.PurchasePrice, totalCost, note);
                     lineResults.Add(new StockWasteLineResult(
                         i, productId, NullIfEmpty(variantId), info.Name, line.Quantity, info.Unit,
-                        UpdatedStock: false,
+                        ExpandedFromRecipe: false,
                         StockMovementWritten: written.Count > movementsBefore,
                         SkipReason: written.Count > movementsBefore ? null : "DUPLICATE",
-                        TotalCost: totalCost,
+                        TotalCostMinor: totalCost,
                         Warnings: Array.Empty<string>()));
                 }
             }
@@ -744,7 +744,7 @@ public static class StockWasteEndpointRouteBuilderExtensions
                     movements = written.Select(m => new { movementId = m.MovementId, sourceProductId = m.SourceProductId }),
                 }, nowOffset, ct);
             tx.Commit();
-            return Results.Ok(new StockWasteResponse(documentId, Replayed: false, reasonCode, warehouseId,
+            return Results.Ok(new StockWasteResponse(documentId, Duplicate: false, reasonCode, warehouseId,
                 total, negativeStockWarning, lineResults, written));
         }
         catch (StockWasteEndpointRouteBuilderExtensions.WasteRejectedException exception)
@@ -840,7 +840,7 @@ public static class StockWasteEndpointRouteBuilderExtensions
         // Line results are not stored, so a replay returns an empty Lines list and
         // NegativeStockWarning false. The total is summed from the stored movements.
         return Results.Ok(new StockWasteResponse(
-            documentId, Replayed: true, stored.ReasonCode, stored.WarehouseId,
+            documentId, Duplicate: true, stored.ReasonCode, stored.WarehouseId,
             movements.Sum(m => m.TotalCostMinor), NegativeStockWarning: false,
             Lines: Array.Empty<StockWasteLineResult>(), Movements: movements));
     }

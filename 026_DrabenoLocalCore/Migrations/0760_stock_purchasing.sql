@@ -1,0 +1,50 @@
+-- Kasa transferleri (Treasury): iki kasa hesabı arası transfer başlığı; bacaklar kasa_hareket'te.
+CREATE TABLE kasa_transfer (
+    id               TEXT PRIMARY KEY,
+    tenant_id        TEXT NOT NULL,
+    kaynak_hesap_id  TEXT NOT NULL,
+    hedef_hesap_id   TEXT NOT NULL,
+    tutar_kurus      BIGINT NOT NULL,
+    tarih            TIMESTAMPTZ NOT NULL,
+    aciklama         TEXT,
+    durum            TEXT NOT NULL,
+    idempotency_key  TEXT,
+    actor_user_id    TEXT,
+    created_at       TIMESTAMPTZ NOT NULL
+);
+CREATE INDEX ix_kasa_transfer_tenant_tarih ON kasa_transfer (tenant_id, tarih);
+
+-- Eğitim profili (Training): kullanıcı başına teklif durumu ve senaryo başına ilerleme önbelleği.
+CREATE TABLE training_user_state (
+    tenant_id             TEXT NOT NULL,
+    user_id               TEXT NOT NULL,
+    onboarding_status     TEXT NOT NULL,
+    offer_eligible        INTEGER NOT NULL DEFAULT 1,
+    offer_count           BIGINT NOT NULL DEFAULT 0,
+    first_offered_at_utc  TEXT,
+    decided_at_utc        TEXT,
+    last_terminal_id      TEXT,
+    updated_at_utc        TEXT NOT NULL,
+    PRIMARY KEY (tenant_id, user_id)
+);
+
+CREATE TABLE training_progress (
+    tenant_id           TEXT NOT NULL,
+    user_id             TEXT NOT NULL,
+    scenario_id         TEXT NOT NULL,
+    track               TEXT NOT NULL,
+    scenario_version    BIGINT NOT NULL,
+    status              TEXT NOT NULL,
+    current_step_id     TEXT,
+    completed_step_ids  TEXT NOT NULL DEFAULT '[]',
+    total_steps         BIGINT NOT NULL,
+    attempt             BIGINT NOT NULL,
+    ever_completed      INTEGER NOT NULL DEFAULT 0,
+    started_at_utc      TEXT,
+    completed_at_utc    TEXT,
+    last_terminal_id    TEXT,
+    updated_at_utc      TEXT NOT NULL,
+    PRIMARY KEY (tenant_id, user_id, scenario_id)
+);
+
+INSERT INTO schema_migrations (version, applied_at) VALUES ('0760_stock_purchasing', CURRENT_TIMESTAMP);
