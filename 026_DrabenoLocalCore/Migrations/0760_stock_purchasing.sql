@@ -1,3 +1,14 @@
+-- Kasa hesap yönetimi (Treasury) hesap kodunu, para birimini, banka bilgisini, durumunu ve sürümünü okur/yazar.
+ALTER TABLE kasa_hesap ADD COLUMN kod TEXT;
+ALTER TABLE kasa_hesap ADD COLUMN para_birimi TEXT NOT NULL DEFAULT 'TRY';
+ALTER TABLE kasa_hesap ADD COLUMN banka_adi TEXT;
+ALTER TABLE kasa_hesap ADD COLUMN hesap_no TEXT;
+ALTER TABLE kasa_hesap ADD COLUMN iban TEXT;
+ALTER TABLE kasa_hesap ADD COLUMN is_active INTEGER NOT NULL DEFAULT 1;
+ALTER TABLE kasa_hesap ADD COLUMN updated_at TIMESTAMPTZ;
+ALTER TABLE kasa_hesap ADD COLUMN row_version BIGINT NOT NULL DEFAULT 1;
+ALTER TABLE kasa_odeme_yontemi_eslesme ADD COLUMN updated_at TIMESTAMPTZ;
+
 -- Kasa transferleri (Treasury): iki kasa hesabı arası transfer başlığı; bacaklar kasa_hareket'te.
 CREATE TABLE kasa_transfer (
     id               TEXT PRIMARY KEY,

@@ -1,0 +1,76 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Drabeno.LocalCore.Domain;
+using Drabeno.LocalCore.Tests.Start;
+
+namespace Drabeno.LocalCore.Tests.Stock;
+
+public sealed class StockTreasuryTrainingTests
+{
+    private static async Task<JsonElement> PostAsync(HttpClient client, string url, object body, string? key = null)
+    {
+        using var post = new HttpRequestMessage(HttpMethod.Post, url) { Content = JsonContent.Create(body) };
+        if (key is not null) post.Headers.Add("Idempotency-Key", key);
+        var response = await client.SendAsync(post);
+        Assert.True(response.IsSuccessStatusCode, $"{url}: {(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
+        return await response.Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    private static async Task<long> BalanceAsync(HttpClient client, string kasaId) =>
+        (await client.GetFromJsonAsync<JsonElement>($"/backoffice/kasa-hesap/{kasaId}/bakiye")).GetProperty("bakiyeKurus").GetInt64();
+
+    [Fact]
+    public async Task A_cash_transfer_moves_the_amount_between_accounts_once_even_when_repeated()
+    {
+        using var host = new LocalCoreHost();
+        var client = await FirstSetup.SignedInAsync(host);
+        var (kasa, banka, transfer) = (Ulid.NewUlid(), Ulid.NewUlid(), Ulid.NewUlid());
+        await PostAsync(client, "/backoffice/kasa-hesap", new { kod = "K1", ad = "Merkez kasa", tip = "NAKIT_KASA" }, kasa);
+        await PostAsync(client, "/backoffice/kasa-hesap", new { kod = "B1", ad = "Ziraat", tip = "BANKA" }, banka);
+        await PostAsync(client, $"/backoffice/kasa-hesap/{kasa}/acilis-bakiyesi", new { tutarKurus = 100_000L }, Ulid.NewUlid());
+
+        var body = new { kaynakHesapId = kasa, hedefHesapId = banka, tutarKurus = 30_000L, aciklama = "Bankaya yatırılan" };
+        var first = await PostAsync(client, "/backoffice/kasa-transfer", body, transfer);
+        var replay = await PostAsync(client, "/backoffice/kasa-transfer", body, transfer);
+
+        Assert.Equal(70_000L, first.GetProperty("kaynakBakiyeKurus").GetInt64());
+        Assert.True(replay.GetProperty("existed").GetBoolean());
+        Assert.Equal(70_000L, await BalanceAsync(client, kasa));
+        Assert.Equal(30_000L, await BalanceAsync(client, banka));
+        var list = await client.GetFromJsonAsync<JsonElement>("/backoffice/kasa-transfer");
+        Assert.Single(list.GetProperty("items").EnumerateArray());
+    }
+
+    [Fact]
+    public async Task A_waste_reason_made_in_the_back_office_is_offered_for_write_offs_until_it_is_removed()
+    {
+        using var host = new LocalCoreHost();
+        var client = await FirstSetup.SignedInAsync(host);
+        var reason = await PostAsync(client, "/backoffice/waste-reasons", new { label = "Bozulma" });
+        var id = reason.GetProperty("id").GetString();
+
+        var offered = await client.GetFromJsonAsync<JsonElement>("/stock/waste-reasons");
+        (await client.DeleteAsync($"/backoffice/waste-reasons/{id}")).EnsureSuccessStatusCode();
+        var afterDelete = await client.GetFromJsonAsync<JsonElement>("/stock/waste-reasons");
+
+        Assert.Contains(offered.EnumerateArray(), r => r.GetProperty("id").GetString() == id);
+        Assert.DoesNotContain(afterDelete.EnumerateArray(), r => r.GetProperty("id").GetString() == id);
+    }
+
+    [Fact]
+    public async Task A_training_start_is_kept_for_the_user_and_a_step_back_to_offered_is_refused()
+    {
+        using var host = new LocalCoreHost();
+        var client = await FirstSetup.SignedInAsync(host);
+
+        var started = await client.PutAsJsonAsync("/training/me/onboarding", new { status = "STARTED" });
+        var back = await client.PutAsJsonAsync("/training/me/onboarding", new { status = "OFFERED" });
+        var me = await client.GetFromJsonAsync<JsonElement>("/training/me");
+
+        Assert.Equal(HttpStatusCode.OK, started.StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, back.StatusCode);
+        Assert.Equal("STARTED", me.GetProperty("onboarding").GetProperty("status").GetString());
+        Assert.True(me.GetProperty("persisted").GetBoolean());
+    }
+}
