@@ -58,4 +58,61 @@ CREATE TABLE training_progress (
     PRIMARY KEY (tenant_id, user_id, scenario_id)
 );
 
+-- Cari hareketleri (Cari defteri): satış, ödeme, gider ve alış faturası bacakları; düzeltme satırı hedefini taşır.
+CREATE TABLE cari_hareket (
+    id                   TEXT PRIMARY KEY,
+    tenant_id            TEXT NOT NULL,
+    branch_id            TEXT,
+    terminal_id          TEXT,
+    user_id              TEXT,
+    cari_id              TEXT NOT NULL,
+    tarih                TIMESTAMPTZ NOT NULL,
+    yon                  TEXT NOT NULL,
+    tutar_kurus          BIGINT NOT NULL,
+    kaynak               TEXT NOT NULL,
+    kaynak_id            TEXT,
+    aciklama             TEXT,
+    odeme_turu           TEXT,
+    ters_kayit_hedef_id  TEXT,
+    idempotency_key      TEXT,
+    created_at           TIMESTAMPTZ NOT NULL
+);
+CREATE INDEX ix_cari_hareket_cari ON cari_hareket (cari_id);
+CREATE INDEX ix_cari_hareket_kaynak ON cari_hareket (tenant_id, kaynak, kaynak_id);
+
+-- Giderler (Gider): kategori ve gider kaydı; ödeme kasa/cari hareketi olarak da yazılır.
+CREATE TABLE gider_kategori (
+    id           TEXT PRIMARY KEY,
+    tenant_id    TEXT NOT NULL,
+    ad           TEXT NOT NULL,
+    is_active    INTEGER NOT NULL DEFAULT 1,
+    row_version  BIGINT NOT NULL DEFAULT 1,
+    created_at   TIMESTAMPTZ NOT NULL,
+    updated_at   TIMESTAMPTZ NOT NULL
+);
+
+CREATE TABLE gider (
+    id                 TEXT PRIMARY KEY,
+    tenant_id          TEXT NOT NULL,
+    branch_id          TEXT,
+    terminal_id        TEXT,
+    user_id            TEXT,
+    kategori_id        TEXT NOT NULL,
+    tarih              TIMESTAMPTZ NOT NULL,
+    tutar_kurus        BIGINT NOT NULL,
+    kdv_orani          INTEGER NOT NULL DEFAULT 0,
+    kdv_tutari_kurus   BIGINT NOT NULL DEFAULT 0,
+    matrah_kurus       BIGINT NOT NULL DEFAULT 0,
+    odeme_yontemi      TEXT NOT NULL,
+    tedarikci_cari_id  TEXT,
+    belge_no           TEXT,
+    aciklama           TEXT,
+    is_active          INTEGER NOT NULL DEFAULT 1,
+    idempotency_key    TEXT,
+    row_version        BIGINT NOT NULL DEFAULT 1,
+    created_at         TIMESTAMPTZ NOT NULL,
+    updated_at         TIMESTAMPTZ NOT NULL
+);
+CREATE INDEX ix_gider_tenant_tarih ON gider (tenant_id, tarih);
+
 INSERT INTO schema_migrations (version, applied_at) VALUES ('0760_stock_purchasing', CURRENT_TIMESTAMP);

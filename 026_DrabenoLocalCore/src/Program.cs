@@ -918,6 +918,7 @@ global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFi
 global::Drabeno.LocalCore.Warehouses.StockWasteEndpointRouteBuilderExtensions.MapStockWasteEndpoints(app);
 global::Drabeno.LocalCore.Treasury.TreasuryEndpointRouteBuilderExtensions.MapTreasuryEndpoints(app);
 global::Drabeno.LocalCore.Training.TrainingEndpoints.MapTrainingEndpoints(app);
+global::Drabeno.LocalCore.Gider.GiderEndpointRouteBuilderExtensions.MapGiderEndpoints(app);
 // Katalog: ürün, kategori, depo/stok hareketi, fiyat ve ürün barkodu uçları.
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapCatalogEndpoints(app);
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapProductBarcodeEndpoints(app);

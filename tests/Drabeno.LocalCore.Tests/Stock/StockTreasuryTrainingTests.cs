@@ -59,6 +59,27 @@ public sealed class StockTreasuryTrainingTests
     }
 
     [Fact]
+    public async Task An_expense_is_booked_once_and_the_category_report_splits_its_vat()
+    {
+        using var host = new LocalCoreHost();
+        var client = await FirstSetup.SignedInAsync(host);
+        var kategori = (await PostAsync(client, "/backoffice/gider-kategori", new { ad = "Kira" })).GetProperty("id").GetString();
+        var body = new { kategoriId = kategori, tarih = "2026-12-01", tutarKurus = 11_800L, kdvOraniBp = 1800, odemeYontemi = "havale" };
+        var key = Ulid.NewUlid();
+
+        await PostAsync(client, "/backoffice/gider", body, key);
+        var replay = await PostAsync(client, "/backoffice/gider", body, key);
+        var report = await client.GetFromJsonAsync<JsonElement>("/backoffice/gider/report");
+
+        Assert.True(replay.GetProperty("replay").GetBoolean());
+        var kira = Assert.Single(report.GetProperty("items").EnumerateArray());
+        Assert.Equal(1, kira.GetProperty("giderSayisi").GetInt64());
+        Assert.Equal(11_800L, kira.GetProperty("toplamTutarKurus").GetInt64());
+        Assert.Equal(1_800L, kira.GetProperty("toplamKdvKurus").GetInt64());
+        Assert.Equal(10_000L, kira.GetProperty("toplamMatrahKurus").GetInt64());
+    }
+
+    [Fact]
     public async Task A_training_start_is_kept_for_the_user_and_a_step_back_to_offered_is_refused()
     {
         using var host = new LocalCoreHost();
