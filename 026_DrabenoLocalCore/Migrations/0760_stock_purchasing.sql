@@ -115,4 +115,42 @@ CREATE TABLE gider (
 );
 CREATE INDEX ix_gider_tenant_tarih ON gider (tenant_id, tarih);
 
+-- Satın alma siparişleri (Warehouses): taslak → gönderildi → kısmen/tamamen teslim alındı ya da iptal.
+CREATE TABLE purchase_orders (
+    id                TEXT PRIMARY KEY,
+    tenant_id         TEXT NOT NULL,
+    branch_id         TEXT NOT NULL,
+    warehouse_id      TEXT NOT NULL,
+    supplier_cari_id  TEXT,
+    document_no       TEXT NOT NULL,
+    status            TEXT NOT NULL,
+    expected_at       DATE,
+    note              TEXT,
+    created_by        TEXT,
+    receipt_round     INTEGER NOT NULL DEFAULT 0,
+    idempotency_key   TEXT,
+    sent_at           TIMESTAMPTZ,
+    received_at       TIMESTAMPTZ,
+    cancelled_at      TIMESTAMPTZ,
+    created_at        TIMESTAMPTZ NOT NULL,
+    updated_at        TIMESTAMPTZ NOT NULL,
+    row_version       BIGINT NOT NULL DEFAULT 1
+);
+CREATE INDEX ix_purchase_orders_branch ON purchase_orders (tenant_id, branch_id, status);
+
+CREATE TABLE purchase_order_lines (
+    id                 TEXT PRIMARY KEY,
+    order_id           TEXT NOT NULL,
+    line_no            INTEGER NOT NULL,
+    product_id         TEXT NOT NULL,
+    variant_id         TEXT NOT NULL DEFAULT '',
+    quantity           BIGINT NOT NULL,
+    received_quantity  BIGINT NOT NULL DEFAULT 0,
+    unit               TEXT,
+    unit_cost          BIGINT,
+    vat_rate_bp        INTEGER NOT NULL DEFAULT 0,
+    created_at         TIMESTAMPTZ NOT NULL
+);
+CREATE INDEX ix_purchase_order_lines_order ON purchase_order_lines (order_id);
+
 INSERT INTO schema_migrations (version, applied_at) VALUES ('0760_stock_purchasing', CURRENT_TIMESTAMP);

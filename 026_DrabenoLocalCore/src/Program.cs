@@ -919,6 +919,7 @@ global::Drabeno.LocalCore.Warehouses.StockWasteEndpointRouteBuilderExtensions.Ma
 global::Drabeno.LocalCore.Treasury.TreasuryEndpointRouteBuilderExtensions.MapTreasuryEndpoints(app);
 global::Drabeno.LocalCore.Training.TrainingEndpoints.MapTrainingEndpoints(app);
 global::Drabeno.LocalCore.Gider.GiderEndpointRouteBuilderExtensions.MapGiderEndpoints(app);
+global::Drabeno.LocalCore.Warehouses.PurchaseOrderEndpointRouteBuilderExtensions.MapPurchaseOrderEndpoints(app);
 // Katalog: ürün, kategori, depo/stok hareketi, fiyat ve ürün barkodu uçları.
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapCatalogEndpoints(app);
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapProductBarcodeEndpoints(app);

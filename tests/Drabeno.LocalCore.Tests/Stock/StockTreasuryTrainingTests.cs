@@ -80,6 +80,37 @@ public sealed class StockTreasuryTrainingTests
     }
 
     [Fact]
+    public async Task A_purchase_order_is_numbered_once_and_can_be_sent_only_from_draft()
+    {
+        using var host = new LocalCoreHost();
+        var client = await FirstSetup.SignedInAsync(host);
+        var product = await PostAsync(client, "/backoffice/products", new
+        {
+            name = "Un 5 kg", unit = "adet", isWeighted = false, purchasePrice = 9000L, salePrice = 12000L,
+            vatRateBp = 100, taxMode = "Inclusive", criticalStock = 0L, openingStock = 0L,
+        });
+        var warehouses = await client.GetFromJsonAsync<JsonElement>("/backoffice/warehouses");
+        var body = new
+        {
+            warehouseId = warehouses.GetProperty("items")[0].GetProperty("id").GetString(),
+            lines = new[] { new { productId = product.GetProperty("productId").GetString(), variantId = "", quantity = 20_000L, unitCost = 9000L } },
+        };
+        var key = Ulid.NewUlid();
+
+        var order = await PostAsync(client, "/backoffice/purchase-orders", body, key);
+        var replay = await PostAsync(client, "/backoffice/purchase-orders", body, key);
+        var id = order.GetProperty("id").GetString();
+        var sent = await PostAsync(client, $"/backoffice/purchase-orders/{id}/send", new { });
+        var again = await client.PostAsJsonAsync($"/backoffice/purchase-orders/{id}/send", new { });
+
+        Assert.Equal("SAT-000001", order.GetProperty("documentNo").GetString());
+        Assert.Equal(id, replay.GetProperty("id").GetString());
+        Assert.True(replay.GetProperty("duplicate").GetBoolean());
+        Assert.Equal("SENT", sent.GetProperty("status").GetString());
+        Assert.Equal(HttpStatusCode.Conflict, again.StatusCode);
+    }
+
+    [Fact]
     public async Task A_training_start_is_kept_for_the_user_and_a_step_back_to_offered_is_refused()
     {
         using var host = new LocalCoreHost();
