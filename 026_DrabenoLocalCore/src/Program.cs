@@ -625,7 +625,7 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.RestaurantOrderBr
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineOrderEventBus>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMarketplaceService>();
 
-// Stok/kasa/eğitim (Warehouses zayi, Treasury, Training): eğitim deposu ve bu uçların izin politikaları.
+// Stok/satın alma/kasa/gider/eğitim (Warehouses, Treasury, Gider, Training): eğitim deposu ve kasa/zayi izin politikaları.
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Training.ITrainingRepository, global::Drabeno.LocalCore.Training.TrainingRepository>();
 builder.Services.AddAuthorization(options =>
 {
@@ -914,7 +914,7 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
-// Stok/kasa/eğitim: zayi nedenleri ve zayi yazımı, kasa hesapları/transferleri, eğitim profili.
+// Stok/satın alma/kasa/gider/eğitim: zayi, kasa hesap/transfer, eğitim profili, gider ve satın alma siparişi uçları.
 global::Drabeno.LocalCore.Warehouses.StockWasteEndpointRouteBuilderExtensions.MapStockWasteEndpoints(app);
 global::Drabeno.LocalCore.Treasury.TreasuryEndpointRouteBuilderExtensions.MapTreasuryEndpoints(app);
 global::Drabeno.LocalCore.Training.TrainingEndpoints.MapTrainingEndpoints(app);
