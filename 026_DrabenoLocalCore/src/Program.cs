@@ -635,6 +635,17 @@ builder.Services.AddSingleton<Drabeno.LocalCore.Restaurant.WaiterPresenceTracker
 builder.Services.AddHostedService<Drabeno.LocalCore.Restaurant.QrMenuPublishWorker>();
 builder.Services.AddHostedService<Drabeno.LocalCore.Restaurant.OpenCheckSnapshotWorker>();
 builder.Services.AddHostedService<Drabeno.LocalCore.Restaurant.QrPendingTimeoutWorker>();
+// Stok/satın alma/kasa/gider/eğitim (Warehouses, Treasury, Gider, Training): eğitim deposu ve kasa/zayi izin politikaları.
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Training.ITrainingRepository, global::Drabeno.LocalCore.Training.TrainingRepository>();
+builder.Services.AddAuthorization(options =>
+{
+    foreach (var permission in new[] { "kasa.view", "kasa.manage", "kasa.hareket.create" })
+        options.AddPolicy(permission, policy => policy.RequireAssertion(ctx => Permissions.Has(ctx.User, permission)));
+    options.AddPolicy(global::Drabeno.LocalCore.Warehouses.StockWasteEndpointRouteBuilderExtensions.ReadPolicy,
+        policy => policy.RequireAssertion(ctx => Permissions.Has(ctx.User, Permissions.StockWasteView)
+            || Permissions.Has(ctx.User, Permissions.StockWasteCreate)));
+});
+
 var app = builder.Build();
 
 // İstek günlüğü: en başta çalışır ki port filtrelerinin yanıtları da kimlik alsın ve sayılsın.
@@ -936,6 +947,12 @@ global::Drabeno.LocalCore.Sales.ReturnEndpointRouteBuilderExtensions.MapReturnEn
 global::Drabeno.LocalCore.Sales.RetailPackageOrderEndpointRouteBuilderExtensions.MapRetailPackageOrderEndpoints(app);
 global::Drabeno.LocalCore.PaymentMethods.PaymentMethodEndpointRouteBuilderExtensions.MapPaymentMethodEndpoints(app);
 global::Drabeno.LocalCore.DayEnd.DayEndEndpoints.MapDayEndEndpoints(app);
+// Stok/satın alma/kasa/gider/eğitim: zayi, kasa hesap/transfer, eğitim profili, gider ve satın alma siparişi uçları.
+global::Drabeno.LocalCore.Warehouses.StockWasteEndpointRouteBuilderExtensions.MapStockWasteEndpoints(app);
+global::Drabeno.LocalCore.Treasury.TreasuryEndpointRouteBuilderExtensions.MapTreasuryEndpoints(app);
+global::Drabeno.LocalCore.Training.TrainingEndpoints.MapTrainingEndpoints(app);
+global::Drabeno.LocalCore.Gider.GiderEndpointRouteBuilderExtensions.MapGiderEndpoints(app);
+global::Drabeno.LocalCore.Warehouses.PurchaseOrderEndpointRouteBuilderExtensions.MapPurchaseOrderEndpoints(app);
 // Katalog: ürün, kategori, depo/stok hareketi, fiyat ve ürün barkodu uçları.
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapCatalogEndpoints(app);
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapProductBarcodeEndpoints(app);
