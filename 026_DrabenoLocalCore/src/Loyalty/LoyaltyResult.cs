@@ -27,7 +27,7 @@ public sealed record LoyaltyResult(
     /// <summary>JSON sözleşme adlarına ("eligibilityStatus" vb.) karşı büyük/küçük harf duyarsız okur.</summary>
     private static readonly JsonSerializerOptions ReadJson = new(JsonSerializerDefaults.Web);
 
-    public static LoyaltyResult Ok(JsonElement body, int httpStatus) =>
+    public static LoyaltyResult Ok(JsonElement body, int httpStatus = 200) =>
         new(LoyaltyStatus.Ok, body, httpStatus, null, null);
 
     /// <summary>
@@ -44,7 +44,7 @@ public sealed record LoyaltyResult(
     /// Null code or message is replaced by defaults, so ErrorCode and ErrorMessage are never null
     /// on a rejection.
     /// </summary>
-    public static LoyaltyResult Rejected(int httpStatus, string? code, string? message, JsonElement? body)
+    public static LoyaltyResult Rejected(int httpStatus, string? code, string? message, JsonElement? body = null)
         => new(
             LoyaltyStatus.Rejected, body, httpStatus,
             code ?? "REJECTED", message ?? "Sadakat platformu isteği reddetti.");

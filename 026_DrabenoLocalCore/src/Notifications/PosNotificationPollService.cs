@@ -56,7 +56,7 @@ public sealed class PosNotificationPollService : BackgroundService
     {
         // With no base URL configured, the service never polls.
         if (string.IsNullOrWhiteSpace(_baseUrl)) return;
-        var ready = await StartupReadiness.WaitAsync(_startup, stoppingToken: stoppingToken, logger: _logger, what: "Bildirim yoklaması");
+        var ready = await StartupReadiness.WaitAsync(_startup, _degraded, _logger, "Bildirim yoklaması", stoppingToken);
         if (!ready) return;
         try { await Task.Delay(_initialDelay, stoppingToken); } catch (OperationCanceledException) { return; }
 

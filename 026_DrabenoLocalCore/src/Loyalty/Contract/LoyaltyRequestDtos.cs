@@ -41,6 +41,9 @@ public class QuoteRequestDto
     [JsonPropertyName("taxTotalKurus")]
     public long TaxTotalKurus { get; set; }
 
+    [JsonPropertyName("loyaltyDiscountKurus")]
+    public long LoyaltyDiscountKurus { get; set; }
+
     [JsonPropertyName("lines")]
     public List<SaleLineSnapshotDoc> Lines { get; set; } = new();
 }
