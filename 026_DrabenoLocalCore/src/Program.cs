@@ -625,6 +625,25 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.RestaurantOrderBr
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineOrderEventBus>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMarketplaceService>();
 
+// Sadakat platformu, POS bildirimleri ve kurye hesap/mutabakat: servisler, outbox ve bildirim yoklaması.
+builder.Services.AddSingleton(global::Drabeno.LocalCore.Loyalty.LoyaltyOptions.FromConfiguration(builder.Configuration));
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Loyalty.LoyaltySettingsRepository>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Loyalty.LoyaltyOutboxRepository>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Loyalty.LoyaltySaleFeedQueue>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Loyalty.LoyaltySweeper>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Loyalty.LoyaltySnapshotBuilder>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Loyalty.LoyaltyCatalogExporter>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Loyalty.LoyaltyCatalogImageSync>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Loyalty.LoyaltyRedemptionService>();
+builder.Services.AddHttpClient(global::Drabeno.LocalCore.Loyalty.HttpLoyaltyClient.HttpClientName);
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Loyalty.ILoyaltyClient, global::Drabeno.LocalCore.Loyalty.HttpLoyaltyClient>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Loyalty.LoyaltyOutboxWorker>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<global::Drabeno.LocalCore.Loyalty.LoyaltyOutboxWorker>());
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Notifications.IPosNotificationRepository, global::Drabeno.LocalCore.Notifications.PosNotificationRepository>();
+builder.Services.AddHostedService<global::Drabeno.LocalCore.Notifications.PosNotificationPollService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Courier.CourierAccountService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Courier.CourierSettlementService>();
+
 var app = builder.Build();
 
 // İstek günlüğü: en başta çalışır ki port filtrelerinin yanıtları da kimlik alsın ve sayılsın.
@@ -903,6 +922,11 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
+// Sadakat platformu, POS bildirimleri ve kurye hesap/mutabakat uçları.
+global::Drabeno.LocalCore.Loyalty.LoyaltyPlatformEndpoints.MapLoyaltyPlatformEndpoints(app);
+global::Drabeno.LocalCore.Loyalty.LoyaltyRedeemEndpoints.MapLoyaltyRedeemEndpoints(app);
+global::Drabeno.LocalCore.Notifications.PosNotificationEndpoints.MapPosNotificationEndpoints(app);
+global::Drabeno.LocalCore.Courier.CourierEndpointRouteBuilderExtensions.MapCourierEndpoints(app);
 // Katalog: ürün, kategori, depo/stok hareketi, fiyat ve ürün barkodu uçları.
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapCatalogEndpoints(app);
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapProductBarcodeEndpoints(app);

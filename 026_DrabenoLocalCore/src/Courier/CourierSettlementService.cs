@@ -563,7 +563,7 @@ public sealed class CourierSettlementService
 
             // No receipt is printed for packages closed here.
             var close = await Sales.RetailPackageCloseFlow.CloseWithFiscalAsync(
-                p.SourceId, method, scope, printReceipt: false, request: null, _packages, _fiscal, _sales, _printQueue, _log, ct,
+                p.SourceId, method, scope, fiscalNotRequired: false, fiscalNotRequiredReason: null, _packages, _fiscal, _sales, _printQueue, _log, ct,
                 null, cardCollectedExternally, externalCardAmount);
             return new
             {

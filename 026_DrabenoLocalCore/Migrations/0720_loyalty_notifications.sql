@@ -1,0 +1,113 @@
+-- Sadakat platformu (LoyaltyOutboxWorker/LoyaltySweeper/LoyaltySaleFeedQueue/LoyaltySettingsRepository) ve POS
+-- bildirimleri (PosNotificationRepository). Bildirim zamanları sabit genişlikte UTC "O" metni olarak saklanır
+-- (metin sırası = zaman sırası); bayraklar 0/1 INTEGER.
+
+CREATE TABLE loyalty_platform_settings (
+    id                         TEXT PRIMARY KEY,
+    tenant_id                  TEXT NOT NULL UNIQUE,
+    enabled_override           INTEGER,
+    base_url_override          TEXT,
+    agent_token_override       TEXT,
+    commands_enabled_override  INTEGER,
+    enabled_since              TIMESTAMPTZ,
+    updated_at                 TIMESTAMPTZ NOT NULL,
+    updated_by_user_id         TEXT
+);
+
+CREATE TABLE loyalty_outbox (
+    id               TEXT PRIMARY KEY,
+    tenant_id        TEXT NOT NULL,
+    command          TEXT NOT NULL,
+    reference_id     TEXT NOT NULL,
+    payload_json     TEXT,
+    status           TEXT NOT NULL,
+    attempt_count    INTEGER NOT NULL DEFAULT 0,
+    max_attempts     INTEGER NOT NULL,
+    next_attempt_at  TIMESTAMPTZ,
+    idempotency_key  TEXT NOT NULL,
+    result_json      TEXT,
+    last_error       TEXT,
+    created_at       TIMESTAMPTZ NOT NULL,
+    sent_at          TIMESTAMPTZ,
+    UNIQUE (tenant_id, idempotency_key)
+);
+CREATE INDEX ix_loyalty_outbox_status ON loyalty_outbox (status, next_attempt_at);
+
+CREATE TABLE loyalty_sale_feed (
+    tenant_id        TEXT NOT NULL,
+    sale_id          TEXT NOT NULL,
+    kind             TEXT NOT NULL,
+    payload_json     TEXT NOT NULL,
+    status           TEXT NOT NULL,
+    attempts         BIGINT NOT NULL DEFAULT 0,
+    next_attempt_at  TIMESTAMPTZ,
+    last_error       TEXT,
+    created_at       TIMESTAMPTZ NOT NULL,
+    updated_at       TIMESTAMPTZ NOT NULL,
+    PRIMARY KEY (tenant_id, sale_id, kind)
+);
+
+-- Tek terminalli eski durum (id=1); terminal başına duruma ilk açılışta bir kez kopyalanır.
+CREATE TABLE pos_notification_cursor (
+    id              INTEGER PRIMARY KEY,
+    cursor_value    BIGINT NOT NULL DEFAULT 0,
+    updated_at_utc  TEXT
+);
+
+CREATE TABLE pos_notification_terminal_cursor (
+    terminal_key    TEXT PRIMARY KEY,
+    cursor_value    BIGINT NOT NULL DEFAULT 0,
+    updated_at_utc  TEXT NOT NULL
+);
+
+CREATE TABLE pos_notification_state (
+    notification_id      TEXT PRIMARY KEY,
+    server_seq           BIGINT NOT NULL DEFAULT 0,
+    title                TEXT NOT NULL,
+    body                 TEXT NOT NULL,
+    severity             TEXT NOT NULL,
+    display_mode         TEXT NOT NULL,
+    type                 TEXT NOT NULL,
+    action_url           TEXT,
+    actions_json         TEXT,
+    show_once            INTEGER NOT NULL DEFAULT 0,
+    require_ack          INTEGER NOT NULL DEFAULT 0,
+    starts_at_utc        TEXT,
+    expires_at_utc       TEXT,
+    received_at_utc      TEXT NOT NULL,
+    displayed_at_utc     TEXT,
+    seen_at_utc          TEXT,
+    acknowledged_at_utc  TEXT,
+    delivered_synced     INTEGER NOT NULL DEFAULT 0,
+    seen_synced          INTEGER NOT NULL DEFAULT 0,
+    ack_synced           INTEGER NOT NULL DEFAULT 0,
+    dismissed            INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE pos_notification_terminal_state (
+    terminal_key         TEXT NOT NULL,
+    notification_id      TEXT NOT NULL,
+    server_seq           BIGINT NOT NULL DEFAULT 0,
+    title                TEXT NOT NULL,
+    body                 TEXT NOT NULL,
+    severity             TEXT NOT NULL,
+    display_mode         TEXT NOT NULL,
+    type                 TEXT NOT NULL,
+    action_url           TEXT,
+    actions_json         TEXT,
+    show_once            INTEGER NOT NULL DEFAULT 0,
+    require_ack          INTEGER NOT NULL DEFAULT 0,
+    starts_at_utc        TEXT,
+    expires_at_utc       TEXT,
+    received_at_utc      TEXT NOT NULL,
+    displayed_at_utc     TEXT,
+    seen_at_utc          TEXT,
+    acknowledged_at_utc  TEXT,
+    delivered_synced     INTEGER NOT NULL DEFAULT 0,
+    seen_synced          INTEGER NOT NULL DEFAULT 0,
+    ack_synced           INTEGER NOT NULL DEFAULT 0,
+    dismissed            INTEGER NOT NULL DEFAULT 0,
+    PRIMARY KEY (terminal_key, notification_id)
+);
+
+INSERT INTO schema_migrations (version, applied_at) VALUES ('0720_loyalty_notifications', CURRENT_TIMESTAMP);
