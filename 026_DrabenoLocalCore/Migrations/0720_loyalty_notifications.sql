@@ -47,6 +47,15 @@ CREATE TABLE loyalty_sale_feed (
     PRIMARY KEY (tenant_id, sale_id, kind)
 );
 
+-- Platformdan (uygulama/kafe) gelen ve adisyona bağlanan siparişler; süpürücü bu adisyonların satışlarını FEED etmez.
+CREATE TABLE loyalty_platform_orders (
+    id          TEXT PRIMARY KEY,
+    tenant_id   TEXT NOT NULL,
+    check_id    TEXT,
+    created_at  TIMESTAMPTZ NOT NULL
+);
+CREATE INDEX ix_loyalty_platform_orders_check ON loyalty_platform_orders (check_id);
+
 -- Tek terminalli eski durum (id=1); terminal başına duruma ilk açılışta bir kez kopyalanır.
 CREATE TABLE pos_notification_cursor (
     id              INTEGER PRIMARY KEY,

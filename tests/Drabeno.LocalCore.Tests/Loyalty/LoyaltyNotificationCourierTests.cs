@@ -1,0 +1,65 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using Drabeno.LocalCore.Notifications;
+using Drabeno.LocalCore.Tests.Start;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Drabeno.LocalCore.Tests.Loyalty;
+
+public sealed class LoyaltyNotificationCourierTests
+{
+    [Fact]
+    public async Task Loyalty_settings_are_saved_per_tenant_and_a_cycle_against_an_unreachable_platform_fails_the_queued_catalog_sync()
+    {
+        // The background worker's own poll stays out of the way of the cycle run here.
+        using var host = new LocalCoreHost(settings: new Dictionary<string, string> { ["Loyalty:PollSeconds"] = "3600" });
+        var client = await FirstSetup.SignedInAsync(host);
+
+        var save = await client.PutAsJsonAsync("/loyalty/platform/settings",
+            new { enabledOverride = true, baseUrlOverride = "http://127.0.0.1:9", agentTokenOverride = "agent-1" });
+        Assert.True(save.IsSuccessStatusCode, await save.Content.ReadAsStringAsync());
+        var settings = await client.GetFromJsonAsync<JsonElement>("/loyalty/platform/settings");
+        Assert.Equal((true, "http://127.0.0.1:9", true),
+            (settings.GetProperty("enabled").GetBoolean(), settings.GetProperty("baseUrl").GetString(), settings.GetProperty("hasToken").GetBoolean()));
+
+        var sync = await client.PostAsync("/loyalty/platform/sync-catalog", null);
+        Assert.True((await sync.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("enqueued").GetBoolean());
+        Assert.Equal(1, (await client.GetFromJsonAsync<JsonElement>("/loyalty/platform/status")).GetProperty("pending").GetInt32());
+
+        var cycle = await client.PostAsync("/loyalty/platform/run-cycle", null);
+        Assert.True(cycle.IsSuccessStatusCode, await cycle.Content.ReadAsStringAsync());
+        var status = await client.GetFromJsonAsync<JsonElement>("/loyalty/platform/status");
+        Assert.Equal((0, 1), (status.GetProperty("pending").GetInt32(), status.GetProperty("failed").GetInt32()));
+    }
+
+    [Fact]
+    public async Task A_server_notification_is_listed_and_once_acknowledged_leaves_the_list_and_waits_to_be_reported()
+    {
+        using var host = new LocalCoreHost();
+        var client = await FirstSetup.SignedInAsync(host);
+        var repo = host.Services.GetRequiredService<IPosNotificationRepository>();
+        await repo.UpsertFromServerAsync(
+            [new ServerNotificationItem("n-1", "INFO", "BANNER", "info", "Bakım", "Gece 02:00 bakım var.", null, null, false, true, null, null)],
+            DateTimeOffset.UtcNow, CancellationToken.None);
+
+        var list = await client.GetFromJsonAsync<JsonElement>("/pos/notifications");
+        Assert.Equal("n-1", Assert.Single(list.EnumerateArray()).GetProperty("notificationId").GetString());
+
+        Assert.True((await client.PostAsync("/pos/notifications/n-1/acknowledge", null)).IsSuccessStatusCode);
+        Assert.Empty((await client.GetFromJsonAsync<JsonElement>("/pos/notifications")).EnumerateArray());
+        var pending = Assert.Single(await repo.GetPendingSyncAsync(CancellationToken.None));
+        Assert.Equal(("n-1", true, true, true), (pending.NotificationId, pending.NeedsDelivered, pending.NeedsSeen, pending.NeedsAck));
+    }
+
+    [Fact]
+    public async Task A_courier_created_in_the_back_office_is_listed()
+    {
+        using var host = new LocalCoreHost();
+        var client = await FirstSetup.SignedInAsync(host);
+        var created = await client.PostAsJsonAsync("/couriers", new { name = "Ali Kurye", phone = "05321234567" });
+        Assert.True(created.IsSuccessStatusCode, await created.Content.ReadAsStringAsync());
+
+        var list = await client.GetFromJsonAsync<JsonElement>("/couriers");
+        Assert.Contains(list.GetProperty("items").EnumerateArray(), c => c.GetProperty("name").GetString() == "Ali Kurye");
+    }
+}
