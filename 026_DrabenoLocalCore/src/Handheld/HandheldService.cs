@@ -4,7 +4,7 @@ using Dapper;
 namespace Drabeno.LocalCore.Handheld;
 
 /// <summary>El terminali sorguları.</summary>
-public static class HandheldService
+public sealed class HandheldService
 {
     /// <summary>El terminalinin bağlı olduğu terminalde etkin bir mali cihaz profili var mı?</summary>
     public static async Task<bool> HasOwnFiscalDeviceAsync(IDbConnection conn, IDbTransaction? tx, string tenantId,
