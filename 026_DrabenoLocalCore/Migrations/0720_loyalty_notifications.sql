@@ -119,4 +119,82 @@ CREATE TABLE pos_notification_terminal_state (
     PRIMARY KEY (terminal_key, notification_id)
 );
 
+-- Kurye ayarları, hesap hareketleri ve mutabakatlar (CourierAccountService, CourierSettlementService).
+CREATE TABLE courier_settings (
+    branch_id         TEXT PRIMARY KEY,
+    tenant_id         TEXT NOT NULL,
+    dispatch_enabled  INTEGER NOT NULL DEFAULT 0,
+    updated_at        TIMESTAMPTZ NOT NULL
+);
+
+CREATE TABLE courier_operation_requests (
+    tenant_id          TEXT NOT NULL,
+    operation_type     TEXT NOT NULL,
+    client_request_id  TEXT NOT NULL,
+    entity_id          TEXT,
+    request_hash       TEXT NOT NULL,
+    status_code        INTEGER NOT NULL,
+    response_json      TEXT,
+    created_at         TIMESTAMPTZ NOT NULL,
+    PRIMARY KEY (tenant_id, operation_type, client_request_id)
+);
+
+CREATE TABLE courier_settlements (
+    id                     TEXT PRIMARY KEY,
+    tenant_id              TEXT NOT NULL,
+    branch_id              TEXT NOT NULL,
+    courier_id             TEXT NOT NULL,
+    status                 TEXT NOT NULL,
+    business_date          DATE,
+    expected_cash          BIGINT NOT NULL DEFAULT 0,
+    received_cash          BIGINT NOT NULL DEFAULT 0,
+    difference             BIGINT NOT NULL DEFAULT 0,
+    opened_by_user_id      TEXT,
+    received_by_user_id    TEXT,
+    receiving_terminal_id  TEXT,
+    note                   TEXT,
+    client_request_id      TEXT,
+    opened_at              TIMESTAMPTZ NOT NULL,
+    closed_at              TIMESTAMPTZ,
+    cancelled_at           TIMESTAMPTZ,
+    created_at             TIMESTAMPTZ NOT NULL,
+    updated_at             TIMESTAMPTZ NOT NULL,
+    version                BIGINT NOT NULL DEFAULT 1
+);
+CREATE INDEX ix_courier_settlements_courier ON courier_settlements (tenant_id, courier_id, status);
+
+CREATE TABLE courier_settlement_allocations (
+    id             TEXT PRIMARY KEY,
+    settlement_id  TEXT NOT NULL,
+    dispatch_id    TEXT NOT NULL,
+    expected_cash  BIGINT NOT NULL,
+    settled_cash   BIGINT NOT NULL DEFAULT 0,
+    created_at     TIMESTAMPTZ NOT NULL,
+    updated_at     TIMESTAMPTZ NOT NULL
+);
+CREATE INDEX ix_courier_settlement_allocations_dispatch ON courier_settlement_allocations (dispatch_id);
+
+CREATE TABLE courier_account_entries (
+    id                    TEXT PRIMARY KEY,
+    tenant_id             TEXT NOT NULL,
+    branch_id             TEXT NOT NULL,
+    courier_id            TEXT NOT NULL,
+    dispatch_id           TEXT,
+    settlement_id         TEXT,
+    entry_type            TEXT NOT NULL,
+    direction             TEXT NOT NULL,
+    amount                BIGINT NOT NULL,
+    currency              TEXT,
+    reference_type        TEXT,
+    reference_id          TEXT,
+    description           TEXT,
+    actor_user_id         TEXT,
+    origin_device_id      TEXT,
+    client_request_id     TEXT,
+    reversal_of_entry_id  TEXT,
+    business_date         DATE,
+    created_at            TIMESTAMPTZ NOT NULL
+);
+CREATE INDEX ix_courier_account_entries_courier ON courier_account_entries (tenant_id, courier_id);
+
 INSERT INTO schema_migrations (version, applied_at) VALUES ('0720_loyalty_notifications', CURRENT_TIMESTAMP);

@@ -52,7 +52,7 @@ public sealed class LoyaltyNotificationCourierTests
     }
 
     [Fact]
-    public async Task A_courier_created_in_the_back_office_is_listed()
+    public async Task A_courier_created_in_the_back_office_is_listed_dispatch_is_switched_on_and_an_advance_reaches_its_account()
     {
         using var host = new LocalCoreHost();
         var client = await FirstSetup.SignedInAsync(host);
@@ -60,6 +60,15 @@ public sealed class LoyaltyNotificationCourierTests
         Assert.True(created.IsSuccessStatusCode, await created.Content.ReadAsStringAsync());
 
         var list = await client.GetFromJsonAsync<JsonElement>("/couriers");
-        Assert.Contains(list.GetProperty("items").EnumerateArray(), c => c.GetProperty("name").GetString() == "Ali Kurye");
+        var courierId = list.GetProperty("items").EnumerateArray().Single(c => c.GetProperty("name").GetString() == "Ali Kurye").GetProperty("id").GetString();
+
+        Assert.True((await client.PutAsJsonAsync("/courier-settings", new { dispatchEnabled = true })).IsSuccessStatusCode);
+        Assert.True((await client.GetFromJsonAsync<JsonElement>("/courier-settings")).GetProperty("dispatchEnabled").GetBoolean());
+
+        var advance = await client.PostAsJsonAsync("/courier-account/advances",
+            new { clientRequestId = Drabeno.LocalCore.Domain.Ulid.NewUlid(), courierId, amount = 5000L, reason = "Bozuk para" });
+        Assert.True(advance.IsSuccessStatusCode, await advance.Content.ReadAsStringAsync());
+        var account = await client.GetStringAsync($"/courier-account/{courierId}");
+        Assert.Contains("5000", account);
     }
 }
