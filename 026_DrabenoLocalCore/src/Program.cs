@@ -625,6 +625,9 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.RestaurantOrderBr
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineOrderEventBus>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMarketplaceService>();
 
+// CatalogX: fiyat kampanyaları
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Catalog.Campaigns.PriceCampaignApplier>();
+
 var app = builder.Build();
 
 // İstek günlüğü: en başta çalışır ki port filtrelerinin yanıtları da kimlik alsın ve sayılsın.
@@ -903,6 +906,8 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
+// CatalogX: fiyat kampanyaları
+global::Drabeno.LocalCore.Catalog.Campaigns.PriceCampaignEndpointRouteBuilderExtensions.MapPriceCampaignEndpoints(app);
 // Katalog: ürün, kategori, depo/stok hareketi, fiyat ve ürün barkodu uçları.
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapCatalogEndpoints(app);
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapProductBarcodeEndpoints(app);

@@ -1,7 +1,6 @@
 using System.Security.Claims;
 using Dapper;
 using Drabeno.LocalCore.Auth;
-using Drabeno.LocalCore.Common;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
 using Drabeno.LocalCore.Licensing;
@@ -170,7 +169,7 @@ public static class PriceCampaignEndpointRouteBuilderExtensions
         }
 
         string? productFilter = string.IsNullOrWhiteSpace(productId) ? null : productId.Trim();
-        var rows = await LoadSummariesAsync(conn, null, dialect, scope.TenantId, null, filter, ct, productFilter: productFilter);
+        var rows = await LoadSummariesAsync(conn, null, dialect, scope.TenantId, null, filter, ct, productId: productFilter);
         return Results.Ok(rows);
     }
 

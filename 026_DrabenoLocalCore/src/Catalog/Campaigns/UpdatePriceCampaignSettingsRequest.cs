@@ -1,0 +1,3 @@
+namespace Drabeno.LocalCore.Catalog.Campaigns;
+
+public sealed record UpdatePriceCampaignSettingsRequest(bool? Enabled);
