@@ -51,4 +51,76 @@ CREATE TABLE price_campaign_items (
 CREATE INDEX ix_price_campaign_items_campaign ON price_campaign_items (campaign_id);
 CREATE INDEX ix_price_campaign_items_target ON price_campaign_items (tenant_id, product_id, branch_id);
 
+-- Sektör hazır paketleri (SectorTemplates): uygulama kaydı, paketin oluşturduğu öğeler ve kasa
+-- kısayolları. pos_shortcuts ve shortcut_layout_mode Pos uçlarıyla ortaktır. Import'un kategori
+-- eklemesindeki ON CONFLICT (tenant_id, name_normalized) için eşleşen tekil indeks.
+
+CREATE TABLE starter_pack_applications (
+    id                  TEXT PRIMARY KEY,
+    tenant_id           TEXT NOT NULL,
+    pack_key            TEXT NOT NULL,
+    pack_version        TEXT,
+    pack_kind           TEXT NOT NULL DEFAULT 'starter',
+    status              TEXT NOT NULL,
+    applied_by_user_id  TEXT,
+    branch_id           TEXT,
+    terminal_id         TEXT,
+    applied_at          TIMESTAMPTZ,
+    started_at          TIMESTAMPTZ,
+    completed_at        TIMESTAMPTZ,
+    removed_at          TIMESTAMPTZ,
+    categories_created  INTEGER NOT NULL DEFAULT 0,
+    categories_skipped  INTEGER NOT NULL DEFAULT 0,
+    products_created    INTEGER NOT NULL DEFAULT 0,
+    products_skipped    INTEGER NOT NULL DEFAULT 0,
+    shortcuts_created   INTEGER NOT NULL DEFAULT 0,
+    shortcuts_skipped   INTEGER NOT NULL DEFAULT 0,
+    images_copied       INTEGER NOT NULL DEFAULT 0,
+    warnings_count      INTEGER NOT NULL DEFAULT 0,
+    errors_count        INTEGER NOT NULL DEFAULT 0,
+    error_message       TEXT,
+    created_at          TIMESTAMPTZ NOT NULL,
+    updated_at          TIMESTAMPTZ NOT NULL,
+    row_version         BIGINT NOT NULL DEFAULT 1
+);
+CREATE INDEX ix_starter_pack_applications_pack ON starter_pack_applications (tenant_id, pack_key);
+
+CREATE TABLE starter_pack_items (
+    id                TEXT PRIMARY KEY,
+    tenant_id         TEXT NOT NULL,
+    application_id    TEXT NOT NULL,
+    template_id       TEXT NOT NULL,
+    template_version  TEXT,
+    item_type         TEXT NOT NULL,
+    item_key          TEXT NOT NULL,
+    branch_id         TEXT,
+    terminal_id       TEXT,
+    entity_id         TEXT NOT NULL,
+    content_hash      TEXT,
+    created_at        TIMESTAMPTZ NOT NULL,
+    updated_at        TIMESTAMPTZ NOT NULL
+);
+CREATE INDEX ix_starter_pack_items_template ON starter_pack_items (tenant_id, template_id, item_type, item_key);
+
+CREATE TABLE IF NOT EXISTS pos_shortcuts (
+    id           TEXT PRIMARY KEY,
+    tenant_id    TEXT NOT NULL,
+    branch_id    TEXT NOT NULL,
+    terminal_id  TEXT NOT NULL,
+    product_id   TEXT NOT NULL,
+    category_id  TEXT,
+    sort_order   INTEGER NOT NULL DEFAULT 0,
+    color        TEXT,
+    image_path   TEXT,
+    is_active    BOOLEAN NOT NULL DEFAULT TRUE,
+    created_at   TIMESTAMPTZ NOT NULL,
+    updated_at   TIMESTAMPTZ NOT NULL
+);
+CREATE INDEX IF NOT EXISTS ix_pos_shortcuts_terminal ON pos_shortcuts (tenant_id, branch_id, terminal_id);
+-- Import kısayolları PosShortcutLayoutScope ile yerleşim terminaline yazar; o da bu kolonu okur.
+ALTER TABLE pos_terminal_settings ADD COLUMN shortcut_layout_mode TEXT;
+
+CREATE UNIQUE INDEX IF NOT EXISTS ux_categories_tenant_name_normalized
+    ON categories (tenant_id, name_normalized) WHERE deleted_at IS NULL AND name_normalized IS NOT NULL;
+
 INSERT INTO schema_migrations (version, applied_at) VALUES ('0770_callerid_central_catalog', CURRENT_TIMESTAMP);

@@ -625,8 +625,9 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.RestaurantOrderBr
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineOrderEventBus>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMarketplaceService>();
 
-// CatalogX: fiyat kampanyaları
+// CatalogX: fiyat kampanyaları, sektör hazır paketleri (önizleme, içe aktarma, kaldırma)
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Catalog.Campaigns.PriceCampaignApplier>();
+global::Drabeno.LocalCore.SectorTemplates.SectorTemplateServiceRegistration.AddSectorTemplates(builder);
 
 var app = builder.Build();
 
@@ -906,8 +907,9 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
-// CatalogX: fiyat kampanyaları
+// CatalogX: fiyat kampanyaları, sektör hazır paketleri
 global::Drabeno.LocalCore.Catalog.Campaigns.PriceCampaignEndpointRouteBuilderExtensions.MapPriceCampaignEndpoints(app);
+global::Drabeno.LocalCore.SectorTemplates.SectorTemplateEndpointRouteBuilderExtensions.MapSectorTemplateEndpoints(app);
 // Katalog: ürün, kategori, depo/stok hareketi, fiyat ve ürün barkodu uçları.
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapCatalogEndpoints(app);
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapProductBarcodeEndpoints(app);

@@ -10,7 +10,12 @@ public sealed record SectorTemplateManifestEntry(
     string? DisplayName = null,
     string? Sector = null,
     string? TemplateVersion = null,
-    bool Deprecated = false);
+    bool Deprecated = false,
+    string? Kind = null)
+{
+    /// <summary>Kind yazılmamış eski manifest kayıtları başlangıç paketi sayılır.</summary>
+    public string ResolvedKind => string.IsNullOrWhiteSpace(Kind) ? SectorTemplateKind.Starter : Kind;
+}
 
 public sealed record SectorTemplateManifest(IReadOnlyList<SectorTemplateManifestEntry> Templates);
 
@@ -20,7 +25,11 @@ public sealed record SectorTemplateManifest(IReadOnlyList<SectorTemplateManifest
 public sealed record SectorTemplateDefinition(
     IReadOnlyList<SectorTemplateCategory> Categories,
     IReadOnlyList<SectorTemplateProduct> Products,
-    IReadOnlyList<SectorTemplateImage>? Images);
+    IReadOnlyList<SectorTemplateImage>? Images,
+    int SchemaVersion = 0,
+    string? TemplateId = null,
+    string? TemplateVersion = null,
+    string? Sector = null);
 
 /// <summary>
 /// Reads the product templates under the templates root (see <see cref="SectorTemplateOptions"/>).
@@ -40,6 +49,17 @@ public sealed class SectorTemplateCatalog
         if (!File.Exists(path)) return null;
         await using var stream = File.OpenRead(path);
         return await JsonSerializer.DeserializeAsync<SectorTemplateManifest>(stream, Json, ct);
+    }
+
+    /// <summary>Every manifest entry whose template.json resolves, in manifest order.</summary>
+    public async Task<IReadOnlyList<SectorTemplateResolved>> ListAsync(CancellationToken ct)
+    {
+        var list = new List<SectorTemplateResolved>();
+        foreach (var entry in (await ReadManifestAsync(ct))?.Templates ?? [])
+        {
+            if (await GetTemplateAsync(entry.TemplateId, ct) is { } resolved) list.Add(resolved);
+        }
+        return list;
     }
 
     /// <summary>Null when the manifest does not list the template or its template.json is missing.</summary>

@@ -136,7 +136,7 @@ public sealed class SectorTemplatePreviewService(
             missingImages,
             validation.Warnings.Select(w => w.Message).ToList(),
             validation.Errors.Select(e => e.Message).ToList(),
-            SectorMatches: sectorMismatch,
-            HasSectorMismatch: hasMismatch);
+            RecommendedForCurrentIndustry: sectorMismatch,
+            IndustryMismatchWarning: hasMismatch);
     }
 }

@@ -432,7 +432,7 @@ SELECT item_type AS ItemType, item_key AS ItemKey, entity_id AS EntityId
             CategoriesDeleted: counters.CategoriesDeleted,
             CategoriesKept: counters.CategoriesKept,
             ImagesDeleted: counters.ImagesDeleted,
-            Skipped: skipped);
+            Warnings: skipped);
 
         return new SectorTemplateRemoveOutcome(response, null);
     }

@@ -1,0 +1,7 @@
+namespace Drabeno.LocalCore.SectorTemplates;
+
+public enum SectorTemplateIssueSeverity
+{
+    Error,
+    Warning,
+}
