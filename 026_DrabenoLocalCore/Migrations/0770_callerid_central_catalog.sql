@@ -123,4 +123,52 @@ ALTER TABLE pos_terminal_settings ADD COLUMN shortcut_layout_mode TEXT;
 CREATE UNIQUE INDEX IF NOT EXISTS ux_categories_tenant_name_normalized
     ON categories (tenant_id, name_normalized) WHERE deleted_at IS NULL AND name_normalized IS NOT NULL;
 
+-- Arayan numara (CallerId): Android/sabit hat cihazları, tek kullanımlık eşleştirme kodları (yalnız
+-- özetleri), kiracı bazlı ana anahtar ve sabit hat (CIDShow) ayarı.
+
+CREATE TABLE caller_id_devices (
+    id               TEXT PRIMARY KEY,
+    tenant_id        TEXT NOT NULL,
+    installation_id  TEXT,
+    device_name      TEXT,
+    device_model     TEXT,
+    app_version      TEXT,
+    device_kind      TEXT NOT NULL DEFAULT 'android',
+    token_hash       TEXT NOT NULL,
+    is_active        INTEGER NOT NULL DEFAULT 1,
+    last_seen_at     TIMESTAMPTZ,
+    last_seen_ip     TEXT,
+    last_call_at     TIMESTAMPTZ,
+    last_call_phone  TEXT,
+    created_at       TIMESTAMPTZ NOT NULL,
+    revoked_at       TIMESTAMPTZ
+);
+CREATE INDEX ix_caller_id_devices_tenant ON caller_id_devices (tenant_id, installation_id);
+
+CREATE TABLE caller_id_pairings (
+    id                  TEXT PRIMARY KEY,
+    tenant_id           TEXT NOT NULL,
+    code_hash           TEXT NOT NULL UNIQUE,
+    expires_at          TIMESTAMPTZ NOT NULL,
+    created_by_user_id  TEXT,
+    created_at          TIMESTAMPTZ NOT NULL,
+    consumed_at         TIMESTAMPTZ,
+    consumed_device_id  TEXT
+);
+
+CREATE TABLE caller_id_settings (
+    tenant_id           TEXT PRIMARY KEY,
+    master_enabled      BOOLEAN NOT NULL,
+    updated_at          TIMESTAMPTZ NOT NULL,
+    updated_by_user_id  TEXT
+);
+
+CREATE TABLE caller_id_landline_settings (
+    tenant_id           TEXT PRIMARY KEY,
+    enabled             INTEGER NOT NULL DEFAULT 0,
+    installation_id     TEXT,
+    updated_at          TIMESTAMPTZ NOT NULL,
+    updated_by_user_id  TEXT
+);
+
 INSERT INTO schema_migrations (version, applied_at) VALUES ('0770_callerid_central_catalog', CURRENT_TIMESTAMP);

@@ -625,9 +625,17 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.RestaurantOrderBr
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineOrderEventBus>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMarketplaceService>();
 
-// CatalogX: fiyat kampanyaları, sektör hazır paketleri (önizleme, içe aktarma, kaldırma)
+// CatalogX: fiyat kampanyaları, sektör hazır paketleri, arayan numara (cihaz/sabit hat)
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Catalog.Campaigns.PriceCampaignApplier>();
 global::Drabeno.LocalCore.SectorTemplates.SectorTemplateServiceRegistration.AddSectorTemplates(builder);
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerId.CallerIdEventBus>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerId.CallerIdCustomerResolver>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerId.CallerIdDeviceRepository>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerId.CallerIdDeviceHealthStore>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerId.CallerIdService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerId.CidshowSidecarState>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerId.ICidshowSidecarLauncher, global::Drabeno.LocalCore.CallerId.CidshowSidecarProcessLauncher>();
+builder.Services.AddHostedService<global::Drabeno.LocalCore.CallerId.CidshowSidecarSupervisor>();
 
 var app = builder.Build();
 
@@ -907,9 +915,11 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
-// CatalogX: fiyat kampanyaları, sektör hazır paketleri
+// CatalogX: fiyat kampanyaları, sektör hazır paketleri, arayan numara
 global::Drabeno.LocalCore.Catalog.Campaigns.PriceCampaignEndpointRouteBuilderExtensions.MapPriceCampaignEndpoints(app);
 global::Drabeno.LocalCore.SectorTemplates.SectorTemplateEndpointRouteBuilderExtensions.MapSectorTemplateEndpoints(app);
+global::Drabeno.LocalCore.CallerId.CallerIdLanEndpointRouteBuilderExtensions.MapCallerIdLanEndpoints(app);
+global::Drabeno.LocalCore.CallerId.CallerIdTechnicalEndpointRouteBuilderExtensions.MapCallerIdTechnicalEndpoints(app);
 // Katalog: ürün, kategori, depo/stok hareketi, fiyat ve ürün barkodu uçları.
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapCatalogEndpoints(app);
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapProductBarcodeEndpoints(app);

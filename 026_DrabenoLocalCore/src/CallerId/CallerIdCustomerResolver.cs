@@ -102,10 +102,10 @@ public sealed class CallerIdCustomerResolver
             Id: a.Id,
             Title: NullIfBlank(a.Title),
             Address: a.Address,
-            Region: NullIfBlank(a.Region),
-            Spot: null,
+            District: NullIfBlank(a.Region),
+            City: null,
             Phone: NullIfBlank(a.Phone),
-            Primary: i == 0)).ToList();
+            IsPrimary: i == 0)).ToList();
 
         // 4) Son siparişler — restoran Delivery adisyonu + retail paket siparişi birleşik.
         //    Restoran adisyonu için mutfak durumu kitchen_status sayaçlarından; her iki kaynak için
@@ -195,19 +195,19 @@ public sealed class CallerIdCustomerResolver
             var (status, isActive) = Classify(o, now);
             orders.Add(new CallerRecentOrderDto(
                 Id: o.Id,
-                CheckNo: NullIfBlank(o.CheckNo),
-                OpenedAt: Iso(o.OpenedAt) ?? o.OpenedAt,
-                GrandTotal: o.GrandTotal,
+                OrderNo: NullIfBlank(o.CheckNo),
+                CreatedAt: Iso(o.OpenedAt) ?? o.OpenedAt,
+                Total: o.GrandTotal,
                 LifecycleStatus: o.LifecycleStatus,
                 SettlementStatus: o.SettlementStatus,
                 ItemsSummary: summary,
-                DeliveryAddress: NullIfBlank(o.DeliveryAddressSnapshot),
+                AddressSummary: NullIfBlank(o.DeliveryAddressSnapshot),
                 Source: o.Source,
-                Status: status,
+                Stage: status,
                 IsActive: isActive,
                 ClosedAt: Iso(o.ClosedAt),
                 CourierName: NullIfBlank(o.CourierName),
-                SentAt: Iso(o.DepartedAt),
+                DepartedAt: Iso(o.DepartedAt),
                 DeliveredAt: Iso(o.DeliveredAt)));
         }
 

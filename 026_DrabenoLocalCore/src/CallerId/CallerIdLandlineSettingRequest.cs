@@ -1,0 +1,3 @@
+namespace Drabeno.LocalCore.CallerId;
+
+public sealed record CallerIdLandlineSettingRequest(bool Enabled);
