@@ -171,4 +171,44 @@ CREATE TABLE caller_id_landline_settings (
     updated_by_user_id  TEXT
 );
 
+-- Merkez katalog (CentralCatalog): ürün alanı önerileri (ad/KDV/birim; onay veya ret), barkod başına
+-- gönderilen gözlem defteri ve kiracı bazlı iş durumu (değişiklik imleci, filigran).
+
+CREATE TABLE catalog_suggestions (
+    id                  TEXT PRIMARY KEY,
+    tenant_id           TEXT NOT NULL,
+    product_id          TEXT NOT NULL,
+    central_product_id  TEXT,
+    field               TEXT NOT NULL,
+    current_value       TEXT,
+    suggested_value     TEXT,
+    catalog_version     BIGINT,
+    status              TEXT NOT NULL,
+    decided_at          TIMESTAMPTZ,
+    decided_by_user_id  TEXT,
+    created_at          TIMESTAMPTZ NOT NULL,
+    updated_at          TIMESTAMPTZ NOT NULL,
+    UNIQUE (tenant_id, product_id, field)
+);
+
+CREATE TABLE catalog_contributions (
+    barcode_id        TEXT PRIMARY KEY,
+    tenant_id         TEXT NOT NULL,
+    product_id        TEXT NOT NULL,
+    state             TEXT NOT NULL,
+    sent_row_version  BIGINT,
+    skip_reason       TEXT,
+    attempts          INTEGER NOT NULL DEFAULT 0,
+    image_sha256      TEXT,
+    updated_at        TIMESTAMPTZ NOT NULL
+);
+
+CREATE TABLE central_catalog_sync_state (
+    tenant_id    TEXT NOT NULL,
+    state_key    TEXT NOT NULL,
+    state_value  TEXT,
+    updated_at   TIMESTAMPTZ NOT NULL,
+    PRIMARY KEY (tenant_id, state_key)
+);
+
 INSERT INTO schema_migrations (version, applied_at) VALUES ('0770_callerid_central_catalog', CURRENT_TIMESTAMP);

@@ -625,7 +625,7 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.RestaurantOrderBr
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineOrderEventBus>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMarketplaceService>();
 
-// CatalogX: fiyat kampanyaları, sektör hazır paketleri, arayan numara (cihaz/sabit hat)
+// CatalogX: fiyat kampanyaları, sektör hazır paketleri, arayan numara (cihaz/sabit hat), merkez katalog önerileri
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Catalog.Campaigns.PriceCampaignApplier>();
 global::Drabeno.LocalCore.SectorTemplates.SectorTemplateServiceRegistration.AddSectorTemplates(builder);
 builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerId.CallerIdEventBus>();
@@ -636,6 +636,7 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerId.CallerIdService
 builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerId.CidshowSidecarState>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerId.ICidshowSidecarLauncher, global::Drabeno.LocalCore.CallerId.CidshowSidecarProcessLauncher>();
 builder.Services.AddHostedService<global::Drabeno.LocalCore.CallerId.CidshowSidecarSupervisor>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CentralCatalog.CatalogEnrichmentService>();
 
 var app = builder.Build();
 
@@ -915,11 +916,12 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
-// CatalogX: fiyat kampanyaları, sektör hazır paketleri, arayan numara
+// CatalogX: fiyat kampanyaları, sektör hazır paketleri, arayan numara, merkez katalog önerileri
 global::Drabeno.LocalCore.Catalog.Campaigns.PriceCampaignEndpointRouteBuilderExtensions.MapPriceCampaignEndpoints(app);
 global::Drabeno.LocalCore.SectorTemplates.SectorTemplateEndpointRouteBuilderExtensions.MapSectorTemplateEndpoints(app);
 global::Drabeno.LocalCore.CallerId.CallerIdLanEndpointRouteBuilderExtensions.MapCallerIdLanEndpoints(app);
 global::Drabeno.LocalCore.CallerId.CallerIdTechnicalEndpointRouteBuilderExtensions.MapCallerIdTechnicalEndpoints(app);
+global::Drabeno.LocalCore.CentralCatalog.CatalogSuggestionEndpoints.MapCatalogSuggestionEndpoints(app);
 // Katalog: ürün, kategori, depo/stok hareketi, fiyat ve ürün barkodu uçları.
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapCatalogEndpoints(app);
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapProductBarcodeEndpoints(app);

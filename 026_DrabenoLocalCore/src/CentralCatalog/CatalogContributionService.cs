@@ -231,13 +231,13 @@ public sealed class CatalogContributionService
         Barcode: row.Barcode.Trim(),
         Name: row.Name.Trim(),
         Unit: row.Unit,
-        VatRatePercent: row.VatRateBp / 100m,
+        VatRate: row.VatRateBp / 100m,
         CategoryName: string.IsNullOrWhiteSpace(row.CategoryName) ? null : row.CategoryName.Trim(),
-        PackSizeUnits: row.PackSize <= 1000 ? null : row.PackSize / 1000m,
+        PackageQuantity: row.PackSize <= 1000 ? null : row.PackSize / 1000m,
         IsWeighted: row.IsWeighted != 0,
-        Origin: string.IsNullOrEmpty(row.Origin) ? "UNKNOWN" : row.Origin,
-        ProductId: row.ProductId,
-        RowVersion: row.RowVersion,
+        BarcodeOrigin: string.IsNullOrEmpty(row.Origin) ? "UNKNOWN" : row.Origin,
+        LocalProductId: row.ProductId,
+        LocalRowVersion: row.RowVersion,
         CentralProductId: string.IsNullOrWhiteSpace(row.CentralProductId) ? null : row.CentralProductId);
 
     private static Task UpsertLedgerAsync(

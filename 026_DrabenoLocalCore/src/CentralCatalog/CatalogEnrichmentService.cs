@@ -5,7 +5,6 @@ using Dapper;
 using Drabeno.LocalCore.CloudSync.Outbox;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
-using Drabeno.LocalCore.Features.Products;
 using Drabeno.LocalCore.Infrastructure;
 
 namespace Drabeno.LocalCore.CentralCatalog;

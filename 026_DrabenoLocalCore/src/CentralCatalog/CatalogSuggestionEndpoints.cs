@@ -2,7 +2,6 @@ using System.Data;
 using System.Security.Claims;
 using System.Text.Json;
 using Dapper;
-using Drabeno.LocalCore.Audit;
 using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Domain;
 using Drabeno.LocalCore.Data;
@@ -191,7 +190,7 @@ public static class CatalogSuggestionEndpoints
     private static async Task<IResult> RunEnrichmentAsync(CatalogEnrichmentService service, CancellationToken ct)
     {
         // Bağlanabilir yeni ürünleri çek (tur başı 5000).
-        var unlinked = await service.EnrichUnlinkedAsync(ct, force: true, maxImportChanges: 5000);
+        var unlinked = await service.EnrichUnlinkedAsync(ct, ignoreWatermark: true, maxProducts: 5000);
         // If the catalog is unavailable during the first pass, the scheduled round is skipped and
         // all counts are reported as zero.
         if (unlinked.Unavailable)

@@ -181,22 +181,22 @@ public sealed class DemandSignalService
             // A product with no returns in the week leaves returnedScaled at 0.
             returns.TryGetValue(s.ProductId, out var returnedScaled);
             signals.Add(new CatalogDemandSignal(
-                ProductId: s.ProductId,
+                LocalProductId: s.ProductId,
                 Barcode: barcodeByProduct.TryGetValue(s.ProductId, out var bc) ? bc : null,
                 Name: s.Name,
                 WeekStart: weekText,
                 Unit: s.Unit,
                 IsWeighted: s.IsWeighted != 0,
                 SoldQty: soldQty,
-                ReturnedQty: (decimal)returnedScaled / 1000m,
+                ReturnQty: (decimal)returnedScaled / 1000m,
                 ReceiptCount: (int)s.ReceiptCount,
                 LineCount: (int)s.LineCount,
                 GrossMinor: s.GrossMinor,
-                AvgPriceMinor: s.SoldQtyScaled > 0 ? (long?)Math.Round((decimal)s.GrossMinor * 1000m / s.SoldQtyScaled) : null,
-                MinPriceMinor: s.MinPriceMinor,
-                MaxPriceMinor: s.MaxPriceMinor,
-                FirstSoldAtUtc: ParseTimestamp(s.FirstSoldAt),
-                LastSoldAtUtc: ParseTimestamp(s.LastSoldAt)));
+                AvgSalePriceMinor: s.SoldQtyScaled > 0 ? (long?)Math.Round((decimal)s.GrossMinor * 1000m / s.SoldQtyScaled) : null,
+                MinSalePriceMinor: s.MinPriceMinor,
+                MaxSalePriceMinor: s.MaxPriceMinor,
+                FirstSoldAt: ParseTimestamp(s.FirstSoldAt),
+                LastSoldAt: ParseTimestamp(s.LastSoldAt)));
         }
         return signals;
     }
