@@ -663,6 +663,18 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Notifications.IPosNotifi
 builder.Services.AddHostedService<global::Drabeno.LocalCore.Notifications.PosNotificationPollService>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Courier.CourierAccountService>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Courier.CourierSettlementService>();
+// CatalogX: fiyat kampanyaları, sektör hazır paketleri, arayan numara (cihaz/sabit hat), merkez katalog önerileri
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Catalog.Campaigns.PriceCampaignApplier>();
+global::Drabeno.LocalCore.SectorTemplates.SectorTemplateServiceRegistration.AddSectorTemplates(builder);
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerId.CallerIdEventBus>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerId.CallerIdCustomerResolver>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerId.CallerIdDeviceRepository>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerId.CallerIdDeviceHealthStore>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerId.CallerIdService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerId.CidshowSidecarState>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerId.ICidshowSidecarLauncher, global::Drabeno.LocalCore.CallerId.CidshowSidecarProcessLauncher>();
+builder.Services.AddHostedService<global::Drabeno.LocalCore.CallerId.CidshowSidecarSupervisor>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CentralCatalog.CatalogEnrichmentService>();
 
 var app = builder.Build();
 
@@ -976,6 +988,12 @@ global::Drabeno.LocalCore.Loyalty.LoyaltyPlatformEndpoints.MapLoyaltyPlatformEnd
 global::Drabeno.LocalCore.Loyalty.LoyaltyRedeemEndpoints.MapLoyaltyRedeemEndpoints(app);
 global::Drabeno.LocalCore.Notifications.PosNotificationEndpoints.MapPosNotificationEndpoints(app);
 global::Drabeno.LocalCore.Courier.CourierEndpointRouteBuilderExtensions.MapCourierEndpoints(app);
+// CatalogX: fiyat kampanyaları, sektör hazır paketleri, arayan numara, merkez katalog önerileri
+global::Drabeno.LocalCore.Catalog.Campaigns.PriceCampaignEndpointRouteBuilderExtensions.MapPriceCampaignEndpoints(app);
+global::Drabeno.LocalCore.SectorTemplates.SectorTemplateEndpointRouteBuilderExtensions.MapSectorTemplateEndpoints(app);
+global::Drabeno.LocalCore.CallerId.CallerIdLanEndpointRouteBuilderExtensions.MapCallerIdLanEndpoints(app);
+global::Drabeno.LocalCore.CallerId.CallerIdTechnicalEndpointRouteBuilderExtensions.MapCallerIdTechnicalEndpoints(app);
+global::Drabeno.LocalCore.CentralCatalog.CatalogSuggestionEndpoints.MapCatalogSuggestionEndpoints(app);
 // Katalog: ürün, kategori, depo/stok hareketi, fiyat ve ürün barkodu uçları.
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapCatalogEndpoints(app);
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapProductBarcodeEndpoints(app);
