@@ -625,6 +625,25 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.RestaurantOrderBr
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineOrderEventBus>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMarketplaceService>();
 
+// CloudSync: bulut ayar deposu ve ondan okuyan runtime, aktivasyon, outbox/uzlaştırma depoları.
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.ICloudSecretProtector>(OperatingSystem.IsWindows()
+    ? new Drabeno.LocalCore.CloudSync.DpapiCloudSecretProtector()
+    : !string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable(Drabeno.LocalCore.Platform.EnvironmentFileSecretKeySource.EnvironmentVariable))
+        ? new Drabeno.LocalCore.CloudSync.AesGcmCloudSecretProtector()
+        : new Drabeno.LocalCore.CloudSync.NoopCloudSecretProtector());
+builder.Services.AddSingleton(sp => new Drabeno.LocalCore.CloudSync.CloudSyncSettingsStore(
+    sp.GetRequiredService<IDbConnectionFactory>(), sp.GetRequiredService<TimeProvider>(),
+    sp.GetRequiredService<Drabeno.LocalCore.CloudSync.ICloudSecretProtector>(),
+    sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<Drabeno.LocalCore.CloudSync.CloudSyncSettingsStore>>(),
+    () => builder.Configuration["Terminal:Id"]));
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.ICloudSyncRuntime>(sp => new Drabeno.LocalCore.CloudSync.CloudSyncRuntime(
+    cloudSyncOptions, sp.GetRequiredService<Drabeno.LocalCore.CloudSync.CloudSyncSettingsStore>(), sp.GetRequiredService<TimeProvider>(),
+    builder.Configuration.GetValue("CloudSync:SettingsCacheTtlSeconds", Drabeno.LocalCore.CloudSync.CloudSyncRuntime.DefaultTtlSeconds)));
+builder.Services.AddHttpClient("CloudSync");
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.CloudActivationService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.OutboxSyncRepository>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.SyncReconcileRepository>();
+
 var app = builder.Build();
 
 // İstek günlüğü: en başta çalışır ki port filtrelerinin yanıtları da kimlik alsın ve sayılsın.
@@ -903,6 +922,10 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
+// CloudSync: durum/ölü mektup, Patron Premium aktivasyonu, cihaz uzlaştırma/yeniden gönderim uçları.
+Drabeno.LocalCore.CloudSync.CloudSyncAdminEndpoints.MapCloudSyncAdminEndpoints(app);
+Drabeno.LocalCore.CloudSync.PatronPremiumActivationEndpoints.MapPatronPremiumActivationEndpoints(app);
+Drabeno.LocalCore.CloudSync.SyncDeviceEndpoints.MapSyncDeviceEndpoints(app);
 // Katalog: ürün, kategori, depo/stok hareketi, fiyat ve ürün barkodu uçları.
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapCatalogEndpoints(app);
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapProductBarcodeEndpoints(app);

@@ -32,7 +32,7 @@ public static class PatronPremiumActivationEndpoints
                 enabled = s?.Enabled == true,
                 baseUrl = s?.BaseUrl ?? config["CloudSync:BaseUrl"] ?? "",
                 hasDeviceSecret = s is not null && !string.IsNullOrWhiteSpace(s.DeviceSecret),
-                provisioningKeyConfigured = string.IsNullOrWhiteSpace(config["CloudSync:ProvisioningKey"]),
+                provisioningKeyConfigured = !string.IsNullOrWhiteSpace(config["CloudSync:ProvisioningKey"]),
                 installationId = record.InstallationId,
                 centerUrl = CenterUrl(config),
             });
