@@ -42,3 +42,5 @@ CREATE TABLE snapshot_sections (
     last_error    TEXT,
     updated_at    TIMESTAMPTZ NOT NULL
 );
+
+INSERT INTO schema_migrations (version, applied_at) VALUES ('0710_cloud_sync', CURRENT_TIMESTAMP);

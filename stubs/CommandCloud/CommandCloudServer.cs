@@ -3,6 +3,10 @@
 // POST /api/v1/commands/{id}/ack records the installation's result. It answers from its own queue:
 // a leased command is not handed out again until its lease runs out, an ACK from another installation
 // or after the lease is 409 NOT_LEASE_OWNER, and a retryable FAILED puts the command back in the queue.
+// It also stands in for installation registration, written from CloudActivationService's calls:
+// POST /api/v1/installations/activate redeems a one-time activation code it issued (IssueActivationCode)
+// and POST /api/v1/installations registers with the provisioning key; both keep the device secret sent,
+// which then authorizes that installation's pull/ack.
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -40,6 +44,15 @@ public sealed class CommandCloudServer : IAsyncDisposable
     private readonly List<CloudCommand> _commands = [];
     private readonly string? _deviceSecret;
     private int _failAcks;
+    private readonly Dictionary<string, ActivationCode> _codes = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, string> _installationSecrets = new(StringComparer.Ordinal);
+    private string? _provisioningKey;
+
+    /// <summary>A one-time activation code the licence panel issued for a branch.</summary>
+    public sealed record ActivationCode(string Code, string BranchName, string BusinessName)
+    {
+        public string? UsedBy { get; set; }
+    }
     private WebApplication _app = null!;
 
     private CommandCloudServer(string? deviceSecret) => _deviceSecret = string.IsNullOrEmpty(deviceSecret) ? null : deviceSecret;
@@ -77,6 +90,25 @@ public sealed class CommandCloudServer : IAsyncDisposable
         return command;
     }
 
+    public ActivationCode IssueActivationCode(string branchName, string businessName)
+    {
+        var code = new ActivationCode(Convert.ToHexString(Guid.NewGuid().ToByteArray()[..5]), branchName, businessName);
+        lock (_gate) _codes.Add(code.Code, code);
+        return code;
+    }
+
+    /// <summary>Accepts registrations that carry this X-Cloud-Provisioning-Key.</summary>
+    public void AcceptProvisioningKey(string key)
+    {
+        lock (_gate) _provisioningKey = key;
+    }
+
+    /// <summary>The device secret the installation registered, or null.</summary>
+    public string? InstallationSecret(string installationId)
+    {
+        lock (_gate) return _installationSecrets.GetValueOrDefault(installationId);
+    }
+
     public CloudCommand? Find(string commandId)
     {
         lock (_gate) return _commands.FirstOrDefault(c => c.CommandId == commandId);
@@ -99,8 +131,13 @@ public sealed class CommandCloudServer : IAsyncDisposable
         lock (_gate) _failAcks = count;
     }
 
-    private bool Authorized(HttpRequest request) =>
-        _deviceSecret is null || request.Headers.Authorization.ToString() == "Bearer " + _deviceSecret;
+    private bool Authorized(HttpRequest request)
+    {
+        var auth = request.Headers.Authorization.ToString();
+        lock (_gate)
+            return _deviceSecret is null || auth == "Bearer " + _deviceSecret
+                || _installationSecrets.Values.Any(secret => auth == "Bearer " + secret);
+    }
 
     private void Map(WebApplication app)
     {
@@ -166,6 +203,37 @@ public sealed class CommandCloudServer : IAsyncDisposable
             }
         });
 
+        app.MapPost("/api/v1/installations/activate", async (HttpRequest request) =>
+        {
+            using var doc = await JsonDocument.ParseAsync(request.Body);
+            var r = doc.RootElement;
+            var code = r.TryGetProperty("code", out var c) ? c.GetString() ?? "" : "";
+            var installationId = r.GetProperty("installationId").GetString() ?? "";
+            lock (_gate)
+            {
+                if (!_codes.TryGetValue(code, out var issued))
+                    return Results.Json(new { code = "INVALID_ACTIVATION_CODE" }, statusCode: 400);
+                if (issued.UsedBy is not null && issued.UsedBy != installationId)
+                    return Results.Json(new { code = "ACTIVATION_CODE_USED" }, statusCode: 409);
+                issued.UsedBy = installationId;
+                _installationSecrets[installationId] = r.GetProperty("deviceSecret").GetString() ?? "";
+                return Results.Ok(new { branchName = issued.BranchName, businessName = issued.BusinessName });
+            }
+        });
+
+        app.MapPost("/api/v1/installations", async (HttpRequest request) =>
+        {
+            using var doc = await JsonDocument.ParseAsync(request.Body);
+            var r = doc.RootElement;
+            lock (_gate)
+            {
+                if (_provisioningKey is null || request.Headers["X-Cloud-Provisioning-Key"].ToString() != _provisioningKey)
+                    return Results.Json(new { code = "INVALID_PROVISIONING_KEY" }, statusCode: 401);
+                _installationSecrets[r.GetProperty("installationId").GetString() ?? ""] = r.GetProperty("deviceSecret").GetString() ?? "";
+                return Results.Ok(new { registered = true });
+            }
+        });
+
         // Operator side, for running by hand.
         app.MapPost("/stub/commands", async (HttpRequest request) =>
         {
@@ -175,6 +243,13 @@ public sealed class CommandCloudServer : IAsyncDisposable
             var command = Enqueue(Text("commandType") ?? "", r.TryGetProperty("payload", out var p) ? p.GetRawText() : "{}",
                 Text("installationId"), Text("storeId"));
             return Results.Ok(new { commandId = command.CommandId });
+        });
+        app.MapPost("/stub/activation-codes", async (HttpRequest request) =>
+        {
+            using var doc = await JsonDocument.ParseAsync(request.Body);
+            var r = doc.RootElement;
+            var issued = IssueActivationCode(r.GetProperty("branchName").GetString() ?? "", r.GetProperty("businessName").GetString() ?? "");
+            return Results.Ok(new { code = issued.Code });
         });
         app.MapGet("/stub/commands/{id}", (string id) => Find(id) is { } c
             ? Results.Ok(new { c.CommandId, c.CommandType, c.InstallationId, c.Attempt, c.Done, c.AckCount, ack = c.Ack })
