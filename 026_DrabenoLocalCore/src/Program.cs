@@ -643,6 +643,7 @@ builder.Services.AddHttpClient("CloudSync");
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.CloudActivationService>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.OutboxSyncRepository>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.SyncReconcileRepository>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.PatronUserPasswordChangedHandler>();
 
 var app = builder.Build();
 

@@ -320,7 +320,4 @@ public sealed partial class BootstrapEnqueuer
         => await conn.ExecuteScalarAsync<string>(new CommandDefinition(
                "SELECT id FROM branches WHERE tenant_id=@T ORDER BY created_at, id LIMIT 1", new { T = tenantId }, tx, cancellationToken: ct))
            ?? string.Empty;
-
-    private sealed partial record MasterSectionSpec(string Table, string AggregateType, string EventType,
-        Func<IDbConnection, IDbTransaction, string, string, CancellationToken, Task<(object Body, long RowVersion)?>> Build);
 }

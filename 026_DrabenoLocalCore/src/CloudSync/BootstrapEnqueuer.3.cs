@@ -1,7 +1,6 @@
 using System.Data;
 using System.Text.Json;
 using Dapper;
-using Drabeno.Data;
 using Drabeno.LocalCore.CloudSync.Outbox;
 using Drabeno.LocalCore.Domain;
 using Drabeno.LocalCore.Pos;
@@ -73,12 +72,6 @@ FROM cari_hareket WHERE id > @Cursor ORDER BY id LIMIT @Chunk",
         return (rows.Count, rows.Count > 0 ? rows[rows.Count - 1].Id : cursor);
     }
 
-    private sealed class IdRow {
-        public string Id { get; set; } = "";
-        public string TenantId { get; set; } = "";
-        public string? BranchId { get; set; }
-    }
-
     private sealed class ExpenseIdRow {
         public string Id { get; set; } = "";
         public string TenantId { get; set; } = "";
@@ -129,35 +122,5 @@ FROM cari_hareket WHERE id > @Cursor ORDER BY id LIMIT @Chunk",
         public string? EffectiveAt { get; set; }
         public string Source { get; set; } = "";
         public long OverrideRemoved { get; set; }
-    }
-
-    private sealed class RecipeHeadRow {
-        public string Id { get; set; } = "";
-        public string TenantId { get; set; } = "";
-        public string ProductId { get; set; } = "";
-        public string Name { get; set; } = "";
-        public long RowVersion { get; set; }
-        public string? VersionId { get; set; }
-        public long? Version { get; set; }
-        public long? YieldQty { get; set; }
-        public string? YieldUnit { get; set; }
-        public long? PortionCount { get; set; }
-        public long? PrepLossBp { get; set; }
-        public long? CookLossBp { get; set; }
-        public string? Notes { get; set; }
-        public long? CostSnapshotMinor { get; set; }
-        public string? PublishedBy { get; set; }
-        public string? EffectiveFrom { get; set; }
-        public string? PublishedAt { get; set; }
-    }
-
-    private sealed class RecipeItemRow {
-        public string ComponentProductId { get; set; } = "";
-        public long Quantity { get; set; }
-        public string Unit { get; set; } = "";
-        public long WasteBp { get; set; }
-        public long SortOrder { get; set; }
-        public long UnitCostSnapshotMinor { get; set; }
-        public long LineCostSnapshotMinor { get; set; }
     }
 }

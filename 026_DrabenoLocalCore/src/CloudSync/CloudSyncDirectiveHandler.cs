@@ -223,8 +223,8 @@ public sealed class CloudSyncDirectiveHandler
             {
                 // Bağlantı faal değil: son aktivasyon hatası bildirilir, Enabled false kalır.
                 return new CloudSyncHeartbeat(
-                    Enabled: false, BaseUrl: baseUrl, InstallationId: null,
-                    LastSuccessfulPushAtUtc: null, LastPushError: _lastActivationError,
+                    Enabled: false, BaseUrl: baseUrl, CloudInstallationId: null,
+                    LastPushAtUtc: null, LastError: _lastActivationError,
                     StoreId: store?.StoreId, StoreName: store?.StoreName,
                     Bridge: bridge);
             }
@@ -246,8 +246,8 @@ public sealed class CloudSyncDirectiveHandler
             // Yedek (fallback) kurulum kimliği gönderilmez.
             return new CloudSyncHeartbeat(
                 Enabled: true, BaseUrl: baseUrl,
-                InstallationId: install.IsFallback ? null : install.InstallationId,
-                LastSuccessfulPushAtUtc: lastSuccess, LastPushError: lastError,
+                CloudInstallationId: install.IsFallback ? null : install.InstallationId,
+                LastPushAtUtc: lastSuccess, LastError: lastError,
                 StoreId: store?.StoreId, StoreName: store?.StoreName,
                 Bridge: bridge);
         }
@@ -298,7 +298,7 @@ public sealed class CloudSyncDirectiveHandler
             Enabled: status.Enabled,
             Connected: status.Connected,
             // Bağlı değilken "since" gönderilmez.
-            SinceUtc: status.Connected ? status.Since : null);
+            Since: status.Connected ? status.Since : null);
     }
 
     /// UTC zaman damgası; parse edilemezse null (güvenli düşüş).

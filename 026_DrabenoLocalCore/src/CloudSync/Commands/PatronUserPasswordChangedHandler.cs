@@ -37,10 +37,10 @@ public sealed class PatronUserPasswordChangedHandler : ICommandHandler
         string? email = CommandPayload.Str(ctx.Payload, "email")?.Trim().ToLowerInvariant();
         var hash = CommandPayload.Str(ctx.Payload, "passwordHash")?.Trim();
         if (string.IsNullOrEmpty(email) || !email.Contains('@'))
-            return CommandOutcome.Failed("INVALID_PAYLOAD", "email eksik ya da geçersiz.", isRetriable: false);
+            return CommandOutcome.Failed("INVALID_PAYLOAD", "email eksik ya da geçersiz.", retryable: false);
         // Only Argon2-encoded strings are accepted, tested by an ordinal prefix match.
         if (string.IsNullOrEmpty(hash) || !hash.StartsWith("$argon2", StringComparison.Ordinal))
-            return CommandOutcome.Failed("INVALID_PAYLOAD", "passwordHash Argon2 kodlu dize olmalı.", isRetriable: false);
+            return CommandOutcome.Failed("INVALID_PAYLOAD", "passwordHash Argon2 kodlu dize olmalı.", retryable: false);
 
         // A missing or unparseable changedAtUtc yields null. The recency check is then skipped,
         // and the update stamps ctx.Now instead.
@@ -63,12 +63,12 @@ SELECT id AS "Id", password_hash AS "PasswordHash", PAAT AS "PasswordChangedAt" 
             // Reported as Applied, not Failed, so the command is not retried on a till without
             // this user.
             return CommandOutcome.Applied(new { applied = false, reason = "PATRON_USER_NOT_FOUND" },
-                currentVersion: null);
+                aggregateVersion: null);
         }
         // Identical hash: nothing is written and no event is emitted.
         if (string.Equals(row.Value.PasswordHash, hash, StringComparison.Ordinal))
             return CommandOutcome.Applied(new { applied = false, reason = "UNCHANGED", userId = row.Value.Id },
-                currentVersion: null);
+                aggregateVersion: null);
 
         // Parola yerelde buluttaki değişiklikten sonra değişmişse onu ezme:
         // her iki zaman da mevcutsa yeni olan kazanır.
@@ -80,7 +80,7 @@ SELECT id AS "Id", password_hash AS "PasswordHash", PAAT AS "PasswordChangedAt" 
                 "PatronUserPasswordChanged: kasadaki parola buluttakinden sonra değişmiş (komut {CommandId}); atlandı.",
                 ctx.Command.CommandId);
             return CommandOutcome.Applied(
-                new { applied = false, reason = "LOCAL_NEWER", userId = row.Value.Id }, currentVersion: null);
+                new { applied = false, reason = "LOCAL_NEWER", userId = row.Value.Id }, aggregateVersion: null);
         }
 
         // The cloud's change time is stored, not the local clock, so later comparisons measure
@@ -91,10 +91,10 @@ SELECT id AS "Id", password_hash AS "PasswordHash", PAAT AS "PasswordChangedAt" 
             ctx.Tx, flags: CommandFlags.Buffered, cancellationToken: ct));
         // Olay buluttan gelen değişiklik olarak yayılır.
         await PatronUserEvents.EmitAsync(ctx.Connection, ctx.Tx, _dialect, row.Value.Id,
-            cmsIdentity: null, ct, inboundFromCloud: true);
+            previousEmail: null, ct);
         _log.LogInformation("PatronUserPasswordChanged: patron kullanıcısının şifresi buluttan güncellendi (komut {CommandId}).",
             ctx.Command.CommandId);
-        return CommandOutcome.Applied(new { applied = true, userId = row.Value.Id }, currentVersion: null);
+        return CommandOutcome.Applied(new { applied = true, userId = row.Value.Id }, aggregateVersion: null);
     }
 
     /// <summary>

@@ -94,8 +94,8 @@ public sealed class RecordBankMovementHandler(SqlDialect dialect) : ICommandHand
         // A false result still marks the document applied and is reported as duplicateObserved.
         var inserted = await TreasuryLedger.TryInsertHareketAsync(
             ctx.Connection, ctx.Tx, dialect, ctx.Scope, documentId!,
-            bankaHesapId, yon, tutarKurus, tip: "MANUEL", seri: "TEK",
-            referenceType: ReferenceType, referenceId: documentId, sqliteCtx: null,
+            bankaHesapId, yon, tutarKurus, hareketTipi: "MANUEL", hareketRolu: "TEK",
+            referenceType: ReferenceType, referenceId: documentId, shiftId: null,
             aciklama: aciklama, businessDate: businessDate, now: ctx.Now, ct: ct);
 
         await OfficeDocuments.InsertAsync(ctx.Connection, ctx.Tx, ctx.Scope.TenantId, documentId!, docNo,

@@ -58,8 +58,8 @@ public sealed class ReverseBankMovementHandler(SqlDialect dialect) : ICommandHan
         var inserted = await TreasuryLedger.TryInsertHareketAsync(
             ctx.Connection, ctx.Tx, dialect, ctx.Scope, reversalId, leg.Value.KasaHesapId,
             yon: leg.Value.Yon == "GIRIS" ? "CIKIS" : "GIRIS", tutarKurus: leg.Value.Tutar,
-            tip: "DUZELTME", seri: "TERS", referenceType: RecordBankMovementHandler.ReferenceType, referenceId: documentId,
-            sqliteCtx: null, aciklama: RecordCariMovementHandler.Describe(docNo is null ? null : $"{docNo} iptali", reason),
+            hareketTipi: "DUZELTME", hareketRolu: "TERS", referenceType: RecordBankMovementHandler.ReferenceType, referenceId: documentId,
+            shiftId: null, aciklama: RecordCariMovementHandler.Describe(docNo is null ? null : $"{docNo} iptali", reason),
             businessDate: businessDate, now: ctx.Now, ct: ct, tersKayitHedefId: documentId);
 
         return CommandOutcome.Applied(new { documentId, voided = true, alreadyReversed = !inserted, reversalId });
