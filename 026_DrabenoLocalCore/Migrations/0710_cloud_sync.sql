@@ -43,4 +43,12 @@ CREATE TABLE snapshot_sections (
     updated_at    TIMESTAMPTZ NOT NULL
 );
 
+-- Outbox push (OutboxSyncRepository): kiralama, geri çekilme, hata sınıfı ve gönderim zamanı.
+ALTER TABLE outbox_events ADD COLUMN claimed_by TEXT;
+ALTER TABLE outbox_events ADD COLUMN claimed_until TIMESTAMPTZ;
+ALTER TABLE outbox_events ADD COLUMN next_attempt_at TIMESTAMPTZ;
+ALTER TABLE outbox_events ADD COLUMN last_error TEXT;
+ALTER TABLE outbox_events ADD COLUMN failure_category TEXT;
+ALTER TABLE outbox_events ADD COLUMN sent_at TIMESTAMPTZ;
+
 INSERT INTO schema_migrations (version, applied_at) VALUES ('0710_cloud_sync', CURRENT_TIMESTAMP);
