@@ -529,7 +529,6 @@ var cloudSyncOptions = Drabeno.LocalCore.CloudSync.CloudSyncOptions.Disabled wit
     DeviceSecret = builder.Configuration["CloudSync:DeviceSecret"] ?? string.Empty,
 };
 builder.Services.AddSingleton(cloudSyncOptions);
-builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.ICloudSyncRuntime>(new Drabeno.LocalCore.CloudSync.StaticCloudSyncRuntime(cloudSyncOptions));
 builder.Services.AddSingleton<Drabeno.Patron.Shared.IPatronSharedSecretProtector, Drabeno.Patron.Shared.PatronSharedSecretProtector>();
 builder.Services.AddSingleton<Drabeno.Patron.Shared.IPatronSharedSecretStore, Drabeno.Patron.Shared.PatronSharedSecretStore>();
 builder.Services.AddSingleton<Drabeno.Patron.Shared.IPatronTunnelTokenStore, Drabeno.Patron.Shared.PatronTunnelTokenStore>();
@@ -675,6 +674,25 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerId.CidshowSidecarS
 builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerId.ICidshowSidecarLauncher, global::Drabeno.LocalCore.CallerId.CidshowSidecarProcessLauncher>();
 builder.Services.AddHostedService<global::Drabeno.LocalCore.CallerId.CidshowSidecarSupervisor>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.CentralCatalog.CatalogEnrichmentService>();
+// CloudSync: bulut ayar deposu ve ondan okuyan runtime, aktivasyon, outbox/uzlaştırma depoları.
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.ICloudSecretProtector>(OperatingSystem.IsWindows()
+    ? new Drabeno.LocalCore.CloudSync.DpapiCloudSecretProtector()
+    : !string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable(Drabeno.LocalCore.Platform.EnvironmentFileSecretKeySource.EnvironmentVariable))
+        ? new Drabeno.LocalCore.CloudSync.AesGcmCloudSecretProtector()
+        : new Drabeno.LocalCore.CloudSync.NoopCloudSecretProtector());
+builder.Services.AddSingleton(sp => new Drabeno.LocalCore.CloudSync.CloudSyncSettingsStore(
+    sp.GetRequiredService<IDbConnectionFactory>(), sp.GetRequiredService<TimeProvider>(),
+    sp.GetRequiredService<Drabeno.LocalCore.CloudSync.ICloudSecretProtector>(),
+    sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<Drabeno.LocalCore.CloudSync.CloudSyncSettingsStore>>(),
+    () => builder.Configuration["Terminal:Id"]));
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.ICloudSyncRuntime>(sp => new Drabeno.LocalCore.CloudSync.CloudSyncRuntime(
+    cloudSyncOptions, sp.GetRequiredService<Drabeno.LocalCore.CloudSync.CloudSyncSettingsStore>(), sp.GetRequiredService<TimeProvider>(),
+    builder.Configuration.GetValue("CloudSync:SettingsCacheTtlSeconds", Drabeno.LocalCore.CloudSync.CloudSyncRuntime.DefaultTtlSeconds)));
+builder.Services.AddHttpClient("CloudSync");
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.CloudActivationService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.OutboxSyncRepository>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.SyncReconcileRepository>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.PatronUserPasswordChangedHandler>();
 
 var app = builder.Build();
 
@@ -994,6 +1012,10 @@ global::Drabeno.LocalCore.SectorTemplates.SectorTemplateEndpointRouteBuilderExte
 global::Drabeno.LocalCore.CallerId.CallerIdLanEndpointRouteBuilderExtensions.MapCallerIdLanEndpoints(app);
 global::Drabeno.LocalCore.CallerId.CallerIdTechnicalEndpointRouteBuilderExtensions.MapCallerIdTechnicalEndpoints(app);
 global::Drabeno.LocalCore.CentralCatalog.CatalogSuggestionEndpoints.MapCatalogSuggestionEndpoints(app);
+// CloudSync: durum/ölü mektup, Patron Premium aktivasyonu, cihaz uzlaştırma/yeniden gönderim uçları.
+Drabeno.LocalCore.CloudSync.CloudSyncAdminEndpoints.MapCloudSyncAdminEndpoints(app);
+Drabeno.LocalCore.CloudSync.PatronPremiumActivationEndpoints.MapPatronPremiumActivationEndpoints(app);
+Drabeno.LocalCore.CloudSync.SyncDeviceEndpoints.MapSyncDeviceEndpoints(app);
 // Katalog: ürün, kategori, depo/stok hareketi, fiyat ve ürün barkodu uçları.
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapCatalogEndpoints(app);
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapProductBarcodeEndpoints(app);
