@@ -7,7 +7,6 @@ using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Catalog.ImageMatching;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
-using Drabeno.LocalCore.Contracts.Products;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
@@ -144,7 +143,7 @@ public static class PosQuickProductEndpointRouteBuilderExtensions
             if (!tiles.TryGetValue(row.ProductId, out var tile))
                 continue;
             tile.Pinned = row.Pinned;
-            tile.SalesScore = row.SalesScore;
+            tile.SalesScore = row.Score;
             // Sort order comes from kept tiles, not rank position, so it stays gapless. If the
             // second ranked product is skipped, the third ranked becomes the second tile with 20.
             tile.SortOrder = (items.Count + 1) * 10;
@@ -163,7 +162,7 @@ public static class PosQuickProductEndpointRouteBuilderExtensions
             settings.ItemLimit,
             items,
             pinned = pins
-                .Where(p => p.State == PosQuickProductStore.HiddenState && p.Name is not null)
+                .Where(p => p.State == PosQuickProductRules.Hidden && p.Name is not null)
                 .Select(p => new { id = p.ProductId, name = p.Name })
                 .ToArray()
         });
@@ -181,7 +180,7 @@ public static class PosQuickProductEndpointRouteBuilderExtensions
         // Trimming and upper-casing accept input like " pinned ". A null state fails the check
         // below.
         string? state = request.State?.Trim().ToUpperInvariant();
-        if (state is not (PosQuickProductStore.PinnedState or PosQuickProductStore.HiddenState))
+        if (state is not (PosQuickProductRules.Pinned or PosQuickProductRules.Hidden))
             return Results.BadRequest(new
             {
                 error = "Durum 'PINNED' (sabitle) veya 'HIDDEN' (gizle) olmalıdır.",
@@ -224,7 +223,7 @@ public static class PosQuickProductEndpointRouteBuilderExtensions
         // An existing PINNED row keeps its slot, even when it is now being switched to HIDDEN. A
         // new pin goes after the last one: with pins at 10 and 20 it gets 30, and with none it
         // gets 10. Hidden rows take 0.
-        if (previous == PosQuickProductStore.PinnedState)
+        if (previous == PosQuickProductRules.Pinned)
             sortOrder = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
                 @"SELECT sort_order FROM pos_quick_product_pins
  WHERE tenant_id=@TenantId AND branch_id=@BranchId AND terminal_id=@TerminalId AND product_id=@ProductId",
@@ -235,7 +234,7 @@ public static class PosQuickProductEndpointRouteBuilderExtensions
                     TerminalId = scope.TerminalId,
                     ProductId = productId
                 }, tx, cancellationToken: ct));
-        else if (state == PosQuickProductStore.PinnedState)
+        else if (state == PosQuickProductRules.Pinned)
             sortOrder = (await conn.ExecuteScalarAsync<long?>(new CommandDefinition(
                 $@"SELECT {dialect.AsLong("MAX(sort_order)")} FROM pos_quick_product_pins
  WHERE tenant_id=@TenantId AND branch_id=@BranchId AND terminal_id=@TerminalId AND state='PINNED'",

@@ -62,11 +62,11 @@ public static class SaleInfoTicketEndpointRouteBuilderExtensions
                 $"info-{index}",
                 line.ProductId,
                 line.ProductName,
-                Modifier: null,
-                QuantityScaled: new QuantityScaled(line.QuantityScaled),
-                Unit: line.Unit,
-                Note: OrderNotes.Normalize(line.Note),
-                Allergens: Array.Empty<string>(),
+                VariantName: null,
+                Quantity: new QuantityScaled(line.QuantityScaled),
+                UnitName: line.Unit,
+                ItemNote: OrderNotes.Normalize(line.Note),
+                Modifiers: Array.Empty<string>(),
                 UnitPriceMinor: line.UnitPriceMinor,
                 LineTotalMinor: line.LineTotalMinor))
             .ToList();
