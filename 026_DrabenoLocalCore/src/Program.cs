@@ -903,6 +903,12 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
+// Kasa (Pos): kısayollar, kısayol düzeni, hızlı ürün paneli, bilgi fişi, stok/iade belgeleri.
+global::Drabeno.LocalCore.Pos.PosShortcutEndpointRouteBuilderExtensions.MapPosShortcutEndpoints(app);
+global::Drabeno.LocalCore.Pos.PosShortcutLayoutEndpointRouteBuilderExtensions.MapPosShortcutLayoutEndpoints(app);
+global::Drabeno.LocalCore.Pos.PosQuickProductEndpointRouteBuilderExtensions.MapPosQuickProductEndpoints(app);
+global::Drabeno.LocalCore.Pos.SaleInfoTicketEndpointRouteBuilderExtensions.MapSaleInfoTicketEndpoints(app);
+global::Drabeno.LocalCore.Pos.PosInventoryDocumentEndpointRouteBuilderExtensions.MapPosInventoryDocumentEndpoints(app);
 // Katalog: ürün, kategori, depo/stok hareketi, fiyat ve ürün barkodu uçları.
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapCatalogEndpoints(app);
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapProductBarcodeEndpoints(app);

@@ -1,7 +1,5 @@
 using Drabeno.LocalCore.Data;
-using Drabeno.LocalCore.RuntimeSetup;
 using Drabeno.LocalCore.Sales;
-using Drabeno.LocalCore.Storefront;
 
 namespace Drabeno.LocalCore.Kiosk;
 
