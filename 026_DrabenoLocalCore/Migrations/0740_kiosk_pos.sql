@@ -44,4 +44,8 @@ CREATE TABLE pos_quick_product_pins (
     UNIQUE (tenant_id, branch_id, terminal_id, product_id)
 );
 
+-- Etiketli terazi (Scale/PriceLabel): ürünün teraziye gönderilip gönderilmediği ve darası.
+ALTER TABLE products ADD COLUMN scale_enabled INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE products ADD COLUMN scale_tare_grams INTEGER NOT NULL DEFAULT 0;
+
 INSERT INTO schema_migrations (version, applied_at) VALUES ('0740_kiosk_pos', CURRENT_TIMESTAMP);

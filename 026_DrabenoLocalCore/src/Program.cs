@@ -625,6 +625,14 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.RestaurantOrderBr
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineOrderEventBus>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMarketplaceService>();
 
+// Etiketli terazi (Scale/PriceLabel): cihaz, atama ve senkron işi depoları, Rongta sağlayıcı fabrikası.
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleDeviceRepository>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ProductScaleAssignmentRepository>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleBulkAssignmentRepository>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleSyncJobRepository>();
+builder.Services.AddHttpClient(global::Drabeno.LocalCore.Scale.PriceLabel.PriceLabelScaleProviderFactory.AgentHttpClientName);
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.PriceLabelScaleProviderFactory>();
+
 var app = builder.Build();
 
 // İstek günlüğü: en başta çalışır ki port filtrelerinin yanıtları da kimlik alsın ve sayılsın.
@@ -903,12 +911,13 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
-// Kasa (Pos): kısayollar, kısayol düzeni, hızlı ürün paneli, bilgi fişi, stok/iade belgeleri.
+// Kasa (Pos) ve etiketli terazi: kısayollar, kısayol düzeni, hızlı ürün paneli, bilgi fişi, stok/iade belgeleri, /scale-devices.
 global::Drabeno.LocalCore.Pos.PosShortcutEndpointRouteBuilderExtensions.MapPosShortcutEndpoints(app);
 global::Drabeno.LocalCore.Pos.PosShortcutLayoutEndpointRouteBuilderExtensions.MapPosShortcutLayoutEndpoints(app);
 global::Drabeno.LocalCore.Pos.PosQuickProductEndpointRouteBuilderExtensions.MapPosQuickProductEndpoints(app);
 global::Drabeno.LocalCore.Pos.SaleInfoTicketEndpointRouteBuilderExtensions.MapSaleInfoTicketEndpoints(app);
 global::Drabeno.LocalCore.Pos.PosInventoryDocumentEndpointRouteBuilderExtensions.MapPosInventoryDocumentEndpoints(app);
+global::Drabeno.LocalCore.Scale.PriceLabel.PriceLabelScaleEndpointRouteBuilderExtensions.MapPriceLabelScaleEndpoints(app);
 // Katalog: ürün, kategori, depo/stok hareketi, fiyat ve ürün barkodu uçları.
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapCatalogEndpoints(app);
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapProductBarcodeEndpoints(app);

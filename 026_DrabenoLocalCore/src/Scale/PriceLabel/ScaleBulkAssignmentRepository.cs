@@ -117,7 +117,7 @@ public sealed class ScaleBulkAssignmentRepository
                     if (allocator is null)  // ilk boş PLU — PLU ardışıklığını kilitle
                     {
                         var seed = await ScalePluSequence.LockAsync(conn, tx, tenantId, now, ct);
-                        allocator = await ScalePluAllocator.LoadAsync(conn, tx, tenantId, nextPlu: seed, ct: ct);
+                        allocator = await ScalePluAllocator.LoadAsync(conn, tx, tenantId, 5, ct, seed);
                     }
                     plu = allocator.Next();
                     if (plu is null)
