@@ -19,6 +19,9 @@ public sealed record MenuScreenCredential(
 /// <summary>Menü ekranı kimliği dayanıklı deposu; düz sır asla log'a veya ayarlara düşmez.</summary>
 public interface IMenuScreenCredentialStore
 {
+    /// <summary>Kimlik dosyasının yolu.</summary>
+    string FilePath { get; }
+
     /// <summary>
     /// Kaydedilmiş kimliği okur; yoksa veya okunamazsa (bozuk dosya, değişmiş anahtar) <see langword="null"/>.
     /// </summary>
