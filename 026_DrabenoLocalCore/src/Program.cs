@@ -693,6 +693,13 @@ builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.CloudActivationService
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.OutboxSyncRepository>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.SyncReconcileRepository>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.PatronUserPasswordChangedHandler>();
+// Etiketli terazi (Scale/PriceLabel): cihaz, atama ve senkron işi depoları, Rongta sağlayıcı fabrikası.
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleDeviceRepository>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ProductScaleAssignmentRepository>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleBulkAssignmentRepository>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleSyncJobRepository>();
+builder.Services.AddHttpClient(global::Drabeno.LocalCore.Scale.PriceLabel.PriceLabelScaleProviderFactory.AgentHttpClientName);
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.PriceLabelScaleProviderFactory>();
 
 var app = builder.Build();
 
@@ -1016,6 +1023,13 @@ global::Drabeno.LocalCore.CentralCatalog.CatalogSuggestionEndpoints.MapCatalogSu
 Drabeno.LocalCore.CloudSync.CloudSyncAdminEndpoints.MapCloudSyncAdminEndpoints(app);
 Drabeno.LocalCore.CloudSync.PatronPremiumActivationEndpoints.MapPatronPremiumActivationEndpoints(app);
 Drabeno.LocalCore.CloudSync.SyncDeviceEndpoints.MapSyncDeviceEndpoints(app);
+// Kasa (Pos) ve etiketli terazi: kısayollar, kısayol düzeni, hızlı ürün paneli, bilgi fişi, stok/iade belgeleri, /scale-devices.
+global::Drabeno.LocalCore.Pos.PosShortcutEndpointRouteBuilderExtensions.MapPosShortcutEndpoints(app);
+global::Drabeno.LocalCore.Pos.PosShortcutLayoutEndpointRouteBuilderExtensions.MapPosShortcutLayoutEndpoints(app);
+global::Drabeno.LocalCore.Pos.PosQuickProductEndpointRouteBuilderExtensions.MapPosQuickProductEndpoints(app);
+global::Drabeno.LocalCore.Pos.SaleInfoTicketEndpointRouteBuilderExtensions.MapSaleInfoTicketEndpoints(app);
+global::Drabeno.LocalCore.Pos.PosInventoryDocumentEndpointRouteBuilderExtensions.MapPosInventoryDocumentEndpoints(app);
+global::Drabeno.LocalCore.Scale.PriceLabel.PriceLabelScaleEndpointRouteBuilderExtensions.MapPriceLabelScaleEndpoints(app);
 // Katalog: ürün, kategori, depo/stok hareketi, fiyat ve ürün barkodu uçları.
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapCatalogEndpoints(app);
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapProductBarcodeEndpoints(app);
