@@ -51,9 +51,8 @@ CREATE TABLE price_campaign_items (
 CREATE INDEX ix_price_campaign_items_campaign ON price_campaign_items (campaign_id);
 CREATE INDEX ix_price_campaign_items_target ON price_campaign_items (tenant_id, product_id, branch_id);
 
--- Sektör hazır paketleri (SectorTemplates): uygulama kaydı, paketin oluşturduğu öğeler ve kasa
--- kısayolları. pos_shortcuts ve shortcut_layout_mode Pos uçlarıyla ortaktır. Import'un kategori
--- eklemesindeki ON CONFLICT (tenant_id, name_normalized) için eşleşen tekil indeks.
+-- Sektör hazır paketleri (SectorTemplates): uygulama kaydı ve paketin oluşturduğu öğeler (kasa
+-- kısayolları pos_shortcuts'a yazılır: 0740). Import'un kategori eklemesindeki ON CONFLICT (tenant_id, name_normalized) için eşleşen tekil indeks.
 
 CREATE TABLE starter_pack_applications (
     id                  TEXT PRIMARY KEY,
@@ -101,24 +100,6 @@ CREATE TABLE starter_pack_items (
     updated_at        TIMESTAMPTZ NOT NULL
 );
 CREATE INDEX ix_starter_pack_items_template ON starter_pack_items (tenant_id, template_id, item_type, item_key);
-
-CREATE TABLE IF NOT EXISTS pos_shortcuts (
-    id           TEXT PRIMARY KEY,
-    tenant_id    TEXT NOT NULL,
-    branch_id    TEXT NOT NULL,
-    terminal_id  TEXT NOT NULL,
-    product_id   TEXT NOT NULL,
-    category_id  TEXT,
-    sort_order   INTEGER NOT NULL DEFAULT 0,
-    color        TEXT,
-    image_path   TEXT,
-    is_active    BOOLEAN NOT NULL DEFAULT TRUE,
-    created_at   TIMESTAMPTZ NOT NULL,
-    updated_at   TIMESTAMPTZ NOT NULL
-);
-CREATE INDEX IF NOT EXISTS ix_pos_shortcuts_terminal ON pos_shortcuts (tenant_id, branch_id, terminal_id);
--- Import kısayolları PosShortcutLayoutScope ile yerleşim terminaline yazar; o da bu kolonu okur.
-ALTER TABLE pos_terminal_settings ADD COLUMN shortcut_layout_mode TEXT;
 
 CREATE UNIQUE INDEX IF NOT EXISTS ux_categories_tenant_name_normalized
     ON categories (tenant_id, name_normalized) WHERE deleted_at IS NULL AND name_normalized IS NOT NULL;
