@@ -393,12 +393,12 @@ public static class PatronInternalEndpointRouteBuilderExtensions
         // or the "(redacted)" placeholder. It is passed to the provisioning client unchanged.
         var privaLiaOnly = request.ForceTunnelReissue || !IsUsableTunnelToken(await tunnelTokenStore.TryReadAsync(ct));
         var outcome = await provisioningClient.ProvisionAsync(new PatronProvisioningClientRequest(
-            SiteNumber: tenantId,
-            LicenseApiKey: tenantId,
+            TenantId: tenantId,
+            LicenseKey: tenantId,
             InstallationId: info.InstallationId,
             StoreName: request.StoreName,
-            Database: dialect == SqlDialect.Postgres ? "postgres" : "sqlite",
-            PrivaLiaOnly: privaLiaOnly), ct);
+            DatabaseProvider: dialect == SqlDialect.Postgres ? "postgres" : "sqlite",
+            NeedsTunnelToken: privaLiaOnly), ct);
 
         // Only these three statuses end the call here. Every other status continues to the write
         // and read-back steps below.
@@ -643,7 +643,7 @@ public static class PatronInternalEndpointRouteBuilderExtensions
         if (tenantId is null) return Results.Unauthorized();
 
         var rotated = await sessions.RotateRefreshTokenAsync(tenantId, request.RefreshToken, SessionLifetime, ct);
-        return rotated is null ? Results.Unauthorized() : Results.Ok(new { sessionId = rotated.Value.SessionId, refreshToken = rotated.Value.RefreshToken });
+        return rotated is null ? Results.Unauthorized() : Results.Ok(new { sessionId = rotated.Value.SessionId, refreshToken = rotated.Value.NewRawRefreshToken });
     }
 
     private static async Task<IResult> LogoutAsync(PatronLogoutRequest request, IPatronInstallationService installations, IPatronSessionService sessions, CancellationToken ct)
@@ -1046,11 +1046,11 @@ public static class PatronInternalEndpointRouteBuilderExtensions
         var vatRateBp = kdvRows.HasValue && PatronVatRatesBp.Contains(kdvRows.Value) ? kdvRows.Value : 2000;
 
         return Results.Ok(new PatronNewProductDefaults(
-            Unit: "ADET",
+            DefaultUnit: "ADET",
             Units: CatalogEndpointRouteBuilderExtensions.Units.OrderBy(u => u, StringComparer.Ordinal).ToArray(),
-            VatRateBp: vatRateBp,
-            VatRatesBp: PatronVatRatesBp,
-            PriceMode: "inclusive"));
+            DefaultVatRateBp: vatRateBp,
+            VatRates: PatronVatRatesBp,
+            TaxMode: "inclusive"));
     }
 
     /// <summary>
@@ -1178,21 +1178,19 @@ public static class PatronInternalEndpointRouteBuilderExtensions
                 Name: name,
                 CategoryId: categoryId,
                 Unit: unit,
-                HasVariants: false,
-                VariantAxis: null,
-                PurchasePriceMinor: request.PurchasePriceMinor,
-                SalePriceMinor: request.SalePriceMinor,
+                IsWeighted: false,
+                ScalePlu: null,
+                PurchasePrice: request.PurchasePriceMinor,
+                SalePrice: request.SalePriceMinor,
                 VatRateBp: request.VatRateBp,
-                PriceMode: "inclusive",
+                TaxMode: "inclusive",
                 Barcode: barcode,
                 CriticalStock: 0,
-                Stock: 0,
+                OpeningStock: 0,
                 ExpiryDate: null,
-                Note: null,
                 Source: "QUICK_ADD_FROM_PATRON",
-                ScalePlu: null,
                 CentralProductId: centralProductId,
-                CatalogVisibility: centralProductId is not null ? "CENTRAL_CATALOG" : "MANUAL"),
+                ProductSource: centralProductId is not null ? "CENTRAL_CATALOG" : "MANUAL"),
             scope, factory, dialect, clock, centralCatalog, ct);
 
         if (created.Error is not null)
@@ -1325,7 +1323,7 @@ public static class PatronInternalEndpointRouteBuilderExtensions
         {
             updated = await CatalogEndpointRouteBuilderExtensions.PatronApplyBulkPriceAsync(factory, dialect, clock, scope, ids, request.Method, request.Value, request.Rounding, ct);
         }
-        catch (BulkPricePartialException partial)
+        catch (Services.Catalog.BulkPricePartialException partial)
         {
             var failed = new { error = partial.Message, code = "BULK_PRICE_PARTIAL", updated = partial.Updated };
             await idempotency.CompleteAsync(scope.TenantId, "product.price.bulk", request.IdempotencyKey, 500, failed, CancellationToken.None);
@@ -1400,7 +1398,7 @@ public static class PatronInternalEndpointRouteBuilderExtensions
             result = await Pos.PosInventoryDocumentEndpointRouteBuilderExtensions.ExecuteDocumentCoreAsync(
                 scope, "PURCHASE", paymentMethod, supplierId, null, null, null, documentId, request.Description, lines,
                 factory, dialect, clock, printQueue, log, ct,
-                beforeCommit: costLines.Count == 0 ? null : (conn, tx, token) =>
+                beforeDocument: costLines.Count == 0 ? null : (conn, tx, token) =>
                     CatalogEndpointRouteBuilderExtensions.UpdatePurchasePricesInTransactionAsync(conn, tx, dialect, scope, costLines, clock.GetUtcNow(), token));
         }
         catch

@@ -46,7 +46,7 @@ public sealed class PatronTunnelReporter
         var meta = await _metadata.TryReadAsync(ct);
         var hostname = string.IsNullOrWhiteSpace(meta?.Hostname) ? null : meta!.Hostname!.Trim();
         var (onTunnel, qrCurrent) = await ReadQrAsync(hostname, ct);
-        return new TunnelHeartbeat(hostname, _probe.IsRunning(), OnTunnel: onTunnel, QrConfigCurrent: qrCurrent, WaiterSurfaceEnabled: _config is not null && WaiterSurface.IsRemoteEnabled(_config), FieldSalesSurfaceEnabled: _config is not null && Drabeno.LocalCore.FieldSales.FieldSalesSurface.IsRemoteEnabled(_config));
+        return new TunnelHeartbeat(hostname, _probe.IsRunning(), QrBaseUrlOnTunnel: onTunnel, QrTokensIssuedOnTunnel: qrCurrent, WaiterRemoteEnabled: _config is not null && WaiterSurface.IsRemoteEnabled(_config), FieldSalesRemoteEnabled: _config is not null && Drabeno.LocalCore.FieldSales.FieldSalesSurface.IsRemoteEnabled(_config));
     }
 
     /// <summary>

@@ -58,7 +58,7 @@ public static class PosInventoryDocumentEndpointRouteBuilderExtensions
             _ => null,
         };
         if (requiredPermission is null) return Invalid("Belge türü geçersiz.", "INVALID_DOCUMENT_TYPE");
-        if (!http.User.Has(requiredPermission)) return Results.Forbid();
+        if (!Permissions.Has(http.User, requiredPermission)) return Results.Forbid();
 
         string? paymentMethod = null;
         string? supplierId = null;
@@ -75,7 +75,7 @@ public static class PosInventoryDocumentEndpointRouteBuilderExtensions
             if (paymentMethod != "NONE")
             {
                 var methodPermission = Permissions.ForPaymentMethod(paymentMethod);
-                if (methodPermission is null || !http.User.Has(methodPermission)) return Results.Forbid();
+                if (methodPermission is null || !Permissions.Has(http.User, methodPermission)) return Results.Forbid();
             }
             supplierId = string.IsNullOrWhiteSpace(request.SupplierId) ? null : request.SupplierId.Trim();
             if (paymentMethod == "CREDIT" && supplierId is null)
@@ -95,7 +95,7 @@ public static class PosInventoryDocumentEndpointRouteBuilderExtensions
             if (refundMethod is not null)
             {
                 var methodPermission = Permissions.ForPaymentMethod(refundMethod);
-                if (methodPermission is null || !http.User.Has(methodPermission)) return Results.Forbid();
+                if (methodPermission is null || !Permissions.Has(http.User, methodPermission)) return Results.Forbid();
             }
             // A refund method disabled for the tenant is rejected before any device is used.
             if (refundMethod is not null &&
@@ -143,7 +143,7 @@ public static class PosInventoryDocumentEndpointRouteBuilderExtensions
         }
 
         // A return line with no sale link needs the receiptless-refund permission.
-        if (documentType == "SALE_RETURN" && request.Lines.Any(line => line.SaleLineId is null) && !http.User.Has("sale.refund.receiptless"))
+        if (documentType == "SALE_RETURN" && request.Lines.Any(line => line.SaleLineId is null) && !Permissions.Has(http.User, "sale.refund.receiptless"))
             return Results.Forbid();
 
         var note = string.IsNullOrWhiteSpace(request.Note) ? null : request.Note.Trim();

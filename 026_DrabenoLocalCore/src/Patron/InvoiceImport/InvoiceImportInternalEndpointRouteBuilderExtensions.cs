@@ -25,8 +25,8 @@ public static class InvoiceImportInternalEndpointRouteBuilderExtensions
         group.MapGet("/config", (InvoiceImportOptions options) =>
             Results.Ok(new InvoiceImportConfig(
                 Enabled: options.Enabled,
-                InvoiceEnabled: options.Enabled,
-                PdfLlmEnabled: options.Enabled && options.PdfLlmEnabled,
+                XmlEnabled: options.Enabled,
+                PdfEnabled: options.Enabled && options.PdfLlmEnabled,
                 PhotoEnabled: options.Enabled && options.PhotoVisionEnabled)));
 
         group.MapPost("/upload", UploadAsync);

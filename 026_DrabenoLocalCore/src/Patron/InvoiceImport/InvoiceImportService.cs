@@ -7,7 +7,6 @@ using Drabeno.LocalCore.Domain;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Drabeno.LocalCore.Patron.StockAi;
-using Drabeno.LocalCore.Patron.Tenant;
 using Drabeno.LocalCore.Pos;
 using Drabeno.LocalCore.Printing;
 

@@ -228,8 +228,8 @@ public sealed class StockAiConversationService
                 baseQuantity = result.BaseQuantity,
                 baseUnit = result.BaseUnit,
             },
-            previewToken: previewToken,
-            previewConsumed: true, ct: ct);
+            ipAddress: null, userAgent: null, deviceId: null, requestId: null,
+            idempotencyKey: previewToken, success: true, errorCode: null, ct: ct);
 
         var was = conv.MovementKind;
         // Removing the conversation makes a repeated confirm with the same id start an empty one,

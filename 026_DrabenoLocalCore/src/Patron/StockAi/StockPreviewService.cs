@@ -183,11 +183,11 @@ public sealed class StockPreviewService
             ProductName: product.Name,
             InputQuantity: Descale(inputQuantityScaled),
             InputUnit: inputUnit,
-            PackMultiplier: Descale(packMultiplierScaled),
+            ConversionMultiplier: Descale(packMultiplierScaled),
             BaseQuantity: Descale(baseQuantityScaled),
             BaseUnit: product.Unit,
             CurrentStock: Descale(currentStock),
-            ProjectedStock: Descale(currentStock + signedDelta),
+            ResultingStock: Descale(currentStock + signedDelta),
             WarehouseName: warehouseName,
             ExpiresAt: expiresAt,
             MovementKind: movementKind);

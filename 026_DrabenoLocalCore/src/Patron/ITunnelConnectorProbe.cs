@@ -1,0 +1,7 @@
+namespace Drabeno.LocalCore.Patron;
+
+/// <summary>Tünel bağlayıcısının (cloudflared) bu makinede çalışıp çalışmadığını yoklar.</summary>
+public interface ITunnelConnectorProbe
+{
+    bool IsRunning();
+}
