@@ -625,6 +625,44 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.RestaurantOrderBr
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineOrderEventBus>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMarketplaceService>();
 
+// Patron uygulaması: kullanıcı/oturum/denetim/idempotency servisleri, tünel raporu, Gateway/Agent servis
+// yöneticisi (yalnız Windows'ta etkin), yapay zekâ stok girişi ve faturadan stok (Ollama) ile uzak erişim hazırlığı.
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.ITunnelConnectorProbe, Drabeno.LocalCore.Patron.CloudflaredServiceProbe>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.PatronTunnelReporter>();
+builder.Services.AddHostedService(sp => new Drabeno.LocalCore.Patron.PatronCompanionServicesManager(
+    OperatingSystem.IsWindows()
+        ? new Drabeno.LocalCore.Patron.ScWindowsServiceControl(sp.GetRequiredService<ILogger<Drabeno.LocalCore.Patron.PatronCompanionServicesManager>>())
+        : new Drabeno.LocalCore.Patron.NullWindowsServiceControl(),
+    Drabeno.LocalCore.Patron.PatronCompanionServicesManager.TunnelFilesPresent, OperatingSystem.IsWindows(),
+    sp.GetRequiredService<ILogger<Drabeno.LocalCore.Patron.PatronCompanionServicesManager>>(),
+    builder.Configuration.GetValue("CompanionServices:ManagePatron", true)));
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.IPatronUserService, Drabeno.LocalCore.Patron.PatronUserService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.IPatronSessionService, Drabeno.LocalCore.Patron.PatronSessionService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.IPatronAuditService, Drabeno.LocalCore.Patron.PatronAuditService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.IPatronIdempotencyService, Drabeno.LocalCore.Patron.PatronIdempotencyService>();
+builder.Services.AddSingleton(Drabeno.LocalCore.Patron.StockAi.StockAiOptions.FromConfiguration(builder.Configuration));
+builder.Services.AddHttpClient(Drabeno.LocalCore.Patron.StockAi.OllamaStockAiProvider.HttpClientName);
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.StockAi.IStockAiChatProvider, Drabeno.LocalCore.Patron.StockAi.OllamaStockAiProvider>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.StockAi.StockAiExtractor>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.StockAi.StockProductMatcher>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.StockAi.PackUnitResolver>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.StockAi.StockPreviewService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.StockAi.StockAiConversationService>();
+builder.Services.AddSingleton(Drabeno.LocalCore.Patron.InvoiceImport.InvoiceImportOptions.FromConfiguration(builder.Configuration));
+builder.Services.AddHttpClient(Drabeno.LocalCore.Patron.InvoiceImport.OllamaInvoiceExtractionLlm.HttpClientName);
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.InvoiceImport.IInvoiceExtractionLlm, Drabeno.LocalCore.Patron.InvoiceImport.OllamaInvoiceExtractionLlm>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.InvoiceImport.UblXmlInvoiceProvider>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.InvoiceImport.PdfTextInvoiceProvider>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.InvoiceImport.PhotoVisionInvoiceProvider>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.InvoiceImport.InvoiceExtractionRouter>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.InvoiceImport.InvoiceImportService>();
+builder.Services.AddSingleton(Drabeno.LocalCore.Patron.PatronProvisioningOptions.FromConfiguration(builder.Configuration));
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.IPatronProvisioningClient, Drabeno.LocalCore.Patron.PatronProvisioningClient>();
+builder.Services.AddSingleton<IProvisioningGrantSource>(sp =>
+    sp.GetRequiredService<ILicenseProvider>() as IProvisioningGrantSource ?? NullProvisioningGrantSource.Instance);
+builder.Services.AddHttpClient(Drabeno.LocalCore.Patron.PatronProvisioningClient.HttpClientName, client => client.Timeout = TimeSpan.FromSeconds(30));
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.PatronServiceAuthFilter>();
+
 var app = builder.Build();
 
 // İstek günlüğü: en başta çalışır ki port filtrelerinin yanıtları da kimlik alsın ve sayılsın.
@@ -903,6 +941,12 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
+// Patron uygulaması: teknisyen (/technical/patron) ve servis uçları (/internal/patron), ajan uçları,
+// yapay zekâ stok girişi (/internal/patron/stock-ai) ve faturadan stok (/internal/patron/invoice-import).
+Drabeno.LocalCore.Patron.PatronInternalEndpointRouteBuilderExtensions.MapPatronInternalEndpoints(app);
+Drabeno.LocalCore.Patron.PatronInternalEndpointRouteBuilderExtensions.MapPatronAgentEndpoints(app);
+Drabeno.LocalCore.Patron.StockAi.StockAiInternalEndpointRouteBuilderExtensions.MapStockAiInternalEndpoints(app);
+Drabeno.LocalCore.Patron.InvoiceImport.InvoiceImportInternalEndpointRouteBuilderExtensions.MapInvoiceImportInternalEndpoints(app);
 // Katalog: ürün, kategori, depo/stok hareketi, fiyat ve ürün barkodu uçları.
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapCatalogEndpoints(app);
 global::Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions.MapProductBarcodeEndpoints(app);
