@@ -662,6 +662,9 @@ builder.Services.AddSingleton<IProvisioningGrantSource>(sp =>
     sp.GetRequiredService<ILicenseProvider>() as IProvisioningGrantSource ?? NullProvisioningGrantSource.Instance);
 builder.Services.AddHttpClient(Drabeno.LocalCore.Patron.PatronProvisioningClient.HttpClientName, client => client.Timeout = TimeSpan.FromSeconds(30));
 builder.Services.AddSingleton<Drabeno.LocalCore.Patron.PatronServiceAuthFilter>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Patron.IPatronDashboardService, Drabeno.LocalCore.Patron.PatronDashboardService>();
+// Kurulum kapatma ucu bulut ayarlarını okur (CloudSync bloğu kendi kaydını getirince bu satır düşer).
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.CloudSyncSettingsStore>();
 
 var app = builder.Build();
 

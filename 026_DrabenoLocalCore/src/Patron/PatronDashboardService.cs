@@ -85,7 +85,7 @@ public sealed class PatronDashboardService : IPatronDashboardService
         using var conn = _factory.Create();
         conn.Open();
 
-        var dayEnd = await DayEndSettingsStore.ResolveWindowAsync(conn, transaction: null, _dialect, scope.BranchId, _clock.GetUtcNow(), ct);
+        var dayEnd = await DayEndSettingsStore.ResolveWindowAsync(conn, tx: null, _dialect, scope.BranchId, _clock.GetUtcNow(), ct);
         var (curFrom, curTo, prevFrom, prevTo) = ResolveWindow(range, _clock.GetUtcNow(), tz, dayEnd);
 
         var windowParams = new
@@ -164,7 +164,7 @@ public sealed class PatronDashboardService : IPatronDashboardService
         var paymentRows = paymentLegs.GroupBy(l => l.Method, StringComparer.Ordinal)
             .Select(g => new PaymentAggRow { Method = g.Key, AmountMinor = g.Sum(l => l.AmountMinor) })
             .ToList();
-        var methodNames = await PaymentMethodBreakdown.LoadNamesAsync(conn, transaction: null, scope.TenantId, ct: ct);
+        var methodNames = await PaymentMethodBreakdown.LoadNamesAsync(conn, tx: null, scope.TenantId, timeoutSeconds: null, ct: ct);
         var methodsByClass = PaymentMethodBreakdown.ByClass(paymentLegs, methodNames);
 
         // The method match is exact and ordinal; a method absent from the period sums to 0.
@@ -298,7 +298,7 @@ public sealed class PatronDashboardService : IPatronDashboardService
         // Refunded and partially refunded receipts leave the count, matching currentSales, which
         // is already net of refunds. With no net receipts the average is 0.
         var netTransactionCount = txCount - sales.ReturnedTxCount;
-        var averageReceiptMinor = netTransactionCount > 0 ? Drabeno.Primitives.MoneyMath.DivideRounded(currentSales, netTransactionCount) : 0L;
+        var averageReceiptMinor = netTransactionCount > 0 ? Drabeno.Primitives.MoneyMath.DivideRounded(currentSales, netTransactionCount, Drabeno.Primitives.RoundingMode.HalfUp) : 0L;
 
         return new PatronDashboardSummary(
             currentSales, previousSales, deltaPercent, txCount, averageReceiptMinor,
@@ -306,11 +306,11 @@ public sealed class PatronDashboardService : IPatronDashboardService
             lowStockCount, stockValueMinor,
             (int)openShifts.OpenShiftCount, openShifts.OpeningCashMinor,
             shiftCashSales, shiftCashRefunds, shiftCashMoves.CashInMinor, shiftCashMoves.CashOutMinor, expectedCash,
-            WindowStartUtc: curFrom.ToString("O"), WindowEndUtc: curTo.ToString("O"),
-            CostBasisComplete: missingCostCount == 0,
-            Period: range.Key,
-            PreviousWindowStartUtc: prevFrom.ToString("O"), PreviousWindowEndUtc: prevTo.ToString("O"),
-            UnfiscalizedMinor: unfiscalized.UnfiscalizedMinor, UnfiscalizedCount: unfiscalized.UnfiscalizedCount,
+            FromUtc: curFrom.ToString("O"), ToUtc: curTo.ToString("O"),
+            CostDataAvailable: missingCostCount == 0,
+            RangeKey: range.Key,
+            PreviousFromUtc: prevFrom.ToString("O"), PreviousToUtc: prevTo.ToString("O"),
+            UnfiscalizedSalesMinor: unfiscalized.UnfiscalizedMinor, UnfiscalizedSalesCount: unfiscalized.UnfiscalizedCount,
             // OdenmezMinor, Odenmez kart + adisyon satırlarının toplamı olarak
             // — Kişi satırlarıyla AYNI anlık görüntü. Bkz. PatronDashboardSummary.OdenmezMinor.
             OdenmezMinor: odenmezByPerson.Sum(x => x.AmountMinor),

@@ -21,20 +21,6 @@ public static partial class EndOfDayQuery
     // v0065: ödenmez satırının net tutarı — ödeme − para üstü − bağlı iade toplamı.
     internal const string OdenmezNetAmount = "(sp.amount - sp.change_given - COALESCE(odr.RefundedMinor, 0))";
 
-    // v0065: ödenmez — satırın tarih penceresindeki iade toplamı
-    // (return_payments + quick_refunds birleşimi, refundWhere = RefundLedger.InWindow).
-    internal static string OdenmezRefundsInWindowJoin(SqlDialect dialect, string refundWhere) =>
-        $@"LEFT JOIN (SELECT x.sale_payment_id AS SalePaymentId, {dialect.AsLong("SUM(x.amount)")} AS RefundedMinor
-             FROM {RefundLedger.RefundPaymentSetSql} x
-            WHERE {refundWhere} AND x.sale_payment_id IS NOT NULL AND x.method = '{IkramMethod}'
-            GROUP BY x.sale_payment_id) odr ON odr.SalePaymentId = sp.id";
-
-    // v0065: ödenmez — sale_payment bağı olmayan ya da siparişi kapsam dışında
-    // kalan iade satırları (satır sorgusundaki ödenmez satırına girmemiş olanlar).
-    internal static string OdenmezOrphanRefunds(string refundWhere, string saleScope) =>
-        $@"{refundWhere} AND x.method = '{IkramMethod}'
-   AND (x.sale_payment_id IS NULL OR NOT EXISTS (SELECT 1 FROM sales s WHERE s.id = x.original_sale_id AND {saleScope}))";
-
     // cashLedger parametresi opsiyonel: verilmezse CashLedgerAggregate ile
     // hesaplanır; çağıran önceden hesapladıysa paylaştırabilir.
     public static async Task<EndOfDayReadModel> RunAsync(

@@ -1,0 +1,157 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
+using Drabeno.LocalCore.Tests.Start;
+using Drabeno.Patron.Shared;
+
+namespace Drabeno.LocalCore.Tests.Patron;
+
+public sealed class PatronAppTests
+{
+    private const string PatronEmail = "patron@denizmarket.com";
+    private const string PatronPassword = "Gecici-2024";
+
+    private static LocalCoreHost NewHost(IDictionary<string, string>? settings = null)
+    {
+        var all = new Dictionary<string, string>(settings ?? new Dictionary<string, string>())
+        {
+            ["DRABENO_PATRON_DATA_DIR"] = Path.Combine(Path.GetTempPath(), "drabeno-patron-" + Guid.NewGuid().ToString("N")),
+        };
+        return new LocalCoreHost(settings: all);
+    }
+
+    /// <summary>First setup, then the technician enables Patron; returns the service secret the gateway signs with.</summary>
+    private static async Task<(HttpClient Client, string Secret, HttpClient Technician)> EnabledAsync(LocalCoreHost host)
+    {
+        var technician = await FirstSetup.SignedInAsync(host);
+        var enable = await technician.PostAsJsonAsync("/technical/patron/installation/enable",
+            new { storeName = "Deniz Market", patronEmail = PatronEmail, temporaryPassword = PatronPassword });
+        Assert.True(enable.IsSuccessStatusCode, await enable.Content.ReadAsStringAsync());
+        var secret = (await enable.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("serviceSecret").GetString()!;
+        return (host.CreateClient(), secret, technician);
+    }
+
+    /// <summary>A request signed as the Patron gateway signs it (PatronServiceAuthFilter).</summary>
+    private static HttpRequestMessage Signed(HttpMethod method, string path, string secret, object? body = null, string? patronUserId = null)
+    {
+        var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
+        var nonce = Guid.NewGuid().ToString("N");
+        var request = new HttpRequestMessage(method, path);
+        request.Headers.Add("X-Patron-Timestamp", timestamp);
+        request.Headers.Add("X-Patron-Nonce", nonce);
+        request.Headers.Add("X-Patron-Signature", PatronHmac.Sign(secret, method.Method, path, timestamp, nonce));
+        if (patronUserId is not null) request.Headers.Add("X-Patron-User-Id", patronUserId);
+        if (body is not null) request.Content = JsonContent.Create(body);
+        return request;
+    }
+
+    private static async Task<JsonElement> LoginAsync(HttpClient client, string secret)
+    {
+        var login = await client.SendAsync(Signed(HttpMethod.Post, "/internal/patron/auth/login", secret,
+            new { email = PatronEmail, password = PatronPassword, deviceId = "telefon-1", deviceLabel = "Telefon" }));
+        Assert.True(login.IsSuccessStatusCode, await login.Content.ReadAsStringAsync());
+        return await login.Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    [Fact]
+    public async Task The_patron_signs_in_through_the_signed_service_route_and_the_session_validates_until_logout()
+    {
+        using var host = NewHost();
+        var (client, secret, technician) = await EnabledAsync(host);
+
+        var unsigned = await client.PostAsJsonAsync("/internal/patron/auth/login", new { email = PatronEmail, password = PatronPassword });
+        Assert.Equal(HttpStatusCode.Unauthorized, unsigned.StatusCode);
+
+        var login = await LoginAsync(client, secret);
+        Assert.True(login.GetProperty("mustChangePassword").GetBoolean());
+        var sessionId = login.GetProperty("sessionId").GetString()!;
+
+        var valid = await client.SendAsync(Signed(HttpMethod.Get, $"/internal/patron/session/{sessionId}/validate", secret));
+        Assert.True((await valid.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("valid").GetBoolean());
+
+        (await client.SendAsync(Signed(HttpMethod.Post, "/internal/patron/auth/logout", secret, new { sessionId }))).EnsureSuccessStatusCode();
+        var revoked = await client.SendAsync(Signed(HttpMethod.Get, $"/internal/patron/session/{sessionId}/validate", secret));
+        Assert.False((await revoked.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("valid").GetBoolean());
+    }
+
+    [Fact]
+    public async Task A_product_created_from_the_patron_app_is_replayed_for_the_same_idempotency_key()
+    {
+        using var host = NewHost();
+        var (client, secret, technician) = await EnabledAsync(host);
+        var userId = (await LoginAsync(client, secret)).GetProperty("patronUserId").GetString()!;
+        var product = new
+        {
+            name = "Ayran 300 ml", barcode = "8690000000017", unit = "ADET", salePriceMinor = 1250L, purchasePriceMinor = 500L,
+            vatRateBp = 1000, categoryId = (string?)null, centralProductId = (string?)null, idempotencyKey = "k-1",
+        };
+
+        var first = await client.SendAsync(Signed(HttpMethod.Post, "/internal/patron/products", secret, product, userId));
+        Assert.True(first.IsSuccessStatusCode, await first.Content.ReadAsStringAsync());
+        var second = await client.SendAsync(Signed(HttpMethod.Post, "/internal/patron/products", secret, product, userId));
+        var id = (await first.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("productId").GetString();
+        Assert.Equal(id, (await second.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("productId").GetString());
+
+        var found = await client.SendAsync(Signed(HttpMethod.Get, "/internal/patron/products/by-barcode/8690000000017", secret, patronUserId: userId));
+        Assert.True(found.IsSuccessStatusCode, await found.Content.ReadAsStringAsync());
+        Assert.Contains(id!, await found.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task The_agent_heartbeat_and_hostname_reach_the_installation_the_technician_reads()
+    {
+        using var host = NewHost();
+        var (client, secret, technician) = await EnabledAsync(host);
+
+        (await client.SendAsync(Signed(HttpMethod.Post, "/internal/patron/installation/hostname", secret,
+            new { hostname = "deniz.patron.example", storeSlug = "deniz", baseDomain = "patron.example", tunnelId = "t-1" }))).EnsureSuccessStatusCode();
+        (await client.SendAsync(Signed(HttpMethod.Post, "/internal/patron/installation/heartbeat", secret,
+            new { gatewayStatus = "RUNNING", agentStatus = "RUNNING", tunnelStatus = "CONNECTED", gatewayVersion = "1.0.0", agentVersion = "1.0.0", cloudflaredVersion = (string?)null, lastError = (string?)null }))).EnsureSuccessStatusCode();
+
+        var info = await technician.GetFromJsonAsync<JsonElement>("/technical/patron/installation");
+        Assert.Equal("deniz.patron.example", info.GetProperty("hostname").GetString());
+        Assert.Equal("RUNNING", info.GetProperty("gatewayStatus").GetString());
+    }
+
+    [Fact]
+    public async Task An_uploaded_UBL_invoice_is_staged_with_its_lines_matched_to_the_products()
+    {
+        using var host = NewHost(new Dictionary<string, string> { ["InvoiceImport:Enabled"] = "true" });
+        var (client, secret, technician) = await EnabledAsync(host);
+        var userId = (await LoginAsync(client, secret)).GetProperty("patronUserId").GetString()!;
+        (await client.SendAsync(Signed(HttpMethod.Post, "/internal/patron/products", secret, new
+        {
+            name = "Ayran 300 ml", barcode = "8690000000017", unit = "ADET", salePriceMinor = 1250L, purchasePriceMinor = 500L,
+            vatRateBp = 1000, categoryId = (string?)null, centralProductId = (string?)null, idempotencyKey = "k-1",
+        }, userId))).EnsureSuccessStatusCode();
+
+        const string ubl = """
+            <Invoice xmlns="urn:oasis:names:specification:ubl:schema:xsd:Invoice-2"
+                     xmlns:cac="urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2"
+                     xmlns:cbc="urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2">
+              <cbc:ID>ABC2026000000001</cbc:ID>
+              <cbc:IssueDate>2026-12-01</cbc:IssueDate>
+              <cbc:DocumentCurrencyCode>TRY</cbc:DocumentCurrencyCode>
+              <cac:AccountingSupplierParty><cac:Party><cac:PartyName><cbc:Name>Süt A.Ş.</cbc:Name></cac:PartyName></cac:Party></cac:AccountingSupplierParty>
+              <cac:InvoiceLine>
+                <cbc:InvoicedQuantity unitCode="C62">24</cbc:InvoicedQuantity>
+                <cbc:LineExtensionAmount currencyID="TRY">120.00</cbc:LineExtensionAmount>
+                <cac:Item><cbc:Name>Ayran 300 ml</cbc:Name></cac:Item>
+                <cac:Price><cbc:PriceAmount currencyID="TRY">5.00</cbc:PriceAmount></cac:Price>
+              </cac:InvoiceLine>
+            </Invoice>
+            """;
+        var upload = Signed(HttpMethod.Post, "/internal/patron/invoice-import/upload", secret, patronUserId: userId);
+        upload.Content = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes(ubl)), "file", "fatura.xml" } };
+        var staged = await client.SendAsync(upload);
+        Assert.True(staged.IsSuccessStatusCode, await staged.Content.ReadAsStringAsync());
+
+        var review = await staged.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("XML", review.GetProperty("sourceKind").GetString());
+        Assert.Equal("Süt A.Ş.", review.GetProperty("supplierName").GetString());
+        var line = Assert.Single(review.GetProperty("lines").EnumerateArray());
+        Assert.Equal(500, line.GetProperty("unitPriceMinor").GetInt64());
+        Assert.Contains("Ayran 300 ml", line.ToString());
+    }
+}
