@@ -2,8 +2,12 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
+using Drabeno.LocalCore.Patron;
 using Drabeno.LocalCore.Tests.Start;
 using Drabeno.Patron.Shared;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Drabeno.LocalCore.Tests.Patron;
 
@@ -12,24 +16,46 @@ public sealed class PatronAppTests
     private const string PatronEmail = "patron@denizmarket.com";
     private const string PatronPassword = "Gecici-2024";
 
-    private static LocalCoreHost NewHost(IDictionary<string, string>? settings = null)
+    /// <summary>
+    /// The program on a temp data folder. Patron keeps its secrets with Windows DPAPI; on this machine the two
+    /// protectors are swapped for a reversible stand-in so the rest of the flow runs unchanged.
+    /// </summary>
+    private sealed class Host : IDisposable
     {
-        var all = new Dictionary<string, string>(settings ?? new Dictionary<string, string>())
+        private readonly LocalCoreHost _host;
+        public Host(IDictionary<string, string>? settings = null)
         {
-            ["DRABENO_PATRON_DATA_DIR"] = Path.Combine(Path.GetTempPath(), "drabeno-patron-" + Guid.NewGuid().ToString("N")),
-        };
-        return new LocalCoreHost(settings: all);
+            var all = new Dictionary<string, string>(settings ?? new Dictionary<string, string>())
+            {
+                ["DRABENO_PATRON_DATA_DIR"] = Path.Combine(Path.GetTempPath(), "drabeno-patron-" + Guid.NewGuid().ToString("N")),
+            };
+            _host = new LocalCoreHost(settings: all);
+            App = _host.WithWebHostBuilder(b => b.ConfigureTestServices(s =>
+            {
+                s.AddSingleton<IPatronSecretProtector, Base64Protector>();
+                s.AddSingleton<IPatronSharedSecretProtector, Base64Protector>();
+            }));
+        }
+        public WebApplicationFactory<Program> App { get; }
+        public void Dispose() { App.Dispose(); _host.Dispose(); }
+    }
+
+    /// <summary>Stands in for Windows DPAPI (ProtectedData), which this platform lacks.</summary>
+    private sealed class Base64Protector : IPatronSecretProtector, IPatronSharedSecretProtector
+    {
+        public string Protect(string plainText) => Convert.ToBase64String(Encoding.UTF8.GetBytes(plainText));
+        public string Unprotect(string cipherText) => Encoding.UTF8.GetString(Convert.FromBase64String(cipherText));
     }
 
     /// <summary>First setup, then the technician enables Patron; returns the service secret the gateway signs with.</summary>
-    private static async Task<(HttpClient Client, string Secret, HttpClient Technician)> EnabledAsync(LocalCoreHost host)
+    private static async Task<(HttpClient Client, string Secret, HttpClient Technician)> EnabledAsync(Host host)
     {
-        var technician = await FirstSetup.SignedInAsync(host);
+        var technician = await FirstSetup.SignedInAsync(host.App);
         var enable = await technician.PostAsJsonAsync("/technical/patron/installation/enable",
             new { storeName = "Deniz Market", patronEmail = PatronEmail, temporaryPassword = PatronPassword });
         Assert.True(enable.IsSuccessStatusCode, await enable.Content.ReadAsStringAsync());
         var secret = (await enable.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("serviceSecret").GetString()!;
-        return (host.CreateClient(), secret, technician);
+        return (host.App.CreateClient(), secret, technician);
     }
 
     /// <summary>A request signed as the Patron gateway signs it (PatronServiceAuthFilter).</summary>
@@ -57,7 +83,7 @@ public sealed class PatronAppTests
     [Fact]
     public async Task The_patron_signs_in_through_the_signed_service_route_and_the_session_validates_until_logout()
     {
-        using var host = NewHost();
+        using var host = new Host();
         var (client, secret, technician) = await EnabledAsync(host);
 
         var unsigned = await client.PostAsJsonAsync("/internal/patron/auth/login", new { email = PatronEmail, password = PatronPassword });
@@ -78,7 +104,7 @@ public sealed class PatronAppTests
     [Fact]
     public async Task A_product_created_from_the_patron_app_is_replayed_for_the_same_idempotency_key()
     {
-        using var host = NewHost();
+        using var host = new Host();
         var (client, secret, technician) = await EnabledAsync(host);
         var userId = (await LoginAsync(client, secret)).GetProperty("patronUserId").GetString()!;
         var product = new
@@ -101,7 +127,7 @@ public sealed class PatronAppTests
     [Fact]
     public async Task The_agent_heartbeat_and_hostname_reach_the_installation_the_technician_reads()
     {
-        using var host = NewHost();
+        using var host = new Host();
         var (client, secret, technician) = await EnabledAsync(host);
 
         (await client.SendAsync(Signed(HttpMethod.Post, "/internal/patron/installation/hostname", secret,
@@ -117,14 +143,15 @@ public sealed class PatronAppTests
     [Fact]
     public async Task An_uploaded_UBL_invoice_is_staged_with_its_lines_matched_to_the_products()
     {
-        using var host = NewHost(new Dictionary<string, string> { ["InvoiceImport:Enabled"] = "true" });
+        using var host = new Host(new Dictionary<string, string> { ["InvoiceImport:Enabled"] = "true" });
         var (client, secret, technician) = await EnabledAsync(host);
         var userId = (await LoginAsync(client, secret)).GetProperty("patronUserId").GetString()!;
-        (await client.SendAsync(Signed(HttpMethod.Post, "/internal/patron/products", secret, new
+        var created = await client.SendAsync(Signed(HttpMethod.Post, "/internal/patron/products", secret, new
         {
             name = "Ayran 300 ml", barcode = "8690000000017", unit = "ADET", salePriceMinor = 1250L, purchasePriceMinor = 500L,
             vatRateBp = 1000, categoryId = (string?)null, centralProductId = (string?)null, idempotencyKey = "k-1",
-        }, userId))).EnsureSuccessStatusCode();
+        }, userId));
+        var productId = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("productId").GetString();
 
         const string ubl = """
             <Invoice xmlns="urn:oasis:names:specification:ubl:schema:xsd:Invoice-2"
@@ -151,7 +178,8 @@ public sealed class PatronAppTests
         Assert.Equal("XML", review.GetProperty("sourceKind").GetString());
         Assert.Equal("Süt A.Ş.", review.GetProperty("supplierName").GetString());
         var line = Assert.Single(review.GetProperty("lines").EnumerateArray());
-        Assert.Equal(500, line.GetProperty("unitPriceMinor").GetInt64());
-        Assert.Contains("Ayran 300 ml", line.ToString());
+        Assert.Equal(24m, line.GetProperty("quantity").GetDecimal());
+        Assert.Equal(5m, line.GetProperty("unitCost").GetDecimal());
+        Assert.Contains(line.GetProperty("candidates").EnumerateArray(), c => c.GetProperty("productId").GetString() == productId);
     }
 }
