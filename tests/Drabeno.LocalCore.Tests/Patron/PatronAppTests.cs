@@ -182,4 +182,29 @@ public sealed class PatronAppTests
         Assert.Equal(5m, line.GetProperty("unitCost").GetDecimal());
         Assert.Contains(line.GetProperty("candidates").EnumerateArray(), c => c.GetProperty("productId").GetString() == productId);
     }
+
+    [Fact]
+    public async Task A_stock_entry_typed_to_the_assistant_is_previewed_with_the_stock_it_would_leave()
+    {
+        // No Ollama here: the assistant falls back to its own deterministic reading of the message.
+        using var host = new Host(new Dictionary<string, string> { ["StockAi:Enabled"] = "true", ["StockAi:BaseUrl"] = "http://127.0.0.1:9" });
+        var (client, secret, _) = await EnabledAsync(host);
+        var userId = (await LoginAsync(client, secret)).GetProperty("patronUserId").GetString()!;
+        var created = await client.SendAsync(Signed(HttpMethod.Post, "/internal/patron/products", secret, new
+        {
+            name = "Ayran 300 ml", barcode = "8690000000017", unit = "ADET", salePriceMinor = 1250L, purchasePriceMinor = 500L,
+            vatRateBp = 1000, categoryId = (string?)null, centralProductId = (string?)null, idempotencyKey = "k-1",
+        }, userId));
+        var productId = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("productId").GetString();
+
+        var turn = await (await client.SendAsync(Signed(HttpMethod.Post, "/internal/patron/stock-ai/message", secret,
+            new { conversationId = "c-1", text = "24 adet ayran geldi" }, userId))).Content.ReadFromJsonAsync<JsonElement>();
+        if (turn.GetProperty("optionKind").GetString() == "PRODUCT")
+            turn = await (await client.SendAsync(Signed(HttpMethod.Post, "/internal/patron/stock-ai/select-product", secret,
+                new { conversationId = "c-1", productId }, userId))).Content.ReadFromJsonAsync<JsonElement>();
+        var preview = turn.GetProperty("preview");
+        Assert.True(preview.ValueKind == JsonValueKind.Object, turn.ToString());
+        Assert.Equal(24m, preview.GetProperty("resultingStock").GetDecimal());
+        Assert.Equal(productId, preview.GetProperty("productId").GetString());
+    }
 }
