@@ -112,6 +112,7 @@ CREATE TABLE stock_movements (
     warehouse_id         TEXT NOT NULL,
     product_id           TEXT NOT NULL,
     variant_id           TEXT DEFAULT '',
+    product_name         TEXT,
     movement_type        TEXT NOT NULL,
     quantity             BIGINT NOT NULL,
     unit                 TEXT,
@@ -125,6 +126,7 @@ CREATE TABLE stock_movements (
     terminal_id          TEXT,
     note                 TEXT,
     reason_code          TEXT,
+    supplier_id          TEXT,
     source_event_id      TEXT UNIQUE,
     occurred_at          TIMESTAMPTZ NOT NULL,
     created_at           TIMESTAMPTZ NOT NULL
