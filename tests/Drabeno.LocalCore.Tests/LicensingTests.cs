@@ -23,6 +23,8 @@ public sealed class LicensingTests
             var past = DateTimeOffset.UtcNow.AddDays(-1);
             await conn.ExecuteAsync("UPDATE local_license_state SET trial_ends_at_utc=@Past, grace_ends_at_utc=@Past, row_version=row_version+1", new { Past = past });
         }
+        // Workers that check modules at start have already cached the trial's evaluation (15 s).
+        host.Services.GetRequiredService<ILicensePolicyService>().InvalidateCache();
         var client = host.CreateClient();
 
         var blocked = await client.PostAsJsonAsync("/service-access/validate",
