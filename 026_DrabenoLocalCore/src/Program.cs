@@ -1027,6 +1027,7 @@ Drabeno.LocalCore.Restaurant.RestaurantHappyHourEndpoints.MapRestaurantHappyHour
 Drabeno.LocalCore.Restaurant.RestaurantAggregatorEndpoints.MapRestaurantAggregatorEndpoints(app);
 Drabeno.LocalCore.Restaurant.RestaurantQrOrderInboxEndpoints.MapRestaurantQrOrderInboxEndpoints(app);
 Drabeno.LocalCore.Restaurant.QrMenuBranding.MapRestaurantQrBrandingEndpoints(app);
+Drabeno.LocalCore.Restaurant.RestaurantQrRemoteAccessEndpoints.MapRestaurantQrRemoteAccessEndpoints(app);
 Drabeno.LocalCore.Restaurant.RestaurantReservationEndpoints.MapRestaurantReservationEndpoints(app);
 Drabeno.LocalCore.Restaurant.RestaurantDeliveryZoneEndpoints.MapRestaurantDeliveryZoneEndpoints(app);
 Drabeno.LocalCore.Restaurant.RestaurantReportsEndpoints.MapRestaurantReportsEndpoints(app);
