@@ -23,17 +23,9 @@ public sealed class PatronPasswordCommandTests
         await FirstSetup.ActivateAsync(host);
         using (var db = host.OpenDb())
         {
-            // patron_users belongs to the Patron area's migration; created here only when it is not there yet.
             db.Execute("""
-                CREATE TABLE IF NOT EXISTS patron_users (id TEXT PRIMARY KEY, tenant_id TEXT NOT NULL, installation_id TEXT,
-                  email_normalized TEXT NOT NULL, password_hash TEXT NOT NULL, display_name TEXT, is_active INTEGER NOT NULL DEFAULT 1,
-                  must_change_password INTEGER NOT NULL DEFAULT 0, failed_login_count INTEGER NOT NULL DEFAULT 0, locked_until TIMESTAMPTZ,
-                  last_login_at TIMESTAMPTZ, created_at TIMESTAMPTZ, updated_at TIMESTAMPTZ, created_by TEXT,
-                  password_changed_at TIMESTAMPTZ, sync_version BIGINT)
-                """);
-            db.Execute("""
-                INSERT INTO patron_users (id, tenant_id, email_normalized, password_hash, must_change_password, updated_at, password_changed_at)
-                VALUES ('pu1', (SELECT id FROM tenants LIMIT 1), 'deniz@example.com', '$argon2id$old', 1, '2026-01-01T00:00:00Z', '2026-01-01T00:00:00Z')
+                INSERT INTO patron_users (id, tenant_id, installation_id, email_normalized, password_hash, must_change_password, created_at, updated_at, password_changed_at)
+                VALUES ('pu1', (SELECT id FROM tenants LIMIT 1), 'i1', 'deniz@example.com', '$argon2id$old', 1, '2026-01-01T00:00:00Z', '2026-01-01T00:00:00Z', '2026-01-01T00:00:00Z')
                 """);
         }
 
