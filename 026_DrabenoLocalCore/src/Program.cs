@@ -967,6 +967,73 @@ app.UseRateLimiter();
 // Lisans kapısı: deneme/lisans kilidinde izinli yollar dışındaki istekler 423 alır.
 app.UseMiddleware<LicenseOperationalGateMiddleware>();
 
+// Restaurant floor/waiter: garson LAN portu ve uzak garson çağrılarında şubenin garson yazma yetkileri.
+app.Use(async (context, next) =>
+{
+    if (waiterLanEnabled && context.Connection.LocalPort == waiterLanPort)
+    {
+        context.Items["WaiterLanOrigin"] = true;
+    }
+    // The WaiterLanOrigin flag is set either just above or by the remote-waiter middleware for
+    // allowed remote API calls. Only write methods from those origins reach the capability check,
+    // and everything else passes straight through.
+    if (!context.Items.ContainsKey("WaiterLanOrigin") || !IsWriteMethod(context.Request.Method))
+    {
+        await next();
+        return;
+    }
+    var path = context.Request.Path.Value ?? "/";
+    // Only "/restaurant" itself and paths under "/restaurant/" are gated. A path like
+    // "/restaurants" is not.
+    if (!path.StartsWith("/restaurant/", StringComparison.OrdinalIgnoreCase)
+        && !path.Equals("/restaurant", StringComparison.OrdinalIgnoreCase))
+    {
+        await next();
+        return;
+    }
+    // A request with no branch_id claim is passed on untouched, and any access decision is left to
+    // the endpoint. This middleware must stay after UseAuthentication: before that point
+    // context.User has no claims, so every write would skip the check.
+    var branchId = context.User.FindFirst("branch_id")?.Value;
+    if (branchId == null)
+    {
+        await next();
+        return;
+    }
+    // A path that Classify cannot place yields null, and null leaves allowed false, so unknown
+    // restaurant writes from a waiter origin get 403. Core capabilities are allowed without a
+    // database read. Any other capability is loaded from the database on every request.
+    var required = WaiterCapabilityGate.Classify(context.Request.Method, path);
+    var allowed = false;
+    if (required.HasValue)
+    {
+        if (WaiterCapabilityGate.IsCore(required.Value))
+        {
+            allowed = true;
+        }
+        else
+        {
+            var connectionFactory = context.RequestServices.GetRequiredService<IDbConnectionFactory>();
+            var sqlDialect = context.RequestServices.GetRequiredService<SqlDialect>();
+            var capabilities = await WaiterCapabilityGate.LoadAsync(connectionFactory, sqlDialect, branchId, context.RequestAborted);
+            allowed = capabilities.Allows(required.Value);
+        }
+    }
+    if (!allowed)
+    {
+        context.Response.StatusCode = 403;
+        await context.Response.WriteAsJsonAsync(new
+        {
+            code = "WAITER_CAPABILITY_DISABLED",
+            message = "Bu işlem garson telefonundan kapalı. İşletme sahibi Ayarlar > Restoran Ayarları'ndan ilgili garson yetkisini açmalıdır."
+        });
+        return;
+    }
+    await next();
+});
+static bool IsWriteMethod(string method) =>
+    HttpMethods.IsPost(method) || HttpMethods.IsPut(method) || HttpMethods.IsPatch(method) || HttpMethods.IsDelete(method);
+
 var startupLog = app.Services.GetRequiredService<Microsoft.Extensions.Logging.ILogger<Program>>();
 startupLog.LogInformation("LocalCore static content root: {Root}", Path.Combine(AppContext.BaseDirectory, "wwwroot"));
 // The fallback URL is used only for this log line.

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Dapper;
 using Drabeno.LocalCore.Tests.Start;
 
 namespace Drabeno.LocalCore.Tests.Restaurant3;
@@ -49,5 +50,34 @@ public sealed class RestaurantFloorTests
 
         Assert.True(caps.GetProperty("canOpenCheck").GetBoolean());
         Assert.True(caps.GetProperty("kitchenDisplayEnabled").GetBoolean());
+    }
+
+    [Fact]
+    public async Task A_remote_waiter_payment_is_refused_until_the_branch_allows_it()
+    {
+        using var host = new LocalCoreHost(settings: new Dictionary<string, string> { ["Waiter:RemoteEnabled"] = "true" });
+        var client = await FirstSetup.SignedInAsync(host, RestaurantActivation);
+        async Task<string?> GateCodeAsync()
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, "/restaurant/checks/01JUNKNOWNCHECK0000000000/payments")
+            { Content = JsonContent.Create(new { method = "CASH", amount = 100 }) };
+            request.Headers.Add("X-Drabeno-Waiter-Remote", "1");
+            var response = await client.SendAsync(request);
+            var text = await response.Content.ReadAsStringAsync();
+            return response.StatusCode == HttpStatusCode.Forbidden ? JsonDocument.Parse(text).RootElement.GetProperty("code").GetString() : null;
+        }
+
+        var refused = await GateCodeAsync();
+        using (var conn = host.OpenDb())
+        {
+            var branchId = await conn.ExecuteScalarAsync<string>("SELECT id FROM branches");
+            await conn.ExecuteAsync("""
+                INSERT INTO branch_restaurant_settings (branch_id, waiter_can_take_payment, updated_at) VALUES (@BranchId, 1, @Now)
+                ON CONFLICT (branch_id) DO UPDATE SET waiter_can_take_payment = 1
+                """, new { BranchId = branchId, Now = DateTimeOffset.UtcNow });
+        }
+        var allowed = await GateCodeAsync();
+
+        Assert.Equal(("WAITER_CAPABILITY_DISABLED", null), (refused, allowed));
     }
 }
