@@ -105,8 +105,8 @@ public sealed class KioskCatalogService
             // OriginalPriceMinor is set only when that rate is above zero.
             long eff = r.EffectivePrice;
             int bp = await HappyHourResolver.ResolveBpAsync(happyHour, r.id,
-                loadCategoryId: () => Task.FromResult(r.category_id)!,
-                nowUtc: now, timeZone: _clock.LocalTimeZone);
+                categoryIdOf: () => Task.FromResult(r.category_id)!,
+                now: now, timeZone: _clock.LocalTimeZone);
             long outPrice = HappyHourPricing.Apply(eff, bp);
             products.Add(new ProductView(
                 Id: r.id, Name: r.DisplayName, CategoryId: r.category_id, Description: r.description,
@@ -371,7 +371,7 @@ public sealed class KioskCatalogService
         IReadOnlyList<ProductView> products, ContentTranslationSet tr, CancellationToken ct)
     {
         IReadOnlyList<KioskBundleService.BundleDefinition> defs =
-            await _bundles.ListAsync(conn, scope.TenantId, scope.BranchId, includeItems: true, ct);
+            await _bundles.ListAsync(conn, scope.TenantId, scope.BranchId, onlyActive: true, ct);
         if (defs.Count == 0) return System.Array.Empty<BundleView>();
         // Only products still in the catalog, not sold out and without variants, can fill a bundle
         // slot.

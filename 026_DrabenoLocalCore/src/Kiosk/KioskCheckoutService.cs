@@ -73,7 +73,7 @@ public sealed class KioskCheckoutService
             row.ItemCount = priced.View.Lines.Sum(l => l.Quantity);
             // The sale id is cleared only when the row being written is still PAYMENT_DECLINED.
             if (row.State == "PAYMENT_DECLINED") row.CurrentSaleId = null;
-        }, ct, expectedState: null);
+        }, ct);
     }
 
     /// <summary>Ödemeye geç: fiyat yeniden doğrula → readiness gate → taslak sale → PAYMENT_PENDING.</summary>
@@ -138,7 +138,7 @@ public sealed class KioskCheckoutService
             // Every id ever created is appended here, including ones later dropped, so the list
             // keeps the full history for the session.
             row.SaleIdsJson = System.Text.Json.JsonSerializer.Serialize(row.SaleIds.Append(saleId).ToArray(), KioskSessionService.Json);
-        }, ct, expectedState: null, expectedRowVersion: session.RowVersion);
+        }, ct, expectedRowVersion: session.RowVersion);
         _log.LogInformation("{Event} kiosk_session_id={SessionId} sale_id={SaleId} total={Total} lines={Lines}", "kiosk_checkout_started", sessionId, saleId, priced.View.TotalMinor, priced.View.Lines.Count);
         return await CreateDraftAndAdvanceAsync(scope, session, saleId, ct);
     }
@@ -152,17 +152,18 @@ public sealed class KioskCheckoutService
         var lines = cart.Lines.Select(l => new CreateSaleLine(
             ProductId: l.ProductId,
             Quantity: new QuantityScaled(l.Quantity * 1000L),
-            DiscountTotal: l.LineTotalMinor < l.UnitPriceMinor * l.Quantity ? new MoneyMinor(l.UnitPriceMinor * l.Quantity - l.LineTotalMinor) : MoneyMinor.Zero,
+            UnitPriceOverride: null,
+            DiscountAmount: l.LineTotalMinor < l.UnitPriceMinor * l.Quantity ? new MoneyMinor(l.UnitPriceMinor * l.Quantity - l.LineTotalMinor) : MoneyMinor.Zero,
             VariantId: l.VariantId ?? "",
             ModifierOptionIds: l.Modifiers.Count == 0 ? null : l.Modifiers.Select(m => m.OptionId).ToList(),
-            Note: l.Note)).ToList();
-        var request = new CreateSaleCommand(Id: saleId, TenantId: scope.TenantId, BranchId: scope.BranchId, TerminalId: scope.TerminalId, WarehouseId: scope.WarehouseId,
-            UserId: scope.UserId,
-            DiscountTotal: MoneyMinor.Zero, CustomerName: null, CustomerTaxId: null,
+            Note: l.Note, SourceBarcode: null)).ToList();
+        var request = new CreateSaleCommand(IdempotencyKey: saleId, TenantId: scope.TenantId, BranchId: scope.BranchId, TerminalId: scope.TerminalId, WarehouseId: scope.WarehouseId,
+            UserId: scope.UserId, ShiftId: null,
+            TotalDiscount: MoneyMinor.Zero, CustomerId: null,
             Lines: lines,
-            Payments: new[] { new CreateSalePayment("CARD", new MoneyMinor(cart.TotalMinor), MoneyMinor.Zero) },
-            ReceiptNo: null, Note: null, PosSaleUuid: null,
-            Source: "kiosk", SourceRef: session.Id, RestockSalesItemsExcludedFromTotal: true, RequireStockAvailable: true,
+            Payments: new[] { new CreateSalePayment("CARD", new MoneyMinor(cart.TotalMinor), MoneyMinor.Zero, null) },
+            Note: null,
+            SaleChannel: "kiosk", ExternalOrderRef: session.Id, DeferUntilFiscal: true, AllocateQueueNo: true,
             ServiceMode: session.ServiceMode);
         SaleResult result;
         try { result = await _sales.CreateSaleAsync(request, ct); }
@@ -177,7 +178,7 @@ public sealed class KioskCheckoutService
             var flagged = cart with { Issues = new[] { new KioskCartIssueView(cart.Lines.FirstOrDefault()?.LineId ?? "", reason, null) } };
             // The failed sale id is cleared from the session but stays in SaleIdsJson. The sale
             // error code is stored as the last error.
-            var s = await _sessions.TransitionAsync(scope, session.Id, "CART", row => { row.CartJson = System.Text.Json.JsonSerializer.Serialize(flagged, KioskSessionService.Json); row.CurrentSaleId = null; }, ct, lastErrorCode: ex.Code);
+            var s = await _sessions.TransitionAsync(scope, session.Id, "CART", row => { row.CartJson = System.Text.Json.JsonSerializer.Serialize(flagged, KioskSessionService.Json); row.CurrentSaleId = null; }, ct, errorCode: ex.Code);
             return new CheckoutOutcome(s, reason, flagged);
         }
         // On a replay the sale already exists, so its lines are left as they are.

@@ -31,66 +31,66 @@ public static class KioskEndpoints
             .AllowAnonymous();
 
         app.MapGet("/kiosk/terminal/state", TerminalStateAsync)
-            .RequireAuthorization(KioskScopes.SessionManage);
+            .RequireAuthorization(Permissions.KioskSessionManage);
         app.MapGet("/kiosk/config", GetEffectiveConfigAsync)
-            .RequireAuthorization(KioskScopes.CatalogRead);
+            .RequireAuthorization(Permissions.KioskCatalogRead);
 
         app.MapPost("/kiosk/sessions", StartSessionAsync)
-            .RequireAuthorization(KioskScopes.SessionManage);
+            .RequireAuthorization(Permissions.KioskSessionManage);
         app.MapGet("/kiosk/sessions/{id}", GetSessionAsync)
-            .RequireAuthorization(KioskScopes.SessionManage);
+            .RequireAuthorization(Permissions.KioskSessionManage);
         app.MapPost("/kiosk/sessions/{id}/heartbeat", HeartbeatAsync)
-            .RequireAuthorization(KioskScopes.SessionManage);
+            .RequireAuthorization(Permissions.KioskSessionManage);
         app.MapPut("/kiosk/sessions/{id}/preferences", SetPreferencesAsync)
-            .RequireAuthorization(KioskScopes.SessionManage);
+            .RequireAuthorization(Permissions.KioskSessionManage);
         app.MapPost("/kiosk/sessions/{id}/cancel", CancelSessionAsync)
-            .RequireAuthorization(KioskScopes.SessionManage);
+            .RequireAuthorization(Permissions.KioskSessionManage);
         app.MapPost("/kiosk/sessions/{id}/ack", AcknowledgeAsync)
-            .RequireAuthorization(KioskScopes.SessionManage);
+            .RequireAuthorization(Permissions.KioskSessionManage);
 
         app.MapGet("/kiosk/catalog", GetCatalogAsync)
-            .RequireAuthorization(KioskScopes.CatalogRead);
+            .RequireAuthorization(Permissions.KioskCatalogRead);
         app.MapGet("/kiosk/catalog/images/{fileName}", GetCatalogImageAsync)
-            .RequireAuthorization(KioskScopes.CatalogRead);
+            .RequireAuthorization(Permissions.KioskCatalogRead);
 
         app.MapPut("/kiosk/sessions/{id}/cart", UpdateCartAsync)
-            .RequireAuthorization(KioskScopes.SessionManage);
+            .RequireAuthorization(Permissions.KioskSessionManage);
         // Checkout uses its own scope, so a token with only session scope can build a cart but
         // cannot pay.
         app.MapPost("/kiosk/sessions/{id}/checkout", CheckoutAsync)
-            .RequireAuthorization(KioskScopes.Checkout);
+            .RequireAuthorization(Permissions.KioskCheckout);
         app.MapPost("/kiosk/sessions/{id}/back-to-cart", BackToCartAsync)
-            .RequireAuthorization(KioskScopes.SessionManage);
+            .RequireAuthorization(Permissions.KioskSessionManage);
 
         // ── Provision & config (kiosk cihaz kimliği + FE config) ─
         app.MapPost("/kiosk/admin/provision", ProvisionAsync)
-            .RequireAuthorization(KioskScopes.ConfigManage);
+            .RequireAuthorization(Permissions.KioskConfigManage);
         app.MapPost("/kiosk/admin/deprovision", DeprovisionAsync)
-            .RequireAuthorization(KioskScopes.ConfigManage);
+            .RequireAuthorization(Permissions.KioskConfigManage);
         app.MapGet("/kiosk/terminals", ListTerminalsAsync)
-            .RequireAuthorization(KioskScopes.ConfigManage);
+            .RequireAuthorization(Permissions.KioskConfigManage);
         app.MapGet("/kiosk/configs", ListConfigsAsync)
-            .RequireAuthorization(KioskScopes.ConfigManage);
+            .RequireAuthorization(Permissions.KioskConfigManage);
         app.MapPut("/kiosk/configs", UpsertConfigAsync)
-            .RequireAuthorization(KioskScopes.ConfigManage);
+            .RequireAuthorization(Permissions.KioskConfigManage);
         app.MapPut("/kiosk/configs/admin-pin", SetAdminPinAsync)
-            .RequireAuthorization(KioskScopes.ConfigManage);
+            .RequireAuthorization(Permissions.KioskConfigManage);
 
         // Bundle & cross-sell
         app.MapGet("/kiosk/bundles", ListBundlesAsync)
-            .RequireAuthorization(KioskScopes.ConfigManage);
+            .RequireAuthorization(Permissions.KioskConfigManage);
         app.MapPut("/kiosk/bundles", UpsertBundleAsync)
-            .RequireAuthorization(KioskScopes.ConfigManage);
+            .RequireAuthorization(Permissions.KioskConfigManage);
         app.MapDelete("/kiosk/bundles/{id}", DeleteBundleAsync)
-            .RequireAuthorization(KioskScopes.ConfigManage);
+            .RequireAuthorization(Permissions.KioskConfigManage);
         app.MapGet("/kiosk/upsell-rules", ListUpsellRulesAsync)
-            .RequireAuthorization(KioskScopes.ConfigManage);
+            .RequireAuthorization(Permissions.KioskConfigManage);
         // Upsell upserts and deletes run the QR menu publish filter; bundle changes do not.
         app.MapPut("/kiosk/upsell-rules", UpsertUpsellRuleAsync)
-            .RequireAuthorization(KioskScopes.ConfigManage)
+            .RequireAuthorization(Permissions.KioskConfigManage)
             .AddEndpointFilter<Drabeno.LocalCore.Restaurant.QrMenuPublishTriggerFilter>();
         app.MapDelete("/kiosk/upsell-rules/{id}", DeleteUpsellRuleAsync)
-            .RequireAuthorization(KioskScopes.ConfigManage)
+            .RequireAuthorization(Permissions.KioskConfigManage)
             .AddEndpointFilter<Drabeno.LocalCore.Restaurant.QrMenuPublishTriggerFilter>();
 
         // Operasyon & dolandırıcılık bakışı
@@ -99,20 +99,20 @@ public static class KioskEndpoints
 
         // ── Yönetici: PIN-kapılı ayar/sync kaynağı ──
         app.MapPost("/kiosk/admin/unlock", AdminUnlockAsync)
-            .RequireAuthorization(KioskScopes.SessionManage)
+            .RequireAuthorization(Permissions.KioskSessionManage)
             .RequireRateLimiting("login");
         app.MapPost("/kiosk/admin/lock", AdminLockAsync)
-            .RequireAuthorization(KioskScopes.SessionManage);
+            .RequireAuthorization(Permissions.KioskSessionManage);
         // Status, out-of-service, sync and shell-action check the admin ticket inside their
         // handlers. Their route policy requires only the session scope.
         app.MapGet("/kiosk/admin/status", AdminStatusAsync)
-            .RequireAuthorization(KioskScopes.SessionManage);
+            .RequireAuthorization(Permissions.KioskSessionManage);
         app.MapPost("/kiosk/admin/out-of-service", AdminOutOfServiceAsync)
-            .RequireAuthorization(KioskScopes.SessionManage);
+            .RequireAuthorization(Permissions.KioskSessionManage);
         app.MapPost("/kiosk/admin/sync", AdminSyncAsync)
-            .RequireAuthorization(KioskScopes.SessionManage);
+            .RequireAuthorization(Permissions.KioskSessionManage);
         app.MapPost("/kiosk/admin/shell-action", AdminShellActionAsync)
-            .RequireAuthorization(KioskScopes.SessionManage);
+            .RequireAuthorization(Permissions.KioskSessionManage);
 
         return app;
     }
@@ -215,14 +215,14 @@ public static class KioskEndpoints
         // Because the shell action is consumed here, a second poll never returns the same command.
         // A response lost in transit loses that command.
         return Results.Ok(new KioskTerminalStateView(
-            State: shellState,
+            Status: shellState,
             Reason: verdict.Reason,
             TechnicalReason: verdict.TechnicalReason,
             TerminalId: scope.TerminalId,
             TerminalKind: kind,
             ActiveSession: active?.ToView(ReasonFor(active)),
             ConfigVersion: version,
-            ServerTime: clock.GetUtcNow(),
+            CheckedAt: clock.GetUtcNow(),
             // Bekleyen shell komutu varsa teslim edilir ve temizlenir.
             ShellAction: signals.Consume(scope.TerminalId)));
     }
@@ -735,7 +735,7 @@ public static class KioskEndpoints
         conn.Open();
         // Passing branchId null and includeInactive false returns only active bundles. The upsell
         // list below uses the same arguments.
-        var rows = await bundles.ListAsync(conn, scope.TenantId, branchId: null, includeInactive: false, ct);
+        var rows = await bundles.ListAsync(conn, scope.TenantId, branchId: null, onlyActive: true, ct);
         return Results.Ok(new { bundles = rows });
     }
 
@@ -768,7 +768,7 @@ public static class KioskEndpoints
         var scope = AuthenticatedScope.From(user);
         using var conn = factory.Create();
         conn.Open();
-        var rows = await upsell.ListAsync(conn, scope.TenantId, branchId: null, includeInactive: false, ct);
+        var rows = await upsell.ListAsync(conn, scope.TenantId, branchId: null, onlyActive: true, ct);
         return Results.Ok(new { rules = rows });
     }
 

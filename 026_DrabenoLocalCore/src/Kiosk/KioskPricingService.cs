@@ -56,7 +56,7 @@ public sealed class KioskPricingService
         var products = await _catalog.LoadForPricingAsync(
             conn, scope, inputs.Select(i => i.ProductId).ToList(), ct);
         var happyHour = await HappyHourResolver.LoadActiveRulesAsync(
-            conn, transaction: null, scope: scope, ct: ct);
+            conn, tx: null, scope: scope, ct: ct);
 
         var lines = new List<PricedLine>(inputs.Count);
         var issues = new List<KioskCartIssueView>();
@@ -94,8 +94,8 @@ public sealed class KioskPricingService
             }
 
             var modifiers = await ModifierPricing.ResolveAsync(
-                conn, transaction: null, scope: scope,
-                productId: product.Id, providedOptionIds: input.ModifierOptionIds, ct: ct);
+                conn, null, scope: scope,
+                productId: product.Id, optionIds: input.ModifierOptionIds, ct: ct);
             if (modifiers.IsError)
             {
                 issues.Add(new KioskCartIssueView(lineId, "modifier_required", product.Name));
@@ -159,7 +159,7 @@ public sealed class KioskPricingService
         {
             // Definitions are loaded only when at least one bundle group exists. ToDictionary
             // throws if two definitions share an Id.
-            var definitions = await _bundles.ListAsync(conn, scope.TenantId, scope.BranchId, activeOnly: true, ct);
+            var definitions = await _bundles.ListAsync(conn, scope.TenantId, scope.BranchId, onlyActive: true, ct);
             var byId = definitions.ToDictionary(b => b.Id, StringComparer.Ordinal);
             foreach (var g in groups)
             {

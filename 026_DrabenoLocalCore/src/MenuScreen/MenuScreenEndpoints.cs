@@ -123,6 +123,7 @@ public static class MenuScreenEndpoints
         var view = await catalog.LoadAsync(
             auth,
             hideSoldOut: !forWaiter && settings.SoldOutDisplay == "HIDDEN",
+            includeBundles: false,
             ct: ct,
             hiddenCategoryIds: forWaiter ? null : settings.HiddenCategoryIds,
             categoryMode: categoryMode);

@@ -203,13 +203,13 @@ public sealed class MenuScreenWaiterService
         // A set_at value that cannot be parsed is shown as null, and a parsed value without an
         // offset is read as UTC.
         return rows.Select(r => new MenuScreenWaiterPinRow(
-            Id: r.Id,
+            UserId: r.Id,
             Username: r.Username,
             FullName: r.FullName,
             HasPin: r.Lookup is not null,
-            SetAt: DateTimeOffset.TryParse(r.SetAt, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var at)
+            PinSetAt: DateTimeOffset.TryParse(r.SetAt, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var at)
                 ? at : (DateTimeOffset?)null,
-            CanWaiter: r.Can != 0,
+            CanUseWaiterMode: r.Can != 0,
             // Kullanıcı yönetimiyle aynı kapı: rolü atayamayan biri PIN'i de değiştiremez; bkz. SetPinAsync.
             CanManage: actor.CanManageRoles(roleRows[r.Id].Select(row => (row.RoleId, row.Code, row.Permission)))
         )).ToList();
