@@ -739,6 +739,32 @@ builder.Services.AddHttpClient(Drabeno.LocalCore.Patron.PatronProvisioningClient
 builder.Services.AddSingleton<Drabeno.LocalCore.Patron.PatronServiceAuthFilter>();
 builder.Services.AddSingleton<Drabeno.LocalCore.Patron.IPatronDashboardService, Drabeno.LocalCore.Patron.PatronDashboardService>();
 
+// Kiosk + MenuScreen (self-servis kiosk, menü ekranı)
+builder.Services.AddSingleton<Drabeno.LocalCore.Kiosk.KioskConfigRepository>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Kiosk.KioskBundleService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Kiosk.KioskCatalogService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Kiosk.KioskPricingService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Kiosk.KioskUpsellService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Kiosk.KioskSessionService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Kiosk.IKioskReadinessProbe, Drabeno.LocalCore.Kiosk.KioskTerminalProbe>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Kiosk.IKioskReadinessProbe, Drabeno.LocalCore.Kiosk.KioskCatalogProbe>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Kiosk.KioskReadinessService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Kiosk.KioskReadinessTracker>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Kiosk.KioskShellSignals>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Kiosk.KioskCheckoutService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Kiosk.KioskAdminService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Kiosk.IKioskCredentialStore, Drabeno.LocalCore.Kiosk.KioskCredentialStore>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Kiosk.KioskIdentityService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Kiosk.KioskReportService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Kiosk.ITerminalHealthReporter, Drabeno.LocalCore.Kiosk.KioskTerminalHealthReporter>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.KioskSetOutOfServiceHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.KioskRestartHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.MenuScreen.MenuScreenConfigRepository>();
+builder.Services.AddSingleton<Drabeno.LocalCore.MenuScreen.IMenuScreenCredentialStore, Drabeno.LocalCore.MenuScreen.MenuScreenCredentialStore>();
+builder.Services.AddSingleton<Drabeno.LocalCore.MenuScreen.MenuScreenIdentityService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.MenuScreen.MenuScreenAdminService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.MenuScreen.MenuScreenWaiterService>();
+
 var app = builder.Build();
 
 // İstek günlüğü: en başta çalışır ki port filtrelerinin yanıtları da kimlik alsın ve sayılsın.
@@ -1017,6 +1043,9 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
+// Kiosk + MenuScreen
+Drabeno.LocalCore.Kiosk.KioskEndpoints.MapKioskEndpoints(app);
+Drabeno.LocalCore.MenuScreen.MenuScreenEndpoints.MapMenuScreenEndpoints(app);
 // Restaurant + Ordering
 Drabeno.LocalCore.Restaurant.RestaurantFloorEndpoints.MapRestaurantFloorEndpoints(app);
 Drabeno.LocalCore.Restaurant.RestaurantTableAdminEndpoints.MapRestaurantTableAdminEndpoints(app);
