@@ -128,4 +128,20 @@ CREATE TABLE menu_screen_configs (
 ALTER TABLE users ADD COLUMN waiter_pin_lookup TEXT;
 ALTER TABLE users ADD COLUMN waiter_pin_set_at TIMESTAMPTZ;
 
+-- Kiosk ve menü ekranı kataloğu şubenin menüsünü QrMenuResolver ile çözer; onun okuduğu menü sütunları.
+ALTER TABLE restaurant_menus ADD COLUMN is_default INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE restaurant_menus ADD COLUMN is_active INTEGER NOT NULL DEFAULT 1;
+ALTER TABLE restaurant_menus ADD COLUMN available_from TEXT;
+ALTER TABLE restaurant_menus ADD COLUMN available_until TEXT;
+
+ALTER TABLE restaurant_menus ADD COLUMN source_mode TEXT;
+ALTER TABLE restaurant_menu_items ADD COLUMN price_override BIGINT;
+ALTER TABLE restaurant_menu_items ADD COLUMN display_name TEXT;
+ALTER TABLE restaurant_menu_items ADD COLUMN sort_order INTEGER;
+ALTER TABLE products ADD COLUMN allergen_tags TEXT;
+ALTER TABLE products ADD COLUMN diet_tags TEXT;
+ALTER TABLE products ADD COLUMN calories_kcal INTEGER;
+ALTER TABLE products ADD COLUMN prep_minutes INTEGER;
+ALTER TABLE products ADD COLUMN is_featured INTEGER NOT NULL DEFAULT 0;
+
 INSERT INTO schema_migrations (version, applied_at) VALUES ('0800_kiosk', CURRENT_TIMESTAMP);
