@@ -144,4 +144,15 @@ ALTER TABLE products ADD COLUMN calories_kcal INTEGER;
 ALTER TABLE products ADD COLUMN prep_minutes INTEGER;
 ALTER TABLE products ADD COLUMN is_featured INTEGER NOT NULL DEFAULT 0;
 
+-- Kiosk satışı gün içi sıra numarası alır (SalesService.NextQueueNoAsync).
+CREATE TABLE branch_daily_sequences (
+    tenant_id      TEXT NOT NULL,
+    branch_id      TEXT NOT NULL,
+    sequence_key   TEXT NOT NULL,
+    business_date  TEXT NOT NULL,
+    last_value     BIGINT NOT NULL,
+    updated_at     TIMESTAMPTZ NOT NULL,
+    PRIMARY KEY (tenant_id, branch_id, sequence_key, business_date)
+);
+
 INSERT INTO schema_migrations (version, applied_at) VALUES ('0800_kiosk', CURRENT_TIMESTAMP);
