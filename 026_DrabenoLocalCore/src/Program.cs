@@ -1017,6 +1017,11 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
+// Müşteriler, alış faturası, stok sayımı ve stok transferi uçları.
+global::Drabeno.LocalCore.Customers.CustomerEndpointRouteBuilderExtensions.MapCustomerEndpoints(app);
+global::Drabeno.LocalCore.Purchasing.AlisFaturasiEndpointRouteBuilderExtensions.MapAlisFaturasiEndpoints(app);
+global::Drabeno.LocalCore.Warehouses.StockCountEndpointRouteBuilderExtensions.MapStockCountSessionEndpoints(app);
+global::Drabeno.LocalCore.Warehouses.StockTransferEndpointRouteBuilderExtensions.MapStockTransferEndpoints(app);
 // Restaurant + Ordering
 Drabeno.LocalCore.Restaurant.RestaurantFloorEndpoints.MapRestaurantFloorEndpoints(app);
 Drabeno.LocalCore.Restaurant.RestaurantTableAdminEndpoints.MapRestaurantTableAdminEndpoints(app);

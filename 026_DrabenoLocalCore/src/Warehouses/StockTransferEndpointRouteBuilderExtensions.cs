@@ -826,7 +826,7 @@ VALUES
 
         // The quantity passed is signed: negative for outgoing legs, positive for incoming ones.
         await conn.ExecuteAsync(new CommandDefinition(dialect.UpsertStockSnapshot,
-            new { scope.TenantId, BranchId = branchId, WarehouseId = warehouseId, ProductId = line.ProductId, VariantId = line.VariantId, Quantity = quantity, MovementId = movementId, Now = now },
+            new { scope.TenantId, BranchId = branchId, WarehouseId = warehouseId, ProductId = line.ProductId, VariantId = line.VariantId, Delta = quantity, MovementId = movementId, Now = now },
             tx, cancellationToken: ct));
         return movementId;
     }

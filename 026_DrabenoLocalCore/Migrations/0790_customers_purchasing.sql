@@ -1,0 +1,150 @@
+-- Paket servis müşterileri (Customers): Excel içe/dışa aktarma e-posta, not, adres başlığı ve tarifini okur/yazar.
+ALTER TABLE customers ADD COLUMN email TEXT;
+ALTER TABLE customers ADD COLUMN notes TEXT;
+ALTER TABLE customer_addresses ADD COLUMN title TEXT;
+ALTER TABLE customer_addresses ADD COLUMN description TEXT;
+
+-- Alış faturası (Purchasing): başlık ve satırlar; stok hareketi, cari ve kasa kayıtları kendi tablolarında.
+CREATE TABLE alis_faturasi (
+    id                 TEXT PRIMARY KEY,
+    tenant_id          TEXT NOT NULL,
+    branch_id          TEXT NOT NULL,
+    terminal_id        TEXT,
+    user_id            TEXT,
+    tedarikci_cari_id  TEXT NOT NULL,
+    tarih              TEXT NOT NULL,
+    belge_no           TEXT,
+    odeme_yontemi      TEXT NOT NULL,
+    matrah_kurus       BIGINT NOT NULL,
+    kdv_kurus          BIGINT NOT NULL,
+    iskonto_kurus      BIGINT NOT NULL DEFAULT 0,
+    toplam_kurus       BIGINT NOT NULL,
+    aciklama           TEXT,
+    is_active          INTEGER NOT NULL DEFAULT 1,
+    idempotency_key    TEXT,
+    purchase_order_id  TEXT,
+    created_at         TIMESTAMPTZ NOT NULL,
+    updated_at         TIMESTAMPTZ NOT NULL,
+    row_version        BIGINT NOT NULL DEFAULT 1
+);
+CREATE INDEX ix_alis_faturasi_tenant_tarih ON alis_faturasi (tenant_id, tarih);
+
+CREATE TABLE alis_faturasi_satiri (
+    id                      TEXT PRIMARY KEY,
+    fatura_id               TEXT NOT NULL,
+    tenant_id               TEXT NOT NULL,
+    line_no                 INTEGER NOT NULL,
+    product_id              TEXT NOT NULL,
+    variant_id              TEXT NOT NULL DEFAULT '',
+    product_name            TEXT,
+    miktar                  BIGINT NOT NULL,
+    birim                   TEXT,
+    birim_maliyet_kurus     BIGINT NOT NULL,
+    kdv_orani_bp            BIGINT NOT NULL,
+    satir_matrah_kurus      BIGINT NOT NULL,
+    satir_kdv_kurus         BIGINT NOT NULL,
+    satir_tutar_kurus       BIGINT NOT NULL,
+    purchase_order_line_id  TEXT,
+    stok_islendi            INTEGER NOT NULL DEFAULT 1,
+    created_at              TIMESTAMPTZ NOT NULL
+);
+CREATE INDEX ix_alis_faturasi_satiri_fatura ON alis_faturasi_satiri (fatura_id);
+
+-- Ofis belgeleri (CloudSync komutları yazar): alış faturası iptali, ofisten işlenmiş belgeyi tanır.
+CREATE TABLE office_documents (
+    document_id  TEXT PRIMARY KEY,
+    tenant_id    TEXT NOT NULL,
+    doc_no       TEXT,
+    state        TEXT NOT NULL,
+    reason       TEXT,
+    created_at   TIMESTAMPTZ NOT NULL
+);
+
+-- Stok sayımı (Warehouses): raf kapsamlı sayım ürünün raf yerini okur.
+ALTER TABLE products ADD COLUMN shelf_location TEXT;
+
+-- Stok sayımı (Warehouses): sayım oturumu ve dondurulan satırları.
+CREATE TABLE stock_counts (
+    id               TEXT PRIMARY KEY,
+    tenant_id        TEXT NOT NULL,
+    branch_id        TEXT NOT NULL,
+    warehouse_id     TEXT NOT NULL,
+    document_no      TEXT NOT NULL,
+    status           TEXT NOT NULL,
+    scope_kind       TEXT NOT NULL,
+    scope_ref        TEXT,
+    note             TEXT,
+    created_by       TEXT,
+    counted_by       TEXT,
+    approved_by      TEXT,
+    idempotency_key  TEXT,
+    frozen_at        TIMESTAMPTZ,
+    approved_at      TIMESTAMPTZ,
+    applied_at       TIMESTAMPTZ,
+    cancelled_at     TIMESTAMPTZ,
+    created_at       TIMESTAMPTZ NOT NULL,
+    updated_at       TIMESTAMPTZ NOT NULL,
+    row_version      BIGINT NOT NULL DEFAULT 1
+);
+CREATE INDEX ix_stock_counts_branch ON stock_counts (tenant_id, branch_id, warehouse_id, status);
+
+CREATE TABLE stock_count_lines (
+    id                       TEXT PRIMARY KEY,
+    count_id                 TEXT NOT NULL,
+    line_no                  INTEGER NOT NULL,
+    product_id               TEXT NOT NULL,
+    variant_id               TEXT NOT NULL DEFAULT '',
+    expected_quantity        BIGINT NOT NULL,
+    counted_quantity         BIGINT,
+    second_counted_quantity  BIGINT,
+    variance_quantity        BIGINT,
+    variance_cost            BIGINT,
+    unit                     TEXT,
+    unit_cost                BIGINT NOT NULL DEFAULT 0,
+    counted_at               TIMESTAMPTZ,
+    counted_by               TEXT
+);
+CREATE INDEX ix_stock_count_lines_count ON stock_count_lines (count_id);
+
+-- Depolar/şubeler arası stok transferi (Warehouses): belge ve satırları.
+CREATE TABLE stock_transfers (
+    id                    TEXT PRIMARY KEY,
+    tenant_id             TEXT NOT NULL,
+    branch_id             TEXT NOT NULL,
+    from_warehouse_id     TEXT NOT NULL,
+    to_branch_id          TEXT NOT NULL,
+    to_warehouse_id       TEXT NOT NULL,
+    transit_warehouse_id  TEXT,
+    document_no           TEXT NOT NULL,
+    kind                  TEXT NOT NULL,
+    status                TEXT NOT NULL,
+    note                  TEXT,
+    created_by            TEXT,
+    shipped_by            TEXT,
+    received_by           TEXT,
+    cancelled_by          TEXT,
+    idempotency_key       TEXT,
+    shipped_at            TIMESTAMPTZ,
+    received_at           TIMESTAMPTZ,
+    cancelled_at          TIMESTAMPTZ,
+    created_at            TIMESTAMPTZ NOT NULL,
+    updated_at            TIMESTAMPTZ NOT NULL,
+    row_version           BIGINT NOT NULL DEFAULT 1
+);
+CREATE INDEX ix_stock_transfers_branch ON stock_transfers (tenant_id, branch_id, status);
+
+CREATE TABLE stock_transfer_lines (
+    id                 TEXT PRIMARY KEY,
+    transfer_id        TEXT NOT NULL,
+    line_no            INTEGER NOT NULL,
+    product_id         TEXT NOT NULL,
+    variant_id         TEXT NOT NULL DEFAULT '',
+    quantity           BIGINT NOT NULL,
+    received_quantity  BIGINT,
+    unit               TEXT,
+    unit_cost          BIGINT NOT NULL DEFAULT 0,
+    created_at         TIMESTAMPTZ NOT NULL
+);
+CREATE INDEX ix_stock_transfer_lines_transfer ON stock_transfer_lines (transfer_id);
+
+INSERT INTO schema_migrations (version, applied_at) VALUES ('0790_customers_purchasing', CURRENT_TIMESTAMP);
