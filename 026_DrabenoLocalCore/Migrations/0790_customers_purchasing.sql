@@ -147,4 +147,120 @@ CREATE TABLE stock_transfer_lines (
 );
 CREATE INDEX ix_stock_transfer_lines_transfer ON stock_transfer_lines (transfer_id);
 
+-- Pro cari (ProCari): kiracı ayarı, indirim kuralları (kademe/şube/kapsam), üyelikler ve satışa uygulanan indirim.
+CREATE TABLE pro_cari_settings (
+    tenant_id           TEXT PRIMARY KEY,
+    enabled             INTEGER NOT NULL DEFAULT 0,
+    updated_at          TIMESTAMPTZ NOT NULL,
+    updated_by_user_id  TEXT
+);
+
+CREATE TABLE pro_cari_rules (
+    id                        TEXT PRIMARY KEY,
+    tenant_id                 TEXT NOT NULL,
+    name                      TEXT NOT NULL,
+    description               TEXT,
+    is_active                 INTEGER NOT NULL DEFAULT 1,
+    model                     TEXT NOT NULL,
+    discount_type             TEXT NOT NULL,
+    discount_value            BIGINT NOT NULL DEFAULT 0,
+    progression_step          BIGINT NOT NULL DEFAULT 0,
+    progression_cap           BIGINT,
+    minimum_order_amount      BIGINT NOT NULL DEFAULT 0,
+    minimum_order_count       BIGINT NOT NULL DEFAULT 0,
+    maximum_discount_amount   BIGINT,
+    maximum_discount_rate_bp  BIGINT,
+    stacking_policy           TEXT NOT NULL,
+    reset_policy              TEXT NOT NULL,
+    reset_inactivity_days     INTEGER,
+    reset_anchor_at           TIMESTAMPTZ,
+    spend_period              TEXT NOT NULL,
+    spend_period_from         TIMESTAMPTZ,
+    spend_period_until        TIMESTAMPTZ,
+    valid_from                TIMESTAMPTZ,
+    valid_until               TIMESTAMPTZ,
+    channels                  TEXT,
+    branch_scope              TEXT NOT NULL,
+    product_scope             TEXT NOT NULL,
+    priority                  INTEGER NOT NULL DEFAULT 0,
+    deleted_at                TIMESTAMPTZ,
+    created_at                TIMESTAMPTZ NOT NULL,
+    created_by_user_id        TEXT,
+    updated_at                TIMESTAMPTZ NOT NULL,
+    updated_by_user_id        TEXT,
+    row_version               BIGINT NOT NULL DEFAULT 1
+);
+CREATE INDEX ix_pro_cari_rules_tenant ON pro_cari_rules (tenant_id);
+
+CREATE TABLE pro_cari_rule_tiers (
+    id              TEXT PRIMARY KEY,
+    tenant_id       TEXT NOT NULL,
+    rule_id         TEXT NOT NULL,
+    threshold_from  BIGINT NOT NULL,
+    discount_type   TEXT NOT NULL,
+    discount_value  BIGINT NOT NULL,
+    created_at      TIMESTAMPTZ NOT NULL
+);
+CREATE INDEX ix_pro_cari_rule_tiers_rule ON pro_cari_rule_tiers (tenant_id, rule_id);
+
+CREATE TABLE pro_cari_rule_branches (
+    rule_id    TEXT NOT NULL,
+    branch_id  TEXT NOT NULL,
+    tenant_id  TEXT NOT NULL,
+    PRIMARY KEY (rule_id, branch_id)
+);
+
+CREATE TABLE pro_cari_rule_scopes (
+    id          TEXT PRIMARY KEY,
+    tenant_id   TEXT NOT NULL,
+    rule_id     TEXT NOT NULL,
+    scope_type  TEXT NOT NULL,
+    scope_id    TEXT NOT NULL,
+    mode        TEXT NOT NULL,
+    created_at  TIMESTAMPTZ NOT NULL
+);
+CREATE INDEX ix_pro_cari_rule_scopes_rule ON pro_cari_rule_scopes (tenant_id, rule_id);
+
+CREATE TABLE pro_cari_memberships (
+    id                  TEXT PRIMARY KEY,
+    tenant_id           TEXT NOT NULL,
+    cari_id             TEXT NOT NULL,
+    rule_id             TEXT NOT NULL,
+    status              TEXT NOT NULL,
+    started_at          TIMESTAMPTZ NOT NULL,
+    progression_from    TIMESTAMPTZ,
+    ended_at            TIMESTAMPTZ,
+    ended_by_user_id    TEXT,
+    end_reason          TEXT,
+    created_at          TIMESTAMPTZ NOT NULL,
+    created_by_user_id  TEXT,
+    row_version         BIGINT NOT NULL DEFAULT 1
+);
+CREATE INDEX ix_pro_cari_memberships_cari ON pro_cari_memberships (tenant_id, cari_id, status);
+
+CREATE TABLE sale_pro_cari_discounts (
+    sale_id               TEXT PRIMARY KEY,
+    tenant_id             TEXT NOT NULL,
+    branch_id             TEXT,
+    cari_id               TEXT NOT NULL,
+    membership_id         TEXT,
+    rule_id               TEXT,
+    rule_name             TEXT,
+    model                 TEXT,
+    discount_type         TEXT,
+    applied_value         BIGINT,
+    discount_amount       BIGINT NOT NULL DEFAULT 0,
+    calculated_amount     BIGINT,
+    eligible_base_amount  BIGINT,
+    subtotal_amount       BIGINT,
+    order_number          BIGINT,
+    stacking_policy       TEXT,
+    override_kind         TEXT,
+    override_by_user_id   TEXT,
+    override_reason       TEXT,
+    rule_snapshot         TEXT,
+    calculation           TEXT,
+    created_at            TIMESTAMPTZ NOT NULL
+);
+
 INSERT INTO schema_migrations (version, applied_at) VALUES ('0790_customers_purchasing', CURRENT_TIMESTAMP);

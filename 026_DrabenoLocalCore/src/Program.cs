@@ -1017,11 +1017,13 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
-// Müşteriler, alış faturası, stok sayımı ve stok transferi uçları.
+// Müşteriler, alış faturası, stok sayımı, stok transferi ve pro cari uçları.
 global::Drabeno.LocalCore.Customers.CustomerEndpointRouteBuilderExtensions.MapCustomerEndpoints(app);
 global::Drabeno.LocalCore.Purchasing.AlisFaturasiEndpointRouteBuilderExtensions.MapAlisFaturasiEndpoints(app);
 global::Drabeno.LocalCore.Warehouses.StockCountEndpointRouteBuilderExtensions.MapStockCountSessionEndpoints(app);
 global::Drabeno.LocalCore.Warehouses.StockTransferEndpointRouteBuilderExtensions.MapStockTransferEndpoints(app);
+global::Drabeno.LocalCore.ProCari.ProCariEndpointRouteBuilderExtensions.MapProCariEndpoints(app);
+global::Drabeno.LocalCore.ProCari.ProCariReportEndpoints.MapProCariReportEndpoints(app);
 // Restaurant + Ordering
 Drabeno.LocalCore.Restaurant.RestaurantFloorEndpoints.MapRestaurantFloorEndpoints(app);
 Drabeno.LocalCore.Restaurant.RestaurantTableAdminEndpoints.MapRestaurantTableAdminEndpoints(app);
