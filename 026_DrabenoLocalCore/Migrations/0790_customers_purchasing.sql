@@ -263,4 +263,205 @@ CREATE TABLE sale_pro_cari_discounts (
     created_at            TIMESTAMPTZ NOT NULL
 );
 
+-- Personel devam takibi (Attendance): çalışanlar, vardiya şablonları/atamaları, oturum/mola/olay kayıtları,
+-- düzeltmeler, izinler, personel terminalleri ve şube ayarları.
+CREATE TABLE employees (
+    id                         TEXT PRIMARY KEY,
+    tenant_id                  TEXT NOT NULL,
+    branch_id                  TEXT,
+    user_id                    TEXT,
+    employee_no                TEXT,
+    first_name                 TEXT NOT NULL,
+    last_name                  TEXT NOT NULL,
+    phone                      TEXT,
+    email                      TEXT,
+    job_title                  TEXT,
+    department                 TEXT,
+    default_shift_template_id  TEXT,
+    hourly_wage_minor          BIGINT,
+    monthly_wage_minor         BIGINT,
+    overtime_multiplier_bp     INTEGER,
+    hired_at                   TEXT,
+    terminated_at              TIMESTAMPTZ,
+    allowed_terminal_ids       TEXT,
+    is_active                  INTEGER NOT NULL DEFAULT 1,
+    pin_hash                   TEXT,
+    pin_lookup                 TEXT,
+    note                       TEXT,
+    deleted_at                 TIMESTAMPTZ,
+    created_at                 TIMESTAMPTZ NOT NULL,
+    updated_at                 TIMESTAMPTZ NOT NULL,
+    row_version                BIGINT NOT NULL DEFAULT 1
+);
+CREATE INDEX ix_employees_pin ON employees (tenant_id, pin_lookup);
+
+CREATE TABLE attendance_shift_templates (
+    id                TEXT PRIMARY KEY,
+    tenant_id         TEXT NOT NULL,
+    branch_id         TEXT,
+    name              TEXT NOT NULL,
+    start_time        TEXT NOT NULL,
+    end_time          TEXT NOT NULL,
+    crosses_midnight  INTEGER NOT NULL DEFAULT 0,
+    break_minutes     INTEGER NOT NULL DEFAULT 0,
+    color             TEXT,
+    is_active         INTEGER NOT NULL DEFAULT 1,
+    deleted_at        TIMESTAMPTZ,
+    created_at        TIMESTAMPTZ NOT NULL,
+    updated_at        TIMESTAMPTZ NOT NULL,
+    row_version       BIGINT NOT NULL DEFAULT 1
+);
+
+CREATE TABLE employee_shifts (
+    id                     TEXT PRIMARY KEY,
+    tenant_id              TEXT NOT NULL,
+    branch_id              TEXT NOT NULL,
+    employee_id            TEXT NOT NULL,
+    shift_template_id      TEXT,
+    work_date              TEXT NOT NULL,
+    planned_start_at       TIMESTAMPTZ NOT NULL,
+    planned_end_at         TIMESTAMPTZ NOT NULL,
+    planned_break_minutes  INTEGER NOT NULL DEFAULT 0,
+    note                   TEXT,
+    deleted_at             TIMESTAMPTZ,
+    created_at             TIMESTAMPTZ NOT NULL,
+    updated_at             TIMESTAMPTZ NOT NULL
+);
+CREATE INDEX ix_employee_shifts_employee ON employee_shifts (tenant_id, employee_id, work_date);
+
+CREATE TABLE attendance_sessions (
+    id                     TEXT PRIMARY KEY,
+    tenant_id              TEXT NOT NULL,
+    branch_id              TEXT NOT NULL,
+    employee_id            TEXT NOT NULL,
+    employee_shift_id      TEXT,
+    work_date              TEXT NOT NULL,
+    clock_in_at            TIMESTAMPTZ NOT NULL,
+    clock_out_at           TIMESTAMPTZ,
+    status                 TEXT NOT NULL,
+    work_state             TEXT NOT NULL,
+    gross_minutes          INTEGER NOT NULL DEFAULT 0,
+    net_minutes            INTEGER NOT NULL DEFAULT 0,
+    unpaid_break_minutes   INTEGER NOT NULL DEFAULT 0,
+    paid_break_minutes     INTEGER NOT NULL DEFAULT 0,
+    late_minutes           INTEGER NOT NULL DEFAULT 0,
+    early_arrival_minutes  INTEGER NOT NULL DEFAULT 0,
+    early_leave_minutes    INTEGER NOT NULL DEFAULT 0,
+    overtime_minutes       INTEGER NOT NULL DEFAULT 0,
+    has_anomaly            INTEGER NOT NULL DEFAULT 0,
+    source                 TEXT NOT NULL,
+    deleted_at             TIMESTAMPTZ,
+    created_at             TIMESTAMPTZ NOT NULL,
+    updated_at             TIMESTAMPTZ NOT NULL,
+    row_version            BIGINT NOT NULL DEFAULT 1
+);
+CREATE INDEX ix_attendance_sessions_employee ON attendance_sessions (tenant_id, employee_id, status);
+
+CREATE TABLE attendance_breaks (
+    id              TEXT PRIMARY KEY,
+    tenant_id       TEXT NOT NULL,
+    branch_id       TEXT NOT NULL,
+    employee_id     TEXT NOT NULL,
+    session_id      TEXT NOT NULL,
+    break_type      TEXT NOT NULL,
+    start_at        TIMESTAMPTZ NOT NULL,
+    end_at          TIMESTAMPTZ,
+    minutes         INTEGER,
+    start_event_id  TEXT,
+    end_event_id    TEXT,
+    is_voided       INTEGER NOT NULL DEFAULT 0,
+    created_at      TIMESTAMPTZ NOT NULL,
+    updated_at      TIMESTAMPTZ NOT NULL,
+    row_version     BIGINT NOT NULL DEFAULT 1
+);
+CREATE INDEX ix_attendance_breaks_session ON attendance_breaks (session_id);
+
+CREATE TABLE attendance_events (
+    id               TEXT PRIMARY KEY,
+    tenant_id        TEXT NOT NULL,
+    branch_id        TEXT NOT NULL,
+    employee_id      TEXT NOT NULL,
+    session_id       TEXT,
+    event_type       TEXT NOT NULL,
+    event_time       TIMESTAMPTZ NOT NULL,
+    device_time      TIMESTAMPTZ,
+    terminal_id      TEXT,
+    source           TEXT NOT NULL,
+    time_anomaly     INTEGER NOT NULL DEFAULT 0,
+    idempotency_key  TEXT,
+    is_voided        INTEGER NOT NULL DEFAULT 0,
+    created_by       TEXT,
+    created_at       TIMESTAMPTZ NOT NULL
+);
+CREATE INDEX ix_attendance_events_employee ON attendance_events (tenant_id, employee_id, event_time);
+
+CREATE TABLE attendance_adjustments (
+    id               TEXT PRIMARY KEY,
+    tenant_id        TEXT NOT NULL,
+    branch_id        TEXT NOT NULL,
+    employee_id      TEXT NOT NULL,
+    session_id       TEXT,
+    adjustment_type  TEXT NOT NULL,
+    old_value        TEXT,
+    new_value        TEXT,
+    reason_code      TEXT,
+    reason_note      TEXT,
+    adjusted_by      TEXT,
+    created_at       TIMESTAMPTZ NOT NULL
+);
+
+CREATE TABLE leave_records (
+    id           TEXT PRIMARY KEY,
+    tenant_id    TEXT NOT NULL,
+    branch_id    TEXT,
+    employee_id  TEXT NOT NULL,
+    leave_type   TEXT NOT NULL,
+    start_date   TEXT NOT NULL,
+    end_date     TEXT NOT NULL,
+    is_paid      INTEGER NOT NULL DEFAULT 0,
+    note         TEXT,
+    created_by   TEXT,
+    deleted_at   TIMESTAMPTZ,
+    created_at   TIMESTAMPTZ NOT NULL,
+    updated_at   TIMESTAMPTZ NOT NULL
+);
+
+CREATE TABLE staff_terminals (
+    id             TEXT PRIMARY KEY,
+    tenant_id      TEXT NOT NULL,
+    branch_id      TEXT NOT NULL,
+    name           TEXT NOT NULL,
+    terminal_type  TEXT NOT NULL,
+    is_active      INTEGER NOT NULL DEFAULT 1,
+    last_seen_at   TIMESTAMPTZ,
+    created_at     TIMESTAMPTZ NOT NULL,
+    updated_at     TIMESTAMPTZ NOT NULL
+);
+
+CREATE TABLE branch_attendance_settings (
+    branch_id                         TEXT PRIMARY KEY,
+    attendance_enabled                INTEGER NOT NULL,
+    break_tracking_enabled            INTEGER NOT NULL,
+    pin_length                        INTEGER NOT NULL,
+    late_tolerance_minutes            INTEGER NOT NULL,
+    early_arrival_tolerance_minutes   INTEGER NOT NULL,
+    early_arrival_counts_as_overtime  INTEGER NOT NULL,
+    auto_overtime_after_shift         INTEGER NOT NULL,
+    min_overtime_minutes              INTEGER NOT NULL,
+    count_pre_shift_work              INTEGER NOT NULL,
+    count_post_shift_work             INTEGER NOT NULL,
+    unpaid_break_deducts_net          INTEGER NOT NULL,
+    break_limit_minutes               INTEGER,
+    auto_close_break_on_clock_out     INTEGER NOT NULL,
+    missing_clock_out_alert           INTEGER NOT NULL,
+    terminal_auto_lock_seconds        INTEGER NOT NULL,
+    employee_can_view_own             INTEGER NOT NULL,
+    kiosk_return_seconds              INTEGER NOT NULL,
+    allow_cross_branch                INTEGER NOT NULL,
+    sound_enabled                     INTEGER NOT NULL,
+    max_failed_pin_attempts           INTEGER NOT NULL,
+    pin_lockout_seconds               INTEGER NOT NULL,
+    updated_at                        TIMESTAMPTZ NOT NULL
+);
+
 INSERT INTO schema_migrations (version, applied_at) VALUES ('0790_customers_purchasing', CURRENT_TIMESTAMP);

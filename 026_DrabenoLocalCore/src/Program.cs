@@ -738,6 +738,10 @@ builder.Services.AddSingleton<IProvisioningGrantSource>(sp =>
 builder.Services.AddHttpClient(Drabeno.LocalCore.Patron.PatronProvisioningClient.HttpClientName, client => client.Timeout = TimeSpan.FromSeconds(30));
 builder.Services.AddSingleton<Drabeno.LocalCore.Patron.PatronServiceAuthFilter>();
 builder.Services.AddSingleton<Drabeno.LocalCore.Patron.IPatronDashboardService, Drabeno.LocalCore.Patron.PatronDashboardService>();
+// Personel devam takibi (Attendance): PIN koruyucu ve devam servisi.
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Attendance.IAttendancePinProtector>(sp => new global::Drabeno.LocalCore.Attendance.AttendancePinProtector(
+    sp.GetRequiredService<Microsoft.AspNetCore.DataProtection.IDataProtectionProvider>(), appDataPaths));
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Attendance.AttendanceService>();
 
 var app = builder.Build();
 
@@ -1017,13 +1021,16 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
-// Müşteriler, alış faturası, stok sayımı, stok transferi ve pro cari uçları.
+// Müşteriler, alış faturası, stok sayımı, stok transferi, pro cari ve personel devam uçları.
 global::Drabeno.LocalCore.Customers.CustomerEndpointRouteBuilderExtensions.MapCustomerEndpoints(app);
 global::Drabeno.LocalCore.Purchasing.AlisFaturasiEndpointRouteBuilderExtensions.MapAlisFaturasiEndpoints(app);
 global::Drabeno.LocalCore.Warehouses.StockCountEndpointRouteBuilderExtensions.MapStockCountSessionEndpoints(app);
 global::Drabeno.LocalCore.Warehouses.StockTransferEndpointRouteBuilderExtensions.MapStockTransferEndpoints(app);
 global::Drabeno.LocalCore.ProCari.ProCariEndpointRouteBuilderExtensions.MapProCariEndpoints(app);
 global::Drabeno.LocalCore.ProCari.ProCariReportEndpoints.MapProCariReportEndpoints(app);
+global::Drabeno.LocalCore.Attendance.AttendanceKioskEndpoints.MapAttendanceKioskEndpoints(app);
+global::Drabeno.LocalCore.Attendance.AttendanceManagementEndpoints.MapAttendanceManagementEndpoints(app);
+global::Drabeno.LocalCore.Attendance.AttendanceReportEndpoints.MapAttendanceReportEndpoints(app);
 // Restaurant + Ordering
 Drabeno.LocalCore.Restaurant.RestaurantFloorEndpoints.MapRestaurantFloorEndpoints(app);
 Drabeno.LocalCore.Restaurant.RestaurantTableAdminEndpoints.MapRestaurantTableAdminEndpoints(app);
