@@ -106,7 +106,7 @@ public static class ReceiptTemplateEndpointRouteBuilderExtensions
                 CutType = CutType.None,
                 FeedLinesBeforeCut = 0
             }
-            : new ReceiptPrinterProfile(PaperWidth.Mm80, 48, CutType.None);
+            : new ReceiptPrinterProfile(PaperWidth.Mm80, 48, CutType.None, 0, 1, null, 0);
 
         // Yazıcı bilgileri yanıt header'larında döner: kağıt genişliği, logo varlığı ve yazıcı adı.
         http.Response.Headers["X-Drabeno-Paper-Width"] = profile.PaperWidth == PaperWidth.Mm58 ? "58" : "80";
@@ -178,7 +178,7 @@ public static class ReceiptTemplateEndpointRouteBuilderExtensions
                         ? PrintQueueService.InfoTicketConfig(
                             ReceiptTemplateSettings.FromJson(configJson, "SATIS_FISI"),
                             ReceiptDataBuilder.SampleCompany,
-                            sale: null)
+                            printerFooterText: null)
                         : WithSampleCompany(legacy);
                     var ticket = SampleInfoTicket(nowLocal) with { Locale = locale };
                     return PreparationTicketRenderer.Render(ticket, profile, infoConfig);
@@ -187,15 +187,15 @@ public static class ReceiptTemplateEndpointRouteBuilderExtensions
                 {
                     var settings = ReceiptTemplateSettings.FromJson(configJson, documentType);
                     var data = ReceiptDataBuilder.BuildSampleReceipt(settings, documentType, nowLocal) with { Locale = locale };
-                    // The drawer pin and pulse timings are fixed values for the sample, and the
-                    // layout is not fitted to the paper vertically.
+                    // The drawer pin and pulse timings are fixed values for the sample, and no
+                    // drawer pulse is sent.
                     return ReceiptRenderer.Render(
                         data,
                         profile,
-                        fitsPaperVertically: false,
+                        includeDrawerPulse: false,
                         drawerPin: DrawerPin.Pin2,
-                        drawerOnMillisec: 60,
-                        drawerOffMillisec: 120);
+                        drawerPulseOnMs: 60,
+                        drawerPulseOffMs: 120);
                 }
         }
     }
@@ -354,7 +354,7 @@ public static class ReceiptTemplateEndpointRouteBuilderExtensions
                 new PreparationTicketItem("l2", "p2", "Ayran", null, new QuantityScaled(1000), "ADET", null,
                     Array.Empty<string>(), null, null)
             },
-            IsDelivery: false);
+            IsReprint: false);
 
     /// <summary>
     /// NetTotal 50000 equals the two line amounts 45000 + 5000.
@@ -377,16 +377,14 @@ public static class ReceiptTemplateEndpointRouteBuilderExtensions
                 new PreparationTicketItem("l1", "p1", "Dana Kıyma", null, new QuantityScaled(750), "KG", null, Array.Empty<string>(), 60000, 45000),
                 new PreparationTicketItem("l2", "p2", "Ayran", null, new QuantityScaled(2000), "ADET", null, Array.Empty<string>(), 2500, 5000)
             },
-            IsDelivery: false,
+            IsReprint: false,
             DeliveryAddress: null,
             DeliveryPhone: null,
-            DeliveryFee: null,
-            PaymentSummary: null,
-            IsInfoTicket: false,
-            NetTotal: 50000,
-            CutoffMinutes: null,
-            HeaderText: null,
-            ReceiptNo: "MB1234567897");
+            DeliveryAmountMinor: null,
+            CollectionMethodLabel: null,
+            IsInfoOnly: false,
+            GrandTotalMinor: 50000,
+            ParkedCode: "MB1234567897");
 
     private static PreparationTicketData SampleCourierTicket(DateTimeOffset now) =>
         new(
@@ -406,12 +404,12 @@ public static class ReceiptTemplateEndpointRouteBuilderExtensions
                 new PreparationTicketItem("l1", "p1", "Zırh Köfte", null, new QuantityScaled(2000), "ADET", null, new[] { "Acı sos" }, 12500, 25000),
                 new PreparationTicketItem("l2", "p2", "Ayran", null, new QuantityScaled(1000), "ADET", null, Array.Empty<string>(), 2500, 2500)
             },
-            IsDelivery: false,
+            IsReprint: false,
             DeliveryAddress: "Yeni Mah. Gül Sk. No:27 Kat:3 Daire:9 Selçuklu/Konya",
             DeliveryPhone: "0532 111 22 33",
-            DeliveryFee: 27500,
-            PaymentSummary: "CASH",
-            IsInfoTicket: false);
+            DeliveryAmountMinor: 27500,
+            CollectionMethodLabel: "CASH",
+            IsInfoOnly: false);
 
     /// <summary>
     /// NetTotal 30000 equals the line amounts 25000 + 5000.
@@ -434,9 +432,9 @@ public static class ReceiptTemplateEndpointRouteBuilderExtensions
                 new PreparationTicketItem("l1", "p1", "Zırh Köfte", null, new QuantityScaled(2000), "ADET", null, Array.Empty<string>(), 12500, 25000),
                 new PreparationTicketItem("l2", "p2", "Ayran", null, new QuantityScaled(2000), "ADET", null, Array.Empty<string>(), 2500, 5000)
             },
-            IsDelivery: false,
-            IsInfoTicket: true,
-            NetTotal: 30000);
+            IsReprint: false,
+            IsInfoOnly: true,
+            GrandTotalMinor: 30000);
 
     // ---- Backoffice CRUD -------------------------------------------
 

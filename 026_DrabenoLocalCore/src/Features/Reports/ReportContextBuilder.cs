@@ -117,7 +117,7 @@ public static class ReportContextBuilder
         // generation time because the report is read from the local database.
         var context = new ReportContext(
             TenantId: scope.TenantId,
-            TenantName: master.BusinessName,
+            BusinessName: master.BusinessName,
             BranchId: scope.BranchId,
             BranchName: master.BranchName,
             TerminalId: filter.TerminalId,
@@ -126,13 +126,13 @@ public static class ReportContextBuilder
             CashierName: cashierName,
             ShiftId: filter.ShiftId,
             ShiftName: null,
-            Currency: "TRY",
+            CurrencyCode: "TRY",
             Timezone: master.Timezone,
-            SchemaVersion: SchemaVersion,
+            ReportSchemaVersion: SchemaVersion,
             GeneratedAtUtc: generatedAtUtc,
             DataAsOfUtc: generatedAtUtc,
-            SourceLabel: $"{dialect.Name}-local",
-            IsOffline: true,
+            DataSource: $"{dialect.Name}-local",
+            IsComplete: true,
             Capabilities: ReportCapabilities.Default(pdfAvailable) with
             {
                 SupportsMultiTerminal = filter.MultiTerminalBranch,

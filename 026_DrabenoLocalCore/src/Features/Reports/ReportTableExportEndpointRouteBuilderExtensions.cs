@@ -366,9 +366,9 @@ public static class ReportTableExportEndpointRouteBuilderExtensions
             Title: title,
             Meta: meta,
             Sections: sections,
-            GeneratedAt: generatedAt,
-            UtcRangeStart: fromUtc,
-            UtcRangeEnd: toUtc,
+            GeneratedAtUtc: generatedAt,
+            FromUtc: fromUtc,
+            ToUtc: toUtc,
             TerminalName: Clamp(request.TerminalName))
         {
             // TimeZone, çağıran tarafından (terminalin şubesinden) çözülür.

@@ -148,7 +148,7 @@ public static class ReportsEndpointRouteBuilderExtensions
         // The as-of time comes from the injected TimeProvider, so it can be fixed in tests. The
         // query runs without a transaction.
         var result = await StockReconciliationQuery.RunAsync(
-            conn, transaction: null, scope, clock.GetUtcNow(),
+            conn, tx: null, scope, clock.GetUtcNow(),
             options.QueryTimeoutSeconds, ct);
         // This reply goes through Results.Ok with the default serializer settings, not
         // ReportJson.Options as the other reports do.
@@ -202,7 +202,7 @@ public static class ReportsEndpointRouteBuilderExtensions
                         factory, dialect, AuthenticatedScope.From(user),
                         report.Filter, ReportsOptions.FromConfiguration(configuration),
                         loggerFactory.CreateLogger("Drabeno.LocalCore.Features.Reports"),
-                        source: "end-of-day", ct)
+                        reportName: "end-of-day", ct)
                     : null;
                 return new
                 {

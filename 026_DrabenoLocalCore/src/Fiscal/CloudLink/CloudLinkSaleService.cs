@@ -125,8 +125,8 @@ SELECT check_line_id, amount FROM restaurant_check_adjustments
                 new CreateSaleLine(
                     ProductId: l.product_id,
                     Quantity: new QuantityScaled(l.quantity),
-                    UnitPrice: new MoneyMinor(l.unit_price),
-                    LineDiscount: new MoneyMinor(lineDiscounts.TryGetValue(l.id, out var d) ? d : 0)),
+                    UnitPriceOverride: new MoneyMinor(l.unit_price),
+                    DiscountAmount: new MoneyMinor(lineDiscounts.TryGetValue(l.id, out var d) ? d : 0), SourceBarcode: null),
                 l.tax_mode, l.is_online_placeholder != 0, l.product_name, l.vat_rate_bp, l.external_item_ref))
             .ToList();
 
@@ -167,8 +167,8 @@ SELECT service_charge_product_id AS ServiceProductId, cover_charge_product_id AS
                 createLines.Add(new CreateSaleLine(
                     ProductId: chargeProductId,
                     Quantity: new QuantityScaled(1000),
-                    UnitPrice: new MoneyMinor(charge.amount),
-                    LineDiscount: MoneyMinor.Zero));
+                    UnitPriceOverride: new MoneyMinor(charge.amount),
+                    DiscountAmount: MoneyMinor.Zero, SourceBarcode: null));
             }
         }
 

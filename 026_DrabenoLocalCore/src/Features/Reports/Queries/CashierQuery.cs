@@ -84,7 +84,7 @@ public static class CashierQuery
             conn,
             tx,
             existsSql: $"SELECT EXISTS(SELECT 1 FROM sales s WHERE {scopeWhere})",
-            dataSql: $"""
+            querySql: $"""
                 SELECT s.user_id AS CashierId, COALESCE(MAX(s.cashier_name_snapshot), u.full_name) AS CashierName,
                        COALESCE({dialect.AsLong("SUM(s.grand_total + s.total_discount)")}, 0) AS GrossSalesMinor,
                        COALESCE({dialect.AsLong("SUM(s.total_discount)")}, 0) AS DiscountTotalMinor,
@@ -105,8 +105,8 @@ public static class CashierQuery
                  WHERE {scopeWhere}
                  GROUP BY s.user_id, u.full_name
                 """,
-            parameters: scopeParams,
-            commandTimeoutSeconds: options.QueryTimeoutSeconds,
+            param: scopeParams,
+            timeoutSeconds: options.QueryTimeoutSeconds,
             ct);
 
         // Refunds are grouped by the user who performed them, not by the seller of the original
@@ -115,7 +115,7 @@ public static class CashierQuery
             conn,
             tx,
             existsSql: $"SELECT EXISTS(SELECT 1 FROM {RefundLedgerSource} x WHERE {refundScope})",
-            dataSql: $"""
+            querySql: $"""
                 SELECT x.user_id AS CashierId, u.full_name AS CashierName,
                        COALESCE({dialect.AsLong("SUM(x.amount)")}, 0) AS ReturnTotalMinor,
                        COUNT(DISTINCT x.original_sale_id) AS ReturnedReceiptCount,
@@ -131,8 +131,8 @@ public static class CashierQuery
                  WHERE {refundScope}
                  GROUP BY x.user_id, u.full_name
                 """,
-            parameters: scopeParams,
-            commandTimeoutSeconds: options.QueryTimeoutSeconds,
+            param: scopeParams,
+            timeoutSeconds: options.QueryTimeoutSeconds,
             ct);
 
         // Open shifts ignore the date window and ShiftId, so a shift opened before FromUtc still
@@ -180,7 +180,7 @@ public static class CashierQuery
                 // of them Refunded or PartiallyRefunded, and net 7000 give 7000 / 7 = 1000. If
                 // every receipt has a refund, the divisor is 0 and avg stays 0.
                 var refunded = receipts - (s?.SaleWithRefundCount ?? 0L);
-                var avg = refunded > 0 ? MoneyMath.DivideRounded(net, refunded) : 0L;
+                var avg = refunded > 0 ? MoneyMath.DivideRounded(net, refunded, RoundingMode.Floor) : 0L;
                 openShiftsByCashier.TryGetValue(cashierId, out var cshifts);
                 // Rows are ordered by opened_at, so this is the earliest open shift.
                 var cshift = cshifts?.FirstOrDefault();

@@ -71,7 +71,7 @@ public static partial class EndOfDayQuery
         var refunds = await conn.QuerySingleAsync<RefundTotalsRow>(new CommandDefinition(
             $@"SELECT COALESCE({dialect.AsLong("SUM(x.amount)")}, 0) AS ReturnTotalMinor,
        COUNT(DISTINCT x.original_sale_id) AS ReturnedReceiptCount
-  FROM {RefundLedger.RefundSetSql} x
+  FROM {RefundLedger.Events} x
  WHERE {refundScope}",
             scopeParams,
             transaction: tx, commandTimeout: options.QueryTimeoutSeconds, cancellationToken: ct));
@@ -97,7 +97,7 @@ public static partial class EndOfDayQuery
         var pendingCardRefund = await conn.QuerySingleAsync<PendingCardRefundRow>(new CommandDefinition(
             $@"SELECT COUNT(*) AS PendingCardRefundCount,
        COALESCE({dialect.AsLong("SUM(r.card_refund_amount)")}, 0) AS PendingCardRefundTotalMinor
-  FROM {RefundLedger.RefundSetSql} x
+  FROM {RefundLedger.Events} x
   JOIN returns r ON r.id = x.refund_id AND x.kind = 'RECEIPT'
  WHERE {refundScope}
    AND r.card_refund_status IN ('SkippedNoDevice','Unreachable','MissingBankReference')",
@@ -110,7 +110,7 @@ public static partial class EndOfDayQuery
          WHERE {saleScope} AND s.fiscal_status NOT IN ('FiscalCompleted','NotRequired')) AS UnfiscalizedSalesCount,
        COALESCE((SELECT {dialect.AsLong("SUM(s.grand_total)")} FROM sales s
          WHERE {saleScope} AND s.fiscal_status NOT IN ('FiscalCompleted','NotRequired')), 0)
-       - COALESCE((SELECT {dialect.AsLong("SUM(x.amount)")} FROM {RefundLedger.RefundSetSql} x
+       - COALESCE((SELECT {dialect.AsLong("SUM(x.amount)")} FROM {RefundLedger.Events} x
            JOIN sales os ON os.id = x.original_sale_id
           WHERE {refundScope} AND os.fiscal_status NOT IN ('FiscalCompleted','NotRequired')), 0)
            AS UnfiscalizedSalesTotalMinor",
@@ -168,7 +168,7 @@ public static partial class EndOfDayQuery
       UNION ALL
       SELECT 'PAYMENT' AS Kind, COALESCE(NULLIF(osp.odenmez_kisi_adi, ''), 'Tanımsız') AS Reason,
              0 - x.amount AS AmountMinor, 0 AS Cnt
-        FROM {RefundLedger.RefundPaymentSetSql} x
+        FROM {RefundLedger.PaymentLegs} x
         LEFT JOIN sale_payments osp ON osp.id = x.sale_payment_id
        WHERE {OdenmezOrphanRefunds(refundScope, saleScope)}
   ) x",
@@ -200,7 +200,7 @@ public static partial class EndOfDayQuery
  GROUP BY sl.vat_rate_bp", scopeParams, options.QueryTimeoutSeconds, ct);
 
         var vatRefundExistsSql = $@"SELECT EXISTS(
-    SELECT 1 FROM {RefundLedger.RefundLineSetSql} x JOIN sale_lines sl ON sl.id = x.original_sale_line_id
+    SELECT 1 FROM {RefundLedger.Lines} x JOIN sale_lines sl ON sl.id = x.original_sale_line_id
      WHERE {refundScope})";
         // A refund takes a share of the original line proportional to the returned quantity,
         // multiplying before dividing. Example with integer values: line_net 1000, quantity 3,
@@ -209,7 +209,7 @@ public static partial class EndOfDayQuery
        COALESCE({dialect.AsLong("SUM(CASE WHEN sl.quantity = 0 THEN 0 ELSE (sl.line_net * x.returned_quantity) / sl.quantity END)")}, 0) AS TaxableAmountMinor,
        COALESCE({dialect.AsLong("SUM(CASE WHEN sl.quantity = 0 THEN 0 ELSE (sl.vat_amount * x.returned_quantity) / sl.quantity END)")}, 0) AS VatAmountMinor,
        COALESCE({dialect.AsLong("SUM(CASE WHEN sl.quantity = 0 THEN 0 ELSE (sl.line_total * x.returned_quantity) / sl.quantity END)")}, 0) AS GrossAmountMinor
-  FROM {RefundLedger.RefundLineSetSql} x
+  FROM {RefundLedger.Lines} x
   JOIN sale_lines sl ON sl.id = x.original_sale_line_id
  WHERE {refundScope}
  GROUP BY sl.vat_rate_bp", scopeParams, options.QueryTimeoutSeconds, ct);
@@ -257,7 +257,7 @@ public static partial class EndOfDayQuery
         // sales paid inside the fiscal device. Channel amounts stay gross; refunds are not
         // deducted here as they are for paymentRows.
         var channelPaymentLegRows = await ReportSqlGuard.QueryGroupedAsync<ChannelPaymentKodRow>(conn, tx, paymentExistsSql, $@"SELECT COALESCE(s.sale_channel, 'pos') AS ChannelCode,
-       {RestaurantSubtypeSql.SubtypeColumn} AS ChannelSubtype,
+       {RestaurantSubtypeSql.Expr} AS ChannelSubtype,
        sp.method AS PaymentTypeCode,
        sp.payment_method_kod AS PaymentMethodKod,
        COALESCE({dialect.AsLong("SUM(sp.amount - sp.change_given)")}, 0) AS AmountMinor,
@@ -268,18 +268,18 @@ public static partial class EndOfDayQuery
   JOIN sales s ON s.id = sp.sale_id
   {RestaurantSubtypeSql.Joins("s")}
  WHERE {saleScope}
- GROUP BY COALESCE(s.sale_channel, 'pos'), {RestaurantSubtypeSql.SubtypeColumn}, sp.method, sp.payment_method_kod", scopeParams, options.QueryTimeoutSeconds, ct);
+ GROUP BY COALESCE(s.sale_channel, 'pos'), {RestaurantSubtypeSql.Expr}, sp.method, sp.payment_method_kod", scopeParams, options.QueryTimeoutSeconds, ct);
 
         // Iade satırları sp.method + sp.payment_method_kod (FK üzerinden); orphan iade atlanır (alt sınır).
-        var payExistsSql = $"SELECT EXISTS(SELECT 1 FROM {RefundLedger.RefundPaymentSetSql} x WHERE {refundScope})";
+        var payExistsSql = $"SELECT EXISTS(SELECT 1 FROM {RefundLedger.PaymentLegs} x WHERE {refundScope})";
         // Grouped by the refund method together with the original payment's method and code, so
         // refund legs can be classed under the original code.
         var refundPaymentLegRows = await ReportSqlGuard.QueryGroupedAsync<RefundPaymentKodRow>(conn, tx, payExistsSql, $@"SELECT x.method AS PaymentTypeCode,
        osp.method AS OriginalMethod,
        osp.payment_method_kod AS OriginalMethodKod,
        COALESCE({dialect.AsLong("SUM(x.amount)")}, 0) AS AmountMinor
-  FROM {RefundLedger.RefundPaymentSetSql} x
-  {RefundLedger.RefundPaymentJoin}
+  FROM {RefundLedger.PaymentLegs} x
+  LEFT JOIN sale_payments osp ON osp.id = x.sale_payment_id
  WHERE {refundScope}
  GROUP BY x.method, osp.method, osp.payment_method_kod", scopeParams, options.QueryTimeoutSeconds, ct);
         // Keyed by the refund's own method, not the original payment's method, so a refund paid

@@ -101,9 +101,9 @@ public static class ProfitLossQuery
         var expCategories = expenses.Select(r => new ProfitLossExpenseCategory(r.CategoryId, r.CategoryName, r.AmountMinor, r.ItemCount)).ToArray();
         // The expense total is summed from the categories so it always matches the breakdown.
         return new ProfitLossReadModel(
-            netSales, cost, waste.WasteCostMinor, waste.StockCountAdjustmentCostMinor, waste.StockRecoveryCostMinor,
+            netSales, cost, waste.WasteMinor, waste.CountShortageMinor, waste.EntryMinor,
             expCategories.Sum(c => c.AmountMinor), discount, ikram,
-            lines.Count(r => !r.HasSnapshotCost), missingCostProducts, waste.NoCostLines, expCategories);
+            lines.Count(r => !r.HasSnapshotCost), missingCostProducts, waste.ZeroCostCount, expCategories);
     }
 
     private sealed record LineRow(string ProductId, long SoldQuantityMinor, long ReturnedQuantityMinor,

@@ -1,7 +1,6 @@
 using Dapper;
 using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Data;
-using Drabeno.LocalCore.Features.Inventory.Models;
 using Drabeno.LocalCore.Features.Reports.Models;
 using Drabeno.Primitives;
 

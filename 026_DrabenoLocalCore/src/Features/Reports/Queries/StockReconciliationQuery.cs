@@ -80,8 +80,8 @@ SELECT k.warehouse_id AS "WarehouseId",
 
         // The query returns only mismatched pairs, so any row means a mismatch.
         return new StockReconciliationResult(
-            GeneratedAtUtc: generatedAtUtc,
-            Items: items,
+            AsOfUtc: generatedAtUtc,
+            Mismatches: items,
             HasMismatch: items.Length > 0);
     }
 }

@@ -48,7 +48,7 @@ public static class QuickSummaryComposer
                 conn, tx, dialect, scope, filter, options, clock,
                 options.PdfRendererAvailable, ct);
             var breakdown = await UnifiedBreakdownQuery.RunAsync(
-                conn, tx, scope, filter, options, dialect, includeReturns: false, ct);
+                conn, tx, scope, filter, options, dialect, includeCourierCash: false, ct);
             var units = await UnifiedBreakdownQuery.ItemQuantitiesByUnitAsync(
                 conn, tx, filter, scope, options, dialect, ct);
 

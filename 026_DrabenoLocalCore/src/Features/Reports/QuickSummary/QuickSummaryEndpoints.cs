@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Security.Claims;
 using System.Text.Json;
 using Drabeno.LocalCore.Auth;
-using Drabeno.LocalCore.Auth.Identity;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Features.Reports.Models;
 using Drabeno.LocalCore.Features.Reports.Queries;
@@ -110,7 +109,7 @@ public static class QuickSummaryEndpointRouteBuilderExtensions
         var options = ReportsOptions.FromConfiguration(configuration);
 
         var parsed = ReportFilterParser.TryParse(
-            from, to, journalDate: null, terminalId, cashierId, saleType: null,
+            from, to, branchId: null, terminalId, cashierId, shiftId: null,
             scope, options, Permissions.Has(user, "report.branch.view"),
             out var filter);
         if (parsed is not null)

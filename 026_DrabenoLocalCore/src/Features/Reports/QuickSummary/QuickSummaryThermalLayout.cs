@@ -16,7 +16,7 @@ public static class QuickSummaryThermalLayout
         var lines = new List<ThermalLine>();
         // The brand wraps at half the width but never under 10 columns, since it prints expanded.
         // A width of 32 wraps it at 16.
-        foreach (var l in UnifiedThermalLayout.Wrap("MAYDAYPOS", Math.Max(10, width / 2))) lines.Add(new ThermalLine("text", l, "center", Bold: true, Expanded: true));
+        foreach (var l in UnifiedThermalLayout.Wrap("MAYDAYPOS", Math.Max(10, width / 2))) lines.Add(new ThermalLine("text", l, "center", Bold: true, Large: true));
         foreach (var l in UnifiedThermalLayout.Wrap(Title, width)) lines.Add(new ThermalLine("text", l, "center", Bold: true));
         // The starred notice is exactly 27 characters, so narrower paper gets the plain text and
         // it stays on one line.

@@ -55,7 +55,7 @@ public static class UnifiedReportComposer
             var ikram = await IkramQuery.RunAsync(conn, tx, scope, filter, options, dialect, ct);
             var b = await UnifiedBreakdownQuery.RunAsync(
                 conn, tx, scope, filter, options, dialect,
-                canSeeCourierSettlement: requester.Has("courier.settlement.view"), ct);
+                includeCourierCash: requester.Has("courier.settlement.view"), ct);
             var stock = await StockQuery.RunAsync(conn, tx, scope, options, dialect, generatedAt, ct);
             var slow = await SlowMovingQuery.RunAsync(conn, tx, scope, filter, options, dialect,
                 SlowMoverCount, ct);
@@ -214,11 +214,11 @@ public static class UnifiedReportComposer
         // they are null. The header is not part of the content hash.
         var header = new UnifiedReportHeader(
             BusinessName: ctx.BusinessName, BranchName: ctx.BranchName ?? "—",
-            TerminalName: ctx.TerminalName ?? "Tüm kasalar", TerminalId: detailed.Filter.TerminalId,
-            SessionTerminalName: sessionTerminalName, UserName: requester.UserName,
+            ScopeTerminalName: ctx.TerminalName ?? "Tüm kasalar", ScopeTerminalId: detailed.Filter.TerminalId,
+            GeneratedOnTerminalName: sessionTerminalName, GeneratedByUserName: requester.UserName,
             GeneratedAtUtc: generatedAt, FromUtc: detailed.Filter.FromUtc, ToUtc: detailed.Filter.ToUtc,
-            Timezone: ctx.Timezone, CashierId: detailed.Filter.CashierId,
-            CashierName: ctx.CashierName, ShiftLabel: requester.ShiftLabel,
+            Timezone: ctx.Timezone, CashierFilterId: detailed.Filter.CashierId,
+            CashierFilterName: ctx.CashierName, ShiftLabel: requester.ShiftLabel,
             DataSource: ctx.DataSource, CurrencyCode: ctx.CurrencyCode,
             UnsyncedRecordCount: detailed.Reconciliation.UnsyncedRecordCount);
 

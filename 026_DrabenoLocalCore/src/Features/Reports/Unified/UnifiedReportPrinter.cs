@@ -51,7 +51,7 @@ public static class UnifiedReportPrinter
         {
             // Nothing was written, so the piece count comes from the laid-out documents.
             return new UnifiedPrintOutcome(
-                Success: false, ChunksSent: 0, ChunkCount: documents.Count, SentBytes: 0, LineCount: lines.Count,
+                Sent: false, ChunksSent: 0, ChunkCount: documents.Count, BytesSent: 0, LineCount: lines.Count,
                 PrinterId: printer.Id, PrinterName: printer.Name,
                 ErrorCode: "RECEIPT_TOO_LARGE", ErrorMessage: ex.Message);
         }
@@ -65,7 +65,7 @@ public static class UnifiedReportPrinter
             if (!connect.IsSuccess)
             {
                 return new UnifiedPrintOutcome(
-                    Success: false, ChunksSent: 0, ChunkCount: payloads.Count, SentBytes: 0, LineCount: lines.Count,
+                    Sent: false, ChunksSent: 0, ChunkCount: payloads.Count, BytesSent: 0, LineCount: lines.Count,
                     PrinterId: printer.Id, PrinterName: printer.Name,
                     ErrorCode: connect.Error?.Code ?? "E_CONNECT", ErrorMessage: connect.Error?.UserMessage ?? "Yazıcıya bağlanılamadı.");
             }
@@ -79,7 +79,7 @@ public static class UnifiedReportPrinter
                 if (!send.Sent)
                 {
                     return new UnifiedPrintOutcome(
-                        Success: false, ChunksSent: 0, ChunkCount: payloads.Count, SentBytes: send.BytesSent,
+                        Sent: false, ChunksSent: 0, ChunkCount: payloads.Count, BytesSent: send.BytesSent,
                         LineCount: lines.Count, PrinterId: printer.Id, PrinterName: printer.Name,
                         ErrorCode: send.Error?.Code ?? "E_SEND", ErrorMessage: send.Error?.UserMessage ?? "Rapor yazıcıya gönderilemedi.");
                 }
@@ -98,7 +98,7 @@ public static class UnifiedReportPrinter
                         "Birleşik rapor baskısı yarıda kaldı. Printer={PrinterId} ChunksSent={Sent}/{Total} Code={Code}",
                         printer.Id, sentChunks, payloads.Count, send.Error?.Code);
                     return new UnifiedPrintOutcome(
-                        Success: false, ChunksSent: sentChunks, ChunkCount: payloads.Count, SentBytes: bytes,
+                        Sent: false, ChunksSent: sentChunks, ChunkCount: payloads.Count, BytesSent: bytes,
                         LineCount: lines.Count, PrinterId: printer.Id, PrinterName: printer.Name,
                         ErrorCode: send.Error?.Code ?? "E_SEND", ErrorMessage: send.Error?.UserMessage ?? "Rapor yazıcıya gönderilemedi.");
                 }

@@ -1,0 +1,8 @@
+namespace Drabeno.LocalCore.Receipts;
+
+public sealed record UpdateReceiptTemplateRequest(
+    string? Name,
+    ReceiptTemplateConfigDto Config,
+    bool IsActive,
+    bool IsDefault,
+    long RowVersion);
