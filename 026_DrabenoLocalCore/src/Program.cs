@@ -739,6 +739,22 @@ builder.Services.AddHttpClient(Drabeno.LocalCore.Patron.PatronProvisioningClient
 builder.Services.AddSingleton<Drabeno.LocalCore.Patron.PatronServiceAuthFilter>();
 builder.Services.AddSingleton<Drabeno.LocalCore.Patron.IPatronDashboardService, Drabeno.LocalCore.Patron.PatronDashboardService>();
 
+// Reports + Receipts + Fiscal reconciliation / Cloud Link
+var cloudLinkOptions = builder.Configuration.GetSection(global::Drabeno.LocalCore.Fiscal.CloudLink.CloudLinkOptions.SectionName)
+    .Get<global::Drabeno.LocalCore.Fiscal.CloudLink.CloudLinkOptions>() ?? new();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.CloudLink.CloudLinkDeviceResolver>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.CloudLink.CloudLinkApiKeyFilter>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.CloudLink.CloudLinkOrderService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.CloudLink.CloudLinkSaleService>();
+builder.Services.AddHostedService<global::Drabeno.LocalCore.Fiscal.FiscalReconciliationBackgroundService>();
+builder.Services.AddSingleton(sp => global::Drabeno.LocalCore.Features.Reports.ReportsOptions.FromConfiguration(sp.GetRequiredService<IConfiguration>()));
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Features.Reports.Export.ReportExportConcurrencyLimiter>();
+builder.Services.AddSingleton<global::Drabeno.Reporting.Export.IReportExcelRenderer, global::Drabeno.Reporting.Export.ClosedXmlReportExcelRenderer>();
+builder.Services.AddSingleton<global::Drabeno.Reporting.Export.IReportWordRenderer, global::Drabeno.Reporting.Export.OpenXmlReportWordRenderer>();
+builder.Services.AddSingleton<global::Drabeno.Reporting.Export.IReportTableExcelRenderer, global::Drabeno.Reporting.Export.ClosedXmlTableExportRenderer>();
+builder.Services.AddSingleton<global::Drabeno.Reporting.Export.IReportTablePdfRenderer, global::Drabeno.Reporting.Export.QuestPdfTableExportRenderer>();
+builder.Services.AddSingleton<global::Drabeno.Reporting.Export.IReportTableWordRenderer, global::Drabeno.Reporting.Export.OpenXmlTableWordRenderer>();
+
 var app = builder.Build();
 
 // İstek günlüğü: en başta çalışır ki port filtrelerinin yanıtları da kimlik alsın ve sayılsın.
@@ -1017,6 +1033,17 @@ Drabeno.LocalCore.Labels.ShelfLabelStatusEndpointRouteBuilderExtensions.MapShelf
 // Mali cihaz profilleri ve Token uçları.
 global::Drabeno.LocalCore.Fiscal.FiscalDeviceProfileEndpointRouteBuilderExtensions.MapFiscalDeviceEndpoints(app);
 global::Drabeno.LocalCore.Fiscal.FiscalTokenEndpointRouteBuilderExtensions.MapFiscalTokenEndpoints(app);
+// Reports + Receipts + Fiscal reconciliation / Cloud Link
+Drabeno.LocalCore.Features.Reports.ReportsEndpointRouteBuilderExtensions.MapReportsEndpoints(app);
+Drabeno.LocalCore.Features.Reports.ReportExportEndpointRouteBuilderExtensions.MapReportExportEndpoints(app);
+Drabeno.LocalCore.Features.Reports.ReportTableExportEndpointRouteBuilderExtensions.MapReportTableExportEndpoints(app);
+Drabeno.LocalCore.Features.Reports.ShiftCashEndpointRouteBuilderExtensions.MapShiftCashEndpoints(app);
+Drabeno.LocalCore.Features.Reports.DeliverySettledAtOrderReportEndpoints.MapDeliverySettledAtOrderReportEndpoints(app);
+Drabeno.LocalCore.Features.Reports.QuickSummary.QuickSummaryEndpointRouteBuilderExtensions.MapQuickSummaryEndpoints(app);
+Drabeno.LocalCore.Features.Reports.Unified.UnifiedReportEndpointRouteBuilderExtensions.MapUnifiedReportEndpoints(app);
+Drabeno.LocalCore.Receipts.ReceiptTemplateEndpointRouteBuilderExtensions.MapReceiptTemplateEndpoints(app);
+if (cloudLinkOptions.Enabled)
+    global::Drabeno.LocalCore.Fiscal.CloudLink.FiscalCloudLinkEndpointRouteBuilderExtensions.MapFiscalCloudLinkEndpoints(app, cloudLinkOptions);
 // Restaurant + Ordering
 Drabeno.LocalCore.Restaurant.RestaurantFloorEndpoints.MapRestaurantFloorEndpoints(app);
 Drabeno.LocalCore.Restaurant.RestaurantTableAdminEndpoints.MapRestaurantTableAdminEndpoints(app);
