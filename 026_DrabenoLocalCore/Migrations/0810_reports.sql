@@ -41,4 +41,7 @@ CREATE TABLE IF NOT EXISTS report_snapshots (
 CREATE UNIQUE INDEX IF NOT EXISTS ux_report_snapshots_reference ON report_snapshots (tenant_id, branch_id, reference_no);
 CREATE INDEX IF NOT EXISTS ix_report_snapshots_filter ON report_snapshots (tenant_id, branch_id, filter_key);
 
+-- Ödemenin mali fişte başka tender olarak basılması (gün sonu raporu nakit tender'ı ayrı sayar).
+ALTER TABLE sale_payments ADD COLUMN fiscal_tender_override TEXT;
+
 INSERT INTO schema_migrations (version, applied_at) VALUES ('0810_reports', CURRENT_TIMESTAMP);

@@ -1038,9 +1038,6 @@ Drabeno.LocalCore.Features.Reports.ReportsEndpointRouteBuilderExtensions.MapRepo
 Drabeno.LocalCore.Features.Reports.ReportExportEndpointRouteBuilderExtensions.MapReportExportEndpoints(app);
 Drabeno.LocalCore.Features.Reports.ReportTableExportEndpointRouteBuilderExtensions.MapReportTableExportEndpoints(app);
 Drabeno.LocalCore.Features.Reports.ShiftCashEndpointRouteBuilderExtensions.MapShiftCashEndpoints(app);
-Drabeno.LocalCore.Features.Reports.DeliverySettledAtOrderReportEndpoints.MapDeliverySettledAtOrderReportEndpoints(app);
-Drabeno.LocalCore.Features.Reports.QuickSummary.QuickSummaryEndpointRouteBuilderExtensions.MapQuickSummaryEndpoints(app);
-Drabeno.LocalCore.Features.Reports.Unified.UnifiedReportEndpointRouteBuilderExtensions.MapUnifiedReportEndpoints(app);
 Drabeno.LocalCore.Receipts.ReceiptTemplateEndpointRouteBuilderExtensions.MapReceiptTemplateEndpoints(app);
 if (cloudLinkOptions.Enabled)
     global::Drabeno.LocalCore.Fiscal.CloudLink.FiscalCloudLinkEndpointRouteBuilderExtensions.MapFiscalCloudLinkEndpoints(app, cloudLinkOptions);

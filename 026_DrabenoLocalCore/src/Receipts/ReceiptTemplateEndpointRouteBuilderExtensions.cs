@@ -808,7 +808,7 @@ public static class ReceiptTemplateEndpointRouteBuilderExtensions
             """;
         var count = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
             sql,
-            new { tenantId, documentType, BranchId = branchId, RegisterId = registerId, ExcludeId = excludeId },
+            new { TenantId = tenantId, DocumentType = documentType, BranchId = branchId, RegisterId = registerId, ExcludeId = excludeId },
             tx,
             cancellationToken: ct));
         return count > 0;

@@ -68,7 +68,11 @@ public sealed class ReportsTests
     {
         using var host = new LocalCoreHost();
         var client = await FirstSetup.SignedInAsync(host);
-        var template = new { documentType = "SATIS_FISI", name = "Standart", config = new { }, isActive = true };
+        var template = new { documentType = "SATIS_FISI", name = "Standart", config = new
+        {
+            baslik = "Drabeno", altBilgi = "", altBilgi2 = "", logoWidthPx = 128, paperWidth = 80, fontDensity = "normal",
+            qrContent = "", lineColumns = new { }, customSections = Array.Empty<object>(),
+        }, isActive = true };
 
         var created = await client.PostAsJsonAsync("/backoffice/receipt-templates", template);
         Assert.Equal(HttpStatusCode.Created, created.StatusCode);

@@ -136,7 +136,7 @@ public static class UnifiedReportSnapshotStore
                    scope_terminal_id AS ScopeTerminalId, payload_json AS Payload
               FROM report_snapshots
              WHERE tenant_id=@TenantId AND branch_id=@BranchId AND reference_no=@ReferenceNo
-            """, new { scope.TenantId, scope.BranchId, referenceNo }, cancellationToken: ct));
+            """, new { scope.TenantId, scope.BranchId, ReferenceNo = referenceNo }, cancellationToken: ct));
         if (row is null) return null;
 
         // JSON "null" deserializes to null, and that case is turned into an exception.
