@@ -769,6 +769,22 @@ builder.Services.AddSingleton<Drabeno.LocalCore.MenuScreen.MenuScreenIdentitySer
 builder.Services.AddSingleton<Drabeno.LocalCore.MenuScreen.MenuScreenAdminService>();
 builder.Services.AddSingleton<Drabeno.LocalCore.MenuScreen.MenuScreenWaiterService>();
 
+// Reports + Receipts + Fiscal reconciliation / Cloud Link
+var cloudLinkOptions = builder.Configuration.GetSection(global::Drabeno.LocalCore.Fiscal.CloudLink.CloudLinkOptions.SectionName)
+    .Get<global::Drabeno.LocalCore.Fiscal.CloudLink.CloudLinkOptions>() ?? new();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.CloudLink.CloudLinkDeviceResolver>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.CloudLink.CloudLinkApiKeyFilter>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.CloudLink.CloudLinkOrderService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.CloudLink.CloudLinkSaleService>();
+builder.Services.AddHostedService<global::Drabeno.LocalCore.Fiscal.FiscalReconciliationBackgroundService>();
+builder.Services.AddSingleton(sp => global::Drabeno.LocalCore.Features.Reports.ReportsOptions.FromConfiguration(sp.GetRequiredService<IConfiguration>()));
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Features.Reports.Export.ReportExportConcurrencyLimiter>();
+builder.Services.AddSingleton<global::Drabeno.Reporting.Export.IReportExcelRenderer, global::Drabeno.Reporting.Export.ClosedXmlReportExcelRenderer>();
+builder.Services.AddSingleton<global::Drabeno.Reporting.Export.IReportWordRenderer, global::Drabeno.Reporting.Export.OpenXmlReportWordRenderer>();
+builder.Services.AddSingleton<global::Drabeno.Reporting.Export.IReportTableExcelRenderer, global::Drabeno.Reporting.Export.ClosedXmlTableExportRenderer>();
+builder.Services.AddSingleton<global::Drabeno.Reporting.Export.IReportTablePdfRenderer, global::Drabeno.Reporting.Export.QuestPdfTableExportRenderer>();
+builder.Services.AddSingleton<global::Drabeno.Reporting.Export.IReportTableWordRenderer, global::Drabeno.Reporting.Export.OpenXmlTableWordRenderer>();
+
 var app = builder.Build();
 
 // İstek günlüğü: en başta çalışır ki port filtrelerinin yanıtları da kimlik alsın ve sayılsın.
@@ -1127,6 +1143,14 @@ global::Drabeno.LocalCore.ProCari.ProCariReportEndpoints.MapProCariReportEndpoin
 global::Drabeno.LocalCore.Attendance.AttendanceKioskEndpoints.MapAttendanceKioskEndpoints(app);
 global::Drabeno.LocalCore.Attendance.AttendanceManagementEndpoints.MapAttendanceManagementEndpoints(app);
 global::Drabeno.LocalCore.Attendance.AttendanceReportEndpoints.MapAttendanceReportEndpoints(app);
+// Reports + Receipts + Fiscal reconciliation / Cloud Link
+Drabeno.LocalCore.Features.Reports.ReportsEndpointRouteBuilderExtensions.MapReportsEndpoints(app);
+Drabeno.LocalCore.Features.Reports.ReportExportEndpointRouteBuilderExtensions.MapReportExportEndpoints(app);
+Drabeno.LocalCore.Features.Reports.ReportTableExportEndpointRouteBuilderExtensions.MapReportTableExportEndpoints(app);
+Drabeno.LocalCore.Features.Reports.ShiftCashEndpointRouteBuilderExtensions.MapShiftCashEndpoints(app);
+Drabeno.LocalCore.Receipts.ReceiptTemplateEndpointRouteBuilderExtensions.MapReceiptTemplateEndpoints(app);
+if (cloudLinkOptions.Enabled)
+    global::Drabeno.LocalCore.Fiscal.CloudLink.FiscalCloudLinkEndpointRouteBuilderExtensions.MapFiscalCloudLinkEndpoints(app, cloudLinkOptions);
 // Restaurant + Ordering
 Drabeno.LocalCore.Restaurant.RestaurantFloorEndpoints.MapRestaurantFloorEndpoints(app);
 Drabeno.LocalCore.Restaurant.RestaurantTableAdminEndpoints.MapRestaurantTableAdminEndpoints(app);
