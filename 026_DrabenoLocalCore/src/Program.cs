@@ -583,12 +583,7 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.SaleEInvoiceSer
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.SalesService>();
 
 // Katalog: ürün/kategori/stok/fiyat uçlarının servisleri (görsel eşleştirme, merkez katalog, terazi kuyruğu).
-builder.Services.AddSingleton<global::Drabeno.LocalCore.SectorTemplates.SectorTemplateOptions>();
-builder.Services.AddSingleton<global::Drabeno.LocalCore.SectorTemplates.SectorTemplateCatalog>();
-builder.Services.AddSingleton<global::Drabeno.LocalCore.Catalog.ImageMatching.ProductImageAliasCatalog>();
-builder.Services.AddSingleton<global::Drabeno.LocalCore.Catalog.ImageMatching.LocalProductImageIndex>();
-builder.Services.AddSingleton<global::Drabeno.LocalCore.Catalog.ImageMatching.ProductImageCatalogIndex>();
-builder.Services.AddSingleton<global::Drabeno.LocalCore.Catalog.ImageMatching.ProductImageResolver>();
+global::Drabeno.LocalCore.SectorTemplates.SectorTemplateServiceRegistration.AddSectorTemplates(builder);
 builder.Services.AddSingleton<global::Drabeno.LocalCore.CatalogEnrichmentTrigger>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleSyncEnqueuer>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleSyncQueueSignal>();
@@ -634,16 +629,13 @@ builder.Services.AddSingleton<Drabeno.LocalCore.Restaurant.WaiterPresenceTracker
 builder.Services.AddHostedService<Drabeno.LocalCore.Restaurant.QrMenuPublishWorker>();
 builder.Services.AddHostedService<Drabeno.LocalCore.Restaurant.OpenCheckSnapshotWorker>();
 builder.Services.AddHostedService<Drabeno.LocalCore.Restaurant.QrPendingTimeoutWorker>();
-// Stok/satın alma/kasa/gider/eğitim (Warehouses, Treasury, Gider, Training): eğitim deposu ve kasa/zayi izin politikaları.
+// Stok/satın alma/kasa/gider/eğitim (Warehouses, Treasury, Gider, Training): eğitim deposu ve zayi okuma politikası
+// (kasa izinleri Permissions.All ile zaten politikadır).
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Training.ITrainingRepository, global::Drabeno.LocalCore.Training.TrainingRepository>();
-builder.Services.AddAuthorization(options =>
-{
-    foreach (var permission in new[] { "kasa.view", "kasa.manage", "kasa.hareket.create" })
-        options.AddPolicy(permission, policy => policy.RequireAssertion(ctx => Permissions.Has(ctx.User, permission)));
-    options.AddPolicy(global::Drabeno.LocalCore.Warehouses.StockWasteEndpointRouteBuilderExtensions.ReadPolicy,
-        policy => policy.RequireAssertion(ctx => Permissions.Has(ctx.User, Permissions.StockWasteView)
-            || Permissions.Has(ctx.User, Permissions.StockWasteCreate)));
-});
+builder.Services.AddAuthorization(options => options.AddPolicy(
+    global::Drabeno.LocalCore.Warehouses.StockWasteEndpointRouteBuilderExtensions.ReadPolicy,
+    policy => policy.RequireAssertion(ctx => Permissions.Has(ctx.User, Permissions.StockWasteView)
+        || Permissions.Has(ctx.User, Permissions.StockWasteCreate))));
 // Sadakat platformu, POS bildirimleri ve kurye hesap/mutabakat: servisler, outbox ve bildirim yoklaması.
 builder.Services.AddSingleton(global::Drabeno.LocalCore.Loyalty.LoyaltyOptions.FromConfiguration(builder.Configuration));
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Loyalty.LoyaltySettingsRepository>();
@@ -664,7 +656,6 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Courier.CourierAccountSe
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Courier.CourierSettlementService>();
 // CatalogX: fiyat kampanyaları, sektör hazır paketleri, arayan numara (cihaz/sabit hat), merkez katalog önerileri
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Catalog.Campaigns.PriceCampaignApplier>();
-global::Drabeno.LocalCore.SectorTemplates.SectorTemplateServiceRegistration.AddSectorTemplates(builder);
 builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerId.CallerIdEventBus>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerId.CallerIdCustomerResolver>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerId.CallerIdDeviceRepository>();
