@@ -13,8 +13,7 @@ public static class RoleManagementGuard
     public static bool CanManageRoles(this ClaimsPrincipal actor, IEnumerable<(string RoleId, string Code, string? Permission)> roles)
     {
         if (actor.IsTenantAdministrator()) return true;
-        var held = actor.FindAll(AuthClaimTypes.Permission).Select(c => c.Value).ToHashSet(StringComparer.Ordinal);
-        return roles.All(r => r.Code != "SUPER_ADMIN" && (r.Permission is null || held.Contains(r.Permission)));
+        return roles.All(r => r.Code != "SUPER_ADMIN" && (r.Permission is null || Permissions.Has(actor, r.Permission)));
     }
 
     public static async Task<bool> CanManageUserRolesAsync(this IDbConnection conn, IDbTransaction tx, ClaimsPrincipal actor,
