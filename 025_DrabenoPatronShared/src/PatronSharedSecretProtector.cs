@@ -1,5 +1,4 @@
-using System.Security.Cryptography;
-using System.Text;
+using Drabeno.LocalCore.Platform;
 
 namespace Drabeno.Patron.Shared;
 
@@ -9,28 +8,22 @@ public interface IPatronSharedSecretProtector
     string Unprotect(string cipherText);
 }
 
+/// <summary>
+/// Windows'ta DPAPI (LocalMachine), diğer sistemlerde <c>DRABENO_SECRET_KEY_FILE</c> anahtarıyla AES-GCM
+/// (<see cref="PlatformSecretCipher"/>).
+/// </summary>
 public sealed class PatronSharedSecretProtector : IPatronSharedSecretProtector
 {
     /// <summary>
     /// Extra entropy must be identical when protecting and unprotecting; changing it makes every
     /// stored secret unreadable.
     /// </summary>
-    private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("Drabeno.Patron.Shared.v1");
+    private const string Scope = "Drabeno.Patron.Shared.v1";
 
-    public string Protect(string plainText)
-    {
-        var bytes = Encoding.UTF8.GetBytes(plainText);
-        // LocalMachine scope lets any account on this machine decrypt it, but the data cannot be
-        // decrypted on another machine.
-        var protectedBytes = ProtectedData.Protect(bytes, Entropy, DataProtectionScope.LocalMachine);
-        return Convert.ToBase64String(protectedBytes);
-    }
+    private readonly PlatformSecretCipher _cipher = PlatformSecretCipher.ForCurrentPlatform(Scope);
 
-    public string Unprotect(string cipherText)
-    {
-        // Throws FormatException for input that is not valid Base64.
-        var protectedBytes = Convert.FromBase64String(cipherText);
-        var plainBytes = ProtectedData.Unprotect(protectedBytes, Entropy, DataProtectionScope.LocalMachine);
-        return Encoding.UTF8.GetString(plainBytes);
-    }
+    public string Protect(string plainText) => _cipher.Protect(plainText);
+
+    /// <summary>Throws FormatException for input that is not valid Base64.</summary>
+    public string Unprotect(string cipherText) => _cipher.Unprotect(cipherText);
 }

@@ -6,8 +6,6 @@ using Drabeno.LocalCore.Patron;
 using Drabeno.LocalCore.Tests.Start;
 using Drabeno.Patron.Shared;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.AspNetCore.TestHost;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace Drabeno.LocalCore.Tests.Patron;
 
@@ -17,34 +15,26 @@ public sealed class PatronAppTests
     private const string PatronPassword = "Gecici-2024";
 
     /// <summary>
-    /// The program on a temp data folder. Patron keeps its secrets with Windows DPAPI; on this machine the two
-    /// protectors are swapped for a reversible stand-in so the rest of the flow runs unchanged.
+    /// The program on a temp data folder. Off Windows Patron's secrets are sealed with AES-GCM under the key in
+    /// DRABENO_SECRET_KEY_FILE, which each host is given.
     /// </summary>
     private sealed class Host : IDisposable
     {
         private readonly LocalCoreHost _host;
         public Host(IDictionary<string, string>? settings = null)
         {
+            var keyFile = Path.Combine(Path.GetTempPath(), "drabeno-patron-key-" + Guid.NewGuid().ToString("N"));
+            File.WriteAllBytes(keyFile, System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
             var all = new Dictionary<string, string>(settings ?? new Dictionary<string, string>())
             {
                 ["DRABENO_PATRON_DATA_DIR"] = Path.Combine(Path.GetTempPath(), "drabeno-patron-" + Guid.NewGuid().ToString("N")),
+                ["DRABENO_SECRET_KEY_FILE"] = keyFile,
             };
             _host = new LocalCoreHost(settings: all);
-            App = _host.WithWebHostBuilder(b => b.ConfigureTestServices(s =>
-            {
-                s.AddSingleton<IPatronSecretProtector, Base64Protector>();
-                s.AddSingleton<IPatronSharedSecretProtector, Base64Protector>();
-            }));
+            App = _host;
         }
         public WebApplicationFactory<Program> App { get; }
-        public void Dispose() { App.Dispose(); _host.Dispose(); }
-    }
-
-    /// <summary>Stands in for Windows DPAPI (ProtectedData), which this platform lacks.</summary>
-    private sealed class Base64Protector : IPatronSecretProtector, IPatronSharedSecretProtector
-    {
-        public string Protect(string plainText) => Convert.ToBase64String(Encoding.UTF8.GetBytes(plainText));
-        public string Unprotect(string cipherText) => Encoding.UTF8.GetString(Convert.FromBase64String(cipherText));
+        public void Dispose() => _host.Dispose();
     }
 
     /// <summary>First setup, then the technician enables Patron; returns the service secret the gateway signs with.</summary>
