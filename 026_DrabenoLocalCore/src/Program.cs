@@ -573,13 +573,12 @@ builder.Services.AddHostedService<Drabeno.LocalCore.CloudSync.CommandPullWorker>
 // Restoran adisyonları: adisyon başına yazma kilidi (RunCheckMutationAsync bunu DI'dan alır).
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Restaurant.CheckMutationGate>();
 
-// e-Belge + satış: satış servisi ve satışın kullandığı e-Belge parçaları (gönderici/işçi derlenmediğinden kayıtlı değil).
-builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.EInvoiceSettingsStore>();
-builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.EInvoiceSaleChannel>();
-builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.SaleEInvoiceDocumentStore>();
-builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.EInvoiceJobStore>();
-builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.EInvoiceWorkerSignal>();
-builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.SaleEInvoiceService>();
+// e-Belge + satış: satış servisi, e-Belge ayarları, eConnect istemcisi, seri, gönderici ve işçi (AddEInvoice);
+// satışın e-Belge okuma/yeniden gönderim/dosya uçları satış detayıyla aynı izni (report.view) ister.
+global::Drabeno.LocalCore.EInvoice.EInvoiceServiceRegistration.AddEInvoice(builder);
+builder.Services.AddAuthorization(options => options.AddPolicy(
+    global::Drabeno.LocalCore.EInvoice.SaleEInvoiceEndpoints.ReadPolicy,
+    policy => policy.RequireAssertion(ctx => Permissions.Has(ctx.User, Permissions.ReportView))));
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.SalesService>();
 
 // Katalog: ürün/kategori/stok/fiyat uçlarının servisleri (görsel eşleştirme, merkez katalog, terazi kuyruğu).
@@ -1077,6 +1076,8 @@ startupLog.LogInformation("LocalCore static content root: {Root}", Path.Combine(
 startupLog.LogInformation("LAN base URL (other devices): {Url}", app.Configuration["LocalCore:LanBaseUrl"] ?? "http://0.0.0.0:5181");
 
 app.MapSetupEndpoints();
+global::Drabeno.LocalCore.EInvoice.EInvoiceSettingsEndpoints.MapEInvoiceSettingsEndpoints(app);
+global::Drabeno.LocalCore.EInvoice.SaleEInvoiceEndpoints.MapSaleEInvoiceEndpoints(app);
 app.MapAuthEndpoints();
 app.MapCashierSwitchEndpoints();
 // Depo kataloğu; değişiklik uçları LicenseGuardFilter(ModifyProducts) taşır.

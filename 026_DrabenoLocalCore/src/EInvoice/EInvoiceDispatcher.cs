@@ -681,7 +681,7 @@ public sealed class EInvoiceDispatcher
                     await FinishAsync(job, "Done", null, null, ct, countAttempt: true);
                     return;
                 case 5 or 9:
-                    var reason = EInvoiceRedaction.Mask(JoinMessages(found.StatusExp, found.EnvelopeExp, found.Messsage)) ?? "GİB belgeyi reddetti.";
+                    var reason = EInvoiceRedaction.Mask(JoinMessages(found.StatusExp, found.EnvelopeExp, found.Message)) ?? "GİB belgeyi reddetti.";
                     await _docs.TransitionAsync(doc.SaleId, new[] { "Sent" }, "ManualAction", reason, now, ct);
                     await FinishAsync(job, "Done", reason, "VendorError", ct, countAttempt: true);
                     return;

@@ -87,7 +87,7 @@ public static class EInvoiceSettingsEndpoints
         {
             Series = new[]
             {
-                await series.GetStatusAsync(tenantId, EInvoiceConstants.AppTypeEArchive, response.PrefixEArsiv, year, ct),
+                await series.GetStatusAsync(tenantId, EInvoiceConstants.AppTypeEArsiv, response.PrefixEArsiv, year, ct),
                 await series.GetStatusAsync(tenantId, EInvoiceConstants.AppTypeEFatura, response.PrefixEFatura, year, ct)
             },
             SeriesWarnings = warnings ?? Array.Empty<string>()
@@ -148,7 +148,7 @@ public static class EInvoiceSettingsEndpoints
         }
 
         // Önek tenant genelinde tek belge türüne bağlı: diğer türde kullanılmış bir önek seçilemez.
-        if ((prefixEArsiv is not null && prefixEArsiv != current.PrefixEArsiv && await store.IsPrefixUsedByOtherAppTypeAsync(scope.TenantId, prefixEArsiv, EInvoiceConstants.AppTypeEArchive, ct))
+        if ((prefixEArsiv is not null && prefixEArsiv != current.PrefixEArsiv && await store.IsPrefixUsedByOtherAppTypeAsync(scope.TenantId, prefixEArsiv, EInvoiceConstants.AppTypeEArsiv, ct))
             || (prefixEFatura is not null && prefixEFatura != current.PrefixEFatura && await store.IsPrefixUsedByOtherAppTypeAsync(scope.TenantId, prefixEFatura, EInvoiceConstants.AppTypeEFatura, ct)))
         {
             return Error(StatusCodes.Status400BadRequest, "EINVOICE_PREFIX_USED", "Bu önekle diğer belge türünde (e-Arşiv / e-Fatura) numara kesilmiş; başka bir önek seçin.");
@@ -158,7 +158,7 @@ public static class EInvoiceSettingsEndpoints
         var changed = new List<(int AppType, string Prefix)>();
         if (prefixEArsiv is not null && prefixEArsiv != current.PrefixEArsiv)
         {
-            changed.Add((EInvoiceConstants.AppTypeEArchive, prefixEArsiv));
+            changed.Add((EInvoiceConstants.AppTypeEArsiv, prefixEArsiv));
         }
 
         if (prefixEFatura is not null && prefixEFatura != current.PrefixEFatura)
@@ -243,7 +243,7 @@ public static class EInvoiceSettingsEndpoints
 
         // A missing body or AppType becomes 0, which fails the check below.
         int appType = request?.AppType ?? 0;
-        if (appType is not (EInvoiceConstants.AppTypeEFatura or EInvoiceConstants.AppTypeEArchive))
+        if (appType is not (EInvoiceConstants.AppTypeEFatura or EInvoiceConstants.AppTypeEArsiv))
         {
             return Error(StatusCodes.Status400BadRequest, "EINVOICE_APP_TYPE_INVALID", "Belge türü 3 (e-Arşiv) ya da 1 (e-Fatura) olmalı.");
         }
@@ -257,7 +257,7 @@ public static class EInvoiceSettingsEndpoints
 
         // The prefix comes from the stored settings, not the request, and adoption always targets
         // the current Istanbul year.
-        var prefix = appType == EInvoiceConstants.AppTypeEArchive ? row.PrefixEArsiv : row.PrefixEFatura;
+        var prefix = appType == EInvoiceConstants.AppTypeEArsiv ? row.PrefixEArsiv : row.PrefixEFatura;
         var year = CurrentSeriesYear(clock);
         var result = await series.AdoptAsync(scope.TenantId, appType, prefix, year, scope.UserId, ct);
         if (!result.Ok)
@@ -273,7 +273,7 @@ public static class EInvoiceSettingsEndpoints
         // Only this exact message produces a "not adopted" reply. Any other successful result is
         // treated as an adoption: warnings are forgotten, blocked jobs are woken and the event is
         // logged.
-        if (result.Message == "Devralınacak bir şey yok: satıcıdaki son numara bu kurulumun gerisinde ya da eşit; seri olduğu gibi kullanılıyor.")
+        if (result.Message == EInvoiceSeries.NothingToAdoptMessage)
         {
             return Results.Ok(new EInvoiceSeriesAdoptResponse(false, result.Message, await series.GetStatusAsync(scope.TenantId, appType, prefix, year, ct)));
         }
@@ -621,6 +621,6 @@ public static class EInvoiceSettingsEndpoints
         "EInvoice",
         "e-Belge kimlik şifreleme",
         UnavailableCode: "EINVOICE_PROXY_FAILED",
-        TimeoutCode: "EINVOICE_PROXY_FAILED",
-        NotEnabledMessage: "Lisans sunucusu e-Belge kimlik şifrelemeyi henüz desteklemiyor.");
+        BadResponseCode: "EINVOICE_PROXY_FAILED",
+        NotFoundMessage: "Lisans sunucusu e-Belge kimlik şifrelemeyi henüz desteklemiyor.");
 }

@@ -15,7 +15,7 @@ public sealed record EConnectCall<T>(EConnectCallOutcome Outcome, T? Value, stri
     public bool DefinitelyNotProcessed =>
         Outcome is EConnectCallOutcome.Unauthorized
             or EConnectCallOutcome.Rejected
-            or EConnectCallOutcome.Unreachable
+            or EConnectCallOutcome.NotReached
             or EConnectCallOutcome.NotConfigured;
 
     /// <summary>

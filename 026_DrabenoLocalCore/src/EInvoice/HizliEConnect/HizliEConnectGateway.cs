@@ -15,6 +15,8 @@ public enum EConnectCallOutcome
     /// </summary>
     Indeterminate,
     NotConfigured,
+    /// <summary>Sağlayıcı yanıt verdi ama gövdesi okunamadı.</summary>
+    Failed,
 }
 
 public interface IEInvoiceCredentialSource

@@ -75,6 +75,8 @@ public sealed class LineTax
 /// <summary>Sağlayıcının belge durum kaydı (durum takibi).</summary>
 public sealed class EConnectDocument
 {
+    public string? Uuid { get; set; }
+    public string? Message { get; set; }
     public int? Status { get; set; }
     public string? StatusExp { get; set; }
     public int? EnvelopeStatus { get; set; }
