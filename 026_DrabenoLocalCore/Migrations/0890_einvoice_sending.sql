@@ -23,3 +23,5 @@ CREATE TABLE IF NOT EXISTS einvoice_gib_user_cache (
     checked_at    TIMESTAMPTZ NOT NULL,
     PRIMARY KEY (tenant_id, tax_number)
 );
+
+INSERT INTO schema_migrations (version, applied_at) VALUES ('0890_einvoice_sending', CURRENT_TIMESTAMP);
