@@ -60,8 +60,8 @@ public static class AuthEndpointRouteBuilderExtensions
                     }, statusCode: StatusCodes.Status401Unauthorized);
                 }
 
-                // Login fixes the lifetime at 30 minutes, whereas refresh uses the configured
-                // BearerTokenExpiration. Changing one does not change the other.
+                // The bearer handler sets the expiry from BearerTokenExpiration (30 minutes, Program.cs),
+                // as refresh does.
                 var properties = new AuthenticationProperties
                 {
                     IssuedUtc = clock.GetUtcNow(),

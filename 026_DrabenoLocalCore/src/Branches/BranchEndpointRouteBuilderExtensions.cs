@@ -143,6 +143,10 @@ public static class BranchEndpointRouteBuilderExtensions
                 """;
             await conn.ExecuteAsync(new CommandDefinition(insertSql,
                 new { Id = branchId, scope.TenantId, Code = code, Name = name, Address = address, Phone = phone, Now = now }, tx, cancellationToken: ct));
+            // Kurulumdaki gibi şube varsayılan "ANA" deposuyla açılır; kasa girişi şubenin varsayılan deposunu ister.
+            await conn.ExecuteAsync(new CommandDefinition(
+                "INSERT INTO warehouses (id, tenant_id, branch_id, code, name, is_default, created_at, updated_at) VALUES (@Id, @TenantId, @BranchId, 'ANA', 'Ana Depo', 1, @Now, @Now)",
+                new { Id = Ulid.NewUlid(), scope.TenantId, BranchId = branchId, Now = now }, tx, cancellationToken: ct));
 
             await InsertAuditAsync(conn, tx, dialect, scope, "branch.create", "Branch", branchId, null, new { Id = branchId, Code = code, Name = name, Address = address, Phone = phone }, now, ct);
             await EmitBranchUpsertedAsync(conn, tx, dialect, scope, branchId, now, ct);

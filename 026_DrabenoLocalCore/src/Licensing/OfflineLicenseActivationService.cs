@@ -563,6 +563,8 @@ public sealed class OfflineLicenseActivationService : ILicenseActivationService
         // read in GetStatusAsync.
         var json = JsonSerializer.Serialize(new { Terminal = new { Id = terminalId, TenantId = tenantId } }, new JsonSerializerOptions { WriteIndented = true });
         File.WriteAllText(Path.Combine(_paths.ConfigDirectory, "terminal.override.json"), json);
+        // The new terminal is in force when the call answers, not only after the file watcher's reload.
+        (_config as IConfigurationRoot)?.Reload();
     }
 
     // Lisans tipi degisikligi: okuma-degistirme-yazma; kayittaki diger alanlar aynen korunur.
