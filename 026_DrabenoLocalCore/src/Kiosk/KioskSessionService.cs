@@ -417,7 +417,7 @@ public sealed class KioskSessionService
                  WHERE tenant_id=@TenantId AND terminal_id=@TerminalId
                    AND state IN ('IDLE','BROWSING','CART','CHECKOUT')
                    AND expires_at IS NOT NULL AND expires_at < @Now
-                """, new { Now = now, tenantId, terminalId }, transaction: tx, cancellationToken: ct));
+                """, new { Now = now, TenantId = tenantId, TerminalId = terminalId }, transaction: tx, cancellationToken: ct));
             // Son aktiviteden bu yana süre aşılmış PAYMENT_PENDING / PAYMENT_DECLINED oturumları kapatılır.
             var staleCutoff = now.AddSeconds(-StalePreDevicePaymentSeconds);
             // The CASE expressions in both SET columns read the pre-update state, so state and
@@ -434,7 +434,7 @@ public sealed class KioskSessionService
                  WHERE tenant_id=@TenantId AND terminal_id=@TerminalId
                    AND state IN ('PAYMENT_PENDING','PAYMENT_DECLINED')
                    AND last_activity_at < @Cutoff
-                """, new { Now = now, Cutoff = staleCutoff, tenantId, terminalId },
+                """, new { Now = now, Cutoff = staleCutoff, TenantId = tenantId, TerminalId = terminalId },
                 transaction: tx, cancellationToken: ct));
             // The re-select and event emission are skipped when nothing was closed, so an idle
             // sweep costs two UPDATEs only.
@@ -442,7 +442,7 @@ public sealed class KioskSessionService
             {
                 var expired = await conn.QueryAsync<Row>(new CommandDefinition(
                     $"{SelectColumns} WHERE tenant_id=@TenantId AND terminal_id=@TerminalId AND state IN ('EXPIRED','CANCELLED') AND ended_at=@Now",
-                    new { tenantId, terminalId, Now = now }, transaction: tx, cancellationToken: ct));
+                    new { TenantId = tenantId, TerminalId = terminalId, Now = now }, transaction: tx, cancellationToken: ct));
                 foreach (var e in expired) await EmitCompletedAsync(conn, tx, e, ct);
             }
             tx.Commit();

@@ -452,10 +452,10 @@ SELECT id FROM print_jobs
         await conn.ExecuteAsync(new CommandDefinition(
             """
 INSERT INTO print_jobs
- (id, tenant_id, branch_id, terminal_id, printer_id, sale_id, document_id, receipt_type, status,
+ (id, tenant_id, branch_id, terminal_id, printer_id, sale_id, document_id, receipt_type, print_purpose, status,
   attempt_count, max_attempts, payload_hash, is_reprint, requested_by_user_id, created_at, ui_locale)
 VALUES
- (@Id, @TenantId, @BranchId, @TerminalId, @PrinterId, @SaleId, @DocumentId, @ReceiptType, 'Pending',
+ (@Id, @TenantId, @BranchId, @TerminalId, @PrinterId, @SaleId, @DocumentId, @ReceiptType, 'RECEIPT', 'Pending',
   0, 3, @PayloadHash, @IsReprint, @RequestedBy, @Now, @UiLocale)
 """,
             new

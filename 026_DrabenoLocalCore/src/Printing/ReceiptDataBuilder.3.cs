@@ -33,7 +33,7 @@ public static partial class ReceiptDataBuilder
             (string.IsNullOrEmpty(windowsPrinterName) ? string.Empty : $"{rs.TestPrinter}: {windowsPrinterName}\n") +
             (string.IsNullOrEmpty(host) ? string.Empty : $"IP: {host}\n") +
             (port.HasValue ? $"Port: {port.Value}\n" : string.Empty) +
-            $"{rs.TestPaperWidth}: {(int)paperWidth} mm\n" +
+            $"{rs.TestPaperWidth}: {(paperWidth == PaperWidth.Mm58 ? 58 : 80)} mm\n" +
             $"{rs.TestCharset}: {encoding}\n" +
             $"Code Page: {codePageNumber}\n\n" +
             $"{rs.TestTurkishChars}:\nÇĞİÖŞÜ çğıöşü İstanbul, Şanlıurfa, Gaziantep\n1.250,00 TL";

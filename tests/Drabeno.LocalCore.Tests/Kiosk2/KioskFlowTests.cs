@@ -13,7 +13,7 @@ public sealed class KioskFlowTests
 {
     // Back office creates a product and a second terminal, provisions it as a kiosk; the kiosk then
     // signs in with its own secret.
-    private static async Task<(HttpClient Kiosk, string ProductId)> KioskAsync(LocalCoreHost host)
+    internal static async Task<(HttpClient Kiosk, string ProductId)> KioskAsync(LocalCoreHost host)
     {
         var admin = await FirstSetup.SignedInAsync(host);
         var product = await admin.PostAsJsonAsync("/backoffice/products", new

@@ -28,6 +28,7 @@ public sealed class PrintingTests
         Assert.Equal(bytesSent, received.Length);
         Assert.Equal(new byte[] { 0x1B, 0x40 }, received[..2]);                    // ESC @
         Assert.Contains("TEST-00000001", Encoding.Latin1.GetString(received));
+        Assert.Contains(": 80 mm", Encoding.Latin1.GetString(received));                // paper width in mm, not the enum's number
         Assert.Equal(new byte[] { 0x1D, 0x56 }, received[^3..^1]);                  // GS V: partial cut
     }
 
@@ -74,7 +75,7 @@ public sealed class PrintingTests
         Assert.Equal("FAILED", labelStatus);
     }
 
-    private static async Task<string?> SaveReceiptPrinterAsync(HttpClient client, int port)
+    internal static async Task<string?> SaveReceiptPrinterAsync(HttpClient client, int port, bool autoPrint = false)
     {
         var saved = await client.PostAsJsonAsync("/printers", new
         {
@@ -83,7 +84,7 @@ public sealed class PrintingTests
             paperWidthMm = 80, charactersPerLine = 48, encoding = "CP857", codePageNumber = 13,
             cutEnabled = true, cutType = "PARTIAL", feedLinesBeforeCut = 3,
             drawerEnabled = false, drawerOpenOn = "MANUAL_ONLY", drawerPin = 0, drawerPulseOnMs = 100, drawerPulseOffMs = 100,
-            autoPrint = false, copies = 1, logoWidthPx = 0, isGlobalDefault = false, additionalRoles = Array.Empty<string>(),
+            autoPrint, copies = 1, logoWidthPx = 0, isGlobalDefault = false, additionalRoles = Array.Empty<string>(),
         });
         saved.EnsureSuccessStatusCode();
         return (await saved.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString();

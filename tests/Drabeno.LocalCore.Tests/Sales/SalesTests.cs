@@ -16,7 +16,7 @@ namespace Drabeno.LocalCore.Tests.Sales;
 public sealed class SalesTests
 {
     /// <summary>First setup and sign-in (which opens the shift; /auth/me gives the scope), and one product at 12,50 TL with 20 % VAT included and 10 in stock, created in the back office.</summary>
-    private static async Task<(HttpClient Client, AuthenticatedScope Scope, string ShiftId, string ProductId)> ReadyAsync(LocalCoreHost host)
+    internal static async Task<(HttpClient Client, AuthenticatedScope Scope, string ShiftId, string ProductId)> ReadyAsync(LocalCoreHost host)
     {
         var client = await FirstSetup.SignedInAsync(host);
         var me = await client.GetFromJsonAsync<JsonElement>("/auth/me");
@@ -31,7 +31,7 @@ public sealed class SalesTests
         return (client, scope, Claim("shiftId"), productId);
     }
 
-    private static CreateSaleRequest Cash(string shiftId, string productId, long quantity, long paid, long change, long lineDiscount = 0) =>
+    internal static CreateSaleRequest Cash(string shiftId, string productId, long quantity, long paid, long change, long lineDiscount = 0) =>
         new(shiftId, null, 0, null,
             [new CreateSaleLineRequest(productId, quantity, null, lineDiscount, null)],
             [new CreateSalePaymentRequest("CASH", paid, change, "")]);
