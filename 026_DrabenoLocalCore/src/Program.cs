@@ -305,7 +305,10 @@ builder.Services.AddSingleton<SqlDialect>(dialect);
 builder.Services.AddSingleton<IDbConnectionFactory>(dbFactory);
 builder.Services.AddSingleton<TimeProvider>(TimeProvider.System);
 var migrationsRoot = Path.Combine(AppContext.BaseDirectory, "Migrations");
-builder.Services.AddSingleton<Drabeno.LocalCore.Infrastructure.IBackupService>(sp => new PostgresBackupService(
+// The backup is PostgreSQL's (pg_dump); on SQLite there is none and callers report so.
+builder.Services.AddSingleton<Drabeno.LocalCore.Infrastructure.IBackupService>(sp => provider != DatabaseProviderSelector.Postgres
+    ? new NoBackupService()
+    : new PostgresBackupService(
     connectionString,
     appDataPaths,
     sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<PostgresBackupService>>()));
@@ -376,6 +379,7 @@ builder.Services.AddSingleton<ILicenseDocumentVerifier, LicenseDocumentVerifier>
 builder.Services.AddSingleton<ILicensePolicyService, LicensePolicyService>();
 builder.Services.AddSingleton<ILicenseRefreshService, LicenseRefreshService>();
 builder.Services.AddHostedService<LicenseRefreshBackgroundService>();
+builder.Services.AddHostedService<LicenseHeartbeatBackgroundService>();
 builder.Services.AddSingleton<IModuleEntitlementService, ModuleEntitlementService>();
 builder.Services.AddSingleton<IDeviceCredentialStore, DeviceCredentialStore>();
 builder.Services.AddSingleton<LicenseHeartbeatTrigger>();
@@ -392,7 +396,7 @@ builder.Services.AddSingleton<ILicenseActivationService>(sp => new OfflineLicens
 
 // Auth: "BearerToken" oturumu; her izin kodu aynı adlı bir yetki politikasıdır. AllowAnonymous
 // işaretli olmayan uçlar oturum ister.
-builder.Services.AddAuthentication(BearerTokenDefaults.AuthenticationScheme).AddBearerToken();
+builder.Services.AddAuthentication(BearerTokenDefaults.AuthenticationScheme).AddBearerToken(o => o.BearerTokenExpiration = TimeSpan.FromMinutes(30));
 builder.Services.AddAuthorization(options =>
 {
     foreach (var permission in Permissions.All)

@@ -51,11 +51,15 @@ public sealed partial class FiscalCoordinator
     private bool Usable(FiscalDeviceProfileRow? profile) =>
         profile is not null && (_allowMockDevice || profile.Provider != MockProvider);
 
-    private IFiscalDevice CreateDevice(FiscalDeviceProfileRow profile, FiscalDeviceBehavior behavior)
-    {
-        var apiKey = profile.ApiKeyEncrypted is null ? null : _secretProtector.Unprotect(profile.ApiKeyEncrypted);
-        return _deviceFactory.Create(profile, apiKey!, behavior);
-    }
+    // One driver per profile version, initialised and paired before its first operation (ProfileFiscalDevice).
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, IFiscalDevice> _profileDevices = new();
+
+    private IFiscalDevice CreateDevice(FiscalDeviceProfileRow profile, FiscalDeviceBehavior behavior) =>
+        _profileDevices.GetOrAdd($"{profile.Id}:{profile.RowVersion}:{behavior.SingleCardPreAdd}", _ =>
+        {
+            var apiKey = profile.ApiKeyEncrypted is null ? null : _secretProtector.Unprotect(profile.ApiKeyEncrypted);
+            return new ProfileFiscalDevice(_deviceFactory.Create(profile, apiKey!, behavior), profile);
+        });
 
     /// <summary>
     /// Kasanın satış cihazını çözer. Sıra: istenen profil; ortak cihaz zorunluysa (ya da izinli ve kasa

@@ -1,3 +1,7 @@
+using Dapper;
+using Drabeno.LocalCore.Data;
+using Microsoft.Extensions.Configuration;
+
 namespace Drabeno.LocalCore.Licensing;
 
 /// <summary>
@@ -5,13 +9,22 @@ namespace Drabeno.LocalCore.Licensing;
 /// süre (Grace), ek süre bitince yalnız satış (Restricted); askıya alınmış ya da iptal edilmiş
 /// lisans operasyonel değildir.
 /// </summary>
-public sealed class LicenseEvaluationService : ILicenseEvaluationService
+public sealed class LicenseEvaluationService(IDbConnectionFactory? factory = null, IConfiguration? configuration = null)
+    : ILicenseEvaluationService
 {
     /// <summary>Süreli lisansın bitişine bu kadar gün kala durum Warning olur.</summary>
     private const int WarningDays = 14;
 
     public LicenseEvaluation Evaluate(LocalLicenseStateRecord state, DateTimeOffset now)
     {
+        // İmzalı belgedeki fiskal kilit (fiscalLock.effectiveAtUtc) geçtiyse mali cihazı olmayan kasa satış yapamaz.
+        if (state.Status is not (LicenseStatus.Suspended or LicenseStatus.Revoked)
+            && LicenseFiscalLock.Read(state) is { } fiscalLock && now >= fiscalLock.EffectiveAtUtc && !HasFiscalDevice())
+        {
+            return Blocked(state, state.Status, "LICENSE_FISCAL_DEVICE_REQUIRED",
+                "Bu kasaya mali cihaz tanımlı değil. Satışa devam etmek için mali cihaz kurulumunu tamamlayın.", now);
+        }
+
         switch (state.Status)
         {
             case LicenseStatus.Suspended:
@@ -52,6 +65,23 @@ public sealed class LicenseEvaluationService : ILicenseEvaluationService
         }
 
         return Restricted(state, now);
+    }
+
+    /// <summary>
+    /// Kasaya düşen (terminal_id boş ya da bu kasa) etkin, mock olmayan mali cihaz profili var mı;
+    /// heartbeat'in DeviceForTerminal bilgisiyle aynı ölçüt.
+    /// </summary>
+    private bool HasFiscalDevice()
+    {
+        if (factory is null) return true;
+        using var conn = factory.Create();
+        conn.Open();
+        return conn.ExecuteScalar<long>(
+            """
+            SELECT COUNT(*) FROM fiscal_device_profiles
+             WHERE tenant_id=@TenantId AND enabled=1 AND deleted_at IS NULL AND provider<>'mock-fiscal'
+               AND (terminal_id IS NULL OR terminal_id=@TerminalId)
+            """, new { TenantId = configuration?["Terminal:TenantId"], TerminalId = configuration?["Terminal:Id"] ?? "" }) > 0;
     }
 
     /// <summary>Yerel saat son bilinen değerin toleranstan fazla gerisindeyse true.</summary>

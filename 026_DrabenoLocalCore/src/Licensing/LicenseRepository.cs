@@ -71,9 +71,14 @@ public sealed class LicenseRepository : ILicenseRepository
             return ToRecord(existingRow);
         }
 
+        // A new installation id on a database that already had a trial (changed fingerprint or host
+        // name) continues that trial instead of starting a fresh one.
+        var firstTrial = await conn.ExecuteScalarAsync<string?>(new CommandDefinition(
+            $"SELECT MIN({_dialect.TimestampAsText("trial_started_at_utc")}) FROM local_license_state", cancellationToken: ct));
+        var trialStart = firstTrial is null ? now : DateTimeOffset.Parse(firstTrial, System.Globalization.CultureInfo.InvariantCulture);
         // Grace is counted from the trial end, not from now. For example, 14 trial days and 3
-        // grace days give a trial end 14 days after now and a grace end 17 days after now.
-        var trialEndsAt = now.AddDays(trialDays);
+        // grace days give a trial end 14 days after the start and a grace end 17 days after it.
+        var trialEndsAt = trialStart.AddDays(trialDays);
         // A new trial starts at RowVersion 1 and with every validation and clock timestamp set to
         // now. FirstValidationCompleted stays false until a later save changes it.
         var record = new LocalLicenseStateRecord(
@@ -81,7 +86,7 @@ public sealed class LicenseRepository : ILicenseRepository
             InstallationId: installationId,
             Status: LicenseStatus.Trial,
             Source: "LocalMock",
-            TrialStartedAtUtc: now,
+            TrialStartedAtUtc: trialStart,
             TrialEndsAtUtc: trialEndsAt,
             LicenseStartedAtUtc: null,
             LicenseEndsAtUtc: null,

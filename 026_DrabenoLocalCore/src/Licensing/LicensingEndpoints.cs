@@ -51,7 +51,12 @@ public static partial class LicensingEndpointRouteBuilderExtensions
     static async Task<IResult> GetStatusAsync(ILicensePolicyService policy, CancellationToken ct)
     {
         var evaluation = await policy.GetEvaluationAsync(ct);
-        return Results.Ok(evaluation);
+        // Kapı (LicenseOperationalGate) kasayı kilitlediyse durum da onu söyler, /license/lock ve /auth/me gibi.
+        var op = await policy.GetOperationalStateAsync(ct);
+        return Results.Ok(op.IsOperational ? evaluation : evaluation with
+        {
+            IsOperational = false, CanStartSale = false, CanCreateReturn = false, ReasonCode = op.ReasonCode, UserMessage = op.UserMessage,
+        });
     }
 
     /// <summary>

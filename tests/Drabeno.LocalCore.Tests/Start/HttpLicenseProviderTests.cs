@@ -21,10 +21,10 @@ public sealed class HttpLicenseProviderTests
         using var app = host.TrustingLicenseServer(server);
 
         Assert.IsType<HttpLicenseProvider>(app.Services.GetRequiredService<ILicenseProvider>());
-        // The background refresh registers the installation first; the server refuses it.
+        // The background refresh (and the heartbeat) register the installation first; the server refuses it.
         for (var i = 0; i < 300 && server.Refusals.Count == 0; i++)
             await Task.Delay(100);
-        var refusal = Assert.Single(server.Refusals);
+        var refusal = server.Refusals.First();
         Assert.Equal("/api/v1/device/installations/register", refusal.Path);
         Assert.Equal("INSTALLATION_NOT_ELIGIBLE", refusal.Code);
 

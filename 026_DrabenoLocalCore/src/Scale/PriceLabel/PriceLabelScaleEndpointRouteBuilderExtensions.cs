@@ -83,7 +83,7 @@ public static class PriceLabelScaleEndpointRouteBuilderExtensions
         var scope = AuthenticatedScope.From(user);
         try
         {
-            var id = await devices.CreateAsync(scope.TenantId, Normalize(request), ct);
+            var id = await devices.CreateAsync(scope.TenantId, Normalize(request, scope.BranchId), ct);
             var row = await devices.GetAsync(scope.TenantId, id, ct);
             return Results.Created($"/scale-devices/{id}", ToResponse(new ScaleDeviceDto(row!, 0, 0, 0)));
         }
@@ -108,7 +108,7 @@ public static class PriceLabelScaleEndpointRouteBuilderExtensions
         var scope = AuthenticatedScope.From(user);
         try
         {
-            var ok = await devices.UpdateAsync(scope.TenantId, id, Normalize(request), request.RowVersion.Value, ct);
+            var ok = await devices.UpdateAsync(scope.TenantId, id, Normalize(request, scope.BranchId), request.RowVersion.Value, ct);
             // A false result can mean either a missing row or a stale RowVersion. Re-reading the
             // row tells the two apart: a missing row returns 404, a stale version returns 409.
             if (!ok)
@@ -398,7 +398,7 @@ public static class PriceLabelScaleEndpointRouteBuilderExtensions
 
     // -------------------------------------------------------------------- Yardımcılar
 
-    private static UpsertScaleDeviceRequest Normalize(UpsertScaleDeviceRequest r)
+    private static UpsertScaleDeviceRequest Normalize(UpsertScaleDeviceRequest r, string callerBranchId)
     {
         // Paths are trimmed and blank values turned into null before resolution.
         // ResolveBilkurPaths only treats a null data path as empty.
@@ -410,7 +410,8 @@ public static class PriceLabelScaleEndpointRouteBuilderExtensions
         return r with
         {
             Name = r.Name.Trim(),
-            BranchId = NormalizeOptional(r.BranchId),
+            // Şube verilmezse terazi çağıranın şubesine kaydedilir (branch_id zorunlu).
+            BranchId = NormalizeOptional(r.BranchId) ?? callerBranchId,
             DeviceCode = NormalizeOptional(r.DeviceCode),
             ScaleGroup = NormalizeOptional(r.ScaleGroup),
             IpAddress = NormalizeOptional(r.IpAddress),
