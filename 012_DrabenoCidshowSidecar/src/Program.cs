@@ -18,7 +18,8 @@ if (!options.Simulate)
     return 2;
 }
 
-using var cts = new CancellationTokenSource();
+// Not disposed: ProcessExit fires after the program has returned and still cancels it.
+var cts = new CancellationTokenSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; cts.Cancel(); };
 AppDomain.CurrentDomain.ProcessExit += (_, _) => cts.Cancel();
 

@@ -1,8 +1,8 @@
 namespace Drabeno.Drivers.ReceiptPrinter.EscPos;
 
 /// <summary>
-/// Fiş yazıcılarını yöneten servis. LocalCore bunu tekil kaydeder ve yazdırma, çekmece ve stok raporu
-/// servislerine verir; bu servislerin hiçbiri henüz bir üyesini çağırmıyor.
+/// Fiş yazıcılarını yöneten servis. Uygulaması (LocalCore'un Hardware.ReceiptPrinterService'i) bu depoda
+/// yok; LocalCore onu kaydetmez ve hiçbir servis bir üyesini çağırmaz.
 /// </summary>
 public interface IReceiptPrinterManager
 {

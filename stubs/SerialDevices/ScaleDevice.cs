@@ -70,24 +70,37 @@ public sealed class CasErJrDevice(int intervalMs = 50) : ScaleDevice(intervalMs)
 }
 
 /// <summary>
-/// Seles WTP. Handshake mode: ENQ is answered with ACK, DC1 with one "ST,GS:    1.250kg" line.
+/// Seles WTP. Handshake mode: ENQ is answered with ACK; after DC1 "ST,GS:    1.250kg" lines follow, one per
+/// interval as the driver reads them, until one is stable (or overloaded) or the next ENQ.
 /// Continuous mode: the same line every interval, nothing answered.
 /// </summary>
-public sealed class SelesWtpDevice(bool continuous, int intervalMs = 50) : ScaleDevice(continuous ? intervalMs : 0)
+public sealed class SelesWtpDevice(bool continuous, int intervalMs = 50) : ScaleDevice(intervalMs)
 {
     private const byte Enq = 0x05, Ack = 0x06, Dc1 = 0x11;
+    private volatile bool _answering;
 
     protected override void OnReceived(ReadOnlySpan<byte> data)
     {
-        if (Silent || ContinuousIntervalMs > 0) return;
+        if (Silent || continuous) return;
         foreach (var b in data)
         {
-            if (b == Enq) Pty.Write([Ack]);
-            else if (b == Dc1) Pty.Write(Line());
+            if (b == Enq)
+            {
+                _answering = false;
+                Pty.DropPendingForDriver();
+                Pty.Write([Ack]);
+            }
+            else if (b == Dc1) _answering = true;
         }
     }
 
-    protected override byte[]? NextContinuousFrame() => Silent ? null : Line();
+    protected override byte[]? NextContinuousFrame()
+    {
+        if (Silent || !(continuous || _answering)) return null;
+        var line = Line();
+        if (!continuous) _answering = line[0] == (byte)'U';
+        return line;
+    }
 
     private byte[] Line()
     {

@@ -76,4 +76,23 @@ public class SidecarHostTests
         var code = await Host(baseUrl).RunAsync(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(3, code);
     }
+
+    [Fact]
+    public async Task The_program_with_a_rejected_token_exits_with_code_3()
+    {
+        var (listener, baseUrl, _) = Listen(HttpStatusCode.Unauthorized);
+        using var _l = listener;
+        var start = new System.Diagnostics.ProcessStartInfo("dotnet", typeof(SidecarHost).Assembly.Location) { RedirectStandardError = true };
+        start.Environment["DRABENO_CID_BASE_URL"] = baseUrl.ToString();
+        start.Environment["DRABENO_CID_DEVICE_ID"] = "cid-1";
+        start.Environment["DRABENO_CID_TOKEN"] = "yanlis";
+        start.Environment["DRABENO_CID_SIMULATE"] = "1";
+        start.Environment["DRABENO_CID_LOG_DIR"] = Path.Combine(Path.GetTempPath(), "cid-" + Guid.NewGuid().ToString("N"));
+        using var sidecar = System.Diagnostics.Process.Start(start)!;
+        var stderr = sidecar.StandardError.ReadToEndAsync();
+
+        await sidecar.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.True(sidecar.ExitCode == 3, await stderr);
+    }
 }

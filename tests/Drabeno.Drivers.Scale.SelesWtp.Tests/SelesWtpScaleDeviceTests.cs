@@ -41,6 +41,16 @@ public class SelesWtpScaleDeviceTests
     }
 
     [Fact]
+    public async Task Handshake_read_of_a_moving_weight_is_unstable_not_a_timeout()
+    {
+        using var scale = new SelesWtpDevice(continuous: false, intervalMs: 20) { WeightKg = 3.5m, Stable = false };
+
+        var read = await Driver(scale, ScaleProtocol.SelesEnqAckDc1).ReadWeightAsync(CancellationToken.None);
+
+        Assert.Equal(ScaleErrorKind.Unstable, read.Error?.Kind);
+    }
+
+    [Fact]
     public async Task Continuous_read_of_a_moving_weight_returns_it_as_unstable()
     {
         using var scale = new SelesWtpDevice(continuous: true, intervalMs: 20) { WeightKg = 3.5m, Stable = false };
