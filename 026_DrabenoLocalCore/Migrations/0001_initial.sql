@@ -84,9 +84,9 @@ CREATE TABLE service_unlock_audit (
     requested_permission   TEXT NOT NULL,
     technician_identifier  TEXT NOT NULL,
     reason                 TEXT NOT NULL,
-    backup_file_hash       TEXT NOT NULL,
+    backup_file_hash       TEXT,
     result                 TEXT NOT NULL,
-    metadata_json          TEXT NOT NULL,
+    metadata_json          TEXT,
     created_at_utc         TIMESTAMPTZ NOT NULL
 );
 
