@@ -3,7 +3,7 @@
 -- satış etiketi firma bilgileri.
 
 -- Cihazda alınan kart ödemesinin banka referansları (FiscalCoordinator yazar, CardRefundGateway okur).
-ALTER TABLE sale_payments ADD COLUMN acquirer_id TEXT;
+ALTER TABLE sale_payments ADD COLUMN acquirer_id BIGINT;
 ALTER TABLE sale_payments ADD COLUMN bank_reference_no TEXT;
 
 -- İptal/geri alma hareketinin ters çevirdiği hareket (fire, gün sonu ve kâr-zarar raporları hariç tutar).

@@ -46,7 +46,7 @@ internal static class WasteMovementWriter
     /// <param name="dialect">SQL dialekti (snapshot upsert icin)</param>
     /// <param name="scope">Auth scope (tenant/branch)</param>
     /// <param name="m">Sokme satiri (<see cref="Input"/>)</param>
-    /// <param name="nowOffset">Su anki ofset (snapshot <c>observed_at</c> icin)</param>
+    /// <param name="nowOffset">Su anki ofset (snapshot <c>updated_at</c> icin)</param>
     /// <param name="ct">Cancellation token</param>
     /// <returns>Yeni hareket ID'si, snapshot <c>quantity</c> sonrası; mukerrer ise null</returns>
     public static async Task<(string movementId, long quantityAfter)?> WriteAsync(
@@ -62,7 +62,7 @@ internal static class WasteMovementWriter
             return null;
 
         // This single UTC instant is stored as occurred_at, created_at and the snapshot's
-        // observed_at. The outbox still receives the original nowOffset.
+        // updated_at. The outbox still receives the original nowOffset.
         var now = nowOffset.ToUniversalTime();
         // One ULID ties the movement row, its outbox event and the snapshot's last movement id
         // together. Using a different id in any of the three would break that link.
@@ -102,7 +102,7 @@ VALUES
             {
                 TenantId = scope.TenantId, BranchId = scope.BranchId,
                 WarehouseId = m.WarehouseId, ProductId = m.ProductId, VariantId = m.VariantId,
-                DeltaQty = m.SignedQuantity, LastMovementId = movementId, ObservedAt = now
+                Delta = m.SignedQuantity, MovementId = movementId, Now = now
             }, tx, cancellationToken: ct));
 
         // Read back inside the same transaction, after the upsert, so the value already includes
