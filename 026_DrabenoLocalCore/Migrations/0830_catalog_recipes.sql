@@ -21,7 +21,8 @@ CREATE TABLE product_bottle_profiles (
     PRIMARY KEY (tenant_id, product_id)
 );
 
--- Ürün başına birim dönüşümü (from_qty from_unit = to_qty to_unit).
+-- Ürün başına birim dönüşümü (from_qty from_unit = to_qty to_unit). Zamanları RecipeEndpoints ISO 8601 metni
+-- olarak yazar.
 CREATE TABLE product_unit_conversions (
     id           TEXT PRIMARY KEY,
     tenant_id    TEXT NOT NULL,
@@ -31,9 +32,9 @@ CREATE TABLE product_unit_conversions (
     to_unit      TEXT NOT NULL,
     to_qty       BIGINT NOT NULL,
     row_version  BIGINT NOT NULL DEFAULT 1,
-    created_at   TIMESTAMPTZ NOT NULL,
-    updated_at   TIMESTAMPTZ NOT NULL,
-    deleted_at   TIMESTAMPTZ
+    created_at   TEXT NOT NULL,
+    updated_at   TEXT NOT NULL,
+    deleted_at   TEXT
 );
 CREATE INDEX ix_product_unit_conversions_product ON product_unit_conversions (tenant_id, product_id);
 
@@ -102,7 +103,7 @@ CREATE TABLE recipe_schedules (
 );
 CREATE INDEX ix_recipe_schedules_recipe ON recipe_schedules (recipe_id, status);
 
--- Üretim (yarı mamul): çıktı ürünü stoğa girer, bileşenler düşülür.
+-- Üretim (yarı mamul): çıktı ürünü stoğa girer, bileşenler düşülür (zamanlar ISO 8601 metni).
 CREATE TABLE restaurant_productions (
     id                 TEXT PRIMARY KEY,
     tenant_id          TEXT NOT NULL,
@@ -116,8 +117,8 @@ CREATE TABLE restaurant_productions (
     total_cost         BIGINT NOT NULL DEFAULT 0,
     note               TEXT,
     produced_by        TEXT,
-    occurred_at        TIMESTAMPTZ NOT NULL,
-    created_at         TIMESTAMPTZ NOT NULL
+    occurred_at        TEXT NOT NULL,
+    created_at         TEXT NOT NULL
 );
 
 CREATE TABLE restaurant_production_items (

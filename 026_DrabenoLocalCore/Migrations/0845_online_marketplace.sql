@@ -68,13 +68,13 @@ CREATE TABLE online_marketplace_modifier_mappings (
     UNIQUE (tenant_id, provider_code, provider_modifier_id)
 );
 
--- Eşlenmemiş ürünle gelen kalemin KDV'si ve mutfakta basılacak adı (şube başına).
+-- Eşlenmemiş ürünle gelen kalemin KDV'si ve mutfakta basılacak adı (şube başına; updated_at ISO 8601 metni).
 CREATE TABLE online_unmapped_settings (
     tenant_id          TEXT NOT NULL,
     branch_id          TEXT NOT NULL,
     vat_rate_bp        BIGINT NOT NULL DEFAULT 1000,
     kitchen_name_mode  TEXT NOT NULL DEFAULT 'PLATFORM',
-    updated_at         TIMESTAMPTZ NOT NULL,
+    updated_at         TEXT NOT NULL,
     PRIMARY KEY (tenant_id, branch_id)
 );
 
