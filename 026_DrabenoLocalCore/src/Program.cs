@@ -618,6 +618,20 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.Providers.Provide
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.RestaurantOrderBridge>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineOrderEventBus>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMarketplaceService>();
+// Online pazar yeri uçları (/online/*): merkez (hub) bağlantı ayarı ve marka listesi açılışta okunur.
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineItemsChangeService>();
+var onlineHubConnectionStore = new global::Drabeno.LocalCore.Online.OnlineHubConnectionStore(appDataPaths);
+onlineHubConnectionStore.Load(out var onlineHubProfile);
+var onlineHubBrandStore = new global::Drabeno.LocalCore.Online.OnlineHubBrandStore(appDataPaths);
+var (onlineGatewayOptions, onlineHubBootState) = global::Drabeno.LocalCore.Online.OnlineHubGatewayResolver.Resolve(
+    builder.Configuration, onlineHubProfile, onlineHubBrandStore.Load());
+builder.Services.AddSingleton(onlineHubConnectionStore);
+builder.Services.AddSingleton(onlineHubBrandStore);
+builder.Services.AddSingleton(onlineHubBootState);
+builder.Services.AddHttpClient("OnlineGateway");
+builder.Services.AddSingleton(onlineGatewayOptions);
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineHubChannelsClient>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMappingWizardService>();
 
 // Restaurant + Ordering: QR menu publishing, open-check snapshots, QR pending timeout
 builder.Services.AddSingleton<Drabeno.LocalCore.Restaurant.QrMenuPublishSignal>();
@@ -683,6 +697,7 @@ builder.Services.AddHttpClient("CloudSync");
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.CloudActivationService>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.OutboxSyncRepository>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.SyncReconcileRepository>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.FiscalPendingCountCache>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.PatronUserPasswordChangedHandler>();
 // Etiketli terazi (Scale/PriceLabel): cihaz, atama ve senkron işi depoları, Rongta sağlayıcı fabrikası.
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleDeviceRepository>();
@@ -1194,6 +1209,35 @@ global::Drabeno.LocalCore.Pos.PosQuickProductEndpointRouteBuilderExtensions.MapP
 global::Drabeno.LocalCore.Pos.SaleInfoTicketEndpointRouteBuilderExtensions.MapSaleInfoTicketEndpoints(app);
 global::Drabeno.LocalCore.Pos.PosInventoryDocumentEndpointRouteBuilderExtensions.MapPosInventoryDocumentEndpoints(app);
 global::Drabeno.LocalCore.Scale.PriceLabel.PriceLabelScaleEndpointRouteBuilderExtensions.MapPriceLabelScaleEndpoints(app);
+// Kasa ayarları ve satış yardımcıları: park edilen satışlar ve şube satış ayarları, ödenmez kişiler, not hazırları,
+// hızlı seçim düzeni, çalışma/terminal ayarları, terminal kimliği ve modları, barkod/PLU ile ürün, satış etiketleri,
+// tartılı ürün barkodu, hazırlık fişi yeniden basımı, gün sonu ayarları, gönderim kuyruğu durumu (/sync/status).
+global::Drabeno.LocalCore.Pos.ParkedSales.ParkedSaleEndpointRouteBuilderExtensions.MapParkedSaleEndpoints(app);
+global::Drabeno.LocalCore.Sales.OdenmezKisiEndpointRouteBuilderExtensions.MapOdenmezKisiEndpoints(app);
+global::Drabeno.LocalCore.Pos.NotePresetEndpointRouteBuilderExtensions.MapNotePresetEndpoints(app);
+global::Drabeno.LocalCore.Pos.PosQuickPickLayoutEndpointRouteBuilderExtensions.MapPosQuickPickLayoutEndpoints(app);
+global::Drabeno.LocalCore.Pos.PosRuntimeSettingsEndpointRouteBuilderExtensions.MapPosRuntimeSettingsEndpoints(app);
+global::Drabeno.LocalCore.Pos.PosTerminalSettingsEndpointRouteBuilderExtensions.MapPosTerminalSettingsEndpoints(app);
+global::Drabeno.LocalCore.Pos.PosTerminalIdentityEndpointRouteBuilderExtensions.MapPosTerminalIdentityEndpoints(app);
+global::Drabeno.LocalCore.TerminalModes.TerminalModeEndpoints.MapTerminalModeEndpoints(app);
+global::Drabeno.LocalCore.Catalog.ProductLookupEndpointRouteBuilderExtensions.MapProductLookupEndpoints(app);
+global::Drabeno.LocalCore.Labels.SaleLabels.SaleLabelEndpointRouteBuilderExtensions.MapSaleLabelEndpoints(app);
+global::Drabeno.LocalCore.Catalog.WeightedProductBarcodeSettingsEndpoints.MapWeightedProductBarcodeSettingsEndpoints(app);
+global::Drabeno.LocalCore.Printing.PreparationReprintEndpointExtensions.MapPreparationReprintEndpoints(app);
+global::Drabeno.LocalCore.DayEnd.DayEndSettingsStore.MapDayEndSettingsEndpoints(app);
+global::Drabeno.LocalCore.Endpoints.OutboxStatusEndpointRouteBuilderExtensions.MapOutboxStatusEndpoints(app);
+// Ürün ayrıntıları: varyantlar, menü ayrıntıları, yerel ve hazır ürün görselleri; şişe profilleri (bar sayımı);
+// veri yönetimi (yedek, satış/ürün temizliği, fabrika ayarları).
+global::Drabeno.LocalCore.Catalog.ProductVariantEndpointRouteBuilderExtensions.MapProductVariantEndpoints(app);
+global::Drabeno.LocalCore.Catalog.ProductMenuDetailsEndpoints.MapProductMenuDetailsEndpoints(app);
+global::Drabeno.LocalCore.Catalog.ImageMatching.LocalProductImageEndpointRouteBuilderExtensions.MapLocalProductImageEndpoints(app);
+global::Drabeno.LocalCore.Catalog.ImageMatching.ProductImageCatalogEndpointRouteBuilderExtensions.MapProductImageCatalogEndpoints(app);
+global::Drabeno.LocalCore.Warehouses.BottleProfiles.MapBottleProfileEndpoints(app);
+global::Drabeno.LocalCore.DataManagement.DataManagementEndpointRouteBuilderExtensions.MapDataManagementEndpoints(app);
+// Modül grupları (ModuleRegistry): reçete/stok, müşteri ekranı, online pazar yeri.
+global::Drabeno.LocalCore.Restaurant.Recipes.RecipeEndpoints.MapRecipeEndpoints(app.MapModuleGroup("recete_stok"));
+global::Drabeno.LocalCore.CustomerDisplay.CustomerDisplayEndpointRouteBuilderExtensions.MapCustomerDisplayEndpoints(app.MapModuleGroup("musteri_ekrani"));
+global::Drabeno.LocalCore.Online.OnlineMarketplaceEndpoints.MapOnlineMarketplaceEndpoints(app.MapModuleGroup("online_pazar"));
 // Patron uygulaması: teknisyen (/technical/patron) ve servis uçları (/internal/patron), ajan uçları,
 // yapay zekâ stok girişi (/internal/patron/stock-ai) ve faturadan stok (/internal/patron/invoice-import).
 Drabeno.LocalCore.Patron.PatronInternalEndpointRouteBuilderExtensions.MapPatronInternalEndpoints(app);
