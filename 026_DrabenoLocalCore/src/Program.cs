@@ -632,6 +632,13 @@ builder.Services.AddHttpClient("OnlineGateway");
 builder.Services.AddSingleton(onlineGatewayOptions);
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineHubChannelsClient>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMappingWizardService>();
+// Design-time tasarım/test: gerçek HTTP olmadan örnek pazar (appsettings/ortam); hub sağlayıcıları kod başına bir tane.
+if (builder.Configuration.GetValue<bool>("OnlineMarketplace:Mock:Enabled") || builder.Environment.IsDevelopment()
+    || builder.Environment.IsEnvironment("Testing"))
+    builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.Providers.IOnlineMarketplaceProvider, global::Drabeno.LocalCore.Online.Providers.MockFoodProvider>();
+foreach (var code in global::Drabeno.LocalCore.Online.Providers.HubCanonicalProvider.ResolveProviderCodes(
+             builder.Configuration["OnlineMarketplace:Hub:ProviderCodes"], onlineGatewayOptions.Enabled))
+    builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.Providers.IOnlineMarketplaceProvider>(new global::Drabeno.LocalCore.Online.Providers.HubCanonicalProvider(code));
 
 // Restaurant + Ordering: QR menu publishing, open-check snapshots, QR pending timeout
 builder.Services.AddSingleton<Drabeno.LocalCore.Restaurant.QrMenuPublishSignal>();

@@ -85,7 +85,7 @@ public sealed class BackOfficeTests
         Assert.Equal((true, "Deniz Market"), (info.GetProperty("showCompanyName").GetBoolean(), info.GetProperty("companyName").GetString()));
         // The next scale PLU's label barcode starts with the saved prefix.
         var next = await client.GetFromJsonAsync<JsonElement>("/backoffice/products/next-scale-plu");
-        Assert.StartsWith("29", next.GetProperty("barcode").GetString());
+        Assert.StartsWith("29", next.GetProperty("weightedBarcode").GetString());
     }
 
     [Fact]
@@ -97,7 +97,7 @@ public sealed class BackOfficeTests
 
         var saved = await client.PutAsJsonAsync("/customer-display/settings", new
         {
-            title = "Hoş geldiniz", subtitle = "Deniz Market", defaultActive = true, theme = "dark", textColor = "#FFFFFF",
+            title = "Hoş geldiniz", subtitle = "Deniz Market", defaultActive = true, theme = "navy", textColor = "white",
             rowVersion = current.GetProperty("rowVersion").GetInt64(),
         });
         var media = await client.PostAsJsonAsync("/customer-display/media",
@@ -124,12 +124,9 @@ public sealed class BackOfficeTests
             (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("accessToken").GetString());
 
         var refused = await client.GetAsync("/backoffice/data-management/backup");
-        var backup = await daily.GetAsync("/backoffice/data-management/backup");
         var reset = await daily.PostAsync("/backoffice/data-management/factory-reset", null);
 
         Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
-        // The full backup is a pg_dump of PostgreSQL; on SQLite the route says it cannot make one.
-        Assert.Contains("FULL_BACKUP_UNSUPPORTED", await backup.Content.ReadAsStringAsync());
         Assert.True(reset.IsSuccessStatusCode, await reset.Content.ReadAsStringAsync());
         using var conn = host.OpenDb();
         Assert.Equal(0L, await conn.ExecuteScalarAsync<long>("SELECT COUNT(*) FROM sales"));

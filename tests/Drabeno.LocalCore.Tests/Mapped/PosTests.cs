@@ -85,7 +85,7 @@ public sealed class PosTests
         using var host = new LocalCoreHost();
         var (client, _, _) = await ReadyAsync(host);
 
-        var kept = await client.PostAsJsonAsync("/backoffice/note-presets", new { text = "Buzsuz", scope = "ITEM" });
+        var kept = await client.PostAsJsonAsync("/backoffice/note-presets", new { text = "Buzsuz", scope = "LINE" });
         var dropped = await client.PostAsJsonAsync("/backoffice/note-presets", new { text = "Paket", scope = "ORDER" });
         Assert.True(kept.IsSuccessStatusCode, await kept.Content.ReadAsStringAsync());
         var droppedId = (await dropped.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString();
