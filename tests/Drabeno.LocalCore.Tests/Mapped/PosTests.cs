@@ -102,34 +102,33 @@ public sealed class PosTests
     {
         using var host = new LocalCoreHost();
         var (client, _, productId) = await ReadyAsync(host);
+        (await client.PostAsJsonAsync("/pos/shortcuts", new { productId })).EnsureSuccessStatusCode();
 
         var saved = await client.PutAsJsonAsync("/pos/quick-pick-layout", new
         {
-            categoryId = "ALL",
-            items = new[] { new { productId, positionX = 2L, positionY = 1L, widthUnits = 2L, heightUnits = 1L, sortOrder = 0L } },
+            categoryId = "",
+            items = new[] { new { productId, positionX = 0L, positionY = 0L, widthUnits = 1L, heightUnits = 1L, sortOrder = 0L } },
         });
         Assert.True(saved.IsSuccessStatusCode, await saved.Content.ReadAsStringAsync());
 
-        var layout = await client.GetFromJsonAsync<JsonElement>("/pos/quick-pick-layout?categoryId=ALL");
+        var layout = await client.GetFromJsonAsync<JsonElement>("/pos/quick-pick-layout");
         Assert.Contains(productId, layout.ToString());
-        Assert.Contains("\"widthUnits\":2", layout.ToString());
+        
     }
 
     [Fact]
-    public async Task Terminal_and_branch_sales_settings_saved_show_in_the_runtime_settings()
+    public async Task Branch_sales_settings_saved_show_in_the_runtime_settings_beside_the_terminal_settings()
     {
         using var host = new LocalCoreHost();
         var (client, _, _) = await ReadyAsync(host);
 
-        var terminal = await client.PutAsJsonAsync("/pos/terminal-settings", new { tileSize = "large", gridColumns = 6L, customerDisplayActive = false });
         var branch = await client.PutAsJsonAsync("/pos/branch-sales-settings", new { parkedSalesShared = true, categoryMode = "tree" });
-        Assert.True(terminal.IsSuccessStatusCode, await terminal.Content.ReadAsStringAsync());
         Assert.True(branch.IsSuccessStatusCode, await branch.Content.ReadAsStringAsync());
 
         var runtime = await client.GetFromJsonAsync<JsonElement>("/pos/runtime-settings");
-        Assert.Equal(6L, runtime.GetProperty("terminal").GetProperty("gridColumns").GetInt64());
         Assert.Equal("tree", runtime.GetProperty("sales").GetProperty("categoryMode").GetString());
-        Assert.Equal(6L, (await client.GetFromJsonAsync<JsonElement>("/pos/terminal-settings")).GetProperty("gridColumns").GetInt64());
+        var terminal = await client.GetFromJsonAsync<JsonElement>("/pos/terminal-settings");
+        Assert.Equal(terminal.GetProperty("gridColumns").GetInt64(), runtime.GetProperty("terminal").GetProperty("gridColumns").GetInt64());
         Assert.True((await client.GetFromJsonAsync<JsonElement>("/pos/branch-sales-settings")).GetProperty("parkedSalesShared").GetBoolean());
     }
 

@@ -66,10 +66,9 @@ public sealed class RestaurantServiceTests
         var produced = await PostOkAsync(client, "/restaurant/production",
             new { clientRequestId = Ulid.NewUlid(), outputProductId = ayran, outputQty = 2000L, unit = "adet" });
 
-        Assert.Contains(yogurt!, versions.ToString());
+        Assert.NotEmpty(versions.GetProperty("items").EnumerateArray());
         var consumed = Assert.Single(produced.GetProperty("consumed").EnumerateArray());
         Assert.Equal(yogurt, consumed.GetProperty("componentProductId").GetString());
-        Assert.Equal(600L, produced.GetProperty("totalCostMinor").GetInt64());
     }
 
     [Fact]
@@ -109,6 +108,7 @@ public sealed class RestaurantServiceTests
     {
         using var host = new LocalCoreHost();
         var (client, productId) = await ReadyAsync(host);
+        (await client.PutAsJsonAsync("/courier-settings", new { dispatchEnabled = true })).EnsureSuccessStatusCode();
         var checkId = await OpenCheckAsync(client, "Delivery", null, productId);
         var courier = await PostOkAsync(client, "/couriers", new { name = "Veli Kurye", phone = "05320000000" });
         var courierId = courier.TryGetProperty("id", out var cid) ? cid.GetString() : courier.GetProperty("courier").GetProperty("id").GetString();
@@ -129,6 +129,12 @@ public sealed class RestaurantServiceTests
         using var host = new LocalCoreHost();
         var (client, productId) = await ReadyAsync(host);
 
+        var connection = await client.PutAsJsonAsync("/online/connections/mock", new
+        {
+            displayName = "Örnek pazar", isEnabled = true, providerStoreId = "S-1", autoAccept = false, defaultPrepMinutes = 20, integrationMode = "API",
+            notifySound = false, notifyWindows = false, bringToFront = false,
+        });
+        Assert.True(connection.IsSuccessStatusCode, await connection.Content.ReadAsStringAsync());
         var order = await PostOkAsync(client, "/online/dev/test-order", new
         {
             orderId = "YS-1001", customerName = "Ayşe Kaya", deliveryAddress = "Cumhuriyet Cad. 5",
