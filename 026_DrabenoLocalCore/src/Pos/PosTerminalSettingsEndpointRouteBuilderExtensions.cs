@@ -514,7 +514,7 @@ DO UPDATE SET tile_size=EXCLUDED.tile_size,
         // updated_at.
         await day.ExecuteAsync(new CommandDefinition(sql, new
         {
-            Id = Ulid.NewUlid(now), scope.TenantId, scope.BranchId, scope.TerminalId, tileSize, gridColumns, customerDisplayActive,
+            Id = Ulid.NewUlid(now), scope.TenantId, scope.BranchId, scope.TerminalId, TileSize = tileSize, GridColumns = gridColumns, CustomerDisplayActive = customerDisplayActive,
             FreeSizing = freeSizing, FreePositioning = freePositioning, CategoryTwoRows = categoryTwoRows, RowHeight = rowHeight, TileGap = tileGap, ClassicVisuals = classicVisuals, TapSoundEnabled = tapSoundEnabled, CashChangeScreenEnabled = cashChangeScreenEnabled, ShowStockEnabled = showStockEnabled, DarkThemeEnabled = darkThemeEnabled,
             AutoPrintParkedSaleTicketEnabled = autoPrintParkedSaleTicketEnabled,
             AskPrintParkedSaleTicketEnabled = askPrintParkedSaleTicketEnabled,

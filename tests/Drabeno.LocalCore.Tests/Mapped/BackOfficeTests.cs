@@ -132,4 +132,33 @@ public sealed class BackOfficeTests
         Assert.Equal(0L, await conn.ExecuteScalarAsync<long>("SELECT COUNT(*) FROM sales"));
         Assert.Equal(HttpStatusCode.OK, (await Start.FirstSetup.LoginAsync(host.CreateClient())).StatusCode);
     }
+
+    [Fact]
+    public async Task A_preparation_ticket_of_a_sale_is_reprinted_as_a_new_job_marked_reprint()
+    {
+        using var host = new LocalCoreHost();
+        var (client, shiftId, productId) = await PosTests.ReadyAsync(host);
+        // A kitchen printer on a closed local port: the jobs are queued whatever the printer does.
+        var printer = await client.PostAsJsonAsync("/printers", new
+        {
+            name = "Mutfak", role = "KITCHEN", connectionType = "NETWORK_TCP", isDefault = false, isActive = true,
+            usbInterface = 0, host = "127.0.0.1", port = 9, connectTimeoutMs = 500, printTimeoutMs = 500,
+            paperWidthMm = 80, charactersPerLine = 48, encoding = "CP857", codePageNumber = 13,
+            cutEnabled = true, cutType = "PARTIAL", feedLinesBeforeCut = 3,
+            drawerEnabled = false, drawerOpenOn = "MANUAL_ONLY", drawerPin = 0, drawerPulseOnMs = 100, drawerPulseOffMs = 100,
+            autoPrint = true, copies = 1, logoWidthPx = 0, isGlobalDefault = false, additionalRoles = Array.Empty<string>(),
+        });
+        Assert.True(printer.IsSuccessStatusCode, await printer.Content.ReadAsStringAsync());
+        var printerId = (await printer.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString();
+        (await client.PutAsJsonAsync($"/backoffice/products/{productId}/preparation-printer", new { mode = "printer", printerProfileId = printerId })).EnsureSuccessStatusCode();
+        var sale = await PosTests.SellAsync(client, shiftId, productId, new CreateSalePaymentRequest("CASH", 1250, 0, ""));
+        var saleId = (await sale.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("saleId").GetString();
+
+        var reprint = await client.PostAsJsonAsync("/printing/preparation/reprint", new { saleId });
+
+        Assert.True(reprint.IsSuccessStatusCode, await reprint.Content.ReadAsStringAsync());
+        using var conn = host.OpenDb();
+        Assert.Equal(new[] { 0L, 1L }, (await conn.QueryAsync<long>(
+            "SELECT CASE WHEN is_reprint THEN 1 ELSE 0 END FROM print_jobs WHERE sale_id=@saleId AND print_purpose='PREPARATION' ORDER BY created_at", new { saleId })).ToArray());
+    }
 }

@@ -117,18 +117,21 @@ public sealed class PosTests
     }
 
     [Fact]
-    public async Task Branch_sales_settings_saved_show_in_the_runtime_settings_beside_the_terminal_settings()
+    public async Task Terminal_and_branch_sales_settings_saved_show_in_the_runtime_settings()
     {
         using var host = new LocalCoreHost();
         var (client, _, _) = await ReadyAsync(host);
 
+        var terminal = await client.PutAsJsonAsync("/pos/terminal-settings", new { tileSize = "large", gridColumns = 6L, customerDisplayActive = true });
         var branch = await client.PutAsJsonAsync("/pos/branch-sales-settings", new { parkedSalesShared = true, categoryMode = "tree" });
+        Assert.True(terminal.IsSuccessStatusCode, await terminal.Content.ReadAsStringAsync());
         Assert.True(branch.IsSuccessStatusCode, await branch.Content.ReadAsStringAsync());
 
         var runtime = await client.GetFromJsonAsync<JsonElement>("/pos/runtime-settings");
+        Assert.Equal(6L, runtime.GetProperty("terminal").GetProperty("gridColumns").GetInt64());
         Assert.Equal("tree", runtime.GetProperty("sales").GetProperty("categoryMode").GetString());
-        var terminal = await client.GetFromJsonAsync<JsonElement>("/pos/terminal-settings");
-        Assert.Equal(terminal.GetProperty("gridColumns").GetInt64(), runtime.GetProperty("terminal").GetProperty("gridColumns").GetInt64());
+        var saved = await client.GetFromJsonAsync<JsonElement>("/pos/terminal-settings");
+        Assert.Equal(("large", true), (saved.GetProperty("tileSize").GetString(), saved.GetProperty("customerDisplayActive").GetBoolean()));
         Assert.True((await client.GetFromJsonAsync<JsonElement>("/pos/branch-sales-settings")).GetProperty("parkedSalesShared").GetBoolean());
     }
 
