@@ -135,6 +135,8 @@ public sealed class RestaurantServiceTests
             notifySound = false, notifyWindows = false, bringToFront = false,
         });
         Assert.True(connection.IsSuccessStatusCode, await connection.Content.ReadAsStringAsync());
+        // The platform's commission (15 %) is snapshotted on each order.
+        await PostOkAsync(client, "/online/connections/mock/commission", new { rateBp = 1500L, fixedMinor = 0L });
         var order = await PostOkAsync(client, "/online/dev/test-order", new
         {
             orderId = "YS-1001", customerName = "Ayşe Kaya", deliveryAddress = "Cumhuriyet Cad. 5",
