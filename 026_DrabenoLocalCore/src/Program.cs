@@ -1152,7 +1152,6 @@ global::Drabeno.LocalCore.Purchasing.AlisFaturasiEndpointRouteBuilderExtensions.
 global::Drabeno.LocalCore.Warehouses.StockCountEndpointRouteBuilderExtensions.MapStockCountSessionEndpoints(app);
 global::Drabeno.LocalCore.Warehouses.StockTransferEndpointRouteBuilderExtensions.MapStockTransferEndpoints(app);
 global::Drabeno.LocalCore.ProCari.ProCariEndpointRouteBuilderExtensions.MapProCariEndpoints(app);
-global::Drabeno.LocalCore.ProCari.ProCariReportEndpoints.MapProCariReportEndpoints(app);
 global::Drabeno.LocalCore.Attendance.AttendanceKioskEndpoints.MapAttendanceKioskEndpoints(app);
 global::Drabeno.LocalCore.Attendance.AttendanceManagementEndpoints.MapAttendanceManagementEndpoints(app);
 global::Drabeno.LocalCore.Attendance.AttendanceReportEndpoints.MapAttendanceReportEndpoints(app);
