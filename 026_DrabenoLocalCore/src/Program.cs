@@ -619,15 +619,17 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.RestaurantOrderBr
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineOrderEventBus>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMarketplaceService>();
 
-// Restaurant + Ordering: QR menu publishing, open-check snapshots, QR pending timeout
+// Restaurant + Ordering: QR menu publishing, open-check snapshots, table-history timelines, QR pending timeout
 builder.Services.AddSingleton<Drabeno.LocalCore.Restaurant.QrMenuPublishSignal>();
 builder.Services.AddSingleton<Drabeno.LocalCore.Restaurant.QrMenuCloudPublisher>();
 builder.Services.AddSingleton<Drabeno.LocalCore.Restaurant.OpenCheckSnapshotPublisher>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Restaurant.TableHistoryCloudPublisher>();
 builder.Services.AddSingleton<Drabeno.LocalCore.Ordering.CartQuoteService>();
 builder.Services.AddSingleton<Drabeno.LocalCore.Ordering.ProductAliasStore>();
 builder.Services.AddSingleton<Drabeno.LocalCore.Restaurant.WaiterPresenceTracker>();
 builder.Services.AddHostedService<Drabeno.LocalCore.Restaurant.QrMenuPublishWorker>();
 builder.Services.AddHostedService<Drabeno.LocalCore.Restaurant.OpenCheckSnapshotWorker>();
+builder.Services.AddHostedService<Drabeno.LocalCore.Restaurant.TableHistoryCloudWorker>();
 builder.Services.AddHostedService<Drabeno.LocalCore.Restaurant.QrPendingTimeoutWorker>();
 // Stok/satın alma/kasa/gider/eğitim (Warehouses, Treasury, Gider, Training): eğitim deposu ve zayi okuma politikası
 // (kasa izinleri Permissions.All ile zaten politikadır).
@@ -1150,12 +1152,13 @@ Drabeno.LocalCore.Restaurant.RestaurantWaiterEndpoints.MapRestaurantWaiterEndpoi
 Drabeno.LocalCore.Restaurant.RestaurantKdsEndpoints.MapRestaurantKdsEndpoints(app);
 Drabeno.LocalCore.Restaurant.RestaurantHappyHourEndpoints.MapRestaurantHappyHourEndpoints(app);
 Drabeno.LocalCore.Restaurant.RestaurantAggregatorEndpoints.MapRestaurantAggregatorEndpoints(app);
-Drabeno.LocalCore.Restaurant.RestaurantQrOrderInboxEndpoints.MapRestaurantQrOrderInboxEndpoints(app);
+// QR yapılandırmaları ve misafir uçları; QR menü, sipariş gelen kutusu ve uzak erişim uçlarını da eşler.
+Drabeno.LocalCore.Restaurant.RestaurantQrEndpoints.MapRestaurantQrEndpoints(app);
 Drabeno.LocalCore.Restaurant.QrMenuBranding.MapRestaurantQrBrandingEndpoints(app);
-Drabeno.LocalCore.Restaurant.RestaurantQrRemoteAccessEndpoints.MapRestaurantQrRemoteAccessEndpoints(app);
 Drabeno.LocalCore.Restaurant.RestaurantReservationEndpoints.MapRestaurantReservationEndpoints(app);
 Drabeno.LocalCore.Restaurant.RestaurantDeliveryZoneEndpoints.MapRestaurantDeliveryZoneEndpoints(app);
 Drabeno.LocalCore.Restaurant.RestaurantReportsEndpoints.MapRestaurantReportsEndpoints(app);
+Drabeno.LocalCore.Restaurant.RestaurantTableHistoryEndpoints.MapRestaurantTableHistoryEndpoints(app);
 Drabeno.LocalCore.Restaurant.RestaurantLoyaltyEndpoints.MapRestaurantLoyaltyEndpoints(app);
 Drabeno.LocalCore.Restaurant.CancelReasonEndpointRouteBuilderExtensions.MapCancelReasonEndpoints(app);
 Drabeno.LocalCore.Restaurant.IkramReasonEndpointRouteBuilderExtensions.MapIkramReasonEndpoints(app);

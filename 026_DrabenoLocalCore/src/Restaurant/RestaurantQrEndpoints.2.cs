@@ -3,8 +3,6 @@ using Dapper;
 using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.CloudSync;
 using Drabeno.LocalCore.Data;
-using Drabeno.LocalCore.Restaurant.Devices;
-using Drabeno.LocalCore.Restaurant.Printing;
 using Drabeno.LocalCore.Services;
 
 namespace Drabeno.LocalCore.Restaurant;

@@ -2,11 +2,8 @@ using Drabeno.LocalCore.Catalog.ImageMatching;
 using System.Data;
 using System.Text.Json;
 using Dapper;
-using Drabeno.LocalCore.Apps.Restaurant;
-using Drabeno.LocalCore.Audit;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Infrastructure;
-using Drabeno.LocalCore.Identity;
 using Drabeno.LocalCore.Printing;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Data.Sqlite;
@@ -35,7 +32,7 @@ public static partial class RestaurantQrEndpoints
         // The menu id is resolved for this moment from the branch, the config's menu and its table
         // or hall, so the same token can yield a different menu at another time.
         var menuId = await QrMenuResolver.ResolveMenuIdAsync(conn, null, config.branch_id, config.menu_id, config.MenuTableId, now, ct, config.MenuHallId);
-        var productRows = await QrMenuResolver.LoadProductsAsync(conn, null, config.tenant_id, config.branch_id, menuId, ct: ct);
+        var productRows = await QrMenuResolver.LoadProductsAsync(conn, null, config.tenant_id, config.branch_id, menuId, null, ct);
         // Çeviri haritaları — boş gövdeden farksız; okuyamayan tablo yerel QR'ı zehirlemez
         var translations = await ContentTranslationSet.LoadOrEmptyAsync(
             conn, null, config.tenant_id,
@@ -47,10 +44,10 @@ public static partial class RestaurantQrEndpoints
         var categories = (await QrMenuResolver.BuildCategoriesAsync(conn, null, config.tenant_id, menuId, productRows, ct))
             .Select(c => new
             {
-                Id = c.CategoryId,
+                Id = c.Id,
                 c.Name,
-                I18n = translations.For("category", c.CategoryId),
-                ImageUrl = categoryImages.TryGetValue(c.CategoryId, out var catImg)
+                I18n = translations.For("category", c.Id),
+                ImageUrl = categoryImages.TryGetValue(c.Id, out var catImg)
                     ? $"/public/restaurant/product-images/{catImg}?token={encodedToken}&size=l"
                     : null
             }).ToArray();
@@ -268,7 +265,7 @@ public static partial class RestaurantQrEndpoints
         // Koltuk oturumu body'ye kendi bağlı masasını ekler
         if (config.IsVenue)
             view.Body["sessionTableId"] = sessionRow?.table_id;
-        view.Body["session"] = new { id = session.Id, expiresAt = session.ExpiresAt };
+        view.Body["session"] = new { id = session.Id, expiresAt = session.Expires };
         // Canlı menü cevabı ara katmanda/önyüzde bayat kalamaz
         http.Response.Headers.CacheControl = "no-store";
         return Results.Ok(view.Body);
@@ -374,7 +371,7 @@ public static partial class RestaurantQrEndpoints
         // If no thumbnail could be produced, the original file is sent with the content type of
         // its extension.
         return thumb is not null
-            ? Results.File(thumb.Value.FullPath, thumb.Value.ContentType)
+            ? Results.File(thumb.Value.Path, thumb.Value.ContentType)
             : Results.File(filePath, contentType);
     }
 

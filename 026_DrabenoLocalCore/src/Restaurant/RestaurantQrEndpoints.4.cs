@@ -92,9 +92,9 @@ public static partial class RestaurantQrEndpoints
         var config = await LoadConfigAsync(conn, null, token, ct);
         if (config is null || config.is_enabled == 0)
             return Results.NotFound(new { error = "Menü bulunamadı veya kapalı.", code = "QR_INVALID" });
-        // allowMissing is false, so a request without a valid session cookie stops here.
+        // A read (forWrite false) still needs a session, so a request without a valid session cookie stops here.
         var (qrSession, sessionErr) = await RestaurantQrSecurity.ValidateAsync(
-            conn, null, RestaurantQrSecurity.ReadSessionId(http), config.id, clock.GetUtcNow(), allowMissing: false, ct);
+            conn, null, RestaurantQrSecurity.ReadSessionId(http), config.id, clock.GetUtcNow(), forWrite: false, ct);
         if (sessionErr is not null)
             return sessionErr;
 
@@ -153,12 +153,12 @@ public static partial class RestaurantQrEndpoints
         // For venue QRs, only lines written under this session are read. The modifier query below
         // is not filtered, but the lookup is indexed by the line ids read here, so other guests'
         // modifiers never reach the output.
-        var lineRows = (await conn.QueryAsync<PublicLineRow>(
+        var lineRows = (await conn.QueryAsync<PublicLineRow>(new CommandDefinition(
             $"SELECT l.id, l.line_no, l.product_id, l.product_name, l.quantity, l.unit, l.line_total, l.note, l.line_source, l.kitchen_status,\r\n" +
             $"       {dialect.BoolAsInt("l.is_voided")} AS is_voided, {dialect.TimestampAsText("l.added_at")} AS added_at, l.voided_reason\r\n" +
             $"  FROM restaurant_check_lines l\r\n WHERE l.check_id=@Id{(ownOnly ? " AND l.qr_session_id=@SessionRef" : string.Empty)}\r\n" +
             " ORDER BY l.line_no",
-            new { Id = check.id, SessionRef = qrSession!.id }, cancellationToken: ct)).ToList();
+            new { Id = check.id, SessionRef = qrSession!.id }, cancellationToken: ct))).ToList();
         // When a venue session has no live (non-voided) lines left on the check, its binding is
         // released. This response still shows the check.
         if (ownOnly && !lineRows.Any(l => l.is_voided == 0))

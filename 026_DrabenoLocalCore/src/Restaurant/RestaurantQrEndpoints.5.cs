@@ -4,7 +4,6 @@ using System.Security.Claims;
 using System.Threading.RateLimiting;
 using Dapper;
 using Drabeno.LocalCore.Auth;
-using Drabeno.LocalCore.Restaurant.Printing;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.RateLimiting;
 
@@ -65,6 +64,4 @@ public static partial class RestaurantQrEndpoints
     private sealed record VenueTableRow(string id, string name, string hall_name);
 
     private sealed record PublicCategoryRow(string id, string name);
-
-    private sealed partial record BulkTableRow(string id, string name, string hall_name);
 }

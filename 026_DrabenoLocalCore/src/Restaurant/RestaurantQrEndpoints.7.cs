@@ -8,6 +8,7 @@ using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Catalog;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
+using Drabeno.LocalCore.Printing;
 using Drabeno.Primitives;
 using Drabeno.Sync.Contracts;
 using static Drabeno.LocalCore.Restaurant.RestaurantOrderEndpoints;
@@ -16,9 +17,9 @@ namespace Drabeno.LocalCore.Restaurant;
 
 public static partial class RestaurantQrEndpoints
 {
-    private static async Task<IResult> Order(string token, SelfOrderRequest request, QrSessionContext session,
-        Drabeno.LocalCore.Data.IDbConnectionFactory factory, SqlDialect dialect, IReceiptPrinter resolver,
-        TimeProvider clock, RestaurantKitchenDispatchSignal signal, CancellationToken ct)
+    private static async Task<IResult> SelfOrderAttemptAsync(string token, SelfOrderRequest request,
+        Drabeno.LocalCore.Data.IDbConnectionFactory factory, SqlDialect dialect, IPrinterResolver resolver,
+        PrintJobQueueSignal signal, TimeProvider clock, SessionRequirement session, CancellationToken ct)
     {
         var now = clock.GetUtcNow();
         string? clientRequestId = string.IsNullOrWhiteSpace(request.ClientRequestId) ? null : request.ClientRequestId.Trim();

@@ -15,10 +15,9 @@ public static partial class RestaurantQrEndpoints
     /// read and the table update cannot interleave with a parallel call. Every early exit rolls
     /// back.
     /// </summary>
-    private static async Task<IResult> ServiceCallAsync(
-        string token, ServiceCallRequest? request, string? note, string kind, DateTimeOffset now,
-        IDbConnectionFactory factory, CancellationToken ct,
-        SessionRequirement? session = null)
+    private static async Task<IResult> ServiceCallAttemptAsync(
+        string token, string kind, string? note, ServiceCallRequest? request,
+        IDbConnectionFactory factory, DateTimeOffset now, SessionRequirement? session, CancellationToken ct)
     {
         using IDbConnection connection = factory.Create();
         connection.Open();
@@ -52,9 +51,7 @@ public static partial class RestaurantQrEndpoints
             {
                 // The loaded row is copied rather than changed, and given the tenant's system user
                 // so events and check updates always carry an actor.
-                QrConfigRow patched = config with { };
-                patched.service_user_id = await QrSystemUser.GetOrCreateAsync(connection, transaction, config.tenant_id, now, ct);
-                config = patched;
+                config = config with { service_user_id = await QrSystemUser.GetOrCreateAsync(connection, transaction, config.tenant_id, now, ct) };
             }
             string tableId = config.table_id!;
             TableCallRow? table = await connection.QuerySingleOrDefaultAsync<TableCallRow>(new CommandDefinition(

@@ -83,7 +83,7 @@ public static class RestaurantQrMenuEndpoints
         return Results.Ok(new
         {
             data = await rules.ListAsync(conn, scope.TenantId, scope.BranchId,
-                includeDisabled: false, ct: ct),
+                onlyActive: true, ct: ct),
         });
     }
 
@@ -99,7 +99,7 @@ public static class RestaurantQrMenuEndpoints
         using var conn = factory.Create();
         conn.Open();
         var existing = (await rules.ListAsync(conn, scope.TenantId, scope.BranchId,
-                includeDisabled: false, ct: ct))
+                onlyActive: true, ct: ct))
             .FirstOrDefault(r => r.Id == id);
         return existing is null ? (false, null) : (true, existing.BranchId);
     }

@@ -2,33 +2,6 @@ namespace Drabeno.LocalCore.Restaurant;
 
 public static partial class TableHistoryComposer
 {
-    private sealed partial record CheckRow(
-        string id,
-        string check_no,
-        string check_type,
-        string? table_id,
-        string lifecycle_status,
-        string settlement_status,
-        long guest_count,
-        string? waiter_user_id,
-        string opened_by_user_id,
-        string last_modified_by_user_id,
-        string opened_at,
-        string? closed_at,
-        string? cancelled_at,
-        string? cancel_reason,
-        long grand_total,
-        long discount_total,
-        long tip_amount,
-        string? sale_id,
-        string? merged_into_check_id,
-        string? supplement_of_check_id,
-        string business_date,
-        string document_no,
-        string sale_status,
-        string fiscal_status,
-        string? fiscal_receipt_no);
-
     private sealed partial record LineRow(
         string id,
         string check_id,

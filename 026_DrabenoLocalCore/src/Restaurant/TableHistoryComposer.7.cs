@@ -14,19 +14,6 @@ public static partial class TableHistoryComposer
         long is_active,
         string? deleted_at);
 
-    /// <summary>
-    /// check_id and metadata_json may be null, so an event need not belong to a check or carry
-    /// metadata.
-    /// </summary>
-    private sealed record TableEventRow(
-        string id,
-        string event_type,
-        string table_id,
-        string? check_id,
-        string user_id,
-        string? metadata_json,
-        string created_at);
-
     private sealed record UserRow(string id, string full_name);
 
     /// <summary>

@@ -24,7 +24,6 @@ public static partial class TableHistoryComposer
     // gittiği yüzden hemen önce; kapanış, sonrakilerden önce — evrenin anlatıldığı sıra).
     private sealed record Draft(int Order, HistoryEvent Event);
 
-    private sealed record UserRow(string id, string full_name);
     private sealed record CheckNoRow(string id, string check_no);
 
     private sealed partial class Builder
@@ -52,7 +51,7 @@ public static partial class TableHistoryComposer
             string? userId = null) => new(id, kind, group, tone, at, _c.id, _c.check_no,
             TableId: null, TableName: null, UserId: userId, UserName: _ctx.User(userId),
             OtherUserName: null, Amount: null, GuestCount: null, PercentBp: null,
-            OldBalance: null, NewBalance: null, DocumentNo: null, Method: null, MethodLabel: null,
+            DocumentNo: null, Method: null, MethodLabel: null,
             ApproverName: null, Reason: null, ReasonCode: null, OtherCheckId: null, OtherCheckNo: null,
             OtherTableId: null, OtherTableName: null, Items: null);
 
@@ -85,7 +84,7 @@ public static partial class TableHistoryComposer
 
             // satır-kapsamlı bir düzeltme o kalemin "Kalem Akışı" dizisinde de görünür (04-restoran-v1-referans.md §4).
             IReadOnlyList<HistoryItem>? items = a.line_name is null ? null
-                : new[] { new HistoryItem(a.line_name, 0, "", a.amount, Soft: false) };
+                : new[] { new HistoryItem(a.line_name, 0, "", a.amount, Voided: false) };
 
             Add(New(a.id, kind, group, tone, at, userId: a.requested_by_user_id) with
             {

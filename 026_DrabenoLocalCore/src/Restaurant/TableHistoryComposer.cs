@@ -207,7 +207,7 @@ public static partial class TableHistoryComposer
 
         return new Composition(composed, tables);
 
-        string TsText(string column) => dialect.TimestampToText(column);
+        string TsText(string column) => dialect.TimestampAsText(column);
     }
 
     /// <summary>
