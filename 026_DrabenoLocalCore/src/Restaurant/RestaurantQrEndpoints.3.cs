@@ -236,7 +236,7 @@ public static partial class RestaurantQrEndpoints
             // timestamp is stored as an ISO 8601 round-trip string.
             await conn.ExecuteAsync(new CommandDefinition(
                 "UPDATE restaurant_qr_configs SET scan_count = scan_count + 1, last_scanned_at=@Now WHERE id=@Id",
-                new { Now = now.ToString("O"), config.id }, cancellationToken: ct));
+                new { Now = now.ToString("O"), Id = config.id }, cancellationToken: ct));
         }
         // Tarayıcı cookie'si bu QR açılışına aitse aynı cihaz oturumu korunur; aksi hâlde
         // yeni oturum alır.

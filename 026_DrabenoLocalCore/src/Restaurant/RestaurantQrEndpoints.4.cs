@@ -368,5 +368,5 @@ public static partial class RestaurantQrEndpoints
         [".webp"] = "image/webp",
     };
 
-    private sealed partial record PublicMenuView(Dictionary<string, object?> Body, string Digest, string OpenCheckId, RestaurantQrSecurity.Settings Security);
+    private sealed record PublicMenuView(Dictionary<string, object?> Body, string Digest, string OpenCheckId, RestaurantQrSecurity.Settings Security);
 }

@@ -11,13 +11,6 @@ namespace Drabeno.LocalCore.Restaurant;
 
 public static partial class RestaurantQrEndpoints
 {
-    private sealed partial record PublicMenuView
-    {
-        public string Digest { get; init; }
-        public string OpenCheckId { get; init; }
-        public RestaurantQrSecurity.Settings Security { get; init; }
-    }
-
     internal sealed record SessionRequirement(bool Required, string SessionId, string LineSessionRef = null)
     {
         public static readonly SessionRequirement None = new(false, null, null);
