@@ -4,7 +4,6 @@ using System.Security.Claims;
 using System.Threading.RateLimiting;
 using Dapper;
 using Drabeno.LocalCore.Auth;
-using Drabeno.LocalCore.Restaurant.Printing;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.RateLimiting;
 
@@ -12,13 +11,6 @@ namespace Drabeno.LocalCore.Restaurant;
 
 public static partial class RestaurantQrEndpoints
 {
-    private sealed partial record PublicMenuView
-    {
-        public string Digest { get; init; }
-        public string OpenCheckId { get; init; }
-        public RestaurantQrSecurity.Settings Security { get; init; }
-    }
-
     internal sealed record SessionRequirement(bool Required, string SessionId, string LineSessionRef = null)
     {
         public static readonly SessionRequirement None = new(false, null, null);
@@ -65,6 +57,4 @@ public static partial class RestaurantQrEndpoints
     private sealed record VenueTableRow(string id, string name, string hall_name);
 
     private sealed record PublicCategoryRow(string id, string name);
-
-    private sealed partial record BulkTableRow(string id, string name, string hall_name);
 }
