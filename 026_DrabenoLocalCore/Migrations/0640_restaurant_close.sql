@@ -247,7 +247,7 @@ CREATE TABLE IF NOT EXISTS online_marketplace_orders (
     discount_minor             BIGINT NOT NULL DEFAULT 0,
     delivery_fee_minor         BIGINT NOT NULL DEFAULT 0,
     service_fee_minor          BIGINT NOT NULL DEFAULT 0,
-    commission_minor           BIGINT NOT NULL DEFAULT 0,
+    commission_minor           BIGINT,
     tip_minor                  BIGINT NOT NULL DEFAULT 0,
     total_minor                BIGINT NOT NULL DEFAULT 0,
     platform_total_status      TEXT,
