@@ -602,8 +602,13 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Labels.SaleLabels.SaleLa
 builder.Services.AddHostedService<global::Drabeno.LocalCore.Labels.SaleLabels.SaleLabelProcessor>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Printing.PostPaymentKitchenTrigger>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.RetailPackageOrderService>();
-builder.Services.AddSingleton<global::Drabeno.LocalCore.FieldSales.FieldSalesAuditService>();
-builder.Services.AddSingleton<global::Drabeno.LocalCore.FieldSales.FieldSalesConversionService>();
+// Saha satış servisleri (denetim ve siparişten satışa dönüşüm dahil) tek kayıt noktasından.
+builder.AddFieldSalesModule();
+// LAN dinleyicilerinin çalışma bilgisi: yukarıdaki Kestrel port ayarlarının aynısı (şu an düz HTTP).
+builder.Services.AddSingleton(new global::Drabeno.LocalCore.Restaurant.WaiterLanRuntimeInfo(waiterLanEnabled, waiterLanPort, TlsEnabled: false));
+builder.Services.AddSingleton(new FieldSalesLanRuntimeInfo(fieldSalesLanPort > 0, fieldSalesLanPort, TlsEnabled: false));
+builder.Services.AddSingleton(new HandheldTlsInfo(CertSha256: null));
+builder.Services.AddSingleton<HandheldService>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.CardRefundGateway>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.ReturnsService>();
 
@@ -1177,6 +1182,11 @@ global::Drabeno.LocalCore.Loyalty.LoyaltyPlatformEndpoints.MapLoyaltyPlatformEnd
 global::Drabeno.LocalCore.Loyalty.LoyaltyRedeemEndpoints.MapLoyaltyRedeemEndpoints(app);
 global::Drabeno.LocalCore.Notifications.PosNotificationEndpoints.MapPosNotificationEndpoints(app);
 global::Drabeno.LocalCore.Courier.CourierEndpointRouteBuilderExtensions.MapCourierEndpoints(app);
+// Saha satış (/field-sales/*, /field-sales-access/*), kurye uygulaması (/courier-app/*) ve el terminali (/handheld/*) uçları.
+app.MapFieldSalesEndpoints();
+app.MapFieldSalesAccessEndpoints();
+global::Drabeno.LocalCore.Courier.CourierAppEndpointRouteBuilderExtensions.MapCourierAppEndpoints(app);
+app.MapHandheldEndpoints();
 // CatalogX: fiyat kampanyaları, sektör hazır paketleri, arayan numara, merkez katalog önerileri
 global::Drabeno.LocalCore.Catalog.Campaigns.PriceCampaignEndpointRouteBuilderExtensions.MapPriceCampaignEndpoints(app);
 global::Drabeno.LocalCore.SectorTemplates.SectorTemplateEndpointRouteBuilderExtensions.MapSectorTemplateEndpoints(app);

@@ -174,22 +174,22 @@ public static class FieldSalesAccessEndpointRouteBuilderExtensions
 
         return new FieldSalesAccessStatus(
             ConfiguredEnabled: configuredEnabled,
-            BootEnabled: runtime.BootEnabled,
+            ListeningNow: runtime.BootEnabled,
             RestartRequired: restartRequired,
-            Host: host,
-            Port: runtime.Port,
-            CurrentTlsEnabled: runtime.TlsEnabled,
+            LanHost: host,
+            LanPort: runtime.Port,
+            TlsEnabled: runtime.TlsEnabled,
             ConfiguredTlsEnabled: configuredTlsEnabled,
-            HttpUrl: httpUrl,
-            TlsUrl: tlsUrl,
+            ConnectUrl: httpUrl,
+            ConfiguredConnectUrl: tlsUrl,
             CertificateFingerprint: runtime.BootEnabled && runtime.TlsEnabled
                 ? ReadFingerprint(paths)
                 : null,
-            ConfiguredRemoteEnabled: configuredRemote,
-            PatronTunnelAvailable: remoteTarget.Available,
-            BridgeUrl: bridgeUrl,
+            RemoteEnabled: configuredRemote,
+            RemoteAvailable: remoteTarget.Available,
+            RemoteConnectUrl: bridgeUrl,
             Bridge: bridge,
-            ConnectionMode: remoteTarget.Mode);
+            RemoteMode: remoteTarget.Mode);
     }
 
     private static string? ReadFingerprint(IAppDataPaths paths)

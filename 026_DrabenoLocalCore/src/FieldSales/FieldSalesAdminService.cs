@@ -108,11 +108,11 @@ VALUES
         }
 
         // The audit entry uses the same connection and transaction, so it commits or rolls back
-        // together with the settings write. After holds the submitted view as given, not the
+        // together with the settings write. NewValuesJson holds the submitted view as given, not the
         // normalized arguments.
         await _audit.WriteWithinAsync(conn, tx, new FieldSalesAuditService.Entry(
             scope.TenantId, scope.BranchId, scope.UserId, "SETTINGS_UPDATED", "field_sales_settings", scope.BranchId,
-            After: JsonSerializer.Serialize(s)), ct);
+            NewValuesJson: JsonSerializer.Serialize(s)), ct);
         // Commit comes last. Any exception before this point disposes the transaction uncommitted,
         // so neither the settings write nor the audit entry persists.
         tx.Commit();
@@ -194,7 +194,7 @@ VALUES (@Id, @TenantId, @Rep, @CustomerId, @Now)
         // Only the number of assigned customers is audited, not their ids.
         await _audit.WriteWithinAsync(conn, tx, new FieldSalesAuditService.Entry(
             scope.TenantId, scope.BranchId, scope.UserId, "ASSIGNMENTS_UPDATED", "user", repUserId,
-            After: JsonSerializer.Serialize(new { count = distinct.Count })), ct);
+            NewValuesJson: JsonSerializer.Serialize(new { count = distinct.Count })), ct);
         tx.Commit();
     }
 

@@ -480,8 +480,8 @@ public static class FieldSalesEndpointRouteBuilderExtensions
                 // The sale is voided only when the helper returns exactly "AutoVoided". Any other
                 // status keeps the sale and the order as they are.
                 var autoStatus = await Drabeno.LocalCore.Fiscal.FiscalSaleFlow
-                    .AutoVoidUnfiscalizedSaleAsync(sales, fiscal, scope, conv.SaleId, existingPrintedReceiptNo: false,
-                        reason: "saha satış: mali fiş kesilmedi", logger: log, ct: noneSafe);
+                    .AutoVoidUnfiscalizedSaleAsync(sales, fiscal, scope, conv.SaleId, deferUntilFiscal: false,
+                        reason: "saha satış: mali fiş kesilmedi", log: log, ct: noneSafe);
                 if (autoStatus == "AutoVoided")
                 {
                     releasedForNoFiscal = await conversion.ReleaseAbandonedSaleAsync(scope, id, conv.SaleId, noneSafe);

@@ -497,7 +497,7 @@ WHERE id = @OrderId AND tenant_id = @TenantId AND revision = @ExpectedRevision",
         await _audit.WriteWithinAsync(conn, tx,
             new FieldSalesAuditService.Entry(scope.TenantId, scope.BranchId, scope.UserId,
                 auditAction, EntityType: "field_sales_order", EntityId: orderId,
-                AfterJson: reason is null ? null : JsonSerializer.Serialize(new { reason })),
+                NewValuesJson: reason is null ? null : JsonSerializer.Serialize(new { reason })),
             ct);
 
         tx.Commit();

@@ -70,7 +70,7 @@ public sealed class FieldSalesPricingService
                 new { Id = id, scope.TenantId, Name = name, Active = isActive ? 1 : 0, Now = now.ToString("O") }, tx, cancellationToken: ct));
             // Also hit when the id belongs to another tenant. Throwing disposes the transaction
             // uncommitted, so no audit row is written.
-            if (rows == 0) throw new FieldSalesValidationException("Fiyat listesi bulunamadı.", ErrorCode: "FIELD_SALES_PRICE_LIST_NOT_FOUND", StatusCode: 404);
+            if (rows == 0) throw new FieldSalesValidationException("Fiyat listesi bulunamadı.", code: "FIELD_SALES_PRICE_LIST_NOT_FOUND", httpStatus: 404);
         }
         // Written on the same transaction so the change and its audit entry commit or roll back
         // together.
@@ -129,7 +129,7 @@ public sealed class FieldSalesPricingService
             var found = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
                 "SELECT COUNT(*) FROM products WHERE tenant_id = @TenantId AND id IN @Ids AND deleted_at IS NULL",
                 new { scope.TenantId, Ids = distinct.Select(i => i.ProductId).ToList() }, tx, cancellationToken: ct));
-            if (found != distinct.Count) throw new FieldSalesValidationException("Listedeki ürünlerden biri bulunamadı.", ErrorCode: "FIELD_SALES_PRODUCT_NOT_FOUND", StatusCode: 404);
+            if (found != distinct.Count) throw new FieldSalesValidationException("Listedeki ürünlerden biri bulunamadı.", code: "FIELD_SALES_PRODUCT_NOT_FOUND", httpStatus: 404);
         }
         // Full replace: an empty item list leaves the price list with no items.
         await conn.ExecuteAsync(new CommandDefinition("DELETE FROM field_sales_price_list_items WHERE price_list_id = @ListId", new { ListId = listId }, tx, cancellationToken: ct));
@@ -166,7 +166,7 @@ public sealed class FieldSalesPricingService
             var found = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
                 "SELECT COUNT(*) FROM cari_hesap WHERE tenant_id = @TenantId AND id IN @Ids",
                 new { scope.TenantId, Ids = distinct }, tx, cancellationToken: ct));
-            if (found != distinct.Count) throw new FieldSalesValidationException("Müşterilerden biri bulunamadı.", ErrorCode: "FIELD_SALES_CUSTOMER_NOT_FOUND", StatusCode: 404);
+            if (found != distinct.Count) throw new FieldSalesValidationException("Müşterilerden biri bulunamadı.", code: "FIELD_SALES_CUSTOMER_NOT_FOUND", httpStatus: 404);
             // Removes these customers from whatever list they were in before, so each customer
             // ends up assigned to at most one list in the tenant. This must run before the inserts
             // below.
@@ -230,7 +230,7 @@ public sealed class FieldSalesPricingService
         var found = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
             "SELECT COUNT(*) FROM field_sales_price_lists WHERE id = @Id AND tenant_id = @TenantId",
             new { Id = listId, scope.TenantId }, tx, cancellationToken: ct));
-        if (found == 0) throw new FieldSalesValidationException("Fiyat listesi bulunamadı.", ErrorCode: "FIELD_SALES_PRICE_LIST_NOT_FOUND", StatusCode: 404);
+        if (found == 0) throw new FieldSalesValidationException("Fiyat listesi bulunamadı.", code: "FIELD_SALES_PRICE_LIST_NOT_FOUND", httpStatus: 404);
     }
 
     private sealed class ListRow { public string Id { get; set; } = ""; public string Name { get; set; } = ""; public long IsActive { get; set; } public long ItemCount { get; set; } public long CustomerCount { get; set; } }

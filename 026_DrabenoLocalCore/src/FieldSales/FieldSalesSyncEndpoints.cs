@@ -1,5 +1,3 @@
-using Drabeno.Patron.Shared.Dtos;
-
 namespace Drabeno.LocalCore.FieldSales;
 
 /// <summary>
