@@ -609,6 +609,8 @@ builder.Services.AddSingleton(new global::Drabeno.LocalCore.Restaurant.WaiterLan
 builder.Services.AddSingleton(new FieldSalesLanRuntimeInfo(fieldSalesLanPort > 0, fieldSalesLanPort, TlsEnabled: false));
 builder.Services.AddSingleton(new HandheldTlsInfo(CertSha256: null));
 builder.Services.AddSingleton<HandheldService>();
+// Saha satış erişim durumu bağlantı köprüsünün durumunu da okur (köprü kaydı da TryAdd ile ekler).
+Microsoft.Extensions.DependencyInjection.Extensions.ServiceCollectionDescriptorExtensions.TryAddSingleton<global::Drabeno.LocalCore.Bridge.BridgeState>(builder.Services);
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.CardRefundGateway>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.ReturnsService>();
 
@@ -1187,6 +1189,8 @@ app.MapFieldSalesEndpoints();
 app.MapFieldSalesAccessEndpoints();
 global::Drabeno.LocalCore.Courier.CourierAppEndpointRouteBuilderExtensions.MapCourierAppEndpoints(app);
 app.MapHandheldEndpoints();
+// Barkod/PLU ile ürün okuma (kasa ve el terminali).
+Drabeno.LocalCore.Catalog.ProductLookupEndpointRouteBuilderExtensions.MapProductLookupEndpoints(app);
 // CatalogX: fiyat kampanyaları, sektör hazır paketleri, arayan numara, merkez katalog önerileri
 global::Drabeno.LocalCore.Catalog.Campaigns.PriceCampaignEndpointRouteBuilderExtensions.MapPriceCampaignEndpoints(app);
 global::Drabeno.LocalCore.SectorTemplates.SectorTemplateEndpointRouteBuilderExtensions.MapSectorTemplateEndpoints(app);

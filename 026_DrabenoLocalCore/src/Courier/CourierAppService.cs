@@ -235,7 +235,7 @@ public sealed class CourierAppService
         var t = _dialect.TimestampAsText;
         var rows = await conn.QueryAsync<CourierAppDispatchRow>(new CommandDefinition(
             "SELECT d.id AS Id, d.source_type AS SourceType, d.delivery_status AS DeliveryStatus, d.amount_due AS AmountDue, " +
-            "CASE WHEN d.collection_owner='COURIER' THEN d.amount_due ELSE 0 END AS CourierCollects, rc.payment_method_kod AS PaymentMethod, " +
+            "CASE WHEN d.collection_owner='COURIER' THEN d.amount_due ELSE 0 END AS CourierCollects, rc.collection_method AS PaymentMethod, " +
             "rc.check_no AS OrderNo, rc.customer_name_snapshot AS CustomerName, rc.customer_phone_snapshot AS CustomerPhone, " +
             "rc.delivery_address_snapshot AS Address, rc.delivery_region_snapshot AS Region, rc.note AS Note, " +
             $"{t("d.dispatched_at")} AS DispatchedAt, {t("d.departed_at")} AS DepartedAt, {t("d.delivered_at")} AS DeliveredAt, " +
