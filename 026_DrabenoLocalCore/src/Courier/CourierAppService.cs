@@ -233,9 +233,9 @@ public sealed class CourierAppService
         using var conn = _factory.Create();
         conn.Open();
         var t = _dialect.TimestampAsText;
-        var rows = await conn.QueryAsync<CourierAppDispatchRow>(new CommandDefinition(
+        var rows = await conn.QueryAsync<DispatchAppRow>(new CommandDefinition(
             "SELECT d.id AS Id, d.source_type AS SourceType, d.delivery_status AS DeliveryStatus, d.amount_due AS AmountDue, " +
-            "CASE WHEN d.collection_owner='COURIER' THEN d.amount_due ELSE 0 END AS CourierCollects, rc.collection_method AS PaymentMethod, " +
+            "d.collection_owner AS CollectionOwner, rc.collection_method AS PaymentMethod, " +
             "rc.check_no AS OrderNo, rc.customer_name_snapshot AS CustomerName, rc.customer_phone_snapshot AS CustomerPhone, " +
             "rc.delivery_address_snapshot AS Address, rc.delivery_region_snapshot AS Region, rc.note AS Note, " +
             $"{t("d.dispatched_at")} AS DispatchedAt, {t("d.departed_at")} AS DepartedAt, {t("d.delivered_at")} AS DeliveredAt, " +
@@ -244,7 +244,10 @@ public sealed class CourierAppService
             "WHERE d.tenant_id=@TenantId AND d.branch_id=@BranchId AND d.courier_id=@CourierId AND d.delivery_status IN ('Assigned','Out') " +
             "ORDER BY d.dispatched_at",
             new { identity.Scope.TenantId, identity.Scope.BranchId, identity.CourierId }, cancellationToken: ct));
-        return rows.ToList();
+        // Kurye yalnız tahsilat kendisindeyse tutarı kapıda alır.
+        return rows.Select(r => new CourierAppDispatchRow(r.Id, r.SourceType, r.DeliveryStatus, r.AmountDue,
+            r.CollectionOwner == CollectionOwners.Courier ? r.AmountDue : 0, r.PaymentMethod, r.OrderNo, r.CustomerName, r.CustomerPhone,
+            r.Address, r.Region, r.Note, r.DispatchedAt, r.DepartedAt, r.DeliveredAt, r.FailedAt, r.PromisedAt, r.FailureReason)).ToList();
     }
 
     /// <summary>Yola çıkış / teslim / başarısız: zimmet servisinin geçişi, uygulama kimliğiyle (yalnız kendi zimmeti).</summary>
@@ -306,6 +309,28 @@ public sealed class CourierAppService
 
     private static long AgeSeconds(DateTimeOffset now, string recordedAt) =>
         Math.Max(0, (long)(now - Parse(recordedAt)).TotalSeconds);
+
+    private sealed class DispatchAppRow
+    {
+        public string Id { get; set; } = "";
+        public string SourceType { get; set; } = "";
+        public string DeliveryStatus { get; set; } = "";
+        public long AmountDue { get; set; }
+        public string? CollectionOwner { get; set; }
+        public string? PaymentMethod { get; set; }
+        public string? OrderNo { get; set; }
+        public string? CustomerName { get; set; }
+        public string? CustomerPhone { get; set; }
+        public string? Address { get; set; }
+        public string? Region { get; set; }
+        public string? Note { get; set; }
+        public string? DispatchedAt { get; set; }
+        public string? DepartedAt { get; set; }
+        public string? DeliveredAt { get; set; }
+        public string? FailedAt { get; set; }
+        public string? PromisedAt { get; set; }
+        public string? FailureReason { get; set; }
+    }
 
     private sealed record DeviceRow(string Id, string TenantId, string BranchId, string CourierId, string CourierName,
         string? CourierUserId, string SecretHash, string PinHash, string? SessionHash, string? SessionExpiresAt);
