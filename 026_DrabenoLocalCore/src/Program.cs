@@ -618,6 +618,8 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.Providers.Provide
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.RestaurantOrderBridge>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineOrderEventBus>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMarketplaceService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineQueueSignal>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Catalog.ProductSoldOutService>();
 
 // Restaurant + Ordering: QR menu publishing, open-check snapshots, QR pending timeout
 builder.Services.AddSingleton<Drabeno.LocalCore.Restaurant.QrMenuPublishSignal>();
@@ -1131,6 +1133,8 @@ global::Drabeno.LocalCore.Warehouses.StockCountEndpointRouteBuilderExtensions.Ma
 global::Drabeno.LocalCore.Warehouses.StockTransferEndpointRouteBuilderExtensions.MapStockTransferEndpoints(app);
 global::Drabeno.LocalCore.ProCari.ProCariEndpointRouteBuilderExtensions.MapProCariEndpoints(app);
 global::Drabeno.LocalCore.ProCari.ProCariReportEndpoints.MapProCariReportEndpoints(app);
+global::Drabeno.LocalCore.Cari.CariSpreadsheetEndpoints.MapCariSpreadsheetEndpoints(app);
+global::Drabeno.LocalCore.Catalog.ProductSoldOutEndpoints.MapProductSoldOutEndpoints(app);
 global::Drabeno.LocalCore.Attendance.AttendanceKioskEndpoints.MapAttendanceKioskEndpoints(app);
 global::Drabeno.LocalCore.Attendance.AttendanceManagementEndpoints.MapAttendanceManagementEndpoints(app);
 global::Drabeno.LocalCore.Attendance.AttendanceReportEndpoints.MapAttendanceReportEndpoints(app);

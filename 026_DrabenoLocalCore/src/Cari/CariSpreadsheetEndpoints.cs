@@ -1,6 +1,5 @@
 using System.Data;
 using Dapper;
-using Drabeno.LocalCore.Audit;
 using Drabeno.LocalCore.Auth;
 using Drabeno.LocalCore.Customers;
 using Drabeno.LocalCore.Data;
@@ -262,10 +261,9 @@ public static class CariSpreadsheetEndpoints
                 var telefon = ContactSpreadsheet.Text(sheet.Cell(row, 6), "Telefon", 30, false);
                 var eposta = ContactSpreadsheet.Text(sheet.Cell(row, 7), "E-posta", 200, false);
                 var adres = ContactSpreadsheet.Text(sheet.Cell(row, 8), "Adres", 500, false);
-                // The balance cell is required for every row, even though it is only used for new
-                // accounts.
-                var bakiye = ContactSpreadsheet.Money(sheet.Cell(row, 9), "Bakiye", required: true);
-                var limit = ContactSpreadsheet.Money(sheet.Cell(row, 10), "Kredi limiti", required: false);
+                // The balance may be negative (the business owes the account); the limit may not.
+                var bakiye = ContactSpreadsheet.Money(sheet.Cell(row, 9), "Bakiye", allowNegative: true);
+                var limit = ContactSpreadsheet.Money(sheet.Cell(row, 10), "Kredi limiti", allowNegative: false);
                 var active = ContactSpreadsheet.YesNo(sheet.Cell(row, 11), "Aktif mi?");
                 // The duplicate check runs after all cells in the row parsed, so a cell error on
                 // that row is reported instead.

@@ -552,7 +552,7 @@ public sealed class ProductSoldOutService
         string productId, string? productName, string? message, bool available)
         => _bus?.Publish(new OnlineOrderEventDto(
             AvailabilityFailedEventType, tenantId, branchId ?? string.Empty, string.Empty, providerCode,
-            string.Empty, string.Empty, 0, IsTest: false, productId, productName,
+            string.Empty, string.Empty, 0, HasUnmappedItems: false, productId, productName,
             message is { Length: > AlertMessageMaxLength } ? message[..(AlertMessageMaxLength - 1)] + "…" : message,
             available));
 

@@ -94,7 +94,7 @@ ON CONFLICT (customer_id) WHERE customer_id IS NOT NULL DO NOTHING
         return resolved;
     }
 
-    private static async Task EmitCustomerUpsertedAsync(IDbConnection conn, IDbTransaction? tx, SqlDialect dialect,
+    internal static async Task EmitCustomerUpsertedAsync(IDbConnection conn, IDbTransaction? tx, SqlDialect dialect,
         AuthenticatedScope scope, string cariId, DateTimeOffset now, CancellationToken ct)
     {
         var payload = await MasterDataPayloads.CustomerAsync(conn, tx, dialect, scope.TenantId, cariId, ct);
