@@ -691,6 +691,8 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleDe
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ProductScaleAssignmentRepository>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleBulkAssignmentRepository>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleSyncJobRepository>();
+builder.Services.AddScoped<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleSyncService>();
+builder.Services.AddHostedService<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleSyncJobProcessor>();
 builder.Services.AddHttpClient(global::Drabeno.LocalCore.Scale.PriceLabel.PriceLabelScaleProviderFactory.AgentHttpClientName);
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.PriceLabelScaleProviderFactory>();
 // Patron uygulaması: kullanıcı/oturum/denetim/idempotency servisleri, tünel raporu, Gateway/Agent servis
@@ -1135,6 +1137,8 @@ global::Drabeno.LocalCore.ProCari.ProCariEndpointRouteBuilderExtensions.MapProCa
 global::Drabeno.LocalCore.ProCari.ProCariReportEndpoints.MapProCariReportEndpoints(app);
 global::Drabeno.LocalCore.Cari.CariSpreadsheetEndpoints.MapCariSpreadsheetEndpoints(app);
 global::Drabeno.LocalCore.Catalog.ProductSoldOutEndpoints.MapProductSoldOutEndpoints(app);
+global::Drabeno.LocalCore.Warehouses.StockLotEndpointRouteBuilderExtensions.MapStockLotEndpoints(app);
+global::Drabeno.LocalCore.Warehouses.WarehouseReportEndpointRouteBuilderExtensions.MapWarehouseReportEndpoints(app);
 global::Drabeno.LocalCore.Attendance.AttendanceKioskEndpoints.MapAttendanceKioskEndpoints(app);
 global::Drabeno.LocalCore.Attendance.AttendanceManagementEndpoints.MapAttendanceManagementEndpoints(app);
 global::Drabeno.LocalCore.Attendance.AttendanceReportEndpoints.MapAttendanceReportEndpoints(app);

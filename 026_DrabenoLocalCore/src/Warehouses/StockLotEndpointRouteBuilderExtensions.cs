@@ -744,4 +744,51 @@ public static class StockLotEndpointRouteBuilderExtensions
         tx.Rollback();
         return result;
     }
+
+    // Dapper satırları: sütunlar SQL takma adlarından.
+    private sealed class LotBalanceRow
+    {
+        public string Id { get; set; } = string.Empty;
+        public string LotNo { get; set; } = string.Empty;
+        public string? SerialNo { get; set; }
+        public string? ExpiryDate { get; set; }
+        public string ProductId { get; set; } = string.Empty;
+        public string VariantId { get; set; } = string.Empty;
+        public string ProductName { get; set; } = string.Empty;
+        public string? Unit { get; set; }
+        public long UnitCost { get; set; }
+        public string? ReceivedAt { get; set; }
+        public long Quantity { get; set; }
+    }
+
+    private sealed class UnassignedRow
+    {
+        public string ProductId { get; set; } = string.Empty;
+        public string VariantId { get; set; } = string.Empty;
+        public long UnassignedQuantity { get; set; }
+    }
+
+    private sealed class LotTraceRow
+    {
+        public string MovementId { get; set; } = string.Empty;
+        public string? OccurredAt { get; set; }
+        public string MovementType { get; set; } = string.Empty;
+        public long Quantity { get; set; }
+        public string? Unit { get; set; }
+        public string? WarehouseName { get; set; }
+        public string? ProductName { get; set; }
+        public string? DocumentId { get; set; }
+        public string? DocumentType { get; set; }
+        public string? Note { get; set; }
+    }
+
+    private sealed class LotProductRow
+    {
+        public string Name { get; set; } = string.Empty;
+        public string Unit { get; set; } = string.Empty;
+        public long PurchasePrice { get; set; }
+        public long TrackLot { get; set; }
+        public long TrackExpiry { get; set; }
+        public long TrackSerial { get; set; }
+    }
 }

@@ -463,4 +463,70 @@ public static class WarehouseReportEndpointRouteBuilderExtensions
         }
         finally { tx?.Dispose(); }
     }
+
+    // Dapper rows; the columns follow the SQL aliases.
+    private sealed class ValuationRow
+    {
+        public string ProductId { get; set; } = string.Empty;
+        public string VariantId { get; set; } = string.Empty;
+        public string ProductName { get; set; } = string.Empty;
+        public string? Unit { get; set; }
+        public long Quantity { get; set; }
+        public long? AvgUnitCost { get; set; }
+        public long PurchasePrice { get; set; }
+        public string? CostCalculatedAt { get; set; }
+    }
+
+    private sealed class TurnoverRow
+    {
+        public string ProductId { get; set; } = string.Empty;
+        public string ProductName { get; set; } = string.Empty;
+        public string? Unit { get; set; }
+        public long CurrentQuantity { get; set; }
+        public long SoldQuantity { get; set; }
+    }
+
+    private sealed class AgingRow
+    {
+        public string ProductId { get; set; } = string.Empty;
+        public string ProductName { get; set; } = string.Empty;
+        public string? Unit { get; set; }
+        public long Quantity { get; set; }
+        public string? LastInboundAt { get; set; }
+    }
+
+    private sealed class DeadStockRow
+    {
+        public string ProductId { get; set; } = string.Empty;
+        public string ProductName { get; set; } = string.Empty;
+        public string? Unit { get; set; }
+        public long Quantity { get; set; }
+        public long? AvgUnitCost { get; set; }
+        public long PurchasePrice { get; set; }
+    }
+
+    private sealed class CountVarianceRow
+    {
+        public string? DocumentNo { get; set; }
+        public string? AppliedAt { get; set; }
+        public string? WarehouseName { get; set; }
+        public string? ProductName { get; set; }
+        public string? Unit { get; set; }
+        public long? ExpectedQuantity { get; set; }
+        public long? CountedQuantity { get; set; }
+        public long? VarianceQuantity { get; set; }
+        public long? VarianceCost { get; set; }
+    }
+
+    private sealed class TransferReconRow
+    {
+        public string? DocumentNo { get; set; }
+        public string? Kind { get; set; }
+        public string? Status { get; set; }
+        public string? FromWarehouseName { get; set; }
+        public string? ToWarehouseName { get; set; }
+        public string? ShippedAt { get; set; }
+        public long ShippedQuantity { get; set; }
+        public long ReceivedQuantity { get; set; }
+    }
 }

@@ -500,7 +500,7 @@ public static class PriceLabelScaleEndpointRouteBuilderExtensions
         return IPAddress.TryParse(host, out var ip) && IPAddress.IsLoopback(ip);
     }
 
-    private static PriceLabelScaleTarget ToTarget(ScaleDeviceRow row) =>
+    internal static PriceLabelScaleTarget ToTarget(ScaleDeviceRow row) =>
         new(
             row.Id,
             row.Name,
