@@ -39,3 +39,5 @@ CREATE TABLE scale_sync_attempts (
     created_at    TIMESTAMPTZ NOT NULL
 );
 CREATE INDEX ix_scale_sync_attempts_job ON scale_sync_attempts (job_id);
+
+INSERT INTO schema_migrations (version, applied_at) VALUES ('0870_stock_lots_scale_sync', CURRENT_TIMESTAMP);

@@ -676,7 +676,7 @@ public static class StockLotEndpointRouteBuilderExtensions
                 WarehouseId = warehouseId,
                 ProductId = productId,
                 VariantId = variantId,
-                Quantity = quantity,
+                Delta = quantity,
                 MovementId = movementId,
                 Now = now
             },
