@@ -114,7 +114,7 @@ public sealed class ContentAndFirmAddressTests
     }
 
     /// <summary>The technician's code of the day (Europe/Istanbul) for the given secret.</summary>
-    private static string DailyPassword(string secret)
+    internal static string DailyPassword(string secret)
     {
         var day = TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Europe/Istanbul"))
             .ToString("yyyyMMdd", CultureInfo.InvariantCulture);
