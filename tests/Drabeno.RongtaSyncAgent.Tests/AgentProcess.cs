@@ -55,7 +55,7 @@ public sealed class AgentProcess : IAsyncLifetime
         };
         foreach (var arg in new[]
         {
-            typeof(RongtaSyncExecutor).Assembly.Location, "--urls", url, "--Agent:Desktop=StandIn", "--Agent:Token=" + Token,
+            Path.Combine(AppContext.BaseDirectory, "Drabeno.RongtaSyncAgent.dll"), "--urls", url, "--Agent:Desktop=StandIn", "--Agent:Token=" + Token,
             "--Agent:BilkurExePath=" + BilkurScript, "--Agent:BilkurConfirmSeconds=10",
             "--RongtaDesktop:RecordFile=" + RecordFile, "--Logging:LogLevel:Default=Warning",
         })

@@ -64,6 +64,11 @@ public sealed class ScaleSyncService
                 var item = items.FirstOrDefault()
                     ?? new ScaleCatalogItem(job.Plu ?? "", "", "", ScaleProductKind.Weighed, 0, 0, null, "", "");
                 var operation = Enum.TryParse<ScaleSyncOperation>(job.Operation, true, out var op) ? op : ScaleSyncOperation.Upsert;
+                // Terazi dosyası yalnız ekle/güncelle/sil bilir: bu terazide daha önce başarıyla
+                // gönderilmiş ürün güncellenir, gönderilmemiş ürün eklenir.
+                if (operation is ScaleSyncOperation.Upsert or ScaleSyncOperation.EnableState)
+                    operation = job.ProductId is not null && await _jobs.LastSuccessHashAsync(job.ScaleId, job.ProductId, ct) is not null
+                        ? ScaleSyncOperation.Update : ScaleSyncOperation.Add;
                 outcome = await provider.PushIncrementalAsync(target, [new ScaleSyncEntry(operation, item)], ct);
             }
         }
