@@ -649,6 +649,8 @@ if (builder.Configuration.GetValue<bool>("OnlineMarketplace:Mock:Enabled") || bu
 foreach (var code in global::Drabeno.LocalCore.Online.Providers.HubCanonicalProvider.ResolveProviderCodes(
              builder.Configuration["OnlineMarketplace:Hub:ProviderCodes"], onlineGatewayOptions.Enabled))
     builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.Providers.IOnlineMarketplaceProvider>(new global::Drabeno.LocalCore.Online.Providers.HubCanonicalProvider(code));
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineQueueSignal>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Catalog.ProductSoldOutService>();
 
 // Restaurant + Ordering: QR menu publishing, open-check snapshots, table-history timelines, QR pending timeout
 builder.Services.AddSingleton<Drabeno.LocalCore.Restaurant.QrMenuPublishSignal>();
@@ -723,6 +725,8 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleDe
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ProductScaleAssignmentRepository>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleBulkAssignmentRepository>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleSyncJobRepository>();
+builder.Services.AddScoped<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleSyncService>();
+builder.Services.AddHostedService<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleSyncJobProcessor>();
 builder.Services.AddHttpClient(global::Drabeno.LocalCore.Scale.PriceLabel.PriceLabelScaleProviderFactory.AgentHttpClientName);
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.PriceLabelScaleProviderFactory>();
 // Patron uygulaması: kullanıcı/oturum/denetim/idempotency servisleri, tünel raporu, Gateway/Agent servis
@@ -1166,6 +1170,10 @@ global::Drabeno.LocalCore.Purchasing.AlisFaturasiEndpointRouteBuilderExtensions.
 global::Drabeno.LocalCore.Warehouses.StockCountEndpointRouteBuilderExtensions.MapStockCountSessionEndpoints(app);
 global::Drabeno.LocalCore.Warehouses.StockTransferEndpointRouteBuilderExtensions.MapStockTransferEndpoints(app);
 global::Drabeno.LocalCore.ProCari.ProCariEndpointRouteBuilderExtensions.MapProCariEndpoints(app);
+global::Drabeno.LocalCore.Cari.CariSpreadsheetEndpoints.MapCariSpreadsheetEndpoints(app);
+global::Drabeno.LocalCore.Catalog.ProductSoldOutEndpoints.MapProductSoldOutEndpoints(app);
+global::Drabeno.LocalCore.Warehouses.StockLotEndpointRouteBuilderExtensions.MapStockLotEndpoints(app);
+global::Drabeno.LocalCore.Warehouses.WarehouseReportEndpointRouteBuilderExtensions.MapWarehouseReportEndpoints(app);
 global::Drabeno.LocalCore.Attendance.AttendanceKioskEndpoints.MapAttendanceKioskEndpoints(app);
 global::Drabeno.LocalCore.Attendance.AttendanceManagementEndpoints.MapAttendanceManagementEndpoints(app);
 global::Drabeno.LocalCore.Attendance.AttendanceReportEndpoints.MapAttendanceReportEndpoints(app);
