@@ -1,6 +1,8 @@
 using System.Data;
 using System.Threading.RateLimiting;
 using Drabeno.LocalCore.Auth;
+using Drabeno.LocalCore.Bridge;
+using Drabeno.LocalCore.ClientMode;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Diagnostics;
 using Drabeno.LocalCore.FieldSales;
@@ -76,6 +78,9 @@ var callerIdLanPort = builder.Configuration.GetValue<int>("CallerId:ListenPort",
 // With no FieldSales:Port setting this is 0. No listener is opened and, since no connection has
 // local port 0, the field-sales LAN middleware passes every request through.
 var fieldSalesLanPort = builder.Configuration.GetValue<int>("FieldSales:Port");
+// Client kasa dinleyicisi: sertifika yalnız ClientMode:Listener:Enabled açıkken yüklenir; yoksa port açılmaz.
+var clientTlsCert = ClientTlsCertificate.LoadOrNull(builder.Configuration, appDataPaths);
+var clientListenerPort = builder.Configuration.GetValue<int?>("ClientMode:Port") ?? Drabeno.LocalCore.ClientMode.ClientListenerInfo.DefaultPort;
 // Because endpoints are declared here in code, Kestrel listens on these and ignores URLs from
 // configuration or environment. Port 7793 is always bound, and so is the caller-id port. The
 // waiter port is bound only when its listener is enabled, and the field-sales port only when it is
@@ -93,6 +98,11 @@ builder.WebHost.ConfigureKestrel(options =>
         options.ListenAnyIP(fieldSalesLanPort);
 
     options.ListenAnyIP(7793);
+
+    if (clientTlsCert is not null)
+    {
+        options.Listen(System.Net.IPAddress.Any, clientListenerPort, listen => listen.UseHttps(clientTlsCert));
+    }
 });
 
 // A present but empty key is not null, so the defaults below are skipped and no origin is allowed.
@@ -493,7 +503,13 @@ builder.Services.AddHostedService(sp => sp.GetRequiredService<Drabeno.LocalCore.
 // Yazdırma ve etiketler (Printing, Labels): fiş yazıcıları 023'ün bağdaştırıcılarıyla, etiket
 // yazıcıları 019'un komut üreticileriyle basar.
 builder.Services.AddSingleton<Drabeno.LocalCore.Printing.PrinterAdapterFactory>();
-builder.Services.AddSingleton<Drabeno.LocalCore.Printing.IPrinterAdapterFactory>(sp => sp.GetRequiredService<Drabeno.LocalCore.Printing.PrinterAdapterFactory>());
+// Client kasa modu: eşleşmiş client bilgisayarın yazıcısına giden işler ajana aktarılır.
+var clientListener = new Drabeno.LocalCore.ClientMode.ClientListenerInfo(clientTlsCert is not null, clientListenerPort,
+    clientTlsCert is null ? null : WaiterTlsCertificate.Fingerprint(clientTlsCert));
+builder.Services.AddSingleton(clientListener);
+builder.Services.AddSingleton<Drabeno.LocalCore.ClientMode.ClientDeviceService>();
+builder.Services.AddSingleton<Drabeno.LocalCore.ClientMode.ClientPrintRelay>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Printing.IPrinterAdapterFactory, Drabeno.LocalCore.ClientMode.ClientAwarePrinterAdapterFactory>();
 builder.Services.AddSingleton<Drabeno.LocalCore.Printing.IPrinterResolver, Drabeno.LocalCore.Printing.PrinterResolver>();
 builder.Services.AddSingleton<Drabeno.LocalCore.Printing.PrintJobQueueSignal>();
 builder.Services.AddSingleton<Drabeno.LocalCore.Printing.PrintQueueService>();
@@ -536,6 +552,7 @@ builder.Services.AddSingleton<Drabeno.Patron.Shared.IPatronInstallationMetadataS
 builder.Services.AddSingleton<Drabeno.LocalCore.Patron.IPatronSecretProtector, Drabeno.LocalCore.Patron.PatronSecretProtector>();
 builder.Services.AddSingleton<Drabeno.LocalCore.Patron.IPatronInstallationService, Drabeno.LocalCore.Patron.PatronInstallationService>();
 builder.Services.AddSingleton<Drabeno.LocalCore.Bridge.BridgeRemoteResolver>();
+builder.Services.AddDrabenoBridge();
 builder.Services.AddSingleton<Drabeno.LocalCore.Industry.TenantCapabilityCache>();
 // Satış ve mali akış: saklanan mali kodun profil adaptörüyle sınıflandırılması.
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Fiscal.IFiscalConditionResolver, global::Drabeno.LocalCore.Fiscal.FiscalConditionResolver>();
@@ -782,6 +799,9 @@ var app = builder.Build();
 app.UseMiddleware<global::Drabeno.LocalCore.Infrastructure.Logging.RequestLogContextMiddleware>();
 app.UseSerilogRequestLogging(o => o.GetLevel = (ctx, ms, ex) => global::Drabeno.LocalCore.Infrastructure.Logging.RequestLogPolicy.GetLevel(ctx.Request.Method, ctx.Request.Path.Value ?? "", ctx.Response.StatusCode, ms, ex));
 
+// Köprü işaretleri: yüzey işareti olmayan köprü isteği ve kurye yüzeyi dışındaki kurye isteği 404.
+app.UseBridgeSurfaceGuard();
+
 // Caller-id port: only /caller-id/device and /health/live are served.
 app.Use(async (context, next) =>
 {
@@ -996,7 +1016,10 @@ else
 // including preflights.
 app.UseCors("pos");
 
+// Client dinleyicisi: yalnız eşleşmiş cihaz başlıklarıyla ve izinli yollar; oturum cihazın kasasına ait olmalı.
+app.UseClientSurfaceGate(clientListener);
 app.UseAuthentication();
+app.UseClientSurfaceSessionGuard(clientListener);
 // İstek günlüğüne oturum açmış kullanıcının kimliği eklenir.
 app.UseMiddleware<global::Drabeno.LocalCore.Infrastructure.Logging.UserLogContextMiddleware>();
 app.UseAuthorization();
@@ -1077,6 +1100,8 @@ startupLog.LogInformation("LocalCore static content root: {Root}", Path.Combine(
 startupLog.LogInformation("LAN base URL (other devices): {Url}", app.Configuration["LocalCore:LanBaseUrl"] ?? "http://0.0.0.0:5181");
 
 app.MapSetupEndpoints();
+app.MapClientDeviceEndpoints();
+app.MapWaiterAccessEndpoints();
 app.MapAuthEndpoints();
 app.MapCashierSwitchEndpoints();
 // Depo kataloğu; değişiklik uçları LicenseGuardFilter(ModifyProducts) taşır.

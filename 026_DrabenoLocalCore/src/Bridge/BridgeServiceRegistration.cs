@@ -33,11 +33,11 @@ public static class BridgeServiceRegistration
 /// <summary>Garson hedef yoklaması: bulut tabanında <c>/garson/api/health/live</c> ucunu dener.</summary>
 public sealed class HttpWaiterCloudProbe(IHttpClientFactory factory) : IWaiterCloudProbe
 {
-    public Task<(bool Reachable, string Service)> ProbeAsync(string cloudBaseUrl, CancellationToken ct)
+    public Task<(bool Ok, string Detail)> ProbeAsync(string cloudBaseUrl, CancellationToken ct)
     {
         var client = factory.CreateClient();
         client.Timeout = TimeSpan.FromSeconds(15);
-        return client.ProbeAsync(
+        return PatronInternalEndpointRouteBuilderExtensions.ProbeAsync(client,
             cloudBaseUrl.TrimEnd('/') + "/garson/api/health/live",
             ct);
     }

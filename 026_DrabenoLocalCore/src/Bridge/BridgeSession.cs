@@ -332,6 +332,23 @@ internal sealed partial class BridgeSession
         return string.Empty;
     }
 
+    /// <summary>Soketi kapatır; zaten kopmuş ya da kapanmış soketin hatası yutulur.</summary>
+    private async Task CloseQuietlyAsync(WebSocketCloseStatus status, string reason)
+    {
+        try
+        {
+            if (_socket.State is WebSocketState.Open or WebSocketState.CloseReceived)
+            {
+                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+                await _socket.CloseOutputAsync(status, reason, timeout.Token);
+            }
+        }
+        catch (Exception ex) when (ex is WebSocketException or OperationCanceledException or ObjectDisposedException)
+        {
+            _log.LogDebug(ex, "Köprü soketi kapatılamadı.");
+        }
+    }
+
     /// <summary>
     /// Returns null for normal or missing close codes, so an ordinary close does not appear as an
     /// error.

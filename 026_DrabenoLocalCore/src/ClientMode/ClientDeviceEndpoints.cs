@@ -67,7 +67,7 @@ public static class ClientDeviceEndpoints
         var port = listener.Port;
         var fingerprint = listener.CertSha256;
         var devices = await service.ListAsync(scope.TenantId, scope.BranchId, ct);
-        var lanHost = config.ResolveLanHost(listener.Port);
+        var lanHost = WaiterAccessEndpointRouteBuilderExtensions.ResolveLanHost(config, listener.Port);
         // The configured value can differ from listener.Enabled until the service restarts. The
         // second flag reports that pending change.
         return Results.Ok(new ClientDeviceListResponse(wantEnabled, port, fingerprint, devices, configured, configured != listener.Enabled, lanHost));
@@ -151,7 +151,7 @@ public static class ClientDeviceEndpoints
     {
         // Bu uç yalnızca client dinleyicisinden yanıt verir; diğer portlarda bulunamaz.
         if (!OnClientListener(http, listener)) return Results.NotFound();
-        return Results.Ok(new ClientHelloResponse("drabeno-pos", ServerVersion(), CanFactoryRecover: true));
+        return Results.Ok(new ClientHelloResponse("drabeno-pos", ServerVersion(), PairingAvailable: true));
     }
 
     private static async Task<IResult> PairAsync(

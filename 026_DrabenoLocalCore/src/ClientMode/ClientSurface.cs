@@ -245,6 +245,57 @@ public static partial class ClientSurface
         return string.Equals(claimTerminalId, binding.TerminalId, StringComparison.Ordinal);
     }
 
+    /// <summary>
+    /// Client dinleyicisine gelen isteği daraltır: eşleşme/hello dışında geçerli cihaz başlıkları
+    /// ve izinli yol şarttır; geçen istek cihazın kasasına bağlanır. Diğer portlar dokunulmadan geçer.
+    /// </summary>
+    internal static async Task GateAsync(HttpContext context, RequestDelegate next, ClientListenerInfo listener)
+    {
+        if (context.Connection.LocalPort != listener.Port)
+        {
+            await next(context);
+            return;
+        }
+
+        var request = context.Request;
+        var path = request.Path.Value ?? "/";
+        if (ForbiddenRemoteMarkers.Any(request.Headers.ContainsKey))
+        {
+            await RefuseAsync(context, StatusCodes.Status403Forbidden, DeniedCode, "Bu istek client kasa bağlantısından yapılamaz.");
+            return;
+        }
+        if (IsAnonymousPath(path))
+        {
+            await next(context);
+            return;
+        }
+
+        var devices = context.RequestServices.GetRequiredService<ClientDeviceService>();
+        var device = await devices.ValidateDeviceAsync(
+            request.Headers[DeviceIdHeader].ToString(), request.Headers[DeviceSecretHeader].ToString(), context.RequestAborted);
+        if (device is null)
+        {
+            await RefuseAsync(context, StatusCodes.Status401Unauthorized, UnauthorizedCode, "Client kasa eşleşmesi geçersiz. Kasayı yeniden eşleştirin.");
+            return;
+        }
+        if (IsDeniedPath(DecisionPath(context), request.Method))
+        {
+            await RefuseAsync(context, StatusCodes.Status403Forbidden, DeniedCode, "Bu işlem client kasadan yapılamaz.");
+            return;
+        }
+
+        TerminalIdentity.Bind(context, new ClientTerminalBinding(device.TerminalId, device.DeviceId));
+        await devices.TouchAsync(device, context.Connection.RemoteIpAddress?.ToString(),
+            request.Headers[AgentVersionHeader].ToString(), context.RequestAborted);
+        await next(context);
+    }
+
+    private static Task RefuseAsync(HttpContext context, int status, string code, string message)
+    {
+        context.Response.StatusCode = status;
+        return context.Response.WriteAsJsonAsync(new { Code = code, Message = message });
+    }
+
     public static IApplicationBuilder UseClientSurfaceGate(this IApplicationBuilder app, ClientListenerInfo listener)
     {
         // When the client listener is disabled, no middleware is added and requests are not gated.

@@ -41,5 +41,5 @@ public sealed class RefusingPrinter : IPosPrinter
 
     public Task<PrinterStatus> GetStatusAsync(CancellationToken ct)
         => Task.FromResult(new PrinterStatus(PrinterOnlineState.Online, PaperState.Ok, CoverState.Closed,
-            false, false, DateTimeOffset.UtcNow, UsesConfidentStatus: true));
+            false, false, DateTimeOffset.UtcNow, StatusUnsupported: false));
 }

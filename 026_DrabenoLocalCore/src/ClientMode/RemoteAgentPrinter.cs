@@ -32,5 +32,5 @@ public sealed class RemoteAgentPrinter : IPosPrinter
 
     public Task<PrinterStatus> GetStatusAsync(CancellationToken ct)
         => Task.FromResult(new PrinterStatus(PrinterOnlineState.Online, PaperState.Ok, CoverState.Closed,
-            false, false, DateTimeOffset.UtcNow, UsesConfidentStatus: true));
+            false, false, DateTimeOffset.UtcNow, StatusUnsupported: false));
 }
