@@ -1,0 +1,162 @@
+extern alias clientagent;
+extern alias waiterrelay;
+using System.Globalization;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using Drabeno.LocalCore.Bridge;
+using Drabeno.LocalCore.Tests.Start;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using AgentConfigStore = clientagent::Drabeno.ClientAgent.AgentConfigStore;
+using ISecretProtector = clientagent::Drabeno.ClientAgent.ISecretProtector;
+using PairCommand = clientagent::Drabeno.ClientAgent.PairCommand;
+using PairingService = clientagent::Drabeno.ClientAgent.PairingService;
+using UpstreamConnection = clientagent::Drabeno.ClientAgent.UpstreamConnection;
+using UpstreamForwarder = clientagent::Drabeno.ClientAgent.UpstreamForwarder;
+using WaiterRelayServer = waiterrelay::Drabeno.Stubs.WaiterRelay.WaiterRelayServer;
+
+namespace Drabeno.LocalCore.Tests.ClientMode;
+
+/// <summary>
+/// 026 on real Kestrel listeners (the client listener is HTTPS): Program always binds 7793, so these
+/// run where that port is free (e.g. in a private network namespace).
+/// </summary>
+public sealed class ClientModeTests
+{
+    private const string DailySecret = "gunluk-anahtar";
+
+    [Fact]
+    public async Task A_client_pc_pairs_over_https_with_the_pinned_certificate_and_its_requests_pass_the_gate()
+    {
+        var port = FreePort();
+        using var host = Start(new() { ["ClientMode:Listener:Enabled"] = "true", ["ClientMode:Port"] = port.ToString(CultureInfo.InvariantCulture) });
+        var daily = await DailyAdminAsync(host);
+        var issued = await daily.PostAsJsonAsync("/technical/client-devices/pairing-codes", new { name = "Kasa 2" });
+        Assert.Equal(HttpStatusCode.OK, issued.StatusCode);
+        var code = await issued.Content.ReadFromJsonAsync<JsonElement>();
+        var pin = code.GetProperty("certSha256").GetString()!;
+        var store = new AgentConfigStore(Path.Combine(host.DataDir, "agent"), new PlainProtector());
+        var pairing = new PairingService(store, NullLogger<PairingService>.Instance);
+
+        var wrongCode = await pairing.PairAsync(new PairCommand("127.0.0.1", port, "000000", pin), default);
+        var wrongPin = await pairing.PairAsync(new PairCommand("127.0.0.1", port, code.GetProperty("code").GetString()!, new string('A', 64)), default);
+        var paired = await pairing.PairAsync(new PairCommand("127.0.0.1", port, code.GetProperty("code").GetString()!, pin), default);
+
+        Assert.Equal("CLIENT_PAIR_INVALID_CODE", wrongCode.Code);
+        Assert.Equal("PAIR_CERT_MISMATCH", wrongPin.Code);
+        Assert.True(paired.Ok, paired.Message);
+        Assert.True(UpstreamConnection.FingerprintEquals(pin, store.Current!.CertSha256));
+
+        // The agent forwards a till request with the device headers; 026 answers it.
+        using var upstream = new UpstreamConnection(seen => UpstreamConnection.FingerprintEquals(store.Current!.CertSha256, seen));
+        var forwarder = new UpstreamForwarder(store, upstream, NullLogger<UpstreamForwarder>.Instance);
+        var context = new DefaultHttpContext();
+        context.Request.Method = "GET";
+        context.Request.Path = "/health/live";
+        context.Response.Body = new MemoryStream();
+        await forwarder.ForwardAsync(context);
+        Assert.Equal(StatusCodes.Status200OK, context.Response.StatusCode);
+
+        // The gate: no device headers, or a path outside the client surface, is refused.
+        using var bare = new HttpClient(UpstreamConnection.CreateHandler(_ => true)) { BaseAddress = new Uri($"https://127.0.0.1:{port}") };
+        var noHeaders = await bare.GetAsync("/health/live");
+        using var setup = clientagent::Drabeno.ClientAgent.UpstreamForwarder.CreateRequest(store.Current!, HttpMethod.Get, "/setup/status");
+        var outside = await bare.SendAsync(setup);
+        Assert.Equal(HttpStatusCode.Unauthorized, noHeaders.StatusCode);
+        Assert.Contains("CLIENT_DEVICE_UNAUTHORIZED", await noHeaders.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.Forbidden, outside.StatusCode);
+        Assert.Contains("CLIENT_SURFACE_DENIED", await outside.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task The_core_connects_to_the_waiter_relay_answers_allowed_routes_and_reconnects_after_the_relay_is_gone()
+    {
+        var relayPort = FreePort();
+        var relay = await WaiterRelayServer.StartAsync($"http://127.0.0.1:{relayPort}");
+        var dataDir = Path.Combine(Path.GetTempPath(), "drabeno-lc-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(dataDir, "Data"));
+        File.WriteAllText(Path.Combine(dataDir, "Data", "site-address.json"),
+            JsonSerializer.Serialize(new { slug = "deniz", baseUrl = relay.BaseUrl, receivedAtUtc = DateTimeOffset.UtcNow }));
+        using var host = Start(new()
+        {
+            ["CloudSync:Enabled"] = "true",
+            ["CloudSync:BaseUrl"] = relay.BaseUrl,
+            ["CloudSync:DeviceSecret"] = "cihaz-sirri",
+            ["Waiter:RemoteEnabled"] = "true",
+            ["Bridge:LocalBaseUrl"] = "http://127.0.0.1:7793",
+            ["Bridge:BackoffInitialMs"] = "200",
+            ["Bridge:BackoffMaxSeconds"] = "1",
+        }, dataDir);
+        Assert.Equal(Drabeno.LocalCore.Infrastructure.StartupPhase.Ready, (await host.StartedAsync()).Phase);
+        var state = host.Services.GetRequiredService<BridgeState>();
+        await WaitAsync(() => state.IsConnected);
+        using var waiter = new HttpClient { BaseAddress = new Uri(relay.BaseUrl) };
+
+        var allowed = await waiter.GetAsync("/relay/garson/health/live");
+        var outside = await waiter.GetAsync("/relay/garson/setup/status");
+
+        Assert.Equal(HttpStatusCode.OK, allowed.StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, outside.StatusCode);
+        Assert.Equal(1, relay.Connections);
+
+        await relay.DisposeAsync();
+        await WaitAsync(() => !state.IsConnected);
+        await using var again = await WaiterRelayServer.StartAsync($"http://127.0.0.1:{relayPort}");
+        await WaitAsync(() => state.IsConnected && again.Connections == 1);
+        Assert.Equal(HttpStatusCode.OK, (await waiter.GetAsync("/relay/garson/health/live")).StatusCode);
+    }
+
+    private static LocalCoreHost Start(Dictionary<string, string> settings, string? dataDir = null)
+    {
+        settings["DRABENO_DAILY_ADMIN_SECRET"] = DailySecret;
+        var host = new LocalCoreHost(dataDir, settings);
+        host.UseKestrel();
+        host.StartServer();
+        return host;
+    }
+
+    /// <summary>First setup on the back-office port, then a sign-in with the technician's code of the day.</summary>
+    private static async Task<HttpClient> DailyAdminAsync(LocalCoreHost host)
+    {
+        Assert.Equal(Drabeno.LocalCore.Infrastructure.StartupPhase.Ready, (await host.StartedAsync()).Phase);
+        var client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:7793") };
+        (await client.PostAsJsonAsync("/setup/activate", FirstSetup.Activation)).EnsureSuccessStatusCode();
+        var config = host.Services.GetRequiredService<IConfiguration>();
+        await WaitAsync(() => !string.IsNullOrEmpty(config["Terminal:Id"]));
+        var day = TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Europe/Istanbul"))
+            .ToString("yyyyMMdd", CultureInfo.InvariantCulture);
+        var mac = HMACSHA256.HashData(Encoding.UTF8.GetBytes(DailySecret), Encoding.UTF8.GetBytes(day));
+        var password = (BitConverter.ToUInt64(mac, 0) % 100_000_000UL).ToString("D8", CultureInfo.InvariantCulture);
+        var login = await client.PostAsJsonAsync("/auth/login", new { username = "", password });
+        client.DefaultRequestHeaders.Authorization = new("Bearer",
+            (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("accessToken").GetString());
+        return client;
+    }
+
+    private static async Task WaitAsync(Func<bool> done)
+    {
+        for (var i = 0; i < 150 && !done(); i++)
+            await Task.Delay(100);
+        Assert.True(done());
+    }
+
+    private static int FreePort()
+    {
+        using var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        return ((IPEndPoint)probe.LocalEndpoint).Port;
+    }
+
+    /// <summary>The agent keeps its secret with DPAPI on Windows; here it is kept as given.</summary>
+    private sealed class PlainProtector : ISecretProtector
+    {
+        public string Protect(string plain) => plain;
+        public string? Unprotect(string protectedText) => protectedText;
+    }
+}
