@@ -13,3 +13,5 @@ CREATE TABLE IF NOT EXISTS client_pairing_codes (
     created_at          TIMESTAMPTZ NOT NULL
 );
 CREATE INDEX IF NOT EXISTS ix_client_pairing_codes_hash ON client_pairing_codes (code_hash);
+
+INSERT INTO schema_migrations (version, applied_at) VALUES ('0920_client_mode', CURRENT_TIMESTAMP);

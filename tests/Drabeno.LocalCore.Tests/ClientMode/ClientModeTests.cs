@@ -93,7 +93,8 @@ public sealed class ClientModeTests
             ["Bridge:BackoffInitialMs"] = "200",
             ["Bridge:BackoffMaxSeconds"] = "1",
         }, dataDir);
-        Assert.Equal(Drabeno.LocalCore.Infrastructure.StartupPhase.Ready, (await host.StartedAsync()).Phase);
+        var started = await Tenancy.TestSupport.StartedAsync(host.Services);
+        Assert.True(started.Phase == Drabeno.LocalCore.Infrastructure.StartupPhase.Ready, started.Detail);
         var state = host.Services.GetRequiredService<BridgeState>();
         await WaitAsync(() => state.IsConnected);
         using var waiter = new HttpClient { BaseAddress = new Uri(relay.BaseUrl) };
@@ -124,7 +125,8 @@ public sealed class ClientModeTests
     /// <summary>First setup on the back-office port, then a sign-in with the technician's code of the day.</summary>
     private static async Task<HttpClient> DailyAdminAsync(LocalCoreHost host)
     {
-        Assert.Equal(Drabeno.LocalCore.Infrastructure.StartupPhase.Ready, (await host.StartedAsync()).Phase);
+        var started = await Tenancy.TestSupport.StartedAsync(host.Services);
+        Assert.True(started.Phase == Drabeno.LocalCore.Infrastructure.StartupPhase.Ready, started.Detail);
         var client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:7793") };
         (await client.PostAsJsonAsync("/setup/activate", FirstSetup.Activation)).EnsureSuccessStatusCode();
         var config = host.Services.GetRequiredService<IConfiguration>();
