@@ -3,7 +3,7 @@ CREATE TABLE IF NOT EXISTS client_pairing_codes (
     id                  TEXT PRIMARY KEY,
     tenant_id           TEXT NOT NULL,
     branch_id           TEXT NOT NULL,
-    terminal_id         TEXT NOT NULL,
+    terminal_id         TEXT,
     code_hash           TEXT NOT NULL,
     name                TEXT,
     created_by_user_id  TEXT,
