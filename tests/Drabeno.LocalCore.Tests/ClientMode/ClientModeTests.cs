@@ -75,6 +75,58 @@ public sealed class ClientModeTests
     }
 
     [Fact]
+    public async Task A_receipt_for_the_client_pcs_printer_is_handed_to_its_agent_and_finished_by_the_agents_result()
+    {
+        var port = FreePort();
+        using var host = Start(new() { ["ClientMode:Listener:Enabled"] = "true", ["ClientMode:Port"] = port.ToString(CultureInfo.InvariantCulture) });
+        var daily = await DailyAdminAsync(host);
+        var issued = await (await daily.PostAsJsonAsync("/technical/client-devices/pairing-codes", new { name = "Kasa 2" }))
+            .Content.ReadFromJsonAsync<JsonElement>();
+        var store = new AgentConfigStore(Path.Combine(host.DataDir, "agent"), new PlainProtector());
+        var paired = await new PairingService(store, NullLogger<PairingService>.Instance).PairAsync(
+            new PairCommand("127.0.0.1", port, issued.GetProperty("code").GetString()!, issued.GetProperty("certSha256").GetString()), default);
+        Assert.True(paired.Ok, paired.Message);
+        var pairing = store.Current!;
+        using var upstream = new UpstreamConnection(seen => UpstreamConnection.FingerprintEquals(pairing.CertSha256, seen));
+        // The cashier at the client PC signs in through its agent and keeps a Windows printer on that PC.
+        var token = "";
+        async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, object? body = null)
+        {
+            using var request = UpstreamForwarder.CreateRequest(pairing, method, path);
+            if (body is not null) request.Content = JsonContent.Create(body);
+            if (token.Length > 0) request.Headers.Authorization = new("Bearer", token);
+            return await upstream.Client.SendAsync(request);
+        }
+        var login = await SendAsync(HttpMethod.Post, "/auth/login", new { username = "", password = DailyPassword() });
+        token = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("accessToken").GetString()!;
+        var saved = await SendAsync(HttpMethod.Post, "/printers", new
+        {
+            name = "Kasa 2 fiş yazıcısı", role = "SALE", connectionType = "WINDOWS_SPOOLER", windowsPrinterName = "POS-80",
+            isDefault = true, isActive = true, usbInterface = 0, port = 0, connectTimeoutMs = 2000, printTimeoutMs = 5000,
+            paperWidthMm = 80, charactersPerLine = 48, encoding = "CP857", codePageNumber = 13,
+            cutEnabled = true, cutType = "PARTIAL", feedLinesBeforeCut = 3,
+            drawerEnabled = false, drawerOpenOn = "MANUAL_ONLY", drawerPin = 0, drawerPulseOnMs = 100, drawerPulseOffMs = 100,
+            autoPrint = false, copies = 1, logoWidthPx = 0, isGlobalDefault = false, additionalRoles = Array.Empty<string>(),
+        });
+        Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
+        var printerId = (await saved.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString();
+
+        var poll = SendAsync(HttpMethod.Get, "/client/print-jobs/next?waitSeconds=25");
+        await Task.Delay(500);
+        var printing = SendAsync(HttpMethod.Post, $"/printers/{printerId}/test-print");
+        var job = await (await poll).Content.ReadFromJsonAsync<JsonElement>();
+        var finished = await SendAsync(HttpMethod.Post, $"/client/print-jobs/{job.GetProperty("jobId").GetString()}/result",
+            new { ok = true, physicallyConfirmed = true });
+        var printed = await printing;
+
+        Assert.Equal("WindowsSpooler", job.GetProperty("connectionType").GetString());
+        Assert.Equal("POS-80", job.GetProperty("windowsPrinterName").GetString());
+        Assert.NotEmpty(Convert.FromBase64String(job.GetProperty("data").GetString()!));
+        Assert.True(finished.IsSuccessStatusCode);
+        Assert.Equal(HttpStatusCode.OK, printed.StatusCode);
+    }
+
+    [Fact]
     public async Task The_core_connects_to_the_waiter_relay_answers_allowed_routes_and_reconnects_after_the_relay_is_gone()
     {
         var relayPort = FreePort();
@@ -131,14 +183,19 @@ public sealed class ClientModeTests
         (await client.PostAsJsonAsync("/setup/activate", FirstSetup.Activation)).EnsureSuccessStatusCode();
         var config = host.Services.GetRequiredService<IConfiguration>();
         await WaitAsync(() => !string.IsNullOrEmpty(config["Terminal:Id"]));
-        var day = TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Europe/Istanbul"))
-            .ToString("yyyyMMdd", CultureInfo.InvariantCulture);
-        var mac = HMACSHA256.HashData(Encoding.UTF8.GetBytes(DailySecret), Encoding.UTF8.GetBytes(day));
-        var password = (BitConverter.ToUInt64(mac, 0) % 100_000_000UL).ToString("D8", CultureInfo.InvariantCulture);
-        var login = await client.PostAsJsonAsync("/auth/login", new { username = "", password });
+        var login = await client.PostAsJsonAsync("/auth/login", new { username = "", password = DailyPassword() });
         client.DefaultRequestHeaders.Authorization = new("Bearer",
             (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("accessToken").GetString());
         return client;
+    }
+
+    /// <summary>The technician's code of the day (Europe/Istanbul).</summary>
+    private static string DailyPassword()
+    {
+        var day = TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Europe/Istanbul"))
+            .ToString("yyyyMMdd", CultureInfo.InvariantCulture);
+        var mac = HMACSHA256.HashData(Encoding.UTF8.GetBytes(DailySecret), Encoding.UTF8.GetBytes(day));
+        return (BitConverter.ToUInt64(mac, 0) % 100_000_000UL).ToString("D8", CultureInfo.InvariantCulture);
     }
 
     private static async Task WaitAsync(Func<bool> done)
