@@ -121,7 +121,7 @@ public sealed class ClientModeTests
 
         Assert.Equal("WindowsSpooler", job.GetProperty("connectionType").GetString());
         Assert.Equal("POS-80", job.GetProperty("windowsPrinterName").GetString());
-        Assert.NotEmpty(Convert.FromBase64String(job.GetProperty("data").GetString()!));
+        Assert.NotEmpty(Convert.FromBase64String(job.GetProperty("dataBase64").GetString()!));
         Assert.True(finished.IsSuccessStatusCode);
         Assert.Equal(HttpStatusCode.OK, printed.StatusCode);
     }
