@@ -618,6 +618,8 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.Providers.Provide
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.RestaurantOrderBridge>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineOrderEventBus>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMarketplaceService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineQueueSignal>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Catalog.ProductSoldOutService>();
 
 // Restaurant + Ordering: QR menu publishing, open-check snapshots, QR pending timeout
 builder.Services.AddSingleton<Drabeno.LocalCore.Restaurant.QrMenuPublishSignal>();
@@ -689,6 +691,8 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleDe
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ProductScaleAssignmentRepository>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleBulkAssignmentRepository>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleSyncJobRepository>();
+builder.Services.AddScoped<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleSyncService>();
+builder.Services.AddHostedService<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleSyncJobProcessor>();
 builder.Services.AddHttpClient(global::Drabeno.LocalCore.Scale.PriceLabel.PriceLabelScaleProviderFactory.AgentHttpClientName);
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.PriceLabelScaleProviderFactory>();
 // Patron uygulaması: kullanıcı/oturum/denetim/idempotency servisleri, tünel raporu, Gateway/Agent servis
@@ -1131,6 +1135,10 @@ global::Drabeno.LocalCore.Warehouses.StockCountEndpointRouteBuilderExtensions.Ma
 global::Drabeno.LocalCore.Warehouses.StockTransferEndpointRouteBuilderExtensions.MapStockTransferEndpoints(app);
 global::Drabeno.LocalCore.ProCari.ProCariEndpointRouteBuilderExtensions.MapProCariEndpoints(app);
 global::Drabeno.LocalCore.ProCari.ProCariReportEndpoints.MapProCariReportEndpoints(app);
+global::Drabeno.LocalCore.Cari.CariSpreadsheetEndpoints.MapCariSpreadsheetEndpoints(app);
+global::Drabeno.LocalCore.Catalog.ProductSoldOutEndpoints.MapProductSoldOutEndpoints(app);
+global::Drabeno.LocalCore.Warehouses.StockLotEndpointRouteBuilderExtensions.MapStockLotEndpoints(app);
+global::Drabeno.LocalCore.Warehouses.WarehouseReportEndpointRouteBuilderExtensions.MapWarehouseReportEndpoints(app);
 global::Drabeno.LocalCore.Attendance.AttendanceKioskEndpoints.MapAttendanceKioskEndpoints(app);
 global::Drabeno.LocalCore.Attendance.AttendanceManagementEndpoints.MapAttendanceManagementEndpoints(app);
 global::Drabeno.LocalCore.Attendance.AttendanceReportEndpoints.MapAttendanceReportEndpoints(app);
