@@ -685,6 +685,10 @@ builder.Services.AddHttpClient("CloudSync");
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.CloudActivationService>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.OutboxSyncRepository>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.SyncReconcileRepository>();
+builder.Services.AddSingleton(sp => new Drabeno.LocalCore.CloudSync.BootstrapEnqueuer(
+    sp.GetRequiredService<IDbConnectionFactory>(), sp.GetRequiredService<SqlDialect>(), sp.GetRequiredService<TimeProvider>(),
+    builder.Configuration.GetValue("CloudSync:BootstrapHistoryDays", 0)));
+builder.Services.AddHostedService<Drabeno.LocalCore.CloudSync.BootstrapRunner>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.PatronUserPasswordChangedHandler>();
 // Etiketli terazi (Scale/PriceLabel): cihaz, atama ve senkron işi depoları, Rongta sağlayıcı fabrikası.
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleDeviceRepository>();

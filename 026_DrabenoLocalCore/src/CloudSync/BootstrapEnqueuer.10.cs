@@ -41,10 +41,10 @@ public sealed partial class BootstrapEnqueuer
             await OutboxWriter.WriteAsync(conn, tx, _dialect, new OutboxEnvelope(
                 EventId: ShiftService.EventIdFor(s.Status, s.RowVersion, s.Id),
                 TenantId: s.TenantId, BranchId: s.BranchId, TerminalId: s.TerminalId,
-                EntityType: "Shift", EntityId: s.Id,
+                AggregateType: "Shift", AggregateId: s.Id,
                 // Her zaman "ShiftUpserted".
-                EventType: "ShiftUpserted", Version: 1, LocalSequence: null,
-                PayloadJson: ShiftService.PayloadJson(s, withOpenedAt: true), OccurredAt: occurred), ct);
+                EventType: "ShiftUpserted", SchemaVersion: 1, AggregateVersion: null,
+                PayloadJson: ShiftService.PayloadJson(s, bootstrap: true), OccurredAt: occurred), ct);
         }
         // The new cursor is the last id read. An empty chunk returns zero and the unchanged
         // cursor, signalling nothing is left.
@@ -117,9 +117,9 @@ public sealed partial class BootstrapEnqueuer
                 var branchId = await DefaultBranchIdAsync(conn, tx, tenant.TenantId, ct);
                 await MasterDataEvents.EmitAsync(
                     conn, tx, _dialect, tenant.TenantId, branchId, terminalId: null,
-                    entityType: "Tenant", entityId: tenant.TenantId,
-                    eventType: "TenantProfileUpserted", rowVersion: profile.Value.RowVersion,
-                    payload: profile.Value.Payload, now: now, ct: ct, version: 1);
+                    aggregateType: "Tenant", aggregateId: tenant.TenantId,
+                    eventType: "TenantProfileUpserted", aggregateVersion: profile.Value.Version,
+                    payload: profile.Value.Payload, occurredAt: now, ct: ct, schemaVersion: 1);
             }
         }
 
@@ -153,9 +153,9 @@ public sealed partial class BootstrapEnqueuer
                 branchByTenant[w.TenantId] = branchId = await DefaultBranchIdAsync(conn, tx, w.TenantId, ct);
             await MasterDataEvents.EmitAsync(
                 conn, tx, _dialect, w.TenantId, branchId, terminalId: null,
-                entityType: "WasteReason", entityId: w.Id,
+                aggregateType: "WasteReason", aggregateId: w.Id,
                 eventType: "WasteReasonUpserted",
-                rowVersion: p.Value.RowVersion, payload: p.Value.Payload, now: now, ct: ct, version: 1);
+                aggregateVersion: p.Value.RowVersion, payload: p.Value.Payload, occurredAt: now, ct: ct, schemaVersion: 1);
         }
         return (list.Count, list.Count > 0 ? list[^1].Id : cursor);
     }

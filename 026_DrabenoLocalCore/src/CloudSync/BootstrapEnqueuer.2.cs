@@ -18,10 +18,23 @@ public sealed partial class BootstrapEnqueuer
         "catalog", PricesSection, "customers", "warehouses", "stock", RecipesSection, "modifiers", "settings",
     };
 
+    /// <summary>Snapshot bölümü → yeniden baştan gönderilecek bootstrap bölümleri.</summary>
+    public static readonly IReadOnlyDictionary<string, string[]> SnapshotSectionTables = new Dictionary<string, string[]>
+    {
+        ["catalog"] = new[] { "categories", "products", "unit_conversions" },
+        [PricesSection] = new[] { PricesSection },
+        ["customers"] = new[] { "customers" },
+        ["warehouses"] = new[] { "warehouses" },
+        ["stock"] = new[] { "stock_movements" },
+        [RecipesSection] = new[] { RecipesSection },
+        ["modifiers"] = new[] { ModifierGroupsSection, ModifierOptionsSection },
+        ["settings"] = new[] { "tenant", "branches", "terminals", "payment_methods", "kasa_hesap", "staff" },
+    };
+
     /// <summary>
     /// Resets upload progress for each requested section and marks it pending under commandId, all
     /// in one transaction. Any failure rolls back every section and rethrows. Names not in
-    /// SnapshotSectionMap are skipped silently, so an all-unknown list commits nothing.
+    /// SnapshotSectionTables are skipped silently, so an all-unknown list commits nothing.
     /// </summary>
     public async Task RequestSnapshotSectionsAsync(IReadOnlyList<string> sections, string commandId, DateTimeOffset now, CancellationToken ct)
     {
@@ -32,7 +45,7 @@ public sealed partial class BootstrapEnqueuer
         {
             foreach (var section in sections)
             {
-                if (!SnapshotSectionMap.TryGetValue(section, out var tables)) continue;
+                if (!SnapshotSectionTables.TryGetValue(section, out var tables)) continue;
                 // The reset matches cloud_bootstrap_state by table name, so a table shared by two
                 // snapshot sections restarts for both. A table without a state row gets no row
                 // created here.
@@ -73,7 +86,7 @@ public sealed partial class BootstrapEnqueuer
     {
         // One bootstrap table can feed several snapshot sections, and each of them is credited
         // with the same processed count.
-        foreach (var (snapshotSection, bootstrapSections) in SnapshotSectionMap)
+        foreach (var (snapshotSection, bootstrapSections) in SnapshotSectionTables)
         {
             if (!bootstrapSections.Contains(bootstrapSection, StringComparer.Ordinal)) continue;
             var state = await conn.ExecuteScalarAsync<string?>(new CommandDefinition(

@@ -46,12 +46,12 @@ public sealed partial class BootstrapEnqueuer
                 isDelete = true
             }, Json);
             await OutboxWriter.WriteAsync(conn, tx, _dialect, new OutboxEnvelope(
-                Ulid: Ulid.Derive("KASAHAREKET", r.Id),
+                EventId: Ulid.Derive("KASAHAREKET", r.Id),
                 TenantId: r.TenantId, BranchId: r.BranchId,
-                DeviceId: null, AggregateType: "KasaHesap", AggregateId: r.KasaHesapId,
+                TerminalId: null, AggregateType: "KasaHesap", AggregateId: r.KasaHesapId,
                 EventType: "KasaHareketCreated",
-                ContractVersion: 1, BaseVersion: null, Payload: payload,
-                OccurredAt: occurredAt, CommandId: null, null, true), ct);
+                SchemaVersion: 1, AggregateVersion: null, PayloadJson: payload,
+                OccurredAt: occurredAt, CorrelationId: null, CausationId: null, IgnoreDuplicate: true), ct);
         }
         // An empty page returns the cursor unchanged and a count of 0. The next cursor is
         // otherwise the last id on the page.

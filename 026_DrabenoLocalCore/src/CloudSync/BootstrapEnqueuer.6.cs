@@ -99,7 +99,7 @@ public sealed partial class BootstrapEnqueuer
                     "WHERE qm.document_id = @DocumentId AND qm.source_sale_id = @SaleId " +
                     "AND qm.movement_type = 'SALE_RETURN' AND qm.source_sale_line_id IS NOT NULL ORDER BY qm.id",
                     new { row.DocumentId, SaleId = row.SaleId }, tx, cancellationToken: ct)))
-                    .Select(l => new QuickRefundLine(l.SaleLineId, l.ProductId, l.VariantId, l.Quantity,
+                    .Select(l => new QuickRefundLine(row.SaleId, l.SaleLineId, l.ProductId, l.VariantId, l.Quantity,
                         l.UnitPrice, l.AmountMinor)).ToList();
             var ts = ParseOrDefault(row.CreatedAt, now);
             var payload = PosInventoryDocumentEndpointRouteBuilderExtensions.QuickRefundPayload(
@@ -142,8 +142,7 @@ public sealed partial class BootstrapEnqueuer
             // cost no query.
             defaultBranchId ??= await DefaultBranchIdAsync(conn, tx, row.TenantId, ct);
             await MasterDataEvents.EmitAsync(conn, tx, _dialect, row.TenantId, defaultBranchId, null,
-                "Reason", row.Id, "ReasonUpserted", shaped.Value.Item2, shaped.Value.Item1, now, ct,
-                ChangeScope.Branch);
+                "Reason", row.Id, "ReasonUpserted", shaped.Value.Item2, shaped.Value.Item1, now, ct);
         }
 
         var lastId = rows.Count > 0 ? rows[^1].Id : cursor;

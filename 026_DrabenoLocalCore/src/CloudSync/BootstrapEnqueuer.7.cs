@@ -169,7 +169,7 @@ public sealed partial class BootstrapEnqueuer
             await MasterDataEvents.EmitAsync(conn, tx, _dialect, x.TenantId,
                 x.BranchId ?? await DefaultBranchIdAsync(conn, tx, x.TenantId, ct),
                 null, "Table", x.Id,
-                "TableUpserted", pl.Value.rowVersion, pl.Value.payload, now, ct);
+                "TableUpserted", pl.Value.RowVersion, pl.Value.Payload, now, ct);
         }
         // Enqueued is the number of rows read, which can be more than the number of events
         // written.

@@ -159,25 +159,16 @@ SELECT sale_id AS SaleId, method AS Method, amount AS Amount, change_given AS Ch
             // Fields the local sale does not store go out as fixed null or false. PurchasePrice is
             // the product's current cost, not the cost at the time of sale.
             return new SaleLineV2Wire(
-
-                LocalSaleLineId: l.Id, LineNo: l.LineNo, ProductId: l.ProductId,
-
-                ProductName: l.ProductName, CategoryName: l.CategoryName, Sku: null, Barcode: l.SourceBarcode,
-
-                UnitCode: l.Unit, Quantity: l.Quantity, UnitPrice: l.UnitPrice, VatRateBp: (int)l.VatRateBp,
-
-                TaxMode: l.TaxMode, DiscountAmount: l.DiscountAmount, LineTotal: l.LineTotal,
-
-                VatAmount: l.VatAmount, LineNet: l.LineNet, IsFreeProduct: false, IsDoseProduct: false,
-
-                DoseSerialNo: null, PatientRelationId: null, OriginalProductId: null, PeriodCount: null,
-
-                PeriodType: null, PeriodStartAt: null, PeriodEndAt: null, RemainingQuantity: null,
-
-                IkramAmount: l.IkramAmount,
+                ProductId: l.ProductId, Quantity: l.Quantity, UnitPrice: l.UnitPrice, LineTotal: l.LineTotal,
+                LineNo: (int)l.LineNo, SaleLineId: l.Id, ProductName: l.ProductName, CategoryName: l.CategoryName!,
+                VariantId: null!, Unit: l.Unit!, VatRateBp: (int)l.VatRateBp, TaxMode: l.TaxMode!,
+                DiscountAmount: l.DiscountAmount, LineNet: l.LineNet, VatAmount: l.VatAmount,
+                SourceBarcode: l.SourceBarcode!,
+                UnitCost: costs.GetValueOrDefault(l.ProductId, 0L), CostSource: "PURCHASE_PRICE", RecipeVersion: null,
+                Modifiers: modifiersByLine.GetValueOrDefault(l.Id, new List<ModifierRow>())
+                    .Select(m => new SaleLineModifierV2Wire(m.OptionId, (int)Math.Max(1, m.Count))).ToList(),
                 CategoryId: l.CategoryId,
-                UpdatedAt: null,
-                PurchasePrice: costs.GetValueOrDefault(l.ProductId, 0L));
+                IkramAmount: l.IkramAmount);
 
         }
 
@@ -195,7 +186,7 @@ SELECT sale_id AS SaleId, method AS Method, amount AS Amount, change_given AS Ch
                 .Select(g => new PaymentSummaryV2Wire(g.Key, g.Sum(p => p.Amount - p.ChangeGiven)))
                 .ToList();
             var detailList = salePayments.Select(p =>
-                new PaymentDetailV2Wire(p.Method, p.Amount, p.ChangeGiven, p.Reference, p.CustomerId, p.ExternallyCollected, p.OdenmezKisiId, p.OdenmezKisiAdi, p.PaymentMethodKod, p.OkcDisi)).ToList();
+                new PaymentDetailV2Wire(p.Method, p.Amount, p.ChangeGiven, p.Reference, p.CustomerId, p.ExternallyCollected != 0, p.OdenmezKisiId, p.OdenmezKisiAdi, p.PaymentMethodKod, p.OkcDisi != 0)).ToList();
             // Every selected sale gets a completion event, including refunded and cancelled ones.
             // Null totals are sent as 0 and an empty fiscal status is sent as "Unknown".
             var completedEnvelope = SyncPayloadJson.SerializeExact(new SaleCompletedV2Wire(
@@ -209,40 +200,37 @@ SELECT sale_id AS SaleId, method AS Method, amount AS Amount, change_given AS Ch
                 TotalVat: sale.TotalVat ?? 0L,
                 TotalDiscount: sale.TotalDiscount ?? 0L,
                 Currency: "TRY",
-                UserId: sale.UserId ?? string.Empty,
-                CashierName: sale.CashierName,
+                CashierId: sale.UserId ?? string.Empty,
+                CashierName: sale.CashierName!,
                 CustomerId: sale.CustomerId,
-                SaleChannel: sale.SaleChannel,
+                SaleChannel: sale.SaleChannel!,
                 ExternalOrderRef: sale.ExternalOrderRef,
                 FiscalStatus: string.IsNullOrEmpty(sale.FiscalStatus) ? "Unknown" : sale.FiscalStatus,
-                TerminalCode: sale.TerminalCode,
+                TerminalCode: sale.TerminalCode!,
                 Lines: saleLines.Select(ToWireLine).ToList(),
                 Payments: spvList,
                 PaymentDetails: detailList,
-                ShiftId: sale.ShiftId,
-                OccurredAt: occurredAt,
+                ShiftId: sale.ShiftId!,
+                CompletedAt: occurredAt,
                 QueueNo: (int?)sale.QueueNo,
-                SuppliedIntent: true,
-                IntentJson: null,
+                Bootstrap: true,
                 // İkram tutarı yalnız > 0 ise gönderilir; aksi halde null.
                 IkramTotal: sale.IkramTotal is > 0 ? sale.IkramTotal : null));
             // The envelope id is the sale id, so a rerun over the same sales produces the same
             // envelope ids.
             await OutboxWriter.WriteAsync(conn, tx, _dialect, new OutboxEnvelope(
-                EnvelopeId: sale.Id,
+                EventId: sale.Id,
                 TenantId: sale.TenantId,
                 BranchId: sale.BranchId,
                 TerminalId: sale.TerminalId,
-                EntityType: "Sale",
-                EntityId: sale.Id,
+                AggregateType: "Sale",
+                AggregateId: sale.Id,
                 EventType: "SaleCompleted",
                 SchemaVersion: 2,
-                OpsCursor: null,
+                AggregateVersion: null,
                 PayloadJson: completedEnvelope,
                 OccurredAt: occurredAt,
-                RejectionReason: null,
-                ConflictStatus: null,
-                RetryDue: true), ct).ConfigureAwait(false);
+                IgnoreDuplicate: true), ct).ConfigureAwait(false);
             // This is an exact ordinal match on the stored status. Refunded and PartiallyRefunded
             // sales get no extra event here.
             if (sale.Status == "Cancelled")
@@ -253,20 +241,18 @@ SELECT sale_id AS SaleId, method AS Method, amount AS Amount, change_given AS Ch
                 // The cancellation envelope id is taken from the sale id with a "CANCEL" tag
                 // instead of reusing it, because the completion row already uses the sale id.
                 await OutboxWriter.WriteAsync(conn, tx, _dialect, new OutboxEnvelope(
-                    EnvelopeId: Ulid.Derive("CANCEL", sale.Id),
+                    EventId: Ulid.Derive("CANCEL", sale.Id),
                     TenantId: sale.TenantId,
                     BranchId: sale.BranchId,
                     TerminalId: sale.TerminalId,
-                    EntityType: "Sale",
-                    EntityId: sale.Id,
+                    AggregateType: "Sale",
+                    AggregateId: sale.Id,
                     EventType: "SaleCancelled",
                     SchemaVersion: 1,
-                    OpsCursor: null,
+                    AggregateVersion: null,
                     PayloadJson: JsonSerializer.Serialize(new { saleId = sale.Id, cancelledAt = updatedAt, preSale = true, kind = "User" }, Json),
                     OccurredAt: updatedAt,
-                    RejectionReason: null,
-                    ConflictStatus: null,
-                    RetryDue: true), ct).ConfigureAwait(false);
+                    IgnoreDuplicate: true), ct).ConfigureAwait(false);
             }
         }
 

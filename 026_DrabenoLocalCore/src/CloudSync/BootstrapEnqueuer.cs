@@ -247,23 +247,23 @@ public sealed partial class BootstrapEnqueuer
             // Any section not listed here goes to the master handler.
             var (processed, newCursor) = section switch
             {
-                SalesSection           => await EnqueueSalesAsync(conn, tx, state.Cursor, chunkSize, now, ct),
-                "returns"           => await EnqueueReturnsAsync(conn, tx, state.Cursor, chunkSize, now, ct),
-                QuickRefundsSection => await EnqueueQuickRefundsAsync(conn, tx, state.Cursor, chunkSize, now, ct),
-                "shifts"            => await EnqueueShiftsAsync(conn, tx, state.Cursor, chunkSize, now, ct),
-                "cari_hareket"      => await EnqueueCariAsync(conn, tx, state.Cursor, chunkSize, now, ct),
-                "kasa_hareket"      => await EnqueueKasaAsync(conn, tx, state.Cursor, chunkSize, now, ct),
-                "stock_movements"   => await EnqueueStockMovementsAsync(conn, tx, state.Cursor, chunkSize, now, ct),
-                PricesSection       => await EnqueuePricesAsync(conn, tx, state.Cursor, chunkSize, now, ct),
-                RecipesSection      => await EnqueueRecipesAsync(conn, tx, state.Cursor, chunkSize, now, ct),
-                ModifierGroupsSection  => await EnqueueModifiersAsync("restaurant_modifier_groups", true,  conn, tx, state.Cursor, chunkSize, now, ct),
-                ModifierOptionsSection => await EnqueueModifiersAsync("restaurant_modifier_options", false, conn, tx, state.Cursor, chunkSize, now, ct),
+                SalesSection           => await RunBootstrapAsync(conn, tx, state.Cursor, chunkSize, now, ct),
+                "returns"           => await EnqueueReturnChunkAsync(conn, state.Cursor, chunkSize, tx, now, ct),
+                QuickRefundsSection => await EnqueueQuickRefundChunkAsync(conn, tx, state.Cursor, chunkSize, now, ct),
+                "shifts"            => await EnqueueShiftEventsAsync(conn, tx, state.Cursor, chunkSize, now, ct),
+                "cari_hareket"      => await BootstrapCariHareketChunkAsync(conn, tx, state.Cursor, chunkSize, now, ct),
+                "kasa_hareket"      => await QueryPageKasaHareket(conn, tx, state.Cursor, chunkSize, now, ct),
+                "stock_movements"   => await EnqueueMovementEventsAsync(conn, tx, state.Cursor, chunkSize, now, ct),
+                PricesSection       => await EnqueuePriceHistoryChunkAsync(conn, tx, state.Cursor, chunkSize, now, ct),
+                RecipesSection      => (await FirstRecipesChunkAsync(conn, state.Cursor, chunkSize, tx, now, ct)) is var (rn, rc) ? (rn, rc ?? state.Cursor) : default,
+                ModifierGroupsSection  => await QueryPageModifier(conn, tx, "restaurant_modifier_groups", true, state.Cursor, chunkSize, now, ct),
+                ModifierOptionsSection => await QueryPageModifier(conn, tx, "restaurant_modifier_options", false, state.Cursor, chunkSize, now, ct),
                 CouriersSection or CourierDispatchesSection or CourierEntriesSection or CourierSettlementsSection
-                    => await EnqueueCourierSectionAsync(section, conn, tx, state.Cursor, chunkSize, now, ct),
-                DeliveryPaymentCorrectionsSection => await EnqueueDeliveryCorrectionsAsync(conn, tx, state.Cursor, chunkSize, now, ct),
-                OnlineOrdersSection => await EnqueueOnlineOrdersAsync(conn, tx, state.Cursor, chunkSize, now, ct),
-                RestaurantCheckReopensSection => await EnqueueRestaurantCheckReopensAsync(conn, tx, state.Cursor, chunkSize, now, ct),
-                PatronUsersSection => await EnqueuePatronUsersAsync(conn, tx, state.Cursor, chunkSize, ct),
+                    => await EnqueueCourierChunkAsync(conn, tx, section, state.Cursor, chunkSize, now, ct),
+                DeliveryPaymentCorrectionsSection => await EnqueueDeliveryCorrectionChunkAsync(conn, tx, state.Cursor, chunkSize, now, ct),
+                OnlineOrdersSection => await QueryPageOnline(conn, tx, state.Cursor, chunkSize, now, ct),
+                RestaurantCheckReopensSection => (await NextCheckReopensChunkAsync(conn, state.Cursor, chunkSize, tx, now, ct)) is var (cn, cc) ? (cn, cc ?? state.Cursor) : default,
+                PatronUsersSection => await QueryPagePatron(conn, tx, state.Cursor, chunkSize, ct),
                 _                   => await EnqueueMasterSectionAsync(section, conn, tx, state.Cursor, chunkSize, now, ct),
             };
 
@@ -301,21 +301,21 @@ public sealed partial class BootstrapEnqueuer
         {
             case "tenant":
                 // Tenant ignores chunkSize, so it is handled in a single call.
-                return await EnqueueTenantAsync(conn, tx, cursor, now, ct);
+                return await EnqueueMasterSingletonsAsync(conn, tx, cursor, now, ct);
             case "expenses":
-                return await EnqueueExpensesAsync(conn, tx, cursor, chunkSize, now, ct);
+                return await EnqueueExpenseChunkAsync(conn, tx, cursor, chunkSize, now, ct);
             case "restaurant_tables":
-                return await EnqueueRestaurantTablesAsync(conn, tx, cursor, chunkSize, now, ct);
+                return await NextTablesChunkAsync(conn, cursor, chunkSize, tx, now, ct) is var (tn, tc) ? (tn, tc ?? cursor) : default;
             case "cancel_reasons":
-                return await EnqueueReasonsAsync("CANCEL", "restaurant_cancel_reasons", conn, tx, cursor, chunkSize, now, ct);
+                return await EnqueueRestaurantMasterDataChunkAsync(conn, tx, "restaurant_cancel_reasons", "CANCEL", cursor, chunkSize, now, ct);
             case "ikram_reasons":
-                return await EnqueueReasonsAsync("GIFT", "restaurant_ikram_reasons", conn, tx, cursor, chunkSize, now, ct);
+                return await EnqueueRestaurantMasterDataChunkAsync(conn, tx, "restaurant_ikram_reasons", "GIFT", cursor, chunkSize, now, ct);
             case WasteReasonsSection:
                 return await EnqueueWasteReasonsAsync(conn, tx, cursor, chunkSize, now, ct);
         }
 
         if (MasterSpecs.TryGetValue(section, out var spec))
-            return await EnqueueGenericMasterAsync(spec, conn, tx, cursor, chunkSize, now, ct);
+            return await EnqueueMasterChunkAsync(conn, tx, spec, cursor, chunkSize, now, ct);
 
         // An unknown section yields no rows, so the caller marks it done on its first run.
         return (0, cursor);
