@@ -566,6 +566,49 @@ builder.Services.AddHostedService<global::Drabeno.LocalCore.Infrastructure.Loggi
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandCloudClient, Drabeno.LocalCore.CloudSync.Commands.HttpCommandCloudClient>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.RequestDiagnosticsHandler>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.PatronTunnelDisableHandler>();
+// Bulut komut işleyicileri (ürün/kategori/fiyat, cari, banka, ofis alış faturası, stok, sipariş, snapshot/stok tabanı).
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.AddProductBarcodeHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.RemoveProductBarcodeHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.ChangeProductPriceHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.CreateProductHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.UpdateProductHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.DeactivateProductHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.ActivateProductHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.UpsertCategoryHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.UpsertCustomerHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.RecordCariMovementHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.ReverseCariMovementHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.RecordBankMovementHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.ReverseBankMovementHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.RecordOfficePurchaseInvoiceHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.RecordStockEntryHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.CreateStockTransferHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.ShipStockTransferHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.ReceiveStockTransferHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.CancelStockTransferHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.CreateStockCountHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.FreezeStockCountHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.ApproveStockCountHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.ApplyStockCountHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.CreatePurchaseOrderHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.SendPurchaseOrderHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.CancelPurchaseOrderHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.RequestSnapshotHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.CaptureStockBaselineHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.StoreCommandExecutor>(sp => new Drabeno.LocalCore.CloudSync.StoreCommandExecutor(
+    sp.GetRequiredService<IDbConnectionFactory>(), sp.GetRequiredService<SqlDialect>(), sp.GetRequiredService<TimeProvider>(),
+    sp.GetRequiredService<Drabeno.LocalCore.CloudSync.CloudSyncSettingsStore>(), sp.GetRequiredService<Drabeno.LocalCore.Printing.PrintQueueService>(),
+    builder.Configuration["CloudSync:AllowedBaseUrlSuffix"] ?? string.Empty,
+    sp.GetRequiredService<ILogger<Drabeno.LocalCore.CloudSync.StoreCommandExecutor>>()));
+foreach (var legacyType in Drabeno.LocalCore.CloudSync.Commands.LegacyCommandHandler.LegacyTypes)
+    builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler>(sp => new Drabeno.LocalCore.CloudSync.Commands.LegacyCommandHandler(
+        sp.GetRequiredService<Drabeno.LocalCore.CloudSync.StoreCommandExecutor>(), legacyType));
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler>(sp => new Drabeno.LocalCore.CloudSync.Commands.NotifyHandler(
+    sp.GetRequiredService<ILogger<Drabeno.LocalCore.CloudSync.Commands.NotifyHandler>>(), "Notify",
+    sp.GetRequiredService<Drabeno.LocalCore.Notifications.IPosNotificationRepository>(), sp.GetRequiredService<TimeProvider>()));
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.PriceScheduleApplier>();
+builder.Services.AddHostedService<Drabeno.LocalCore.CloudSync.Commands.PriceScheduleWorker>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.StockBaselineService>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.CommandProcessor>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.CommandWakeSignal>();
 builder.Services.AddHostedService<Drabeno.LocalCore.CloudSync.CommandPullWorker>();

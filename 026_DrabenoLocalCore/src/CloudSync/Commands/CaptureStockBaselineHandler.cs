@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Drabeno.LocalCore.Sync;
+using Drabeno.LocalCore.CloudSync;
 using Microsoft.Extensions.Logging;
 
 namespace Drabeno.LocalCore.CloudSync.Commands;

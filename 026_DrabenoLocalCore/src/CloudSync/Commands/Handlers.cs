@@ -1,6 +1,7 @@
 using System.Data;
 using System.Text.Json;
 using Dapper;
+using Drabeno.LocalCore.Services.Catalog;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
 
@@ -221,7 +222,7 @@ public sealed class CreateProductHandler(SqlDialect dialect) : ICommandHandler
         var outcome = await CatalogEndpointRouteBuilderExtensions.CreateProductCoreAsync(
             ctx.Connection, ctx.Tx, dialect, ctx.Scope, productId, request,
             source ?? "MANUAL",
-            expirySessionToken: null, ctx.Now, ct, extraBarcodes: extraBarcodes);
+            verifiedCentralProductId: null, ctx.Now, ct, extraBarcodes: extraBarcodes);
 
         // Checked before Map, so this race surfaces as BARCODE_ALREADY_EXISTS.
         if (outcome.Code == "BARCODE_RACE_EXISTING")

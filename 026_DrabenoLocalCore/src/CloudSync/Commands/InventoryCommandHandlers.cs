@@ -18,7 +18,7 @@ internal static class InventoryCommandMapping
     {
         InventoryCoreFailureKind.VersionConflict =>
             CommandOutcome.Conflict("ROW_VERSION_CONFLICT", failure.Message, failure.CurrentVersion),
-        InventoryCoreFailureKind.Validation when !failure.Code.Contains("NOT_FOUND", StringComparison.Ordinal) =>
+        InventoryCoreFailureKind.Invalid when !failure.Code.Contains("NOT_FOUND", StringComparison.Ordinal) =>
             CommandOutcome.Failed("VALIDATION_" + failure.Code, failure.Message),
         _ => CommandOutcome.Failed(failure.Code, failure.Message),
     };
@@ -160,9 +160,9 @@ public sealed class RecordStockEntryHandler : ICommandHandler
             "PURCHASE",
             paymentMethod == PaymentNone ? PaymentNone : LocalPaymentMethod(paymentMethod),
             supplierId,
-            debtAmountCents: null,
-            paymentCreatedAt: null,
-            paymentAmountCents: null,
+            refundMethod: null,
+            customerId: null,
+            refundAmountMinor: null,
             documentId,
             note ?? "Merkezden stok girişi",
             lines,

@@ -35,8 +35,8 @@ public sealed class LegacyCommandHandler : ICommandHandler
 
         // Any status other than APPLIED becomes a failure coded "LEGACY_" plus the status, e.g.
         // "LEGACY_REJECTED".
-        return result.Status == "APPLIED"
-            ? CommandOutcome.Applied(new { detail = result.Detail })
-            : CommandOutcome.Failed("LEGACY_" + result.Status, result.Detail);
+        return result.Outcome == "APPLIED"
+            ? CommandOutcome.Applied(new { detail = result.Message })
+            : CommandOutcome.Failed("LEGACY_" + result.Outcome, result.Message);
     }
 }

@@ -94,7 +94,7 @@ public sealed class QrSelfOrderCommandHandler : ICommandHandler
         var responseJson = value is null
             ? (result as ContentHttpResult)?.ResponseContent is { Length: > 0 } content ? content : null
             : JsonSerializer.Serialize(value, JsonOptions);
-        if (status is >= 200 and < 300) return new CommandOutcome("APPLIED", false, null, responseJson);
+        if (status is >= 200 and < 300) return new CommandOutcome("APPLIED", false, null, responseJson, null, null);
 
         string? code = null, message = null;
         if (responseJson is not null)
@@ -164,7 +164,7 @@ internal static class RecipeCommandMapping
                 CommandOutcome.Conflict("ROW_VERSION_CONFLICT", failure.Message, failure.CurrentVersion),
             // Yapılandırma hataları kendi kodlarıyla döner.
             _ when IsConfigurationFailure(code) => CommandOutcome.Failed(code, failure.Message),
-            InventoryCoreFailureKind.Validation => CommandOutcome.Failed("VALIDATION_" + code, failure.Message),
+            InventoryCoreFailureKind.Invalid => CommandOutcome.Failed("VALIDATION_" + code, failure.Message),
             _ => CommandOutcome.Failed(code, failure.Message),
         };
     }

@@ -55,9 +55,9 @@ public sealed class NotifyHandler : ICommandHandler
             new ServerNotificationItem(
                 PosNotificationIds.Local("patron", ctx.Command.CommandId),
                 "PATRON_MESSAGE", "TOAST", "INFO",
-                Title: "Patron mesajı", Message: message, ActorDisplayName: null,
-                ExpiresAt: now + Lifetime,
-                RequiresAck: false, Muted: false, MutedAt: null, SuppressionUntil: null),
+                Title: "Patron mesajı", Body: message, ActionUrl: null,
+                ExpiresAtUtc: now + Lifetime,
+                ShowOnce: false, RequireAcknowledgement: false, ActionsJson: null, StartsAtUtc: null),
         ], now, ct);
 
         return CommandOutcome.Applied(new { logged = true, stored = true });

@@ -120,8 +120,8 @@ SELECT id AS "Id", branch_id AS "BranchId", product_id AS "ProductId", variant_i
             // The causation scope covers only the price change call and is closed before commit.
             using (OutboxCausation.Begin("cmd:" + row.CommandId))
             {
-                outcome = await conn.ChangeProductPriceCoreAsync(
-                    tx, _dialect, scope, row.ProductId, row.VariantId ?? string.Empty, row.PriceScope, row.PriceKind, row.NewPrice,
+                outcome = await CatalogEndpointRouteBuilderExtensions.ChangeProductPriceCoreAsync(
+                    conn, tx, _dialect, scope, row.ProductId, row.VariantId ?? string.Empty, row.PriceScope, row.PriceKind, row.NewPrice,
                     expectedVersion: null, "BACKOFFICE_COMMAND", now, ct);
             }
             if (!outcome.Success)

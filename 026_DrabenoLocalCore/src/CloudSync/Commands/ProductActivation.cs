@@ -1,7 +1,7 @@
 using Dapper;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Scale.PriceLabel;
-using static Drabeno.LocalCore.Api.CatalogEndpointRouteBuilderExtensions;
+using static Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions;
 
 namespace Drabeno.LocalCore.CloudSync.Commands;
 

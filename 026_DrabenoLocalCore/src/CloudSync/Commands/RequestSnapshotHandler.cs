@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Drabeno.LocalCore.Sync;
+using Drabeno.LocalCore.CloudSync;
 using Microsoft.Extensions.Logging;
 
 namespace Drabeno.LocalCore.CloudSync.Commands;

@@ -1,9 +1,11 @@
 using System.Text.Json;
 using Dapper;
+using Drabeno.LocalCore.Application.Models;
+using Drabeno.LocalCore.Services.Catalog;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Scale.PriceLabel;
 using Microsoft.Extensions.DependencyInjection;
-using static Drabeno.LocalCore.Api.CatalogEndpointRouteBuilderExtensions;
+using static Drabeno.LocalCore.CatalogEndpointRouteBuilderExtensions;
 
 namespace Drabeno.LocalCore.CloudSync.Commands;
 

@@ -30,7 +30,7 @@ public sealed class UpsertCustomerHandler : ICommandHandler
         // A malformed id taken from the payload is rejected without retry, since resending the
         // same command cannot make it valid.
         if (!Ulid.IsValid(cariId))
-            return CommandOutcome.Failed("INVALID_PAYLOAD", "Cari kimliği geçerli bir ULID olmalı.", isRetriable: false);
+            return CommandOutcome.Failed("INVALID_PAYLOAD", "Cari kimliği geçerli bir ULID olmalı.", retryable: false);
 
         // Turkish keys take precedence over their English aliases. A missing title becomes an
         // empty string and is left for the validator to reject.
@@ -59,7 +59,7 @@ SELECT kod AS "Kod", row_version AS "RowVersion", {_dialect.BoolAsInt("is_active
         // payload's opening balance is not used at all.
         if (CariEndpointRouteBuilderExtensions.ValidateCariForCommand(unvan, tip, vergiNo, tckn, telefon, eposta, adres,
                 current is null ? acilis : 0, creditLimit) is { } hata)
-            return CommandOutcome.Failed(hata.Item1, hata.Item2, isRetriable: false);
+            return CommandOutcome.Failed(hata.Item1, hata.Item2, retryable: false);
 
         CariEndpointRouteBuilderExtensions.CariCoreOutcome outcome;
         if (current is not null)
@@ -67,7 +67,7 @@ SELECT kod AS "Kod", row_version AS "RowVersion", {_dialect.BoolAsInt("is_active
             // The handler declares no version requirement because a create needs none. An update
             // of an existing customer demands one here.
             if (ctx.ExpectedVersion is null)
-                return CommandOutcome.Failed("MISSING_EXPECTED_VERSION", "Mevcut cari güncellemesinde expectedVersion zorunlu.", isRetriable: false);
+                return CommandOutcome.Failed("MISSING_EXPECTED_VERSION", "Mevcut cari güncellemesinde expectedVersion zorunlu.", retryable: false);
             bool? isActive = CommandPayload.Bool(p, "isActive");
             // Omitted code or isActive keep the stored values. The dialect reads is_active as an
             // integer, and any nonzero value counts as active.
@@ -89,7 +89,7 @@ SELECT kod AS "Kod", row_version AS "RowVersion", {_dialect.BoolAsInt("is_active
                 new { customerId = cariId, created = current is null && !outcome.Duplicate, duplicate = outcome.Duplicate },
                 outcome.Version),
             "ROW_VERSION_CONFLICT" => CommandOutcome.Conflict("ROW_VERSION_CONFLICT", outcome.Message!, outcome.Version),
-            _ => CommandOutcome.Failed(outcome.Code, outcome.Message!, isRetriable: false)
+            _ => CommandOutcome.Failed(outcome.Code, outcome.Message!, retryable: false)
         };
     }
 
