@@ -1,0 +1,78 @@
+extern alias commandcloud;
+
+using Dapper;
+using Drabeno.LocalCore.CloudSync;
+using Drabeno.LocalCore.Tests.Start;
+using Microsoft.Extensions.DependencyInjection;
+using CommandCloudServer = commandcloud::Drabeno.Stubs.CommandCloud.CommandCloudServer;
+using CloudCommand = commandcloud::Drabeno.Stubs.CommandCloud.CloudCommand;
+
+namespace Drabeno.LocalCore.Tests.CloudSync3;
+
+public sealed class CommandHandlerTests
+{
+    private static async Task<string> RunAsync(LocalCoreHost host, CloudCommand queued)
+    {
+        host.Services.GetRequiredService<CommandWakeSignal>().Wake();
+        for (var i = 0; i < 200 && !queued.Done; i++) await Task.Delay(100);
+        Assert.True(queued.Done, queued.CommandType + " not acked");
+        var ack = queued.Ack!.Value;
+        return ack.GetProperty("status").GetString() + (ack.TryGetProperty("errorCode", out var code) && code.ValueKind == System.Text.Json.JsonValueKind.String ? ":" + code.GetString() : "");
+    }
+
+    private static LocalCoreHost Host(CommandCloudServer cloud) => new(settings: new Dictionary<string, string>
+    {
+        ["CloudSync:Enabled"] = "true",
+        ["CloudSync:BaseUrl"] = cloud.BaseUrl,
+        ["CloudSync:CommandPollSeconds"] = "5",
+    });
+
+    [Fact]
+    public async Task Category_customer_and_notice_commands_are_applied_and_a_bad_tax_number_is_refused()
+    {
+        await using var cloud = await CommandCloudServer.StartAsync();
+        using var host = Host(cloud);
+        await FirstSetup.ActivateAsync(host);
+
+        Assert.Equal("APPLIED", await RunAsync(host, cloud.Enqueue("UpsertCategory", """{"name":"İçecek"}""")));
+        var customer = cloud.Enqueue("UpsertCustomer", """{"unvan":"Deniz Ltd","tip":"musteri"}""");
+        Assert.Equal("APPLIED", await RunAsync(host, customer));
+        Assert.Equal("FAILED:INVALID_VERGI_NO", await RunAsync(host, cloud.Enqueue("UpsertCustomer", """{"unvan":"Yanlış","vergiNo":"12345"}""")));
+        Assert.Equal("APPLIED", await RunAsync(host, cloud.Enqueue("Notify", """{"message":"Kasada yeni fiyatlar"}""")));
+
+        // Delivered a second time, the customer command is not applied again.
+        cloud.Redeliver(customer.CommandId);
+        Assert.Equal("APPLIED", await RunAsync(host, customer));
+
+        using var db = host.OpenDb();
+        Assert.Equal("İçecek", db.ExecuteScalar<string>("SELECT name FROM categories WHERE name='İçecek'"));
+        Assert.Equal(1L, db.ExecuteScalar<long>("SELECT COUNT(*) FROM cari_hesap WHERE unvan='Deniz Ltd'"));
+        Assert.Equal(0L, db.ExecuteScalar<long>("SELECT COUNT(*) FROM cari_hesap WHERE unvan='Yanlış'"));
+        Assert.Equal(1L, db.ExecuteScalar<long>("SELECT COUNT(*) FROM pos_notification_terminal_state WHERE body='Kasada yeni fiyatlar'"));
+    }
+
+    [Fact]
+    public async Task Stock_baseline_is_captured_once_and_a_snapshot_request_resets_its_sections()
+    {
+        await using var cloud = await CommandCloudServer.StartAsync();
+        using var host = Host(cloud);
+        await FirstSetup.ActivateAsync(host);
+        var enqueuer = host.Services.GetRequiredService<BootstrapEnqueuer>();
+        for (var i = 0; i < 300 && !await enqueuer.IsAllDoneAsync(default); i++) await Task.Delay(100);
+
+        var first = cloud.Enqueue("CaptureStockBaseline");
+        Assert.Equal("APPLIED", await RunAsync(host, first));
+        var second = cloud.Enqueue("CaptureStockBaseline");
+        Assert.Equal("APPLIED", await RunAsync(host, second));
+        Assert.False(first.Ack!.Value.GetProperty("result").GetProperty("alreadyCaptured").GetBoolean());
+        Assert.True(second.Ack!.Value.GetProperty("result").GetProperty("alreadyCaptured").GetBoolean());
+
+        Assert.Equal("FAILED:UNKNOWN_SECTION", await RunAsync(host, cloud.Enqueue("RequestSnapshot", """{"sections":["nope"]}""")));
+        Assert.Equal("APPLIED", await RunAsync(host, cloud.Enqueue("RequestSnapshot", """{"sections":["catalog"],"resend":false}""")));
+        using var db = host.OpenDb();
+        Assert.Equal(1L, db.ExecuteScalar<long>("SELECT COUNT(*) FROM stock_baselines"));
+        for (var i = 0; i < 100 && db.ExecuteScalar<string>("SELECT state FROM snapshot_sections WHERE section='catalog'") != "SENT"; i++)
+            await Task.Delay(100);
+        Assert.Equal("SENT", db.ExecuteScalar<string>("SELECT state FROM snapshot_sections WHERE section='catalog'"));
+    }
+}
