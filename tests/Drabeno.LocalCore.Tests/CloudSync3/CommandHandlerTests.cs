@@ -76,3 +76,41 @@ public sealed class CommandHandlerTests
         Assert.Equal("SENT", db.ExecuteScalar<string>("SELECT state FROM snapshot_sections WHERE section='catalog'"));
     }
 }
+
+public sealed class PriceCommandTests
+{
+    [Fact]
+    public async Task A_product_price_change_is_applied_and_a_timed_one_by_the_schedule_worker()
+    {
+        await using var cloud = await CommandCloudServer.StartAsync();
+        using var host = new LocalCoreHost(settings: new Dictionary<string, string>
+        {
+            ["CloudSync:Enabled"] = "true",
+            ["CloudSync:BaseUrl"] = cloud.BaseUrl,
+            ["CloudSync:CommandPollSeconds"] = "5",
+            ["CloudSync:PriceScheduleSeconds"] = "10",
+        });
+        await FirstSetup.ActivateAsync(host);
+        async Task<string> Run(string type, string payload)
+        {
+            var queued = cloud.Enqueue(type, payload);
+            host.Services.GetRequiredService<CommandWakeSignal>().Wake();
+            for (var i = 0; i < 200 && !queued.Done; i++) await Task.Delay(100);
+            var ack = queued.Ack!.Value;
+            return ack.GetProperty("status").GetString() + (ack.TryGetProperty("errorCode", out var c) && c.ValueKind == System.Text.Json.JsonValueKind.String ? ":" + c.GetString() : "");
+        }
+        const string id = "01JF8Z3Y6QK2V9T5W7X4M0N1PB";
+        long Version() { using var db = host.OpenDb(); return db.ExecuteScalar<long>("SELECT row_version FROM products WHERE id=@Id", new { Id = id }); }
+        long Price() { using var db = host.OpenDb(); return db.ExecuteScalar<long>("SELECT sale_price FROM products WHERE id=@Id", new { Id = id }); }
+
+        Assert.Equal("APPLIED", await Run("CreateProduct", $$"""{"id":"{{id}}","name":"Ayran","salePrice":1000,"vatRateBp":1000}"""));
+        Assert.Equal("APPLIED", await Run("ChangeProductPrice", $$"""{"productId":"{{id}}","newPrice":1500,"expectedVersion":{{Version()}}}"""));
+        Assert.Equal(1500L, Price());
+
+        var at = DateTimeOffset.UtcNow.AddSeconds(1).ToString("O");
+        Assert.Equal("APPLIED", await Run("ChangeProductPrice", $$"""{"productId":"{{id}}","newPrice":1750,"expectedVersion":{{Version()}},"effectiveAt":"{{at}}"}"""));
+        Assert.Equal(1500L, Price());
+        for (var i = 0; i < 300 && Price() != 1750L; i++) await Task.Delay(100);
+        Assert.Equal(1750L, Price());
+    }
+}
