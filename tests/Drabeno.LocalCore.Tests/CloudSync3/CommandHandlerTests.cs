@@ -80,7 +80,7 @@ public sealed class CommandHandlerTests
 public sealed class PriceCommandTests
 {
     [Fact]
-    public async Task A_product_price_change_is_applied_and_a_timed_one_by_the_schedule_worker()
+    public async Task A_product_price_change_is_applied_a_timed_one_by_the_schedule_worker_and_the_product_deactivated_and_activated_again()
     {
         await using var cloud = await CommandCloudServer.StartAsync();
         using var host = new LocalCoreHost(settings: new Dictionary<string, string>
@@ -112,5 +112,10 @@ public sealed class PriceCommandTests
         Assert.Equal(1500L, Price());
         for (var i = 0; i < 300 && Price() != 1750L; i++) await Task.Delay(100);
         Assert.Equal(1750L, Price());
+
+        Assert.Equal("APPLIED", await Run("DeactivateProduct", $$"""{"productId":"{{id}}","expectedVersion":{{Version()}}}"""));
+        Assert.Equal("APPLIED", await Run("ActivateProduct", $$"""{"productId":"{{id}}","expectedVersion":{{Version()}}}"""));
+        using var check = host.OpenDb();
+        Assert.Equal(1L, check.ExecuteScalar<long>("SELECT is_active FROM products WHERE id=@Id", new { Id = id }));
     }
 }
