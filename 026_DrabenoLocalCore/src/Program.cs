@@ -616,6 +616,12 @@ builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandl
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.CancelPurchaseOrderHandler>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.RequestSnapshotHandler>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.CaptureStockBaselineHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.QrSelfOrderCommandHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.QrServiceCallCommandHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.PublishRecipeVersionHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.DeactivateRecipeHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.UpsertModifierGroupHandler>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.UpsertModifierOptionHandler>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.StoreCommandExecutor>(sp => new Drabeno.LocalCore.CloudSync.StoreCommandExecutor(
     sp.GetRequiredService<IDbConnectionFactory>(), sp.GetRequiredService<SqlDialect>(), sp.GetRequiredService<TimeProvider>(),
     sp.GetRequiredService<Drabeno.LocalCore.CloudSync.CloudSyncSettingsStore>(), sp.GetRequiredService<Drabeno.LocalCore.Printing.PrintQueueService>(),
