@@ -225,12 +225,12 @@ public static class OnlineHubConnectionEndpoints
         return new OnlineHubConnectionStatus(
             Configured: c is not null,
             Unreadable: loadState == OnlineHubConnectionLoadState.Unreadable,
-            StoreKeyHint: c is null ? null : OnlineHubConnectionStore.Hint(c.StoreKey),
+            KeyHint: c is null ? null : OnlineHubConnectionStore.Hint(c.StoreKey),
             SavedAtUtc: c?.SavedAtUtc,
-            ConfiguredForCurrentScope: c is not null && c.TenantId == scope.TenantId && c.BranchId == scope.BranchId,
-            Source: boot.Source,
-            ActiveEnabled: activeEnabled,
-            ActiveHubBaseUrl: activeEnabled ? runtime.BaseUrl : null,
+            SavedForThisBranch: c is not null && c.TenantId == scope.TenantId && c.BranchId == scope.BranchId,
+            RuntimeSource: boot.Source,
+            RuntimeActive: activeEnabled,
+            RuntimeBaseUrl: activeEnabled ? runtime.BaseUrl : null,
             RestartRequired: restartRequired,
             HubCheck: hubCheck);
     }

@@ -107,9 +107,9 @@ public sealed class OnlineInboxProcessor : BackgroundService
                 // call below.
                 await _service.BridgeWaitingAcceptedAsync(_config["Terminal:Id"] ?? string.Empty, WaitingAcceptedMaxAge, ct);
                 await _service.ApplyMappedUnmappedStockAsync(
-                    locationId: null,
-                    masterProductId: null,
-                    requestedBy: null,
+                    tenantId: null,
+                    providerCode: null,
+                    userId: null,
                     terminalId: NullIfEmpty(_config["Terminal:Id"]),
                     ct);
             }
@@ -180,7 +180,7 @@ public sealed class OnlineInboxProcessor : BackgroundService
         }
         // Kabul aşamasına geçen ve dikkat gerektirmeyen durumlarda Hub kabulü köprülenir.
         if (outcome != ProviderStatusOutcome.AppliedNeedsAttention && OnlineOrderStateMachine.IsAcceptedStage(target))
-            await _service.BridgeIfHubAcceptedAsync(scope, providerCode, ev.HubOrderId, ct, preparationMinutes: hubPrepMinutes);
+            await _service.BridgeIfHubAcceptedAsync(scope, providerCode, ev.HubOrderId, ct, hubPrepMinutes: hubPrepMinutes);
         await _repo.MarkInboxProcessedAsync(id, ct);
         _log.LogInformation("Online inbox {Id}: Hub olayı {Type} → {Status} ({Outcome}).", id, ev.EventType, target, outcome);
     }
@@ -224,14 +224,14 @@ public sealed class OnlineInboxProcessor : BackgroundService
         // on the first attempt.
         if (_courierInbound is null)
         {
-            await _repo.MarkInboxFailedAsync(id, "Kurye firması işleyicisi kayıtlı değil.", dead: true, ct);
+            await _repo.MarkInboxFailedAsync(id, "Kurye firması işleyicisi kayıtlı değil.", deadLetter: true, ct);
             return;
         }
         try
         {
             if (!CourierExternalInbound.TryParse(item.PayloadJson, out var ev) || ev is null)
             {
-                await _repo.MarkInboxFailedAsync(id, "Kurye olayı ayrıştırılamadı.", dead: true, ct);
+                await _repo.MarkInboxFailedAsync(id, "Kurye olayı ayrıştırılamadı.", deadLetter: true, ct);
                 _log.LogError("Online inbox {Id}: kurye olayı geçersiz → DeadLetter.", id);
                 return;
             }
@@ -240,7 +240,7 @@ public sealed class OnlineInboxProcessor : BackgroundService
             if (outcome == ExternalApplyOutcome.UnknownJob)
             {
                 await _repo.MarkInboxFailedAsync(id, $"Kurye işi henüz eşlenmedi: {ev.HubJobId}",
-                    dead: item.AttemptCount >= Math.Max(1L, item.MaxAttempts), ct);
+                    deadLetter: item.AttemptCount >= Math.Max(1L, item.MaxAttempts), ct);
                 return;
             }
             await _repo.MarkInboxProcessedAsync(id, ct);
@@ -283,7 +283,7 @@ public sealed class OnlineInboxProcessor : BackgroundService
         // Unknown provider is a permanent input fault — dead-letter directly.
         if (!_providers.IsKnown(item.ProviderCode))
         {
-            await _repo.MarkInboxFailedAsync(id, $"Bilinmeyen sağlayıcı: {item.ProviderCode}", dead: true, ct);
+            await _repo.MarkInboxFailedAsync(id, $"Bilinmeyen sağlayıcı: {item.ProviderCode}", deadLetter: true, ct);
             _log.LogError("Online inbox {Id}: bilinmeyen sağlayıcı {Provider} → DeadLetter.", id, item.ProviderCode);
             return;
         }
@@ -312,7 +312,7 @@ public sealed class OnlineInboxProcessor : BackgroundService
             {
                 // Hub marka kimliği ve adı siparişle birlikte içe alınır.
                 var result = await _service.IngestAsync(scope, item.ProviderCode, item.PayloadJson ?? "{}",
-                    "PROVIDER", ct, hubBrandId: item.HubBrandId, hubBrandName: _gateway?.NameOf(item.HubBrandId));
+                    "PROVIDER", ct, hubBrandId: item.HubBrandId, brandName: _gateway?.NameOf(item.HubBrandId));
                 // Created and Duplicate both count as success, so a redelivered order never
                 // becomes a failure.
                 switch (result.Outcome)
@@ -324,7 +324,7 @@ public sealed class OnlineInboxProcessor : BackgroundService
                             id, result.Outcome, result.OrderId, result.AutoAccepted);
                         break;
                     default: // kalıcı sonuç — düzeltilmediği sürece yeniden denemek faydasız
-                        await _repo.MarkInboxFailedAsync(id, result.Message ?? result.Outcome.ToString(), dead: true, ct);
+                        await _repo.MarkInboxFailedAsync(id, result.Message ?? result.Outcome.ToString(), deadLetter: true, ct);
                         _log.LogError("Online inbox {Id}: {Outcome} ({Message}) → DeadLetter.", id, result.Outcome, result.Message);
                         break;
                 }

@@ -118,7 +118,7 @@ public sealed class OnlineMarketplaceService
     /// Servis yoksa sessizce sıfır sonuç döner.
     /// </summary>
     public async Task<OnlineUnmappedStockService.Result> ApplyMappedUnmappedStockAsync(
-        string tenantId, string providerCode, string? userId, string? terminalId, CancellationToken ct)
+        string? tenantId, string? providerCode, string? userId, string? terminalId, CancellationToken ct)
     {
         // Without the stock service this returns zero counts instead of throwing.
         return _unmappedStock is null

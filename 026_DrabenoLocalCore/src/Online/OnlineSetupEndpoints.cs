@@ -29,11 +29,10 @@ public static partial class OnlineSetupEndpoints
     public const string OwnerRole = "SUPER_ADMIN";   // işletme sahibi+teknisyen
 
     private static readonly LicenseProxyProfile Proxy = new(
-        Tag: "OnlineSetup",
-        Label: "Online platform kurulumu",
+        LoggerCategory: "OnlineSetup",
+        LogLabel: "Online platform kurulumu",
         UnavailableCode: "ONLINE_SETUP_UNAVAILABLE",
-        DeviceUnauthorizedCode: "ONLINE_SETUP_UNAVAILABLE",
-        UpstreamErrorCode: null);
+        BadResponseCode: "ONLINE_SETUP_UNAVAILABLE");
 
     /// <summary>
     /// Lowercase letters, digits and underscore, 1 to 40 characters.

@@ -213,10 +213,10 @@ public sealed partial class ConversationEngine
         return new InboundResult(
             turn.Conversation.Id,
             Duplicate: false,
-            FromMe: false,
+            BotSilent: false,
             Replies: turn.Replies,
             DraftId: turn.Draft.Id,
-            SubmittedOrderId: submittedOrderId);
+            OnlineOrderId: submittedOrderId);
     }
 
     /// <summary>Online hattı kapatılmışsa true; bağlantı kaydı yoksa hat devrede sayılır.</summary>
@@ -1255,4 +1255,8 @@ public sealed partial class ConversationEngine
     /// Lower-case member names match the selected column names for Dapper's mapping.
     /// </summary>
     private sealed record ZoneRow(string id, string name);
+
+    /// <summary>Metin ürün dışında bir niyet taşıyorsa (tekrar sipariş, kayıtlı adres, gel-al, iptal) true.</summary>
+    private static bool HasIntent(ParsedFlags flags) =>
+        flags.Reorder || flags.UseSavedAddress || flags.Pickup || flags.PickupInMinutes is not null || flags.CancelOrder;
 }

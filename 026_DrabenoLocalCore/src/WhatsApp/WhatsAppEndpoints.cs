@@ -345,7 +345,7 @@ public static class WhatsAppEndpoints
                 r.BotPausedUntil,
                 r.LastInboundAt,
                 r.UpdatedAt,
-                lastMessage = last.TryGetValue(r.Id, out var lm) ? new { kind = lm.Kind, at = lm.At } : null
+                lastMessage = last.TryGetValue(r.Id, out var lm) ? new { direction = lm.Direction, body = lm.Body } : null
             })
         });
     }

@@ -42,16 +42,15 @@ public sealed class WhatsAppMarketplaceProvider : IOnlineMarketplaceProvider
         var isPickup = payload.OrderType == "PICKUP";
 
         var items = payload.Items.Select(i => new NormalizedOnlineItem(
-            ExternalProductId: i.ProductId,
-            ExternalItemId: null,
-            Name: i.Name,
+            ProviderItemId: i.ProductId,
+            ProviderSku: null,
+            ProviderName: i.Name,
             Quantity: i.Quantity,
             UnitPriceMinor: i.UnitPriceMinor,
             TotalPriceMinor: i.TotalPriceMinor,
-            Note: i.Note,
+            CustomerNote: i.Note,
             Modifiers: i.Modifiers.Select(m => new NormalizedOnlineModifier(
-                ExternalOptionId: m.OptionId, Name: m.Name, Quantity: 1000, UnitPriceMinor: m.UnitPriceMinor)).ToList(),
-            StationTarget: null)).ToList();
+                ProviderModifierId: m.OptionId, ProviderName: m.Name, Quantity: 1000, UnitPriceMinor: m.UnitPriceMinor)).ToList())).ToList();
 
         // Summed from each item's own total, e.g. items of 2500 and 1500 give 4000. The gross
         // total below comes from the payload, not from this sum.
@@ -59,34 +58,34 @@ public sealed class WhatsAppMarketplaceProvider : IOnlineMarketplaceProvider
 
         return new NormalizedOnlineOrder(
             ProviderCode: Code,
-            ExternalOrderId: payload.DraftId,
-            ExternalReadableCode: null,
-            ExternalAlternateOrderId: null,
+            ProviderOrderId: payload.DraftId,
+            ProviderStoreId: null,
+            ProviderDisplayOrderId: null,
             OrderType: isPickup ? "PICKUP" : "DELIVERY",
             CustomerName: payload.CustomerName,
-            CustomerPhone: payload.CustomerPhone,
+            CustomerPhoneMasked: payload.CustomerPhone,
             CustomerNote: payload.CustomerNote,
-            DeliveryAddressNote: "WhatsApp siparişi",
+            RestaurantNote: "WhatsApp siparişi",
             DeliveryAddress: isPickup ? null : payload.DeliveryAddress,
-            DeliveryLatitude: null,
-            DeliveryLongitude: null,
+            DeliveryLat: null,
+            DeliveryLng: null,
             DeliveryRegion: isPickup ? null : payload.DeliveryRegion,
-            ItemsSubtotalMinor: subtotal,
-            DiscountTotalMinor: 0,
+            SubtotalMinor: subtotal,
+            DiscountMinor: 0,
             // PICKUP'ta teslimat ücreti yok.
             DeliveryFeeMinor: isPickup ? 0 : payload.DeliveryFeeMinor,
-            PackagingFeeMinor: 0,
-            TaxTotalMinor: 0,
-            GrossTotalMinor: payload.TotalMinor,
+            ServiceFeeMinor: 0,
+            TipMinor: 0,
+            TotalMinor: payload.TotalMinor,
             Currency: "TRY",
-            PaymentMethodNormalized: payload.PaymentMethod == "CARD" ? "CARD_ON_DELIVERY" : "CASH_ON_DELIVERY",
+            PaymentStatus: payload.PaymentMethod == "CARD" ? "CARD_ON_DELIVERY" : "CASH_ON_DELIVERY",
             PaymentMethodRaw: payload.PaymentMethod,
-            BasketOwner: "CUSTOMER",
-            FulfillmentType: isPickup ? "PICKUP" : "RESTAURANT",
-            ExternalStatus: "NEW",
-            ScheduledDeliveryAt: null,
-            RestaurantPromisedAt: null,
-            ExpiresAt: null,
+            PaymentOwner: "CUSTOMER",
+            DeliveryOwner: isPickup ? "PICKUP" : "RESTAURANT",
+            ProviderStatusRaw: "NEW",
+            RequestedDeliveryAt: null,
+            ScheduledAt: null,
+            ProviderEventTs: null,
             Items: items);
     }
 

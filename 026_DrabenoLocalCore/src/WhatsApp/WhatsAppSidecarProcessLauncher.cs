@@ -41,7 +41,7 @@ public sealed class WhatsAppSidecarProcessLauncher : IWhatsAppSidecarLauncher
     /// directory. A configured path that doesn't exist returns null and never falls through to a
     /// later source.
     /// </summary>
-    public (string File, IReadOnlyList<string> Args)? Locate()
+    public (string ProgramPath, IReadOnlyList<string> BaseArguments)? Locate()
     {
         // Geliştirici/aday modu: AÇIKÇA verilmiş bir script (node + script) — üretim
         // dalından ÖNCE; ayar yoksa etki yok.

@@ -145,7 +145,7 @@ public sealed class WhatsAppSidecarSupervisor : BackgroundService
 
                 // Paths are compared case-insensitively, so the same file with different casing
                 // does not cause a restart.
-                if (_process != null && !string.Equals(_processFile, located.Value.FileName, StringComparison.OrdinalIgnoreCase))
+                if (_process != null && !string.Equals(_processFile, located.Value.ProgramPath, StringComparison.OrdinalIgnoreCase))
                     await StopProcessAsync("bileşen güncellendi");
 
                 if (_process is null)
@@ -153,7 +153,7 @@ public sealed class WhatsAppSidecarSupervisor : BackgroundService
                     SetState("STARTING", target);
                     if (!await StartProcessAsync(located.Value, target, ct))
                     {
-                        RecordLaunchFailure(located.Value.FileName);
+                        RecordLaunchFailure(located.Value.ProgramPath);
                         // A failed start counts as a restart, just like a process that exits.
                         _state.Update(s => s with { RestartCount = s.RestartCount + 1 });
                         SetState("RESTARTING", target);

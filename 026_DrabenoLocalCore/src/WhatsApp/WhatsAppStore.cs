@@ -82,7 +82,7 @@ public sealed class WhatsAppStore
         // same row type reads from either database.
         var r = await conn.QuerySingleOrDefaultAsync<SettingsRow>(new CommandDefinition(
             $"SELECT {_dialect.BoolAsInt("bot_enabled")} AS \"BotEnabled\", {_dialect.BoolAsInt("allow_delivery")} AS \"AllowDelivery\",\r\n       {_dialect.BoolAsInt("allow_pickup")} AS \"AllowPickup\", {_dialect.BoolAsInt("allow_cash")} AS \"AllowCash\",\r\n       {_dialect.BoolAsInt("allow_card")} AS \"AllowCard\", staff_pause_minutes AS \"StaffPauseMinutes\",\r\n       draft_ttl_minutes AS \"DraftTtlMinutes\", stale_message_minutes AS \"StaleMessageMinutes\", welcome_text AS \"WelcomeText\",\r\n       {_dialect.BoolAsInt("ordering_paused")} AS \"OrderingPaused\", {Ts("ordering_paused_until")} AS \"OrderingPausedUntil\"\r\n  FROM whatsapp_settings WHERE tenant_id=@TenantId AND branch_id=@BranchId",
-            new { TenantId = tenantId, BranchId = branchId }, tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            new { TenantId = tenantId, BranchId = branchId }, tx, flags: CommandFlags.Buffered, cancellationToken: ct));
         
         if (r is not null)
         {
@@ -125,7 +125,7 @@ public sealed class WhatsAppStore
                 Stale = s.StaleMessageMinutes,
                 Welcome = s.WelcomeText,
                 Now = now,
-            }, tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            }, tx, flags: CommandFlags.Buffered, cancellationToken: ct));
     }
 
     public async Task SetOrderingPausedAsync(IDbConnection conn, IDbTransaction? tx, string tenantId, string branchId, bool paused, DateTimeOffset? until, DateTimeOffset now, CancellationToken ct)
@@ -141,7 +141,7 @@ public sealed class WhatsAppStore
                 Paused = paused ? 1 : 0,
                 Until = paused ? until : null,
                 Now = now,
-            }, tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            }, tx, flags: CommandFlags.Buffered, cancellationToken: ct));
     }
 
     public Task ResetConfirmationAsync(IDbConnection conn, IDbTransaction? tx, string conversationId, DateTimeOffset now, CancellationToken ct)
@@ -150,7 +150,7 @@ public sealed class WhatsAppStore
         // Drafts in BUILDING or already SUBMITTED are left untouched.
         return conn.ExecuteAsync(new CommandDefinition(
             "UPDATE whatsapp_order_drafts SET status='BUILDING', quote_hash=NULL, updated_at=@Now WHERE conversation_id=@Id AND status='AWAITING_CONFIRM'",
-            new { Id = conversationId, Now = now }, tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            new { Id = conversationId, Now = now }, tx, flags: CommandFlags.Buffered, cancellationToken: ct));
     }
 
     public async Task<bool> ClaimForSubmitAsync(IDbConnection conn, IDbTransaction? tx, string draftId, string quoteHash, DateTimeOffset now, CancellationToken ct)
@@ -160,7 +160,7 @@ public sealed class WhatsAppStore
         // second submit, or an unknown draft id.
         var n = await conn.ExecuteAsync(new CommandDefinition(
             "UPDATE whatsapp_order_drafts SET status='SUBMITTED', submitted_at=@Now, updated_at=@Now WHERE id=@Id AND status='AWAITING_CONFIRM' AND quote_hash=@Hash",
-            new { Id = draftId, Hash = quoteHash, Now = now }, tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            new { Id = draftId, Hash = quoteHash, Now = now }, tx, flags: CommandFlags.Buffered, cancellationToken: ct));
         return n == 1;
     }
 
@@ -170,7 +170,7 @@ public sealed class WhatsAppStore
     {
         var existing = await conn.QuerySingleOrDefaultAsync<WhatsAppConversationRow>(new CommandDefinition(
             ConversationSelect + " WHERE tenant_id=@TenantId AND branch_id=@BranchId AND chat_key=@ChatKey",
-            new { TenantId = tenantId, BranchId = branchId, ChatKey = chatKey }, tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            new { TenantId = tenantId, BranchId = branchId, ChatKey = chatKey }, tx, flags: CommandFlags.Buffered, cancellationToken: ct));
         if (existing is not null)
         {
             // && binds tighter than ||. The update runs when a phone arrives and none is stored,
@@ -180,7 +180,7 @@ public sealed class WhatsAppStore
             {
                 await conn.ExecuteAsync(new CommandDefinition(
                     "UPDATE whatsapp_conversations SET phone_normalized=COALESCE(phone_normalized, @Phone), display_name=COALESCE(@Name, display_name) WHERE id=@Id",
-                    new { Id = existing.Id, Phone = phoneNormalized, Name = displayName }, tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+                    new { Id = existing.Id, Phone = phoneNormalized, Name = displayName }, tx, flags: CommandFlags.Buffered, cancellationToken: ct));
                 // The returned row mirrors the two COALESCEs so the caller does not need to read
                 // it back.
                 existing.PhoneNormalized = existing.PhoneNormalized ?? phoneNormalized;
@@ -193,7 +193,7 @@ public sealed class WhatsAppStore
         var id = Ulid.NewUlid(now).ToString();
         await conn.ExecuteAsync(new CommandDefinition(
             "INSERT INTO whatsapp_conversations (id, tenant_id, branch_id, chat_key, phone_normalized, display_name, created_at, updated_at)\r\nVALUES (@Id, @TenantId, @BranchId, @ChatKey, @Phone, @Name, @Now, @Now)",
-            new { Id = id, TenantId = tenantId, BranchId = branchId, ChatKey = chatKey, Phone = phoneNormalized, Name = displayName, Now = now }, tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            new { Id = id, TenantId = tenantId, BranchId = branchId, ChatKey = chatKey, Phone = phoneNormalized, Name = displayName, Now = now }, tx, flags: CommandFlags.Buffered, cancellationToken: ct));
         // Fields not listed keep the row type's defaults. UpdatedAt uses the round-trip "O"
         // pattern rather than Ts output.
         return new WhatsAppConversationRow
@@ -206,7 +206,7 @@ public sealed class WhatsAppStore
     public Task<WhatsAppConversationRow?> GetConversationAsync(IDbConnection conn, IDbTransaction? tx, string tenantId, string id, CancellationToken ct)
     {
         return conn.QuerySingleOrDefaultAsync<WhatsAppConversationRow>(new CommandDefinition(
-            ConversationSelect + " WHERE tenant_id=@TenantId AND id=@Id", new { TenantId = tenantId, Id = id }, tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            ConversationSelect + " WHERE tenant_id=@TenantId AND id=@Id", new { TenantId = tenantId, Id = id }, tx, flags: CommandFlags.Buffered, cancellationToken: ct));
     }
 
     public async Task<IReadOnlyList<WhatsAppConversationRow>> ListConversationsAsync(IDbConnection conn, string tenantId, string branchId, bool onlyNeedsStaff, int limit, CancellationToken ct)
@@ -214,7 +214,7 @@ public sealed class WhatsAppStore
         // The needs_staff clause is a fixed literal. id DESC breaks ties on updated_at so pages
         // keep a stable order.
         var sql = ConversationSelect + " WHERE tenant_id=@TenantId AND branch_id=@BranchId" + (onlyNeedsStaff ? " AND needs_staff=1" : string.Empty) + " ORDER BY updated_at DESC, id DESC LIMIT @Limit";
-        var rows = await conn.QueryListSafeAsync<WhatsAppConversationRow>(new CommandDefinition(sql, new { TenantId = tenantId, BranchId = branchId, Limit = limit }, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+        var rows = await conn.QueryListSafeAsync<WhatsAppConversationRow>(new CommandDefinition(sql, new { TenantId = tenantId, BranchId = branchId, Limit = limit }, flags: CommandFlags.Buffered, cancellationToken: ct));
         return rows;
     }
 
@@ -229,7 +229,7 @@ public sealed class WhatsAppStore
         // Desempate estable por `id` descendente — en empate exacto de created_at es
         // el mensaje más reciente insertado (ULID monotónico). Orden Ordinal sobre ULID Crockford Base32:
         // comparación bit a bit pura, consistente con CompareOrdinal en la app.
-        var rows = await conn.QueryListSafeAsync<LastMessageRow>(new CommandDefinition(sql, new { TenantId = tenantId, Ids = conversationIds.ToArray() }, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+        var rows = await conn.QueryListSafeAsync<LastMessageRow>(new CommandDefinition(sql, new { TenantId = tenantId, Ids = conversationIds.ToArray() }, flags: CommandFlags.Buffered, cancellationToken: ct));
         // A tie on MAX(created_at) returns several rows for one conversation; only the one with
         // the greatest id is kept. Conversations without messages are absent from the result.
         return rows.GroupBy(r => r.ConversationId)
@@ -244,20 +244,20 @@ public sealed class WhatsAppStore
         // change with it.
         var queued = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
             "SELECT COUNT(*) FROM whatsapp_messages m JOIN whatsapp_conversations c ON c.id = m.conversation_id\r\n WHERE c.tenant_id=@TenantId AND c.branch_id=@BranchId AND (c.chat_key LIKE '%@s.whatsapp.net' OR c.chat_key LIKE '%@lid') AND m.direction='OUT' AND m.send_status='QUEUED'",
-            new { TenantId = tenantId, BranchId = branchId }, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            new { TenantId = tenantId, BranchId = branchId }, flags: CommandFlags.Buffered, cancellationToken: ct));
         var failed = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
             "SELECT COUNT(*) FROM whatsapp_messages m JOIN whatsapp_conversations c ON c.id = m.conversation_id\r\n WHERE c.tenant_id=@TenantId AND c.branch_id=@BranchId AND (c.chat_key LIKE '%@s.whatsapp.net' OR c.chat_key LIKE '%@lid') AND m.direction='OUT' AND m.send_status='FAILED'",
-            new { TenantId = tenantId, BranchId = branchId }, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            new { TenantId = tenantId, BranchId = branchId }, flags: CommandFlags.Buffered, cancellationToken: ct));
         // needs_staff is counted for every chat kind, including the ones filtered out of the
         // message counts.
         var needsStaff = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
             "SELECT COUNT(*) FROM whatsapp_conversations WHERE tenant_id=@TenantId AND branch_id=@BranchId AND needs_staff=1",
-            new { TenantId = tenantId, BranchId = branchId }, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            new { TenantId = tenantId, BranchId = branchId }, flags: CommandFlags.Buffered, cancellationToken: ct));
         // MAX over no rows, or over only NULLs, gives NULL, so lastInbound is null for a branch
         // with no inbound message yet.
         var lastInbound = await conn.ExecuteScalarAsync<string?>(new CommandDefinition(
             "SELECT " + Ts("MAX(last_inbound_at)") + " FROM whatsapp_conversations WHERE tenant_id=@TenantId AND branch_id=@BranchId",
-            new { TenantId = tenantId, BranchId = branchId }, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            new { TenantId = tenantId, BranchId = branchId }, flags: CommandFlags.Buffered, cancellationToken: ct));
         return new WhatsAppChannelCounts(queued, failed, needsStaff, lastInbound);
     }
 
@@ -277,7 +277,7 @@ public sealed class WhatsAppStore
         // must still be won through TryClaimOutboundAsync before it is sent.
         var sql =
             $"SELECT m.id AS \"Id\", m.conversation_id AS \"ConversationId\", c.chat_key AS \"ChatKey\", m.client_message_id AS \"ClientMessageId\",\r\n       m.body AS \"Body\", {Ts("m.created_at")} AS \"CreatedAt\"\r\n  FROM whatsapp_messages m JOIN whatsapp_conversations c ON c.id = m.conversation_id\r\n WHERE m.tenant_id=@TenantId AND c.branch_id=@BranchId AND m.direction='OUT' AND m.send_status='QUEUED'\r\n   AND {RealChatFilter} AND (m.sent_at IS NULL OR m.sent_at < @Stale)\r\n ORDER BY m.created_at, m.id LIMIT @Limit";
-        var rows = await conn.QueryListSafeAsync<OutboundQueueItem>(new CommandDefinition(sql, new { TenantId = tenantId, BranchId = branchId, Stale = staleClaimBefore, Limit = limit }, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+        var rows = await conn.QueryListSafeAsync<OutboundQueueItem>(new CommandDefinition(sql, new { TenantId = tenantId, BranchId = branchId, Stale = staleClaimBefore, Limit = limit }, flags: CommandFlags.Buffered, cancellationToken: ct));
         return rows;
     }
 
@@ -289,7 +289,7 @@ public sealed class WhatsAppStore
         // that stopped mid-send.
         var n = await conn.ExecuteAsync(new CommandDefinition(
             "UPDATE whatsapp_messages SET sent_at=@Now WHERE id=@Id AND send_status='QUEUED' AND (sent_at IS NULL OR sent_at < @Stale)",
-            new { Id = messageId, Now = now, Stale = staleClaimBefore }, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            new { Id = messageId, Now = now, Stale = staleClaimBefore }, flags: CommandFlags.Buffered, cancellationToken: ct));
         return n == 1;
     }
 
@@ -298,7 +298,7 @@ public sealed class WhatsAppStore
         // Only a still-QUEUED row is released. Clearing sent_at makes it listable again at once
         // instead of after the stale window.
         return conn.ExecuteAsync(new CommandDefinition(
-            "UPDATE whatsapp_messages SET sent_at=NULL WHERE id=@Id AND send_status='QUEUED'", new { Id = messageId }, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            "UPDATE whatsapp_messages SET sent_at=NULL WHERE id=@Id AND send_status='QUEUED'", new { Id = messageId }, flags: CommandFlags.Buffered, cancellationToken: ct));
     }
 
     public Task MarkOutboundSentAsync(IDbConnection conn, string messageId, string? waMessageId, DateTimeOffset now, CancellationToken ct)
@@ -307,7 +307,7 @@ public sealed class WhatsAppStore
         // switches from claim time to the actual send time.
         return conn.ExecuteAsync(new CommandDefinition(
             "UPDATE whatsapp_messages SET send_status='SENT', wa_message_id=@WaId, sent_at=@Now, send_error=NULL WHERE id=@Id AND send_status='QUEUED'",
-            new { Id = messageId, WaId = waMessageId, Now = now }, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            new { Id = messageId, WaId = waMessageId, Now = now }, flags: CommandFlags.Buffered, cancellationToken: ct));
     }
 
     public Task MarkOutboundFailedAsync(IDbConnection conn, string messageId, string errorCode, CancellationToken ct)
@@ -316,7 +316,7 @@ public sealed class WhatsAppStore
         // characters; for example, a 75-character code is stored as its first 60.
         return conn.ExecuteAsync(new CommandDefinition(
             "UPDATE whatsapp_messages SET send_status='FAILED', send_error=@Error, sent_at=NULL WHERE id=@Id AND send_status='QUEUED'",
-            new { Id = messageId, Error = errorCode.Length > 60 ? errorCode[..60] : errorCode }, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            new { Id = messageId, Error = errorCode.Length > 60 ? errorCode[..60] : errorCode }, flags: CommandFlags.Buffered, cancellationToken: ct));
     }
 
     /// <summary>
@@ -334,7 +334,7 @@ public sealed class WhatsAppStore
                 Id = c.Id, c.PendingJson, NeedsStaff = c.NeedsStaff, c.PhoneNormalized,
                 BotPausedUntil = ParseOrNull(c.BotPausedUntil), c.PausedByUserId, c.CustomerId,
                 LastInboundAt = ParseOrNull(c.LastInboundAt), Now = now,
-            }, tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            }, tx, flags: CommandFlags.Buffered, cancellationToken: ct));
     }
 
     /// <summary>Devuelve true si el mensaje entrante se insertó (false = duplicado de wa_message_id).</summary>
@@ -345,7 +345,7 @@ public sealed class WhatsAppStore
         // after an earlier one, which LastMessagesAsync relies on.
         var n = await conn.ExecuteAsync(new CommandDefinition(
             "INSERT INTO whatsapp_messages (id, tenant_id, conversation_id, direction, author, wa_message_id, kind, body, created_at)\r\nVALUES (@Id, @TenantId, @ConversationId, 'IN', @Author, @WaId, @Kind, @Body, @Now)\r\nON CONFLICT (conversation_id, wa_message_id) WHERE wa_message_id IS NOT NULL DO NOTHING",
-            new { Id = NextMessageId(now), TenantId = c.TenantId, ConversationId = c.Id, Author = author, WaId = waMessageId, Kind = kind, Body = body, Now = now }, tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            new { Id = NextMessageId(now), TenantId = c.TenantId, ConversationId = c.Id, Author = author, WaId = waMessageId, Kind = kind, Body = body, Now = now }, tx, flags: CommandFlags.Buffered, cancellationToken: ct));
         return n == 1;
     }
 
@@ -358,13 +358,13 @@ public sealed class WhatsAppStore
         var id = NextMessageId(now);
         var n = await conn.ExecuteAsync(new CommandDefinition(
             "INSERT INTO whatsapp_messages (id, tenant_id, conversation_id, direction, author, client_message_id, kind, body, send_status, created_at)\r\nVALUES (@Id, @TenantId, @ConversationId, 'OUT', @Author, @ClientId, 'text', @Body, 'QUEUED', @Now)\r\nON CONFLICT (tenant_id, client_message_id) WHERE client_message_id IS NOT NULL DO NOTHING",
-            new { Id = id, TenantId = tenantId, ConversationId = conversationId, Author = author, ClientId = clientId, Body = body, Now = now }, tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            new { Id = id, TenantId = tenantId, ConversationId = conversationId, Author = author, ClientId = clientId, Body = body, Now = now }, tx, flags: CommandFlags.Buffered, cancellationToken: ct));
         // A duplicate returns null and leaves the conversation's timestamps unchanged.
         if (n == 0) return null;
         // Bumping updated_at moves the conversation to the top of ListConversationsAsync. It
         // shares the caller's transaction with the insert.
         await conn.ExecuteAsync(new CommandDefinition(
-            "UPDATE whatsapp_conversations SET last_outbound_at=@Now, updated_at=@Now WHERE id=@Id", new { Id = conversationId, Now = now }, tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            "UPDATE whatsapp_conversations SET last_outbound_at=@Now, updated_at=@Now WHERE id=@Id", new { Id = conversationId, Now = now }, tx, flags: CommandFlags.Buffered, cancellationToken: ct));
         return id;
     }
 
@@ -372,7 +372,7 @@ public sealed class WhatsAppStore
     {
         // Sorting newest first lets LIMIT keep the latest messages.
         var sql = "SELECT id AS \"Id\", conversation_id AS \"ConversationId\", direction AS \"Direction\", author AS \"Author\",\r\n       wa_message_id AS \"WaMessageId\", client_message_id AS \"ClientMessageId\", kind AS \"Kind\", body AS \"Body\",\r\n       send_status AS \"SendStatus\", " + Ts("created_at") + " AS \"CreatedAt\"\r\n  FROM whatsapp_messages WHERE tenant_id=@TenantId AND conversation_id=@ConversationId\r\n ORDER BY created_at DESC, id DESC LIMIT @Limit";
-        var rows = await conn.QueryListSafeAsync<WhatsAppMessageRow>(new CommandDefinition(sql, new { TenantId = tenantId, ConversationId = conversationId, Limit = limit }, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+        var rows = await conn.QueryListSafeAsync<WhatsAppMessageRow>(new CommandDefinition(sql, new { TenantId = tenantId, ConversationId = conversationId, Limit = limit }, flags: CommandFlags.Buffered, cancellationToken: ct));
         rows.Reverse();
         return rows;
     }
@@ -384,20 +384,20 @@ public sealed class WhatsAppStore
         // QuerySingleOrDefaultAsync throws when more than one row matches. A conversation must
         // therefore never hold more than one draft in BUILDING or AWAITING_CONFIRM.
         return conn.QuerySingleOrDefaultAsync<WhatsAppDraftRow>(new CommandDefinition(
-            DraftSelect + " WHERE conversation_id=@ConversationId AND status IN ('BUILDING','AWAITING_CONFIRM')", new { ConversationId = conversationId }, tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            DraftSelect + " WHERE conversation_id=@ConversationId AND status IN ('BUILDING','AWAITING_CONFIRM')", new { ConversationId = conversationId }, tx, flags: CommandFlags.Buffered, cancellationToken: ct));
     }
 
     public Task<WhatsAppDraftRow?> GetDraftAsync(IDbConnection conn, IDbTransaction? tx, string draftId, CancellationToken ct)
     {
         return conn.QuerySingleOrDefaultAsync<WhatsAppDraftRow>(new CommandDefinition(
-            DraftSelect + " WHERE id=@Id", new { Id = draftId }, tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            DraftSelect + " WHERE id=@Id", new { Id = draftId }, tx, flags: CommandFlags.Buffered, cancellationToken: ct));
     }
 
     public async Task<WhatsAppDraftRow?> GetLastSubmittedDraftAsync(IDbConnection conn, IDbTransaction? tx, string conversationId, CancellationToken ct)
     {
         // id DESC breaks ties on submitted_at.
         var rows = await conn.QueryListSafeAsync<WhatsAppDraftRow>(new CommandDefinition(
-            DraftSelect + " WHERE conversation_id=@ConversationId AND status='SUBMITTED' ORDER BY submitted_at DESC, id DESC LIMIT 1", new { ConversationId = conversationId }, tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            DraftSelect + " WHERE conversation_id=@ConversationId AND status='SUBMITTED' ORDER BY submitted_at DESC, id DESC LIMIT 1", new { ConversationId = conversationId }, tx, flags: CommandFlags.Buffered, cancellationToken: ct));
         return rows.FirstOrDefault();
     }
 
@@ -406,7 +406,7 @@ public sealed class WhatsAppStore
         var id = Ulid.NewUlid(now).ToString();
         await conn.ExecuteAsync(new CommandDefinition(
             "INSERT INTO whatsapp_order_drafts (id, tenant_id, branch_id, conversation_id, status, lines_json, created_at, updated_at)\r\nVALUES (@Id, @TenantId, @BranchId, @ConversationId, 'BUILDING', '[]', @Now, @Now)",
-            new { Id = id, TenantId = c.TenantId, BranchId = c.BranchId, ConversationId = c.Id, Now = now }, tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            new { Id = id, TenantId = c.TenantId, BranchId = c.BranchId, ConversationId = c.Id, Now = now }, tx, flags: CommandFlags.Buffered, cancellationToken: ct));
         // Only id, conversation and UpdatedAt are set here. SaveDraftAsync writes every column
         // from the row, so the other fields, left at the row type's defaults, would replace what
         // the insert stored, including status and lines_json.
@@ -426,7 +426,7 @@ public sealed class WhatsAppStore
                 Id = d.Id, d.Status, d.LinesJson, d.Fulfillment, d.DeliveryZoneId, d.AddressText,
                 AddressConfirmed = d.AddressConfirmed, d.PaymentMethod, PickupMinutes = d.PickupMinutes, d.QuoteHash, QuoteTotal = d.QuoteTotal,
                 d.OnlineOrderId, Now = now,
-            }, tx, commandFlags: CommandFlags.Buffered, cancellationToken: ct));
+            }, tx, flags: CommandFlags.Buffered, cancellationToken: ct));
     }
 
     /// <summary>
