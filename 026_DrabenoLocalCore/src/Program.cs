@@ -305,7 +305,10 @@ builder.Services.AddSingleton<SqlDialect>(dialect);
 builder.Services.AddSingleton<IDbConnectionFactory>(dbFactory);
 builder.Services.AddSingleton<TimeProvider>(TimeProvider.System);
 var migrationsRoot = Path.Combine(AppContext.BaseDirectory, "Migrations");
-builder.Services.AddSingleton<Drabeno.LocalCore.Infrastructure.IBackupService>(sp => new PostgresBackupService(
+// The backup is PostgreSQL's (pg_dump); on SQLite there is none and callers report so.
+builder.Services.AddSingleton<Drabeno.LocalCore.Infrastructure.IBackupService>(sp => provider != DatabaseProviderSelector.Postgres
+    ? new NoBackupService()
+    : new PostgresBackupService(
     connectionString,
     appDataPaths,
     sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<PostgresBackupService>>()));
@@ -376,6 +379,7 @@ builder.Services.AddSingleton<ILicenseDocumentVerifier, LicenseDocumentVerifier>
 builder.Services.AddSingleton<ILicensePolicyService, LicensePolicyService>();
 builder.Services.AddSingleton<ILicenseRefreshService, LicenseRefreshService>();
 builder.Services.AddHostedService<LicenseRefreshBackgroundService>();
+builder.Services.AddHostedService<LicenseHeartbeatBackgroundService>();
 builder.Services.AddSingleton<IModuleEntitlementService, ModuleEntitlementService>();
 builder.Services.AddSingleton<IDeviceCredentialStore, DeviceCredentialStore>();
 builder.Services.AddSingleton<LicenseHeartbeatTrigger>();
@@ -392,7 +396,7 @@ builder.Services.AddSingleton<ILicenseActivationService>(sp => new OfflineLicens
 
 // Auth: "BearerToken" oturumu; her izin kodu aynı adlı bir yetki politikasıdır. AllowAnonymous
 // işaretli olmayan uçlar oturum ister.
-builder.Services.AddAuthentication(BearerTokenDefaults.AuthenticationScheme).AddBearerToken();
+builder.Services.AddAuthentication(BearerTokenDefaults.AuthenticationScheme).AddBearerToken(o => o.BearerTokenExpiration = TimeSpan.FromMinutes(30));
 builder.Services.AddAuthorization(options =>
 {
     foreach (var permission in Permissions.All)
@@ -573,13 +577,12 @@ builder.Services.AddHostedService<Drabeno.LocalCore.CloudSync.CommandPullWorker>
 // Restoran adisyonları: adisyon başına yazma kilidi (RunCheckMutationAsync bunu DI'dan alır).
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Restaurant.CheckMutationGate>();
 
-// e-Belge + satış: satış servisi ve satışın kullandığı e-Belge parçaları (gönderici/işçi derlenmediğinden kayıtlı değil).
-builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.EInvoiceSettingsStore>();
-builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.EInvoiceSaleChannel>();
-builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.SaleEInvoiceDocumentStore>();
-builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.EInvoiceJobStore>();
-builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.EInvoiceWorkerSignal>();
-builder.Services.AddSingleton<global::Drabeno.LocalCore.EInvoice.SaleEInvoiceService>();
+// e-Belge + satış: satış servisi, e-Belge ayarları, eConnect istemcisi, seri, gönderici ve işçi (AddEInvoice);
+// satışın e-Belge okuma/yeniden gönderim/dosya uçları satış detayıyla aynı izni (report.view) ister.
+global::Drabeno.LocalCore.EInvoice.EInvoiceServiceRegistration.AddEInvoice(builder);
+builder.Services.AddAuthorization(options => options.AddPolicy(
+    global::Drabeno.LocalCore.EInvoice.SaleEInvoiceEndpoints.ReadPolicy,
+    policy => policy.RequireAssertion(ctx => Permissions.Has(ctx.User, Permissions.ReportView))));
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.SalesService>();
 
 // Katalog: ürün/kategori/stok/fiyat uçlarının servisleri (görsel eşleştirme, merkez katalog, terazi kuyruğu).
@@ -602,8 +605,15 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Labels.SaleLabels.SaleLa
 builder.Services.AddHostedService<global::Drabeno.LocalCore.Labels.SaleLabels.SaleLabelProcessor>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Printing.PostPaymentKitchenTrigger>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.RetailPackageOrderService>();
-builder.Services.AddSingleton<global::Drabeno.LocalCore.FieldSales.FieldSalesAuditService>();
-builder.Services.AddSingleton<global::Drabeno.LocalCore.FieldSales.FieldSalesConversionService>();
+// Saha satış servisleri (denetim ve siparişten satışa dönüşüm dahil) tek kayıt noktasından.
+builder.AddFieldSalesModule();
+// LAN dinleyicilerinin çalışma bilgisi: yukarıdaki Kestrel port ayarlarının aynısı (şu an düz HTTP).
+builder.Services.AddSingleton(new global::Drabeno.LocalCore.Restaurant.WaiterLanRuntimeInfo(waiterLanEnabled, waiterLanPort, TlsEnabled: false));
+builder.Services.AddSingleton(new FieldSalesLanRuntimeInfo(fieldSalesLanPort > 0, fieldSalesLanPort, TlsEnabled: false));
+builder.Services.AddSingleton(new HandheldTlsInfo(CertSha256: null));
+builder.Services.AddSingleton<HandheldService>();
+// Saha satış erişim durumu bağlantı köprüsünün durumunu da okur (köprü kaydı da TryAdd ile ekler).
+Microsoft.Extensions.DependencyInjection.Extensions.ServiceCollectionDescriptorExtensions.TryAddSingleton<global::Drabeno.LocalCore.Bridge.BridgeState>(builder.Services);
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.CardRefundGateway>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.ReturnsService>();
 
@@ -618,18 +628,41 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.Providers.Provide
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.RestaurantOrderBridge>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineOrderEventBus>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMarketplaceService>();
+// Online pazar yeri uçları (/online/*): merkez (hub) bağlantı ayarı ve marka listesi açılışta okunur.
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineItemsChangeService>();
+var onlineHubConnectionStore = new global::Drabeno.LocalCore.Online.OnlineHubConnectionStore(appDataPaths);
+onlineHubConnectionStore.Load(out var onlineHubProfile);
+var onlineHubBrandStore = new global::Drabeno.LocalCore.Online.OnlineHubBrandStore(appDataPaths);
+var (onlineGatewayOptions, onlineHubBootState) = global::Drabeno.LocalCore.Online.OnlineHubGatewayResolver.Resolve(
+    builder.Configuration, onlineHubProfile, onlineHubBrandStore.Load());
+builder.Services.AddSingleton(onlineHubConnectionStore);
+builder.Services.AddSingleton(onlineHubBrandStore);
+builder.Services.AddSingleton(onlineHubBootState);
+builder.Services.AddHttpClient("OnlineGateway");
+builder.Services.AddSingleton(onlineGatewayOptions);
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineHubChannelsClient>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMappingWizardService>();
+// Design-time tasarım/test: gerçek HTTP olmadan örnek pazar (appsettings/ortam); hub sağlayıcıları kod başına bir tane.
+if (builder.Configuration.GetValue<bool>("OnlineMarketplace:Mock:Enabled") || builder.Environment.IsDevelopment()
+    || builder.Environment.IsEnvironment("Testing"))
+    builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.Providers.IOnlineMarketplaceProvider, global::Drabeno.LocalCore.Online.Providers.MockFoodProvider>();
+foreach (var code in global::Drabeno.LocalCore.Online.Providers.HubCanonicalProvider.ResolveProviderCodes(
+             builder.Configuration["OnlineMarketplace:Hub:ProviderCodes"], onlineGatewayOptions.Enabled))
+    builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.Providers.IOnlineMarketplaceProvider>(new global::Drabeno.LocalCore.Online.Providers.HubCanonicalProvider(code));
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineQueueSignal>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Catalog.ProductSoldOutService>();
 
-// Restaurant + Ordering: QR menu publishing, open-check snapshots, QR pending timeout
+// Restaurant + Ordering: QR menu publishing, open-check snapshots, table-history timelines, QR pending timeout
 builder.Services.AddSingleton<Drabeno.LocalCore.Restaurant.QrMenuPublishSignal>();
 builder.Services.AddSingleton<Drabeno.LocalCore.Restaurant.QrMenuCloudPublisher>();
 builder.Services.AddSingleton<Drabeno.LocalCore.Restaurant.OpenCheckSnapshotPublisher>();
+builder.Services.AddSingleton<Drabeno.LocalCore.Restaurant.TableHistoryCloudPublisher>();
 builder.Services.AddSingleton<Drabeno.LocalCore.Ordering.CartQuoteService>();
 builder.Services.AddSingleton<Drabeno.LocalCore.Ordering.ProductAliasStore>();
 builder.Services.AddSingleton<Drabeno.LocalCore.Restaurant.WaiterPresenceTracker>();
 builder.Services.AddHostedService<Drabeno.LocalCore.Restaurant.QrMenuPublishWorker>();
 builder.Services.AddHostedService<Drabeno.LocalCore.Restaurant.OpenCheckSnapshotWorker>();
+builder.Services.AddHostedService<Drabeno.LocalCore.Restaurant.TableHistoryCloudWorker>();
 builder.Services.AddHostedService<Drabeno.LocalCore.Restaurant.QrPendingTimeoutWorker>();
 // Stok/satın alma/kasa/gider/eğitim (Warehouses, Treasury, Gider, Training): eğitim deposu ve zayi okuma politikası
 // (kasa izinleri Permissions.All ile zaten politikadır).
@@ -685,6 +718,7 @@ builder.Services.AddHttpClient("CloudSync");
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.CloudActivationService>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.OutboxSyncRepository>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.SyncReconcileRepository>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.FiscalPendingCountCache>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.PatronUserPasswordChangedHandler>();
 // Etiketli terazi (Scale/PriceLabel): cihaz, atama ve senkron işi depoları, Rongta sağlayıcı fabrikası.
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleDeviceRepository>();
@@ -1081,6 +1115,8 @@ startupLog.LogInformation("LocalCore static content root: {Root}", Path.Combine(
 startupLog.LogInformation("LAN base URL (other devices): {Url}", app.Configuration["LocalCore:LanBaseUrl"] ?? "http://0.0.0.0:5181");
 
 app.MapSetupEndpoints();
+global::Drabeno.LocalCore.EInvoice.EInvoiceSettingsEndpoints.MapEInvoiceSettingsEndpoints(app);
+global::Drabeno.LocalCore.EInvoice.SaleEInvoiceEndpoints.MapSaleEInvoiceEndpoints(app);
 app.MapAuthEndpoints();
 app.MapCashierSwitchEndpoints();
 // Depo kataloğu; değişiklik uçları LicenseGuardFilter(ModifyProducts) taşır.
@@ -1134,7 +1170,6 @@ global::Drabeno.LocalCore.Purchasing.AlisFaturasiEndpointRouteBuilderExtensions.
 global::Drabeno.LocalCore.Warehouses.StockCountEndpointRouteBuilderExtensions.MapStockCountSessionEndpoints(app);
 global::Drabeno.LocalCore.Warehouses.StockTransferEndpointRouteBuilderExtensions.MapStockTransferEndpoints(app);
 global::Drabeno.LocalCore.ProCari.ProCariEndpointRouteBuilderExtensions.MapProCariEndpoints(app);
-global::Drabeno.LocalCore.ProCari.ProCariReportEndpoints.MapProCariReportEndpoints(app);
 global::Drabeno.LocalCore.Cari.CariSpreadsheetEndpoints.MapCariSpreadsheetEndpoints(app);
 global::Drabeno.LocalCore.Catalog.ProductSoldOutEndpoints.MapProductSoldOutEndpoints(app);
 global::Drabeno.LocalCore.Warehouses.StockLotEndpointRouteBuilderExtensions.MapStockLotEndpoints(app);
@@ -1158,12 +1193,13 @@ Drabeno.LocalCore.Restaurant.RestaurantWaiterEndpoints.MapRestaurantWaiterEndpoi
 Drabeno.LocalCore.Restaurant.RestaurantKdsEndpoints.MapRestaurantKdsEndpoints(app);
 Drabeno.LocalCore.Restaurant.RestaurantHappyHourEndpoints.MapRestaurantHappyHourEndpoints(app);
 Drabeno.LocalCore.Restaurant.RestaurantAggregatorEndpoints.MapRestaurantAggregatorEndpoints(app);
-Drabeno.LocalCore.Restaurant.RestaurantQrOrderInboxEndpoints.MapRestaurantQrOrderInboxEndpoints(app);
+// QR yapılandırmaları ve misafir uçları; QR menü, sipariş gelen kutusu ve uzak erişim uçlarını da eşler.
+Drabeno.LocalCore.Restaurant.RestaurantQrEndpoints.MapRestaurantQrEndpoints(app);
 Drabeno.LocalCore.Restaurant.QrMenuBranding.MapRestaurantQrBrandingEndpoints(app);
-Drabeno.LocalCore.Restaurant.RestaurantQrRemoteAccessEndpoints.MapRestaurantQrRemoteAccessEndpoints(app);
 Drabeno.LocalCore.Restaurant.RestaurantReservationEndpoints.MapRestaurantReservationEndpoints(app);
 Drabeno.LocalCore.Restaurant.RestaurantDeliveryZoneEndpoints.MapRestaurantDeliveryZoneEndpoints(app);
 Drabeno.LocalCore.Restaurant.RestaurantReportsEndpoints.MapRestaurantReportsEndpoints(app);
+Drabeno.LocalCore.Restaurant.RestaurantTableHistoryEndpoints.MapRestaurantTableHistoryEndpoints(app);
 Drabeno.LocalCore.Restaurant.RestaurantLoyaltyEndpoints.MapRestaurantLoyaltyEndpoints(app);
 Drabeno.LocalCore.Restaurant.CancelReasonEndpointRouteBuilderExtensions.MapCancelReasonEndpoints(app);
 Drabeno.LocalCore.Restaurant.IkramReasonEndpointRouteBuilderExtensions.MapIkramReasonEndpoints(app);
@@ -1185,6 +1221,11 @@ global::Drabeno.LocalCore.Loyalty.LoyaltyPlatformEndpoints.MapLoyaltyPlatformEnd
 global::Drabeno.LocalCore.Loyalty.LoyaltyRedeemEndpoints.MapLoyaltyRedeemEndpoints(app);
 global::Drabeno.LocalCore.Notifications.PosNotificationEndpoints.MapPosNotificationEndpoints(app);
 global::Drabeno.LocalCore.Courier.CourierEndpointRouteBuilderExtensions.MapCourierEndpoints(app);
+// Saha satış (/field-sales/*, /field-sales-access/*), kurye uygulaması (/courier-app/*) ve el terminali (/handheld/*) uçları.
+app.MapFieldSalesEndpoints();
+app.MapFieldSalesAccessEndpoints();
+global::Drabeno.LocalCore.Courier.CourierAppEndpointRouteBuilderExtensions.MapCourierAppEndpoints(app);
+app.MapHandheldEndpoints();
 // CatalogX: fiyat kampanyaları, sektör hazır paketleri, arayan numara, merkez katalog önerileri
 global::Drabeno.LocalCore.Catalog.Campaigns.PriceCampaignEndpointRouteBuilderExtensions.MapPriceCampaignEndpoints(app);
 global::Drabeno.LocalCore.SectorTemplates.SectorTemplateEndpointRouteBuilderExtensions.MapSectorTemplateEndpoints(app);
@@ -1202,6 +1243,35 @@ global::Drabeno.LocalCore.Pos.PosQuickProductEndpointRouteBuilderExtensions.MapP
 global::Drabeno.LocalCore.Pos.SaleInfoTicketEndpointRouteBuilderExtensions.MapSaleInfoTicketEndpoints(app);
 global::Drabeno.LocalCore.Pos.PosInventoryDocumentEndpointRouteBuilderExtensions.MapPosInventoryDocumentEndpoints(app);
 global::Drabeno.LocalCore.Scale.PriceLabel.PriceLabelScaleEndpointRouteBuilderExtensions.MapPriceLabelScaleEndpoints(app);
+// Kasa ayarları ve satış yardımcıları: park edilen satışlar ve şube satış ayarları, ödenmez kişiler, not hazırları,
+// hızlı seçim düzeni, çalışma/terminal ayarları, terminal kimliği ve modları, barkod/PLU ile ürün, satış etiketleri,
+// tartılı ürün barkodu, hazırlık fişi yeniden basımı, gün sonu ayarları, gönderim kuyruğu durumu (/sync/status).
+global::Drabeno.LocalCore.Pos.ParkedSales.ParkedSaleEndpointRouteBuilderExtensions.MapParkedSaleEndpoints(app);
+global::Drabeno.LocalCore.Sales.OdenmezKisiEndpointRouteBuilderExtensions.MapOdenmezKisiEndpoints(app);
+global::Drabeno.LocalCore.Pos.NotePresetEndpointRouteBuilderExtensions.MapNotePresetEndpoints(app);
+global::Drabeno.LocalCore.Pos.PosQuickPickLayoutEndpointRouteBuilderExtensions.MapPosQuickPickLayoutEndpoints(app);
+global::Drabeno.LocalCore.Pos.PosRuntimeSettingsEndpointRouteBuilderExtensions.MapPosRuntimeSettingsEndpoints(app);
+global::Drabeno.LocalCore.Pos.PosTerminalSettingsEndpointRouteBuilderExtensions.MapPosTerminalSettingsEndpoints(app);
+global::Drabeno.LocalCore.Pos.PosTerminalIdentityEndpointRouteBuilderExtensions.MapPosTerminalIdentityEndpoints(app);
+global::Drabeno.LocalCore.TerminalModes.TerminalModeEndpoints.MapTerminalModeEndpoints(app);
+global::Drabeno.LocalCore.Catalog.ProductLookupEndpointRouteBuilderExtensions.MapProductLookupEndpoints(app);
+global::Drabeno.LocalCore.Labels.SaleLabels.SaleLabelEndpointRouteBuilderExtensions.MapSaleLabelEndpoints(app);
+global::Drabeno.LocalCore.Catalog.WeightedProductBarcodeSettingsEndpoints.MapWeightedProductBarcodeSettingsEndpoints(app);
+global::Drabeno.LocalCore.Printing.PreparationReprintEndpointExtensions.MapPreparationReprintEndpoints(app);
+global::Drabeno.LocalCore.DayEnd.DayEndSettingsStore.MapDayEndSettingsEndpoints(app);
+global::Drabeno.LocalCore.Endpoints.OutboxStatusEndpointRouteBuilderExtensions.MapOutboxStatusEndpoints(app);
+// Ürün ayrıntıları: varyantlar, menü ayrıntıları, yerel ve hazır ürün görselleri; şişe profilleri (bar sayımı);
+// veri yönetimi (yedek, satış/ürün temizliği, fabrika ayarları).
+global::Drabeno.LocalCore.Catalog.ProductVariantEndpointRouteBuilderExtensions.MapProductVariantEndpoints(app);
+global::Drabeno.LocalCore.Catalog.ProductMenuDetailsEndpoints.MapProductMenuDetailsEndpoints(app);
+global::Drabeno.LocalCore.Catalog.ImageMatching.LocalProductImageEndpointRouteBuilderExtensions.MapLocalProductImageEndpoints(app);
+global::Drabeno.LocalCore.Catalog.ImageMatching.ProductImageCatalogEndpointRouteBuilderExtensions.MapProductImageCatalogEndpoints(app);
+global::Drabeno.LocalCore.Warehouses.BottleProfiles.MapBottleProfileEndpoints(app);
+global::Drabeno.LocalCore.DataManagement.DataManagementEndpointRouteBuilderExtensions.MapDataManagementEndpoints(app);
+// Modül grupları (ModuleRegistry): reçete/stok, müşteri ekranı, online pazar yeri.
+global::Drabeno.LocalCore.Restaurant.Recipes.RecipeEndpoints.MapRecipeEndpoints(app.MapModuleGroup("recete_stok"));
+global::Drabeno.LocalCore.CustomerDisplay.CustomerDisplayEndpointRouteBuilderExtensions.MapCustomerDisplayEndpoints(app.MapModuleGroup("musteri_ekrani"));
+global::Drabeno.LocalCore.Online.OnlineMarketplaceEndpoints.MapOnlineMarketplaceEndpoints(app.MapModuleGroup("online_pazar"));
 // Patron uygulaması: teknisyen (/technical/patron) ve servis uçları (/internal/patron), ajan uçları,
 // yapay zekâ stok girişi (/internal/patron/stock-ai) ve faturadan stok (/internal/patron/invoice-import).
 Drabeno.LocalCore.Patron.PatronInternalEndpointRouteBuilderExtensions.MapPatronInternalEndpoints(app);
