@@ -651,6 +651,34 @@ foreach (var code in global::Drabeno.LocalCore.Online.Providers.HubCanonicalProv
     builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.Providers.IOnlineMarketplaceProvider>(new global::Drabeno.LocalCore.Online.Providers.HubCanonicalProvider(code));
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineQueueSignal>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Catalog.ProductSoldOutService>();
+// Online pazar yeri işçileri (hub anahtar denetimi, giden/gelen kuyruk, otomatik durum, çekme, günlük kanal özeti;
+// PostgreSQL'de bildirim dinleyicisi) ve WhatsApp siparişi (konuşma motoru, yan süreç gözetmeni, bileşen güncelleyici).
+builder.Services.AddSingleton<global::Drabeno.LocalCore.TerminalModes.OnlineWorkerOwnership>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineUnmappedStockService>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.IOnlineHubKeyVerifier, global::Drabeno.LocalCore.Online.OnlineHubKeyVerifier>();
+builder.Services.AddHostedService<global::Drabeno.LocalCore.Online.OnlineOutboxWorker>();
+if (ReferenceEquals(dialect, SqlDialect.Postgres))
+    builder.Services.AddHostedService<global::Drabeno.LocalCore.Online.OnlinePgNotificationListener>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineAutoStatusWorker>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<global::Drabeno.LocalCore.Online.OnlineAutoStatusWorker>());
+builder.Services.AddHostedService<global::Drabeno.LocalCore.Online.OnlineMarketplacePullWorker>();
+builder.Services.AddHostedService<global::Drabeno.LocalCore.Online.OnlineChannelDailyStatsWorker>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineInboxProcessor>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<global::Drabeno.LocalCore.Online.OnlineInboxProcessor>());
+builder.Services.AddSingleton<global::Drabeno.LocalCore.WhatsApp.WhatsAppStore>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.WhatsApp.WhatsAppOrderNotifier>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.WhatsApp.ConversationEngine>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.Providers.IOnlineMarketplaceProvider, global::Drabeno.LocalCore.WhatsApp.WhatsAppMarketplaceProvider>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.WhatsApp.WhatsAppSidecarState>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.WhatsApp.WhatsAppSidecarKeyStore>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.WhatsApp.WhatsAppBridge>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.WhatsApp.IWhatsAppSidecarLauncher, global::Drabeno.LocalCore.WhatsApp.WhatsAppSidecarProcessLauncher>();
+builder.Services.AddHostedService<global::Drabeno.LocalCore.WhatsApp.WhatsAppSidecarSupervisor>();
+builder.Services.AddHttpClient("wa-component", c => c.Timeout = TimeSpan.FromMinutes(15));
+builder.Services.AddSingleton<global::Drabeno.LocalCore.WhatsApp.WhatsAppComponentUpdater>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Components.IComponentInventory>(sp =>
+    sp.GetRequiredService<global::Drabeno.LocalCore.WhatsApp.WhatsAppComponentUpdater>());
+builder.Services.AddHostedService(sp => sp.GetRequiredService<global::Drabeno.LocalCore.WhatsApp.WhatsAppComponentUpdater>());
 
 // Restaurant + Ordering: QR menu publishing, open-check snapshots, table-history timelines, QR pending timeout
 builder.Services.AddSingleton<Drabeno.LocalCore.Restaurant.QrMenuPublishSignal>();
@@ -1272,6 +1300,9 @@ global::Drabeno.LocalCore.DataManagement.DataManagementEndpointRouteBuilderExten
 global::Drabeno.LocalCore.Restaurant.Recipes.RecipeEndpoints.MapRecipeEndpoints(app.MapModuleGroup("recete_stok"));
 global::Drabeno.LocalCore.CustomerDisplay.CustomerDisplayEndpointRouteBuilderExtensions.MapCustomerDisplayEndpoints(app.MapModuleGroup("musteri_ekrani"));
 global::Drabeno.LocalCore.Online.OnlineMarketplaceEndpoints.MapOnlineMarketplaceEndpoints(app.MapModuleGroup("online_pazar"));
+global::Drabeno.LocalCore.Online.OnlineHubConnectionEndpoints.MapOnlineHubConnectionEndpoints(app);
+global::Drabeno.LocalCore.Online.OnlineSetupEndpoints.MapOnlineSetupEndpoints(app);
+global::Drabeno.LocalCore.WhatsApp.WhatsAppEndpoints.MapWhatsAppEndpoints(app);
 // Patron uygulaması: teknisyen (/technical/patron) ve servis uçları (/internal/patron), ajan uçları,
 // yapay zekâ stok girişi (/internal/patron/stock-ai) ve faturadan stok (/internal/patron/invoice-import).
 Drabeno.LocalCore.Patron.PatronInternalEndpointRouteBuilderExtensions.MapPatronInternalEndpoints(app);
