@@ -78,23 +78,30 @@ var callerIdLanPort = builder.Configuration.GetValue<int>("CallerId:ListenPort",
 // With no FieldSales:Port setting this is 0. No listener is opened and, since no connection has
 // local port 0, the field-sales LAN middleware passes every request through.
 var fieldSalesLanPort = builder.Configuration.GetValue<int>("FieldSales:Port");
+// Garson ve saha satış LAN dinleyicileri TLS açıkken (varsayılan) HTTPS; sertifika veri klasöründe bir kez üretilir.
+var waiterTlsCert = WaiterTlsCertificate.LoadOrNull(builder.Configuration, appDataPaths);
+var fieldSalesTlsCert = WaiterTlsCertificate.LoadFieldSalesOrNull(builder.Configuration, appDataPaths);
 // Client kasa dinleyicisi: sertifika yalnız ClientMode:Listener:Enabled açıkken yüklenir; yoksa port açılmaz.
 var clientTlsCert = ClientTlsCertificate.LoadOrNull(builder.Configuration, appDataPaths);
 var clientListenerPort = builder.Configuration.GetValue<int?>("ClientMode:Port") ?? Drabeno.LocalCore.ClientMode.ClientListenerInfo.DefaultPort;
 // Because endpoints are declared here in code, Kestrel listens on these and ignores URLs from
 // configuration or environment. Port 7793 is always bound, and so is the caller-id port. The
 // waiter port is bound only when its listener is enabled, and the field-sales port only when it is
-// above zero.
+// above zero; each over HTTPS when its certificate loaded (TLS on), plain HTTP otherwise.
 builder.WebHost.ConfigureKestrel(options =>
 {
-    if (waiterLanEnabled)
+    if (waiterTlsCert is not null)
+        options.Listen(System.Net.IPAddress.Any, waiterLanPort, listen => listen.UseHttps(waiterTlsCert));
+    else if (waiterLanEnabled)
         options.ListenAnyIP(waiterLanPort);
 
     // Ayrı caller-id listener. LAN middleware (aşağıda) bu porttan yalnızca
     // /caller-id/device + /health/live'ı açar.
     options.ListenAnyIP(callerIdLanPort);
 
-    if (fieldSalesLanPort > 0)
+    if (fieldSalesTlsCert is not null)
+        options.Listen(System.Net.IPAddress.Any, fieldSalesLanPort, listen => listen.UseHttps(fieldSalesTlsCert));
+    else if (fieldSalesLanPort > 0)
         options.ListenAnyIP(fieldSalesLanPort);
 
     options.ListenAnyIP(7793);
@@ -673,10 +680,10 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Printing.PostPaymentKitc
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.RetailPackageOrderService>();
 // Saha satış servisleri (denetim ve siparişten satışa dönüşüm dahil) tek kayıt noktasından.
 builder.AddFieldSalesModule();
-// LAN dinleyicilerinin çalışma bilgisi: yukarıdaki Kestrel port ayarlarının aynısı (şu an düz HTTP).
-builder.Services.AddSingleton(new global::Drabeno.LocalCore.Restaurant.WaiterLanRuntimeInfo(waiterLanEnabled, waiterLanPort, TlsEnabled: false));
-builder.Services.AddSingleton(new FieldSalesLanRuntimeInfo(fieldSalesLanPort > 0, fieldSalesLanPort, TlsEnabled: false));
-builder.Services.AddSingleton(new HandheldTlsInfo(CertSha256: null));
+// LAN dinleyicilerinin çalışma bilgisi: yukarıdaki Kestrel port ayarlarının aynısı.
+builder.Services.AddSingleton(new global::Drabeno.LocalCore.Restaurant.WaiterLanRuntimeInfo(waiterLanEnabled, waiterLanPort, TlsEnabled: waiterTlsCert is not null));
+builder.Services.AddSingleton(new FieldSalesLanRuntimeInfo(fieldSalesLanPort > 0, fieldSalesLanPort, TlsEnabled: fieldSalesTlsCert is not null));
+builder.Services.AddSingleton(new HandheldTlsInfo(waiterTlsCert is null ? null : WaiterTlsCertificate.Fingerprint(waiterTlsCert)));
 builder.Services.AddSingleton<HandheldService>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.CardRefundGateway>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.ReturnsService>();

@@ -21,6 +21,18 @@ public static class WaiterTlsCertificate
     // RFC 5280 SubjectAlternativeName extension OID.
     private const string SubjectAltNameOid = "2.5.29.17";
 
+    /// <summary>Garson LAN dinleyicisi kapalıysa (Waiter:EnableLanListener) ya da TLS kapalıysa (Waiter:Tls:Enabled) null; değilse kalıcı sertifika.</summary>
+    public static X509Certificate2? LoadOrNull(IConfiguration config, IAppDataPaths paths) =>
+        config.GetValue<bool>("Waiter:EnableLanListener") && config.GetValue("Waiter:Tls:Enabled", true)
+            ? LoadOrCreate(Path.Combine(paths.DataDirectory, "waiter-tls"))
+            : null;
+
+    /// <summary>Saha satış portu yoksa (FieldSales:Port) ya da TLS kapalıysa (FieldSales:Tls:Enabled) null; değilse kalıcı sertifika.</summary>
+    public static X509Certificate2? LoadFieldSalesOrNull(IConfiguration config, IAppDataPaths paths) =>
+        config.GetValue<int>("FieldSales:Port") > 0 && config.GetValue("FieldSales:Tls:Enabled", true)
+            ? LoadOrCreate(Path.Combine(paths.DataDirectory, "field-sales-tls"))
+            : null;
+
     /// <summary>Disk üzerindeki kalıcı sertifikayı yükler; yoksa/süresi dolmak üzereyse/SAN eksikse yeniler.</summary>
     public static X509Certificate2 LoadOrCreate(string directory)
         => LoadOrCreate(directory, LocalIPv4Addresses());
