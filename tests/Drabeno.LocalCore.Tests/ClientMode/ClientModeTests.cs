@@ -165,6 +165,26 @@ public sealed class ClientModeTests
         Assert.Equal(HttpStatusCode.OK, (await waiter.GetAsync("/relay/garson/health/live")).StatusCode);
     }
 
+    [Fact]
+    public async Task The_waiter_lan_port_answers_over_https_with_the_certificate_the_handheld_pairing_code_pins()
+    {
+        var port = FreePort();
+        using var host = Start(new() { ["Waiter:EnableLanListener"] = "true", ["Waiter:Port"] = port.ToString(CultureInfo.InvariantCulture) });
+        var daily = await DailyAdminAsync(host);
+        var issued = await daily.PostAsJsonAsync("/handheld/pairing-codes", new { name = "Depo el terminali" });
+        Assert.Equal(HttpStatusCode.OK, issued.StatusCode);
+        using var qr = JsonDocument.Parse((await issued.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("qrPayload").GetString()!);
+        var pin = qr.RootElement.GetProperty("tlsCertSha256").GetString()!;
+
+        string? seen = null;
+        using var lan = new HttpClient(UpstreamConnection.CreateHandler(fp => (seen = fp) is not null)) { BaseAddress = new Uri($"https://127.0.0.1:{port}") };
+        var live = await lan.GetAsync("/health/live");
+
+        Assert.True(qr.RootElement.GetProperty("tlsEnabled").GetBoolean());
+        Assert.Equal(HttpStatusCode.OK, live.StatusCode);
+        Assert.True(UpstreamConnection.FingerprintEquals(pin, seen!));
+    }
+
     private static LocalCoreHost Start(Dictionary<string, string> settings, string? dataDir = null)
     {
         settings["DRABENO_DAILY_ADMIN_SECRET"] = DailySecret;
