@@ -787,6 +787,8 @@ builder.Services.AddSingleton(sp => new Drabeno.LocalCore.CloudSync.BootstrapEnq
     sp.GetRequiredService<IDbConnectionFactory>(), sp.GetRequiredService<SqlDialect>(), sp.GetRequiredService<TimeProvider>(),
     builder.Configuration.GetValue("CloudSync:BootstrapHistoryDays", 0)));
 builder.Services.AddHostedService<Drabeno.LocalCore.CloudSync.BootstrapRunner>();
+builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.ICloudSyncClient, Drabeno.LocalCore.CloudSync.HttpCloudSyncClient>();
+builder.Services.AddHostedService<Drabeno.LocalCore.CloudSync.SyncBackgroundWorker>();
 builder.Services.AddSingleton<Drabeno.LocalCore.CloudSync.Commands.ICommandHandler, Drabeno.LocalCore.CloudSync.Commands.PatronUserPasswordChangedHandler>();
 // Etiketli terazi (Scale/PriceLabel): cihaz, atama ve senkron işi depoları, Rongta sağlayıcı fabrikası.
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Scale.PriceLabel.ScaleDeviceRepository>();

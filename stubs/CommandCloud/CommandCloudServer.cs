@@ -7,6 +7,10 @@
 // POST /api/v1/installations/activate redeems a one-time activation code it issued (IssueActivationCode)
 // and POST /api/v1/installations registers with the provisioning key; both keep the device secret sent,
 // which then authorizes that installation's pull/ack.
+// It also stands in for the sync intake, written from HttpCloudSyncClient: POST /api/v1/sync/push takes a
+// gzipped batch ({installationId, tenantId, events: [...]}), keeps each event once (Pushed) and acks
+// {acceptedEventIds, duplicateEventIds}.
+using System.IO.Compression;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -47,6 +51,13 @@ public sealed class CommandCloudServer : IAsyncDisposable
     private readonly Dictionary<string, ActivationCode> _codes = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> _installationSecrets = new(StringComparer.Ordinal);
     private string? _provisioningKey;
+    private readonly List<JsonElement> _pushed = [];
+
+    /// <summary>Every outbox event pushed so far, once each, in arrival order.</summary>
+    public IReadOnlyList<JsonElement> Pushed
+    {
+        get { lock (_gate) return _pushed.ToList(); }
+    }
 
     /// <summary>A one-time activation code the licence panel issued for a branch.</summary>
     public sealed record ActivationCode(string Code, string BranchName, string BusinessName)
@@ -203,6 +214,27 @@ public sealed class CommandCloudServer : IAsyncDisposable
             }
         });
 
+        app.MapPost("/api/v1/sync/push", async (HttpRequest request) =>
+        {
+            if (!Authorized(request)) return Results.Json(new { code = "UNAUTHORIZED" }, statusCode: 401);
+            var body = request.Headers.ContentEncoding.ToString() == "gzip"
+                ? new GZipStream(request.Body, CompressionMode.Decompress) : request.Body;
+            using var doc = await JsonDocument.ParseAsync(body);
+            var accepted = new List<string>();
+            var duplicates = new List<string>();
+            lock (_gate)
+            {
+                foreach (var e in doc.RootElement.GetProperty("events").EnumerateArray())
+                {
+                    var id = e.GetProperty("eventId").GetString() ?? "";
+                    if (_pushed.Any(p => p.GetProperty("eventId").GetString() == id)) { duplicates.Add(id); continue; }
+                    _pushed.Add(e.Clone());
+                    accepted.Add(id);
+                }
+            }
+            return Results.Ok(new { acceptedEventIds = accepted, duplicateEventIds = duplicates });
+        });
+
         app.MapPost("/api/v1/installations/activate", async (HttpRequest request) =>
         {
             using var doc = await JsonDocument.ParseAsync(request.Body);
@@ -251,6 +283,7 @@ public sealed class CommandCloudServer : IAsyncDisposable
             var issued = IssueActivationCode(r.GetProperty("branchName").GetString() ?? "", r.GetProperty("businessName").GetString() ?? "");
             return Results.Ok(new { code = issued.Code });
         });
+        app.MapGet("/stub/pushed", () => Results.Ok(Pushed));
         app.MapGet("/stub/commands/{id}", (string id) => Find(id) is { } c
             ? Results.Ok(new { c.CommandId, c.CommandType, c.InstallationId, c.Attempt, c.Done, c.AckCount, ack = c.Ack })
             : Results.NotFound());

@@ -66,11 +66,16 @@ public sealed class RequestSnapshotHandler : ICommandHandler
 		{
 			long max = await _reconcile.MaxSeqAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
 			// A max of 0 means the sequence has nothing to requeue, so the counters stay 0.
-			if (max > 0)
+			// Only event types mapped to the chosen sections (section → bootstrap tables → entity
+			// types → event types) are requeued across the full range 0..max. Sections without a
+			// mapping add none; with none at all nothing is requeued.
+			List<string> eventTypes = distinct
+				.SelectMany((string s) => BootstrapEnqueuer.SnapshotSectionTables.TryGetValue(s, out var t) ? t : Array.Empty<string>())
+				.SelectMany((string t) => BootstrapEnqueuer.SnapshotSectionMap.TryGetValue(t, out var e) ? e : Array.Empty<string>())
+				.SelectMany((string e) => BootstrapEnqueuer.SnapshotEventTypes.TryGetValue(e, out var et) ? et : Array.Empty<string>())
+				.Distinct(StringComparer.Ordinal).ToList();
+			if (max > 0 && eventTypes.Count > 0)
 			{
-				// Only event types mapped to the chosen sections are requeued across the full
-				// range 0..max. Sections without a mapping add none.
-				List<string> eventTypes = distinct.SelectMany((string s) => BootstrapEnqueuer.SnapshotEventTypes.TryGetValue(s, out var et) ? et : Array.Empty<string>()).Distinct(StringComparer.Ordinal).ToList();
 				ResendRangeResult r = await _outbox.RequeueRangeAsync(new SeqRange[1]
 				{
 					new SeqRange(0L, max)
