@@ -52,7 +52,7 @@ public sealed class CommandHandlerTests
     }
 
     [Fact]
-    public async Task Stock_baseline_is_captured_once_and_a_snapshot_request_resets_its_sections()
+    public async Task Stock_baseline_is_captured_once_and_a_snapshot_request_resets_its_sections_and_requeues_only_their_events()
     {
         await using var cloud = await CommandCloudServer.StartAsync();
         using var host = Host(cloud);
@@ -68,8 +68,13 @@ public sealed class CommandHandlerTests
         Assert.True(second.Ack!.Value.GetProperty("result").GetProperty("alreadyCaptured").GetBoolean());
 
         Assert.Equal("FAILED:UNKNOWN_SECTION", await RunAsync(host, cloud.Enqueue("RequestSnapshot", """{"sections":["nope"]}""")));
-        Assert.Equal("APPLIED", await RunAsync(host, cloud.Enqueue("RequestSnapshot", """{"sections":["catalog"],"resend":false}""")));
         using var db = host.OpenDb();
+        // Catalog has no history event types, so resending it requeues none of the pushed events.
+        for (var i = 0; i < 300 && db.ExecuteScalar<long>("SELECT COUNT(*) FROM outbox_events WHERE status<>'Sent'") > 0; i++)
+            await Task.Delay(100);
+        var snapshot = cloud.Enqueue("RequestSnapshot", """{"sections":["catalog"]}""");
+        Assert.Equal("APPLIED", await RunAsync(host, snapshot));
+        Assert.Equal(0, snapshot.Ack!.Value.GetProperty("result").GetProperty("requeued").GetInt64());
         Assert.Equal(1L, db.ExecuteScalar<long>("SELECT COUNT(*) FROM stock_baselines"));
         for (var i = 0; i < 100 && db.ExecuteScalar<string>("SELECT state FROM snapshot_sections WHERE section='catalog'") != "SENT"; i++)
             await Task.Delay(100);
