@@ -440,6 +440,8 @@ builder.Services.AddSingleton<Drabeno.LocalCore.Sites.SiteAddressStore>();
 builder.Services.AddSingleton<Drabeno.LocalCore.Technical.NetworkOutageRecorder>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<Drabeno.LocalCore.Technical.NetworkOutageRecorder>());
 builder.Services.AddHostedService<Drabeno.LocalCore.Technical.BackupSchedulerBackgroundService>();
+// Yalnız bu terminalin diskindeki görselleri paylaşılan tablolara bir kez taşır (her açılışta).
+builder.Services.AddHostedService<Drabeno.LocalCore.Infrastructure.SharedImageBackfillService>();
 // A missing assembly version becomes 0.0. Server provisioning defaults to enabled when the setting
 // is absent.
 builder.Services.AddSingleton<PgServerProvisioningService>(sp => new PgServerProvisioningService(
@@ -664,6 +666,10 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.TerminalModes.TerminalMo
 builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerDisplay.CallerDisplaySignal>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerDisplay.CallerDisplayOutboxRepository>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerDisplay.CallerDisplayService>();
+builder.Services.AddSingleton(global::Drabeno.LocalCore.CallerDisplay.CallerDisplayOptions.FromConfiguration(builder.Configuration));
+builder.Services.AddHttpClient(global::Drabeno.LocalCore.CallerDisplay.CallerDisplayClient.HttpClientName);
+builder.Services.AddSingleton<global::Drabeno.LocalCore.CallerDisplay.CallerDisplayClient>();
+builder.Services.AddHostedService<global::Drabeno.LocalCore.CallerDisplay.CallerDisplayOutboxWorker>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Labels.PreparationLabels.PreparationLabelQueueSignal>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Labels.PreparationLabels.PreparationLabelService>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Labels.SaleLabels.SaleLabelQueueSignal>();
@@ -685,6 +691,11 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.ReturnsService>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Courier.CourierDispatchService>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Courier.CourierAppService>();
 builder.Services.AddHostedService<global::Drabeno.LocalCore.Courier.CourierLocationCleanupWorker>();
+// Kurye firması outbox'ı hub'a (OnlineGateway) gönderilir; hub yapılandırılmamışsa worker hemen biter.
+builder.Services.AddSingleton(new global::Drabeno.LocalCore.Courier.CourierExternalOptions(
+    builder.Configuration.GetValue("CourierExternal:PollSeconds", 15), builder.Configuration.GetValue("CourierExternal:MaxAttempts", 8),
+    builder.Configuration["Terminal:Id"] ?? string.Empty));
+builder.Services.AddHostedService<global::Drabeno.LocalCore.Courier.CourierExternalWorker>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Restaurant.RestaurantCheckReopener>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Restaurant.Recipes.RecipeService>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMarketplaceRepository>();
