@@ -175,7 +175,10 @@ CREATE TABLE restaurant_check_payments (
 );
 CREATE INDEX ix_restaurant_check_payments_check ON restaurant_check_payments (check_id);
 
+-- Değişiklik akışının sıra numarası: SQLite'ta INTEGER PRIMARY KEY satır numarasıdır (DEFAULT yok sayılır);
+-- PostgreSQL'de dizi PostgresProvisioning/0001_flag_casts.sql ile açılır.
 CREATE TABLE restaurant_change_log (
+    sequence_id  INTEGER PRIMARY KEY DEFAULT (nextval('restaurant_change_log_sequence_id_seq')),
     tenant_id    TEXT NOT NULL,
     branch_id    TEXT NOT NULL,
     check_id     TEXT,

@@ -72,9 +72,6 @@ ALTER TABLE restaurant_cancel_reasons ADD COLUMN deleted_at TIMESTAMPTZ;
 ALTER TABLE restaurant_ikram_reasons ADD COLUMN row_version BIGINT NOT NULL DEFAULT 1;
 ALTER TABLE restaurant_ikram_reasons ADD COLUMN deleted_at TIMESTAMPTZ;
 
--- Değişiklik akışının sıra numarası: PostgreSQL'de dizi verir; SQLite'ta BIGSERIAL sıradan bir sütundur.
-ALTER TABLE restaurant_change_log ADD COLUMN sequence_id BIGSERIAL;
-
 ALTER TABLE restaurant_check_lines ADD COLUMN discount_amount BIGINT NOT NULL DEFAULT 0;
 
 ALTER TABLE kitchen_tickets ADD COLUMN round_note TEXT;

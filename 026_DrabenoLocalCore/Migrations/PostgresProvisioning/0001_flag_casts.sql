@@ -15,3 +15,5 @@ BEGIN
         CREATE CAST (text AS jsonb) WITH INOUT AS ASSIGNMENT;
     END IF;
 END $$;
+-- restaurant_change_log.sequence_id'nin dizisi (0610 varsayılan olarak okur; SQLite'ta satır numarası verir).
+CREATE SEQUENCE IF NOT EXISTS restaurant_change_log_sequence_id_seq;

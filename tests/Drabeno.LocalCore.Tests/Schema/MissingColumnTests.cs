@@ -147,4 +147,38 @@ public sealed class MissingColumnTests
         Assert.DoesNotContain("no such column", log);
         Assert.DoesNotContain("no such table", log);
     }
+
+    [Fact]
+    public async Task A_check_opened_and_given_a_line_appears_in_the_changes_feed_with_increasing_sequence_ids()
+    {
+        using var host = new LocalCoreHost();
+        var client = await FirstSetup.SignedInAsync(host, new
+        {
+            companyName = "Deniz Lokanta", branchName = "Merkez", terminalName = "Kasa 1",
+            adminUsername = FirstSetup.AdminUsername, adminFullName = "Deniz Yılmaz", adminPassword = FirstSetup.AdminPassword,
+            licenseType = "Standart", industryType = "restaurant", restaurantTableCount = 1,
+            phone = "0532 123 45 67", taxNumber = "1234567890",
+        });
+        string tableId, productId = Ulid.NewUlid();
+        using (var conn = host.OpenDb())
+        {
+            await conn.ExecuteAsync("""
+                INSERT INTO products (id, tenant_id, name, unit, sale_price, vat_rate_bp, tax_mode, track_stock, created_at, updated_at)
+                VALUES (@Id, (SELECT id FROM tenants), 'Ayran', 'ADET', 1250, 2000, 'inclusive', 0, @Now, @Now)
+                """, new { Id = productId, Now = DateTimeOffset.UtcNow });
+            tableId = (await conn.ExecuteScalarAsync<string>("SELECT id FROM restaurant_tables LIMIT 1"))!;
+        }
+        var opened = await client.PostAsJsonAsync("/restaurant/checks", new { clientRequestId = Ulid.NewUlid(), checkType = "Table", tableId, guestCount = 2 });
+        var checkId = (await opened.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("check").GetProperty("id").GetString();
+        var line = await client.PostAsJsonAsync($"/restaurant/checks/{checkId}/lines", new { clientRequestId = Ulid.NewUlid(), productId, quantity = 2000 });
+        Assert.Equal(HttpStatusCode.OK, line.StatusCode);
+
+        var items = (await client.GetFromJsonAsync<JsonElement>("/restaurant/changes")).GetProperty("items").EnumerateArray()
+            .Where(i => i.GetProperty("checkId").GetString() == checkId).Select(i => i.GetProperty("sequenceId").GetInt64()).ToList();
+        var after = (await client.GetFromJsonAsync<JsonElement>($"/restaurant/changes?afterSequence={items[0]}")).GetProperty("items");
+
+        Assert.True(items.Count >= 2, string.Join(",", items));
+        Assert.Equal(items.OrderBy(x => x).Distinct(), items);
+        Assert.Equal(items.Count - 1, after.EnumerateArray().Count(i => i.GetProperty("checkId").GetString() == checkId));
+    }
 }
