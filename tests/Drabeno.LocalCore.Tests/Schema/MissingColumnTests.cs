@@ -7,6 +7,7 @@ using Dapper;
 using Drabeno.LocalCore.Domain;
 using Drabeno.LocalCore.Sales;
 using Drabeno.LocalCore.Tests.Start;
+using Microsoft.Extensions.DependencyInjection;
 using pavo::PavoN86Device;
 
 namespace Drabeno.LocalCore.Tests.Schema;
@@ -180,5 +181,35 @@ public sealed class MissingColumnTests
         Assert.True(items.Count >= 2, string.Join(",", items));
         Assert.Equal(items.OrderBy(x => x).Distinct(), items);
         Assert.Equal(items.Count - 1, after.EnumerateArray().Count(i => i.GetProperty("checkId").GetString() == checkId));
+    }
+
+    [Fact]
+    public async Task A_product_image_only_on_this_terminals_disk_is_copied_into_the_shared_tables_at_the_next_start()
+    {
+        var dataDir = Path.Combine(Path.GetTempPath(), "drabeno-lc-" + Guid.NewGuid().ToString("N"));
+        using (var first = new LocalCoreHost(dataDir))
+        {
+            await FirstSetup.SignedInAsync(first);
+            var images = first.Services.GetRequiredService<Drabeno.LocalCore.Infrastructure.IAppDataPaths>().ProductImagesDirectory;
+            Directory.CreateDirectory(images);
+            await File.WriteAllBytesAsync(Path.Combine(images, "ayran.png"), [0x89, 0x50, 0x4E, 0x47, 1, 2, 3]);
+            using var conn = first.OpenDb();
+            await conn.ExecuteAsync("""
+                INSERT INTO products (id, tenant_id, name, unit, sale_price, vat_rate_bp, tax_mode, track_stock, image_path, created_at, updated_at)
+                VALUES (@Id, (SELECT id FROM tenants), 'Ayran', 'ADET', 1250, 2000, 'inclusive', 0, 'ayran.png', @Now, @Now)
+                """, new { Id = Ulid.NewUlid(), Now = DateTimeOffset.UtcNow });
+        }
+
+        using var host = new LocalCoreHost(dataDir);
+        await host.StartedAsync();
+        long size = 0;
+        for (var i = 0; i < 50 && size == 0; i++)
+        {
+            await Task.Delay(200);
+            using var conn = host.OpenDb();
+            size = await conn.ExecuteScalarAsync<long?>("SELECT byte_size FROM tenant_image_blobs WHERE kind='product' AND file_name='ayran.png'") ?? 0;
+        }
+
+        Assert.Equal(7L, size);
     }
 }
