@@ -7,6 +7,7 @@ using Dapper;
 using Drabeno.LocalCore.Domain;
 using Drabeno.LocalCore.Sales;
 using Drabeno.LocalCore.Tests.Start;
+using Microsoft.Extensions.DependencyInjection;
 using pavo::PavoN86Device;
 
 namespace Drabeno.LocalCore.Tests.Schema;
@@ -146,5 +147,69 @@ public sealed class MissingColumnTests
         var log = Tenancy.TestSupport.ReadLogs(host.DataDir);
         Assert.DoesNotContain("no such column", log);
         Assert.DoesNotContain("no such table", log);
+    }
+
+    [Fact]
+    public async Task A_check_opened_and_given_a_line_appears_in_the_changes_feed_with_increasing_sequence_ids()
+    {
+        using var host = new LocalCoreHost();
+        var client = await FirstSetup.SignedInAsync(host, new
+        {
+            companyName = "Deniz Lokanta", branchName = "Merkez", terminalName = "Kasa 1",
+            adminUsername = FirstSetup.AdminUsername, adminFullName = "Deniz Yılmaz", adminPassword = FirstSetup.AdminPassword,
+            licenseType = "Standart", industryType = "restaurant", restaurantTableCount = 1,
+            phone = "0532 123 45 67", taxNumber = "1234567890",
+        });
+        string tableId, productId = Ulid.NewUlid();
+        using (var conn = host.OpenDb())
+        {
+            await conn.ExecuteAsync("""
+                INSERT INTO products (id, tenant_id, name, unit, sale_price, vat_rate_bp, tax_mode, track_stock, created_at, updated_at)
+                VALUES (@Id, (SELECT id FROM tenants), 'Ayran', 'ADET', 1250, 2000, 'inclusive', 0, @Now, @Now)
+                """, new { Id = productId, Now = DateTimeOffset.UtcNow });
+            tableId = (await conn.ExecuteScalarAsync<string>("SELECT id FROM restaurant_tables LIMIT 1"))!;
+        }
+        var opened = await client.PostAsJsonAsync("/restaurant/checks", new { clientRequestId = Ulid.NewUlid(), checkType = "Table", tableId, guestCount = 2 });
+        var checkId = (await opened.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("check").GetProperty("id").GetString();
+        var line = await client.PostAsJsonAsync($"/restaurant/checks/{checkId}/lines", new { clientRequestId = Ulid.NewUlid(), productId, quantity = 2000 });
+        Assert.Equal(HttpStatusCode.OK, line.StatusCode);
+
+        var items = (await client.GetFromJsonAsync<JsonElement>("/restaurant/changes")).GetProperty("items").EnumerateArray()
+            .Where(i => i.GetProperty("checkId").GetString() == checkId).Select(i => i.GetProperty("sequenceId").GetInt64()).ToList();
+        var after = (await client.GetFromJsonAsync<JsonElement>($"/restaurant/changes?afterSequence={items[0]}")).GetProperty("items");
+
+        Assert.True(items.Count >= 2, string.Join(",", items));
+        Assert.Equal(items.OrderBy(x => x).Distinct(), items);
+        Assert.Equal(items.Count - 1, after.EnumerateArray().Count(i => i.GetProperty("checkId").GetString() == checkId));
+    }
+
+    [Fact]
+    public async Task A_product_image_only_on_this_terminals_disk_is_copied_into_the_shared_tables_at_the_next_start()
+    {
+        var dataDir = Path.Combine(Path.GetTempPath(), "drabeno-lc-" + Guid.NewGuid().ToString("N"));
+        using (var first = new LocalCoreHost(dataDir))
+        {
+            await FirstSetup.SignedInAsync(first);
+            var images = first.Services.GetRequiredService<Drabeno.LocalCore.Infrastructure.IAppDataPaths>().ProductImagesDirectory;
+            Directory.CreateDirectory(images);
+            await File.WriteAllBytesAsync(Path.Combine(images, "ayran.png"), [0x89, 0x50, 0x4E, 0x47, 1, 2, 3]);
+            using var conn = first.OpenDb();
+            await conn.ExecuteAsync("""
+                INSERT INTO products (id, tenant_id, name, unit, sale_price, vat_rate_bp, tax_mode, track_stock, image_path, created_at, updated_at)
+                VALUES (@Id, (SELECT id FROM tenants), 'Ayran', 'ADET', 1250, 2000, 'inclusive', 0, 'ayran.png', @Now, @Now)
+                """, new { Id = Ulid.NewUlid(), Now = DateTimeOffset.UtcNow });
+        }
+
+        using var host = new LocalCoreHost(dataDir);
+        await host.StartedAsync();
+        long size = 0;
+        for (var i = 0; i < 50 && size == 0; i++)
+        {
+            await Task.Delay(200);
+            using var conn = host.OpenDb();
+            size = await conn.ExecuteScalarAsync<long?>("SELECT byte_size FROM tenant_image_blobs WHERE kind='product' AND file_name='ayran.png'") ?? 0;
+        }
+
+        Assert.Equal(7L, size);
     }
 }
