@@ -17,3 +17,4 @@ BEGIN
 END $$;
 -- restaurant_change_log.sequence_id'nin dizisi (0610 varsayılan olarak okur; SQLite'ta satır numarası verir).
 CREATE SEQUENCE IF NOT EXISTS restaurant_change_log_sequence_id_seq;
+GRANT USAGE, SELECT ON SEQUENCE restaurant_change_log_sequence_id_seq TO PUBLIC;
