@@ -83,8 +83,8 @@ public interface IWhatsAppSidecarProcess : IDisposable
 public interface IWhatsAppSidecarLauncher
 {
     /// <summary>
-    /// False on non-Windows hosts, which surface as Unsupported while the offline POS keeps
-    /// running.
+    /// False on non-Windows hosts unless a sidecar is named explicitly; those surface as Unsupported
+    /// while the offline POS keeps running.
     /// </summary>
     bool IsSupported { get; }
     (string ProgramPath, IReadOnlyList<string> BaseArguments)? Locate();

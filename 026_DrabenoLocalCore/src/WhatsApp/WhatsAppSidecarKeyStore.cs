@@ -1,12 +1,13 @@
 using System.Security.Cryptography;
 using System.Text;
 using Drabeno.LocalCore.Infrastructure;
+using Drabeno.LocalCore.Platform;
 
 namespace Drabeno.LocalCore.WhatsApp;
 
 /// <summary>
-/// Yan sürecin oturum deposunun anahtarını DPAPI (CurrentUser) ile korunmuş olarak saklar
-/// ve kiracı/şube başına oturum klasörünü verir.
+/// Yan sürecin oturum deposunun anahtarını Windows'ta DPAPI (CurrentUser), diğer sistemlerde
+/// <c>DRABENO_SECRET_KEY_FILE</c> anahtarıyla AES-GCM ile korunmuş olarak saklar ve kiracı/şube başına oturum klasörünü verir.
 /// </summary>
 public sealed class WhatsAppSidecarKeyStore
 {
@@ -29,15 +30,13 @@ public sealed class WhatsAppSidecarKeyStore
 
     public byte[] GetOrCreateKey()
     {
-        // ProtectedData is Windows DPAPI, so other platforms fail before any file is touched.
-        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("WhatsApp yan süreci yalnız Windows'ta çalışır.");
         lock (_gate)
         {
             var file = Path.Combine(RootDirectory, "sidecar.key");
             if (File.Exists(file))
             {
-                // This fails when the file was protected by another Windows user or is damaged.
-                try { return ProtectedData.Unprotect(File.ReadAllBytes(file), Entropy, DataProtectionScope.CurrentUser); }
+                // This fails when the file was protected by another Windows user (or another key file) or is damaged.
+                try { return Unprotect(File.ReadAllBytes(file)); }
                 catch (CryptographicException)
                 {
                     // Anahtar çözülemedi: eski dosya kenara alınır, yenisi üretilir.
@@ -55,11 +54,17 @@ public sealed class WhatsAppSidecarKeyStore
             // The temp file is written first, so an interrupted write leaves no partial
             // sidecar.key.
             var temp = file + ".tmp";
-            File.WriteAllBytes(temp, ProtectedData.Protect(key, Entropy, DataProtectionScope.CurrentUser));
+            File.WriteAllBytes(temp, OperatingSystem.IsWindows()
+                ? ProtectedData.Protect(key, Entropy, DataProtectionScope.CurrentUser)
+                : AesGcmEnvelope.Seal(EnvironmentFileSecretKeySource.Shared.GetKey(), Entropy, key));
             File.Move(temp, file, overwrite: true);
             return key;
         }
     }
+
+    private static byte[] Unprotect(byte[] data) => OperatingSystem.IsWindows()
+        ? ProtectedData.Unprotect(data, Entropy, DataProtectionScope.CurrentUser)
+        : AesGcmEnvelope.Open(EnvironmentFileSecretKeySource.Shared.GetKey(), Entropy, data);
 
     public string SessionDirectory(WhatsAppBridgeTarget target) =>
         Path.Combine(RootDirectory, "sessions", Sanitize(target.TenantId) + "_" + Sanitize(target.BranchId));

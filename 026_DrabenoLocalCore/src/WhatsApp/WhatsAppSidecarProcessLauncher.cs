@@ -34,7 +34,9 @@ public sealed class WhatsAppSidecarProcessLauncher : IWhatsAppSidecarLauncher
         _components = components;
     }
 
-    public bool IsSupported => OperatingSystem.IsWindows();
+    /// <summary>Windows, or any host where a sidecar is named explicitly (ScriptPath or ExePath).</summary>
+    public bool IsSupported => OperatingSystem.IsWindows()
+        || !string.IsNullOrWhiteSpace(_config["WhatsApp:Sidecar:ScriptPath"] ?? _config["WhatsApp:Sidecar:ExePath"]);
 
     /// <summary>
     /// Resolution order is script, explicit exe, component store, then files next to the base

@@ -11,7 +11,7 @@ namespace Drabeno.LocalCore.Tests.Mapped;
 /// waitlist, check merges, courier dispatches and online orders with their product mapping.</summary>
 public sealed class RestaurantServiceTests
 {
-    private static readonly object RestaurantActivation = new
+    internal static readonly object RestaurantActivation = new
     {
         companyName = "Deniz Lokanta", branchName = "Merkez", terminalName = "Kasa 1",
         adminUsername = FirstSetup.AdminUsername, adminFullName = "Deniz Yılmaz", adminPassword = FirstSetup.AdminPassword,
