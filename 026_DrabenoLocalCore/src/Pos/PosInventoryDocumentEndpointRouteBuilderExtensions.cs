@@ -515,7 +515,7 @@ public static class PosInventoryDocumentEndpointRouteBuilderExtensions
                     scope.WarehouseId,
                     line.ProductId,
                     VariantId = lineVariantId,
-                    line.Quantity,
+                    Delta = line.Quantity,
                     MovementId = movementId,
                     Now = now,
                 },
