@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Dapper;
+using Drabeno.LocalCore.Domain;
 using Drabeno.LocalCore.Tests.Start;
 using Drabeno.LocalCore.Tests.StockLots;
 using OnlineHubServer = onlinehub::Drabeno.Stubs.OnlineHub.OnlineHubServer;
@@ -89,7 +90,7 @@ public sealed class OnlineHubOrderTests
     }, $"{providerOrderId} {status}");
 
     [Fact]
-    public async Task A_hub_order_is_mapped_accepted_made_ready_and_delivered_with_each_status_sent_and_a_platform_cancel_applied()
+    public async Task A_hub_order_is_mapped_accepted_made_ready_and_delivered_with_each_status_sent_a_platform_cancel_applied_and_settled()
     {
         await using var hub = await OnlineHubServer.StartAsync();
         var (host, client) = await StartAsync(hub);
@@ -109,13 +110,32 @@ public sealed class OnlineHubOrderTests
 
         await StockLotReportTests.SendAsync(client, HttpMethod.Post, $"/online/orders/{id}/accept", new { prepMinutes = 15 });
         await StockLotReportTests.SendAsync(client, HttpMethod.Post, $"/online/orders/{id}/status", new { status = "READY" });
-        await StockLotReportTests.SendAsync(client, HttpMethod.Post, $"/online/orders/{id}/status", new { status = "DELIVERED" });
+        // The accepted order is a restaurant check paid by the platform; closing it makes the sale and delivers the order.
+        var check = (await client.GetFromJsonAsync<JsonElement>($"/online/orders/{id}")).GetProperty("order").GetProperty("checkId").GetString();
+        await StockLotReportTests.SendAsync(client, HttpMethod.Post, $"/restaurant/checks/{check}/close", new { clientRequestId = Ulid.NewUlid() });
+        await OrderAsync(client, "YS1001", "DELIVERED");
         await WaitForAsync(async () => hub.Order("YS1001")!.Status == "DELIVERED" ? default(JsonElement) : null, "DELIVERED at the hub");
 
         hub.QueueEvent(StoreKey, Provider, Envelope("ev-2", "YS1002", "RECEIVED"));
         await OrderAsync(client, "YS1002", "RECEIVED");
         hub.QueueEvent(StoreKey, Provider, Envelope("ev-3", "YS1002", "CANCELLED", "order.cancelled", "CUSTOMER_CANCELLED"));
         await OrderAsync(client, "YS1002", "CANCELLED");
+
+        // The platform's statement: the delivered order at its sale total, and an order the till never had.
+        var day = DateTimeOffset.UtcNow.ToString("yyyy-MM-dd");
+        var settlement = (await StockLotReportTests.SendAsync(client, HttpMethod.Post, "/online/settlements", new
+        {
+            providerCode = Provider, periodStart = day + "T00:00:00Z", periodEnd = day + "T23:59:59Z", source = "MANUAL",
+            lines = new[]
+            {
+                new { providerOrderId = "YS1001", grossMinor = 24000L, commissionMinor = 3000L, netMinor = 21000L, note = "" },
+                new { providerOrderId = "YS0999", grossMinor = 5000L, commissionMinor = 500L, netMinor = 4500L, note = "" },
+            },
+        })).GetProperty("id").GetString();
+        var listed = await client.GetFromJsonAsync<JsonElement>("/online/settlements");
+        var recon = await client.GetFromJsonAsync<JsonElement>($"/online/settlements/{settlement}/reconciliation");
+        Assert.Equal(settlement, Assert.Single(listed.GetProperty("settlements").EnumerateArray()).GetProperty("id").GetString());
+        Assert.Equal((1, 1), (recon.GetProperty("matched").GetInt32(), recon.GetProperty("missingInDrabeno").GetInt32()));
 
         var sent = hub.Received.Where(c => c.Body.GetProperty("eventId").GetString() == "YS1001")
             .Select(c => c.Body.GetProperty("action").GetString() + ":" + (c.Body.TryGetProperty("status", out var s) ? s.GetString() : "")).ToList();
