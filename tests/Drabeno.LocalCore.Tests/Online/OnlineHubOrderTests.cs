@@ -146,4 +146,28 @@ public sealed class OnlineHubOrderTests
         Assert.Equal(1L, conn.ExecuteScalar<long>("SELECT COUNT(*) FROM online_marketplace_orders WHERE provider_order_id='YS1001'"));
         Assert.Equal(1L, conn.ExecuteScalar<long>("SELECT COUNT(*) FROM online_marketplace_inbox WHERE provider_event_id='ev-1'"));
     }
+
+    [Fact]
+    public async Task A_product_marked_sold_out_and_back_is_sent_to_the_hub_for_its_mapped_item()
+    {
+        await using var hub = await OnlineHubServer.StartAsync();
+        var (host, client) = await StartAsync(hub);
+        using var _ = host;
+        var product = await StockLotReportTests.ProductAsync(client, "Lahmacun", 10_000L);
+        // The hub knows the item from an order it sent; the till maps it to its product.
+        hub.QueueEvent(StoreKey, Provider, Envelope("ev-1", "YS2001", "RECEIVED"));
+        await OrderAsync(client, "YS2001", "RECEIVED");
+        await StockLotReportTests.SendAsync(client, HttpMethod.Put, "/online/product-map",
+            new { providerCode = Provider, providerItemId = "ys-lahmacun", productId = product });
+
+        var soldOut = await StockLotReportTests.SendAsync(client, HttpMethod.Post, $"/catalog/products/{product}/sold-out", new { mode = "today", minutes = (int?)null });
+        var back = await StockLotReportTests.SendAsync(client, HttpMethod.Post, $"/catalog/products/{product}/sold-out", new { mode = "clear", minutes = (int?)null });
+
+        Assert.Equal("SENT", Assert.Single(soldOut.GetProperty("platformResults").EnumerateArray()).GetProperty("status").GetString());
+        Assert.Equal("SENT", Assert.Single(back.GetProperty("platformResults").EnumerateArray()).GetProperty("status").GetString());
+        var sent = hub.Received.Where(c => c.Body.GetProperty("action").GetString() == "availability").Select(c => c.Body).ToList();
+        Assert.Equal([false, true], sent.Select(c => c.GetProperty("available").GetBoolean()));
+        Assert.All(sent, c => Assert.Equal(["ys-lahmacun"], c.GetProperty("productIds").EnumerateArray().Select(i => i.GetString())));
+        Assert.All(sent, c => Assert.Equal(product, c.GetProperty("posProductId").GetString()));
+    }
 }
