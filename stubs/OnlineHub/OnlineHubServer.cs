@@ -8,6 +8,11 @@
 // channel; GET /api/store/provider-items and GET /api/store/reports/channels answer from the orders it keeps.
 // Stub-only: POST /stub/stores {storeKey, providers}, POST /stub/events?storeKey= (an order envelope plus
 // providerCode, queued for the pull), GET /stub/received (every command the till sent), GET /stub/orders.
+// Started with a host name it serves HTTPS on loopback with a self-signed certificate for that name, as the
+// platform's hub (https://*.storelink.example, the only address a stored key is sent to) would.
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
@@ -52,6 +57,11 @@ public sealed class OnlineHubServer : IAsyncDisposable
 
     public string BaseUrl { get; private set; } = "";
 
+    /// <summary>The HTTPS certificate when started with a host name, else null.</summary>
+    public X509Certificate2? Certificate { get; private set; }
+
+    public string? CertificateFingerprint => Certificate is null ? null : Convert.ToHexString(Certificate.GetCertHash(HashAlgorithmName.SHA256));
+
     /// <summary>Every command the till sent so far, in arrival order.</summary>
     public IReadOnlyList<HubCommand> Received { get { lock (_gate) return _received.ToList(); } }
 
@@ -60,12 +70,19 @@ public sealed class OnlineHubServer : IAsyncDisposable
     /// <summary>The cursor the store last acked (0 before any).</summary>
     public long Acked(string storeKey) { lock (_gate) return _acked.GetValueOrDefault(storeKey); }
 
-    public static async Task<OnlineHubServer> StartAsync(string url = "http://127.0.0.1:0")
+    /// <param name="httpsHost">When set, HTTPS on loopback (the url's port) with a certificate for this name.</param>
+    public static async Task<OnlineHubServer> StartAsync(string url = "http://127.0.0.1:0", string? httpsHost = null)
     {
         var server = new OnlineHubServer();
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
-        builder.WebHost.UseUrls(url);
+        if (httpsHost is null) builder.WebHost.UseUrls(url);
+        else
+        {
+            var certificate = server.Certificate = CreateCertificate(httpsHost);
+            builder.WebHost.UseKestrelHttpsConfiguration();
+            builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, new Uri(url).Port, l => l.UseHttps(certificate)));
+        }
         server._app = builder.Build();
         server.Map(server._app);
         await server._app.StartAsync();
@@ -272,6 +289,17 @@ public sealed class OnlineHubServer : IAsyncDisposable
             default: return Results.BadRequest(new { error = new { message = "Bilinmeyen komut: " + Text("action") } });
         }
         return Results.Ok(new { ok = true, orderId, status = order.Status });
+    }
+
+    private static X509Certificate2 CreateCertificate(string host)
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var request = new CertificateRequest("CN=" + host, key, HashAlgorithmName.SHA256);
+        var san = new SubjectAlternativeNameBuilder();
+        san.AddDnsName(host);
+        request.CertificateExtensions.Add(san.Build());
+        using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(5));
+        return X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx), null);
     }
 
     public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();

@@ -13,8 +13,8 @@ namespace Drabeno.LocalCore.Tests.Online;
 
 public sealed class OnlineHubOrderTests
 {
-    private const string StoreKey = "mhp_magaza_anahtari_1";
-    private const string Provider = "yemeksepeti";
+    internal const string StoreKey = "mhp_magaza_anahtari_0001";
+    internal const string Provider = "yemeksepeti";
 
     /// <summary>
     /// First setup, then the program started again with the hub configured for the branch it made
