@@ -11,7 +11,7 @@ using Microsoft.Extensions.Configuration;
 var config = new ConfigurationBuilder().AddEnvironmentVariables().AddCommandLine(args).Build();
 await using var server = await OnlineHubServer.StartAsync(config["Urls"] ?? "http://127.0.0.1:5396", config["OnlineHub:HttpsHost"]);
 if (server.Certificate is not null && !string.IsNullOrEmpty(config["OnlineHub:CertificatePath"]))
-    File.WriteAllText(config["OnlineHub:CertificatePath"]!, server.Certificate.ExportCertificatePem());
+    File.WriteAllText(config["OnlineHub:CertificatePath"]!, server.Certificate.ExportCertificatePem() + "\n");
 if (!string.IsNullOrEmpty(config["OnlineHub:StoreKey"]))
     server.AddStore(config["OnlineHub:StoreKey"]!, (config["OnlineHub:Providers"] ?? "yemeksepeti").Split(','));
 Console.WriteLine($"Online hub stand-in listening on {server.BaseUrl}");
