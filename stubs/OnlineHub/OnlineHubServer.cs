@@ -2,8 +2,8 @@
 // OnlineMarketplacePullWorker, OnlineOutboxWorker, OnlineHubChannelsClient): every /api/store/* call carries
 // X-Store-Key and a key the hub does not know is 401. GET /api/store/status lists the store's channels;
 // GET /api/store/pull?after=&waitSeconds= hands out the store's order events after the cursor (held as a long-poll
-// while none are queued) and POST /api/store/ack {cursor} records what the till took; POST /api/store/commands
-// applies accept/reject/status/prep_time/modify_items to the order it names (404 for an order it never sent),
+// while none are queued) and POST /api/store/ack {cursor} confirms what the till took (a cursor past its events is
+// 400); POST /api/store/commands applies accept/reject/status/prep_time/modify_items to the order it names (404 for an order it never sent),
 // availability to the provider items it has seen (an unknown item is listed as rejected) and store_status to a
 // channel; GET /api/store/provider-items and GET /api/store/reports/channels answer from the orders it keeps.
 // Stub-only: POST /stub/stores {storeKey, providers}, POST /stub/events?storeKey= (an order envelope plus
@@ -49,7 +49,6 @@ public sealed class OnlineHubServer : IAsyncDisposable
     private readonly Dictionary<string, Store> _stores = new(StringComparer.Ordinal);
     private readonly Dictionary<string, HubOrder> _orders = new(StringComparer.Ordinal);
     private readonly List<QueuedEvent> _events = [];
-    private readonly Dictionary<string, long> _acked = new(StringComparer.Ordinal);
     private readonly Dictionary<string, bool> _availability = new(StringComparer.Ordinal);
     private readonly List<HubCommand> _received = [];
     private TaskCompletionSource _queued = new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -66,9 +65,6 @@ public sealed class OnlineHubServer : IAsyncDisposable
     public IReadOnlyList<HubCommand> Received { get { lock (_gate) return _received.ToList(); } }
 
     public HubOrder? Order(string id) { lock (_gate) return _orders.GetValueOrDefault(id); }
-
-    /// <summary>The cursor the store last acked (0 before any).</summary>
-    public long Acked(string storeKey) { lock (_gate) return _acked.GetValueOrDefault(storeKey); }
 
     /// <param name="httpsHost">When set, HTTPS on loopback (the url's port) with a certificate for this name.</param>
     public static async Task<OnlineHubServer> StartAsync(string url = "http://127.0.0.1:0", string? httpsHost = null)
@@ -168,8 +164,11 @@ public sealed class OnlineHubServer : IAsyncDisposable
         {
             if (StoreOf(request) is not { } store) return Unknown();
             using var doc = await JsonDocument.ParseAsync(request.Body);
-            lock (_gate) _acked[store.Key] = doc.RootElement.GetProperty("cursor").GetInt64();
-            return Results.Ok(new { acked = true });
+            var cursor = doc.RootElement.GetProperty("cursor").GetInt64();
+            lock (_gate)
+                return cursor > _events.Where(e => e.StoreKey == store.Key).Select(e => e.Seq).DefaultIfEmpty(0).Max()
+                    ? Results.BadRequest(new { error = new { message = "Cursor beyond the last event." } })
+                    : Results.Ok(new { acked = cursor });
         });
         app.MapPost("/api/store/commands", async (HttpRequest request) =>
         {
