@@ -212,7 +212,7 @@ DO UPDATE SET quantity = stock_snapshots.quantity + EXCLUDED.quantity,
               last_movement_id = EXCLUDED.last_movement_id,
               updated_at = EXCLUDED.updated_at
 """,
-        boolAsInt: column => $"{column}::bigint",
+        boolAsInt: column => $"{column}::int::bigint",
         timestampAsText: column => $"CAST({column} AS TEXT)",
         asLong: expr => $"CAST({expr} AS BIGINT)", // SUM off a 'bigint' column already gives Postgres a NUMERIC (arbitrary-precision) result — Dapper can't map that to the same DTO the SQLite driver hands back for SUM() off an INTEGER, which is always a plain int64
         dateFromText: param => $"CAST({param} AS DATE)",

@@ -200,7 +200,7 @@ public sealed class RestaurantOrderBridge
                   opened_by_user_id, customer_name_snapshot, customer_phone_snapshot, delivery_address_snapshot,
                   delivery_region_snapshot, note, guest_count, opened_at, client_request_id, row_version, collection_method)
                 VALUES
-                 (@Id, @TenantId, @BranchId, @TerminalId, @CheckNo, {_dialect.DateFromText("@BusinessDate")}, @CheckType, 'ThirdParty',
+                 (@Id, @TenantId, @BranchId, @TerminalId, @CheckNo, @BusinessDate, @CheckType, 'ThirdParty',
                   @UserId, @CustomerName, @CustomerPhone, @DeliveryAddress,
                   @DeliveryRegion, @Note, 1, @Now, @Crid, 1, @CollectionMethod)
                 """, new

@@ -54,9 +54,19 @@ public sealed class RestaurantCheckTests
     }
 
     [Fact]
-    public async Task A_table_check_is_opened_sent_to_the_kitchen_paid_in_cash_and_closed_into_one_sale()
+    public Task A_table_check_is_opened_sent_to_the_kitchen_paid_in_cash_and_closed_into_one_sale() => TableCheckIsClosedAsync(null);
+
+    /// <summary>The same job on PostgreSQL, where the check's voided flag is a BOOLEAN column.</summary>
+    [PostgresFact]
+    public async Task A_table_check_is_closed_into_one_sale_on_postgres()
     {
-        using var host = new LocalCoreHost();
+        using var database = new Tenancy.TestSupport.PostgresDatabase();
+        await TableCheckIsClosedAsync(database.Settings());
+    }
+
+    private static async Task TableCheckIsClosedAsync(Dictionary<string, string>? settings)
+    {
+        using var host = new LocalCoreHost(settings: settings);
         var (client, tableId, productId) = await ReadyAsync(host);
         var id = await OpenWithLineAsync(client, tableId, productId);
 
