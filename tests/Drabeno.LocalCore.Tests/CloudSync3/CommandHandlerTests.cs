@@ -6,27 +6,12 @@ using Drabeno.LocalCore.Tests.Start;
 using Microsoft.Extensions.DependencyInjection;
 using CommandCloudServer = commandcloud::Drabeno.Stubs.CommandCloud.CommandCloudServer;
 using CloudCommand = commandcloud::Drabeno.Stubs.CommandCloud.CloudCommand;
+using static Drabeno.LocalCore.Tests.CloudSync4.Commands;
 
 namespace Drabeno.LocalCore.Tests.CloudSync3;
 
 public sealed class CommandHandlerTests
 {
-    private static async Task<string> RunAsync(LocalCoreHost host, CloudCommand queued)
-    {
-        host.Services.GetRequiredService<CommandWakeSignal>().Wake();
-        for (var i = 0; i < 200 && !queued.Done; i++) await Task.Delay(100);
-        Assert.True(queued.Done, queued.CommandType + " not acked");
-        var ack = queued.Ack!.Value;
-        return ack.GetProperty("status").GetString() + (ack.TryGetProperty("errorCode", out var code) && code.ValueKind == System.Text.Json.JsonValueKind.String ? ":" + code.GetString() : "");
-    }
-
-    private static LocalCoreHost Host(CommandCloudServer cloud) => new(settings: new Dictionary<string, string>
-    {
-        ["CloudSync:Enabled"] = "true",
-        ["CloudSync:BaseUrl"] = cloud.BaseUrl,
-        ["CloudSync:CommandPollSeconds"] = "5",
-    });
-
     [Fact]
     public async Task Category_customer_and_notice_commands_are_applied_and_a_bad_tax_number_is_refused()
     {
