@@ -48,9 +48,12 @@ public sealed class LocalCoreHost : WebApplicationFactory<Program>
         return Tenancy.TestSupport.StartedAsync(Services);
     }
 
-    public IDbConnection OpenDb()
+    public IDbConnection OpenDb() => OpenDb(this);
+
+    /// <summary>An open connection to the database of <paramref name="app"/>, this host or one made from it with WithWebHostBuilder.</summary>
+    public static IDbConnection OpenDb(WebApplicationFactory<Program> app)
     {
-        var conn = Services.GetRequiredService<IDbConnectionFactory>().Create();
+        var conn = app.Services.GetRequiredService<IDbConnectionFactory>().Create();
         conn.Open();
         return conn;
     }

@@ -1,5 +1,4 @@
 extern alias econnect;
-using System.Data;
 using System.Globalization;
 using System.Net;
 using System.Net.Http.Json;
@@ -7,13 +6,11 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Dapper;
-using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
 using Drabeno.LocalCore.Tests.Start;
 using econnect::Drabeno.Stubs.EConnect;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace Drabeno.LocalCore.Tests.EInvoice;
 
@@ -71,14 +68,6 @@ public sealed class EInvoiceTests : IAsyncLifetime
         await _provider.DisposeAsync();
     }
 
-    /// <summary>The database of the Development host that the test drives (<c>_host.Services</c> would start a second host on the same folder).</summary>
-    private IDbConnection OpenDb()
-    {
-        var conn = _app.Services.GetRequiredService<IDbConnectionFactory>().Create();
-        conn.Open();
-        return conn;
-    }
-
     private static string DailyCode()
     {
         var day = DateTimeOffset.UtcNow.ToOffset(TimeSpan.FromHours(3)).ToString("yyyyMMdd", CultureInfo.InvariantCulture);
@@ -89,7 +78,8 @@ public sealed class EInvoiceTests : IAsyncLifetime
     /// <summary>What the credentials route stores once the licence server has encrypted them; then the prefixes saved and the channel switched on.</summary>
     private async Task ConfigureAsync(string password = "enc-pass", string? baseUrl = null)
     {
-        using (var conn = OpenDb())
+        // The host the test drives: _host.Services would start a second program on the same folder.
+        using (var conn = LocalCoreHost.OpenDb(_app))
             await conn.ExecuteAsync("""
                 INSERT INTO einvoice_settings (tenant_id, enabled, base_url, api_key, username_enc, password_enc, credential_fingerprint, updated_at)
                 SELECT id, 0, @Url, 'key-1', 'enc-user', @Password, 'fp-1', @Now FROM tenants
@@ -141,7 +131,7 @@ public sealed class EInvoiceTests : IAsyncLifetime
         await ConfigureAsync(password: "wrong");
 
         var refused = await (await _admin.PostAsync("/einvoice/test", null)).Content.ReadFromJsonAsync<JsonElement>();
-        using (var conn = OpenDb())
+        using (var conn = LocalCoreHost.OpenDb(_app))
             await conn.ExecuteAsync("UPDATE einvoice_settings SET password_enc='enc-pass'");
         var passed = await (await _admin.PostAsync("/einvoice/test", null)).Content.ReadFromJsonAsync<JsonElement>();
         var settings = await _admin.GetFromJsonAsync<JsonElement>("/einvoice/settings");
