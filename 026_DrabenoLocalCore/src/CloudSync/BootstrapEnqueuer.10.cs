@@ -44,7 +44,7 @@ public sealed partial class BootstrapEnqueuer
                 AggregateType: "Shift", AggregateId: s.Id,
                 // Her zaman "ShiftUpserted".
                 EventType: "ShiftUpserted", SchemaVersion: 1, AggregateVersion: null,
-                PayloadJson: ShiftService.PayloadJson(s, bootstrap: true), OccurredAt: occurred), ct);
+                PayloadJson: ShiftService.PayloadJson(s, bootstrap: true), OccurredAt: occurred, IgnoreDuplicate: true), ct);
         }
         // The new cursor is the last id read. An empty chunk returns zero and the unchanged
         // cursor, signalling nothing is left.
@@ -88,7 +88,7 @@ public sealed partial class BootstrapEnqueuer
                     m.Quantity, m.Unit, m.UnitCost, m.TotalCost,
                     m.DocumentId, m.DocumentType, m.LotNo, m.SourceSaleId, m.SourceSaleLineId,
                     m.ReversalOfMovementId, m.SourceEventId, m.SupplierId, m.ReasonCode, m.Note, m.UserId),
-                ParseOrDefault(m.OccurredAt, now), ct);
+                ParseOrDefault(m.OccurredAt, now), ct, ignoreDuplicate: true);
         }
         return (list.Count, list.Count > 0 ? list[^1].Id : cursor);
     }

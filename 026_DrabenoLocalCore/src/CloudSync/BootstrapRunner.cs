@@ -1,23 +1,27 @@
+using Drabeno.LocalCore.Licensing;
 using Microsoft.Extensions.Hosting;
 
 namespace Drabeno.LocalCore.CloudSync;
 
 /// <summary>
-/// Bulut senkronu çalışır durumdayken BootstrapEnqueuer.RunNextChunkAsync'i tüm bölümler bitene
-/// kadar chunk chunk çağırır; her dolu chunk'tan sonra outbox'ı uyandırır. Bitince (ya da bulut
-/// kapalıyken) bekler; RequestSnapshot bölümleri sıfırlayınca yeniden ilerler.
+/// Bulut senkronu çalışır durumdayken ve kasa kurulmuşken BootstrapEnqueuer.RunNextChunkAsync'i tüm
+/// bölümler bitene kadar chunk chunk çağırır; her dolu chunk'tan sonra outbox'ı uyandırır. Bitince
+/// (ya da bulut kapalıyken, kurulum bitmemişken) bekler; RequestSnapshot bölümleri sıfırlayınca
+/// yeniden ilerler.
 /// </summary>
 public sealed class BootstrapRunner : BackgroundService
 {
     public const int ChunkSize = 200;
     private readonly BootstrapEnqueuer _enqueuer;
     private readonly ICloudSyncRuntime _runtime;
+    private readonly ILicenseActivationService _setup;
     private readonly ILogger<BootstrapRunner> _log;
 
-    public BootstrapRunner(BootstrapEnqueuer enqueuer, ICloudSyncRuntime runtime, ILogger<BootstrapRunner> log)
+    public BootstrapRunner(BootstrapEnqueuer enqueuer, ICloudSyncRuntime runtime, ILicenseActivationService setup, ILogger<BootstrapRunner> log)
     {
         _enqueuer = enqueuer;
         _runtime = runtime;
+        _setup = setup;
         _log = log;
     }
 
@@ -27,7 +31,7 @@ public sealed class BootstrapRunner : BackgroundService
         {
             try
             {
-                if (_runtime.Current().IsOperational)
+                if (_runtime.Current().IsOperational && (await _setup.GetStatusAsync(stoppingToken)).IsActivated)
                 {
                     while (!stoppingToken.IsCancellationRequested)
                     {

@@ -1,17 +1,17 @@
 namespace Drabeno.LocalCore.CloudSync;
 
-/// <summary>Bulutun snapshot geçmişinde beklediği olay türü adları (BootstrapEnqueuer.SnapshotEventTypes).</summary>
+/// <summary>Snapshot geçmişindeki olayların outbox'a yazıldığı olay türleri (BootstrapEnqueuer.SnapshotEventTypes).</summary>
 public static class SnapshotEventType
 {
     public const string SaleCompleted = "SaleCompleted";
-    public const string SaleVoided = "SaleVoided";
-    public const string SaleReturned = "SaleReturned";
-    public const string ShiftClosed = "ShiftClosed";
-    public const string CariAccountCreditRecorded = "CariAccountCreditRecorded";
-    public const string CariAccountDebitRecorded = "CariAccountDebitRecorded";
-    public const string CariAccountPaymentRecorded = "CariAccountPaymentRecorded";
-    public const string CashRegisterCashInRecorded = "CashRegisterCashInRecorded";
-    public const string CashRegisterCashOutRecorded = "CashRegisterCashOutRecorded";
-    public const string CashRegisterBorrowRecorded = "CashRegisterBorrowRecorded";
-    public const string ProductStockMovementRecorded = "ProductStockMovementRecorded";
+    public const string SaleVoided = "SaleCancelled";
+    public const string SaleReturned = "SaleRefundCompleted";
+    public const string ShiftClosed = "ShiftUpserted";
+    public const string CariAccountCreditRecorded = "CariHareketCreated";
+    public const string CariAccountDebitRecorded = "CariHareketCreated";
+    public const string CariAccountPaymentRecorded = "CariHareketCreated";
+    public const string CashRegisterCashInRecorded = "KasaHareketCreated";
+    public const string CashRegisterCashOutRecorded = "KasaHareketCreated";
+    public const string CashRegisterBorrowRecorded = "KasaHareketCreated";
+    public const string ProductStockMovementRecorded = "StockMovementCreated";
 }
