@@ -421,7 +421,7 @@ public sealed class CourierAccountService
         // Dispatch counts are limited to the current branch, but Balance and the cash totals cover
         // every entry of the courier in the tenant. Couriers with no branch appear in every
         // branch's report.
-        var rows = (await conn.QueryAsync<OutstandingRow>(new CommandDefinition(
+        var rows = (await conn.QueryListSafeAsync<OutstandingRow>(new CommandDefinition(
             $@"SELECT c.id AS CourierId, c.name AS CourierName,
        {_dialect.AsLong("COALESCE((SELECT COUNT(*) FROM courier_dispatches d WHERE d.courier_id=c.id AND d.branch_id=@BranchId AND d.delivery_status='Out'), 0)")} AS OutCount,
        {_dialect.AsLong("COALESCE((SELECT SUM(x.expected_amount) FROM courier_dispatches d JOIN courier_dispatch_payment_expectations x ON x.dispatch_id=d.id AND x.payment_method='CASH' WHERE d.courier_id=c.id AND d.branch_id=@BranchId AND d.delivery_status='Out' AND d.financial_tracking=1), 0)")} AS ExpectedCashInTransit,

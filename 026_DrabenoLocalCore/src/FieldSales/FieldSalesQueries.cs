@@ -213,7 +213,7 @@ public sealed class FieldSalesQueries
             "  JOIN products p ON p.id = pb.product_id AND p.tenant_id = pb.tenant_id AND p.deleted_at IS NULL AND p.is_active = 1\r\n" +
             "  LEFT JOIN branch_prices bp ON bp.product_id = p.id AND bp.branch_id = @BranchId AND bp.deleted_at IS NULL\r\n" +
             " WHERE pb.tenant_id = @TenantId AND pb.barcode = @Barcode\r\n LIMIT 1",
-            new { scope.TenantId, scope.BranchId, WarehouseId = warehouseId ?? scope.WarehouseId, barcode }, cancellationToken: ct)).ConfigureAwait(false);
+            new { scope.TenantId, scope.BranchId, WarehouseId = warehouseId ?? scope.WarehouseId, Barcode = barcode }, cancellationToken: ct)).ConfigureAwait(false);
         return row is null ? null : new CatalogItem(row.Id, row.Name, row.Unit, row.CategoryId,
             row.Barcode, row.SalePrice, row.VatRateBp, row.TaxMode, row.Stock, row.UpdatedAt);
     }

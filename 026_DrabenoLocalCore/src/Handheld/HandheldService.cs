@@ -50,7 +50,7 @@ public sealed class HandheldService
     {
         using var conn = _factory.Create();
         conn.Open();
-        var rows = await conn.QueryAsync<HandheldDeviceView>(new CommandDefinition(
+        var rows = await conn.QueryListSafeAsync<HandheldDeviceView>(new CommandDefinition(
             "SELECT d.id AS Id, d.name AS Name, d.terminal_id AS TerminalId, t.name AS TerminalName, d.last_ip AS LastIp,\n" +
             "       CAST(d.last_seen_at AS TEXT) AS LastSeenAtUtc, d.app_version AS AppVersion, d.pavo_serial AS PavoSerial,\n" +
             "       d.status AS Status, f.id AS FiscalProfileId, f.host AS FiscalProfileHost\n" +

@@ -1,4 +1,5 @@
 using System.Data;
+using System.Globalization;
 using Dapper;
 using Drabeno.LocalCore.Data;
 using Drabeno.LocalCore.Domain;
@@ -986,6 +987,13 @@ public sealed class OnlineMarketplaceRepository
 
     // ------------------------------------------------------------- reports
 
+    /// <summary>
+    /// The caller's ISO text as a UTC instant: bound as a DateTimeOffset it reaches SQLite in the text its
+    /// driver stored received_at and completed_at with ("2026-12-14 14:13:05+00:00"), and PostgreSQL as timestamptz.
+    /// </summary>
+    private static DateTimeOffset Instant(string iso) =>
+        DateTimeOffset.Parse(iso, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
+
     public async Task<IReadOnlyList<OnlineProviderSummaryRow>> GetProviderSummaryAsync(string tenantId, string branchId, string fromIso, string toIso, CancellationToken ct)
     {
         using IDbConnection conn = Open();
@@ -1004,7 +1012,7 @@ public sealed class OnlineMarketplaceRepository
                AND o.received_at >= {_dialect.TimestampFromText("@From")} AND o.received_at < {_dialect.TimestampFromText("@To")}
              GROUP BY o.provider_code
              ORDER BY o.provider_code
-            """, new { TenantId = tenantId, BranchId = branchId, From = fromIso, To = toIso }, cancellationToken: ct));
+            """, new { TenantId = tenantId, BranchId = branchId, From = Instant(fromIso), To = Instant(toIso) }, cancellationToken: ct));
     }
 
     public async Task<IReadOnlyList<OnlineUnmappedSaleRow>> GetUnmappedSalesAsync(string tenantId, string branchId, string fromIso, string toIso, CancellationToken ct)
@@ -1034,7 +1042,7 @@ public sealed class OnlineMarketplaceRepository
                AND s.completed_at >= {_dialect.TimestampFromText("@From")} AND s.completed_at < {_dialect.TimestampFromText("@To")}
              GROUP BY o.provider_code, sl.external_item_ref, sl.product_name, sl.vat_rate_bp
              ORDER BY 7 DESC
-            """, new { TenantId = tenantId, BranchId = branchId, From = fromIso, To = toIso }, cancellationToken: ct));
+            """, new { TenantId = tenantId, BranchId = branchId, From = Instant(fromIso), To = Instant(toIso) }, cancellationToken: ct));
     }
 
     public async Task<IReadOnlyList<OnlineSalesPlatformRow>> GetSalesPlatformSummaryAsync(string tenantId, string branchId, string fromIso, string toIso, CancellationToken ct)
@@ -1067,7 +1075,7 @@ public sealed class OnlineMarketplaceRepository
                AND o.received_at >= {_dialect.TimestampFromText("@From")} AND o.received_at < {_dialect.TimestampFromText("@To")}
              GROUP BY o.provider_code
              ORDER BY o.provider_code
-            """, new { TenantId = tenantId, BranchId = branchId, From = fromIso, To = toIso }, cancellationToken: ct));
+            """, new { TenantId = tenantId, BranchId = branchId, From = Instant(fromIso), To = Instant(toIso) }, cancellationToken: ct));
     }
 
     public async Task<IReadOnlyList<OnlinePaymentOwnershipRow>> GetPaymentOwnershipBreakdownAsync(string tenantId, string branchId, string fromIso, string toIso, CancellationToken ct)
@@ -1083,7 +1091,7 @@ public sealed class OnlineMarketplaceRepository
                AND o.received_at >= {_dialect.TimestampFromText("@From")} AND o.received_at < {_dialect.TimestampFromText("@To")}
              GROUP BY COALESCE(o.payment_status,'UNKNOWN')
              ORDER BY COALESCE(o.payment_status,'UNKNOWN')
-            """, new { TenantId = tenantId, BranchId = branchId, From = fromIso, To = toIso }, cancellationToken: ct));
+            """, new { TenantId = tenantId, BranchId = branchId, From = Instant(fromIso), To = Instant(toIso) }, cancellationToken: ct));
     }
 
     public async Task<IReadOnlyList<OnlineSettlementRollupRow>> GetSettlementRollupAsync(string tenantId, string branchId, string fromIso, string toIso, CancellationToken ct)

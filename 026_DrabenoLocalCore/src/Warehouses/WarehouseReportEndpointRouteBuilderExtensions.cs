@@ -62,7 +62,7 @@ public static class WarehouseReportEndpointRouteBuilderExtensions
 
     /// Warehouse valuation snapshot — unit cost × current qty.
     private static async Task<IResult> ValuationAsync(
-        string warehouseId, ClaimsPrincipal user,
+        string? warehouseId, ClaimsPrincipal user,
         IDbConnectionFactory factory, CancellationToken ct)
     {
         var scope = AuthenticatedScope.From(user);
@@ -121,7 +121,7 @@ public static class WarehouseReportEndpointRouteBuilderExtensions
 
     /// Ad-hoc recalculation of the warehouse costs in a serializable transaction.
     private static async Task<IResult> RecalculateAsync(
-        string warehouseId, ClaimsPrincipal user,
+        string? warehouseId, ClaimsPrincipal user,
         IDbConnectionFactory factory, TimeProvider clock, CancellationToken ct)
     {
         var scope = AuthenticatedScope.From(user);

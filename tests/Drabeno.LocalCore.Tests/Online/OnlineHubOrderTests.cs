@@ -20,7 +20,7 @@ public sealed class OnlineHubOrderTests
     /// First setup, then the program started again with the hub configured for the branch it made
     /// (the gateway settings are read at start); signed in as the admin.
     /// </summary>
-    private static async Task<(LocalCoreHost Host, HttpClient Client)> StartAsync(OnlineHubServer hub)
+    internal static async Task<(LocalCoreHost Host, HttpClient Client)> StartAsync(OnlineHubServer hub)
     {
         hub.AddStore(StoreKey, [Provider]);
         var dataDir = Path.Combine(Path.GetTempPath(), "drabeno-lc-" + Guid.NewGuid().ToString("N"));
@@ -80,7 +80,7 @@ public sealed class OnlineHubOrderTests
         throw new Xunit.Sdk.XunitException("Timed out waiting for " + what);
     }
 
-    private static Task<JsonElement> OrderAsync(HttpClient client, string providerOrderId, string status) => WaitForAsync(async () =>
+    internal static Task<JsonElement> OrderAsync(HttpClient client, string providerOrderId, string status) => WaitForAsync(async () =>
     {
         var list = await client.GetFromJsonAsync<JsonElement>("/online/orders/history");
         foreach (var o in list.GetProperty("orders").EnumerateArray())

@@ -153,7 +153,7 @@ public static class UnifiedReportSnapshotStore
         using var conn = factory.Create();
         // The literal '' fills the record's non-null Payload without reading the column. The limit
         // is clamped, so 0 becomes 1 and 500 becomes 100.
-        var rows = await conn.QueryAsync<SnapshotRow>(new CommandDefinition($"""
+        var rows = await conn.QueryListSafeAsync<SnapshotRow>(new CommandDefinition($"""
             SELECT id AS Id, reference_no AS ReferenceNo, user_id AS UserId, content_hash AS ContentHash, print_count AS PrintCount,
                    {dialect.TimestampAsText("last_printed_at")} AS LastPrintedAt, {dialect.TimestampAsText("created_at")} AS CreatedAt,
                    {dialect.TimestampAsText("from_utc")} AS FromUtc, {dialect.TimestampAsText("to_utc")} AS ToUtc,
