@@ -72,12 +72,13 @@ IDbConnectionFactory dbFactory =
     string.IsNullOrWhiteSpace(providerLockError)
     ? DatabaseProviderFactory.Create(provider, connectionString)
     : new LockGuardedSqliteFactory(connectionString, providerLockError);
-var waiterLanEnabled = builder.Configuration.GetValue<bool>("Waiter:EnableLanListener");
+var waiterLanEnabled = builder.Configuration.GetValue<bool>("Waiter:LanEnabled");
 var waiterLanPort = builder.Configuration.GetValue<int>("Waiter:Port", 7791);
 var callerIdLanPort = builder.Configuration.GetValue<int>("CallerId:ListenPort", 7792);
-// With no FieldSales:Port setting this is 0. No listener is opened and, since no connection has
-// local port 0, the field-sales LAN middleware passes every request through.
-var fieldSalesLanPort = builder.Configuration.GetValue<int>("FieldSales:Port");
+// The LAN listeners open on the switches the access routes write (Waiter:LanEnabled,
+// FieldSales:LanEnabled); the field-sales port is FieldSales:Port, 7794 when unset.
+var fieldSalesLanEnabled = builder.Configuration.GetValue<bool>("FieldSales:LanEnabled");
+var fieldSalesLanPort = builder.Configuration.GetValue<int>("FieldSales:Port", 7794);
 // Garson ve saha satış LAN dinleyicileri TLS açıkken (varsayılan) HTTPS; sertifika veri klasöründe bir kez üretilir.
 var waiterTlsCert = WaiterTlsCertificate.LoadOrNull(builder.Configuration, appDataPaths);
 var fieldSalesTlsCert = WaiterTlsCertificate.LoadFieldSalesOrNull(builder.Configuration, appDataPaths);
@@ -86,8 +87,8 @@ var clientTlsCert = ClientTlsCertificate.LoadOrNull(builder.Configuration, appDa
 var clientListenerPort = builder.Configuration.GetValue<int?>("ClientMode:Port") ?? Drabeno.LocalCore.ClientMode.ClientListenerInfo.DefaultPort;
 // Because endpoints are declared here in code, Kestrel listens on these and ignores URLs from
 // configuration or environment. Port 7793 is always bound, and so is the caller-id port. The
-// waiter port is bound only when its listener is enabled, and the field-sales port only when it is
-// above zero; each over HTTPS when its certificate loaded (TLS on), plain HTTP otherwise.
+// waiter and field-sales ports are bound only when their listeners are enabled, each over HTTPS
+// when its certificate loaded (TLS on), plain HTTP otherwise.
 builder.WebHost.ConfigureKestrel(options =>
 {
     if (waiterTlsCert is not null)
@@ -101,7 +102,7 @@ builder.WebHost.ConfigureKestrel(options =>
 
     if (fieldSalesTlsCert is not null)
         options.Listen(System.Net.IPAddress.Any, fieldSalesLanPort, listen => listen.UseHttps(fieldSalesTlsCert));
-    else if (fieldSalesLanPort > 0)
+    else if (fieldSalesLanEnabled)
         options.ListenAnyIP(fieldSalesLanPort);
 
     options.ListenAnyIP(7793);
@@ -688,7 +689,7 @@ builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.RetailPackageOrder
 builder.AddFieldSalesModule();
 // LAN dinleyicilerinin çalışma bilgisi: yukarıdaki Kestrel port ayarlarının aynısı.
 builder.Services.AddSingleton(new global::Drabeno.LocalCore.Restaurant.WaiterLanRuntimeInfo(waiterLanEnabled, waiterLanPort, TlsEnabled: waiterTlsCert is not null));
-builder.Services.AddSingleton(new FieldSalesLanRuntimeInfo(fieldSalesLanPort > 0, fieldSalesLanPort, TlsEnabled: fieldSalesTlsCert is not null));
+builder.Services.AddSingleton(new FieldSalesLanRuntimeInfo(fieldSalesLanEnabled, fieldSalesLanPort, TlsEnabled: fieldSalesTlsCert is not null));
 builder.Services.AddSingleton(new HandheldTlsInfo(waiterTlsCert is null ? null : WaiterTlsCertificate.Fingerprint(waiterTlsCert)));
 builder.Services.AddSingleton<HandheldService>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Sales.CardRefundGateway>();
@@ -781,6 +782,16 @@ builder.Services.AddAuthorization(options => options.AddPolicy(
     global::Drabeno.LocalCore.Warehouses.StockWasteEndpointRouteBuilderExtensions.ReadPolicy,
     policy => policy.RequireAssertion(ctx => Permissions.Has(ctx.User, Permissions.StockWasteView)
         || Permissions.Has(ctx.User, Permissions.StockWasteCreate))));
+// Restoran okuma politikaları (iptal/ikram nedenleri, sipariş satırı seçenekleri): uçlarının dosyasındaki izinle.
+builder.Services.AddAuthorization(options =>
+{
+    options.AddPolicy(global::Drabeno.LocalCore.Restaurant.CancelReasonEndpointRouteBuilderExtensions.ReadPolicy,
+        policy => policy.RequireAssertion(ctx => Permissions.Has(ctx.User, Permissions.TenantManage)));
+    options.AddPolicy(global::Drabeno.LocalCore.Restaurant.IkramReasonEndpointRouteBuilderExtensions.ReadPolicy,
+        policy => policy.RequireAssertion(ctx => Permissions.Has(ctx.User, Permissions.TenantManage)));
+    options.AddPolicy(global::Drabeno.LocalCore.Restaurant.RestaurantMenuEndpoints.OrderReadPolicy,
+        policy => policy.RequireAssertion(ctx => Permissions.Has(ctx.User, Permissions.RestaurantMenuManage)));
+});
 // Sadakat platformu, POS bildirimleri ve kurye hesap/mutabakat: servisler, outbox ve bildirim yoklaması.
 builder.Services.AddSingleton(global::Drabeno.LocalCore.Loyalty.LoyaltyOptions.FromConfiguration(builder.Configuration));
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Loyalty.LoyaltySettingsRepository>();

@@ -21,9 +21,6 @@ public sealed class LocalCoreHost : WebApplicationFactory<Program>
     {
         DataDir = dataDir ?? Path.Combine(Path.GetTempPath(), "drabeno-lc-" + Guid.NewGuid().ToString("N"));
         Set("DRABENO_DATA_DIR", DataDir);
-        // The test server's connections have local port 0, which the field-sales LAN filter takes
-        // for its own port when FieldSales:Port is unset; a real listener never has port 0.
-        Set("FieldSales__Port", "7794");
         // Configuration files are watched by polling: each host's inotify watchers would otherwise
         // count against the machine's small per-user limit.
         Set("DOTNET_USE_POLLING_FILE_WATCHER", "true");

@@ -68,10 +68,16 @@ public sealed class HandheldService
         var now = _clock.GetUtcNow();
         using var conn = _factory.Create();
         conn.Open();
-        return await conn.ExecuteAsync(new CommandDefinition(
+        var revoked = await conn.ExecuteAsync(new CommandDefinition(
             "UPDATE handheld_devices SET status='REVOKED', revoked_at=@Now, updated_at=@Now\n" +
             " WHERE id=@Id AND tenant_id=@TenantId AND branch_id=@BranchId AND status='ACTIVE'",
             new { Id = id, TenantId = tenantId, BranchId = branchId, Now = now }, cancellationToken: ct)) > 0;
+        // Oturum denetimi (AuthService) eşleştirmenin açtığı kasanın terminals.is_active'ini okur: kasa kapanınca oturumları da biter.
+        if (revoked)
+            await conn.ExecuteAsync(new CommandDefinition(
+                "UPDATE terminals SET is_active=0, updated_at=@Now WHERE id=(SELECT terminal_id FROM handheld_devices WHERE id=@Id)",
+                new { Id = id, Now = now }, cancellationToken: ct));
+        return revoked;
     }
 
     /// <summary>

@@ -21,15 +21,15 @@ public static class WaiterTlsCertificate
     // RFC 5280 SubjectAlternativeName extension OID.
     private const string SubjectAltNameOid = "2.5.29.17";
 
-    /// <summary>Garson LAN dinleyicisi kapalıysa (Waiter:EnableLanListener) ya da TLS kapalıysa (Waiter:Tls:Enabled) null; değilse kalıcı sertifika.</summary>
+    /// <summary>Garson LAN dinleyicisi kapalıysa (Waiter:LanEnabled) ya da TLS kapalıysa (Waiter:Tls:Enabled) null; değilse kalıcı sertifika.</summary>
     public static X509Certificate2? LoadOrNull(IConfiguration config, IAppDataPaths paths) =>
-        config.GetValue<bool>("Waiter:EnableLanListener") && config.GetValue("Waiter:Tls:Enabled", true)
+        config.GetValue<bool>("Waiter:LanEnabled") && config.GetValue("Waiter:Tls:Enabled", true)
             ? LoadOrCreate(Path.Combine(paths.DataDirectory, "waiter-tls"))
             : null;
 
-    /// <summary>Saha satış portu yoksa (FieldSales:Port) ya da TLS kapalıysa (FieldSales:Tls:Enabled) null; değilse kalıcı sertifika.</summary>
+    /// <summary>Saha satış LAN dinleyicisi kapalıysa (FieldSales:LanEnabled) ya da TLS kapalıysa (FieldSales:Tls:Enabled) null; değilse kalıcı sertifika.</summary>
     public static X509Certificate2? LoadFieldSalesOrNull(IConfiguration config, IAppDataPaths paths) =>
-        config.GetValue<int>("FieldSales:Port") > 0 && config.GetValue("FieldSales:Tls:Enabled", true)
+        config.GetValue<bool>("FieldSales:LanEnabled") && config.GetValue("FieldSales:Tls:Enabled", true)
             ? LoadOrCreate(Path.Combine(paths.DataDirectory, "field-sales-tls"))
             : null;
 

@@ -169,7 +169,7 @@ public sealed class ClientModeTests
     public async Task The_waiter_lan_port_answers_over_https_with_the_certificate_the_handheld_pairing_code_pins()
     {
         var port = FreePort();
-        using var host = Start(new() { ["Waiter:EnableLanListener"] = "true", ["Waiter:Port"] = port.ToString(CultureInfo.InvariantCulture) });
+        using var host = Start(new() { ["Waiter:LanEnabled"] = "true", ["Waiter:Port"] = port.ToString(CultureInfo.InvariantCulture) });
         var daily = await DailyAdminAsync(host);
         var issued = await daily.PostAsJsonAsync("/handheld/pairing-codes", new { name = "Depo el terminali" });
         Assert.Equal(HttpStatusCode.OK, issued.StatusCode);

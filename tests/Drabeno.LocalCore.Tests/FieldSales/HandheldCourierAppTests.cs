@@ -25,7 +25,7 @@ public sealed class HandheldCourierAppTests
         // The handheld pairs over the waiter LAN listener; the test server binds no port of its own.
         using var host = new LocalCoreHost(settings: new Dictionary<string, string>
         {
-            ["Waiter:EnableLanListener"] = "true", ["Waiter:Port"] = "17791",
+            ["Waiter:LanEnabled"] = "true", ["Waiter:Port"] = "17791",
         });
         var admin = await FirstSetup.SignedInAsync(host);
         var product = (await PostAsync(admin, "/backoffice/products", new
