@@ -73,12 +73,12 @@ IDbConnectionFactory dbFactory =
     ? DatabaseProviderFactory.Create(provider, connectionString)
     : new LockGuardedSqliteFactory(connectionString, providerLockError);
 var waiterLanEnabled = builder.Configuration.GetValue<bool>("Waiter:LanEnabled");
-var waiterLanPort = builder.Configuration.GetValue<int>("Waiter:Port", 7791);
+var waiterLanPort = builder.Configuration.GetValue<int>("Waiter:Port", WaiterSurface.DefaultWaiterApiPort);
 var callerIdLanPort = builder.Configuration.GetValue<int>("CallerId:ListenPort", 7792);
 // The LAN listeners open on the switches the access routes write (Waiter:LanEnabled,
-// FieldSales:LanEnabled); the field-sales port is FieldSales:Port, 7794 when unset.
+// FieldSales:LanEnabled); the ports default to WaiterSurface's.
 var fieldSalesLanEnabled = builder.Configuration.GetValue<bool>("FieldSales:LanEnabled");
-var fieldSalesLanPort = builder.Configuration.GetValue<int>("FieldSales:Port", 7794);
+var fieldSalesLanPort = builder.Configuration.GetValue<int>("FieldSales:Port", WaiterSurface.DefaultFieldSalesApiPort);
 // Garson ve saha satış LAN dinleyicileri TLS açıkken (varsayılan) HTTPS; sertifika veri klasöründe bir kez üretilir.
 var waiterTlsCert = WaiterTlsCertificate.LoadOrNull(builder.Configuration, appDataPaths);
 var fieldSalesTlsCert = WaiterTlsCertificate.LoadFieldSalesOrNull(builder.Configuration, appDataPaths);
@@ -782,15 +782,19 @@ builder.Services.AddAuthorization(options => options.AddPolicy(
     global::Drabeno.LocalCore.Warehouses.StockWasteEndpointRouteBuilderExtensions.ReadPolicy,
     policy => policy.RequireAssertion(ctx => Permissions.Has(ctx.User, Permissions.StockWasteView)
         || Permissions.Has(ctx.User, Permissions.StockWasteCreate))));
-// Restoran okuma politikaları (iptal/ikram nedenleri, sipariş satırı seçenekleri): uçlarının dosyasındaki izinle.
+// Restoran okuma politikaları (iptal/ikram nedenleri, sipariş satırı seçenekleri): yönetenle birlikte
+// adisyonu/ikramı işleyen personel de okur.
 builder.Services.AddAuthorization(options =>
 {
     options.AddPolicy(global::Drabeno.LocalCore.Restaurant.CancelReasonEndpointRouteBuilderExtensions.ReadPolicy,
-        policy => policy.RequireAssertion(ctx => Permissions.Has(ctx.User, Permissions.TenantManage)));
+        policy => policy.RequireAssertion(ctx => Permissions.Has(ctx.User, Permissions.TenantManage)
+            || Permissions.Has(ctx.User, Permissions.RestaurantCheckManage)));
     options.AddPolicy(global::Drabeno.LocalCore.Restaurant.IkramReasonEndpointRouteBuilderExtensions.ReadPolicy,
-        policy => policy.RequireAssertion(ctx => Permissions.Has(ctx.User, Permissions.TenantManage)));
+        policy => policy.RequireAssertion(ctx => Permissions.Has(ctx.User, Permissions.TenantManage)
+            || Permissions.Has(ctx.User, Permissions.PaymentIkram)));
     options.AddPolicy(global::Drabeno.LocalCore.Restaurant.RestaurantMenuEndpoints.OrderReadPolicy,
-        policy => policy.RequireAssertion(ctx => Permissions.Has(ctx.User, Permissions.RestaurantMenuManage)));
+        policy => policy.RequireAssertion(ctx => Permissions.Has(ctx.User, Permissions.RestaurantMenuManage)
+            || Permissions.Has(ctx.User, Permissions.RestaurantCheckManage)));
 });
 // Sadakat platformu, POS bildirimleri ve kurye hesap/mutabakat: servisler, outbox ve bildirim yoklaması.
 builder.Services.AddSingleton(global::Drabeno.LocalCore.Loyalty.LoyaltyOptions.FromConfiguration(builder.Configuration));

@@ -23,6 +23,10 @@ public static class WaiterSurface
     /// requests. See <see cref="ResolveLoginRateLimitPartition"/>.</summary>
     public const string ClientIpHeaderName = "X-Drabeno-Client-Ip";
 
+    /// <summary>Default LAN ports of the garson and field-sales listeners.</summary>
+    public const int DefaultWaiterApiPort = 7791;
+    public const int DefaultFieldSalesApiPort = 7794;
+
     /// <summary>
     /// Picks the rate-limit bucket for a /auth/login request on the garson
     /// surface.
