@@ -2,7 +2,7 @@
 // POST /api/login ({apiKey, username, password}) answers a session token and the firm, 401 for a wrong password;
 // every other call needs "Bearer <token>". GET /api/gib-users answers the aliases of taxpayers registered with
 // RegisterTaxpayer, 400 "… e-Fatura Mükellefi Değil" for others. POST /api/invoices keeps each document under the
-// number it carries, refusing a number out of its series' order, a repeated UUID, an e-Fatura to an unregistered
+// number it carries, refusing a number at or below its series' last, a repeated UUID, an e-Fatura to an unregistered
 // taxpayer and a firm without credits (each document uses one). POST /api/documents/by-uuid lists the kept
 // documents' status, GET /api/documents/{uuid}/file renders one as HTML or PDF, GET /api/series/last answers the
 // last number and date of a series, POST /api/documents/cancel cancels an e-Archive document, GET /api/credits/{vkn}
@@ -224,7 +224,7 @@ public sealed class EConnectServer : IAsyncDisposable
             return "Bu ETTN ile belge daha önce gönderilmiş.";
         var last = _documents.Where(d => d.FirmVkn == firm.Vkn && d.InvoiceId.StartsWith(invoiceId[..7], StringComparison.Ordinal))
             .Select(d => long.Parse(d.InvoiceId.AsSpan(7), CultureInfo.InvariantCulture)).DefaultIfEmpty(0).Max();
-        if (seq != last + 1) return $"Fatura numarası sıra dışı: serinin son numarası {last}.";
+        if (seq <= last) return $"Fatura numarası sıra dışı: serinin son numarası {last}.";
         var customerId = Text(customer, "identificationId");
         if (appType == 1 && (customerId is null || !_taxpayers.TryGetValue(customerId, out var taxpayer) || taxpayer.Alias != Text(invoice, "destinationUrn")))
             return "Alıcı e-Fatura mükellefi değil ya da etiketi yanlış.";

@@ -752,7 +752,7 @@ public static partial class FiscalDeviceProfileEndpointRouteBuilderExtensions
         {
             // An InvalidOperationException from the factory becomes a 400 carrying its message.
             // Other exceptions propagate.
-            device = deviceFactory.Create(draft, apiKey);
+            device = new ProfileFiscalDevice(deviceFactory.Create(draft, apiKey), draft);
         }
         catch (InvalidOperationException ex)
         {
@@ -854,7 +854,7 @@ public static partial class FiscalDeviceProfileEndpointRouteBuilderExtensions
         IFiscalDevice device;
         try
         {
-            device = deviceFactory.Create(row, apiKey);
+            device = new ProfileFiscalDevice(deviceFactory.Create(row, apiKey), row);
         }
         catch (InvalidOperationException ex)
         {

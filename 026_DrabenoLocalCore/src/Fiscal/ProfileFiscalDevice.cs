@@ -39,9 +39,9 @@ internal sealed class ProfileFiscalDevice(IFiscalDevice inner, FiscalDeviceProfi
     public FiscalDeviceCapabilities Capabilities => inner.Capabilities;
     public FiscalCondition ClassifyStoredCode(string code) => inner.ClassifyStoredCode(code);
     public Task<FiscalResult<DeviceInfo>> InitializeAsync(FiscalDeviceConfig config, CancellationToken ct) => inner.InitializeAsync(config, ct);
-    public Task<FiscalResult<PairingInfo>> PairAsync(PairingRequest request, CancellationToken ct) => inner.PairAsync(request, ct);
+    public Task<FiscalResult<PairingInfo>> PairAsync(PairingRequest request, CancellationToken ct) => Run(() => inner.PairAsync(request, ct), ct);
     public Task<FiscalResult<Unit>> UnpairAsync(CancellationToken ct) => inner.UnpairAsync(ct);
-    public Task<FiscalResult<HealthStatus>> HealthCheckAsync(CancellationToken ct) => inner.HealthCheckAsync(ct);
+    public Task<FiscalResult<HealthStatus>> HealthCheckAsync(CancellationToken ct) => Run(() => inner.HealthCheckAsync(ct), ct);
     public Task<FiscalResult<DeviceInfo>> GetDeviceInfoAsync(CancellationToken ct) => Run(() => inner.GetDeviceInfoAsync(ct), ct);
     public Task<FiscalResult<FiscalSaleHandle>> BeginFiscalSaleAsync(BeginFiscalSaleRequest request, CancellationToken ct) => Run(() => inner.BeginFiscalSaleAsync(request, ct), ct);
     public Task<FiscalResult<Unit>> AddItemAsync(FiscalSaleHandle handle, FiscalItem item, CancellationToken ct) => Run(() => inner.AddItemAsync(handle, item, ct), ct);
