@@ -1172,6 +1172,23 @@ app.UseCors("pos");
 app.UseClientSurfaceGate(clientListener);
 app.UseAuthentication();
 app.UseClientSurfaceSessionGuard(clientListener);
+// Oturum her istekte doğrulanır (AuthService kısa süreli önbelleğiyle); kiosk ve menü ekranı oturumları kendi
+// doğrulayıcılarına sorulur. Geçersiz oturum (ör. iptal edilen el terminali) anonim sayılır: korumalı uçlar 401 verir.
+app.Use(async (context, next) =>
+{
+    var user = context.User;
+    var services = context.RequestServices;
+    var valid = user.FindFirst("amr")?.Value switch
+    {
+        null => true,
+        global::Drabeno.LocalCore.Kiosk.KioskIdentityService.AuthenticationMethod => await services.GetRequiredService<global::Drabeno.LocalCore.Kiosk.KioskIdentityService>().ValidateSessionAsync(user, context.RequestAborted),
+        global::Drabeno.LocalCore.MenuScreen.MenuScreenIdentityService.AuthenticationMethod => await services.GetRequiredService<global::Drabeno.LocalCore.MenuScreen.MenuScreenIdentityService>().ValidateSessionAsync(user, context.RequestAborted),
+        _ => await services.GetRequiredService<AuthService>().ValidateSessionAsync(user, context.RequestAborted),
+    };
+    if (!valid)
+        context.User = new System.Security.Claims.ClaimsPrincipal(new System.Security.Claims.ClaimsIdentity());
+    await next();
+});
 // İstek günlüğüne oturum açmış kullanıcının kimliği eklenir.
 app.UseMiddleware<global::Drabeno.LocalCore.Infrastructure.Logging.UserLogContextMiddleware>();
 app.UseAuthorization();

@@ -28,7 +28,7 @@ public sealed class RestaurantAccessFaultTests
     }
 
     [Fact]
-    public async Task A_revoked_handhelds_session_is_not_renewed()
+    public async Task A_revoked_handhelds_session_is_refused_and_not_renewed()
     {
         using var host = new LocalCoreHost(settings: new Dictionary<string, string> { ["Waiter:LanEnabled"] = "true" });
         var admin = await FirstSetup.SignedInAsync(host, RestaurantActivation);
@@ -42,15 +42,17 @@ public sealed class RestaurantAccessFaultTests
             username = FirstSetup.AdminUsername, password = FirstSetup.AdminPassword,
         });
         var refresh = new { refreshToken = login.GetProperty("refreshToken").GetString() };
+        device.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login.GetProperty("accessToken").GetString());
 
-        var before = await device.PostAsJsonAsync("/auth/refresh", refresh);
+        var before = await device.GetAsync("/restaurant/floor-state");
         var revoked = await admin.DeleteAsync($"/handheld/devices/{deviceId}");
-        var after = await device.PostAsJsonAsync("/auth/refresh", refresh);
+        var after = await device.GetAsync("/restaurant/floor-state");
+        var renewed = await device.PostAsJsonAsync("/auth/refresh", refresh);
 
         Assert.Equal(HttpStatusCode.OK, before.StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, revoked.StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, after.StatusCode);
-        Assert.Equal("REFRESH_INVALID", (await after.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetString());
+        Assert.Equal("REFRESH_INVALID", (await renewed.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetString());
     }
 
     private static async Task<HttpClient> DailyAdminAsync(LocalCoreHost host)

@@ -70,11 +70,13 @@ internal static class TestSupport
             await conn.ExecuteAsync("INSERT INTO warehouses (id, tenant_id, branch_id, code, name, is_default, created_at, updated_at) VALUES (@warehouse, @tenant, @branch, 'D1', 'Depo', 1, @now, @now)", p);
             await conn.ExecuteAsync("INSERT INTO terminals (id, tenant_id, branch_id, code, name, created_at, updated_at) VALUES (@terminal, @tenant, @branch, 'K1', 'Kasa 1', @now, @now)", p);
             await conn.ExecuteAsync("INSERT INTO users (id, tenant_id, username, full_name, created_at, updated_at) VALUES (@user, @tenant, 'yonetici', 'Yönetici', @now, @now)", p);
+            await conn.ExecuteAsync("INSERT INTO roles (id, tenant_id, code, name, created_at, updated_at) VALUES ('R1', @tenant, 'admin', 'Yönetici', @now, @now)", p);
+            await conn.ExecuteAsync("INSERT INTO user_roles (user_id, role_id) VALUES (@user, 'R1')", p);
         }
         var claims = new List<Claim>
         {
             new(ClaimTypes.NameIdentifier, user), new("tenant_id", tenant), new("branch_id", branch),
-            new("terminal_id", terminal), new("warehouse_id", warehouse), new("amr", "pwd"),
+            new("terminal_id", terminal), new("warehouse_id", warehouse), new("amr", "pwd"), new("auth_version", "1"),
         };
         claims.AddRange(Permissions.All.Select(x => new Claim("permission", x)));
         var options = app.Services.GetRequiredService<IOptionsMonitor<BearerTokenOptions>>().Get(BearerTokenDefaults.AuthenticationScheme);
