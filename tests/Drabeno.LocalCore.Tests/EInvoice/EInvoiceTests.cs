@@ -183,6 +183,25 @@ public sealed class EInvoiceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task After_an_e_invoice_the_provider_refuses_the_next_one_of_the_series_is_sent_under_the_following_number()
+    {
+        await ConfigureAsync();
+
+        // The first buyer is not an e-Fatura taxpayer at the provider, which refuses its document; the program keeps its number.
+        var docs = new List<JsonElement>();
+        foreach (var (taxNumber, alias) in new[] { ("9990001112", "urn:mail:defaultpk@yok"), (Buyer, "urn:mail:defaultpk@egegida") })
+        {
+            var saleId = await SellAsync(
+                new { kind = "COMPANY", taxNumber, firstName = "", familyName = "", companyName = "Alıcı A.Ş.", taxOfficeName = "Karşıyaka", country = "Türkiye", city = "İzmir", district = "Karşıyaka" },
+                new { kind = "EFATURA", alias });
+            docs.Add(await DocumentAsync(saleId, "Sent", "Accepted", "Error"));
+        }
+
+        Assert.Equal([(true, $"DRF{Year}000000001"), (false, $"DRF{Year}000000002")],
+            docs.Select(d => (d.GetProperty("status").GetString() == "Error", d.GetProperty("invoiceNo").GetString())));
+    }
+
+    [Fact]
     public async Task A_sent_document_is_read_back_as_a_file_and_cancelled_at_the_provider()
     {
         await ConfigureAsync();

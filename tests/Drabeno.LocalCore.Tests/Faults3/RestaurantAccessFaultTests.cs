@@ -3,6 +3,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Drabeno.LocalCore.Tests.Start;
+using Drabeno.LocalCore.Tests.StockLots;
 using Drabeno.LocalCore.Tests.Tenancy;
 
 namespace Drabeno.LocalCore.Tests.Faults3;
@@ -20,23 +21,16 @@ public sealed class RestaurantAccessFaultTests
         phone = "0532 123 45 67", taxNumber = "1234567890",
     };
 
-    private static async Task<JsonElement> PostAsync(HttpClient client, string url, object body)
-    {
-        var response = await client.PostAsJsonAsync(url, body);
-        Assert.True(response.IsSuccessStatusCode, $"{url}: {(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
-        return await response.Content.ReadFromJsonAsync<JsonElement>();
-    }
-
     [Fact]
     public async Task A_revoked_handhelds_session_is_refused_and_not_renewed()
     {
         using var host = new LocalCoreHost(settings: new Dictionary<string, string> { ["Waiter:LanEnabled"] = "true" });
         var admin = await FirstSetup.SignedInAsync(host, RestaurantActivation);
-        var code = (await PostAsync(admin, "/handheld/pairing-codes", new { name = "Salon el terminali" })).GetProperty("code").GetString();
+        var code = (await StockLotReportTests.SendAsync(admin, HttpMethod.Post, "/handheld/pairing-codes", new { name = "Salon el terminali" })).GetProperty("code").GetString();
         var device = host.CreateClient();
-        var paired = await PostAsync(device, "/handheld/pair", new { code, deviceName = "PAX A920", appVersion = "1.0.0" });
+        var paired = await StockLotReportTests.SendAsync(device, HttpMethod.Post, "/handheld/pair", new { code, deviceName = "PAX A920", appVersion = "1.0.0" });
         var deviceId = paired.GetProperty("deviceId").GetString();
-        var login = await PostAsync(device, "/handheld/auth/login", new
+        var login = await StockLotReportTests.SendAsync(device, HttpMethod.Post, "/handheld/auth/login", new
         {
             deviceId, deviceSecret = paired.GetProperty("deviceSecret").GetString(),
             username = FirstSetup.AdminUsername, password = FirstSetup.AdminPassword,
@@ -105,11 +99,7 @@ public sealed class RestaurantAccessFaultTests
     {
         using var host = new LocalCoreHost();
         var admin = await FirstSetup.SignedInAsync(host, RestaurantActivation);
-        var product = (await PostAsync(admin, "/backoffice/products", new
-        {
-            name = "Ayran", unit = "adet", isWeighted = false, purchasePrice = 1000L, salePrice = 2500L,
-            vatRateBp = 100, taxMode = "Inclusive", criticalStock = 0L, openingStock = 0L, barcodes = Array.Empty<string>(),
-        })).GetProperty("productId").GetString();
+        var product = await StockLotReportTests.ProductAsync(admin, "Ayran", 0);
 
         foreach (var url in new[] { "/restaurant/cancel-reasons", "/restaurant/ikram-reasons", $"/restaurant/products/{product}/modifiers" })
         {
