@@ -20,8 +20,7 @@ internal sealed class ProfileFiscalDevice(IFiscalDevice inner, FiscalDeviceProfi
         try
         {
             if (_ready) return null;
-            var init = await inner.InitializeAsync(new FiscalDeviceConfig(inner.DriverKey, ConnectionKind.EthernetTcp, null!, null,
-                profile.Host, profile.Port, profile.TimeoutSeconds * 1000, 2, new Dictionary<string, string>()), ct);
+            var init = await inner.InitializeAsync(Config, ct);
             if (!init.IsSuccess) return init.Error;
             var pair = await inner.PairAsync(new PairingRequest(profile.TerminalId ?? "UNKNOWN", profile.TenantId,
                 new Dictionary<string, string>()), ct);
@@ -32,6 +31,9 @@ internal sealed class ProfileFiscalDevice(IFiscalDevice inner, FiscalDeviceProfi
         finally { _gate.Release(); }
     }
 
+    private FiscalDeviceConfig Config => new(inner.DriverKey, ConnectionKind.EthernetTcp, null!, null,
+        profile.Host, profile.Port, profile.TimeoutSeconds * 1000, 2, new Dictionary<string, string>());
+
     private async Task<FiscalResult<T>> Run<T>(Func<Task<FiscalResult<T>>> operation, CancellationToken ct) =>
         await ReadyAsync(ct) is { } error ? FiscalResult<T>.Fail(error) : await operation();
 
@@ -39,7 +41,9 @@ internal sealed class ProfileFiscalDevice(IFiscalDevice inner, FiscalDeviceProfi
     public FiscalDeviceCapabilities Capabilities => inner.Capabilities;
     public FiscalCondition ClassifyStoredCode(string code) => inner.ClassifyStoredCode(code);
     public Task<FiscalResult<DeviceInfo>> InitializeAsync(FiscalDeviceConfig config, CancellationToken ct) => inner.InitializeAsync(config, ct);
-    public Task<FiscalResult<PairingInfo>> PairAsync(PairingRequest request, CancellationToken ct) => Run(() => inner.PairAsync(request, ct), ct);
+    // Pairing is initialised first (the driver compares serials there) and then pairs once, with the caller's request.
+    public async Task<FiscalResult<PairingInfo>> PairAsync(PairingRequest request, CancellationToken ct) =>
+        await inner.InitializeAsync(Config, ct) is { IsSuccess: false } init ? FiscalResult<PairingInfo>.Fail(init.Error!) : await inner.PairAsync(request, ct);
     public Task<FiscalResult<Unit>> UnpairAsync(CancellationToken ct) => inner.UnpairAsync(ct);
     public Task<FiscalResult<HealthStatus>> HealthCheckAsync(CancellationToken ct) => Run(() => inner.HealthCheckAsync(ct), ct);
     public Task<FiscalResult<DeviceInfo>> GetDeviceInfoAsync(CancellationToken ct) => Run(() => inner.GetDeviceInfoAsync(ct), ct);
