@@ -87,8 +87,14 @@ public sealed partial class HuginS1PcLinkFiscalDevice : IFiscalDevice
         _ => FiscalCondition.Unmapped,
     };
 
+    // A till the device does not know yet is initialised too (it is paired right after); its serial is checked at pairing.
     public async Task<FiscalResult<DeviceInfo>> InitializeAsync(FiscalDeviceConfig config, CancellationToken ct)
-        => await GetDeviceInfoAsync(ct);
+    {
+        var info = await GetDeviceInfoAsync(ct);
+        return info.Error?.Code == "ERR_NOT_PAIRED"
+            ? FiscalResult<DeviceInfo>.Ok(new DeviceInfo("HUGIN_S1", _serialNumber ?? "?", "?", false, DateTimeOffset.UtcNow))
+            : info;
+    }
 
     public async Task<FiscalResult<PairingInfo>> PairAsync(PairingRequest request, CancellationToken ct)
     {

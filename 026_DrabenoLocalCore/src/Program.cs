@@ -1174,17 +1174,28 @@ app.UseAuthentication();
 app.UseClientSurfaceSessionGuard(clientListener);
 // Oturum her istekte doğrulanır (AuthService kısa süreli önbelleğiyle); kiosk ve menü ekranı oturumları kendi
 // doğrulayıcılarına sorulur. Geçersiz oturum (ör. iptal edilen el terminali) anonim sayılır: korumalı uçlar 401 verir.
+// Veritabanı kullanılamazken (başlangıç bekliyor, bakım modu, kesinti) oturum sorulamaz; istek olduğu gibi geçer ve
+// sağlık ile bakım yanıtlarını alır.
 app.Use(async (context, next) =>
 {
     var user = context.User;
     var services = context.RequestServices;
-    var valid = user.FindFirst("amr")?.Value switch
+    var databaseUsable = services.GetRequiredService<StartupState>().IsReady && !services.GetRequiredService<DegradedModeState>().IsDegraded;
+    bool valid;
+    try
     {
-        null => true,
-        global::Drabeno.LocalCore.Kiosk.KioskIdentityService.AuthenticationMethod => await services.GetRequiredService<global::Drabeno.LocalCore.Kiosk.KioskIdentityService>().ValidateSessionAsync(user, context.RequestAborted),
-        global::Drabeno.LocalCore.MenuScreen.MenuScreenIdentityService.AuthenticationMethod => await services.GetRequiredService<global::Drabeno.LocalCore.MenuScreen.MenuScreenIdentityService>().ValidateSessionAsync(user, context.RequestAborted),
-        _ => await services.GetRequiredService<AuthService>().ValidateSessionAsync(user, context.RequestAborted),
-    };
+        valid = !databaseUsable || user.FindFirst("amr")?.Value switch
+        {
+            null => true,
+            global::Drabeno.LocalCore.Kiosk.KioskIdentityService.AuthenticationMethod => await services.GetRequiredService<global::Drabeno.LocalCore.Kiosk.KioskIdentityService>().ValidateSessionAsync(user, context.RequestAborted),
+            global::Drabeno.LocalCore.MenuScreen.MenuScreenIdentityService.AuthenticationMethod => await services.GetRequiredService<global::Drabeno.LocalCore.MenuScreen.MenuScreenIdentityService>().ValidateSessionAsync(user, context.RequestAborted),
+            _ => await services.GetRequiredService<AuthService>().ValidateSessionAsync(user, context.RequestAborted),
+        };
+    }
+    catch (System.Data.Common.DbException)
+    {
+        valid = true;
+    }
     if (!valid)
         context.User = new System.Security.Claims.ClaimsPrincipal(new System.Security.Claims.ClaimsIdentity());
     await next();
