@@ -97,7 +97,7 @@ public sealed class PriceCommandTests
         Assert.Equal("APPLIED", await Run("ChangeProductPrice", $$"""{"productId":"{{id}}","newPrice":1500,"expectedVersion":{{Version()}}}"""));
         Assert.Equal(1500L, Price());
 
-        var at = DateTimeOffset.UtcNow.AddSeconds(1).ToString("O");
+        var at = DateTimeOffset.UtcNow.AddSeconds(5).ToString("O");
         Assert.Equal("APPLIED", await Run("ChangeProductPrice", $$"""{"productId":"{{id}}","newPrice":1750,"expectedVersion":{{Version()}},"effectiveAt":"{{at}}"}"""));
         Assert.Equal(1500L, Price());
         for (var i = 0; i < 300 && Price() != 1750L; i++) await Task.Delay(100);
