@@ -117,7 +117,7 @@ public sealed class HttpTokenBridgeClient : ITokenBridgeClient
     private async Task<BridgeCall<T>> SendAsync<T>(HttpMethod method, string path, object? body, TimeSpan timeout,
         CancellationToken ct, bool allowNotFound = false)
     {
-        HttpResponseMessage? response;
+        HttpResponseMessage? response = null;
         string text;
         try
         {
@@ -142,9 +142,9 @@ public sealed class HttpTokenBridgeClient : ITokenBridgeClient
         {
             return BridgeCall<T>.Fail(BridgeFailure.Unreachable, $"köprü yanıt vermedi ({timeout.TotalSeconds:0} sn)");
         }
-        catch (Exception x)
+        catch (Exception x) when (x is not OperationCanceledException)
         {
-            return BridgeCall<T>.Fail(BridgeFailure.NotReached, x.Message);
+            return BridgeCall<T>.Fail(response is null ? BridgeFailure.NotReached : BridgeFailure.Indeterminate, x.Message);
         }
 
         // With allowNotFound a 404 means a missing record and is reported as NotConfigured with
@@ -154,9 +154,9 @@ public sealed class HttpTokenBridgeClient : ITokenBridgeClient
 
         var parsed = TryParse<ErrorBody>(text);
 
-        // 408 skips this branch so a readable body can still be parsed; otherwise it is classified
-        // below.
-        if (!response.IsSuccessStatusCode && response.StatusCode != HttpStatusCode.RequestTimeout)
+        // 408 skips this branch unless its body carries an error, so a readable body can still be
+        // parsed; otherwise it is classified below.
+        if (!response.IsSuccessStatusCode && (response.StatusCode != HttpStatusCode.RequestTimeout || parsed?.Code is not null || parsed?.Message is not null))
         {
             var failure = FailureKind.Classify((int)response.StatusCode);
             return BridgeCall<T>.Fail(failure, parsed?.Message ?? $"{(int)response.StatusCode}: {Truncate(text)}", (int)response.StatusCode) with { ErrorCode = parsed?.Code };
