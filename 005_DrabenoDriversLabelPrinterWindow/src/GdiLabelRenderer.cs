@@ -410,8 +410,10 @@ public sealed class GdiLabelRenderer
             return 0;
         }
 
-        // GetInt32 throws on numbers that are not whole or that fall outside the int range.
-        return zIndex.GetInt32();
+        // Numbers that are not whole or that fall outside the int range are rounded and clamped.
+        return zIndex.TryGetInt32(out var value)
+            ? value
+            : (int)Math.Clamp(Math.Round(zIndex.GetDouble()), int.MinValue, int.MaxValue);
     }
 
     private void DrawElement(Graphics g, ResolvedLabelElement resolved, IReadOnlyDictionary<string, object?> fields, IReadOnlyList<ResolvedLabelElement> allElements)
@@ -434,40 +436,45 @@ public sealed class GdiLabelRenderer
             g.TranslateTransform(-(x + width / 2f), -(y + height / 2f));
         }
 
-        switch (resolved.Type)
+        try
         {
-            case "text":
-                DrawText(g, el, x, y, width, height, resolved, fields);
-                break;
-            case "price":
-                DrawPrice(g, resolved, x, y, width, height, fields, allElements);
-                break;
-            case "date":
-                DrawDate(g, el, x, y, width, height, resolved);
-                break;
-            case "sequenceNumber":
-                DrawSequenceNumber(g, el, x, y, width, height);
-                break;
-            case "badge":
-                DrawBadge(g, el, x, y, width, height, resolved);
-                break;
-            case "shape":
-                DrawShape(g, el, x, y, width, height);
-                break;
-            case "barcode":
-                DrawBarcode(g, el, x, y, width, height, resolved);
-                break;
-            case "qr":
-                DrawQr(g, el, x, y, width, height, resolved);
-                break;
-            case "image":
-                DrawImage(g, el, x, y, width, height, fields);
-                break;
+            switch (resolved.Type)
+            {
+                case "text":
+                    DrawText(g, el, x, y, width, height, resolved, fields);
+                    break;
+                case "price":
+                    DrawPrice(g, resolved, x, y, width, height, fields, allElements);
+                    break;
+                case "date":
+                    DrawDate(g, el, x, y, width, height, resolved);
+                    break;
+                case "sequenceNumber":
+                    DrawSequenceNumber(g, el, x, y, width, height);
+                    break;
+                case "badge":
+                    DrawBadge(g, el, x, y, width, height, resolved);
+                    break;
+                case "shape":
+                    DrawShape(g, el, x, y, width, height);
+                    break;
+                case "barcode":
+                    DrawBarcode(g, el, x, y, width, height, resolved);
+                    break;
+                case "qr":
+                    DrawQr(g, el, x, y, width, height, resolved);
+                    break;
+                case "image":
+                    DrawImage(g, el, x, y, width, height, fields);
+                    break;
+            }
         }
-
-        if (rotationState is not null)
+        finally
         {
-            g.Restore(rotationState);
+            if (rotationState is not null)
+            {
+                g.Restore(rotationState);
+            }
         }
     }
 
