@@ -72,22 +72,22 @@ public static class BilkurExternalDataSerializer
         string fixedPlu = plu;
         string fixedPrice = price;
 
+        // The price is never truncated, because a cut price would be wrong on the label. It is
+        // rejected instead. Example: "1234567" with width 6 throws.
+        if (fixedPrice.Length > columns.Price.Width)
+        {
+            throw new ArgumentOutOfRangeException(
+                nameof(item),
+                $"'{item.Name1}' fiyatı ({price}) terazi fiyat alanına ({columns.Price.Width} hane) sığmıyor.");
+        }
+
         if (layout.ZeroPadNumericFields)
         {
             // Only all-digit PLUs are zero-padded. Others are left-aligned and space-padded by
             // Place.
             if (plu.Length > 0 && plu.All(char.IsAsciiDigit))
             {
-                fixedPlu = plu.PadLeft(columns.Plu.Width, '0');
-            }
-
-            // The price is never truncated, because a cut price would be wrong on the label. It is
-            // rejected instead. Example: "1234567" with width 6 throws.
-            if (fixedPrice.Length > columns.Price.Width)
-            {
-                throw new ArgumentOutOfRangeException(
-                    nameof(item),
-                    $"'{item.Name1}' fiyatı ({price}) terazi fiyat alanına ({columns.Price.Width} hane) sığmıyor.");
+                fixedPlu = plu.TrimStart('0').PadLeft(columns.Plu.Width, '0');
             }
 
             // Example: "1250" in a 6-wide column becomes "001250".
