@@ -1570,6 +1570,17 @@ public sealed partial class PavoN86RestFiscalDevice : IFiscalDevice
         }
 
         var refundPayments = BuildRefundPayments(request.Refunds, sale.AddedPayments);
+        if (refundPayments.Count != request.Refunds.Count)
+        {
+            return FiscalResult<FiscalReceipt>.Fail(new FiscalError(
+                FiscalErrorKind.SaleRejected,
+                "PAVO_PAYMENT_METHOD_NOT_ENABLED",
+                "İade ödeme türlerinden biri Pavo cihazında tanımlı değil; mali iade belgesi oluşturulamaz.",
+                "refund methods=" + string.Join(",", request.Refunds.Select(r => r.Method)),
+                IsRetryable: false,
+                RequiresRecovery: false));
+        }
+
         var returnRequest = new PavoPartialReturnRequest(
             sale.Id,
             RefererAppName,
