@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 
@@ -21,7 +22,8 @@ namespace Drabeno.Drivers.Fiscal.OdealD2D;
 /// terminal may list the driver with no lock at all (spec §12.4), and (b)
 /// multi-process hosts may bring up several instances over the same SDK
 /// configuration directory. The journal therefore also holds a process-wide
-/// reentrant lock per path so two driver instances cannot corrupt each
+/// reentrant lock per path, and a save also holds a named mutex per path, so
+/// two driver instances, in one process or in two, cannot corrupt each
 /// other's view of the file.</para>
 /// </summary>
 public sealed class OdealBasketJournal
@@ -53,6 +55,27 @@ public sealed class OdealBasketJournal
     /// to the same gate.
     /// </summary>
     private object Gate => Locks.GetOrAdd(Path.GetFullPath(_path), _ => new object());
+
+    private string CrossProcessName() =>
+        "OdealBasketJournal-" + Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Path.GetFullPath(_path).ToUpperInvariant())));
+
+    private sealed class CrossProcessGate : IDisposable
+    {
+        private readonly Mutex _mutex;
+
+        public CrossProcessGate(string name)
+        {
+            _mutex = new Mutex(false, name);
+            try { _mutex.WaitOne(); }
+            catch (AbandonedMutexException) { }
+        }
+
+        public void Dispose()
+        {
+            _mutex.ReleaseMutex();
+            _mutex.Dispose();
+        }
+    }
 
     /// <summary>The most recent record for a reference code, or null.</summary>
     public OdealBasketRecord Find(string referenceCode)
@@ -88,6 +111,7 @@ public sealed class OdealBasketJournal
     {
         lock (Gate)
         {
+            using var crossProcess = new CrossProcessGate(CrossProcessName());
             // Resolved records never move backwards on a retried Save: a
             // resolved basket may only move on to Completed or Conflict, and a
             // Completed basket may only be re-saved as Completed. That closes
