@@ -11,10 +11,11 @@ public sealed class InposSale
     private readonly EcrWorker _worker;
     private readonly Microsoft.Extensions.Logging.ILogger<InposSale> _logger;
     /// <summary>
-    /// Loaded once per instance and reused, so a change to section rates on the device is not seen
-    /// until restart.
+    /// Loaded again on each sale until every section read succeeds, then reused, so a change to
+    /// section rates on the device is not seen until restart.
     /// </summary>
     private Dictionary<int, byte>? _sectionMap; // vatBasisPoints → section(1..8), ilk çağrıda cihazdan yüklenir
+    private bool _sectionMapComplete;
 
     public InposSale(EcrWorker worker, Microsoft.Extensions.Logging.ILogger<InposSale> logger)
     {
@@ -267,12 +268,14 @@ public sealed class InposSale
 
     private void EnsureSectionMap(uint step)
     {
-        if (_sectionMap != null) return;
+        if (_sectionMap != null && _sectionMapComplete) return;
         var map = new Dictionary<int, byte>();
+        bool complete = true;
         for (byte s = 1; s <= 8; s++)
         {
             var item = new InposNative.SaleItem { Name = new byte[97], Section = s };
             int err = InposNative.SectionData(step, ref item);
+            if (err != 0) complete = false;
             // SectionData returns the section's VAT rate in Multiplier as basis points; for
             // example 2000 means 20 %. For a duplicate rate the lowest-numbered section wins, and
             // zero-rate sections are never mapped.
@@ -280,6 +283,7 @@ public sealed class InposSale
                 map[(int)item.Multiplier] = s;
         }
         _sectionMap = map;
+        _sectionMapComplete = complete;
         // Integer division in the log drops fractions, so 150 shows as %1.
         _logger.LogInformation("Inpos kısım haritası: {Map}", string.Join(", ", map.Select(kv => $"%{kv.Key / 100}→{kv.Value}")));
     }
