@@ -77,9 +77,10 @@ public static class LabelContentFormatter
     {
         var bindingKey = GetString(element, "bindingKey") ?? SalePriceKey;
         var emptyBehavior = GetString(element, "emptyPriceBehavior") ?? "hide";
-        // A missing key and a null value are treated the same; any behaviour other than hide or
-        // askPrice prints "0,00".
-        if (!fields.TryGetValue(bindingKey, out var value) || value is null)
+        // A missing key, a null value and a value that cannot be read as minor units are treated
+        // the same; any behaviour other than hide or askPrice prints "0,00".
+        if (!fields.TryGetValue(bindingKey, out var value) || value is null
+            || !TryGetMinor(fields, bindingKey, null, out var minor))
         {
             return emptyBehavior switch
             {
@@ -89,9 +90,8 @@ public static class LabelContentFormatter
             };
         }
 
-        // Convert.ToInt64 throws on a value that cannot be converted (for example non-numeric
-        // text), unlike the tolerant TryGetMinor used by the discount path.
-        var formatted = FormatMinorPrice(element, Convert.ToInt64(value));
+        // The value is read with the same tolerant TryGetMinor as the discount path.
+        var formatted = FormatMinorPrice(element, minor);
         var unitSuffix = GetString(element, "unitSuffix");
         if (unitSuffix is null || unitSuffix.Length <= 0)
         {
