@@ -14,10 +14,11 @@ public sealed record ReceiptVariable(string Text, long? Number = null);
 public sealed class ReceiptVariables
 {
     /// <summary>
-    /// The root segment must be lowercase letters with at least one dotted segment, so
-    /// "{firma.adi}" matches and "{x}" or "{Firma.adi}" stays literal text.
+    /// The root segment must start with a lowercase letter and be followed by at least one dotted
+    /// segment, so "{firma.adi}" and "{proCari.kural}" match and "{x}" or "{Firma.adi}" stays
+    /// literal text.
     /// </summary>
-    private static readonly Regex Placeholder = new(@"\{([a-z]+(?:\.[a-zA-Z0-9]+)+)\}", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+    private static readonly Regex Placeholder = new(@"\{([a-z][a-zA-Z0-9]*(?:\.[a-zA-Z0-9]+)+)\}", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     public static readonly IReadOnlyList<string> SaleKeys =
     [
