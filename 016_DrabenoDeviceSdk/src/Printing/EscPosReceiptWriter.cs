@@ -141,7 +141,7 @@ public static class EscPosReceiptWriter
 
             // Size is reset after the line feed, so the enlarged size applies to the line as it
             // prints.
-            builder.Text(line.Content + " ").LineFeed(1);
+            builder.Text(line.Content).LineFeed(1);
 
             if (widthMultiplier != 1 || heightMultiplier != 1)
             {
