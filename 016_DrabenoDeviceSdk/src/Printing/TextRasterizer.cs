@@ -83,7 +83,7 @@ public static class TextRasterizer
         // The line width is capped at the paper or slot width, so a long charactersPerLine cannot
         // produce a bitmap wider than the reserved area.
         int widthDots = Math.Clamp(charactersPerLine * advance, 8, paperWidth);
-        int textWidth = text.Length * advance;
+        int textWidth = text.Length * (explicitPt > 0 ? advance : MeasureAdvanceDots(font));
         // Text wider than the line gets an offset of 0 and is clipped at the right edge, never
         // shifted left.
         int dx = align switch
