@@ -120,8 +120,8 @@ public sealed class PplaCommandBuilder : ILabelCommandBuilder
 
     private static string? MapBarcodeSymbology(string symbology) => symbology switch
     {
-        "CODE39" => "1",
-        "CODE128" => "3",
+        "CODE39" => "3",
+        "CODE128" => "1",
         "EAN13" => "E30",
         "EAN8" => "E80",
         "UPCA" => "UA0",
