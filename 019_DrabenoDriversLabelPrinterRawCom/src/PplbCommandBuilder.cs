@@ -22,6 +22,7 @@ public sealed class PplbCommandBuilder : ILabelCommandBuilder
         // Continuous media has no gap between labels, so the gap is sent as 0.
         var gapDots = options.SensorType == "CONTINUOUS" ? 0 : LabelMeasurements.MmToDots((double)options.GapMm, options.Dpi);
 
+        AppendLine(sb, "N");
         AppendLine(sb, $"q{widthDots}");
         AppendLine(sb, $"Q{heightDots},{gapDots}");
         if (options.PrintSpeed is { } speed) AppendLine(sb, $"S{speed}");
@@ -118,8 +119,8 @@ public sealed class PplbCommandBuilder : ILabelCommandBuilder
 
     private static string? MapBarcodeSymbology(string symbology) => symbology switch
     {
-        "CODE39" => "1",
-        "CODE128" => "3",
+        "CODE39" => "3",
+        "CODE128" => "1",
         "EAN13" => "E30",
         "EAN8" => "E80",
         "UPCA" => "UA0",
