@@ -50,7 +50,6 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
     /// </remarks>
     public FiscalDeviceCapabilities Capabilities =>
         FiscalDeviceCapabilities.AbilityToResumeSale
-        | FiscalDeviceCapabilities.LineDiscount
         | FiscalDeviceCapabilities.TotalDiscount
         | FiscalDeviceCapabilities.CardPayment
         | FiscalDeviceCapabilities.WaitsForDeviceCompletion
