@@ -153,10 +153,9 @@ namespace Drabeno.TokenBridge
                 fs.Flush(true);
             }
 
-            // File.Move on .NET Standard 2.0 cannot overwrite, hence the Delete first; a crash
-            // between the two leaves only the .tmp file.
-            File.Delete(_path);
-            File.Move(tmp, _path);
+            // File.Replace swaps the tmp file in over the journal in one step, so a crash
+            // leaves either the old journal or the compacted one.
+            File.Replace(tmp, _path, null);
             // The caller's list is rewritten in place, so Load returns exactly the records that
             // were kept.
             records.Clear();
