@@ -53,8 +53,9 @@ public sealed class UsbDirectPrinterAdapter : IPosPrinter, IDisposable
 
         try
         {
-            // A new context is made on each call without disposing an earlier one, so callers
-            // should disconnect before they reconnect.
+            // Any earlier context and device are released before a new context is made on each
+            // call.
+            await DisconnectAsync(ct).ConfigureAwait(false);
             _context = new UsbContext();
             var finder = new UsbDeviceFinder { Vid = _vendorId, Pid = _productId };
             _device = _context.Find(finder);
