@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Text.RegularExpressions;
 
 namespace Drabeno.RongtaSyncAgent;
@@ -57,15 +58,15 @@ public static class BilkurStatusParser
 
         // Unreachable is checked first, so a text containing both kinds of line is classed as
         // Unreachable.
-        var unreachable = UnreachableRx.Match(text);
-        // With an expected IP, only the first match of each pattern is compared; a matching line
-        // for a different scale hides a later line for the expected one.
+        var unreachable = UnreachableRx.Matches(text).FirstOrDefault(m => IpMatches(m.Groups["ip"].Value, scaleIp)) ?? Match.Empty;
+        // With an expected IP, the first line of each pattern that belongs to that IP is used;
+        // lines for other scales are skipped.
         if (unreachable.Success && IpMatches(unreachable.Groups["ip"].Value, scaleIp))
         {
             return new BilkurSendOutcome(BilkurSendStatus.Unreachable, null, unreachable.Groups["ip"].Value, text);
         }
 
-        var sent = SentRx.Match(text);
+        var sent = SentRx.Matches(text).FirstOrDefault(m => IpMatches(m.Groups["ip"].Value, scaleIp)) ?? Match.Empty;
         if (sent.Success && IpMatches(sent.Groups["ip"].Value, scaleIp))
         {
             // NumberStyles.None takes digits only; a count too large for int becomes null while
