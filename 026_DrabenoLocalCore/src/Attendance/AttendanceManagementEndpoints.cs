@@ -222,17 +222,18 @@ public static class AttendanceManagementEndpoints
             if (current is null) return Rollback(tx, NotFound("EMPLOYEE_NOT_FOUND", "Personel bulunamadı."));
             if (current != req.RowVersion) return Rollback(tx, ConflictResult("ROW_VERSION_CONFLICT", "Kayıt değişti, yenileyin."));
 
-            // Wage columns are added to the SET list only with salary permission. Without it the
-            // stored wages stay as they are, even though the request values are still bound.
-            var extra = canSalary ? ", hourly_wage_minor=@Hourly, monthly_wage_minor=@Monthly" : "";
-            // This is a full overwrite: an omitted optional field becomes null, and an omitted
-            // OvertimeMultiplierBp is reset to 15000, not kept. row_version is incremented so
-            // clients holding the old value get a conflict.
+            // Wage and overtime multiplier columns are added to the SET list only with salary
+            // permission. Without it the stored values stay as they are, even though the request
+            // values are still bound.
+            var extra = canSalary ? ", hourly_wage_minor=@Hourly, monthly_wage_minor=@Monthly, overtime_multiplier_bp=@OtBp" : "";
+            // This is a full overwrite: an omitted optional field becomes null, and with salary
+            // permission an omitted OvertimeMultiplierBp is reset to 15000, not kept. row_version
+            // is incremented so clients holding the old value get a conflict.
             await conn.ExecuteAsync(new CommandDefinition(
                 "UPDATE employees SET " +
                 "   branch_id=@Branch, user_id=@UserId, employee_no=@EmployeeNo, first_name=@First, last_name=@Last," +
                 "   phone=@Phone, email=@Email, job_title=@JobTitle, department=@Department," +
-                "   default_shift_template_id=@ShiftTpl, overtime_multiplier_bp=@OtBp, hired_at=@HiredAt," +
+                "   default_shift_template_id=@ShiftTpl, hired_at=@HiredAt," +
                 "   allowed_terminal_ids=@AllowedTerminals, note=@Note, updated_at=@Now, row_version=row_version+1" +
                 "   " + extra + "\n" +
                 " WHERE id=@Id AND tenant_id=@T AND row_version=@RowVersion",
@@ -657,6 +658,9 @@ public static class AttendanceManagementEndpoints
                     // clock-out of an open session stays null here.
                     string ciIso = req.AdjustmentType == "EDIT_CLOCK_IN" ? t.ToString("O") : (string)cur.clockIn;
                     string coIso = req.AdjustmentType == "EDIT_CLOCK_OUT" ? t.ToString("O") : (string)cur.clockOut;
+                    if (DateTimeOffset.TryParse(ciIso, null, DateTimeStyles.RoundtripKind, out var ciT) &&
+                        DateTimeOffset.TryParse(coIso, null, DateTimeStyles.RoundtripKind, out var coT) && coT < ciT)
+                        return Rollback(tx, Invalid("INVALID_TIME", "Çıkış saati giriş saatinden önce olamaz."));
                     var net = await RecalcSessionAsync(conn, tx, sessionId, ciIso, coIso, (string)cur.workDate, (string?)cur.shiftId, settings, now, ct);
                     newValue = new { clockIn = ciIso, clockOut = coIso, netMinutes = net };
                     break;
