@@ -25,8 +25,8 @@ public sealed class AttendancePinProtector : IAttendancePinProtector
 
     public AttendancePinProtector(IDataProtectionProvider dataProtection, IAppDataPaths paths)
     {
-        // Changing this purpose string makes the stored key unreadable, so a new key is generated
-        // and existing lookups stop matching.
+        // Changing this purpose string makes the stored key unreadable, so reading the key throws
+        // and no lookup can be computed until the key file is replaced.
         _protector = dataProtection.CreateProtector("Drabeno.Attendance.PinLookup.v1");
         Directory.CreateDirectory(paths.ConfigDirectory);
         _keyFilePath = Path.Combine(paths.ConfigDirectory, "attendance-pin.key");
@@ -119,7 +119,7 @@ public sealed class AttendancePinProtector : IAttendancePinProtector
                     _key = _protector.Unprotect(protectedKey);
                     return _key;
                 }
-                catch
+                catch (FormatException)
                 {
                     // corrupt → regenerate below (PIN trong DB sẽ không match → cần reset PIN HQ).
                 }
