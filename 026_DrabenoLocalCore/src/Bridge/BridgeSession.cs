@@ -199,7 +199,14 @@ internal sealed partial class BridgeSession
             }
             // Awaited so frames are handled in arrival order. Only the ping reply waits on the
             // socket; requests run on their own task.
-            await DispatchAsync(frame, ct);
+            try
+            {
+                await DispatchAsync(frame, ct);
+            }
+            catch (WebSocketException ex)
+            {
+                return new BridgeSessionOutcome(null, null, "Köprü bağlantısı koptu: " + ex.Message);
+            }
         }
         return new BridgeSessionOutcome(null, null, null);
     }
