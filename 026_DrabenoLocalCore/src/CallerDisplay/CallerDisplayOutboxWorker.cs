@@ -87,16 +87,21 @@ public sealed class CallerDisplayOutboxWorker : BackgroundService {
     }
 
     private Task<CallerDisplaySendResult> SendAsync(CallerDisplayConfig config, CallerDisplayOutboxRow row, CancellationToken ct) {
-        // A create payload that deserializes to null, or an unknown command, is treated as a
-        // failed send and retried until Dead.
+        // A create payload that is malformed or deserializes to null, or an unknown command, is
+        // treated as a failed send and retried until Dead.
         return row.Command switch {
-            "DISPLAY_CREATE" => JsonSerializer.Deserialize<CallerDisplayCreatePayload>(row.PayloadJson, Json) is { } create
+            "DISPLAY_CREATE" => TryReadCreate(row.PayloadJson) is { } create
                 ? _client.SendCreateAsync(config, create, ct)
                 : Task.FromResult(CallerDisplaySendResult.Fail("Bozuk create payload.")),
             "DISPLAY_READY" => _client.SendReadyAsync(config, row.ExternalOrderId, ct),
             "DISPLAY_CANCEL" => _client.SendCancelAsync(config, row.ExternalOrderId, ct),
             _ => Task.FromResult(CallerDisplaySendResult.Fail("Bilinmeyen komut: " + row.Command))
         };
+    }
+
+    private static CallerDisplayCreatePayload? TryReadCreate(string json) {
+        try { return JsonSerializer.Deserialize<CallerDisplayCreatePayload>(json, Json); }
+        catch (JsonException) { return null; }
     }
 
     private async Task WaitForWorkAsync(TimeSpan poll, CancellationToken ct) {
