@@ -85,7 +85,7 @@ public sealed class CallerIdCustomerResolver
                AND (customer_id IS NULL OR customer_id <> @CustomerId)
             """,
             new { TenantId = tenantId, Norm = normalized, CustomerId = primary.Id }, cancellationToken: ct));
-        var multiple = hiddenSiblings > 0;
+        var multiple = matches.Count > 1 || hiddenSiblings > 0;
 
         // 3) Bu müşterinin adresleri — varsayılan/son kullanılan öncelikli.
         var addressRows = await SafeListQuery.QueryListSafeAsync<AddressRow>(conn, new CommandDefinition("""
