@@ -18,6 +18,7 @@ public static class CallerIdDeviceDiagnostics
     public static IReadOnlyList<string> Evaluate(string appVersion, CallerIdDeviceHealthReport report)
     {
         var version = TryParseVersion(appVersion);
+        if (version is { Build: < 0 }) version = new Version(version.Major, version.Minor, 0);
         // Outdated apps get only this code; an unparseable version skips both version checks.
         if (version is not null && version < ContactsCapableVersion) return new[] { AppOutdated };
 
