@@ -71,7 +71,7 @@ public sealed class ProductImageAliasCatalog
                 continue;
             }
 
-            foreach (var alias in aliasList)
+            foreach (var alias in aliasList ?? new List<string>())
             {
                 var compactAlias = ProductNameNormalizer.CompactKey(alias);
                 if (compactAlias.Length == 0)
