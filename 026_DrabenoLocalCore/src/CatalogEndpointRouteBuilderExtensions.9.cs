@@ -186,7 +186,7 @@ public static partial class CatalogEndpointRouteBuilderExtensions
 
     private static long Scaled(IXLCell cell, int scale, string label, bool required = false)
     {
-        // This parses the displayed text, so only the digits the cell's number format shows are
+        // Numeric cells are read by value. Text cells are parsed, so only the typed digits are
         // seen.
         var text = cell.GetFormattedString().Trim();
         if (text.Length == 0)
@@ -194,10 +194,16 @@ public static partial class CatalogEndpointRouteBuilderExtensions
             if (required) throw new FormatException(label + " zorunludur.");
             return 0;
         }
-        // Turkish format is tried first, so a dot is read as a grouping separator and "1.234"
-        // becomes 1234. Invariant parsing only applies to text that tr-TR rejects.
-        if (!decimal.TryParse(text, NumberStyles.Number, CultureInfo.GetCultureInfo("tr-TR"), out var value)
-            && !decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value))
+        // Text with a dot and no comma is read with a dot decimal separator first; otherwise
+        // Turkish format is tried first. The other culture applies only to text the first rejects.
+        var dotDecimal = text.Contains('.') && !text.Contains(',');
+        var firstCulture = dotDecimal ? CultureInfo.InvariantCulture : CultureInfo.GetCultureInfo("tr-TR");
+        var secondCulture = dotDecimal ? CultureInfo.GetCultureInfo("tr-TR") : CultureInfo.InvariantCulture;
+        decimal value;
+        if (cell.DataType == XLDataType.Number)
+            value = (decimal)cell.GetDouble();
+        else if (!decimal.TryParse(text, NumberStyles.Number, firstCulture, out value)
+            && !decimal.TryParse(text, NumberStyles.Number, secondCulture, out value))
             throw new FormatException(label + " sayı olmalıdır.");
         if (value < 0) throw new FormatException(label + " negatif olamaz.");
         // The value is rounded away from zero after scaling. For example, 12,345 at scale 100
