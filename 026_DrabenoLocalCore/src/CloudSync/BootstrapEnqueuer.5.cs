@@ -43,7 +43,7 @@ public sealed partial class BootstrapEnqueuer
                 shiftId = r.ShiftId,
                 businessDate = r.BusinessDate,
                 actorUserId = r.ActorUserId,
-                isDelete = true
+                isDelete = false
             }, Json);
             await OutboxWriter.WriteAsync(conn, tx, _dialect, new OutboxEnvelope(
                 EventId: Ulid.Derive("KASAHAREKET", r.Id),
