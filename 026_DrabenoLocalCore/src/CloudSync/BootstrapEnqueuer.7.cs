@@ -74,6 +74,7 @@ public sealed partial class BootstrapEnqueuer
             """, new { Cursor = cursor, Chunk = chunkSize }, tx, cancellationToken: ct));
         var list = heads.ToList();
         string? defaultBranch = null;
+        string? defaultBranchTenant = null;
         foreach (var r in list)
         {
             IEnumerable<RecipeItemRow> items;
@@ -99,9 +100,14 @@ public sealed partial class BootstrapEnqueuer
             // are set even for an unversioned recipe. It is parsed first because both the payload
             // and the event time use it.
             var publishedAt = ParseOrDefault(r.PublishedAt, now);
-            // The default branch is looked up once, for the first recipe's tenant, and that value
-            // is reused for every later recipe in this chunk.
-            var bid = defaultBranch ??= await DefaultBranchIdAsync(conn, tx, r.TenantId, ct);
+            // The default branch is looked up again whenever the tenant changes, and that value
+            // is reused for later recipes of the same tenant in this chunk.
+            if (defaultBranchTenant != r.TenantId)
+            {
+                defaultBranch = await DefaultBranchIdAsync(conn, tx, r.TenantId, ct);
+                defaultBranchTenant = r.TenantId;
+            }
+            var bid = defaultBranch;
             await MasterDataEvents.EmitAsync(conn, tx, _dialect, r.TenantId, bid, null,
                 "Recipe", r.Id, "RecipeVersionPublished", r.RowVersion, new
                 {
