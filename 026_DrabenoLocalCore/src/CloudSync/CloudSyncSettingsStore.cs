@@ -173,15 +173,21 @@ public sealed class CloudSyncSettingsStore
             return rowV2;
         }
 
-        var (okLegacy, rowLegacy) = await TryQueryAsync(
+        // If even the oldest query fails, its error reaches the caller instead of reading as no row.
+        return await QueryAsync(
             "SELECT enabled AS Enabled, base_url AS BaseUrl, device_secret AS DeviceSecret FROM cloud_sync_settings WHERE id=@Id",
             id,
             ct);
-        // If even the oldest query fails, the result is null and GetAsync reports no settings.
-        return rowLegacy;
     }
 
-    /// <summary>Sorguyu çalıştırır; herhangi bir hatada <c>(false, null)</c> döner.</summary>
+    private async Task<Row?> QueryAsync(string sql, string id, CancellationToken ct)
+    {
+        using var conn = _factory.Create();
+        conn.Open();
+        return await conn.QuerySingleOrDefaultAsync<Row>(new CommandDefinition(sql, new { Id = id }, cancellationToken: ct));
+    }
+
+    /// <summary>Sorguyu çalıştırır; iptal dışındaki herhangi bir hatada <c>(false, null)</c> döner.</summary>
     private async Task<(bool, Row?)> TryQueryAsync(string sql, string id, CancellationToken ct)
     {
         try
@@ -193,7 +199,7 @@ public sealed class CloudSyncSettingsStore
             var row = await conn.QuerySingleOrDefaultAsync<Row>(new CommandDefinition(sql, new { Id = id }, cancellationToken: ct));
             return (true, row);
         }
-        catch (Exception)
+        catch (Exception) when (!ct.IsCancellationRequested)
         {
             return (false, null);
         }
