@@ -189,7 +189,7 @@ public sealed partial class ComponentStore
             if (!string.Equals(h, r.Sha256, StringComparison.Ordinal))
                 throw new ComponentIntegrityException(v + ": sha256 uyuşmuyor");
             // The owner check runs while the stream is still open.
-            if (OperatingSystem.IsWindows() && !TrustedOwner(filePath, System.IO.Path.GetDirectoryName(filePath)!))
+            if (OperatingSystem.IsWindows() && !TrustedOwner(filePath, VersionDirectory(name, v)))
                 throw new ComponentIntegrityException(v + ": dosya/klasör sahibi güvenilir değil");
             // HashData read to the end, so the stream is rewound for the caller.
             fs.Position = 0;
