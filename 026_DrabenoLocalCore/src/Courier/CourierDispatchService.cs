@@ -885,7 +885,7 @@ VALUES (@Id, @TenantId, NULL, @UserId, NULL, @Name, NULL, 1, @Now, @Now, 1)",
                 else if (active.CourierId != courier.Id && active.DeliveryStatus is "Assigned" or "Out")
                 {
                     var convert = await ApplyCourierKindChangeAsync(conn, tx, scope, active.Id, active.CourierId, courier, now, ct);
-                    if (convert is not null) { return null; }
+                    if (convert is not null) { return convert; }
                     await conn.ExecuteAsync(new CommandDefinition(
                         "UPDATE courier_dispatches SET courier_id=@CourierId, updated_at=@Now, version=version+1 WHERE id=@Id",
                         new { Id = active.Id, CourierId = courier.Id, Now = now }, transaction: tx, cancellationToken: ct));
@@ -1048,7 +1048,7 @@ VALUES (@Id, @TenantId, NULL, @UserId, NULL, @Name, NULL, 1, @Now, @Now, 1)",
         if (active.CourierId != courier.Id)
         {
             var convert = await ApplyCourierKindChangeAsync(conn, tx, scope, active.Id, active.CourierId, courier, now, ct);
-            if (convert is not null) { return null; }
+            if (convert is not null) { return convert; }
         }
 
         // courier_id is always written, even when unchanged. promised_at keeps its earlier value
