@@ -44,9 +44,9 @@ public static class CourierDoorCollection
                 // Only a string "via" equal to CourierAppVia (case-sensitive) drops the row; a
                 // missing or non-string "via" is still counted.
                 if (!includeCourierDeclared && doc.RootElement.TryGetProperty("via", out var via) && via.ValueKind == JsonValueKind.String && via.GetString() == CourierAppVia) continue;
-                // TryGetInt64 rejects fractions, quoted numbers and values beyond long range, so
+                // Non-number amounts are skipped and TryGetInt64 rejects fractions and values beyond long range, so
                 // an amount of 12.5 or "1200" adds nothing.
-                if (doc.RootElement.TryGetProperty("amount", out var a) && a.TryGetInt64(out var amt))
+                if (doc.RootElement.TryGetProperty("amount", out var a) && a.ValueKind == JsonValueKind.Number && a.TryGetInt64(out var amt))
                     sum += amt;
             }
             catch (JsonException) { /* malformed payload row --> skip, not a hard aggregate failure */ }
