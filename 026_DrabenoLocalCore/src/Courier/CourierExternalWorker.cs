@@ -108,6 +108,7 @@ public sealed class CourierExternalWorker(
 
     public async Task ProcessOneAsync(string id, CancellationToken ct)
     {
+        var owned = false;
         try
         {
             using var conn = _factory.Create();
@@ -119,6 +120,7 @@ public sealed class CourierExternalWorker(
                 "UPDATE courier_outbox SET status='Sending', attempt_count=attempt_count+1 WHERE id=@Id AND status IN ('Pending','Failed')",
                 new { Id = id }, cancellationToken: ct));
             if (claimed != 1) return; // başkası aldı (satır silinmişse de) — bize düşen yok
+            owned = true;
 
             var row = await conn.QuerySingleAsync<OutboxRow>(new CommandDefinition(
                 "SELECT id AS Id, dispatch_id AS DispatchId, external_job_id AS ExternalJobId, command AS Command, attempt_count AS AttemptCount, max_attempts AS MaxAttempts FROM courier_outbox WHERE id=@Id", new { Id = id }, cancellationToken: ct));
@@ -139,6 +141,23 @@ public sealed class CourierExternalWorker(
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _log.LogError(ex, "Kurye firması komutu işlenirken hata. id={Id}", id);
+            if (owned) await ReleaseClaimAsync(id, ex.Message);
+        }
+    }
+
+    private async Task ReleaseClaimAsync(string id, string error)
+    {
+        try
+        {
+            using var conn = _factory.Create();
+            conn.Open();
+            await conn.ExecuteAsync(new CommandDefinition(
+                "UPDATE courier_outbox SET status=CASE WHEN attempt_count >= max_attempts THEN 'DeadLetter' ELSE 'Failed' END, last_error=@Error WHERE id=@Id AND status='Sending'",
+                new { Id = id, Error = Truncate(error) }));
+        }
+        catch (Exception ex)
+        {
+            _log.LogWarning("Kurye firması komutu serbest bırakılamadı. id={Id}: {Message}", id, ex.Message);
         }
     }
 
