@@ -26,7 +26,7 @@ public static class ScaleEndpointRouteBuilderExtensions
         app.MapPut("/scale/settings", SaveSettingsAsync).RequireAuthorization("product.manage");
         app.MapGet("/scale/ports", GetPorts).RequireAuthorization("product.manage");
         app.MapPost("/scale/test-connection", TestConnectionAsync).RequireAuthorization("product.manage");
-        app.MapPost("/scale/seles/raw-capture", RawCaptureAsync).RequireAuthorization("product.manage");
+        app.MapPost("/scale/seles/raw-capture", RawCaptureCheckedAsync).RequireAuthorization("product.manage");
         app.MapPost("/scale/seles/test-regex", TestRegexAsync).RequireAuthorization("product.manage");
 
         return app;
@@ -611,6 +611,60 @@ public static class ScaleEndpointRouteBuilderExtensions
             // Passing ct makes the delay throw when the request is cancelled.
             await Task.Delay(100, ct);
         }
+    }
+
+    /// <summary>
+    /// Ham Veri Testi oncesi port kontrolu: musteri gostergesinin ya da surekli okuyucunun tuttugu
+    /// port yeniden acilmaz; diger durumlarda <see cref="RawCaptureAsync"/> calisir.
+    /// </summary>
+    private static async Task<IResult> RawCaptureCheckedAsync(
+        ScaleSettingsDto? dto,
+        IScaleSettingsStore store,
+        IScaleDeviceFactory factory,
+        ContinuousScaleCache continuousCache,
+        IPoleDisplaySettingsStore poleDisplayStore,
+        CancellationToken ct)
+    {
+        ScaleSettings settings;
+        if (dto is null)
+        {
+            settings = await store.GetAsync(ct);
+        }
+        else if (!TryMap(dto, out settings, out _))
+        {
+            return await RawCaptureAsync(dto, store, factory, ct);
+        }
+
+        var polePort = await SerialPortReservations.PoleDisplayPortAsync(poleDisplayStore, ct);
+        if (SerialPortReservations.SamePort(settings.PortName, polePort))
+        {
+            return Results.Json(
+                new
+                {
+                    available = false,
+                    driver = settings.DriverKey,
+                    code = PortInUseCode,
+                    message = SerialPortReservations.ConflictMessage(settings.PortName, "Musteri gostergesi"),
+                    retryable = false
+                },
+                statusCode: StatusCodes.Status409Conflict);
+        }
+
+        if (continuousCache.IsPortHeldByReader(settings.PortName))
+        {
+            return Results.Json(
+                new
+                {
+                    available = false,
+                    driver = settings.DriverKey,
+                    code = PortInUseCode,
+                    message = $"{settings.PortName} portu su an surekli okuyucu tarafindan kullaniliyor; Ham Veri Testi bu sirada yapilamaz.",
+                    retryable = false
+                },
+                statusCode: StatusCodes.Status409Conflict);
+        }
+
+        return await RawCaptureAsync(dto, store, factory, ct);
     }
 
     /// <summary>
