@@ -36,9 +36,10 @@ public static class ShiftCashEndpointRouteBuilderExtensions
         // stale copy gets 409 instead of overwriting newer figures.
         if (shift.row_version != request.RowVersion) { tx.Rollback(); return Results.Conflict(new { message = "Vardiya başka bir yerden güncellendi. Sayfayı yenileyin.", code = "ROW_VERSION_MISMATCH" }); }
         var newRowVersion = shift.row_version + 1;
-        await conn.ExecuteAsync(new CommandDefinition(
-            "UPDATE shifts SET opening_cash=@Amount, row_version=@NewRowVersion WHERE id=@Id",
-            new { Id = id, Amount = request.AmountMinor, NewRowVersion = newRowVersion }, tx, cancellationToken: ct));
+        var updated = await conn.ExecuteAsync(new CommandDefinition(
+            "UPDATE shifts SET opening_cash=@Amount, row_version=@NewRowVersion WHERE id=@Id AND row_version=@RowVersion",
+            new { Id = id, Amount = request.AmountMinor, NewRowVersion = newRowVersion, RowVersion = shift.row_version }, tx, cancellationToken: ct));
+        if (updated == 0) { tx.Rollback(); return Results.Conflict(new { message = "Vardiya başka bir yerden güncellendi. Sayfayı yenileyin.", code = "ROW_VERSION_MISMATCH" }); }
         // The sync record is written in the same transaction, so the shift change and its sync
         // entry commit or roll back together.
         await ShiftService.EmitShiftUpsertedAsync(conn, tx, dialect, scope.TenantId, id, clock.GetUtcNow(), ct);
@@ -70,9 +71,10 @@ public static class ShiftCashEndpointRouteBuilderExtensions
         // A closing count may be recorded again on a shift that is not Open. In that case only the
         // figures and row_version change, and the status and the first closed_at are kept.
         var closeNow = shift.status == "Open";
-        await conn.ExecuteAsync(new CommandDefinition(
-            "UPDATE shifts\r\n   SET counted_cash=@Counted, expected_cash=@Expected, difference=@Difference,\r\n       row_version=@NewRowVersion\r\n       " + (closeNow ? ", status='Closed', closed_at=@Now" : "") + "\r\n WHERE id=@Id",
-            new { Id = id, Counted = request.CountedAmountMinor, Expected = expected, Difference = difference, NewRowVersion = newRowVersion, Now = now }, tx, cancellationToken: ct));
+        var updated = await conn.ExecuteAsync(new CommandDefinition(
+            "UPDATE shifts\r\n   SET counted_cash=@Counted, expected_cash=@Expected, difference=@Difference,\r\n       row_version=@NewRowVersion\r\n       " + (closeNow ? ", status='Closed', closed_at=@Now" : "") + "\r\n WHERE id=@Id AND row_version=@RowVersion",
+            new { Id = id, Counted = request.CountedAmountMinor, Expected = expected, Difference = difference, NewRowVersion = newRowVersion, Now = now, RowVersion = shift.row_version }, tx, cancellationToken: ct));
+        if (updated == 0) { tx.Rollback(); return Results.Conflict(new { message = "Vardiya başka bir yerden güncellendi. Sayfayı yenileyin.", code = "ROW_VERSION_MISMATCH" }); }
         await ShiftService.EmitShiftUpsertedAsync(conn, tx, dialect, scope.TenantId, id, now, ct);
         tx.Commit();
         return Results.Ok(new ShiftCashState(id, closeNow ? "Closed" : shift.status, shift.opening_cash, expected, request.CountedAmountMinor, difference, newRowVersion));
