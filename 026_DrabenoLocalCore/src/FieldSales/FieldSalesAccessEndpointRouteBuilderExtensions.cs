@@ -71,6 +71,11 @@ public static class FieldSalesAccessEndpointRouteBuilderExtensions
         BridgeState bridgeState,
         CancellationToken ct)
     {
+        if (!IsDailySuperAdmin(user))
+            return TypedResults.Json(
+                new { error = "Saha satış LAN erişimi yalnızca günlük yönetici şifresiyle açılmış oturumda değiştirilebilir.", code = "DAILY_SUPER_ADMIN_REQUIRED" },
+                statusCode: 403);
+
         var previous = config.GetValue("FieldSales:LanEnabled", false);
         await PersistKeyAsync(paths, "LanEnabled", request.Enabled, ct);
         await AuditAsync(factory, dialect, user, LanAuditAction,
