@@ -336,9 +336,16 @@ VALUES
         if (cmd.Lines.Count == 0)
             throw new FieldSalesValidationException("Sipariş en az bir satır içermelidir.",
                 "FIELD_SALES_EMPTY_ORDER", StatusCodes.Status400BadRequest);
+        if (cmd.Lines.Any(l => l.Quantity <= 0 || l.ManualDiscount < 0 || l.UnitPriceOverride is < 0))
+            throw new FieldSalesValidationException("Geçersiz satır miktarı/fiyatı/iskontosu.",
+                "FIELD_SALES_INVALID_LINE", StatusCodes.Status400BadRequest);
+        if (cmd.OrderDiscount < 0)
+            throw new FieldSalesValidationException("Sipariş iskontosu negatif olamaz.",
+                "FIELD_SALES_INVALID_DISCOUNT", StatusCodes.Status400BadRequest);
         var now = _clock.GetUtcNow();
         using var conn = _factory.Create();
         conn.Open();
+        var customer = await LoadCustomerSnapshotAsync(conn, scope.TenantId, cmd.CustomerId, ct);
         using var tx = conn.BeginTransaction();
 
         var current = await ReadOrderAsync(conn, tx, scope.TenantId, orderId, ct)
@@ -356,7 +363,6 @@ VALUES
 
         var products = await LoadProductsAsync(conn, tx, scope.TenantId, scope.BranchId, cmd.CustomerId,
             cmd.Lines.Select(l => l.ProductId).Distinct().ToList(), ct);
-        var customer = await LoadCustomerSnapshotAsync(conn, scope.TenantId, cmd.CustomerId, ct);
         var (customerName, customerAddress) = customer;
         var lines = BuildLines(cmd.Lines, products);
         var totals = ComputeTotals(lines, cmd.OrderDiscount);
@@ -371,7 +377,7 @@ VALUES
             new { OrderId = orderId }, transaction: tx, cancellationToken: ct));
         await InsertLinesAsync(conn, tx, orderId, lines, ct);
 
-        await conn.ExecuteAsync(new CommandDefinition(
+        int affected = await conn.ExecuteAsync(new CommandDefinition(
             @"UPDATE field_sales_orders SET
     customer_id = @CustomerId, customer_name_snapshot = @CustomerName,
     customer_address_snapshot = @CustomerAddress, requested_delivery_date = @RequestedDeliveryDate,
@@ -389,6 +395,10 @@ WHERE id = @OrderId AND tenant_id = @TenantId AND revision = @ExpectedRevision",
                 OrderId = orderId, scope.TenantId, cmd.ExpectedRevision,
             },
             transaction: tx, cancellationToken: ct));
+        if (affected == 0)
+            throw new FieldSalesValidationException(
+                "Sipariş başka bir cihazda değişti.",
+                "FIELD_SALES_REVISION_CONFLICT", StatusCodes.Status409Conflict);
 
         await _audit.WriteWithinAsync(conn, tx,
             new FieldSalesAuditService.Entry(scope.TenantId, scope.BranchId, scope.UserId,
