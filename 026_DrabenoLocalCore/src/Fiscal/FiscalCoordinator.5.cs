@@ -217,10 +217,18 @@ public sealed partial class FiscalCoordinator
         if (error.Kind == FiscalErrorKind.CancelledOnDevice)
         {
             // A device-side cancel is confirmed against the device before it is treated as a
-            // failure. If the device's state is uncertain, the sale goes to recovery instead of
-            // being rolled back.
+            // failure. If the device's state is uncertain or shows the sale as sold or completed,
+            // the sale goes to recovery instead of being rolled back.
             var confirmation = await device.RecoverInterruptedTransactionAsync(
                 deviceTxId, handle.DeviceDocumentId, ct);
+            if (confirmation.IsSuccess && confirmation.Value?.ResolvedState is FiscalSaleState.Sold or FiscalSaleState.Completed)
+            {
+                _log.LogWarning("Cihaz iptal (code {Code}) bildirdi ama cihaz {State} gösterdi; otomatik geri alma ENGELLENDİ, kurtarmaya alındı. saleId={SaleId}",
+                    error.Code, confirmation.Value!.ResolvedState, saleId);
+                await SetSaleFiscalStatusAsync(conn, saleId, "FiscalRecoveryRequired", ct, error);
+                await UpdateFiscalTxAsync(conn, requestId, "FiscalRecoveryRequired", error, null, ct);
+                return await RecoverAsync(saleId, deviceTxId, device, ct, error);
+            }
             if (!confirmation.IsSuccess && confirmation.Error!.RequiresRecovery)
             {
                 _log.LogWarning("Cihaz iptal (code {Code}) bildirdi ama GET /v1/status belirsiz/tamamlanmış gösterdi; otomatik geri alma ENGELLENDİ, kurtarmaya alındı. saleId={SaleId} detay={Detail}",
