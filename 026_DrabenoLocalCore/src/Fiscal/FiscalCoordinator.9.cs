@@ -27,7 +27,7 @@ public sealed partial class FiscalCoordinator
         // The claim takes a sale only from a state where no attempt is running, or takes over a
         // 'FiscalProcessing' sale whose processing attempt started before @StaleBefore. Two
         // callers cannot both match, because the first update moves the sale out of the other
-        // three states.
+        // three states, and a takeover closes the stale attempt in the same transaction.
         const string sql =
             "UPDATE sales SET fiscal_status='FiscalProcessing'\r\n" +
             " WHERE id=@Id\r\n" +
@@ -39,11 +39,17 @@ public sealed partial class FiscalCoordinator
             "RETURNING id";
         // @StaleBefore is now minus StuckProcessingAge. An attempt older than that is treated as
         // abandoned.
+        var staleBefore = _clock.GetUtcNow() - StuckProcessingAge;
         var updated = await conn.ExecuteScalarAsync<string>(new CommandDefinition(sql,
-            new { Id = saleId, StaleBefore = _clock.GetUtcNow() - StuckProcessingAge }, tx, cancellationToken: ct));
+            new { Id = saleId, StaleBefore = staleBefore }, tx, cancellationToken: ct));
         // RETURNING yields no row when the WHERE clause did not match, so null means another
         // request owns the sale or it is not in a claimable state.
         if (updated == null) return false;
+        // Stale attempts are closed so that later claims no longer match them.
+        await conn.ExecuteAsync(new CommandDefinition(
+            "UPDATE fiscal_transactions SET status='FiscalFailed', finished_at=@Now\r\n" +
+            " WHERE sale_id=@Id AND status='FiscalProcessing' AND started_at < @StaleBefore",
+            new { Id = saleId, Now = _clock.GetUtcNow(), StaleBefore = staleBefore }, tx, cancellationToken: ct));
         // The pending-count cache is cleared only when the status actually changed.
         FiscalPendingCountCache.InvalidateAll();
         await FinalizeSaleFiscalEventAsync(conn, tx, "FiscalProcessing", saleId, null, null, ct);
