@@ -249,7 +249,7 @@ public sealed partial class FiscalCoordinator
         // resuming an open document.
         var attempted = await conn.ExecuteAsync(
             @"UPDATE credit_fiscal_pending
-   SET status='Uncertain', device_tx_id=@TxId, device_profile_id=@ProfileId,
+   SET status='Uncertain', device_tx_id=@TxId, device_profile_id=@ProfileId, device_document_id=@ResumeDoc,
        attempts = attempts + CASE WHEN @Fresh = 1 THEN 1 ELSE 0 END,
        updated_at=@Now, row_version=row_version+1
  WHERE sale_id=@SaleId AND cari_id=@CariId AND row_version=@SeenVersion AND status=@SeenStatus",
@@ -258,6 +258,7 @@ public sealed partial class FiscalCoordinator
                 TxId = txId,
                 ProfileId = profileId,
                 Fresh = resumeDocumentId is null ? 1 : 0,
+                ResumeDoc = resumeDocumentId,
                 Now = _clock.GetUtcNow(),
                 SaleId = saleId,
                 CariId = cariId,
@@ -286,7 +287,7 @@ public sealed partial class FiscalCoordinator
             await conn.ExecuteAsync(new CommandDefinition(
                 "UPDATE credit_fiscal_pending SET device_document_id=@Doc WHERE sale_id=@SaleId AND cari_id=@CariId",
                 new { Doc = handle.DeviceDocumentId, SaleId = saleId, CariId = cariId },
-                cancellationToken: ct));
+                cancellationToken: deviceCt));
         }
 
         // Quantities are net of returned quantity. Fully returned lines are dropped, so they are
@@ -296,7 +297,7 @@ public sealed partial class FiscalCoordinator
        {_dialect.AsLong($"sl.quantity - {ReturnedQuantityLedger.Sql(_dialect, "sl.id")}")} AS quantity,
        sl.unit, sl.unit_price, sl.vat_rate_bp, sl.variant_name, sl.tax_mode
   FROM sale_lines sl WHERE sl.sale_id=@Id ORDER BY sl.line_no", new { Id = saleId },
-            cancellationToken: ct))).Where(l => l.quantity > 0).ToList();
+            cancellationToken: deviceCt))).Where(l => l.quantity > 0).ToList();
         // Gross uses the same device unit price as the printed items, rounded half-up per line, so
         // the discount agrees with the totals built from those items.
         var gross = lines.Aggregate(
@@ -324,7 +325,7 @@ public sealed partial class FiscalCoordinator
                 keepDocument: false);
         }
 
-        var showVariant = await VariantLineNaming.IsEnabledAsync(conn, null, sale.tenant_id, ct);
+        var showVariant = await VariantLineNaming.IsEnabledAsync(conn, null, sale.tenant_id, deviceCt);
         foreach (var line in lines)
         {
             var item = await device.AddItemAsync(handle, new FiscalItem(
