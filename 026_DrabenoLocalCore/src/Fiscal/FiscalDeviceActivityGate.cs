@@ -125,6 +125,10 @@ public sealed class FiscalDeviceActivityGate
 
             // The busy count drops before the lock frees, so it never counts this holder and the
             // next together.
+            if (_giris is not null && _profileId is not null)
+            {
+                HeldByFlow.Value = HeldByFlow.Value?.Remove(_profileId);
+            }
             _giris?.Dispose();
             _semaphore.Release();
         }
