@@ -524,7 +524,7 @@ public static partial class FiscalDeviceProfileEndpointRouteBuilderExtensions
 
             // Re-read outside the transaction to return the stored shape, including the masked
             // key.
-            var row = await FindAsync(conn, null, dialect, scope.TenantId, scope.BranchId, id, ct);
+            var row = await FindAsync(conn, null, dialect, scope.TenantId, branchId, id, ct);
             // Written after commit. A cancelled event write does not undo the saved profile.
             await RecordConfigurationEventAsync(compliance, scope, "create", id, request.Provider, ct, terminalId);
             return Results.Created("/fiscal-devices/" + id, ToResponse(row!));
@@ -638,7 +638,7 @@ public static partial class FiscalDeviceProfileEndpointRouteBuilderExtensions
             tx.Commit();
             FiscalCoordinator.InvalidateFiscalModeCache();
 
-            var row = await FindAsync(conn, null, dialect, scope.TenantId, scope.BranchId, id, ct);
+            var row = await FindAsync(conn, null, dialect, scope.TenantId, branchId, id, ct);
             await RecordConfigurationEventAsync(compliance, scope, "update", id, request.Provider, ct, terminalId);
             return Results.Ok(ToResponse(row!));
         }
