@@ -359,8 +359,8 @@ SELECT u.id FROM users u
 """;
 
     /// <summary>
-    /// The DeviceTxId subquery also requires dispatched_at for doc-less attempts, but the candidate
-    /// EXISTS does not. Abandoned still requires a document id, so doc-less attempts never count as
+    /// The DeviceTxId subquery and the candidate EXISTS both require dispatched_at for doc-less
+    /// attempts. Abandoned still requires a document id, so doc-less attempts never count as
     /// abandoned.
     /// </summary>
     private const string PendingByTransactionSql = """
@@ -372,10 +372,14 @@ SELECT s.id AS SaleId, s.status AS SaleStatus,
                 OR (ft.status IN ('FiscalRecoveryRequired','FiscalProcessing')
                     AND ft.dispatched_at IS NOT NULL))
          ORDER BY ft.started_at DESC LIMIT 1) AS DeviceTxId,
-       COALESCE((SELECT CASE WHEN COALESCE(fa.finished_at, fa.started_at) < @AbandonBefore THEN 1 ELSE 0 END
+       COALESCE((SELECT CASE WHEN fa.device_document_id IS NOT NULL
+                             AND COALESCE(fa.finished_at, fa.started_at) < @AbandonBefore THEN 1 ELSE 0 END
           FROM fiscal_transactions fa
-         WHERE fa.sale_id=s.id AND fa.device_document_id IS NOT NULL
-           AND fa.status IN ('FiscalFailed','FiscalRecoveryRequired','FiscalProcessing')
+         WHERE fa.sale_id=s.id
+           AND ((fa.device_document_id IS NOT NULL
+                 AND fa.status IN ('FiscalFailed','FiscalRecoveryRequired','FiscalProcessing'))
+                OR (fa.status IN ('FiscalRecoveryRequired','FiscalProcessing')
+                    AND fa.dispatched_at IS NOT NULL))
          ORDER BY fa.started_at DESC LIMIT 1), 0) AS Abandoned
   FROM sales s
  WHERE s.tenant_id=@T AND s.branch_id=@B AND s.terminal_id=@Tm
@@ -389,7 +393,8 @@ SELECT s.id AS SaleId, s.status AS SaleStatus,
          WHERE fx.sale_id=s.id
            AND ((fx.device_document_id IS NOT NULL
                  AND fx.status IN ('FiscalFailed','FiscalRecoveryRequired','FiscalProcessing'))
-                OR fx.status IN ('FiscalRecoveryRequired','FiscalProcessing')))
+                OR (fx.status IN ('FiscalRecoveryRequired','FiscalProcessing')
+                    AND fx.dispatched_at IS NOT NULL)))
    -- H4: yetkili kararı bekleyen pencere dışı satış taranmaz (asıl sorgudaki gerekçe; Hugin'e özgü, burada zararsız).
    AND NOT EXISTS (
         SELECT 1 FROM fiscal_transactions fo
