@@ -673,8 +673,7 @@ public static class GiderEndpointRouteBuilderExtensions
                 return Rollback(tx, Conflict("Gider başka bir kullanıcı tarafından değiştirildi. Listeyi yenileyip tekrar deneyin.", "ROW_VERSION_CONFLICT"));
 
             // The amount cannot be changed by this update, so the stored tutar is what gets
-            // reposted. The supplier debt is not resynced here; only SetGiderActiveAsync touches
-            // it.
+            // reposted. The supplier debt is resynced below when the active flag changes.
             await SyncGiderKasaHareketAsync(conn, tx, dialect, scope,
                 giderId,
                 wasActive: current.IsActive,
@@ -683,6 +682,18 @@ public static class GiderEndpointRouteBuilderExtensions
                 newOdemeYontemi: odemeYontemi,
                 tutarKurus: current.TutarKurus,
                 tarih: request.Tarih,
+                belgeNo: belgeNo,
+                now: now,
+                ct: ct);
+
+            var tedarikciCariId = await conn.ExecuteScalarAsync<string?>(new CommandDefinition(
+                "SELECT tedarikci_cari_id FROM gider WHERE id=@GiderId AND tenant_id=@TenantId",
+                new { GiderId = giderId, scope.TenantId }, tx, cancellationToken: ct));
+            await SyncGiderCariHareketAsync(conn, tx, dialect, scope,
+                giderId, tedarikciCariId,
+                wasActive: current.IsActive,
+                isActiveNow: request.IsActive,
+                tutarKurus: current.TutarKurus,
                 belgeNo: belgeNo,
                 now: now,
                 ct: ct);
