@@ -604,7 +604,7 @@ public sealed class MigrationRunner : IMigrationRunner
     internal const string PgStatementTimeout = "120s";
 
     private static readonly Regex OwnTransactionOrPragma = new(
-        @"^\s*(BEGIN|PRAGMA)\b",
+        @"^\s*(BEGIN(\s+(DEFERRED|IMMEDIATE|EXCLUSIVE))?(\s+TRANSACTION)?\s*;|PRAGMA\b)",
         RegexOptions.IgnoreCase | RegexOptions.Multiline);
 
     /// <summary>
