@@ -48,56 +48,66 @@ public sealed class KioskAdminService
         // Check the lockout first, so a locked terminal never reaches the hash lookup or PIN
         // verification.
         var throttle = _throttles.GetOrAdd(scope.TerminalId, _ => new Throttle());
-        lock (throttle)
-            if (throttle.LockedUntil > now)
-                return KioskAdminUnlockResult.Locked((int)Math.Ceiling((throttle.LockedUntil - now).TotalSeconds));
-
-        var hash = await _configs.ResolveAdminPinHashAsync(scope.TenantId, scope.BranchId, scope.TerminalId, ct);
-        if (hash is null)
-            return KioskAdminUnlockResult.Fail("KIOSK_ADMIN_PIN_NOT_SET", "Bu kiosk için yönetici PIN'i tanımlı değil.");
-
-        // Only 4 to 8 ASCII digits go on to Argon2. Any other input still counts as a failure.
-        var ok = pin is not null && pin.Length is >= 4 and <= 8 && pin.All(char.IsAsciiDigit) && Verify(hash, pin);
-        if (!ok)
+        // Attempts on one terminal run one at a time, so each sees the failures recorded before it.
+        await throttle.Gate.WaitAsync(ct);
+        try
         {
-            // Stays 0 unless this failure starts a lockout, which picks the "locked" result over
-            // "wrong PIN".
-            var retryAfter = 0;
+            now = _clock.GetUtcNow();
             lock (throttle)
-            {
-                throttle.Failures++;
-                if (throttle.Failures >= MaxFailures)
-                {
-                    throttle.LockCount++;
-                    // Lock length doubles per lockout and is capped at 15 minutes: 60s, 120s,
-                    // 240s, 480s, then 960s cut to 900s. The shift is capped at 4, so it cannot
-                    // overflow after many lockouts.
-                    var span = TimeSpan.FromTicks(Math.Min(MaxLock.Ticks, BaseLock.Ticks * (1L << Math.Min(throttle.LockCount - 1, 4))));
-                    throttle.LockedUntil = now + span;
-                    // Resetting failures means the next five wrong PINs trigger the next, longer
-                    // lockout.
-                    throttle.Failures = 0;
-                    retryAfter = (int)span.TotalSeconds;
-                }
-            }
-            _log.LogWarning("{Event} terminal_id={TerminalId} locked_for_s={RetryAfter}",
-                "kiosk_admin_unlock_failed", scope.TerminalId, retryAfter);
-            await AuditAsync(scope, "KIOSK_ADMIN_UNLOCK_FAILED", new { retryAfter }, ct);
-            return retryAfter > 0
-                ? KioskAdminUnlockResult.Locked(retryAfter)
-                : KioskAdminUnlockResult.Fail("KIOSK_ADMIN_PIN_WRONG", "PIN hatalı.");
-        }
+                if (throttle.LockedUntil > now)
+                    return KioskAdminUnlockResult.Locked((int)Math.Ceiling((throttle.LockedUntil - now).TotalSeconds));
 
-        // A correct PIN clears the escalation too, so the next lockout is back to 60s.
-        lock (throttle) { throttle.Failures = 0; throttle.LockCount = 0; }
-        // 24 random bytes give a 48-character uppercase hex ticket.
-        var ticket = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24));
-        var expires = now + TicketLifetime;
-        // One ticket per terminal. A new unlock replaces any earlier ticket.
-        _tickets[scope.TerminalId] = (ticket, expires);
-        _log.LogInformation("{Event} terminal_id={TerminalId}", "kiosk_admin_unlocked", scope.TerminalId);
-        await AuditAsync(scope, "KIOSK_ADMIN_UNLOCK", null, ct);
-        return KioskAdminUnlockResult.Success(ticket, expires);
+            var hash = await _configs.ResolveAdminPinHashAsync(scope.TenantId, scope.BranchId, scope.TerminalId, ct);
+            if (hash is null)
+                return KioskAdminUnlockResult.Fail("KIOSK_ADMIN_PIN_NOT_SET", "Bu kiosk için yönetici PIN'i tanımlı değil.");
+
+            // Only 4 to 8 ASCII digits go on to Argon2. Any other input still counts as a failure.
+            var ok = pin is not null && pin.Length is >= 4 and <= 8 && pin.All(char.IsAsciiDigit) && Verify(hash, pin);
+            if (!ok)
+            {
+                // Stays 0 unless this failure starts a lockout, which picks the "locked" result over
+                // "wrong PIN".
+                var retryAfter = 0;
+                lock (throttle)
+                {
+                    throttle.Failures++;
+                    if (throttle.Failures >= MaxFailures)
+                    {
+                        throttle.LockCount++;
+                        // Lock length doubles per lockout and is capped at 15 minutes: 60s, 120s,
+                        // 240s, 480s, then 960s cut to 900s. The shift is capped at 4, so it cannot
+                        // overflow after many lockouts.
+                        var span = TimeSpan.FromTicks(Math.Min(MaxLock.Ticks, BaseLock.Ticks * (1L << Math.Min(throttle.LockCount - 1, 4))));
+                        throttle.LockedUntil = now + span;
+                        // Resetting failures means the next five wrong PINs trigger the next, longer
+                        // lockout.
+                        throttle.Failures = 0;
+                        retryAfter = (int)span.TotalSeconds;
+                    }
+                }
+                _log.LogWarning("{Event} terminal_id={TerminalId} locked_for_s={RetryAfter}",
+                    "kiosk_admin_unlock_failed", scope.TerminalId, retryAfter);
+                await AuditAsync(scope, "KIOSK_ADMIN_UNLOCK_FAILED", new { retryAfter }, ct);
+                return retryAfter > 0
+                    ? KioskAdminUnlockResult.Locked(retryAfter)
+                    : KioskAdminUnlockResult.Fail("KIOSK_ADMIN_PIN_WRONG", "PIN hatalı.");
+            }
+
+            // A correct PIN clears the escalation too, so the next lockout is back to 60s.
+            lock (throttle) { throttle.Failures = 0; throttle.LockCount = 0; }
+            // 24 random bytes give a 48-character uppercase hex ticket.
+            var ticket = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24));
+            var expires = now + TicketLifetime;
+            // One ticket per terminal. A new unlock replaces any earlier ticket.
+            _tickets[scope.TerminalId] = (ticket, expires);
+            _log.LogInformation("{Event} terminal_id={TerminalId}", "kiosk_admin_unlocked", scope.TerminalId);
+            await AuditAsync(scope, "KIOSK_ADMIN_UNLOCK", null, ct);
+            return KioskAdminUnlockResult.Success(ticket, expires);
+        }
+        finally
+        {
+            throttle.Gate.Release();
+        }
     }
 
     public void Lock(string terminalId) => _tickets.TryRemove(terminalId, out _);
@@ -250,6 +260,7 @@ public sealed class KioskAdminService
 
     private sealed class Throttle
     {
+        public readonly SemaphoreSlim Gate = new(1, 1);
         public int Failures;
         public DateTimeOffset LockedUntil;
         public int LockCount;
