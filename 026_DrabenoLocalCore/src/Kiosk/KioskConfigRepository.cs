@@ -320,7 +320,9 @@ public sealed class KioskConfigRepository
         // A missing terminal row is first created with all defaults through UpsertAsync, which
         // opens its own connection and transaction. The UPDATE below then always targets an
         // existing row.
-        var existing = await GetTerminalRowAsync(conn, tenantId, branchId, terminalId!, ct);
+        var existing = terminalId is null
+            ? await GetBranchRowAsync(conn, tenantId, branchId, ct)
+            : await GetTerminalRowAsync(conn, tenantId, branchId, terminalId, ct);
         if (existing is null)
             await UpsertAsync(tenantId, branchId, new KioskConfigUpsertRequest(terminalId), updatedByUserId, ct);
         var now = _clock.GetUtcNow();
@@ -330,7 +332,7 @@ public sealed class KioskConfigRepository
             "UPDATE kiosk_configs\r\n" +
             "   SET credential_hash=@Hash, credential_version=credential_version+1,\r\n" +
             "       updated_by_user_id=@UpdatedBy, updated_at=@Now, row_version=row_version+1\r\n" +
-            " WHERE tenant_id=@TenantId AND branch_id=@BranchId AND terminal_id=@TerminalId\r\n" +
+            " WHERE tenant_id=@TenantId AND branch_id=@BranchId AND " + (terminalId is null ? "terminal_id IS NULL" : "terminal_id=@TerminalId") + "\r\n" +
             "RETURNING credential_version",
             new { Hash = credentialHash, UpdatedBy = updatedByUserId, Now = now, TenantId = tenantId, BranchId = branchId, TerminalId = terminalId },
             flags: CommandFlags.Buffered, cancellationToken: ct));
