@@ -74,7 +74,7 @@ UPDATE label_printer_profiles SET
   print_density=@PrintDensity, print_speed=@PrintSpeed, feed_after_print_mm=@FeedAfterPrintMm,
   mirror=@Mirror, rotate_180=@Rotate180, copies_default=@CopiesDefault, default_template_id=@DefaultTemplateId,
   is_default=@IsDefault, is_active=@IsActive, updated_at=@UpdatedAt, row_version=@RowVersion
- WHERE id=@Id AND tenant_id=@TenantId
+ WHERE id=@Id AND tenant_id=@TenantId AND row_version=@RowVersion - 1
 """;
 
     private static async Task<IResult> ListPrintersAsync(ClaimsPrincipal user,
@@ -199,8 +199,10 @@ UPDATE label_printer_profiles SET
 
             // createdAt is passed as default only because the helper needs a value. UpdateSql has
             // no created_at column, so the stored creation time is kept.
-            await conn.ExecuteAsync(new CommandDefinition(UpdateSql,
+            var updated = await conn.ExecuteAsync(new CommandDefinition(UpdateSql,
                 BuildParameters(printerId!, scope.TenantId, branchId, request, default, now, existingVersion.Value + 1), tx, cancellationToken: ct));
+            if (updated == 0)
+                return Rollback(tx, Results.Conflict(new { error = "Yazıcı profili başka bir yerden güncellendi. Sayfayı yenileyin." }));
             // The audit row records no old value, and only name, connection type and command
             // language as the new value.
             await InsertAuditAsync(conn, tx, dialect, scope, "label.printer.update", "LabelPrinterProfile", printerId!,
