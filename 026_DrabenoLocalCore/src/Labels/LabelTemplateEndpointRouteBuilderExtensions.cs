@@ -157,10 +157,10 @@ public static class LabelTemplateEndpointRouteBuilderExtensions
                 new { name, templateType = request.TemplateType, branchId, isActive = request.IsActive, isDefault = request.IsDefault }, now, ct);
 
             tx.Commit();
-            // The row is re-read after commit, outside the transaction and with the requester's
+            // The row is re-read after commit, outside the transaction and with the template's own
             // branch scope. The response therefore reflects the stored row, with timestamps in the
             // dialect's text form.
-            var created = await FindAsync(conn, dialect, null, scope.TenantId, scope.BranchId, templateId, ct);
+            var created = await FindAsync(conn, dialect, null, scope.TenantId, branchId, templateId, ct);
             return Results.Created($"/backoffice/label-templates/{templateId}", ToResponse(created!, scope.TenantId));
         }
         catch
@@ -300,7 +300,7 @@ public static class LabelTemplateEndpointRouteBuilderExtensions
                 new { sourceId, name, source.TemplateType }, now, ct);
 
             tx.Commit();
-            var created = await FindAsync(conn, dialect, null, scope.TenantId, scope.BranchId, newId, ct);
+            var created = await FindAsync(conn, dialect, null, scope.TenantId, branchId, newId, ct);
             return Results.Created($"/backoffice/label-templates/{newId}", ToResponse(created!, scope.TenantId));
         }
         catch
