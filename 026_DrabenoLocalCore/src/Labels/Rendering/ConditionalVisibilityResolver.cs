@@ -58,7 +58,7 @@ public static class ConditionalVisibilityResolver
 
     private static bool EvaluateGroup(JsonElement condition, IReadOnlyDictionary<string, object?> fields)
     {
-        var logic = condition.GetProperty("logic").GetString();
+        var logic = condition.TryGetProperty("logic", out var logicElement) ? logicElement.GetString() : null;
         var children = condition.GetProperty("conditions").EnumerateArray().ToList();
         // An empty group is visible whatever its logic.
         if (children.Count == 0)
