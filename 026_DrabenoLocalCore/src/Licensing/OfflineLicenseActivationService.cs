@@ -491,7 +491,12 @@ public sealed class OfflineLicenseActivationService : ILicenseActivationService
             }
             else
             {
-                code = $"KASA{count + 1}";
+                var nextNumber = count + 1;
+                code = $"KASA{nextNumber}";
+                while (await conn.ExecuteScalarAsync<long>(new CommandDefinition(
+                    "SELECT COUNT(*) FROM terminals WHERE branch_id=@BranchId AND code=@Code",
+                    new { BranchId = branchId, Code = code }, transaction: tx, cancellationToken: ct)) > 0)
+                    code = $"KASA{++nextNumber}";
             }
 
             var now = _clock.GetUtcNow();
