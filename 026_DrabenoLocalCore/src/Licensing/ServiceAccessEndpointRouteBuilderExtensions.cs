@@ -71,6 +71,12 @@ public static class ServiceAccessEndpointRouteBuilderExtensions
             return Results.Json(new { reason = "SERVICE_ACCESS_REASON_REQUIRED" }, statusCode: StatusCodes.Status400BadRequest);
         }
 
+        // A token that already has an audit row does not run its operation again.
+        if (await repo.ServiceUnlockTokenUsedAsync(verification.Payload.TokenId, ct))
+        {
+            return Results.Json(new { reason = "SERVICE_ACCESS_TOKEN_ALREADY_USED" }, statusCode: StatusCodes.Status409Conflict);
+        }
+
         // The hash is captured through a callback because the switch yields an untyped payload.
         string? backupFileHash = null;
         object payload;
