@@ -370,8 +370,8 @@ public static class TranslatableEntity
         ModifierGroup => """SELECT COUNT(*) FROM restaurant_modifier_groups WHERE tenant_id=@TenantId AND deleted_at IS NULL AND id IN @Ids""",
         ModifierOption => """SELECT COUNT(*) FROM restaurant_modifier_options WHERE tenant_id=@TenantId AND deleted_at IS NULL AND id IN @Ids""",
         Menu => """SELECT COUNT(*) FROM restaurant_menus WHERE tenant_id=@TenantId AND branch_id=@BranchId AND deleted_at IS NULL AND id IN @Ids""",
-        Bundle => """SELECT COUNT(*) FROM product_bundles WHERE tenant_id=@TenantId AND deleted_at IS NULL AND id IN @Ids""",
-        BundleSlot => """SELECT COUNT(*) FROM product_bundle_slots s JOIN product_bundles b ON b.id = s.bundle_id WHERE b.tenant_id=@TenantId AND b.deleted_at IS NULL AND s.id IN @Ids""",
+        Bundle => """SELECT COUNT(*) FROM product_bundles WHERE tenant_id=@TenantId AND deleted_at IS NULL AND (branch_id IS NULL OR branch_id=@BranchId) AND id IN @Ids""",
+        BundleSlot => """SELECT COUNT(*) FROM product_bundle_slots s JOIN product_bundles b ON b.id = s.bundle_id WHERE b.tenant_id=@TenantId AND b.deleted_at IS NULL AND (b.branch_id IS NULL OR b.branch_id=@BranchId) AND s.id IN @Ids""",
         _ => throw new ArgumentOutOfRangeException(nameof(type), type, null)
     };
 }
