@@ -117,21 +117,22 @@ public sealed class LoyaltyOutboxWorker : BackgroundService
         // Vadesi gelen kayıtları en fazla 10 turda işle.
         for (int round = 0; round < 10; round++)
         {
-            // The claim does not filter by tenant; rows of other tenants in the batch are not
-            // processed by this call.
+            // The claim does not filter by tenant; rows of other tenants in the batch are also
+            // processed by this call, each under its own tenant. Rows of a tenant whose settings
+            // are not usable are left as they are.
             var claimed = await _outbox.ClaimBatchAsync(_options.BatchSize, ct);
-            var mine = claimed.Where(c => c.TenantId == tenantId).ToList();
-            // The loop stops as soon as a batch holds no row for this tenant.
-            if (mine.Count == 0) break;
+            // The loop stops as soon as a batch holds no row at all.
+            if (claimed.Count == 0) break;
 
-            foreach (var row in mine)
+            foreach (var row in claimed)
             {
+                if (row.TenantId != tenantId && !(await _settings.ResolveAsync(row.TenantId, ct)).IsUsable) continue;
                 await ProcessAsync(row, ct);
-                processed++;
+                if (row.TenantId == tenantId) processed++;
             }
 
             // A short batch means nothing more was due, so no further round is claimed.
-            if (mine.Count < _options.BatchSize) break;
+            if (claimed.Count < _options.BatchSize) break;
         }
 
         if (_saleFeed != null)
