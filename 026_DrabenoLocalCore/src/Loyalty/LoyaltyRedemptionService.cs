@@ -28,7 +28,7 @@ public sealed partial class LoyaltyRedemptionService(
     /// </summary>
     public const long MinPayableKurus = 100;
     /// <summary>
-    /// After this age, ProcessAsync expires a Reserved row that has no sales row.
+    /// After this age, ProcessAsync expires a sale-mode Reserved row that has no sales row.
     /// </summary>
     public static readonly TimeSpan OrphanAfter = TimeSpan.FromMinutes(30);
 
@@ -392,6 +392,7 @@ public sealed partial class LoyaltyRedemptionService(
             $"""
             UPDATE loyalty_redemptions SET status='Expired', updated_at=@Now
              WHERE tenant_id=@TenantId AND status='Reserved' AND created_at < {dialect.TimestampFromText("@Cutoff")}
+               AND check_id IS NULL
                AND NOT EXISTS (SELECT 1 FROM sales s WHERE s.id = loyalty_redemptions.sale_id AND s.tenant_id = loyalty_redemptions.tenant_id)
             """, new { TenantId = tenantId, Now = now, Cutoff = now - OrphanAfter }, cancellationToken: ct));
         // (0b) Satışı iptal edilmiş ve henüz COMMIT outbox kaydı olmayan Applied kullanımlar iptal kuyruğuna alınır.
