@@ -92,7 +92,7 @@ public sealed class LoyaltyReservationSync
         // halves to even, so 44.5 minutes gives 44.
         int duration = endsAt is DateTimeOffset e && e > startsAt ? (int)Math.Round((e - startsAt).TotalMinutes) : 90;
         // A missing, non-integer, zero or negative party size becomes 1.
-        int partySize = reservation.TryGetProperty("partySize", out var ps) && ps.TryGetInt32(out var pn) && pn > 0 ? pn : 1;
+        int partySize = reservation.TryGetProperty("partySize", out var ps) && ps.ValueKind == JsonValueKind.Number && ps.TryGetInt32(out var pn) && pn > 0 ? pn : 1;
         string name = Str(reservation, "contactName") ?? "Super APP müşterisi";
         string? phone = Str(reservation, "contactPhone");
         string? note = Str(reservation, "note");
@@ -171,8 +171,8 @@ public sealed class LoyaltyReservationSync
                 // CANCELLED arrives. An unseated row that is locally NoShow takes the
                 // cancellation.
                 bool touchStatus = !platformStateChanged || (isSoftTerminal && existing.Status != "Seated");
-                // platform_state is always overwritten with the incoming raw state, even when
-                // status is kept. A kept POS status therefore still differs from it and is picked
+                // platform_state takes the incoming raw state only when status is updated. A kept
+                // POS status keeps the stored platform_state, so it still differs and is picked
                 // up by PushEventsAsync. COALESCE keeps the current table when tableLabel is
                 // missing or matches no table.
                 await conn.ExecuteAsync(new(
@@ -193,7 +193,7 @@ public sealed class LoyaltyReservationSync
                         Duration = duration,
                         Note = note,
                         Code = code,
-                        PlatformState = platformState,
+                        PlatformState = touchStatus ? platformState : existing.PlatformState,
                         Now = now,
                         Status = target.status,
                         Approval = target.approval,
