@@ -107,9 +107,8 @@ public sealed class LoyaltySaleFeedQueue
             // capped to 300 s.
             var backoff = TimeSpan.FromSeconds(Math.Min(_options.MaxBackoffSeconds, _options.BaseBackoffSeconds * Math.Pow(2, Math.Min(next, 16))));
             await SetAsync(conn, tenantId, r, dead ? "Dead" : "Pending", next, dead ? null : now + backoff, res.ErrorMessage, ct);
-            // Only Unavailable and Misconfigured end the batch. Any other non-OK, non-Rejected
-            // status is rescheduled and the loop moves on to the next row.
-            if (res.Status is LoyaltyStatus.Unavailable or LoyaltyStatus.Misconfigured) break; // don't hammer a down service; resume next cycle
+            // Any non-OK, non-Rejected status is rescheduled and ends the batch.
+            break; // don't hammer a down service; resume next cycle
         }
         return sent;
     }
