@@ -99,7 +99,7 @@ public sealed class LoyaltySettingsRepository
             "SELECT enabled_override AS EnabledOverride, enabled_since AS EnabledSince FROM loyalty_platform_settings WHERE tenant_id=@TenantId", new { TenantId = tenantId }, cancellationToken: ct));
         // First-time platform enable: stamp enabled_since only when the row is flipping off → on, so the sale
         // backfill can exclude transactions that happened before the platform was turned on for this tenant.
-        var wasEnabled = existing?.EnabledOverride is { } prev && prev != 0;
+        var wasEnabled = existing?.EnabledOverride is { } prev ? prev != 0 : _defaults.Enabled;
         var willBeEnabled = enabledOverride ?? _defaults.Enabled;
         // A null here leaves the stored enabled_since in place through the COALESCE in the upsert.
         // Disabling never clears it.
