@@ -53,64 +53,72 @@ public sealed class MenuScreenAdminService
     /// <summary>PIN ile açılış: başarıda süreli yönetici çipi verilir.</summary>
     public async Task<UnlockResult> UnlockAsync(AuthenticatedScope scope, string pin, CancellationToken ct)
     {
-        var now = _clock.GetUtcNow();
         // The lock check and the failure count are separate critical sections, with the PIN verify
-        // running between them outside any lock.
+        // running between them outside any lock; Gate lets only one attempt per terminal run at a time.
         var throttle = _throttles.GetOrAdd(scope.TerminalId, _ => new Throttle());
-        lock (throttle)
+        await throttle.Gate.WaitAsync(ct);
+        try
         {
-            if (throttle.LockedUntil > now)
-                return UnlockResult.Locked((int)Math.Ceiling((throttle.LockedUntil - now).TotalSeconds));
-        }
-
-        var row = await _configs.GetAsync(scope.TenantId, scope.TerminalId, ct);
-        var hash = row?.AdminPinHash;
-        // A missing row or an empty hash returns early without counting a failure or writing an
-        // audit entry.
-        if (string.IsNullOrEmpty(hash))
-            return UnlockResult.Fail("MENU_SCREEN_ADMIN_PIN_NOT_SET",
-                "Bu menü ekranı için yönetici PIN'i tanımlı değil.");
-
-        // Kısa/geçersiz PIN doğrulanmaz bile; hatalı deneme sayılır.
-        var ok = pin is { Length: >= 4 and <= 8 } && pin.All(char.IsAsciiDigit) && Verify(hash, pin);
-
-        if (!ok)
-        {
-            int retryAfter = 0;
+            var now = _clock.GetUtcNow();
             lock (throttle)
             {
-                throttle.Failures++;
-                // Failures go back to 0 after each lock, so every further lock takes five new
-                // wrong attempts.
-                if (throttle.Failures >= MaxFailures)
-                {
-                    throttle.LockCount++;
-                    // LockCount 1→60 s, 2→120, 3→240, 4→480; from 5 the shift stays at 4, and 960
-                    // s is capped to 900 s.
-                    var dur = TimeSpan.FromTicks(Math.Min(MaxLock.Ticks,
-                        BaseLock.Ticks * (1L << Math.Min(throttle.LockCount - 1, 4))));
-                    throttle.LockedUntil = now + dur;
-                    throttle.Failures = 0;
-                    retryAfter = (int)dur.TotalSeconds;
-                }
+                if (throttle.LockedUntil > now)
+                    return UnlockResult.Locked((int)Math.Ceiling((throttle.LockedUntil - now).TotalSeconds));
             }
-            _log.LogWarning("menu_screen_admin_unlock_failed terminal_id={TerminalId} locked_for_s={RetryAfter}",
-                scope.TerminalId, retryAfter);
-            await AuditAsync(scope, "MENU_SCREEN_ADMIN_UNLOCK_FAILED", new { retryAfter }, ct);
-            // The fifth wrong PIN already returns Locked, not Wrong.
-            return retryAfter > 0
-                ? UnlockResult.Locked(retryAfter)
-                : UnlockResult.Fail("MENU_SCREEN_ADMIN_PIN_WRONG", "PIN hatalı.");
-        }
 
-        // LockCount resets only on success, so the next lock starts again at 60 s.
-        lock (throttle) { throttle.Failures = 0; throttle.LockCount = 0; }
-        // 24 random bytes give a 48-character upper-case hex ticket.
-        var ticket = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
-        var expires = now + TicketLifetime;
-        _tickets[scope.TerminalId] = (ticket, expires);
-        await AuditAsync(scope, "MENU_SCREEN_ADMIN_UNLOCK", null, ct);
-        return UnlockResult.Success(ticket, expires);
+            var row = await _configs.GetAsync(scope.TenantId, scope.TerminalId, ct);
+            var hash = row?.AdminPinHash;
+            // A missing row or an empty hash returns early without counting a failure or writing an
+            // audit entry.
+            if (string.IsNullOrEmpty(hash))
+                return UnlockResult.Fail("MENU_SCREEN_ADMIN_PIN_NOT_SET",
+                    "Bu menü ekranı için yönetici PIN'i tanımlı değil.");
+
+            // Kısa/geçersiz PIN doğrulanmaz bile; hatalı deneme sayılır.
+            var ok = pin is { Length: >= 4 and <= 8 } && pin.All(char.IsAsciiDigit) && Verify(hash, pin);
+
+            if (!ok)
+            {
+                int retryAfter = 0;
+                lock (throttle)
+                {
+                    throttle.Failures++;
+                    // Failures go back to 0 after each lock, so every further lock takes five new
+                    // wrong attempts.
+                    if (throttle.Failures >= MaxFailures)
+                    {
+                        throttle.LockCount++;
+                        // LockCount 1→60 s, 2→120, 3→240, 4→480; from 5 the shift stays at 4, and 960
+                        // s is capped to 900 s.
+                        var dur = TimeSpan.FromTicks(Math.Min(MaxLock.Ticks,
+                            BaseLock.Ticks * (1L << Math.Min(throttle.LockCount - 1, 4))));
+                        throttle.LockedUntil = now + dur;
+                        throttle.Failures = 0;
+                        retryAfter = (int)dur.TotalSeconds;
+                    }
+                }
+                _log.LogWarning("menu_screen_admin_unlock_failed terminal_id={TerminalId} locked_for_s={RetryAfter}",
+                    scope.TerminalId, retryAfter);
+                await AuditAsync(scope, "MENU_SCREEN_ADMIN_UNLOCK_FAILED", new { retryAfter }, ct);
+                // The fifth wrong PIN already returns Locked, not Wrong.
+                return retryAfter > 0
+                    ? UnlockResult.Locked(retryAfter)
+                    : UnlockResult.Fail("MENU_SCREEN_ADMIN_PIN_WRONG", "PIN hatalı.");
+            }
+
+            // LockCount resets only on success, so the next lock starts again at 60 s.
+            lock (throttle) { throttle.Failures = 0; throttle.LockCount = 0; }
+            // 24 random bytes give a 48-character upper-case hex ticket.
+            var ticket = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
+            var expires = now + TicketLifetime;
+            _tickets[scope.TerminalId] = (ticket, expires);
+            await AuditAsync(scope, "MENU_SCREEN_ADMIN_UNLOCK", null, ct);
+            return UnlockResult.Success(ticket, expires);
+        }
+        finally
+        {
+            throttle.Gate.Release();
+        }
     }
 
     /// <summary>Yönetici modundan çıkış: terminalin yönetici çipi silinir.</summary>
@@ -178,9 +186,9 @@ public sealed class MenuScreenAdminService
     }
 
     /// <summary>
-    /// Fields are read and written only while holding a lock on the instance.
+    /// Fields other than Gate are read and written only while holding a lock on the instance.
     /// </summary>
-    private sealed class Throttle { public int Failures; public DateTimeOffset LockedUntil; public int LockCount; }
+    private sealed class Throttle { public int Failures; public DateTimeOffset LockedUntil; public int LockCount; public readonly SemaphoreSlim Gate = new(1, 1); }
 
     public sealed record UnlockResult(bool Ok, string? Ticket, DateTimeOffset? ExpiresAt,
         string? Code, string? Message, int RetryAfterSeconds)
