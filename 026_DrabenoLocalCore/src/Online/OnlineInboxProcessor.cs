@@ -75,7 +75,11 @@ public sealed class OnlineInboxProcessor : BackgroundService
             // A non-owner drops the id it read and leaves the stored entry untouched, so the
             // owner's sweep still finds it.
             if (!await IsOwnerAsync(stoppingToken)) continue; // gözcü sıranın sahibi değil
-            if (id != null) await ProcessOneAsync(id, stoppingToken);
+            if (id != null)
+            {
+                try { await ProcessOneAsync(id, stoppingToken); }
+                catch (Exception ex) when (ex is not OperationCanceledException) { _log.LogError(ex, "Online inbox {Id} işlenemedi; canlı kuyruk işlemeye devam ediyor.", id); }
+            }
             if (DateTimeOffset.UtcNow >= nextSweep)
             {
                 await SweepSafeAsync(stoppingToken);
