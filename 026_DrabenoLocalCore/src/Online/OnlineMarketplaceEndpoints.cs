@@ -479,7 +479,7 @@ public static class OnlineMarketplaceEndpoints
             ? [sel]
             : (Blank(providerCode) is not null ? [(string?)null] : gateway.AllBrands.Select(b => (string?)b.Id).ToList());
         OnlineHubCommandResult? failed = null;
-        OnlineHubCommandResult last = null!;
+        OnlineHubCommandResult? last = null;
         foreach (var key in keys)
         {
             last = await hub.SendCommandAsync(body, ct, key);
@@ -487,6 +487,8 @@ public static class OnlineMarketplaceEndpoints
         }
         // Fan-out yarı-başarılıysa ilk başarısız sonuç gösterilir.
         var result = failed ?? last;
+        if (result is null)
+            return Results.BadRequest(new { message = "Tanımlı marka yok." });
         if (result.Ok) return Results.Ok(new { ok = true, hub = result.Body });
         // 4xx → 400, diğerleri → 502.
         int status = result.StatusCode is >= 400 and < 500 ? StatusCodes.Status400BadRequest : StatusCodes.Status502BadGateway;
