@@ -218,10 +218,16 @@ public static class OrderTextParser
                 continue;
 
             // A note lead takes the next token whatever it is, even a number or connector ("bol
-            // sogan" becomes the note "bol sogan"). As the last token it has no partner and falls
-            // through to become a word.
+            // sogan" becomes the note "bol sogan"). Before any product, "sade" and "duble" are a
+            // note on their own so the next token can still name the product. As the last token
+            // a lead has no partner and falls through to become a word.
             if (NoteLead.Contains(t) && i + 1 < tokens.Length)
             {
+                if (!builder.HasProduct && t is "sade" or "duble")
+                {
+                    builder.AddNote(t);
+                    continue;
+                }
                 builder.AddNote($"{t} {tokens[i + 1]}");
                 i++;
                 continue;
