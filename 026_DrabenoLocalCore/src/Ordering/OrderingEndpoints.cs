@@ -30,7 +30,7 @@ public static class OrderingEndpoints
     /// productId is not in the route template, so it binds from the query string.
     /// </summary>
     private static async Task<IResult> ListAliasesAsync(
-        string productId, ClaimsPrincipal user, ProductAliasStore store, CancellationToken ct)
+        string? productId, ClaimsPrincipal user, ProductAliasStore store, CancellationToken ct)
     {
         var scope = AuthenticatedScope.From(user);
         var items = await store.ListAsync(scope, productId, ct);
