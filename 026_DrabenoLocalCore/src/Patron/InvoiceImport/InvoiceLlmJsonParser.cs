@@ -42,6 +42,10 @@ internal static class InvoiceLlmJsonParser
             }
             foreach (var l in lines.EnumerateArray())
             {
+                if (l.ValueKind != JsonValueKind.Object)
+                {
+                    continue; // a line that is not an object carries no fields — skip it
+                }
                 var name = Str(l, "name");
                 if (string.IsNullOrWhiteSpace(name))
                 {
