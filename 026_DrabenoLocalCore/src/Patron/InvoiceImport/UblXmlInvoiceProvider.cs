@@ -219,7 +219,7 @@ public sealed class UblXmlInvoiceProvider : IInvoiceExtractionProvider
         {
             return 0m;
         }
-        if (decimal.TryParse(v, NumberStyles.Any, CultureInfo.InvariantCulture, out var inv))
+        if (decimal.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var inv))
         {
             return inv;
         }
