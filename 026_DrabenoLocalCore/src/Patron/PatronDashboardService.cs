@@ -107,7 +107,7 @@ public sealed class PatronDashboardService : IPatronDashboardService
             SELECT COALESCE({_dialect.AsLong("SUM(CASE WHEN s.completed_at >= @CurFrom AND s.status IN ('Completed','Refunded','PartiallyRefunded') THEN s.grand_total ELSE 0 END)")},0) AS CurrentSales,
                    COALESCE({_dialect.AsLong("SUM(CASE WHEN s.completed_at >= @PrevFrom AND s.completed_at < @PrevTo AND s.status IN ('Completed','Refunded','PartiallyRefunded') THEN s.grand_total ELSE 0 END)")},0) AS PreviousSales,
                    COUNT(CASE WHEN s.completed_at >= @CurFrom AND s.status IN ('Completed','Refunded','PartiallyRefunded') THEN 1 END) AS TxCount,
-                   COUNT(CASE WHEN s.completed_at >= @CurFrom AND s.status IN ('Refunded','PartiallyRefunded') THEN 1 END) AS ReturnedTxCount,
+                   COUNT(CASE WHEN s.completed_at >= @CurFrom AND s.status='Refunded' THEN 1 END) AS ReturnedTxCount,
                    COUNT(CASE WHEN s.completed_at >= @CurFrom AND s.status='Cancelled'
                                AND COALESCE(s.cancel_kind,'User') <> 'PaymentFailed' THEN 1 END) AS VoidCount
               FROM sales s
@@ -295,8 +295,9 @@ public sealed class PatronDashboardService : IPatronDashboardService
         // A zero previous total yields 0 rather than dividing by zero; for example, 15000 against
         // 12000 gives 25.00.
         var deltaPercent = previousSales == 0 ? 0m : Math.Round((decimal)(currentSales - previousSales) / previousSales * 100m, 2);
-        // Refunded and partially refunded receipts leave the count, matching currentSales, which
-        // is already net of refunds. With no net receipts the average is 0.
+        // Fully refunded receipts leave the count, matching currentSales, which is already net of
+        // refunds; partially refunded receipts stay, as their remainder still counts. With no net
+        // receipts the average is 0.
         var netTransactionCount = txCount - sales.ReturnedTxCount;
         var averageReceiptMinor = netTransactionCount > 0 ? Drabeno.Primitives.MoneyMath.DivideRounded(currentSales, netTransactionCount, Drabeno.Primitives.RoundingMode.HalfUp) : 0L;
 
