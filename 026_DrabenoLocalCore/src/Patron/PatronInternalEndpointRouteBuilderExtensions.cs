@@ -1146,7 +1146,12 @@ public static class PatronInternalEndpointRouteBuilderExtensions
         if (begin.Conflict)
             return Results.Conflict(new { error = "Idempotency-Key farklı bir istekle daha önce kullanılmış.", code = "IDEMPOTENCY_KEY_CONFLICT" });
         if (!begin.IsNew)
-            return Results.Content(begin.PreviousResponseJson ?? "{}", "application/json", statusCode: begin.PreviousStatusCode ?? 200);
+        {
+            // A key with no recorded status gets a retryable 409 instead of an empty replay.
+            if (begin.PreviousStatusCode is null or 0)
+                return Results.Conflict(new { error = "Bu istek hâlâ işleniyor; birazdan yeniden deneyin.", code = "PRODUCT_CREATE_IN_PROGRESS" });
+            return Results.Content(begin.PreviousResponseJson ?? "{}", "application/json", statusCode: begin.PreviousStatusCode);
+        }
 
         // The barcode lookup filters only deleted rows, so a barcode on an inactive product also
         // counts as a duplicate. The existing product is returned with the reuse flag set and
@@ -1156,13 +1161,14 @@ public static class PatronInternalEndpointRouteBuilderExtensions
             using var conn = factory.Create();
             conn.Open();
             // QuerySingleOrDefault throws when the barcode matches more than one row.
-            var existing = await conn.QuerySingleOrDefaultAsync<PatronExistingProductRow>(new CommandDefinition(
+            var existing = await ReleaseKeyOnFailureAsync(() => conn.QuerySingleOrDefaultAsync<PatronExistingProductRow>(new CommandDefinition(
                 """
                 SELECT p.id AS ProductId, p.name AS Name, p.unit AS Unit, p.sale_price AS SalePriceMinor
                   FROM product_barcodes b
                   JOIN products p ON p.id = b.product_id AND p.tenant_id = b.tenant_id AND p.deleted_at IS NULL
                  WHERE b.tenant_id=@TenantId AND b.barcode=@Barcode AND b.deleted_at IS NULL
-                """, new { TenantId = tenantId, Barcode = barcode }, cancellationToken: ct));
+                """, new { TenantId = tenantId, Barcode = barcode }, cancellationToken: ct)),
+                async () => await idempotency.ReleaseAsync(tenantId, "product.create", request.IdempotencyKey, CancellationToken.None));
             if (existing is not null)
             {
                 var duplicate = new PatronCreateProductResult(existing.ProductId, existing.Name, existing.Unit, existing.SalePriceMinor, true);
@@ -1173,7 +1179,7 @@ public static class PatronInternalEndpointRouteBuilderExtensions
             }
         }
 
-        var created = await CatalogEndpointRouteBuilderExtensions.CreateProductCoreAsync(
+        var created = await ReleaseKeyOnFailureAsync(() => CatalogEndpointRouteBuilderExtensions.CreateProductCoreAsync(
             new CreateCatalogProductRequest(
                 Name: name,
                 CategoryId: categoryId,
@@ -1191,7 +1197,8 @@ public static class PatronInternalEndpointRouteBuilderExtensions
                 Source: "QUICK_ADD_FROM_PATRON",
                 CentralProductId: centralProductId,
                 ProductSource: centralProductId is not null ? "CENTRAL_CATALOG" : "MANUAL"),
-            scope, factory, dialect, clock, centralCatalog, ct);
+            scope, factory, dialect, clock, centralCatalog, ct),
+            async () => await idempotency.ReleaseAsync(tenantId, "product.create", request.IdempotencyKey, CancellationToken.None));
 
         if (created.Error is not null)
         {
@@ -1238,8 +1245,9 @@ public static class PatronInternalEndpointRouteBuilderExtensions
         if (!begin.IsNew)
             return Results.Content(begin.PreviousResponseJson ?? "{}", "application/json", statusCode: begin.PreviousStatusCode ?? 200);
 
-        var outcome = await CatalogEndpointRouteBuilderExtensions.PatronSetSalePriceAsync(
-            factory, dialect, clock, scope, id, request.NewPriceMinor, request.ExpectedVersion, ct);
+        var outcome = await ReleaseKeyOnFailureAsync(() => CatalogEndpointRouteBuilderExtensions.PatronSetSalePriceAsync(
+            factory, dialect, clock, scope, id, request.NewPriceMinor, request.ExpectedVersion, ct),
+            async () => await idempotency.ReleaseAsync(tenantId, "product.price.set", request.IdempotencyKey, CancellationToken.None));
 
         IResult result;
         int status;
@@ -1491,6 +1499,19 @@ public static class PatronInternalEndpointRouteBuilderExtensions
         var settings = await ParkedSaleEndpointRouteBuilderExtensions.LoadBranchSettingsAsync(conn, dialect, scope.TenantId, scope.BranchId, ct);
         // Any CategoryMode value other than exactly "tree" means flat mode.
         return settings.CategoryMode == "tree";
+    }
+
+    private static async Task<T> ReleaseKeyOnFailureAsync<T>(Func<Task<T>> action, Func<Task> release)
+    {
+        try
+        {
+            return await action();
+        }
+        catch
+        {
+            await release();
+            throw;
+        }
     }
 
     /// <summary>
