@@ -136,9 +136,15 @@ public sealed class PatronSessionService : IPatronSessionService
 
             // replaced_by_id links the old token to its successor, so each session keeps a chain
             // of tokens.
-            await conn.ExecuteAsync(new CommandDefinition(
-                "UPDATE patron_refresh_tokens SET revoked_at=@Now, replaced_by_id=@NewId WHERE id=@Id",
+            var revokedCount = await conn.ExecuteAsync(new CommandDefinition(
+                "UPDATE patron_refresh_tokens SET revoked_at=@Now, replaced_by_id=@NewId WHERE id=@Id AND revoked_at IS NULL",
                 new { Id = row.id, Now = now, NewId = newTokenId }, transaction: tx, cancellationToken: ct));
+
+            if (revokedCount != 1)
+            {
+                tx.Rollback();
+                return null;
+            }
 
             await conn.ExecuteAsync(new CommandDefinition(
                 """
