@@ -79,7 +79,7 @@ public sealed class PatronTunnelReporter
                 return (false, false);
             }
             tunnelHost = tunnelHost.Trim();
-            var settings = (await conn.QueryAsync<(string BaseUrl, string UpdatedAt)>(new CommandDefinition("SELECT base_url, updated_at FROM restaurant_qr_settings", cancellationToken: ct))).ToList();
+            var settings = (await conn.QueryAsync<(string BaseUrl, string UpdatedAt)>(new CommandDefinition("SELECT base_url, " + _dialect.TimestampAsText("updated_at") + " AS updated_at FROM restaurant_qr_settings", cancellationToken: ct))).ToList();
             // The comparison ignores case and port, so a base URL with an explicit port still
             // matches the bare host.
             var onTunnel = settings.Any(s => HostOf(s.BaseUrl) is { } host && host.Equals(tunnelHost, StringComparison.OrdinalIgnoreCase));
