@@ -134,9 +134,11 @@ public sealed class StockAiConversationService
         if (product is null)
             return Error(conv.ConversationId, "WAITING_PRODUCT_SELECTION", "PRODUCT_NOT_FOUND", "Ürün bulunamadı.");
 
-        // The old preview is dropped before the product slots are overwritten. Unit and multiplier
-        // slots are kept.
+        // The old preview is dropped before the product slots are overwritten. The unit slot is
+        // kept; the multiplier belongs to the old product, so it is resolved again for a new one.
         await InvalidatePreviewAsync(scope, conv, ct);
+        if (conv.ProductId != product.ProductId)
+            conv.PackMultiplierScaled = null;
         conv.ProductId = product.ProductId;
         conv.ProductName = product.Name;
         conv.BaseUnit = product.Unit;
