@@ -191,9 +191,12 @@ public sealed class StockProductMatcher
         foreach (var part in parts)
         {
             if (string.IsNullOrEmpty(part)) continue;
+            // Digits followed by letters keep only the digits ("150lik" → "150"), as in Tokenize.
+            var dp = System.Text.RegularExpressions.Regex.Match(part, @"^(\d+)\p{L}+$");
+            var p = dp.Success ? dp.Groups[1].Value : part;
             // Strictly longer only, so among equal lengths the earliest token wins.
-            if (best == null || part.Length > best.Length)
-                best = part;
+            if (best == null || p.Length > best.Length)
+                best = p;
         }
         
         return best;
