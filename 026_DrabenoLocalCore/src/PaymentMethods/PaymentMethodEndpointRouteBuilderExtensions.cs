@@ -277,6 +277,21 @@ public static class PaymentMethodEndpointRouteBuilderExtensions
                     return Rollback(tx, OkcDisiParameterOff());
             }
 
+            // Hiding an active method from POS is refused when no other active POS-visible method
+            // would remain, the same rule that deactivation applies.
+            if (current.Aktif && current.PosVisible && request.PosVisible is false)
+            {
+                const string otherVisibleSql = """
+                    SELECT COUNT(*) FROM odeme_yontemleri
+                     WHERE tenant_id=@TenantId AND aktif AND pos_visible AND id<>@Id
+                    """;
+
+                var others = await conn.ExecuteScalarAsync<long>(new CommandDefinition(otherVisibleSql,
+                    new { scope.TenantId, Id = methodId }, tx, cancellationToken: ct));
+                if (others == 0)
+                    return Rollback(tx, Conflict("En az bir POS'ta görünür aktif ödeme yöntemi kalmalıdır.", "PAYMENT_METHOD_LAST_ACTIVE_POS"));
+            }
+
             // The row_version condition repeats the earlier check inside the statement. A change
             // that lands between the read and this update matches zero rows instead of being
             // overwritten.
