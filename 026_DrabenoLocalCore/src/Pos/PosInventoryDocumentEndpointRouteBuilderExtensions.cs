@@ -787,7 +787,11 @@ public static class PosInventoryDocumentEndpointRouteBuilderExtensions
         var handled = false;
         string? receiptNo = null;
         string? warning = null;
-        // One device return per original sale. A missing refund method is sent as CASH.
+        // A linked return without a refund method is rejected in the transaction, so the device
+        // is not used for it.
+        if (refundMethod is null)
+            return (false, null, null, null);
+        // One device return per original sale.
         foreach (var (saleId, saleLines) in linesBySale)
         {
             var outcome = await fiscal.ReturnOnDeviceAsync(scope.TenantId, saleId, saleLines, refundMethod ?? "CASH", ct);
@@ -1012,6 +1016,15 @@ public static class PosInventoryDocumentEndpointRouteBuilderExtensions
 
         using var conn = factory.Create();
         conn.Open();
+        var productIds = lines.Select(line => line.ProductId).Distinct(StringComparer.Ordinal).ToArray();
+        var activeProductCount = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
+            """
+            SELECT COUNT(*) FROM products
+             WHERE tenant_id=@TenantId AND id IN @ProductIds AND is_active AND deleted_at IS NULL
+            """,
+            new { scope.TenantId, ProductIds = productIds }, cancellationToken: ct));
+        if (activeProductCount != productIds.Length)
+            return NotFoundFail("Belgedeki ürünlerden biri bulunamadı veya pasif.", "PRODUCT_NOT_FOUND");
         var saleLineIds = linked.Select(line => line.SaleLineId!).Distinct(StringComparer.Ordinal).ToArray();
         var saleLines = await LoadSaleLinesAsync(conn, null, scope, saleLineIds, ct);
         var alreadyReturned = await LoadReturnedQuantitiesAsync(conn, null, dialect, saleLineIds, ct);
