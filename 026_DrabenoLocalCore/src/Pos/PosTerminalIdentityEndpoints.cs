@@ -53,7 +53,7 @@ public static class PosTerminalIdentityEndpointRouteBuilderExtensions
         const string sql =
             """
             SELECT t.name AS "Name", t.code AS "Code",
-                   (CASE WHEN EXISTS(SELECT 1 FROM sales s WHERE s.terminal_id=t.id) THEN 1 ELSE 0 END) AS "HasSales"
+                   CAST(CASE WHEN EXISTS(SELECT 1 FROM sales s WHERE s.terminal_id=t.id) THEN 1 ELSE 0 END AS BIGINT) AS "HasSales"
               FROM terminals t
              WHERE t.id=@TerminalId AND t.tenant_id=@TenantId
             """;
@@ -121,7 +121,7 @@ public static class PosTerminalIdentityEndpointRouteBuilderExtensions
             // Load current terminal
             const string selectSql =
                 """
-                SELECT name AS "Name", code AS "Code", 0 AS "HasSales"
+                SELECT name AS "Name", code AS "Code", CAST(0 AS BIGINT) AS "HasSales"
                   FROM terminals WHERE id=@TerminalId AND tenant_id=@TenantId
                 """;
             var current = await conn.QuerySingleOrDefaultAsync<TerminalIdentityRow>(
