@@ -526,12 +526,15 @@ UPDATE print_jobs
         // The attempt is counted before anything is sent, so a crash mid-send still uses up an
         // attempt. Failures above this point, such as a missing or inactive printer, do not count
         // one. first_attempt_at is written only once because of the COALESCE.
-        await conn.ExecuteAsync(new CommandDefinition(
+        // Only the caller whose loaded status and attempt count still match claims the job.
+        var claimed = await conn.ExecuteAsync(new CommandDefinition(
             """
 UPDATE print_jobs SET status='Processing', attempt_count=attempt_count+1, last_attempt_at=@Now,
        first_attempt_at=COALESCE(first_attempt_at, @Now)
-WHERE id=@Id
-""", new { job.Id, Now = now }));
+WHERE id=@Id AND status=@Status AND attempt_count=@AttemptCount
+""", new { job.Id, Now = now, job.Status, job.AttemptCount }));
+        if (claimed == 0)
+            return;
 
         if (job.PrintPurpose == "PREPARATION")
         {
