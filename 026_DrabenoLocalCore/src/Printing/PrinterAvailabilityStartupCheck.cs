@@ -18,6 +18,7 @@ public sealed class PrinterAvailabilityStartupCheck : BackgroundService
     private readonly TimeProvider _clock;
     private readonly ILogger<PrinterAvailabilityStartupCheck> _logger;
     private readonly string? _localTerminalId;
+    private bool _lastAttempt;
 
     public PrinterAvailabilityStartupCheck(
         IDbConnectionFactory factory,
@@ -63,9 +64,9 @@ public sealed class PrinterAvailabilityStartupCheck : BackgroundService
             for (var attempt = 0; attempt <= MaxEmptyListRetries; attempt++)
             {
                 // This allows up to four runs in all: the first run plus MaxEmptyListRetries
-                // retries. Each false result waits EmptyListRetryDelay, including the last one.
-                // The worst case is 20 s + 4 × 2 min, and the loop then ends with no summary
-                // logged.
+                // retries. Each false result waits EmptyListRetryDelay. The last run always
+                // reports, so the worst case is 20 s + 3 × 2 min and the summary is logged.
+                _lastAttempt = attempt == MaxEmptyListRetries;
                 var done = await RunOnceAsync(stoppingToken);
                 if (done)
                     break;
@@ -116,10 +117,12 @@ public sealed class PrinterAvailabilityStartupCheck : BackgroundService
             .ToList();
 
         // WINDOWS_SPOOLER yazıcılar varken OS boş döndüyse → erken açılış, retry
-        if (problems.Any(i => i.ConnectionType == "WINDOWS_SPOOLER") &&
+        if (!_lastAttempt &&
+            problems.Any(i => i.ConnectionType == "WINDOWS_SPOOLER") &&
             _probe.ListInstalledNames().Count == 0)
         {
-            // The run counts as too early only when a spooler problem meets an empty OS list.
+            // The run counts as too early only when a spooler problem meets an empty OS list
+            // before the last attempt.
             // Problems on other connection types are reported at once.
             _logger.LogInformation(
                 "Yazıcı erişim kontrolü: Windows yazıcı listesi boş; Yazdırma Biriktiricisi hazır olunca yeniden denenecek.");
