@@ -1,3 +1,4 @@
+using System.Globalization;
 using Drabeno.DeviceSdk.Printing;
 
 namespace Drabeno.LocalCore.Printing;
@@ -10,8 +11,8 @@ public static class ReceiptDisplayTime
     public static DateTimeOffset ToLocal(DateTimeOffset utc) => TimeZoneInfo.ConvertTime(utc, IstanbulTimeZone);
 
     /// <summary>
-    /// Text without an offset is parsed in the server's local zone; malformed text throws
+    /// Text without an offset is treated as UTC; malformed text throws
     /// FormatException.
     /// </summary>
-    public static DateTimeOffset ToLocal(string utcText) => ToLocal(DateTimeOffset.Parse(utcText));
+    public static DateTimeOffset ToLocal(string utcText) => ToLocal(DateTimeOffset.Parse(utcText, null, DateTimeStyles.AssumeUniversal));
 }
