@@ -47,8 +47,8 @@ public static class ProCariStatsWindow
             if (!f.IsManual && f.OrderDelta > 0 && (last is null || f.OccurredAt > last))
                 last = f.OccurredAt;
 
-            // A null start adds nothing to progress.
-            if (progressionFrom is { } pf && f.OccurredAt >= pf)
+            // A null start counts every fact toward progress.
+            if (progressionFrom is not { } pf || f.OccurredAt >= pf)
                 progress += f.OrderDelta;
 
             // The spend window is half-open, [From, Until), so a fact exactly at Until falls
