@@ -205,11 +205,13 @@ builder.Services.AddSingleton<StartupPerformanceRuntime>();
 builder.Services.AddSingleton<IStartupPerformanceRuntime>(sp => sp.GetRequiredService<StartupPerformanceRuntime>());
 
 builder.Services.AddSingleton(appDataPaths);
-// This factory is built at first resolve from configuration and the dialect. It does not go
-// through the provider-lock choice made above. When the raw factory lacks the runtime-aware
-// interface, it is wrapped.
+// This factory is built at first resolve from configuration and the dialect. Under a
+// provider-lock error it wraps the guarded dbFactory instead. When the raw factory lacks the
+// runtime-aware interface, it is wrapped.
 builder.Services.AddSingleton<IServiceRuntimeAwareConnectionFactory>(sp =>
 {
+    if (providerLockError != null)
+        return new ServiceRuntimeAwareDbConnectionFactory(dbFactory);
     var raw = DatabaseProviderFactory.Create(
         sp.GetRequiredService<SqlDialect>(),
         sp.GetRequiredService<IConfiguration>(),
