@@ -174,9 +174,9 @@ public sealed record ReceiptTemplateSettings(
         var blocks = ReceiptBlockParser.FromConfig(root);
 
         // Any JSON object root yields FromTemplate true, even "{}" with no keys, so
-        // PrintFooterText then returns the footer. Company and column flags default to true
-        // whatever the document type, while ShowVatBreakdown, ShowCari and ShowCariBakiye keep the
-        // per-type defaults.
+        // PrintFooterText then returns the footer. Company and other column flags default to true
+        // whatever the document type, while ShowVatBreakdown, unit price, line total, ShowCari and
+        // ShowCariBakiye keep the per-type defaults.
         return new ReceiptTemplateSettings(
             Title: title,
             FooterText: footer,
@@ -196,8 +196,8 @@ public sealed record ReceiptTemplateSettings(
                 ShowVatBreakdown: B("showKdvDokumu", defaults.Layout.ShowVatBreakdown),
                 ShowLineDiscount: B("showSatirIndirimi", true),
                 ShowTotalInWords: B("showToplamYaziyla", false),
-                ShowUnitPrice:   Col("price", true),
-                ShowLineTotal:   Col("total", true),
+                ShowUnitPrice:   Col("price", defaults.Layout.ShowUnitPrice),
+                ShowLineTotal:   Col("total", defaults.Layout.ShowLineTotal),
                 ShowLineNote:    B("showSatirAciklama", true),
                 ShowLogo:        B("showLogo", true),
                 ShowLineUnit:    Col("unit", true),
