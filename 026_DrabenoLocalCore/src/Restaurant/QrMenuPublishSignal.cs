@@ -20,7 +20,14 @@ public sealed class QrMenuPublishSignal
         // Releasing at the cap would throw.
         if (_signal.CurrentCount == 0)
         {
-            _signal.Release();
+            try
+            {
+                _signal.Release();
+            }
+            catch (SemaphoreFullException)
+            {
+                // Another raise already set the signal; this one collapses into it.
+            }
         }
     }
 
