@@ -84,7 +84,11 @@ public sealed class RecipeConsumptionEngine
             }
             var (consQty, unitCost, compCost, ok) =
                 ComputeItem(item, comp, yieldQty.Value, header.YieldQty, header.PrepLossBp, header.CookLossBp);
-            if (!ok) continue;
+            if (!ok)
+            {
+                warnings.Add($"'{comp.Name}' için reçete birim dönüşümü tanımsız ({item.Unit}→{comp.Unit}); atlandı.");
+                continue;
+            }
             // Lines that round to zero consumption are left out of the result and the total.
             if (consQty <= 0) continue;
             totalCost += compCost;
