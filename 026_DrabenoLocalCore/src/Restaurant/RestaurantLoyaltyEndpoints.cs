@@ -133,9 +133,13 @@ public static class RestaurantLoyaltyEndpoints
         using var conn = factory.Create();
         conn.Open();
 
-        var settings = await conn.QuerySingleOrDefaultAsync<LoyaltySettingsRow>(new CommandDefinition(
+        var raw = await conn.QuerySingleOrDefaultAsync(new CommandDefinition(
             "SELECT is_enabled, points_per_hundred, kurus_per_point FROM loyalty_settings WHERE tenant_id=@TenantId",
             new { TenantId = tenantId }, cancellationToken: ct));
+        LoyaltySettingsRow? settings = raw is null ? null : new LoyaltySettingsRow(
+            Convert.ToInt64((object)raw.is_enabled),
+            Convert.ToInt64((object)raw.points_per_hundred),
+            Convert.ToInt64((object)raw.kurus_per_point));
         // A missing settings row counts the same as disabled loyalty, and so does a non-positive
         // points rate.
         if (settings is null || settings.is_enabled == 0 || settings.points_per_hundred <= 0) return;
