@@ -91,8 +91,10 @@ SELECT c.check_no, c.check_type, t.name AS table_name, u.full_name AS cashier_na
                 // Only printers that got this line's ADD list it as a cancelled product. Printers
                 // reached only through INFO rows get info items alone.
                 if (!printersByLine.TryGetValue(line.LineId, out var set) || !set.Contains(printerId)) continue;
+                var npgsqlTx = tx as NpgsqlTransaction;
                 try
                 {
+                    if (npgsqlTx is not null) await npgsqlTx.SaveAsync("cancel_dispatch", ct);
                     // The CANCEL row hangs off the check's highest-numbered dispatch batch. A
                     // check with no batch inserts nothing, yet the item is still added below.
                     await conn.ExecuteAsync(new CommandDefinition("""
@@ -104,8 +106,13 @@ SELECT @Id, @LineId, @LineRevision, kdb.id, @PrinterId, 'CANCEL', @Quantity, @No
 """,
                             new { Id = Ulid.NewUlid(now), LineId = line.LineId, LineRevision = line.SentRevision, PrinterId = printerId, line.Quantity, Now = now, CheckId = checkId },
                             tx, commandType: CommandType.Text, cancellationToken: ct));
+                    if (npgsqlTx is not null) await npgsqlTx.ReleaseAsync("cancel_dispatch", ct);
                 }
-                catch (Exception ex) when (IsUniqueViolation(ex)) { continue; }
+                catch (Exception ex) when (IsUniqueViolation(ex))
+                {
+                    if (npgsqlTx is not null) await npgsqlTx.RollbackAsync("cancel_dispatch", ct);
+                    continue;
+                }
                 // A line is listed only when its CANCEL row was new or had no batch. On a unique
                 // violation the continue above skips it, so the same line is not printed twice for
                 // this printer.
