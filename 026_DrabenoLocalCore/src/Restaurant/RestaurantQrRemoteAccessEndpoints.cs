@@ -266,7 +266,7 @@ public static class RestaurantQrRemoteAccessEndpoints
         // case-insensitively. hasTunnelService instead asks whether the tunnel is actually being
         // served.
         var hasTunnel = hostname is not null && tunnelStatus is not null
-                        && Regex.IsMatch(tunnelStatus, "healthy|connected|ok|running", RegexOptions.IgnoreCase);
+                        && Regex.IsMatch(tunnelStatus, @"\b(?:healthy|connected|ok|running)\b", RegexOptions.IgnoreCase);
         string? tunnelUrl = hostname is null ? null : $"https://{hostname}";
         var hasTunnelService = PatronTunnelState.ServingHostname(info) is not null;
 
