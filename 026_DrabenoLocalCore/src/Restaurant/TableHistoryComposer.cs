@@ -105,7 +105,7 @@ public static partial class TableHistoryComposer
             """, p, cancellationToken: ct))).AsList();
 
         var tableEvents = (await conn.QueryAsync<TableEventRow>(new CommandDefinition(
-            "SELECT e.id, e.event_type, e.table_id, e.check_id, e.user_id, e.metadata_json, e.created_at\r\n  FROM restaurant_table_events e\r\n  JOIN restaurant_checks c ON c.id = e.check_id\r\n WHERE " + where,
+            "SELECT e.id, e.event_type, e.table_id, e.check_id, e.user_id, e.metadata_json, " + TsText("e.created_at") + " AS created_at\r\n  FROM restaurant_table_events e\r\n  JOIN restaurant_checks c ON c.id = e.check_id\r\n WHERE " + where,
             p,
             cancellationToken: ct))).AsList();
         // Merge and item-transfer events are stored on the source check's row, so a single-check
@@ -115,7 +115,7 @@ public static partial class TableHistoryComposer
         if (checkId is not null)
         {
             var hostMerges = (await conn.QueryAsync<TableEventRow>(new CommandDefinition(
-                "SELECT e.id, e.event_type, e.table_id, e.check_id, e.user_id, e.metadata_json, e.created_at\r\n  FROM restaurant_table_events e\r\n WHERE e.tenant_id=@TenantId AND e.branch_id=@BranchId\r\n   AND e.event_type IN ('TABLE_MERGED','TABLE_ITEMS_TRANSFERRED') AND e.metadata_json LIKE @Pattern",
+                "SELECT e.id, e.event_type, e.table_id, e.check_id, e.user_id, e.metadata_json, " + TsText("e.created_at") + " AS created_at\r\n  FROM restaurant_table_events e\r\n WHERE e.tenant_id=@TenantId AND e.branch_id=@BranchId\r\n   AND e.event_type IN ('TABLE_MERGED','TABLE_ITEMS_TRANSFERRED') AND e.metadata_json LIKE @Pattern",
                 new
                 {
                     scope.TenantId,
