@@ -24,8 +24,8 @@ public static class WaiterAmountVisibility
         if (MenuScreenWaiterSurface.IsWaiterPrincipal(user)) return true;
         var terminalId = user.FindFirst("terminal_id")?.Value;
         var mode = await modes.GetAsync(terminalId, ct);
-        // Only an explicit WAITER mode hides amounts; any other mode kind leaves them visible.
-        return mode.Kind == "WAITER";
+        // Only the cashier (POS) mode reveals amounts; any other mode kind hides them.
+        return mode.Kind != TerminalKinds.Pos;
     }
 
     public static async Task<bool> IsEnabledAsync(System.Data.IDbConnection conn, string branchId, CancellationToken ct)
