@@ -117,11 +117,16 @@ public sealed class CardRefundGateway
         // Step 4 — send the refund through the persistent POS device.
         var outcome = await _fiscal.RefundCardsAsync(tenantId, branchId, sale.TerminalId, saleId,
             sale.ReceiptNumber, cardRefunds, ct);
-        // The total covers only the refunds actually sent. Amounts skipped for a missing reference
-        // are not included once at least one card refund goes out.
-        var total = cardRefunds.Sum(r => r.Amount.Minor);
+        // The total covers the refunds sent plus any amounts skipped for a missing reference. When some
+        // were skipped, a device success is reported as MissingBankReference with only the skipped amount,
+        // which is what is left to refund by hand.
+        var total = cardRefunds.Sum(r => r.Amount.Minor) + skippedAmount;
         var mapped = outcome.Status switch
         {
+            CardRefundStatus.Refunded when skippedAmount > 0 => new CardRefundGatewayResult(
+                CardRefundGatewayStatus.MissingBankReference,
+                "Kart iadesinin bir kısmı cihazdan yapılamadı (banka referansı yok); kalanı elle iade edin.",
+                skippedAmount, outcome.DeviceReference),
             CardRefundStatus.Refunded => new CardRefundGatewayResult(CardRefundGatewayStatus.Refunded,
                 null, total, outcome.DeviceReference),
             CardRefundStatus.DeviceDeclined => new CardRefundGatewayResult(CardRefundGatewayStatus.Declined,
