@@ -195,6 +195,7 @@ public sealed class ReturnsService(IDbConnectionFactory factory, Data.SqlDialect
         // İade kaynağı allowlist'i: kasa istemcisi her zaman bu değerlerden birini gönderir.
         if (command.Source is not ("RECEIPT_LOOKUP" or "SALES_LIST" or "DIRECT_BARCODE"))
             throw new ReturnValidationException("İade kaynağı geçersiz.", "INVALID_RETURN_SOURCE");
+        if (command.Reason?.Trim().Length > 500) throw new ReturnValidationException("İade nedeni 500 karakteri geçemez.", "INVALID_REASON");
 
         // These checks run before the device refund. A sale that is a share of an open restaurant
         // check, or that was invoiced in the office, is rejected before the card is touched.
