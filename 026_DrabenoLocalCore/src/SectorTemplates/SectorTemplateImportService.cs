@@ -123,6 +123,16 @@ public sealed class SectorTemplateImportService
         // duplicate checks and inserts all use this layout terminal.
         var shortcutScope = await PosShortcutLayoutScope.ResolveAsync(conn, scope, ct);
         using var tx = conn.BeginTransaction();
+        IResult RollbackAndDiscard(IResult result)
+        {
+            Rollback(tx, result);
+            foreach (var file in placedFiles)
+            {
+                try { if (File.Exists(file)) File.Delete(file); } catch { }
+            }
+            _assets.CleanupStagingDirectory(stagingDir);
+            return result;
+        }
         try
         {
             // Application kaydı (IMPORTING) — transaction'un parçası; başarısız olursa tüm transaction
@@ -193,7 +203,7 @@ public sealed class SectorTemplateImportService
                         // FAIL_ON_CONFLICT rolls back everything written so far and returns 409.
                         // Other modes skip the product and count a warning.
                         if (request.DuplicateMode == "FAIL_ON_CONFLICT")
-                            return new SectorTemplateImportOutcome(false, Rollback(tx, Results.Conflict(new { error = $"'{product.Key}' ürünü için kategori çözülemedi.", code = "CATEGORY_UNRESOLVED", key = product.Key })));
+                            return new SectorTemplateImportOutcome(false, RollbackAndDiscard(Results.Conflict(new { error = $"'{product.Key}' ürünü için kategori çözülemedi.", code = "CATEGORY_UNRESOLVED", key = product.Key })));
                         counters.ProductsSkipped++;
                         counters.WarningsCount++;
                     }
@@ -208,7 +218,7 @@ public sealed class SectorTemplateImportService
                         if (nameCollision > 0)
                         {
                             if (request.DuplicateMode == "FAIL_ON_CONFLICT")
-                                return new SectorTemplateImportOutcome(false, Rollback(tx, Results.Conflict(new { error = $"'{product.Name}' isimli ürün zaten mevcut (template mapping'i yok).", code = "PRODUCT_NAME_CONFLICT", key = product.Key })));
+                                return new SectorTemplateImportOutcome(false, RollbackAndDiscard(Results.Conflict(new { error = $"'{product.Name}' isimli ürün zaten mevcut (template mapping'i yok).", code = "PRODUCT_NAME_CONFLICT", key = product.Key })));
                             counters.ProductsSkipped++;
                             counters.WarningsCount++;
                         }
