@@ -621,11 +621,14 @@ public static class TreasuryEndpointRouteBuilderExtensions
                 "SELECT COUNT(*) FROM kasa_transfer WHERE id=@TransferId AND tenant_id=@TenantId",
                 new { TransferId = transferId, scope.TenantId }, tx, cancellationToken: ct));
             // Replay path: the transaction is committed first, and the balance is then read
-            // without it, using the caller's source id.
+            // without it, using the stored transfer's source id.
             if (existsTransferById > 0)
             {
+                var kayitliKaynakId = await conn.ExecuteScalarAsync<string>(new CommandDefinition(
+                    "SELECT kaynak_hesap_id FROM kasa_transfer WHERE id=@TransferId AND tenant_id=@TenantId",
+                    new { TransferId = transferId, scope.TenantId }, tx, cancellationToken: ct));
                 tx.Commit();
-                var bakiye0 = await TreasuryLedger.GetBakiyeKurusAsync(conn, null, kaynakId, ct);
+                var bakiye0 = await TreasuryLedger.GetBakiyeKurusAsync(conn, null, kayitliKaynakId, ct);
                 return Results.Ok(new { TransferId = transferId, Existed = true, KaynakBakiyeKurus = bakiye0 });
             }
             var kaynak = await conn.QuerySingleOrDefaultAsync<KasaHesapActiveRow>(new CommandDefinition(
