@@ -114,9 +114,9 @@ public static class ConsumptionVariance
         long? revenue = null;
         long? foodCostBp = null;
 
-        // Revenue and the food-cost ratio are only computed when there is no warehouse or category
-        // filter. Otherwise both stay null.
-        if (warehouseId is null && categoryId is null)
+        // Revenue and the food-cost ratio are only computed when there is no warehouse, category
+        // or product filter. Otherwise both stay null.
+        if (warehouseId is null && categoryId is null && onlyProductIds is null)
         {
             var soldAt = Ts("s.completed_at");
             var revenueSql = $@"SELECT {l("COALESCE(SUM(s.grand_total), 0)")} FROM sales s
