@@ -632,6 +632,11 @@ public static class StockCountEndpointRouteBuilderExtensions
                 new { Id = id, scope.TenantId, Now = now }, tx, cancellationToken: ct));
             await WriteAuditAsync(conn, tx, dialect, scope, "COUNT_CANCELLED", id,
                 new { status = count.Status }, new { status = "CANCELLED" }, now, ct);
+            await MasterDataEvents.EmitAsync(conn, tx, dialect, scope.TenantId, scope.BranchId, scope.TerminalId,
+                "StockCount", id, "StockCountCancelled", count.RowVersion + 1, new
+                {
+                    id, status = "CANCELLED", cancelledBy = scope.UserId, cancelledAt = now
+                }, now, ct);
             tx.Commit();
             return Results.Ok(new { ok = true, status = "CANCELLED" });
         }
