@@ -618,9 +618,9 @@ public static class StockLotEndpointRouteBuilderExtensions
         string productName, string? supplierId, string? reasonCode = null)
     {
         // Cost is always non-negative, even though a consume passes a negative quantity; the sign
-        // lives only on quantity. The quantity is divided by 1000 before multiplying, so -2000
-        // with a unit cost of 450 gives 2 × 450 = 900.
-        long totalCost = unitCost * (Math.Abs(quantity) / 1000L);
+        // lives only on quantity. The quantity is multiplied before dividing by 1000, so -2000
+        // with a unit cost of 450 gives 2000 × 450 / 1000 = 900.
+        long totalCost = (long)((decimal)unitCost * Math.Abs(quantity) / 1000m);
 
         await conn.ExecuteAsync(new CommandDefinition(
             """
