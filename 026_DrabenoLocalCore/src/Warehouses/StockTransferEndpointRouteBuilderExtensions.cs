@@ -788,10 +788,10 @@ UPDATE stock_transfers
         // Returns the movement id. Every leg writes the movement row, its outbox event and the
         // snapshot change in the caller's transaction.
         var movementId = Ulid.NewUlid(now);
-        // Cost is computed on the absolute quantity divided by 1000 in integer arithmetic. For
-        // example, quantity -2500 at unit cost 400 gives 400 * 2 = 800. checked makes an overflow
-        // throw instead of wrapping.
-        var totalCost = checked(line.UnitCost * (Math.Abs(quantity) / 1000));
+        // Cost is the unit cost times the absolute quantity, then divided by 1000 in integer
+        // arithmetic. For example, quantity -2500 at unit cost 400 gives 400 * 2500 / 1000 = 1000.
+        // checked makes an overflow throw instead of wrapping.
+        var totalCost = checked(line.UnitCost * Math.Abs(quantity) / 1000);
 
         const string insertMovement = """
 INSERT INTO stock_movements
