@@ -331,6 +331,7 @@ public sealed partial class ConversationEngine
         // Carry must run before ApplyInterpretation. For WEIGHT it puts the product back into the
         // cart ahead of any new lines.
         var carried = Carry(turn, previous);
+        turn.Pending = null;
 
         if (interpretation.Lines.Count == 0 && !HasIntent(interpretation.Flags) && turn.Draft.Lines.Count == 0)
         {
