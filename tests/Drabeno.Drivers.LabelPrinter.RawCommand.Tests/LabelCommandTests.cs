@@ -40,7 +40,7 @@ public class LabelCommandTests
             "^FO272,80", "^BQN,2,3", $"^FDMA,{Qr}^FS", "^PQ2", "^XZ"] },
         { "Epl", ["N", "q400", "Q240,16", "S4", "D8", .. EplBody] },
         { "PplA", ["q400", "Q240,16", "S4", "D8", "ZT", .. EplBody] },
-        { "PplB", ["q400", "Q240,16", "S4", "D8", "ZT", .. EplBody] },
+        { "PplB", ["N", "q400", "Q240,16", "S4", "D8", "ZT", .. EplBody] },
     };
 
     private static readonly string[] EplBody =
