@@ -113,6 +113,20 @@ public sealed class PavoN86RestFiscalDeviceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Refund_paid_back_by_a_method_the_device_lacks_is_refused()
+    {
+        var driver = await PairedDriver();
+        await SellAsync(driver, "ORD-5");
+
+        var refund = await driver.RefundSaleAsync(new RefundRequest("SALE-ORD-5", "0001-0001", "FRT-5",
+            [new FiscalItem(1, "Simit", new QuantityScaled(1000), "adet", new MoneyMinor(2000), new VatRateBp(100))],
+            [new FiscalPayment(FiscalPaymentMethod.MealCard, new MoneyMinor(2000), null)], OriginalDeviceTransactionId: "ORD-5"), Ct);
+
+        Assert.False(refund.IsSuccess);
+        Assert.Equal("PAVO_PAYMENT_METHOD_NOT_ENABLED", refund.Error!.Code);
+    }
+
+    [Fact]
     public async Task X_and_Z_reports_are_created_and_read_back()
     {
         var driver = await PairedDriver();
