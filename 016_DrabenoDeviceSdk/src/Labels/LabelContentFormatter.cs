@@ -360,7 +360,8 @@ public static class LabelContentFormatter
 
     public static int GetInt(JsonElement el, string name, int fallback = 0) =>
         el.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number
-            ? value.GetInt32()
+            // Numbers that are not whole or that fall outside the int range are rounded and clamped.
+            ? value.TryGetInt32(out var whole) ? whole : (int)Math.Clamp(Math.Round(value.GetDouble()), int.MinValue, int.MaxValue)
             : fallback;
 
     public static bool GetBool(JsonElement el, string name, bool fallback = false) =>
