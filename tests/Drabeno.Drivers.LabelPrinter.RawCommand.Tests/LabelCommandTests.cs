@@ -93,4 +93,16 @@ public class LabelCommandTests
             """.ReplaceLineEndings("\r\n"), Build(true));
         Assert.Equal("TEXT 16,16,\"3\",0,3,3,\"149,50 TL\"\r\n", Build(false));
     }
+
+    [Fact]
+    public void A_price_given_as_decimal_text_is_left_off_and_the_label_still_builds()
+    {
+        var price = JsonDocument.Parse("""{"id":"p","type":"price","x":2,"y":2,"width":46,"height":20,"fontSizePt":30}""").RootElement;
+        var label = new ResolvedLabelDocument(50m, 30m, 203, new Dictionary<string, object?> { ["product.salePrice"] = "179,95" },
+            [new(price, "p", "price", true, null, null, null, null)]);
+
+        var text = RawCommandEncoding.Cp1254().GetString(new TsplCommandBuilder().Build(label, new RawCommandPrinterOptions(203, "GAP", 2m, 0m, null, null, 0m, 1)));
+
+        Assert.EndsWith("CLS\r\nPRINT 1,1\r\n", text);
+    }
 }
