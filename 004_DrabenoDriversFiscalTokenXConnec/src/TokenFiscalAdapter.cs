@@ -49,7 +49,6 @@ public sealed class TokenFiscalAdapter : IFiscalDevice
 
     public FiscalDeviceCapabilities Capabilities =>
         FiscalDeviceCapabilities.SaleTransaction
-        | FiscalDeviceCapabilities.LineDiscount
         | FiscalDeviceCapabilities.DiscountAmount
         | FiscalDeviceCapabilities.PaymentTypes;
 
