@@ -174,6 +174,34 @@ public sealed class PatronAppTests
     }
 
     [Fact]
+    public async Task A_UBL_invoice_amount_written_with_a_decimal_comma_keeps_its_value()
+    {
+        using var host = new Host(new Dictionary<string, string> { ["InvoiceImport:Enabled"] = "true" });
+        var (client, secret, _) = await EnabledAsync(host);
+        var userId = (await LoginAsync(client, secret)).GetProperty("patronUserId").GetString()!;
+        const string ubl = """
+            <Invoice xmlns="urn:oasis:names:specification:ubl:schema:xsd:Invoice-2"
+                     xmlns:cac="urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2"
+                     xmlns:cbc="urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2">
+              <cbc:ID>ABC2026000000002</cbc:ID>
+              <cac:InvoiceLine>
+                <cbc:InvoicedQuantity unitCode="C62">24</cbc:InvoicedQuantity>
+                <cbc:LineExtensionAmount currencyID="TRY">132,00</cbc:LineExtensionAmount>
+                <cac:Item><cbc:Name>Ayran 300 ml</cbc:Name></cac:Item>
+                <cac:Price><cbc:PriceAmount currencyID="TRY">5,50</cbc:PriceAmount></cac:Price>
+              </cac:InvoiceLine>
+            </Invoice>
+            """;
+        var upload = Signed(HttpMethod.Post, "/internal/patron/invoice-import/upload", secret, patronUserId: userId);
+        upload.Content = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes(ubl)), "file", "fatura.xml" } };
+        var staged = await client.SendAsync(upload);
+        Assert.True(staged.IsSuccessStatusCode, await staged.Content.ReadAsStringAsync());
+
+        var line = Assert.Single((await staged.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("lines").EnumerateArray());
+        Assert.Equal(5.5m, line.GetProperty("unitCost").GetDecimal());
+    }
+
+    [Fact]
     public async Task A_stock_entry_typed_to_the_assistant_is_previewed_with_the_stock_it_would_leave()
     {
         // No Ollama here: the assistant falls back to its own deterministic reading of the message.
