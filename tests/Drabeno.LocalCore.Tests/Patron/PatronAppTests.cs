@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
+using Drabeno.LocalCore.Domain;
 using Drabeno.LocalCore.Patron;
 using Drabeno.LocalCore.Tests.Start;
 using Drabeno.Patron.Shared;
@@ -38,9 +39,9 @@ public sealed class PatronAppTests
     }
 
     /// <summary>First setup, then the technician enables Patron; returns the service secret the gateway signs with.</summary>
-    private static async Task<(HttpClient Client, string Secret, HttpClient Technician)> EnabledAsync(Host host)
+    private static async Task<(HttpClient Client, string Secret, HttpClient Technician)> EnabledAsync(Host host, HttpClient? technician = null)
     {
-        var technician = await FirstSetup.SignedInAsync(host.App);
+        technician ??= await FirstSetup.SignedInAsync(host.App);
         var enable = await technician.PostAsJsonAsync("/technical/patron/installation/enable",
             new { storeName = "Deniz Market", patronEmail = PatronEmail, temporaryPassword = PatronPassword });
         Assert.True(enable.IsSuccessStatusCode, await enable.Content.ReadAsStringAsync());
@@ -199,6 +200,28 @@ public sealed class PatronAppTests
 
         var line = Assert.Single((await staged.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("lines").EnumerateArray());
         Assert.Equal(5.5m, line.GetProperty("unitCost").GetDecimal());
+    }
+
+    [Fact]
+    public async Task The_dashboard_average_receipt_keeps_a_partly_refunded_sale_in_its_count()
+    {
+        using var host = new Host();
+        var (technician, _, sale) = await Returns.ReturnRoutesTests.SoldAsync((LocalCoreHost)host.App);
+        var (client, secret, _) = await EnabledAsync(host, technician);
+        var userId = (await LoginAsync(client, secret)).GetProperty("patronUserId").GetString()!;
+        var saleId = sale.GetProperty("saleId").GetString();
+        var line = (await technician.GetFromJsonAsync<JsonElement>($"/sales/{saleId}/returnable")).GetProperty("lines")[0];
+        var returned = await technician.PostAsJsonAsync("/returns/from-receipt", new
+        {
+            saleId, clientRequestId = Ulid.NewUlid(), reason = "Bozuk",
+            lines = new[] { new { saleLineId = line.GetProperty("saleLineId").GetString(), quantity = 1000L, disposition = "restock" } },
+        });
+        Assert.True(returned.IsSuccessStatusCode, await returned.Content.ReadAsStringAsync());
+
+        var dashboard = await client.SendAsync(Signed(HttpMethod.Get, "/internal/patron/dashboard?range=today", secret, patronUserId: userId));
+        Assert.True(dashboard.IsSuccessStatusCode, await dashboard.Content.ReadAsStringAsync());
+        // 2 × 12,50 sold, one returned: 12,50 net over the one receipt.
+        Assert.Equal(1250L, (await dashboard.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("averageBasketMinor").GetInt64());
     }
 
     [Fact]
