@@ -43,11 +43,13 @@ public sealed partial class BootstrapEnqueuer
         var rows = (await conn.QueryAsync<IdRow>(
             new CommandDefinition(sql, new { Cursor = cursor, Chunk = chunkSize }, tx, cancellationToken: ct))).ToList();
 
-        // The default branch is looked up at most once per chunk, on the first row that has no
-        // branch.
+        // The default branch is looked up on the first row without a branch, and again after the
+        // tenant changes.
         string? defaultBranch = null;
+        string? defaultBranchTenant = null;
         foreach (var row in rows)
         {
+            if (defaultBranchTenant != row.TenantId) { defaultBranch = null; defaultBranchTenant = row.TenantId; }
             var branchId = row.BranchId ?? (defaultBranch ??= await DefaultBranchIdAsync(conn, tx, row.TenantId, ct));
             var scope = new AuthenticatedScope(row.TenantId, branchId, string.Empty, string.Empty, string.Empty);
 
@@ -163,8 +165,10 @@ public sealed partial class BootstrapEnqueuer
             new CommandDefinition(sql, new { Cursor = cursor, Chunk = chunkSize }, tx, cancellationToken: ct))).ToList();
 
         string? defaultBranch = null;
+        string? defaultBranchTenant = null;
         foreach (var row in rows)
         {
+            if (defaultBranchTenant != row.TenantId) { defaultBranch = null; defaultBranchTenant = row.TenantId; }
             var built = await spec.Build(conn, tx, row.TenantId, row.Id, ct);
             // A row that builds to nothing is skipped but still moves the cursor past it.
             if (!built.HasValue)
