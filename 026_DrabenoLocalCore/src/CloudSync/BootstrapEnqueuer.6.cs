@@ -30,14 +30,16 @@ public sealed partial class BootstrapEnqueuer
             "WHERE h.id > @Cursor ORDER BY h.id LIMIT @Chunk",
             new { Cursor = cursor, Chunk = chunkSize }, tx, cancellationToken: ct))).ToList();
         string? defaultBranchId = null;
+        string? defaultBranchTenant = null;
         foreach (var row in rows)
         {
+            if (defaultBranchTenant != row.TenantId) { defaultBranchId = null; defaultBranchTenant = row.TenantId; }
             // The passed-in now is the fallback when the stored timestamp text is missing or
             // unparseable.
             var effectiveAt = ParseOrDefault(row.EffectiveAt, now);
             var scope = row.BranchId is null ? "CENTRAL" : "BRANCH";
-            // The default branch is fetched only when the first central row appears, then reused
-            // for every later row in this chunk, so it is keyed by that row's tenant.
+            // The default branch is fetched when the first central row of a tenant appears, then
+            // reused for that tenant's later rows until the tenant changes.
             var branchId = row.BranchId ?? (defaultBranchId ??= await DefaultBranchIdAsync(conn, tx, row.TenantId, ct));
             // The OverrideRemoved field is present only when a branch row's branch_prices entry is
             // soft-deleted. Otherwise it is left out of the payload rather than sent as false.
@@ -129,8 +131,10 @@ public sealed partial class BootstrapEnqueuer
             " WHERE id > @Cursor ORDER BY id LIMIT @Chunk",
             new { Cursor = cursor, Chunk = chunkSize }, tx, cancellationToken: ct))).ToList();
         string? defaultBranchId = null;
+        string? defaultBranchTenant = null;
         foreach (var row in rows)
         {
+            if (defaultBranchTenant != row.TenantId) { defaultBranchId = null; defaultBranchTenant = row.TenantId; }
             var shaped = await RestaurantMasterDataEvents.ReasonPayloadAsync(conn, tx, _dialect, kind, row.TenantId,
                 row.Id, null, now, ct);
             if (shaped is null)
