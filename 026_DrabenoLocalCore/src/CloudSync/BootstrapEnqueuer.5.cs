@@ -65,11 +65,12 @@ public sealed partial class BootstrapEnqueuer
             $"SELECT id AS Id, tenant_id AS TenantId, NULL AS BranchId FROM {table} WHERE id > @Cursor ORDER BY id LIMIT @Chunk", new { Cursor = cursor, Chunk = chunkSize }, transaction: tx, flags: CommandFlags.Buffered, cancellationToken: ct));
         var list = rows.ToList();
         string? defaultBranchId = null;
+        string? defaultBranchTenant = null;
         foreach (var r in list)
         {
-            // The default branch is looked up once, on the first row of the page, using that row's
-            // tenant, and is reused for the remaining rows. `??=` retries the lookup only while it
-            // is still null.
+            // The default branch is looked up on the first row of each tenant and reused for the
+            // following rows of that tenant. `??=` retries the lookup only while it is still null.
+            if (defaultBranchTenant != r.TenantId) { defaultBranchId = null; defaultBranchTenant = r.TenantId; }
             defaultBranchId ??= await DefaultBranchIdAsync(conn, tx, r.TenantId, ct);
             var scope = new AuthenticatedScope(r.TenantId, defaultBranchId, string.Empty, string.Empty, string.Empty);
             if (isGroup)
