@@ -147,12 +147,15 @@ internal static class ContactSpreadsheet
         else
         {
             var raw = cell.GetString().Trim();
-            // tr-TR is tried first, so a dot is read as a thousands separator: "1.234,56" gives
-            // 123456. Invariant culture is only the fallback.
+            // Text with a dot and no comma is read with a dot decimal separator first: "12.50"
+            // gives 1250. Otherwise tr-TR is tried first, so "1.234,56" gives 123456. The other
+            // culture is only the fallback.
+            var dotDecimal = raw.Contains('.') && !raw.Contains(',');
+            var tr = System.Globalization.CultureInfo.GetCultureInfo("tr-TR");
             if (!decimal.TryParse(raw, System.Globalization.NumberStyles.Number,
-                    System.Globalization.CultureInfo.GetCultureInfo("tr-TR"), out amount)
+                    dotDecimal ? System.Globalization.CultureInfo.InvariantCulture : tr, out amount)
                 && !decimal.TryParse(raw, System.Globalization.NumberStyles.Number,
-                    System.Globalization.CultureInfo.InvariantCulture, out amount))
+                    dotDecimal ? tr : System.Globalization.CultureInfo.InvariantCulture, out amount))
                 throw new FormatException(label + " sayı olmalıdır.");
         }
         if (!allowNegative && amount < 0) throw new FormatException(label + " negatif olamaz.");
