@@ -36,4 +36,31 @@ public sealed class AttendanceTests
         var session = history.ValueKind == JsonValueKind.Array ? history[0] : history.GetProperty("items")[0];
         Assert.Equal("CLOSED", session.GetProperty("status").GetString());
     }
+
+    [Fact]
+    public async Task A_clock_out_edited_to_before_the_clock_in_is_refused()
+    {
+        using var host = new LocalCoreHost();
+        var client = await FirstSetup.SignedInAsync(host);
+        var settings = (await client.GetFromJsonAsync<JsonNode>("/attendance/settings"))!;
+        var current = settings["settings"] ?? settings;
+        current["attendanceEnabled"] = true;
+        await SendAsync(client, HttpMethod.Patch, "/attendance/settings", current);
+        var employee = await SendAsync(client, HttpMethod.Post, "/attendance/employees", new { firstName = "Ali", lastName = "Demir", rowVersion = 0L });
+        var id = employee.GetProperty("id").GetString();
+        await SendAsync(client, HttpMethod.Post, $"/attendance/employees/{id}/pin", new { pin = "4821" });
+        await SendAsync(client, HttpMethod.Post, "/attendance/clock-in", new { pin = "4821" });
+        await SendAsync(client, HttpMethod.Post, "/attendance/clock-out", new { pin = "4821" });
+        var history = await client.GetFromJsonAsync<JsonElement>($"/attendance/employees/{id}/history");
+        var session = history.ValueKind == JsonValueKind.Array ? history[0] : history.GetProperty("items")[0];
+        var clockIn = DateTimeOffset.Parse(session.GetProperty("clockInAt").GetString()!);
+
+        var response = await client.PostAsJsonAsync("/attendance/adjustments", new
+        {
+            adjustmentType = "EDIT_CLOCK_OUT", sessionId = session.GetProperty("id").GetString(), employeeId = id,
+            newClockIn = "", newClockOut = clockIn.AddHours(-1).ToString("O"), reasonCode = "MANAGER_CORRECTION",
+        });
+
+        Assert.Equal(System.Net.HttpStatusCode.BadRequest, response.StatusCode);
+    }
 }
