@@ -77,4 +77,17 @@ public sealed class RestaurantMenuAndOrderingTests
             line.GetProperty("product").GetProperty("productId").GetString(), line.GetProperty("quantity").GetInt64()));
         Assert.Equal(2500L, preview.GetProperty("cartQuote").GetProperty("lines")[0].GetProperty("lineTotal").GetInt64());
     }
+
+    [Fact]
+    public async Task A_plain_lead_before_the_product_keeps_the_line()
+    {
+        using var host = new LocalCoreHost();
+        var (client, _, productId) = await ReadyAsync(host);
+
+        var (status, preview) = await SendAsync(client, HttpMethod.Post, "/ordering/text/preview", new { text = "sade ayran" });
+
+        Assert.Equal(HttpStatusCode.OK, status);
+        var line = Assert.Single(preview.GetProperty("lines").EnumerateArray());
+        Assert.Equal(productId, line.GetProperty("product").GetProperty("productId").GetString());
+    }
 }
