@@ -90,4 +90,17 @@ public sealed class RestaurantMenuAndOrderingTests
         var line = Assert.Single(preview.GetProperty("lines").EnumerateArray());
         Assert.Equal(productId, line.GetProperty("product").GetProperty("productId").GetString());
     }
+
+    [Fact]
+    public async Task Product_aliases_are_listed_without_a_product_filter()
+    {
+        using var host = new LocalCoreHost();
+        var (client, _, productId) = await ReadyAsync(host);
+        await SendAsync(client, HttpMethod.Post, "/catalog/product-aliases", new { productId, alias = "yayik" });
+
+        var (status, list) = await SendAsync(client, HttpMethod.Get, "/catalog/product-aliases");
+
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.Single(list.GetProperty("items").EnumerateArray());
+    }
 }
