@@ -72,6 +72,24 @@ public sealed class StockLotReportTests
     }
 
     [Fact]
+    public async Task A_lot_received_in_part_of_a_unit_costs_that_part_of_the_unit_cost()
+    {
+        using var host = new LocalCoreHost();
+        var client = await FirstSetup.SignedInAsync(host);
+        var product = await ProductAsync(client, "Peynir", 0L);
+        var warehouse = await WarehouseAsync(client);
+        await SendAsync(client, HttpMethod.Put, $"/backoffice/lots/product-settings/{product}",
+            new { trackLot = true, trackExpiry = false, trackSerial = false, defaultShelfLifeDays = (int?)null });
+
+        await SendAsync(client, HttpMethod.Post, "/backoffice/lots/receive",
+            new { warehouseId = warehouse, productId = product, variantId = "", lotNo = "L-1", quantity = 1_500L }, Ulid.NewUlid());
+
+        // 1.5 units at 90,00 cost 135,00.
+        using var conn = host.OpenDb();
+        Assert.Equal(13_500L, conn.ExecuteScalar<long>("SELECT total_cost FROM stock_movements WHERE lot_no='L-1'"));
+    }
+
+    [Fact]
     public async Task Warehouse_reports_value_turn_over_age_and_reconcile_the_stock_made_through_the_routes()
     {
         using var host = new LocalCoreHost();
