@@ -82,4 +82,36 @@ public sealed class WhatsAppOrderTests
         Assert.Equal(["QUEUED", "QUEUED"], detail.GetProperty("messages").EnumerateArray()
             .Where(m => m.GetProperty("direction").GetString() == "OUT").Select(m => m.GetProperty("sendStatus").GetString()));
     }
+
+    [Fact]
+    public async Task A_new_product_typed_instead_of_a_choice_asks_each_open_choice_once()
+    {
+        using var host = Host();
+        var (client, _, _) = await PosTests.ReadyAsync(host, RestaurantServiceTests.RestaurantActivation);
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PutAsJsonAsync("/whatsapp/settings", Settings)).StatusCode);
+        foreach (var name in new[] { "Adana Kebap", "Adana Dürüm", "Urfa Kebap", "Urfa Dürüm" })
+            Assert.True((await client.PostAsJsonAsync("/backoffice/products", new
+            {
+                name, unit = "adet", isWeighted = false, purchasePrice = 5000L, salePrice = 15000L,
+                vatRateBp = 1000, taxMode = "Inclusive", criticalStock = 0L, openingStock = 0L,
+            })).IsSuccessStatusCode);
+
+        async Task<string> SayAsync(string text)
+        {
+            var response = await client.PostAsJsonAsync("/whatsapp/simulator/messages", new
+            {
+                chatKey = "905321112233@s.whatsapp.net", phone = "0532 111 22 33", displayName = "Ayşe Kaya", text,
+                waMessageId = "wamid." + Guid.NewGuid().ToString("N"),
+            });
+            Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+            return string.Join("\n", (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("replies").EnumerateArray().Select(r => r.GetString()));
+        }
+
+        Assert.Contains("\"adana\" için hangisini", await SayAsync("1 adana 1 urfa"));
+        Assert.Contains("\"adana\" için hangisini", await SayAsync("2 ayran"));
+        Assert.Contains("\"urfa\" için hangisini", await SayAsync("1"));
+
+        // Both choices are answered, so the urfa line is not asked a second time.
+        Assert.DoesNotContain("için hangisini", await SayAsync("1"));
+    }
 }
