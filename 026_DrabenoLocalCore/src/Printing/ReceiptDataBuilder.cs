@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -130,7 +131,7 @@ public static partial class ReceiptDataBuilder
         // A sale without completed_at prints with the current time. DateTimeOffset.Parse throws on
         // text it cannot read.
         var completedAt = s.completed_at is null ? DateTimeOffset.UtcNow
-            : DateTimeOffset.Parse(s.completed_at);
+            : DateTimeOffset.Parse(s.completed_at, null, DateTimeStyles.AssumeUniversal);
         // IssuedAtLocal receives this ToLocal result, not the raw stored instant.
         var completedAtUtc = ReceiptDisplayTime.ToLocal(completedAt);
         var company = new ReceiptCompanyInfo(
@@ -431,7 +432,7 @@ public static partial class ReceiptDataBuilder
         // A missing occurred_at becomes the current time in round-trip format, so one Parse call
         // handles both cases.
         if (occurredAtRaw is null) occurredAtRaw = DateTimeOffset.UtcNow.ToString("O");
-        var occurredAt = DateTimeOffset.Parse(occurredAtRaw);
+        var occurredAt = DateTimeOffset.Parse(occurredAtRaw, null, DateTimeStyles.AssumeUniversal);
         var occurredAtUtc = ReceiptDisplayTime.ToLocal(occurredAt);
         var company = new ReceiptCompanyInfo(
             Name: h.tenant_name, LegalTitle: null, Address: h.address,
