@@ -1,3 +1,4 @@
+using System.Globalization;
 using Dapper;
 using System.Security.Claims;
 using Drabeno.LocalCore.Auth;
@@ -103,7 +104,7 @@ public static partial class RestaurantOrderEndpoints
         // An unparseable timestamp prints the share without a time rather than dropping it.
         var fiscalShares = fiscal.Select(r => new TicketFiscalShare(
             r.amount, r.method, r.fiscal_receipt_no,
-            DateTimeOffset.TryParse(r.created_at, out var at) ? ReceiptDisplayTime.ToLocal(at) : null)).ToList();
+            DateTimeOffset.TryParse(r.created_at, null, DateTimeStyles.AssumeUniversal, out var at) ? ReceiptDisplayTime.ToLocal(at) : null)).ToList();
 
         // İndirim/ikram/ücret düzeltmeleri: iptal edilenler ve cari anlık görüntüsü olanlar hariç;
         // kalem düzeltmeleri yalnız iptal edilmemiş kalemler için sayılır. Yalnız pozitif tutar basılır.
