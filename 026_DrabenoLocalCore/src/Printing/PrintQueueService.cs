@@ -1424,7 +1424,7 @@ WHERE h.id = @Id AND h.cari_id = @CariId AND h.tenant_id = @TenantId AND h.kayna
             CashierName: row.CashierName,
             DocumentNo: row.Id,
             SaleId: null,
-            IssuedAtLocal: ReceiptDisplayTime.ToLocal(DateTimeOffset.Parse(row.Tarih)),
+            IssuedAtLocal: ReceiptDisplayTime.ToLocal(row.Tarih),
             CustomerName: template.ShowCari ? row.Unvan : null,
             CustomerPhone: null,
             CustomerBalance: balance,
