@@ -2,7 +2,9 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Dapper;
+using Drabeno.LocalCore.TerminalModes;
 using Drabeno.LocalCore.Tests.Start;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Drabeno.LocalCore.Tests.Restaurant3;
 
@@ -79,5 +81,26 @@ public sealed class RestaurantFloorTests
         var allowed = await GateCodeAsync();
 
         Assert.Equal(("WAITER_CAPABILITY_DISABLED", null), (refused, allowed));
+    }
+
+    [Fact]
+    public async Task With_open_amounts_hidden_only_the_cashier_terminal_sees_the_floor_amounts()
+    {
+        using var host = new LocalCoreHost();
+        var client = await FirstSetup.SignedInAsync(host, RestaurantActivation);
+        using var conn = host.OpenDb();
+        var branchId = await conn.ExecuteScalarAsync<string>("SELECT id FROM branches");
+        await conn.ExecuteAsync("""
+            INSERT INTO branch_restaurant_settings (branch_id, waiter_hide_open_amounts, updated_at) VALUES (@BranchId, 1, @Now)
+            ON CONFLICT (branch_id) DO UPDATE SET waiter_hide_open_amounts = 1
+            """, new { BranchId = branchId, Now = DateTimeOffset.UtcNow });
+
+        var onCashier = await GetOkAsync(client, "/restaurant/floor-state");
+        var terminalId = await conn.ExecuteScalarAsync<string>("SELECT id FROM terminals");
+        await conn.ExecuteAsync("UPDATE terminals SET terminal_kind = 'DELIVERY' WHERE id = @terminalId", new { terminalId });
+        host.Services.GetRequiredService<TerminalModeService>().Invalidate(terminalId!);
+        var onDelivery = await GetOkAsync(client, "/restaurant/floor-state");
+
+        Assert.Equal((false, true), (onCashier.GetProperty("amountsHidden").GetBoolean(), onDelivery.GetProperty("amountsHidden").GetBoolean()));
     }
 }
