@@ -145,4 +145,26 @@ public sealed class FieldSalesTests
         Assert.Contains(offline, sync.GetRawText());
         Assert.Contains(offline, (await SendAsync(client, HttpMethod.Get, "/field-sales/orders")).GetRawText());
     }
+
+    [Fact]
+    public async Task A_draft_edited_to_a_negative_quantity_is_refused_and_keeps_its_total()
+    {
+        using var host = new LocalCoreHost();
+        var (client, customer, tea, _) = await SetUpAsync(host);
+        var orderId = Ulid.NewUlid();
+        var draft = await SendAsync(client, HttpMethod.Post, "/field-sales/orders",
+            new { orderId, customerId = customer, fieldDeviceId = Device, source = "online", submitImmediately = false, lines = new[] { new { productId = tea, quantity = 1_000L } } });
+
+        using var edit = new HttpRequestMessage(HttpMethod.Patch, $"/field-sales/orders/{orderId}") { Content = JsonContent.Create(new
+        {
+            expectedRevision = draft.GetProperty("order").GetProperty("revision").GetInt64(), customerId = customer, orderDiscount = 0L,
+            lines = new[] { new { productId = tea, quantity = -1_000L } },
+        }) };
+        edit.Headers.Add("X-Field-Device-Id", Device);
+        var refused = await client.SendAsync(edit);
+        var stored = await SendAsync(client, HttpMethod.Get, $"/field-sales/orders/{orderId}");
+
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        Assert.Equal(15_000L, stored.GetProperty("grandTotal").GetInt64());
+    }
 }
