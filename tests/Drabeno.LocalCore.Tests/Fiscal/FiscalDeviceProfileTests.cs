@@ -123,6 +123,22 @@ public sealed class FiscalDeviceProfileTests
         Assert.Equal(HttpStatusCode.Conflict, stale.StatusCode);
     }
 
+    [Fact]
+    public async Task A_profile_for_another_branch_is_answered_after_create_and_update()
+    {
+        using var host = new LocalCoreHost();
+        var client = await FirstSetup.SignedInAsync(host);
+        using (var conn = host.OpenDb())
+            await Dapper.SqlMapper.ExecuteAsync(conn, "INSERT INTO branches (id, tenant_id, code, name, created_at, updated_at) SELECT 'sube-2', id, 'S2', 'Şube 2', @now, @now FROM tenants", new { now = DateTimeOffset.UtcNow });
+
+        var profile = await CreateAsync(client, new { name = "Şube kasası", provider = "mock-fiscal", connectionType = "Mock", branchId = "sube-2", enabled = true, timeoutSeconds = 15 });
+        var edit = await client.PutAsJsonAsync($"/fiscal-devices/{profile.GetProperty("id").GetString()}",
+            new { name = "Şube kasası 2", provider = "mock-fiscal", connectionType = "Mock", branchId = "sube-2", enabled = true, timeoutSeconds = 15, rowVersion = 1 });
+
+        Assert.Equal(HttpStatusCode.OK, edit.StatusCode);
+        Assert.Equal("Şube kasası 2", (await edit.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("name").GetString());
+    }
+
 
     private static async Task<JsonElement> CreateAsync(HttpClient client, object request)
     {
