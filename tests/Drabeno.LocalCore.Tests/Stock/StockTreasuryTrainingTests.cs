@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Dapper;
 using Drabeno.LocalCore.Domain;
 using Drabeno.LocalCore.Tests.Start;
 
@@ -77,6 +78,26 @@ public sealed class StockTreasuryTrainingTests
         Assert.Equal(11_800L, kira.GetProperty("toplamTutarKurus").GetInt64());
         Assert.Equal(1_800L, kira.GetProperty("toplamKdvKurus").GetInt64());
         Assert.Equal(10_000L, kira.GetProperty("toplamMatrahKurus").GetInt64());
+    }
+
+    [Fact]
+    public async Task An_expense_switched_off_by_an_edit_and_reactivated_leaves_its_supplier_owed_once()
+    {
+        using var host = new LocalCoreHost();
+        var client = await FirstSetup.SignedInAsync(host);
+        var cari = Ulid.NewUlid();
+        using var conn = host.OpenDb();
+        await conn.ExecuteAsync("INSERT INTO cari_hesap (id, tenant_id, kod, unvan, tip, created_at, updated_at) SELECT @cari, id, 'T1', 'Ege Gıda', 'tedarikci', @now, @now FROM tenants", new { cari, now = DateTimeOffset.UtcNow });
+        var kategori = (await PostAsync(client, "/backoffice/gider-kategori", new { ad = "Kira" })).GetProperty("id").GetString();
+        var body = new { kategoriId = kategori, tarih = "2026-12-01", tutarKurus = 5_000L, kdvOraniBp = 0, odemeYontemi = "havale", tedarikciCariId = cari };
+        var id = (await PostAsync(client, "/backoffice/gider", body, Ulid.NewUlid())).GetProperty("id").GetString();
+
+        var edit = await client.PutAsJsonAsync($"/backoffice/gider/{id}", new { kategoriId = kategori, tarih = "2026-12-01", odemeYontemi = "havale", isActive = false, rowVersion = 1L });
+        Assert.True(edit.IsSuccessStatusCode, await edit.Content.ReadAsStringAsync());
+        await PostAsync(client, $"/backoffice/gider/{id}/reactivate", new { });
+
+        Assert.Equal(5_000L, await conn.ExecuteScalarAsync<long>(
+            "SELECT SUM(CASE WHEN yon='borc' THEN tutar_kurus ELSE -tutar_kurus END) FROM cari_hareket WHERE cari_id=@cari", new { cari }));
     }
 
     [Fact]
