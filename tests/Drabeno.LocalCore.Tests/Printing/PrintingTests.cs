@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using Dapper;
 using Drabeno.LocalCore.Domain;
 using Drabeno.LocalCore.Tests.Start;
 using Drabeno.Stubs.NetworkReceiptPrinter;
@@ -73,6 +74,25 @@ public sealed class PrintingTests
         Assert.Equal("E_CONNECTION_REFUSED", error.GetProperty("code").GetString());
         Assert.True(error.GetProperty("isRetryable").GetBoolean());
         Assert.Equal("FAILED", labelStatus);
+    }
+
+    [Fact]
+    public async Task A_label_template_made_for_another_branch_is_answered_as_created_for_that_branch()
+    {
+        using var host = new LocalCoreHost();
+        var client = await FirstSetup.SignedInAsync(host);
+        var branch = Ulid.NewUlid();
+        using (var conn = host.OpenDb())
+            await conn.ExecuteAsync("INSERT INTO branches (id, tenant_id, code, name, created_at, updated_at) SELECT @branch, id, 'S2', 'İkinci şube', @now, @now FROM tenants", new { branch, now = DateTimeOffset.UtcNow });
+
+        var created = await client.PostAsJsonAsync("/backoffice/label-templates", new
+        {
+            name = "Şube etiketi", templateType = "PRODUCT_LABEL", widthMm = 50, heightMm = 30, orientation = "LANDSCAPE", dpi = 203, branchId = branch,
+            config = new { schemaVersion = 1, elements = Array.Empty<object>() },
+        });
+
+        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+        Assert.Equal(branch, (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("branchId").GetString());
     }
 
     internal static async Task<string?> SaveReceiptPrinterAsync(HttpClient client, int port, bool autoPrint = false)
