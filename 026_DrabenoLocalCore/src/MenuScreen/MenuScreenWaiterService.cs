@@ -74,80 +74,89 @@ public sealed class MenuScreenWaiterService
     public async Task<UnlockResult> UnlockAsync(
         Auth.AuthenticatedScope screen, string pin, CancellationToken ct)
     {
-        var now = _clock.GetUtcNow();
         // Counters are kept in memory per terminal id, not per user, so they reset when the
         // process restarts. The lock is checked before the PIN, so even a correct PIN is refused
-        // while the device is locked.
+        // while the device is locked. Attempts on one terminal run one at a time, so each sees the
+        // failures recorded before it.
         var throttle = _throttles.GetOrAdd(screen.TerminalId, _ => new Throttle());
-        lock (throttle)
-            if (throttle.LockedUntil > now)
-                return Locked((int)Math.Ceiling((throttle.LockedUntil - now).TotalSeconds));
-
-        // With no stored config the default settings apply, so whether waiter mode is on depends
-        // on MenuScreenSettings.Default.
-        var config = await _configs.GetAsync(screen.TenantId, screen.TerminalId, ct);
-        var settings = config?.Settings ?? MenuScreenSettings.Default;
-        if (!settings.WaiterModeEnabled)
-            return UnlockResult.Fail("MENU_SCREEN_WAITER_MODE_DISABLED", "Bu ekranda garson modu kapalı (Arka Ofis › Menü Ekranı).", 409);
-
-        var normalized = NormalizePin(pin);
-        string? userId = null;
-        // A PIN in the wrong format skips the database query but still counts as a failed attempt
-        // below.
-        if (normalized is not null)
+        await throttle.Gate.WaitAsync(ct);
+        try
         {
-            using var conn = _factory.Create();
-            conn.Open();
-            userId = await conn.ExecuteScalarAsync<string?>(new CommandDefinition(
-                "SELECT id FROM users\r\n WHERE tenant_id=@TenantId AND waiter_pin_lookup=@Lookup AND deleted_at IS NULL AND "
-                + _dialect.BoolAsInt("is_active") + "=1", new { screen.TenantId, Lookup = ComputeLookup(screen.TenantId, normalized) }, cancellationToken: ct));
-        }
-
-        if (userId is null)
-        {
-            var retryAfter = 0;
+            var now = _clock.GetUtcNow();
             lock (throttle)
+                if (throttle.LockedUntil > now)
+                    return Locked((int)Math.Ceiling((throttle.LockedUntil - now).TotalSeconds));
+
+            // With no stored config the default settings apply, so whether waiter mode is on depends
+            // on MenuScreenSettings.Default.
+            var config = await _configs.GetAsync(screen.TenantId, screen.TerminalId, ct);
+            var settings = config?.Settings ?? MenuScreenSettings.Default;
+            if (!settings.WaiterModeEnabled)
+                return UnlockResult.Fail("MENU_SCREEN_WAITER_MODE_DISABLED", "Bu ekranda garson modu kapalı (Arka Ofis › Menü Ekranı).", 409);
+
+            var normalized = NormalizePin(pin);
+            string? userId = null;
+            // A PIN in the wrong format skips the database query but still counts as a failed attempt
+            // below.
+            if (normalized is not null)
             {
-                // retryAfter stays 0 unless this attempt is the one that triggers a lock. In that
-                // case the caller gets 429 instead of 401.
-                throttle.Failures++;
-                if (throttle.Failures >= MaxFailures)
-                {
-                    throttle.LockCount++;
-                    // The lock is BaseLock × 2^(LockCount−1), with the exponent capped at 4 and
-                    // the result capped at MaxLock. That gives 60, 120, 240 and 480 s, then 900 s
-                    // from the fifth lock on (960 s is capped to 900).
-                    var wait = TimeSpan.FromTicks(Math.Min(MaxLock.Ticks, BaseLock.Ticks * (1L << Math.Min(throttle.LockCount - 1, 4))));
-                    throttle.LockedUntil = now + wait;
-                    // Failures goes back to 0 so that the next lock needs another five wrong PINs.
-                    // LockCount is kept, so each new lock lasts longer.
-                    throttle.Failures = 0;
-                    retryAfter = (int)wait.TotalSeconds;
-                }
+                using var conn = _factory.Create();
+                conn.Open();
+                userId = await conn.ExecuteScalarAsync<string?>(new CommandDefinition(
+                    "SELECT id FROM users\r\n WHERE tenant_id=@TenantId AND waiter_pin_lookup=@Lookup AND deleted_at IS NULL AND "
+                    + _dialect.BoolAsInt("is_active") + "=1", new { screen.TenantId, Lookup = ComputeLookup(screen.TenantId, normalized) }, cancellationToken: ct));
             }
-            // Only the terminal and the lock duration are logged, never the PIN.
-            _log.LogWarning("menu_screen_waiter_unlock_failed terminal_id={TerminalId} locked_for_s={RetryAfter}", screen.TerminalId, retryAfter);
-            await AuditAsync(screen, null, "MENU_SCREEN_WAITER_UNLOCK_FAILED", new { retryAfter }, ct);
-            var wrong = retryAfter > 0 ? Locked(retryAfter) : UnlockResult.Fail("MENU_SCREEN_WAITER_PIN_WRONG", "PIN hatalı.", 401);
-            return wrong;
+
+            if (userId is null)
+            {
+                var retryAfter = 0;
+                lock (throttle)
+                {
+                    // retryAfter stays 0 unless this attempt is the one that triggers a lock. In that
+                    // case the caller gets 429 instead of 401.
+                    throttle.Failures++;
+                    if (throttle.Failures >= MaxFailures)
+                    {
+                        throttle.LockCount++;
+                        // The lock is BaseLock × 2^(LockCount−1), with the exponent capped at 4 and
+                        // the result capped at MaxLock. That gives 60, 120, 240 and 480 s, then 900 s
+                        // from the fifth lock on (960 s is capped to 900).
+                        var wait = TimeSpan.FromTicks(Math.Min(MaxLock.Ticks, BaseLock.Ticks * (1L << Math.Min(throttle.LockCount - 1, 4))));
+                        throttle.LockedUntil = now + wait;
+                        // Failures goes back to 0 so that the next lock needs another five wrong PINs.
+                        // LockCount is kept, so each new lock lasts longer.
+                        throttle.Failures = 0;
+                        retryAfter = (int)wait.TotalSeconds;
+                    }
+                }
+                // Only the terminal and the lock duration are logged, never the PIN.
+                _log.LogWarning("menu_screen_waiter_unlock_failed terminal_id={TerminalId} locked_for_s={RetryAfter}", screen.TerminalId, retryAfter);
+                await AuditAsync(screen, null, "MENU_SCREEN_WAITER_UNLOCK_FAILED", new { retryAfter }, ct);
+                var wrong = retryAfter > 0 ? Locked(retryAfter) : UnlockResult.Fail("MENU_SCREEN_WAITER_PIN_WRONG", "PIN hatalı.", 401);
+                return wrong;
+            }
+
+            // A correct PIN clears LockCount too, so the next lock starts again at 60 s. This happens
+            // before the terminal and permission checks, so a matched PIN resets the counters even if
+            // the unlock is then refused.
+            lock (throttle) { throttle.Failures = 0; throttle.LockCount = 0; }
+
+            var user = await _auth.CreateForVerifiedUserAsync(userId, MenuScreenWaiterSurface.AuthenticationMethod, ct);
+            // Oluşan oturum bu ekranın terminaline bağlı değilse garson oturumu açılmaz.
+            if (user is null || user.TerminalId != screen.TerminalId)
+                return UnlockResult.Fail("MENU_SCREEN_WAITER_NOT_ALLOWED", "Bu kullanıcı bu şubede garson olarak çalışamaz.", 403);
+            // Garson oturumu: başka izinleri olsa bile oturuma yalnız adisyon izni atanır.
+            if (!user.Permissions.Contains("restaurant.check.manage") && !user.Permissions.Contains("*"))
+                return UnlockResult.Fail("MENU_SCREEN_WAITER_NOT_ALLOWED", "Bu kullanıcının adisyon yetkisi yok.", 403);
+            await AuditAsync(screen, userId, "MENU_SCREEN_WAITER_UNLOCK", null, ct);
+            // Permissions are replaced, not filtered, so a user holding "*" also gets only
+            // restaurant.check.manage in this session.
+            return UnlockResult.Success(user with { Permissions = new[] { "restaurant.check.manage" } });
         }
-
-        // A correct PIN clears LockCount too, so the next lock starts again at 60 s. This happens
-        // before the terminal and permission checks, so a matched PIN resets the counters even if
-        // the unlock is then refused.
-        lock (throttle) { throttle.Failures = 0; throttle.LockCount = 0; }
-
-        var user = await _auth.CreateForVerifiedUserAsync(userId, MenuScreenWaiterSurface.AuthenticationMethod, ct);
-        // Oluşan oturum bu ekranın terminaline bağlı değilse garson oturumu açılmaz.
-        if (user is null || user.TerminalId != screen.TerminalId)
-            return UnlockResult.Fail("MENU_SCREEN_WAITER_NOT_ALLOWED", "Bu kullanıcı bu şubede garson olarak çalışamaz.", 403);
-        // Garson oturumu: başka izinleri olsa bile oturuma yalnız adisyon izni atanır.
-        if (!user.Permissions.Contains("restaurant.check.manage") && !user.Permissions.Contains("*"))
-            return UnlockResult.Fail("MENU_SCREEN_WAITER_NOT_ALLOWED", "Bu kullanıcının adisyon yetkisi yok.", 403);
-        await AuditAsync(screen, userId, "MENU_SCREEN_WAITER_UNLOCK", null, ct);
-        // Permissions are replaced, not filtered, so a user holding "*" also gets only
-        // restaurant.check.manage in this session.
-        return UnlockResult.Success(user with { Permissions = new[] { "restaurant.check.manage" } });
+        finally
+        {
+            throttle.Gate.Release();
+        }
     }
 
     /// <summary>
@@ -280,7 +289,7 @@ public sealed class MenuScreenWaiterService
         catch (Exception ex) { _log.LogError(ex, "menu_screen_waiter_audit_failed action={Action}", action); }
     }
 
-    private sealed class Throttle { public int Failures; public DateTimeOffset LockedUntil; public int LockCount; }
+    private sealed class Throttle { public readonly SemaphoreSlim Gate = new(1, 1); public int Failures; public DateTimeOffset LockedUntil; public int LockCount; }
 
     private sealed class WaiterPinUserRoleRow
     {
