@@ -149,15 +149,16 @@ public static class A4LayoutEndpointRouteBuilderExtensions
                 await ClearExistingDefaultAsync(connection, tx, scope.TenantId, id, now, ct);
             }
 
-            // Matching on tenant_id again keeps the write inside the tenant checked above.
-            await connection.ExecuteAsync(new CommandDefinition("""
+            // Matching on tenant_id again keeps the write inside the tenant checked above. A sent
+            // RowVersion is matched again, so a change committed after the read above gets a 409.
+            var affected = await connection.ExecuteAsync(new CommandDefinition("""
                 UPDATE a4_layout_profiles SET
                   name=@Name, page_width_mm=@PageWidthMm, page_height_mm=@PageHeightMm,
                   margin_top_mm=@MarginTopMm, margin_bottom_mm=@MarginBottomMm,
                   margin_left_mm=@MarginLeftMm, margin_right_mm=@MarginRightMm,
                   rows=@Rows, columns=@Columns, h_gap_mm=@HGapMm, v_gap_mm=@VGapMm,
                   is_default=@IsDefault, is_active=@IsActive, updated_at=@Now, row_version=row_version + 1
-                 WHERE id=@Id AND tenant_id=@TenantId
+                 WHERE id=@Id AND tenant_id=@TenantId AND (@RowVersion IS NULL OR row_version=@RowVersion)
                 """,
                 new
                 {
@@ -176,8 +177,13 @@ public static class A4LayoutEndpointRouteBuilderExtensions
                     request.VGapMm,
                     request.IsDefault,
                     request.IsActive,
-                    Now = now
+                    Now = now,
+                    request.RowVersion
                 }, tx, cancellationToken: ct));
+            if (affected == 0)
+            {
+                return Rollback(tx, Results.Conflict(new { error = "Profil başka bir kullanıcı tarafından değiştirildi.", code = "ROW_VERSION_CONFLICT" }));
+            }
             tx.Commit();
 
             var row = await connection.QuerySingleAsync<A4LayoutProfileRow>(new CommandDefinition(
