@@ -4,7 +4,6 @@ namespace Drabeno.LocalCore.Restaurant;
 
 /// <summary>
 /// Checkin kısmi satışındaki harcama → adetler dağılımı (salt fonksiyonlar)
-/// (#217 alt adım; `06b-design-pos-operation-model.md §7.7`).
 ///
 /// Ödeme ekranı: toplam harcamayı kısmı ödeme satırlarına böl; kredi akışı: toplam tutarı hesaptaki
 /// kalan adetlere dağıt — iki delik da aynı problemi çözer. Tutar önce tüm kalan
@@ -103,7 +102,7 @@ public static class CheckPartialSaleSlicer
     /// <summary>
     /// Kalemin brüt tutarı için birim fiyat: <c>gross = round(unit · quantity / 1000)</c>.
     /// Önce tam bölünen birim fiyat; yoksa 1000'den büyük adette tam parçalar + kalan parça;
-    /// o da olmazsa yukarı yuvarlanan birim fiyat, fark kalemin indirimi olarak geçer (`06b` §7.7).
+    /// o da olmazsa yukarı yuvarlanan birim fiyat, fark kalemin indirimi olarak geçer.
     /// </summary>
     public static IReadOnlyList<Piece> Price(long quantity, long amount)
     {

@@ -4,8 +4,8 @@ using Microsoft.AspNetCore.Http.HttpResults;
 namespace Drabeno.LocalCore.Restaurant;
 
 /// <summary>
-/// §22 — Menü-yayın tetikleyici filtresi. QR ile ilgili başarılı bir mutasyon tamamlandıktan sonra:
-/// (1) iş kuyruğuna bir yayın isteği yazar (asıl tetikleyici, §22.3), (2) <see cref="QrMenuPublishSignal"/>
+/// Menü-yayın tetikleyici filtresi. QR ile ilgili başarılı bir mutasyon tamamlandıktan sonra:
+/// (1) iş kuyruğuna bir yayın isteği yazar (asıl tetikleyici), (2) <see cref="QrMenuPublishSignal"/>
 /// sinyalini tetikler.
 /// </summary>
 public sealed class QrMenuPublishTriggerFilter : IEndpointFilter

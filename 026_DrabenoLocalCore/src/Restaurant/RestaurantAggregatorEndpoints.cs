@@ -9,7 +9,7 @@ using Drabeno.Primitives;
 namespace Drabeno.LocalCore.Restaurant;
 
 /// <summary>
-/// §17.5 Yemeksepeti / GetirYemek / Trendyol GO (restoran mutfak paketi).
+/// Yemeksepeti / GetirYemek / Trendyol GO (restoran mutfak paketi).
 ///
 /// Ana risk: istemci marjı. Tutar/KDV HİÇBİR ZAMAN istemciden OKUNMAZ — fiyat eşlenen ürünün
 /// şube/ürün fiyatından gelir; çekirdek MoneyMath ile açar.
@@ -224,7 +224,7 @@ VALUES (@Id, @TenantId, @Provider, @Code, @ProductId, @Now, @Now)",
     }
 
     /// <summary>
-    /// §17.5 sipariş-alma çekirdeği — HTTP endpoint'i ve diğer çağıranlar aynı çekirdeği paylaşır.
+    /// sipariş-alma çekirdeği — HTTP endpoint'i ve diğer çağıranlar aynı çekirdeği paylaşır.
     /// </summary>
     public static async Task<AggregatorIngestResult> IngestOrderCoreAsync(
         AuthenticatedScope scope, string providerCode, IngestAggregatorOrderRequest request,

@@ -12,7 +12,7 @@ using Microsoft.Extensions.Primitives;
 
 namespace Drabeno.LocalCore.Restaurant;
 
-/// <summary>Masa ekranı (liste görünümü) endpoint'leri — plan Faz 9.1.</summary>
+/// <summary>Masa ekranı (liste görünümü) endpoint'leri.</summary>
 public static class RestaurantFloorEndpoints
 {
     // KDS'nin kullanımda sayılması için tenant/şube başına bakılan son fiş sayısı.
@@ -37,7 +37,7 @@ public static class RestaurantFloorEndpoints
         // table id, and on the group route it is a group id.
         app.MapPatch("/restaurant/table-sessions/{id}/waiter", ChangeWaiterAsync).RequireAuthorization("restaurant.check.manage");
         app.MapPatch("/restaurant/table-sessions/{id}/guest-count", ChangeGuestCountAsync).RequireAuthorization("restaurant.check.manage");
-        // Masa 360 (Faz 2): masa birleştirme — birden çok masayı tek grup yap / grubu çöz.
+        // Masa 360: masa birleştirme — birden çok masayı tek grup yap / grubu çöz.
         app.MapPost("/restaurant/table-groups", CreateTableGroupAsync).RequireAuthorization("restaurant.check.manage");
         app.MapDelete("/restaurant/table-groups/{id}", DisbandTableGroupAsync).RequireAuthorization("restaurant.check.manage");
         return app;
@@ -201,7 +201,7 @@ public static class RestaurantFloorEndpoints
                     fulfillmentStatus,
                     checkRequested = checkRequestedAt is not null,
                     checkRequestedAt,
-                    // QR self-order (Faz 4): QR'dan gelip kasa onayı bekleyen satır sayısı.
+                    // QR self-order: QR'dan gelip kasa onayı bekleyen satır sayısı.
                     qrPendingCount = ToLong(d["qrPendingCount"]),
                     // Servis çağrısı + son sipariş — masa kartı rozetleri. lastOrderAt yalnız açık
                     // adisyon varsa anlamlı.
@@ -247,7 +247,7 @@ public static class RestaurantFloorEndpoints
         catch { tx.Rollback(); throw; }
     }
 
-    // Masa 360 (Faz 7.5): masa sahibi garsonu değiştir — oturum atamasını
+    // Masa 360: masa sahibi garsonu değiştir — oturum atamasını
     // (restaurant_table_sessions.assigned_waiter_id) ve açık adisyonun waiter_user_id'sini
     // günceller; mutfak fişlerine dokunulmaz.
     private static async Task<IResult> ChangeWaiterAsync(string id, ChangeWaiterRequest request, System.Security.Claims.ClaimsPrincipal user, IDbConnectionFactory factory, TimeProvider clock, CancellationToken ct)
@@ -294,7 +294,7 @@ public static class RestaurantFloorEndpoints
         catch { tx.Rollback(); throw; }
     }
 
-    // Masa 360 (Faz 7.6): kişi sayısı düzeltme — açık adisyonun guest_count'unu da günceller.
+    // Masa 360: kişi sayısı düzeltme — açık adisyonun guest_count'unu da günceller.
     private static async Task<IResult> ChangeGuestCountAsync(string id, ChangeGuestCountRequest request, System.Security.Claims.ClaimsPrincipal user, IDbConnectionFactory factory, TimeProvider clock, CancellationToken ct)
     {
         // The guest count is validated before any connection opens. There is no upper bound here.
@@ -328,7 +328,7 @@ public static class RestaurantFloorEndpoints
         catch { tx.Rollback(); throw; }
     }
 
-    // Masa 360 (Faz 8.2): masa geçmişi — restaurant_table_events en yeniden eskiye
+    // Masa 360: masa geçmişi — restaurant_table_events en yeniden eskiye
     // (limit 1..500 aralığına sıkıştırılır).
     private static async Task<IResult> GetTableHistoryAsync(string id, System.Security.Claims.ClaimsPrincipal user, IDbConnectionFactory factory, CancellationToken ct, int limit = 100)
     {
@@ -349,7 +349,7 @@ public static class RestaurantFloorEndpoints
         return Results.Ok(new { events });
     }
 
-    // Masa 360 (Faz 2): birden çok masayı tek grup olarak birleştir — oturum açılmaz,
+    // Masa 360: birden çok masayı tek grup olarak birleştir — oturum açılmaz,
     // yalnız grup/üye satırları yaratılır.
     private static async Task<IResult> CreateTableGroupAsync(CreateTableGroupRequest request, System.Security.Claims.ClaimsPrincipal user, IDbConnectionFactory factory, TimeProvider clock, CancellationToken ct)
     {
@@ -415,7 +415,7 @@ public static class RestaurantFloorEndpoints
         catch { tx.Rollback(); throw; }
     }
 
-    // Masa 360 (Faz 2): grup çöz — oturum kapatılmaz; üyelerin siparişleri/kayıtları
+    // Masa 360: grup çöz — oturum kapatılmaz; üyelerin siparişleri/kayıtları
     // tutulur, yalnız grup bağı koparılır.
     private static async Task<IResult> DisbandTableGroupAsync(string id, System.Security.Claims.ClaimsPrincipal user, IDbConnectionFactory factory, TimeProvider clock, CancellationToken ct)
     {

@@ -1,7 +1,7 @@
 namespace Drabeno.LocalCore.Restaurant;
 
 /// <summary>
-///     餐廳接單與印單的本機 API（spec/restaurant-order-print-design.md §3.8）。
+///     餐廳接單與印單的本機 API。
 /// </summary>
 public static partial class RestaurantOrderEndpoints {
     /// <summary>

@@ -11,7 +11,7 @@ using Microsoft.AspNetCore.Routing;
 namespace Drabeno.LocalCore.Restaurant;
 
 /// <summary>
-/// Faz 12 §4.4 — QR menü admin API'si (restaurant.menu.manage).
+/// QR menü admin API'si (restaurant.menu.manage).
 /// Tüm okuma/yazma kiracı ve şube kapsamlıdır; yazma uçları QR menü yayın tetiğini çalıştırır.
 /// </summary>
 public static class RestaurantQrMenuEndpoints
@@ -61,7 +61,7 @@ public static class RestaurantQrMenuEndpoints
         app.MapDelete("/restaurant/qr-menus/{id}", DeleteMenuAsync).RequireAuthorization("restaurant.menu.manage")
             .AddEndpointFilter<QrMenuPublishTriggerFilter>();
 
-        // Faz 13B §7.1 — çapraz satış önerileri.
+        // çapraz satış önerileri.
         app.MapGet("/restaurant/qr-suggestions", ListSuggestionRulesAsync)
             .RequireAuthorization("restaurant.menu.manage");
         app.MapPut("/restaurant/qr-suggestions", UpsertSuggestionRuleAsync)
@@ -319,7 +319,7 @@ public static class RestaurantQrMenuEndpoints
                 new { id = c.id, name = c.name, sortOrder = (int)c.sort_order }).ToArray();
 
         // Şubede pasif/gizli bir ürün, faturalanan katalogdan farklı bir fiyatla QR menüye
-        // giriyordu (RESTAURANT-MODULE-REVIEW.md #11).
+        // giriyordu.
         var products = (await conn.QueryAsync<CatalogProductRow>(new CommandDefinition(
             """
             SELECT p.id, p.name, p.category_id, p.unit, p.image_path,

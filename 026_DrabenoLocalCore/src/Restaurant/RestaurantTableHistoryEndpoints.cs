@@ -10,7 +10,7 @@ using Microsoft.AspNetCore.Routing;
 
 namespace Drabeno.LocalCore.Restaurant;
 
-/// <summary>Masa geçmişi (§12.3) — masa bazlı adisyon/müşteri geçmişi, adisyon detayı, hareket listesi.</summary>
+/// <summary>Masa geçmişi — masa bazlı adisyon/müşteri geçmişi, adisyon detayı, hareket listesi.</summary>
 public static class RestaurantTableHistoryEndpoints
 {
     private const string Prefix = "/restaurant/reports/table-history";
@@ -27,7 +27,7 @@ public static class RestaurantTableHistoryEndpoints
 
     private sealed record Range(string From, string To);
 
-    /// <summary>from/to sınırlarını çözer: from boşsa işleme günü, to boşsa from, tikae.md §12.3 (varsayılan bugün); en fazla 31 gün.</summary>
+    /// <summary>from/to sınırlarını çözer: from boşsa işleme günü, to boşsa from (varsayılan bugün); en fazla 31 gün.</summary>
     private static async Task<(Range? Range, IResult? Error)> ResolveRangeAsync(HttpContext http, IDbConnectionFactory factory, AuthenticatedScope scope, CancellationToken ct)
     {
         // The branch business day is looked up on every call, even when both dates are supplied,
@@ -67,7 +67,7 @@ public static class RestaurantTableHistoryEndpoints
         refund = Permissions.Has(user, "sale.refund"),
     };
 
-    // GET …/tables?from=&to= — masa bazlı özet (açılmamış masalar dahil), tikae.md §12.3 Masa Geçmişi
+    // GET …/tables?from=&to= — masa bazlı özet (açılmamış masalar dahil), Masa Geçmişi
     private static async Task<IResult> TablesAsync(ClaimsPrincipal user, HttpContext http, IDbConnectionFactory factory, SqlDialect dialect, CancellationToken ct)
     {
         AuthenticatedScope scope = AuthenticatedScope.From(user);
@@ -104,7 +104,7 @@ public static class RestaurantTableHistoryEndpoints
                     if (sum.ClosedAt != null && (s.LastClosedAt == null || sum.ClosedAt > s.LastClosedAt)) { s.LastClosedAt = sum.ClosedAt; }
                 }
                 else if (sum.Status == "Cancelled") { s.CancelledCount++; }
-                // Düzeltme olayları adisyonun masasına sayılır — tikae.md §12.4 "o masada o adisyonla ilişkili işlemlerin toplamı"
+                // Düzeltme olayları adisyonun masasına sayılır — "o masada o adisyonla ilişkili işlemlerin toplamı"
                 s.VoidCount += sum.VoidCount;
                 s.IkramCount += sum.IkramCount;
                 s.ReopenCount += sum.ReopenCount;
@@ -225,7 +225,7 @@ public static class RestaurantTableHistoryEndpoints
         public DateTimeOffset? LastClosedAt;
     }
 
-    // GET …/movements?from=&to=&tableId=&userId=&group=&offset=&limit=  — tikae.md §12.3 Hareketler
+    // GET …/movements?from=&to=&tableId=&userId=&group=&offset=&limit=  — Hareketler
     private static async Task<IResult> MovementsAsync(ClaimsPrincipal user, HttpContext http, IDbConnectionFactory factory, SqlDialect dialect, CancellationToken ct)
     {
         AuthenticatedScope scope = AuthenticatedScope.From(user);

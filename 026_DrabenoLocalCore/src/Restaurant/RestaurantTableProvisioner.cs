@@ -6,7 +6,7 @@ using Drabeno.LocalCore.Domain;
 namespace Drabeno.LocalCore.Restaurant;
 
 /// <summary>
-/// Masa havuzunu "hedef adet"e getiren #13 provizyon mantigi (E14). Etki: çağıran transaction'in
+/// Masa havuzunu "hedef adet"e getiren provizyon mantigi. Etki: çağıran transaction'in
 /// <c>restaurant_halls</c> / <c>restaurant_tables</c> tablolarina yazisi — cagirandan ayni
 /// <c>conn</c>/<c>tx</c> gelir (baska tabloya dokunmaz). ASLA fiziksel SQLite dosyasina ATTACH ATMAZ.
 /// </summary>

@@ -10,7 +10,7 @@ using Drabeno.LocalCore.Tenancy;
 namespace Drabeno.LocalCore.Restaurant;
 
 /// <summary>
-/// Garson endpoint'leri (§5.16): etkin kabiliyet kümesi, siparişlenebilir ürün kataloğu, fiş yazıcı listesi
+/// Garson endpoint'leri: etkin kabiliyet kümesi, siparişlenebilir ürün kataloğu, fiş yazıcı listesi
 /// ve adisyon presence nabzı (kim hangi adisyonu görüntülüyor).
 /// </summary>
 public static class RestaurantWaiterEndpoints
@@ -119,7 +119,7 @@ public static class RestaurantWaiterEndpoints
     /// </summary>
     private sealed record WaiterPrinterRow(string Id, string Name, string Role);
 
-    /// <summary>Garson uygulamasının açılışta çektiği etkin kabiliyet kümesi (§5.16).</summary>
+    /// <summary>Garson uygulamasının açılışta çektiği etkin kabiliyet kümesi.</summary>
     private static async Task<IResult> GetCapabilitiesAsync(
         ClaimsPrincipal user, IDbConnectionFactory factory, SqlDialect dialect, CancellationToken ct)
     {

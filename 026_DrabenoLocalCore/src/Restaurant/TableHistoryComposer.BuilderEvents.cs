@@ -82,7 +82,7 @@ public static partial class TableHistoryComposer
                 _ => ("PRICE_ADJUSTMENT", "price", "warning"),
             };
 
-            // satır-kapsamlı bir düzeltme o kalemin "Kalem Akışı" dizisinde de görünür (04-restoran-v1-referans.md §4).
+            // satır-kapsamlı bir düzeltme o kalemin "Kalem Akışı" dizisinde de görünür.
             IReadOnlyList<HistoryItem>? items = a.line_name is null ? null
                 : new[] { new HistoryItem(a.line_name, 0, "", a.amount, Voided: false) };
 

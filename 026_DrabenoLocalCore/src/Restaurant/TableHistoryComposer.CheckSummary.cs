@@ -39,7 +39,7 @@ public static partial class TableHistoryComposer
         string? SupplementOfCheckNo,
         string? BusinessDate,
         string? CancelReason,
-        // CP-SCH01 PR-2 Slice a kapsam genisleme: history audit sayaclari.
+        // history audit sayaclari.
         long VoidCount,
         long VoidTotal,
         long IkramCount,

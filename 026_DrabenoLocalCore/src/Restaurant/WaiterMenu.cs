@@ -1,10 +1,10 @@
-// 服務員點單 Stage 3 Wave 1 B —— 租戶能力旗標 + 菜單型別。
+// 服務員點單 —— 租戶能力旗標 + 菜單型別。
 
 namespace Drabeno.LocalCore.Restaurant;
 
 /// <summary>
 /// 租戶/角色配置與熱擴充旗標交集後的有效能力(per spec tenant_config.go);
-/// 一律 server 端算出,客戶端只依結果呈現/遞送(GAP-2)。
+/// 一律 server 端算出,客戶端只依結果呈現/遞送。
 /// </summary>
 public sealed record WaiterEffectiveCapabilities(
     bool CanOpenCheck,
