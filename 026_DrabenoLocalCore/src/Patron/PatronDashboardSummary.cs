@@ -3,7 +3,7 @@ namespace Drabeno.LocalCore.Patron;
 /// <summary>
 /// Dashboard'un ana kart setini doldurmak icin tum metrikleri tek DTO'da topla.
 /// Frontend 13 farkli endpoint cagirmiyor; tek seferlik summary endpoint'inden
-/// AF4 §8 summary cards + §5.5 acik vardiya + low stock count hepsi gelir.
+/// summary cards + acik vardiya + low stock count hepsi gelir.
 ///
 /// Tum para alanlari MINOR UNIT (Kurus) — frontend ToMoney ile gosterir.
 /// </summary>

@@ -51,7 +51,7 @@ public static class PaymentMethodAvailability
 
     /// <summary>
     /// Server-side guard: returns the behavior class of an INACTIVE method among the given
-    /// behaviors (codebase-review #331), or null when every given behavior is active / unknown.
+    /// behaviors, or null when every given behavior is active / unknown.
     /// Catches sales/returns/expenses posted under a method disabled in Ödeme Yöntemleri — the
     /// POS filter alone is client-side and removable. Callers turn a non-null result into
     /// <see cref="InactiveResult"/>.
@@ -106,7 +106,7 @@ public static class PaymentMethodAvailability
     }
 
     /// <summary>
-    /// cloud-presence Phase C: the active, POS-visible sale kodlar as concrete per-channel choices
+    /// the active, POS-visible sale kodlar as concrete per-channel choices
     /// (kod keyed; Ad is per-tenant owner data), each flagged when it is an OKC-DISI sale kod.
     /// </summary>
     public static async Task<IReadOnlyList<PaymentMethodOption>> LoadPosOptionsAsync(IDbConnection conn,
@@ -122,7 +122,7 @@ public static class PaymentMethodAvailability
     }
 
     /// <summary>
-    /// cloud-presence Phase C / codebase-review #333: fail-closed check that each selected
+    /// fail-closed check that each selected
     /// payment channel's kod is one the owner actually offers. <paramref name="legs"/> are
     /// (behavior class, selected kod — null/blank when the leg has none) pairs: a posted kod must
     /// (1) be a known method, (2) be active, (3) be POS-visible, and (4) actually be the class

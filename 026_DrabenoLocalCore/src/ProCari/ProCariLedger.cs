@@ -6,9 +6,9 @@ using Drabeno.LocalCore.Domain;
 namespace Drabeno.LocalCore.ProCari;
 
 /// <summary>
-/// PRO-CARİ Phase A8 §18.3 — immutable event ledger. This is the SINGLE SOURCE
+/// PRO-CARİ — immutable event ledger. This is the SINGLE SOURCE
 /// of every Pro Cari influence: discount, order count, total spend. The UI
-/// never stores derived counters; progress (§16.3) is recomputed by summing
+/// never stores derived counters; progress is recomputed by summing
 /// ledger rows filtered to non-void SOURCE SALES.
 /// <para>
 /// Idempotency is the whole game: event ids / void ids / return ids all derive

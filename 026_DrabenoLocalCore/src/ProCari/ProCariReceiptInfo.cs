@@ -6,10 +6,10 @@ using Drabeno.Primitives;
 namespace Drabeno.LocalCore.ProCari;
 
 /// <summary>
-/// PRO-CARİ Slice 3 — the receipt's optional Pro Cari block. Built
+/// PRO-CARİ — the receipt's optional Pro Cari block. Built
 /// ONLY from the snapshotted columns of completion/return/suspension
 /// rows, so a reprint is immutable after a later rule or era change
-/// (§4 snapshot discipline; §22 rendering). Returns null to omit the
+/// (snapshot discipline; rendering). Returns null to omit the
 /// block entirely — plain receipts stay byte-identical.
 /// </summary>
 public static class ProCariReceiptInfo
@@ -30,7 +30,7 @@ public static class ProCariReceiptInfo
 
         // Stays null on reprints, so a reprint depends only on the snapshot.
         string? next = null;
-        // Next-level line rules (§16.4): a FRESH view, never the
+        // Next-level line rules: a FRESH view, never the
         // snapshotted "projected"; shown only for models other than fixed
         // and order-amount tiered, and only while the CURRENT rule is still
         // this rule and its current level differs from what applied.

@@ -94,7 +94,7 @@ public static class SalesListEndpointRouteBuilderExtensions
         {
             var scope = AuthenticatedScope.From(http.User);
             var sale = await returns.GetSaleAsync(saleId, scope, ct);
-            // KOD-6 e-Belge (F4): zarf + event'lerden tek-zarf özeti — read-side, kopya yok; e-Belge
+            // e-Belge: zarf + event'lerden tek-zarf özeti — read-side, kopya yok; e-Belge
             // yoksa NULL.
             var summary = await eInvoiceDocs.GetSummaryAsync(scope.TenantId, sale.SaleId, ct);
             // Without an e-invoice summary the sale is returned as loaded.

@@ -116,7 +116,7 @@ SELECT id AS "Id", name AS "Name", unit AS "Unit", purchase_price AS "PurchasePr
                 return StockMovementCoreResult.Fail("INVALID_STOCK_COST", "Stok hareketi maliyeti desteklenen aralığın dışında.");
             }
 
-            // AC-2.2.B.3.14b — cap mirrors edge/branch.
+            // cap mirrors edge/branch.
             if (movementType == "PURCHASE_RETURN") {
                 // PURCHASE rows are positive and PURCHASE_RETURN rows negative, so the sum is the
                 // net purchased quantity across all variants. For example, 10 bought and 3
@@ -140,7 +140,7 @@ SELECT COALESCE(SUM(quantity), 0) FROM stock_movements
             // negative-stock check and the audit.
             var newQuantity = await GetStockQuantityAsync(conn, tx, scope, warehouseId, productId, ct, "");
 
-            // AC-2.2.B.8.6 — Phase 4.8 negative-stock policy.
+            // negative-stock policy.
             bool stockWarning = false;
             // Any movement that ends below zero is checked, including one that raises stock from
             // -5 to -2. BLOCK and MANAGER_PIN both reject here. Any other mode commits, and only

@@ -8,7 +8,7 @@ using Drabeno.LocalCore.Features.Reports.Models;
 namespace Drabeno.LocalCore.Features.Reports;
 
 /// <summary>
-/// RDR-002A + EXP-001: rapor bağlamını (işletme/şube/kasa/kasiyer isimleri, şube saat dilimi)
+/// rapor bağlamını (işletme/şube/kasa/kasiyer isimleri, şube saat dilimi)
 /// toplar ve rapora eklenecek bilgilendirme uyarılarını hazırlar.
 /// </summary>
 public static class ReportContextBuilder

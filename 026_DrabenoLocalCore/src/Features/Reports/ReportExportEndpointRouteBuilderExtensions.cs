@@ -12,7 +12,7 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace Drabeno.LocalCore.Features.Reports;
 
-/// <summary>EXP-001: detaylı rapor Excel/Word/PDF dışa aktarma API.</summary>
+/// <summary>detaylı rapor Excel/Word/PDF dışa aktarma API.</summary>
 public static class ReportExportEndpointRouteBuilderExtensions
 {
     /// <summary>

@@ -7,13 +7,13 @@ using Microsoft.AspNetCore.Mvc;
 namespace Drabeno.LocalCore.Features.Reports;
 
 /// <summary>
-/// RDR-002A: query string'i doğrulayıp kapsamları bağlı kullanıcıya göre netleştirir.
+/// query string'i doğrulayıp kapsamları bağlı kullanıcıya göre netleştirir.
 /// <c>branchId</c> bağlı kullanıcının şubesiyle eşleşmiyorsa 403 döner.
 /// </summary>
 public static class ReportFilterParser
 {
     /// <summary>
-    /// EXP-001: <c>terminalId=all</c> "Tüm kasalar" — kasa filtresi uygulanmaz;
+    /// <c>terminalId=all</c> "Tüm kasalar" — kasa filtresi uygulanmaz;
     /// şube görüntüleme yetkisi gerekir.
     /// </summary>
     public const string AllTerminals = "all";
@@ -67,7 +67,7 @@ public static class ReportFilterParser
             return Forbidden("Bu şubeye ait rapor görüntüleme yetkiniz yok.", code: "REPORT_SCOPE_FORBIDDEN");
         }
 
-        // RDR-002A-HOTFIX: bağlı kasa varsayılan ve tek başına raporlanan kapsamdır;
+        // bağlı kasa varsayılan ve tek başına raporlanan kapsamdır;
         // diğer kasalar yalnızca explicit + yetkili seçimle istenebilir.
         string? parsedTerminalId;
         // The match ignores case and surrounding spaces, so " ALL" also selects all terminals. It

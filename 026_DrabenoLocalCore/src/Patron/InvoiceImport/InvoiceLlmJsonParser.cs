@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace Drabeno.LocalCore.Patron.InvoiceImport;
 
 /// <summary>
-/// Parses the locked LLM JSON schema (spec Section 6) into an <see cref="InvoiceExtractionResult"/>. Tolerant:
+/// Parses the locked LLM JSON schema into an <see cref="InvoiceExtractionResult"/>. Tolerant:
 /// tries decimal first then a comma-as-decimal fallback for quantity/unit_price/line_total. Returns
 /// <c>null</c> when the payload is unusable (the provider then says "kalem çıkarılamadı").
 /// </summary>

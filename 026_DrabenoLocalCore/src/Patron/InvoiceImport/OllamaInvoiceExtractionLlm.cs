@@ -5,9 +5,9 @@ using Microsoft.Extensions.Logging;
 namespace Drabeno.LocalCore.Patron.InvoiceImport;
 
 /// <summary>
-/// Invoice-specialised wrapper over Ollama <c>/api/chat</c> (spec Section 6). Non-throwing by contract
+/// Invoice-specialised wrapper over Ollama <c>/api/chat</c>. Non-throwing by contract
 /// (mirrors <c>OllamaChatService</c>): any HTTP/connection/parse failure resolves to <c>null</c> so the
-/// provider layer degrades to a clean, Turkish "follow-up", never a 500 (spec Section 9).
+/// provider layer degrades to a clean, Turkish "follow-up", never a 500.
 /// </summary>
 public sealed class OllamaInvoiceExtractionLlm : IInvoiceExtractionLlm
 {
@@ -76,7 +76,7 @@ public sealed class OllamaInvoiceExtractionLlm : IInvoiceExtractionLlm
             },
         }, ct);
 
-    // messages is a FRESH one-shot list per call — never an accumulating conversation (spec Section 6).
+    // messages is a FRESH one-shot list per call — never an accumulating conversation.
     private async Task<string?> ChatAsync(string model, object[] messages, CancellationToken ct)
     {
         try
@@ -92,7 +92,7 @@ public sealed class OllamaInvoiceExtractionLlm : IInvoiceExtractionLlm
             {
                 model,
                 stream = false,
-                format = "json", // grammar-constraint the JSON (spec Section 6)
+                format = "json", // grammar-constraint the JSON
                 options = new { temperature = _options.Temperature, num_ctx = _options.NumCtx },
                 messages,
             };

@@ -5,9 +5,9 @@ using UglyToad.PdfPig;
 namespace Drabeno.LocalCore.Patron.InvoiceImport;
 
 /// <summary>
-/// PDF supplier-invoice extractor: PdfPig text extraction → Ollama structuring (spec Section 6, PDF tier).
+/// PDF supplier-invoice extractor: PdfPig text extraction → Ollama structuring (PDF tier).
 /// No rendering pipeline, no OCR — a scanned/image PDF yields no/low text and routes the operator to photo
-/// upload with a clean "follow-up" message instead of a crash (spec Section 9).
+/// upload with a clean "follow-up" message instead of a crash.
 /// </summary>
 public sealed class PdfTextInvoiceProvider : IInvoiceExtractionProvider
 {
@@ -76,7 +76,7 @@ public sealed class PdfTextInvoiceProvider : IInvoiceExtractionProvider
         // photo path before any model call is made.
         if (string.IsNullOrWhiteSpace(text) || text.Trim().Length < 20)
         {
-            // Scanned/low-text PDF — telling the operator is the fallback (spec Section 9); no render pipeline.
+            // Scanned/low-text PDF — telling the operator is the fallback; no render pipeline.
             return InvoiceExtractionProviderResult.Fail("PDF_NO_TEXT",
                 "Bu PDF'te metin bulunamadı (taranmış/görüntü olabilir). Fotoğraf yükleyerek deneyin.");
         }

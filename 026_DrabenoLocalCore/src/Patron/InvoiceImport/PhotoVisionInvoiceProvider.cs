@@ -5,8 +5,8 @@ namespace Drabeno.LocalCore.Patron.InvoiceImport;
 
 /// <summary>
 /// Photo supplier-invoice extractor: downscale → local Ollama vision/multimodal model → same locked structuring
-/// prompt as the PDF tier (spec Section 6, photo tier). Every failure (low confidence, unreadable, no lines,
-/// LLM down, disabled) returns a clean, actionable Turkish result — never a 500 (spec Section 9).
+/// prompt as the PDF tier (photo tier). Every failure (low confidence, unreadable, no lines,
+/// LLM down, disabled) returns a clean, actionable Turkish result — never a 500.
 /// </summary>
 public sealed class PhotoVisionInvoiceProvider : IInvoiceExtractionProvider
 {

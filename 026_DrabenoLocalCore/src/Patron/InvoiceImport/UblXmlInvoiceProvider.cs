@@ -6,7 +6,7 @@ using System.Xml.Linq;
 namespace Drabeno.LocalCore.Patron.InvoiceImport;
 
 /// <summary>
-/// Primary, confident e-Fatura/e-Arşiv Türkiye/UBL-TR extractor (spec Section 4). Parses the XML namespaces
+/// Primary, confident e-Fatura/e-Arşiv Türkiye/UBL-TR extractor. Parses the XML namespaces
 /// correctly, extracts every InvoiceLine (name, qty+unitCode, price, line+KDV totals), supplier VKN and KDV
 /// rate. Rejects DTD/external entities (XXE / entity-expansion guard); never logs supplier PII (Section 8).
 /// </summary>
@@ -44,7 +44,7 @@ public sealed class UblXmlInvoiceProvider : IInvoiceExtractionProvider
         return LooksLikeXml(sniff);
     }
 
-    // First non-whitespace/BOM byte is '<' — typical of an XML payload (spec Section 4 sniff).
+    // First non-whitespace/BOM byte is '<' — typical of an XML payload (sniff).
     private static bool LooksLikeXml(ReadOnlySpan<byte> sniff)
     {
         var i = 0;
@@ -127,7 +127,7 @@ public sealed class UblXmlInvoiceProvider : IInvoiceExtractionProvider
         }
         catch (OverflowException)
         {
-            // A malicious/odd amount beyond decimal range — reject cleanly, never crash (spec Section 5).
+            // A malicious/odd amount beyond decimal range — reject cleanly, never crash.
             return Task.FromResult(InvoiceExtractionProviderResult.Fail("VALUE_TOO_LARGE",
                 "Faturadaki miktar ya da tutar çok büyük; dosyayı kontrol edin."));
         }
@@ -227,9 +227,9 @@ public sealed class UblXmlInvoiceProvider : IInvoiceExtractionProvider
         return decimal.TryParse(v.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out var cma) ? cma : 0m;
     }
 
-    /// <summary>Lira decimal → int minor units (round HALF_UP; no floats for money — spec Section 1).</summary>
+    /// <summary>Lira decimal → int minor units (round HALF_UP; no floats for money).</summary>
     private static long Money(XElement? el) => (long)Math.Round(Decimal(el) * 100m, MidpointRounding.AwayFromZero);
 
-    /// <summary>Invoice quantity (up to 3dp) → int scaled (×1000), spec Section 3.</summary>
+    /// <summary>Invoice quantity (up to 3dp) → int scaled (×1000).</summary>
     private static long ScaleQuantity(decimal qty) => (long)Math.Round(qty * 1000m, MidpointRounding.AwayFromZero);
 }

@@ -19,7 +19,7 @@ namespace Drabeno.LocalCore.Patron.StockAi;
 /// </summary>
 public sealed class StockAiExtractor
 {
-    // Phase 4: classifier-friendly prompt. Strict JSON; no SQL anywhere in it.
+    // classifier-friendly prompt. Strict JSON; no SQL anywhere in it.
     public const string SystemPrompt =
         """
         Sen DrabenoPOS Stok Asistanısın. Görevin kullanıcının Türkçe cümlesinden SADECE stok girişi
@@ -175,7 +175,7 @@ public sealed class StockAiExtractor
         @"\b(iptal|vazge[cç]tim|vazge[cç]|bo[sş]ver|bo[sş] ver|yapma|istemiyorum|dur)\b",
         System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
-    // Phase 4: stock-OUT keywords. When present, the result is classified
+    // stock-OUT keywords. When present, the result is classified
     // STOCK_OUT even if a STOCK_IN keyword also appears.
     private static readonly System.Text.RegularExpressions.Regex OutWords = new(
         @"\b(fire|zayi|zayii|zayil|bozuldu|bozuk|k[ıi]r[ıi]ld[ıi]|d[öo]k[üu]ld[üu]|att[ıi]m|[cç][öo]pe|imha|[cç][üu]r[üu]d[üu]|son kullanma|skt|miad[ıi])\b",
@@ -214,7 +214,7 @@ public sealed class StockAiExtractor
         if (CancelWords.IsMatch(text))
             return new(null, null, null, true, "CANCEL");
 
-        // Phase 4: classify the intent up front so unit/qty/product extraction
+        // classify the intent up front so unit/qty/product extraction
         // still runs but the result carries the correct STOCK_IN / STOCK_OUT.
         var intent = OutWords.IsMatch(text) ? "STOCK_OUT" : "STOCK_IN";
 

@@ -6,7 +6,7 @@ using Drabeno.Reporting.Export;
 namespace Drabeno.LocalCore.Features.Reports.Queries;
 
 /// <summary>
-/// §8.9 — tahsilat kırılımı: yöntem sınıfı altında <em>effective yöntem kodu</em>
+/// tahsilat kırılımı: yöntem sınıfı altında <em>effective yöntem kodu</em>
 /// (<c>sp.kod</c>) ile alt kırılım; adlar <c>odeme_yontemleri</c> kataloğundan.
 /// İade tarafında kod, aynı yöntemdeki orijinal ödeme satırının kodudur.
 /// </summary>

@@ -1,14 +1,14 @@
 namespace Drabeno.LocalCore.Features.Reports.Unified;
 
 /// <summary>
-/// Birleşik raporun rol bazlı görünümü (manager-canary §11):
+/// Birleşik raporun rol bazlı görünümü:
 /// gider, online ve kârlılık bölümlerini yetkisiz kullanıcıdan saklar;
 /// API aynı şekilde filtreler — yazdırma API'yi atlamamalı.
-/// §15: güvenlik reddi rapor dosyasında "Veri yok" diye yazmaz.
+/// güvenlik reddi rapor dosyasında "Veri yok" diye yazmaz.
 /// </summary>
 public static class UnifiedReportAccess
 {
-    /// <summary>Bölüm → onu gören ana yetki (§2'deki mevcut sözleşmelerle).</summary>
+    /// <summary>Bölüm → onu gören ana yetki (mevcut sözleşmelerle).</summary>
     public static readonly IReadOnlyDictionary<string, string> SectionPermissions =
         new Dictionary<string, string>(StringComparer.Ordinal)
         {
@@ -17,7 +17,7 @@ public static class UnifiedReportAccess
             ["profitability"] = "cost.view",
         };
 
-    /// <summary>KPI → onu gören ana yetki (§2).</summary>
+    /// <summary>KPI → onu gören ana yetki.</summary>
     public static readonly IReadOnlyDictionary<string, string> KpiPermissions =
         new Dictionary<string, string>(StringComparer.Ordinal)
         {

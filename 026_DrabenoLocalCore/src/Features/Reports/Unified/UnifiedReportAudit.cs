@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 namespace Drabeno.LocalCore.Features.Reports.Unified;
 
 /// <summary>
-/// Denetim olayı adları (manager-canary §11): her üretim/yazdırma/dışa aktarma
+/// Denetim olayı adları: her üretim/yazdırma/dışa aktarma
 /// olayı bir denetim kaydına düşer. <c>report.unified.print_failed</c> başarısız
 /// yazdırmanın izidir.
 /// </summary>

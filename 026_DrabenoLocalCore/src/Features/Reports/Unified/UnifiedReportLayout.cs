@@ -1,7 +1,7 @@
 namespace Drabeno.LocalCore.Features.Reports.Unified;
 
 /// <summary>
-/// Bayi profilinin/özellik bayraklarının rapora etkisi (manager-canary §10):
+/// Bayi profilinin/özellik bayraklarının rapora etkisi:
 /// restoran adisyonları, paket servis ve online modül bayrakları.
 /// </summary>
 public sealed record UnifiedReportLayout(bool RestaurantChecks, bool PackageService, bool OnlineModule)

@@ -1,7 +1,7 @@
 namespace Drabeno.LocalCore.Features.Reports.Unified;
 
 /// <summary>
-/// Talebin kimliği (manager-canary §11): görünürlük ve raporun "kim aldı"
+/// Talebin kimliği: görünürlük ve raporun "kim aldı"
 /// damgası. <c>Has</c> bir callback: rapor, kullanıcı/cihaz detayını
 /// bilmeden içeriğini görünürlüğe göre filtreler.
 /// </summary>
