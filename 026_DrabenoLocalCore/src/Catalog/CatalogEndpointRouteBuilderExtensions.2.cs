@@ -260,8 +260,8 @@ public static partial class CatalogEndpointRouteBuilderExtensions
                 productId, "", PriceScopeBranch,
                 PatronBulkPriceKindSale,
                 current.BasePrice, newSalePriceMinor, null, PriceSourcePatron, now, ct);
-            // §F4.3: satış (branch) fiyatı değişti → o şubenin raf etiket terazisine yeniden senkron
-            // (purchase değişince değişmez; §F4.4 "purchase not synced"). Aynı tx.
+            // satış (branch) fiyatı değişti → o şubenin raf etiket terazisine yeniden senkron
+            // (purchase değişince değişmez; "purchase not synced"). Aynı tx.
             await ScaleSyncHooks.EnqueueFullSyncForProductsAsync(
                 conn, tx, scope.TenantId, scope.BranchId, new[] { productId }, scope.UserId, now, ct);
 

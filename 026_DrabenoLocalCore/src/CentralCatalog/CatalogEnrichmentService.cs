@@ -9,7 +9,7 @@ using Drabeno.LocalCore.Infrastructure;
 
 namespace Drabeno.LocalCore.CentralCatalog;
 
-/// <summary>Merkezi katalogda duzenlenen urunlerin kayit defterine yansitilmasi (docs/14 §7).</summary>
+/// <summary>Merkezi katalogda duzenlenen urunlerin kayit defterine yansitilmasi.</summary>
 public sealed class CatalogEnrichmentService
 {
     /// <summary>Merkezin izin verdigi azami sayfa boyutu (central-core <c>CentralCatalogService.MaxPageSize</c>).</summary>
@@ -17,7 +17,7 @@ public sealed class CatalogEnrichmentService
     public const string CursorKey = "enrichment_last_version";
     public const string UnlinkedWatermarkKey = "enrichment_unlinked_since";
 
-    /// <summary>Bagsiz urun taramasinda merkeze tek istekte gonderilen azami barkod sayisi (gunluk plan-aa §11.2 b).</summary>
+    /// <summary>Bagsiz urun taramasinda merkeze tek istekte gonderilen azami barkod sayisi.</summary>
     public const int UnlinkedBatch = 500;
 
     private readonly IDbConnectionFactory _factory;
@@ -94,7 +94,7 @@ public sealed class CatalogEnrichmentService
                 pages, totals.Changes, totals.Matched, totals.Linked, totals.Filled, totals.Suggested, since);
         }
 
-        // Bagsiz urunler (gunluk plan-aa gorev 11).
+        // Bagsiz urunler.
         var unlinkedTally = await EnrichUnlinkedCoreAsync(conn, tenantId, ct, ignoreWatermark: false, maxProducts: 5000);
 
         return new RunOutcome(
@@ -110,7 +110,7 @@ public sealed class CatalogEnrichmentService
 
     /// <summary>
     /// Merkezi katalogdan henuz baglanmamis (<c>central_product_id IS NULL</c>) urunleri, barkodlariyla
-    /// merkezde arayip eslestirir (gunluk plan-aa §11.7). Gelen satirlardan yalnizca aday urunlere ait
+    /// merkezde arayip eslestirir. Gelen satirlardan yalnizca aday urunlere ait
     /// olanlar islenir.
     ///
     /// <para><paramref name="ignoreWatermark"/>: filigran yok sayilir, tum bagsiz urunler taranir ve
@@ -217,7 +217,7 @@ public sealed class CatalogEnrichmentService
     }
 
     /// <summary>Filigranin ardindan (<see cref="UnlinkedWatermarkKey"/>) <c>central_product_id</c>'si olmayan,
-    /// barkod satiri bulunan aday urunler (gunluk plan-aa §11.2 b).</summary>
+    /// barkod satiri bulunan aday urunler.</summary>
     private static string UnlinkedSql(SqlDialect dialect) => $@"SELECT p.id AS ProductId, b.barcode AS Barcode, {dialect.TimestampAsText("p.created_at")} AS CreatedAt
   FROM products p
   JOIN product_barcodes b ON b.product_id = p.id AND b.deleted_at IS NULL AND (b.variant_id IS NULL OR b.variant_id = '')
@@ -226,7 +226,7 @@ public sealed class CatalogEnrichmentService
  ORDER BY p.created_at, p.id
  LIMIT @Limit";
 
-    /// <summary>Bir urunun barkodlarini merkezde arayip tek hedefi zenginlestirir (A.3.2 tetikleyici, docs/14 §5.4).</summary>
+    /// <summary>Bir urunun barkodlarini merkezde arayip tek hedefi zenginlestirir.</summary>
     public async Task<RunOutcome> EnrichProductAsync(string tenantId, string productId, CancellationToken ct)
     {
         using var conn = _factory.Create();
@@ -253,7 +253,7 @@ public sealed class CatalogEnrichmentService
     }
 
     /// <summary>Degisiklikleri eslestirip urun basina bir islem icinde uygular. <paramref name="onlyProductIds"/>
-    /// verildiginde yalnizca bu urunlere ait satirlar islenir (plan-merkezi §5.9).</summary>
+    /// verildiginde yalnizca bu urunlere ait satirlar islenir.</summary>
     private async Task ApplyChangesAsync(IDbConnection conn, string tenantId, IReadOnlyList<CentralCatalogChange> changes, Counters totals, CancellationToken ct, ISet<string>? onlyProductIds = null)
     {
         // When the same barcode appears more than once in the list, the later entry wins. Every
@@ -344,7 +344,7 @@ public sealed class CatalogEnrichmentService
                     productMutated = true;
                 }
 
-                // docs/14 §7.3: pakette katsayı boş ise merkezdeki net miktar → pack_size (1000 = Drabeno varsayılanı)
+                // pakette katsayı boş ise merkezdeki net miktar → pack_size (1000 = Drabeno varsayılanı)
                 foreach (var detail in productGroup.Where(m => m.IsPrimary == 0 && m.PackSize == 1000))
                 {
                     if (byBarcode[detail.Barcode].PackageQuantity is { } packageQuantity

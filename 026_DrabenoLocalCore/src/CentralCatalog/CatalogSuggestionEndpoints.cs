@@ -9,9 +9,9 @@ using Drabeno.LocalCore.Data;
 namespace Drabeno.LocalCore.CentralCatalog;
 
 /// <summary>
-/// Yerel katalog önerileri (SPEC §11.6): liste, apply, dismiss.
+/// Yerel katalog önerileri: liste, apply, dismiss.
 /// Yalnız shape uyumlu alanlar uygulanır.
-/// Uygulama = ürün alanını değiştirip ürün olayı üretme (SPEC §10.3) + öneriyi APPLIED yapma, tek
+/// Uygulama = ürün alanını değiştirip ürün olayı üretme + öneriyi APPLIED yapma, tek
 /// transaction'da; OCC row_version sayacı yine birebir toplanır.
 /// </summary>
 public static class CatalogSuggestionEndpoints

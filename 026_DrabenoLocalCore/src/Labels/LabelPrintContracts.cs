@@ -1,7 +1,7 @@
 namespace Drabeno.LocalCore.Labels;
 
 /// <summary>
-/// 批次欄位範本：根單與所有 items 共用的可選欄位集合（LP-04）。
+/// 批次欄位範本：根單與所有 items 共用的可選欄位集合。
 /// 對應 POST HTTP request body 的 `batch` 區塊。
 /// </summary>
 public sealed record LabelPrintBatchFields(
@@ -87,7 +87,7 @@ internal sealed class LabelPrintJobItemRow
     public int      FailedCopies    { get; set; }
     public string   Status          { get; set; } = string.Empty;
     public string?  Error           { get; set; }
-    // LP-04 批次欄位（全 nullable）
+    // 批次欄位（全 nullable）
     public string?  ProductionDate       { get; set; }
     public string?  PackagingDate        { get; set; }
     /// <summary>

@@ -7,8 +7,7 @@ using Drabeno.LocalCore.Labels.SaleLabels;
 namespace Drabeno.LocalCore.Labels;
 
 /// <summary>
-/// Stock system template seed. Source of truth: the catalog design pack
-/// (<c>docs/superpowers/label-templates/drabeno-label-template-catalog-pack</c>) — 13 production
+/// Stock system template seed. Source of truth: the catalog design pack — 13 production
 /// templates. Kept in code (not a SQL migration) so the stock set can evolve at runtime exactly
 /// like the reference catalogs (tax rates, laws); <see cref="EnsureForTenantAsync"/> runs at
 /// tenant setup and on server start for existing tenants. Matching is by (TemplateType, Name),

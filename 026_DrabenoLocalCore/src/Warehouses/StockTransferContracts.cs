@@ -7,7 +7,7 @@ namespace Drabeno.LocalCore.Warehouses;
 public sealed record CreateStockTransferLineRequest(string ProductId, string VariantId, long Quantity);
 
 /// <summary>
-/// Create stock transfer, for one of the three kinds (api.md §5.3):
+/// Create stock transfer, for one of the three kinds:
 /// WAREHOUSE = warehouse→warehouse at the same branch, BRANCH = branch→separate-branch warehouse,
 /// TRANSIT = out to a transit warehouse (kept as an internal transit row).
 /// The transfer is anchored at the <i>source</i> warehouse and
@@ -24,10 +24,10 @@ public sealed record CreateStockTransferRequest(
 /// <summary>Optional `receivedQuantity` per line; null keeps the shipped quantity.</summary>
 public sealed record ReceiveStockTransferLineRequest(string LineId, long? ReceivedQuantity);
 
-/// <summary>Receive a shipped stock transfer into its destination warehouse, quantity-based (api.md §5.4).</summary>
+/// <summary>Receive a shipped stock transfer into its destination warehouse, quantity-based.</summary>
 public sealed record ReceiveStockTransferRequest(List<ReceiveStockTransferLineRequest>? Lines, string? Note);
 
-/// <summary>Cancel a stock transfer — draft only; a shipped one is received instead (api.md §5.5).</summary>
+/// <summary>Cancel a stock transfer — draft only; a shipped one is received instead.</summary>
 public sealed record CancelStockTransferRequest(string Reason);
 
 // --- Row shapes for the keyset Dapper reads: mutable classes with a public parameterless constructor

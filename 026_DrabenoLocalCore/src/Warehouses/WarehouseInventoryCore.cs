@@ -3,9 +3,9 @@ using System.Text.Json;
 namespace Drabeno.LocalCore.Warehouses;
 
 /// <summary>
-/// Stable status vocabulary for stock transfers (CLAUDE.md §18.3), mirroring InvoiceStatus.
+/// Stable status vocabulary for stock transfers, mirroring InvoiceStatus.
 /// Transfers move stock between storage locations WITHOUT changing the total cost of the
-/// system: an open transfer creates transit records (CLAUDE.md §18.9) so the moved quantity
+/// system: an open transfer creates transit records so the moved quantity
 /// exists exactly once while in transit.
 /// </summary>
 public static class StockTransferStatus
@@ -26,7 +26,7 @@ public static class StockTransferStatus
 
 /// <summary>Stock transfer direction. Whole-warehouse transfers are included in the FREE
 /// basic phase; inter-branch transfers require the Multi-Branch Inventory License
-/// (CLAUDE.md §18.3). Entitlement enforcement lives with the transport layer — NEVER here.</summary>
+/// Entitlement enforcement lives with the transport layer — NEVER here.</summary>
 public static class StockTransferKind
 {
     public const string Warehouse = "WAREHOUSE";
@@ -38,7 +38,7 @@ public static class StockTransferKind
 }
 
 /// <summary>
-/// Status vocabulary for the physical stock-count / cycle-count module (CLAUDE.md §18.4).
+/// Status vocabulary for the physical stock-count / cycle-count module.
 /// Lifecycle: Draft → (Freeze) → Frozen → (Approve) → Approved → (Apply) → Applied,
 /// with Draft/Frozen → Cancelled. Approved/Applied counts are entitlement-gated to
 /// Multi-Branch Inventory; Draft/Frozen counts are included in the FREE phase.
@@ -52,15 +52,14 @@ public static class StockCountStatus
     public const string Cancelled = "CANCELLED";
 
     /// <summary>A count whose controlled transition was blocked because WAREHOUSE_INVENTORY
-    /// is no longer entitled — visible, never silently discarded (CLAUDE.md §18.5 pattern,
-    /// §20.2 §3; rule 9). Added iteration 46.</summary>
+    /// is no longer entitled — visible, never silently discarded.</summary>
     public const string LockedNoLicense = "LOCKED_NO_LICENSE";
 }
 
 /// <summary>Stable failure vocabulary shared by the warehouse-inventory HTTP proxy and
-/// CLI — added iteration 46. The proxy maps it to an HTTP status + the documented
+/// CLI. The proxy maps it to an HTTP status + the documented
 /// {success:false, errorCode=inventoryCoreErrorCode(kind), message} envelope
-/// (docs/API_CONTRACTS.md), so its external error shapes are unchanged.</summary>
+/// so its external error shapes are unchanged.</summary>
 public enum InventoryCoreFailureKind
 {
     /// <summary>

@@ -192,7 +192,7 @@ public sealed class CommandProcessor
         // handler runs.
         var ctx = new CommandContext(command, payload, scope, Connection: null, Transaction: null, now);
 
-        // expectedVersion zorunluluğu (05 §5 #4)
+        // expectedVersion zorunluluğu
         if (handler.RequiresExpectedVersion && ctx.ExpectedVersion is null)
             return Fail(CommandOutcome.Failed("MISSING_EXPECTED_VERSION", "expectedVersion zorunlu (05 §5 #4).", false));
 

@@ -1,7 +1,7 @@
 namespace Drabeno.LocalCore.Labels.SaleLabels;
 
 /// <summary>
-/// Fiş etiketleri §Q/3 + Q2/6: builds the completed-sale label list.
+/// Fiş etiketleri: builds the completed-sale label list.
 /// Modes: PER_LINE (default — one label per sale line, its total) and
 /// PER_UNIT (each whole-unit countable piece of a ≥2 line gets its own
 /// label with the exact rounded share; kg lines and 1 x picks stay one

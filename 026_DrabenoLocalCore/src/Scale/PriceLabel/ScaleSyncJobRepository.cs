@@ -5,7 +5,7 @@ using Drabeno.LocalCore.Domain;
 namespace Drabeno.LocalCore.Scale.PriceLabel;
 
 /// <summary>
-/// plan.md §10.2 后台队列 — scale_sync_jobs / scale_sync_attempts 的数据访问。
+/// 后台队列 — scale_sync_jobs / scale_sync_attempts 的数据访问。
 /// </summary>
 public sealed class ScaleSyncJobRepository
 {
@@ -82,7 +82,7 @@ public sealed class ScaleSyncJobRepository
     }
 
     /// <summary>
-    /// plan.md §10.2 PeekAsync：非原子读取指定作业的当前状态。
+    /// PeekAsync：非原子读取指定作业的当前状态。
     /// 用于 Worker 执行前检查作业是否被取消或删除。
     /// </summary>
     public async Task<ScaleSyncJobRow?> PeekAsync(string jobId, CancellationToken ct)
@@ -221,7 +221,7 @@ public sealed class ScaleSyncJobRepository
     }
 
     /// <summary>
-    /// plan.md §10.2 上次成功 payloadHash 去重取基线：
+    /// 上次成功 payloadHash 去重取基线：
     /// 同一商品最近一次 SUCCESS 任务的 payloadHash；用于决定设备是否需要再收到一次下载。
     /// </summary>
     public async Task<string?> LastSuccessHashAsync(string scaleId, string productId, CancellationToken ct)
