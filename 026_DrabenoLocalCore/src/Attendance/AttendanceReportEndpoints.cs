@@ -6,9 +6,9 @@ using Drabeno.LocalCore.Data;
 namespace Drabeno.LocalCore.Attendance;
 
 /// <summary>
-/// Faz 23A.1 Madde 6-7 — nakit puantaj raporları (tamamı okuma, idempotent).
+/// nakit puantaj raporları (tamamı okuma, idempotent).
 /// Günlük / aylık / tipli liste + Excel-açılabilir CSV. Tüm sorgular işletme
-/// (tenant_id) ile izole. Madde 5: BreakTrackingEnabled cevapta.
+/// (tenant_id) ile izole. BreakTrackingEnabled cevapta.
 /// Para birimi / ödeme / brüt-maaş yok.
 /// </summary>
 public static class AttendanceReportEndpoints

@@ -11,7 +11,7 @@ using Microsoft.Data.Sqlite;
 namespace Drabeno.LocalCore.Attendance;
 
 /// <summary>
-/// PIN ile personel takibi iş kuralları (tasarım §14–§17, §28.2).
+/// PIN ile personel takibi iş kuralları.
 /// Identify → tüm etkinlik/PIN kontrolleri mutate ile aynı provider yolundan geçer.
 /// </summary>
 public sealed class AttendanceService
@@ -320,7 +320,7 @@ VALUES
                 return AttendanceResult.Conflict(
                     "ON_BREAK", "Şu anda moladasınız. Önce molayı bitirmeniz gerekiyor.");
 
-            // §16.6: açık molayı kapat, etkinlik kaydet, sonra çıkış hesapla.
+            // açık molayı kapat, etkinlik kaydet, sonra çıkış hesapla.
             await CloseOpenBreakAsync(conn, tx, open.Id, now, ct);
             await InsertEventAsync(conn, tx, scope, emp.Id, open.Id, "BREAK_END", now, req, anomaly, ct);
         }
@@ -500,7 +500,7 @@ VALUES
         var now = _clock.GetUtcNow();
         var state = open?.WorkState ?? "OFF_WORK";
 
-        // allowedActions UI durumundan türetilir (§16.7).
+        // allowedActions UI durumundan türetilir.
         var actions = state switch
         {
             // Mola takibi kapalıysa mola düğmesi gösterilmez.
@@ -537,7 +537,7 @@ VALUES
             if (netMinutes < 0) netMinutes = 0;
         }
 
-        // §18: vardiya saatleri (varsa) → ekranda "08:00–17:00" gösterimi.
+        // vardiya saatleri (varsa) → ekranda "08:00–17:00" gösterimi.
         string? plannedStart = null, plannedEnd = null;
         if (open?.EmployeeShiftId is not null)
         {
@@ -587,7 +587,7 @@ VALUES
  ORDER BY event_time DESC LIMIT 1",
             new { T = tenantId, E = employeeId }, transaction: tx, cancellationToken: ct));
 
-    /// <summary>§17.6: istemci ≠ sunucu ise veya bir önceki olaydan önce → anomali.</summary>
+    /// <summary>istemci ≠ sunucu ise veya bir önceki olaydan önce → anomali.</summary>
     private static bool ComputeAnomaly(string? lastEventIso, DateTimeOffset now, string? deviceTimeIso)
     {
         // The action is anomalous if the server clock is earlier than the employee's last
@@ -640,7 +640,7 @@ VALUES
         IDbConnection conn, IDbTransaction tx, AuthenticatedScope scope, DateTimeOffset now,
         CancellationToken ct)
     {
-        // KIOSK header'ına referans veren personel terminali (FK için zorunlu satır, §8.1).
+        // KIOSK header'ına referans veren personel terminali (FK için zorunlu satır).
         return conn.ExecuteAsync(new CommandDefinition(
 @"INSERT INTO staff_terminals (id, tenant_id, branch_id, name, terminal_type, is_active, last_seen_at, created_at, updated_at)
 VALUES (@Id, @Tenant, @Branch,
@@ -668,7 +668,7 @@ ON CONFLICT (id) DO UPDATE SET last_seen_at=excluded.last_seen_at, updated_at=ex
             "UPDATE attendance_sessions SET work_state=@S, updated_at=@Now, row_version=row_version+1 WHERE id=@Id",
             new { S = state, Now = now, Id = sessionId }, transaction: tx, cancellationToken: ct));
 
-    /// <summary>Açık molayı kapatır ve süresini dakika olarak yazar (§16.8).</summary>
+    /// <summary>Açık molayı kapatır ve süresini dakika olarak yazar.</summary>
     private static async Task CloseOpenBreakAsync(
         IDbConnection conn, IDbTransaction tx, string sessionId, DateTimeOffset now,
         CancellationToken ct, string? endEventId = null)

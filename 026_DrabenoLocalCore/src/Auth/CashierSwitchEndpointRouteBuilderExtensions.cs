@@ -12,8 +12,8 @@ using Microsoft.Extensions.Logging;
 namespace Drabeno.LocalCore.Auth;
 
 /// <summary>
-/// #32 MVP — same-terminal cashier switching.
-/// #33 follow-up — terminal logout screen'deki cashier listesi için anon list endpoint.
+/// same-terminal cashier switching.
+/// terminal logout screen'deki cashier listesi için anon list endpoint.
 /// </summary>
 public static class CashierSwitchEndpointRouteBuilderExtensions
 {
@@ -28,11 +28,11 @@ public static class CashierSwitchEndpointRouteBuilderExtensions
         // Vardiyayı kapat; şubede açık vardiya kalmadıysa online platformları gün sonu için kapat.
         app.MapPost("/pos/shift/close", CloseShiftAsync).RequireAuthorization().RequireRateLimiting("cashier-switch");
 
-        // #33 anon: login screen'deki cashier dropdown buradan dolduruluyor.
+        // anon: login screen'deki cashier dropdown buradan dolduruluyor.
         // Terminal'in tenant'a bağlı olduğunu doğrular; aktif tenant'taki aktif kullanıcılar listelenir.
         app.MapGet("/auth/login-users", GetLoginUsersAsync)
         .AllowAnonymous()
-        .RequireRateLimiting("login");  // #40: brute-force koruma
+        .RequireRateLimiting("login");  // brute-force koruma
 
         return app;
     }

@@ -1,7 +1,7 @@
 namespace Drabeno.LocalCore.Auth;
 
 /// <summary>
-/// Küçük esnaf için hazır rol şablonları (Faz 1.3). Geliştirici tarafından kod içinde sabittir;
+/// Küçük esnaf için hazır rol şablonları. Geliştirici tarafından kod içinde sabittir;
 /// runtime override yoktur. Yönetici bu şablonlardan kullanıcı atayıp yetki verebilir.
 /// </summary>
 public static class RoleTemplates

@@ -10,7 +10,7 @@ namespace Drabeno.LocalCore.Courier;
 public sealed partial class CourierDispatchService
 {
     /// <summary>
-    /// FAZ 6 — kurye firması durum olayının uygulanması. Olay revizyonu işin son revizyonundan
+    /// kurye firması durum olayının uygulanması. Olay revizyonu işin son revizyonundan
     /// büyük değilse eskimiş sayılır; bilinen durumlar işe ve zimmete aynı transaction'da yansıtılır.
     /// </summary>
     public async Task<ExternalApplyOutcome> ApplyExternalStatusAsync(AuthenticatedScope scope, ExternalStatusEvent ev, CancellationToken ct)

@@ -10,7 +10,7 @@ using Drabeno.LocalCore.Data;
 namespace Drabeno.LocalCore.Courier;
 
 /// <summary>
-/// Courier "wallet" helpers (docs/TASK-COURIER-001 S4.2): the door-collection sums the "门店代收"
+/// Courier "wallet" helpers: the door-collection sums the "门店代收"
 /// header aggregates from CARD_COLLECTED dispatch events. Product-agnostic: works for RetailPackage and future WarehouseTransfer.
 /// </summary>
 public static class CourierDoorCollection

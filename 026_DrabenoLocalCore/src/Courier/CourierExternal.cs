@@ -7,9 +7,9 @@ using Drabeno.LocalCore.Domain;
 namespace Drabeno.LocalCore.Courier;
 
 /// <summary>
-/// Faz 2 (ADR-0020): dış kurye işin ortak parçaları — tür tekilliği, modül3
-/// araliği, kuyruk satırı, izleme kapısı, push teslim olayı. Hepsi DIŞ cömert
-/// (ADR-0009); kendi committed okumaz/yazmaz.
+/// dış kurye işin ortak parçaları — tür tekilliği, modül3
+/// araliği, kuyruk satırı, izleme kapısı, push teslim olayı. Hepsi DIŞ cömert;
+/// kendi committed okumaz/yazmaz.
 /// </summary>
 public static class CourierExternal
 {
@@ -26,7 +26,7 @@ public static class CourierExternal
         "courier_name AS CourierName, courier_phone AS CourierPhone, courier_external_id AS CourierExternalId, last_error AS LastError";
 
     /// <summary>
-    /// Atama anında kuralın ikamesi (ADR-0020): dağıtım türü + firma kodu.
+    /// Atama anında kuralın ikamesi: dağıtım türü + firma kodu.
     /// INTERNAL = bugünkü akış, sıfır ek netlik.
     /// </summary>
     public sealed record KindInfo(string Kind, string? CompanyCode)
@@ -168,7 +168,7 @@ SELECT id AS Id, tenant_id AS TenantId, branch_id AS BranchId, dispatch_id AS Di
     }
 
     /// <summary>
-    /// Dış işe verilebilen kaynağın adresli pakette olması (ADR-0020): şube-içi
+    /// Dış işe verilebilen kaynağın adresli pakette olması: şube-içi
     /// (Dining) ve adressiz (RetailInStore) → (ErrorCode, Message); uygunsa null.
     /// UX/OMS: adressiz/şube-içi paket firmaya verilemez.
     /// </summary>

@@ -1,7 +1,7 @@
 namespace Drabeno.LocalCore.Courier;
 
 /// <summary>
-/// Dağıtım türü sabitleri (ADR-0020, Faz 2). <see cref="CourierExternalStatuses"/>
+/// Dağıtım türü sabitleri. <see cref="CourierExternalStatuses"/>
 /// hizası: migration CHECK ve DTO/test hizası burada tek sözleşme.
 /// </summary>
 public static class CourierKinds

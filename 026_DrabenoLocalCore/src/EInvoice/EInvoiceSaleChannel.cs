@@ -9,11 +9,11 @@ using Drabeno.LocalCore.Fiscal;
 
 namespace Drabeno.LocalCore.EInvoice;
 
-/// <summary>P6-V3.3d — e-Belge kanalı kesimi: cihaz (yazarkasa eConnect) öncelikli, eConnect_API'ye devir fallback'i. OzelEntegrator v17.3 fatura
+/// <summary>e-Belge kanalı kesimi: cihaz (yazarkasa eConnect) öncelikli, eConnect_API'ye devir fallback'i. OzelEntegrator v17.3 fatura
 /// kesim şekil paritesi (`/v1/invoices` hizası, istemci eConnect_API'ye). Dahili arayüz — Api'de iki `EInvoiceController` adlı tip çakışmasın diye.</summary>
 internal sealed class EInvoiceSaleChannel
 {
-    /// <summary>P6-V3.3d-hardening (F1) — kart + e-belge + ÖKC: hiçbir kol yürütülmeden reddedilen satış için ödeme geri alma zorunlu (95 §7.2.2 (ı)).</summary>
+    /// <summary>kart + e-belge + ÖKC: hiçbir kol yürütülmeden reddedilen satış için ödeme geri alma zorunlu.</summary>
     public const string CardViaOkcMessage = "e-Belge (e-Arşiv / e-Fatura) satışında kart ödemesi yazarkasanın (ÖKC) kart terminalinden alınamaz. Kart ödemesini harici POS cihazından alın ya da ödeme türünü değiştirin.";
 
     private readonly EInvoiceSettingsStore _settings;
@@ -43,7 +43,7 @@ internal sealed class EInvoiceSaleChannel
             : new EInvoiceSaleChannelDecision(EInvoiceSaleRoute.Unavailable, device, settings);
     }
 
-    /// <summary>İnce indirgeme: cihaz gerçekten kart terminaline sahip mi (entegratörlü sağlayıcı, mock değil). Mock, e-belge fikstürlerinde (P6-V3.3c) karta dokunmayan kontrol turudur.</summary>
+    /// <summary>İnce indirgeme: cihaz gerçekten kart terminaline sahip mi (entegratörlü sağlayıcı, mock değil). Mock, e-belge fikstürlerinde karta dokunmayan kontrol turudur.</summary>
     public static bool DeviceTakesCards(FiscalDeviceDescription device) =>
         device.IntegrationEnabled && !string.IsNullOrWhiteSpace(device.Provider) && !string.Equals(device.Provider, "mock-fiscal", StringComparison.Ordinal);
 
@@ -114,12 +114,12 @@ internal sealed class EInvoiceSaleChannel
 /// <summary>Kanal kararı — <c>Route</c> hangi gönderim yolu uygulanacağını, <c>Device</c> satıştaki yazarkasa terminali bilgisini, <c>Settings</c> (varsa) eConnect ayar satırını taşır.</summary>
 internal sealed record EInvoiceSaleChannelDecision(EInvoiceSaleRoute Route, FiscalDeviceDescription Device, EInvoiceSettingsRow? Settings);
 
-/// <summary>P6-V3.3d — satış-yolu e-belge gönderim isteği. <c>Kind</c> boş verilirse 400 ile reddedilir; <c>SendType</c> verilmezse
+/// <summary>satış-yolu e-belge gönderim isteği. <c>Kind</c> boş verilirse 400 ile reddedilir; <c>SendType</c> verilmezse
 /// e-posta/ayar kuralı tayin edilir.</summary>
 public sealed record EInvoiceSaleRequest(string? Kind = null, string? Alias = null, string? SendType = null);
 
-/// <summary>P6-V3.3d — devir hatası: HTTP karşılığı <c>{ code, message }</c> hizalı; <c>Code</c> ile çağıranı (ör. satışı iptal eden,
-/// 95 §7.2.2 (ı)) ayırt edebilir, <c>Message</c> gösterilebilir. Yapılandırılmış 502 zarfı: 95 §7.4 (ö) — ham yönlendirici gövdesi YOK.</summary>
+/// <summary>devir hatası: HTTP karşılığı <c>{ code, message }</c> hizalı; <c>Code</c> ile çağıranı (ör. satışı iptal eden)
+/// ayırt edebilir, <c>Message</c> gösterilebilir. Yapılandırılmış 502 zarfı: ham yönlendirici gövdesi YOK.</summary>
 public sealed record EInvoiceSaleError(int StatusCode, string Code, string Message)
 {
     public IResult ToResult() => Results.Json(new { code = Code, message = Message }, statusCode: StatusCode);

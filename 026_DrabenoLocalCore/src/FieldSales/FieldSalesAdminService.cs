@@ -8,7 +8,7 @@ using Drabeno.LocalCore.Domain;
 namespace Drabeno.LocalCore.FieldSales;
 
 /// <summary>
-/// Saha-satış yönetici servisi (FAZ-17.5) — admin portali tarafı: ayarlar (field_sales_settings),
+/// Saha-satış yönetici servisi — admin portali tarafı: ayarlar (field_sales_settings),
 /// plasiyer listesi, müşteri→plasiyer atamaları (field_sales_customer_assignments) ve tüm cihazlar
 /// (field_sales_devices). Mobil tarafta okuma ayarlar/atamalar üzerinden sunulur
 /// (<see cref="FieldSalesQueries"/>).

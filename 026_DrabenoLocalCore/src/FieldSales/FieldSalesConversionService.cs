@@ -10,10 +10,10 @@ using Drabeno.Primitives;
 namespace Drabeno.LocalCore.FieldSales;
 
 /// <summary>
-/// FA-06 — Saha satış siparişini ödeme ile satışa dönüştürür (ADR-007: kasadaki §05 ödeme akışı).
+/// Saha satış siparişini ödeme ile satışa dönüştürür (kasadaki ödeme akışı).
 /// Saha siparişi satırları ProductId + adet + uygulanan fiyat taşıyordu; burada gerçek bir Sale üretilir ve sipariş
 /// <c>sale_id</c> ile bu satışa bağlanır, <c>fiscal_status</c> satış akışının mali sonucuna göre güncellenir,
-/// durum COMPLETED'a (mali başarı) ya da FISCAL_PENDING'e (mali başarısız) geçer. FA-11 uyumu: sipariş
+/// durum COMPLETED'a (mali başarı) ya da FISCAL_PENDING'e (mali başarısız) geçer. Sipariş
 /// zaten dönüştürülmüşse (sale_id dolu) aynı satışı sade bir sonuç olarak döner, fiş yeniden basmaz/yazmaz.
 /// </summary>
 public sealed class FieldSalesConversionService
@@ -87,7 +87,7 @@ SELECT id AS Id, branch_id AS BranchId, status AS Status, customer_id AS Custome
             // returns that sale whatever its status, and no new sale is created.
             if (!string.IsNullOrEmpty(order.SaleId))
             {
-                // FA-11 uyumu: zaten dönüştürülmüş, mevcut satışı sade döndür.
+                // zaten dönüştürülmüş, mevcut satışı sade döndür.
                 (string? documentNo, long grandTotal, string fiscalStatus) = await LoadSaleSummaryAsync(conn, order.SaleId!, ct);
                 return new ConversionResult(orderId, order.SaleId!, documentNo, grandTotal, fiscalStatus, WasAlreadyConverted: true);
             }
@@ -252,11 +252,11 @@ VALUES (@Id, @OrderId, @Seq, @From, @To, @Actor, NULL, NULL, @Payload, @Now)
     }
 
     /// <summary>
-    /// Finalize claim (plan TD-3 düzeltmesi): READY → FISCAL_PENDING atomik transition. Aynı sipariş için
+    /// Finalize claim: READY → FISCAL_PENDING atomik transition. Aynı sipariş için
     /// eşzamanlı ikinci bir convert çağrısı READY'de göremeyeceği için ikisi de mali beyanı tetiklemeden
     /// reddedilir. Başarısız convert (mali başarısızlık) salesservice'in mevcut akışı içinde sürdüğü için
     /// FISCAL_PENDING claim sonrasında durmuş olsa bile fiş hala READY'ye geri çekilmez — mevcut FISCAL_PENDING
-    /// çıktısı FA-14'ün olay defterine ve review/cancel akışına bırakılır (cancel yalnızca fiş hiç yazılmadıysa
+    /// çıktısı olay defterine ve review/cancel akışına bırakılır (cancel yalnızca fiş hiç yazılmadıysa
     /// izinli). Bu noktada yalnızca <c>field_sales_orders.sale_id IS NULL</c> bakılır; gate'in gerçek mali durumu
     /// salesservice'in döndürdüğü sonuçta netleşir.
     /// </summary>
@@ -381,7 +381,7 @@ VALUES (@Id, @OrderId, @Seq, @From, @To, @Actor, NULL, @Reason, @Payload, @Now)
     /// <summary>
     /// Fiş gerçekten hiç yazılmadıysa satış terk edilir: sipariş FISCAL_PENDING öncesindeki durumuna
     /// (bulunamazsa READY) geri döner, FISCAL_NOT_ISSUED olayı yazılır. Kullanıcı iptal veya "tekrar dene"
-    /// (FA-12/FA-11) ile akışı yönetebilir. Satış terk edilemezse sipariş değişmez.
+    /// ile akışı yönetebilir. Satış terk edilemezse sipariş değişmez.
     /// </summary>
     public async Task<bool> ReleaseAbandonedSaleAsync(AuthenticatedScope scope, string orderId, string saleId, CancellationToken ct)
     {
@@ -450,7 +450,7 @@ VALUES (@Id, @OrderId, @Seq, @From, @To, @Actor, NULL, @Reason, @Payload, @Now)
         }
     }
 
-    /// <summary>FA-12: FiscalDelivery akışı gerçek fiş sonucunu söylediğinde sipariş durumunu eşler.</summary>
+    /// <summary>FiscalDelivery akışı gerçek fiş sonucunu söylediğinde sipariş durumunu eşler.</summary>
     public async Task MarkFiscalOutcomeAsync(AuthenticatedScope scope, string orderId, string fiscalStatus, bool completed, CancellationToken ct)
     {
         DateTimeOffset now = _clock.GetUtcNow();

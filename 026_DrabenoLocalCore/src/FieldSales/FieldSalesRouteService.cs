@@ -46,7 +46,7 @@ public sealed class FieldSalesRouteService
         return parsed.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
     }
 
-    /// <summary>Plasiyerin <paramref name="dateOverride"/> gününe ait rotası ve müşterileri. Rota yoksa boş. [FSLS-01]</summary>
+    /// <summary>Plasiyerin <paramref name="dateOverride"/> gününe ait rotası ve müşterileri. Rota yoksa boş.</summary>
     public async Task<TodayRouteView> GetTodayRouteAsync(AuthenticatedScope scope, string? dateOverride, CancellationToken ct)
     {
         // Only null falls back to today. An empty or blank string still goes through NormalizeDay
@@ -97,7 +97,7 @@ public sealed class FieldSalesRouteService
     }
 
     /// <summary>Bir plasiyere (yönetici/admin tarafından) rota atar. Boş ve tekrarlanan müşteri kimlikleri atılır;
-    /// tüm müşteriler aynı tenant'tan olmalı. Müşteriler verilen sırayla PLANNED durumunda eklenir. [FSLS-02]</summary>
+    /// tüm müşteriler aynı tenant'tan olmalı. Müşteriler verilen sırayla PLANNED durumunda eklenir.</summary>
     public async Task<string> CreateRouteAsync(AuthenticatedScope scope, string salespersonUserId, CreateRouteCommand cmd, CancellationToken ct)
     {
         // This single instant seeds the route id, every stop id and both audit columns.
@@ -161,7 +161,7 @@ public sealed class FieldSalesRouteService
         return routeId;
     }
 
-    /// <summary>Plasiyer ziyaret kaydı oluşturur ve rotadaki müşterinin durumunu günceller. [FSLS-03]</summary>
+    /// <summary>Plasiyer ziyaret kaydı oluşturur ve rotadaki müşterinin durumunu günceller.</summary>
     public async Task<string> RecordVisitAsync(AuthenticatedScope scope, RecordVisitCommand cmd, CancellationToken ct)
     {
         // visited_at and created_at share this instant.
@@ -220,7 +220,7 @@ public sealed class FieldSalesRouteService
         return visitId;
     }
 
-    /// <summary>Admin/manager için tarih aralığındaki rotaların özeti. [FSLS-02 UI]</summary>
+    /// <summary>Admin/manager için tarih aralığındaki rotaların özeti.</summary>
     public async Task<IReadOnlyList<RouteAdminView>> ListRoutesAsync(AuthenticatedScope scope, string? from, string? to, CancellationToken ct)
     {
         // With neither bound given, the range is today only. A missing end defaults to the start
@@ -300,7 +300,7 @@ public sealed class FieldSalesRouteService
         tx.Commit();
     }
 
-    /// <summary>Plasiyerlerin ziyaret kayıtları — admin raporu. [FSLS-03 / FSLS-05]
+    /// <summary>Plasiyerlerin ziyaret kayıtları — admin raporu.
     /// `allReps` true iken şubedeki tüm plasiyerleri (admin/manager için), false iken yalnız
     /// scope.UserId'ın kendi ziyaretlerini döner; hangisinin kullanılacağına API katmanı rol ile karar verir.</summary>
     public async Task<IReadOnlyList<VisitView>> ListVisitsAsync(AuthenticatedScope scope, string? from, string? to, bool allReps, CancellationToken ct)

@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace Drabeno.LocalCore.Infrastructure;
 
 /// <summary>
-/// Depo provider kilit dosyası okuyucusu ve uyuşmazlık algılayıcı (LC-DBP-01).
+/// Depo provider kilit dosyası okuyucusu ve uyuşmazlık algılayıcı.
 /// 
 /// Dosya: Drabeno Retail/Config/db-provider.lock.json.
 /// İçerik: { "expectedProvider": "Postgres" | "Sqlite", ... }

@@ -5,7 +5,7 @@ using Drabeno.LocalCore.Data;
 
 namespace Drabeno.LocalCore.Kiosk;
 
-/// <summary>Kiosk raporu (FAZ3 Y1F3-3) — yalnız kiosk terminalleri; kioskersa izinli ürün/maliyet YOK, Notes ile açıklanır.</summary>
+/// <summary>Kiosk raporu — yalnız kiosk terminalleri; kioskersa izinli ürün/maliyet YOK, Notes ile açıklanır.</summary>
 public sealed class KioskReportService
 {
     private readonly IDbConnectionFactory _factory; private readonly SqlDialect _dialect;
@@ -150,7 +150,7 @@ public sealed class KioskReportService
         var checkoutDurations = sessions.Where(s => completedStates.Contains(s.State))
             .Select(s => Seconds(s.CheckoutStartedAtText, s.EndedAtText))
             .Where(x => x.HasValue && x.Value >= 0).Select(x => x!.Value).ToList();
-        // Paket grup satırları (BC-021): aynı grubun çok satırı tek sayılır; indirim grup başına tek kez.
+        // Paket grup satırları: aynı grubun çok satırı tek sayılır; indirim grup başına tek kez.
         var bundleGroups = lines.Where(l => l.BundleGroupId is not null).Select(l => l.SaleId + "|" + l.BundleGroupId).Distinct().Count();
         var bundleDiscount = lines.Where(l => l.BundleGroupId is not null).Sum(l => l.DiscountAmount);
         // Quantity is divided by 1000 with integer division and floored at 1. For example, 2500

@@ -1,7 +1,7 @@
 namespace Drabeno.LocalCore.Kiosk;
 
 /// <summary>
-/// Explicit customer-session state machine (spec §02 / §10). Transitions are table-driven so
+/// Explicit customer-session state machine. Transitions are table-driven so
 /// an illegal move is refused rather than silently applied.
 /// </summary>
 public static class KioskSessionTransitions
@@ -60,7 +60,7 @@ public static class KioskSessionTransitions
     };
 
     /// <summary>
-    /// States from which a <i>customer</i> may cancel outright (spec §11 customer cancellation).
+    /// States from which a <i>customer</i> may cancel outright (customer cancellation).
     /// </summary>
     public static readonly IReadOnlySet<string> CustomerCancellable = new HashSet<string>(StringComparer.Ordinal)
     {

@@ -3,7 +3,7 @@ using System.Security.Claims;
 namespace Drabeno.LocalCore.Kiosk;
 
 /// <summary>
-/// Authorization vocabulary for the kiosk surface (spec §12 authority matrix).
+/// Authorization vocabulary for the kiosk surface (authority matrix).
 /// </summary>
 public static class KioskSurface
 {

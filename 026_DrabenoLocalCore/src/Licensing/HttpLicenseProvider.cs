@@ -599,7 +599,7 @@ public sealed class HttpLicenseProvider : ILicenseProvider, IUpdateOutcomeReport
     }
 
     /// <summary>
-    /// Kapsam C — DTO → core <see cref="CloudSyncDirective"/>. Geçersiz activation kodu/URL ise <c>null</c>: bozuk
+    /// DTO → core <see cref="CloudSyncDirective"/>. Geçersiz activation kodu/URL ise <c>null</c>: bozuk
     /// bir talimat, mevcut bind/secret'a dokunmamalı (defansif). Burada yalnız şekil/URL ön-filtresi yapılır.
     /// </summary>
     internal static CloudSyncDirective? ToCloudSyncDirective(CloudSyncDirectiveDto? dto)
@@ -941,15 +941,15 @@ public sealed class HttpLicenseProvider : ILicenseProvider, IUpdateOutcomeReport
         [property: JsonPropertyName("licenseDocument")] SignedEnvelopeDto? LicenseDocument,
         [property: JsonPropertyName("serverTimeUtc")] DateTimeOffset? ServerTimeUtc,
         [property: JsonPropertyName("updateDirective")] UpdateDirectiveDto? UpdateDirective = null,
-        // OPEN-LIC-3B — additive, null = log upload politikası gönderilmedi.
+        // additive, null = log upload politikası gönderilmedi.
         [property: JsonPropertyName("logUpload")] LogUploadDto? LogUpload = null,
-        // Kapsam C — additive, null = CS bind talimatı yok.
+        // additive, null = CS bind talimatı yok.
         [property: JsonPropertyName("cloudSync")] CloudSyncDirectiveDto? CloudSync = null,
         [property: JsonPropertyName("site")] SiteDirectiveDto? Site = null,
         [property: JsonPropertyName("componentUpdates")] ComponentUpdateDto[]? ComponentUpdates = null,
         [property: JsonPropertyName("fiscalCompliancePolicy")] CompliancePolicyHintDto? FiscalCompliancePolicy = null);
 
-    /// <summary>OPEN-LIC-3B — merkez log-upload direktifi; eksik sayısal alanlar varsayılanlarla doldurulur,
+    /// <summary>merkez log-upload direktifi; eksik sayısal alanlar varsayılanlarla doldurulur,
     /// boş kaynak adları atılır.</summary>
     private sealed record LogUploadDto(
         [property: JsonPropertyName("enabled")] bool Enabled,
@@ -966,14 +966,14 @@ public sealed class HttpLicenseProvider : ILicenseProvider, IUpdateOutcomeReport
         [property: JsonPropertyName("toDate")] DateOnly ToDate,
         [property: JsonPropertyName("sources")] string[]? Sources);
 
-    /// <summary>Kapsam C — merkezin bulut senkron bağlama talimatı: <c>BaseUrl</c> CS API'nin mutlak adresi,
+    /// <summary>merkezin bulut senkron bağlama talimatı: <c>BaseUrl</c> CS API'nin mutlak adresi,
     /// <c>ActivationCode</c> tel üstünde <c>activationCode</c> adıyla gelen bağlama kodu.</summary>
     internal sealed record CloudSyncDirectiveDto(
         [property: JsonPropertyName("baseUrl")] string? BaseUrl,
         [property: JsonPropertyName("activationCode")] string? ActivationCode,
         [property: JsonPropertyName("expiresAtUtc")] DateTimeOffset? ExpiresAtUtc);
 
-    /// <summary>OPEN-SITE-01 — merkezin heartbeat yanıtında getirdiği site adresi (slug + baseUrl).</summary>
+    /// <summary>merkezin heartbeat yanıtında getirdiği site adresi (slug + baseUrl).</summary>
     private sealed record SiteDirectiveDto(
         [property: JsonPropertyName("slug")] string Slug,
         [property: JsonPropertyName("baseUrl")] string? BaseUrl);

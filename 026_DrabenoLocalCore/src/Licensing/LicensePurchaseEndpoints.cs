@@ -10,7 +10,7 @@ namespace Drabeno.LocalCore.Licensing;
 
 /// <summary>
 /// Device-side purchase proxy. The cashier UI never talks to the license
-/// server directly (ADR-0010): it calls these endpoints, which forward the
+/// server directly: it calls these endpoints, which forward the
 /// device-key–authenticated calls to <c>/api/v1/device/purchase</c>.
 /// </summary>
 public static class LicensePurchaseEndpoints

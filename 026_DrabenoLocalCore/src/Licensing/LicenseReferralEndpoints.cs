@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Routing;
 namespace Drabeno.LocalCore.Licensing;
 
 /// <summary>
-/// Cashier referral UI proxy (ADR-0010). The summary and the claim are
+/// Cashier referral UI proxy. The summary and the claim are
 /// forwarded to the license server's device referral API; no referral math is
 /// stored or computed locally.
 /// </summary>

@@ -6,7 +6,7 @@ namespace Drabeno.LocalCore.Licensing;
 
 /// <summary>
 /// Periodically refreshes the signed local lease so activations stay valid
-/// without a per-request server dependency (ADR-0010). Individual refresh
+/// without a per-request server dependency. Individual refresh
 /// failures are transient by design: this loop logs and retries on the next
 /// tick; <see cref="ILicensePolicyService"/> decides expiry from the cache.
 /// </summary>

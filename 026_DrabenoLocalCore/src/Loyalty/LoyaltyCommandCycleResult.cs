@@ -1,6 +1,6 @@
 namespace Drabeno.LocalCore.Loyalty;
 
-/// <summary>Outcome of one command pull→apply→ack cycle (SPA0-10.10).</summary>
+/// <summary>Outcome of one command pull→apply→ack cycle.</summary>
 public sealed record LoyaltyCommandCycleResult(
     int Pulled,
     int Acked,

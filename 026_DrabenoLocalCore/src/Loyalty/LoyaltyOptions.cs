@@ -3,7 +3,7 @@ using Microsoft.Extensions.Configuration;
 namespace Drabeno.LocalCore.Loyalty;
 
 /// <summary>
-/// Blueprint §5.7.3 — outbound loyalty wiring, read from the <c>Loyalty</c>
+/// outbound loyalty wiring, read from the <c>Loyalty</c>
 /// configuration section (env var <c>Loyalty__*</c>).
 /// </summary>
 public sealed class LoyaltyOptions
@@ -22,13 +22,13 @@ public sealed class LoyaltyOptions
     /// </summary>
     public int TimeoutSeconds { get; init; } = 5;
 
-    /// <summary>Shared v1 ops secret (SPA0-9.5/9.6); B&amp;G clients send it as a Bearer token.</summary>
+    /// <summary>Shared v1 ops secret; B&amp;G clients send it as a Bearer token.</summary>
     public string? AgentToken { get; init; }
 
     /// <summary>How often the background sync pushes catalog state to the SaaS.</summary>
     public int CatalogSyncMinutes { get; init; } = 30;
 
-    /// <summary>Background drain tick (SPA0-9.4).</summary>
+    /// <summary>Background drain tick.</summary>
     public int PollSeconds { get; init; } = 15;
 
     public int BatchSize { get; init; } = 50;
@@ -43,8 +43,8 @@ public sealed class LoyaltyOptions
     public int MaxBackoffSeconds { get; init; } = 900;
 
     /// <summary>
-    /// Master switch for pulling operator commands from the SaaS (SPA0-10.10 —
-    /// the close-the-mailbox-loop piece). OFF by default: when enabled the pod
+    /// Master switch for pulling operator commands from the SaaS
+    /// (the close-the-mailbox-loop piece). OFF by default: when enabled the pod
     /// accepts real operator-mailbox commands, so production must opt in.
     /// </summary>
     public bool CommandsEnabled { get; init; }

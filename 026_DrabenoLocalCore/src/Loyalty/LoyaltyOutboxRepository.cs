@@ -5,9 +5,9 @@ using Drabeno.LocalCore.Domain;
 namespace Drabeno.LocalCore.Loyalty;
 
 /// <summary>
-/// Blueprint §5.7.3 outbox for every integration event the pod owes the loyalty
+/// outbox for every integration event the pod owes the loyalty
 /// SaaS. The agent is the single writer of <c>loyalty_outbox</c> (it writes
-/// SQLite/Postgres directly); the background sender drains it (SPA0-9.4).
+/// SQLite/Postgres directly); the background sender drains it.
 /// </summary>
 public sealed class LoyaltyOutboxRepository
 {

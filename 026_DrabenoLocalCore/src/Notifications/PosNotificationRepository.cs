@@ -7,7 +7,7 @@ using Microsoft.Extensions.Configuration;
 namespace Drabeno.LocalCore.Notifications;
 
 /// <summary>
-/// Notification persistence (§4.7), scoped per terminal. All SQL goes through
+/// Notification persistence, scoped per terminal. All SQL goes through
 /// the shared <see cref="SqlDialect"/>.
 /// </summary>
 public sealed class PosNotificationRepository : IPosNotificationRepository

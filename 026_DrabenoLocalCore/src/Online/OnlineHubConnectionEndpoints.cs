@@ -27,7 +27,7 @@ public static class OnlineHubConnectionEndpoints
         app.MapPut(Url, SaveAsync).RequireAuthorization("system.diagnostics.view");
         app.MapDelete(Url, ClearAsync).RequireAuthorization("system.diagnostics.view");
 
-        // INC-033: ek markalar.
+        // ek markalar.
         app.MapGet("/technical/online-hub/brands", ListBrandsAsync).RequireAuthorization("system.diagnostics.view");
         app.MapPost("/technical/online-hub/brands", AddBrandAsync).RequireAuthorization("system.diagnostics.view");
         app.MapDelete("/technical/online-hub/brands/{id}", RemoveBrandAsync).RequireAuthorization("system.diagnostics.view");
@@ -35,7 +35,7 @@ public static class OnlineHubConnectionEndpoints
         return app;
     }
 
-    // ---------------- INC-033: ek markalar ----------------
+    // ---------------- ek markalar ----------------
 
     private static OnlineHubBrandsStatus BuildBrandsStatus(
         AuthenticatedScope scope, OnlineHubBrandStore brands, OnlineHubBootState boot, OnlineGatewayOptions runtime)

@@ -2,7 +2,7 @@ namespace Drabeno.LocalCore.Online;
 
 /// <summary>String constants for <c>OnlineOrder.Status</c>. Constants (not an enum) because
 /// platforms invent statuses the local shop doesn't model — so unknown values pass through
-/// instead of throwing (ADR 0006 §5).</summary>
+/// instead of throwing.</summary>
 public static class OnlineOrderStatus
 {
     public const string Received = "RECEIVED";

@@ -9,7 +9,7 @@ public sealed record FirmAddressAssignRequest(string? Slug);
 public sealed record FirmAddressCloudStatus(string? State, string? LastError,
     DateTimeOffset? SyncedAtUtc, int Links);
 
-/// <summary>Whether the installation is linked for cloud mode (M7).</summary>
+/// <summary>Whether the installation is linked for cloud mode.</summary>
 public sealed record FirmAddressCloudLink(
     string? State,
     string? Reason,
@@ -24,10 +24,10 @@ public sealed record FirmAddressResponse(
     bool CanAssign,       // Whether claiming is currently possible
     FirmAddressCloudStatus? Cloud,
     FirmAddressCloudLink? CloudLink,
-    string? LocalSlug,    // Site claimed before cloud mode (M7); null if none
+    string? LocalSlug,    // Site claimed before cloud mode; null if none
     bool? TunnelActive);  // Whether the cloud relay is serving traffic
 
-/// <summary>Slug check result (M7 — for a claim form shown before the
+/// <summary>Slug check result (for a claim form shown before the
 /// firm exists).</summary>
 public sealed record FirmAddressCheckResponse(
     string? Normalized,   // Normalized slug; null when unparseable

@@ -1,10 +1,10 @@
 namespace Drabeno.LocalCore.Training;
 
 /// <summary>
-/// Persistence abstraction for the cloud training profile — the SQLite local cache (RUN3-3).
-/// KEPT SEPARATE from BusinessRoleRepository (SEPARATION_PLAN.md): training is additive and may
+/// Persistence abstraction for the cloud training profile — the SQLite local cache.
+/// KEPT SEPARATE from BusinessRoleRepository: training is additive and may
 /// not inflate the business-role contract. Implement idempotently (UPSERT on id / user+scenario +
-/// updatedAt-wins). Repositories never authorize (CLAUDE.md §20.9); are append/update-only, never
+/// updatedAt-wins). Repositories never authorize; are append/update-only, never
 /// destructive; and timestamps are server-issued (nowUtc supplied by the route).
 /// </summary>
 public interface ITrainingRepository
@@ -23,7 +23,7 @@ public interface ITrainingRepository
         string tenantId, string userId, string? terminalId, string status, string nowUtc, CancellationToken ct);
 
     /// <summary>
-    /// Applies a batch of progress rows under updatedAt-wins (ADR-3): keep the incoming unchanged
+    /// Applies a batch of progress rows under updatedAt-wins: keep the incoming unchanged
     /// rows/fields, clamp overflow/negatives, and return the merged cached view (coin balance
     /// included per scenario) with applied/skip counters for the sync summary.
     /// </summary>

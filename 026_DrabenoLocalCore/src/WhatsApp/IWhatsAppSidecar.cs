@@ -1,6 +1,6 @@
 namespace Drabeno.LocalCore.WhatsApp;
 
-/// <summary>WhatsApp role states as driven by the supervisor (CLAUDE.md §24.2). All additive:
+/// <summary>WhatsApp role states as driven by the supervisor. All additive:
 /// NOT_INSTALLED / UNSUPPORTED leave working offline POS unchanged.</summary>
 public static class WhatsAppSidecarStates
 {
@@ -14,7 +14,7 @@ public static class WhatsAppSidecarStates
     public const string Installing = "INSTALLING";
 }
 
-/// <summary>Authors of order-draft messages (CLAUDE.md §24.4): staff may supplement an
+/// <summary>Authors of order-draft messages: staff may supplement an
 /// unsubmitted draft directly without losing customer-context continuity.</summary>
 public static class WhatsAppAuthor
 {
@@ -25,7 +25,7 @@ public static class WhatsAppAuthor
 }
 
 /// <summary>Contract-visible draft statuses. SUBMITTED means the draft reached the normal
-/// Main/Cloud order path — never a second order universe (CLAUDE.md §24.1 #6).</summary>
+/// Main/Cloud order path — never a second order universe.</summary>
 public static class WhatsAppDraftStatus
 {
     public const string Building = "BUILDING";
@@ -35,13 +35,13 @@ public static class WhatsAppDraftStatus
     public const string Expired = "EXPIRED";
 }
 
-/// <summary>Result of a loopback send (CLAUDE.md §24.3 step 8). Only Sent is terminal
+/// <summary>Result of a loopback send. Only Sent is terminal
 /// success; others stay retryable/visible and never silently drop the order.</summary>
 public enum WhatsAppSendOutcome { Sent, NotConnected, Rejected, Failed }
 
 /// <summary>Loopback API surface of the supervised sidecar. Implementations must only
 /// accept the bundled loopback process: the launcher delivers the port and a randomized
-/// bearer through private stdin (CLAUDE.md §24.2), and clients send it on every request.</summary>
+/// bearer through private stdin, and clients send it on every request.</summary>
 public interface IWhatsAppSidecarClient
 {
     Task<WhatsAppSidecarRemoteState> GetStateAsync(CancellationToken ct);
@@ -59,7 +59,7 @@ public interface IWhatsAppSidecarClient
 
 /// <summary>One supervised sidecar process. ReadyPort resolves on the first valid
 /// {"ready":true,"port":N} stdout line and faults if the process exits first
-/// (CLAUDE.md §24.2 readiness handshake). Disposing must terminate the process — no
+/// (readiness handshake). Disposing must terminate the process — no
 /// orphan handsets.</summary>
 public interface IWhatsAppSidecarProcess : IDisposable
 {
@@ -78,8 +78,7 @@ public interface IWhatsAppSidecarProcess : IDisposable
 }
 
 /// <summary>Launcher seam for the LocalCore supervisor: absence of the bundled runtime
-/// (NOT_INSTALLED) and non-Windows hosts (UNSUPPORTED) must never disturb the offline POS
-/// (CLAUDE.md §4 rule 9, §24.1 #4).</summary>
+/// (NOT_INSTALLED) and non-Windows hosts (UNSUPPORTED) must never disturb the offline POS.</summary>
 public interface IWhatsAppSidecarLauncher
 {
     /// <summary>

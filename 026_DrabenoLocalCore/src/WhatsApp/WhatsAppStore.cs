@@ -349,7 +349,7 @@ public sealed class WhatsAppStore
         return n == 1;
     }
 
-    /// <summary>Devuelve el Id real del mensaje recién insertado (o null si el clientMessageId ya existía — dedup idempotente, §4.2 spec).</summary>
+    /// <summary>Devuelve el Id real del mensaje recién insertado (o null si el clientMessageId ya existía — dedup idempotente).</summary>
     public async Task<string?> EnqueueOutboundAsync(IDbConnection conn, IDbTransaction? tx, string tenantId, string conversationId, string author, string body, string? clientMessageId, DateTimeOffset now, CancellationToken ct)
     {
         // Without a client id a fresh ULID is used, so such a message never deduplicates. Dedup is

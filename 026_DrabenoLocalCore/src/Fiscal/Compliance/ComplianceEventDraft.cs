@@ -7,7 +7,7 @@ namespace Drabeno.LocalCore.Fiscal.Compliance;
 /// los asigna el servidor en la frontera de confianza
 /// (<see cref="IComplianceEventLog"/> + endpoint <c>POST /api/v1/compliance/events</c>).
 /// El dispositivo nunca escribe la cadena ni es dueño de esos campos
-/// (<c>contracts-catalog.md §11</c>). Crear este draft NO persiste nada por
+/// Crear este draft NO persiste nada por
 /// sí solo. El UI lee después el <c>ComplianceSnapshot</c>; no crea estos
 /// eventos ni fija titularidad.
 ///
@@ -24,7 +24,7 @@ public sealed record ComplianceEventDraft(
     string? UserId = null,
     string? AppRunId = null,
     string? DedupeKey = null,
-    // Estados OPCIONALES explícitos y orientados al dispositivo (catálogo §11.2 / §3.10):
+    // Estados OPCIONALES explícitos y orientados al dispositivo:
     // fiscal_technical_state (ningún valor representa que DGII aceptó una factura),
     // fiscal_obligation_state (registro historial ITBIS / libros 606-607-608),
     // fiscal_declaration_state (estado actual de la declaración ITBIS del período),

@@ -1377,7 +1377,7 @@ VALUES
         return null;
     }
 
-    // --------------------------------------------- Denetim izi + dışa aktarma (M5)
+    // --------------------------------------------- Denetim izi + dışa aktarma
 
     /// <summary>
     /// Terminalin uyum olay zincirini, zincir doğrulama sonucuyla birlikte döndürür.

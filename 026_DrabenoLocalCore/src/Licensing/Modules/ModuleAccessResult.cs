@@ -1,6 +1,6 @@
 namespace Drabeno.LocalCore.Licensing.Modules;
 
-/// <summary>M1.7 - endpoint/frontend/servis modül erişim sınırı için ortak karar sonucu.</summary>
+/// <summary>endpoint/frontend/servis modül erişim sınırı için ortak karar sonucu.</summary>
 public sealed record ModuleAccessResult(bool IsAllowed, string ModuleKey, string ReasonCode, string UserMessage)
 {
     /// <summary>

@@ -1,6 +1,6 @@
 namespace Drabeno.LocalCore.Licensing.Modules;
 
-/// <summary>M1.7 - katalog satırı.</summary>
+/// <summary>katalog satırı.</summary>
 public sealed record ModuleDefinition(
     string Key,
     string DisplayName,

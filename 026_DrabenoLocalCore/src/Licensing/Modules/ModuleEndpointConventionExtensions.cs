@@ -2,7 +2,7 @@ using Microsoft.AspNetCore.Http;
 
 namespace Drabeno.LocalCore.Licensing.Modules;
 
-/// <summary>M1.7 - endpoint kaydına modül lisans filtresini ekler.</summary>
+/// <summary>endpoint kaydına modül lisans filtresini ekler.</summary>
 public static class ModuleEndpointConventionExtensions
 {
     /// <summary>

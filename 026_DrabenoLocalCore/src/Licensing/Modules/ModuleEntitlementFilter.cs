@@ -6,7 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Drabeno.LocalCore.Licensing.Modules;
 
-/// <summary>M1.7 - endpointe modül lisansı uygular; anahtarlardan biri lisanslıysa geçer, değilse 403 döner.</summary>
+/// <summary>endpointe modül lisansı uygular; anahtarlardan biri lisanslıysa geçer, değilse 403 döner.</summary>
 public sealed class ModuleEntitlementFilter : IEndpointFilter
 {
     private readonly string[] _moduleKeys;

@@ -97,8 +97,8 @@ public sealed class HubCanonicalProvider : IOnlineMarketplaceProvider, IHubEvent
 
     /// <summary>
     /// Hub <c>drabeno.hub.store-event.v1</c> zarfini (schema.md §28)
-    /// cekirdek tipine okur: kanallarin sunucular arasi duyurulari
-    /// (<c>LocalCore.md</c> §30.6). true = kanonik Hub saglayicisi
+    /// cekirdek tipine okur: kanallarin sunucular arasi duyurulari.
+    /// true = kanonik Hub saglayicisi
     /// platform-mesaji zarfi; ortak uc nokta olay kimligi/hash akisini
     /// <c>order.*</c> akisiyla ayni kurallarla (§2.5, §11) yurutur.
     /// </summary>

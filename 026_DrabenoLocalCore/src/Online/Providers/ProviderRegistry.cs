@@ -1,11 +1,11 @@
 namespace Drabeno.LocalCore.Online.Providers;
 
-// Central resolver for the active online-marketplace provider (Phase 2, §8.3). Mirrors the scale
+// Central resolver for the active online-marketplace provider. Mirrors the scale
 // service's DriverRegistry shape: provider-code->adapter dictionary built from the injected
 // IOnlineMarketplaceProvider instances. Duplicate codes keep the last registration, matching
 // DriverRegistry's BuildRegistry convention (no startup guard). Unknown codes resolve to null — the
 // credentials/orders services turn that into a clear 400, and the status/capabilities paths report no
-// live capability (R-DI-7). No singleton adapter: all state lives in the injected store, so each
+// live capability. No singleton adapter: all state lives in the injected store, so each
 // resolve is a cheap dictionary lookup.
 public sealed class ProviderRegistry
 {
@@ -37,7 +37,7 @@ public sealed class ProviderRegistry
     public IReadOnlyCollection<string> KnownCodes => (IReadOnlyCollection<string>)_byCode.Keys;
 
     // Capabilities of the resolved provider, or null when the code is unknown. The status/capabilities
-    // endpoints fall back to the DB-persisted capability rows (R-DI-7) when this is null.
+    // endpoints fall back to the DB-persisted capability rows when this is null.
     public ProviderCapabilities? Capabilities(string providerCode)
         => Resolve(providerCode)?.GetCapabilities();
 }

@@ -5,10 +5,10 @@ namespace Drabeno.LocalCore.Security.Update;
 
 /// <summary>Stable verification reason codes for the signed-update gate (SIGUPD-1a).
 /// A signed update package is a companion to the HTTP setup compatibility gate:
-/// client/server compatibility AND entitlement always remain hard gates
-/// (CLAUDE.md §20.9, §28; SERVICE_PROFILE_MODEL §P1.7). Nothing here bypasses licensing
+/// client/server compatibility AND entitlement always remain hard gates.
+/// Nothing here bypasses licensing
 /// or entitlement — this layer only answers "is this package exactly what the trusted
-/// publisher signed?" for the downstream update-delivery flow (SIGUPD-1).</summary>
+/// publisher signed?" for the downstream update-delivery flow.</summary>
 public static class UpdateReasonCodes
 {
     /// <summary>
