@@ -4,7 +4,6 @@ namespace Drabeno.Drivers.Fiscal.PavoN86Rest;
 /// Flag selettivi the chiedono al Pavo+ quale sottoinformazioni restituire. Tutti i flag
 /// sono `meta-if-present`: se il flag è `true` ma il blocco è assente nella risposta,
 /// `PavoDeviceInfoData.<Block>` resta null (nessuna chiave inventata).
-/// Source of truth: <c>docs/knowledge/PAVO_API_NOTES.md</c> §"DeviceInfoFlags" + §Q-7.
 /// </summary>
 public sealed record PavoDeviceInfoFlags(
     [property: System.Text.Json.Serialization.JsonPropertyName("serialNumber")] bool SerialNumber = true,
@@ -18,9 +17,8 @@ public sealed record PavoDeviceInfoFlags(
 /// <summary>
 /// Blocco <c>data</c> della risposta GET <c>/electronicPayment/deviceInfo</c>.
 /// <para>
-/// Source of truth: <c>docs/knowledge/PAVO_API_NOTES.md</c> §"DeviceInfoResponse" +
-/// §"Sub-objects". Tutti i sotto-blocchi sono opzionali — la mutua esclusività è
-/// del device. La prospettiva provider-agnostica è documentata in Q-7 (§"Filosofia").
+/// Tutti i sotto-blocchi sono opzionali — la mutua esclusività è
+/// del device.
 /// </para>
 /// </summary>
 public sealed record PavoDeviceInfoData(

@@ -4,7 +4,7 @@ namespace Drabeno.Drivers.Fiscal.OdealD2D;
 
 /// <summary>
 /// Maps the numeric <c>errorCode</c> returned by ODEAL API v2 onto the
-/// driver's fault vocabulary (skill <c>drabeno-fiscal-devices</c>, ODEAL
+/// driver's fault vocabulary (ODEAL
 /// integration spec §10). The names and social messages are working
 /// versions of the draft integration PDF and are deliberately centralised
 /// here so operator guidance can be retuned without changing mapping logic

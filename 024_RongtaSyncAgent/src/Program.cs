@@ -54,7 +54,7 @@ if (string.IsNullOrEmpty(config.Token))
 }
 logger.LogInformation("RongtaSyncAgent dinliyor: {Url} (windowClass={Class})", listenUrl, config.WindowClass);
 
-// Token zorunluluğu: sync/bilkur yolları X-Agent-Token ister (spec §18).
+// Token zorunluluğu: sync/bilkur yolları X-Agent-Token ister.
 app.Use(async (context, next) =>
 {
     if (context.Request.Path.StartsWithSegments("/sync") || context.Request.Path.StartsWithSegments("/bilkur"))
@@ -139,7 +139,7 @@ public partial class Program
         catch { return false; }
     }
 
-    /// <summary>Agent daima loopback dinler (spec §18). İstenen adres loopback değilse 127.0.0.1'e düşülür.</summary>
+    /// <summary>Agent daima loopback dinler. İstenen adres loopback değilse 127.0.0.1'e düşülür.</summary>
     internal static string ResolveLoopbackUrl(string? requested)
     {
         const string fallback = "http://127.0.0.1:5177";
