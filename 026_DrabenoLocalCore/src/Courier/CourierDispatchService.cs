@@ -13,7 +13,7 @@ using Drabeno.LocalCore.Restaurant;
 namespace Drabeno.LocalCore.Courier;
 
 /// <summary>
-/// FAZ 2 — kurye zimmeti. Dört küçük, kendi etrafında tamamlanmış yazma:
+/// Kurye zimmeti. Dört küçük, kendi etrafında tamamlanmış yazma:
 /// - CreateDispatchAsync: paket işi kuryeye verme (teslimat kaydıyla aynı transaction)
 /// - ReassignAsync: yetkili kurye değişikliği
 /// - TransitionAsync: normalize edilmiş teslimat eylemleri; her biri paket işi statüsü +
@@ -679,7 +679,7 @@ VALUES
             new { sourceType, sourceId, source.AmountDue, deliveryOwner, collectionOwner }, originDeviceId, now, ct);
         await CariLedger.InsertAuditAsync(conn, tx, _dialect, scope, "courier.dispatch.create", "CourierDispatch", dispatchId, null,
             new { sourceType, sourceId, courierId, source.AmountDue }, now, ct);
-        // FAZ 6: firma kuryesine verilen zimmette iş, aynı transaction'da kuyruğa yazılır.
+        // Firma kuryesine verilen zimmette iş, aynı transaction'da kuyruğa yazılır.
         if (courier.IsExternal)
         {
             // NormalizeKind requires a company code for every non-INTERNAL kind.

@@ -6,7 +6,7 @@ using Drabeno.LocalCore.Domain;
 namespace Drabeno.LocalCore.Patron.StockAi;
 
 /// <summary>
-/// The deterministic multi-turn brain of AI mode (spec §2, §5). Slots accumulate across
+/// The deterministic multi-turn brain of AI mode. Slots accumulate across
 /// turns; each message resolves as much as it can and advances the state. No action is ever
 /// ready without an explicit prior preview.
 /// </summary>
@@ -21,7 +21,7 @@ public sealed class StockAiConversationService
     private sealed class Conversation
     {
         public string ConversationId = "";
-        public string MovementKind = "STOCK_IN"; // STOCK_IN | STOCK_OUT (spec §8.1)
+        public string MovementKind = "STOCK_IN"; // STOCK_IN | STOCK_OUT
         public string? ProductQuery;
         public string? ProductId;
         public string? ProductName;
@@ -361,7 +361,7 @@ public sealed class StockAiConversationService
             return Turn(conv, "WAITING_PRODUCT_SELECTION", "Ürün artık aktif değil. Lütfen tekrar seçin.");
         }
 
-        // Spec §6.3: resolve a variant from the original text (size/color) before creating the preview.
+        // Resolve a variant from the original text (size/color) before creating the preview.
         var variantId = await _preview.ResolveVariantFromTextAsync(
             scope.TenantId, product.ProductId, conv.OriginalText, ct);
 

@@ -106,7 +106,7 @@ public sealed class RecipeConsumptionEngine
 
     /// <summary>
     /// Per-component consumption + cost for ONE recipe line. Item-level waste folds into consQty
-    /// ONLY (§6.10: waste is a CONSUMPTION adjustment — it must NOT also scale the cost, or the
+    /// ONLY (waste is a CONSUMPTION adjustment — it must NOT also scale the cost, or the
     /// wasted share would be double-counted). Intentional resulting semantics (documented, not a
     /// bug): <c>line cost = purchasePrice × consumedQty</c>, and
     /// <c>effectiveUnitCost = lineCost / yield(minor)</c> answers "what did the GOOD product cost
