@@ -434,7 +434,7 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
                     // because the order under that code is unknown and may belong to an earlier
                     // attempt.
                     if (last.Outcome == PlusPayCallOutcome.Conflict)
-                        return await ReobdaRixtSentAsync(record, ReadFailure(existing, "sipariş"), cancelOrder: false).ConfigureAwait(false);
+                        return await MarkNotSentAsync(record, ReadFailure(existing, "sipariş"), cancelOrder: false).ConfigureAwait(false);
                     break;
 
                 // Not reached and rate limited mean the request did not get through, so the loop
@@ -444,7 +444,7 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
                     break;
 
                 default:
-                    return await ReobdaRixtSentAsync(record, MapRejection(last, "sipariş"), cancelOrder: false).ConfigureAwait(false);
+                    return await MarkNotSentAsync(record, MapRejection(last, "sipariş"), cancelOrder: false).ConfigureAwait(false);
             }
 
             if (confirmedTotal == null && attempt < CreateAttempts)
@@ -467,7 +467,7 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
                     "PlusPay siparişi açılamadı (sunucu yanıt vermedi). Tahsilat başlatılmadı; internet bağlantısını kontrol edip yeniden deneyin.",
                     last.Describe(),
                     Condition: FiscalCondition.ConnectionFailed);
-            return await ReobdaRixtSentAsync(record, failure, cancelOrder: true).ConfigureAwait(false);
+            return await MarkNotSentAsync(record, failure, cancelOrder: true).ConfigureAwait(false);
         }
 
         // A server total that differs from ours, including the -1 for a missing total, means the
@@ -475,7 +475,7 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
         // started.
         if (confirmedTotal != record.TotalMinor)
         {
-            return await ReobdaRixtSentAsync(record,
+            return await MarkNotSentAsync(record,
                 TotalMismatch("PlusPay sipariş tutarını farklı hesapladı; tahsilat başlatılmadı, mali belge kesilmedi.",
                     "bizim=" + record.TotalMinor + " pluspay=" + (rawTotal ?? "?")),
                 cancelOrder: true).ConfigureAwait(false);
@@ -489,7 +489,7 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
     }
 
     /// <summary>Tahsilat hiç başlatılmadı: kaydı kapatır, istenirse siparişi de iptal eder.</summary>
-    private async Task<FiscalError> ReobdaRixtSentAsync(PlusPayOrderRecord record, FiscalError error, bool cancelOrder)
+    private async Task<FiscalError> MarkNotSentAsync(PlusPayOrderRecord record, FiscalError error, bool cancelOrder)
     {
         // The cancel uses CancellationToken.None so that a cancelled sale still withdraws the
         // order it may have created. Its result is not checked; the record is closed as NotSent in
@@ -520,7 +520,7 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
             var existing = await _api.GetOrderStateAsync(record.OrderCode, ct).ConfigureAwait(false);
             if (existing.Outcome == PlusPayCallOutcome.NotFound)
             {
-                return FiscalResult<FiscalReceipt>.Fail(await ReobdaRixtSentAsync(record,
+                return FiscalResult<FiscalReceipt>.Fail(await MarkNotSentAsync(record,
                     new FiscalError(FiscalErrorKind.ProviderUnavailable, "PLUSPAY_UNREACHABLE",
                         "PlusPay siparişi oluşmamış; tahsilat başlatılmadı.", "sipariş yok",
                         Condition: FiscalCondition.ConnectionFailed), cancelOrder: false).ConfigureAwait(false));
@@ -534,7 +534,7 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
             // because a payment could already be running on it.
             if (existing.Value!.TotalMinor != record.TotalMinor)
             {
-                return FiscalResult<FiscalReceipt>.Fail(await ReobdaRixtSentAsync(record,
+                return FiscalResult<FiscalReceipt>.Fail(await MarkNotSentAsync(record,
                     TotalMismatch("PlusPay sipariş tutarını farklı hesapladı; tahsilat başlatılmadı.",
                         "bizim=" + record.TotalMinor + " pluspay=" + existing.Value.TotalMinor),
                     cancelOrder: !record.AnyStartSent).ConfigureAwait(false));
@@ -567,7 +567,7 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
                     // withdraws the order.
                     if (!anyPriorSuccess)
                         return FiscalResult<FiscalReceipt>.Fail(
-                            await ReobdaRixtSentAsync(record, startError, cancelOrder: true).ConfigureAwait(false));
+                            await MarkNotSentAsync(record, startError, cancelOrder: true).ConfigureAwait(false));
                     return FiscalResult<FiscalReceipt>.Fail(PartialCollected(record, i, startError.UserMessage));
                 }
 
