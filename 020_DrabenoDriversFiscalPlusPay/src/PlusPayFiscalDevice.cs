@@ -576,9 +576,9 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
                 record = _journal.Find(record.OrderCode) ?? record;
             }
 
-            var leg2 = await AwaitLegAsync(record, i, ct).ConfigureAwait(false);
+            var legResult = await AwaitLegAsync(record, i, ct).ConfigureAwait(false);
             record = _journal.Find(record.OrderCode) ?? record;
-            switch (leg2.Verdict)
+            switch (legResult.Verdict)
             {
                 case LegVerdict.Success:
                     break; // sonraki parça
@@ -586,7 +586,7 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
                 case LegVerdict.Declined when anyPriorSuccess:
                 case LegVerdict.CancelledOnDevice when anyPriorSuccess:
                     // Önceki parça zaten PlusPay'de tahsil edilmiş: satış kurtarmada kalır
-                    return FiscalResult<FiscalReceipt>.Fail(PartialCollected(record, i, leg2.Detail));
+                    return FiscalResult<FiscalReceipt>.Fail(PartialCollected(record, i, legResult.Detail));
 
                 case LegVerdict.Declined:
                 case LegVerdict.CancelledOnDevice:
@@ -594,23 +594,23 @@ public sealed class PlusPayFiscalDevice : IFiscalDevice
                     if (record.State == PlusPayRecordState.Abandoned)
                         return FiscalResult<FiscalReceipt>.Fail(CashierCancelled(record));
                     return FiscalResult<FiscalReceipt>.Fail(await AbandonUnpaidAsync(record,
-                        PlusPayRecordState.Declined, leg2.Error!, ct).ConfigureAwait(false));
+                        PlusPayRecordState.Declined, legResult.Error!, ct).ConfigureAwait(false));
 
                 case LegVerdict.CancelledByCashier:
-                    return FiscalResult<FiscalReceipt>.Fail(leg2.Error!);
+                    return FiscalResult<FiscalReceipt>.Fail(legResult.Error!);
 
                 case LegVerdict.Conflict:
                     // Çelişkili sonuç (ör. iade): durum netleşene kadar kayıt çakışmada kalır
                     record.State = PlusPayRecordState.Conflict;
-                    record.Detail = leg2.Detail;
+                    record.Detail = legResult.Detail;
                     SaveQuietly(record);
-                    return FiscalResult<FiscalReceipt>.Fail(leg2.Error!);
+                    return FiscalResult<FiscalReceipt>.Fail(legResult.Error!);
 
                 // Unknown results leave the record in Collecting, so recovery can still settle
                 // them later.
                 default:
                     // Belirsiz sonuç kayıtta çözülebilir durumda kalır
-                    return FiscalResult<FiscalReceipt>.Fail(leg2.Error!);
+                    return FiscalResult<FiscalReceipt>.Fail(legResult.Error!);
             }
         }
 
