@@ -1084,10 +1084,10 @@ public sealed class GdiLabelRenderer
 
             if (trimmed.Length == 6)
             {
-                var r = Convert.ToInt32(trimmed[..2], 16);
+                var red = Convert.ToInt32(trimmed[..2], 16);
                 var green = Convert.ToInt32(trimmed[2..4], 16);
-                var bl = Convert.ToInt32(trimmed[4..6], 16);
-                return Color.FromArgb(r, green, bl);
+                var blue = Convert.ToInt32(trimmed[4..6], 16);
+                return Color.FromArgb(red, green, blue);
             }
 
             return ColorTranslator.FromHtml(cssColor);
