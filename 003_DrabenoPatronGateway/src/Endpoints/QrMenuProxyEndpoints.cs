@@ -73,8 +73,8 @@ public static class QrMenuProxyEndpoints
             await http.Request.Body.CopyToAsync(buffer, ct);
             request.Content = new ByteArrayContent(buffer.ToArray());
             request.Content.Headers.ContentType =
-                System.Net.Http.Headers.MediaTypeHeaderValue.TryParse(http.Request.ContentType, out var ct2)
-                    ? ct2
+                System.Net.Http.Headers.MediaTypeHeaderValue.TryParse(http.Request.ContentType, out var contentType)
+                    ? contentType
                     : new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
         }
 
@@ -98,9 +98,9 @@ public static class QrMenuProxyEndpoints
         using (response)
         {
             http.Response.StatusCode = (int)response.StatusCode;
-            if (response.Content.Headers.ContentType is { } ct3)
+            if (response.Content.Headers.ContentType is { } mediaType)
             {
-                http.Response.ContentType = ct3.ToString();
+                http.Response.ContentType = mediaType.ToString();
             }
 
             if (response.Headers.CacheControl is { } cache)
