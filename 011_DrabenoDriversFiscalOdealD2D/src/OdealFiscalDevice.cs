@@ -721,7 +721,7 @@ public sealed class OdealFiscalDevice : IFiscalDevice
         var reference = active.Value.DocumentId;
         // A basket with no journal entry gets a Posted record stamped now, so the report window
         // still covers today.
-        var record2 = _journal.Find(reference) ?? new OdealBasketRecord
+        var activeRecord = _journal.Find(reference) ?? new OdealBasketRecord
         {
             ReferenceCode = reference,
             DeviceTransactionId = active.Value.DeviceTransactionId ?? string.Empty,
@@ -731,7 +731,7 @@ public sealed class OdealFiscalDevice : IFiscalDevice
         };
 
         // Silmeden önce ödemenin alınıp alınmadığına bakılır: alınmışsa iptal edilmez.
-        var paid = await PaidCheckAsync(record2, ct);
+        var paid = await PaidCheckAsync(activeRecord, ct);
         if (paid.Error is not null) return FiscalResult<FiscalCancelInfo?>.Fail(paid.Error);
         if (paid.Paid)
         {
@@ -764,25 +764,25 @@ public sealed class OdealFiscalDevice : IFiscalDevice
         // Silme sırasında ödeme tamamlanmış olabilir: kısa bir beklemeden sonra yeniden bakılır.
         try { await _delay(TimeSpan.FromSeconds(2), ct); }
         catch (OperationCanceledException) { }
-        var after = await PaidCheckAsync(record2, ct);
+        var after = await PaidCheckAsync(activeRecord, ct);
         if (after.Paid)
         {
             // Silme olmuş olsa da kurtarma süreci rapordan tanıyıp devralabilsin.
-            record2.State = OdealBasketState.Conflict;
-            record2.Detail = "iptal sırasında başarılı ödeme: " + after.Detail;
-            SaveQuietly(record2);
+            activeRecord.State = OdealBasketState.Conflict;
+            activeRecord.Detail = "iptal sırasında başarılı ödeme: " + after.Detail;
+            SaveQuietly(activeRecord);
             return FiscalResult<FiscalCancelInfo?>.Fail(UnknownOutcome(
                 "ODEAL_CONFLICT",
                 "İptal sırasında Ödeal'de ödeme alınmış görünüyor; satış kurtarma ile doğrulanacak.",
                 after.Detail));
         }
 
-        record2.State = OdealBasketState.Abandoned;
-        record2.ResolvedUtc = _clock.GetUtcNow();
+        activeRecord.State = OdealBasketState.Abandoned;
+        activeRecord.ResolvedUtc = _clock.GetUtcNow();
         // delete.Value false is still a success: the basket was already gone and no payment was
         // found.
-        record2.Detail = delete.Value ? "sepet silindi" : "sepet zaten yoktu";
-        SaveQuietly(record2);
+        activeRecord.Detail = delete.Value ? "sepet silindi" : "sepet zaten yoktu";
+        SaveQuietly(activeRecord);
         return FiscalResult<FiscalCancelInfo?>.Ok(new FiscalCancelInfo("CANCELLED", null));
     }
 
