@@ -89,7 +89,7 @@ public sealed class HttpOdealApi : IOdealApi
         if (call.Ok) return OdealCall<bool>.Success(true, call.HttpStatus ?? 204);
 
         // 404 ya da 60017 → kayıt zaten silinmiş.
-        if (call.HttpStatus == (int)HttpStatusCode.NotFound || call.ErrorCode == 60017)
+        if (call.HttpStatus == (int)HttpStatusCode.NotFound || call.ErrorCode == OdealCodeMap.UnmatchedRecord)
             return OdealCall<bool>.Success(false, call.HttpStatus ?? (int)HttpStatusCode.NotFound);
 
         return call.As<bool>();

@@ -403,7 +403,7 @@ public sealed class OdealFiscalDevice : IFiscalDevice
                 // Error code 60016 is treated as success rather than rejection, so a retry after
                 // an unanswered first attempt that finds the basket already created still counts
                 // as Created.
-                case OdealCallOutcome.Rejected when last.ErrorCode == 60016:
+                case OdealCallOutcome.Rejected when last.ErrorCode == OdealCodeMap.RequestAlreadyExist:
                     return (PostVerdict.Created, last);   // kesin red değil: aynı sepet zaten oluşmuş
                 case OdealCallOutcome.Rejected:
                 case OdealCallOutcome.CredentialProblem:
@@ -748,7 +748,7 @@ public sealed class OdealFiscalDevice : IFiscalDevice
         {
             // Error code 60026 is mapped to a retryable "payment in progress" error instead of a
             // plain read failure.
-            if (delete.ErrorCode == 60026)
+            if (delete.ErrorCode == OdealCodeMap.CheckPaymentStatus)
             {
                 return FiscalResult<FiscalCancelInfo?>.Fail(new FiscalError(
                     FiscalErrorKind.DeviceBusy,
@@ -1168,7 +1168,7 @@ public sealed class OdealFiscalDevice : IFiscalDevice
         {
             return ReadFailure(call, "sepet");
         }
-        if (call.ErrorCode is 60011 or 60012)
+        if (call.ErrorCode is OdealCodeMap.UnmatchedPaymentAmount or OdealCodeMap.UnmatchedPaymentCount)
         {
             return new FiscalError(
                 FiscalErrorKind.Rejected,
