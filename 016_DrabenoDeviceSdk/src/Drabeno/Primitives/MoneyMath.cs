@@ -45,9 +45,9 @@ public static class MoneyMath
     public static MoneyMinor MultiplyByQuantity(MoneyMinor unitPrice, QuantityScaled qty,
         RoundingMode mode = Default)
     {
-        // The divisor 1000 must equal QuantityScaled.ScaleFactor. For example 250 minor × 1500
+        // The divisor is QuantityScaled.ScaleFactor. For example 250 minor × 1500
         // (1.5) = 375000, divided by 1000 gives 375.
-        var result = DivideRounded(unitPrice.Minor * qty.Scaled, 1000, mode: mode);
+        var result = DivideRounded(unitPrice.Minor * qty.Scaled, QuantityScaled.ScaleFactor, mode: mode);
         return new MoneyMinor(result);
     }
 
