@@ -73,8 +73,8 @@ public sealed class OpenXmlReportWordRenderer : IReportWordRenderer
                 {
                     Top = MarginTwips,
                     Bottom = MarginTwips,
-                    Left = (uint)MarginTwips,
-                    Right = (uint)MarginTwips,
+                    Left = MarginTwips,
+                    Right = MarginTwips,
                 }));
 
             mainPart.Document.Save();
