@@ -344,7 +344,7 @@ public sealed class EscPosCommandBuilder
         // and only the final function prints the symbol.
         WriteGsK([0x31, 0x41, 0x32, 0x00]); // Function 165: model seç (model 2)
         WriteGsK([0x31, 0x43, (byte)moduleSize]); // Function 167: modül boyutu
-        var level2 = level switch
+        var levelCode = level switch
         {
             QrErrorCorrectionLevel.L => 0x30,
             QrErrorCorrectionLevel.M => 0x31,
@@ -352,7 +352,7 @@ public sealed class EscPosCommandBuilder
             QrErrorCorrectionLevel.H => 0x33,
             _ => throw new ArgumentOutOfRangeException(nameof(level))
         };
-        WriteGsK([0x31, 0x45, (byte)level2]); // Function 169: hata düzeltme
+        WriteGsK([0x31, 0x45, (byte)levelCode]); // Function 169: hata düzeltme
 
         // Three header bytes precede the content, so a 10-byte content makes a 13-byte packet.
         var data = new byte[3 + contentBytes.Length];
