@@ -8,8 +8,6 @@ using System.Text;
 namespace Drabeno.LocalCore.Attendance;
 
 /// <summary>
-/// AttendancePinProtector — PRD F1.4 (v1.6.0).
-///
 /// PIN chuyên cần replicate hệ nhân viên: tra cứu bằng HMAC-SHA256 (lookup
 /// deterministic), hash Argon2id (kiểm tra qua <see cref="Argon2Verifier"/>).
 /// HMAC key tự sinh 32-byte lần đầu, bọc DataProtection rồi ghi

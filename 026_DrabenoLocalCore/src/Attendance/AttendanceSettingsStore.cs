@@ -3,7 +3,7 @@ using Dapper;
 
 namespace Drabeno.LocalCore.Attendance;
 
-/// <summary>Per-branch attendance settings — D5.</summary>
+/// <summary>Per-branch attendance settings.</summary>
 public static class AttendanceSettingsStore
 {
     /// <summary>

@@ -1,4 +1,4 @@
-/** FAZ 4B — Rol önerileri (YALNIZCA önerir; kimsenin bir şeyi gizlenmez — bu yalnız değerlendirme + gösterim).
+/** Rol önerileri (YALNIZCA önerir; kimsenin bir şeyi gizlenmez — bu yalnız değerlendirme + gösterim).
  *
  * Kaynak sütunlar:
  *   - tenants.industry_type / capability_profile

@@ -31,7 +31,7 @@ public static class ShiftService
 
         // The id is a ULID generated for the current time.
         var id = Ulid.NewUlid(now);
-        // D3: idempotent open — at most ONE open shift per (tenant, terminal). The unique index
+        // Idempotent open — at most ONE open shift per (tenant, terminal). The unique index
         // idx_shifts_one_open_per_terminal would raise a 23505, which PostgreSQL turns into an
         // aborted transaction even inside a failed INSERT...SELECT; ON CONFLICT DO NOTHING avoids
         // that and lets a concurrent sale re-read the winner instead of 500-ing.

@@ -255,7 +255,7 @@ public static partial class CatalogEndpointRouteBuilderExtensions
                     SalePriceMinor = newSalePriceMinor,
                     Scope = scope.BranchId,
                 }, now, ct);
-            // F2 fiyat geçmişi: branch scope
+            // Fiyat geçmişi: branch scope
             await RecordPriceChangeAsync(conn, tx, dialect, scope,
                 productId, "", PriceScopeBranch,
                 PatronBulkPriceKindSale,
@@ -466,7 +466,7 @@ public static partial class CatalogEndpointRouteBuilderExtensions
                                 Value = value,
                                 Rounding = rounding,
                             }, now, ct);
-                        // F2 fiyat geçmişi: branch scope
+                        // Fiyat geçmişi: branch scope
                         await RecordPriceChangeAsync(conn, tx, dialect, scope,
                             productId, "", PriceScopeBranch, PatronBulkPriceKindSale,
                             oldPrice, newPrice, null, PriceSourcePatron, now, ct,

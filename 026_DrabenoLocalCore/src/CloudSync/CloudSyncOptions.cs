@@ -3,8 +3,8 @@ using Microsoft.Extensions.Options;
 namespace Drabeno.LocalCore.CloudSync;
 
 /// <summary>
-/// Bootstrap snapshot of the <c>CloudSync</c> section of <c>appsettings.json</c> (Session 8 fase 2,
-/// decisão D9). Exposed as <see cref="IOptions{TOptions}"/> (the immutable baseline used for validation &amp;
+/// Bootstrap snapshot of the <c>CloudSync</c> section of <c>appsettings.json</c>.
+/// Exposed as <see cref="IOptions{TOptions}"/> (the immutable baseline used for validation &amp;
 /// startup). The <b>effective</b> config actually used at runtime comes from <see cref="ICloudSyncRuntime"/>
 /// (base ⊕ persisted <see cref="CloudSyncSettings"/>). <c>Enabled</c> defaults to <c>false</c> (off-by-default). <c>BaseUrl</c> is the
 /// cloud API root. <c>DeviceSecret</c> is sent as the
@@ -52,9 +52,9 @@ public sealed record CloudSyncOptions(
     /// <summary>
     /// Max age of the cached "pending count" (<c>payload.q</c>) before it is recomputed with a full
     /// <c>COUNT(*)</c> over <c>sync_outbox</c>. Keeps heartbeats informative WITHOUT hitting the DB on every
-    /// pass — which would matter on a low-powered host and on a slow pending backlog (Session 12 contenção:
-    /// on-demand q + a per-pass COUNT(*) hit the DB on EVERY ~15s pass). Default 5s → the PDV's admin
-    /// "Drabeno Cloud" page (Session 12 D6, worst case interactive×backoff) sees a pending count at most ~5s old.
+    /// pass — which would matter on a low-powered host and on a slow pending backlog
+    /// (on-demand q + a per-pass COUNT(*) hit the DB on EVERY ~15s pass). Default 5s → the PDV's admin
+    /// "Drabeno Cloud" page (worst case interactive×backoff) sees a pending count at most ~5s old.
     /// </summary>
     public int PendingCountMaxStalenessSeconds { get; init; } = 5;
 

@@ -1,7 +1,7 @@
 namespace Drabeno.LocalCore.CloudSync;
 
 /// <summary>
-/// Persisted runtime override for the cloud sync pass (Session 8 fase 2, D9). Stored in
+/// Persisted runtime override for the cloud sync pass. Stored in
 /// <c>sync_settings</c> (single row, <c>id = 1</c>). Effective config merges over bootstrap
 /// <see cref="CloudSyncOptions"/> exposed via <c>IOptions</c>.
 /// </summary>

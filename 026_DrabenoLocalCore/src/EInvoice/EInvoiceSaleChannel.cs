@@ -47,7 +47,7 @@ internal sealed class EInvoiceSaleChannel
     public static bool DeviceTakesCards(FiscalDeviceDescription device) =>
         device.IntegrationEnabled && !string.IsNullOrWhiteSpace(device.Provider) && !string.Equals(device.Provider, "mock-fiscal", StringComparison.Ordinal);
 
-    /// <summary>F1 — kart bacağı bu satış yolunda ÖKC terminalinden alınır mı: sistem-alma ve harici-POS dışı bir kart bacağı kesimde ÖKC'ye sorulacaktır.</summary>
+    /// <summary>Kart bacağı bu satış yolunda ÖKC terminalinden alınır mı: sistem-alma ve harici-POS dışı bir kart bacağı kesimde ÖKC'ye sorulacaktır.</summary>
     public static bool IsOkcCardLeg(string method, bool externallyCollected, bool okcDisi) =>
         string.Equals(method, "CARD", StringComparison.Ordinal) && !externallyCollected && !okcDisi;
 
@@ -125,7 +125,7 @@ public sealed record EInvoiceSaleError(int StatusCode, string Code, string Messa
     public IResult ToResult() => Results.Json(new { code = Code, message = Message }, statusCode: StatusCode);
 }
 
-/// <summary>Hedef fatura türünün tüm girdilerle çözümü — <c>eConnect_API</c> sendinvoice gövdesine doğrudan beslenebilir (qproje.txt §7.3). <c>AppType</c> 1=e-Fatura, 3=e-Arşiv.</summary>
+/// <summary>Hedef fatura türünün tüm girdilerle çözümü — <c>eConnect_API</c> sendinvoice gövdesine doğrudan beslenebilir. <c>AppType</c> 1=e-Fatura, 3=e-Arşiv.</summary>
 public sealed record SaleEInvoicePlan(string Kind, int AppType, string ProfileId, string? DestinationAlias, string SendType, string? SourceUrn, int? BranchCode, string? CredentialFingerprint = null)
 {
     /// <summary>e-Arşiv ise true; AppType'tan türetilir.</summary>

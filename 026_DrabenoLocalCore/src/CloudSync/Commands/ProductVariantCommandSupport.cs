@@ -7,7 +7,7 @@ namespace Drabeno.LocalCore.CloudSync.Commands;
 
 /// <summary>
 /// product.create/update paylarındaki opsiyonel `variants` dizisini, ürünle aynı transaction içinde
-/// uzlaştırır (F2-UC3).
+/// uzlaştırır.
 /// </summary>
 internal static class ProductVariantCommandSupport
 {

@@ -217,7 +217,7 @@ SELECT COALESCE(SUM(quantity), 0) FROM stock_movements
             return Invalid("Sayım farkı desteklenen aralığın dışında.", "INVALID_STOCK_COUNT_QUANTITY");
         }
 
-        // S1 — hareket.urun_id is INT, so a variant id reaching the product_id parameter overflows inside
+        // hareket.urun_id is INT, so a variant id reaching the product_id parameter overflows inside
         // the transaction (57P01). Trust only the validated ids.
         var validatedProductId = productId;
         var validatedWarehouseId = warehouseId;

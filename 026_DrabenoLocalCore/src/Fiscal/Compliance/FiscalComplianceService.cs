@@ -604,7 +604,7 @@ SELECT {_dialect.AsLong("COUNT(*)")} FROM fiscal_compliance_declarations
         return new CompliancePolicySummary(policy.Policy.Id, policy.Policy.PolicyVersion, policy.Policy.NoticeVersion, policy.Source, policy.Policy.ApprovalStatus, policy.ContentHash);
     }
 
-    // ------------------------------------------------ Challenge + re-auth (C5-3)
+    // ------------------------------------------------ Challenge + re-auth
 
     public async Task<ComplianceResult<ComplianceChallengeResponse>> CreateChallengeAsync(
         ClaimsPrincipal user, string purpose, string? targetDeclarationId, string? appRunId, CancellationToken ct)
@@ -1304,7 +1304,7 @@ VALUES
         return ComplianceResult<object>.Ok(new { eventId = recorded.Id, seq = recorded.Seq, duplicate = recorded.Duplicate });
     }
 
-    // --------------------------------------------- Sağlık geçiş sinyali (C5-2)
+    // --------------------------------------------- Sağlık geçiş sinyali
 
     /// <summary>
     /// Mali cihazın sağlık durumu sağlıklıdan başarısıza (ya da tersine)

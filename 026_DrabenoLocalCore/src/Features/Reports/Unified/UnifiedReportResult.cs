@@ -28,7 +28,7 @@ public sealed record UnifiedCell(
     public static UnifiedCell Count(long count) => new("count", Number: count);
 
     /// <summary>數量，以千分位（即 <see cref="QtyDecimals"/> = 3）為單位，與 <paramref name="unit"/> 配對。
-    /// C2 規則：「件 5」與「5 整箱」與「5.5 公斤」必須可區別。</summary>
+    /// 「件 5」與「5 整箱」與「5.5 公斤」必須可區別。</summary>
     public static UnifiedCell Qty(long quantityMinor, string unit) => new("qty", Number: quantityMinor, Unit: unit);
 
     /// <summary>百分比，以萬分比（即 <see cref="PctBasisPoints"/> = 10000）為單位。
