@@ -369,8 +369,7 @@ public sealed class CourierAccountService
         if (exists == 0) return null;
         // A limit of zero or less means 100, and any value is then held within 1..500. For
         // example, 0 gives 100, 1000 gives 500, and 20 stays 20.
-        var account = await BuildAccountAsync(conn, null, scope, courierId, Math.Clamp(limit <= 0 ? 100 : limit, 1, 500), ct);
-        return account;
+        return await BuildAccountAsync(conn, null, scope, courierId, Math.Clamp(limit <= 0 ? 100 : limit, 1, 500), ct);
     }
 
     private async Task<object> BuildAccountAsync(

@@ -99,13 +99,12 @@ VALUES
     {
         // COALESCE gives 0/0 for a courier with no entries. Reversal rows are summed too, so a 500
         // DEBIT reversed by a 500 CREDIT nets to zero.
-        var row = await conn.QuerySingleAsync<Balance>(new CommandDefinition(
+        return await conn.QuerySingleAsync<Balance>(new CommandDefinition(
             $"""
 SELECT {dialect.AsLong("COALESCE(SUM(CASE WHEN direction='DEBIT' THEN amount ELSE 0 END), 0)")} AS Debit,
        {dialect.AsLong("COALESCE(SUM(CASE WHEN direction='CREDIT' THEN amount ELSE 0 END), 0)")} AS Credit
   FROM courier_account_entries WHERE tenant_id=@TenantId AND courier_id=@CourierId
 """, new { TenantId = tenantId, CourierId = courierId }, tx, cancellationToken: ct));
-        return row;
     }
 
     /// <summary>
@@ -127,10 +126,9 @@ SELECT {dialect.AsLong("COALESCE(SUM(e.amount), 0)")}
     public static async Task<EntryRow?> LoadEntryAsync(System.Data.IDbConnection conn, System.Data.IDbTransaction? tx,
         SqlDialect dialect, string tenantId, string entryId, CancellationToken ct)
     {
-        var row = await conn.QuerySingleOrDefaultAsync<EntryRow>(new CommandDefinition(
+        return await conn.QuerySingleOrDefaultAsync<EntryRow>(new CommandDefinition(
             $"SELECT {SelectColumns(dialect)} FROM courier_account_entries e WHERE e.id=@Id AND e.tenant_id=@TenantId",
             new { Id = entryId, TenantId = tenantId }, tx, cancellationToken: ct));
-        return row;
     }
 
     /// <summary>Bir kuryenin defter satırları, en yenisi önce.</summary>

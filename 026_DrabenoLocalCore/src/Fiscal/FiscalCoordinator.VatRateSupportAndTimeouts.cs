@@ -72,11 +72,10 @@ public sealed partial class FiscalCoordinator
         var behaviorRead = behavior;
         // Probes run concurrently, and WhenAll keeps the name, id order of the profiles.
         // Out-of-scope devices are listed as other_terminal without being contacted.
-        var supports = await Task.WhenAll(profiles.Select(p => inScopeIds.Contains(p.Id)
+        return await Task.WhenAll(profiles.Select(p => inScopeIds.Contains(p.Id)
             ? ProbeVatRateSupportAsync(p, behaviorRead, vatRateBp, busyWait, ct)
             : Task.FromResult(new FiscalDeviceVatRateSupport(p.Id, p.Name, p.Provider, "unverified", null,
                 "başka kasanın ya da şubenin cihazı; hedef oranı o kasada doğrulayın", "other_terminal"))));
-        return supports;
     }
 
     private async Task<FiscalDeviceVatRateSupport> ProbeVatRateSupportAsync(

@@ -204,14 +204,13 @@ public sealed class CommandProcessor
             {
                 // Each attempt opens a new connection and transaction, so the handler runs again
                 // from scratch, at most 20 times.
-                var transactioned = await TransactionRetry.ExecuteWithSerializationRetryAsync(
+                return await TransactionRetry.ExecuteWithSerializationRetryAsync(
                     () => RunInTransactionAsync(handler, command, payload, scope, now, ct),
                     ct,
                     (ex, attempt, delayMs) =>
                         _log.LogDebug(ex, "CommandProcessor: {Id} serialization yeniden deneme {Attempt} ({Delay} ms)",
                             command.CommandId, attempt, delayMs),
                     20);
-                return transactioned;
             }
 
             // Transaction gerektirmeyen handler: tek bağlantıda transaction'sız çalışır.

@@ -203,14 +203,12 @@ public sealed class RequestDiagnosticsHandler : ICommandHandler
     /// </summary>
     private static Task<long> CountAsync(IDbConnection conn, string sql, CancellationToken ct)
     {
-        var counted = conn.ExecuteScalarAsync<long>(new CommandDefinition(sql, cancellationToken: ct));
-        return counted;
+        return conn.ExecuteScalarAsync<long>(new CommandDefinition(sql, cancellationToken: ct));
     }
 
     private static async Task<string?> TextAsync(IDbConnection conn, string sql, CancellationToken ct)
     {
-        var text = await conn.ExecuteScalarAsync<string?>(new CommandDefinition(sql, cancellationToken: ct));
-        return text;
+        return await conn.ExecuteScalarAsync<string?>(new CommandDefinition(sql, cancellationToken: ct));
     }
 
     /// <summary>

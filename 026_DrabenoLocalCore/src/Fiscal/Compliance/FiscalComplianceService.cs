@@ -715,18 +715,16 @@ SELECT {_dialect.AsLong("COUNT(*)")} FROM fiscal_compliance_declarations
         ClaimsPrincipal user, string? idempotencyKey, string? challengeId, string? password, bool accepted,
         string? noticeHash, string? declarationHash, string? appRunId, CancellationToken ct)
     {
-        var result = await CompleteAsync(user, ChallengePurposeDeclare, idempotencyKey, challengeId, password, accepted,
+        return await CompleteAsync(user, ChallengePurposeDeclare, idempotencyKey, challengeId, password, accepted,
             noticeHash, declarationHash, targetDeclarationId: null, appRunId, ct);
-        return result;
     }
 
     public async Task<ComplianceResult<ComplianceDeclarationRecord>> RevokeDeclarationAsync(
         ClaimsPrincipal user, string declarationId, string? idempotencyKey, string? challengeId, string? password, bool accepted,
         string? appRunId, CancellationToken ct)
     {
-        var result = await CompleteAsync(user, ChallengePurposeRevoke, idempotencyKey, challengeId, password, accepted,
+        return await CompleteAsync(user, ChallengePurposeRevoke, idempotencyKey, challengeId, password, accepted,
             noticeHash: null, declarationHash: null, targetDeclarationId: declarationId, appRunId, ct);
-        return result;
     }
 
     private async Task<ComplianceResult<ComplianceDeclarationRecord>> CompleteAsync(
