@@ -303,7 +303,7 @@ public static partial class CatalogEndpointRouteBuilderExtensions
                 {
                     // A missing pack size, or one outside 1 to 1000, falls back to a single unit
                     // instead of rejecting the barcode.
-                    var packUnits = extra.PackSizeUnits is { } p && p is >= 1 and <= 1000 ? p : 1;
+                    var packUnits = extra.PackSizeUnits is { } p && p is >= 1 and <= MaxPackSizeUnits ? p : 1;
                     allBarcodes.Add((normalized, packUnits, BarcodeOrigin.Normalize(extra.Origin) ?? barcodeOrigin));
                 }
             }

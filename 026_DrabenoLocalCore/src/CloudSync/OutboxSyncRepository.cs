@@ -392,8 +392,8 @@ public sealed class OutboxSyncRepository
     /// </summary>
     private static IEnumerable<string[]> Chunk(List<string> ids)
     {
-        for (var i = 0; i < ids.Count; i += 500)
-            yield return ids.GetRange(i, Math.Min(500, ids.Count - i)).ToArray();
+        for (var i = 0; i < ids.Count; i += MarkSentChunkSize)
+            yield return ids.GetRange(i, Math.Min(MarkSentChunkSize, ids.Count - i)).ToArray();
     }
 
     private sealed class DeadRow
