@@ -230,7 +230,7 @@ public sealed class PublishRecipeVersionHandler : ICommandHandler
             productId, request, ctx.ExpectedVersion, ctx.Command.CommandId, ctx.Now, ct).ConfigureAwait(false);
         return RecipeCommandMapping.Map(result, v => new { recipeId = v.RecipeId, productId = v.ProductId, versionId = v.VersionId,
                 version = v.Version, costSnapshotMinor = v.CostSnapshotMinor, itemCount = v.ItemCount,
-                scheduled = v.Scheduled, effectiveFrom = v.EffectiveFrom }, v => (long)v.RowVersion);
+                scheduled = v.Scheduled, effectiveFrom = v.EffectiveFrom }, v => v.RowVersion);
     }
 }
 
@@ -253,7 +253,7 @@ public sealed class DeactivateRecipeHandler : ICommandHandler
 
         var result = await RecipeVersionCore.DeactivateAsync(ctx.Connection, ctx.Tx, _dialect, ctx.Scope,
             productId, ctx.ExpectedVersion, ctx.Now, ct).ConfigureAwait(false);
-        return RecipeCommandMapping.Map(result, v => new { recipeId = v.RecipeId, productId = v.ProductId, alreadyInactive = v.AlreadyInactive }, v => (long)v.RowVersion);
+        return RecipeCommandMapping.Map(result, v => new { recipeId = v.RecipeId, productId = v.ProductId, alreadyInactive = v.AlreadyInactive }, v => v.RowVersion);
     }
 }
 
@@ -288,6 +288,6 @@ public sealed class UpsertModifierGroupHandler : ICommandHandler
             CommandPayload.Bool(p, "isGlobal"));
         var result = await ModifierCommandCore.UpsertGroupAsync(ctx.Connection, ctx.Tx, _dialect, ctx.Scope,
             groupId, input, ctx.ExpectedVersion, ctx.Now, ct).ConfigureAwait(false);
-        return RecipeCommandMapping.Map(result, v => new { id = v.Id, created = v.Created }, v => (long)v.RowVersion);
+        return RecipeCommandMapping.Map(result, v => new { id = v.Id, created = v.Created }, v => v.RowVersion);
     }
 }
