@@ -180,11 +180,11 @@ public static class CallerIdTechnicalEndpointRouteBuilderExtensions
         conn.Open();
         // Boolean columns are read through the dialect as integers into long fields, and any
         // nonzero value means true.
-        var centsExpr = dialect.BoolAsInt("caller_id_notification_enabled");
+        var notificationExpr = dialect.BoolAsInt("caller_id_notification_enabled");
         var autoOpenExpr = dialect.BoolAsInt("caller_id_popup_auto_open_enabled");
         var rows = await conn.QueryListSafeAsync<TerminalCallerIdRow>(new(
             $"""
-            SELECT {centsExpr} AS "NotificationEnabled", caller_id_presentation_mode AS "PresentationMode",
+            SELECT {notificationExpr} AS "NotificationEnabled", caller_id_presentation_mode AS "PresentationMode",
                    {autoOpenExpr} AS "PopupAutoOpenEnabled"
               FROM pos_terminal_settings
              WHERE tenant_id=@TenantId AND branch_id=@BranchId AND terminal_id=@TerminalId

@@ -305,7 +305,7 @@ public sealed class SaleEInvoiceDocumentStore
         bool keepMessage = false)
     {
         // keepMessage: yeni mesaj verilmediğinde mevcut son mesaj silinmez.
-        var echanged = await conn.ExecuteAsync(new CommandDefinition(
+        var changed = await conn.ExecuteAsync(new CommandDefinition(
             "UPDATE sale_einvoice_documents\n" +
             "   SET status=@ToStatus,\n" +
             $"       {(keepMessage ? "last_message=COALESCE(@LastMessage, last_message)" : "last_message=@LastMessage")},\n" +
@@ -319,7 +319,7 @@ public sealed class SaleEInvoiceDocumentStore
             tx, flags: CommandFlags.Buffered, cancellationToken: ct)).ConfigureAwait(false);
         // This is true only when a row actually moved. It is false when there is no row or its
         // status is not in fromStatuses.
-        return echanged > 0;
+        return changed > 0;
     }
 
     /// <summary>Sağlayıcıdan gelen durum takibinde son sağlayıcı durumu ile zarf durumunu kaydeder.</summary>

@@ -299,7 +299,7 @@ public sealed class PriceCampaignApplier
     /// fiyat, varyant kalemi için varyantın kendi fiyatı. requireActive=true
     /// (uygulama yolu) ise pasif varyant "Varyant pasif" sorunu döner; geri
     /// almada pasif varyantın fiyatı da geri çevrilir.</summary>
-    private static async Task<(long? Price, string? Problem, bool DeletedByArtist)> LoadCurrentAsync(
+    private static async Task<(long? Price, string? Problem, bool OwnPriceRemoved)> LoadCurrentAsync(
         IDbConnection conn, IDbTransaction tx, PendingItem item, bool requireActive, CancellationToken ct)
     {
         if (item.VariantId is null)
@@ -462,11 +462,11 @@ public sealed class PriceCampaignApplier
         try
         {
             // requireActive=false: pasif varyantın fiyatı da kampanya öncesine döndürülür.
-            var (current, currentProblem, deletedByArtist) = await LoadCurrentAsync(conn, tx, item, requireActive: false, ct);
+            var (current, currentProblem, ownPriceRemoved) = await LoadCurrentAsync(conn, tx, item, requireActive: false, ct);
             string? problem = null;
             if (current is null)
             {
-                problem = deletedByArtist
+                problem = ownPriceRemoved
                     ? $"Kampanya sırasında varyantın kendi fiyatı elle kaldırıldı; kampanya öncesi fiyata ({PriceCampaignStore.FormatMoney(item.PreCampaignPrice.GetValueOrDefault())}) dönülmedi."
                     : currentProblem + "; kampanya öncesi fiyata dönülmedi.";
             }
