@@ -1242,9 +1242,9 @@ public static partial class FiscalDeviceProfileEndpointRouteBuilderExtensions
                 return "PlusPay için API anahtarı (api_key) zorunludur.";
             if (string.IsNullOrWhiteSpace(r.HardwareId))
                 return "PlusPay için cihaz seri numarası (BOSS+ ▸ POS cihazları) zorunludur.";
-            var ser = r.HardwareId.Trim().Length;
+            var serialLength = r.HardwareId.Trim().Length;
             // Trimmed length, inclusive: 6 and 36 pass, while 5 and 37 fail.
-            if (ser is < 6 or > 36)
+            if (serialLength is < 6 or > 36)
                 return "PlusPay cihaz seri numarası 6-36 karakter olmalıdır.";
             return null;
         }
