@@ -2,7 +2,7 @@ using Microsoft.Extensions.Logging;
 
 namespace Drabeno.LocalCore.Infrastructure;
 
-/// <summary>Arkaplan worker'ların "veritabanı hazır mı?" kapısı (H-3).</summary>
+/// <summary>Arkaplan worker'ların "veritabanı hazır mı?" kapısı.</summary>
 public static class StartupReadiness
 {
     public static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(1);

@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace Drabeno.LocalCore.Kiosk;
 
-/// <summary>V112 — servis menüsü / Shell On·Off koruması.</summary>
+/// <summary>Servis menüsü / Shell On·Off koruması.</summary>
 public sealed record KioskAdminUnlockResult(
     bool Ok,
     string? Ticket,

@@ -8,8 +8,8 @@ using Drabeno.LocalCore.Loyalty.Contract;
 namespace Drabeno.LocalCore.Loyalty;
 
 /// <summary>
-/// Bölge-platformu sadakat entegrasyonu (D-S168): yerel yönetsel + POS taraf uçları.
-/// POS uçları başarısızlıkta 4xx/503 DÖNER (asla 200-hatası) — satış mutabakatı için (İ20).
+/// Bölge-platformu sadakat entegrasyonu: yerel yönetsel + POS taraf uçları.
+/// POS uçları başarısızlıkta 4xx/503 DÖNER (asla 200-hatası) — satış mutabakatı için.
 /// </summary>
 public static class LoyaltyPlatformEndpoints
 {
@@ -56,7 +56,7 @@ public static class LoyaltyPlatformEndpoints
             baseUrl = s.BaseUrl,
             hasToken = !string.IsNullOrWhiteSpace(s.AgentToken),
             enabledSince = s.EnabledSince,
-            // Harcama (commit) özelliği düğmesi (D-S169 P6): DB etkin değeri.
+            // Harcama (commit) özelliği düğmesi: DB etkin değeri.
             commandsEnabled = s.CommandsEnabled,
             // ORTAM (appsettings/env) — paneldeki "default" referansı.
             defaults = new
@@ -198,7 +198,7 @@ public static class LoyaltyPlatformEndpoints
         return ToResult(result);
     }
 
-    // Jenerik ödül talebi (D-S173): reserve gövdesi — birleşik (puanlı) akış:
+    // Jenerik ödül talebi: reserve gövdesi — birleşik (puanlı) akış:
     // kanıt + puan + seçilen ödül/kampanya kimlikleri TEK talep (ÇIFT DÜŞÜM YOK).
     internal static ReserveDto BuildReserve(LoyaltyReserveRequest request)
         => new()
@@ -238,7 +238,7 @@ public static class LoyaltyPlatformEndpoints
         if (string.IsNullOrWhiteSpace(request.Token)) return Results.BadRequest(new { message = "Karekod okunamadı.", errorCode = "TOKEN_REQUIRED" });
         var scope = AuthenticatedScope.From(user);
         // Kasa ekranı (asıl yol): sepetteki cariyle EŞLEŞTİR → ExternalId gider, platform cariyi bulur/oluşturur
-        // (GA-S13 autoCreateByExternalId) ve üyeyi cariye bağlar. cariId bizdeyse doğrudan ExternalId budur (yerel Id).
+        // (autoCreateByExternalId) ve üyeyi cariye bağlar. cariId bizdeyse doğrudan ExternalId budur (yerel Id).
         string? customerId = string.IsNullOrWhiteSpace(request.CustomerId) ? null : request.CustomerId.Trim();
         // A supplied id only needs to exist in this tenant. Unlike the candidate query below,
         // is_active and tip are not checked here.

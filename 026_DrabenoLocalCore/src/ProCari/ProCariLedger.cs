@@ -12,7 +12,7 @@ namespace Drabeno.LocalCore.ProCari;
 /// ledger rows filtered to non-void SOURCE SALES.
 /// <para>
 /// Idempotency is the whole game: event ids / void ids / return ids all derive
-/// via the Phase-7 HMAC Ulid.Derive, so a retried call collides on primary key
+/// via the HMAC Ulid.Derive, so a retried call collides on primary key
 /// and returns 0 affected rows. Void compensates the original amounts
 /// EXACTLY (negated snapshot), so a sale creates zero net progress after void.
 /// </para>
@@ -155,9 +155,9 @@ ON CONFLICT (tenant_id, event_type, source_id) DO NOTHING", new
     private sealed record NetRow(long orders, long spend, long discount);
 
     /// <summary>All ledger facts feeding the pill, aggregated per FACT KEY
-    /// (normally the source sale; settlement/manual facts carry their own id —
-    /// G49). Multiple rows for one key collapse: a returned sale is ONE
-    /// progress fact at its ORIGINAL occurrence date (D-A12 — a return does not
+    /// (normally the source sale; settlement/manual facts carry their own id).
+    /// Multiple rows for one key collapse: a returned sale is ONE
+    /// progress fact at its ORIGINAL occurrence date (a return does not
     /// erase its origin). Facts are ordered by occurrence.</summary>
     public static async Task<IReadOnlyList<ProCariFact>> LoadFactsAsync(
         System.Data.IDbConnection conn, System.Data.IDbTransaction tx, SqlDialect dialect, string tenantId, string cariId, CancellationToken ct)

@@ -56,7 +56,7 @@ public static class ProCariReceiptInfo
         }
 
         // The snapshot is the COMPLETION's, so the discount header reads as
-        // what applied to THIS sale (G42).
+        // what applied to THIS sale.
         return new ReceiptProCari(
             snapshot.RuleName,
             snapshot.DiscountType == "PERCENT" ? snapshot.AppliedValueText : null,
@@ -70,7 +70,7 @@ public static class ProCariReceiptInfo
     public static async Task<ReceiptProCari?> ForCheckAsync(
         System.Data.IDbConnection conn, IDbTransaction tx, string checkId, CancellationToken ct)
     {
-        // Names only from the CHECK'S OWN rule (v2.5 G9) — a rule
+        // Names only from the CHECK'S OWN rule — a rule
         // lifecycle edit to the original must not become check history.
         ProCariSaleRequest? request = await ProCariCheckPricing.LoadForCloseAsync(conn, tx, checkId, ct);
         ProCariPrecomputed? pre = request?.Precomputed;

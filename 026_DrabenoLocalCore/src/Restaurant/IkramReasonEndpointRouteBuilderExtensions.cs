@@ -10,7 +10,7 @@ using Microsoft.AspNetCore.Routing;
 
 namespace Drabeno.LocalCore.Restaurant;
 
-/// <summary>Ö6 PR6.1: `ikram-reasons` — günlük super admin yönetir; vardiya/POS okur.</summary>
+/// <summary>`ikram-reasons` — günlük super admin yönetir; vardiya/POS okur.</summary>
 public static class IkramReasonEndpointRouteBuilderExtensions
 {
     public const string ReadPolicy = "ikram-reasons-read";

@@ -54,7 +54,7 @@ public static partial class RestaurantQrEndpoints
         var (groupsByProduct, groupDict) = await QrMenuEnrichment.LoadModifierGroupsAsync(conn, null, config.tenant_id, productRows, ct);
         // Happy hour — ham ve indirimli fiyat + yüzde etiketi (QrHappyHour)
         var happyHour = await QrMenuEnrichment.LoadHappyHourAsync(conn, null, config.tenant_id, config.branch_id, productRows, now, timeZone, ct);
-        // Hasar-tükendi ürünler — menüde 'bitti' rozeti + sepet/sipariş reddi (ÜRÜN_PROFİLİ_PLANI F6)
+        // Hasar-tükendi ürünler — menüde 'bitti' rozeti + sepet/sipariş reddi
         var soldOut = await QrMenuEnrichment.LoadSoldOutAsync(conn, null, dialect, config.tenant_id, now, ct);
         // Materialized with ToList so the digest and the body serialize the same product objects.
         var products = productRows.Select(p =>
@@ -130,12 +130,12 @@ public static partial class RestaurantQrEndpoints
              WHERE b.id=@BranchId
             """,
             new { BranchId = config.branch_id, TableId = config.table_id, HallId = config.MenuHallId, MenuId = menuId }, cancellationToken: ct));
-        // Açık adisyon (D3.15-2: QR bu adisyonu ALIR, yenisini açmaz; yoksa checkId null kalır)
+        // Açık adisyon (QR bu adisyonu ALIR, yenisini açmaz; yoksa checkId null kalır)
         var openCheckId = config.table_id is null
             ? null
             : await FindOpenTableCheckIdAsync(conn, null, config.table_id, ct);
         // Sipariş güvenliği — tesis güvenlik ayarları + masa hâli + garson aktifliği toplanır,
-        // tek akışla karara bağlanır (D7.4)
+        // tek akışla karara bağlanır
         var security = await RestaurantQrSecurity.LoadSettingsAsync(conn, null, config.branch_id, ct);
         // Short-circuits when there is no table, so venue and table-less QRs report tableOpen
         // false without a query.
@@ -314,7 +314,7 @@ public static partial class RestaurantQrEndpoints
     }
 
     /// <summary>Masanın AÇIK adisyonunun id'si (yoksa null) — kamusal QR uçlarının bağlamı
-    /// (D3.15-2: QR açık adisyonu ALIR, yenisini açmaz; D7.4: menü/ödeme bu adisyona).</summary>
+    /// (QR açık adisyonu ALIR, yenisini açmaz; menü/ödeme bu adisyona).</summary>
     private static Task<string?> FindOpenTableCheckIdAsync(
         IDbConnection conn, IDbTransaction? tx, string tableId, CancellationToken ct) =>
         conn.ExecuteScalarAsync<string?>(new CommandDefinition(

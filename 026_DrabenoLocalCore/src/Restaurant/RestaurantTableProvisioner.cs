@@ -18,8 +18,8 @@ public static class RestaurantTableProvisioner
 
     /// <param name="conn">Tenant DB baglantisi (cagiranin transaction'indan gelir).</param>
     /// <param name="tx">Çağıran transaction'i — SELECT/INSERT bu transaction icinden calisir.</param>
-    /// <param name="tenantId">B003 kapsami icin tenant.</param>
-    /// <param name="branchId">B003 kapsami icin sube.</param>
+    /// <param name="tenantId">Kapsam icin tenant.</param>
+    /// <param name="branchId">Kapsam icin sube.</param>
     /// <param name="targetCount"><c>Tenant.MasaLimiti</c> — salondaki silinmemis masa hedefi.</param>
     /// <param name="now">Olusturma zamani (created_at/updated_at).</param>
     /// <returns>Salonda silinmemis hicbir masa yoksa <c>targetCount</c> kadar, gerekirse "Salon" hall'uyla

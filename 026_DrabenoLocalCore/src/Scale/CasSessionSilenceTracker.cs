@@ -3,7 +3,7 @@ using Drabeno.DeviceSdk.Scale;
 namespace Drabeno.LocalCore.Scale;
 
 /// <summary>
-/// CAS7 (S70-1) — seri port oturumu için "oturum-sessiz" zaman aşımı durumu.
+/// CAS — seri port oturumu için "oturum-sessiz" zaman aşımı durumu.
 /// Oturumda hiç çerçeve gelmeden eşik süresi dolarsa bir hata üretir: pencerede
 /// reddedilmiş satır varsa badLines fabrikası, yoksa noData fabrikası kullanılır.
 /// Eşik = max(readTimeoutMs, MinimumThresholdMs) — okuma penceresi kısa olsa bile

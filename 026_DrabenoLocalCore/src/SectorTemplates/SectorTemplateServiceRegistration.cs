@@ -3,7 +3,7 @@ using Drabeno.LocalCore.Catalog.ImageMatching;
 namespace Drabeno.LocalCore.SectorTemplates;
 
 /// <summary>
-/// S181 — Sektör Başlangıç (Hazır) Paketleri DI yüzeyi. Host projesi
+/// Sektör Başlangıç (Hazır) Paketleri DI yüzeyi. Host projesi
 /// Program.cs'den tek satırla çağırır; registration tek bir helper'da kalır.
 /// </summary>
 public static class SectorTemplateServiceRegistration
@@ -26,7 +26,7 @@ public static class SectorTemplateServiceRegistration
         // precedence when one instance is resolved.
         builder.Services.AddSingleton<IImportFaultInjector, NoOpImportFaultInjector>();
         builder.Services.AddSingleton<SectorTemplateImportService>();
-        // S183 — Şablon Kaldırma (geri alma).
+        // Şablon Kaldırma (geri alma).
         builder.Services.AddSingleton<SectorTemplateRemoveService>();
         return builder;
     }

@@ -33,7 +33,7 @@ public static class SectorTemplateValidator
         var errors = new List<SectorTemplateIssue>();
         var warnings = new List<SectorTemplateIssue>();
 
-        // S181 — kind doğrulaması: bilinmeyen/eksik değer import'u reddeder.
+        // Kind doğrulaması: bilinmeyen/eksik değer import'u reddeder.
         if (!SectorTemplateKind.IsValid(kind))
             errors.Add(new SectorTemplateIssue(SectorTemplateIssueSeverity.Error,
                 "INVALID_TEMPLATE_KIND",

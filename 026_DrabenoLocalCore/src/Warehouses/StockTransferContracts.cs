@@ -98,7 +98,7 @@ internal sealed class TransferProductRow
     public string Id { get; set; } = string.Empty;
     public string Unit { get; set; } = string.Empty;
     /// <summary>
-    /// Current purchase price in minor units (E3). Snapshotted onto a transfer line at create time so the
+    /// Current purchase price in minor units. Snapshotted onto a transfer line at create time so the
     /// receiving warehouse's WAREHOUSE-scope WAC pool reflects what was paid at shipment, not zero.
     /// </summary>
     public long PurchasePrice { get; set; }

@@ -197,7 +197,7 @@ public sealed class WhatsAppSidecarProcessLauncher : IWhatsAppSidecarLauncher
         {
             return;
         }
-        // ZT-W13: beklenmeyen serbest satırlar Host'a AKMAZ — yalnız sayıcı çıkar.
+        // Beklenmeyen serbest satırlar Host'a AKMAZ — yalnız sayıcı çıkar.
         if (!IsStructuredLine(line))
         {
             Interlocked.Increment(ref _droppedLines);

@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace Drabeno.LocalCore.Security.Update;
 
-/// <summary>Stable verification reason codes for the signed-update gate (SIGUPD-1a).
+/// <summary>Stable verification reason codes for the signed-update gate.
 /// A signed update package is a companion to the HTTP setup compatibility gate:
 /// client/server compatibility AND entitlement always remain hard gates.
 /// Nothing here bypasses licensing
