@@ -391,14 +391,14 @@ public static class PatronInternalEndpointRouteBuilderExtensions
 
         // Set when a reissue is forced or when the token stored on this machine is missing, blank
         // or the "(redacted)" placeholder. It is passed to the provisioning client unchanged.
-        var privaLiaOnly = request.ForceTunnelReissue || !IsUsableTunnelToken(await tunnelTokenStore.TryReadAsync(ct));
+        var needsTunnelToken = request.ForceTunnelReissue || !IsUsableTunnelToken(await tunnelTokenStore.TryReadAsync(ct));
         var outcome = await provisioningClient.ProvisionAsync(new PatronProvisioningClientRequest(
             TenantId: tenantId,
             LicenseKey: tenantId,
             InstallationId: info.InstallationId,
             StoreName: request.StoreName,
             DatabaseProvider: dialect == SqlDialect.Postgres ? "postgres" : "sqlite",
-            NeedsTunnelToken: privaLiaOnly), ct);
+            NeedsTunnelToken: needsTunnelToken), ct);
 
         // Only these three statuses end the call here. Every other status continues to the write
         // and read-back steps below.
