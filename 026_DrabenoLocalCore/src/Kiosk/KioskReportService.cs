@@ -69,8 +69,7 @@ public sealed class KioskReportService
     {
         // Takvim günleri Ana saat dilimi (Europe/Istanbul, UTC+3, DST yok). Yerel SQLite saatine güvenilmez
         // — raporun ana günü sunucunun sistem saatine kayardı; sınırlar açık hesaplanır.
-        var ist = TimeSpan.FromHours(3);
-        var today = DateTimeOffset.UtcNow.ToOffset(ist).Date;
+        var today = DateTimeOffset.UtcNow.ToOffset(Istanbul).Date;
         // A missing or malformed date falls back silently: from becomes today in Istanbul, and to
         // becomes from, giving a one-day report.
         var fromDate = ParseDate(from) ?? today; var toDate = ParseDate(to) ?? fromDate;
@@ -80,8 +79,8 @@ public sealed class KioskReportService
         if ((toDate - fromDate).TotalDays > 92) throw new KioskValidationException("KIOSK_REPORT_RANGE", "En fazla 92 günlük aralık.", 400);
         // Start is inclusive and end is exclusive, both at Istanbul midnight. A from-day midnight
         // at +03:00 becomes 21:00 UTC on the previous day.
-        var start = new DateTimeOffset(fromDate, ist).ToUniversalTime();
-        var end = new DateTimeOffset(toDate.AddDays(1), ist).ToUniversalTime();   // bitiş dahil
+        var start = new DateTimeOffset(fromDate, Istanbul).ToUniversalTime();
+        var end = new DateTimeOffset(toDate.AddDays(1), Istanbul).ToUniversalTime();   // bitiş dahil
         var tid = string.IsNullOrWhiteSpace(terminalId) ? null : terminalId.Trim();
         using var conn = _factory.Create();
         conn.Open();

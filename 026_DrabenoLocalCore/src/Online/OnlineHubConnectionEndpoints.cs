@@ -90,8 +90,8 @@ public static class OnlineHubConnectionEndpoints
             return Results.Conflict(new { error = "Bu adla bir marka zaten var.", code = "ONLINE_HUB_BRAND_DUPLICATE_NAME" });
         // Duplicates are reported before the limit. The cap is 10 extra brands per tenant and
         // branch, not counting the primary.
-        if (mine.Count >= 10)
-            return Results.BadRequest(new { error = $"En fazla {10} ek marka eklenebilir.", code = "ONLINE_HUB_BRAND_LIMIT" });
+        if (mine.Count >= OnlineHubBrandStore.MaxBrands)
+            return Results.BadRequest(new { error = $"En fazla {OnlineHubBrandStore.MaxBrands} ek marka eklenebilir.", code = "ONLINE_HUB_BRAND_LIMIT" });
 
         var check = await verifier.VerifyAsync(OnlineHubGatewayResolver.StoredKeyBaseUrl(config), key, ct);
         // Only an explicit rejection blocks the save. Any other check result is saved, and its

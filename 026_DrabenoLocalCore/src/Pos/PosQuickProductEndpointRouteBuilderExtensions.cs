@@ -62,11 +62,11 @@ public static class PosQuickProductEndpointRouteBuilderExtensions
         // Omitted fields keep the stored value. Validation runs on the merged value, so a stored
         // out-of-range value is rejected even when the request does not touch it.
         var lookbackDays = request.LookbackDays ?? existing.LookbackDays;
-        if (lookbackDays is < 1 or > 365)
+        if (lookbackDays is < PosQuickProductRules.MinLookbackDays or > PosQuickProductRules.MaxLookbackDays)
             return Results.BadRequest(new { error = "Gün sayısı 1 ile 365 arasında olmalıdır.", code = "INVALID_QUICK_PRODUCTS_LOOKBACK_DAYS" });
 
         var itemLimit = request.ItemLimit ?? existing.ItemLimit;
-        if (itemLimit is < 4 or > 96)
+        if (itemLimit is < PosQuickProductRules.MinItemLimit or > PosQuickProductRules.MaxItemLimit)
             return Results.BadRequest(new { error = "Ürün sayısı 4 ile 96 arasında olmalıdır.", code = "INVALID_QUICK_PRODUCTS_ITEM_LIMIT" });
 
         var next = new PosQuickProductSettingsRow

@@ -103,7 +103,7 @@ public static class ProCariRuleValidator
         if (rule.MinimumOrderAmount < 0) Err("minimumOrderAmount", "NEGATIVE", "Asgari sipariş tutarı negatif olamaz");
         if (rule.MinimumOrderCount < 0) Err("minimumOrderCount", "NEGATIVE", "Asgari sipariş sayısı negatif olamaz");
         if (rule.MaximumDiscountAmount is { } amap && amap <= 0) Err("maximumDiscountAmount", "NOT_POSITIVE", "Azami indirim tutarı sıfırdan büyük olmalıdır");
-        if (rule.MaximumDiscountRateBp is { } bp && (bp <= 0 || bp > 10_000))
+        if (rule.MaximumDiscountRateBp is { } bp && (bp <= 0 || bp > ProCariMoney.BasisPointsScale))
             Err("maximumDiscountRate", "RATE_OUT_OF_RANGE", "Azami indirim oranı %0'dan büyük, %100'den küçük ya da eşit olmalıdır");
 
         // The range is checked only when both dates are set, so either end may stay open. An equal
@@ -195,7 +195,7 @@ public static class ProCariRuleValidator
         {
             // 10,000 bp is 100% and the warning starts at 5,000 bp (50%). The warning is added
             // once, however many fields reach it. AMOUNT values have no upper bound here.
-            if (value > 10_000) err(field, "PERCENT_OUT_OF_RANGE", "Yüzde indirim %100'ü aşamaz");
+            if (value > ProCariMoney.BasisPointsScale) err(field, "PERCENT_OUT_OF_RANGE", "Yüzde indirim %100'ü aşamaz");
             else if (value >= HighPercentWarningBp && warnings.All(w => w.Code != "HIGH_PERCENT"))
                 warnings.Add(new(field, "HIGH_PERCENT", "%50 ve üzeri indirim tanımlıyorsunuz"));
         }

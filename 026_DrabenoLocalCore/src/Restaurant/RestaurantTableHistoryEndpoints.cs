@@ -48,9 +48,9 @@ public static class RestaurantTableHistoryEndpoints
         if (to < from) { return (null, Results.BadRequest(new { error = "Bitiş tarihi başlangıçtan önce olamaz.", code = "INVALID_RANGE" })); }
         // The count is inclusive, so a start day N and an end day N+30 make 31 days and pass,
         // while N+31 makes 32 and is rejected.
-        if (to.DayNumber - from.DayNumber + 1 > 31)
+        if (to.DayNumber - from.DayNumber + 1 > TableHistoryComposer.MaxRangeDays)
         {
-            return (null, Results.BadRequest(new { error = $"En fazla {31} günlük aralık seçilebilir.", code = "RANGE_TOO_LONG" }));
+            return (null, Results.BadRequest(new { error = $"En fazla {TableHistoryComposer.MaxRangeDays} günlük aralık seçilebilir.", code = "RANGE_TOO_LONG" }));
         }
         // The raw strings are returned. They already passed an exact yyyy-MM-dd parse, so later
         // queries see the same text the client sent.

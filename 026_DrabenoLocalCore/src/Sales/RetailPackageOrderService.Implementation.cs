@@ -217,7 +217,7 @@ public sealed class RetailPackageOrderService
                 : (long?)null;
             // Change above 10,000,000 minor units is refused. With a total of 15000, tendering
             // 10,015,001 gives change of 10,000,001 and is rejected.
-            if (declaredTendered is { } dtm && (dtm - computed.GrandTotal.Minor) > 10_000_000L)
+            if (declaredTendered is { } dtm && (dtm - computed.GrandTotal.Minor) > SalesService.MaxChangeGivenMinor)
             {
                 throw new RetailPackageOrderValidationException(
                     "Para üstü tutarı gerçekçi değil — verilecek tutar yanlış girilmiş olabilir (barkod okutulmuş?).",
