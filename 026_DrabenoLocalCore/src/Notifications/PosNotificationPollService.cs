@@ -44,7 +44,7 @@ public sealed class PosNotificationPollService : BackgroundService
         _baseUrl = config.GetValue<string>("Licensing:HttpProvider:BaseUrl");
         // Clamped to 0–600 seconds. A missing setting falls back to 20.
         _initialDelay = TimeSpan.FromSeconds(Math.Clamp(config.GetValue<int>("Notifications:InitialDelaySeconds", (int)InitialDelay.TotalSeconds), 0, 600));
-        var defaultSeconds = config.GetValue<int>("Notifications:PollIntervalSeconds", 60);
+        var defaultSeconds = config.GetValue<int>("Notifications:PollIntervalSeconds", NotificationPollSchedule.DefaultIntervalSeconds);
         _schedule = NotificationPollSchedule.FromSeconds(defaultSeconds, clock);
     }
     private readonly TimeSpan _initialDelay;

@@ -17,9 +17,9 @@ internal sealed class PosQuickProductSettingsRow
     /// <summary>
     /// New rows default to 30 days and 24 tiles until saved values replace them.
     /// </summary>
-    public long LookbackDays { get; set; } = 30;
+    public long LookbackDays { get; set; } = PosQuickProductRules.DefaultLookbackDays;
 
-    public long ItemLimit { get; set; } = 24;
+    public long ItemLimit { get; set; } = PosQuickProductRules.DefaultItemLimit;
 }
 
 internal sealed class PosQuickProductTileRow : PosShortcutRow

@@ -164,7 +164,7 @@ public static class StockWasteEndpointRouteBuilderExtensions
             return null;
         }
         // The limit applies after trimming and counts UTF-16 characters.
-        if (trimmed.Length > 80)
+        if (trimmed.Length > StockWasteReasons.MaxLabelLength)
         {
             error = Invalid("Neden adı 80 karakteri geçemez.", "WASTE_REASON_LABEL_TOO_LONG");
             return null;
