@@ -370,7 +370,6 @@ public static class PosTerminalSettingsEndpointRouteBuilderExtensions
         if (!receiptPrintEnabled && askPrintReceiptEnabled)
             return Results.BadRequest(new { Error = "'Fiş yazdır' kapalıyken 'fiş yazdırma onayı' açık olamaz.", Code = "RECEIPT_PRINT_ASK_CONFLICT" });
 
-        var day = conn;
         // The upsert is keyed on (tenant_id, branch_id, terminal_id), and ON CONFLICT needs a
         // unique constraint or index on those three columns. On update, id and created_at keep
         // their first values and the freshly generated id is dropped; every other listed column is
@@ -512,7 +511,7 @@ DO UPDATE SET tile_size=EXCLUDED.tile_size,
         // RowHeight, TileGap, ClassicVisuals, ShowStockEnabled) that differ from the aliases
         // LoadAsync reads back. The Id is a ULID built from the same timestamp as created_at and
         // updated_at.
-        await day.ExecuteAsync(new CommandDefinition(sql, new
+        await conn.ExecuteAsync(new CommandDefinition(sql, new
         {
             Id = Ulid.NewUlid(now), scope.TenantId, scope.BranchId, scope.TerminalId, TileSize = tileSize, GridColumns = gridColumns, CustomerDisplayActive = customerDisplayActive,
             FreeSizing = freeSizing, FreePositioning = freePositioning, CategoryTwoRows = categoryTwoRows, RowHeight = rowHeight, TileGap = tileGap, ClassicVisuals = classicVisuals, TapSoundEnabled = tapSoundEnabled, CashChangeScreenEnabled = cashChangeScreenEnabled, ShowStockEnabled = showStockEnabled, DarkThemeEnabled = darkThemeEnabled,

@@ -277,8 +277,7 @@ public static partial class RestaurantOrderEndpoints
                     row = row with { collection_method = onlineMethod };
                 }
             }
-            var dBox = await DeliverySettlementPolicy.LoadAsync(conn, null, dialect, scope.TenantId, scope.BranchId, ct, "restaurant");
-            var d = dBox;
+            var d = await DeliverySettlementPolicy.LoadAsync(conn, null, dialect, scope.TenantId, scope.BranchId, ct, "restaurant");
             if (!d.SettleAtOrder)
                 return Microsoft.AspNetCore.Http.Results.Json(new { error = "Paket servis sipariş anında kapanış bu şubede kapalı.", code = "DELIVERY_SETTLE_DISABLED" }, statusCode: StatusCodes.Status409Conflict);
             if (row.collection_method is not ("CASH" or "CARD" or "CREDIT"))

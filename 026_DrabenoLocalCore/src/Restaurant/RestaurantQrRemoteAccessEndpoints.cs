@@ -170,11 +170,10 @@ public static class RestaurantQrRemoteAccessEndpoints
             await SetBaseUrlAsync(factory, scope.BranchId, $"https://{after!.Hostname}", clock, ct);
         }
 
-        var before2 = after;
         var baseNow = await ReadBaseUrlAsync(factory, scope.BranchId, ct);
         var provisioning = provisioningOptions.IsConfigured;
         var cloudNow = await cloudSettings.GetAsync(ct);
-        var descAfter = Describe(before2, baseNow, provisioning, cloudNow, null, sites.Current?.BaseUrl);
+        var descAfter = Describe(after, baseNow, provisioning, cloudNow, null, sites.Current?.BaseUrl);
         return QuickResult(descAfter, warning, warningCode, alreadyConfigured: false);
     }
 
@@ -615,11 +614,8 @@ public static class RestaurantQrRemoteAccessEndpoints
                 baseUrl = $"https://{after.Hostname}";
                 await SetBaseUrlAsync(factory, scope.BranchId, baseUrl, clock, ct);
             }
-            var info2 = after;
-            var baseNow = baseUrl;
             var provisioning = provisioningOptions.IsConfigured;
-            var cl = cloud;
-            return Results.Ok(Describe(info2, baseNow, provisioning, cl, siteUrl: sites.Current?.BaseUrl));
+            return Results.Ok(Describe(after, baseUrl, provisioning, cloud, siteUrl: sites.Current?.BaseUrl));
         }
         return result;
     }
