@@ -168,9 +168,9 @@ public sealed class OnlineItemsChangeService
             if (reductions.Count > 0)
             {
                 // İstenmemiş içerik farkı: içerik ASLA sessizce uygulanmaz (harici veri güven sınırı).
-                using var an = _factory.Create();
-                an.Open();
-                await _repo.AppendAuditAsync(an, null, scope.TenantId, scope.BranchId, order.Id, providerCode,
+                using var auditConn = _factory.Create();
+                auditConn.Open();
+                await _repo.AppendAuditAsync(auditConn, null, scope.TenantId, scope.BranchId, order.Id, providerCode,
                     "ITEMS_DIFF_IGNORED", null, string.Join(", ", reductions.Select(
                         r => $"{r.Old.ProviderName} {r.Old.Quantity / 1000L}→{r.NewQuantity / 1000L}")),
                     "PROVIDER", null, null, _clock.GetUtcNow(), ct);
