@@ -403,18 +403,9 @@ public sealed class GdiLabelRenderer
         }
     }
 
-    private static int GetZIndex(ResolvedLabelElement element)
-    {
-        if (!element.Element.TryGetProperty("zIndex", out var zIndex) || zIndex.ValueKind != System.Text.Json.JsonValueKind.Number)
-        {
-            return 0;
-        }
-
-        // Numbers that are not whole or that fall outside the int range are rounded and clamped.
-        return zIndex.TryGetInt32(out var value)
-            ? value
-            : (int)Math.Clamp(Math.Round(zIndex.GetDouble()), int.MinValue, int.MaxValue);
-    }
+    // GetInt rounds and clamps numbers that are not whole or fall outside the int range.
+    private static int GetZIndex(ResolvedLabelElement element) =>
+        LabelContentFormatter.GetInt(element.Element, "zIndex");
 
     private void DrawElement(Graphics g, ResolvedLabelElement resolved, IReadOnlyDictionary<string, object?> fields, IReadOnlyList<ResolvedLabelElement> allElements)
     {

@@ -26,7 +26,7 @@ public static class ScaleEndpointRouteBuilderExtensions
         app.MapPut("/scale/settings", SaveSettingsAsync).RequireAuthorization("product.manage");
         app.MapGet("/scale/ports", GetPorts).RequireAuthorization("product.manage");
         app.MapPost("/scale/test-connection", TestConnectionAsync).RequireAuthorization("product.manage");
-        app.MapPost("/scale/seles/raw-capture", RawCaptureCheckedAsync).RequireAuthorization("product.manage");
+        app.MapPost("/scale/seles/raw-capture", RawCaptureAsync).RequireAuthorization("product.manage");
         app.MapPost("/scale/seles/test-regex", TestRegexAsync).RequireAuthorization("product.manage");
 
         return app;
@@ -452,6 +452,19 @@ public static class ScaleEndpointRouteBuilderExtensions
         return Results.Ok(new { ports = lister.ListPorts() });
     }
 
+    /// <summary>Port baska bir kullanimdayken terazi testlerinin verdigi 409 yaniti.</summary>
+    private static IResult PortInUse(ScaleSettings settings, string message) =>
+        Results.Json(
+            new
+            {
+                available = false,
+                driver = settings.DriverKey,
+                code = PortInUseCode,
+                message,
+                retryable = false
+            },
+            statusCode: StatusCodes.Status409Conflict);
+
     internal static async Task<IResult> TestConnectionAsync(
         ScaleSettingsDto? dto,
         IScaleSettingsStore store,
@@ -480,16 +493,7 @@ public static class ScaleEndpointRouteBuilderExtensions
         // Checked before the reader check and before any port is opened.
         if (SerialPortReservations.SamePort(settings.PortName, polePort))
         {
-            return Results.Json(
-                new
-                {
-                    available = false,
-                    driver = settings.DriverKey,
-                    code = PortInUseCode,
-                    message = SerialPortReservations.ConflictMessage(settings.PortName, "Musteri gostergesi"),
-                    retryable = false
-                },
-                statusCode: StatusCodes.Status409Conflict);
+            return PortInUse(settings, SerialPortReservations.ConflictMessage(settings.PortName, "Musteri gostergesi"));
         }
 
         // When the reader holds this port, it is not reopened. Matching settings are answered from
@@ -504,16 +508,7 @@ public static class ScaleEndpointRouteBuilderExtensions
                 return await TestFromReaderAsync(settings, fingerprint, continuousCache, ct);
             }
 
-            return Results.Json(
-                new
-                {
-                    available = false,
-                    driver = settings.DriverKey,
-                    code = PortInUseCode,
-                    message = $"{settings.PortName} portu su an kayitli terazi ayariyla okunuyor. Yeni ayari denemek icin once Kaydet'e basin; okuyucu yeni ayarla yeniden baglanir.",
-                    retryable = false
-                },
-                statusCode: StatusCodes.Status409Conflict);
+            return PortInUse(settings, $"{settings.PortName} portu su an kayitli terazi ayariyla okunuyor. Yeni ayari denemek icin once Kaydet'e basin; okuyucu yeni ayarla yeniden baglanir.");
         }
 
         IScaleDevice scale;
@@ -614,60 +609,6 @@ public static class ScaleEndpointRouteBuilderExtensions
     }
 
     /// <summary>
-    /// Ham Veri Testi oncesi port kontrolu: musteri gostergesinin ya da surekli okuyucunun tuttugu
-    /// port yeniden acilmaz; diger durumlarda <see cref="RawCaptureAsync"/> calisir.
-    /// </summary>
-    private static async Task<IResult> RawCaptureCheckedAsync(
-        ScaleSettingsDto? dto,
-        IScaleSettingsStore store,
-        IScaleDeviceFactory factory,
-        ContinuousScaleCache continuousCache,
-        IPoleDisplaySettingsStore poleDisplayStore,
-        CancellationToken ct)
-    {
-        ScaleSettings settings;
-        if (dto is null)
-        {
-            settings = await store.GetAsync(ct);
-        }
-        else if (!TryMap(dto, out settings, out _))
-        {
-            return await RawCaptureAsync(dto, store, factory, ct);
-        }
-
-        var polePort = await SerialPortReservations.PoleDisplayPortAsync(poleDisplayStore, ct);
-        if (SerialPortReservations.SamePort(settings.PortName, polePort))
-        {
-            return Results.Json(
-                new
-                {
-                    available = false,
-                    driver = settings.DriverKey,
-                    code = PortInUseCode,
-                    message = SerialPortReservations.ConflictMessage(settings.PortName, "Musteri gostergesi"),
-                    retryable = false
-                },
-                statusCode: StatusCodes.Status409Conflict);
-        }
-
-        if (continuousCache.IsPortHeldByReader(settings.PortName))
-        {
-            return Results.Json(
-                new
-                {
-                    available = false,
-                    driver = settings.DriverKey,
-                    code = PortInUseCode,
-                    message = $"{settings.PortName} portu su an surekli okuyucu tarafindan kullaniliyor; Ham Veri Testi bu sirada yapilamaz.",
-                    retryable = false
-                },
-                statusCode: StatusCodes.Status409Conflict);
-        }
-
-        return await RawCaptureAsync(dto, store, factory, ct);
-    }
-
-    /// <summary>
     /// Seles WTP "surekli cikti (regex)" ham satirlarini en fazla 100 satir / 5 sn sinirli toplar
     /// (Ham Veri Testi). Yalnizca <see cref="ScaleProtocol.SelesRegexContinuous"/> icin; cihaz
     /// <see cref="SelesWtpScaleDevice"/> degilse 400 doner.
@@ -682,6 +623,8 @@ public static class ScaleEndpointRouteBuilderExtensions
         ScaleSettingsDto? dto,
         IScaleSettingsStore store,
         IScaleDeviceFactory factory,
+        ContinuousScaleCache continuousCache,
+        IPoleDisplaySettingsStore poleDisplayStore,
         CancellationToken ct)
     {
         ScaleSettings settings;
@@ -695,6 +638,18 @@ public static class ScaleEndpointRouteBuilderExtensions
         else
         {
             settings = await store.GetAsync(ct);
+        }
+
+        // Musteri gostergesinin ya da surekli okuyucunun tuttugu port yeniden acilmaz.
+        var polePort = await SerialPortReservations.PoleDisplayPortAsync(poleDisplayStore, ct);
+        if (SerialPortReservations.SamePort(settings.PortName, polePort))
+        {
+            return PortInUse(settings, SerialPortReservations.ConflictMessage(settings.PortName, "Musteri gostergesi"));
+        }
+
+        if (continuousCache.IsPortHeldByReader(settings.PortName))
+        {
+            return PortInUse(settings, $"{settings.PortName} portu su an surekli okuyucu tarafindan kullaniliyor; Ham Veri Testi bu sirada yapilamaz.");
         }
 
         // Driver and protocol are checked before any port is opened; the type check after creation
