@@ -281,14 +281,7 @@ public static class PaymentMethodEndpointRouteBuilderExtensions
             // would remain, the same rule that deactivation applies.
             if (current.Aktif && current.PosVisible && request.PosVisible is false)
             {
-                const string otherVisibleSql = """
-                    SELECT COUNT(*) FROM odeme_yontemleri
-                     WHERE tenant_id=@TenantId AND aktif AND pos_visible AND id<>@Id
-                    """;
-
-                var others = await conn.ExecuteScalarAsync<long>(new CommandDefinition(otherVisibleSql,
-                    new { scope.TenantId, Id = methodId }, tx, cancellationToken: ct));
-                if (others == 0)
+                if (await OtherActivePosMethodCountAsync(conn, tx, scope.TenantId, methodId, ct) == 0)
                     return Rollback(tx, Conflict("En az bir POS'ta görünür aktif ödeme yöntemi kalmalıdır.", "PAYMENT_METHOD_LAST_ACTIVE_POS"));
             }
 
@@ -414,14 +407,7 @@ public static class PaymentMethodEndpointRouteBuilderExtensions
             // count.
             if (!isActive && current.PosVisible)
             {
-                const string otherVisibleSql = """
-                    SELECT COUNT(*) FROM odeme_yontemleri
-                     WHERE tenant_id=@TenantId AND aktif AND pos_visible AND id<>@Id
-                    """;
-
-                var others = await conn.ExecuteScalarAsync<long>(new CommandDefinition(otherVisibleSql,
-                    new { scope.TenantId, Id = methodId }, tx, cancellationToken: ct));
-                if (others == 0)
+                if (await OtherActivePosMethodCountAsync(conn, tx, scope.TenantId, methodId, ct) == 0)
                     return Rollback(tx, Conflict("En az bir POS'ta görünür aktif ödeme yöntemi kalmalıdır.", "PAYMENT_METHOD_LAST_ACTIVE_POS"));
             }
 
@@ -538,6 +524,19 @@ public static class PaymentMethodEndpointRouteBuilderExtensions
     private static IResult Invalid(string message, string code) => Results.BadRequest(new { message, code });
 
     private static IResult Conflict(string message, string code) => Results.Conflict(new { message, code });
+
+    /// <summary>Active POS-visible methods of the tenant other than <paramref name="methodId"/>.</summary>
+    private static Task<long> OtherActivePosMethodCountAsync(
+        System.Data.IDbConnection conn, System.Data.IDbTransaction tx, string tenantId, string methodId, CancellationToken ct)
+    {
+        const string otherVisibleSql = """
+            SELECT COUNT(*) FROM odeme_yontemleri
+             WHERE tenant_id=@TenantId AND aktif AND pos_visible AND id<>@Id
+            """;
+
+        return conn.ExecuteScalarAsync<long>(new CommandDefinition(otherVisibleSql,
+            new { TenantId = tenantId, Id = methodId }, tx, cancellationToken: ct));
+    }
 
     private static IResult OkcDisiParameterOff() => Conflict(
         "ÖKC dışı ödeme yöntemi parametresi kapalı. Teknik Servis › Mali Cihaz bölümünden açılmalıdır.",

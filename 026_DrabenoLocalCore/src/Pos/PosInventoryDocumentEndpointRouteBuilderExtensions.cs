@@ -376,14 +376,7 @@ public static class PosInventoryDocumentEndpointRouteBuilderExtensions
         }
 
         var productIds = lines.Select(line => line.ProductId).Distinct(StringComparer.Ordinal).ToArray();
-        var products = (await conn.QueryAsync<ProductRow>(new CommandDefinition(
-            """
-            SELECT id AS "Id", name AS "Name", unit AS "Unit", purchase_price AS "PurchasePrice"
-              FROM products
-             WHERE tenant_id=@TenantId AND id IN @ProductIds AND is_active AND deleted_at IS NULL
-            """,
-            new { scope.TenantId, ProductIds = productIds }, tx, cancellationToken: ct)))
-            .ToDictionary(product => product.Id, StringComparer.Ordinal);
+        var products = await LoadActiveProductsAsync(conn, tx, scope, productIds, ct);
         // Product ids are deduplicated, so several lines may name one product. A count mismatch
         // means at least one product is missing, inactive or deleted.
         if (products.Count != productIds.Length)
@@ -794,7 +787,7 @@ public static class PosInventoryDocumentEndpointRouteBuilderExtensions
         // One device return per original sale.
         foreach (var (saleId, saleLines) in linesBySale)
         {
-            var outcome = await fiscal.ReturnOnDeviceAsync(scope.TenantId, saleId, saleLines, refundMethod ?? "CASH", ct);
+            var outcome = await fiscal.ReturnOnDeviceAsync(scope.TenantId, saleId, saleLines, refundMethod, ct);
             switch (outcome.Status)
             {
                 case FiscalReturnStatus.Returned:
@@ -951,6 +944,17 @@ public static class PosInventoryDocumentEndpointRouteBuilderExtensions
     private static PosInventoryDocumentFailure NotFoundFail(string message, string code) =>
         new(code, message, true);
 
+    private static async Task<Dictionary<string, ProductRow>> LoadActiveProductsAsync(
+        IDbConnection conn, IDbTransaction? tx, AuthenticatedScope scope, string[] productIds, CancellationToken ct) =>
+        (await conn.QueryAsync<ProductRow>(new CommandDefinition(
+            """
+            SELECT id AS "Id", name AS "Name", unit AS "Unit", purchase_price AS "PurchasePrice"
+              FROM products
+             WHERE tenant_id=@TenantId AND id IN @ProductIds AND is_active AND deleted_at IS NULL
+            """,
+            new { scope.TenantId, ProductIds = productIds }, tx, cancellationToken: ct)))
+            .ToDictionary(product => product.Id, StringComparer.Ordinal);
+
     private static async Task<Dictionary<string, SaleLineRow>> LoadSaleLinesAsync(
         IDbConnection conn, IDbTransaction? tx, AuthenticatedScope scope, string[] saleLineIds, CancellationToken ct)
     {
@@ -1017,13 +1021,7 @@ public static class PosInventoryDocumentEndpointRouteBuilderExtensions
         using var conn = factory.Create();
         conn.Open();
         var productIds = lines.Select(line => line.ProductId).Distinct(StringComparer.Ordinal).ToArray();
-        var activeProductCount = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
-            """
-            SELECT COUNT(*) FROM products
-             WHERE tenant_id=@TenantId AND id IN @ProductIds AND is_active AND deleted_at IS NULL
-            """,
-            new { scope.TenantId, ProductIds = productIds }, cancellationToken: ct));
-        if (activeProductCount != productIds.Length)
+        if ((await LoadActiveProductsAsync(conn, null, scope, productIds, ct)).Count != productIds.Length)
             return NotFoundFail("Belgedeki ürünlerden biri bulunamadı veya pasif.", "PRODUCT_NOT_FOUND");
         var saleLineIds = linked.Select(line => line.SaleLineId!).Distinct(StringComparer.Ordinal).ToArray();
         var saleLines = await LoadSaleLinesAsync(conn, null, scope, saleLineIds, ct);
