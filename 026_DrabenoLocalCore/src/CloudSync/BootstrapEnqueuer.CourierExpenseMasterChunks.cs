@@ -43,14 +43,11 @@ public sealed partial class BootstrapEnqueuer
         var rows = (await conn.QueryAsync<IdRow>(
             new CommandDefinition(sql, new { Cursor = cursor, Chunk = chunkSize }, tx, cancellationToken: ct))).ToList();
 
-        // The default branch is looked up on the first row without a branch, and again after the
-        // tenant changes.
-        string? defaultBranch = null;
-        string? defaultBranchTenant = null;
+        // A tenant's default branch is looked up on its first row without a branch.
+        var branchByTenant = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var row in rows)
         {
-            if (defaultBranchTenant != row.TenantId) { defaultBranch = null; defaultBranchTenant = row.TenantId; }
-            var branchId = row.BranchId ?? (defaultBranch ??= await DefaultBranchIdAsync(conn, tx, row.TenantId, ct));
+            var branchId = row.BranchId ?? await DefaultBranchIdAsync(conn, tx, row.TenantId, branchByTenant, ct);
             var scope = new AuthenticatedScope(row.TenantId, branchId, string.Empty, string.Empty, string.Empty);
 
             switch (section)
@@ -164,11 +161,9 @@ public sealed partial class BootstrapEnqueuer
         var rows = (await conn.QueryAsync<IdRow>(
             new CommandDefinition(sql, new { Cursor = cursor, Chunk = chunkSize }, tx, cancellationToken: ct))).ToList();
 
-        string? defaultBranch = null;
-        string? defaultBranchTenant = null;
+        var branchByTenant = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var row in rows)
         {
-            if (defaultBranchTenant != row.TenantId) { defaultBranch = null; defaultBranchTenant = row.TenantId; }
             var built = await spec.Build(conn, tx, row.TenantId, row.Id, ct);
             // A row that builds to nothing is skipped but still moves the cursor past it.
             if (!built.HasValue)
@@ -176,7 +171,7 @@ public sealed partial class BootstrapEnqueuer
                 continue;
             }
 
-            var branchId = row.BranchId ?? (defaultBranch ??= await DefaultBranchIdAsync(conn, tx, row.TenantId, ct));
+            var branchId = row.BranchId ?? await DefaultBranchIdAsync(conn, tx, row.TenantId, branchByTenant, ct);
             var eventType = spec.EventType;
             // A product whose built second item is 1 or less is emitted as a creation, whatever
             // event type the spec gives.

@@ -64,14 +64,12 @@ public sealed partial class BootstrapEnqueuer
         var rows = await conn.QueryAsync<IdRow>(new CommandDefinition(
             $"SELECT id AS Id, tenant_id AS TenantId, NULL AS BranchId FROM {table} WHERE id > @Cursor ORDER BY id LIMIT @Chunk", new { Cursor = cursor, Chunk = chunkSize }, transaction: tx, flags: CommandFlags.Buffered, cancellationToken: ct));
         var list = rows.ToList();
-        string? defaultBranchId = null;
-        string? defaultBranchTenant = null;
+        var branchByTenant = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var r in list)
         {
             // The default branch is looked up on the first row of each tenant and reused for the
-            // following rows of that tenant. `??=` retries the lookup only while it is still null.
-            if (defaultBranchTenant != r.TenantId) { defaultBranchId = null; defaultBranchTenant = r.TenantId; }
-            defaultBranchId ??= await DefaultBranchIdAsync(conn, tx, r.TenantId, ct);
+            // following rows of that tenant.
+            var defaultBranchId = await DefaultBranchIdAsync(conn, tx, r.TenantId, branchByTenant, ct);
             var scope = new AuthenticatedScope(r.TenantId, defaultBranchId, string.Empty, string.Empty, string.Empty);
             if (isGroup)
                 await ModifierCommandCore.EmitGroupEventAsync(conn, tx, _dialect, scope, r.Id, now, ct);

@@ -29,18 +29,16 @@ public sealed partial class BootstrapEnqueuer
             "LEFT JOIN branch_prices bp ON bp.tenant_id = h.tenant_id AND bp.branch_id = h.branch_id AND bp.product_id = h.product_id " +
             "WHERE h.id > @Cursor ORDER BY h.id LIMIT @Chunk",
             new { Cursor = cursor, Chunk = chunkSize }, tx, cancellationToken: ct))).ToList();
-        string? defaultBranchId = null;
-        string? defaultBranchTenant = null;
+        var branchByTenant = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var row in rows)
         {
-            if (defaultBranchTenant != row.TenantId) { defaultBranchId = null; defaultBranchTenant = row.TenantId; }
             // The passed-in now is the fallback when the stored timestamp text is missing or
             // unparseable.
             var effectiveAt = ParseOrDefault(row.EffectiveAt, now);
             var scope = row.BranchId is null ? "CENTRAL" : "BRANCH";
             // The default branch is fetched when the first central row of a tenant appears, then
-            // reused for that tenant's later rows until the tenant changes.
-            var branchId = row.BranchId ?? (defaultBranchId ??= await DefaultBranchIdAsync(conn, tx, row.TenantId, ct));
+            // reused for that tenant's later rows.
+            var branchId = row.BranchId ?? await DefaultBranchIdAsync(conn, tx, row.TenantId, branchByTenant, ct);
             // The OverrideRemoved field is present only when a branch row's branch_prices entry is
             // soft-deleted. Otherwise it is left out of the payload rather than sent as false.
             var payload = row.OverrideRemoved != 0
@@ -130,11 +128,9 @@ public sealed partial class BootstrapEnqueuer
             "SELECT id AS Id, tenant_id AS TenantId, NULL AS BranchId FROM " + table +
             " WHERE id > @Cursor ORDER BY id LIMIT @Chunk",
             new { Cursor = cursor, Chunk = chunkSize }, tx, cancellationToken: ct))).ToList();
-        string? defaultBranchId = null;
-        string? defaultBranchTenant = null;
+        var branchByTenant = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var row in rows)
         {
-            if (defaultBranchTenant != row.TenantId) { defaultBranchId = null; defaultBranchTenant = row.TenantId; }
             var shaped = await RestaurantMasterDataEvents.ReasonPayloadAsync(conn, tx, _dialect, kind, row.TenantId,
                 row.Id, null, now, ct);
             if (shaped is null)
@@ -144,7 +140,7 @@ public sealed partial class BootstrapEnqueuer
 
             // The default branch is looked up only after a row yields a payload, so skipped rows
             // cost no query.
-            defaultBranchId ??= await DefaultBranchIdAsync(conn, tx, row.TenantId, ct);
+            var defaultBranchId = await DefaultBranchIdAsync(conn, tx, row.TenantId, branchByTenant, ct);
             await MasterDataEvents.EmitAsync(conn, tx, _dialect, row.TenantId, defaultBranchId, null,
                 "Reason", row.Id, "ReasonUpserted", shaped.Value.Item2, shaped.Value.Item1, now, ct);
         }

@@ -73,8 +73,7 @@ public sealed partial class BootstrapEnqueuer
              LIMIT @Chunk
             """, new { Cursor = cursor, Chunk = chunkSize }, tx, cancellationToken: ct));
         var list = heads.ToList();
-        string? defaultBranch = null;
-        string? defaultBranchTenant = null;
+        var branchByTenant = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var r in list)
         {
             IEnumerable<RecipeItemRow> items;
@@ -100,14 +99,9 @@ public sealed partial class BootstrapEnqueuer
             // are set even for an unversioned recipe. It is parsed first because both the payload
             // and the event time use it.
             var publishedAt = ParseOrDefault(r.PublishedAt, now);
-            // The default branch is looked up again whenever the tenant changes, and that value
-            // is reused for later recipes of the same tenant in this chunk.
-            if (defaultBranchTenant != r.TenantId)
-            {
-                defaultBranch = await DefaultBranchIdAsync(conn, tx, r.TenantId, ct);
-                defaultBranchTenant = r.TenantId;
-            }
-            var bid = defaultBranch;
+            // Each tenant's default branch is looked up once and reused for its later recipes in
+            // this chunk.
+            var bid = await DefaultBranchIdAsync(conn, tx, r.TenantId, branchByTenant, ct);
             await MasterDataEvents.EmitAsync(conn, tx, _dialect, r.TenantId, bid, null,
                 "Recipe", r.Id, "RecipeVersionPublished", r.RowVersion, new
                 {

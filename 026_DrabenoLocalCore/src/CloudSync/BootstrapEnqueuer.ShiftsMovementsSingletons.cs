@@ -149,8 +149,7 @@ public sealed partial class BootstrapEnqueuer
             var p = await StockWasteReasonEvents.PayloadAsync(conn, tx, _dialect, w.TenantId, w.Id, null, now, ct);
             // Skipped rows still count toward the result and still advance the cursor.
             if (p is null) continue;
-            if (!branchByTenant.TryGetValue(w.TenantId, out var branchId))
-                branchByTenant[w.TenantId] = branchId = await DefaultBranchIdAsync(conn, tx, w.TenantId, ct);
+            var branchId = await DefaultBranchIdAsync(conn, tx, w.TenantId, branchByTenant, ct);
             await MasterDataEvents.EmitAsync(
                 conn, tx, _dialect, w.TenantId, branchId, terminalId: null,
                 aggregateType: "WasteReason", aggregateId: w.Id,

@@ -333,4 +333,16 @@ public sealed partial class BootstrapEnqueuer
         => await conn.ExecuteScalarAsync<string>(new CommandDefinition(
                "SELECT id FROM branches WHERE tenant_id=@T ORDER BY created_at, id LIMIT 1", new { T = tenantId }, tx, cancellationToken: ct))
            ?? string.Empty;
+
+    /// <summary>
+    /// The default branch of each tenant, looked up once per <paramref name="branchByTenant"/>, for
+    /// chunks whose rows may belong to several tenants.
+    /// </summary>
+    private static async Task<string> DefaultBranchIdAsync(
+        IDbConnection conn, IDbTransaction tx, string tenantId, Dictionary<string, string> branchByTenant, CancellationToken ct)
+    {
+        if (!branchByTenant.TryGetValue(tenantId, out var branchId))
+            branchByTenant[tenantId] = branchId = await DefaultBranchIdAsync(conn, tx, tenantId, ct);
+        return branchId;
+    }
 }
