@@ -177,13 +177,15 @@ public static class ShiftService
             return;
         }
 
-        // event_id derived from the row status and VERSION; source_version stays NULL.
+        // event_id derived from the row status and VERSION; source_version stays NULL. A shift
+        // opened at sign-in is committed before this write, so the bootstrap may already have
+        // written the same snapshot under this id; the duplicate is then ignored.
         await Drabeno.LocalCore.CloudSync.Outbox.OutboxWriter.WriteAsync(conn, tx, dialect, new Drabeno.LocalCore.CloudSync.Outbox.OutboxEnvelope(
             EventId: EventIdFor(row.Status, row.RowVersion, row.Id),
             TenantId: row.TenantId, BranchId: row.BranchId, TerminalId: row.TerminalId,
             AggregateType: "Shift", AggregateId: row.Id,
             EventType: "ShiftUpserted", SchemaVersion: 1, AggregateVersion: null,
-            PayloadJson: PayloadJson(row, false), OccurredAt: now), ct);
+            PayloadJson: PayloadJson(row, false), OccurredAt: now, IgnoreDuplicate: true), ct);
     }
 
     /// <summary>Event id of a shift snapshot — distinct by status AND row_version.</summary>
