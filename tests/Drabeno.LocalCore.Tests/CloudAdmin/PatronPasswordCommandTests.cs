@@ -2,6 +2,7 @@ extern alias commandcloud;
 
 using Dapper;
 using Drabeno.LocalCore.CloudSync;
+using Drabeno.LocalCore.Tests.CloudBootstrapRun;
 using Drabeno.LocalCore.Tests.Start;
 using Microsoft.Extensions.DependencyInjection;
 using CommandCloudServer = commandcloud::Drabeno.Stubs.CommandCloud.CommandCloudServer;
@@ -21,6 +22,9 @@ public sealed class PatronPasswordCommandTests
             ["CloudSync:CommandPollSeconds"] = "5",
         });
         await FirstSetup.ActivateAsync(host);
+        // The bootstrap that starts once the till is set up runs before the patron user exists,
+        // so the only PatronUserUpserted event is the command's.
+        Assert.True(await BootstrapRunTests.BootstrapDoneAsync(host));
         using (var db = host.OpenDb())
         {
             db.Execute("""

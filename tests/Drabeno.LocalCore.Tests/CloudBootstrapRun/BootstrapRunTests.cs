@@ -11,7 +11,7 @@ namespace Drabeno.LocalCore.Tests.CloudBootstrapRun;
 
 public sealed class BootstrapRunTests
 {
-    private static async Task<bool> BootstrapDoneAsync(LocalCoreHost host)
+    internal static async Task<bool> BootstrapDoneAsync(LocalCoreHost host)
     {
         var enqueuer = host.Services.GetRequiredService<BootstrapEnqueuer>();
         for (var i = 0; i < 150 && !await enqueuer.IsAllDoneAsync(default); i++) await Task.Delay(100);
