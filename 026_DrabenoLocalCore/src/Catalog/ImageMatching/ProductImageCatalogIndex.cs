@@ -146,13 +146,12 @@ public sealed class ProductImageCatalogIndex
                 "Ürün görsel kataloğu yüklendi: {Count} eşleştirilebilir görsel.",
                 candidates.Count);
 
-            // Candidates are published before aliases. Until _aliases is set, TryFindBestMatch
-            // still returns null.
-            _candidates = candidates;
-
+            // Candidates are published after aliases, so an alias load that throws leaves
+            // _candidates null and the next call loads again.
             var aliases = await _aliasCatalog.LoadAsync(ct);
 
             _aliases = aliases;
+            _candidates = candidates;
         }
         finally
         {
