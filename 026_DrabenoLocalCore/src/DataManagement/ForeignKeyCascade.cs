@@ -12,7 +12,7 @@ namespace Drabeno.LocalCore.DataManagement;
 /// </summary>
 internal static class ForeignKeyCascade
 {
-    internal sealed record FkEdge(string ChildTable, string ChildColumn, string ParentTable, string ParentColumn);
+    internal sealed record FkEdge(string ChildTable, string[] ChildColumns, string ParentTable, string[] ParentColumns);
 
     /// <summary>
     /// Returns one edge per foreign key, read inside the caller's transaction; on Postgres only the
@@ -23,19 +23,21 @@ internal static class ForeignKeyCascade
     {
         if (dialect == SqlDialect.Postgres)
         {
-            var rows = await conn.QueryAsync<FkEdge>(new CommandDefinition(
+            var rows = await conn.QueryAsync<(string ChildTable, string[] ChildColumns, string ParentTable, string[] ParentColumns)>(new CommandDefinition(
                 """
                 SELECT con.conrelid::regclass::text  AS ChildTable,
-                       a.attname                      AS ChildColumn,
+                       array_agg(a.attname::text ORDER BY k.ord)  AS ChildColumns,
                        con.confrelid::regclass::text  AS ParentTable,
-                       af.attname                     AS ParentColumn
+                       array_agg(af.attname::text ORDER BY k.ord) AS ParentColumns
                 FROM pg_constraint con
-                JOIN pg_attribute a  ON a.attrelid  = con.conrelid  AND a.attnum  = con.conkey[1]
-                JOIN pg_attribute af ON af.attrelid = con.confrelid AND af.attnum = con.confkey[1]
+                CROSS JOIN LATERAL unnest(con.conkey, con.confkey) WITH ORDINALITY AS k(attnum, fattnum, ord)
+                JOIN pg_attribute a  ON a.attrelid  = con.conrelid  AND a.attnum  = k.attnum
+                JOIN pg_attribute af ON af.attrelid = con.confrelid AND af.attnum = k.fattnum
                 WHERE con.contype = 'f' AND con.connamespace = 'public'::regnamespace
+                GROUP BY con.oid, con.conrelid, con.confrelid
                 """,
                 transaction: tx, cancellationToken: ct));
-            return rows.AsList();
+            return rows.Select(r => new FkEdge(r.ChildTable, r.ChildColumns, r.ParentTable, r.ParentColumns)).ToList();
         }
 
         var tables = (await conn.QueryAsync<string>(new CommandDefinition(
@@ -48,12 +50,12 @@ internal static class ForeignKeyCascade
             var rows = await conn.QueryAsync(new CommandDefinition(
                 "PRAGMA foreign_key_list(" + Quote(table) + ")",
                 transaction: tx, cancellationToken: ct));
-            foreach (var r in rows)
+            // A key over several columns comes as one row per column, all with the same id.
+            foreach (var fk in rows.Cast<IDictionary<string, object>>().GroupBy(d => d["id"]))
             {
-                IDictionary<string, object> d = (IDictionary<string, object>)r;
-                var parent = (string)d["table"];
-                var from = (string)d["from"];
-                var to = d["to"] as string ?? "id";
+                var parent = (string)fk.First()["table"];
+                var from = fk.Select(d => (string)d["from"]).ToArray();
+                var to = fk.Select(d => d["to"] as string ?? "id").ToArray();
                 edges.Add(new FkEdge(table, from, parent, to));
             }
         }
@@ -86,11 +88,11 @@ internal static class ForeignKeyCascade
             {
                 // Child rows are picked through a subquery over the parent's predicate, so the
                 // predicate nests one level deeper per step and param must serve every level.
-                var childPred = $"{Quote(edge.ChildColumn)} IN (SELECT {Quote(edge.ParentColumn)} FROM {Quote(table)} WHERE {predicate})";
+                var childPred = $"({string.Join(", ", edge.ChildColumns.Select(Quote))}) IN (SELECT {string.Join(", ", edge.ParentColumns.Select(Quote))} FROM {Quote(table)} WHERE {predicate})";
                 if (nullOutTables.Contains(edge.ChildTable))
                 {
                     await conn.ExecuteAsync(new CommandDefinition(
-                        $"UPDATE {Quote(edge.ChildTable)} SET {Quote(edge.ChildColumn)}=NULL WHERE {childPred}",
+                        $"UPDATE {Quote(edge.ChildTable)} SET {string.Join(", ", edge.ChildColumns.Select(c => Quote(c) + "=NULL"))} WHERE {childPred}",
                         param, transaction: tx, cancellationToken: ct));
                 }
                 else

@@ -97,4 +97,37 @@ public sealed class CatalogProductTests
         var events = db.Query<string>("SELECT event_type FROM outbox_events WHERE aggregate_id=@Id ORDER BY seq", new { Id = first }).ToList();
         Assert.Equal(["ProductCreated", "ProductUpdated"], events);
     }
+
+    [Fact]
+    public Task Deleting_a_product_removes_only_the_rows_whose_two_column_key_points_at_it() => DeleteKeepsOtherProductsRowsAsync(null);
+
+    /// <summary>The same job on PostgreSQL, where the foreign keys are read from pg_constraint.</summary>
+    [PostgresFact]
+    public async Task Deleting_a_product_on_postgres_removes_only_the_rows_whose_two_column_key_points_at_it()
+    {
+        using var database = new Tenancy.TestSupport.PostgresDatabase();
+        await DeleteKeepsOtherProductsRowsAsync(database.Settings());
+    }
+
+    private static async Task DeleteKeepsOtherProductsRowsAsync(Dictionary<string, string>? settings)
+    {
+        using var host = new LocalCoreHost(settings: settings);
+        var client = await FirstSetup.SignedInAsync(host);
+        async Task<string> Create(string name) => (await (await client.PostAsJsonAsync("/backoffice/products", Product(name, null)))
+            .Content.ReadFromJsonAsync<JsonElement>()).GetProperty("productId").GetString()!;
+        var ayran = await Create("Ayran");
+        var simit = await Create("Simit");
+        using var db = host.OpenDb();
+        db.Execute("CREATE UNIQUE INDEX ux_products_tenant_id ON products (tenant_id, id)");
+        db.Execute("""
+            CREATE TABLE product_shelf_labels (tenant_id TEXT NOT NULL, product_id TEXT NOT NULL,
+                FOREIGN KEY (tenant_id, product_id) REFERENCES products (tenant_id, id))
+            """);
+        db.Execute("INSERT INTO product_shelf_labels (tenant_id, product_id) SELECT tenant_id, id FROM products WHERE name IN ('Ayran', 'Simit')");
+
+        var deleted = await client.DeleteAsync($"/backoffice/products/{ayran}");
+
+        Assert.True(deleted.IsSuccessStatusCode, await deleted.Content.ReadAsStringAsync());
+        Assert.Equal([simit], db.Query<string>("SELECT product_id FROM product_shelf_labels"));
+    }
 }
