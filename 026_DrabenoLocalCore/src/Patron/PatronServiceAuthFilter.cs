@@ -55,6 +55,12 @@ public sealed class PatronServiceAuthFilter : IEndpointFilter
             return Results.Json(new { error = "İstek zaman damgası geçersiz.", code = "SERVICE_AUTH_EXPIRED" }, statusCode: StatusCodes.Status401Unauthorized);
         }
 
+        var pathAndQuery = http.Request.Path + http.Request.QueryString;
+        if (!PatronHmac.Verify(secret, http.Request.Method, pathAndQuery, timestampHeader, nonce, signature))
+        {
+            return Results.Json(new { error = "İmza doğrulanamadı.", code = "SERVICE_AUTH_INVALID" }, statusCode: StatusCodes.Status401Unauthorized);
+        }
+
         PurgeExpiredNonces(now);
         // The key pairs the nonce with its timestamp, so a reused nonce sent with a different
         // timestamp counts as new.
@@ -62,12 +68,6 @@ public sealed class PatronServiceAuthFilter : IEndpointFilter
         if (!SeenNonces.TryAdd(nonceKey, timestamp))
         {
             return Results.Json(new { error = "İstek tekrarlandı (replay).", code = "SERVICE_AUTH_REPLAY" }, statusCode: StatusCodes.Status401Unauthorized);
-        }
-
-        var pathAndQuery = http.Request.Path + http.Request.QueryString;
-        if (!PatronHmac.Verify(secret, http.Request.Method, pathAndQuery, timestampHeader, nonce, signature))
-        {
-            return Results.Json(new { error = "İmza doğrulanamadı.", code = "SERVICE_AUTH_INVALID" }, statusCode: StatusCodes.Status401Unauthorized);
         }
 
         return await next(context);

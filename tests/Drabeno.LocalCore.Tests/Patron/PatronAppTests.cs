@@ -84,7 +84,14 @@ public sealed class PatronAppTests
         Assert.True(login.GetProperty("mustChangePassword").GetBoolean());
         var sessionId = login.GetProperty("sessionId").GetString()!;
 
-        var valid = await client.SendAsync(Signed(HttpMethod.Get, $"/internal/patron/session/{sessionId}/validate", secret));
+        // A wrong signature under the same timestamp and nonce does not use them up for the signed request.
+        var validate = Signed(HttpMethod.Get, $"/internal/patron/session/{sessionId}/validate", secret);
+        var wrongSignature = new HttpRequestMessage(HttpMethod.Get, validate.RequestUri);
+        foreach (var header in new[] { "X-Patron-Timestamp", "X-Patron-Nonce" }) wrongSignature.Headers.Add(header, validate.Headers.GetValues(header));
+        wrongSignature.Headers.Add("X-Patron-Signature", new string('0', 64));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(wrongSignature)).StatusCode);
+        var valid = await client.SendAsync(validate);
+        Assert.Equal(HttpStatusCode.OK, valid.StatusCode);
         Assert.True((await valid.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("valid").GetBoolean());
 
         (await client.SendAsync(Signed(HttpMethod.Post, "/internal/patron/auth/logout", secret, new { sessionId }))).EnsureSuccessStatusCode();
