@@ -1,8 +1,11 @@
+extern alias gateway;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Drabeno.LocalCore.Tests.Start;
 using Drabeno.Patron.Shared;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Drabeno.PatronGateway.Tests;
 
@@ -53,6 +56,30 @@ public sealed class PatronGatewayTests
         Assert.Equal(HttpStatusCode.OK, (await gateway.PostAsync("/api/patron/auth/logout", null)).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await gateway.GetAsync("/api/patron/auth/me")).StatusCode);
         await PatronRig.LoginAsync(rig.Gateway.CreateClient(), "Yeni-Sifre-2025");
+    }
+
+    [Fact]
+    public async Task Logout_all_that_does_not_reach_the_store_is_not_answered_as_done_and_the_other_device_stays_signed_in()
+    {
+        await using var rig = await PatronRig.StartAsync();
+        var gateway = rig.Gateway.WithWebHostBuilder(b => b.ConfigureTestServices(s =>
+                s.AddHttpClient<gateway::Drabeno.PatronGateway.LocalCoreClient>().AddHttpMessageHandler(() => new StoreDownAt("/internal/patron/auth/logout-all"))))
+            .CreateClient();
+        var csrf = await PatronRig.LoginAsync(gateway);
+        var otherDevice = rig.Gateway.CreateClient();
+        await PatronRig.LoginAsync(otherDevice);
+
+        var logoutAll = await gateway.SendAsync(new HttpRequestMessage(HttpMethod.Post, "/api/patron/auth/logout-all") { Headers = { { "X-CSRF-Token", csrf } } });
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, logoutAll.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await otherDevice.GetAsync("/api/patron/auth/me")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await gateway.GetAsync("/api/patron/auth/me")).StatusCode);
+    }
+
+    /// <summary>The store drops off the line for one route (the connection fails as when it is down).</summary>
+    private sealed class StoreDownAt(string path) : DelegatingHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            request.RequestUri!.AbsolutePath == path ? throw new HttpRequestException("Connection refused") : base.SendAsync(request, ct);
     }
 
     [Fact]

@@ -169,12 +169,23 @@ public static class PatronAuthEndpoints
         // handler.
         var patronUserId = (string)http.Items[PatronUserIdItemKey]!;
 
-        await client.SendAsync(
+        var result = await client.SendAsync(
             HttpMethod.Post,
             "/internal/patron/auth/logout-all",
             patronUserId: patronUserId,
             body: new { patronUserId },
             ct: ct);
+
+        // The cookie stays when the store did not revoke the sessions, so logout-all can be retried.
+        if (!result.Reachable)
+        {
+            return Results.Json(new { message = "Mağaza cihazına şu anda ulaşılamıyor.", code = "STORE_OFFLINE" }, statusCode: 503);
+        }
+
+        if (result.StatusCode != 200)
+        {
+            return Results.Json((object?)result.Body ?? new { }, statusCode: result.StatusCode);
+        }
 
         cookies.ClearSession(http.Response);
         return Results.Ok(new { ok = true });
