@@ -4,6 +4,8 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Drabeno.LocalCore.Tests.Start;
 using Drabeno.Patron.Shared;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -80,6 +82,28 @@ public sealed class PatronGatewayTests
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
             request.RequestUri!.AbsolutePath == path ? throw new HttpRequestException("Connection refused") : base.SendAsync(request, ct);
+    }
+
+    [Fact]
+    public async Task A_client_that_does_not_come_through_the_tunnel_cannot_name_its_own_address_past_the_login_limit()
+    {
+        await using var gateway = new WebApplicationFactory<gateway::Program>()
+            .WithWebHostBuilder(b => b.UseSetting("LocalCore:BaseUrl", "http://127.0.0.1:9"));
+        var statuses = new List<int>();
+        for (var i = 1; i <= 11; i++)
+        {
+            var claimed = $"198.51.100.{i}";
+            var http = await gateway.Server.SendAsync(c =>
+            {
+                c.Connection.RemoteIpAddress = IPAddress.Parse("192.0.2.10");
+                c.Request.Method = "POST";
+                c.Request.Path = "/garson/auth/login";
+                c.Request.Headers["CF-Connecting-IP"] = claimed;
+            });
+            statuses.Add(http.Response.StatusCode);
+        }
+
+        Assert.Equal((int)HttpStatusCode.TooManyRequests, statuses[^1]);
     }
 
     [Fact]

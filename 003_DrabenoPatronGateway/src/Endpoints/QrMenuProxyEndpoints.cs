@@ -23,12 +23,14 @@ public static class QrMenuProxyEndpoints
     }
 
     /// <summary>
-    /// İstemci adresi: geçerli bir CF-Connecting-IP başlığı varsa o, yoksa bağlantının uzak adresi.
+    /// İstemci adresi: bağlantı loopback'ten (aynı makinedeki cloudflared) geliyorsa ve geçerli bir
+    /// CF-Connecting-IP başlığı varsa o, yoksa bağlantının uzak adresi.
     /// </summary>
     public static string ResolveClientAddress(HttpContext http)
     {
         var cf = http.Request.Headers["CF-Connecting-IP"].ToString();
-        if (!string.IsNullOrWhiteSpace(cf) && IPAddress.TryParse(cf.Trim(), out var cfIp))
+        if (http.Connection.RemoteIpAddress is { } remote && IPAddress.IsLoopback(remote)
+            && !string.IsNullOrWhiteSpace(cf) && IPAddress.TryParse(cf.Trim(), out var cfIp))
         {
             return cfIp.ToString();
         }
