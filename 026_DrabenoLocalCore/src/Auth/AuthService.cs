@@ -21,6 +21,9 @@ namespace Drabeno.LocalCore.Auth;
 public sealed class AuthService
 {
     internal static readonly TimeSpan ConvertedCheckTtl = TimeSpan.FromSeconds(60);
+    // Beşinci hatalı şifre hesabı LockoutDuration kadar kilitler.
+    private const int MaxFailedLogins = 5;
+    private static readonly TimeSpan LockoutDuration = TimeSpan.FromMinutes(15);
 
     private readonly IDbConnectionFactory _factory;
     private readonly IConfiguration _configuration;
@@ -125,8 +128,10 @@ public sealed class AuthService
         var hasStoredHash = IsArgon2Hash(hash);
         var isActive = user?.is_active != 0;
         var verified = VerifyHash(hasStoredHash && isActive ? hash! : _dummyHash, password);
+        // Kilitli hesapta doğru şifre de reddedilir ve yeni hata sayılmaz.
+        var locked = DateTimeOffset.TryParse(user?.locked_until, out var lockedUntil) && lockedUntil > now;
 
-        if (user is not null && isActive && hasStoredHash && verified)
+        if (user is not null && isActive && hasStoredHash && verified && !locked)
         {
             if (user.failed_login_count > 0)
             {
@@ -146,7 +151,7 @@ public sealed class AuthService
             return authenticated;
         }
 
-        if (user is not null && isActive)
+        if (user is not null && isActive && !locked)
         {
             await RecordFailureAsync(conn, user, now, ct);
         }
@@ -508,7 +513,8 @@ public sealed class AuthService
         var hasStoredHash = IsArgon2Hash(hash);
         var isActive = user?.is_active != 0;
         var verified = VerifyHash(hasStoredHash && isActive ? hash! : _dummyHash, password);
-        if (user is not null && isActive && hasStoredHash && verified)
+        var locked = DateTimeOffset.TryParse(user?.locked_until, out var lockedUntil) && lockedUntil > _clock.GetUtcNow();
+        if (user is not null && isActive && hasStoredHash && verified && !locked)
         {
             if (user.failed_login_count > 0)
             {
@@ -518,7 +524,7 @@ public sealed class AuthService
             }
             return true;
         }
-        if (user is not null && isActive) await RecordFailureAsync(conn, user, _clock.GetUtcNow(), ct);
+        if (user is not null && isActive && !locked) await RecordFailureAsync(conn, user, _clock.GetUtcNow(), ct);
         return false;
     }
 
@@ -534,12 +540,13 @@ public sealed class AuthService
     private async Task RecordFailureAsync(IDbConnection conn, UserRow user, DateTimeOffset now, CancellationToken ct)
     {
         await conn.ExecuteAsync(new CommandDefinition(
-            "UPDATE users SET failed_login_count=@Failures, locked_until=NULL, " +
+            "UPDATE users SET failed_login_count=@Failures, locked_until=@LockedUntil, " +
             "updated_at=@Now WHERE id=@Id",
             new
             {
                 Id = user.id,
                 Failures = user.failed_login_count + 1,
+                LockedUntil = user.failed_login_count + 1 >= MaxFailedLogins ? now.Add(LockoutDuration) : (DateTimeOffset?)null,
                 Now = now
             },
             cancellationToken: ct));

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Dapper;
 
 namespace Drabeno.LocalCore.Tests.Start;
 
@@ -29,6 +30,24 @@ public sealed class AuthTests
         var refresh = await client.PostAsJsonAsync("/auth/refresh", new { refreshToken = tokens.GetProperty("refreshToken").GetString() });
         Assert.Equal(HttpStatusCode.OK, refresh.StatusCode);
         Assert.False(string.IsNullOrEmpty((await refresh.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("accessToken").GetString()));
+    }
+
+    [Fact]
+    public async Task Five_wrong_passwords_lock_the_account_until_the_lock_has_passed()
+    {
+        using var host = new LocalCoreHost();
+        await FirstSetup.ActivateAsync(host);
+        var client = host.CreateClient();
+
+        for (var i = 1; i <= 5; i++)
+            Assert.Equal(HttpStatusCode.Unauthorized, (await FirstSetup.LoginAsync(client, $"yanlis-{i}")).StatusCode);
+        var whileLocked = await FirstSetup.LoginAsync(client);
+        using (var conn = host.OpenDb())
+            await conn.ExecuteAsync("UPDATE users SET locked_until=@Past", new { Past = DateTimeOffset.UtcNow.AddMinutes(-1) });
+        var afterLock = await FirstSetup.LoginAsync(client);
+
+        Assert.Equal(HttpStatusCode.Unauthorized, whileLocked.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, afterLock.StatusCode);
     }
 
     [Fact]
