@@ -34,8 +34,8 @@ public static class OnlineMarketplaceEndpoints
         app.MapGet("/online/orders/stream", StreamAsync).RequireAuthorization("online.order.view");
         app.MapPost("/online/orders/{id}/accept", AcceptAsync).RequireAuthorization("online.order.accept");
         app.MapPost("/online/orders/{id}/reject", RejectAsync).RequireAuthorization("online.order.reject");
-        // Guarded by the accept permission, although UpdateStatusAsync also forwards CANCELLED and
-        // REJECTED to the cancel and reject flows.
+        // Guarded by the accept permission; UpdateStatusAsync also forwards CANCELLED and REJECTED
+        // to the cancel and reject flows, which need the cancel and reject permissions as well.
         app.MapPost("/online/orders/{id}/status", UpdateStatusAsync).RequireAuthorization("online.order.accept");
         app.MapPost("/online/orders/{id}/cancel", CancelAsync).RequireAuthorization("online.order.cancel");
         // Item changes are guarded by the cancel permission, not the accept permission.
@@ -224,6 +224,9 @@ public static class OnlineMarketplaceEndpoints
         // The status is checked exactly as sent, without trimming.
         if (!OnlineOrderStatus.All.Contains(request.Status))
             return Results.BadRequest(new { message = "Geçersiz durum.", code = "INVALID_STATUS" });
+        if ((request.Status == "CANCELLED" && !Permissions.Has(user, Permissions.OnlineOrderCancel))
+            || (request.Status == "REJECTED" && !Permissions.Has(user, Permissions.OnlineOrderReject)))
+            return Results.Forbid();
         var scope = AuthenticatedScope.From(user);
         // CANCELLED goes through the cancel flow so that the open-check conflict (409) and
         // not-found (404) answers match the cancel endpoint.

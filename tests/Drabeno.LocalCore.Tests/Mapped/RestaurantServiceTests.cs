@@ -150,4 +150,46 @@ public sealed class RestaurantServiceTests
         Assert.Contains(productId, (await client.GetFromJsonAsync<JsonElement>("/online/product-map?providerCode=mock")).ToString());
         Assert.False(string.IsNullOrEmpty(order.GetProperty("orderId").GetString()));
     }
+
+    [Fact]
+    public async Task A_user_who_may_only_accept_online_orders_cannot_cancel_one_through_the_status_route()
+    {
+        using var host = new LocalCoreHost();
+        var (client, _) = await ReadyAsync(host);
+        var connection = await client.PutAsJsonAsync("/online/connections/mock", new
+        {
+            displayName = "Örnek pazar", isEnabled = true, providerStoreId = "S-1", autoAccept = false, defaultPrepMinutes = 20, integrationMode = "API",
+            notifySound = false, notifyWindows = false, bringToFront = false,
+        });
+        Assert.True(connection.IsSuccessStatusCode, await connection.Content.ReadAsStringAsync());
+        var orderId = (await PostOkAsync(client, "/online/dev/test-order", new
+        {
+            orderId = "YS-1002", customerName = "Ayşe Kaya", deliveryAddress = "Cumhuriyet Cad. 5",
+            items = new[] { new { productCode = "P-77", name = "Ayran", quantity = 1000L, unitPriceMinor = 1250L } },
+        })).GetProperty("orderId").GetString();
+        const string StatusSql = "SELECT normalized_status FROM online_marketplace_orders WHERE id=@orderId";
+        string? before;
+        // The admin's role keeps only the view and accept permissions; a fresh sign-in carries just those.
+        using (var conn = host.OpenDb())
+        {
+            before = await conn.ExecuteScalarAsync<string>(StatusSql, new { orderId });
+            await conn.ExecuteAsync("DELETE FROM role_permissions WHERE permission='*'");
+            await conn.ExecuteAsync("""
+                INSERT INTO role_permissions (role_id, permission)
+                SELECT DISTINCT ur.role_id, p.permission FROM user_roles ur, (SELECT 'online.order.view' AS permission UNION SELECT 'online.order.accept') p
+                """);
+        }
+        var acceptOnly = host.CreateClient();
+        var login = await FirstSetup.LoginAsync(acceptOnly);
+        acceptOnly.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer",
+            (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("accessToken").GetString());
+
+        var cancelled = await acceptOnly.PostAsJsonAsync($"/online/orders/{orderId}/status", new { status = "CANCELLED" });
+        var rejected = await acceptOnly.PostAsJsonAsync($"/online/orders/{orderId}/status", new { status = "REJECTED" });
+
+        Assert.Equal(HttpStatusCode.Forbidden, cancelled.StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, rejected.StatusCode);
+        using var check = host.OpenDb();
+        Assert.Equal(before, await check.ExecuteScalarAsync<string>(StatusSql, new { orderId }));
+    }
 }
