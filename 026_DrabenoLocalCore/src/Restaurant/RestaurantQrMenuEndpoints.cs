@@ -88,9 +88,9 @@ public static class RestaurantQrMenuEndpoints
     }
 
     /// <summary>
-    /// The lookup goes through the same listing as the list endpoint, scoped to the session tenant
-    /// and branch. An id outside that listing yields NotFound. A null BranchId in the result marks
-    /// a shared rule.
+    /// The lookup goes through the same listing as the list endpoint, inactive rules included,
+    /// scoped to the session tenant and branch. An id outside that listing yields NotFound. A null
+    /// BranchId in the result marks a shared rule.
     /// </summary>
     private static async Task<(bool Found, string? BranchId)> FindSuggestionRuleAsync(
         KioskUpsellService rules, IDbConnectionFactory factory,
@@ -99,7 +99,7 @@ public static class RestaurantQrMenuEndpoints
         using var conn = factory.Create();
         conn.Open();
         var existing = (await rules.ListAsync(conn, scope.TenantId, scope.BranchId,
-                onlyActive: true, ct: ct))
+                onlyActive: false, ct: ct))
             .FirstOrDefault(r => r.Id == id);
         return existing is null ? (false, null) : (true, existing.BranchId);
     }

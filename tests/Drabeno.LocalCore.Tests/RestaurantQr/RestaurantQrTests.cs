@@ -233,4 +233,24 @@ public sealed class RestaurantQrTests
         Assert.Equal("RestaurantCheckTimelinePublished", queued.EventType);
         Assert.Contains("LINE_VOIDED", queued.Payload);
     }
+
+    [Fact]
+    public async Task A_suggestion_saved_as_disabled_can_be_enabled_again_and_deleted()
+    {
+        using var host = new LocalCoreHost();
+        var r = await ReadyAsync(host);
+        object Rule(string? id, bool isActive) =>
+            new { id, triggerType = "ALWAYS", suggestedProductIds = new[] { r.ProductId }, title = "Yanında", isActive };
+
+        var (_, saved) = await SendAsync(r.Staff, HttpMethod.Put, "/restaurant/qr-suggestions", Rule(null, false));
+        var id = saved.GetProperty("id").GetString();
+        var (enabled, body) = await SendAsync(r.Staff, HttpMethod.Put, "/restaurant/qr-suggestions", Rule(id, true));
+        var (disabled, _) = await SendAsync(r.Staff, HttpMethod.Put, "/restaurant/qr-suggestions", Rule(id, false));
+        var (deleted, _) = await SendAsync(r.Staff, HttpMethod.Delete, $"/restaurant/qr-suggestions/{id}");
+
+        Assert.Equal(HttpStatusCode.OK, enabled);
+        Assert.True(body.GetProperty("isActive").GetBoolean());
+        Assert.Equal(HttpStatusCode.OK, disabled);
+        Assert.Equal(HttpStatusCode.NoContent, deleted);
+    }
 }
