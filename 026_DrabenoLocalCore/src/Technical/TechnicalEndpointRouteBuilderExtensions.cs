@@ -414,10 +414,10 @@ DO UPDATE SET device_token_override=EXCLUDED.device_token_override,
         var scope = AuthenticatedScope.From(user);
         using var conn = factory.Create();
         conn.Open();
-        // Bu kasadaki etkin yazici profili sayisi.
-        var eventQueueDepth = await conn.ExecuteScalarAsync<long>(new CommandDefinition(@"SELECT COUNT(*) FROM printer_profiles
-WHERE tenant_id=@TenantId AND branch_id=@BranchId AND terminal_id=@TerminalId
-  AND deleted_at IS NULL AND is_active", new { scope.TenantId, scope.BranchId, scope.TerminalId }, cancellationToken: ct));
+        // Bu subede buluta gonderilmeyi bekleyen olay sayisi.
+        var eventQueueDepth = await conn.ExecuteScalarAsync<long>(new CommandDefinition(@"SELECT COUNT(*) FROM outbox_events
+WHERE tenant_id=@TenantId AND branch_id=@BranchId
+  AND status IN ('Pending','Failed')", new { scope.TenantId, scope.BranchId }, cancellationToken: ct));
         long? databaseSizeBytes = File.Exists(paths.DatabaseFilePath) ? new FileInfo(paths.DatabaseFilePath).Length : null;
         string? lastBackupFile = null;
         DateTime? lastBackupAt = null;

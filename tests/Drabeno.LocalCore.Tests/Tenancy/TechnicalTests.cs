@@ -134,4 +134,25 @@ public sealed class TechnicalTests
 
         public Task<TcpProbeResult> TcpConnectAsync(string host, int port, TimeSpan timeout, CancellationToken ct) => Task.FromResult(Tcp);
     }
+
+    [Fact]
+    public async Task The_technical_info_reports_the_events_waiting_for_the_cloud_as_its_queue_depth()
+    {
+        using var host = new LocalCoreHost();
+        var client = await Start.FirstSetup.SignedInAsync(host);
+        using (var conn = host.OpenDb())
+        {
+            // The events first setup queued count as sent; one sale event waits.
+            await conn.ExecuteAsync("UPDATE outbox_events SET status='Sent'");
+            await conn.ExecuteAsync("""
+                INSERT INTO outbox_events (id, seq, tenant_id, branch_id, terminal_id, aggregate_type, aggregate_id, event_type, schema_version,
+                                           payload_json, status, occurred_at, created_at)
+                SELECT 'E1', 100000, tenant_id, branch_id, id, 'Sale', 'S1', 'SaleCompleted', 1, '{}', 'Pending', @Now, @Now FROM terminals
+                """, new { Now = DateTimeOffset.UtcNow });
+        }
+
+        var info = await client.GetFromJsonAsync<JsonElement>("/technical/info");
+
+        Assert.Equal(1L, info.GetProperty("eventQueueDepth").GetInt64());
+    }
 }
