@@ -159,7 +159,7 @@ public sealed class CourierAccountService
     /// Only CARD_COLLECTED event payloads are read. The summing, including whether courier-declared
     /// payloads count, is done by SumCardPayloads.
     /// </summary>
-    private static async Task<long> SumCardCollectedAsync(
+    internal static async Task<long> SumCardCollectedAsync(
         IDbConnection conn, IDbTransaction tx, string dispatchId, bool includeCourierDeclared, CancellationToken ct)
     {
         var payloads = await conn.QueryAsync<string>(new CommandDefinition(

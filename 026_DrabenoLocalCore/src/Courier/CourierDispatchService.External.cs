@@ -157,21 +157,13 @@ public sealed partial class CourierDispatchService
             return;
         }
 
-        // Zimmet tutarının üstü defterlenmez: nakitte daha önce tahsil edilen düşülür, bildirilen
+        // Zimmet tutarının üstü defterlenmez: daha önce nakit ve kartla tahsil edilen düşülür, bildirilen
         // ile defterlenen arasındaki fark ayrı bir düzeltme olayı olarak kaydedilir.
-        var applied = reported;
-        if (isCash)
-        {
-            var alreadyCollected = await CourierLedger.SumForDispatchAsync(conn, tx, _dialect, current.Id, "CASH_COLLECTED", "DEBIT", ct);
-            // For example, with 1000 due, 400 already collected in cash and 800 reported, 600 is
-            // booked and an adjustment is logged. Card is capped at the amount due without
-            // subtracting earlier collections.
-            applied = Math.Max(0, Math.Min(reported, current.AmountDue - alreadyCollected));
-        }
-        else
-        {
-            applied = Math.Min(reported, current.AmountDue);
-        }
+        var alreadyCollected = await CourierLedger.SumForDispatchAsync(conn, tx, _dialect, current.Id, "CASH_COLLECTED", "DEBIT", ct)
+            + await CourierAccountService.SumCardCollectedAsync(conn, tx, current.Id, false, ct);
+        // For example, with 1000 due, 400 already collected and 800 reported, 600 is booked and an
+        // adjustment is logged. Card and cash are capped the same way.
+        var applied = Math.Max(0, Math.Min(reported, current.AmountDue - alreadyCollected));
 
         if (applied > 0)
         {

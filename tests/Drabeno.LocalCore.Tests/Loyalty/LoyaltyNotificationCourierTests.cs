@@ -1,6 +1,9 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using Dapper;
+using Drabeno.LocalCore.Courier;
 using Drabeno.LocalCore.Notifications;
+using Drabeno.LocalCore.Tests.Sales;
 using Drabeno.LocalCore.Tests.Start;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -70,5 +73,44 @@ public sealed class LoyaltyNotificationCourierTests
         Assert.True(advance.IsSuccessStatusCode, await advance.Content.ReadAsStringAsync());
         var account = await client.GetStringAsync($"/courier-account/{courierId}");
         Assert.Contains("5000", account);
+    }
+
+    [Fact]
+    public async Task A_card_collection_a_courier_company_reports_after_part_was_collected_and_again_at_a_later_revision_fills_only_what_is_due()
+    {
+        using var host = new LocalCoreHost();
+        var (client, scope, shiftId, productId) = await SalesTests.ReadyAsync(host);
+        Assert.True((await client.PutAsJsonAsync("/courier-settings", new { dispatchEnabled = true })).IsSuccessStatusCode);
+        var courier = await (await client.PostAsJsonAsync("/couriers", new { name = "Hızlı Kurye", kind = "EXTERNAL_COMPANY", companyCode = "HIZLI" })).Content.ReadFromJsonAsync<JsonElement>();
+        var order = await (await client.PostAsJsonAsync("/retail-package-orders", new
+        {
+            shiftId, declaredMethod = "CARD", totalDiscount = 0L, note = "",
+            customerName = "Ayşe Kaya", customerPhone = "0532 111 22 33", customerAddress = "Alsancak Mah. 5",
+            lines = new[] { new { productId, quantity = 3000L, discountAmount = 0L } },
+        })).Content.ReadFromJsonAsync<JsonElement>();
+        var created = await client.PostAsJsonAsync("/courier-dispatches", new
+        {
+            clientRequestId = Domain.Ulid.NewUlid(), sourceType = "RetailPackage",
+            sourceId = order.GetProperty("packageOrderId").GetString(), courierId = courier.GetProperty("id").GetString(),
+        });
+        Assert.True(created.IsSuccessStatusCode, await created.Content.ReadAsStringAsync());
+        using var db = host.OpenDb();
+        var dispatchId = db.ExecuteScalar<string>("SELECT dispatch_id FROM courier_external_jobs");
+        // The company took the job, and the courier carries the money, as the outgoing worker records it.
+        db.Execute("UPDATE courier_external_jobs SET hub_job_id='HUB-1'");
+        db.Execute("UPDATE courier_dispatches SET collection_owner='COURIER', financial_tracking=1, delivery_status='Out' WHERE id=@Id", new { Id = dispatchId });
+        var cash = await client.PostAsJsonAsync($"/courier-dispatches/{dispatchId}/collect-payment", new { clientRequestId = Domain.Ulid.NewUlid(), collectedCash = 1000L });
+        Assert.True(cash.IsSuccessStatusCode, await cash.Content.ReadAsStringAsync());
+
+        var dispatches = host.Services.GetRequiredService<CourierDispatchService>();
+        ExternalStatusEvent Delivered(long revision) => new(Domain.Ulid.NewUlid(), "HUB-1", dispatchId, "DELIVERED", revision,
+            null, null, null, null, null, null, null, "CARD", 3750);
+        var first = await dispatches.ApplyExternalStatusAsync(scope, Delivered(1), CancellationToken.None);
+        var again = await dispatches.ApplyExternalStatusAsync(scope, Delivered(2), CancellationToken.None);
+
+        Assert.Equal((ExternalApplyOutcome.Applied, ExternalApplyOutcome.Applied), (first, again));
+        Assert.Equal(2750L, await CourierDoorCollection.SumCardAsync(db, dispatchId, CancellationToken.None));
+        Assert.Equal(("Delivered", 2L), (db.ExecuteScalar<string>("SELECT delivery_status FROM courier_dispatches WHERE id=@Id", new { Id = dispatchId }),
+            db.ExecuteScalar<long>("SELECT last_revision FROM courier_external_jobs")));
     }
 }
