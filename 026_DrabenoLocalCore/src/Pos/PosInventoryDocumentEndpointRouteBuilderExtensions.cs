@@ -865,8 +865,10 @@ public static class PosInventoryDocumentEndpointRouteBuilderExtensions
         foreach (var (saleId, saleAmounts) in amountsBySale)
         {
             var refund = await cardRefunds.RefundAsync(scope.TenantId, scope.BranchId, saleId, saleAmounts, ct);
-            // A declined refund returns 400 before the database is touched.
-            if (refund.IsDeclined)
+            // A declined refund returns 400 before the database is touched, unless an earlier sale
+            // was already refunded on the terminal; then the document is still written and the
+            // decline is kept in its status and warning.
+            if (refund.IsDeclined && !statuses.Contains(nameof(CardRefundGatewayStatus.Refunded)))
             {
                 return (null, null, Results.BadRequest(new
                 {
