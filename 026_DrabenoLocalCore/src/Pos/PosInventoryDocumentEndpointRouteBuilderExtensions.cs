@@ -797,13 +797,15 @@ public static class PosInventoryDocumentEndpointRouteBuilderExtensions
                     receiptNo ??= outcome.ReceiptNo;
                     break;
                 // A block stops at this sale and returns 409. Nothing is written to the database.
-                case FiscalReturnStatus.Blocked:
+                // After an earlier sale was returned on the device, a block is kept as a warning
+                // instead, so that return is still recorded.
+                case FiscalReturnStatus.Blocked when !handled:
                     return (false, null, null, Results.Conflict(new
                     {
                         message = outcome.Message ?? "Mali cihaz iadeyi reddetti; iade kaydedilmedi.",
                         code = "FISCAL_RETURN_DECLINED",
                     }));
-                case FiscalReturnStatus.WarnAndProceed:
+                case FiscalReturnStatus.WarnAndProceed or FiscalReturnStatus.Blocked:
                     // Only the first warning is kept. Processing continues.
                     warning ??= outcome.Message;
                     break;
