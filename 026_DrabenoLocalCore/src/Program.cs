@@ -704,6 +704,7 @@ builder.Services.AddSingleton(new global::Drabeno.LocalCore.Courier.CourierExter
     builder.Configuration.GetValue("CourierExternal:PollSeconds", 15), builder.Configuration.GetValue("CourierExternal:MaxAttempts", 8),
     builder.Configuration["Terminal:Id"] ?? string.Empty));
 builder.Services.AddHostedService<global::Drabeno.LocalCore.Courier.CourierExternalWorker>();
+builder.Services.AddSingleton<global::Drabeno.LocalCore.Courier.CourierExternalInbound>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Restaurant.RestaurantCheckReopener>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Restaurant.Recipes.RecipeService>();
 builder.Services.AddSingleton<global::Drabeno.LocalCore.Online.OnlineMarketplaceRepository>();

@@ -102,11 +102,11 @@ public sealed class LoyaltyNotificationCourierTests
         var cash = await client.PostAsJsonAsync($"/courier-dispatches/{dispatchId}/collect-payment", new { clientRequestId = Domain.Ulid.NewUlid(), collectedCash = 1000L });
         Assert.True(cash.IsSuccessStatusCode, await cash.Content.ReadAsStringAsync());
 
-        var dispatches = host.Services.GetRequiredService<CourierDispatchService>();
+        var inbound = host.Services.GetRequiredService<CourierExternalInbound>();
         ExternalStatusEvent Delivered(long revision) => new(Domain.Ulid.NewUlid(), "HUB-1", dispatchId, "DELIVERED", revision,
             null, null, null, null, null, null, null, "CARD", 3750);
-        var first = await dispatches.ApplyExternalStatusAsync(scope, Delivered(1), CancellationToken.None);
-        var again = await dispatches.ApplyExternalStatusAsync(scope, Delivered(2), CancellationToken.None);
+        var first = await inbound.ApplyAsync(scope.TenantId, scope.BranchId, Delivered(1), CancellationToken.None);
+        var again = await inbound.ApplyAsync(scope.TenantId, scope.BranchId, Delivered(2), CancellationToken.None);
 
         Assert.Equal((ExternalApplyOutcome.Applied, ExternalApplyOutcome.Applied), (first, again));
         Assert.Equal(2750L, await CourierDoorCollection.SumCardAsync(db, dispatchId, CancellationToken.None));
