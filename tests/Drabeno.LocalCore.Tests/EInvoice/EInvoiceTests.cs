@@ -158,7 +158,9 @@ public sealed class EInvoiceTests : IAsyncLifetime
         var sent = await DocumentAsync(saleId, "Sent", "Accepted");
 
         Assert.Contains("devralma", waiting.GetProperty("lastMessage").GetString());
-        Assert.Equal((true, 57L), (adopted.GetProperty("adopted").GetBoolean(), adopted.GetProperty("series").GetProperty("localLast").GetInt64()));
+        // The route wakes the waiting invoice before it reads the series back, so the worker may already have used 58.
+        Assert.True(adopted.GetProperty("adopted").GetBoolean());
+        Assert.InRange(adopted.GetProperty("series").GetProperty("localLast").GetInt64(), 57L, 58L);
         Assert.Equal($"DRA{Year}000000058", sent.GetProperty("invoiceNo").GetString());
     }
 
