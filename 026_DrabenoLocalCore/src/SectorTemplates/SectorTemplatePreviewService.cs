@@ -117,7 +117,7 @@ public sealed class SectorTemplatePreviewService(
                 new { scope.TenantId },
                 cancellationToken: ct));
             // True only when the tenant's industry type equals the template sector exactly, case
-            // included; it is returned as SectorMatches.
+            // included; it is returned as RecommendedForCurrentIndustry.
             sectorMismatch = string.Equals(currentSector, template.Sector, StringComparison.Ordinal);
             // A tenant with no industry type is never flagged as mismatched.
             hasMismatch = currentSector is not null && !sectorMismatch;

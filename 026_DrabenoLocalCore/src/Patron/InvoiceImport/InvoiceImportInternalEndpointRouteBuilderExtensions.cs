@@ -21,7 +21,7 @@ public static class InvoiceImportInternalEndpointRouteBuilderExtensions
             .AddEndpointFilter<PatronServiceAuthFilter>();
 
         // /config skips the gate, so a client can learn that the feature is off instead of getting
-        // a 404. PdfLlmEnabled and PhotoEnabled report true only when Enabled is also true.
+        // a 404. PdfEnabled and PhotoEnabled report true only when Enabled is also true.
         group.MapGet("/config", (InvoiceImportOptions options) =>
             Results.Ok(new InvoiceImportConfig(
                 Enabled: options.Enabled,
