@@ -49,7 +49,8 @@ public sealed class CloudCommandTests
 
         var queued = cloud.Enqueue("RequestDiagnostics", """{"sections":["migration"]}""");
         host.Services.GetRequiredService<CommandWakeSignal>().Wake();
-        for (var i = 0; i < 150 && !queued.Done; i++) await Task.Delay(100);
+        // The cloud takes the ACK before the processor marks acked_at, so the wait covers both.
+        for (var i = 0; i < 150 && !(queued.Done && AckedAt(host, queued.CommandId) is not null); i++) await Task.Delay(100);
 
         Assert.True(queued.Done);
         var ack = queued.Ack!.Value;
